@@ -1,0 +1,63 @@
+using System.Windows.Input;
+using OblaRo.Drawing;
+using OblaRo.Extensions;
+using System.Windows.Media;
+
+namespace OblaRo.Windows.Controls.Indicators
+{
+    /// <summary>
+    /// One drawable, optionally hittable, piece of an indicator, with its cursor, hit part and hit
+    /// condition.
+    /// </summary>
+    public abstract class IndicatorPart : ObservableObject, ICanClone<IndicatorPart>
+    {
+        public abstract IndicatorPart Clone(bool deepCopy = false);
+
+        protected IndicatorPart(GeometryDrawing drawing, HittablePart hitPart, HitCondition hitCondition)
+        {
+            HitPart = hitPart;
+            Drawing = drawing;
+            HitCondition = hitCondition;
+        }
+
+        #region ICanClone Members -
+
+        object ICanClone.Clone(bool deepCopy) => Clone(deepCopy);
+
+        #endregion
+
+        #region Object Members -
+
+        public override string ToString()
+        {
+            return this.ToDiagnostic(Drawing);
+        }
+
+        #endregion
+
+        #region Methods -
+
+        /// <summary>
+        /// Returns false when there is no drawing, letting callers tell whether anything was drawn.
+        /// </summary>
+        public bool Render(DrawingContext context)
+        {
+            if (Drawing is not { } drawing)
+                return false;
+
+            context.DrawDrawing(drawing);
+            return true;
+        }
+
+        #endregion
+
+        #region Properties - Accessible
+
+        public Cursor Cursor { get; protected set; }
+        public GeometryDrawing Drawing { get; }
+        public HittablePart HitPart { get; }
+        public HitCondition HitCondition { get; }
+
+        #endregion
+    }
+}

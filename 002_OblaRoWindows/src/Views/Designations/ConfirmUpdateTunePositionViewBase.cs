@@ -1,0 +1,11 @@
+namespace OblaRo.Windows.Views.Designations;
+
+using OblaRo.ViewModels.Designations;
+
+/// <summary>
+/// Non-generic base for the XAML root; binds to IConfirmUpdateTunePositionViewModel.
+/// </summary>
+public class ConfirmUpdateTunePositionViewBase :
+    DialogViewBase<IConfirmUpdateTunePositionViewModel>
+{
+}

@@ -1,0 +1,15 @@
+namespace OblaRo.Windows.Views.Diagnostics;
+
+/// <summary>
+/// Interaction logic for DisplaysView.xaml
+/// </summary>
+[OblaRo.ServiceRegistration(OblaRo.ServiceInstanceScope.Shared)]
+public partial class DisplaysView
+    : DockableViewBase<OblaRo.ViewModels.Diagnostics.IDisplaysViewModel> {
+    /// <summary>
+    /// Loads the XAML, which creates the info toggle, layout list and display grid.
+    /// </summary>
+    public DisplaysView() {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,22 @@
+namespace OblaRo.Windows.Views.Diagnostics;
+
+/// <summary>
+/// Interaction logic for ErrorView.xaml
+/// </summary>
+[OblaRo.ServiceRegistration(OblaRo.ServiceInstanceScope.Shared)]
+public partial class ErrorView : ErrorViewBase
+{
+    /// <summary>
+    /// Loads the XAML, which creates the warning icon, splitter and detail row.
+    /// </summary>
+    public ErrorView() {
+        InitializeComponent();
+    }
+}
+    
+/// <summary>
+/// A non-generic base lets the XAML root name this type without x:TypeArguments.
+/// </summary>
+public abstract class ErrorViewBase
+    : DialogViewBase<OblaRo.ViewModels.Diagnostics.IErrorViewModel>
+{ }

@@ -1,0 +1,20 @@
+using OblaRo.ViewModels.MediaTrees;
+using OblaRo.Views;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace OblaRo.Windows.Views.MediaTrees
+{
+    [ServiceRegistration]
+    [DockablePresentation(Position = DockPosition.Left, DesiredPaneWidth = 200.0f)]
+    public partial class TimelineScriptsSidebarView : DockableViewBase<ITimelineScriptsSidebarViewModel>
+    {
+        /// <summary>
+        /// Docked on the left at a desired width of 200; the attribute values drive placement.
+        /// </summary>
+        public TimelineScriptsSidebarView()
+        {
+            InitializeComponent();
+        }
+    }
+}

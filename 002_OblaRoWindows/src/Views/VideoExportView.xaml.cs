@@ -1,0 +1,26 @@
+using System.Diagnostics.CodeAnalysis;
+using OblaRo.ViewModels;
+
+using System.Windows;
+using OblaRo.Windows.Framework;
+using System.Windows.Controls;
+
+namespace OblaRo.Windows.Views {
+  /// <summary>
+  /// Interaction logic for VideoExportView.xaml
+  /// </summary>
+  [OblaRo.ServiceRegistration(OblaRo.ServiceInstanceScope.None)]
+  public partial class VideoExportView : VideoExportViewBase {
+
+    /// <summary>
+    /// Registered with scope None by the attribute on this class.
+    /// </summary>
+    public VideoExportView () {
+      // InitializeComponent loads the XAML before any named element is used.
+      this.InitializeComponent();
+    }
+
+  }
+
+
+}

@@ -1,0 +1,22 @@
+namespace OblaRo.Services;
+
+using System;
+using Collections;
+using Devices;
+
+public abstract class WindowsSystemInfoBase : SystemInfo
+{
+	/// <summary>
+	/// Displays are typed as IWindowsDisplay internally so subclasses keep Windows detail, while
+	/// the base exposes them as IDisplay.
+	/// </summary>
+	protected ObservableList<IWindowsDisplay> DisplaysInternal { get; } = [];
+	protected ObservableList<IDisplayAdapter> DisplayAdaptersInternal { get; } = [];
+
+	public WindowsSystemInfoBase(string hardwareFingerprint, Lazy<IOblaRoContext> oblaRoContext) : base(hardwareFingerprint, oblaRoContext)
+	{
+	}
+
+	public override IReadOnlyObservableList<IDisplay> Displays => DisplaysInternal;
+	public override IReadOnlyObservableList<IDisplayAdapter> DisplayAdapters => DisplayAdaptersInternal;
+}

@@ -1,0 +1,27 @@
+using System.ComponentModel.Design;
+using System.Windows;
+using OblaRo.ViewModels;
+
+namespace OblaRo.Views
+{
+    [ServiceRegistration(ServiceInstanceScope.PerDependency)]
+    public partial class AppUpdateView : AppUpdateViewBase
+    {
+        /// <summary>
+        /// A new view is created per resolution, so each dialog gets fresh controls.
+        /// </summary>
+        public AppUpdateView() : base()
+        {
+            InitializeComponent();
+        }
+    }
+
+    /// <summary>
+    /// Non-generic base so the XAML root can name a closed dialog type; all button handling comes
+    /// from DialogViewBase.
+    /// </summary>
+    public abstract class AppUpdateViewBase : DialogViewBase<IAppUpdateViewModel>
+    {
+
+    }
+}

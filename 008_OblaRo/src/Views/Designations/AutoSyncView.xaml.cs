@@ -1,0 +1,17 @@
+using OblaRo.ViewModels.Designations;
+
+namespace OblaRo.Views.Designations;
+
+[ServiceRegistration(ServiceInstanceScope.Transient)]
+public partial class AutoSyncView : AutoSyncViewBase
+{
+	/// <summary>
+	/// Plain auto-sync status view, created anew each time it is resolved.
+	/// </summary>
+	public AutoSyncView()
+	{
+		InitializeComponent();
+	}
+}
+
+public abstract partial class AutoSyncViewBase : ViewBase<IAutoSyncViewModel>;

@@ -1,0 +1,17 @@
+using OblaRo.ViewModels.Designations;
+
+namespace OblaRo.Views.Designations;
+
+[ServiceRegistration(ServiceInstanceScope.Transient)]
+public partial class ConfirmRemoveHighlightersView : ConfirmRemoveHighlightersViewBase
+{
+	/// <summary>
+	/// Dialog asking the user to confirm removing highlighters before the change is applied.
+	/// </summary>
+	public ConfirmRemoveHighlightersView()
+	{
+		InitializeComponent();
+	}
+}
+
+public abstract partial class ConfirmRemoveHighlightersViewBase : DialogViewBase<IConfirmRemoveHighlightersViewModel>;

@@ -1,0 +1,10 @@
+using OblaRo.ViewModels.Designations;
+
+namespace OblaRo.Views.Designations;
+
+/// <summary>
+/// Non-generic base so the XAML root can name it. It fixes the dialog's view model type.
+/// </summary>
+public abstract class EditHighlightersViewBase
+: DialogViewBase<IEditHighlightersViewModel> {
+}

@@ -1,0 +1,10 @@
+using OblaRo.ViewModels.Designations;
+
+namespace OblaRo.Views.Designations;
+
+/// <summary>
+/// Non-generic base so the XAML root can name it. It fixes the split-list view model type.
+/// </summary>
+public class SplitDesignationListViewBase
+: DialogViewBase<ISplitDesignationListViewModel> {
+}

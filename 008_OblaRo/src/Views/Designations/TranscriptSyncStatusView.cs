@@ -1,0 +1,20 @@
+using OblaRo.Extensions;
+using OblaRo.ViewModels.Designations;
+
+namespace OblaRo.Views.Designations;
+
+[DockablePresentation(Position = DockPosition.Bottom)]
+[ServiceRegistration]
+public partial class TranscriptSyncStatusView : TranscriptSyncStatusViewBase
+{
+    public TranscriptSyncStatusView()
+    {
+        InitializeComponent();
+    }
+
+}
+
+/// <summary>
+/// Base class bound to ITranscriptSyncStatusViewModel, docked at the bottom by the derived view.
+/// </summary>
+public abstract class TranscriptSyncStatusViewBase : DockableViewBase<ITranscriptSyncStatusViewModel>;

@@ -1,0 +1,8 @@
+using OblaRo.ViewModels.Designations;
+
+namespace OblaRo.Views.Designations;
+
+/// <summary>
+/// Dialog base bound to ITranscriptSyncherViewModel.
+/// </summary>
+public abstract class TranscriptSyncherViewBase : DialogViewBase<ITranscriptSyncherViewModel>;

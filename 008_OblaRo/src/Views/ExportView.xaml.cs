@@ -1,0 +1,25 @@
+using OblaRo.Models;
+using OblaRo.ViewModels;
+using System.Windows;
+using System.Windows.Interop;
+
+namespace OblaRo.Views
+{
+    /// <summary>
+    /// Non-generic base so the XAML root can name this dialog; it closes DialogViewBase over
+    /// IExportViewModel.
+    /// </summary>
+    public abstract class ExportViewBase : DialogViewBase<IExportViewModel>
+    {
+        protected ExportViewBase() { }
+    }
+    
+    [ServiceRegistration(ServiceInstanceScope.Singleton)]
+    public partial class ExportView : ExportViewBase
+    {
+        public ExportView()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

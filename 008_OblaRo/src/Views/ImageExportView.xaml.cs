@@ -1,0 +1,25 @@
+using OblaRo.Models;
+using OblaRo.ViewModels;
+using System.Windows;
+using System.Windows.Interop;
+
+namespace OblaRo.Views
+{
+    /// <summary>
+    /// Non-generic base so the XAML root can name this dialog; it closes DialogViewBase over
+    /// IImageExportViewModel.
+    /// </summary>
+    public abstract class ImageExportViewBase : DialogViewBase<IImageExportViewModel>
+    {
+        protected ImageExportViewBase() { }
+    }
+
+    [ServiceRegistration(ServiceInstanceScope.Singleton)]
+    public partial class ImageExportView : ImageExportViewBase
+    {
+        public ImageExportView()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

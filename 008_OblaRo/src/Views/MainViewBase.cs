@@ -1,0 +1,12 @@
+using OblaRo.ViewModels;
+
+namespace OblaRo.Views
+{
+    /// <summary>
+    /// Non-generic base for the main window's XAML root element, typed to the main view model.
+    /// </summary>
+    public class MainViewBase : WindowViewBase<IMainViewModel>
+    {
+
+    }
+}

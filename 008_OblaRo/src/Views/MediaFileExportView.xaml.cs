@@ -1,0 +1,23 @@
+using System.Windows;
+using System.Windows.Controls;
+using OblaRo.ViewModels;
+
+namespace OblaRo.Views
+{
+    [ServiceRegistration(ServiceInstanceScope.PerchedInstance)]
+    public partial class MediaFileExportView : MediaFileExportViewBase
+    {
+        public MediaFileExportView()
+        {
+            InitializeComponent();
+        }
+    }
+
+    /// <summary>
+    /// Non-generic base for the XAML root element, typed to the media file export view model.
+    /// </summary>
+    public abstract class MediaFileExportViewBase : DialogViewBase<IMediaFileExportViewModel>
+    {
+
+    }
+}

@@ -1,0 +1,18 @@
+using GongSolutions.Wpf.DragDrop;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.MediaTrees;
+
+namespace OblaRo.Views.MediaTrees
+{
+	[ServiceRegistration( ServiceInstanceScope.Singleton )]
+	public partial class DesignationsTabView : TabItemViewBase<IDesignationsTabViewModel>
+	{
+		/// <summary>
+		/// Singleton tab view for the designations tree; InitializeComponent loads its XAML.
+		/// </summary>
+		public DesignationsTabView()
+		{
+			this.InitializeComponent();
+		}
+	}
+}

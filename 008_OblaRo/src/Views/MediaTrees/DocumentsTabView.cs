@@ -1,0 +1,19 @@
+using System.Windows;
+using GongSolutions.Wpf.DragDrop;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.MediaTrees;
+
+namespace OblaRo.Views.MediaTrees
+{
+	[ServiceRegistration( ServiceInstanceScope.Singleton )]
+	public partial class DocumentsTabView : TabItemViewBase<IDocumentsTabViewModel>
+	{
+		/// <summary>
+		/// Singleton tab view for the documents tree; InitializeComponent loads its XAML.
+		/// </summary>
+		public DocumentsTabView()
+		{
+			this.InitializeComponent();
+		}
+	}
+}

@@ -1,0 +1,17 @@
+using OblaRo.ViewModels.MediaTrees;
+
+namespace OblaRo.Views.MediaTrees
+{
+	[ServiceRegistration( ServiceInstanceScope.Singleton )]
+	public partial class MediaSummaryView : ViewBase<IMediaSummaryViewModel>
+	{
+		/// <summary>
+		/// Singleton view; InitializeComponent loads the XAML that uses the category template
+		/// selector.
+		/// </summary>
+		public MediaSummaryView()
+		{
+			this.InitializeComponent();
+		}
+	}
+}

@@ -1,0 +1,20 @@
+using System.Windows;
+using System.Windows.Controls;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.MediaTrees;
+
+namespace OblaRo.Views.MediaTrees {
+
+  [ServiceRegistration]
+  [DockablePresentation(Position = DockPosition.Left, DesiredPaneWidth = 200)]
+  public partial class TimelineScriptsSidebarView: DockableViewBase<ITimelineScriptsSidebarViewModel> {
+
+    /// <summary>
+    /// Timeline scripts tree as a dockable pane, docked on the left with a desired width of 200.
+    /// </summary>
+    public TimelineScriptsSidebarView(): base() {
+
+      this.InitializeComponent();
+    }
+  }
+}

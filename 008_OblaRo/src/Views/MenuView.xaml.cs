@@ -1,0 +1,19 @@
+using System.Windows;
+using System.Windows.Controls;
+using OblaRo.ViewModels;
+
+
+namespace OblaRo.Views
+{
+    [ServiceRegistration(ServiceInstanceScope.PerchedInstance)]
+    public partial class MenuView : ViewBase<IMenuViewModel>
+    {
+        /// <summary>
+        /// Uses the same view model type as MenuButtonView, shown with different markup.
+        /// </summary>
+        public MenuView()
+        {
+            InitializeComponent();
+        }
+    }
+}

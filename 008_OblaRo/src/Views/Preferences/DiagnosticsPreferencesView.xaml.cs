@@ -1,0 +1,14 @@
+using OblaRo.ViewModels.Preferences;
+
+namespace OblaRo.Views.Preferences
+{
+    [ServiceRegistration()]
+    public partial class DiagnosticsPreferencesView : ScrollingViewBase<IDiagnosticsPreferencesViewModel>
+    {
+        public DiagnosticsPreferencesView()
+        {
+            // Loads the log output, size and location controls from the markup before any use.
+            InitializeComponent();
+        }
+    }
+}

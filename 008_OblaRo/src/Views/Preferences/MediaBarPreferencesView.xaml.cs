@@ -1,0 +1,14 @@
+namespace OblaRo.Views.Preferences {
+
+    /// <summary>
+    /// Interaction logic for MediaBarPreferencesView.xaml
+    /// </summary>
+    [ServiceRegistration]
+    public partial class MediaBarPreferencesView
+        : ScrollingViewBase<ViewModels.Preferences.IMediaBarPreferencesViewModel> {
+
+        public MediaBarPreferencesView() {
+            this.InitializeComponent();
+        }
+    }
+}

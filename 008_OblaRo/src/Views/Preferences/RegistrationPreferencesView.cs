@@ -1,0 +1,16 @@
+using OblaRo.ViewModels.Preferences;
+
+namespace OblaRo.Views.Preferences
+{
+	[ServiceRegistration( ServiceInstanceScope.Singleton )]
+	public partial class RegistrationPreferencesView : ScrollingViewBase<IRegistrationPreferencesViewModel>
+	{
+		/// <summary>
+		/// Singleton view; InitializeComponent must run before any XAML-named element is used.
+		/// </summary>
+		public RegistrationPreferencesView()
+		{
+			this.InitializeComponent();
+		}
+	}
+}

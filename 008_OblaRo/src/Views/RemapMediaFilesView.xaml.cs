@@ -1,0 +1,45 @@
+namespace OblaRo.Views
+{
+  using OblaRo.ViewModels;
+  using System.Runtime.ExceptionServices;
+  using System.Windows;
+  using System.Windows.Controls;
+
+  /// <summary>
+  /// Interaction logic for RemapMediaFilesView.xaml
+  /// </summary>
+  [ServiceRegistration(ServiceInstanceScope.Transient)]
+  public partial class RemapMediaFilesView : RemapMediaFilesViewBase
+  {
+    //--------------------------------------------------------------------------------
+    // CONSTRUCTOR
+    //--------------------------------------------------------------------------------
+
+    /// <summary>
+    /// Constructor
+    /// </summary>
+    public RemapMediaFilesView()
+    {
+      // Creates the controls declared in RemapMediaFilesView.xaml. Handlers wired in markup are
+      // attached here as well, so none fire before this call.
+      this.InitializeComponent();
+    }
+  }
+
+  /// <summary>
+  /// Base class for <see cref="RemapMediaFilesView"/>.
+  /// </summary>
+  public abstract class RemapMediaFilesViewBase : DialogViewBase<IRemapMediaFilesViewModel>
+  {
+    //--------------------------------------------------------------------------------
+    // CONSTRUCTOR
+    //--------------------------------------------------------------------------------
+
+    /// <summary>
+    /// Constructor
+    /// </summary>
+    protected RemapMediaFilesViewBase() : base()
+    {
+    }
+  }
+}

@@ -1,0 +1,11 @@
+using OblaRo.ViewModels;
+
+namespace OblaRo.Views
+{
+    /// <summary>
+    /// Non-generic dialog base for ITaskManagerViewModel, usable as a XAML root type.
+    /// </summary>
+    public abstract class TaskManagerViewBase : DialogViewBase<ITaskManagerViewModel>
+    {
+    }
+}

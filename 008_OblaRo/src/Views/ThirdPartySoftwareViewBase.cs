@@ -1,0 +1,11 @@
+using OblaRo.ViewModels;
+
+namespace OblaRo.Views
+{
+    /// <summary>
+    /// Non-generic dialog base for IThirdPartySoftwareViewModel, usable as a XAML root type.
+    /// </summary>
+    public abstract class ThirdPartySoftwareViewBase : DialogViewBase<IThirdPartySoftwareViewModel>
+    {
+    }
+}

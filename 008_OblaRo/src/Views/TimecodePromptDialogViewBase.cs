@@ -1,0 +1,11 @@
+using OblaRo.ViewModels;
+
+namespace OblaRo.Views
+{
+    /// <summary>
+    /// Non-generic dialog base for ITimecodePromptDialogViewModel, usable as a XAML root type.
+    /// </summary>
+    public abstract class TimecodePromptDialogViewBase : DialogViewBase<ITimecodePromptDialogViewModel>
+    {
+    }
+}

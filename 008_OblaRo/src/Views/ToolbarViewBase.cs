@@ -1,0 +1,12 @@
+using OblaRo.ViewModels;
+
+namespace OblaRo.Views
+{
+    /// <summary>
+    /// Non-generic base tying the toolbar view to IToolbarViewModel, since XAML cannot name generic
+    /// types.
+    /// </summary>
+    public abstract class ToolbarViewBase : ViewBase<IToolbarViewModel>
+    {
+    }
+}

@@ -1,0 +1,21 @@
+using Autofac;
+using OblaRo.Collections;
+using OblaRo.Services;
+using OblaRo.Spatial;
+using OblaRo.Threading;
+
+
+namespace OblaRo.Commands.Annotations;
+
+
+/// <summary>
+/// Applies colour preset index 2. The shown label reads "Set Color #2".
+/// </summary>
+[ServiceRegistration( ServiceInstanceScope.SingleInstance, typeof( IColorPreset2Command ) )]
+public class ColorPreset2Command : ColorPresetCommandBase, IColorPreset2Command
+{
+
+    public ColorPreset2Command( ICommandContext commandContext) : base(2, commandContext)
+    {
+    }
+}

@@ -1,0 +1,58 @@
+using System.Threading.Tasks;
+using OblaRo.Commands.Presentation;
+using OblaRo.Drawing;
+using OblaRo.Drawing.Animation;
+using OblaRo.Services;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.Presentation;
+using OblaRo.Threading;
+
+
+namespace OblaRo.Commands.Designations;
+
+
+/// <summary>
+/// Registered as a single instance, so the command holds no per-execution state.
+/// </summary>
+[ServiceRegistration( ServiceInstanceScope.SingleInstance, typeof( IToggleScrollingTextCommand ) )]
+public class ToggleScrollingTextCommand : PresentationViewModelCommandBase, IToggleScrollingTextCommand
+{
+
+	public ToggleScrollingTextCommand( ICommandContext commandContext) : base(commandContext)
+	{
+        DisplayName = "Hide/Show Scrolling Text";
+		Category = CommandCategory.Designations;
+        Priority = 1;
+	}
+
+
+	/// <summary>
+	/// Enabled only while the active canvas is a script canvas.
+	/// </summary>
+	protected override bool CanExecuteOverride( IPresentationViewModel viewModel, ICaseContext caseContext )
+    {
+        return viewModel?.ActiveCanvas is IScriptCanvas;
+    }
+
+
+    protected override Task<CommandResult> ExecuteOverride( IPresentationViewModel viewModel, ICaseContext caseContext, IExecutionStatus status )
+    {
+        var canvas = viewModel?.ActiveCanvas as IScriptCanvas;
+        // The canvas can change between the enabled check and execution, so it is checked again
+        // here.
+        if( canvas is null )
+        {
+            return Task.FromResult( CommandResult.Cancelled );
+        }
+        var change = canvas.ToggleText();
+        // A toggle that changes nothing records no undo step and reports Cancelled.
+        if( change.Changed == false )
+        {
+            return Task.FromResult( CommandResult.Cancelled );
+        }
+        // Undo restores the previous text visibility and redo reapplies the new one. The label
+        // follows the new state.
+        viewModel.UndoService.AddAction( () => canvas.SetTextVisibility( change.PreviousValue ), () => canvas.SetTextVisibility( change.Value ), new UserAction( change.Value ? "Show Scrolling Text" : "Hide Scrolling Text" ) );
+        return Task.FromResult( CommandResult.Completed );
+    }
+}

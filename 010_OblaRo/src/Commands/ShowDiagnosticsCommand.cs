@@ -1,0 +1,30 @@
+using OblaRo.Models;
+using OblaRo.Properties;
+using OblaRo.Services;
+using OblaRo.Threading;
+using System.Threading.Tasks;
+
+namespace OblaRo.Commands
+{
+    /// <summary>
+    /// Single instance, so one Diagnostics workspace is built and kept for the lifetime of the
+    /// container.
+    /// </summary>
+    [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowDiagnosticsCommand))]
+    public class ShowDiagnosticsCommand : HotkeyCommand, IShowDiagnosticsCommand
+    {
+        public ShowDiagnosticsCommand(ICommandContext commandContext) : base(commandContext)
+        {
+            DisplayName = Resources.Workspace_ShowDiagnostics;
+            // Created once in the constructor from the resource file name, not per execution.
+            Diagnostics = new Workspace(Resources.Workspace_Filename_Diagnostics);
+        }
+
+        protected override Task<CommandResult> ExecuteOverride(IExecutionStatus status)
+        {
+            return Task.FromResult(CommandResult.Completed);
+        }
+
+        protected Workspace Diagnostics { get; }
+    }
+}

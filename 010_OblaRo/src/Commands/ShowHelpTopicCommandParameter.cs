@@ -1,0 +1,7 @@
+namespace OblaRo.Commands;
+
+/******************************************************************************/
+public class ShowHelpTopicCommandParameter : IShowHelpTopicCommandParameter
+{
+    public HelpTopic Topic { get; set; }
+}

@@ -1,0 +1,17 @@
+using OblaRo.ViewModels.Diagnostics;
+
+namespace OblaRo.Commands;
+
+/******************************************************************************/
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, Is<IShowLogViewCommand>)]
+public class ShowLogViewCommand:  ShowDockableViewCommandBase<ILogViewModel>, IShowLogViewCommand
+{
+    /**************************************************************************/
+    public ShowLogViewCommand(
+        Func<ILogViewModel> factory,
+        ICommandContext commandContext)
+        : base(factory, commandContext)
+    {
+        DisplayName = "Show Log";
+    }
+}

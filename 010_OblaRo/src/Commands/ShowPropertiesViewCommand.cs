@@ -1,0 +1,15 @@
+using OblaRo.ViewModels;
+
+namespace OblaRo.Commands;
+
+/// <summary>
+/// Opens the dockable properties view.
+/// </summary>
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowPropertiesViewCommand))]
+public class ShowPropertiesViewCommand : ShowDockableViewCommandBase<IPropertiesViewModel>, IShowPropertiesViewCommand
+{
+    public ShowPropertiesViewCommand(Func<IPropertiesViewModel> factory, ICommandContext commandContext) : base(factory, commandContext)
+    {
+        DisplayName = "Show Properties";
+    }
+}

@@ -1,0 +1,15 @@
+using OblaRo.ViewModels.Presentation;
+
+namespace OblaRo.Commands;
+
+/// <summary>
+/// Opens the dockable viewer.
+/// </summary>
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowViewerViewCommand))]
+public class ShowViewerViewCommand : ShowDockableViewCommandBase<IViewerViewModel>, IShowViewerViewCommand
+{
+    public ShowViewerViewCommand(Func<IViewerViewModel> factory, ICommandContext commandContext) : base(factory, commandContext)
+    {
+        DisplayName = "Show Viewer";
+    }
+}

@@ -1,0 +1,17 @@
+namespace OblaRo;
+
+/// <summary>
+/// Unspecified is 0, so it is the default.
+/// </summary>
+public enum DockPosition
+{
+    Unspecified,
+    DockedLeft,
+    DockedCenterLeft,
+    DockedCenterRight,
+    DockedRight,
+    DockedTop,
+    DockedBottom,
+    FloatingOnly,
+    DockableFloating
+}

@@ -1,0 +1,34 @@
+using System;
+using OblaRo.Extensions;
+
+namespace OblaRo.Drawing.Animation; 
+
+public abstract class KeyFrame : ObservableBase
+{
+    private EasingFunction _easing;
+    private TimeSpan _position;
+
+    protected KeyFrame()
+    {
+    }
+
+    public TimeSpan Position
+    {
+        get => _position;
+        set
+        {
+            // Equivalent positions are treated as unchanged, so tiny differences raise no change
+            // notification.
+            if (value.IsEquivalent(_position))
+                return;
+
+            SetProperty(ref _position, value);
+        }
+    }
+
+    public EasingFunction Easing
+    {
+        get => _easing;
+        set => SetProperty(ref _easing, value);
+    }
+}

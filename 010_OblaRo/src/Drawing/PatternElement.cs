@@ -1,0 +1,23 @@
+using System.ComponentModel.DataAnnotations;
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
+using OblaRo.Collections;
+using OblaRo.Data;
+using OblaRo.Spatial;
+using static OblaRo.Extensions.ObjectValidationExtensions;
+
+namespace OblaRo.Drawing
+{
+	/// <summary>
+	/// Self-typed base, so CloneEmpty returns the concrete pattern type without each subclass
+	/// overriding it.
+	/// </summary>
+	public abstract class PatternElement<TSelf> : PatternElement where TSelf : PatternElement<TSelf>, new()
+	{
+		public override BrushElement CloneEmpty() => new TSelf();
+	}
+
+	public abstract class PatternElement : ColorBrushElement
+	{
+	}
+}

@@ -1,0 +1,27 @@
+using OblaRo.Collections;
+
+namespace OblaRo;
+
+/// <summary>
+/// Defines the common interface for all model items that support hierarchy
+/// </summary>
+public interface IAncestor<out TDescendant> : IAncestor, IParent<TDescendant>
+    where TDescendant : IChild
+{
+    /// <summary>
+    /// Gets the set of all descendants
+    /// </summary>
+    IReadOnlyArray<TDescendant> Descendants { get; }
+}
+
+/// <summary>
+/// Defines a <see cref="IChild"/> element of a particular sub-type of <see cref="IParent"/>
+/// </summary>
+/// <typeparam name="TParent">The parent type</typeparam>
+public interface IChild<TParent> : IChild, IHierarchic where TParent : class, IParent
+{
+    /// <summary>
+    /// Gets the parent
+    /// </summary>
+    new TParent? Parent { get; set; }
+}

@@ -1,0 +1,30 @@
+using FileLib;
+using System.Collections.Generic;
+using OblaRo.Media;
+using OblaRo.Models;
+using OblaRo.Settings;
+using System.Threading.Tasks;
+using OblaRo.Data;
+
+namespace OblaRo.IO.Export
+{
+    /// <summary>
+    /// WebVTT captions for a single script, built from the designations attached to its scenes.
+    /// </summary>
+    public class ScriptClosedCaptionVttExport : ClosedCaptionVttExport<IScriptRecord>
+    {
+        public ScriptClosedCaptionVttExport(IScriptRecord record, string outputPath, IExportContext exportContext)
+            : base(record, outputPath, exportContext) { }
+
+        public override IExportToFile Clone(string newOutputPath, bool deepCopy = false)
+        {
+            return new ScriptClosedCaptionVttExport(Records[0], newOutputPath, ExportContext);
+        }
+
+        /// <summary>
+        /// Designations are looked up through the scenes of the only record.
+        /// </summary>
+        protected override Task<List<Designation>> GetDesignations(IRepositoryReadContext repo) => Records[0].FindSceneAttachments<Designation>(repo);
+
+    }
+}

@@ -1,0 +1,10 @@
+namespace OblaRo.IO
+{
+    public static class FileTypeExtensions
+    {
+        /// <summary>
+        /// Gets the file extension for this format. This is a lowercase value, in the form '.extension'
+        /// </summary>
+        public static string                                                            ToFileExtension(this FilenameFormat f)                                           => "." + f.ToString().ToLower();
+    }
+}

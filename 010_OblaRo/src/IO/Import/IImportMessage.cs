@@ -1,0 +1,10 @@
+namespace OblaRo.IO.Import
+{
+    /// <summary>
+    /// Message about a single import, for display to the user.
+    /// </summary>
+    public interface IImportMessage : IFileStatus
+    {
+        IImport Import { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace OblaRo.Media.Drawing {
+    /// <summary>
+    /// Drawing type meant to hold other drawings.
+    /// </summary>
+    public class DrawingContainer : Drawing {
+        public DrawingContainer() {
+        }
+
+    }
+}

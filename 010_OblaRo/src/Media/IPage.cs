@@ -1,0 +1,9 @@
+namespace OblaRo.Media;
+
+/// <summary>
+/// One page of a paged document.
+/// </summary>
+public interface IPage
+{
+    int PageNumber { get; }
+}

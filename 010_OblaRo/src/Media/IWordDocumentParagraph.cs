@@ -1,0 +1,9 @@
+namespace OblaRo.Media;
+
+/// <summary>
+/// A paragraph's plain text.
+/// </summary>
+public interface IWordDocumentParagraph
+{
+    string Text { get; }
+}

@@ -1,0 +1,11 @@
+using OblaRo.Collections;
+
+namespace OblaRo.Media;
+
+/// <summary>
+/// A row's paragraphs.
+/// </summary>
+public interface IWordDocumentTableRow
+{
+    IReadOnlyArray<IWordDocumentParagraph> Paragraphs { get; }
+}

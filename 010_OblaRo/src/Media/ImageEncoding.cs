@@ -1,0 +1,9 @@
+namespace OblaRo.Media;
+
+/// <summary>
+/// PNG is the only encoding.
+/// </summary>
+public enum ImageEncoding
+{
+    Png
+}

@@ -1,0 +1,8 @@
+namespace OblaRo.Messaging;
+
+/// <summary>
+/// Carries the inserted root notebooks to the base message.
+/// </summary>
+public class RootNotebooksInsertedMessage(IReadOnlyArray<Notebook> value) : RootRecordsInsertedMessage<Notebook>(value)
+{
+}

@@ -1,0 +1,11 @@
+using OblaRo.Collections;
+
+namespace OblaRo.Models;
+
+/// <summary>
+/// Rotation in degrees.
+/// </summary>
+public interface IAnnotateableAttributes : IMediaAttributes
+{
+    float RotationDegrees { get; set; }
+}

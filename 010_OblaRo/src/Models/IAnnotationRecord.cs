@@ -1,0 +1,15 @@
+using OblaRo.Collections;
+using OblaRo.Events;
+
+namespace OblaRo.Models;
+
+/// <summary>
+/// Annotation record with a file name and shared annotations.
+/// </summary>
+public interface IAnnotationRecord : IMediaRecord<IAnnotationAttributes>, IL3Media
+{
+    void SetDefaultFilename();
+    string Filename { get; set; }
+    IRecordList<IAnnotationRecord> SharedAnnotations { get; }
+    bool HasTreatmentFile { get; }
+}

@@ -1,0 +1,10 @@
+namespace OblaRo.Models;
+
+/// <summary>
+/// The side of the case a record belongs to.
+/// </summary>
+public enum Party
+{
+    Plaintiff,
+    Defendant,
+}

@@ -1,0 +1,6 @@
+namespace OblaRo.Reporting
+{
+    public class DesignationReportElement : ReportElement
+    {
+    }
+}

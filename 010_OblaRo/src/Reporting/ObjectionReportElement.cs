@@ -1,0 +1,6 @@
+namespace OblaRo.Reporting;
+
+/// <summary>
+/// Shared base type for objection report elements.
+/// </summary>
+public class ObjectionReportElement : ReportElement { }

@@ -1,0 +1,8 @@
+namespace OblaRo.Reporting;
+
+/// <summary>
+/// Common base for transcript report lines and depositions; adds no members.
+/// </summary>
+public class TranscriptReportElement : ReportElement
+{
+}

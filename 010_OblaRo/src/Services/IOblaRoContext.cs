@@ -1,0 +1,32 @@
+using System;
+using OblaRo.Collections;
+using OblaRo.Messaging;
+using OblaRo.Settings;
+using OblaRo.Text;
+using OblaRo.Licensing;
+using OblaRo.Web;
+using OblaRo.IO;
+
+namespace OblaRo.Services
+{
+    /// <summary>
+    /// Application context that gives access to settings, paths, messaging, the open case and
+    /// license state.
+    /// </summary>
+    public interface IOblaRoContext : IAppContext
+    {
+        /// <summary>
+        /// System sleep stays blocked until the returned handle is disposed.
+        /// </summary>
+        IDisposable SuppressSystemSleep();
+        IPaths Paths { get; }
+        IFileManager FileManager { get; }
+        ISystemInfo SystemInfo { get; }
+        IAppSettings AppSettings { get; }
+        IMessenger AppMessenger { get; }
+        ICaseProvider Case { get; }
+        ServerStatus ServerStatus { get; }
+        LicenseStatus LicenseStatus { get; }
+        bool IsLicensed { get; }
+    }
+}

@@ -1,0 +1,12 @@
+using OblaRo.Drawing;
+
+namespace OblaRo.Services
+{
+    /// <summary>
+    /// Measures text with a given format, for layout before drawing.
+    /// </summary>
+    public interface ITextMetricsProvider
+    {
+        TextMetrics GetTextMetrics(string text, ITextFormat format);
+    }
+}

@@ -1,0 +1,11 @@
+namespace OblaRo.Settings
+{
+    /// <summary>
+    /// The kind of designation report.
+    /// </summary>
+    public enum DesignationReportType
+    {
+        Standard = 0,
+        Summary = 1
+    }
+}

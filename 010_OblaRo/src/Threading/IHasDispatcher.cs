@@ -1,0 +1,9 @@
+namespace OblaRo.Threading;
+
+/// <summary>
+/// Exposes the dispatcher a type runs on.
+/// </summary>
+public interface IHasDispatcher
+{
+    IDispatcher Dispatcher  { get; }
+}

@@ -1,0 +1,16 @@
+namespace OblaRo.Threading;
+
+
+/// <summary>
+/// Work result carrying a value of type T, fixed at construction.
+/// </summary>
+public class WorkResult<T> : WorkResult
+{
+    public WorkResult(T value)
+    {
+        Value = value;
+    }
+
+
+    public T Value { get; }
+}

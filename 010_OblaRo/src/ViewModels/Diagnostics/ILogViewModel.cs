@@ -1,0 +1,30 @@
+using MvvmCross;
+using MvvmCross.ViewModels;
+using MvvmCross.Presenters;
+using MvvmCross.Presenters.Hints;
+using OblaRo.Collections;
+using OblaRo.Services;
+using OblaRo.Implementation.Commands;
+using OblaRo.Threading;
+using OblaRo.Shared;
+using OblaRo.Presenters;
+using OblaRo.ViewModels.Settings;
+using ObservableDictionary = OblaRo.Collections.ObservableDictionary<OblaRo.Services.LogLevel, bool>;
+using OblaRo.Settings;
+using OblaRo.Management;
+using c = OblaRo.Implementation.Commands.CommandsMixin;
+
+namespace OblaRo.ViewModels.Diagnostics
+{
+    /// <summary>
+    /// Dockable log pane.
+    /// </summary>
+    public interface ILogViewModel: IDockableViewModel
+    {
+        /// <summary>
+        /// Toggles rather than sets, so calling it twice with the same level restores the previous
+        /// filter.
+        /// </summary>
+        void ToggleFilter(OblaRo.Services.LogLevel level);
+    }
+}

@@ -1,0 +1,13 @@
+using OblaRo.Configuration;
+using OblaRo.IO;
+using OblaRo.Models;
+
+namespace OblaRo.ViewModels;
+
+/// <summary>
+/// Dialog confirming a single update.
+/// </summary>
+public interface IAppUpdateConfirmViewModel : IDialogViewModel
+{
+    AppUpdate AppUpdate  { get; set; }
+}

@@ -1,0 +1,21 @@
+using System.Text;
+
+namespace OblaRo.Media;
+
+public static class FFmpegEncodeDeviceExtensions
+{
+    public static bool CanEncode(this FFmpegDevices device, VideoCodec codec) => CanEncode(device.Encoder, codec);
+
+    /// <summary>
+    /// Only MediaFoundation paired with Mpeg2Video is refused; every other pair reports true.
+    /// </summary>
+    public static bool CanEncode(this FFmpegEncodeDevice device, VideoCodec codec)
+    {
+        if(device == FFmpegEncodeDevice.MediaFoundation && codec == VideoCodec.Mpeg2Video)
+        {
+            return false;
+        }
+
+        return true;
+    }
+}

@@ -1,0 +1,19 @@
+using System.Runtime.Remoting.Messaging;
+using System.Web.Script.Serialization;
+namespace OblaRo.Windows.Updater
+{
+   /// <summary>
+   /// Plain settable properties so JavaScriptSerializer can populate instances.
+   /// </summary>
+   public class AppUpdates
+    { 
+
+
+        /// <summary>
+        /// Null unless set.
+        /// </summary>
+        public AppUpdate[] Releases { get; set; }
+
+        public string InstallPath { get; set; }
+    }
+}
