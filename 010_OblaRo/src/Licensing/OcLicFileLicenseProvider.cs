@@ -1,4 +1,3 @@
-using com.softwarekey.Client.Client;
 using com.softwarekey.Client.Licensing;
 using OblaRo.Models;
 using OblaRo.Services;

@@ -1,5 +1,4 @@
 using com.softwarekey.Client.Licensing;
-using com.softwarekey.Client.Logging;
 using com.softwarekey.Client.Utils;
 using com.softwarekey.Client.WebService;
 using com.softwarekey.Client.WebService.XmlActivationService;
