@@ -1,6 +1,5 @@
 using System;
 
-using OblaRo.Lib;
 
 
 namespace OblaRo 

@@ -148,7 +148,7 @@ internal partial class CommandBuilder
 			sb.Append($" -f lavfi -i color=c=black:s={defaultResolution.Width}x{defaultResolution.Height} ");
 			// This synthetic layer is not in the layers list, which is how GetFilters detects the
 			// separate base input.
-			videoBaseLayer = new AudiovisualLayer(new TimeRange(TimeSpan.Zero, duration), AudiovisualLayerType.Video);
+			videoBaseLayer = new AudiovisualLayer(new TimeRange(TimeSpan.Zero, duration), AudiovisualLayerType.VideoOnly);
 		}
 
 		// Generate input arguments for the base audio layer
@@ -158,7 +158,7 @@ internal partial class CommandBuilder
 			// Add silent audio track
 			sb.Append($" -f lavfi -i anullsrc ");
 			audioLayer = new AudiovisualLayer(new TimeRange(TimeSpan.Zero, duration),
-				AudiovisualLayerType.Audio) { };
+				AudiovisualLayerType.AudioOnly) { };
 		}
 
 		// GetFilters relies on the inputs added above: one per layer with a path, then the

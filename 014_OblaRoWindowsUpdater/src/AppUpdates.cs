@@ -1,5 +1,4 @@
-using System.Runtime.Remoting.Messaging;
-using System.Web.Script.Serialization;
+using OblaRo.Models;
 namespace OblaRo.Windows.Updater
 {
    /// <summary>

@@ -1,4 +1,4 @@
-namespace OblaRo.Windows.Media
+namespace OblaRo.Media
 {
     /// <summary>
     /// The order of the values is not used for fallback; TryDowngradeHwDevices sets each step
@@ -62,7 +62,13 @@ namespace OblaRo.Windows.Media
         /// <summary>
         /// Emit frames on GPU memory as CUDA. Required for NVENC encode.
         /// </summary>
-        Cuda
+        Cuda,
+
+        /// <summary>
+        /// Copy decoded frames back to system memory (no output format argument); the fallback
+        /// sets it whenever it changes the decoder.
+        /// </summary>
+        Copy
     }
 
     /// <summary>
