@@ -13,9 +13,9 @@ public interface IMvxWpfView : IMvxView
 /// <summary>A window whose view model is its data context.</summary>
 public class MvxWindow : Window, IMvxWpfView
 {
-    public IMvxViewModel ViewModel
+    public IMvxViewModel? ViewModel
     {
-        get => (IMvxViewModel)DataContext;
+        get => DataContext as IMvxViewModel;
         set => DataContext = value;
     }
 
