@@ -1,4 +1,5 @@
 using System;
+using JetBrains.Annotations;
 
 namespace OblaRo
 {
@@ -17,6 +18,20 @@ namespace OblaRo
     [AttributeUsage(AttributeTargets.Delegate | AttributeTargets.Field | AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property)]
     public sealed class ItemCanBeNullAttribute : Attribute
     {
+    }
+
+    /// <summary>
+    /// Marks the parameter of an assertion method whose value the assertion checks, and how.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Parameter)]
+    public sealed class AssertionConditionAttribute : Attribute
+    {
+        public AssertionConditionAttribute(AssertionConditionType conditionType)
+        {
+            ConditionType = conditionType;
+        }
+
+        public AssertionConditionType ConditionType { get; private set; }
     }
 
     [AttributeUsage(AttributeTargets.Parameter)]

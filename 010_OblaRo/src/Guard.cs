@@ -287,7 +287,7 @@ public static class Guard
     /// Assertion that the specified object (<paramref name="obj"/>) is not <see langword="null"/>.
     /// </summary>
     [AssertionMethod]
-    public static void IsNotNull([AssertionCondition(AssertionConditionType.IS_NOT_NULL)] object? obj, string objectName,
+    public static void IsNotNull([AssertionCondition(AssertionConditionType.IS_NOT_NULL)] object? obj, [CallerArgumentExpression(nameof(obj))] string objectName = "",
         LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0) =>
         CheckCondition(obj != null, objectName + " != null", null, priorityIfFail, memberName, sourceFilePath,

@@ -3,6 +3,30 @@ using OblaRo.Collections;
 namespace OblaRo;
 
 /// <summary>
+/// An element of a hierarchy, which may have a parent and children.
+/// </summary>
+public interface IHierarchic : IHasParent, IHasChildren
+{
+    bool HasParent { get; }
+}
+
+/// <summary>
+/// An element of a hierarchy whose descendants (children, their children, and so on) can change.
+/// </summary>
+public interface IAncestor : IParent
+{
+    event EventHandler<CollectionChangeEventArgs>? DescendantCollectionChanged;
+}
+
+/// <summary>
+/// An element of a hierarchy that is held by a parent.
+/// </summary>
+public interface IChild : IHierarchic
+{
+    new IParent? Parent { get; set; }
+}
+
+/// <summary>
 /// Defines the common interface for all model items that support hierarchy
 /// </summary>
 public interface IAncestor<out TDescendant> : IAncestor, IParent<TDescendant>

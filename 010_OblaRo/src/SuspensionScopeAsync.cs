@@ -48,7 +48,7 @@ public class SuspensionScopeAsync : DeferredActionAsync
 	/// context. This method disposes each child suspension in order. It is not thread-safe; concurrent calls may result
 	/// in undefined behavior.</remarks>
 	/// <returns>A ValueTask that represents the asynchronous dispose operation.</returns>
-	public async ValueTask DisposeAsyncCore()
+	protected override async ValueTask DisposeAsyncCore()
 	{
 		// Resume suspensions in order.
 		foreach (var suspension in _suspensions)

@@ -168,7 +168,7 @@ public class Cache<TItem>
 
 			foreach (var entry in entries)
 			{
-				Entries.Remove(entry.Key, out _);
+				Entries.TryRemove(entry.Key, out _);
 			}
 		}
 
@@ -221,7 +221,7 @@ public class Cache<TItem>
 
 				foreach (var entry in keyEntries)
 				{
-					Entries.Remove(entry.Key, out _);
+					Entries.TryRemove(entry.Key, out _);
 				}
 
 				OnItemsRemoved(new ReadOnlyArray<TItem>(

@@ -131,7 +131,7 @@ public abstract class CacheBase<TItem> : ObservableObject
 
     public void CopyTo(TItem[] array, int index, int count)
     {
-        using var _ = TimedLocker.Lock(SyncLock, isCancellingOnDisposal: false);
+        using var _ = TimedLocker.Lock(SyncLock);
         CacheItems.CopyTo(array, index, count);
     }
     public IEnumerator<TItem> GetEnumerator()

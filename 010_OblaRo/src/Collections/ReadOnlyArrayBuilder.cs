@@ -375,7 +375,7 @@ public class ReadOnlyArrayBuilder<T> : ICollectionBuilder<T>
         }
 
         // Removing in descending order keeps the indices of the items still to be removed valid.
-        foreach (var index in idx.Reverse()) Items.RemoveAt(index);
+        foreach (var index in Enumerable.Reverse(idx)) Items.RemoveAt(index);
 
         InvalidateReadOnly();
 

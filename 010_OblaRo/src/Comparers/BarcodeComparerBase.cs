@@ -1,4 +1,3 @@
-using OblaRo.Strings;
 
 namespace OblaRo.Comparers;
 

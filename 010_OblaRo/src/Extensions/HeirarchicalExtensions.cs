@@ -2,6 +2,7 @@ using OblaRo.Collections;
 using OblaRo.Models;
 using OblaRo.Services;
 using System;
+using JetBrains.Annotations;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,0 +1,78 @@
+namespace OblaRo.Collections;
+
+/// <summary>
+/// An indexed list that raises <see cref="ItemsChanging"/> while each edit is applied (inside its
+/// lock) and <see cref="ItemsChanged"/> after it, with the changes the edit made.
+/// </summary>
+[Serializable]
+public class ObservableList<T> : IndexedList<T>, IObservableList<T>
+{
+    public ObservableList()
+    {
+    }
+
+    public ObservableList(IEqualityComparer<T> itemEqualityComparer)
+        : base(itemEqualityComparer)
+    {
+    }
+
+    public ObservableList(Func<IndexedList<T>, ListIndex<T>> indexFactory)
+        : base(indexFactory)
+    {
+    }
+
+    public ObservableList(IEqualityComparer<T> itemEqualityComparer, Func<IndexedList<T>, ListIndex<T>> indexFactory)
+        : base(itemEqualityComparer, indexFactory)
+    {
+    }
+
+    public ObservableList(IEnumerable<T> items)
+    {
+        AddRange(items.ToReadOnly());
+    }
+
+    public event EventHandler<CollectionChangeEventArgs<T>>? ItemsChanging;
+
+    public event EventHandler<CollectionChangeEventArgs<T>>? ItemsChanged;
+
+    private event EventHandler<CollectionChangeEventArgs>? ItemsChangingUntyped;
+
+    private event EventHandler<CollectionChangeEventArgs>? ItemsChangedUntyped;
+
+    event EventHandler<CollectionChangeEventArgs>? IReadOnlyObservableList<T>.ItemsChanging
+    {
+        add => ItemsChangingUntyped += value;
+        remove => ItemsChangingUntyped -= value;
+    }
+
+    event EventHandler<CollectionChangeEventArgs>? IReadOnlyObservableList<T>.ItemsChanged
+    {
+        add => ItemsChangedUntyped += value;
+        remove => ItemsChangedUntyped -= value;
+    }
+
+    protected override void OnEndChanging(ICollectionChanges<T> items)
+    {
+        base.OnEndChanging(items);
+
+        if (items.Count > 0)
+        {
+            var e = CollectionChangeEventArgs.Create(items);
+            _ = Notifier.RaiseEvent(ItemsChanging, e);
+            _ = Notifier.RaiseEvent<CollectionChangeEventArgs>(ItemsChangingUntyped, e);
+        }
+    }
+
+    protected override void OnCollectionChanged(ICollectionChanges<T> changes)
+    {
+        base.OnCollectionChanged(changes);
+
+        if (changes.Count > 0)
+        {
+            OnPropertyChanged(nameof(Count));
+            var e = CollectionChangeEventArgs.Create(changes);
+            _ = Notifier.RaiseEvent(ItemsChanged, e);
+            _ = Notifier.RaiseEvent<CollectionChangeEventArgs>(ItemsChangedUntyped, e);
+        }
+    }
+}

@@ -1,0 +1,67 @@
+
+namespace OblaRo.Extensions;
+
+/// <summary>
+/// Projections into arrays and read-only arrays, and tests and actions over sequences.
+/// </summary>
+public static class EnumerableExtensions
+{
+    public static TResult[] SelectToArray<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector)
+    {
+        return items.Select(selector).ToArray();
+    }
+
+    public static TResult[] SelectDistinctToArray<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector)
+    {
+        return items.Select(selector).Distinct().ToArray();
+    }
+
+    public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T?> items)
+        where T : class
+    {
+        foreach (var item in items)
+        {
+            if (item is not null)
+            {
+                yield return item;
+            }
+        }
+    }
+
+    public static void Foreach<T>(this IEnumerable<T> items, Action<T> action)
+    {
+        foreach (var item in items)
+        {
+            action(item);
+        }
+    }
+
+    /// <summary>
+    /// Disposes every item, in order; null items are skipped.
+    /// </summary>
+    public static void DisposeEach<T>(this IEnumerable<T?> items)
+        where T : IDisposable
+    {
+        foreach (var item in items)
+        {
+            item?.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// True when the numbers follow each other, each one more than the one before.
+    /// </summary>
+    public static bool IsSequential(this IReadOnlyList<int> items)
+    {
+        for (var i = 1; i < items.Count; i++)
+        {
+            if (items[i] != items[i - 1] + 1)
+            {
+                return false;
+            }
+        }
+
+        return true;
+    }
+
+}

@@ -1,0 +1,28 @@
+using System.Reflection;
+
+namespace OblaRo.Extensions;
+
+public static class ExceptionExtensions
+{
+    /// <summary>
+    /// The exception inside the wrappers that tasks and reflection put around it: an aggregate of
+    /// one exception, or a target invocation.
+    /// </summary>
+    public static Exception Unwrap(this Exception exception)
+    {
+        while (true)
+        {
+            switch (exception)
+            {
+                case AggregateException { InnerExceptions.Count: 1 } aggregate:
+                    exception = aggregate.InnerExceptions[0];
+                    continue;
+                case TargetInvocationException { InnerException: not null } invocation:
+                    exception = invocation.InnerException;
+                    continue;
+                default:
+                    return exception;
+            }
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using System.Runtime.CompilerServices;
+
+namespace OblaRo.Extensions;
+
+public static class ObjectExtensions
+{
+    /// <summary>
+    /// A short description for logs and debugging: the type name and the object's hash, with the
+    /// given details after it.
+    /// </summary>
+    public static string ToDiagnostic(this object? obj, params object?[] details)
+    {
+        if (obj is null)
+        {
+            return "null";
+        }
+
+        var text = $"{obj.GetType().Name}#{RuntimeHelpers.GetHashCode(obj):X8}";
+        return details.Length == 0 ? text : $"{text} ({string.Join(", ", details.Select(d => d?.ToString() ?? "null"))})";
+    }
+
+    /// <summary>
+    /// Throws when the value is null; returns it otherwise.
+    /// </summary>
+    public static T IsNotNull<T>(this T? value, string? name = null)
+    {
+        if (value is null)
+        {
+            throw new ArgumentNullException(name);
+        }
+
+        return value;
+    }
+
+    /// <summary>
+    /// True when the value equals any of the given values.
+    /// </summary>
+    public static bool EqualsAny<T>(this T value, params T[] values)
+    {
+        return values.Contains(value);
+    }
+}

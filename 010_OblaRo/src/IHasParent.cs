@@ -1,0 +1,6 @@
+namespace OblaRo;
+
+public interface IHasParent
+{
+    IParent? Parent { get; }
+}

@@ -1,0 +1,7 @@
+using System.ComponentModel;
+
+namespace OblaRo;
+
+public interface IObservableObject : INotify, IEquivalence, INotifyPropertyChanged
+{
+}

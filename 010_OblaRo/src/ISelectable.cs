@@ -1,0 +1,6 @@
+namespace OblaRo;
+
+public interface ISelectable
+{
+    bool IsSelected { get; set; }
+}
