@@ -1,0 +1,116 @@
+using System;
+using System.Globalization;
+
+namespace OblaRo.Extensions
+{
+  /// <summary>
+  /// Comparisons of numbers within a <see cref="Tolerance"/>, and invariant-culture conversions.
+  /// </summary>
+  public static class NumericExtensions
+  {
+    /// <summary>
+    /// The tolerance of the comparisons that take none: 10^-6.
+    /// </summary>
+    public static Tolerance DefaultTolerance => Tolerance.DefaultOffset;
+
+    /// <summary>
+    /// Time spans compare in seconds; without a tolerance they may differ by a millisecond.
+    /// </summary>
+    public static Tolerance DefaultTimeTolerance { get; } = Tolerance.Offset(0.001f);
+
+    public static bool IsEquivalent(this float value, float other) => value.IsEquivalent(other, DefaultTolerance);
+
+    public static bool IsEquivalent(this float value, float other, Tolerance tolerance) => tolerance.AreWithinTolerance(value, other);
+
+    public static bool IsEquivalent(this double value, double other) => value.IsEquivalent(other, DefaultTolerance);
+
+    public static bool IsEquivalent(this double value, double other, Tolerance tolerance) => tolerance.AreWithinTolerance(value, other);
+
+    public static bool IsEquivalent(this int value, int other) => value == other;
+
+    public static bool IsEquivalent(this int value, int other, Tolerance tolerance) => tolerance.AreWithinTolerance((double)value, other);
+
+    public static bool IsEquivalent(this TimeSpan value, TimeSpan other) => value.IsEquivalent(other, DefaultTimeTolerance);
+
+    public static bool IsEquivalent(this TimeSpan value, TimeSpan other, Tolerance tolerance) =>
+      tolerance.AreWithinTolerance(value.TotalSeconds, other.TotalSeconds);
+
+    public static bool IsEquivalentToZero(this float value) => value.IsEquivalent(0f);
+
+    public static bool IsEquivalentToZero(this float value, Tolerance tolerance) => value.IsEquivalent(0f, tolerance);
+
+    public static bool IsEquivalentToZero(this double value) => value.IsEquivalent(0d);
+
+    public static bool IsEquivalentToZero(this double value, Tolerance tolerance) => value.IsEquivalent(0d, tolerance);
+
+    /// <summary>
+    /// True when <paramref name="value"/> is below <paramref name="other"/> or equivalent to it.
+    /// </summary>
+    public static bool IsLessThanOrEquivalent(this float value, float other) => value.IsLessThanOrEquivalent(other, DefaultTolerance);
+
+    public static bool IsLessThanOrEquivalent(this float value, float other, Tolerance tolerance) =>
+      value < other || value.IsEquivalent(other, tolerance);
+
+    public static bool IsGreaterThanOrEquivalent(this float value, float other) => value.IsGreaterThanOrEquivalent(other, DefaultTolerance);
+
+    public static bool IsGreaterThanOrEquivalent(this float value, float other, Tolerance tolerance) =>
+      value > other || value.IsEquivalent(other, tolerance);
+
+    /// <summary>
+    /// True when <paramref name="value"/> is below <paramref name="other"/> by more than the tolerance.
+    /// </summary>
+    public static bool IsLessThanAndNotEquivalent(this float value, float other) => value.IsLessThanAndNotEquivalent(other, DefaultTolerance);
+
+    public static bool IsLessThanAndNotEquivalent(this float value, float other, Tolerance tolerance) =>
+      value < other && !value.IsEquivalent(other, tolerance);
+
+    public static bool IsGreaterThanAndNotEquivalent(this float value, float other) => value.IsGreaterThanAndNotEquivalent(other, DefaultTolerance);
+
+    public static bool IsGreaterThanAndNotEquivalent(this float value, float other, Tolerance tolerance) =>
+      value > other && !value.IsEquivalent(other, tolerance);
+
+    public static bool IsNanOrInfinity(this float value) => float.IsNaN(value) || float.IsInfinity(value);
+
+    public static bool IsNanOrInfinity(this double value) => double.IsNaN(value) || double.IsInfinity(value);
+
+    /// <summary>
+    /// Rounds to the nearest whole number, halves away from zero, so 45.6 gives 46 and 2.5 gives 3.
+    /// </summary>
+    public static int ToInt32(this float value) => (int)Math.Round(value, MidpointRounding.AwayFromZero);
+
+    /// <inheritdoc cref="ToInt32(float)"/>
+    public static int ToInt32(this double value) => (int)Math.Round(value, MidpointRounding.AwayFromZero);
+
+    public static float Abs(this float value) => Math.Abs(value);
+
+    public static double Abs(this double value) => Math.Abs(value);
+
+    public static float Floor(this float value) => (float)Math.Floor(value);
+
+    public static bool IsNonZero(this int value) => value != 0;
+
+    /// <summary>
+    /// Keeps the value between zero and <paramref name="max"/>; NaN gives zero.
+    /// </summary>
+    public static float ConstrainNonNegative(this float value, float max = float.MaxValue) =>
+      float.IsNaN(value) ? 0f : Math.Min(Math.Max(value, 0f), max);
+
+    /// <inheritdoc cref="ConstrainNonNegative(float, float)"/>
+    public static double ConstrainNonNegative(this double value, double max = double.MaxValue) =>
+      double.IsNaN(value) ? 0d : Math.Min(Math.Max(value, 0d), max);
+
+    public static string ToStringInvariant(this float value) => value.ToString(CultureInfo.InvariantCulture);
+
+    public static string ToStringInvariant(this float value, string format) => value.ToString(format, CultureInfo.InvariantCulture);
+
+    public static string ToStringInvariant(this double value) => value.ToString(CultureInfo.InvariantCulture);
+
+    public static string ToStringInvariant(this double value, string format) => value.ToString(format, CultureInfo.InvariantCulture);
+
+    public static string ToStringInvariant(this int value) => value.ToString(CultureInfo.InvariantCulture);
+
+    public static string ToStringInvariant(this int value, string format) => value.ToString(format, CultureInfo.InvariantCulture);
+
+    public static string ToStringInvariant(this long value) => value.ToString(CultureInfo.InvariantCulture);
+  }
+}
