@@ -4,6 +4,7 @@ using OblaRo.Comparers;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Models;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 
 namespace OblaRo;
 

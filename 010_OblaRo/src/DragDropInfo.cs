@@ -1,3 +1,4 @@
+using System.Collections;
 using OblaRo.Collections;
 
 namespace OblaRo;

@@ -6,6 +6,7 @@ using System.Text;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Settings;
+using TextAlign = OblaRo.Graphics.Text.TextAlign;
 
 namespace OblaRo;
 

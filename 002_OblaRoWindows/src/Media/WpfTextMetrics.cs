@@ -2,6 +2,7 @@ using OblaRo.Drawing;
 using OblaRo.Spatial;
 using System;
 using System.Windows.Media;
+using ITextFormat = OblaRo.Graphics.Text.ITextFormat;
 
 namespace OblaRo.Windows.Media
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using ICommandManager = OblaRo.Services.ICommandManager;
 
 namespace OblaRo.Commands;
 

@@ -3,6 +3,7 @@ using OblaRo.Attributes;
 using OblaRo.Commands;
 using OblaRo.Settings;
 using OblaRo.Timeline;
+using ICommandManager = OblaRo.Services.ICommandManager;
 
 namespace OblaRo.Media
 {

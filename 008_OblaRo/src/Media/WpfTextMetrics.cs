@@ -5,6 +5,7 @@ using SD = System.Drawing;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
+using ITextFormat = OblaRo.Graphics.Text.ITextFormat;
 
 namespace OblaRo.Media
 {

@@ -21,6 +21,7 @@ using BlurEffect = OblaRo.Drawing.Effects.BlurEffect;
 using DropShadowEffect = OblaRo.Drawing.Effects.DropShadowEffect;
 using WpfEffects = System.Windows.Media.Effects;
 using WpfPoint = System.Windows.Point;
+using ITextFormat = OblaRo.Graphics.Text.ITextFormat;
 
 namespace OblaRo.Services
 {

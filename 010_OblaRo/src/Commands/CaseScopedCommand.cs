@@ -1,3 +1,5 @@
+using ICommandContext = OblaRo.Services.ICommandContext;
+using ICaseContext = OblaRo.Services.ICaseContext;
 namespace OblaRo.Commands;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using ICommandContext = OblaRo.Services.ICommandContext;
 namespace OblaRo.Commands;
 
 /// <summary>

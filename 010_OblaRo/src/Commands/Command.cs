@@ -6,6 +6,7 @@ using OblaRo.ObjectModel.Diagnostics;
 using OblaRo.Threading;
 using System;
 using System.Threading.Tasks;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands
 {

@@ -3,6 +3,7 @@ using System.Linq;
 using MvvmCross;
 using OblaRo.Collections;
 using OblaRo.Commands.Designations;
+using ICommandManager = OblaRo.Services.ICommandManager;
 
 namespace OblaRo.Commands
 {

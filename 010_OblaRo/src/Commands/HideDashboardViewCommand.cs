@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Designations;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 

@@ -7,6 +7,8 @@ using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Threading;
+using ICommandContext = OblaRo.Services.ICommandContext;
+using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands;
 

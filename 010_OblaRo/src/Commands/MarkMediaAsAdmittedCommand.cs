@@ -3,6 +3,8 @@ using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Models;
+using ICommandContext = OblaRo.Services.ICommandContext;
+using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands;
 

@@ -1,6 +1,8 @@
 using OblaRo.IO.Export;
 using OblaRo.Models;
 using OblaRo.ViewModels;
+using ICommandContext = OblaRo.Services.ICommandContext;
+using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands;
 

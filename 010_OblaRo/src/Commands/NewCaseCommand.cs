@@ -4,6 +4,7 @@ using OblaRo.IO;
 using OblaRo.Settings;
 using OblaRo.ViewModels;
 using OblaRo.Properties;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 

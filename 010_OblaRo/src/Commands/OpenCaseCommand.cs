@@ -1,4 +1,5 @@
 using OblaRo.Properties;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 

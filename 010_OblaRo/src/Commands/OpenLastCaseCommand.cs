@@ -1,5 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Extensions;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 

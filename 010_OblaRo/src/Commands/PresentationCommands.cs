@@ -1,5 +1,6 @@
 using OblaRo.Commands.Presentation;
 using OblaRo.Drawing;
+using ICommandManager = OblaRo.Services.ICommandManager;
 
 namespace OblaRo.Commands
 {

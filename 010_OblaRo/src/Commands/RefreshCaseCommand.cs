@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using OblaRo.Models;
 using OblaRo.ViewModels.Display;
 using OblaRo.Threading;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands
 {

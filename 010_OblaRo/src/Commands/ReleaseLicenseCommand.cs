@@ -2,6 +2,7 @@ using OblaRo.Licensing;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
 using System.Threading.Tasks;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands
 {

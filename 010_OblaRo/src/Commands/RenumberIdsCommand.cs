@@ -3,6 +3,8 @@ using OblaRo.Messaging;
 using OblaRo.Models;
 using OblaRo.Settings;
 using OblaRo.ViewModels;
+using ICommandContext = OblaRo.Services.ICommandContext;
+using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands;
 

@@ -1,5 +1,6 @@
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Diagnostics;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 

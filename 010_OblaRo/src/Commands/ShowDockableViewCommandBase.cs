@@ -1,4 +1,5 @@
 using OblaRo.ViewModels;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 

@@ -2,6 +2,7 @@ using OblaRo.Collections;
 using OblaRo.Settings;
 using OblaRo.ViewModels.MediaTrees;
 using OblaRo.Models;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using OblaRo.Properties;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 

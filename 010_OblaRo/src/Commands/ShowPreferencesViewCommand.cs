@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using OblaRo.ViewModels.Preferences;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 

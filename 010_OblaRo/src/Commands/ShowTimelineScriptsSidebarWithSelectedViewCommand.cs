@@ -1,6 +1,7 @@
 using OblaRo.Settings;
 using OblaRo.ViewModels.MediaTrees;
 using OblaRo.Models;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 

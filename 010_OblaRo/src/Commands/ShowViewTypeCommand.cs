@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using MvvmCross;
 using OblaRo.ViewModels;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 

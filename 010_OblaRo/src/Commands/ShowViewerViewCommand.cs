@@ -1,4 +1,5 @@
 using OblaRo.ViewModels.Presentation;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 

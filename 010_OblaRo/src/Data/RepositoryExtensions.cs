@@ -1,3 +1,5 @@
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
+using IRepository = OblaRo.Services.IRepository;
 namespace OblaRo.Data;
 
 using OblaRo.Collections;

@@ -3,6 +3,7 @@ using OblaRo.Drawing.Animation;
 using OblaRo.Extensions;
 using OblaRo.Media;
 using OblaRo.Models;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Drawing {
     /// <summary>

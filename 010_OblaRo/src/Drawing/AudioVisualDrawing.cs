@@ -5,6 +5,7 @@ using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.ViewModels;
 using OblaRo.Web.Core.Collections;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Drawing;
 

@@ -2,6 +2,7 @@ using OblaRo.Dto;
 using OblaRo.Drawing.Animation;
 using OblaRo.Models;
 using OblaRo.Services;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Drawing {
     /// <summary>

@@ -11,6 +11,7 @@ using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Spatial;
 using OblaRo.Utils;
+using StrokeJointStyle = OblaRo.Graphics.StrokeJointStyle;
 
 namespace OblaRo.Drawing
 {

@@ -11,6 +11,7 @@ using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using Rectangle = OblaRo.Spatial.Rectangle;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Drawing
 {

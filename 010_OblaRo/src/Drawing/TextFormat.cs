@@ -3,6 +3,8 @@ using System;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Media;
+using ITextFormat = OblaRo.Graphics.Text.ITextFormat;
+using TextAlign = OblaRo.Graphics.Text.TextAlign;
 
 namespace OblaRo.Drawing
 {

@@ -1,5 +1,6 @@
 using OblaRo.Extensions;
 using OblaRo.Spatial;
+using ITextFormat = OblaRo.Graphics.Text.ITextFormat;
 
 namespace OblaRo.Drawing
 {

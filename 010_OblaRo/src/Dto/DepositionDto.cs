@@ -10,6 +10,7 @@ using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.Transcripts;
 using OblaRo.Utils;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 
 namespace OblaRo.Dto
 {

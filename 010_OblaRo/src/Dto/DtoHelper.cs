@@ -11,6 +11,7 @@ using OblaRo.Models;
 using OblaRo.Settings;
 using OblaRo.Transcripts;
 using OblaRo.Utils;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 
 namespace OblaRo.Dto;
 

@@ -1,6 +1,7 @@
 using System.Xml.Serialization;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
+using StrokeJointStyle = OblaRo.Graphics.StrokeJointStyle;
 
 namespace OblaRo.Dto
 {

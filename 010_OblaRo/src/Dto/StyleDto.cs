@@ -1,5 +1,6 @@
 using OblaRo.Drawing;
 using OblaRo.Extensions;
+using TextAlign = OblaRo.Graphics.Text.TextAlign;
 
 namespace OblaRo.Dto
 {

@@ -5,6 +5,7 @@ using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.IO;
 using OblaRo.Models;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 
 namespace OblaRo.Dto
 {

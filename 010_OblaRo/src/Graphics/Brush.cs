@@ -1,6 +1,7 @@
 using System;
 using System.Dynamic;
 using System.Xml.Serialization;
+using Color = OblaRo.Drawing.Color;
 
 namespace OblaRo.Graphics
 {

@@ -1,5 +1,6 @@
 using OblaRo.Data;
 using OblaRo.Extensions;
+using Color = OblaRo.Drawing.Color;
 
 namespace OblaRo.Graphics;
 

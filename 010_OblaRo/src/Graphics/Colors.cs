@@ -1,6 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using System;
+using Color = OblaRo.Drawing.Color;
 
 namespace OblaRo.Graphics;
 

@@ -1,4 +1,5 @@
 using OblaRo.Media;
+using Color = OblaRo.Drawing.Color;
 
 namespace OblaRo.Graphics
 {

@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using Color = OblaRo.Drawing.Color;
 
 namespace OblaRo.Graphics
 {

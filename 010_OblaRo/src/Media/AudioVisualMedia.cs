@@ -10,6 +10,8 @@ using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.Utils;
 using OblaRo.Commands;
+using ICommandManager = OblaRo.Services.ICommandManager;
+using IPlaybackState = OblaRo.Graphics.Animation.IPlaybackState;
 
 namespace OblaRo.Media
 {

@@ -3,6 +3,7 @@ using System;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Animation;
 using OblaRo.Threading;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Media {
 	/// <summary>

@@ -10,6 +10,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
+using IRepository = OblaRo.Services.IRepository;
 
 namespace OblaRo.Models;
 

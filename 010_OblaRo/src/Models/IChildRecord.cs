@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using OblaRo.Data;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 
 namespace OblaRo.Models;
 

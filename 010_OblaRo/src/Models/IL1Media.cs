@@ -1,5 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Data;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 
 namespace OblaRo.Models;
 

@@ -1,5 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Data;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
+using IRepository = OblaRo.Services.IRepository;
 
 namespace OblaRo.Models;
 

@@ -1,6 +1,8 @@
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Messaging;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
+using IRepository = OblaRo.Services.IRepository;
 
 namespace OblaRo.Models;
 

@@ -2,6 +2,7 @@ using System.Linq;
 using OblaRo.Data;
 using OblaRo.Reflection;
 using OblaRo.Drawing;
+using TextAlign = OblaRo.Graphics.Text.TextAlign;
 
 namespace OblaRo.Models
 {

@@ -1,6 +1,7 @@
 using OblaRo.Data;
 using OblaRo.Collections;
 using OblaRo.Extensions;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 
 namespace OblaRo.Models
 {

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using static OblaRo.Reporting.ObjectionReportHelper;
+using IRepository = OblaRo.Services.IRepository;
 
 namespace OblaRo.Reporting
 {

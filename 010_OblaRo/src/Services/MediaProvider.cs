@@ -17,6 +17,7 @@ using OblaRo.Models;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Presentation;
+using ITextFormat = OblaRo.Graphics.Text.ITextFormat;
 
 namespace OblaRo.Services
 {

@@ -1,5 +1,4 @@
 using System.Globalization;
-using AutoCorrect;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.IO;

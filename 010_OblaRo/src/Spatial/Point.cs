@@ -13,7 +13,7 @@ namespace OblaRo.Spatial
     /// A geometric point in 2D cartesian space notated X and Y, with 0,0 at the origin in the
     /// upper left hand corner, and X and Y are relative to the origin with X ↦ and Y ↧.
     /// </summary>
-    public readonly struct Point : IEquivalence, ICanTransform<Point>, IParsable<Point>
+    public readonly struct Point : IEquivalence, ICanTransform<Point>
     {
         /// <summary>
         /// Any NaN or infinite coordinate makes the point invalid, but it is still constructed.
@@ -193,10 +193,21 @@ namespace OblaRo.Spatial
             }
         }
 
-        public static bool TryParse(string s, out Point result) => ParsableHelper.TryParse(s, out result);
+        public static bool TryParse(string s, out Point result) => TryParse(s, null, out result);
 
-        public static bool TryParse([NotNullWhen(true)] string s, IFormatProvider provider, [MaybeNullWhen(false)] out Point result) =>
-            ParsableHelper.TryParse(s, provider, out result);
+        public static bool TryParse([NotNullWhen(true)] string s, IFormatProvider provider, [MaybeNullWhen(false)] out Point result)
+        {
+            try
+            {
+                result = Parse(s, provider);
+                return true;
+            }
+            catch (Exception e) when (e is ArgumentException or FormatException or OverflowException)
+            {
+                result = default;
+                return false;
+            }
+        }
 
         /// <summary>
         /// Expects exactly one comma, as in "3.5,-2". Because of that, a culture whose decimal

@@ -4,6 +4,7 @@ using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
+using StrokeJointStyle = OblaRo.Graphics.StrokeJointStyle;
 
 namespace OblaRo.Spatial;
 

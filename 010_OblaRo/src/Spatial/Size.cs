@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics.Contracts;
 using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.Globalization;

@@ -1,6 +1,5 @@
 using OblaRo.Data;
 using OblaRo.Drawing;
-using OblaRo.Spatial.Xml;
 
 namespace OblaRo.Spatial
 {

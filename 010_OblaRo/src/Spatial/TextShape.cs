@@ -1,4 +1,5 @@
 using OblaRo.Drawing;
+using ITextFormat = OblaRo.Graphics.Text.ITextFormat;
 
 namespace OblaRo.Spatial;
 

@@ -1,8 +1,8 @@
 using System;
+using System.Diagnostics.Contracts;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using OblaRo.Extensions;
-using OblaRo.Spatial.Xml;
 
 namespace OblaRo.Spatial
 {

@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.Spatial.Xml;
 
 namespace OblaRo.Spatial
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using OblaRo.Data;
 using OblaRo.Extensions;
-using OblaRo.Spatial.Xml;
 
 namespace OblaRo.Spatial
 {

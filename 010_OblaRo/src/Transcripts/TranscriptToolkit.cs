@@ -1,6 +1,9 @@
 using OblaRo.Models;
 using OblaRo.Data;
 using OblaRo.ViewModels.Designations;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
+using ICaseContext = OblaRo.Services.ICaseContext;
+using ICommandManager = OblaRo.Services.ICommandManager;
 
 namespace OblaRo.Transcripts;
 

@@ -6,6 +6,7 @@ using OblaRo.Models;
 using OblaRo.Settings;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
+using IRepository = OblaRo.Services.IRepository;
 
 namespace OblaRo.Transcripts;
 using static PageLine;

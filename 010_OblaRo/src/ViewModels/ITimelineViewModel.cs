@@ -1,4 +1,5 @@
 using OblaRo.Drawing.Animation;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.ViewModels;
 

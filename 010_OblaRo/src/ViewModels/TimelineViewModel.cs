@@ -9,6 +9,8 @@ using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.Xml;
 using Sys = System;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
+using IPlaybackState = OblaRo.Graphics.Animation.IPlaybackState;
 
 namespace OblaRo.ViewModels;
 

@@ -2,6 +2,7 @@ using Autofac;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Designations;
 

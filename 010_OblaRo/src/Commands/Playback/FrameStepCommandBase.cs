@@ -6,6 +6,7 @@ using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
 using OblaRo.ViewModels.Presentation;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Commands.Playback
 {

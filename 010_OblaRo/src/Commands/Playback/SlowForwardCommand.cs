@@ -3,6 +3,7 @@ using OblaRo.Collections;
 using OblaRo.Drawing.Animation;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Playback;
 

@@ -4,6 +4,7 @@ using OblaRo.Drawing.Animation;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.Data;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Playback;
 

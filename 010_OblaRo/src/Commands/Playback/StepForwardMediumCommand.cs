@@ -4,6 +4,7 @@ using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.Collections;
 using OblaRo.ViewModels.Designations;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Playback;
 

@@ -1,5 +1,6 @@
 using OblaRo.Drawing;
 using OblaRo.ViewModels.Presentation;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -4,6 +4,7 @@ using OblaRo.Drawing.Animation;
 using OblaRo.Messaging;
 using OblaRo.Models;
 using OblaRo.ViewModels.Presentation;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Presentation;
 

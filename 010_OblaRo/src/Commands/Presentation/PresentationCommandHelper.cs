@@ -6,6 +6,7 @@ using OblaRo.Extensions;
 using OblaRo.Messaging;
 using OblaRo.Models;
 using OblaRo.ViewModels.Presentation;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using OblaRo.Drawing.Animation;
 using OblaRo.Models;
 using OblaRo.Threading;
+using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Presentation;
 

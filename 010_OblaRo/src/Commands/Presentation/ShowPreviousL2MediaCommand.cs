@@ -1,5 +1,7 @@
 using OblaRo.Extensions;
 using OblaRo.Models.Messages;
+using ICommandContext = OblaRo.Services.ICommandContext;
+using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -1,4 +1,6 @@
 using OblaRo.Transcripts;
+using ICommandContext = OblaRo.Services.ICommandContext;
+using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -1,5 +1,6 @@
 using OblaRo.Services;
 using System;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Drawing.Animation;
 

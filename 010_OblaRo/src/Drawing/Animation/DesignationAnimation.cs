@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 namespace OblaRo.Drawing.Animation;
 using IRepositoryReadContext = OblaRo.Data.IRepositoryReadContext;
 

@@ -1,3 +1,4 @@
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 namespace OblaRo.Drawing.Animation;
 
 /// <summary>

@@ -6,6 +6,7 @@ using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Services;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Drawing.Animation;
 

@@ -8,6 +8,7 @@ using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Models;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Drawing.Animation
 {

@@ -1,5 +1,6 @@
 using System;
 using OblaRo.Extensions;
+using IPlaybackState = OblaRo.Graphics.Animation.IPlaybackState;
 
 namespace OblaRo.Drawing.Animation;
 

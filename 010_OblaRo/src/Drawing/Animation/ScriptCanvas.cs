@@ -1,3 +1,5 @@
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
+using IPlaybackState = OblaRo.Graphics.Animation.IPlaybackState;
 namespace OblaRo.Drawing.Animation
 {
     using System;

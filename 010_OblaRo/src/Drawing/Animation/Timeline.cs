@@ -3,6 +3,8 @@ using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
 using OblaRo.Extensions;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
+using IPlaybackState = OblaRo.Graphics.Animation.IPlaybackState;
 
 namespace OblaRo.Drawing.Animation;
 

@@ -2,6 +2,7 @@ using System.Linq;
 using OblaRo.Attributes;
 using OblaRo.Collections;
 using OblaRo.Extensions;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Drawing.Animation;
 

@@ -1,5 +1,7 @@
 using OblaRo.Drawing.Media;
 using System.Threading.Tasks;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
+using IPlaybackState = OblaRo.Graphics.Animation.IPlaybackState;
 
 namespace OblaRo.Drawing.Animation
 {

@@ -1,6 +1,7 @@
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
+using Color = OblaRo.Drawing.Color;
 
 namespace OblaRo.Graphics.Effects;
 

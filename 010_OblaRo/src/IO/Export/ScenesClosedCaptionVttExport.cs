@@ -7,6 +7,7 @@ using OblaRo.Threading;
 using OblaRo.Utils;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 
 namespace OblaRo.IO.Export
 {

@@ -5,6 +5,7 @@ using OblaRo.Models;
 using OblaRo.Settings;
 using System.Threading.Tasks;
 using OblaRo.Data;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 
 namespace OblaRo.IO.Export
 {

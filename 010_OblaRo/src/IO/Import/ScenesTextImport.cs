@@ -10,6 +10,7 @@ using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Threading;
 using OblaRo.Transcripts;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 
 namespace OblaRo.IO.Import
 {

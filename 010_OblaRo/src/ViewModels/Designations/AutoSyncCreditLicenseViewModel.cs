@@ -1,3 +1,4 @@
+using ICaseContext = OblaRo.Services.ICaseContext;
 namespace OblaRo.ViewModels.Designations;
 
 /// <summary>

@@ -6,6 +6,7 @@ using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Models;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 
 namespace OblaRo.ViewModels.Designations
 {

@@ -1,6 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Models;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 
 namespace OblaRo.ViewModels.Designations;
 

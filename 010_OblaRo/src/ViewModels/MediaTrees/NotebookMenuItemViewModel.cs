@@ -11,6 +11,7 @@ using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.ViewModels.Presentation;
+using IRepository = OblaRo.Services.IRepository;
 
 #nullable enable
 namespace OblaRo.ViewModels.MediaTrees

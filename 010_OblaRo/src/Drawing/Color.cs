@@ -5,7 +5,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 
-namespace OblaRo.Graphics;
+namespace OblaRo.Drawing;
 
 /// <summary>
 /// Immutable ARGB colour whose hue, saturation and luminance are computed once from the bytes at
