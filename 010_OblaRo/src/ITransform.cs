@@ -14,6 +14,11 @@ public interface ITransform
 
     bool IsIdentity { get; }
 
+    /// <summary>
+    /// The transform as a 3×3 matrix.
+    /// </summary>
+    Matrix ToMatrix();
+
     Point Transform(Point point);
 
     Point Transform(float x, float y);

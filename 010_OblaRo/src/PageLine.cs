@@ -29,7 +29,7 @@ public readonly struct PageLine : IEquatable<PageLine>, IComparable<PageLine>, I
     public PageLine(int page, int line)
     {
         if (page < 0 || line < 0 || line >= _pgLnLinesPerPage)
-            Guard.Throw(new ArgumentOutOfRangeException(nameof(line), "Page must not be negative and line must fall from 0 to 99."));
+            throw new ArgumentOutOfRangeException(nameof(line), "Page must not be negative and line must fall from 0 to 99.");
 
         Page = page;
         Line = line;
@@ -62,7 +62,7 @@ public readonly struct PageLine : IEquatable<PageLine>, IComparable<PageLine>, I
     public PageLine AddLines(int lineCount, int linesPerPage)
     {
         if (linesPerPage <= 0)
-            Guard.Throw(new ArgumentOutOfRangeException(nameof(linesPerPage), "Lines per page must be positive."));
+            throw new ArgumentOutOfRangeException(nameof(linesPerPage), "Lines per page must be positive.");
 
         var index = (Page - 1) * linesPerPage + (Line - 1) + lineCount;
         var page = (int)Math.Floor((double)index / linesPerPage);

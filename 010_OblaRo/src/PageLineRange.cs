@@ -20,7 +20,7 @@ public readonly struct PageLineRange : IEquatable<PageLineRange>, IEquivalence, 
     public PageLineRange(PageLine begin, PageLine end)
     {
         if (begin > end)
-            Guard.Throw(new ArgumentOutOfRangeException(nameof(end), "End of range must fall on or after the beginning."));
+            throw new ArgumentOutOfRangeException(nameof(end), "End of range must fall on or after the beginning.");
 
         Begin = begin;
         End = end;

@@ -16,7 +16,7 @@ public readonly struct RangeI : IEquatable<RangeI>, IRange
     public RangeI(int begin, int end)
     {
         if (begin > end)
-            Guard.Throw(new ArgumentOutOfRangeException(nameof(end), "End of range must fall on or after the beginning."));
+            throw new ArgumentOutOfRangeException(nameof(end), "End of range must fall on or after the beginning.");
 
         Begin = begin;
         End = end;

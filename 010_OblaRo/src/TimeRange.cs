@@ -18,7 +18,7 @@ public readonly struct TimeRange : IEquatable<TimeRange>, IEquivalence, IRange
     public TimeRange(TimeSpan begin, TimeSpan end)
     {
         if (begin > end)
-            Guard.Throw(new ArgumentOutOfRangeException(nameof(end), "End of range must fall on or after the beginning."));
+            throw new ArgumentOutOfRangeException(nameof(end), "End of range must fall on or after the beginning.");
 
         Begin = begin;
         End = end;

@@ -45,7 +45,7 @@ public readonly struct Tolerance : IEquatable<Tolerance>
     private Tolerance(ToleranceMode mode, float value)
     {
         if (float.IsNaN(value) || value < 0f)
-            Guard.Throw(new ArgumentOutOfRangeException(nameof(value), "Tolerance must be a non-negative number."));
+            throw new ArgumentOutOfRangeException(nameof(value), "Tolerance must be a non-negative number.");
 
         Mode = mode;
         Value = value;

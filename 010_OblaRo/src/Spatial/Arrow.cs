@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using OblaRo.Collections;
 using OblaRo.Data;
+using OblaRo.Extensions;
 
 namespace OblaRo.Spatial
 {

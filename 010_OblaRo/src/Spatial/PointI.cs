@@ -1,4 +1,5 @@
 using System.Diagnostics.Contracts;
+using OblaRo.Extensions;
 
 
 namespace OblaRo.Spatial

@@ -1,0 +1,59 @@
+namespace OblaRo.Drawing;
+
+/// <summary>
+/// The tools of the presentation canvas: those that draw annotations, and those that select, zoom
+/// and pan.
+/// </summary>
+public enum CanvasTool
+{
+    None,
+    Arrow,
+    Callout,
+    CropZoom,
+    Ellipse,
+    FilledEllipse,
+    FilledPolygon,
+    FilledRectangle,
+    Highlight,
+    Invert,
+    Freehand,
+    Line,
+    Obscure,
+    Focus,
+    Select,
+    Polyline,
+    Rectangle,
+    Redact,
+    Pan,
+    Stamp,
+    Text,
+    Zoom,
+    ExhibitSticker,
+}
+
+public static class CanvasToolExtensions
+{
+    /// <summary>
+    /// True for the tools that draw an annotation; false for None, Select, Zoom, CropZoom and Pan.
+    /// </summary>
+    public static bool IsAnnotationTool(this CanvasTool tool) => tool switch
+    {
+        CanvasTool.Arrow or CanvasTool.Callout or CanvasTool.Ellipse or CanvasTool.FilledEllipse or
+        CanvasTool.FilledPolygon or CanvasTool.FilledRectangle or CanvasTool.Highlight or CanvasTool.Invert or
+        CanvasTool.Freehand or CanvasTool.Line or CanvasTool.Obscure or CanvasTool.Focus or CanvasTool.Polyline or
+        CanvasTool.Rectangle or CanvasTool.Redact or CanvasTool.Stamp or CanvasTool.Text or CanvasTool.ExhibitSticker => true,
+        _ => false
+    };
+
+    /// <summary>
+    /// True for the tools whose annotations take the tool's color (see
+    /// CanvasToolSettings.ActiveToolColor).
+    /// </summary>
+    public static bool HasColor(this CanvasTool tool) => tool switch
+    {
+        CanvasTool.Freehand or CanvasTool.Line or CanvasTool.Arrow or CanvasTool.Highlight or CanvasTool.Rectangle or
+        CanvasTool.FilledRectangle or CanvasTool.Ellipse or CanvasTool.FilledEllipse or CanvasTool.Polyline or
+        CanvasTool.FilledPolygon or CanvasTool.Text or CanvasTool.ExhibitSticker or CanvasTool.Stamp or CanvasTool.Redact => true,
+        _ => false
+    };
+}
