@@ -1,6 +1,6 @@
 namespace OblaRo;
 
-public abstract class AsyncDisposableObject : ObservableObject, IAsyncDisposable
+public abstract class AsyncDisposableObject : ObservableObject, System.IAsyncDisposable
 {
   /// <summary>
   /// The core disposal is awaited first; finalization is suppressed only if it completes without
@@ -14,5 +14,5 @@ public abstract class AsyncDisposableObject : ObservableObject, IAsyncDisposable
   }
 
   protected virtual ValueTask DisposeAsyncCore()
-    => ValueTask.CompletedTask;
+    => default;
 }

@@ -28,7 +28,7 @@ public static class Guard
     /// </summary>
     [AssertionMethod]
     public static void IsTrue([AssertionCondition(AssertionConditionType.IS_TRUE)] bool expression,
-        string expressionString, string? message = null, LogLevel priorityIfFail = LogLevel.Error,
+        [CallerArgumentExpression(nameof(expression))] string expressionString = "", string? message = null, LogLevel priorityIfFail = LogLevel.Error,
         [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null,
         [CallerLineNumber] int sourceLineNumber = 0) =>
         CheckCondition(expression, $"\"{expressionString}\" is true", message, priorityIfFail, memberName,
@@ -39,7 +39,7 @@ public static class Guard
     /// </summary>
     [AssertionMethod]
     public static void IsFalse([AssertionCondition(AssertionConditionType.IS_FALSE)] bool expression,
-        string expressionString, string? message = null, LogLevel priorityIfFail = LogLevel.Error,
+        [CallerArgumentExpression(nameof(expression))] string expressionString = "", string? message = null, LogLevel priorityIfFail = LogLevel.Error,
         [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null,
         [CallerLineNumber] int sourceLineNumber = 0) =>
         CheckCondition(!expression, $"\"{expressionString}\" is false", message, priorityIfFail, memberName,

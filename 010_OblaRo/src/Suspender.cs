@@ -1,5 +1,6 @@
 using OblaRo.Services;
 using OblaRo.Extensions;
+using OblaRo.Threading;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 

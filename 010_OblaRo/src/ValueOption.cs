@@ -7,7 +7,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.Input;
 using OblaRo.Collections;
-using OblaRo.Devices;
 using OblaRo.Services;
 using OblaRo.ViewModels;
 

@@ -28,6 +28,14 @@ public static class EnumerableExtensions
         }
     }
 
+    /// <summary>
+    /// True when an item compares equal (0) to the given one.
+    /// </summary>
+    public static bool Contains<T>(this IEnumerable<T> items, T item, IComparer<T> comparer)
+    {
+        return items.Any(i => comparer.Compare(i, item) == 0);
+    }
+
     public static void Foreach<T>(this IEnumerable<T> items, Action<T> action)
     {
         foreach (var item in items)

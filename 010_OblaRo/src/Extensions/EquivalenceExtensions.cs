@@ -7,6 +7,68 @@ namespace OblaRo.Extensions;
 /// </summary>
 public static class EquivalenceExtensions
 {
+    /// <summary>
+    /// Compares by equivalence where the value has it (an <see cref="IEquivalence"/>, or a
+    /// floating point number or time compared within the tolerance); false when it has none.
+    /// </summary>
+    public static bool TryCheckEquivalence<T>(this T value, object? other, Tolerance tolerance, out bool isEquivalent)
+    {
+        switch (value)
+        {
+            case IEquivalence equivalence:
+                isEquivalent = equivalence.IsEquivalent(other, tolerance);
+                return true;
+            case float f when other is float of:
+                isEquivalent = tolerance.AreWithinTolerance(f, of);
+                return true;
+            case double d when other is double od:
+                isEquivalent = tolerance.AreWithinTolerance(d, od);
+                return true;
+            case TimeSpan t when other is TimeSpan ot:
+                isEquivalent = t.IsEquivalent(ot, tolerance);
+                return true;
+            default:
+                isEquivalent = false;
+                return false;
+        }
+    }
+
+    /// <summary>
+    /// Compares two sequences item by item by equivalence; false when an item has no equivalence
+    /// to compare by.
+    /// </summary>
+    public static bool TryCheckSequenceEquivalence<T>(this IReadOnlyList<T>? items, IReadOnlyList<T>? other, Tolerance tolerance,
+        out bool isEquivalent)
+    {
+        isEquivalent = false;
+
+        if (items is null || other is null)
+        {
+            return false;
+        }
+
+        if (items.Count != other.Count)
+        {
+            return true;
+        }
+
+        for (var i = 0; i < items.Count; i++)
+        {
+            if (!items[i].TryCheckEquivalence(other[i], tolerance, out var itemIsEquivalent))
+            {
+                return false;
+            }
+
+            if (!itemIsEquivalent)
+            {
+                return true;
+            }
+        }
+
+        isEquivalent = true;
+        return true;
+    }
+
     public static int IndexOfEquivalent<T>(this IEnumerable<T> items, T item)
     {
         var comparer = EquivalenceComparer<T>.Default;

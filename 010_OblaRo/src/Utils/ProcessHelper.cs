@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
+using OblaRo.Threading;
 
 namespace OblaRo.Utils
 {
