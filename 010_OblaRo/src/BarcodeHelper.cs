@@ -30,8 +30,7 @@ public static partial class BarcodeHelper
     /// Matches a digit run that starts with zeros and then has a nonzero digit, at the start or
     /// after a non-digit. All-zero runs like "000" never match.
     /// </summary>
-    [GeneratedRegex(@"(^|\D)+(?<nbr>0+[1-9]+[0-9]*)")]
-    private static partial Regex NumberWithLeadingZero();
+    private static Regex NumberWithLeadingZero() => new(@"(^|\D)+(?<nbr>0+[1-9]+[0-9]*)");
 
     /// <summary>
     /// Pads every numeric group to at least 20 digits so that ordinal order follows numeric order.

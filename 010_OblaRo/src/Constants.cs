@@ -34,8 +34,7 @@ namespace OblaRo
         /// Matches each single character outside ASCII letters and digits, so underscores, spaces
         /// and accented letters all match.
         /// </summary>
-        [GeneratedRegex("[^a-zA-Z0-9]")]
-        private static partial Regex CreateNonAlphanumericRegex();
+        private static Regex CreateNonAlphanumericRegex() => new("[^a-zA-Z0-9]");
 
         /// <summary>
         /// On the common 100 to 900 font weight scale, 700 is bold and 400 is normal.

@@ -1,3 +1,4 @@
+using ObservableBase = CommunityToolkit.Mvvm.ComponentModel.ObservableObject;
 using System;
 using System.ComponentModel;
 using System.Linq;
