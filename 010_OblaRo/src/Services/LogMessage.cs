@@ -15,13 +15,13 @@ namespace OblaRo.Services
         private static string _stripPrefix1 = "/OblaRo/";
         private static string _stripPrefix2 = @"\OblaRo\";
 
-        public LogMessage(string message, Feature feature, LogLevel level = LogLevel.Information,
+        public LogMessage(string message, LogAspect feature, LogLevel level = LogLevel.Information,
             string memberName = null, string sourceFilePath = null, int sourceLineNumber = 0) 
             : this(message, null, level, feature, memberName, sourceFilePath, sourceLineNumber)
         {
         }
 
-        public LogMessage(string message, string details, LogLevel level, Feature feature,
+        public LogMessage(string message, string details, LogLevel level, LogAspect feature,
              string memberName = null, string sourceFilePath = null, int sourceLineNumber = 0)
         {
             if (details != null)
@@ -125,6 +125,6 @@ namespace OblaRo.Services
         public string Source => SourceLineNumber <= 0 ? string.Empty : $@"{MemberName} at {Path.GetFileName(SourceFilePath)}:{SourceLineNumber}";
         public LogLevel Level { get; }
 
-        public Feature Feature { get; }
+        public LogAspect Feature { get; }
     }
 }
