@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-using Infragistics.Windows.Ribbon;
 
 using OblaRo.Collections;
 using OblaRo.Commands;

@@ -1,7 +1,5 @@
 using OblaRo.ViewModels.Extensions;
-using Infragistics.Windows.Controls.Events;
 using System.Windows.Input;
-using Infragistics.Windows.DataPresenter.Events;
 using OblaRo.Extensions;
 using OblaRo.Windows.Extensions;
 using TextBox = System.Windows.Controls.TextBox;
