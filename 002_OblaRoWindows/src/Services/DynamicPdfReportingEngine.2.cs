@@ -9,7 +9,6 @@ using System.Reactive;
 using System.Windows;
 using System.Windows.Media;
 using System.Xml;
-using ceTe.DynamicPDF.Text;
 using ceTe.DynamicPDF.PageElements;
 using ceTe.DynamicPDF;
 using OblaRo.Threading;

@@ -9,7 +9,6 @@ using System.Data.OleDb;
 using System.Data.SqlClient;
 using System.Text.RegularExpressions;
 using OblaRo.Windows.Helpers;
-using ceTe.DynamicPDF.Barcoding;
 using System.Drawing;
 using Image = ceTe.DynamicPDF.PageElements.Image;
 using Rectangle = ceTe.DynamicPDF.PageElements.Rectangle;
