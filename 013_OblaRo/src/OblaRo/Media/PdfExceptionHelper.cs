@@ -1,4 +1,5 @@
 using iTextSharp.text.exceptions;
+using UnsupportedEncryptionPdfException = iTextSharp.text.pdf.BadPasswordException;
 using System.Diagnostics.CodeAnalysis;
 
 namespace OblaRo.Media;

@@ -8,6 +8,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using Size = OblaRo.Spatial.Size;
+using RandomAccessFile = iTextSharp.text.pdf.RandomAccessFileOrArray;
 
 namespace OblaRo.Media;
 
@@ -80,7 +81,7 @@ public class TextSharpPdfDocument: FileBase, IPdfDocument
         // Each copy is tracked and closed only when the last reference goes, not when held is
         // disposed.
         held = _referenceCounter.HoldReference(token);
-        reader = new PdfReader(_reader!, token);
+        reader = new PdfReader(_reader!);
         _heldReaders.Add(reader);
         return true;
     }
@@ -191,7 +192,7 @@ public class TextSharpPdfDocument: FileBase, IPdfDocument
             _file = null;
             _reader = null;
             reader?.Close();
-            file?.Dispose();
+            file?.Close();
         }
     }
     
@@ -199,12 +200,12 @@ public class TextSharpPdfDocument: FileBase, IPdfDocument
     private Matrix? GetRotationMatrix(float degreesClockwise, 
         PdfDictionary page, Size size)
     {
-        PdfNumber? rotation = page.GetAsNumber(PdfName.ROTATE);
+        PdfNumber? rotation = page.GetAsNumber(PdfName.Rotate);
         float halfWidth = size.Width / 2;
         float halfHeight = size.Height / 2;
         var matrix = new Matrix();
 
-        var angle = (rotation == null ? 0 : rotation.Int32Value);
+        var angle = (rotation == null ? 0 : rotation.IntValue);
         degreesClockwise = degreesClockwise + angle;
         if(angle % 180 ==0)
         {
@@ -273,7 +274,7 @@ public class TextSharpPdfDocument: FileBase, IPdfDocument
                     new RandomAccessFile(FileManager.PreparePath(Path));
                 // The fields are assigned only after both the file and the reader open, so a
                 // failure leaves them unset. The error is rethrown through HandleException.
-                var reader = new PdfReader(file, null, token);
+                var reader = new PdfReader(file, null);
                 _file = file;
                 _reader = reader;
             }

@@ -1,6 +1,5 @@
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using OblaRo.Cryptography;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.IO;
@@ -158,13 +157,15 @@ namespace OblaRo.Media
                             // The copy now holds only the requested page, so suppression works on
                             // page 1 of that copy instead of PageNumber. An empty string still
                             // counts as a name here; only null skips suppression.
-                            var suppressReader = new PdfReader(pageStream, token);
+                            var suppressReader = new PdfReader(pageStream, true);
 
                             RemoveStampsInternal(suppressReader, suppressedStamps, pageNumber: 1);
 
                             // The stamper writes the edited page back into the same stream.
                             // CloseStream is false so pageStream stays open for rasterizing below.
-                            new PdfStamper(suppressReader, pageStream) { CloseStream = false }.Close();
+                            var suppressStamper = new PdfStamper(suppressReader, pageStream);
+                            suppressStamper.Writer.CloseStream = false;
+                            suppressStamper.Close();
                             suppressReader.Close();
                         }
 
@@ -212,7 +213,7 @@ namespace OblaRo.Media
         {
             var page = reader.GetPageN(pageNumber);
 
-            var annots = page.GetAsArray(PdfName.ANNOTS);
+            var annots = page.GetAsArray(PdfName.Annots);
             if (annots == null) return;
 
             // When name is "*", the loop is skipped and the empty array replaces the annotations,
@@ -227,10 +228,10 @@ namespace OblaRo.Media
                     var annot = PdfReader.GetPdfObject(annotationObject) as PdfDictionary;
                     if (annot != null)
                     {
-                        var subtype = annot.GetAsName(PdfName.SUBTYPE);
-                        if (subtype != null && subtype.Equals(PdfName.STAMP))
+                        var subtype = annot.GetAsName(PdfName.Subtype);
+                        if (subtype != null && subtype.Equals(PdfName.Stamp))
                         {
-                            var sname = annot.GetAsName(PdfName.NAME);
+                            var sname = annot.GetAsName(PdfName.Name);
                             if (sname != null && sname.Equals(new PdfName(name))) continue;
                         }
                     }
@@ -244,7 +245,7 @@ namespace OblaRo.Media
             // Removal only happens when the key holds a dictionary.
             if (existing != null) reader.Catalog.Remove(metadataKey);
 
-            page.Put(PdfName.ANNOTS, destarr);
+            page.Put(PdfName.Annots, destarr);
         }
 
         public async Task RemoveStamps(string name, bool removePdfAnnotations = false)
@@ -316,7 +317,7 @@ namespace OblaRo.Media
             using (h)
             {
                 var page = reader.GetPageN(PageNumber);
-                var annots = page.GetAsArray(PdfName.ANNOTS);
+                var annots = page.GetAsArray(PdfName.Annots);
                 if (annots != null)
                 {
                     foreach (PdfObject annotationObject in annots.ArrayList)
@@ -324,10 +325,10 @@ namespace OblaRo.Media
                         var annot = PdfReader.GetPdfObject(annotationObject) as PdfDictionary;
                         if (annot != null)
                         {
-                            var subtype = annot.GetAsName(PdfName.SUBTYPE);
-                            if (subtype != null && subtype.Equals(PdfName.STAMP))
+                            var subtype = annot.GetAsName(PdfName.Subtype);
+                            if (subtype != null && subtype.Equals(PdfName.Stamp))
                             {
-                                var sname = annot.GetAsName(PdfName.NAME);
+                                var sname = annot.GetAsName(PdfName.Name);
                                 // Matches only stamp annotations whose /Name equals name exactly.
                                 if (sname != null && sname.Equals(new PdfName(name))) return true;
                             }
