@@ -14,7 +14,7 @@ using static OblaRo.Media.FFmpegAudiovisualEncoder;
 
 namespace OblaRo.Media;
 
-[ServiceRegistration(ServiceInstanceScope.Singleton, typeof(IFFmpegAudiovisualEncoder))]
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IFFmpegAudiovisualEncoder))]
 public sealed class FFmpegAudiovisualEncoder : ServiceBase, IFFmpegAudiovisualEncoder
 {
     #region Public Properties

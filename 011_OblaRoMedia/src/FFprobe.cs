@@ -15,7 +15,7 @@ namespace OblaRo.Media;
 /// <summary>
 /// <see cref="IAudiovisualProbe"/> provider that uses <strong>ffprobe</strong> for media analysis.
 /// </summary>
-[ServiceRegistration(ServiceInstanceScope.Shared, typeof(IAudiovisualProbe))]
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IAudiovisualProbe))]
 public class FFprobe : ServiceBase, IAudiovisualProbe
 {
     /// <summary>

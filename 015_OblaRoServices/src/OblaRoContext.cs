@@ -19,7 +19,7 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Services
 {
-    [ServiceRegistration(ServiceInstanceScope.Singleton, typeof(IOblaRoContext))]
+    [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IOblaRoContext))]
     public class OblaRoContext : ContextBase, IOblaRoContext
     {
         #region Constructors

@@ -17,7 +17,7 @@ using Novacode;
 
 namespace OblaRo.Services
 {
-    [ServiceRegistration( use: typeof( IWordReportingEngine ) )]
+    [ServiceRegistration( aliases: typeof( IWordReportingEngine ) )]
     public class DocXReportingEngine : ServiceBase, IWordReportingEngine
     {
         public DocXReportingEngine( Lazy<IOblaRoContext> oblaRoContext ) : base( oblaRoContext ) { }

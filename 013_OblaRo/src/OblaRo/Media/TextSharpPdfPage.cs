@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Media
 {
-    [ServiceRegistration(ServiceInstanceScope.MediaContext, typeof(IPdfPage))]
+    [ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IPdfPage))]
     public class TextSharpPdfPage : MediaFile<IImageMedia>, IPdfPage
     {
         private Size? _size = null;
