@@ -14,7 +14,7 @@ namespace OblaRo.Services
 		protected const string OblaroPurchaseUrl = "http://www.vendor.example";
 		protected const string OblaroPurchasePhone = "(555) 010-0199 option 2";
 		
-		private IBackgroundOperation _licenseOp;
+		private WorkOperation _licenseOp;
 		private LicenseStatus? _defaultStatus;
 		private LicenseStatus? _status;
 		private bool _isEmergencyActivationInUse;
@@ -24,12 +24,12 @@ namespace OblaRo.Services
 		public TimeSpan OfflineGracePeriod { get; } = TimeSpan.FromDays(0);
 		public TimeSpan ExpirationGracePeriod { get; } = TimeSpan.FromDays(0);
 		
-		public LicenseService(ISecureStorageService storage, IWorkQueue workQueue, Lazy<IOblaRoContext> oblaRoContext)
+		public LicenseService(ISecureStorageService storage, IWorkList workList, Lazy<IOblaRoContext> oblaRoContext)
 			: base(oblaRoContext)
 		{
 			SecureStorage = storage;
 			// All licensing calls below run through tokens of this single operation.
-			_licenseOp = workQueue.CreateOperation("Licensing operation");
+			_licenseOp = new WorkOperation("Licensing operation", workList);
 		}
 
 		public virtual IReadOnlyList<string> GetOfflineRequestCodes(out int responseCodeCount)
