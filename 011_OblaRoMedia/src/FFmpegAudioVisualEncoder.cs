@@ -14,7 +14,7 @@ using static OblaRo.Media.FFmpegAudiovisualEncoder;
 
 namespace OblaRo.Media;
 
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IFFmpegAudiovisualEncoder))]
+[ServiceRegistration(ServiceInstanceScope.Singleton, typeof(IFFmpegAudiovisualEncoder))]
 public sealed class FFmpegAudiovisualEncoder : ServiceBase, IFFmpegAudiovisualEncoder
 {
     #region Public Properties

@@ -15,7 +15,7 @@ namespace OblaRo.Media;
 /// <summary>
 /// <see cref="IAudiovisualProbe"/> provider that uses <strong>ffprobe</strong> for media analysis.
 /// </summary>
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IAudiovisualProbe))]
+[ServiceRegistration(ServiceInstanceScope.Shared, typeof(IAudiovisualProbe))]
 public class FFprobe : ServiceBase, IAudiovisualProbe
 {
     /// <summary>

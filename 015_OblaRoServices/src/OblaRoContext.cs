@@ -19,7 +19,7 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Services
 {
-    [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IOblaRoContext))]
+    [ServiceRegistration(ServiceInstanceScope.Singleton, typeof(IOblaRoContext))]
     public class OblaRoContext : ContextBase, IOblaRoContext
     {
         #region Constructors

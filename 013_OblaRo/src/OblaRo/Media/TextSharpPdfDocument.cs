@@ -16,7 +16,7 @@ namespace OblaRo.Media;
 /// One instance per context. A reference count controls the file: the first reference opens a
 /// shared PdfReader, and the last one closes it, the file and every reader handed out.
 /// </summary>
-[ServiceRegistration(instanceScope: ServiceInstanceScope.InstancePerDependency, aliases: typeof(IPdfDocument))]
+[ServiceRegistration(instanceScope: ServiceInstanceScope.Context, aliases: typeof(IPdfDocument))]
 public class TextSharpPdfDocument: FileBase, IPdfDocument
 {
     private readonly ReferenceCounter _referenceCounter;

@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Media
 {
-    [ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IPdfPage))]
+    [ServiceRegistration(ServiceInstanceScope.MediaContext, typeof(IPdfPage))]
     public class TextSharpPdfPage : MediaFile<IImageMedia>, IPdfPage
     {
         private Size? _size = null;
