@@ -1,0 +1,11 @@
+namespace OblaRo.ViewModels;
+
+/// <summary>
+/// The order of a message box's buttons.
+/// </summary>
+public enum MessageBoxButtonOrder
+{
+    CancelNoYes,
+    YesNoCancel,
+    CancelDefault
+}
