@@ -38,4 +38,9 @@ public interface IDragDropInfo
     string? Message { get; set; }
 
     Spatial.Point Point { get; set; }
+
+    /// <summary>
+    /// A copy, so that resolving a drop does not change the caller's info.
+    /// </summary>
+    DragDropInfo Clone(bool deepCopy = false);
 }

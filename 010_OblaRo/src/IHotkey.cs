@@ -3,7 +3,7 @@ namespace OblaRo;
 /// <summary>
 /// A key combination bound to a command; platforms add the key itself (see IWindowsHotkey).
 /// </summary>
-public interface IHotkey : ICanClone<IHotkey>, ICanCopyTo<IHotkey>
+public interface IHotkey : IEquivalence, ICanClone<IHotkey>, ICanCopyTo<IHotkey>
 {
     /// <summary>
     /// True for the "no hotkey" value.

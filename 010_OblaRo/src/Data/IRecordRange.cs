@@ -23,4 +23,9 @@ public interface IRecordRange
 	bool HasMaxCount { get; }
 
 	bool IsLongRunning { get; }
+
+	/// <summary>
+	/// A copy to change; a shallow copy shares the filter and order.
+	/// </summary>
+	RecordRange Clone(bool deepCopy = false);
 }
