@@ -10,7 +10,7 @@ using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Designations;
 using IDispatcher = OblaRo.Threading.IDispatcher;
-using ISerializable = OblaRo.IO.ISerializable;
+using ISerializable = OblaRo.ISerializable;
 
 namespace OblaRo.Services;
 

@@ -35,8 +35,8 @@ public class ImportSettings : Settings<ImportSettings>
 	{
 		// As for exports, each option's setter and matcher capture this instance, so selecting an
 		// option writes to this object's Delimiter.
-		DelimiterOptions.SetItems(
-		[
+		DelimiterOptions.SetItems(new Option<string>[]
+		{
 			Option.Create("Tab", "\t",
 				v => Delimiter = v, v => v?.Equals(Delimiter, StringComparison.OrdinalIgnoreCase) ?? false),
 			Option.Create("Pipe", "|",
@@ -45,7 +45,7 @@ public class ImportSettings : Settings<ImportSettings>
 				v => Delimiter = v, v => v?.Equals(Delimiter, StringComparison.OrdinalIgnoreCase) ?? false),
 			Option.Create<string?>("Custom", null,
 				v => Delimiter = v, v => (Delimiter is null))
-		]);
+		}.AsReadOnlyArray());
 
 		Delimiter = "\t";
 		CustomDelimiter = ",";
