@@ -5,8 +5,8 @@ using OblaRo.Messaging;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
-using OblaRo.Util;
 using OblaRo.ViewModels;
+using OblaRo.Net;
 using OblaRo.Web;
 
 using System;
@@ -42,7 +42,7 @@ namespace OblaRo.Licensing
 
             if (Globals.HasFeature(Feature.Licensing_Provider_OcLic))
             {
-                providers.Add(new OcLicLicenseProvider(systemInfo, paths, this));
+                providers.Add(new OcLicFileLicenseProvider(systemInfo, paths, this));
             }
             if (Globals.HasFeature(Feature.Licensing_Provider_Oc30NameKey))
             {
@@ -150,7 +150,7 @@ namespace OblaRo.Licensing
                 {
                     try
                     {
-                        status = p.ValidateLicense(extendedValidation);
+                        status = p.ValidateLicense();
                         if (status.IsActive())
                         {
                             Log.Info($"License validated by {p.ProviderName}", LogAspect.Licensing_Activation);
@@ -229,7 +229,7 @@ namespace OblaRo.Licensing
                 if (status.IsActive())
                 {
                     // Validate and update license status.
-                    status = provider.ValidateLicense(true);
+                    status = provider.ValidateLicense();
                     // Display EULA after new license has been activated.
                     //  - Do not persist this flag, it is added here to display the EULA after activation.
                     status = status.AddStateFlag(LicenseState.Flag_IsEulaPending);
@@ -250,7 +250,7 @@ namespace OblaRo.Licensing
                     dialog.ButtonOrder = MessageBoxButtonOrder.CancelNoYes;
                     // Only the Yes result starts emergency activation. If no emergency provider
                     // exists, the failed status is kept.
-                    if (await dialog.ShowDialog() == Navigation.DialogResult.Yes)
+                    if (await dialog.ShowDialog() == DialogResult.Yes)
                     {
                         var emergencyProvider = GetProvider(LicenseActivationMethod.Emergency);
                         status = emergencyProvider?.Activate(LicenseActivationParameters.Emergency())

@@ -1,5 +1,4 @@
 using OblaRo.Models;
-using OblaRo.Util;
 
 using System;
 

@@ -149,10 +149,16 @@ namespace OblaRo.Licensing
                 return new LicenseStatus(
                     this,
                     LicenseState.Flag_IsActivated,
+                    licenseKeyMasked: null,
+                    licenseType: "License File",
+                    expirationDate: license.ExpiresOn,
+                    installationId: null,
+                    hardwareId: null,
+                    onlineValidationRequiredBefore: null,
                     customer: customerInfo,
-                    activatedOn: "License File",
-                    expiresOn: license.ExpiresOn,
-                    sku: license.Sku
+                    sku: license.Sku,
+                    diagnosticCode: null,
+                    diagnosticMessage: null
                     );
             }
             catch (LicenseException ex)

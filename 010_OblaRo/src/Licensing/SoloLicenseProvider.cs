@@ -4,7 +4,6 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Licensing.SoftwareKey;
 using OblaRo.Properties;
-using OblaRo.Utility;
 
 namespace OblaRo.Licensing;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using OblaRo.Data;
-using OblaRo.Web;
+using OblaRo.Net;
 
 namespace OblaRo.Models
 {

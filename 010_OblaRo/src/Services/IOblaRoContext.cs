@@ -4,6 +4,7 @@ using OblaRo.Messaging;
 using OblaRo.Settings;
 using OblaRo.Text;
 using OblaRo.Licensing;
+using OblaRo.Net;
 using OblaRo.Web;
 using OblaRo.IO;
 
