@@ -15,10 +15,11 @@ namespace OblaRo.Services
         private readonly string _baseUrl;
         private readonly string _hmacSecret;
 
-        public CreditLedger()
+        public CreditLedger(Lazy<IOblaRoContext> oblaRoContext)
         {
             _http = new HttpClient();
-            _baseUrl = "https://credits-api.example";
+            // The credits API's address comes from the licence settings.
+            _baseUrl = oblaRoContext.Value.AppSettings.Licensing.CreditsApiUrl;
             _hmacSecret = "YOUR_HMAC_SECRET";
         }
 

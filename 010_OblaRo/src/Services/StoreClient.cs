@@ -54,11 +54,14 @@ P0x9tk030cOn3gzGAswc60JwxjEnn+sU2CF37ywTQkvljwobp7W7uDS/cQ== -----END PUBLIC KEY
             Lazy<IOblaRoContext> oblaRoContext
         ) : base(oblaRoContext)
         {
+            // The web API's address comes from the licence settings.
+            var webApiUrl = oblaRoContext.Value.AppSettings.Licensing.WebApiUrl;
+
             // The HttpClient is created once per instance; since the service is single-instance,
             // one client serves the app's lifetime.
             _api = web(new HttpClient()
             {
-                BaseAddress = new Uri("https://api.store-backend.example"),
+                BaseAddress = new Uri(webApiUrl),
                 Timeout = TimeSpan.FromSeconds(30)
             });
 
@@ -72,7 +75,7 @@ P0x9tk030cOn3gzGAswc60JwxjEnn+sU2CF37ywTQkvljwobp7W7uDS/cQ== -----END PUBLIC KEY
             // drifts.
             _validationParameters = new TokenValidationParameters
             {
-                ValidIssuer = "https://api.store-backend.example",
+                ValidIssuer = webApiUrl,
                 ValidAudience = "app:OblaRo",
                 IssuerSigningKey = signingKey,
                 ValidateIssuerSigningKey = true,

@@ -9,7 +9,6 @@ using OblaRo.Plugin;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.Utils;
-using OblaRo.Web.Contracts.Case;
 
 namespace OblaRo.Transcripts;
 

@@ -18,7 +18,6 @@ using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
 using OblaRo.ViewModels.ImportResult;
 using OblaRo.Web.Contracts;
-using OblaRo.Web.Contracts.Messages.Collaborations;
 using OblaRo.WebApi.Requests;
 
 namespace OblaRo.Transcripts

@@ -6,7 +6,6 @@ using OblaRo.Logging;
 using OblaRo.Messaging;
 using OblaRo.Services;
 using OblaRo.Settings;
-using OblaRo.Web.Api;
 using OblaRo.Web.Contracts.Auth;
 using System;
 using System.Collections.Generic;

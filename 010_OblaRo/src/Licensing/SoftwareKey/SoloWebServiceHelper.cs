@@ -27,19 +27,11 @@ namespace OblaRo.Licensing.SoftwareKey
         private ICredentials m_ProxyAuthenticationCredentials;
 
         private readonly LibSettings.ProxySettings _proxySettings;
+        private readonly string m_XmlActivationServiceUrl;
+        private readonly string m_XmlLicenseFileServiceUrl;
+        private readonly string m_ConnectionTestServer;
 
         #endregion Private Fields
-
-        #region Internal Fields/Properties
-
-        private const string m_XmlActivationServiceUrl =
-            @"https://secure.softwarekey.com/solo/webservices/XmlActivationService.asmx";
-
-        private const string m_XmlLicenseFileServiceUrl =
-            @"https://secure.softwarekey.com/solo/webservices/XmlLicenseFileService.asmx";
-
-        private const string m_ConnectionTestServer = @"https://secure.softwarekey.com";
-        #endregion Internal Fields/Properties
 
         #region Private Fields/Properties
 
@@ -52,9 +44,13 @@ namespace OblaRo.Licensing.SoftwareKey
 
         #region Constructors
 
-        public SoloWebServiceHelper( LibSettings.ProxySettings proxySettings )
+        public SoloWebServiceHelper( LibSettings.LicenseSettings settings )
         {
-            _proxySettings = proxySettings;
+            // The service addresses come from the licence settings.
+            _proxySettings = settings.Proxy;
+            m_XmlActivationServiceUrl = settings.ActivationServiceUrl;
+            m_XmlLicenseFileServiceUrl = settings.LicenseFileServiceUrl;
+            m_ConnectionTestServer = settings.ConnectionTestUrl;
 
             // Starts with a direct connection to the activation service; InitializeProxyObject may
             // later swap it for a proxied one.

@@ -21,7 +21,6 @@ using OblaRo.ViewModels.Objects.Reporting;
 using OblaRo.Views;
 using OblaRo.Images;
 using OblaRo.Web.Contracts;
-using OblaRo.Web.Contracts.Cases;
 using OblaRo.IO;
 using OblaRo.Maintenance;
 using OblaRo.Support;
