@@ -1,3 +1,5 @@
+using OblaRo.Services;
+using OblaRo.Threading;
 using System.Threading;
 using CommunityToolkit.Mvvm.Messaging;
 

@@ -1,3 +1,7 @@
+using OblaRo.Collections;
+using OblaRo.Models;
+using OblaRo.Services;
+
 namespace OblaRo.Messaging;
 
 /// <summary>

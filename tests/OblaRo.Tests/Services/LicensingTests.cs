@@ -1,0 +1,73 @@
+// The licence file check waits on the foundation (Guard, Globals, Log) and the services it uses
+// (ISystemInfo, IOblaRoContext); define SERVICES_IN_BUILD, or drop this #if, once they compile.
+#if SERVICES_IN_BUILD
+using System.Security.Cryptography;
+using System.Text;
+using OblaRo.IO;
+using OblaRo.Licensing;
+using Xunit;
+
+namespace OblaRo.Tests.Services;
+
+/// <summary>
+/// The licence file provider accepts only a file signed with the key the program holds.
+/// </summary>
+public class LicensingTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "oblaro-licence-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_folder))
+            Directory.Delete(_folder, true);
+    }
+
+    private OcLicFileLicenseProvider CreateProvider()
+        => new(null!, new Paths(null!, null!) { MachineStorageFolder = _folder }, null!);
+
+    [Fact]
+    public void Missing_licence_file_is_not_found()
+    {
+        var status = CreateProvider().ValidateLicense();
+
+        Assert.False(status.IsActive());
+        Assert.Equal(LicenseState.Flag_IsNotFound, status.State);
+    }
+
+    [Theory]
+    [InlineData("not a licence")]
+    [InlineData("signedByOtherKey")]
+    [InlineData("payloadChanged")]
+    public void Tampered_licence_file_is_refused(string kind)
+    {
+        // A well-formed licence signed with a key made here, which the program does not hold.
+        var payload = Encoding.UTF8.GetBytes(
+            "{\"Version\":1,\"Name\":\"A\",\"Email\":\"a@example.com\",\"Organization\":\"O\",\"SkuName\":\"X\",\"SkuCode\":1," +
+            "\"IssuedOn\":\"2020-01-01T00:00:00\"}");
+        using var rsa = RSA.Create(2048);
+        var signature = rsa.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        if (kind == "payloadChanged")
+            payload = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(payload).Replace("\"A\"", "\"B\""));
+        var text = kind == "not a licence"
+            ? kind
+            : Convert.ToBase64String(payload) + "\n" + Convert.ToBase64String(signature);
+        var source = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".oclic");
+        File.WriteAllText(source, text);
+        try
+        {
+            var provider = CreateProvider();
+            var param = new LicenseActivationParameters(LicenseActivationMethod.OcLicFile, null!, null!, null!, null, null, source);
+
+            var status = provider.Activate(param);
+
+            Assert.False(status.IsActive());
+            Assert.Equal(LicenseState.Flag_IsLicenseFileInvalid, status.State);
+            Assert.False(provider.ValidateLicense().IsActive());
+        }
+        finally
+        {
+            File.Delete(source);
+        }
+    }
+}
+#endif
