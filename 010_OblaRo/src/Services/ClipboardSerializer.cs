@@ -1,5 +1,6 @@
 using Autofac;
 using OblaRo.IO;
+using OblaRo.IO.Formats;
 
 namespace OblaRo.Services;
 

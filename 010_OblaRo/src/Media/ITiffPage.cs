@@ -1,0 +1,8 @@
+namespace OblaRo.Media;
+
+/// <summary>
+/// A page of a TIFF document, opened as an image.
+/// </summary>
+public interface ITiffPage : IMediaFile<IImageMedia>
+{
+}
