@@ -3,6 +3,7 @@ using OblaRo.Drawing.Animation;
 using OblaRo.Extensions;
 using OblaRo.Media;
 using OblaRo.Models;
+using ITimelineSource = OblaRo.Graphics.Animation.ITimelineSource;
 
 namespace OblaRo.Drawing {
     /// <summary>

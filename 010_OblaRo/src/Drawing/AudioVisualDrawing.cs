@@ -4,7 +4,8 @@ using OblaRo.Extensions;
 using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.ViewModels;
-using OblaRo.Web.Core.Collections;
+using ITimelineSource = OblaRo.Graphics.Animation.ITimelineSource;
+using IHasTimeline = OblaRo.Graphics.Animation.IHasTimeline;
 
 namespace OblaRo.Drawing;
 

@@ -7,6 +7,7 @@ using OblaRo.Collections;
 using OblaRo.Drawing.Animation;
 using OblaRo.Media;
 using OblaRo.Spatial;
+using OblaRo.Services;
 
 namespace OblaRo.Drawing;
 

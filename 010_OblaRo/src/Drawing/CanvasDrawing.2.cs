@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using OblaRo.Services;
 
 namespace OblaRo.Drawing
 {
@@ -258,6 +259,12 @@ namespace OblaRo.Drawing
 		}
 
 		IParent IHasParent.Parent => Parent;
+
+		IParent IChild.Parent
+		{
+			get => Parent;
+			set => Parent = (CanvasDrawing)value;
+		}
 
 		public Layout Layout
 		{

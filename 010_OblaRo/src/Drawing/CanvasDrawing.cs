@@ -1,3 +1,5 @@
+using OblaRo.Services;
+using OblaRo.Spatial;
 namespace OblaRo.Drawing;
 
 /// <summary>

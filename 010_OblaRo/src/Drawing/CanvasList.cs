@@ -20,11 +20,10 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.Threading;
-using OblaRo.Threading.Synchronization;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
 using OblaRo.ViewModels.Presentation;
-using OblaRo.ViewModels.Script;
+using ITimelineSource = OblaRo.Graphics.Animation.ITimelineSource;
 
 namespace OblaRo.Drawing;
 

@@ -1,4 +1,3 @@
-using OblaRo.Support;
 
 namespace OblaRo.Drawing
 {

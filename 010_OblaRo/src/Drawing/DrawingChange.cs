@@ -1,6 +1,5 @@
 using OblaRo.Data;
 using OblaRo.Spatial;
-using OblaRo.Support;
 
 namespace OblaRo.Drawing
 {

@@ -1,6 +1,5 @@
 using OblaRo.Collections;
 using OblaRo.Drawing.Annotations;
-using OblaRo.Support;
 
 namespace OblaRo.Drawing
 {

@@ -3,10 +3,7 @@ using OblaRo.Drawing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using OblaRo.Drawing.Animation;
 using OblaRo.Drawing.Annotations;
-using OblaRo.Drawing.Content;
 using OblaRo.Drawing.Effects;
-using OblaRo.Drawing.Elements;
-using OblaRo.Drawing.Services;
 using OblaRo.Extensions;
 using OblaRo.Media;
 using OblaRo.Models;
@@ -17,6 +14,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using ITimelineSource = OblaRo.Graphics.Animation.ITimelineSource;
 
 namespace OblaRo.Drawing
 {

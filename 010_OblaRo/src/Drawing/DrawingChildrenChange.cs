@@ -23,7 +23,7 @@ namespace OblaRo.Drawing {
             this.HasChanges = this.AddedChildren.Count > 0 || this.RemovedChildren.Count > 0;
         }
 
-        protected override async Task OnApplyInitial(CanvasList content) {
+        protected override async Task OnApplyInitial(ICanvasList content) {
             // Media references are held while the children are detached and reattached, so the
             // media is not released in between.
             using(await DrawingExtensions.HoldMediaReference(this.RemovedChildren)) {
@@ -34,7 +34,7 @@ namespace OblaRo.Drawing {
             }
         }
 
-        protected override async Task OnApplyFinal(CanvasList content) {
+        protected override async Task OnApplyFinal(ICanvasList content) {
             using(await DrawingExtensions.HoldMediaReference(this.AddedChildren)) {
                 foreach(CalloutAnnotation addedCallout in this.AddedChildren.OfType<CalloutAnnotation>()) addedCallout.Children.Clear();
                 // Except and then Concat move the added children to the end, so the original

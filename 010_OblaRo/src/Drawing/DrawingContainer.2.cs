@@ -2,6 +2,7 @@ using OblaRo.Extensions;
 using OblaRo.Spatial;
 using System;
 using System.Linq;
+using OblaRo.Services;
 
 namespace OblaRo.Drawing
 {

@@ -1,6 +1,7 @@
 using OblaRo.Data;
 using OblaRo.Spatial;
 using System;
+using OblaRo.Services;
 
 namespace OblaRo.Drawing
 {

@@ -4,6 +4,9 @@ using OblaRo.Spatial;
 using OblaRo.Utils;
 using System;
 using System.Collections.Generic;
+using Fit = OblaRo.Graphics.Layout.Fit;
+using HorizontalAlign = OblaRo.Graphics.Layout.HorizontalAlign;
+using VerticalAlign = OblaRo.Graphics.Layout.VerticalAlign;
 
 
 namespace OblaRo.Drawing

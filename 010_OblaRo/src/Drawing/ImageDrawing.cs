@@ -1,6 +1,7 @@
 using OblaRo.Models;
 using System.Threading;
 using System.Threading.Tasks;
+using OblaRo.Spatial;
 
 namespace OblaRo.Drawing
 {

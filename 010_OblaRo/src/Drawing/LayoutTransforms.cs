@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
-using OblaRo.Utils.UI;
 
 namespace OblaRo.Drawing;
 

@@ -3,7 +3,6 @@ using OblaRo.Extensions;
 using OblaRo.Media;
 using OblaRo.Spatial;
 using OblaRo.Utils;
-using OblaRo.Utils.UI;
 using static System.Math;
 
 namespace OblaRo.Drawing;

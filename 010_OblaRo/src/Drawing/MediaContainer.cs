@@ -3,6 +3,7 @@ using OblaRo.Data;
 using OblaRo.Extensions;
 using System;
 using System.Linq;
+using OblaRo.Services;
 
 namespace OblaRo.Drawing
 {

@@ -13,6 +13,7 @@ namespace OblaRo.Drawing {
 	using OblaRo.Services;
 	using OblaRo.Spatial;
 	using OblaRo.Utils;
+	using IMediaContext = OblaRo.Media.IMediaContext;
 
 	/// <summary>
 	/// Canvas drawing that shows one media record and loads its annotations from a treatment file,

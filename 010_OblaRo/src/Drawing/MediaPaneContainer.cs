@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using OblaRo.Collections;
+using OblaRo.Services;
 
 namespace OblaRo.Drawing
 {

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Diagnostics.CodeAnalysis;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
-using OblaRo.Widgets;
 
 namespace OblaRo.Drawing
 {

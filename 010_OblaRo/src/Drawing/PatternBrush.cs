@@ -7,8 +7,6 @@ using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Spatial;
-using static OblaRo.Services.Logger;
-using static OblaRo.Extensions.ObjectValidationExtensions;
 
 namespace OblaRo.Drawing
 {

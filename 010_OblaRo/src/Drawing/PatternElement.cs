@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Spatial;
-using static OblaRo.Extensions.ObjectValidationExtensions;
 
 namespace OblaRo.Drawing
 {

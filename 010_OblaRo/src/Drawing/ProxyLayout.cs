@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using OblaRo.Spatial;
-using static OblaRo.Extensions.ObjectValidationExtensions;
 
 namespace OblaRo.Drawing
 {

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
-using static OblaRo.Extensions.ObjectValidationExtensions;
 
 namespace OblaRo.Drawing
 {

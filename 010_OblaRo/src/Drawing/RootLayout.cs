@@ -1,7 +1,6 @@
 using OblaRo.Collections;
-using OblaRo.Presentation;
 using OblaRo.Spatial;
-using static OblaRo.Extensions.ObjectValidationExtensions;
+using OblaRo.Services;
 
 namespace OblaRo.Drawing
 {

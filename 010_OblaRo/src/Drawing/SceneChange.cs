@@ -1,6 +1,5 @@
 using OblaRo.Data;
 using OblaRo.Drawing.Animation;
-using OblaRo.Support;
 
 namespace OblaRo.Drawing
 {

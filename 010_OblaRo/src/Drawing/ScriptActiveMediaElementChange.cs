@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using OblaRo.Data;
 using OblaRo.Drawing.Animation;
-using OblaRo.Support;
 
 namespace OblaRo.Drawing
 {

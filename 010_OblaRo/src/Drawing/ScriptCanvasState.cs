@@ -6,7 +6,6 @@ namespace OblaRo.Drawing
   using OblaRo.Data;
   using OblaRo.Drawing.Animation;
   using OblaRo.Drawing.Effects;
-  using OblaRo.Drawing.Elements;
 
   /// <summary>
   /// Snapshot of a script canvas, taken so its scene, position, active element, layouts and text

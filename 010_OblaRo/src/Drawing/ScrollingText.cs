@@ -11,6 +11,7 @@ using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using Rectangle = OblaRo.Spatial.Rectangle;
+using ITimelineTarget = OblaRo.Graphics.Animation.ITimelineTarget;
 
 namespace OblaRo.Drawing
 {

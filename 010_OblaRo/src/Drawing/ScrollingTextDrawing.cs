@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using OblaRo.Services;
+using ITimelineTarget = OblaRo.Graphics.Animation.ITimelineTarget;
+using IHasTimeline = OblaRo.Graphics.Animation.IHasTimeline;
 
 namespace OblaRo.Drawing
 {

@@ -6,7 +6,6 @@ using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
-using static OblaRo.Extensions.ObjectValidationExtensions;
 
 namespace OblaRo.Drawing
 {

@@ -3,6 +3,7 @@ using System;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Media;
+using TextWeight = OblaRo.Graphics.Text.TextWeight;
 
 namespace OblaRo.Drawing
 {
@@ -58,6 +59,16 @@ namespace OblaRo.Drawing
         protected virtual void OnChanged()
         {
             Notifier.RaiseEvent(Changed);
+        }
+
+        /// <summary>
+        /// A transformed copy: only the font size scales, as in <see cref="TextStyle.Transform"/>.
+        /// </summary>
+        OblaRo.Graphics.ITransformable ICanTransform<OblaRo.Graphics.ITransformable>.Transform(ITransform matrix)
+        {
+            var result = Clone(true);
+            result.FontSize = matrix.Transform(FontSize);
+            return result;
         }
 
         private string _fontFamily;

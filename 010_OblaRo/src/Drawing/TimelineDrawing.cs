@@ -5,6 +5,7 @@ using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Spatial;
+using OblaRo.Services;
 
 namespace OblaRo.Drawing;
 

@@ -5,6 +5,7 @@ using OblaRo.Media;
 using OblaRo.Models;
 using System;
 using System.Collections.Generic;
+using OblaRo.Services;
 
 namespace OblaRo.Graphics
 {
@@ -21,7 +22,7 @@ namespace OblaRo.Graphics
         /// <summary>
         /// Returns a new canvas object.
         /// </summary>
-        public override Canvas CloneEmpty()
+        public override CanvasBase CloneEmpty()
         {
             return new Canvas( CanvasContext );
         }

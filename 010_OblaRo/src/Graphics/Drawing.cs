@@ -8,6 +8,7 @@ using OblaRo.Spatial;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using OblaRo.Services;
 
 namespace OblaRo.Graphics;
 

@@ -1,5 +1,6 @@
 using OblaRo.Drawing;
 using OblaRo.Threading;
+using OblaRo.Services;
 
 namespace OblaRo.Graphics
 {

@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using OblaRo.Data;
 using OblaRo.Graphics.Text;
+using BlendMode = OblaRo.Drawing.BlendMode;
 
 namespace OblaRo.Graphics
 {

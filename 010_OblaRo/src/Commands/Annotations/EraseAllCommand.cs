@@ -8,7 +8,6 @@ namespace OblaRo.Commands.Annotations
     using OblaRo.Commands.Presentation;
     using OblaRo.Drawing;
     using OblaRo.Drawing.Annotations;
-    using OblaRo.Models.Cases;
     using OblaRo.Services;
     using OblaRo.Threading;
     using OblaRo.ViewModels.Presentation;

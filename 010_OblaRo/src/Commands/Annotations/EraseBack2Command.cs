@@ -3,7 +3,6 @@ namespace OblaRo.Commands.Annotations
     using System.Threading.Tasks;
 
     using OblaRo.Commands.Presentation;
-    using OblaRo.Models.Cases;
     using OblaRo.Services;
     using OblaRo.Threading;
     using OblaRo.ViewModels.Presentation;

@@ -6,7 +6,6 @@ namespace OblaRo.Commands.Annotations
     using OblaRo.Collections;
     using OblaRo.Commands.Presentation;
     using OblaRo.Drawing.Annotations;
-    using OblaRo.Models.Cases;
     using OblaRo.Services;
     using OblaRo.Threading;
     using OblaRo.ViewModels.Presentation;

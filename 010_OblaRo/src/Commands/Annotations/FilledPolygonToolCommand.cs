@@ -4,7 +4,6 @@ namespace OblaRo.Commands.Annotations
 
     using OblaRo.Commands.Presentation;
     using OblaRo.Drawing;
-    using OblaRo.Models.Cases;
     using OblaRo.Threading;
     using OblaRo.Services;
 

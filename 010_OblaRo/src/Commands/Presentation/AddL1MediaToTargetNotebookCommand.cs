@@ -4,7 +4,6 @@ using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Messaging;
 using OblaRo.Models;
-using OblaRo.Messaging.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;

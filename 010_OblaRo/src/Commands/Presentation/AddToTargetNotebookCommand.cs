@@ -3,7 +3,6 @@ namespace OblaRo.Commands.Presentation;
 using OblaRo.Extensions;
 using OblaRo.Messaging;
 using OblaRo.Models;
-using OblaRo.Messaging.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;

@@ -4,7 +4,6 @@ using OblaRo.Data;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Resources;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Presentation;

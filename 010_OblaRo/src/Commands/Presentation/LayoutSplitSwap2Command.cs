@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using OblaRo.Resources;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Presentation;

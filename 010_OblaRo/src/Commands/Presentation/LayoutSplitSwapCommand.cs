@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using OblaRo.Drawing;
-using OblaRo.Resources;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Presentation;

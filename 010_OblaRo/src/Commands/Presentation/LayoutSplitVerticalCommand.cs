@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
-using OblaRo.Resources;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Presentation;

@@ -5,8 +5,6 @@ using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Presentation;
-using OblaRo.ViewModels.Records;
-using OblaRo.Web.Contracts;
 
 namespace OblaRo.Commands.Presentation;
 

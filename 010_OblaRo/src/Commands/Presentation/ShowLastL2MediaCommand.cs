@@ -6,6 +6,7 @@ using OblaRo.ViewModels.Presentation;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -3,6 +3,7 @@ using OblaRo.Services;
 using OblaRo.ViewModels.Presentation;
 using System;
 using System.Threading.Tasks;
+using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 

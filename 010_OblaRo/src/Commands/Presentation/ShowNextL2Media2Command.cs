@@ -1,10 +1,10 @@
 using OblaRo.Extensions;
-using OblaRo.Messages;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Presentation;
 using System.Threading.Tasks;
+using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 

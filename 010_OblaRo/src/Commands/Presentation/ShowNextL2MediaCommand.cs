@@ -6,6 +6,7 @@ using OblaRo.Transcripts;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Presentation;
 using System.Threading.Tasks;
+using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 

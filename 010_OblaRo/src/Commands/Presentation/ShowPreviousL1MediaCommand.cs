@@ -1,4 +1,6 @@
 using OblaRo.Data;
+using OblaRo.ViewModels.Presentation;
+using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 

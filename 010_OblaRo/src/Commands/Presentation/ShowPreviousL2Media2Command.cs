@@ -1,3 +1,5 @@
+using OblaRo.ViewModels.Presentation;
+using OblaRo.Threading;
 namespace OblaRo.Commands.Presentation;
 
 /// <summary>

@@ -1,5 +1,7 @@
 using OblaRo.Extensions;
-using OblaRo.Models.Messages;
+using OblaRo.ViewModels.Presentation;
+using OblaRo.Services;
+using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -1,5 +1,6 @@
 using OblaRo.Drawing;
-using OblaRo.Models.Messages;
+using OblaRo.ViewModels.Presentation;
+using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 

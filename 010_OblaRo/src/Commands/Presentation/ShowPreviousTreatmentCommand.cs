@@ -1,4 +1,5 @@
-using OblaRo.Models.Messages;
+using OblaRo.ViewModels.Presentation;
+using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -9,6 +9,7 @@
     using OblaRo.ViewModels.Presentation;
     using OblaRo.Collections;
     using OblaRo.Comparers;
+using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 

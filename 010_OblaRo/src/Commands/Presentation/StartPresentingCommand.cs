@@ -1,6 +1,7 @@
     using System.Threading.Tasks;
     using OblaRo.Services;
     using OblaRo.ViewModels.Presentation;
+using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 

@@ -2,6 +2,7 @@
     using OblaRo.Services;
     using OblaRo.ViewModels;
     using OblaRo.ViewModels.Presentation;
+using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 

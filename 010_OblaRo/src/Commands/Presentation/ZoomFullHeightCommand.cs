@@ -4,6 +4,7 @@
     using OblaRo.Extensions;
     using OblaRo.Services;
     using OblaRo.ViewModels.Presentation;
+using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 

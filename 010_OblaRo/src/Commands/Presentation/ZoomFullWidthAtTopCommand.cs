@@ -3,6 +3,7 @@
     using OblaRo.Properties;
     using OblaRo.Services;
     using OblaRo.ViewModels.Presentation;
+using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 

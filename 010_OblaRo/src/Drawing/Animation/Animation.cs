@@ -1,5 +1,8 @@
 using OblaRo.Services;
 using System;
+using ITimelineTarget = OblaRo.Graphics.Animation.ITimelineTarget;
+using IHasTimeline = OblaRo.Graphics.Animation.IHasTimeline;
+using IAnimation = OblaRo.Graphics.Animation.IAnimation;
 
 namespace OblaRo.Drawing.Animation;
 

@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.Drawing.Elements;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Settings;

@@ -4,7 +4,7 @@ using OblaRo.Extensions;
 
 namespace OblaRo.Drawing.Animation; 
 
-public abstract class KeyFrame : ObservableBase
+public abstract class KeyFrame : ObservableBase, IEquivalence
 {
     private EasingFunction _easing;
     private TimeSpan _position;
@@ -12,6 +12,13 @@ public abstract class KeyFrame : ObservableBase
     protected KeyFrame()
     {
     }
+
+    public bool IsEquivalent(object? other) => IsEquivalent(other, Tolerance.DefaultOffset);
+
+    /// <summary>
+    /// Frames compare by reference unless a derived frame compares its position and value.
+    /// </summary>
+    public virtual bool IsEquivalent(object? other, Tolerance tolerance) => ReferenceEquals(this, other);
 
     public TimeSpan Position
     {

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using OblaRo.Extensions;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.Drawing.Animation
 {

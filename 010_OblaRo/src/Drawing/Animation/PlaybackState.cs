@@ -1,5 +1,6 @@
 using System;
 using OblaRo.Extensions;
+using TimelineState = OblaRo.Graphics.Animation.TimelineState;
 
 namespace OblaRo.Drawing.Animation;
 

@@ -1,5 +1,6 @@
 using OblaRo.Threading;
 using System;
+using OblaRo.Services;
 
 namespace OblaRo.Drawing.Animation
 {

@@ -1,7 +1,8 @@
 using System.Linq;
-using OblaRo.Attributes;
 using OblaRo.Collections;
 using OblaRo.Extensions;
+using ITimelineSource = OblaRo.Graphics.Animation.ITimelineSource;
+using ITimelineTarget = OblaRo.Graphics.Animation.ITimelineTarget;
 
 namespace OblaRo.Drawing.Animation;
 

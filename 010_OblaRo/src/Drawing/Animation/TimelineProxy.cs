@@ -1,5 +1,5 @@
-using OblaRo.Drawing.Media;
 using System.Threading.Tasks;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.Drawing.Animation
 {

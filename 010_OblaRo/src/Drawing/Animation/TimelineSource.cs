@@ -1,3 +1,5 @@
+using ITimelineSource = OblaRo.Graphics.Animation.ITimelineSource;
+using IHasTimeline = OblaRo.Graphics.Animation.IHasTimeline;
 namespace OblaRo.Drawing.Animation;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.Diagnostics;
 using OblaRo.Drawing.Effects;
 using OblaRo.Extensions;
 using OblaRo.Spatial;

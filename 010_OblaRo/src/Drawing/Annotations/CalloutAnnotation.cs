@@ -7,7 +7,6 @@ using System.Threading;
 using OblaRo.Drawing.Effects;
 using OblaRo.Services;
 using OblaRo.Spatial;
-using OblaRo.Spatial.Filters;
 using OblaRo.Utils;
 using Rectangle = OblaRo.Spatial.Rectangle;
 

@@ -37,19 +37,6 @@ namespace OblaRo.Graphics.Animation
     }
 
     /// <summary>
-    /// Lifecycle of a timeline; Error is a terminal state distinct from NotInitialized.
-    /// </summary>
-    public enum TimelineState
-    {
-        NotInitialized,
-        Initializing,
-        Paused,
-        ContinuouslySeeking,
-        Playing,
-        Error
-    }
-
-    /// <summary>
     /// Controls playback position, speed and the cue range for a media item.
     /// </summary>
     public interface ITimeline : INotify

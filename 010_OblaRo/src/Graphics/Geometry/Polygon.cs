@@ -2,7 +2,6 @@ using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
-using OblaRo.Utilities;
 
 namespace OblaRo.Graphics.Geometry;
 

@@ -1,5 +1,6 @@
 using OblaRo.Drawing;
 using OblaRo.Spatial;
+using OblaRo.Services;
 
 namespace OblaRo.Graphics.Layout
 {
@@ -16,7 +17,7 @@ namespace OblaRo.Graphics.Layout
         }
 
         /// <inheritdoc />
-        public override CanvasLayout CloneEmpty() => new CanvasLayout(CanvasContext);
+        public override CanvasLayoutBase CloneEmpty() => new CanvasLayout(CanvasContext);
 
         /// <inheritdoc />
         public override ILayoutTransform GetTransform(ILayoutTransform parentTransform)

@@ -1,5 +1,6 @@
 using System;
 using OblaRo.Drawing;
+using OblaRo.Services;
 
 namespace OblaRo.Graphics.Layout
 {

@@ -7,6 +7,7 @@ using OblaRo.Services;
 using OblaRo.Collections;
 using OblaRo.Models;
 using OblaRo.Settings;
+using ICanvas = OblaRo.Graphics.ICanvas;
 
 namespace OblaRo.ViewModels.Presentation
 {

@@ -19,13 +19,7 @@ using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
 using OblaRo.ViewModels.Diagnostics;
-using OblaRo.ViewModels.Drawing;
-using OblaRo.ViewModels.Drawing.Canvases;
-using OblaRo.ViewModels.MediaBar;
-using OblaRo.ViewModels.MediaRecords;
 using OblaRo.ViewModels.MediaTrees;
-using OblaRo.ViewModels.Tables.Rows;
-using OblaRo.ViewModels.Toolbars;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -38,6 +32,8 @@ using ICanvasList = OblaRo.Drawing.ICanvasList;
 using Canvas = OblaRo.Drawing.Canvas;
 using OblaRo.Drawing.Effects;
 using OblaRo.Drawing.Animation;
+using ICanvas = OblaRo.Graphics.ICanvas;
+using IMediaContext = OblaRo.Services.IMediaContext;
 
 namespace OblaRo.ViewModels.Presentation
 {

@@ -1,4 +1,3 @@
-using OblaRo.Loggers;
 using OblaRo.Services;
 
 namespace OblaRo.ViewModels.Presentation

@@ -5,7 +5,6 @@ using OblaRo.Devices;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Animation;
 using OblaRo.Extensions;
-using OblaRo.Loggers;
 using OblaRo.Models;
 using OblaRo.Properties;
 using OblaRo.Services;

@@ -1,4 +1,3 @@
-using OblaRo.Constants;
 using OblaRo.Services;
 
 namespace OblaRo.ViewModels.Presentation

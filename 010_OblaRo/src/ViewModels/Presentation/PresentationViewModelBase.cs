@@ -12,6 +12,7 @@ using OblaRo.Graphics;
 using OblaRo.Spatial;
 using OblaRo.Settings;
 using OblaRo.Extensions;
+using ICanvas = OblaRo.Graphics.ICanvas;
 
 namespace OblaRo.ViewModels.Presentation;
 

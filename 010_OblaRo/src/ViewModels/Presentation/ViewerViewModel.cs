@@ -12,26 +12,17 @@ namespace OblaRo.ViewModels.Presentation
     using MvvmCross.ViewModels;
 
     using OblaRo.ViewModels;
-    using OblaRo.ViewModels.Threading;
-    using OblaRo.ViewModels.MediaLibrary;
-    using OblaRo.ViewModels.Navigation;
-    using OblaRo.ViewModels.Services;
-    using OblaRo.ViewModels.UndoActions;
     using OblaRo.Collections;
     using OblaRo.Commands;
     using OblaRo.Data;
     using OblaRo.Devices;
     using OblaRo.Drawing;
     using OblaRo.Drawing.Animation;
-    using OblaRo.Drawing.Rendering;
     using OblaRo.Extensions;
-    using OblaRo.Interop;
     using OblaRo.IO;
     using OblaRo.Messaging;
     using OblaRo.Models;
-    using OblaRo.Navigation;
     using OblaRo.Properties;
-    using OblaRo.Readers;
     using OblaRo.Services;
     using OblaRo.Settings;
     using OblaRo.Spatial;
