@@ -4,6 +4,7 @@ using OblaRo.Extensions;
 using OblaRo.Media;
 using OblaRo.Models;
 using ITimelineSource = OblaRo.Graphics.Animation.ITimelineSource;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Drawing {
     /// <summary>

@@ -6,6 +6,7 @@ using OblaRo.Models;
 using OblaRo.ViewModels;
 using ITimelineSource = OblaRo.Graphics.Animation.ITimelineSource;
 using IHasTimeline = OblaRo.Graphics.Animation.IHasTimeline;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Drawing;
 

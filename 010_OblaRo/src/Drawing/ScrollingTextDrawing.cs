@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using OblaRo.Services;
 using ITimelineTarget = OblaRo.Graphics.Animation.ITimelineTarget;
 using IHasTimeline = OblaRo.Graphics.Animation.IHasTimeline;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Drawing
 {

@@ -4,6 +4,8 @@ using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Media;
 using TextWeight = OblaRo.Graphics.Text.TextWeight;
+using ITextFormat = OblaRo.Graphics.Text.ITextFormat;
+using TextAlign = OblaRo.Graphics.Text.TextAlign;
 
 namespace OblaRo.Drawing
 {

@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using OblaRo.Data;
 using OblaRo.Graphics.Text;
 using BlendMode = OblaRo.Drawing.BlendMode;
+using Color = OblaRo.Drawing.Color;
 
 namespace OblaRo.Graphics
 {

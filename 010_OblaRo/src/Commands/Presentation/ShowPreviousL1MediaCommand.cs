@@ -1,6 +1,8 @@
 using OblaRo.Data;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Threading;
+using ICommandContext = OblaRo.Services.ICommandContext;
+using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -2,6 +2,8 @@ using OblaRo.Extensions;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Services;
 using OblaRo.Threading;
+using ICommandContext = OblaRo.Services.ICommandContext;
+using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -1,5 +1,7 @@
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Threading;
+using ICommandContext = OblaRo.Services.ICommandContext;
+using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands.Presentation;
 

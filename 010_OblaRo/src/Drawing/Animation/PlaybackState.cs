@@ -1,6 +1,7 @@
 using System;
 using OblaRo.Extensions;
 using TimelineState = OblaRo.Graphics.Animation.TimelineState;
+using IPlaybackState = OblaRo.Graphics.Animation.IPlaybackState;
 
 namespace OblaRo.Drawing.Animation;
 

@@ -4,6 +4,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using OblaRo.Extensions;
 using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
+using IPlaybackState = OblaRo.Graphics.Animation.IPlaybackState;
 
 namespace OblaRo.Drawing.Animation;
 

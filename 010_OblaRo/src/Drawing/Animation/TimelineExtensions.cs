@@ -3,6 +3,7 @@ using OblaRo.Collections;
 using OblaRo.Extensions;
 using ITimelineSource = OblaRo.Graphics.Animation.ITimelineSource;
 using ITimelineTarget = OblaRo.Graphics.Animation.ITimelineTarget;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Drawing.Animation;
 

@@ -1,5 +1,7 @@
 using System.Threading.Tasks;
 using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
+using IPlaybackState = OblaRo.Graphics.Animation.IPlaybackState;
 
 namespace OblaRo.Drawing.Animation
 {

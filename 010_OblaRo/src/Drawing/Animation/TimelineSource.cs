@@ -1,5 +1,6 @@
 using ITimelineSource = OblaRo.Graphics.Animation.ITimelineSource;
 using IHasTimeline = OblaRo.Graphics.Animation.IHasTimeline;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 namespace OblaRo.Drawing.Animation;
 
 /// <summary>
