@@ -1,5 +1,5 @@
-using OblaRo.Drawing.Media;
 using System.Threading.Tasks;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 using IPlaybackState = OblaRo.Graphics.Animation.IPlaybackState;
 

@@ -1,3 +1,5 @@
+using ITimelineSource = OblaRo.Graphics.Animation.ITimelineSource;
+using IHasTimeline = OblaRo.Graphics.Animation.IHasTimeline;
 using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 namespace OblaRo.Drawing.Animation;
 
