@@ -1,4 +1,6 @@
 using OblaRo.Data;
+using OblaRo.ViewModels.Presentation;
+using OblaRo.Threading;
 using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
 

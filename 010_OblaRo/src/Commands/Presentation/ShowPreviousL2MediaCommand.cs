@@ -1,5 +1,7 @@
 using OblaRo.Extensions;
-using OblaRo.Models.Messages;
+using OblaRo.ViewModels.Presentation;
+using OblaRo.Services;
+using OblaRo.Threading;
 using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
 
