@@ -81,6 +81,35 @@ namespace OblaRo.Extensions
     /// <inheritdoc cref="ToInt32(float)"/>
     public static int ToInt32(this double value) => (int)Math.Round(value, MidpointRounding.AwayFromZero);
 
+    /// <summary>
+    /// Keeps the value between <paramref name="min"/> and <paramref name="max"/>, both included.
+    /// </summary>
+    public static float Constrain(this float value, float min, float max)
+    {
+      if (value < min) return min;
+      if (value > max) return max;
+      return value;
+    }
+
+    /// <inheritdoc cref="Constrain(float, float, float)"/>
+    public static double Constrain(this double value, double min, double max)
+    {
+      if (value < min) return min;
+      if (value > max) return max;
+      return value;
+    }
+
+    /// <summary>
+    /// True when the value lies from <paramref name="min"/> to <paramref name="max"/>, both
+    /// included; an inverted pair is always false, as for integers.
+    /// </summary>
+    public static bool IsBetween(this float value, float min, float max) => min <= max && value >= min && value <= max;
+
+    /// <summary>
+    /// Rounds to the given number of decimal places, halves away from zero.
+    /// </summary>
+    public static float Round(this float value, int decimals) => (float)Math.Round(value, decimals, MidpointRounding.AwayFromZero);
+
     public static float Abs(this float value) => Math.Abs(value);
 
     public static double Abs(this double value) => Math.Abs(value);

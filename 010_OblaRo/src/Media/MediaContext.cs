@@ -10,6 +10,7 @@ using OblaRo.Threading;
 using OblaRo.Transcripts;
 using OblaRo.Media.Transcripts;
 using OblaRo.ViewModels.Designations;
+using OblaRo.Extensions;
 
 namespace OblaRo.Media
 {

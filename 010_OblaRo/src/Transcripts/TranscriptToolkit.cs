@@ -4,6 +4,7 @@ using OblaRo.ViewModels.Designations;
 using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
 using ICommandManager = OblaRo.Services.ICommandManager;
+using OblaRo.Extensions;
 
 namespace OblaRo.Transcripts;
 

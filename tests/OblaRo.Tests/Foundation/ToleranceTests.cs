@@ -65,4 +65,14 @@ public class ToleranceTests
     [InlineData(2.5f, 3)]
     [InlineData(-2.5f, -3)]
     public void ToInt32_rounds_halves_away_from_zero(float value, int expected) => Assert.Equal(expected, value.ToInt32());
+
+    [Theory]
+    [InlineData(-1f, 0f, 1f, 0f)]
+    [InlineData(0.5f, 0f, 1f, 0.5f)]
+    [InlineData(7f, 0f, 1f, 1f)]
+    public void Constrain_keeps_values_within_both_ends(float value, float min, float max, float expected)
+    {
+        Assert.Equal(expected, value.Constrain(min, max));
+        Assert.Equal(expected == value, value.IsBetween(min, max));
+    }
 }
