@@ -10,7 +10,7 @@ namespace OblaRo.Collections;
 /// order.
 /// </summary>
 [Serializable]
-public class ChildRecordList<TOwner, TChild> : CaseRecord<TOwner, TChild>.ChildRecordListInternal
+public class ChildRecordList<TOwner, TChild> : CaseRecord<TOwner, TChild>.ChildRecordListInternal, IChildRecordList<TChild>
 	where TOwner : CaseRecord<TOwner, TChild>
 	where TChild : class, IChildRecord
 {

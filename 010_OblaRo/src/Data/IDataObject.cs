@@ -5,11 +5,11 @@ namespace OblaRo.Data;
 /// </summary>
 public interface IDataObject : IEquivalence
 {
-	DataObjectType Type { get; set; }
+	DataObjectType Type { get; }
 
-	string? SubType { get; set; }
+	string? SubType { get; }
 
-	bool IsReadOnly { get; set; }
+	bool IsReadOnly { get; }
 
 	/// <summary>
 	/// Values by name; names ignore case.

@@ -57,7 +57,7 @@ namespace OblaRo.Data
 	/// <summary>
 	/// A source of child records, tied to the source of their parents.
 	/// </summary>
-	public interface IRecordSource<TRecord, TParent> : IRecordSource<TRecord>
+	public interface IRecordSource<TRecord, TParent> : IRecordSource<TRecord>, IChildSource
 		where TRecord : class, IRecord
 		where TParent : class, IRecord
 	{
