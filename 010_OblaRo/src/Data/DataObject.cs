@@ -1,6 +1,5 @@
 using Autofac;
 using System.Collections.Concurrent;
-using OblaRo.Globalization;
 
 namespace OblaRo.Data;
 

@@ -2,12 +2,10 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Xml.Serialization;
 using OblaRo.Collections;
-using OblaRo.Diagnostics;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Effects;
 using OblaRo.Graphics.Geometry;
 using OblaRo.Graphics.Layout;
-using OblaRo.Graphics.Layout.Properties;
 using OblaRo.Models;
 
 namespace OblaRo.Data;

@@ -2,7 +2,6 @@ using System.IO;
 using System.Xml.Serialization;
 using System.Xml.Schema;
 using Humanizer.Bytes;
-using OblaRo.Runtime;
 
 namespace OblaRo.Data
 {

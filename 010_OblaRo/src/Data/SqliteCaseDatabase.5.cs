@@ -9,10 +9,8 @@ using System.Threading;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.OcrPluginProtocol;
 using OblaRo.Services;
 
-using OcrPluginImageSource = OblaRo.OcrPluginProtocol.ImageSource;
 
 namespace OblaRo.Data
 {

@@ -1,19 +1,14 @@
 using Humanizer;
 using Autofac;
 using OblaRo.Collections;
-using OblaRo.Configuration;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Models.Configuration;
 using OblaRo.Services;
-using OblaRo.Update;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Wiry.Base32;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
-using static OblaRo.Extensions.PLUSExtensions;
 
 namespace OblaRo.Data {
 public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase {

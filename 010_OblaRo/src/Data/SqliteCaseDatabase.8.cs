@@ -13,13 +13,8 @@ using System.Text;
 using System.Threading;
 using Humanizer;
 using OblaRo.Collections;
-using OblaRo.Data.Upgrades;
 using OblaRo.Extensions;
-using OblaRo.Hierarchy;
-using OblaRo.Markup;
-using OblaRo.Markup.AnnotationElements;
 using OblaRo.Models;
-using OblaRo.Security;
 using OblaRo.Settings;
 using OblaRo.Threading;
 

@@ -1,25 +1,15 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.IdentityModel.JsonWebTokens;
 using OblaRo.Collections;
-using OblaRo.Data.Abstractions;
-using OblaRo.Environment;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Net.Abstractions;
 using OblaRo.Settings;
-using OblaRo.Support.Abstractions;
-using OblaRo.Support.Decoders.UTF8;
-using OblaRo.Support.Extensions;
-using OblaRo.Support.Optional;
-using OblaRo.Utility;
-using OblaRo.Utility.Calculations;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
 using System.Threading;
-using static OblaRo.Models.DatabaseRecord;
 
 namespace OblaRo.Data
 {

@@ -3,7 +3,6 @@ using OblaRo.Drawing.Annotations;
 using OblaRo.Extensions;
 using System.Linq;
 using System.Xml.Serialization;
-using DrawingStyle = OblaRo.Drawing.DrawingStyle;
 
 namespace OblaRo.Dto
 {

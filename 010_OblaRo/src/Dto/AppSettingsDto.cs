@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Xml.Serialization;
 using OblaRo.Collections;
-using OblaRo.Dto.Navigation;
 using OblaRo.Extensions;
 using OblaRo.Settings;
 using Color = OblaRo.Drawing.Color;

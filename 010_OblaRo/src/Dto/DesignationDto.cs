@@ -1,7 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Xml;
 using System.Linq;
 using System.Text.Json.Serialization;
 using System.Xml.Serialization;

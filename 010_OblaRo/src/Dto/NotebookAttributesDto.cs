@@ -2,7 +2,6 @@ using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Models.Playback;
 using System.Xml;
 using System.Xml.Serialization;
 

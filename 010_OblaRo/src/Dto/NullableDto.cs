@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using OblaRo.Data;
-using OblaRo.Data.Linq;
 using OblaRo.Extensions;
 using OblaRo.Models;
 

@@ -2,7 +2,6 @@ using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Models.Playback;
 using System;
 using System.Collections.Generic;
 using System.Xml;

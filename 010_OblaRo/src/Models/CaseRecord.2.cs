@@ -1,9 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using OblaRo.Collections;
 using OblaRo.Data;
-using OblaRo.Frameworks;
 using OblaRo.Messaging;
-using OblaRo.Tasks;
 using OblaRo.Utils;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Messaging;
 using OblaRo.Services;
-using OblaRo.Validation;
 
 namespace OblaRo.Models
 {

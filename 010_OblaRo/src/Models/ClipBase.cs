@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using OblaRo.Base;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Settings;

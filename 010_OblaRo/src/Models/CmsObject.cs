@@ -1,7 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
-using OblaRo.Validation;
 
 namespace OblaRo.Models
 {

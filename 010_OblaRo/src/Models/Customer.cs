@@ -1,5 +1,4 @@
 using OblaRo.Data;
-using OblaRo.Validation;
 
 namespace OblaRo.Models
 {

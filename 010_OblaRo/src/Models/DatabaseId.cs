@@ -1,6 +1,5 @@
 using OblaRo.Collections;
 using OblaRo.Extensions;
-using Guard = OblaRo.Diagnostics.Guard;
 
 namespace OblaRo.Models;
 

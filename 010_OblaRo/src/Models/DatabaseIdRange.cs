@@ -1,4 +1,3 @@
-using Guard = OblaRo.Diagnostics.Guard;
 
 namespace OblaRo.Models;
 

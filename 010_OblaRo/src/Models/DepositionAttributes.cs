@@ -1,4 +1,3 @@
-using OblaRo.Core;
 using OblaRo.Data;
 using OblaRo.Transcripts;
 

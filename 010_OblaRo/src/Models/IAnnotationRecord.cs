@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.Events;
 
 namespace OblaRo.Models;
 

@@ -1,6 +1,5 @@
 using System;
 using OblaRo.Data;
-using OblaRo.Events;
 
 namespace OblaRo.Models;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using OblaRo.Models.Extensions;
 using OblaRo.Extensions;
 using Humanizer;
 using OblaRo.Data;

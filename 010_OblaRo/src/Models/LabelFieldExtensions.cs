@@ -1,6 +1,5 @@
 using System.Linq;
 using OblaRo.Data;
-using OblaRo.Reflection;
 using OblaRo.Drawing;
 using TextAlign = OblaRo.Graphics.Text.TextAlign;
 

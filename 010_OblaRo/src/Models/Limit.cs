@@ -1,10 +1,7 @@
 using System;
 using OblaRo.Collections;
-using OblaRo.Contracts;
 using OblaRo.Data;
-using OblaRo.Json;
 using OblaRo.Messaging;
-using OblaRo.Reflection;
 
 namespace OblaRo.Models
 {

@@ -1,10 +1,6 @@
 using System;
 using OblaRo.Collections;
-using OblaRo.Contracts;
 using OblaRo.Data;
-using OblaRo.Json;
-using OblaRo.Reflection;
-using OblaRo.Scenelink;
 using OblaRo.Settings;
 
 namespace OblaRo.Models

@@ -1,7 +1,5 @@
 using OblaRo.Collections;
 using OblaRo.Data;
-using OblaRo.Reflection;
-using OblaRo.Serialization;
 
 namespace OblaRo.Models
 {

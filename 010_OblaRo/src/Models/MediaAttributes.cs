@@ -1,8 +1,6 @@
 using OblaRo.Data;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
-using OblaRo.Reflection;
-using OblaRo.Serialization;
 using OblaRo.Settings;
 
 namespace OblaRo.Models

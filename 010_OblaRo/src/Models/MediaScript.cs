@@ -1,5 +1,4 @@
 using OblaRo.Data;
-using OblaRo.Web.Contracts;
 
 namespace OblaRo.Models
 {

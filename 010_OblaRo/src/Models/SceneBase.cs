@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.Configuration;
 using OblaRo.Data;
 using OblaRo.IO;
 using OblaRo.Utils;

@@ -1,6 +1,5 @@
 using OblaRo.Collections;
 using OblaRo.Data;
-using OblaRo.Web.Contracts;
 using System.Linq;
 
 namespace OblaRo.Models

@@ -1,5 +1,4 @@
 using OblaRo.Data;
-using OblaRo.Web.Contracts;
 using System.Security.Cryptography;
 using System.Text;
 using Encoding = System.Text.Encoding;

@@ -6,12 +6,9 @@ using System.Xml.Serialization;
 using MvvmCross.ViewModels;
 
 using OblaRo.Collections;
-using OblaRo.Cores;
 using OblaRo.Data;
 using OblaRo.Dto;
-using OblaRo.Messages;
 using OblaRo.Models;
-using OblaRo.Models.Serialization;
 using OblaRo.Utils;
 
 namespace OblaRo.Models

@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Xml.Serialization;
 
 using OblaRo.Collections;
-using OblaRo.Messages;
 
 namespace OblaRo.Models
 {

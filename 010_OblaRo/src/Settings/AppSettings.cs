@@ -1,7 +1,5 @@
-using OblaRo.Serialization;
 using OblaRo.Data;
 using OblaRo.Dto;
-using OblaRo.Kernel.Messengers;
 using OblaRo.IO;
 using OblaRo.Services;
 using OblaRo.Utils;

@@ -1,7 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.IO;
 using OblaRo.Media;
-using OblaRo.Serialization;
 
 namespace OblaRo.Settings
 {

@@ -1,6 +1,5 @@
 using OblaRo.Collections;
 using OblaRo.Data;
-using OblaRo.Serialization;
 
 namespace OblaRo.Settings
 {

@@ -1,4 +1,3 @@
-using OblaRo.Serialization;
 
 namespace OblaRo.Settings
 {

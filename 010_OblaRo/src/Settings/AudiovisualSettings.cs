@@ -1,6 +1,5 @@
 using OblaRo.Collections;
 using OblaRo.Extensions;
-using OblaRo.Serialization;
 
 namespace OblaRo.Settings
 {

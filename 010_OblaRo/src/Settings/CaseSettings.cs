@@ -3,7 +3,6 @@ using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.IO;
-using OblaRo.Models.Api;
 using OblaRo.Models;
 using OblaRo.Services;
 

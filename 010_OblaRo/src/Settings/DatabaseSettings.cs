@@ -1,4 +1,3 @@
-using OblaRo.Data.DataSources;
 using OblaRo.Extensions;
 
 namespace OblaRo.Settings;

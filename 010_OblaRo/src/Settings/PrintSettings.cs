@@ -2,10 +2,8 @@ using System;
 using MvvmCross;
 using MvvmCross.ViewModels;
 using OblaRo.Collections;
-using OblaRo.Common;
 using OblaRo.Models;
 using OblaRo.Spatial;
-using OblaRo.Support;
 
 namespace OblaRo.Settings
 {

@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.ComponentModel;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 

@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.ComponentModel;
 using OblaRo.Extensions;
 
 namespace OblaRo.Settings;

@@ -1,4 +1,3 @@
-using OblaRo.Controls;
 using OblaRo.Spatial;
 using System;
 using System.Collections.Generic;
