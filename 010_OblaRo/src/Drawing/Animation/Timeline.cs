@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
 using OblaRo.Extensions;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 using IPlaybackState = OblaRo.Graphics.Animation.IPlaybackState;
 
