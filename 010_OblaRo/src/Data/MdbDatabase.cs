@@ -39,6 +39,8 @@ public class MdbDatabase : FileDatabase, IMdbDatabase
 
     public bool IsRetryAllowed => false;
 
+    public bool IsWriteable => false;
+
     public bool IsAnyCommitted => false;
 
     public int Id { get; }

@@ -80,6 +80,11 @@ public class Repository : CaseScopedService, IRepository
     }
 
 
+    /// <summary>
+    /// Disposing the repository stops its transaction queues.
+    /// </summary>
+    public Task Dispose() => StopTransactionQueue();
+
     public async Task StopTransactionQueue()
     {
         // Stop listening for errors and stop polling for changes

@@ -1,3 +1,4 @@
+using IFindMedia = OblaRo.Data.IMediaFinder;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Models;

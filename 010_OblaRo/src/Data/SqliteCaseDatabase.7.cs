@@ -1,7 +1,6 @@
 namespace OblaRo.Data;
 
 /// <summary>Represents an Sqlite database that contains OblaRo 4/5 case data.</summary>
-[ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(ISqliteCaseDatabase))]
 public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
 {
 }

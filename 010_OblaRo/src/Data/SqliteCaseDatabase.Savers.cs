@@ -1,4 +1,5 @@
 using System;
+using OblaRo.Services;
 
 namespace OblaRo.Data;
 

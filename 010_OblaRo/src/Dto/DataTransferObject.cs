@@ -13,7 +13,7 @@ public abstract class DataTransferObject<TSource> : DataTransferObject, ICanCopy
 /// <summary>
 /// Non-generic base so DTOs of any source type can be handled together.
 /// </summary>
-public abstract class DataTransferObject
+public abstract class DataTransferObject : Dto
 {
     protected DataTransferObject()
     { }

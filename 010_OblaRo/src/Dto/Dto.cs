@@ -10,7 +10,7 @@ namespace OblaRo.Dto
     /// Factory helpers that turn model values into transfer objects. A null input gives a null
     /// result rather than an empty object.
     /// </summary>
-    public static class Dto
+    public abstract class Dto
     {
         public static TranscriptSyncInfoDto Create(TranscriptSyncInfo value)
         {

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using OblaRo.Collections;
 using OblaRo.Data;
+using OblaRo.Threading;
 using OblaRo.Messaging;
 using OblaRo.Utils;
 using System;

@@ -1,3 +1,4 @@
+using OblaRo.Collections;
 using System;
 using System.Threading.Tasks;
 using OblaRo.Data;

@@ -11,7 +11,7 @@ namespace OblaRo.Models
     /// A record that has both a typed parent and typed children. It tracks display order and parent
     /// changes against the values last saved.
     /// </summary>
-    public abstract class CaseRecord<TSelf, TParent, TChild> : CaseRecord<TSelf, TChild>, IChildRecord<TSelf, TParent>
+    public abstract class CaseRecord<TSelf, TParent, TChild> : CaseRecord<TSelf, TChild>, IChildRecord<TSelf, TParent>, IComparable
 		where TSelf : CaseRecord<TSelf, TParent, TChild>
 		where TParent : class, IParentRecord
 		where TChild : class, IChildRecord
@@ -79,6 +79,7 @@ namespace OblaRo.Models
 
         IParentRecord IChildRecord.Parent { get => Parent; set => Parent = (TParent)value; }
         IParent IHasParent.Parent => Parent;
+        IParent? IChild.Parent { get => Parent; set => Parent = (TParent)value; }
 
         public int DisplayOrder
         {

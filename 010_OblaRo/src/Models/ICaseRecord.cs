@@ -1,3 +1,4 @@
+using OblaRo.Collections;
 using System;
 using OblaRo.Data;
 

@@ -11,7 +11,7 @@ namespace OblaRo.Models;
 /// </summary>
 /// <typeparam name="TSelf">The type of this instance.</typeparam>
 /// <typeparam name="TChild">The type of child records in the list</typeparam>
-public interface IParentRecord<TSelf, TChild> : IParentRecordBase, IParent<TChild>
+public interface IParentRecord<TSelf, TChild> : IParentRecord, IParent<TChild>
     where TSelf : IParentRecord<TSelf, TChild>
     where TChild : class, IChildRecord
 {

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using OblaRo.Collections;
 using OblaRo.Messaging;
 

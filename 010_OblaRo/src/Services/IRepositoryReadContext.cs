@@ -1,3 +1,4 @@
+using IFindMedia = OblaRo.Data.IMediaFinder;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

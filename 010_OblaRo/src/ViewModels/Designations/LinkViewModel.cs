@@ -1,3 +1,4 @@
+using IFindMedia = OblaRo.Data.IMediaFinder;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
