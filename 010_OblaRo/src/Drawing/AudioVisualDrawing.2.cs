@@ -19,7 +19,7 @@ namespace OblaRo.Drawing {
             base.UnbindCanvas(canvas);
             // Playback is paused once the drawing leaves a canvas. The pause is not awaited, and
             // faults go to the background handler.
-            this.Timeline?.Pause().HandleFaulted(Feature.Tasks_BackgroundOperation);
+            this.Timeline?.Pause().HandleFaulted(LogAspect.Tasks_BackgroundOperation);
         }
 
         public override bool CanHaveChildAnnotations => false;

@@ -1,5 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Spatial;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.Drawing;
 

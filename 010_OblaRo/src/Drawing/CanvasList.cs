@@ -197,7 +197,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 					overlay.IsVisible = false;
 					// Each visibility change records the state before the change (visible: true),
 					// so the returned change can restore it.
-					change = CanvasChange.Create(change, CanvasChange.CreateVisibilityChange(overlay, visible: true));
+					change = CanvasChange.Create(change, CanvasChange.CreateVisibilityChange(overlay, previousVisibility: true));
 				}
 			}
 
@@ -210,7 +210,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 
 			// The event is raised in the background and not awaited. Faults are only logged.
 			this.Notifier.RaiseEvent(Blanked, sync: false).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
-			change = CanvasChange.Create(change, CanvasChange.CreateVisibilityChange(target, visible: true));
+			change = CanvasChange.Create(change, CanvasChange.CreateVisibilityChange(target, previousVisibility: true));
 		}
 
 		// Media is paused for any non-null target, even one that was already hidden, so a second
@@ -273,13 +273,13 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 				{
 					overlay.IsVisible = true;
 					// The recorded prior state is visible: false, which mirrors Blank.
-					change = CanvasChange.Create(change, CanvasChange.CreateVisibilityChange(overlay, visible: false));
+					change = CanvasChange.Create(change, CanvasChange.CreateVisibilityChange(overlay, previousVisibility: false));
 				}
 			}
 
 			// Unlike Blanked, this event's task is not passed to HandleFaulted.
 			this.Notifier.RaiseEvent(Unblanked, sync: false);
-			change = CanvasChange.Create(change, CanvasChange.CreateVisibilityChange(target, visible: false));
+			change = CanvasChange.Create(change, CanvasChange.CreateVisibilityChange(target, previousVisibility: false));
 		}
 
 		return change;

@@ -1,5 +1,6 @@
 using OblaRo.Data;
 using OblaRo.Extensions;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.Drawing;
 

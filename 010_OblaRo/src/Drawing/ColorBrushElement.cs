@@ -1,4 +1,5 @@
 using OblaRo.Extensions;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.Drawing;
 

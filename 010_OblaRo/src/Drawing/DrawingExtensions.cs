@@ -143,6 +143,15 @@ namespace OblaRo.Drawing
             return d.GetFill() != null;
         }
 
+        /// <summary>
+        /// Whether the drawing shows only part of its media: its fill looks at the media through a
+        /// viewport that does not take in the whole media.
+        /// </summary>
+        public static bool IsCropped(this CanvasDrawing d)
+        {
+            return d.GetFill() is IHasViewport { Viewport: { } viewport } && !viewport.IsFullBounds;
+        }
+
         public static bool IsRemovingSelfOrAncestor(this ICanvasDrawing d)
         {
             return d.FindAncestors<ICanvasDrawing>(a => a.IsRemoving).Count > 0;

@@ -1,5 +1,6 @@
 using OblaRo.Drawing.Effects;
 using OblaRo.Services;
+using OblaRo.Spatial;
 using OblaRo.Collections;
 
 namespace OblaRo.Drawing;
@@ -17,7 +18,30 @@ public interface ICanvasDrawing : IObservableObject, IReferenceCounter, IChild<C
 
     ObservableList<Effect> Effects { get; }
 
+    Shape Shape { get; set; }
+
+    Shape Mask { get; set; }
+
     bool IsInteracting { get; }
+
+    /// <summary>
+    /// Whether the drawing is being taken off its parent (for example while a transition runs).
+    /// </summary>
+    bool IsRemoving { get; set; }
+
+    bool CanArrangeForward { get; }
+
+    bool CanArrangeBackward { get; }
+
+    /// <summary>
+    /// Moves the drawing one place up among its arranged siblings, or to the front.
+    /// </summary>
+    CanvasChange BringForward(bool toFront = false);
+
+    /// <summary>
+    /// Moves the drawing one place down among its arranged siblings, or to the back.
+    /// </summary>
+    CanvasChange SendBackward(bool toBack = false);
 }
 
 /// <summary>

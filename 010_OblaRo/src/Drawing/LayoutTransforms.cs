@@ -67,7 +67,7 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
         var hasResolution = hasToCanvas || HasCanvasToRootChanged;
 
         if (hasSize || hasToParent || hasToCanvas || hasResolution)
-            using (TimedLocker.Lock(SyncLock, nameof(Update)))
+            using (TimedLocker.Lock(SyncLock, false, nameof(Update)))
             {
                 if (hasSize) LayoutSize = layoutSize;
 
@@ -125,7 +125,7 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
             return _lastToResolution;
         }
 
-        using (TimedLocker.Lock(SyncLock, nameof(GetTransformToResolution)))
+        using (TimedLocker.Lock(SyncLock, false, nameof(GetTransformToResolution)))
         {
             // Reading these properties can itself set the change flags, because the CanvasToRoot
             // and ParentToCanvas getters mark a mismatch against their cached values.
@@ -176,7 +176,7 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
             return _lastToCanvas;
         }
 
-        using (TimedLocker.Lock(SyncLock, nameof(GetTransformToCanvas)))
+        using (TimedLocker.Lock(SyncLock, false, nameof(GetTransformToCanvas)))
         {
             hasChanged = HasParentToCanvasChanged;
             didUpdate = hasChanged;

@@ -1,6 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Spatial;
 using static OblaRo.Extensions.EquivalenceExtensions;
+using OblaRo.Extensions;
 
 namespace OblaRo.Drawing;
 

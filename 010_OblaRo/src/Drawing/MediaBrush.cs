@@ -46,7 +46,7 @@ public class MediaBrush : Brush, IHasViewport
         get => _media;
         set
         {
-            using (TimedLocker.Lock(SyncLock, nameof(Media)))
+            using (TimedLocker.Lock(SyncLock, false, nameof(Media)))
             {
                 if (!Notifier.SetProperty(ref _media, value, out _))
                     return;

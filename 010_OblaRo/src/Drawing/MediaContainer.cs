@@ -4,6 +4,9 @@ using OblaRo.Extensions;
 using System;
 using System.Linq;
 using OblaRo.Services;
+using Fit = OblaRo.Graphics.Layout.Fit;
+using HorizontalAlign = OblaRo.Graphics.Layout.HorizontalAlign;
+using VerticalAlign = OblaRo.Graphics.Layout.VerticalAlign;
 
 namespace OblaRo.Drawing
 {
@@ -328,7 +331,7 @@ namespace OblaRo.Drawing
 		{
 			// Listeners are called synchronously, so they see the new active pane before this
 			// handler returns.
-			Notifier.RaiseEvent(ActivePaneChanged, fireAllSynchronously: true);
+			Notifier.RaiseEvent(ActivePaneChanged, sync: true);
 		}
 	}
 }

@@ -5,6 +5,9 @@ using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Spatial;
+using Fit = OblaRo.Graphics.Layout.Fit;
+using HorizontalAlign = OblaRo.Graphics.Layout.HorizontalAlign;
+using VerticalAlign = OblaRo.Graphics.Layout.VerticalAlign;
 
 namespace OblaRo.Drawing
 {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using OblaRo.Collections;
 using OblaRo.Services;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.Drawing
 {

@@ -2,6 +2,9 @@ using System.ComponentModel.DataAnnotations;
 using System.Diagnostics.CodeAnalysis;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
+using Fit = OblaRo.Graphics.Layout.Fit;
+using HorizontalAlign = OblaRo.Graphics.Layout.HorizontalAlign;
+using VerticalAlign = OblaRo.Graphics.Layout.VerticalAlign;
 
 namespace OblaRo.Drawing
 {

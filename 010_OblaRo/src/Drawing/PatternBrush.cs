@@ -7,6 +7,7 @@ using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Spatial;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.Drawing
 {

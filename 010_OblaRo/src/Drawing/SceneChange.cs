@@ -1,5 +1,6 @@
 using OblaRo.Data;
 using OblaRo.Drawing.Animation;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.Drawing
 {

@@ -75,7 +75,7 @@ namespace OblaRo.Drawing
 
 			// Setup a property animation for the scrolling contents.
 
-			ScrollAnimation = PropertyAnimation.Create<PositionedLayout, Boxed<float>>(AnimatableProperty.PositionedLayoutY);
+			ScrollAnimation = PropertyAnimation.Create<PositionedLayout, IBoxed<float>>(AnimatableProperty.PositionedLayoutY);
 			// Only TextContainer.Layout is animated; the emphasized container follows it through
 			// OnTextContainerLayoutChanged.
 			ScrollAnimation.Target = TextContainer.Layout;
@@ -142,7 +142,7 @@ namespace OblaRo.Drawing
 		/// <summary>
 		/// Gets a <see cref="PropertyAnimation{T, U}" /> object for the scrolling <see cref="PositionedLayout.Y" /> property for <see cref="TextContainer" />.
 		/// </summary>
-		private IPropertyAnimation<PositionedLayout, Boxed<float>> ScrollAnimation { get; }
+		private IPropertyAnimation<PositionedLayout, IBoxed<float>> ScrollAnimation { get; }
 
 		/// <summary>
 		/// Gets a collection of text ranges that are eligible for scrolling in the current <see cref="ScrollingText" />.
@@ -287,7 +287,7 @@ namespace OblaRo.Drawing
 				var sampleLine = "ABCDEFGHIJKLMNOPQRSTUVWXYZ-abcdefghijklmnopqrstuvwxyz-1234567890";
 				// One sample line with upper case, lower case, digits and a dash gives a line
 				// height that covers ascenders and descenders for every line.
-				metrics = canvasContext.MediaProvider.GetTextMetrics(sampleLine, textStyle);
+				metrics = canvasContext.MediaProvider.GetTextMetrics(sampleLine, textStyle.Format);
 			}
 
 			LineMetrics = lineMetrics = metrics;
@@ -298,7 +298,7 @@ namespace OblaRo.Drawing
 			{
 				const string str = "8";
 
-				var digitMetrics = canvasContext.MediaProvider.GetTextMetrics(str, textStyle);
+				var digitMetrics = canvasContext.MediaProvider.GetTextMetrics(str, textStyle.Format);
 				var digitSize = digitMetrics.NaturalSize;
 
 				// Digits are taken as equal width, so page and line numbers are sized as digit
@@ -310,7 +310,7 @@ namespace OblaRo.Drawing
 			{
 				const string str = ":";
 
-				var pgLnSepMetrics = canvasContext.MediaProvider.GetTextMetrics(str, textStyle);
+				var pgLnSepMetrics = canvasContext.MediaProvider.GetTextMetrics(str, textStyle.Format);
 				var pgLnSepSize = pgLnSepMetrics.NaturalSize;
 
 				PageLineSeparatorWidth = pgLnSeparatorWidth = pgLnSepSize.Width;
@@ -331,7 +331,7 @@ namespace OblaRo.Drawing
 
 				foreach (var line in mostVariableLines)
 				{
-					var lineTextMetrics = canvasContext.MediaProvider.GetTextMetrics(line.PrefixedText, textStyle);
+					var lineTextMetrics = canvasContext.MediaProvider.GetTextMetrics(line.PrefixedText, textStyle.Format);
 
 					// Use a fast calculation to account for page prefixing.
 
@@ -697,11 +697,11 @@ namespace OblaRo.Drawing
 			}
 
 			var hasKeyFrames = firstKeyFrameRange != null;
-			List<AnimatablePropertyKeyFrame<PositionedLayout, Boxed<float>>> keyFrames = null;
+			List<AnimatablePropertyKeyFrame<PositionedLayout, IBoxed<float>>> keyFrames = null;
 
 			if (hasKeyFrames)
 			{
-				keyFrames = new List<AnimatablePropertyKeyFrame<PositionedLayout, Boxed<float>>>
+				keyFrames = new List<AnimatablePropertyKeyFrame<PositionedLayout, IBoxed<float>>>
 				{
 					ScrollAnimation.CreateKeyFrame(Boxed.Box(offsetY), TimeSpan.Zero),
 					ScrollAnimation.CreateKeyFrame(Boxed.Box(offsetY), firstKeyFrameRange.TimeRange.Begin)

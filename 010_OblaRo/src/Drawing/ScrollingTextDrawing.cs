@@ -242,7 +242,7 @@ namespace OblaRo.Drawing
 					_isUpdatingParts = true;
 				}
 
-				using(TextContainer.Layout.BeginNotifySuspensionScope(notify: true))
+				using(TextContainer.Layout.BeginNotifySuspensionScope(propagate: true))
 				{
 					var padding = Settings.Padding;
 					var fullWidth = TextClippingContainerLayout.Range.FullSize.Width;

@@ -1,4 +1,5 @@
 using OblaRo.Spatial;
+using OblaRo.Extensions;
 
 namespace OblaRo.Drawing
 {

@@ -182,7 +182,7 @@ namespace OblaRo.Drawing
     {
         public static FontVariant ToFontVariant(this TextWeight source, bool isItalic = false)
         {
-            var italic = isItalic ? FontVariant.Italic : FontVariant.Normal;
+            var italic = isItalic ? FontVariant.Italic : FontVariant.Regular;
 
             // Weights not listed in this mapping fall back to Regular.
             var result = source switch

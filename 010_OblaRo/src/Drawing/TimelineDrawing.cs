@@ -6,6 +6,7 @@ using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Spatial;
 using OblaRo.Services;
+using TextWeight = OblaRo.Graphics.Text.TextWeight;
 
 namespace OblaRo.Drawing;
 
@@ -215,19 +216,19 @@ public class TimelineDrawing : DrawingContainer
 
         var tickLineStyle = new StrokedStyle
         {
-            Stroke = new Stroke { Brush = new("#2E344C"), Thickness = 1 }
+            Stroke = new Stroke { Brush = new SolidColorBrush("#2E344C"), Thickness = 1 }
         };
         var tickBarStyle1 = new FilledStyle
         {
-            Fill = new("#FFFFFF")
+            Fill = new SolidColorBrush("#FFFFFF")
         };
         var tickBarStyle2 = new FilledStyle
         {
-            Fill = new("#D2D3D8")
+            Fill = new SolidColorBrush("#D2D3D8")
         };
         var tickDateStyle = new TextStyle
         {
-            Fill = new("#000"),
+            Fill = new SolidColorBrush("#000"),
             Format =
             {
                 FontFamily = "Source Sans Pro",
@@ -526,7 +527,7 @@ public class TimelineDrawing : DrawingContainer
         {
             var descriptionMetrics = new TextStyle
             {
-                Fill = new("#fff"),
+                Fill = new SolidColorBrush("#fff"),
                 Format =
                 {
                     FontFamily = "Source Sans Pro",
@@ -551,7 +552,7 @@ public class TimelineDrawing : DrawingContainer
         // Add datetime text
         var entryDateMetrics = new TextStyle
         {
-            Fill = new("#fff"),
+            Fill = new SolidColorBrush("#fff"),
             Format =
             {
                 FontFamily = "Source Sans Pro",
@@ -596,7 +597,7 @@ public class TimelineDrawing : DrawingContainer
         var entryBackgroundStyle = new FilledStyle
         {
             Fill = new(info.Color),
-            Stroke = new Stroke { Brush = new(info.GetSecondaryColor()), Thickness = 1 },
+            Stroke = new Stroke { Brush = new SolidColorBrush(info.GetSecondaryColor()), Thickness = 1 },
         };
         // The background is the scene drawing that can be selected and hovered. The Set*Indicator
         // calls reach only these drawings, found through OfType.
@@ -622,7 +623,7 @@ public class TimelineDrawing : DrawingContainer
         };
         var entryBackgroundStyle = new FilledStyle
         {
-            Stroke = new Stroke { Brush = new(info.GetSecondaryColor()), Thickness = 1 },
+            Stroke = new Stroke { Brush = new SolidColorBrush(info.GetSecondaryColor()), Thickness = 1 },
             Fill = new(info.Color),
         };
         var entryIndicator = new TimelineSceneDrawing(entryBackgroundStyle, entryBackgroundShape, info)
@@ -668,7 +669,7 @@ public class TimelineDrawing : DrawingContainer
     {
         return new FilledStyle()
         {
-            Fill = new("#1E243C"),
+            Fill = new SolidColorBrush("#1E243C"),
         };
     }
     

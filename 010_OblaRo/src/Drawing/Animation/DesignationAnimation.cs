@@ -1,7 +1,10 @@
 using System.Diagnostics;
 using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 namespace OblaRo.Drawing.Animation;
-using IRepositoryReadContext = OblaRo.Data.IRepositoryReadContext;
+using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
+using Fit = OblaRo.Graphics.Layout.Fit;
+using HorizontalAlign = OblaRo.Graphics.Layout.HorizontalAlign;
+using VerticalAlign = OblaRo.Graphics.Layout.VerticalAlign;
 
 public class DesignationAnimation : MediaAnimation, IDesignationAnimation
 {

@@ -4,8 +4,8 @@ namespace OblaRo.Drawing.Animation;
 
 /// <summary>
 /// The interpolation used by animatable properties that bring none of their own: values that can
-/// interpolate themselves do so, boxed numbers and extents blend linearly, and any other value
-/// steps to the final value at the end.
+/// interpolate themselves do so (also when held as a base type, as layouts are), boxed numbers
+/// and extents blend linearly, and any other value steps to the final value at the end.
 /// </summary>
 public static class Interpolation
 {
@@ -13,6 +13,14 @@ public static class Interpolation
     {
         if (initial is ICanInterpolate<TValue> interpolatable && final is not null)
             return interpolatable.Interpolate(percent, final);
+
+        // A value held as its base type (a Layout) that interpolates as its own type.
+        if (initial is not null && final is not null && initial.GetType() == final.GetType()
+            && typeof(ICanInterpolate<>).MakeGenericType(initial.GetType()) is var canInterpolate
+            && canInterpolate.IsInstanceOfType(initial))
+        {
+            return (TValue)canInterpolate.GetMethod(nameof(ICanInterpolate<TValue>.Interpolate))!.Invoke(initial, new object[] { percent, final })!;
+        }
 
         if (initial is IBoxed<float> f0 && final is IBoxed<float> f1)
             return (TValue)(object)Boxed.Box(Lerp(f0.Value, f1.Value, percent));

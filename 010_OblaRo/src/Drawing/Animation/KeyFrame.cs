@@ -1,3 +1,4 @@
+using OblaRo.Extensions;
 namespace OblaRo.Drawing.Animation;
 
 /// <summary>

@@ -95,7 +95,7 @@ namespace OblaRo.Drawing.Animation
 
                 this.Notifier.RaiseEvent(
                     this.SceneChanged,
-                    notify: false);
+                    sync: false);
 
                 this.OnPropertyChanged(
                     nameof(this.CurrentSceneRange));
@@ -127,7 +127,7 @@ namespace OblaRo.Drawing.Animation
                 return (this.SceneTimeline.IsPaused) &&
                     (this.SceneTimeline.Position.IsEquivalent(
                         this.SceneTimeline.CueRange.End,
-                        epsilonInTicks: 15));
+                        Tolerance.Offset((float)System.TimeSpan.FromTicks(15).TotalSeconds)));
             }
         }
 
@@ -170,7 +170,7 @@ namespace OblaRo.Drawing.Animation
             this.ScriptTimelineInternal = new OffsetTimeline
             {
                 Source = new Timeline(
-                    isPaused: false,
+                    hasOwnClock: false,
                     new TimeRange(System.TimeSpan.Zero, System.TimeSpan.MaxValue))
             };
 
@@ -509,8 +509,7 @@ namespace OblaRo.Drawing.Animation
             }
 
             var change = await container.Panes.ShowMediaPanes(
-                panes,
-                ignoreIndexes: true);
+                panes);
 
             var element = this.Elements.GetActiveElement(this.MediaElementContainer) as LinkedMediaElement;
             var isSplitScreen = element?.SplitScreen ?? false;
@@ -527,7 +526,7 @@ namespace OblaRo.Drawing.Animation
 
             this.Elements.SetActiveContentVisible(
                 this.MediaElementContainer,
-                isVisible: true);
+                visible: true);
 
             this.UpdateContainerLayouts();
             // Both the pane change and the element swap are combined into one change.
@@ -818,13 +817,13 @@ namespace OblaRo.Drawing.Animation
                 var oldVideoLayout = this.VideoLayout.ToDataObject();
                 var oldMediaElement = this.Elements.GetActiveElement(this.MediaElementContainer);
 
-                this.SceneTimeline = new Timeline(isPaused: false, oldTimeline?.TotalRange, oldTimeline?.Position);
+                this.SceneTimeline = new Timeline(hasOwnClock: false, oldTimeline?.TotalRange, oldTimeline?.Position);
 
                 var preservedTimeline = default(OffsetTimeline);
 
                 System.GC.Collect();
 
-                using (this.Elements.BeginNotifySuspensionScope(notifyOnDispose: false))
+                using (this.Elements.BeginNotifySuspensionScope(propagate: false))
                 {
                     Log.DebugOut($"ChangeScene: [p={this.PendingScene?.Index}, c={this.CurrentScene?.Index}] Load {scene} @ {stopwatch.ElapsedMilliseconds}/{stopwatch.GetHashCode():X}");
 
@@ -1490,12 +1489,12 @@ namespace OblaRo.Drawing.Animation
             if (isVideo && videoHidden)
             {
                 isVideo = false;
-                this.Elements.SetActiveContentVisible(this.VideoElementContainer, isVisible: false);
+                this.Elements.SetActiveContentVisible(this.VideoElementContainer, visible: false);
             }
             else if (!isVideo && !videoHidden)
             {
                 isVideo = true;
-                this.Elements.SetActiveContentVisible(this.VideoElementContainer, isVisible: true);
+                this.Elements.SetActiveContentVisible(this.VideoElementContainer, visible: true);
             }
 
             if (settings.ScrollingTextSettings.IsVisible)
@@ -1503,12 +1502,12 @@ namespace OblaRo.Drawing.Animation
                 if (isText && textHidden)
                 {
                     isText = false;
-                    this.Elements.SetActiveContentVisible(this.TextElementContainer, isVisible: false);
+                    this.Elements.SetActiveContentVisible(this.TextElementContainer, visible: false);
                 }
                 else if (!isText && !textHidden)
                 {
                     this.TextElementContainer.IsVisible = true;
-                    this.Elements.SetActiveContentVisible(this.TextElementContainer, isVisible: true);
+                    this.Elements.SetActiveContentVisible(this.TextElementContainer, visible: true);
                     isText = true;
                 }
             }

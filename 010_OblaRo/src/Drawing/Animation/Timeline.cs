@@ -500,7 +500,7 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline, INotify, INoti
 		get => _playbackState;
 		private set
 		{
-			if (Notifier.SetProperty(ref _playbackState, value, out var previous, sync: true))
+			if (Notifier.SetProperty(ref _playbackState, value, out var previous))
 			{
 				PreviousPlaybackState = previous;
 
@@ -600,7 +600,7 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline, INotify, INoti
         {
             using(SyncLock.Lock())
             {
-                if (!Notifier.SetProperty(ref _continuousSeekRate, value, out _, sync: true))
+                if (!Notifier.SetProperty(ref _continuousSeekRate, value, out _))
                     return;
 
                 // A new non-null rate restarts the timing base at the current position, so rate

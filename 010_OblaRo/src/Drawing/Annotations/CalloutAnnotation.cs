@@ -9,6 +9,10 @@ using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.Utils;
 using Rectangle = OblaRo.Spatial.Rectangle;
+using Fit = OblaRo.Graphics.Layout.Fit;
+using HorizontalAlign = OblaRo.Graphics.Layout.HorizontalAlign;
+using VerticalAlign = OblaRo.Graphics.Layout.VerticalAlign;
+using StrokeJointStyle = OblaRo.Graphics.StrokeJointStyle;
 
 namespace OblaRo.Drawing.Annotations
 {
@@ -366,7 +370,7 @@ namespace OblaRo.Drawing.Annotations
                 {
                     Thickness = strokeThickness,
                     Brush = stroke.Brush,
-                    JointStyle = CornerRadius.IsEmpty ? StrokeJointStyle.Miter : StrokeJointStyle.Round
+                    JointStyle = CornerRadius.IsEmpty ? StrokeJointStyle.Angled : StrokeJointStyle.Rounded
                 };
                 Popup.Style.Stroke = stroke;
             }
@@ -749,6 +753,20 @@ namespace OblaRo.Drawing.Annotations
         private void HandleParentTransformToCanvasChanging(object sender, EventArgs e)
         {
             Source.UpdateTransforms();
+        }
+
+        /// <summary>
+        /// The nearest media drawing above this callout: the media it annotates.
+        /// </summary>
+        private MediaDrawing FindFirstMedia()
+        {
+            for (var parent = Parent; parent != null; parent = parent.Parent)
+            {
+                if (parent is MediaDrawing media)
+                    return media;
+            }
+
+            return null;
         }
 
         private void HandlePartItemInteractionEnd(object sender, ItemEventArgs<CanvasDrawing> e)
