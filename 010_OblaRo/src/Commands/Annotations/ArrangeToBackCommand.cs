@@ -11,6 +11,8 @@ using OblaRo.Threading;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface IArrangeToBackCommand : ICommand<IPresentationViewModel> { }
+
 /// <summary>
 /// Registered as a single instance. The command acts only on the first contextual item.
 /// </summary>

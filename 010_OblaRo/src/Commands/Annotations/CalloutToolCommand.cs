@@ -8,6 +8,8 @@ using OblaRo.Threading;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface ICalloutToolCommand : ICommand { }
+
 /// <summary>
 /// Selects the callout tool in the shared presentation tool settings. No undo step is recorded.
 /// </summary>

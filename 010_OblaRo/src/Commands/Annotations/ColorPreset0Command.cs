@@ -8,6 +8,8 @@ using OblaRo.Threading;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface IColorPreset0Command : ICommand { }
+
 /// <summary>
 /// Applies colour preset index 0. The shown label reads "Set Color #0".
 /// </summary>

@@ -8,6 +8,8 @@ using OblaRo.Threading;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface IColorPreset1Command : ICommand { }
+
 /// <summary>
 /// Applies colour preset index 1. The shown label reads "Set Color #1".
 /// </summary>

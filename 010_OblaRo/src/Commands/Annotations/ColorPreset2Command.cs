@@ -8,6 +8,8 @@ using OblaRo.Threading;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface IColorPreset2Command : ICommand { }
+
 /// <summary>
 /// Applies colour preset index 2. The shown label reads "Set Color #2".
 /// </summary>

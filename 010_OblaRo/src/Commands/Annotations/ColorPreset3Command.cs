@@ -8,6 +8,8 @@ using OblaRo.Threading;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface IColorPreset3Command : ICommand { }
+
 /// <summary>
 /// Applies colour preset index 3. The shown label reads "Set Color #3".
 /// </summary>

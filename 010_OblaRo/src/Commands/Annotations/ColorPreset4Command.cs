@@ -8,6 +8,8 @@ using OblaRo.Threading;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface IColorPreset4Command : ICommand { }
+
 /// <summary>
 /// Applies colour preset index 4. The shown label reads "Set Color #4".
 /// </summary>

@@ -8,6 +8,8 @@ using OblaRo.Threading;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface IColorPreset5Command : ICommand { }
+
 /// <summary>
 /// Applies colour preset index 5. The shown label reads "Set Color #5".
 /// </summary>

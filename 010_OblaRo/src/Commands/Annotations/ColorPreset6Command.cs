@@ -8,6 +8,8 @@ using OblaRo.Threading;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface IColorPreset6Command : ICommand { }
+
 /// <summary>
 /// Applies colour preset index 6. The shown label reads "Set Color #6".
 /// </summary>

@@ -8,6 +8,8 @@ using OblaRo.Threading;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface IColorPreset7Command : ICommand { }
+
 /// <summary>
 /// Applies colour preset index 7. The shown label reads "Set Color #7".
 /// </summary>

@@ -8,6 +8,8 @@ using OblaRo.Threading;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface IColorPreset8Command : ICommand { }
+
 /// <summary>
 /// Applies colour preset index 8. The shown label reads "Set Color #8".
 /// </summary>

@@ -8,6 +8,8 @@ using OblaRo.Threading;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface IColorPreset9Command : ICommand { }
+
 /// <summary>
 /// Applies colour preset index 9. The shown label reads "Set Color #9".
 /// </summary>

@@ -8,6 +8,8 @@ using OblaRo.Drawing;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface ICropZoomToolCommand : ICommand { }
+
 /// <summary>
 /// Selects the crop-zoom tool. It sets no Category, unlike the other tool commands.
 /// </summary>

@@ -8,6 +8,8 @@ using OblaRo.Drawing;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface IDrawingToolCommand : ICommand { }
+
 /// <summary>
 /// Restores whichever drawing tool was most recently used instead of a fixed tool.
 /// </summary>

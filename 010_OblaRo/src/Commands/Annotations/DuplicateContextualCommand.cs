@@ -16,6 +16,8 @@ using OblaRo.Threading;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface IDuplicateContextualCommand : ICommand<IPresentationViewModel> { }
+
 /// <summary>
 /// Copies every contextual annotation that has a parent, places each copy 20 units right and down
 /// from its source, and then selects the copies.

@@ -8,6 +8,8 @@ using OblaRo.Drawing;
 namespace OblaRo.Commands.Annotations;
 
 
+public interface IEllipseToolCommand : ICommand { }
+
 /// <summary>
 /// Selects the ellipse tool in the shared presentation tool settings. No undo step is recorded.
 /// </summary>

@@ -12,6 +12,8 @@ namespace OblaRo.Commands.Annotations
     using OblaRo.Threading;
     using OblaRo.ViewModels.Presentation;
 
+    public interface IEraseAllCommand : ICommand<IPresentationViewModel> { }
+
     /// <summary>
     /// Registered as a single shared instance, so the command keeps no per-run state; everything it
     /// touches comes from the view model passed in.

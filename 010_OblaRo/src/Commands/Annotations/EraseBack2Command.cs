@@ -7,6 +7,8 @@ namespace OblaRo.Commands.Annotations
     using OblaRo.Threading;
     using OblaRo.ViewModels.Presentation;
 
+    public interface IEraseBack2Command : ICommand<IPresentationViewModel> { }
+
     /// <summary>
     /// Alternate binding for erasing the last annotation; it carries no logic of its own.
     /// </summary>

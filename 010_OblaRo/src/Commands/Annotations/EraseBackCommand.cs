@@ -11,6 +11,8 @@ namespace OblaRo.Commands.Annotations
     using OblaRo.ViewModels.Presentation;
 
 
+    public interface IEraseBackCommand : ICommand<IPresentationViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IEraseBackCommand))]
     public class EraseBackCommand : PresentationViewModelCommandBase, IEraseBackCommand
     {

@@ -12,6 +12,8 @@ namespace OblaRo.Commands.Annotations
     using OblaRo.Threading;
     using OblaRo.ViewModels.Presentation;
 
+    public interface IEraseContextualCommand : ICommand<IPresentationViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IEraseContextualCommand))]
     public class EraseContextualCommand : PresentationViewModelCommandBase, IEraseContextualCommand
     {

@@ -11,6 +11,8 @@ namespace OblaRo.Commands.Annotations
     using OblaRo.Threading;
     using OblaRo.ViewModels.Presentation;
 
+    public interface IEraseSelectedCommand : ICommand<IPresentationViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IEraseSelectedCommand))]
     public class EraseSelectedCommand : PresentationViewModelCommandBase, IEraseSelectedCommand
     {

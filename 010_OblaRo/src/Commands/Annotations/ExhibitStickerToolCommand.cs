@@ -7,6 +7,8 @@ namespace OblaRo.Commands.Annotations
     using OblaRo.Services;
     using OblaRo.Threading;
 
+    public interface IExhibitStickerToolCommand : ICommand { }
+
     /// <summary>
     /// Selecting a tool only writes the shared tool setting; the canvas reads it from there.
     /// </summary>

@@ -7,6 +7,8 @@ namespace OblaRo.Commands.Annotations
     using OblaRo.Threading;
     using OblaRo.Services;
 
+    public interface IFilledEllipseToolCommand : ICommand { }
+
     /// <summary>
     /// Tool commands have no CanExecute override, so they are always available.
     /// </summary>

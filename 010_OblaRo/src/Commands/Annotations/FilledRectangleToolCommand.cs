@@ -7,6 +7,8 @@ namespace OblaRo.Commands.Annotations
     using OblaRo.Services;
     using OblaRo.Threading;
 
+    public interface IFilledRectangleToolCommand : ICommand { }
+
     /// <summary>
     /// Always available; it only changes the active tool setting.
     /// </summary>

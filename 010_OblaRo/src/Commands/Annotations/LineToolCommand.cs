@@ -7,6 +7,8 @@ namespace OblaRo.Commands.Annotations
     using OblaRo.Threading;
     using OblaRo.Services;
 
+    public interface ILineToolCommand : ICommand { }
+
     /// <summary>
     /// Always available; it only changes the active tool setting.
     /// </summary>

@@ -7,6 +7,8 @@ namespace OblaRo.Commands.Annotations
     using OblaRo.Commands.Annotations;
     using OblaRo.Threading;
 
+    public interface IResetToolSettingsCommand : ICommand { }
+
     /// <summary>
     /// Derives from Command rather than a presentation base, so it needs no case context.
     /// </summary>

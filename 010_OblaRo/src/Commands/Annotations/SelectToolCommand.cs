@@ -7,6 +7,8 @@ namespace OblaRo.Commands.Annotations
     using OblaRo.Services;
     using OblaRo.Threading;
 
+    public interface ISelectToolCommand : ICommand { }
+
     /// <summary>
     /// No category is set, so this command is not grouped with the annotation tools.
     /// </summary>

@@ -8,6 +8,8 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface ICueStepBackwardCommand : ICommand<ICanvasViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ICueStepBackwardCommand))]
     public class CueStepBackwardCommand : MediaPlaybackCommandBase, ICueStepBackwardCommand
     {

@@ -8,6 +8,8 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface ICueStepForwardCommand : ICommand<ICanvasViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ICueStepForwardCommand))]
     public class CueStepForwardCommand : MediaPlaybackCommandBase, ICueStepForwardCommand
     {

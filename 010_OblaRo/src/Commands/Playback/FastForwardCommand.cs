@@ -7,6 +7,8 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface IFastForwardCommand : ICommand<ICanvasViewModel> { }
+
     /// <summary>
     /// A command that provides the services for forward seeking media playback.
     /// </summary>

@@ -7,6 +7,8 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface IFastReverseCommand : ICommand<ICanvasViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IFastReverseCommand))]
     public class FastReverseCommand : MediaPlaybackCommandBase, IFastReverseCommand
     {

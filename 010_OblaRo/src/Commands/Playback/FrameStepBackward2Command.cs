@@ -5,6 +5,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface IFrameStepBackward2Command : ICommand<ICanvasViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IFrameStepBackward2Command))]
     public class FrameStepBackward2Command : FrameStepCommandBase, IFrameStepBackward2Command
     {

@@ -5,6 +5,8 @@ using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface IFrameStepBackwardCommand : ICommand<ICanvasViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IFrameStepBackwardCommand))]
     public class FrameStepBackwardCommand : FrameStepCommandBase, IFrameStepBackwardCommand
     {

@@ -5,6 +5,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Playback
 {
+        public interface IFrameStepForward2Command : ICommand<ICanvasViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IFrameStepForward2Command))]
         public class FrameStepForward2Command : FrameStepCommandBase, IFrameStepForward2Command
     {

@@ -5,6 +5,8 @@ using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface IFrameStepForwardCommand : ICommand<ICanvasViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IFrameStepForwardCommand))]
     public class FrameStepForwardCommand : FrameStepCommandBase, IFrameStepForwardCommand
     {

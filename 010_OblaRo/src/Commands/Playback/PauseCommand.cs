@@ -6,6 +6,8 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface IPauseCommand : ICommand<ICanvasViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IPauseCommand))]
     public class PauseCommand : MediaPlaybackCommandBase, IPauseCommand
     {

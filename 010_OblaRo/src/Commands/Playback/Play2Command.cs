@@ -5,6 +5,8 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface IPlay2Command : ICommand<ICanvasViewModel> { }
+
     /// <summary>
     /// A command that provides the services for playing media.
     /// </summary>

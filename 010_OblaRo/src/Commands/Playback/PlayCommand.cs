@@ -7,6 +7,8 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface IPlayCommand : ICommand<ICanvasViewModel> { }
+
     /// <summary>
     /// A command that provides the services for playing media.
     /// </summary>

@@ -6,6 +6,8 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface ISeekToBeginCommand : ICommand<ICanvasViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ISeekToBeginCommand))]
     public class SeekToBeginCommand : MediaPlaybackCommandBase, ISeekToBeginCommand
     {

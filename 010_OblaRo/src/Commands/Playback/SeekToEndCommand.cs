@@ -6,6 +6,8 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface ISeekToEndCommand : ICommand<ICanvasViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ISeekToEndCommand))]
     public class SeekToEndCommand : MediaPlaybackCommandBase, ISeekToEndCommand
     {

@@ -9,6 +9,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Playback;
 
+public interface ISeekToPositionCommand : ICommand { }
+
 /// <summary>
 /// Singleton command that asks the user for a time through the key hook capture and seeks the media
 /// in the active presentation to it.

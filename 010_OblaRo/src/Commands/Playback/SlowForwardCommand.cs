@@ -7,6 +7,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Playback;
 
+public interface ISlowForwardCommand : ICommand<ICanvasViewModel> { }
+
 /// <summary>
 /// Singleton command that steps the timeline speed through the configured slow forward rates.
 /// </summary>

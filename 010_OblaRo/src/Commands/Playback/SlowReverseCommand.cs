@@ -8,6 +8,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Playback;
 
+public interface ISlowReverseCommand : ICommand<ICanvasViewModel> { }
+
 /// <summary>
 /// Singleton command that steps through the configured slow reverse rates, played as negative
 /// speeds.

@@ -8,6 +8,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Playback;
 
+public interface IStepBackwardLargeCommand : ICommand<ICanvasViewModel> { }
+
 /// <summary>
 /// Singleton command that seeks back by the large step setting from the current position.
 /// </summary>

@@ -8,6 +8,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Playback;
 
+public interface IStepForwardLargeCommand : ICommand<ICanvasViewModel> { }
+
 /// <summary>
 /// Singleton command that seeks forward by the large step setting from the current position.
 /// </summary>

@@ -8,6 +8,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Playback;
 
+public interface IStepForwardMediumCommand : ICommand<ICanvasViewModel> { }
+
 /// <summary>
 /// Singleton command that seeks forward by the medium step setting from the current position.
 /// </summary>

@@ -14,6 +14,8 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 
+public interface IAddL1MediaToTargetNotebookCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IAddL1MediaToTargetNotebookCommand))]
 public class AddL1MediaToTargetNotebookCommand : PresentationViewModelCommandBase, IAddL1MediaToTargetNotebookCommand
 {

@@ -12,6 +12,8 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 
+public interface IAddToTargetNotebookCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IAddToTargetNotebookCommand))]
 public class AddToTargetNotebookCommand : PresentationViewModelCommandBase, IAddToTargetNotebookCommand
 {

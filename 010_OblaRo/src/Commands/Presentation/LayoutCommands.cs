@@ -7,6 +7,8 @@ namespace OblaRo.Commands.Presentation;
 
 //-----------------------------------------------------------------------------------
 
+public interface ILayoutFullCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ILayoutFullCommand))]
 public class LayoutFullCommand : PresentationViewModelCommandBase, ILayoutFullCommand
 {
@@ -51,6 +53,8 @@ public class LayoutFullCommand : PresentationViewModelCommandBase, ILayoutFullCo
 }
 
 //-----------------------------------------------------------------------------------
+
+public interface ILayoutSplitHorizontalCommand : ICommand<IPresentationViewModel> { }
 
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ILayoutSplitHorizontalCommand))]
 public class LayoutSplitHorizontalCommand : PresentationViewModelCommandBase, ILayoutSplitHorizontalCommand

@@ -16,6 +16,8 @@ namespace OblaRo.Commands.Presentation;
 /// </summary>
 [ServiceRegistration(ServiceInstanceScope.SingleInstance,
     typeof(ILayoutSplitHorizontalWithNextPageCommand))]
+public interface ILayoutSplitHorizontalWithNextPageCommand : ICommand<IPresentationViewModel> { }
+
 public class LayoutSplitHorizontalWithNextPageCommand : PresentationViewModelCommandBase, ILayoutSplitHorizontalWithNextPageCommand
 {
     public LayoutSplitHorizontalWithNextPageCommand(

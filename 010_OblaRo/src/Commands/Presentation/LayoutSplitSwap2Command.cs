@@ -10,6 +10,8 @@ namespace OblaRo.Commands.Presentation;
 /// </summary>
 [ServiceRegistration(ServiceInstanceScope.SingleInstance,
     typeof(ILayoutSplitSwap2Command))]
+public interface ILayoutSplitSwap2Command : ICommand<IPresentationViewModel> { }
+
 public class LayoutSplitSwap2Command : PresentationViewModelCommandBase, ILayoutSplitSwap2Command
 {
     public LayoutSplitSwap2Command(ICommandContext commandContext) : base(commandContext)

@@ -9,6 +9,8 @@ namespace OblaRo.Commands.Presentation;
 
 [ServiceRegistration(ServiceInstanceScope.SingleInstance,
     typeof(ILayoutSplitSwapCommand))]
+public interface ILayoutSplitSwapCommand : ICommand<IPresentationViewModel> { }
+
 public class LayoutSplitSwapCommand : PresentationViewModelCommandBase, ILayoutSplitSwapCommand
 {
     public LayoutSplitSwapCommand(

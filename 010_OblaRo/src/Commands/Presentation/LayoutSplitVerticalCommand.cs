@@ -9,6 +9,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface ILayoutSplitVerticalCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ILayoutSplitVerticalCommand))]
 public class LayoutSplitVerticalCommand : PresentationViewModelCommandBase, ILayoutSplitVerticalCommand
 {

@@ -12,6 +12,8 @@ namespace OblaRo.Commands.Presentation;
 
 [ServiceRegistration(ServiceInstanceScope.SingleInstance,
     typeof(ILayoutSplitVerticalWithNextPageCommand))]
+public interface ILayoutSplitVerticalWithNextPageCommand : ICommand<IPresentationViewModel> { }
+
 public class LayoutSplitVerticalWithNextPageCommand : PresentationViewModelCommandBase, ILayoutSplitVerticalWithNextPageCommand
 {
     public LayoutSplitVerticalWithNextPageCommand(

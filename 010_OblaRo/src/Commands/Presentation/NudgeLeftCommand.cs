@@ -4,6 +4,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface INudgeLeftCommand : ICommand<IPresentationViewModel> { }
+
 [ ServiceRegistration( ServiceInstanceScope.SingleInstance, typeof( INudgeLeftCommand ) ) ]
 public class NudgeLeftCommand : MediaRotateCommandBase, INudgeLeftCommand
 {

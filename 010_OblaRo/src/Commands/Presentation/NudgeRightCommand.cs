@@ -4,6 +4,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface INudgeRightCommand : ICommand<IPresentationViewModel> { }
+
 [ ServiceRegistration( ServiceInstanceScope.SingleInstance, typeof( INudgeRightCommand ) ) ]
 public class NudgeRightCommand : MediaRotateCommandBase, INudgeRightCommand
 {

@@ -3,6 +3,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IOpenFloatingDisplayCommand : ICommand { }
+
 [ ServiceRegistration( ServiceInstanceScope.SingleInstance, typeof( IOpenFloatingDisplayCommand ) ) ]
 public class OpenFloatingDisplayCommand : Command, IOpenFloatingDisplayCommand
 {

@@ -4,6 +4,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IPanToolCommand : ICommand { }
+
 [ ServiceRegistration( ServiceInstanceScope.SingleInstance, typeof( IPanToolCommand ) ) ]
 public class PanToolCommand : PresentationCommandBase, IPanToolCommand
 {

@@ -10,6 +10,8 @@ namespace OblaRo.Commands.Presentation;
 
 //-----------------------------------------------------------------------------------
 
+public interface IBlankActivePaneCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IBlankActivePaneCommand))]
 public class BlankActivePaneCommand : PresentationViewModelCommandBase, IBlankActivePaneCommand
 {
@@ -91,6 +93,8 @@ public class BlankActivePaneCommand : PresentationViewModelCommandBase, IBlankAc
 
 //-----------------------------------------------------------------------------------
 
+public interface IBlankPresentationCommand : ICommand { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IBlankPresentationCommand))]
 public class BlankPresentationCommand : Command, IBlankPresentationCommand
 {
@@ -139,6 +143,8 @@ public class BlankPresentationCommand : Command, IBlankPresentationCommand
 }
 
 //-----------------------------------------------------------------------------------
+
+public interface IBlankVideoCommand : ICommand<IPresentationViewModel> { }
 
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IBlankVideoCommand))]
 public class BlankVideoCommand : PresentationViewModelCommandBase, IBlankVideoCommand
@@ -198,6 +204,8 @@ public class BlankVideoCommand : PresentationViewModelCommandBase, IBlankVideoCo
 }
 
 //-----------------------------------------------------------------------------------
+
+public interface ICopyCanvasAsImageCommand : ICommand<IPresentationViewModel> { }
 
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ICopyCanvasAsImageCommand))]
 [SuppressMessage("Performance", "CA1822:Mark members as static")]

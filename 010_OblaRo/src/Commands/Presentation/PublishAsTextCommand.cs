@@ -12,6 +12,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IPublishAsTextCommand : ICommand<IPublishCommandParameter> { }
+
 /// <summary>
 /// Publishes transcript text rather than video, either from a transcript viewer selection or from
 /// designation scenes.

@@ -15,6 +15,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IPublishCommand : ICommand<IPublishCommandParameter> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IPublishCommand))]
 public class PublishCommand : RecordCommandBase<IPublishCommandParameter>, IPublishCommand
 {

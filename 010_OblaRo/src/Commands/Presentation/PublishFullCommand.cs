@@ -4,6 +4,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IPublishFullCommand : ICommand<IPublishCommandParameter> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IPublishFullCommand))]
 public class PublishFullCommand : RecordCommandBase<IPublishCommandParameter>, IPublishFullCommand
 {

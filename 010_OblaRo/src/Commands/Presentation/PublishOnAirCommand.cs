@@ -7,6 +7,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IPublishOnAirCommand : ICommand { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IPublishOnAirCommand))]
 public class PublishOnAirCommand : Command, IPublishOnAirCommand
 {

@@ -7,6 +7,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IReversePublishCommand : ICommand { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IReversePublishCommand))]
 public class ReversePublishCommand : Command, IReversePublishCommand
 {

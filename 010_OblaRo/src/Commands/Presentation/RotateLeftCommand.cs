@@ -4,6 +4,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IRotateLeftCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IRotateLeftCommand))]
 public class RotateLeftCommand : MediaRotateCommandBase, IRotateLeftCommand
 {

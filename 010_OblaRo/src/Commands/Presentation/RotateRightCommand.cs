@@ -4,6 +4,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IRotateRightCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IRotateRightCommand))]
 public class RotateRightCommand : MediaRotateCommandBase, IRotateRightCommand
 {

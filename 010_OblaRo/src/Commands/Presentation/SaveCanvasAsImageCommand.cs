@@ -8,6 +8,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface ISaveCanvasAsImageCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ISaveCanvasAsImageCommand))]
 public class SaveCanvasAsImageCommand : PresentationViewModelCommandBase, ISaveCanvasAsImageCommand
 {

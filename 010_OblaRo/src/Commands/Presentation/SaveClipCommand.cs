@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface ISaveClipCommand : ICommand<IPresentationViewModel> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ISaveClipCommand))]
 	public class SaveClipCommand : SaveAnnotationCommandBase, ISaveClipCommand
 	{

@@ -9,6 +9,8 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface ISaveTreatment2Command : ICommand<IPresentationViewModel> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ISaveTreatment2Command))]
 	public class SaveTreatment2Command : PresentationViewModelCommandBase, ISaveTreatment2Command
 	{

@@ -10,6 +10,8 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface ISaveTreatmentCommand : ICommand<IPresentationViewModel> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ISaveTreatmentCommand))]
 	public class SaveTreatmentCommand : SaveAnnotationCommandBase, ISaveTreatmentCommand
 	{

@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface IScrollDownCommand : ICommand<IPresentationViewModel> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IScrollDownCommand))]
 	public class ScrollDownCommand : PresentationViewModelCommandBase, IScrollDownCommand
 	{

@@ -8,6 +8,8 @@ using System.Linq;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface IScrollTextDownCommand : ICommand<IPresentationViewModel> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IScrollTextDownCommand))]
 	public class ScrollTextDownCommand : PresentationViewModelCommandBase, IScrollTextDownCommand
 	{

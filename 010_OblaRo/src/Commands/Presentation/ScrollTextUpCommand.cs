@@ -8,6 +8,8 @@ using System.Linq;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface IScrollTextUpCommand : ICommand<IPresentationViewModel> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IScrollTextUpCommand))]
 	public class ScrollTextUpCommand : PresentationViewModelCommandBase, IScrollTextUpCommand
 	{

@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface IScrollUpCommand : ICommand<IPresentationViewModel> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IScrollUpCommand))]
 	public class ScrollUpCommand : PresentationViewModelCommandBase, IScrollUpCommand
 	{

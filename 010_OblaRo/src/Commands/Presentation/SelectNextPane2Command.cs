@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface ISelectNextPane2Command : ICommand<IPresentationViewModel> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ISelectNextPane2Command))]
 	public class SelectNextPane2Command : PresentationViewModelCommandBase, ISelectNextPane2Command
 	{

@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface ISelectNextPaneCommand : ICommand<IPresentationViewModel> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ISelectNextPaneCommand))]
 	public class SelectNextPaneCommand : PresentationViewModelCommandBase, ISelectNextPaneCommand
 	{

@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface ISelectPreviousPaneCommand : ICommand<IPresentationViewModel> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ISelectPreviousPaneCommand))]
 	public class SelectPreviousPaneCommand : PresentationViewModelCommandBase, ISelectPreviousPaneCommand
 	{

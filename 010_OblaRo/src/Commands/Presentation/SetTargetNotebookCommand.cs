@@ -13,6 +13,8 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface ISetTargetNotebookCommand : ICommand<IRecordCommandParameter> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ISetTargetNotebookCommand))]
 	public class SetTargetNotebookCommand : RecordCommandBase, ISetTargetNotebookCommand
 	{

@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface IShowFirstL2MediaCommand : ICommand<IPresentationViewModel> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowFirstL2MediaCommand))]
 	public class ShowFirstL2MediaCommand : PresentationViewModelCommandBase, IShowFirstL2MediaCommand
 	{

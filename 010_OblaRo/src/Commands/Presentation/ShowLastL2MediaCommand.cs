@@ -10,6 +10,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IShowLastL2MediaCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance)]
 public class ShowLastL2MediaCommand : PresentationViewModelCommandBase, IShowLastL2MediaCommand
 {

@@ -7,6 +7,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IShowNextHistoryCommand : ICommand { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance)]
 public class ShowNextHistoryCommand : CaseScopedCommand, IShowNextHistoryCommand
 {

@@ -10,6 +10,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IShowNextL1MediaCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance)]
 public class ShowNextL1MediaCommand : PresentationViewModelCommandBase, IShowNextL1MediaCommand
 {

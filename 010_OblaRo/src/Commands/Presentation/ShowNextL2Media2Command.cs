@@ -8,6 +8,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IShowNextL2Media2Command : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance)]
 public class ShowNextL2Media2Command : PresentationViewModelCommandBase, IShowNextL2Media2Command
 {

@@ -10,6 +10,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IShowNextL2MediaCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance)]
 public class ShowNextL2MediaCommand : PresentationViewModelCommandBase, IShowNextL2MediaCommand
 {

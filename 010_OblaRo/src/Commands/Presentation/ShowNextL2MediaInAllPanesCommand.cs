@@ -12,6 +12,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation
 {
+    public interface IShowNextL2MediaInAllPanesCommand : ICommand<IPresentationViewModel> { }
+
     /// <summary>
     /// For each active split-screen pane, an L1 record is replaced by its first child and any other
     /// record by the next sibling of its L2. All panes are then reshown in the current split mode

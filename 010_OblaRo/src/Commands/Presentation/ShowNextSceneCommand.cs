@@ -17,6 +17,8 @@ namespace OblaRo.Commands.Presentation
         typeof(IShowNextSceneCommand),
         ServiceInstanceScope.SingleInstance
     )]
+    public interface IShowNextSceneCommand : ICommand<IPresentationViewModel> { }
+
     public class ShowNextSceneCommand : PresentationViewModelCommandBase, IShowNextSceneCommand
     {
         #region Constructors

@@ -9,6 +9,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation
 {
+    public interface IShowNextTreatmentCommand : ICommand<IPresentationViewModel> { }
+
     /// <summary>
     /// Loads and shows the next sibling annotation of the current annotation
     /// </summary>

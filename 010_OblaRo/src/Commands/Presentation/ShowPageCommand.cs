@@ -15,6 +15,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation
 {
+    public interface IShowPageCommand : ICommand<IHotkey> { }
+
     /// <summary>
     /// A digit hotkey that no other handler took opens a number capture seeded with that digit. On
     /// confirm, the child "{L1 Id}.{number}" of the current scene parent or page parent is shown.

@@ -9,6 +9,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation
 {
+    public interface IShowPreviousHistoryCommand : ICommand { }
+
     [ServiceRegistration(typeof(IShowPreviousHistoryCommand), ServiceInstanceScope.SingleInstance)]
     public class ShowPreviousHistoryCommand : CaseScopedCommand, IShowPreviousHistoryCommand
     {

@@ -6,6 +6,8 @@ using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IShowPreviousL1MediaCommand : ICommand<IPresentationViewModel> { }
+
 /// <summary>
 /// Finds the previous ID of the same media type, ordered by barcode, and wraps from the first to
 /// the last.

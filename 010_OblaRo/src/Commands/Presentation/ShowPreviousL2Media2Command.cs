@@ -4,6 +4,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
 namespace OblaRo.Commands.Presentation;
 
+public interface IShowPreviousL2Media2Command : ICommand<IPresentationViewModel> { }
+
 /// <summary>
 /// Alternate entry point that forwards both availability and execution to the Show Previous
 /// command, so the two always behave alike.

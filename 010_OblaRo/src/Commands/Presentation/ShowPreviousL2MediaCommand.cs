@@ -7,6 +7,8 @@ using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IShowPreviousL2MediaCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowPreviousL2MediaCommand))]
 public class ShowPreviousL2MediaCommand : PresentationViewModelCommandBase, IShowPreviousL2MediaCommand
 {

@@ -6,6 +6,8 @@ using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IShowPreviousL2MediaInAllPanesCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowPreviousL2MediaInAllPanesCommand))]
 public class ShowPreviousL2MediaInAllPanesCommand : PresentationViewModelCommandBase, IShowPreviousL2MediaInAllPanesCommand
 {

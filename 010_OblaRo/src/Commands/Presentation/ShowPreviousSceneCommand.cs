@@ -6,6 +6,8 @@ using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IShowPreviousSceneCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowPreviousSceneCommand))]
 public class ShowPreviousSceneCommand : PresentationViewModelCommandBase, IShowPreviousSceneCommand
 {

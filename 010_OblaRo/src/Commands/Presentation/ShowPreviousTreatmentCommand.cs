@@ -5,6 +5,8 @@ using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands.Presentation;
 
+public interface IShowPreviousTreatmentCommand : ICommand<IPresentationViewModel> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowPreviousTreatmentCommand))]
 public class ShowPreviousTreatmentCommand : PresentationViewModelCommandBase, IShowPreviousTreatmentCommand
 {

@@ -13,6 +13,8 @@ using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 
+public interface IShowRecordCommand : ICommand { }
+
 /// <summary>
 /// Registered as a single instance, so per-run state passes through locals and the completion
 /// source, never fields.

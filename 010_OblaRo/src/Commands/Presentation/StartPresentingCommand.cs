@@ -5,6 +5,8 @@ using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 
+public interface IStartPresentingCommand : ICommand { }
+
 /// <summary>
 /// Starts a normal presentation; passing false selects the mode that is not on-air.
 /// </summary>

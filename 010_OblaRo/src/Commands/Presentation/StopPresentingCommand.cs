@@ -7,6 +7,8 @@ using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 
+public interface IStopPresentingCommand : ICommand<IStopPresentingCommandParameter> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IStopPresentingCommand))]
 public class StopPresentingCommand : Command<IStopPresentingCommandParameter>, IStopPresentingCommand
 {

@@ -8,6 +8,8 @@ using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 
+public interface IToggleOnAirCommand : ICommand { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IToggleOnAirCommand))]
 public class ToggleOnAirCommand : Command, IToggleOnAirCommand
 {

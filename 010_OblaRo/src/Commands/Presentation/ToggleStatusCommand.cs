@@ -6,6 +6,8 @@ using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 
+public interface IToggleStatusCommand : ICommand { }
+
 /// <summary>
 /// Shows or hides the status display; available only while presenting.
 /// </summary>

@@ -6,6 +6,8 @@ using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 
+public interface IToggleToolbarCommand : ICommand { }
+
 /// <summary>
 /// Shows or hides the presentation toolbar; available only while presenting.
 /// </summary>

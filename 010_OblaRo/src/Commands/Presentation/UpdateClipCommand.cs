@@ -8,6 +8,8 @@ using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 
+public interface IUpdateClipCommand : ICommand<IPresentationViewModel> { }
+
 /// <summary>
 /// Saves annotation changes when the active record is a clip; re-evaluated on playback state
 /// changes.

@@ -7,6 +7,8 @@ using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 
+public interface IUpdateTreatmentCommand : ICommand<IPresentationViewModel> { }
+
 /// <summary>
 /// Saves annotation changes when the active record is a treatment.
 /// </summary>

@@ -8,6 +8,8 @@ using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 
+public interface IZoomFullCommand : ICommand<IPresentationViewModel> { }
+
 /// <summary>
 /// Resets zoom so the whole media is visible, falling back to the script canvas video element when
 /// no pane media is active.

@@ -8,6 +8,8 @@ using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 
+public interface IZoomFullHeightCommand : ICommand<IPresentationViewModel> { }
+
 /// <summary>
 /// Fits to full height for pane media; for a script canvas video it resets to show-all.
 /// </summary>

@@ -7,6 +7,8 @@ using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 
+public interface IZoomFullWidthAtBottomCommand : ICommand<IPresentationViewModel> { }
+
 /// <summary>
 /// Fits the media to full width anchored at the bottom of the page; script canvas video is left
 /// untouched.

@@ -7,6 +7,8 @@ using OblaRo.Threading;
 
     namespace OblaRo.Commands.Presentation;
 
+public interface IZoomFullWidthAtTopCommand : ICommand<IPresentationViewModel> { }
+
 /// <summary>
 /// Fits the media to full width anchored at the top.
 /// </summary>

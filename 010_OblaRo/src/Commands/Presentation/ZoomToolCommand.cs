@@ -5,6 +5,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands.Presentation
 {
+    public interface IZoomToolCommand : ICommand { }
+
     /// <summary>
     /// Registered as a single instance, so one command object serves every canvas and keeps no
     /// per-canvas state.

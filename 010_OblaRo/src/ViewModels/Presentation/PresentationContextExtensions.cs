@@ -4,6 +4,7 @@ using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Models;
+using OblaRo.Services;
 
 namespace OblaRo.ViewModels.Presentation
 {
@@ -28,5 +29,22 @@ namespace OblaRo.ViewModels.Presentation
         /// </summary>
         public static Task<bool> CanPublish(this IPresentationContext pc, IReadOnlyArray<ICanvasDrawing> containers) =>
             pc.CanPublish(containers.SelectMany(p => p.FindRelations<MediaDrawing>(RelationScope.CurrentAndDescendants, d => !d.RecordSet.IsEmpty)).Select(d => d.RecordSet).ToReadOnly());
+
+        /// <summary>
+        /// Records <paramref name="change"/> in the presentation's undo history: undo applies its
+        /// initial state to the presentation content, redo its final state. A change that changes
+        /// nothing is not recorded.
+        /// </summary>
+        public static void AddUndoAction(this IPresentationContext pc, CanvasChange change, UserAction action)
+        {
+            if (change is null || !change.HasChanges)
+                return;
+
+            var content = pc.PresentationContent;
+            pc.UndoService.AddAction(new UndoRedoDelegates(
+                () => change.ApplyInitial(content),
+                () => change.ApplyFinal(content),
+                action));
+        }
     }
 }
