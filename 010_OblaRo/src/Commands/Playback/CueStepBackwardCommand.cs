@@ -5,6 +5,8 @@ using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.Commands.Playback
 {

@@ -7,6 +7,7 @@ using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
 using OblaRo.ViewModels.Presentation;
 using ITimeline = OblaRo.Graphics.Animation.ITimeline;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.Commands.Playback
 {

@@ -2,6 +2,7 @@ using OblaRo.Drawing.Animation;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Designations;
+using OblaRo.ViewModels;
 
 namespace OblaRo.Commands.Playback
 {

@@ -3,6 +3,8 @@ using OblaRo.Drawing.Animation;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.Commands.Playback
 {

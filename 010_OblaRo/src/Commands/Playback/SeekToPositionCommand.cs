@@ -6,6 +6,7 @@ using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Presentation;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.Commands.Playback;
 

@@ -5,6 +5,7 @@ using OblaRo.ViewModels;
 using OblaRo.Collections;
 using OblaRo.ViewModels.Designations;
 using ICommandContext = OblaRo.Services.ICommandContext;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.Commands.Playback;
 

@@ -3,6 +3,7 @@ using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using System.Threading.Tasks;
+using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation
 {

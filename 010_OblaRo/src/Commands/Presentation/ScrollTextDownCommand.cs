@@ -5,6 +5,7 @@ using OblaRo.Spatial;
 using OblaRo.Threading;
 using System.Threading.Tasks;
 using System.Linq;
+using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation
 {

@@ -7,6 +7,7 @@ using OblaRo.ViewModels;
 using OblaRo.ViewModels.Presentation;
 using System.Threading.Tasks;
 using OblaRo.Threading;
+using OblaRo.Drawing.Animation;
 
 namespace OblaRo.Commands.Presentation;
 

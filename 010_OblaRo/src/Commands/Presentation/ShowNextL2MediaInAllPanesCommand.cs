@@ -41,7 +41,7 @@ namespace OblaRo.Commands.Presentation
                 return false;
             }
 
-            if (viewModel.Content.MediaContainer.SplitScreenMode == SplitScreenMode.Single)
+            if (viewModel.Content.MediaContainer.SplitScreenMode == SplitScreenMode.NotSplit)
             {
                 return false;
             }
@@ -73,7 +73,7 @@ namespace OblaRo.Commands.Presentation
             Guard.IsNotNull(viewModel, nameof(viewModel));
 
             SplitScreenMode currentSplitScreenMode = viewModel.Content.MediaContainer.SplitScreenMode;
-            if (currentSplitScreenMode == SplitScreenMode.Single)
+            if (currentSplitScreenMode == SplitScreenMode.NotSplit)
             {
                 return CommandResult.Cancelled;
             }

@@ -3,6 +3,9 @@ using OblaRo.ViewModels.Presentation;
 using OblaRo.Threading;
 using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
+using OblaRo.Models;
+using OblaRo.Drawing;
+using OblaRo.Collections;
 
 namespace OblaRo.Commands.Presentation;
 

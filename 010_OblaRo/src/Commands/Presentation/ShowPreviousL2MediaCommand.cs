@@ -4,6 +4,11 @@ using OblaRo.Services;
 using OblaRo.Threading;
 using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
+using OblaRo.Drawing.Animation;
+using OblaRo.Models;
+using OblaRo.Drawing;
+using DesignationScene = OblaRo.Models.DesignationScene;
+using MediaScene = OblaRo.Models.MediaScene;
 
 namespace OblaRo.Commands.Presentation;
 

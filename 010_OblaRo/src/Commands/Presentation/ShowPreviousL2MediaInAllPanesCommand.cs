@@ -3,6 +3,8 @@ using OblaRo.ViewModels.Presentation;
 using OblaRo.Threading;
 using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
+using OblaRo.Models;
+using OblaRo.Collections;
 
 namespace OblaRo.Commands.Presentation;
 
@@ -28,7 +30,7 @@ public class ShowPreviousL2MediaInAllPanesCommand : PresentationViewModelCommand
 		{
 			return false;
 		}
-		if (mediaContainer.SplitScreenMode == SplitScreenMode.None)
+		if (mediaContainer.SplitScreenMode == SplitScreenMode.NotSplit)
 		{
 			return false;
 		}
@@ -48,7 +50,7 @@ public class ShowPreviousL2MediaInAllPanesCommand : PresentationViewModelCommand
 	{
 		Guard.IsNotNull(viewModel);
 		SplitScreenMode splitScreenMode = viewModel!.Content.MediaContainer.SplitScreenMode;
-		if (splitScreenMode == SplitScreenMode.None)
+		if (splitScreenMode == SplitScreenMode.NotSplit)
 		{
 			return CommandResult.Cancelled;
 		}

@@ -3,6 +3,9 @@ using OblaRo.ViewModels.Presentation;
 using OblaRo.Threading;
 using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
+using OblaRo.Drawing.Animation;
+using OblaRo.Models;
+using OblaRo.Drawing;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -2,6 +2,8 @@ using OblaRo.ViewModels.Presentation;
 using OblaRo.Threading;
 using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
+using OblaRo.Models;
+using OblaRo.Drawing;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -34,6 +34,7 @@ using OblaRo.Drawing.Effects;
 using OblaRo.Drawing.Animation;
 using ICanvas = OblaRo.Graphics.ICanvas;
 using IMediaContext = OblaRo.Services.IMediaContext;
+using DesignationScene = OblaRo.Models.DesignationScene;
 
 namespace OblaRo.ViewModels.Presentation
 {

@@ -10,6 +10,8 @@ using OblaRo.Properties;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.ViewModels.Presentation
 {

@@ -26,6 +26,7 @@ namespace OblaRo.ViewModels.Presentation
     using OblaRo.Services;
     using OblaRo.Settings;
     using OblaRo.Spatial;
+    using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
     /// <summary>
     /// Registered as a single instance, so one view model serves every appearance of the viewer;

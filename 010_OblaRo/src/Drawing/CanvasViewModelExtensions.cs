@@ -1,9 +1,9 @@
 using OblaRo.Commands;
-using OblaRo.Drawing;
 using OblaRo.Drawing.Annotations;
 using OblaRo.Services;
+using OblaRo.ViewModels;
 
-namespace OblaRo.ViewModels;
+namespace OblaRo.Drawing;
 
 /// <summary>
 /// Records canvas changes in a canvas view model's undo history: undo applies a change's initial
