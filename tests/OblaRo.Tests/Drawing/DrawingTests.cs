@@ -1,0 +1,178 @@
+// The drawing model rests on the core's foundation, services and view-model contexts, which do not
+// all compile yet (see 010_OblaRo/NotYetCompiling.props): define DRAWING_IN_BUILD, or drop this
+// #if, once Canvas, the annotations, LayoutTransforms and Timeline are in the build.
+#if DRAWING_IN_BUILD
+using System;
+using System.Reflection;
+using System.Threading.Tasks;
+using OblaRo.Drawing;
+using OblaRo.Drawing.Animation;
+using OblaRo.Drawing.Annotations;
+using OblaRo.Services;
+using OblaRo.Spatial;
+using Xunit;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
+
+namespace OblaRo.Tests.Drawing;
+
+public class AnnotationOnCanvasTests
+{
+    [Fact]
+    public void AnnotationsAreAddedMovedArrangedAndErasedOnACanvas()
+    {
+        var context = FakeContext.Create<ICanvasContext>();
+        var canvas = new Canvas(context);
+        var page = new RectangleAnnotation();
+        canvas.ActivePane.Children.Add(page);
+
+        var arrow = new ArrowAnnotation();
+        var ellipse = new EllipseAnnotation();
+        var highlight = new HighlightAnnotation();
+        arrow.Shape = new Line(new Point(10, 10), new Point(110, 60));
+        page.Children.Add(arrow);
+        page.Children.Add(ellipse);
+        page.Children.Add(highlight);
+
+        // Added: each annotation is a child of the page and belongs to the canvas.
+        Assert.Equal(3, page.ChildCount);
+        Assert.Same(page, arrow.Parent);
+        Assert.Same(canvas, arrow.Canvas);
+
+        // Moved: a move interaction shifts the shape and reports an undoable change.
+        var bounds = arrow.Shape.Bounds;
+        var move = arrow.BeginInteraction<MoveInteraction>(context);
+        var offset = new Vector(15, -5);
+        Assert.True(move.Translate(ref offset));
+        var moved = move.End();
+        Assert.True(moved.HasChanges);
+        Assert.Equal(bounds.Left + 15, arrow.Shape.Bounds.Left, 3);
+        Assert.Equal(bounds.Top - 5, arrow.Shape.Bounds.Top, 3);
+
+        // Arranged: the arrow comes to the front, then goes back one place.
+        Assert.True(arrow.CanArrangeForward);
+        Assert.True(arrow.BringForward(toFront: true).HasChanges);
+        Assert.True(arrow.ZIndex > ellipse.ZIndex && arrow.ZIndex > highlight.ZIndex);
+        Assert.False(arrow.CanArrangeForward);
+        arrow.SendBackward();
+        Assert.Equal(1, (ellipse.ZIndex > arrow.ZIndex ? 1 : 0) + (highlight.ZIndex > arrow.ZIndex ? 1 : 0));
+        Assert.True(arrow.CanArrangeForward && arrow.CanArrangeBackward);
+
+        // Erased, and the erase undone and redone.
+        var erase = CanvasChange.Create(null, ellipse, page);
+        page.Children.Remove(ellipse);
+        Assert.Null(ellipse.Parent);
+        erase.ApplyInitial(null).Wait();
+        Assert.Same(page, ellipse.Parent);
+        erase.ApplyFinal(null).Wait();
+        Assert.Equal(2, page.ChildCount);
+    }
+}
+
+public class LayoutTransformTests
+{
+    [Fact]
+    public void TransformsComposeAndOnlyRealChangesAreReported()
+    {
+        var transforms = new LayoutTransforms(new CanvasDrawing());
+        var toParent = new ScaleTranslateMatrix(new Vector(2, 2), new Vector(10, 20));
+
+        var first = transforms.Update(new Size(200, 100), toParent);
+        Assert.True(first.DidLayoutBoundsChange && first.DidTransformToParentChange && first.DidAnyChange);
+        Assert.Equal(new Extent(0, 0, 200, 100), transforms.LayoutBounds);
+
+        // Without a parent the transform to the canvas is the transform to the parent.
+        var corner = new Point(5, 5).Transform(transforms.ToCanvas);
+        Assert.Equal(20f, corner.X, 3);
+        Assert.Equal(30f, corner.Y, 3);
+
+        Assert.False(transforms.Update(new Size(200, 100), toParent).DidAnyChange);
+    }
+
+    [Theory]
+    [InlineData(0, 0f, 100f)]
+    [InlineData(1, 110f, 100f)]
+    public void SplitPanesShareTheParentWithAGap(int index, float expectedTop, float expectedHeight)
+    {
+        var parent = new LayoutTransforms(new CanvasDrawing());
+        parent.Update(new Size(400, 210), ScaleTranslateMatrix.Identity);
+        var pane = new LayoutTransforms(new CanvasDrawing());
+        var layout = new SplitHorizontalLayout { Count = 2, Index = index, GapSize = 10 };
+
+        layout.UpdateTransforms(parent, pane);
+
+        Assert.Equal(400f, pane.LayoutSize.Width, 3);
+        Assert.Equal(expectedHeight, pane.LayoutSize.Height, 3);
+        Assert.Equal(expectedTop, Point.Origin.Transform(pane.ToParent).Y, 3);
+    }
+}
+
+public class TimelineSeekTests
+{
+    [Fact]
+    public async Task SeekMovesWithinTheRangeFromEachOrigin()
+    {
+        var timeline = new Timeline(true, new TimeRange(TimeSpan.Zero, TimeSpan.FromSeconds(10)));
+        var reported = TimeSpan.Zero;
+        timeline.PositionChanged += (_, e) => reported = e.Value;
+
+        await timeline.Seek(TimeSpan.FromSeconds(3));
+        Assert.Equal(TimeSpan.FromSeconds(3), timeline.Position);
+        Assert.Equal(TimeSpan.FromSeconds(3), reported);
+
+        await timeline.Seek(TimeSpan.FromSeconds(1), TimelineSeekOrigin.Current);
+        Assert.Equal(TimeSpan.FromSeconds(4), timeline.Position);
+
+        await timeline.Seek(TimeSpan.FromSeconds(-1), TimelineSeekOrigin.End);
+        Assert.Equal(TimeSpan.FromSeconds(9), timeline.Position);
+
+        // A seek past the end stops at the end.
+        await timeline.Seek(TimeSpan.FromSeconds(30));
+        Assert.Equal(TimeSpan.FromSeconds(10), timeline.Position);
+    }
+
+    [Fact]
+    public async Task ASceneTimelineSeeksItsSourceShiftedByTheOffset()
+    {
+        var source = new Timeline(true, new TimeRange(TimeSpan.Zero, TimeSpan.FromSeconds(10)));
+        var scene = new OffsetTimeline { Source = source };
+        scene.SetOffset(TimeSpan.FromSeconds(-3), TimeSpan.FromSeconds(5));
+
+        await scene.Seek(TimeSpan.FromSeconds(1));
+
+        Assert.Equal(TimeSpan.FromSeconds(4), source.Position);
+        Assert.Equal(TimeSpan.FromSeconds(1), scene.Position);
+        Assert.Equal(new TimeRange(TimeSpan.Zero, TimeSpan.FromSeconds(5)), scene.TotalRange);
+    }
+}
+
+/// <summary>
+/// An object of any interface whose members answer with empty values: a size of 1920 by 1080 for
+/// the canvas, default values for other value types, and another such object for interfaces.
+/// </summary>
+public class FakeContext : DispatchProxy
+{
+    public static T Create<T>() where T : class => (T)Create(typeof(T));
+
+    private static object Create(Type type) => DispatchProxy.Create(type, typeof(FakeContext));
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args)
+    {
+        var type = method!.ReturnType;
+        if (type == typeof(void))
+            return null;
+        if (type == typeof(Size))
+            return new Size(1920, 1080);
+        if (type == typeof(SizeI))
+            return new SizeI(1920, 1080);
+        if (type == typeof(float) && method.Name.Contains("Scale"))
+            return 1f;
+        if (type == typeof(string))
+            return string.Empty;
+        if (type == typeof(Task))
+            return Task.CompletedTask;
+        if (type.IsInterface && !type.IsGenericType)
+            return Create(type);
+        return type.IsValueType ? Activator.CreateInstance(type) : null;
+    }
+}
+#endif
