@@ -1,58 +1,25 @@
-using System.Collections.Generic;
-using OblaRo.Extensions;
-
 namespace OblaRo;
 
 /// <summary>
-/// Creates <see cref="Boxed{T}"/> values.
+/// Boxes values as <see cref="IBoxed{T}"/>, so a value type can serve where a class is needed.
 /// </summary>
 public static class Boxed
 {
-    /// <summary>
-    /// Wraps a value in a <see cref="Boxed{T}"/>.
-    /// </summary>
-    public static Boxed<T> Box<T>(this T value) where T : struct => new(value);
-}
-
-/// <summary>
-/// A value type carried as an object, so it can be held where a reference is needed (keyframes,
-/// item view models). Two boxes are equal when their values are.
-/// </summary>
-public sealed class Boxed<T> : IBoxed<T>, IEquivalence where T : struct
-{
-    public Boxed(T value)
-    {
-        Value = value;
-    }
-
-    public T Value { get; }
-
-    public bool IsEquivalent(object? other) => IsEquivalent(other, Tolerance.DefaultOffset);
+    public static IBoxed<T> Box<T>(this T value) where T : struct => new BoxedValue<T>(value);
 
     /// <summary>
-    /// Numbers and values that are themselves <see cref="IEquivalence"/> compare within the
-    /// tolerance; others compare by equality.
+    /// Boxes are equal when their values are.
     /// </summary>
-    public bool IsEquivalent(object? other, Tolerance tolerance)
+    private sealed class BoxedValue<T>(T value) : IBoxed<T>, IEquatable<IBoxed<T>> where T : struct
     {
-        if (other is not IBoxed<T> b)
-            return false;
+        public T Value { get; } = value;
 
-        if (Value is float f && b.Value is float g)
-            return f.IsEquivalent(g, tolerance);
+        public bool Equals(IBoxed<T>? other) => other is not null && EqualityComparer<T>.Default.Equals(Value, other.Value);
 
-        if (Value is double d && b.Value is double h)
-            return d.IsEquivalent(h, tolerance);
+        public override bool Equals(object? obj) => obj is IBoxed<T> other && Equals(other);
 
-        if (Value is IEquivalence e)
-            return e.IsEquivalent(b.Value, tolerance);
+        public override int GetHashCode() => Value.GetHashCode();
 
-        return EqualityComparer<T>.Default.Equals(Value, b.Value);
+        public override string ToString() => Value.ToString() ?? string.Empty;
     }
-
-    public override bool Equals(object? obj) => obj is IBoxed<T> b && EqualityComparer<T>.Default.Equals(Value, b.Value);
-
-    public override int GetHashCode() => Value.GetHashCode();
-
-    public override string ToString() => Value.ToString() ?? string.Empty;
 }
