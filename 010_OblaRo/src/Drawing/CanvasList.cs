@@ -1137,7 +1137,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 		text.Ranges.AddRange(textRanges);
 
 		// Settings are copied onto the drawing, keeping its preferences.
-		settings.CopyTo(text.Settings, preservePreferences: true);
+		settings.CopyTo(text.Settings, true);
 
 		// The lines that fit on the canvas are counted from the height of "X" times the line
 		// spacing. For example, with a canvas height of 1080 and a line height of 40 at spacing

@@ -492,7 +492,7 @@ public class TimelineDrawing : DrawingContainer
         };
         var lineStyle = new FilledStyle()
         {
-            Fill = new(entry.GetSecondaryColor()),
+            Fill = new SolidColorBrush(entry.GetSecondaryColor()),
         };
         var lineDrawing = new CanvasDrawing(lineStyle, lineShape);
         drawings.Add(lineDrawing);
@@ -500,7 +500,7 @@ public class TimelineDrawing : DrawingContainer
         // Add title text
         var titleMetrics = new TextStyle
         {
-            Fill = new(entry.GetTitleTextColor()),
+            Fill = new SolidColorBrush(entry.GetTitleTextColor()),
             Format =
             {
                 FontFamily = "Source Sans Pro",
@@ -596,7 +596,7 @@ public class TimelineDrawing : DrawingContainer
         var entryBackgroundShape = new Rectangle(entryBackground);
         var entryBackgroundStyle = new FilledStyle
         {
-            Fill = new(info.Color),
+            Fill = new SolidColorBrush(info.Color),
             Stroke = new Stroke { Brush = new SolidColorBrush(info.GetSecondaryColor()), Thickness = 1 },
         };
         // The background is the scene drawing that can be selected and hovered. The Set*Indicator
@@ -624,7 +624,7 @@ public class TimelineDrawing : DrawingContainer
         var entryBackgroundStyle = new FilledStyle
         {
             Stroke = new Stroke { Brush = new SolidColorBrush(info.GetSecondaryColor()), Thickness = 1 },
-            Fill = new(info.Color),
+            Fill = new SolidColorBrush(info.Color),
         };
         var entryIndicator = new TimelineSceneDrawing(entryBackgroundStyle, entryBackgroundShape, info)
         {

@@ -70,7 +70,7 @@ public class TimelineSceneDrawing : CanvasDrawing
     {
         Stroke = new Stroke
         {
-            Brush = new("#66FFFFFF"),
+            Brush = new SolidColorBrush("#66FFFFFF"),
             Thickness = 2f,
         }
     };
@@ -78,7 +78,7 @@ public class TimelineSceneDrawing : CanvasDrawing
     {
         Stroke = new Stroke
         {
-            Brush = new("#FFFFFFFF"),
+            Brush = new SolidColorBrush("#FFFFFFFF"),
             Thickness = 2f,
         }
     };

@@ -64,7 +64,7 @@ namespace OblaRo.Drawing.Animation
                 IReadOnlyArray<IMedia> newMedia = newDrawings.SelectToReadOnlyWhereNotNull(i => i.Media);
                 // Every media must finish loading before it is recorded, so removing a reference
                 // later only touches media that actually took one.
-                await Task.WhenAll(newMedia.SelectToReadOnly(i => i.AddReference(status)));
+                await Task.WhenAll(newMedia.SelectToReadOnly(i => i.AddReference(status.CancellationToken)));
                 Media.AddRange(newMedia);
                 Drawings.AddRange(newDrawings);
             }

@@ -760,7 +760,7 @@ namespace OblaRo.Drawing.Annotations
         /// </summary>
         private MediaDrawing FindFirstMedia()
         {
-            for (var parent = Parent; parent != null; parent = parent.Parent)
+            for (CanvasDrawing parent = Parent; parent != null; parent = parent.Parent)
             {
                 if (parent is MediaDrawing media)
                     return media;

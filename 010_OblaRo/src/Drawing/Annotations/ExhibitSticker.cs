@@ -109,7 +109,7 @@ public class ExhibitSticker : RectangleAnnotationBase<ExhibitSticker, ExhibitSti
 				case ExhibitLabelContent.CustomText:
 					// Each line of custom text becomes its own drawing that shares the same field,
 					// so the lines group together during layout.
-					var words = f.CustomText.Split(Str.Nl);
+					var words = f.CustomText.Split(new[] { Str.Nl }, StringSplitOptions.None);
 					td.Text = words[0];
 
 					foreach (var w in words.Skip(1))

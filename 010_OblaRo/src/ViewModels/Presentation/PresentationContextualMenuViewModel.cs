@@ -4,6 +4,7 @@ using OblaRo.Drawing;
 using OblaRo.Drawing.Annotations;
 using OblaRo.Drawing.Effects;
 using OblaRo.Services;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.ViewModels.Presentation
 {
