@@ -4,9 +4,12 @@ using OblaRo.Drawing.Animation;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface IFastForwardCommand : ICommand<ICanvasViewModel> { }
+
     /// <summary>
     /// A command that provides the services for forward seeking media playback.
     /// </summary>

@@ -4,9 +4,12 @@ using OblaRo.Drawing.Animation;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface IFastReverseCommand : ICommand<ICanvasViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IFastReverseCommand))]
     public class FastReverseCommand : MediaPlaybackCommandBase, IFastReverseCommand
     {

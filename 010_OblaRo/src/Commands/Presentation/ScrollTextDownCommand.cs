@@ -5,9 +5,12 @@ using OblaRo.Spatial;
 using OblaRo.Threading;
 using System.Threading.Tasks;
 using System.Linq;
+using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface IScrollTextDownCommand : ICommand<IPresentationViewModel> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IScrollTextDownCommand))]
 	public class ScrollTextDownCommand : PresentationViewModelCommandBase, IScrollTextDownCommand
 	{

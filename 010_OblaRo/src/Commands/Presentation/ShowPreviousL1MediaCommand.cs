@@ -3,8 +3,13 @@ using OblaRo.ViewModels.Presentation;
 using OblaRo.Threading;
 using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
+using OblaRo.Models;
+using OblaRo.Drawing;
+using OblaRo.Collections;
 
 namespace OblaRo.Commands.Presentation;
+
+public interface IShowPreviousL1MediaCommand : ICommand<IPresentationViewModel> { }
 
 /// <summary>
 /// Finds the previous ID of the same media type, ordered by barcode, and wraps from the first to
