@@ -4,6 +4,7 @@ using OblaRo.Graphics;
 using OblaRo.Models;
 using OblaRo.Spatial;
 using OblaRo.Threading;
+using OblaRo.Services;
 
 namespace OblaRo.ViewModels;
 
@@ -163,7 +164,7 @@ public interface ICanvasViewModel : IViewModel, IHasCanvasContext, ICanUndo, ICa
 	/// <summary>
 	/// Gets a value indicating whether the video has been hidden, perhaps due to fullscreening or content locking.
 	/// </summary>
-	bool IsVideoHidden { get; protected set; }
+	bool IsVideoHidden { get; }
 
 	/// <summary>
 	/// Gets the timeline view model associated with this view model.
