@@ -163,8 +163,7 @@ public class FFprobe : ServiceBase, IAudiovisualProbe
             "-print_format", "json" // to JSON
         };
 
-        // The JSON arrives on stdout. ArgumentList passes each entry as its own argument, so paths
-        // with spaces need no quoting.
+        // The JSON arrives on stdout.
         var startInfo = new ProcessStartInfo
         {
             FileName = ffprobePath,
@@ -177,13 +176,9 @@ public class FFprobe : ServiceBase, IAudiovisualProbe
             WorkingDirectory = Path.GetTempPath(),
         };
 
-        foreach (var arg in args)
-        {
-            startInfo.ArgumentList.Add(arg);
-        }
-
-        // The media path goes last, after all options.
-        startInfo.ArgumentList.Add(mediaPath);
+        // The media path goes last, after all options, quoted so a path with spaces stays one
+        // argument (netstandard2.0 has no ArgumentList).
+        startInfo.Arguments = string.Join(" ", args) + $" \"{mediaPath}\"";
 
         return startInfo;
     }

@@ -55,20 +55,20 @@ public class FFprobeInfo
 
         // The format duration is in seconds; for example, "12.5" becomes 12500 ms. A zero,
         // negative or unparsable value leaves IsDurationValid unset.
-        if(float.TryParse(source.Format?.Duration, System.Globalization.CultureInfo.InvariantCulture, out float duration) && duration > 0)
+        if(float.TryParse(source.Format?.Duration, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float duration) && duration > 0)
         {
             destination.Duration = TimeSpan.FromMilliseconds(duration * 1000);
             destination.IsDurationValid = true;
         }
 
         // The start time is kept even when zero or negative.
-        if(float.TryParse(source.Format?.StartTime, System.Globalization.CultureInfo.InvariantCulture, out float startTime))
+        if(float.TryParse(source.Format?.StartTime, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float startTime))
         {
             destination.StartTime = TimeSpan.FromMilliseconds(startTime * 1000);
         }
 
         // These bytes are what the FFprobe cache compares against the file length.
-        if(long.TryParse(source.Format?.Size, System.Globalization.CultureInfo.InvariantCulture, out long bytes))
+        if(long.TryParse(source.Format?.Size, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out long bytes))
         {
             destination.Bytes = bytes;
         }

@@ -146,19 +146,19 @@ public class FFprobeStream
 
         // Seconds to milliseconds; for example, "4.004000" gives 4004 ms. Zero or negative values
         // are ignored.
-        if (float.TryParse(Duration, CultureInfo.InvariantCulture, out var duration) && duration > 0)
+        if (float.TryParse(Duration, NumberStyles.Float, CultureInfo.InvariantCulture, out var duration) && duration > 0)
         {
             destination.Duration = TimeSpan.FromMilliseconds(duration * 1000);
         }
 
-        if (float.TryParse(StartTime, CultureInfo.InvariantCulture, out var startTime))
+        if (float.TryParse(StartTime, NumberStyles.Float, CultureInfo.InvariantCulture, out var startTime))
         {
             destination.StartTime = TimeSpan.FromMilliseconds(startTime * 1000);
         }
 
         // A missing or fractional bitrate, or one above int.MaxValue, fails to parse and leaves
         // the default.
-        if (int.TryParse(BitsPerSecond, CultureInfo.InvariantCulture, out var bitrate))
+        if (int.TryParse(BitsPerSecond, NumberStyles.Integer, CultureInfo.InvariantCulture, out var bitrate))
         {
             destination.BitsPerSecond = bitrate;
         }
@@ -259,23 +259,23 @@ public class FFprobeStream
         destination.CodecDescription = CodecLongName;
         destination.Index = Index;
 
-        if (double.TryParse(Duration, CultureInfo.InvariantCulture, out var duration) && duration > 0)
+        if (double.TryParse(Duration, NumberStyles.Float, CultureInfo.InvariantCulture, out var duration) && duration > 0)
         {
             destination.Duration = TimeSpan.FromMilliseconds(duration * 1000);
         }
 
-        if (double.TryParse(StartTime, CultureInfo.InvariantCulture, out var startTime))
+        if (double.TryParse(StartTime, NumberStyles.Float, CultureInfo.InvariantCulture, out var startTime))
         {
             destination.StartTime = TimeSpan.FromMilliseconds(startTime * 1000);
         }
 
-        if (int.TryParse(BitsPerSecond, CultureInfo.InvariantCulture, out var bitrate))
+        if (int.TryParse(BitsPerSecond, NumberStyles.Integer, CultureInfo.InvariantCulture, out var bitrate))
         {
             destination.BitsPerSecond = bitrate;
         }
 
         // A rate such as "48000"; a missing or unparsable value leaves the default.
-        if (int.TryParse(SamplesPerSecond, CultureInfo.InvariantCulture, out var samples))
+        if (int.TryParse(SamplesPerSecond, NumberStyles.Integer, CultureInfo.InvariantCulture, out var samples))
         {
             destination.SamplesPerSecond = samples;
         }

@@ -192,9 +192,9 @@ namespace OblaRo.Services
             var column = GetTableColumnIndex( el.Column, report );
             var startRow = row;
 
-            // In the Confess arrangement there is no per-block header row, and the designation
+            // In the Transcript arrangement there is no per-block header row, and the designation
             // text is bold instead.
-            var isConfess = report.DesignationArrangement == DesignationArrangement.Confess;
+            var isConfess = report.DesignationArrangement == DesignationArrangement.Transcript;
             var writeHeader = !isConfess;
             var bold = isConfess;
 
@@ -266,8 +266,8 @@ namespace OblaRo.Services
                     // dropped, a format that starts with the text placeholder yields the text
                     // after it as the label instead. An empty format yields no label.
                     var parts = format
-                        .Replace( $"<{ObjectionReportFieldType.ObjectionRange}>", objection.Objection.Range.ToString() )
-                        .Split( new[] { $"<{ObjectionReportFieldType.ObjectionText}>" }, StringSplitOptions.RemoveEmptyEntries );
+                        .Replace( $"<{ObjectionReportFieldType.ObjectionToPgLnRange}>", objection.Objection.Range.ToString() )
+                        .Split( new[] { $"<{ObjectionReportFieldType.Objection}>" }, StringSplitOptions.RemoveEmptyEntries );
 
                     if ( !isFirst )
                     {
@@ -316,8 +316,8 @@ namespace OblaRo.Services
                     var color = isPlaintiff ? column.PlaintiffColor : column.DefendantColor;
 
                     var parts = format
-                        .Replace( $"<{ObjectionReportFieldType.ResponseRange}>", response.Response.Range.ToString() )
-                        .Split( new[] { $"<{ObjectionReportFieldType.ResponseText}>" }, StringSplitOptions.RemoveEmptyEntries );
+                        .Replace( $"<{ObjectionReportFieldType.ResponseToPgLnRange}>", response.Response.Range.ToString() )
+                        .Split( new[] { $"<{ObjectionReportFieldType.Response}>" }, StringSplitOptions.RemoveEmptyEntries );
 
                     if ( !isFirst )
                     {
@@ -358,8 +358,8 @@ namespace OblaRo.Services
                     var color = isPlaintiff ? column.PlaintiffColor : column.DefendantColor;
 
                     var parts = format
-                        .Replace( $"<{ObjectionReportFieldType.RulingRange}>", ruling.Ruling.Range.ToString() )
-                        .Split( new[] { $"<{ObjectionReportFieldType.RulingText}>" }, StringSplitOptions.RemoveEmptyEntries );
+                        .Replace( $"<{ObjectionReportFieldType.RulingOnPgLnRange}>", ruling.Ruling.Range.ToString() )
+                        .Split( new[] { $"<{ObjectionReportFieldType.Ruling}>" }, StringSplitOptions.RemoveEmptyEntries );
 
                     if ( !isFirst )
                     {
@@ -768,8 +768,8 @@ namespace OblaRo.Services
         }
 
         /// <summary>
-        /// Picks the row where an element starts, based on the arrangement. Across puts each
-        /// element below the previous one in any column. Stack puts it below the last element in
+        /// Picks the row where an element starts, based on the arrangement. StackedOffset puts each
+        /// element below the previous one in any column. Stacked puts it below the last element in
         /// the same column, or at startRow if there is none.
         /// </summary>
         public static int GetCurrentRow( int startRow, int currentElementIndex, IReadOnlyList<ObjectionReportDeposition> elements, ObjectionReport report )
@@ -778,14 +778,14 @@ namespace OblaRo.Services
             var column = el.Column;
             switch ( report.DesignationArrangement )
             {
-                case DesignationArrangement.Across:
+                case DesignationArrangement.StackedOffset:
                     {
                         if ( currentElementIndex == 0 )
                             return startRow;
                         else
                             return elements[ currentElementIndex - 1 ].VerticalRange.End + 1;
                     }
-                case DesignationArrangement.Stack:
+                case DesignationArrangement.Stacked:
                     {
                         for ( var i = currentElementIndex - 1; i >= 0; i-- )
                         {
@@ -799,9 +799,9 @@ namespace OblaRo.Services
                         return startRow;
                     }
 
-                case DesignationArrangement.Confess:
+                case DesignationArrangement.Transcript:
                     {
-                        // In Confess, the first element and transcript text follow the Stack rule.
+                        // In Transcript, the first element and transcript text follow the Stacked rule.
                         if ( currentElementIndex == 0 || el is ObjectionReportTranscriptText )
                         {
                             for ( var i = currentElementIndex - 1; i >= 0; i-- )

@@ -188,7 +188,7 @@ public class TextSharpPdfDocument: FileBase, IPdfDocument
             {
                 heldReader.Close();
             }
-            _heldReaders!.Clear();
+            _heldReaders = new();
             _file = null;
             _reader = null;
             reader?.Close();
