@@ -511,10 +511,10 @@ internal partial class CommandBuilder
 				else
 					vcodec = "hevc";
 				break;
-			case VideoCodec.Vcd:
+			case VideoCodec.Mpeg1:
 				vcodec = "mpeg1video";
 				break;
-			case VideoCodec.WindowsMediaVideo8:
+			case VideoCodec.Wmv2:
 				vcodec = "wmv2";
 				break;
 		}
@@ -540,13 +540,13 @@ internal partial class CommandBuilder
 				// AAC output forces an mp4 container when encoding audio alone.
 				containerFormat = "mp4";
 				break;
-			case AudioCodec.Mpeg3:
+			case AudioCodec.Mp2:
 				acodec = "mp2";
 				break;
-			case AudioCodec.WindowsMediaAudio8:
+			case AudioCodec.Wma2:
 				acodec = "wmav2";
 				break;
-			case AudioCodec.Wave:
+			case AudioCodec.Pcm_s16le:
 				acodec = "pcm_s16le";
 				break;
 		}

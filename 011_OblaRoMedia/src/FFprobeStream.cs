@@ -114,14 +114,14 @@ public class FFprobeStream
         switch (CodecName)
         {
             case "h264":
-                destination.Codec = VideoCodec.Avc1;
+                destination.Codec = VideoCodec.Avc;
                 break;
             case "gif":
                 destination.Codec = VideoCodec.Gif;
                 destination.CodecDescription = "Graphics Interchange Format (GIF)";
                 break;
             case "mpeg1video":
-                destination.Codec = VideoCodec.Mpeg1Video;
+                destination.Codec = VideoCodec.Mpeg1;
                 break;
             case "msmpeg4v3":
                 destination.Codec = VideoCodec.MsMpeg4v3;
@@ -130,7 +130,7 @@ public class FFprobeStream
                 destination.Codec = VideoCodec.Vc1;
                 break;
             case "wmv":
-                destination.Codec = VideoCodec.Wmv1;
+                destination.Codec = VideoCodec.Wmv;
                 break;
             case "wmv3":
                 destination.Codec = VideoCodec.Wmv3;
@@ -240,7 +240,7 @@ public class FFprobeStream
                 destination.Codec = AudioCodec.Mp3;
                 break;
             case "pcm_s16le":
-                destination.Codec = AudioCodec.PcmM16;
+                destination.Codec = AudioCodec.Pcm_s16le;
                 break;
             case "wma":
                 destination.Codec = AudioCodec.Wma;
@@ -249,7 +249,7 @@ public class FFprobeStream
                 destination.Codec = AudioCodec.WmaPro;
                 break;
             case "wmav2":
-                destination.Codec = AudioCodec.WmaLossless;
+                destination.Codec = AudioCodec.Wma2;
                 break;
             default:
                 destination.Codec = AudioCodec.Other;
