@@ -84,7 +84,7 @@ public class FFprobeInfo
                 destination.Format = AudiovisualFileFormat.Wmv;
                 return;
             case "gif":
-                destination.Format = AudiovisualFileFormat.Wmv;
+                destination.Format = AudiovisualFileFormat.Gif;
                 destination.FormatDescription = "Graphics Interchange Format (GIF)";
                 return;
             // Exact demuxer name list ffprobe reports for this family. Without a video stream the
@@ -92,12 +92,12 @@ public class FFprobeInfo
             case "mov,mp4,m4a,3gp,3g2,mj2":
                 if(source.VideoStream is null)
                 {
-                    destination.Format = AudiovisualFileFormat.M4a;
+                    destination.Format = AudiovisualFileFormat.Mpeg4Audio;
                     destination.FormatDescription = "MP4 Audio";
                 }
                 else
                 {
-                    destination.Format = AudiovisualFileFormat.Mp4;
+                    destination.Format = AudiovisualFileFormat.Mpeg4Video;
                     destination.FormatDescription = "MP4 / MOV";
                 }
                 return;
@@ -105,7 +105,7 @@ public class FFprobeInfo
                 destination.Format = AudiovisualFileFormat.Mp3;
                 return;
             case "mpeg":
-                destination.Format = AudiovisualFileFormat.Mpg;
+                destination.Format = AudiovisualFileFormat.Mpeg1Video;
                 return;
             case "wav":
                 destination.Format = AudiovisualFileFormat.Wav;
