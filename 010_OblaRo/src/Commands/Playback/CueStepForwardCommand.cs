@@ -5,9 +5,13 @@ using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface ICueStepForwardCommand : ICommand<ICanvasViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ICueStepForwardCommand))]
     public class CueStepForwardCommand : MediaPlaybackCommandBase, ICueStepForwardCommand
     {

@@ -2,9 +2,12 @@ using OblaRo.Drawing.Animation;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Designations;
+using OblaRo.ViewModels;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface IFrameStepForwardCommand : ICommand<ICanvasViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IFrameStepForwardCommand))]
     public class FrameStepForwardCommand : FrameStepCommandBase, IFrameStepForwardCommand
     {

@@ -5,8 +5,11 @@ using OblaRo.ViewModels;
 using OblaRo.Collections;
 using OblaRo.ViewModels.Designations;
 using ICommandContext = OblaRo.Services.ICommandContext;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.Commands.Playback;
+
+public interface IStepBackwardLargeCommand : ICommand<ICanvasViewModel> { }
 
 /// <summary>
 /// Singleton command that seeks back by the large step setting from the current position.

@@ -5,8 +5,11 @@ using OblaRo.ViewModels;
 using OblaRo.Collections;
 using OblaRo.ViewModels.Designations;
 using ICommandContext = OblaRo.Services.ICommandContext;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.Commands.Playback;
+
+public interface IStepForwardMediumCommand : ICommand<ICanvasViewModel> { }
 
 /// <summary>
 /// Singleton command that seeks forward by the medium step setting from the current position.

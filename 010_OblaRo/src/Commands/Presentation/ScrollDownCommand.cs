@@ -3,9 +3,12 @@ using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using System.Threading.Tasks;
+using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface IScrollDownCommand : ICommand<IPresentationViewModel> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IScrollDownCommand))]
 	public class ScrollDownCommand : PresentationViewModelCommandBase, IScrollDownCommand
 	{
