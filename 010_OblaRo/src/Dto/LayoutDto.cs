@@ -3,6 +3,9 @@ using System.Xml.Serialization;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
+using Fit = OblaRo.Graphics.Layout.Fit;
+using HorizontalAlign = OblaRo.Graphics.Layout.HorizontalAlign;
+using VerticalAlign = OblaRo.Graphics.Layout.VerticalAlign;
 
 namespace OblaRo.Dto;
 

@@ -2,6 +2,7 @@ using System.Xml.Serialization;
 
 using OblaRo.Drawing;
 using OblaRo.Extensions;
+using OblaRo.Models;
 using OblaRo.Settings;
 using OblaRo.ViewModels;
 

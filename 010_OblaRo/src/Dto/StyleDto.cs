@@ -1,6 +1,7 @@
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using TextAlign = OblaRo.Graphics.Text.TextAlign;
+using TextWeight = OblaRo.Graphics.Text.TextWeight;
 
 namespace OblaRo.Dto
 {

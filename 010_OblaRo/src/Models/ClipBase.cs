@@ -91,7 +91,7 @@ public abstract partial class ClipBase<TSelf, TAttr, TParent, TChild> :
 
     public virtual bool HasDefaultName() => Name is { } name && CreateTimeRangeRegex().IsMatch(name);
 
-    public sealed override bool SetDefaultName()
+    public override bool SetDefaultName()
     {
         if (LimitInternal is not Limit limit)
             return false;
@@ -227,6 +227,5 @@ public abstract partial class ClipBase<TSelf, TAttr, TParent, TChild> :
         set => LimitInternal = (Limit?)value;
     }
 
-    [GeneratedRegex(@"^\d\d:\d\d:\d\d\.\d\d - \d\d:\d\d:\d\d\.\d\d$")]
-    private static partial Regex CreateTimeRangeRegex();
+    private static Regex CreateTimeRangeRegex() => new(@"^\d\d:\d\d:\d\d\.\d\d - \d\d:\d\d:\d\d\.\d\d$");
 }

@@ -297,8 +297,7 @@ namespace OblaRo.Models
     /// Matches names in the SetDefaultName format, with one or more page digits and exactly two
     /// line digits on each side.
     /// </summary>
-    [GeneratedRegex(@"^\d\d*:\d\d - \d\d*:\d\d .*$")]
-    private static partial Regex CreateDefaultNameRegex();
+    private static Regex CreateDefaultNameRegex() => new(@"^\d\d*:\d\d - \d\d*:\d\d .*$");
 
     public bool UseEditedLinesForAllText { get; set; }
 

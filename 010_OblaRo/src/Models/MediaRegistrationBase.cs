@@ -1,3 +1,4 @@
+using OblaRo.Media;
 using OblaRo.Services;
 using OblaRo.Settings;
 

@@ -50,7 +50,7 @@ namespace OblaRo.Models
         /// <summary>
         /// By default equivalence needs exactly equal bounds.
         /// </summary>
-        protected override Tolerance DefaultEquivalencyTolerance => Tolerance.None;
+        protected Tolerance DefaultEquivalencyTolerance => Tolerance.None;
 
         private bool _isSelected;
         public bool IsSelected
