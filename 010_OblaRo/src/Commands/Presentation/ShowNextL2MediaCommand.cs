@@ -7,8 +7,11 @@ using OblaRo.ViewModels;
 using OblaRo.ViewModels.Presentation;
 using System.Threading.Tasks;
 using OblaRo.Threading;
+using OblaRo.Drawing.Animation;
 
 namespace OblaRo.Commands.Presentation;
+
+public interface IShowNextL2MediaCommand : ICommand<IPresentationViewModel> { }
 
 [ServiceRegistration(ServiceInstanceScope.SingleInstance)]
 public class ShowNextL2MediaCommand : PresentationViewModelCommandBase, IShowNextL2MediaCommand
