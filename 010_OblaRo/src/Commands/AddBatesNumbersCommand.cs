@@ -11,6 +11,8 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Commands;
 
+public interface IAddBatesNumbersCommand : ICommand<IRecordCommandParameter> { }
+
 /// <summary>
 /// Registered as a single instance, so no per-run state may live in fields; everything for one run
 /// stays in locals of ExecuteOverride.

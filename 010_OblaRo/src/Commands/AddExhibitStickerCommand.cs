@@ -9,6 +9,8 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Commands;
 
+public interface IAddExhibitStickerCommand : ICommand<IRecordCommandParameter> { }
+
 /// <summary>
 /// A single instance: per-run state such as the view model is created fresh in each
 /// ExecuteOverride.

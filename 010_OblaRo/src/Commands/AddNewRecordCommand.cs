@@ -8,6 +8,8 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Commands;
 
+public interface IAddNewRecordCommand : ICommand<IAddNewRecordCommandParameter> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IAddNewRecordCommand))]
 public class AddNewRecordCommand : RecordCommandBase<IAddNewRecordCommandParameter>, IAddNewRecordCommand
 {

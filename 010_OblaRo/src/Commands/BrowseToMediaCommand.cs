@@ -15,6 +15,8 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Commands
 {
+    public interface IBrowseToMediaCommand : ICommand<IRecordCommandParameter> { }
+
     /// <summary>
     /// Registered as a single instance, so the command holds no per-run state in fields; everything
     /// lives in locals of ExecuteOverride.

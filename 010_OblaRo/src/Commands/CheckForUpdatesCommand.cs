@@ -6,6 +6,8 @@ public class CheckForUpdatesCommandParameter
 	public bool NotifyIfNoUpdates { get; set; }
 }
 
+public interface ICheckForUpdatesCommand : ICommand<CheckForUpdatesCommandParameter> { }
+
 /// <summary>
 /// Defines a command that updates the application
 /// </summary>

@@ -1,6 +1,8 @@
 using ICommandContext = OblaRo.Services.ICommandContext;
 namespace OblaRo.Commands;
 
+public interface IClearRecentCasesCommand : ICommand { }
+
 /// <summary>
 /// Defines a command which clears the list of recent cases.
 /// </summary>

@@ -1,6 +1,8 @@
 using ICommandContext = OblaRo.Services.ICommandContext;
 namespace OblaRo.Commands;
 
+public interface ICollapseAllTreeNodesCommand : ICommand { }
+
 /// <summary>
 /// Defines a command which collapses any expandable nodes in the tree view.
 /// </summary>

@@ -1,8 +1,6 @@
 using OblaRo.Extensions;
 using OblaRo.Licensing;
 using OblaRo.Messaging;
-using OblaRo.ObjectModel;
-using OblaRo.ObjectModel.Diagnostics;
 using OblaRo.Threading;
 using System;
 using System.Threading.Tasks;
@@ -195,7 +193,7 @@ namespace OblaRo.Commands
   /// </summary>
   /// <seealso cref="ICommand{TParameter}"/>
   /// <seealso cref="Command"/>
-  public abstract class Command : CommandBase
+  public abstract class Command : CommandBase, ICommand
   {
     #region Protected Methods
 

@@ -1,8 +1,6 @@
 using OblaRo.IO;
 using OblaRo.Licensing;
 using OblaRo.Messaging;
-using OblaRo.ObjectModel;
-using OblaRo.ObjectModel.Messaging;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
@@ -11,7 +9,7 @@ using System;
 namespace OblaRo.Commands
 {
   [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ICommandContext))]
-  public class CommandContext : ContextBase, Commands.ICommandContext
+  public class CommandContext : ContextBase, ICommandContext
   {
     #region Fields
 

@@ -12,7 +12,7 @@ using ICommands2 = OblaRo.Commands.ICommands;
 
 namespace OblaRo.Commands
 {
-  public abstract class CommandManager : ServiceBase, Commands.ICommandManager
+  public abstract class CommandManager : ServiceBase, ICommandManager
   {
     #region Fields
 

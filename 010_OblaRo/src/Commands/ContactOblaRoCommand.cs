@@ -5,6 +5,8 @@
 
 namespace OblaRo.Commands;
 
+	public interface IContactOblaRoCommand : ICommand { }
+
 	/// <summary>
 	///  Command which launches the support & contact page.
 	/// </summary>

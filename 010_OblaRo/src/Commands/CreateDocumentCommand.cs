@@ -24,6 +24,8 @@
 
 namespace OblaRo.Commands;
 
+	public interface ICreateDocumentCommand : ICommand<ICreateDocumentCommandParameter> { }
+
 	/// <summary>
 	///  A command used to create a DCard/Document by grouping records together in a new PDF.
 	/// </summary>

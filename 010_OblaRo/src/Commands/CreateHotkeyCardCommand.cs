@@ -7,6 +7,8 @@
 
 namespace OblaRo.Commands;
 
+	public interface ICreateHotkeyCardCommand : ICommand { }
+
 	/// <summary>
 	/// A new instance per dependency, unlike the other commands here.
 	/// </summary>

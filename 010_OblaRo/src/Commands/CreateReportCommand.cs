@@ -8,6 +8,8 @@ using OblaRo.ViewModels.Reporting;
 
 namespace OblaRo.Commands;
 
+public interface ICreateReportCommand : ICommand<ICreateReportCommandParameter> { }
+
 /// <summary>
 /// A new command instance is resolved per dependency, so the injected factories are never shared
 /// between callers.

@@ -4,6 +4,8 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Commands
 {
+    public interface IDebugCommand : ICommand { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IDebugCommand))]
     public class DebugCommand : HotkeyCommand, IDebugCommand
     {

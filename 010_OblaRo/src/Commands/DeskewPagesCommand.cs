@@ -10,6 +10,8 @@ using OblaRo.Utils;
 
 namespace OblaRo.Commands
 {
+    public interface IDeskewPagesCommand : ICommand<IRecordCommandParameter> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IDeskewPagesCommand))]
     public class DeskewPagesCommand : BatchMediaRotateCommandBase<IRecordCommandParameter>, IDeskewPagesCommand
     {

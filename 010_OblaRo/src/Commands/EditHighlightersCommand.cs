@@ -6,6 +6,8 @@ using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Commands
 {
+    public interface IEditHighlightersCommand : ICommand { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IEditHighlightersCommand))]
     public class EditHighlightersCommand : CaseScopedCommand, IEditHighlightersCommand
     {

@@ -16,6 +16,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands;
 
+public interface IEditRecordsCommand : ICommand<IEditRecordsCommandParameter> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, new[] { typeof(IEditRecordsCommand) })]
 public class EditRecordsCommand : RecordCommandBase<IEditRecordsCommandParameter>, IEditRecordsCommand
 {

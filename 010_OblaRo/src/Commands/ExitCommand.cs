@@ -5,6 +5,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands;
 
+public interface IExitCommand : ICommand { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, new[] { typeof(IExitCommand) })]
 public class ExitCommand : Command, IExitCommand
 {

@@ -54,6 +54,11 @@ public class ExportCommand : RecordCommandBase<IExportCommandParameter>, IExport
     HasResults = true;
   }
 
+  /// <summary>
+  /// Exports the selected records in the given format.
+  /// </summary>
+  public Task<CommandResult> Execute(ExportFormat format) => Execute(new ExportCommandParameter { Format = format });
+
 
   /// <summary>
   /// Exhibit-list formats can run with nothing selected; all other formats need at least one

@@ -29,4 +29,10 @@ namespace OblaRo.Commands {
         /// </summary>
         int Priority { get; }
 	}
+
+	/// <summary>
+	/// A hotkey command that takes a parameter of <typeparamref name="TParameter"/>.
+	/// </summary>
+	public interface IHotkeyCommand<TParameter> : IHotkeyCommand, ICommand<TParameter> {
+	}
 }

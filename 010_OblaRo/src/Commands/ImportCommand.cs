@@ -18,7 +18,7 @@ namespace OblaRo.Commands;
 /// <summary>
 /// Interface for the <see cref="ImportCommand"/>.
 /// </summary>
-public interface IImportCommand : IRecordCommand
+public interface IImportCommand : IRecordCommand, ICommand<IImportCommandParameter>
 {
   Task<CommandResult> Execute(ImportFormat format);
 }
@@ -51,6 +51,11 @@ public class ImportCommand : RecordCommandBase<IImportCommandParameter>, IImport
     DisplayName = "Import";
     IsLongRunning = true;
   }
+
+  /// <summary>
+  /// Imports in the given format, into the selected record where it takes one.
+  /// </summary>
+  public Task<CommandResult> Execute(ImportFormat format) => Execute(new ImportCommandParameter { Format = format });
 
 
   protected override bool CanExecuteOverride(IImportCommandParameter parameter, ICaseContext caseContext)

@@ -8,6 +8,8 @@ using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands;
 
+public interface IMarkMediaAsAdmittedCommand : ICommand<IRecordCommandParameter> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IMarkMediaAsAdmittedCommand))]
 public class MarkMediaAsAdmittedCommand : RecordCommandBase<IRecordCommandParameter>, IMarkMediaAsAdmittedCommand
 {

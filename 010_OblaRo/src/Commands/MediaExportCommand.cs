@@ -6,6 +6,8 @@ using ICaseContext = OblaRo.Services.ICaseContext;
 
 namespace OblaRo.Commands;
 
+public interface IMediaExportCommand : ICommand<IRecordCommandParameter> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IMediaExportCommand))]
 public class MediaExportCommand : RecordCommandBase<IRecordCommandParameter>, IMediaExportCommand
 {

@@ -8,6 +8,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface INewCaseCommand : ICommand { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(INewCaseCommand))]
 public class NewCaseCommand : Command, INewCaseCommand
 {

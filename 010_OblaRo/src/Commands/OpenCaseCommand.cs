@@ -3,6 +3,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface IOpenCaseCommand : ICommand<string> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IOpenCaseCommand))]
 public class OpenCaseCommand : Command<string>, IOpenCaseCommand
 {

@@ -3,6 +3,8 @@ using System.ComponentModel;
 
 namespace OblaRo.Commands;
 
+public interface IOpenInBrowserCommand : ICommand<string> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IOpenInBrowserCommand))]
 public class OpenInBrowserCommand : Command<string>, IOpenInBrowserCommand
 {

@@ -5,6 +5,8 @@ using System.ComponentModel;
 
 namespace OblaRo.Commands;
 
+public interface IOpenInFilesystemCommand : ICommand<object> { }
+
 /// <summary>
 /// Opens the given path or record in the system file manager.
 /// </summary>

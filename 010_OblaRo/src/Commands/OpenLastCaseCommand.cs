@@ -4,6 +4,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface IOpenLastCaseCommand : ICommand { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IOpenLastCaseCommand))]
 public class OpenLastCaseCommand : Command, IOpenLastCaseCommand
 {

@@ -1,6 +1,8 @@
 using ICommandContext = OblaRo.Services.ICommandContext;
 namespace OblaRo.Commands;
 
+public interface IOpenLocalWorkspaceFolderCommand : ICommand<object> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IOpenLocalWorkspaceFolderCommand))]
 public class OpenLocalWorkspaceFolderCommand : Command<object>, IOpenLocalWorkspaceFolderCommand
 {

@@ -5,6 +5,8 @@ using OblaRo.Properties;
 
 namespace OblaRo.Commands;
 
+public interface IOpenWorkspaceCommand : ICommand<Workspace> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IOpenWorkspaceCommand))]
 public class OpenWorkspaceCommand : Command<Workspace>, IOpenWorkspaceCommand
 {

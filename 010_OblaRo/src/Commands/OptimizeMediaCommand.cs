@@ -14,6 +14,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands
 {
+    public interface IOptimizeMediaCommand : ICommand<IRecordCommandParameter> { }
+
     /// <summary>
     /// Command that re-encodes or compresses the chosen media files in place, keeping an optional
     /// backup and renaming segment records when the file extension changes.

@@ -11,6 +11,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands
 {
+    public interface IPrintCommand : ICommand<IRecordCommandParameter> { }
+
     /// <summary>
     /// Shows the print dialog for the selected media, or for the selected notebooks when no
     /// printable media is selected.

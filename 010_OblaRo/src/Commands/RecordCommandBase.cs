@@ -9,6 +9,11 @@ using Str = OblaRo.Models.Str;
 
 namespace OblaRo.Commands
 {
+    /// <summary>
+    /// A command that acts on records (see <see cref="RecordCommandBase{TParameter}"/>).
+    /// </summary>
+    public interface IRecordCommand : ICommand { }
+
     public abstract class RecordCommandBase : RecordCommandBase<IRecordCommandParameter>
     {
         public RecordCommandBase(ICommandContext commandContext) : base(commandContext) { }

@@ -6,6 +6,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands
 {
+    public interface IRefreshCaseCommand : ICommand { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IRefreshCaseCommand))]
     public class RefreshCaseCommand : Command, IRefreshCaseCommand
     {

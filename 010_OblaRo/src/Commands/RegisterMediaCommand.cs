@@ -19,6 +19,8 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Commands
 {
+    public interface IRegisterMediaCommand : ICommand<IRegisterMediaParameter> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IRegisterMediaCommand))]
     public class RegisterMediaCommand : CaseScopedCommand<IRegisterMediaParameter>, IRegisterMediaCommand
     {

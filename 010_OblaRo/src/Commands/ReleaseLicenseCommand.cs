@@ -6,6 +6,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands
 {
+    public interface IReleaseLicenseCommand : ICommand { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IReleaseLicenseCommand))]
     public class ReleaseLicenseCommand : Command, IReleaseLicenseCommand
     {

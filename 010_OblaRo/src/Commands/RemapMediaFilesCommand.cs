@@ -12,6 +12,8 @@ using System.IO;
 
 namespace OblaRo.Commands;
 
+public interface IRemapMediaFilesCommand : ICommand<IRecordCommandParameter> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IRemapMediaFilesCommand))]
 public class RemapMediaFilesCommand : RecordCommandBase, IRemapMediaFilesCommand
 {

@@ -5,6 +5,8 @@ using OblaRo.Services;
 
 namespace OblaRo.Commands;
 
+public interface IRemoveBatesNumbersCommand : ICommand<IRecordCommandParameter> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IRemoveBatesNumbersCommand))]
 public class RemoveBatesNumbersCommand : RecordCommandBase<IRecordCommandParameter>, IRemoveBatesNumbersCommand
 {

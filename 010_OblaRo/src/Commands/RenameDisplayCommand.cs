@@ -8,6 +8,8 @@ using OblaRo.ViewModels.Preferences;
 
 namespace OblaRo.Commands;
 
+public interface IRenameDisplayCommand : ICommand<IDisplay> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IRenameDisplayCommand))]
 public class RenameDisplayCommand : Command<IDisplay>, IRenameDisplayCommand
 {

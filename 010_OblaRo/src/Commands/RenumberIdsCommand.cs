@@ -9,7 +9,9 @@ using ICaseContext = OblaRo.Services.ICaseContext;
 namespace OblaRo.Commands;
 
 /******************************************************************************/
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, Is<IRenumberIdsCommand>)]
+public interface IRenumberIdsCommand : ICommand<IRecordCommandParameter> { }
+
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IRenumberIdsCommand))]
 public class RenumberIdsCommand : RecordCommandBase<IRecordCommandParameter>, IRenumberIdsCommand
 {
     /**************************************************************************/

@@ -4,7 +4,9 @@ using OblaRo.ViewModels;
 namespace OblaRo.Commands;
 
 /******************************************************************************/
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, Is<IResetSettingsCommand>)]
+public interface IResetSettingsCommand : ICommand { }
+
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IResetSettingsCommand))]
 public class ResetSettingsCommand : Command, IResetSettingsCommand
 {
     /**************************************************************************/

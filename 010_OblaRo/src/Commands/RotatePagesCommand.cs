@@ -12,7 +12,9 @@ public class RotatePagesCommandParameter :RecordCommandParameter, IRotatePagesCo
     public float? DegreesClockwise { get; set; }
 }
 
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, Is<IRotatePagesCommand>)]
+public interface IRotatePagesCommand : ICommand<IRotatePagesCommandParameter> { }
+
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IRotatePagesCommand))]
 public class RotatePagesCommand
     : BatchMediaRotateCommandBase<IRotatePagesCommandParameter>,  IRotatePagesCommand
 {

@@ -6,7 +6,9 @@ using OblaRo.ViewModels;
 namespace OblaRo.Commands;
 
 /******************************************************************************/
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, Is<ISaveWorkspaceCommand>)]
+public interface ISaveWorkspaceCommand : ICommand<string> { }
+
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ISaveWorkspaceCommand))]
 public class SaveWorkspaceCommand : Command<string>, ISaveWorkspaceCommand
 {
     /**************************************************************************/

@@ -3,6 +3,8 @@ using OblaRo.Services;
 
 namespace OblaRo.Commands
 {
+	public interface ISearchMediaBarCommand : ICommand<string> { }
+
 	/// <summary>
 	/// Represents a command that finds lines by searching in the media bar.
 	/// </summary>

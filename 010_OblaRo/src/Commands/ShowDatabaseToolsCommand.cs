@@ -5,7 +5,9 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 namespace OblaRo.Commands;
 
 /******************************************************************************/
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, Is<IShowDatabaseToolsCommand>)]
+public interface IShowDatabaseToolsCommand : ICommand<Type?> { }
+
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowDatabaseToolsCommand))]
 public class ShowDatabaseToolsCommand : Command<Type?>, IShowDatabaseToolsCommand
 {
     /**************************************************************************/

@@ -4,7 +4,9 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 namespace OblaRo.Commands;
 
 /******************************************************************************/
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, Is<IShowDesignationEditorViewCommand>)]
+public interface IShowDesignationEditorViewCommand : ICommand<object> { }
+
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowDesignationEditorViewCommand))]
 public class ShowDesignationEditorViewCommand
     : ShowDockableViewCommandBase<IDesignationEditorViewModel>, IShowDesignationEditorViewCommand
 {
@@ -19,7 +21,9 @@ public class ShowDesignationEditorViewCommand
 }
 
 /******************************************************************************/
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, Is<IShowDashboardViewCommand>)]
+public interface IShowDashboardViewCommand : ICommand<object> { }
+
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowDashboardViewCommand))]
 public class ShowDashboardViewCommand
     : ShowDockableViewCommandBase<IDesignationDashboardViewModel>, IShowDashboardViewCommand
 {

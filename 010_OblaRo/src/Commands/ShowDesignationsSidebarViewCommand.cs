@@ -5,6 +5,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface IShowDesignationsSidebarViewCommand : ICommand<IShowMediaSidebarViewCommandParameter> { }
+
 /// <summary>
 /// Lists every designation script in a new bottom sidebar tab; registered as a single instance
 /// shared by all callers.

@@ -5,6 +5,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface IShowDesignationsSidebarWithSelectedViewCommand : ICommand<IShowMediaSidebarViewCommandParameter> { }
+
 /// <summary>
 /// Opens the one designation selected in the last focused designations tab or sidebar in a new tab.
 /// </summary>

@@ -6,7 +6,9 @@ using OblaRo.ViewModels.Designations;
 namespace OblaRo.Commands;
 
 /******************************************************************************/
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, Is<IShowDesignationsWizardViewCommand>)]
+public interface IShowDesignationsWizardViewCommand : ICommand<IShowDesignationWizardViewCommandParameter> { }
+
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowDesignationsWizardViewCommand))]
 public class ShowDesignationsWizardViewCommand : RecordCommandBase<IShowDesignationWizardViewCommandParameter>, IShowDesignationsWizardViewCommand
 {
     /**************************************************************************/

@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Commands
 {
+    public interface IShowDiagnosticsCommand : ICommand { }
+
     /// <summary>
     /// Single instance, so one Diagnostics workspace is built and kept for the lifetime of the
     /// container.

@@ -4,7 +4,9 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 namespace OblaRo.Commands;
 
 /******************************************************************************/
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, Is<IShowFileBrowserViewCommand>)]
+public interface IShowFileBrowserViewCommand : ICommand<string> { }
+
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowFileBrowserViewCommand))]
 public class ShowFileBrowserViewCommand
     : ShowDockableViewCommandBase<string, IFileBrowserViewModel>, IShowFileBrowserViewCommand
 {

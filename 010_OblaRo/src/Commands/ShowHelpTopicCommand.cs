@@ -3,7 +3,9 @@ using OblaRo.Services;
 namespace OblaRo.Commands;
 
 /******************************************************************************/
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, Is<IShowHelpTopicCommand>)]
+public interface IShowHelpTopicCommand : ICommand<object> { }
+
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowHelpTopicCommand))]
 public class ShowHelpTopicCommand : Command<object>, IShowHelpTopicCommand
 {
     /**************************************************************************/

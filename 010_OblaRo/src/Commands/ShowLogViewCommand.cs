@@ -4,7 +4,9 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 namespace OblaRo.Commands;
 
 /******************************************************************************/
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, Is<IShowLogViewCommand>)]
+public interface IShowLogViewCommand : ICommand<object> { }
+
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowLogViewCommand))]
 public class ShowLogViewCommand:  ShowDockableViewCommandBase<ILogViewModel>, IShowLogViewCommand
 {
     /**************************************************************************/

@@ -5,6 +5,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface IShowMediaScriptsSidebarViewCommand : ICommand<IShowMediaSidebarViewCommandParameter> { }
+
 /// <summary>
 /// Lists every media script in a new bottom sidebar tab; registered as a single instance shared by
 /// all callers.

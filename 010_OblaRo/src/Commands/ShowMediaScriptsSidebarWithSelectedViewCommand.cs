@@ -5,6 +5,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface IShowMediaScriptsSidebarWithSelectedViewCommand : ICommand<IShowMediaSidebarViewCommandParameter> { }
+
 /// <summary>
 /// Opens the one media script selected in the last focused media scripts tab or sidebar in a new
 /// tab.

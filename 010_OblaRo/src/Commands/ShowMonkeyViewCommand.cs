@@ -3,6 +3,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface IShowMonkeyViewCommand : ICommand<object> { }
+
 /// <summary>
 /// Opens the diagnostics window; its hotkey cannot be reassigned.
 /// </summary>

@@ -5,6 +5,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface IShowNotebooksSidebarViewCommand : ICommand<IShowMediaSidebarViewCommandParameter> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowNotebooksSidebarViewCommand))]
 public class ShowNotebooksSidebarViewCommand : ShowMediaSidebarViewCommandBase<Notebook>, IShowNotebooksSidebarViewCommand
 {

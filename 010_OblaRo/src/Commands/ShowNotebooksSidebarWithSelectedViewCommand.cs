@@ -5,6 +5,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface IShowNotebooksSidebarWithSelectedViewCommand : ICommand<IShowMediaSidebarViewCommandParameter> { }
+
 /// <summary>
 /// Opens the one notebook selected in the last focused notebooks tab or sidebar in a new tab.
 /// </summary>

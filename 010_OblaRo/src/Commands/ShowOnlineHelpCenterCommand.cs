@@ -4,6 +4,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface IShowOnlineHelpCenterCommand : ICommand { }
+
 /// <summary>
 /// Usable without a valid license, so help stays reachable even when the license is not valid.
 /// </summary>

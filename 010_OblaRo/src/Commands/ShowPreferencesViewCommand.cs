@@ -4,6 +4,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface IShowPreferencesViewCommand : ICommand { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowPreferencesViewCommand))]
 public class ShowPreferencesViewCommand : Command, IShowPreferencesViewCommand
 {

@@ -3,6 +3,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface IShowPropertiesViewCommand : ICommand<object> { }
+
 /// <summary>
 /// Opens the dockable properties view.
 /// </summary>

@@ -5,6 +5,8 @@ using OblaRo.Models;
 
 namespace OblaRo.Commands;
 
+public interface IShowTimelineScriptsSidebarViewCommand : ICommand<IShowMediaSidebarViewCommandParameter> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowTimelineScriptsSidebarViewCommand))]
 public class ShowTimelineScriptsSidebarViewCommand
     : ShowMediaSidebarViewCommandBase<TimelineScript>, IShowTimelineScriptsSidebarViewCommand

@@ -5,6 +5,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface IShowTimelineScriptsSidebarWithSelectedViewCommand : ICommand<IShowMediaSidebarViewCommandParameter> { }
+
 /// <summary>
 /// Opens the one timeline selected in the last focused timelines tab or sidebar; the single-line
 /// label says "Timelines" in the plural.

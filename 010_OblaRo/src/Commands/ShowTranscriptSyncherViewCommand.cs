@@ -14,6 +14,8 @@ public class ShowTranscriptSyncherCommandParameter : RecordCommandParameter, ISh
     public TranscriptSyncherInput InputMode { get; set; }
 }
 
+public interface IShowTranscriptSyncherViewCommand : ICommand<IShowTranscriptSyncherViewCommandParameter> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowTranscriptSyncherViewCommand))]
 public class ShowTranscriptSyncherViewCommand : RecordCommandBase<IShowTranscriptSyncherViewCommandParameter>, IShowTranscriptSyncherViewCommand
 {

@@ -5,6 +5,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands;
 
+public interface IShowViewTypeCommand : ICommand<Type> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowViewTypeCommand))]
 public class ShowViewTypeCommand : Command<Type>, IShowViewTypeCommand
 {

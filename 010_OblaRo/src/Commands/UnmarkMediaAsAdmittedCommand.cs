@@ -13,6 +13,8 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 
+public interface IUnmarkMediaAsAdmittedCommand : ICommand<IRecordCommandParameter> { }
+
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IUnmarkMediaAsAdmittedCommand))]
 public class UnmarkMediaAsAdmittedCommand : RecordCommandBase<IRecordCommandParameter>, IUnmarkMediaAsAdmittedCommand
 {

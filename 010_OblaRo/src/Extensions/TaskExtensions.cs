@@ -17,6 +17,11 @@ public static class TaskExtensions
         }, TaskScheduler.Default);
     }
 
+    /// <summary>
+    /// True while the task has not yet run to completion, faulted or been cancelled.
+    /// </summary>
+    public static bool IsActive(this Task task) => !task.IsCompleted;
+
     public static Task HandleFaulted(this ValueTask task, LogAspect aspect = LogAspect.Tasks_BackgroundOperation)
     {
         return task.AsTask().HandleFaulted(aspect);

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace OblaRo.Threading
@@ -10,8 +11,8 @@ namespace OblaRo.Threading
 	public class TaskCompletionSource
 	{
 		private readonly object _tcs;
-		private readonly Action _trySetCanceled;
-		private readonly Action<Exception> _trySetException;
+		private readonly Func<CancellationToken, bool> _trySetCanceled;
+		private readonly Func<Exception, bool> _trySetException;
 
 		public TaskCompletionSource()
 		{
@@ -20,11 +21,11 @@ namespace OblaRo.Threading
 			var tcs = new TaskCompletionSource<object>();
 			_tcs = tcs;
 			Task = tcs.Task;
-			_trySetCanceled = () => tcs.TrySetCanceled();
+			_trySetCanceled = t => tcs.TrySetCanceled(t);
 			_trySetException = (Exception e) => tcs.TrySetException(e);
 		}
 
-		private TaskCompletionSource(object tcs, Task task, Action trySetCanceled, Action<Exception> trySetException)
+		private TaskCompletionSource(object tcs, Task task, Func<CancellationToken, bool> trySetCanceled, Func<Exception, bool> trySetException)
 		{
 			_tcs = tcs;
 			Task = task;
@@ -32,9 +33,9 @@ namespace OblaRo.Threading
 			_trySetException = trySetException;
 		}
 
-		public void TrySetCanceled()
+		public bool TrySetCanceled(CancellationToken token = default)
 		{
-			_trySetCanceled();
+			return _trySetCanceled(token);
 		}
 
 		public void TrySetResult()
@@ -52,9 +53,9 @@ namespace OblaRo.Threading
 			tcs.TrySetResult(result);
 		}
 
-		public void TrySetException(Exception ex)
+		public bool TrySetException(Exception ex)
 		{
-			_trySetException(ex);
+			return _trySetException(ex);
 		}
 
 		public static TaskCompletionSource Create()
@@ -67,7 +68,7 @@ namespace OblaRo.Threading
 			var tcs = new TaskCompletionSource<TResult>();
 			// Cancel and exception completions are captured as delegates so they work without
 			// knowing TResult.
-			return new TaskCompletionSource(tcs, tcs.Task, () => tcs.TrySetCanceled(), e => tcs.TrySetException(e));
+			return new TaskCompletionSource(tcs, tcs.Task, t => tcs.TrySetCanceled(t), e => tcs.TrySetException(e));
 		}
 
 		public Task Task { get; }

@@ -12,6 +12,7 @@ public class Work: ExecutionStatus, IWork
   public event EventHandler<WorkErrorEventArgs>   Errored;
 
   private readonly TaskCompletionSource     _workCompletionSource;
+  private readonly object                   SyncLock = new();
   private          bool                     _hasStarted;
   private          bool                     _isRunning;
 
@@ -195,7 +196,7 @@ public class Work: ExecutionStatus, IWork
           retry = false;
           try
           {
-            var res = await del(input, this);
+            var res = await del.Invoke(input, this);
             OnWorkComplete(res);
             var after = Environment.CurrentManagedThreadId;
             if (!task && after != start) { Log.DebugOut($"Work moved threads: {start} -> {after}"); }
