@@ -1,9 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using OblaRo.Collections;
 using OblaRo.Data;
-using OblaRo.Frameworks;
+using OblaRo.Threading;
 using OblaRo.Messaging;
-using OblaRo.Tasks;
 using OblaRo.Utils;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
+using OblaRo.Collections;
 using System;
 using OblaRo.Data;
-using OblaRo.Events;
 
 namespace OblaRo.Models;
 

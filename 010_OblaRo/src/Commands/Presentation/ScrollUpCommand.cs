@@ -3,9 +3,12 @@ using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using System.Threading.Tasks;
+using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation
 {
+	public interface IScrollUpCommand : ICommand<IPresentationViewModel> { }
+
 	[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IScrollUpCommand))]
 	public class ScrollUpCommand : PresentationViewModelCommandBase, IScrollUpCommand
 	{

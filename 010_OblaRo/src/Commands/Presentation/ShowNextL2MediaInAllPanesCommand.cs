@@ -12,6 +12,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation
 {
+    public interface IShowNextL2MediaInAllPanesCommand : ICommand<IPresentationViewModel> { }
+
     /// <summary>
     /// For each active split-screen pane, an L1 record is replaced by its first child and any other
     /// record by the next sibling of its L2. All panes are then reshown in the current split mode
@@ -39,7 +41,7 @@ namespace OblaRo.Commands.Presentation
                 return false;
             }
 
-            if (viewModel.Content.MediaContainer.SplitScreenMode == SplitScreenMode.Single)
+            if (viewModel.Content.MediaContainer.SplitScreenMode == SplitScreenMode.NotSplit)
             {
                 return false;
             }
@@ -71,7 +73,7 @@ namespace OblaRo.Commands.Presentation
             Guard.IsNotNull(viewModel, nameof(viewModel));
 
             SplitScreenMode currentSplitScreenMode = viewModel.Content.MediaContainer.SplitScreenMode;
-            if (currentSplitScreenMode == SplitScreenMode.Single)
+            if (currentSplitScreenMode == SplitScreenMode.NotSplit)
             {
                 return CommandResult.Cancelled;
             }

@@ -3,8 +3,13 @@ using OblaRo.ViewModels.Presentation;
 using OblaRo.Threading;
 using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
+using OblaRo.Drawing.Animation;
+using OblaRo.Models;
+using OblaRo.Drawing;
 
 namespace OblaRo.Commands.Presentation;
+
+public interface IShowPreviousSceneCommand : ICommand<IPresentationViewModel> { }
 
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowPreviousSceneCommand))]
 public class ShowPreviousSceneCommand : PresentationViewModelCommandBase, IShowPreviousSceneCommand
