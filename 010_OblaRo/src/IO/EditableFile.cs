@@ -25,16 +25,16 @@ namespace OblaRo.IO
 
 		protected EditableFile(string path, IFileManager fileManager) : base(path, fileManager)
 		{
-			var ext = Path.GetExtension(path);
-			var filename = Path.GetFileNameWithoutExtension(path);
-			var folderPath = Path.GetDirectoryName(path);
+			var ext = System.IO.Path.GetExtension(path);
+			var filename = System.IO.Path.GetFileNameWithoutExtension(path);
+			var folderPath = System.IO.Path.GetDirectoryName(path);
 
 			Guard.IsNotNull(filename, nameof(filename));
 			Guard.IsNotNull(folderPath, nameof(folderPath));
 
 			// For example, "dir/a.txt" becomes "dir/.a.deleted.txt".
 			var tempName = DeletingFilePrefix + filename + DeletingFileSuffix + ext;
-			this.DeletingPath = Path.Combine(folderPath, tempName);
+			this.DeletingPath = System.IO.Path.Combine(folderPath, tempName);
 		}
 
 		#endregion

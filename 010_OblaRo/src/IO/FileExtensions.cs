@@ -1,4 +1,3 @@
-using OblaRo.Helpers;
 using OblaRo.Models;
 using OblaRo.Services;
 

@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.Presentation;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using OblaRo.Threading;
 
 namespace OblaRo.IO
 {
@@ -30,7 +31,7 @@ namespace OblaRo.IO
             {
                 // Retries until the delete succeeds or the timeout passes. With the defaults that
                 // is about ten attempts one second apart.
-                await TaskHelper.InvokeWithRetries(deleteFileAction, retryDelayMilliseconds: retryMilliseconds, timeoutMilliseconds: timeoutMilliseconds);
+                await TaskHelper.InvokeWithRetries(deleteFileAction, retryMilliseconds: retryMilliseconds, timeoutMilliseconds: timeoutMilliseconds);
             }
             catch (IOException e) when (e.HResult == -2147024864) // ERROR_SHARING_VIOLATION
             {

@@ -383,7 +383,7 @@ namespace OblaRo.IO
 				paths = unc;
 			}
 
-			paths = paths!.SelectDistinctToArray(OblaRoContext.Paths.Comparer);
+			paths = paths!.Distinct(OblaRoContext.Paths.Comparer).ToArray();
 
 			// This tries prefixes from longest to shortest, taken from the first path, and keeps
 			// the first one every path starts with; the match is by character, so it can end
@@ -479,8 +479,8 @@ namespace OblaRo.IO
 				return false;
 			}
 
-			var parentParts = SplitPath(parentFolderPath).Reverse().ToArray();
-			var fileParts = SplitPath(shortPath).Reverse().ToArray();
+			var parentParts = Enumerable.Reverse(SplitPath(parentFolderPath)).ToArray();
+			var fileParts = Enumerable.Reverse(SplitPath(shortPath)).ToArray();
 
 			var common = new List<string>();
 			var p = 0;
@@ -523,7 +523,7 @@ namespace OblaRo.IO
 
 			// Case: C:\A\F (F is File) and P: C:\A
 
-			var subParts = SplitPath(subFileOrFolderPath).Reverse().ToArray();
+			var subParts = Enumerable.Reverse(SplitPath(subFileOrFolderPath)).ToArray();
 			var firstParent = parentParts.First();
 			var subRelative = new List<string>();
 
@@ -729,7 +729,7 @@ namespace OblaRo.IO
 		}
 		public IFileFilter GetFileFilter(IRecordWithFile record)
 		{
-			ArgumentNullException.ThrowIfNull(record, nameof(record));
+			if (record is null) throw new ArgumentNullException(nameof(record));
 
 			var ext = Path.GetExtension(record.Filename).ToLower().TrimStart('.');
 			var avMediaExts = AppSettings.MediaRegistration.AudiovisualFileExtensions.ToArray();
@@ -954,7 +954,7 @@ namespace OblaRo.IO
 
 				var result = await msg.ShowDialog();
 
-				if (result is DialogResult.Cancelled)
+				if (result is DialogResult.Cancel)
 				{
 					throw new OperationCanceledException();
 				}
@@ -1511,8 +1511,7 @@ namespace OblaRo.IO
 		/// such as returning "C:\Depositions (2)" when the specified path, "C:\Depositions", already
 		/// exists.
 		/// </summary>
-		[GeneratedRegex(@".+ \((?<num>\d+)\)$")]
-		private static partial Regex CreateIncrementableFolderNameRegex();
+		private static Regex CreateIncrementableFolderNameRegex() => new(@".+ \((?<num>\d+)\)$");
 
 		/// <summary>
 		/// Defines the regular expression that searches for potential incrementable filenames by
@@ -1524,8 +1523,7 @@ namespace OblaRo.IO
 		/// encountering an already existing file, such as returning "C:\Videos\MyVideo (2).mp4"
 		/// when the specified path, "C:\Videos\MyVideo.mp4", already exists.
 		/// </summary>
-		[GeneratedRegex(@".+ \((?<num>\d+)\)\.[a-zA-Z0-9]+$")]
-		private static partial Regex CreateIncrementableFilenameRegex();
+		private static Regex CreateIncrementableFilenameRegex() => new(@".+ \((?<num>\d+)\)\.[a-zA-Z0-9]+$");
 
 		protected WorkOperation DownloadOp { get; }
 		protected WorkOperation CopyFileOp { get; }

@@ -5,6 +5,7 @@ using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;
+using OblaRo.Utils;
 using MvvmCross.ViewModels;
 
 namespace OblaRo.IO
@@ -257,6 +258,7 @@ namespace OblaRo.IO
         public bool HasParent => this.Parent != null;
 
         IParent? IHasParent.Parent => this.Parent;
+        IParent? IChild.Parent { get => this.Parent; set => this.Parent = (IFilesystemItem?)value; }
         IReadOnlyArray<IChild> IHasChildren.Children => _children.IsValueCreated ? this.Children.ReadOnly : ReadOnlyArray<IChild>.Empty;
         IReadOnlyArray<IFilesystemItem> IParent<IFilesystemItem>.Children => _children.IsValueCreated ? this.Children.ReadOnly : ReadOnlyArray<IFilesystemItem>.Empty;
 

@@ -2,6 +2,7 @@ using OblaRo.Collections;
 using OblaRo.Models;
 using OblaRo.Settings;
 using OblaRo.Threading;
+using OblaRo.Services;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

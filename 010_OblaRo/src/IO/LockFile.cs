@@ -59,7 +59,7 @@ namespace OblaRo.IO
                 // Each instance holds at most one acquisition at a time. Calling this while
                 // acquiring or locked fails the guard.
                 Guard.AreEqual(_lockState, LockFileState.None, nameof(_lockState));
-                Guard.IsNull(_lockFileStream);
+                Guard.IsNull(_lockFileStream, nameof(_lockFileStream));
                 _lockState = LockFileState.Acquiring;
             }
 

@@ -137,7 +137,7 @@ namespace OblaRo.IO
         /// </summary>
         public PackageFile Save(string packagePath)
         {
-            var packageFolder = Path.GetDirectoryName(packagePath);
+            var packageFolder = System.IO.Path.GetDirectoryName(packagePath);
             FileManager.EnsureFolder(packageFolder);
 
             // Throws if a file already exists at packagePath. Callers must delete or rename it

@@ -1,3 +1,5 @@
+using OblaRo.IO.Formats;
+
 namespace OblaRo.IO
 {
     /// <summary>

@@ -41,7 +41,7 @@ namespace OblaRo.IO
                 dtoRoot = XmlUtil.Load<TDtoRoot>(path);
                 // The cast throws if the DTO does not implement ICanCreate, which is caught and
                 // logged like a load error.
-                if (((ICanCreate<T>)dtoRoot).TryCreate(out instance))
+                if ((instance = ((ICanCreate<T>)dtoRoot).Create()) is not null)
                 {
                     return true;
                 }

@@ -83,7 +83,7 @@ namespace OblaRo.IO
 
                     var result = new XElement(name);
                     // The Type attribute is what Deserialize reads back into SubType.
-                    if ((obj.Type != DataObjectType.None) && (!string.IsNullOrWhiteSpace(obj.SubType)))
+                    if ((obj.Type != DataObjectType.Unknown) && (!string.IsNullOrWhiteSpace(obj.SubType)))
                     {
                         result.Add(new XAttribute("Type", obj.SubType));
                     }

@@ -2,6 +2,7 @@ using System;
 using Autofac.Features.Indexed;
 using OblaRo.Collections;
 using OblaRo.IO;
+using OblaRo.IO.Formats;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;

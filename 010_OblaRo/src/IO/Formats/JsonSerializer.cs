@@ -14,7 +14,7 @@ namespace OblaRo.IO.Formats
 
         public override DataValue Deserialize(Stream source)
         {
-            ArgumentNullException.ThrowIfNull(source, nameof(source));
+            if (source is null) throw new ArgumentNullException(nameof(source));
 
             // The document is not disposed, so its pooled buffers are not returned early.
             var jd = JsonDocument.Parse(source);
@@ -23,7 +23,7 @@ namespace OblaRo.IO.Formats
 
         public override DataValue Deserialize(string source)
         {
-            ArgumentNullException.ThrowIfNull(source, nameof(source));
+            if (source is null) throw new ArgumentNullException(nameof(source));
 
             var jd = JsonDocument.Parse(source);
             return Read(jd.RootElement);
@@ -57,7 +57,7 @@ namespace OblaRo.IO.Formats
                     writer.WriteStartObject();
                     // The object type is stored as a reserved "@Type" property, with
                     // "Type.SubType" when a subtype is set. For example, "Media.Photo".
-                    if (d.Type != DataObjectType.None)
+                    if (d.Type != DataObjectType.Unknown)
                     {
                         var type = d.Type.ToString();
                         if (!string.IsNullOrWhiteSpace(d.SubType))
