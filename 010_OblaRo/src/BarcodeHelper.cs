@@ -163,7 +163,7 @@ public static partial class BarcodeHelper
 
         // Underscore mode appends "_" and restarts at 1, so "EX12" becomes "EX12_1". A prefix that
         // already ends in "_", as in "EX_3", just keeps counting.
-        if (useAppendedUnderscoreIfChanging && !id.EndsWith('_'))
+        if (useAppendedUnderscoreIfChanging && !id.EndsWith("_"))
         {
             id = originalId + "_";
             numberToAppend = 0;
@@ -487,7 +487,7 @@ public static partial class BarcodeHelper
     /// </summary>
     public static string JoinBarcode(IEnumerable<string>? parts, int maxLevel = 4)
     {
-        return parts != null ? string.Join(BarcodeSeparators[0], parts.Take(maxLevel)) : string.Empty;
+        return parts != null ? string.Join(BarcodeSeparators[0].ToString(), parts.Take(maxLevel)) : string.Empty;
     }
 
     /// <summary>

@@ -17,46 +17,46 @@ namespace OblaRo
         /// <summary>
         /// Gets a read-only collection containing all application level features.
         /// </summary>
-        public static Collections.IReadOnlyArray<Feature> App { get; } = Collections.ReadOnlyArray.Create(
-            Feature.App_Lifecycle,
-            Feature.App_Notification);
+        public static Collections.IReadOnlyArray<LogAspect> App { get; } = Collections.ReadOnlyArray.Create(
+            LogAspect.App_Lifecycle,
+            LogAspect.App_Notification);
 
         /// <summary>
         /// Gets a read-only collection containing the basic default features.
         /// </summary>
-        public static Collections.IReadOnlyArray<Feature> Basic { get; } = Collections.ReadOnlyArray.Create(
-            Feature.App_Lifecycle,
-            Feature.App_Events,
-            Feature.App_Notification,
-            Feature.Command_Execution,
-            Feature.Case_Lifecycle,
-            Feature.Guard_AssertionFailures,
-            Feature.Guard_ThrownErrors,
-            Feature.Guard_UnhandledErrors,
-            Feature.Record_Create,
-            Feature.Record_Update,
-            Feature.Record_Delete);
+        public static Collections.IReadOnlyArray<LogAspect> Basic { get; } = Collections.ReadOnlyArray.Create(
+            LogAspect.App_Lifecycle,
+            LogAspect.App_Events,
+            LogAspect.App_Notification,
+            LogAspect.Command_Execution,
+            LogAspect.Case_Lifecycle,
+            LogAspect.Guard_AssertionFailures,
+            LogAspect.Guard_ThrownErrors,
+            LogAspect.Guard_UnhandledErrors,
+            LogAspect.Record_Create,
+            LogAspect.Record_Update,
+            LogAspect.Record_Delete);
 
         /// <summary>
         /// Gets a read-only collection containing the default debug log features.
         /// </summary>
-        public static Collections.IReadOnlyArray<Feature> DebugLogDefaults { get; } = Collections.ReadOnlyArray.Create(
-            Feature.App_Lifecycle,
-            Feature.App_Events,
-            Feature.App_Notification,
-            Feature.Command_Execution,
-            Feature.Case_Lifecycle,
-            Feature.Guard_AssertionFailures,
-            Feature.Guard_ThrownErrors,
-            Feature.Guard_UnhandledErrors,
-            Feature.Record_Create,
-            Feature.Record_Update,
-            Feature.Record_Delete,
-            Feature.Media_Lifecycle,
-            Feature.Media_Playback,
-            Feature.Presentation_DisplaySetup,
-            Feature.Presentation_Modes,
-            Feature.Presentation_Scene_Playback);
+        public static Collections.IReadOnlyArray<LogAspect> DebugLogDefaults { get; } = Collections.ReadOnlyArray.Create(
+            LogAspect.App_Lifecycle,
+            LogAspect.App_Events,
+            LogAspect.App_Notification,
+            LogAspect.Command_Execution,
+            LogAspect.Case_Lifecycle,
+            LogAspect.Guard_AssertionFailures,
+            LogAspect.Guard_ThrownErrors,
+            LogAspect.Guard_UnhandledErrors,
+            LogAspect.Record_Create,
+            LogAspect.Record_Update,
+            LogAspect.Record_Delete,
+            LogAspect.Media_Lifecycle,
+            LogAspect.Media_Playback,
+            LogAspect.Presentation_DisplaySetup,
+            LogAspect.Presentation_Modes,
+            LogAspect.Presentation_Scene_Playback);
 
     }
 }

@@ -64,7 +64,7 @@ public readonly struct FractionI
 
     // Parts are trimmed and read with the invariant culture, so " 3 / 4 " parses; a zero
     // denominator returns false instead of throwing.
-    if (int.TryParse(split[0].Trim(), CultureInfo.InvariantCulture, out int numerator) && int.TryParse(split[1].Trim(), CultureInfo.InvariantCulture, out int denominator) && denominator != 0)
+    if (int.TryParse(split[0].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int numerator) && int.TryParse(split[1].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int denominator) && denominator != 0)
     {
       value = new(numerator, denominator);
       return true;

@@ -100,7 +100,7 @@ public static class Globals
         // are applied in order, so "+Timelines" followed by "-Timelines" leaves it off. Names that
         // do not parse are skipped silently.
         foreach (var f in candidateFlags) {
-            var enable = !f.StartsWith('-');
+            var enable = !f.StartsWith("-");
             var enumName = f.TrimStart('+', '-').Replace('.', '_');
             if (Enum.TryParse<Feature>(enumName, ignoreCase: true, out var result)) {
                 if (enable) {

@@ -183,7 +183,7 @@ public static class Guard
     /// Assertion that the specified value of generic type <typeparamref name="T"/> is not equal to the specified value.
     /// </summary>
     [AssertionMethod]
-    public static void AreNotEqual<T>(T source, T value, string sourceName, IEqualityComparer<T>? comparer = null,
+    public static void AreNotEqual<T>(T source, T value, [CallerArgumentExpression(nameof(source))] string sourceName = "", IEqualityComparer<T>? comparer = null,
         string? message = null, LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
         where T : struct
@@ -386,7 +386,7 @@ public static class Guard
     /// <summary>
     /// Assertion that the specified item (<paramref name="item"/>) is not <see langword="null"/> or empty.
     /// </summary>
-    public static void IsNotNullOrEmpty(ICanBeEmpty? item, string itemName, string? message = null,
+    public static void IsNotNullOrEmpty(ICanBeEmpty? item, [CallerArgumentExpression(nameof(item))] string itemName = "", string? message = null,
         LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0) =>
         CheckCondition(item is { IsEmpty: false }, itemName + " is not null or empty", message, priorityIfFail,
@@ -397,7 +397,7 @@ public static class Guard
     /// </c> zero).
     /// </summary>
     [AssertionMethod]
-    public static void IsNonNegative(int value, string valueName, string? message = null,
+    public static void IsNonNegative(int value, [CallerArgumentExpression(nameof(value))] string valueName = "", string? message = null,
         LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0) =>
         CheckCondition(value >= 0, valueName + " is non-negative", message, priorityIfFail, memberName, sourceFilePath,
@@ -419,7 +419,7 @@ public static class Guard
     /// </c> zero).
     /// </summary>
     [AssertionMethod]
-    public static void IsNonNegative(float value, string valueName, string? message = null,
+    public static void IsNonNegative(float value, [CallerArgumentExpression(nameof(value))] string valueName = "", string? message = null,
         LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0) =>
         CheckCondition(value >= 0f, valueName + " is non-negative", message, priorityIfFail, memberName, sourceFilePath,
@@ -434,7 +434,7 @@ public static class Guard
     /// <see cref="int.ToString()"/> on the specified <paramref name="value"/>.
     /// </remarks>
     [AssertionMethod]
-    public static void IsBetween(int min, int max, int value, string? valueName, string? message = null,
+    public static void IsBetween(int min, int max, int value, string? valueName = null, string? message = null,
         LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
     {
@@ -458,7 +458,7 @@ public static class Guard
     /// <paramref name="value"/>.
     /// </remarks>
     [AssertionMethod]
-    public static void IsBetween(float min, float max, float value, string? valueName, string? message = null,
+    public static void IsBetween(float min, float max, float value, string? valueName = null, string? message = null,
         LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
     {
@@ -506,7 +506,7 @@ public static class Guard
     /// <see cref="float.NaN"/> or infinity.
     /// </summary>
     [AssertionMethod]
-    public static void IsNotNanOrInfinity(float value, string valueName, string? message = null,
+    public static void IsNotNanOrInfinity(float value, [CallerArgumentExpression(nameof(value))] string valueName = "", string? message = null,
         LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
     {
@@ -524,7 +524,7 @@ public static class Guard
     /// <see cref="float.NaN"/> or infinity.
     /// </summary>
     [AssertionMethod]
-    public static void IsNotNanOrInfinity(Vector value, string valueName, string? message = null,
+    public static void IsNotNanOrInfinity(Vector value, [CallerArgumentExpression(nameof(value))] string valueName = "", string? message = null,
         LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
     {

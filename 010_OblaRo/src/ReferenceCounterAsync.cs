@@ -45,12 +45,12 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
 	/// Non-null only while a zero-to-one transition is running; later adders await its task instead
 	/// of starting their own transition.
 	/// </summary>
-	private System.Threading.Tasks.TaskCompletionSource? _addFirstTcs;
+	private TaskCompletionSource? _addFirstTcs;
 	/// <summary>
 	/// Non-null only while a one-to-zero transition is running; an adder that starts a new
 	/// first-add waits for it before setting up again.
 	/// </summary>
-	private System.Threading.Tasks.TaskCompletionSource? _removeLastTcs;
+	private TaskCompletionSource? _removeLastTcs;
 
 	/// <summary>
 	/// Guards every counter and both completion sources; callbacks are always awaited outside this
@@ -171,7 +171,7 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
 	public async System.Threading.Tasks.Task AddReference(IExecutionStatus status)
 	{
 		// Declared here for exception reporting back to other transition-waiting callers.
-		System.Threading.Tasks.TaskCompletionSource? addFirstTcs;
+		TaskCompletionSource? addFirstTcs;
 		// Snapshot taken under the lock so this call waits on the transition it observed, even if
 		// the field is cleared or replaced afterwards.
 		System.Threading.Tasks.Task? myAddFirstTcs;
@@ -385,7 +385,7 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
 	public async System.Threading.Tasks.Task RemoveReference()
 	{
 		// Declared here for exception reporting back to other transition-waiting callers.
-		System.Threading.Tasks.TaskCompletionSource? removeLastTcs;
+		TaskCompletionSource? removeLastTcs;
 		// Snapshot of a setup in progress; teardown must not begin before it finishes.
 		System.Threading.Tasks.Task? addFirst;
 		// Snapshot taken under the lock so a non-owner waits on the teardown it observed.

@@ -43,31 +43,31 @@ namespace OblaRo
 		public static IReadOnlyArray<SkuFeature> Retail { get; } = ReadOnlyArray.AsReadOnlyArray(new[]
 			{
 				// Contact us online
-				SkuFeature.ContactOnline,
+				SkuFeature.Contact_Online,
 
 				// Link to Help pages with machine translations.
-				SkuFeature.HelpLinksOnlineDynamic,
+				SkuFeature.HelpLinks_OnlineDynamic,
 
-				SkuFeature.HelpLinksOnlineStatic,
+				SkuFeature.HelpLinks_OnlineStatic,
 
-				SkuFeature.LicensingOfflineEmergency,
+				SkuFeature.Licensing_Provider_OfflineEmergency,
 
-				SkuFeature.LicensingOnlineSolo,
+				SkuFeature.Licensing_Provider_SoloOnline,
 
 				// Allow updates.
-				SkuFeature.UpdateOnline,
+				SkuFeature.Updates_Online,
 			});
 
 		public static IReadOnlyArray<SkuFeature> TaldeRa { get; } = ReadOnlyArray.AsReadOnlyArray(new[]
 			{
 				// Link to static Help pages.
-				SkuFeature.HelpLinksOnlineStatic,
+				SkuFeature.HelpLinks_OnlineStatic,
 
 				// Allow Emergency activations.
-				SkuFeature.LicensingOfflineEmergency,
+				SkuFeature.Licensing_Provider_OfflineEmergency,
 
 				// Allow Offline activations with license files.
-				SkuFeature.LicensingOfflineOcLic
+				SkuFeature.Licensing_Provider_OcLic
 			});
 	}
 }

@@ -238,6 +238,14 @@ public static class ReadOnlyArray
     }
 
     /// <summary>
+    /// The items that are <typeparamref name="TResult"/>, in order, as a new array.
+    /// </summary>
+    public static TResult[] ToArrayWhereOfType<TResult>(this System.Collections.IEnumerable items)
+    {
+        return items.OfType<TResult>().ToArray();
+    }
+
+    /// <summary>
     /// Copies the first <paramref name="count"/> items into a new array, for a caller that already
     /// knows how many items the sequence holds.
     /// </summary>

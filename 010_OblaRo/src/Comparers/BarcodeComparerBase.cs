@@ -52,6 +52,6 @@ public class BarcodeComparerBase: StringPartialMatchComparerBase, IEqualityCompa
     /// </summary>
     public int GetHashCode(string? x)
     {
-        return BarcodeHelper.CleanBarcode(x, ignoreCase: true, orderDividers: false)?.GetHashCode() ?? 0;
+        return BarcodeHelper.CleanBarcode(x, preserveBarcodeSeparators: false, preserveCapitalization: false)?.GetHashCode() ?? 0;
     }
 }

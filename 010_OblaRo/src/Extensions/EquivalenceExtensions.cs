@@ -11,6 +11,12 @@ public static class EquivalenceExtensions
     /// Compares by equivalence where the value has it (an <see cref="IEquivalence"/>, or a
     /// floating point number or time compared within the tolerance); false when it has none.
     /// </summary>
+    public static bool TryCheckEquivalence<T>(this T value, object? other, out bool isEquivalent) =>
+        value.TryCheckEquivalence(other, Tolerance.DefaultOffset, out isEquivalent);
+
+    /// <summary>
+    /// As above, within the given tolerance.
+    /// </summary>
     public static bool TryCheckEquivalence<T>(this T value, object? other, Tolerance tolerance, out bool isEquivalent)
     {
         switch (value)
@@ -92,9 +98,10 @@ public static class EquivalenceExtensions
     }
 
     /// <summary>
-    /// True when both sequences hold equivalent items in the same order.
+    /// True when both sequences hold equivalent items in the same order; items are compared
+    /// within <paramref name="tolerance"/>, or the default tolerance when none is given.
     /// </summary>
-    public static bool IsSequenceEquivalent<T>(this IEnumerable<T>? items, IEnumerable<T>? other)
+    public static bool IsSequenceEquivalent<T>(this IEnumerable<T>? items, IEnumerable<T>? other, Tolerance? tolerance = null)
     {
         if (ReferenceEquals(items, other))
         {
@@ -106,7 +113,7 @@ public static class EquivalenceExtensions
             return false;
         }
 
-        return items.SequenceEqual(other, EquivalenceComparer<T>.Default);
+        return items.SequenceEqual(other, tolerance is { } t ? new EquivalenceComparer<T>(t) : EquivalenceComparer<T>.Default);
     }
 
     /// <summary>

@@ -25,4 +25,16 @@ public static class ExceptionExtensions
             }
         }
     }
+
+    /// <summary>
+    /// One exception for a list of errors: the error itself when there is one, an
+    /// <see cref="AggregateException"/> of them all when there are more, null when there are none.
+    /// </summary>
+    public static Exception? ToException(this IReadOnlyList<Exception> errors) =>
+        errors.Count switch
+        {
+            0 => null,
+            1 => errors[0],
+            _ => new AggregateException(errors)
+        };
 }

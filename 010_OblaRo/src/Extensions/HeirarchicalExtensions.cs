@@ -66,16 +66,14 @@ namespace OblaRo.Extensions {
         /// Returns the topmost IParent ancestor, or the node itself when it has none and is an
         /// IParent; otherwise null.
         /// </summary>
-        public static IParent FindRoot(this IHeirarchical node) {
-            if (node is IHasParent child) {
-                var ancestors = child.FindAncestors<IParent>();
-                if (ancestors.Count > 0)
-                    return ancestors.Last();
-            }
+        public static IParent FindRoot(this IHasParent node) {
+            var ancestors = node.FindAncestors<IParent>();
+            if (ancestors.Count > 0)
+                return ancestors.Last();
             return node as IParent;
         }
 
-        public static TRoot FindRoot<TRoot>(this IHeirarchical node) where TRoot : class
+        public static TRoot FindRoot<TRoot>(this IHasParent node) where TRoot : class
             => node.FindRoot() as TRoot;
 
         public static IReadOnlyArray<IParent> FindAncestors(this IHasParent child)

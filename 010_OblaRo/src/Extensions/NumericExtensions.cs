@@ -106,6 +106,13 @@ namespace OblaRo.Extensions
     public static bool IsBetween(this float value, float min, float max) => min <= max && value >= min && value <= max;
 
     /// <summary>
+    /// As <see cref="IsBetween(float, float, float)"/>, with a value within the tolerance of a
+    /// bound counting as inside.
+    /// </summary>
+    public static bool IsBetween(this float value, float min, float max, Tolerance tolerance) =>
+        min <= max && value.IsGreaterThanOrEquivalent(min, tolerance) && value.IsLessThanOrEquivalent(max, tolerance);
+
+    /// <summary>
     /// Rounds to the given number of decimal places, halves away from zero.
     /// </summary>
     public static float Round(this float value, int decimals) => (float)Math.Round(value, decimals, MidpointRounding.AwayFromZero);

@@ -13,4 +13,5 @@ public interface ITransformationMatrix : IMatrix, ITransform, IEquivalence,
     TransformationMatrix Multiply(ITransformationMatrix other);
     ITransformationMatrix Inverse  { get; }
     bool IsIdentity  { get; }
+    Matrix ToMatrix();
 }

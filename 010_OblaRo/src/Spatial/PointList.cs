@@ -148,7 +148,7 @@ namespace OblaRo.Spatial
                 {
                     // Flipping across a single axis inverts the point order, so reverse the points
                     // to keep it.
-                    flippedPoints = flippedPoints.Reverse().ToArray();
+                    flippedPoints = Enumerable.Reverse(flippedPoints).ToArray();
                 }
 
                 return SetItems(flippedPoints.ToReadOnly());

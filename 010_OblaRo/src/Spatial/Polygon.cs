@@ -30,7 +30,7 @@ namespace OblaRo.Spatial
         /// Creates a <see cref="Polygon"/> that encloses the points of the provided shapes.
         /// </summary>
         public static Polygon CreateConvexHull(params Shape[] shapes) =>
-            CreateConvexHull(shapes.SelectToArray(s => s.Points).Create());
+            CreateConvexHull(ReadOnlyArray.Create(shapes.SelectToArray(s => s.Points)));
 
         /// <summary>
         /// Creates a <see cref="Polygon"/> that encloses the provided points.

@@ -10,18 +10,18 @@ public class TextShape : RectangularShape<TextShape>
 
 
     /// <summary>
-    /// These overloads start with null text and a new TextStyle, so Format is never null.
+    /// These overloads start with null text and a new TextFormat, so Format is never null.
     /// </summary>
     public TextShape()
-        : this(default, null, new TextStyle())
+        : this(default, null, new TextFormat())
     {
     }
     public TextShape(float x, float y, float width, float height)
-        : this(new Extent(x, y, width, height), null, new TextStyle())
+        : this(new Extent(x, y, width, height), null, new TextFormat())
     {
     }
     public TextShape(Extent rect)
-        : this(rect, null, new TextStyle())
+        : this(rect, null, new TextFormat())
     {
     }
     public TextShape(Extent rect, string? text, ITextFormat format) 
@@ -47,7 +47,7 @@ public class TextShape : RectangularShape<TextShape>
         set
         {
             // OnChanged runs only when SetProperty reports the value was accepted.
-            if(!Notifier.SetProperty(ref _text, value, out var _, forceRaise: true)) return;
+            if(!Notifier.SetProperty(ref _text, value, out var _, true)) return;
 
             OnChanged();
         }
@@ -57,7 +57,7 @@ public class TextShape : RectangularShape<TextShape>
         get { return _format; }
         set
         {
-            if(!Notifier.SetPropertyNotNull(ref _format, value, out var _, forceRaise: true)) return;
+            if(!Notifier.SetPropertyNotNull(ref _format, value, out var _, true)) return;
 
             OnChanged();
         }

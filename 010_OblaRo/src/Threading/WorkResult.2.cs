@@ -6,7 +6,7 @@ namespace OblaRo.Threading;
 /// </summary>
 public class WorkResult<T> : WorkResult
 {
-    public WorkResult(T value)
+    public WorkResult(T value) : base(WorkResultType.None)
     {
         Value = value;
     }
