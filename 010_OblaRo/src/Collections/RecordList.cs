@@ -2,7 +2,6 @@ using System.Collections;
 
 using OblaRo.Comparers;
 using OblaRo.Data;
-using OblaRo.Log;
 using OblaRo.Models;
 
 namespace OblaRo.Collections

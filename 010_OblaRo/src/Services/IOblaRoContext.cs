@@ -2,7 +2,6 @@ using System;
 using OblaRo.Collections;
 using OblaRo.Messaging;
 using OblaRo.Settings;
-using OblaRo.Text;
 using OblaRo.Licensing;
 using OblaRo.Net;
 using OblaRo.Web;
