@@ -55,20 +55,20 @@ public class FFprobeInfo
 
         // The format duration is in seconds; for example, "12.5" becomes 12500 ms. A zero,
         // negative or unparsable value leaves IsDurationValid unset.
-        if(float.TryParse(source.Format?.Duration, System.Globalization.CultureInfo.InvariantCulture, out float duration) && duration > 0)
+        if(float.TryParse(source.Format?.Duration, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float duration) && duration > 0)
         {
             destination.Duration = TimeSpan.FromMilliseconds(duration * 1000);
             destination.IsDurationValid = true;
         }
 
         // The start time is kept even when zero or negative.
-        if(float.TryParse(source.Format?.StartTime, System.Globalization.CultureInfo.InvariantCulture, out float startTime))
+        if(float.TryParse(source.Format?.StartTime, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float startTime))
         {
             destination.StartTime = TimeSpan.FromMilliseconds(startTime * 1000);
         }
 
         // These bytes are what the FFprobe cache compares against the file length.
-        if(long.TryParse(source.Format?.Size, System.Globalization.CultureInfo.InvariantCulture, out long bytes))
+        if(long.TryParse(source.Format?.Size, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out long bytes))
         {
             destination.Bytes = bytes;
         }
@@ -84,7 +84,7 @@ public class FFprobeInfo
                 destination.Format = AudiovisualFileFormat.Wmv;
                 return;
             case "gif":
-                destination.Format = AudiovisualFileFormat.Wmv;
+                destination.Format = AudiovisualFileFormat.Gif;
                 destination.FormatDescription = "Graphics Interchange Format (GIF)";
                 return;
             // Exact demuxer name list ffprobe reports for this family. Without a video stream the
@@ -92,12 +92,12 @@ public class FFprobeInfo
             case "mov,mp4,m4a,3gp,3g2,mj2":
                 if(source.VideoStream is null)
                 {
-                    destination.Format = AudiovisualFileFormat.M4a;
+                    destination.Format = AudiovisualFileFormat.Mpeg4Audio;
                     destination.FormatDescription = "MP4 Audio";
                 }
                 else
                 {
-                    destination.Format = AudiovisualFileFormat.Mp4;
+                    destination.Format = AudiovisualFileFormat.Mpeg4Video;
                     destination.FormatDescription = "MP4 / MOV";
                 }
                 return;
@@ -105,7 +105,7 @@ public class FFprobeInfo
                 destination.Format = AudiovisualFileFormat.Mp3;
                 return;
             case "mpeg":
-                destination.Format = AudiovisualFileFormat.Mpg;
+                destination.Format = AudiovisualFileFormat.Mpeg1Video;
                 return;
             case "wav":
                 destination.Format = AudiovisualFileFormat.Wav;
