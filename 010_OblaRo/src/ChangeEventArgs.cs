@@ -107,4 +107,19 @@ namespace OblaRo
 
         public bool IsCancelable { get; }
     }
+
+    /// <summary>
+    /// A change of a value of any reference type; Create makes the typed form.
+    /// </summary>
+    public class ChangeEventArgs : ChangeEventArgs<object>
+    {
+        public ChangeEventArgs(object? value, object? previous, bool isCancelable = false)
+            : base(value, previous, isCancelable)
+        {
+        }
+
+        public static ChangeEventArgs<TItem> Create<TItem>(TItem? value, TItem? previous, bool isCancelable = false)
+            where TItem : class
+            => new(value, previous, isCancelable);
+    }
 }

@@ -19,5 +19,9 @@ public enum RelationScope
     /// </summary>
     Extended = 1 << 6,
 
+    CurrentAndDescendants = Current | Children | Descendents,
+
+    CurrentAndAncestors = Current | Parent | Ancestors,
+
     All = Current | Children | Descendents | Parent | Ancestors | Root | Extended
 }

@@ -16,6 +16,12 @@ public static class EnumerableExtensions
         return items.Select(selector).Distinct().ToArray();
     }
 
+    public static List<TResult> SelectToListWhereNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult?> selector)
+        where TResult : class
+    {
+        return items.Select(selector).WhereNotNull().ToList();
+    }
+
     public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T?> items)
         where T : class
     {

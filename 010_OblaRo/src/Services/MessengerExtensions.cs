@@ -1,5 +1,4 @@
 using Autofac;
-using CommunityToolkit.Mvvm.Messaging;
 using OblaRo.Messaging;
 using System;
 using System.Threading.Tasks;

@@ -131,7 +131,7 @@ public abstract class NavigationService: ServiceBase, INavigationService
     Workspace? ws = OblaRoContext.AppSettings.UserInterface.ActiveWorkspace;
     if(ws is not null)
     {
-      ITask task = await CommandManager.Commands.OpenWorkspace.Execute(ws);
+      CommandResult task = await CommandManager.Commands.OpenWorkspace.Execute(ws);
       // A workspace that did not finish opening is replaced by the default, and the setting is
       // updated so the next start does not retry the failing one.
       if(!task.IsCompleted)
@@ -196,7 +196,7 @@ public abstract class NavigationService: ServiceBase, INavigationService
   public virtual IMessageBoxViewModel CreateMessageDialog(IMessageBoxConfig? config = null)
   {
     IMessageBoxViewModel vm = _messageDialogFactory();
-    config?.Let(c => vm.Configure(c));
+    if(config is not null) vm.Configure(config);
     return vm;
   }
 
@@ -284,10 +284,10 @@ public abstract class NavigationService: ServiceBase, INavigationService
       if(value is null || value == _userWorkspaces) return;
       var oldWorkspaces = _userWorkspaces;
       // Avoid redundant notifications if workspaces haven't changed.
-      if(value.Count == oldWorkspaces?.Count && value.IsSequenceEquivalent(oldWorkspaces, filterRemovedIn: false)) return;
+      if(value.Count == oldWorkspaces?.Count && value.IsSequenceEquivalent(oldWorkspaces)) return;
 
       Notifier.SetProperty(ref _userWorkspaces, value);
-      Notifier.RaiseEvent(UserWorkspacesChanged, shouldMarshal: false);
+      Notifier.RaiseEvent(UserWorkspacesChanged, sync: true);
       OnPropertyChanged(nameof(HasUserWorkspaces));
       OnPropertyChanged(nameof(UserWorkspaces));
     }
@@ -336,7 +336,7 @@ public abstract class NavigationService: ServiceBase, INavigationService
 
     if(await OnFocusChanging(viewModel, hasFocus))
     {
-      using(var lck = TimedLocker.Lock(FocusHistory.SyncRoot, isExclusive: true))
+      using(var lck = TimedLocker.Lock(FocusHistory.SyncRoot))
       {
         // Removing before adding keeps each view-model at most once in the history, with the most
         // recent focus at the end, which is what TryGetLastFocused relies on.
@@ -362,7 +362,7 @@ public abstract class NavigationService: ServiceBase, INavigationService
       await OnFocusChanged(viewModel, hasFocus);
       // Command availability can depend on which view has focus, so all loaded commands are
       // re-evaluated after the history changes.
-      await CommandManager.InvalidateAll(includeUnloaded: false);
+      await CommandManager.InvalidateAll();
     }
     OnPropertyChanged(nameof(IsPresentationFocused));
   }

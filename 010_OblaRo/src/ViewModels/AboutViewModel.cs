@@ -3,8 +3,6 @@ using System.Threading.Tasks;
 using MvvmCross.Plugin;
 using OblaRo.Devices;
 using OblaRo.Licensing;
-using OblaRo.Text;
-using OblaRo.Time;
 using OblaRo.Collections;
 using MvvmCross.Commands;
 using OblaRo.Messaging;

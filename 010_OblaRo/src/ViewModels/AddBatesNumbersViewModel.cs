@@ -10,13 +10,8 @@ using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
 using OblaRo.Collections;
 using OblaRo.Commands;
-using OblaRo.Converters;
-using OblaRo.Messages;
 using OblaRo.Models;
-using OblaRo.Models.Csv;
 using OblaRo.Services;
-using OblaRo.Utilities;
-using OblaRo.Validators;
 
 namespace OblaRo.ViewModels
 {

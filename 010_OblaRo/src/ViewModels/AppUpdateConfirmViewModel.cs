@@ -4,7 +4,7 @@ using OblaRo.Models;
 
 namespace OblaRo.ViewModels;
 
-[ServiceRegistration(typeof(IAppUpdateConfirmViewModel), ServiceInstanceScope.InstancePerDependency)]
+[ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IAppUpdateConfirmViewModel))]
 public class AppUpdateConfirmViewModel : DialogViewModelBase, IAppUpdateConfirmViewModel
 {
     private AppUpdate _value;

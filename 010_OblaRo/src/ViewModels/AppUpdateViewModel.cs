@@ -9,7 +9,7 @@ namespace OblaRo.ViewModels;
 /// Lists available updates, tracks the selection and lets the user skip the selected update or open
 /// its release notes.
 /// </summary>
-[ServiceRegistration(typeof(IAppUpdateViewModel), ServiceInstanceScope.InstancePerDependency)]
+[ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IAppUpdateViewModel))]
 public class AppUpdateViewModel : DialogViewModelBase, IAppUpdateViewModel
 {
     private IReadOnlyArray<AppUpdate> _appUpdates = ReadOnlyArray<AppUpdate>.Empty;

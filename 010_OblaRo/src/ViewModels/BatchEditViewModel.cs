@@ -16,7 +16,7 @@ namespace OblaRo.ViewModels;
 /// Applies one edit mode to a text field across all Items; when the field is the ID, the results
 /// are checked for format and uniqueness before being applied.
 /// </summary>
-[ServiceRegistration(typeof(IBatchEditViewModel), ServiceInstanceScope.InstancePerDependency)]
+[ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IBatchEditViewModel))]
 public class BatchEditViewModel : CaseScopedDialogViewModel, IBatchEditViewModel
 {
     private IValueProvider<string> _field;

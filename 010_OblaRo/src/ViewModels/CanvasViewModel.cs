@@ -13,9 +13,9 @@ using OblaRo.Graphics;
 using OblaRo.Media;
 using OblaRo.Messaging;
 using OblaRo.Models;
-using OblaRo.Patterns.Settings;
 using OblaRo.Services;
 using OblaRo.Spatial;
+using OblaRo.Graphics.Animation;
 using static System.Math;
 
 namespace OblaRo.ViewModels

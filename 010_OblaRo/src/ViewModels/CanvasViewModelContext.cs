@@ -9,16 +9,12 @@ using OblaRo.Extensions;
 using OblaRo.Graphics;
 using OblaRo.IO;
 using OblaRo.Media;
-using OblaRo.Media.Annotation;
 using OblaRo.Models;
-using OblaRo.Models.Annotation;
 using OblaRo.Properties;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;
-using OblaRo.Text.Markup;
 using OblaRo.Threading;
-using OblaRo.ViewModels.Markup;
 using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.ViewModels

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using OblaRo.Messaging;
-using OblaRo.Threading.Tasks;
 
 namespace OblaRo.ViewModels
 {

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using OblaRo.Messaging;
-using OblaRo.Threading.Tasks;
 
 namespace OblaRo.ViewModels
 {

@@ -1,3 +1,5 @@
+using OblaRo.Collections;
+using OblaRo.Drawing;
 namespace OblaRo.ViewModels;
 
 /// <summary>

@@ -1,8 +1,6 @@
 using OblaRo;
-using OblaRo.Application;
 using OblaRo.Models;
 using OblaRo.Services;
-using OblaRo.Views.Base;
 
 using System;
 

@@ -3,6 +3,7 @@ using System;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Models;
+using OblaRo.Graphics.Text;
 
 namespace OblaRo.ViewModels
 {

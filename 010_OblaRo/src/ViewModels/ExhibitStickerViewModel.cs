@@ -17,6 +17,7 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.Utils;
+using OblaRo.IO.Formats;
 
 namespace OblaRo.ViewModels
 {

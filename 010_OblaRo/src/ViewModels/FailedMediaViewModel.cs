@@ -1,6 +1,5 @@
 using System.IO;
 
-using OblaRo.Mvvm;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.IO;

@@ -1,4 +1,3 @@
-using OblaRo.Configuration;
 using OblaRo.IO;
 using OblaRo.Models;
 

@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.Configuration;
 using OblaRo.IO;
 using OblaRo.Models;
 

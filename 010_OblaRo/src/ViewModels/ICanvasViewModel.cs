@@ -4,6 +4,7 @@ using OblaRo.Graphics;
 using OblaRo.Models;
 using OblaRo.Spatial;
 using OblaRo.Threading;
+using OblaRo.Services;
 
 namespace OblaRo.ViewModels;
 

@@ -22,3 +22,10 @@ public interface IDialogViewModel<TResult> : IWindowViewModel, IMvxViewModelResu
 	/// </summary>
 	TResult Result { get; }
 }
+
+/// <summary>
+/// A dialog that closes with a yes, no or cancel result, with a caption for each button.
+/// </summary>
+public interface IDialogViewModel : IDialogViewModel<DialogResult>, IYesNoCancelCaptionConfig
+{
+}

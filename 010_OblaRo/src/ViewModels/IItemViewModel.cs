@@ -43,3 +43,11 @@ public interface IItemViewModelBase<TItem> : IItemViewModel
 	/// </summary>
 	new TItem Item { get; set; }
 }
+
+/// <summary>
+/// A view model of an item of type TItem.
+/// </summary>
+public interface IItemViewModel<TItem> : IItemViewModelBase<TItem>, IViewModel
+	where TItem : class
+{
+}

@@ -67,3 +67,11 @@ public interface IMediaTreeContextBase : ITreeContext, IHasDispatcher
 	/// </summary>
 	string DisplayName { get; }
 }
+
+/// <summary>
+/// The media tree context of a root holding records of type TRootData.
+/// </summary>
+public interface IMediaTreeContextBase<TRootData> : IMediaTreeContextBase, ITreeContext<ITreeRecordRootViewModel, TRootData, ITreeRecordViewModel>
+    where TRootData : class, ICaseRecord
+{
+}

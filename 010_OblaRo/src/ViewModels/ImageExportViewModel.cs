@@ -4,7 +4,6 @@ using OblaRo.Data;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Serialization;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;
@@ -14,6 +13,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
+using OblaRo.Graphics;
 
 namespace OblaRo.ViewModels
 {

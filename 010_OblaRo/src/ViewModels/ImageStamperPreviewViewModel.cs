@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Services;
-using OblaRo.Serialization;
 using OblaRo.Spatial;
 using System.Text.Json;
 

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using OblaRo.Drawing;
-using OblaRo.Serialization;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;

@@ -4,7 +4,6 @@ using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.IO.Import;
-using OblaRo.Linq;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;

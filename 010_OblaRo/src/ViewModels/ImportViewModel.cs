@@ -12,12 +12,11 @@ using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Media;
-using OblaRo.Messages;
 using OblaRo.Models;
 using OblaRo.IO;
 using OblaRo.IO.Import;
 using OblaRo.Services;
-using OblaRo.Utilities;
+using OblaRo.Settings;
 
 #nullable restore
 

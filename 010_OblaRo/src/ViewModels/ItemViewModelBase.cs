@@ -133,7 +133,7 @@ public abstract class ItemViewModelBase<TItem> : ViewModelBase, IItemViewModelBa
 				BindItem(value);
 			}
 
-			Notifier.RaiseEvent(ItemChanged, new(oldItem, value));
+			Notifier.RaiseEvent(ItemChanged, new(value, oldItem));
 
 			// DisplayName may be produced from Item, so it is notified whenever the item changes.
 			OnPropertyChanged(nameof(DisplayName));

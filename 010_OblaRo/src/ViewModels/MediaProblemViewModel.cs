@@ -4,11 +4,9 @@ using System.Threading.Tasks;
 using Autofac;
 using OblaRo.Collections;
 using OblaRo.Commands;
-using OblaRo.Configuration;
 using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Threading;
-using OblaRo.Threading.Tasks;
 
 namespace OblaRo.ViewModels
 {

@@ -1,7 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Services;
-using OblaRo.ViewModels.Settings;
 
 namespace OblaRo.ViewModels;
 

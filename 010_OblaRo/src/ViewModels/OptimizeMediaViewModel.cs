@@ -1,6 +1,7 @@
 using OblaRo.Commands;
 using OblaRo.Media;
 using OblaRo.Services;
+using OblaRo.Media.Transcripts;
 
 namespace OblaRo.ViewModels;
 

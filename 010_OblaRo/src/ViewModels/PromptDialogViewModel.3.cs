@@ -1,7 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Media;
-using OblaRo.Metadata;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
@@ -24,7 +23,7 @@ namespace OblaRo.ViewModels
             DisplayName = "Prompt";
             Prompt = "Please provide a value:";
             FieldCaptionAfter = string.Empty;
-            YesCaption = "OK";
+            YesOkCaption = "OK";
         }
 
         public string Prompt

@@ -1,5 +1,4 @@
 using OblaRo.Extensions;
-using OblaRo.Serialization;
 
 namespace OblaRo.ViewModels;
 

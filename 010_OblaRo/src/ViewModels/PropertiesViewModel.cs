@@ -9,6 +9,7 @@ using OblaRo.Messaging;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Transcripts;
+using OblaRo.Threading;
 
 namespace OblaRo.ViewModels;
 

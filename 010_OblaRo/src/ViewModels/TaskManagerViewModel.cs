@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.Dialogs;
 using OblaRo.Threading;
 using System.Threading.Tasks;
 

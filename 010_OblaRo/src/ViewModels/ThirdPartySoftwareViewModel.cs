@@ -1,6 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.IO;
+using OblaRo.IO.Formats;
 using OblaRo.Models;
 using OblaRo.Threading;
 using System.IO;

@@ -1,9 +1,6 @@
 using OblaRo.Collections;
-using OblaRo.Dialogs;
-using OblaRo.Messages;
 using OblaRo.Models;
 using OblaRo.Services;
-using OblaRo.Validation;
 
 namespace OblaRo.ViewModels;
 

@@ -4,6 +4,7 @@ using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;
+using OblaRo.Collections;
 using Sys = System.Threading;
 
 namespace OblaRo.ViewModels;

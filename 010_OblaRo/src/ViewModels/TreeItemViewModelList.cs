@@ -1,9 +1,9 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using OblaRo.Collections;
-using OblaRo.Collections.ComponentModel;
 using OblaRo.Extensions;
 using OblaRo.Models;
+using OblaRo.Threading;
 namespace OblaRo.ViewModels;
 /// <summary>
 /// Tree node list whose children are tree item view models; selection is narrowed by the tree
@@ -65,4 +65,13 @@ public class TreeItemViewModelList<TTreeNode, TItem> : TreeNodeList<TTreeNode, T
 		protected override TTreeNode CreateChild(TItem item)
 			=> (TTreeNode)TreeContext.CreateNode();
 		public ITreeContext TreeContext { get; }
+
+		event EventHandler<CollectionChangeEventArgs>? ITreeItemViewModelList.ItemsChanged
+		{
+			add => ((IReadOnlyObservableList<TTreeNode>)this).ItemsChanged += value;
+			remove => ((IReadOnlyObservableList<TTreeNode>)this).ItemsChanged -= value;
+		}
+
+		int ITreeItemViewModelList.IndexOf(ITreeNode node)
+			=> node is TTreeNode child ? IndexOf(child) : -1;
 	}

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using OblaRo.Collections;
-using OblaRo.Collections.ComponentModel;
 using OblaRo.Extensions;
 using OblaRo.Models;
 namespace OblaRo.ViewModels;

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using MvvmCross.ViewModels;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Resources;
 using System;
 using System.Threading.Tasks;
 

@@ -1,11 +1,8 @@
 using Humanizer;
 using OblaRo.Collections;
-using OblaRo.Dialogs;
 using OblaRo.Extensions;
 using OblaRo.IO;
-using OblaRo.Messages;
 using OblaRo.Models;
-using OblaRo.Serialization;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels;

@@ -3,7 +3,6 @@ using MvvmCross.ViewModels;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Extensions;
-using OblaRo.Reflection;
 using OblaRo.Services;
 using OblaRo.Settings;
 using System.Threading;

@@ -13,7 +13,7 @@ namespace OblaRo.ViewModels;
 /// <summary>
 /// Represents view model dependencies.
 /// </summary>
-[ServiceRegistration(instanceScope: ServiceInstanceScope.SingleInstance, registrationTypes: typeof(IViewModelContext))]
+[ServiceRegistration(instanceScope: ServiceInstanceScope.SingleInstance, aliases: typeof(IViewModelContext))]
 public class ViewModelContext : ContextBase, IViewModelContext
 {
     private readonly Func<IUndoService> _undoServiceFactory;

@@ -15,6 +15,21 @@ namespace OblaRo.ViewModels
         { }
 
 
+        /// <summary>
+        /// The row is writeable, and editable as text, when the field has a setter.
+        /// </summary>
+        public WriteablePropertyValue(string name, string? value, DataField field, IRecord record,
+            PropertiesViewModel vm) :
+            base(name, value)
+        {
+            Field = field;
+            Record = record;
+            ViewModel = vm;
+            IsWriteable = field.CanSetValue;
+            CanEditAsText = IsWriteable;
+        }
+
+
         public virtual Task ShowPopupEditor()
         {
             return Task.CompletedTask;

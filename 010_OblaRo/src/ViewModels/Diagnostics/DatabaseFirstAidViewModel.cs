@@ -6,7 +6,6 @@ using Data;
 using Humanizer;
 using OblaRo.Collections;
 using OblaRo.Threading;
-using OblaRo.Utility;
 
 ///////////////////////////////////////////////////////////////////////////
 

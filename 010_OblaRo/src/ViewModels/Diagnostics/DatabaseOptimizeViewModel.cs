@@ -4,14 +4,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using OblaRo.Collections;
 using OblaRo.Data;
-using OblaRo.Diagnostics;
 using OblaRo.IO.Export;
 using OblaRo.Messaging;
 using OblaRo.Models;
-using OblaRo.OS.FileSystem;
 using OblaRo.Services;
 using OblaRo.Threading;
-using OblaRo.Utilities;
 
 namespace OblaRo.ViewModels.Diagnostics;
 
@@ -25,7 +22,7 @@ public interface IDatabaseOptimizeViewModel : IDatabaseToolViewModel
 /// <summary>
 /// The optimize database view model.
 /// </summary>
-[ServiceRegistration(typeof(IDatabaseOptimizeViewModel), ServiceInstanceScope.SingleInstance)]
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IDatabaseOptimizeViewModel))]
 public class DatabaseOptimizeViewModel
     : DatabaseToolViewModelBase, IDatabaseOptimizeViewModel
 {

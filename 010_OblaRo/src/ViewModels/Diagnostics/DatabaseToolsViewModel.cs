@@ -5,7 +5,7 @@ namespace OblaRo.ViewModels.Diagnostics;
 /// <summary>
 /// The view model for the database tools.
 /// </summary>
-[ServiceRegistration(typeof(IDatabaseToolsViewModel), ServiceInstanceScope.InstancePerDependency)]
+[ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IDatabaseToolsViewModel))]
 public class DatabaseToolsViewModel : DialogViewModelBase, IDatabaseToolsViewModel
 {
     private IDatabaseToolViewModel? _selectedModel;

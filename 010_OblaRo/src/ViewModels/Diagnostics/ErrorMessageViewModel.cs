@@ -1,4 +1,3 @@
-using OblaRo.UI;
 
 namespace OblaRo.ViewModels.Diagnostics
 {

@@ -8,7 +8,7 @@ using Humanizer;
 using OblaRo.Collections;
 using OblaRo.IO;
 using OblaRo.Services;
-using OblaRo.UI;
+using OblaRo.Threading;
 
 namespace OblaRo.ViewModels.Diagnostics
 {

@@ -1,7 +1,6 @@
 using System.Net.Http;
 using MvvmCross;
 using MvvmCross.ViewModels;
-using OblaRo.Implementation.Commands;
 using OblaRo.Services;
 
 namespace OblaRo.ViewModels.Diagnostics;

@@ -2,7 +2,6 @@ using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 using OblaRo.Collections;
-using OblaRo.Implementation.Commands;
 using OblaRo.IO;
 using OblaRo.Services;
 

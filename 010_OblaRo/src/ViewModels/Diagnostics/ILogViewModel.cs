@@ -4,15 +4,8 @@ using MvvmCross.Presenters;
 using MvvmCross.Presenters.Hints;
 using OblaRo.Collections;
 using OblaRo.Services;
-using OblaRo.Implementation.Commands;
 using OblaRo.Threading;
-using OblaRo.Shared;
-using OblaRo.Presenters;
-using OblaRo.ViewModels.Settings;
-using ObservableDictionary = OblaRo.Collections.ObservableDictionary<OblaRo.Services.LogLevel, bool>;
 using OblaRo.Settings;
-using OblaRo.Management;
-using c = OblaRo.Implementation.Commands.CommandsMixin;
 
 namespace OblaRo.ViewModels.Diagnostics
 {

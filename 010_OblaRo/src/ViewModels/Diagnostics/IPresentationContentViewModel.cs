@@ -1,6 +1,5 @@
 using OblaRo.Collections;
 using OblaRo.Extensions;
-using OblaRo.LookAndFeel;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;

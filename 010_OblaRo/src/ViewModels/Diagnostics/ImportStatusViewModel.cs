@@ -9,11 +9,11 @@ using CommunityToolkit.Mvvm.Input;
 
 using OblaRo;
 using OblaRo.IO;
-using OblaRo.Mvvm;
 using OblaRo.Services;
 using OblaRo.Models;
 using OblaRo.IO.Import;
 using OblaRo.Collections;
+using OblaRo.Threading;
 
 namespace OblaRo.ViewModels.Diagnostics
 {

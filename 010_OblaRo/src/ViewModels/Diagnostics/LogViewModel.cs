@@ -6,6 +6,7 @@ using System.Text;
 using OblaRo.Collections;
 using OblaRo.Models;
 using OblaRo.Services;
+using OblaRo.Settings;
 
 namespace OblaRo.ViewModels.Diagnostics;
 

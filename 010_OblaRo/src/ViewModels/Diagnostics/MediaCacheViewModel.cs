@@ -1,6 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Media;
+using OblaRo.Services;
 
 namespace OblaRo.ViewModels.Diagnostics;
 

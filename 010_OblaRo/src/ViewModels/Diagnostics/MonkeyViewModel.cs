@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using Autofac;
-using OblaRo.Annotations;
-using OblaRo.Base;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Commands.Presentation;
@@ -19,7 +17,7 @@ using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.Transcripts;
 using OblaRo.ViewModels.Presentation;
-using OblaRo.ViewModels.Windows;
+using OblaRo.Threading;
 
 namespace OblaRo.ViewModels.Diagnostics
 {

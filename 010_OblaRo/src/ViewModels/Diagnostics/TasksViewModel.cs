@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using MvvmCross.Base;
 using MvvmCross.ViewModels;
-using OblaRo.ComponentModel;
-using OblaRo.Rtf.Designations;
 using OblaRo.Services;
 using OblaRo.Threading;
 

@@ -3,10 +3,8 @@ using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 using OblaRo.Collections;
 using OblaRo.Drawing;
-using OblaRo.Implementation.Commands;
 using OblaRo.Models;
 using OblaRo.Services;
-using F = OblaRo.Settings.ApplicationSettings;
 
 namespace OblaRo.ViewModels.MediaRegistration
 {

@@ -3,15 +3,10 @@ using MvvmCross.Commands;
 using MvvmCross.Presenters.Hints;
 using MvvmCross.ViewModels;
 using OblaRo.Models;
-using OblaRo.Implementation.Commands;
 using OblaRo.Collections;
 using OblaRo.Services;
-using OblaRo.Implementation;
 using OblaRo.Settings;
 using OblaRo.Extensions;
-using OblaRo.Shared;
-using OblaRo.Management;
-using J = OblaRo.Shared.FileExtensionMap;
 
 namespace OblaRo.ViewModels.MediaRegistration
 {

@@ -20,7 +20,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 using Humanizer;
 using OblaRo.Devices;
-using OblaRoContext = OblaRo.OblaRoContext;
 
 namespace OblaRo.ViewModels.MediaRegistration {
 	using MediaRegistration = OblaRo.Models.MediaRegistration;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using OblaRo.Collections;
-using OblaRo.DependencyInjection;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Threading;

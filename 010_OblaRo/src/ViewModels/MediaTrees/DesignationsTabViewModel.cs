@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Data;
-using OblaRo.DependencyInjection;
 using OblaRo.IO.Import;
 using OblaRo.Models;
 

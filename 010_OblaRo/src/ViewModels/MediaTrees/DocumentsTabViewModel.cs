@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using OblaRo.Collections;
 using OblaRo.Data;
-using OblaRo.DependencyInjection;
 using OblaRo.Extensions;
 using OblaRo.Models;
 

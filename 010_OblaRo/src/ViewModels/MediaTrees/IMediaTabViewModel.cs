@@ -9,23 +9,12 @@ using OblaRo.Drawing;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
-using OblaRo.Presenters;
 using OblaRo.Threading;
-using OblaRo.Shared;
-using OblaRo.Implementation;
-using OblaRo.Motion;
-using OblaRo.Implementation.Commands;
 using OblaRo.ViewModels.Designations;
 using OblaRo.ViewModels.Diagnostics;
-using OblaRo.ViewModels.Edit;
-using OblaRo.ViewModels.Media;
-using OblaRo.ViewModels.Search;
-using NullService = OblaRo.NullExport.ImplementationExportAttribute;
 using Humanizer;
 using OblaRo.Data;
 using OblaRo.Extensions;
-using F = OblaRo.Settings.ApplicationSettings;
-using ObservableDictionary = OblaRo.Collections.ObservableDictionary<string, bool>;
 
 namespace OblaRo.ViewModels.MediaTrees
 {

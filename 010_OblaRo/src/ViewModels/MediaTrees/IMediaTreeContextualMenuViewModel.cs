@@ -4,15 +4,10 @@ using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 using OblaRo.Collections;
 using OblaRo.Drawing;
-using OblaRo.Implementation.Commands;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Data;
-using OblaRo.Data.Models;
-using F = OblaRo.Settings.ApplicationSettings;
 using OblaRo.Settings;
-using OblaRo.Shared;
-using ObservableDictionary = OblaRo.Collections.ObservableDictionary<string, bool>;
 
 namespace OblaRo.ViewModels.MediaTrees
 {

@@ -8,26 +8,13 @@ using MvvmCross.ViewModels;
 using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
-using OblaRo.Implementation.Commands;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Preferences;
-using OblaRo.Shared;
-using OblaRo.Implementation;
-using OblaRo.Motion;
 using OblaRo.Data;
-using OblaRo.Implementation.Models;
 using OblaRo.ViewModels.Diagnostics;
-using OblaRo.Presenters;
-using OblaRo.ViewModels.Edit;
-using OblaRo.ViewModels.Media;
-using HintPresenter = OblaRo.Presenters.Hints;
-using OblaRo.Project;
-using OblaRo.Maps;
-using OblaRo.Presentation;
-using F = OblaRo.Settings.ApplicationSettings;
 
 namespace OblaRo.ViewModels.MediaTrees;
 

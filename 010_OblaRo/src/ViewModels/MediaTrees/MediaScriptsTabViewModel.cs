@@ -7,12 +7,8 @@ using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.IO.Import;
-using OblaRo.IO.SA;
 using OblaRo.Models;
-using OblaRo.Models.Cfg;
 using OblaRo.Services;
-using OblaRo.ViewModels.MediaSidebars;
-using OblaRo.ViewModels.Trees;
 
 namespace OblaRo.ViewModels.MediaTrees
 {

@@ -5,19 +5,12 @@ using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 using OblaRo.Collections;
 using OblaRo.Drawing;
-using OblaRo.Implementation.Commands;
 using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
-using OblaRo.Shared;
-using OblaRo.Implementation;
-using OblaRo.Motion;
 using OblaRo.ViewModels.Preferences;
-using OblaRo.ViewModels.Media;
-using NullService = OblaRo.NullExport.ImplementationExportAttribute;
 using OblaRo.Data;
-using F = OblaRo.Settings.ApplicationSettings;
 
 namespace OblaRo.ViewModels.MediaTrees;
 

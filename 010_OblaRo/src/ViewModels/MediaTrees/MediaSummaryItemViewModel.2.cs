@@ -7,7 +7,6 @@ using MvvmCross.ViewModels;
 using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Models;
-using OblaRo.Motion;
 
 namespace OblaRo.ViewModels.MediaTrees
 {

@@ -15,6 +15,7 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Transcripts;
 using OblaRo.ViewModels.Designations;
+using OblaRo.Threading;
 
 namespace OblaRo.ViewModels.MediaTrees;
 

@@ -28,7 +28,7 @@ namespace OblaRo.ViewModels.MediaTrees
             Presentation = presentation;
 
             // The subscription exists only when there is an item.
-            _childChangeSub = item?.WeakSubscribe("ChildCollectionChanged", HandleChildrenChanged);
+            _childChangeSub = item?.WeakSubscribe<Notebook, CollectionChangeEventArgs>("ChildCollectionChanged", HandleChildrenChanged);
         }
 
         /// <summary>

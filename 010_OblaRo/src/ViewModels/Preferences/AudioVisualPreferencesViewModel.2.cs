@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using MvvmCross.Base;
 using MvvmCross.ViewModels;
 using OblaRo.Collections;
-using OblaRo.ComponentModel;
 using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Settings;

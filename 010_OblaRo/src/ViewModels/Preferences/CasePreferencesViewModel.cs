@@ -13,6 +13,7 @@ using OblaRo.IO.Export;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
+using OblaRo.Threading;
 
 namespace OblaRo.ViewModels.Preferences
 {

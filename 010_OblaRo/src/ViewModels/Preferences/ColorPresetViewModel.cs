@@ -1,7 +1,6 @@
 using MvvmCross.Base;
 using MvvmCross.ViewModels;
 using OblaRo.Commands;
-using OblaRo.ComponentModel;
 using OblaRo.Drawing;
 using OblaRo.Services;
 using OblaRo.Settings;

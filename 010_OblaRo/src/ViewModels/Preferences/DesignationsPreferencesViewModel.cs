@@ -2,6 +2,7 @@ using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Settings;
+using OblaRo.Graphics.Text;
 
 namespace OblaRo.ViewModels.Preferences
 {

@@ -5,12 +5,11 @@ using OblaRo.Services;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Extensions;
-using OblaRo.Hotkeys;
 using OblaRo.Models;
 using OblaRo.Settings;
 using OblaRo.ViewModels;
-using OblaRo.ViewModels.Intents;
 using Autofac;
+using OblaRo.Threading;
 
 namespace OblaRo.ViewModels.Preferences;
 

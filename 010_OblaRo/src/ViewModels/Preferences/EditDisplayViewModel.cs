@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using MvvmCross.ViewModels;
 using OblaRo.Devices;
-using OblaRo.Hotkeys;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Services;
 using Autofac;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using MvvmCross.ViewModels;
 using OblaRo.Devices;
-using OblaRo.Hotkeys;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Services;
 using Autofac;

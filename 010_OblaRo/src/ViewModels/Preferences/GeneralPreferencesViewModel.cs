@@ -1,3 +1,4 @@
+using OblaRo.Threading;
 namespace OblaRo.ViewModels.Preferences
 {
     using OblaRo.Collections;

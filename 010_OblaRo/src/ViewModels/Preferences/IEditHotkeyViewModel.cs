@@ -3,7 +3,6 @@ using MvvmCross.ViewModels;
 using OblaRo.Drawing;
 using OblaRo.Services;
 using OblaRo.Collections;
-using OblaRo.Shared;
 
 namespace OblaRo.ViewModels.Preferences
 {

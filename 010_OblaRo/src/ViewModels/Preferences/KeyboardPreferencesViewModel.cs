@@ -11,7 +11,7 @@ namespace OblaRo.ViewModels.Preferences;
 /// One instance is shared for the app's lifetime, so the six category lists persist between
 /// openings of the preferences and are refilled by Reload.
 /// </summary>
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, RegisterAs = typeof(IKeyboardPreferencesViewModel))]
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IKeyboardPreferencesViewModel))]
 public sealed class KeyboardPreferencesViewModel : PreferencesPaneViewModelBase, IKeyboardPreferencesViewModel
 {
     private readonly Func<IEditHotkeyViewModel> _editHotkeyModelFactory;

@@ -1,9 +1,10 @@
 using OblaRo.Extensions;
 using OblaRo.Settings;
+using OblaRo.Threading;
 
 namespace OblaRo.ViewModels.Preferences;
 
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, RegisterAs = typeof(IMediaBarPreferencesViewModel))]
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IMediaBarPreferencesViewModel))]
 public sealed class MediaBarPreferencesViewModel : PreferencesPaneViewModelBase, IMediaBarPreferencesViewModel
 {
     /// <summary>

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Autofac;
 
-using OblaRo.Auth;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
@@ -15,6 +14,7 @@ using OblaRo.Properties;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Transcripts;
+using OblaRo.IO.Formats;
 
 
 // NOTES

@@ -7,7 +7,7 @@ using OblaRo.Threading;
 
 namespace OblaRo.ViewModels.Preferences;
 
-[ServiceRegistration(ServiceInstanceScope.SingleInstance, RegisterAs = typeof(IPreferencesViewModelContext))]
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IPreferencesViewModelContext))]
 public class PreferencesViewModelContext : ViewModelContext, IPreferencesViewModelContext
 {
     private readonly Func<IAppSettings> _appSettingsFactory;

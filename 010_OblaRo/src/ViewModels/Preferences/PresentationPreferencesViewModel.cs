@@ -7,6 +7,8 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.ViewModels;
+using OblaRo.Graphics;
+using OblaRo.Graphics.Text;
 
 namespace OblaRo.ViewModels.Preferences;
 

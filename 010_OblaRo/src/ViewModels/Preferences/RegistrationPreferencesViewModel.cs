@@ -1,9 +1,9 @@
 using System.IO;
 using System.Threading.Tasks;
 using OblaRo.Collections;
-using OblaRo.DependencyInjection;
 using OblaRo.Extensions;
 using OblaRo.Settings;
+using OblaRo.Threading;
 
 namespace OblaRo.ViewModels.Preferences
 {

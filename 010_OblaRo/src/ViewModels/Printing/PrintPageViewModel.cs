@@ -5,7 +5,6 @@ using MvvmCross.Base;
 using OblaRo.Devices;
 using OblaRo.Drawing;
 using OblaRo.Settings;
-using OblaRo.Graphics.Modeling;
 using OblaRo.Spatial;
 
 namespace OblaRo.ViewModels.Printing

@@ -7,7 +7,6 @@ using System.Linq;
 using OblaRo.Devices;
 using OblaRo.Drawing;
 using OblaRo.Settings;
-using OblaRo.Graphics.Modeling;
 using OblaRo.Spatial;
 
 namespace OblaRo.ViewModels.Printing

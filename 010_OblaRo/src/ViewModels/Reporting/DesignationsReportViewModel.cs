@@ -5,25 +5,15 @@ using MvvmCross.ViewModels;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
-using OblaRo.FileReports;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
-using OblaRo.Settings.Reporting;
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using OblaRo.Enums;
-using OblaRo.Shared;
-using PLUSManaged;
-using OblaRo.ViewModels.Messages;
-using OblaRo.ViewModels.Objects.Reporting;
 using OblaRo.Views;
-using OblaRo.Images;
 using OblaRo.Web.Contracts;
 using OblaRo.IO;
-using OblaRo.Maintenance;
-using OblaRo.Support;
 
 namespace OblaRo.ViewModels.Reporting
 {

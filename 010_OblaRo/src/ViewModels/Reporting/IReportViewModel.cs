@@ -3,7 +3,6 @@ using OblaRo.Devices;
 using OblaRo.Models;
 using OblaRo.Settings;
 using MvvmCross.ViewModels;
-using OblaRo.Framework;
 
 namespace OblaRo.ViewModels.Reporting
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using OblaRo.Collections;
-using OblaRo.Diagnostics;
 using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.Reporting;

@@ -1,0 +1,9 @@
+namespace OblaRo.ViewModels.Preferences;
+
+/// <summary>
+/// The General pane of the preferences.
+/// </summary>
+public interface IGeneralPreferencesViewModel : IPreferencesPaneViewModel
+{
+    void HandleUIScaleDefaultClick();
+}
