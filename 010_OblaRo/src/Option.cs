@@ -99,6 +99,11 @@ namespace OblaRo
 			return GetNonDefaultOptions();
 		}
 
+		/// <summary>
+		/// Adds an option for the value, named by the value, as a collection initializer does.
+		/// </summary>
+		public void Add(T value) => Add(Option.Create(value));
+
 		public void SetOptions(IReadOnlyArray<Option<T>> items)
 		{
 			SetItems(items);

@@ -1,17 +1,17 @@
 using System.Collections;
 using System.Collections.Specialized;
-using System.ComponentModel;
 
 namespace OblaRo.Collections;
 
 /// <summary>
-/// A list that views bind to; its changes are made on the view's thread, and each change
-/// publishes a new read-only snapshot.
+/// A list that views bind to. Its contents change on the dispatcher of the view, so changes made
+/// from other threads are awaited; <see cref="IHasReadOnly{T}.ReadOnly"/> is a snapshot taken
+/// after each change.
 /// </summary>
-public interface IViewBoundCollection<T> : IList<T>, IList, IHasReadOnly<T>, INotifyCollectionChanged, INotifyPropertyChanged
+public interface IViewBoundCollection<T> : IList<T>, IList, INotifyCollectionChanged, IObservableObject, IHasReadOnly<T>
 {
     /// <summary>
-    /// Replaces the contents with the given items.
+    /// Replaces the contents with <paramref name="newItems"/>.
     /// </summary>
     Task ReplaceAll(IReadOnlyArray<T> newItems);
 
@@ -21,11 +21,7 @@ public interface IViewBoundCollection<T> : IList<T>, IList, IHasReadOnly<T>, INo
     new Task Clear();
 
     /// <summary>
-    /// Runs the action on the list on the view's thread.
+    /// Runs <paramref name="updateAction"/> on the list on the dispatcher of the view.
     /// </summary>
     Task Update(Action<IList<T>>? updateAction);
-
-    new int Count { get; }
-
-    new T this[int index] { get; set; }
 }

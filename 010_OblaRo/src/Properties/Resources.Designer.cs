@@ -64,5 +64,115 @@ namespace OblaRo.Properties {
         /// Looks up a string like "ShowAll.ocws".
         /// </summary>
         public static string Workspace_Filename_ShowAll => ResourceManager.GetString(nameof(Workspace_Filename_ShowAll), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "OblaRo".
+        /// </summary>
+        public static string App_Name => ResourceManager.GetString(nameof(App_Name), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Copyright © {0}".
+        /// </summary>
+        public static string App_Copyright => ResourceManager.GetString(nameof(App_Copyright), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Media Bar".
+        /// </summary>
+        public static string MediaBar_Caption => ResourceManager.GetString(nameof(MediaBar_Caption), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Dark Gray".
+        /// </summary>
+        public static string Theme_DarkGray => ResourceManager.GetString(nameof(Theme_DarkGray), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "DarkGray".
+        /// </summary>
+        public static string Theme_DarkGray_ClassName => ResourceManager.GetString(nameof(Theme_DarkGray_ClassName), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Light Gray".
+        /// </summary>
+        public static string Theme_LightGray => ResourceManager.GetString(nameof(Theme_LightGray), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "LightGray".
+        /// </summary>
+        public static string Theme_LightGray_ClassName => ResourceManager.GetString(nameof(Theme_LightGray_ClassName), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Searching...".
+        /// </summary>
+        public static string MediaBar_Search_Searching => ResourceManager.GetString(nameof(MediaBar_Search_Searching), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "all media".
+        /// </summary>
+        public static string MediaBar_Search_AllMedia => ResourceManager.GetString(nameof(MediaBar_Search_AllMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "No matches found in {0}".
+        /// </summary>
+        public static string MediaBar_Search_NoMatchesFoundIn => ResourceManager.GetString(nameof(MediaBar_Search_NoMatchesFoundIn), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "match".
+        /// </summary>
+        public static string MediaBar_Search_Match => ResourceManager.GetString(nameof(MediaBar_Search_Match), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "{0} found in {1}".
+        /// </summary>
+        public static string MediaBar_Search_MatchesFoundIn => ResourceManager.GetString(nameof(MediaBar_Search_MatchesFoundIn), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Add Media".
+        /// </summary>
+        public static string MediaRegistration_TitleAddMedia => ResourceManager.GetString(nameof(MediaRegistration_TitleAddMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Error".
+        /// </summary>
+        public static string MediaRegistration_TitleError => ResourceManager.GetString(nameof(MediaRegistration_TitleError), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "No media was selected to add.".
+        /// </summary>
+        public static string MediaRegistration_ErrorNoMedia => ResourceManager.GetString(nameof(MediaRegistration_ErrorNoMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Some of the selected files cannot be added as media.".
+        /// </summary>
+        public static string MediaRegistration_ErrorInvalidMedia => ResourceManager.GetString(nameof(MediaRegistration_ErrorInvalidMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Continue".
+        /// </summary>
+        public static string MediaRegistration_RegistrationDialog_ContinueCaption => ResourceManager.GetString(nameof(MediaRegistration_RegistrationDialog_ContinueCaption), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Resolve Conflicts".
+        /// </summary>
+        public static string MediaRegistration_RegistrationDialog_ResolveConflictsCaption => ResourceManager.GetString(nameof(MediaRegistration_RegistrationDialog_ResolveConflictsCaption), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "page".
+        /// </summary>
+        public static string MediaRegistration_RegistrationDialog_CountPage => ResourceManager.GetString(nameof(MediaRegistration_RegistrationDialog_CountPage), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "document".
+        /// </summary>
+        public static string MediaRegistration_RegistrationDialog_CountDocument => ResourceManager.GetString(nameof(MediaRegistration_RegistrationDialog_CountDocument), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "All conflicts are resolved. Do you want to proceed?".
+        /// </summary>
+        public static string MediaRegistration_ConflictsResolved_DoYouWantToProceed => ResourceManager.GetString(nameof(MediaRegistration_ConflictsResolved_DoYouWantToProceed), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Bates Number Conflict".
+        /// </summary>
+        public static string MediaRegistration_ConflictBates_TitleBatesNumberConflict => ResourceManager.GetString(nameof(MediaRegistration_ConflictBates_TitleBatesNumberConflict), Culture)!;
     }
 }

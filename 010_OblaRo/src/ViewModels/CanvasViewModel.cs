@@ -360,7 +360,7 @@ namespace OblaRo.ViewModels
          TimelineModel.ViewRangeChanged += TimelineModel_ViewRangeChanged;
          MediaProblems.ItemsChanged += FailedMedia_ItemsChanged;
 
-         this.SetViewSynchronizationEnabled(MediaProblems, enabled: true);
+         this.SetViewSynchronizationEnabled(MediaProblems, isEnabled: true);
       }
 
       public void SetNextPaneActive()
@@ -608,8 +608,8 @@ namespace OblaRo.ViewModels
 
       protected virtual void OnContentChanged(IReadOnlyArray<CanvasDrawing> added, IReadOnlyArray<CanvasDrawing> removed)
       {
-         using (BeginNotifySuspensionScope(isSuspended: false))
-         using (TimelineModel.BeginNotifySuspensionScope(isSuspended: false))
+         using (BeginNotifySuspensionScope())
+         using (TimelineModel.BeginNotifySuspensionScope())
          {
             // clear any selected items that were removed from content
             CanvasDrawing? firstSelected = SelectedContent.FirstOrDefault();

@@ -142,9 +142,9 @@ namespace OblaRo.ViewModels
                                 // The imported values are written to the case properties and saved
                                 // before they are copied into the preview, so the case keeps them
                                 // even if the preview later changes.
-                                castCs.ExhibitStickerSettings.CopyTo(CaseContext.CaseProperties.Settings.ExhibitStickerSettings, copyByValue: true);
+                                castCs.ExhibitStickerSettings.CopyTo(CaseContext.CaseProperties.Settings.ExhibitStickerSettings, deepCopy: true);
                                 await caseContext.Repository.Write(ctx => ctx.Update(caseContext.CaseProperties));
-                                castCs.ExhibitStickerSettings.CopyTo(preview.Settings, copyByValue: true);
+                                castCs.ExhibitStickerSettings.CopyTo(preview.Settings, deepCopy: true);
                             }
                             else
                             {
@@ -189,7 +189,7 @@ namespace OblaRo.ViewModels
                         var selected = Templates.FirstOrDefault(t => t.Value.IsEquivalent(preview.Settings));
                         if (selected == null)
                         {
-                            preview.Settings.CopyTo(CustomTemplateSettings, copyByValue: true);
+                            preview.Settings.CopyTo(CustomTemplateSettings, deepCopy: true);
                             selected = CustomTemplate;
                         }
 
@@ -251,7 +251,7 @@ namespace OblaRo.ViewModels
                     var jsonSerializer = new JsonSerializer();
 
                     // export case settings to the package settings folder
-                    preview.Settings.CopyTo(caseContext.CaseProperties.Settings.ExhibitStickerSettings, copyByValue: true);
+                    preview.Settings.CopyTo(caseContext.CaseProperties.Settings.ExhibitStickerSettings, deepCopy: true);
                     var path2 = Path.Combine(pkg.SettingsPath, "case-paths.json");
                     json = jsonSerializer.Serialize(caseContext.CaseProperties.Settings);
                     File.WriteAllText(path2, json);
@@ -451,7 +451,7 @@ namespace OblaRo.ViewModels
 
             // The deleted template's values move into Custom, so the sticker keeps its look after
             // the template is gone.
-            current.Value.CopyTo(CustomTemplate.Value, copyByValue: true);
+            current.Value.CopyTo(CustomTemplate.Value, deepCopy: true);
             Templates.Remove(current);
             SortTemplates();
 
@@ -487,7 +487,7 @@ namespace OblaRo.ViewModels
                     // update the copied 'custom settings' to match the placement, select 'Custom'
                     var fields = Fields.ToItems().WhereNotNull().ToReadOnly();
                     p.Settings.Fields.SetItems(fields);
-                    p.Settings.CopyTo(CustomTemplateSettings, copyByValue: true);
+                    p.Settings.CopyTo(CustomTemplateSettings, deepCopy: true);
                     SetSelectedTemplateInternal(CustomTemplate, false);
                 }
             }
@@ -711,7 +711,7 @@ namespace OblaRo.ViewModels
             var p = Placements[0];
             // Custom starts as a copy of the first placement's settings, so it is a valid fallback
             // when no saved template matches.
-            p.Settings.CopyTo(CustomTemplateSettings, copyByValue: true);
+            p.Settings.CopyTo(CustomTemplateSettings, deepCopy: true);
 
             var selected = Templates.FirstOrDefault(t => p.Settings.IsEquivalent(t.Value)) ?? CustomTemplate;
             // The callback is off here: running it would copy the template over the placement
@@ -727,7 +727,7 @@ namespace OblaRo.ViewModels
             OnAreFieldsApplyToAllChanged();
 
             var sticker = ExhibitStickerExtensions.CreateSticker(p.Settings, this._textMetricsProvider);
-            sticker.CopyTo(StickerThumbnail, copyByValue: true);
+            sticker.CopyTo(StickerThumbnail, deepCopy: true);
 
             PreviewPageCount = Placements.Count;
             PreviewPageNumber = 1;
@@ -769,7 +769,7 @@ namespace OblaRo.ViewModels
             {
                 // The whole template is copied by value into the placement settings, replacing the
                 // placement's color, fields, scale and size.
-                template.CopyTo(preview.Settings, copyByValue: true);
+                template.CopyTo(preview.Settings, deepCopy: true);
                 UpdateOptions(preview);
 
                 var scale = template.Scale.LargestDimension;
@@ -889,7 +889,7 @@ namespace OblaRo.ViewModels
                 {
                     p.Settings.Offset = offset;
                     p.Settings.ReferencePoint = anchorPoint;
-                    preview.Settings.CopyTo(p.Settings, copyByValue: true);
+                    preview.Settings.CopyTo(p.Settings, deepCopy: true);
                 }
 
                 // An origin of (-1, -1) makes HasValidPosition false for the other stickers.
@@ -957,7 +957,7 @@ namespace OblaRo.ViewModels
             // so listeners see one change.
             using (sticker.BeginNotifySuspensionScope(true))
             {
-                settings.CopyTo(sticker, copyByValue: true);
+                settings.CopyTo(sticker, deepCopy: true);
 
                 var style = sticker.Style;
                 if (style != null)
@@ -994,9 +994,9 @@ namespace OblaRo.ViewModels
                 return;
             }
 
-            // invokeOnChanged is false because this method does all the follow-up itself and
+            // The out overload raises nothing, because this method does all the follow-up itself and
             // raises ScaleFactor at the end.
-            if (!Notifier.SetProperty(ref _scaleFactor, value, out var _, invokeOnChanged: false, nameof(SetScaleFactorInternal))) {
+            if (!Notifier.SetProperty(ref _scaleFactor, value, out var _, useEqualsComparison: false, nameof(SetScaleFactorInternal))) {
                 return;
             }
 
@@ -1353,9 +1353,9 @@ namespace OblaRo.ViewModels
             get => _selectedColor;
             set
             {
-                // invokeOnChanged is false because the setter does all the follow-up itself and
+                // The out overload raises nothing, because the setter does all the follow-up itself and
                 // raises SelectedColor last.
-                if (!Notifier.SetProperty(ref _selectedColor, value, out var _, invokeOnChanged: false, nameof(SelectedColor))) {
+                if (!Notifier.SetProperty(ref _selectedColor, value, out var _, useEqualsComparison: false, nameof(SelectedColor))) {
                     return;
                 }
 
@@ -1386,7 +1386,7 @@ namespace OblaRo.ViewModels
             get => _strokeThickness;
             set
             {
-                if (!Notifier.SetProperty(ref _strokeThickness, value, out var _, invokeOnChanged: false, nameof(StrokeThickness))) {
+                if (!Notifier.SetProperty(ref _strokeThickness, value, out var _, useEqualsComparison: false, nameof(StrokeThickness))) {
                     return;
                 }
 
@@ -1414,7 +1414,7 @@ namespace OblaRo.ViewModels
             get => _cornerRadius;
             set
             {
-                if (!Notifier.SetProperty(ref _cornerRadius, value, out var _, invokeOnChanged: false, nameof(CornerRadius))) {
+                if (!Notifier.SetProperty(ref _cornerRadius, value, out var _, useEqualsComparison: false, nameof(CornerRadius))) {
                     return;
                 }
 

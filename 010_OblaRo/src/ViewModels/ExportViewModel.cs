@@ -291,7 +291,7 @@ namespace OblaRo.ViewModels
             {
                 await NavigationService.ShowWarningDialog(
                     "Please use a different output path." + Str.Nl2 + "The exported files can't be saved to the location specified.",
-                    "Error", includeCancel: false);
+                    "Error");
 
                 return false;
             }
@@ -307,8 +307,7 @@ namespace OblaRo.ViewModels
                 if (!IncludeDocumentsInExhibitList && !IncludePagesInExhibitList && !IncludeAnnotationsInExhibitList && !IncludeAudiovisualsInExhibitList && !IncludeTranscriptsInExhibitList && !IncludeDesignationListsInExhibitList && !IncludeMediaScriptsInExhibitList)
                 {
                     await NavigationService.ShowWarningDialog(
-                        "Please choose at least one exhibit type to include in the export.", "Error",
-                        includeCancel: false);
+                        "Please choose at least one exhibit type to include in the export.", "Error");
 
                     return false;
                 }
@@ -318,8 +317,7 @@ namespace OblaRo.ViewModels
                 if (!IncludeMediaIdsInExhibitList && !IncludeNamesInExhibitList && !IncludeBatesNumbersInExhibitList)
                 {
                     await NavigationService.ShowWarningDialog(
-                        "Please choose at least one valid media identifier (ID, name, and/or Bates) to include in the export.", "Error",
-                        includeCancel: false);
+                        "Please choose at least one valid media identifier (ID, name, and/or Bates) to include in the export.", "Error");
 
                     return false;
                 }

@@ -176,7 +176,7 @@ namespace OblaRo.ViewModels
             OnExpandableChanged();
             await base.OnItemChildCollectionChanged(changes);
             // Re-sorts the child nodes after the item's own children change.
-            await SyncChildNodes(fireSortEvent: true);
+            await SyncChildNodes(rebuild: true);
         }
 
         protected override void OnExpandedChanged()
@@ -244,7 +244,7 @@ namespace OblaRo.ViewModels
                 }
 
                 //  Reload the node children...
-                SyncChildNodes(fireSortEvent: true).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
+                SyncChildNodes(rebuild: true).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
 
                 OnPropertyChanged(nameof(ShowFiles));
             }
@@ -268,7 +268,7 @@ namespace OblaRo.ViewModels
                 }
 
                 //  Reload the node children...
-                SyncChildNodes(fireSortEvent: true).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
+                SyncChildNodes(rebuild: true).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
 
                 OnPropertyChanged(nameof(ShowFolders));
             }

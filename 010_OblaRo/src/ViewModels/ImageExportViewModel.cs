@@ -392,7 +392,7 @@ namespace OblaRo.ViewModels
             get => _includeNestedAnnotations;
             set
             {
-                if (!this.Notifier.SetProperty(ref _includeNestedAnnotations, value, out _, updateChanges: true))
+                if (!this.Notifier.SetProperty(ref _includeNestedAnnotations, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }
@@ -406,7 +406,7 @@ namespace OblaRo.ViewModels
             get => _includeAnnotationsOnly;
             set
             {
-                if (!this.Notifier.SetProperty(ref _includeAnnotationsOnly, value, out _, updateChanges: true))
+                if (!this.Notifier.SetProperty(ref _includeAnnotationsOnly, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }
@@ -431,7 +431,7 @@ namespace OblaRo.ViewModels
             get => _onlyIncludeFirstPageOfFullDocuments;
             set
             {
-                if (!this.Notifier.SetProperty(ref _onlyIncludeFirstPageOfFullDocuments, value, out _, updateChanges: true))
+                if (!this.Notifier.SetProperty(ref _onlyIncludeFirstPageOfFullDocuments, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }
@@ -446,7 +446,7 @@ namespace OblaRo.ViewModels
             set
             {
 
-                if (!this.Notifier.SetProperty(ref _prefixFilenameWithOrder, value, out _, updateChanges: true))
+                if (!this.Notifier.SetProperty(ref _prefixFilenameWithOrder, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }

@@ -95,7 +95,7 @@ namespace OblaRo.ViewModels
                     return;
                 }
 
-                if (!this.Notifier.SetProperty(ref _previewWidth, value, out _, updateChanges: true))
+                if (!this.Notifier.SetProperty(ref _previewWidth, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }
@@ -115,7 +115,7 @@ namespace OblaRo.ViewModels
                     return;
                 }
 
-                if (!this.Notifier.SetProperty(ref _previewHeight, value, out _, updateChanges: true))
+                if (!this.Notifier.SetProperty(ref _previewHeight, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }
@@ -136,7 +136,7 @@ namespace OblaRo.ViewModels
                     return;
                 }
 
-                if (!this.Notifier.SetProperty(ref _previewScale, value, out _, updateChanges: true))
+                if (!this.Notifier.SetProperty(ref _previewScale, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }

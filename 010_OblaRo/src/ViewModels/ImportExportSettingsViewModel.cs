@@ -34,7 +34,7 @@ namespace OblaRo.ViewModels
             get => _includePreferences;
             set
             {
-                if (!this.Notifier.SetProperty(ref _includePreferences, value, out _, updateChanges: true))
+                if (!this.Notifier.SetProperty(ref _includePreferences, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }
@@ -49,7 +49,7 @@ namespace OblaRo.ViewModels
             get => _includeCasePaths;
             set
             {
-                if (!this.Notifier.SetProperty(ref _includeCasePaths, value, out _, updateChanges: true))
+                if (!this.Notifier.SetProperty(ref _includeCasePaths, value, out _, useEqualsComparison: true))
                 {
                     return;
 
@@ -65,7 +65,7 @@ namespace OblaRo.ViewModels
             get => _includeCaseHighlighters;
             set
             {
-                if (!this.Notifier.SetProperty(ref _includeCaseHighlighters, value, out _, updateChanges: true))
+                if (!this.Notifier.SetProperty(ref _includeCaseHighlighters, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }

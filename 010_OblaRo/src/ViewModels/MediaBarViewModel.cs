@@ -56,14 +56,14 @@ namespace OblaRo.ViewModels
       TimelineScriptsTabModel = timelineScriptsTabModel;
       NotebooksTabModel = notebooksTabModel;
 
-      MediaTabs.AddRange([
+      MediaTabs.AddRange(ReadOnlyArray.Create<MediaTrees.IMediaTabViewModel>(
         documentsTabModel,
         videosTabModel,
         transcriptsTabModel,
         designationsTabModel,
         mediaScriptsTabModel,
         timelineScriptsTabModel,
-        notebooksTabModel]);
+        notebooksTabModel));
 
       // Documents is the initial active content; OnViewAppeared falls back to the open tab only
       // when this is null.

@@ -1,3 +1,4 @@
+using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Media;
 using OblaRo.Services;
@@ -14,12 +15,12 @@ public class OptimizeMediaViewModel : DialogViewModelBase, IOptimizeMediaViewMod
     DisplayName = "Optimize Media";
 
     // Order matters: index 1 (720p) is the default picked in OnViewAppearing.
-    Resolutions.SetItems([
+    Resolutions.SetItems(ReadOnlyArray.Create<Option<int>?>(
       Option.Create("1080p", 1080),
         Option.Create("720p", 720),
         Option.Create("480p", 480),
-        Option.Create("360p", 360),
-      ]);
+        Option.Create("360p", 360)
+      ));
   }
 
   #endregion

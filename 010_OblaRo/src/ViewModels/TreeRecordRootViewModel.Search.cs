@@ -301,7 +301,7 @@ namespace OblaRo.ViewModels
             }
             catch (OperationCanceledException)
             {
-                return new(matchCount, options.ResultRange, hasMoreResults, IsCanceled: true);
+                return new(matchCount, options.ResultRange, hasMoreResults, didCancel: true);
             }
             finally
             {
@@ -435,7 +435,7 @@ namespace OblaRo.ViewModels
             }
             catch (OperationCanceledException)
             {
-                return new(currentMatchCount, resultRange, hasMore, IsCanceled: true);
+                return new(currentMatchCount, resultRange, hasMore, didCancel: true);
             }
         }
 

@@ -494,7 +494,7 @@ namespace OblaRo.ViewModels
         if (currentItem?.IsEquivalent(record) == true)
           return currentNode;
         // Ensure the node has loaded children, then check those children for the corresponding record
-        await currentNode.SyncChildNodes(syncExisting: false, prefetchLazyLoad: true);
+        await currentNode.SyncChildNodes(rebuild: false, autoExpand: true);
         var matchingChildNode = currentNode.Children
                                 .Where(n => n.Item.GetAttachmentOrSelf().IsEquivalent(record) || n.Item.IsEquivalent(record))
                                 .OfType<TreeRecordViewModel>()

@@ -37,7 +37,7 @@ public class WorkStatusViewModel : ViewModelBase, IWorkStatusViewModel
         get { return _work; }
         set
         {
-            if (!Notifier.SetProperty(ref _work, value, out var _, forceRaise: true)) return;
+            if (!Notifier.SetProperty(ref _work, value, out var _, useEqualsComparison: true)) return;
 
             // A newly assigned work item must not inherit the cancelling state of the previous
             // one.

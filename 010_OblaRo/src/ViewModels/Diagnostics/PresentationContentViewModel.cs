@@ -142,7 +142,7 @@ public class PresentationContentViewModel : DockableViewModelBase, IPresentation
         get { return _selectedContent; }
         set
         {
-            if (!Notifier.SetProperty(ref _selectedContent, value, out var _, forceRaise: true)) return;
+            if (!Notifier.SetProperty(ref _selectedContent, value, out var _, useEqualsComparison: true)) return;
 
             try
             {

@@ -988,7 +988,7 @@ namespace OblaRo.ViewModels.MediaTrees
             using (caseContext)
             {
                 // Change notices are held back while many children move and sent once at the end.
-                using (parents.BeginNotifySuspensionScopeOnEach(notifyWhenDisposed: true))
+                using (parents.BeginNotifySuspensionScopeOnEach())
                 {
                     if (parents[0] is IMediaRecord)
                     {
@@ -1063,7 +1063,7 @@ namespace OblaRo.ViewModels.MediaTrees
             }
             using (caseContext)
             {
-                using (parents.BeginNotifySuspensionScopeOnEach(notifyWhenDisposed: true))
+                using (parents.BeginNotifySuspensionScopeOnEach())
                 {
                     if (parents[0] is IMediaRecord)
                     {
@@ -1143,7 +1143,7 @@ namespace OblaRo.ViewModels.MediaTrees
             {
                 using (var repo = await caseContext.Repository.OpenReadWrite())
                 {
-                    using (parents.BeginNotifySuspensionScopeOnEach(notifyWhenDisposed: true))
+                    using (parents.BeginNotifySuspensionScopeOnEach())
                     {
                         foreach (var parent in parents)
                         {
@@ -1184,7 +1184,7 @@ namespace OblaRo.ViewModels.MediaTrees
             {
                 using (var repo = await caseContext.Repository.OpenReadWrite())
                 {
-                    using (scripts.BeginNotifySuspensionScopeOnEach(notifyWhenDisposed: true))
+                    using (scripts.BeginNotifySuspensionScopeOnEach())
                     {
                         foreach (var script in scripts)
                         {
@@ -1244,7 +1244,7 @@ namespace OblaRo.ViewModels.MediaTrees
                 }
 
                 var updatedScenes = new List<ISceneRecord>();
-                using (scripts.BeginNotifySuspensionScopeOnEach(notifyWhenDisposed: true))
+                using (scripts.BeginNotifySuspensionScopeOnEach())
                 {
                     foreach (var script in scripts)
                     {
@@ -1334,7 +1334,7 @@ namespace OblaRo.ViewModels.MediaTrees
 
             using (var repo = await caseContext.Repository.OpenReadWrite())
             {
-                using (addToNotebook.BeginNotifySuspensionScope(notifyComplete: true))
+                using (addToNotebook.BeginNotifySuspensionScope())
                 {
                     var notebook = new Notebook(DataContext)
                     {
@@ -1700,8 +1700,8 @@ namespace OblaRo.ViewModels.MediaTrees
             // Puts the "None" tag option after the named tags.
             NotebookTags.DefaultValuePosition = OptionPosition.Last;
             AppSettings.MediaBar.NotebookTags.ItemsChanged += NotebookTags_ItemsChanged;
-            SetViewSynchronizationEnabled(NotebookTags, enabled: true);
-            SetViewSynchronizationEnabled(Highlighters, enabled: true);
+            SetViewSynchronizationEnabled(NotebookTags, isEnabled: true);
+            SetViewSynchronizationEnabled(Highlighters, isEnabled: true);
         }
 
         #endregion
@@ -2675,7 +2675,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _canAddPages,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -2692,7 +2692,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _canAddSegments,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -2709,7 +2709,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _canAddClips,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -2726,7 +2726,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _canAddToNotebook,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -2743,7 +2743,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _canInsertClips,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -2761,7 +2761,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _canInsertAnnotations,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -2779,7 +2779,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _canInsertDesignations,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -2797,7 +2797,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _canInsertVarious,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -2824,7 +2824,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _canAddVarious,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -2938,7 +2938,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _isNativeFile,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -2955,7 +2955,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _isNotebookMedia,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -2972,7 +2972,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _selectedMediaType,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -3026,7 +3026,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _hasMediaScriptOptions,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -3043,7 +3043,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _hasDesignationScriptOptions,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -3060,7 +3060,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _hasDesignationSceneOptions,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -3077,7 +3077,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _hasAVSegmentOptions,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -3101,7 +3101,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _canAutoAdvance,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -3122,7 +3122,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _canCleanupDocuments,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -3149,7 +3149,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _canOptimizePdf,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -3166,7 +3166,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _canOptimizeVideo,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -3183,7 +3183,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _canOptimizeAudio,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -3215,7 +3215,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _isAutoAdvance,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -3234,7 +3234,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _autoAdvanceWaitTime,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }
@@ -3252,7 +3252,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     ref _notebooks,
                     value,
                     out _,
-                    notifyOnSuccess: true))
+                    useEqualsComparison: true))
                 {
                     return;
                 }

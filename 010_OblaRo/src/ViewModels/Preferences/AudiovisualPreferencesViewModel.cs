@@ -323,7 +323,7 @@ public sealed class AudiovisualPreferencesViewModel
     /// </summary>
     private static void SetPlaybackRates(AudiovisualSettings settings, string strRates)
     {
-        var strs = strRates?.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToReadOnly()
+        var strs = strRates?.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToReadOnly()
                    ?? ReadOnlyArray<string>.Empty;
 
         var rates = strs.Select(s => float.TryParse(s, out var r) ? r : float.NaN)

@@ -386,7 +386,7 @@ namespace OblaRo.ViewModels.Preferences
                 // With no case held there is nothing to check against, so the status reports the
                 // path as unset, default and existing. That lets Validate pass instead of blocking
                 // the pane.
-                return new CaseFolderPathStatus(isSet: false, isDefault: true, isValidFormat: true, exists: true);
+                return new CaseFolderPathStatus(isSet: false, isDefault: true, isWithinCaseFolder: true, exists: true);
             }
 
             using (caseContext)
@@ -516,7 +516,7 @@ namespace OblaRo.ViewModels.Preferences
             set
             {
                 // If SetProperty reports no change, the status is not recomputed.
-                if (!Notifier.SetProperty(ref _audiovisualsFolderPath, value, out _, alwaysNotify: true))
+                if (!Notifier.SetProperty(ref _audiovisualsFolderPath, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }
@@ -536,7 +536,7 @@ namespace OblaRo.ViewModels.Preferences
             get => _documentsFolderPath;
             set
             {
-                if (!Notifier.SetProperty(ref _documentsFolderPath, value, out _, alwaysNotify: true))
+                if (!Notifier.SetProperty(ref _documentsFolderPath, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }
@@ -554,7 +554,7 @@ namespace OblaRo.ViewModels.Preferences
             get => _synchedVideosFolderPath;
             set
             {
-                if (!Notifier.SetProperty(ref _synchedVideosFolderPath, value, out _, alwaysNotify: true))
+                if (!Notifier.SetProperty(ref _synchedVideosFolderPath, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }

@@ -275,7 +275,7 @@ namespace OblaRo.ViewModels.Preferences
             // space, and the text is then split with empty entries dropped. Example: "beta-ui,
             // fast;x" gives "beta-ui", "fast" and "x". Blank or null text gives an empty list.
             var featureFlags = FeatureFlagRegex.Replace(FeatureFlags ?? string.Empty, " ");
-            settings.General.FeatureFlags = featureFlags.Split(' ', StringSplitOptions.RemoveEmptyEntries).AsReadOnlyArray();
+            settings.General.FeatureFlags = featureFlags.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).AsReadOnlyArray();
 
             _ = SelectedTheme;
 
@@ -553,7 +553,6 @@ namespace OblaRo.ViewModels.Preferences
         //static
         public static readonly Regex FeatureFlagRegex = CreateFeatureFlagRegex();
 
-        [GeneratedRegex(@"[^a-zA-Z0-9_\.+\-]")]
-        private static partial Regex CreateFeatureFlagRegex();
+        private static Regex CreateFeatureFlagRegex() => new(@"[^a-zA-Z0-9_\.+\-]");
     }
 }

@@ -7,7 +7,6 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.ViewModels;
-using OblaRo.Graphics;
 using OblaRo.Graphics.Text;
 
 namespace OblaRo.ViewModels.Preferences;
@@ -322,32 +321,30 @@ public sealed class PresentationPreferencesViewModel : PreferencesPaneViewModelB
         DisplayName = "Presentation";
         _editHotkeyModelFactory = editHotkeyModelFactory;
 
-        DoubleClickToEraseOptions.SetItems(ReadOnlyArray.AsReadOnlyArray([
+        DoubleClickToEraseOptions.SetItems(ReadOnlyArray.AsReadOnlyArray(new[] {
             Option.Create("Always allow", DoubleClickToEraseMode.Always, false),
             Option.Create("Only when annotation tool is active", DoubleClickToEraseMode.WhenSameToolIsSelected, false),
-            Option.Create("Never", DoubleClickToEraseMode.Never, false)]));
+            Option.Create("Never", DoubleClickToEraseMode.Never, false)}));
 
-        StatusBarPlaybackTimeOptions.SetItems(ReadOnlyArray.AsReadOnlyArray([
+        StatusBarPlaybackTimeOptions.SetItems(ReadOnlyArray.AsReadOnlyArray(new[] {
             Option.Create("Elapsed time", StatusBarPlaybackTimeMode.Elapsed, false),
-            Option.Create("Remaining time", StatusBarPlaybackTimeMode.Remaining, false)]));
+            Option.Create("Remaining time", StatusBarPlaybackTimeMode.Remaining, false)}));
 
-        var statusBarPositionOptions = ReadOnlyArray.AsReadOnlyArray(
-            [
+        var statusBarPositionOptions = ReadOnlyArray.AsReadOnlyArray(new[] {
                 Option.Create("Top Left", StatusBarPosition.TopLeft, false),
                 Option.Create("Top Center", StatusBarPosition.TopCenter, false),
                 Option.Create("Top Right", StatusBarPosition.TopRight, false),
                 Option.Create("Bottom Left", StatusBarPosition.BottomLeft, false),
                 Option.Create("Bottom Center", StatusBarPosition.BottomCenter, false),
                 Option.Create("Bottom Right", StatusBarPosition.BottomRight, false)
-            ]);
+            });
 
         StatusBarPositionPresets.SetItems(statusBarPositionOptions);
 
-        var toolbarPositionOptions = ReadOnlyArray.AsReadOnlyArray(
-            [
+        var toolbarPositionOptions = ReadOnlyArray.AsReadOnlyArray(new[] {
                 Option.Create("Top", Side.Top, false),
                 Option.Create("Bottom", Side.Bottom, false),
-            ]);
+            });
 
         ToolbarPositionPresets.SetItems(toolbarPositionOptions);
 
@@ -378,7 +375,7 @@ public sealed class PresentationPreferencesViewModel : PreferencesPaneViewModelB
         StatusBarTextOpacity = defaults.StatusBarSettings.TextStyle.Opacity;
         SelectedStatusBarPosition = StatusBarPositionPresets.FirstOrDefault(o => defaults.StatusBarSettings.Position == o?.Value) ?? StatusBarPositionPresets.FirstOrDefault();
         // Any weight above Regular counts as bold. On save, only Bold or Regular is written back.
-        IsStatusBarTextBold = defaults.StatusBarSettings.TextStyle.Format.Weight > TextWeight.Regular;
+        IsStatusBarTextBold = defaults.StatusBarSettings.TextStyle.Format.Weight > TextWeight.Normal;
         SelectedToolbarPosition = ToolbarPositionPresets.FirstOrDefault(o => defaults.PresentationToolbarSettings.Position == o?.Value) ?? ToolbarPositionPresets.FirstOrDefault();
         // The checkbox means docked, while the setting means floating, so the value is inverted
         // both here and on save.
@@ -542,7 +539,7 @@ public sealed class PresentationPreferencesViewModel : PreferencesPaneViewModelB
         StatusBarTextOpacity = settings.StatusBarSettings.TextStyle.Opacity;
 
         SelectedStatusBarPosition = StatusBarPositionPresets.FirstOrDefault(o => settings.StatusBarSettings.Position == o?.Value) ?? StatusBarPositionPresets.FirstOrDefault();
-        IsStatusBarTextBold = settings.StatusBarSettings.TextStyle.Format.Weight > TextWeight.Regular;
+        IsStatusBarTextBold = settings.StatusBarSettings.TextStyle.Format.Weight > TextWeight.Normal;
         StatusBarPlaybackTime = StatusBarPlaybackTimeOptions.FirstOrDefault(o => settings.StatusBarSettings.ShowPlaybackTime == o?.Value)
             ?? StatusBarPlaybackTimeOptions.LastOrDefault();
         ShowPlaybackTimeInStatusBar = settings.StatusBarSettings.ShowPlaybackTime != StatusBarPlaybackTimeMode.None;
@@ -658,7 +655,7 @@ public sealed class PresentationPreferencesViewModel : PreferencesPaneViewModelB
         // If nothing is selected, TopLeft is saved, which matches the first preset used as the
         // fallback when loading.
         settings.StatusBarSettings.Position = SelectedStatusBarPosition?.Value ?? StatusBarPosition.TopLeft;
-        settings.StatusBarSettings.TextStyle.Format.Weight = this.IsStatusBarTextBold ? TextWeight.Bold : TextWeight.Regular;
+        settings.StatusBarSettings.TextStyle.Format.Weight = this.IsStatusBarTextBold ? TextWeight.Bold : TextWeight.Normal;
         // If nothing is selected, Top is saved, which matches the first toolbar preset used as the
         // fallback when loading.
         settings.PresentationToolbarSettings.Position = SelectedToolbarPosition?.Value ?? Side.Top;
