@@ -123,14 +123,14 @@ public static class TranscriptHelper
         afterEach ??= string.Empty;
 
         var firstInitial = new string(parts[0].Where(c => char.IsLetterOrDigit(c)).ToArray());
-        if(firstInitial.Length > 0) firstInitial = string.Concat(firstInitial.AsSpan(0, 1), afterEach);
+        if(firstInitial.Length > 0) firstInitial = firstInitial.Substring(0, 1) + afterEach;
 
         var lastInitial  = new string(parts[1].Where(c => char.IsLetterOrDigit(c)).ToArray());
 
         if (lastInitial.Length > 0)
         {
             var n = firstInitial.Length == 0 ? 2 : 1;
-            lastInitial = string.Concat(lastInitial.AsSpan(0, Math.Min(n, lastInitial.Length)), afterEach);
+            lastInitial = lastInitial.Substring(0, Math.Min(n, lastInitial.Length)) + afterEach;
         }
 
         return (lastInitial + firstInitial).ToUpper();
@@ -214,11 +214,11 @@ public static class TranscriptHelper
         if (str == null) return false;
 
         // Adds the missing "m" so short times like "3p" match the "tt" formats.
-        if (str.EndsWith('a') || str.EndsWith('p'))
+        if (str.EndsWith("a", StringComparison.Ordinal) || str.EndsWith("p", StringComparison.Ordinal))
         {
             str += "m";
         }
-        else if (str.EndsWith('A') || str.EndsWith('P'))
+        else if (str.EndsWith("A", StringComparison.Ordinal) || str.EndsWith("P", StringComparison.Ordinal))
         {
             str += "M";
         }

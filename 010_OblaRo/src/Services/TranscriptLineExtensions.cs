@@ -6,6 +6,7 @@ using OblaRo.Models;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
+using OblaRo.Transcripts;
 
 namespace OblaRo.Services {
 	/// <summary>
@@ -29,11 +30,11 @@ namespace OblaRo.Services {
 		/// here instead of returning false.
 		/// </summary>
 		public static bool IsInRange(this ITranscriptLineViewModel line, TimeSpan position, bool allowUnsynchedLineInRange = false) {
-			return (allowUnsynchedLineInRange || (line != null && line.IsSynched)) && line.SyncInfo.VideoTimeRange.IsInRange(position, line.Segment);
+			return (allowUnsynchedLineInRange || (line != null && line.IsSynced)) && line.SyncInfo.VideoTimeRange.IsInRange(position, line.Segment);
 		}
 
 		public static bool IsInRange(this TranscriptLine line, TimeSpan position, DepositionSegment segment, bool allowUnsynchedLineInRange = false) {
-			return (allowUnsynchedLineInRange || (line != null && line.IsSynched)) && line.VideoRange.IsInRange(position, segment);
+			return (allowUnsynchedLineInRange || (line != null && line.IsSynced)) && line.VideoRange.IsInRange(position, segment);
 		}
 
 		/// <summary>
@@ -275,7 +276,7 @@ namespace OblaRo.Services {
 			var segmentStartTime = midSegment?.Limit?.StartTime;
 			// The middle line cannot order the search when its segment is unknown or it is
 			// unsynced and not allowed. Both halves are searched, left first.
-			if (segmentStartTime == null || (!allowUnsynched && !line.IsSynched)) {
+			if (segmentStartTime == null || (!allowUnsynched && !line.IsSynced)) {
 				int result = FindLineIndex(lines, position, beginIndex, midIndex - 1, segments, false, allowUnsynched);
 				if (result < 0) {
 					result = FindLineIndex(lines, position, midIndex + 1, endIndex, segments, false, allowUnsynched);

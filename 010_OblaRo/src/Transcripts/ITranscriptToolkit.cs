@@ -153,4 +153,10 @@ public interface ITranscriptToolkit : INotify, INotifyPropertyChanged
     /// Returns problems found in the synced timecodes.
     /// </summary>
     Task<List<ITranscriptSyncProblemViewModel>> ValidateSync(IReadOnlyList<ITranscriptLineViewModel> lines, IReadOnlyList<ITranscriptSegmentViewModel> segments);
+    /// <summary>
+    /// Scores the sync of the given range (how many of its audible lines are synced, less a penalty
+    /// for long unsynced runs at the transcript's begin and end) from a sync that took the given
+    /// run time; false when no line of the range is synced.
+    /// </summary>
+    bool TryGetTranscriptSyncInfo(PageLineRange pageLineRange, TimeSpan syncRuntime, IReadOnlyList<ITranscriptLineViewModel> allLines, IReadOnlyList<ITranscriptSegmentViewModel> allSegments, IForcedAlignerSettings settings, out TranscriptSyncInfo? syncInfo);
 }

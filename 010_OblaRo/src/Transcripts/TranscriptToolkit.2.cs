@@ -1,33 +1,16 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using MvvmCross;
-using OblaRo.Classes;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Dto;
 using OblaRo.Extensions;
-using OblaRo.Humanizer.String;
 using OblaRo.Media;
 using OblaRo.Models;
-using OblaRo.Models.Filters;
-using OblaRo.Mvx;
-using OblaRo.Resources;
 using OblaRo.Services;
-using OblaRo.Services.Audio;
-using OblaRo.Services.Media;
-using OblaRo.Services.Transcripts;
-using OblaRo.Services.Transcripts.Clips;
-using OblaRo.Services.Transcripts.EditInfo;
-using OblaRo.Services.Transcripts.Mail;
-using OblaRo.Services.Transcripts.Offsets;
-using OblaRo.Services.Transcripts.Printouts;
-using OblaRo.Services.Transcripts.Synchronize;
-using OblaRo.Services.Video;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
-using Wiry.Base32;
-using TimeStringHelper = OblaRo.ViewModels.TimeStringHelper;
 using TranscriptLine = OblaRo.Models.TranscriptLine;
 
 namespace OblaRo.Transcripts;
@@ -301,9 +284,9 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 			return false;
 
 		// handle the time by verifying it has a or p at the end.  Then reformat it so it has "am", which should parse. Note that MEF puts A or P at the end sometimes
-		if (str.EndsWith('a') || str.EndsWith('p'))
+		if (str.EndsWith("a", StringComparison.Ordinal) || str.EndsWith("p", StringComparison.Ordinal))
 			str += "m";
-		else if (str.EndsWith('A') || str.EndsWith('P'))
+		else if (str.EndsWith("A", StringComparison.Ordinal) || str.EndsWith("P", StringComparison.Ordinal))
 			str += "M";
 		
 		string[] formats = new[]

@@ -1,5 +1,16 @@
+using Humanizer;
+using OblaRo.Collections;
+using OblaRo.Commands;
+using OblaRo.Comparers;
+using OblaRo.Drawing;
+using OblaRo.Extensions;
+using OblaRo.IO;
+using OblaRo.Messaging;
 using OblaRo.Models;
 using OblaRo.Data;
+using OblaRo.Services;
+using OblaRo.Threading;
+using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
 using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 using ICaseContext = OblaRo.Services.ICaseContext;

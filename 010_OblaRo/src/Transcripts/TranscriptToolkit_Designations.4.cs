@@ -1,11 +1,8 @@
-using OblaRo.BarcodeSearch;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Data;
-using OblaRo.Exceptions;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Plugin;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.Utils;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using OblaRo.Collections;
 using OblaRo.Commands;
-using OblaRo.Contracts;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Models;

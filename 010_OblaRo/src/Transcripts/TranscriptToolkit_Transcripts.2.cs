@@ -1,7 +1,6 @@
 using OblaRo.Dto;
 using OblaRo.Extensions;
 using OblaRo.IO;
-using OblaRo.Loading;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Utils;

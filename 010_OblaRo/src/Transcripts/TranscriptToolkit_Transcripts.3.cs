@@ -1,10 +1,6 @@
-using OblaRo.Common.Interfaces.Designations;
-using OblaRo.Common.Interfaces.Transcripts;
-using OblaRo.Code;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.ViewModels.Designations;
-using PLUS.BarcodeFormatters;
 using OblaRo.Extensions;
 
 namespace OblaRo.Transcripts;

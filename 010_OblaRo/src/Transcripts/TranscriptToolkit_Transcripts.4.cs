@@ -3,22 +3,11 @@ using System.Web;
 using Humanizer;
 using OblaRo.Extensions;
 using OblaRo.Messaging;
-using OblaRo.Misc;
 using OblaRo.Models;
-using OblaRo.Models.DataServices;
-using OblaRo.Models.Messages.Collaborations;
-using OblaRo.Models.Metadata;
-using OblaRo.Models.Negotiations;
-using OblaRo.Models.Prefs;
-using OblaRo.Models.Requests;
-using OblaRo.Models.SearchCriteria;
-using OblaRo.MVVM;
 using OblaRo.Services;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
-using OblaRo.ViewModels.ImportResult;
 using OblaRo.Web.Contracts;
-using OblaRo.WebApi.Requests;
 
 namespace OblaRo.Transcripts
 {

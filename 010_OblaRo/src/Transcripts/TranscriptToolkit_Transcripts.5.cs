@@ -7,12 +7,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
-using OblaRo.Input;
 using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;
-using OblaRo.Updates;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
 using MvvmCross.Base;
@@ -21,8 +19,6 @@ using MvvmCross.Presenters.Hints;
 
 namespace OblaRo.Transcripts;
 
-using static TranscriptLineConstants;
-using static OblaRoContext;
 
 public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 {
@@ -220,7 +216,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
         // Each problem's lines are captured before the list is cleared and rebuilt below.
         var linesByProblem = newProblems.ToDictionary(p => p, p => p.Lines);
 
-        await MainThreadDispatcher.InvokeAsync(
+        await OblaRoContext.MainThreadDispatcher.InvokeAsync(
             () =>
             {
                 // Old problems are cleared from every line first, so only the new set remains
@@ -274,7 +270,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
     public DepositionSegment? FindSegment(PageLine pageLine, IReadOnlyList<DepositionSegment> segments)
 
     {
-        if (!Case.TryHold(out var holder))
+        if (!OblaRoContext.Case.TryHold(out var holder))
             return null;
         using (holder)
         {
@@ -304,7 +300,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
         maxLineTime = TimeSpan.Zero;
         timeRange = TimeRange.Empty;
         // On every false return, timeRange stays Empty and maxLineTime stays zero.
-        if (!Case.TryHold(out var holder))
+        if (!OblaRoContext.Case.TryHold(out var holder))
             return false;
 
         using (holder)

@@ -22,7 +22,8 @@ public partial class TranscriptToolkit
         // Lines with a duplicate PgLn are dropped before indexing, so LineIndex counts only
         // distinct lines.
         return lines
-            .DistinctBy(l => l.PgLn)
+            .GroupBy(l => l.PgLn)
+            .Select(g => g.First())
             .Select((l, i) => CreateLineModel(l, deposition, i))
             .ToList();
     }
@@ -65,7 +66,7 @@ public partial class TranscriptToolkit
         lines.ToItems().CorrectSyncTimes();
 
         // load the corresponding xml transcript dto
-        if (!TryLoadTranscriptDto(depo, out var transcriptDto, writeAccess: true))
+        if (!TryLoadTranscriptDto(depo, out var transcriptDto, doNotCopyToRecords: true))
             throw new FileNotFoundException("The transcript XML file could not be loaded from the path: '" + transcript.GetAbsoluteFilePath() + "'");
 
         // A transcript file containing anything other than exactly one deposition is treated as
@@ -178,8 +179,8 @@ public partial class TranscriptToolkit
         // fill the xml transcript dto with new pgln/sync times
         var segmentDtos = CreateSegmentDtos(segments, lines);
         depoDto.Segments = segmentDtos.ToArray();
-        depoDto.SyncInfo = Dto.Create(transcript.SyncInfo);
-        depoDto.SyncHistory = Dto.CreateEach(transcript.SyncHistory);
+        depoDto.SyncInfo = Dto.Dto.Create(transcript.SyncInfo);
+        depoDto.SyncHistory = Dto.Dto.CreateEach(transcript.SyncHistory);
 
         // integrity check
         Guard.IsTrue((depoDto.Segments?.Sum(s => s.TranscriptLines?.Length ?? 0) ?? 0) == lines.Count, "allLinesAccountedFor");

@@ -6,6 +6,8 @@ using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Commands.Designations;
 
+public interface IAddDesignationCommand : ICommand { }
+
 /// <summary>
 /// Adds the selected transcript lines from the hotkey-focused transcript viewer as clips.
 /// </summary>

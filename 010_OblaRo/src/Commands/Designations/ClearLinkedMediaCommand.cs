@@ -10,6 +10,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Designations;
 
+public interface IClearLinkedMediaCommand : ICommand<IPresentationViewModel> { }
+
 /// <summary>
 /// Clears the linked media of the active script canvas and records an undo action.
 /// </summary>

@@ -6,6 +6,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Designations;
 
+public interface IPreviewTunePositionCommand : ICommand { }
+
 /// <summary>
 /// Plays a preview around the tune position in the last focused designation editor.
 /// </summary>

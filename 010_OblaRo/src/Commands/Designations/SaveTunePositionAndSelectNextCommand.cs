@@ -6,6 +6,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Designations;
 
+public interface ISaveTunePositionAndSelectNextCommand : ICommand { }
+
 /// <summary>
 /// Saves the tune position and then advances tuning to the next point.
 /// </summary>

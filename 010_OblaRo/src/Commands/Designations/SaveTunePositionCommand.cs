@@ -6,6 +6,8 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 
 namespace OblaRo.Commands.Designations;
 
+public interface ISaveTunePositionCommand : ICommand { }
+
 /// <summary>
 /// Saves the tune position in the last focused designation editor.
 /// </summary>

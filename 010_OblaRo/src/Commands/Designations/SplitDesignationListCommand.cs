@@ -11,6 +11,8 @@ using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Commands.Designations;
 
+public interface ISplitDesignationListCommand : ICommand<IRecordCommandParameter> { }
+
 /// <summary>
 /// Splits one designation list into several lists using settings chosen in a dialog.
 /// </summary>

@@ -10,6 +10,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands.Designations;
 
+public interface IToggleLinkSplitScreenCommand : ICommand<IPresentationViewModel> { }
+
 
 /// <summary>
 /// Registered as a single instance, so the command holds no per-execution state.
@@ -50,7 +52,7 @@ public class ToggleLinkSplitScreenCommand : PresentationViewModelCommandBase, IT
         {
             return Task.FromResult( CommandResult.Cancelled );
         }
-        viewModel.UndoService.AddAction( () => canvas.SetVideoVisibility( change.PreviousValue ), () => canvas.SetVideoVisibility( change.Value ), new UserAction( change.Value ? "Set link split-screen" : "Unset link split-screen" ) );
+        viewModel.UndoService.AddAction( () => canvas.SetLinkedSplitScreen( change.PreviousValue ), () => canvas.SetLinkedSplitScreen( change.Value ), new UserAction( change.Value ? "Set link split-screen" : "Unset link split-screen" ) );
         // The redo lambda reapplies change.Value.
         return Task.FromResult( CommandResult.Completed );
     }

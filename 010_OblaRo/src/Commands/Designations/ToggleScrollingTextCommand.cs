@@ -10,6 +10,8 @@ using OblaRo.Threading;
 
 namespace OblaRo.Commands.Designations;
 
+public interface IToggleScrollingTextCommand : ICommand<IPresentationViewModel> { }
+
 
 /// <summary>
 /// Registered as a single instance, so the command holds no per-execution state.

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using OblaRo.Data;
-using OblaRo.Media.Storage;
 using OblaRo.Services;
 
 namespace OblaRo.Media.Transcripts;

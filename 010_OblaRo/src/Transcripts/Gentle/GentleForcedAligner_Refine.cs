@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
+using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Services;

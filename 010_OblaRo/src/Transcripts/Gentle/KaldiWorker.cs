@@ -148,7 +148,7 @@ public sealed class KaldiWorker : IDisposable
         Cmd(bytes.ToString(CultureInfo.InvariantCulture));
 
         // Write s16le payload 
-        _proc.StandardInput.BaseStream.Write(buffer);
+        _proc.StandardInput.BaseStream.Write(buffer.ToArray(), 0, buffer.Length);
         // Cmd has already flushed the text lines, so the payload reaches the worker after its
         // count.
         _proc.StandardInput.BaseStream.Flush();
@@ -263,7 +263,7 @@ public sealed class KaldiWorker : IDisposable
         {
             if (!_proc.HasExited)
             {
-                if (!_proc.WaitForExit(2000)) _proc.Kill(entireProcessTree: true);
+                if (!_proc.WaitForExit(2000)) _proc.Kill();
             }
         }
         catch { /* ignore */ }
@@ -290,8 +290,9 @@ public sealed class KaldiWorker : IDisposable
     /// </summary>
     private async Task CmdAsync(string command, CancellationToken ct)
     {
-        await _stdin.WriteLineAsync(command.AsMemory(), ct);
-        await _stdin.FlushAsync(ct);
+        ct.ThrowIfCancellationRequested();
+        await _stdin.WriteLineAsync(command);
+        await _stdin.FlushAsync();
     }
 
     /// <summary>
@@ -306,11 +307,11 @@ public sealed class KaldiWorker : IDisposable
         await CmdAsync(bytes.ToString(CultureInfo.InvariantCulture), ct);
 
         // Write s16le payload 
-        await _proc.StandardInput.BaseStream.WriteAsync(buffer, ct);
+        await _proc.StandardInput.BaseStream.WriteAsync(buffer.ToArray(), 0, buffer.Length, ct);
         await _proc.StandardInput.BaseStream.FlushAsync(ct);
 
         // Read ok from worker
-        string response = await _stdout.ReadLineAsync(ct);
+        string response = await _stdout.ReadLineAsync();
         return string.Equals(response?.Trim(), "ok", StringComparison.Ordinal);
     }
 
@@ -329,7 +330,7 @@ public sealed class KaldiWorker : IDisposable
         _finished = true;
 
         try { await CmdAsync("stop", ct); } catch { /* ignore */ }
-        try { await _stdin.FlushAsync(ct); } catch { /* ignore */ }
+        try { await _stdin.FlushAsync(); } catch { /* ignore */ }
         try { _stdin.Dispose(); } catch { /* ignore */ }
         try { _stdout.Dispose(); } catch { /* ignore */ }
 
@@ -339,7 +340,7 @@ public sealed class KaldiWorker : IDisposable
             {
                 // poll WaitForExit without blocking
                 await Task.Run(() => _proc.WaitForExit(2000), ct);
-                if (!_proc.HasExited) _proc.Kill(entireProcessTree: true);
+                if (!_proc.HasExited) _proc.Kill();
             }
         }
         catch { /* ignore */ }

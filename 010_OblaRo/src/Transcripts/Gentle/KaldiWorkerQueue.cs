@@ -21,7 +21,7 @@ public sealed class KaldiWorkerQueue : IDisposable, IKaldiWorkerQueue
 
     public KaldiWorkerQueue(IEnumerable<KaldiWorker> workers, IKaldiResources resources, string hclgPath, ILineSink kaldiLogger = null)
     {
-        ArgumentNullException.ThrowIfNull(workers);
+        if (workers is null) throw new ArgumentNullException(nameof(workers));
 
         _resources = resources;
         _hclgPath = hclgPath;
@@ -68,7 +68,7 @@ public sealed class KaldiWorkerQueue : IDisposable, IKaldiWorkerQueue
     public void Put(KaldiWorker kaldi)
     {
         ThrowIfDisposed();
-        ArgumentNullException.ThrowIfNull(kaldi);
+        if (kaldi is null) throw new ArgumentNullException(nameof(kaldi));
         _queue.Enqueue(kaldi);
         _sem.Release();
     }
@@ -82,7 +82,7 @@ public sealed class KaldiWorkerQueue : IDisposable, IKaldiWorkerQueue
         ThrowIfDisposed();
         var kaldi = new KaldiWorker(_resources.NnetGpuPath, _hclgPath, _resources.WorkerPath, _kaldiLogger); // make a replacement
 
-        ArgumentNullException.ThrowIfNull(kaldi);
+        if (kaldi is null) throw new ArgumentNullException(nameof(kaldi));
         _queue.Enqueue(kaldi);
         _sem.Release();
     }
@@ -122,10 +122,10 @@ public sealed class KaldiWorkerQueue : IDisposable, IKaldiWorkerQueue
 
     public static KaldiWorkerQueue Build(IKaldiResources resources, string hclgPath, int nthreads = 4, ILineSink kaldiLogger = null)
     {
-        ArgumentNullException.ThrowIfNull(resources);
+        if (resources is null) throw new ArgumentNullException(nameof(resources));
         // At least one worker is required. Each worker is a separate process loading the same
         // graph.
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(nthreads);
+        if (nthreads <= 0) throw new ArgumentOutOfRangeException(nameof(nthreads));
 
         var workers = new List<KaldiWorker>(capacity: nthreads);
         for (int i = 0; i < nthreads; i++)

@@ -220,7 +220,7 @@ public static class LanguageModel
             // wait a finite time
             if (!proc.WaitForExit(60_000))
             {
-                try { proc.Kill(entireProcessTree: true); } catch { /* ignore */ }
+                try { proc.Kill(); } catch { /* ignore */ }
                 throw new TimeoutException("mkgraph timed out.");
             }
 

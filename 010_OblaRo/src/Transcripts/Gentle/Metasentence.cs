@@ -135,6 +135,5 @@ public sealed partial class Metasentence
     /// Apostrophes count only when followed by a word character. "rock'n'roll" is one token,
     /// "dogs'" yields "dogs", and "well-known" yields two tokens.
     /// </summary>
-    [GeneratedRegex("(\\w|’\\w|'\\w)+", RegexOptions.Compiled | RegexOptions.CultureInvariant)]
-    private static partial Regex GetTokenRegex();
+    private static Regex GetTokenRegex() => new("(\\w|’\\w|'\\w)+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 }

@@ -74,8 +74,8 @@ public sealed class MultipassRealigner
             {
                 maxParallel = Math.Max(1, maxParallel / 2);
                 var failedBatch = failedChunks.ToList();
-                failedChunks.Clear();
-                errors.Clear();
+                failedChunks = new ConcurrentBag<RealignChunk>();
+                errors = new ConcurrentBag<Exception>();
 
                 _gentleLogger?.AppendLine($"[decoder/aligner] multipass - retry {failedBatch.Count} chunks with {maxParallel} threads.");
 

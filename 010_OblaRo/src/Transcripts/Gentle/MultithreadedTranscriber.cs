@@ -19,8 +19,8 @@ public sealed class MultithreadedTranscriber
     /// </summary>
     public MultithreadedTranscriber(IKaldiWorkerQueue kaldiQueue, double chunkLenSeconds = 20.0, double overlapSeconds = 2.0, ILineSink? gentleLogger = null)
     {
-        System.ArgumentOutOfRangeException.ThrowIfNegativeOrZero(chunkLenSeconds);
-        System.ArgumentOutOfRangeException.ThrowIfNegative(overlapSeconds);
+        if (chunkLenSeconds <= 0) throw new ArgumentOutOfRangeException(nameof(chunkLenSeconds));
+        if (overlapSeconds < 0) throw new ArgumentOutOfRangeException(nameof(overlapSeconds));
         _kaldiQueue = kaldiQueue ?? throw new ArgumentNullException(nameof(kaldiQueue));
         _chunkLenSeconds = chunkLenSeconds;
         _overlapSeconds = overlapSeconds;
@@ -85,10 +85,10 @@ public sealed class MultithreadedTranscriber
             {
                 maxParallel = Math.Max(1, maxParallel / 2);
                 var failedIndices = failedChunkIndices.ToList();
-                failedChunkIndices.Clear();
+                failedChunkIndices = new ConcurrentBag<int>();
                 // Only the errors from the last pass are kept, so the AggregateException describes
                 // the final attempt.
-                errors.Clear();
+                errors = new ConcurrentBag<Exception>();
 
                 _gentleLogger?.AppendLine($"[decoder/aligner] transcriber - retry {failedIndices.Count} chunks with {maxParallel} threads.");
 
@@ -132,7 +132,7 @@ public sealed class MultithreadedTranscriber
             // Each word is copied with its phones and reset to NotFoundInTranscript, then moved
             // from window-relative time to file time.
             var localWords = chunk.Words
-                .Select(w => new TranscribedWord(matchLevel: TranscriptionMatchLevel.NotFoundInTranscript,
+                .Select(w => new TranscribedWord(matchLevel: TranscriptionMatchLevel.FoundInAudioOnly,
                         transcriptStartOffset: null,
                         transcriptEndOffset: null,
                         transcriptText: w.TranscriptText,
@@ -188,7 +188,7 @@ public sealed class MultithreadedTranscriber
 
         // This sentinel gives the last real word a neighbour to compare with in the loop below,
         // and the loop never emits it.
-        merged.Add(new TranscribedWord(matchLevel: TranscriptionMatchLevel.Accurate,
+        merged.Add(new TranscribedWord(matchLevel: TranscriptionMatchLevel.FoundInTranscriptAndAudio,
                     transcriptStartOffset: null,
                     transcriptEndOffset: null,
                     transcriptText: "__dummy__",

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 
 using OblaRo.Models;
 
-using Whisper.net.Internal;
 
 using static OblaRo.ViewModels.Designations.AutoSyncTranscription;
 

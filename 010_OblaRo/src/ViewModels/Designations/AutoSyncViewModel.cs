@@ -1,16 +1,13 @@
 using OblaRo.Collections;
 using OblaRo.Dto;
 using OblaRo.Extensions;
-using OblaRo.Infrastructure;
 using OblaRo.Logging;
 using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
-using OblaRo.Text;
 using OblaRo.Threading;
 using OblaRo.Transcripts;
-using OblaRo.Transcripts.Alignment;
 
 namespace OblaRo.ViewModels.Designations;
 

@@ -1,6 +1,5 @@
 using OblaRo.Media;
 using OblaRo.Models;
-using OblaRo.Text;
 
 namespace OblaRo.ViewModels.Designations;
 

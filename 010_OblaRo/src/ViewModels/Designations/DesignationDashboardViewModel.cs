@@ -25,7 +25,7 @@ namespace OblaRo.ViewModels.Designations
         private float _scenePercentComplete;
         private float _scriptPercentComplete;
         private TranscriptLine? _currentLine;
-        private ISceneAnimation? _currentScene;
+        private IMediaAnimation? _currentScene;
         private TimeSpan? _sceneTimeElapsed;
         private TimeSpan? _sceneTimeRemaining;
         private TimeSpan? _sceneDuration;
@@ -318,7 +318,7 @@ namespace OblaRo.ViewModels.Designations
             }
         }
 
-        public ISceneAnimation? CurrentScene
+        public IMediaAnimation? CurrentScene
         {
             get => _currentScene;
             set => this.Notifier.SetProperty(ref _currentScene, value);

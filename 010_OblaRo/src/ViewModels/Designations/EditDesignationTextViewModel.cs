@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using MvvmCross.Base;
 using MvvmCross.ViewModels;
 using OblaRo.Collections;
-using OblaRo.ComponentModel;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Services;

@@ -3,14 +3,12 @@ using System.Collections.Concurrent;
 using System.Linq;
 
 using OblaRo.ViewModels;
-using OblaRo.ViewModels.Dialog;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Devices;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Services;
-using OblaRo.Services.Navigation;
 using OblaRo.Settings;
 using OblaRo.Transcripts;
 using OblaRo.Views;

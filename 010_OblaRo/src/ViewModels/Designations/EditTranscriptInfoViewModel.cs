@@ -1,7 +1,6 @@
 using OblaRo.Devices;
 using OblaRo.Extensions;
 using OblaRo.Services;
-using OblaRo.Services.Navigation;
 using OblaRo.Transcripts;
 using OblaRo.Views;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using OblaRo.Collections;
-using OblaRo.Collections.ObjectModel;
 using OblaRo.Commands;
 using OblaRo.Comparers;
 using OblaRo.Data;

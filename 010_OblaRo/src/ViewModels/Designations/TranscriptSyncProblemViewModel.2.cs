@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MvvmCross.ViewModels;
-using OblaRo.Shared;
 
 namespace OblaRo.ViewModels.Designations;
 

@@ -5,7 +5,6 @@ using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Messaging;
 using OblaRo.Models;
-using OblaRo.NavigationServices;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
@@ -17,7 +16,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using static OblaRo.Utils.Imports;
 
 namespace OblaRo.ViewModels.Designations
 {
