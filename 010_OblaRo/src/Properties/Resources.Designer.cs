@@ -29,5 +29,10 @@ namespace OblaRo.Properties {
         /// Looks up a string like "An unexpected error has occurred.".
         /// </summary>
         public static string Error_Unexpected => ResourceManager.GetString(nameof(Error_Unexpected), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "resources/ggml/{0}".
+        /// </summary>
+        public static string App_Server_GgmlPath => ResourceManager.GetString(nameof(App_Server_GgmlPath), Culture)!;
     }
 }

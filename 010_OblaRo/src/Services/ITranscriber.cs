@@ -9,7 +9,7 @@ namespace OblaRo.Services;
 /// <summary>
 /// Owns native resources, so it needs DisposeAsync when done.
 /// </summary>
-public interface ITranscriber : IAsyncDisposable
+public interface ITranscriber : System.IAsyncDisposable
 {
     /// <summary>
     /// Whole remarks and single words are raised as separate events while transcription runs.

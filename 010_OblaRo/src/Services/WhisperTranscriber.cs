@@ -72,8 +72,8 @@ namespace OblaRo.Services {
 			await MediaContext.MediaProvider.GetAudiovisualEncoder()
 							  .EncodeAudio(
 								layer: layer,
-								outputPath: outputPath,
-								preset: encodingParams,
+								outputFilePath: outputPath,
+								param: encodingParams,
 								status: status
 								);
 
@@ -288,7 +288,7 @@ namespace OblaRo.Services {
 				// When the end is before the begin, the earliest of the two times that lies within
 				// one word duration of the clamped begin becomes the end, or else the previous end
 				// (a zero-length range).
-				segmentEnd = ranges.Order().FirstOrDefault(e => e >= segmentBegin && e <= segmentBegin + Settings.WordDurationMax) ?? previousSegmentEnd;
+				segmentEnd = ranges.OrderBy(t => t).FirstOrDefault(e => e >= segmentBegin && e <= segmentBegin + Settings.WordDurationMax) ?? previousSegmentEnd;
 			}
 
 			// No single segment may last longer than WordDurationMax.
@@ -356,7 +356,7 @@ namespace OblaRo.Services {
 
 			// The factory is stored in a field so that DestroyProcessor can dispose it together
 			// with the processor.
-			var factory = _factory = WhisperFactory.FromPath(path, false);
+			var factory = _factory = WhisperFactory.FromPath(path);
 			var builder = factory.CreateBuilder()
 								 .WithLanguage("en")
 								 .WithTemperature(0.2f)

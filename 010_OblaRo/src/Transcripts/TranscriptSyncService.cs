@@ -1,3 +1,4 @@
+using OblaRo.IO.Formats;
 using System.Diagnostics;
 using OblaRo.Collections;
 using OblaRo.Extensions;

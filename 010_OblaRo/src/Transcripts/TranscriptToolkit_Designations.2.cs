@@ -332,7 +332,7 @@ public partial class TranscriptToolkit
 			.Take(bottomEndIndex - bottomStartIndex + 1)
 			.ToReadOnly();
 
-		if (topLines.IsEmpty || bottomLines.IsEmpty)
+		if (topLines.Count == 0 || bottomLines.Count == 0)
 			throw new ArgumentException("The split specified would create an empty list.");
 
 		var bottomFirstLine = bottomLines[0];

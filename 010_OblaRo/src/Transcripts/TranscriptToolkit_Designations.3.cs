@@ -1,3 +1,4 @@
+using OblaRo.ViewModels;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Models;

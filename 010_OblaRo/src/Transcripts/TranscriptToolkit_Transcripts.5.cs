@@ -83,7 +83,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
             segmentBarcodeIdsByPageLineRangeSynched.Add(fullRange, 1);
 
         // Adjust segment limit BEGIN lines so that segment limits reported by server don't match it's internal limits due to DISCARDED lines
-        var ranges = segmentBarcodeIdsByPageLineRangeSynched.Keys.Order().ToList();
+        var ranges = segmentBarcodeIdsByPageLineRangeSynched.Keys.OrderBy(r => r.Begin).ToList();
         for (int i = 0; i < ranges.Count; i++)
         {
             var range = ranges[i];
@@ -100,7 +100,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
                 if (idxOfPrevEndLine >= 0 && idxOfPrevEndLine < lines.Count - 1)
                     nextAfterLast = lines[idxOfPrevEndLine + 1].Item.PageLine;
                 var segmentRanges = segmentBarcodeIdsByPageLineRangeFull
-                    .Where(kv => kv.Value == segmentId).Select(kv => kv.Key).Order().ToList();
+                    .Where(kv => kv.Value == segmentId).Select(kv => kv.Key).OrderBy(r => r.Begin).ToList();
                 if (segmentRanges.Count > 0)
                 {
                     var rangeBegin = segmentRanges[0].Begin;
@@ -120,7 +120,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 
         // Adjust segment limit END lines so that segment limits reported by server don't match it's internal limits due to DISCARDED lines
         ranges.Clear();
-        ranges.AddRange(segmentBarcodeIdsByPageLineRangeSynched.Keys.Order());
+        ranges.AddRange(segmentBarcodeIdsByPageLineRangeSynched.Keys.OrderBy(r => r.Begin));
         // This pass only changes End and reads only the next range's Begin, which the list still
         // holds correctly. Afterwards each range ends on the line just before the next one begins,
         // and the last ends on the last line.
@@ -146,7 +146,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 
         // Finally, assign the page line range to each segment and the segment to its lines.
         ranges.Clear();
-        ranges.AddRange(segmentBarcodeIdsByPageLineRangeSynched.Keys.Order());
+        ranges.AddRange(segmentBarcodeIdsByPageLineRangeSynched.Keys.OrderBy(r => r.Begin));
         int idx = 0;
         // Checks that the ranges tile the lines with no gap. The first must start at index 0, and
         // each later one starts right after the previous end.

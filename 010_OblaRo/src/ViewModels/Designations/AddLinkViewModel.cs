@@ -1,3 +1,5 @@
+using OblaRo.Models;
+using OblaRo.Transcripts;
 using ICaseContext = OblaRo.Services.ICaseContext;
 namespace OblaRo.ViewModels.Designations;
 

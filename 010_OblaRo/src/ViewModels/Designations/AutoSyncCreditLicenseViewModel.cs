@@ -1,3 +1,5 @@
+using OblaRo.Licensing;
+using OblaRo.Services;
 using ICaseContext = OblaRo.Services.ICaseContext;
 namespace OblaRo.ViewModels.Designations;
 

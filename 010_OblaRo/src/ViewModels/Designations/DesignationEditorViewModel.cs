@@ -1,3 +1,4 @@
+using OblaRo.Graphics.Layout;
 using Autofac;
 using OblaRo.Collections;
 using OblaRo.Commands;

@@ -1,3 +1,4 @@
+using OblaRo.Threading;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Comparers;

@@ -1,3 +1,4 @@
+using OblaRo.Services;
 using System;
 using System.Threading.Tasks;
 using OblaRo.Collections;

@@ -1,3 +1,4 @@
+using OblaRo.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,6 @@
 namespace OblaRo.Extensions;
 
-public static class RangeIExtensions
+public static class IndexExtensions
 {
     /// <summary>
     /// The index range from begin to end, both inclusive.
@@ -12,4 +12,18 @@ public static class RangeIExtensions
     /// </summary>
     public static IEnumerable<T> TakeRange<T>(this IEnumerable<T> items, RangeI range) =>
         range.IsEmpty ? [] : items.Skip(range.Begin).Take(range.Length);
+
+    /// <summary>
+    /// True when each number is at least the one before it.
+    /// </summary>
+    public static bool IsOrdered(this IReadOnlyList<int> items)
+    {
+        for (var i = 1; i < items.Count; i++)
+        {
+            if (items[i] < items[i - 1])
+                return false;
+        }
+
+        return true;
+    }
 }
