@@ -607,7 +607,7 @@ public class EditTranscriptTextViewModel :
 		var blankCount = CountStartingBlankLines(lines);
 		if (blankLinesToRemove > blankCount) {
 			// This guard is hit only when the count is larger, so it always throws there.
-			ArgumentOutOfRangeException.ThrowIfGreaterThan(blankLinesToRemove, blankCount);
+			throw new ArgumentOutOfRangeException(nameof(blankLinesToRemove), blankLinesToRemove, null);
 		}
 		for (var i = 0; i < blankLinesToRemove; i++) {
 			// Removal stops at the first line that has text, so real text is never dropped.

@@ -331,8 +331,8 @@ namespace OblaRo.ViewModels.Designations
 			// Load saved settings
 			BackupBeforeSaving = settings.RemoveOverlapsBackupBeforeSaving;
 			RemoveMethod = settings.RemoveOverlapsMethod;
-			// None is not a usable method, so it falls back to priority mode.
-			if( RemoveMethod == RemoveDesignationOverlapsMethod.None ) {
+			// An unset (Unknown) method is not usable, so it falls back to priority mode.
+			if( RemoveMethod == RemoveDesignationOverlapsMethod.Unknown ) {
 				RemoveMethod = RemoveDesignationOverlapsMethod.ByHighlighterPriority;
 			}
 
@@ -687,8 +687,8 @@ namespace OblaRo.ViewModels.Designations
 					await script.LoadChildren( CaseContext.Repository );
 					var allScenes = ReadOnlyArray.ToReadOnly<ISceneRecord>( script.Children.ReadOnly );
 					results.Add( script.Id, new ScriptScenes( script, allScenes ) );
-					foreach( var scene in allScenes ) {
-						barcodes.Add( scene.Barcode );
+					foreach( var scriptScene in allScenes ) {
+						barcodes.Add( scriptScene.Barcode );
 					}
 				}
 			}

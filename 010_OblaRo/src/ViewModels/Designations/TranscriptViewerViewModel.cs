@@ -549,7 +549,7 @@ namespace OblaRo.ViewModels.Designations
 				var text = line.Item;
 
 				// Find in current line
-				if (line.TryFindText(needle, IsSearchCaseSensitive))
+				if (line.TryFindText(needle, IsSearchCaseSensitive, false))
 				{
 					results.Add(line);
 					continue;
@@ -802,7 +802,7 @@ namespace OblaRo.ViewModels.Designations
 			using var _ = caseContext;
 
 			// Find the deposition segment associated with this designation
-			var depoClone = depo.Clone(deep: true);
+			var depoClone = depo.Clone(deepCopy: true);
 			DepositionSegment firstDepoSegment;
 
 			using (var repo = await caseContext.Repository.OpenRead())
@@ -880,7 +880,7 @@ namespace OblaRo.ViewModels.Designations
 				.Distinct()
 				.ToArray();
 
-			var depoClone = depo.Clone(deep: true);
+			var depoClone = depo.Clone(deepCopy: true);
 			IReadOnlyArray<DepositionSegment> depoSegments;
 
 			using (var repo = await caseContext.Repository.OpenRead())
@@ -896,7 +896,7 @@ namespace OblaRo.ViewModels.Designations
 				var depoSegment = depoSegments.FirstOrDefault(c => c.Limit.SegmentBarcodeId == id);
 
 				// If a VideoId has no matching segment, FirstOrDefault returns null here.
-				if (!depoSegment.TryFindExistingMediaPath(out _))
+				if (!depoSegment.TryFindExistingMediaPath(out var existingPath))
 				{
 					(missingFileNames ??= new List<string>()).Add(depoSegment.Filename);
 				}
@@ -1021,7 +1021,7 @@ namespace OblaRo.ViewModels.Designations
 
 		public async Task<ISceneRecord> AddSelection(bool scrollTo)
 		{
-			if (!TryGetSelection(out var lines, out var depo, out var presentation))
+			if (!TryGetSelection(out var lines, out var depo, out IScriptRecord presentation))
 				return null;
 
 			// A caller that wants the view scrolled to the new scene leaves the timestamp alone,
@@ -1200,7 +1200,7 @@ namespace OblaRo.ViewModels.Designations
 
 		public async Task AddLinkAtSelection()
 		{
-			if (!TryGetSelection(out var lines, out var depo, out var parentDesignation))
+			if (!TryGetSelection(out var lines, out var depo, out Designation parentDesignation))
 				return;
 
 			// Links attach to exactly one line. Any other selection count fails the guard.
@@ -1232,7 +1232,7 @@ namespace OblaRo.ViewModels.Designations
 
 		public async Task ClearLinkedAtSelection()
 		{
-			if (!TryGetSelection(out var lines, out var depo, out var designation))
+			if (!TryGetSelection(out var lines, out var depo, out Designation designation))
 				return;
 
 			Guard.IsCountBetween(1, 1, lines, nameof(lines));
@@ -1381,7 +1381,7 @@ namespace OblaRo.ViewModels.Designations
 
 		public async Task SetLimitToSelection()
 		{
-			if (!TryGetSelection(out var lines, out _, out var designation))
+			if (!TryGetSelection(out var lines, out Deposition deposition, out Designation designation))
 				return;
 
 			// Save scenes
@@ -1394,9 +1394,8 @@ namespace OblaRo.ViewModels.Designations
 
 			using (var repo = await caseContext.Repository.OpenReadWrite())
 			{
-				// raiseEvent: false suppresses the designation's change event. The highlight
-				// refresh below is called directly instead.
-				await TranscriptToolkit.UpdateDesignation(designation, lines.ToItems(), raiseEvent: false, repo);
+				// Links left outside the new range are confirmed with the user first.
+				await TranscriptToolkit.UpdateDesignation(designation, lines.ToItems(), doNotConfirmLinkRange: false, repo);
 				await repo.CommitChanges();
 			}
 
