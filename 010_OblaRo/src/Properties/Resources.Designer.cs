@@ -30,6 +30,11 @@ namespace OblaRo.Properties {
         /// </summary>
         public static string Error_Unexpected => ResourceManager.GetString(nameof(Error_Unexpected), Culture)!;
 
+        /// <summary>
+        /// Looks up a string like "resources/ggml/{0}".
+        /// </summary>
+        public static string App_Server_GgmlPath => ResourceManager.GetString(nameof(App_Server_GgmlPath), Culture)!;
+
         public static string Path_StorageFolderPath => ResourceManager.GetString(nameof(Path_StorageFolderPath), Culture)!;
 
         public static string Path_LogFolderName => ResourceManager.GetString(nameof(Path_LogFolderName), Culture)!;
