@@ -24,6 +24,11 @@ namespace OblaRo.IO
         public static FileFilter TextFiles => new FileFilter("Text files", ".txt");
 
         /// <summary>
+        /// Accepts comma-separated values files.
+        /// </summary>
+        public static FileFilter CsvFiles => new FileFilter("CSV files", ".csv");
+
+        /// <summary>
         /// A filter for all files.
         /// </summary>
         public FileFilter()

@@ -13,6 +13,10 @@ namespace OblaRo.IO
         /// <summary>
         /// Specifies that shared read access will be granted.
         /// </summary>
-        ReadShared
+        ReadShared,
+
+        ReadWrite = WriteExclusive,
+
+        ReadOnly = ReadShared
     }
 }

@@ -12,6 +12,7 @@ using OblaRo.Utils;
 using OblaRo.Commands;
 using ICommandManager = OblaRo.Services.ICommandManager;
 using IPlaybackState = OblaRo.Graphics.Animation.IPlaybackState;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.Media
 {

@@ -91,7 +91,7 @@ namespace OblaRo.Media
                 case AudioCodec.Mpeg1Layer2:
                 case AudioCodec.Mpeg1Layer3:
                 case AudioCodec.WindowsMediaAudio:
-                case AudioCodec.WindowsMediaAudio9:
+                case AudioCodec.WindowsMediaAudio2:
                 case AudioCodec.WindowsMediaAudioPro:
                 case AudioCodec.Unknown:
                 case AudioCodec.Other:

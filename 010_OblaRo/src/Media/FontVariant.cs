@@ -12,6 +12,7 @@ public enum FontVariant
     /// Regular is zero, so it means no weight bit and no Italic bit.
     /// </summary>
     Regular = 0,
+    Normal = Regular,
 
     Thin = 1 << 0,
     ExtraLight = 1 << 1,

@@ -5,6 +5,7 @@ using System;
 using System.Threading;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.Media
 {

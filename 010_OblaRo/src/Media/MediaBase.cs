@@ -2,13 +2,10 @@ using OblaRo.Models;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.Drawing;
-using OblaRo.Spatial.Layout;
-using OblaRo.Threading.Tasks;
 using OblaRo.Extensions;
 using System;
 using System.Threading.Tasks;
 using Size = OblaRo.Spatial.Size;
-using Rectangle = OblaRo.Drawing.Rectangle;
 using System.Diagnostics;
 
 namespace OblaRo.Media
@@ -66,7 +63,7 @@ namespace OblaRo.Media
                 if (!Notifier.SetProperty(ref _status, value, out var oldValue))
                     return;
                 
-                Notifier.RaiseEvent(StatusChanged, new ValueChangeEventArgs<MediaStatus>(oldValue, value, isUserInitiated: false));
+                Notifier.RaiseEvent(StatusChanged, new ValueChangeEventArgs<MediaStatus>(oldValue, value));
                 OnPropertyChanged();
             }
         }

@@ -3,6 +3,7 @@ using Autofac.Features.Indexed;
 using OblaRo.Collections;
 using OblaRo.IO;
 using OblaRo.IO.Formats;
+using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;

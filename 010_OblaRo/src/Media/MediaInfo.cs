@@ -1,5 +1,4 @@
 using OblaRo.IO;
-using OblaRo.Threading.Tasks;
 
 using System;
 using System.Net.Mime;

@@ -9,6 +9,7 @@ namespace OblaRo.Media;
 public enum MediaStatus
 {
     Unknown = 0,
+    None = Unknown,
     NotLoaded = 1 << 0,
 
     Loaded = 1 << 1,

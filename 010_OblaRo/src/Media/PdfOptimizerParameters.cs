@@ -1,3 +1,5 @@
+using OblaRo.Data;
+
 namespace OblaRo.Media;
 
 /// <summary>

@@ -3,7 +3,7 @@ using System.IO;
 using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Threading;
-using OblaRo.Utilities;
+using OblaRo.Utils;
 
 namespace OblaRo.Media;
 

@@ -53,7 +53,7 @@ namespace OblaRo.Reporting
 			}
 			catch (Exception excep)
 			{
-				Log.Handle(excep, Feature.Reports);
+				Log.Handle(excep, LogAspect.IO_Export);
 			}
 
 			if (!(bCleanupAndExit) && xmlDepo != null)
@@ -418,7 +418,7 @@ namespace OblaRo.Reporting
 			{
 				strResult = "wmv";
 			}
-			else if (eFormat == EOCVideoFormats.MPEG2)
+			else if (eFormat == EOCVideoFormats.MPEG1)
 			{
 				strResult = "mpg";
 			}
@@ -446,7 +446,7 @@ namespace OblaRo.Reporting
 			{
 				strResult = "WMV Files (*.wmv)|*.wmv|All Files (*.*)|*.*";
 			}
-			else if (eFormat == EOCVideoFormats.MPEG2)
+			else if (eFormat == EOCVideoFormats.MPEG1)
 			{
 				strResult = "MPG Files (*.mpg)|*.mpg|All Files (*.*)|*.*";
 			}

@@ -105,7 +105,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports);
+                Log.Handle(e, LogAspect.IO_Export);
             }
 
             return iIndex;
@@ -302,7 +302,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports);
+                Log.Handle(e, LogAspect.IO_Export);
             }
 
             return iIndex;
@@ -329,7 +329,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports);
+                Log.Handle(e, LogAspect.IO_Export);
             }
         }
 
@@ -356,7 +356,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports);
+                Log.Handle(e, LogAspect.IO_Export);
             }
         }
 
@@ -390,7 +390,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports);
+                Log.Handle(e, LogAspect.IO_Export);
             }
         }
 
@@ -609,7 +609,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports);
+                Log.Handle(e, LogAspect.IO_Export);
                 // An error counts as O1 < O2 whichever way round the pair is passed, so the
                 // ordering can become inconsistent.
                 return -1;

@@ -101,7 +101,7 @@ namespace OblaRo.Reporting
             catch (Exception e)
             {
                 // A null node also lands here: it is logged and reported as false.
-                Log.Handle(e, Feature.Reports, method: "SetProperties");
+                Log.Handle(e, LogAspect.IO_Export, memberName: "SetProperties");
                 return (false);
             }
         }
@@ -133,7 +133,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports, method: "SetProperties");
+                Log.Handle(e, LogAspect.IO_Export, memberName: "SetProperties");
                 return (false);
             }
         }

@@ -83,7 +83,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports);
+                Log.Handle(e, LogAspect.IO_Export);
             }
 
             return iResult;

@@ -187,7 +187,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports, method: "SetProperties");
+                Log.Handle(e, LogAspect.IO_Export, memberName: "SetProperties");
                 return (false);
             }
         }
@@ -205,7 +205,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports, method: "SetProperties");
+                Log.Handle(e, LogAspect.IO_Export, memberName: "SetProperties");
                 return (false);
             }
         }

@@ -137,7 +137,7 @@ namespace OblaRo.Reporting
 			}
 			catch (System.Exception e)
 			{
-				Log.Handle(e, Feature.Reports, false);
+				Log.Handle(e, LogAspect.IO_Export, false);
 				return false;
 			}
 		}
@@ -196,7 +196,7 @@ namespace OblaRo.Reporting
 			}
 			catch (System.Exception e)
 			{
-				Log.Handle(e, Feature.Reports, false);
+				Log.Handle(e, LogAspect.IO_Export, false);
 				return false;
 			}
 		}
@@ -241,7 +241,7 @@ namespace OblaRo.Reporting
 			}
 			catch (System.Exception e)
 			{
-				Log.Handle(e, Feature.Reports, false);
+				Log.Handle(e, LogAspect.IO_Export, false);
 				return false;
 			}
 		}
@@ -269,7 +269,7 @@ namespace OblaRo.Reporting
 			}
 			catch (System.Exception e)
 			{
-				Log.Handle(e, Feature.Reports, false);
+				Log.Handle(e, LogAspect.IO_Export, false);
 				return false;
 			}
 		}

@@ -317,7 +317,7 @@ namespace OblaRo.Reporting
                 }
                 catch (Exception iEx)
                 {
-                    Log.Handle(iEx, Feature.Reports);
+                    Log.Handle(iEx, LogAspect.IO_Export);
                 }
             }
             return (iNumFound);
@@ -386,7 +386,7 @@ namespace OblaRo.Reporting
                         }
                         else
                         {
-                            Log.Error(m_errFormatter.Message(EF_DEPOSITION_NODE_MISSING, FileSpec), Feature.Reports);
+                            Log.Error(m_errFormatter.Message(EF_DEPOSITION_NODE_MISSING, FileSpec), LogAspect.IO_Export);
                             break;
                         }
                     }
@@ -402,7 +402,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception iEx)
             {
-                Log.Handle(iEx, Feature.Reports);
+                Log.Handle(iEx, LogAspect.IO_Export);
             }
             if (!bSuccess)
             {
@@ -486,7 +486,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception iEx)
             {
-                Log.Handle(iEx, Feature.Reports);
+                Log.Handle(iEx, LogAspect.IO_Export);
             }
             // The backup is still set only when the save failed partway. Any partly written file
             // is deleted so the move back can succeed. Errors here are swallowed.
@@ -557,7 +557,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception iEx)
             {
-                Log.Handle(iEx, Feature.Reports);
+                Log.Handle(iEx, LogAspect.IO_Export);
             }
             return (bSuccess);
         }
@@ -608,7 +608,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception iEx)
             {
-                Log.Handle(iEx, Feature.Reports);
+                Log.Handle(iEx, LogAspect.IO_Export);
             }
             return (bSuccess);
         }
@@ -679,7 +679,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception iEx)
             {
-                Log.Handle(iEx, Feature.Reports);
+                Log.Handle(iEx, LogAspect.IO_Export);
             }
             return (bSuccess);
         }
@@ -704,7 +704,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception iEx)
             {
-                Log.Handle(iEx, Feature.Reports);
+                Log.Handle(iEx, LogAspect.IO_Export);
             }
             return (bSuccess);
         }
@@ -837,7 +837,7 @@ namespace OblaRo.Reporting
                     }
                     if (xpIterator.Count <= 0)
                     {
-                        Log.Error(m_errFormatter.Message(EF_DEPOSITION_NODE_MISSING, FileSpec), Feature.Reports);
+                        Log.Error(m_errFormatter.Message(EF_DEPOSITION_NODE_MISSING, FileSpec), LogAspect.IO_Export);
                         break;
                     }
                     xpIterator.MoveNext();
@@ -857,7 +857,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception iEx)
             {
-                Log.Handle(iEx, Feature.Reports);
+                Log.Handle(iEx, LogAspect.IO_Export);
             }
             return (bSuccess);
         }
@@ -885,12 +885,12 @@ namespace OblaRo.Reporting
                 else
                 {
                     // Code 2 refers to a string added by the base formatter.
-                    Log.Error(m_errFormatter.Message(2, strFileSpec), Feature.Reports);
+                    Log.Error(m_errFormatter.Message(2, strFileSpec), LogAspect.IO_Export);
                 }
             }
             catch (Exception iEx)
             {
-                Log.Handle(iEx, Feature.Reports);
+                Log.Handle(iEx, LogAspect.IO_Export);
             }
             return (bSuccess);
         }
@@ -1063,7 +1063,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception iEx)
             {
-                Log.Handle(iEx, Feature.Reports);
+                Log.Handle(iEx, LogAspect.IO_Export);
             }
             return (bSuccess);
         }
@@ -1116,7 +1116,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception iEx)
             {
-                Log.Handle(iEx, Feature.Reports);
+                Log.Handle(iEx, LogAspect.IO_Export);
             }
             return (bSuccess);
         }
@@ -1175,7 +1175,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception iEx)
             {
-                Log.Handle(iEx, Feature.Reports);
+                Log.Handle(iEx, LogAspect.IO_Export);
                 return (false);
             }
         }
@@ -1193,7 +1193,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception iEx)
             {
-                Log.Handle(iEx, Feature.Reports);
+                Log.Handle(iEx, LogAspect.IO_Export);
             }
             return (bSuccess);
         }

@@ -142,7 +142,7 @@ namespace OblaRo.Reporting
 			}
 			catch(Exception exX)
 			{
-				Log.Handle(exX, Feature.Reports, false);
+				Log.Handle(exX, LogAspect.IO_Export, false);
 				return(false);
 			}
 		}
@@ -203,7 +203,7 @@ namespace OblaRo.Reporting
 			}
 			catch(Exception exX)
 			{
-				Log.Handle(exX, Feature.Reports, false);
+				Log.Handle(exX, LogAspect.IO_Export, false);
 				return(false);
 			}
 		}

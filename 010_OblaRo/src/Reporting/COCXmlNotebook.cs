@@ -144,7 +144,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports, false,
+                Log.Handle(e, LogAspect.IO_Export, false,
                            "Save",
                            "C:\\Users\\Builder\\Projects\\OblaRo\\TelveDex\\Reporting\\Legacy\\OCXmlNotebook.cs", 142);
             }
@@ -196,7 +196,7 @@ namespace OblaRo.Reporting
 
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports, false,
+                Log.Handle(e, LogAspect.IO_Export, false,
                            "SetProperties",
                            "C:\\Users\\Builder\\Projects\\OblaRo\\TelveDex\\Reporting\\Legacy\\OCXmlNotebook.cs", 192);
             }
@@ -245,7 +245,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports, false,
+                Log.Handle(e, LogAspect.IO_Export, false,
                            "SetProperties",
                            "C:\\Users\\Builder\\Projects\\OblaRo\\TelveDex\\Reporting\\Legacy\\OCXmlNotebook.cs", 232);
             }
@@ -290,7 +290,7 @@ namespace OblaRo.Reporting
                         {
                             Log.Error(m_errFormatter.Message(
                                       COCXmlNotebook.EF_NO_NOTEBOOK_NODES,
-                                      this.FileSpec), Feature.Reports, null,
+                                      this.FileSpec), LogAspect.IO_Export, null,
                                       "Load", "C:\\Users\\Builder\\Projects\\OblaRo\\TelveDex\\Reporting\\Legacy\\OCXmlNotebook.cs", 272);
                             // bLoop stays false here, so the failure path below closes and clears.
                             break;
@@ -311,7 +311,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports, false,
+                Log.Handle(e, LogAspect.IO_Export, false,
                            "Load",
                            "C:\\Users\\Builder\\Projects\\OblaRo\\TelveDex\\Reporting\\Legacy\\OCXmlNotebook.cs", 298);
             }

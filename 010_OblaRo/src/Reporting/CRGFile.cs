@@ -118,7 +118,7 @@ namespace OblaRo.Reporting
                             bSuccessful = true;
                             break;
                         }
-                        Log.Error(m_errFormatter.Message(EF_REPORT_NODE_MISSING, FileSpec), Feature.Reports);
+                        Log.Error(m_errFormatter.Message(EF_REPORT_NODE_MISSING, FileSpec), LogAspect.IO_Export);
                         break;
                     }
                     if (!SetProperties(xfReportNode))
@@ -127,7 +127,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception xeEx)
             {
-                Log.Handle(xeEx, Feature.Reports);
+                Log.Handle(xeEx, LogAspect.IO_Export);
             }
             // Any failure, including an exception, closes and clears so no half-open document
             // stays behind.
@@ -209,7 +209,7 @@ namespace OblaRo.Reporting
             }
             catch (Exception xeEx)
             {
-                Log.Handle(xeEx, Feature.Reports);
+                Log.Handle(xeEx, LogAspect.IO_Export);
             }
             return bSuccessful;
         }

@@ -6,6 +6,7 @@ using OblaRo.Drawing;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;
+using Colors = OblaRo.Graphics.Colors;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -291,8 +292,8 @@ namespace OblaRo.Reporting
             // NOTE: Assumes the column has a single child
             var startRow = row;
             var colNumber = GetColumnNumber( el.Column, report );
-            var format = el.Objection.Side == DepositionSide.Plaintiff ? el.Column.PlaintiffFormat : el.Column.DefendantFormat;
-            var color = el.Objection.Side == DepositionSide.Plaintiff ? el.Column.PlaintiffColor : el.Column.DefendantColor;
+            var format = el.Objection.Side == Party.Plaintiff ? el.Column.PlaintiffFormat : el.Column.DefendantFormat;
+            var color = el.Objection.Side == Party.Plaintiff ? el.Column.PlaintiffColor : el.Column.DefendantColor;
             var objTxt = format.Replace( $"<{ObjectionReportFieldType.ObjectionToPgLnRange}>", el.Objection.Range.ToString() );
             var cell = worksheet.Cells[row, colNumber];
             // The text before the objection placeholder is the bold prefix. If the format starts
@@ -353,8 +354,8 @@ namespace OblaRo.Reporting
             // NOTE: Assumes the column has a single child and is not connected to a designation.
             var startRow = row;
             var colNumber = GetColumnNumber( el.Column, report );
-            var format = el.Response.Side == DepositionSide.Plaintiff ? el.Column.PlaintiffFormat : el.Column.DefendantFormat;
-            var color = el.Response.Side == DepositionSide.Plaintiff ? el.Column.PlaintiffColor : el.Column.DefendantColor;
+            var format = el.Response.Side == Party.Plaintiff ? el.Column.PlaintiffFormat : el.Column.DefendantFormat;
+            var color = el.Response.Side == Party.Plaintiff ? el.Column.PlaintiffColor : el.Column.DefendantColor;
             var resTxt = format.Replace( $"<{ObjectionReportFieldType.ResponseToPgLnRange}>", el.Response.Range.ToString() );
             var cell = worksheet.Cells[row, colNumber];
             var prefix = resTxt.Split( new[] { $"<{ObjectionReportFieldType.Response}>" }, StringSplitOptions.RemoveEmptyEntries ).FirstOrDefault();
@@ -373,8 +374,8 @@ namespace OblaRo.Reporting
             // NOTE: Assumes the column has a single child and is not connected to a designation.
             var startRow = row;
             var colNumber = GetColumnNumber( el.Column, report );
-            var format = el.Ruling.Side == DepositionSide.Plaintiff ? el.Column.PlaintiffFormat : el.Column.DefendantFormat;
-            var color = el.Ruling.Side == DepositionSide.Plaintiff ? el.Column.PlaintiffColor : el.Column.DefendantColor;
+            var format = el.Ruling.Side == Party.Plaintiff ? el.Column.PlaintiffFormat : el.Column.DefendantFormat;
+            var color = el.Ruling.Side == Party.Plaintiff ? el.Column.PlaintiffColor : el.Column.DefendantColor;
             var ruling = format.Replace( $"<{ObjectionReportFieldType.RulingOnPgLnRange}>", el.Ruling.Range.ToString() );
             var cell = worksheet.Cells[row, colNumber];
             var prefix = ruling.Split( new[] { $"<{ObjectionReportFieldType.Ruling}>" }, StringSplitOptions.RemoveEmptyEntries ).FirstOrDefault();

@@ -134,7 +134,7 @@ public class ReportContext : CaseScopedContext, IReportContext {
     /// <summary>
     /// Paths confirmed earlier in this context are passed as disallowed so two exports cannot get
     /// the same name. A conflict choice and path are remembered only when showApplyToAll is set and
-    /// the answer is not Permit.
+    /// the answer is not Unknown.
     /// </summary>
     public async Task<string> ConfirmOutputFilePath(string folderPath, string filename, bool showApplyToAll) {
 
@@ -147,7 +147,7 @@ public class ReportContext : CaseScopedContext, IReportContext {
             .ConfirmOutputFilePath(folderPath, filename, showApplyToAll, confirm, answer, disallowedPaths);
 
         string path = result.Path;
-        if (showApplyToAll && result.ConflictHandling != PathConflictHandling.Permit) {
+        if (showApplyToAll && result.ConflictHandling != PathConflictHandling.Unknown) {
             _outputFilePathConflictHandling = result.ConflictHandling;
             if (!disallowedPaths.Contains(path)) { //avoid creation of exports with identical names on separate tabs
                 _confirmedOutputFilePaths.Add(path);

@@ -9,7 +9,7 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.Transcripts;
-using OblaRo.Ui.Main;
+using OblaRo.ViewModels;
 using System.Data;
 
 namespace OblaRo.IO.Export
@@ -80,7 +80,7 @@ namespace OblaRo.IO.Export
             // The chosen conflict handling and path are remembered only when the dialog offered
             // "apply to all" and the user picked a handling. Later confirmations then reuse that
             // choice and refuse the paths already confirmed.
-            if (showApplyToAll && confirmation.ConflictHandling != PathConflictHandling.None)
+            if (showApplyToAll && confirmation.ConflictHandling != PathConflictHandling.Unknown)
             {
                 _outputFilePathConflictHandling = confirmation.ConflictHandling;
                 // Each confirmed path is added once, so later files in the same batch cannot be
@@ -301,7 +301,7 @@ namespace OblaRo.IO.Export
         {
             // An ImageWriter is held only while an export runs, so calls to Export must not
             // overlap on the same context.
-            Guard.IsNull(ImageWriter);
+            Guard.IsNull(ImageWriter, nameof(ImageWriter));
 
             IImageWriter imageWriter = null;
             // A writer is created only when at least one export writes images. It is published
@@ -327,7 +327,7 @@ namespace OblaRo.IO.Export
 
                 var outputFolderPath = OutputFolderPath;
                 if (outputFolderPath != null)
-                    status.Results.Add(new WorkPathResult(outputFilePath: outputFolderPath));
+                    status.Results.Add(new WorkPathResult(outputFolderPath));
 
                 while (TryGetNextExport(ref currentIndex, exports, out var export))
                 {
@@ -853,7 +853,7 @@ namespace OblaRo.IO.Export
             {
                 case IScriptRecord s:
                     // Script video and caption exports handle exactly one script per call.
-                    Guard.IsCountBetween(1, 1, records);
+                    Guard.IsCountBetween(1, 1, records, nameof(records));
                     return s.ChildCount > 0 ? new ScriptVideoExport(s, path, encoding: encoding, this, MediaContext) : null;
 
                 case ISceneRecord:
@@ -886,7 +886,7 @@ namespace OblaRo.IO.Export
             switch (first)
             {
                 case IScriptRecord s:
-                    Guard.IsCountBetween(1, 1, records);
+                    Guard.IsCountBetween(1, 1, records, nameof(records));
                     switch (Settings.ClosedCaptionFormat)
                     {
                         case ClosedCaptionFormat.SAMI: return new ScriptClosedCaptionSamiExport(s, path, this);

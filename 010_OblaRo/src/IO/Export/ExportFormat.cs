@@ -14,6 +14,11 @@ namespace OblaRo.IO.Export
         /// </summary>
         Unknown = 0,
 
+        /// <summary>
+        /// Another name of <see cref="Unknown"/>.
+        /// </summary>
+        None = Unknown,
+
         #region Format Flags
 
         /// <summary> Mask covering all of the format flag bits. </summary>

@@ -23,6 +23,18 @@ namespace OblaRo.IO.Export
 
         Task Export(IReadOnlyArray<IExport> exports, IExecutionStatus status);
 
+        /// <summary>
+        /// The path in the export folder (or the rooted path given) that a new output file may
+        /// take, asking the user what to do when a file is there already.
+        /// </summary>
+        Task<string> ConfirmOutputFilePath(string filename, bool showApplyToAll);
+
+        /// <summary>
+        /// Gives the media of the scripts unique media IDs before they are exported; false when the
+        /// user declines.
+        /// </summary>
+        Task<bool> ConfirmUniqueBarcodes(System.Collections.Generic.IReadOnlyList<IScriptRecord> records);
+
         #region Services Accessor Shortcuts
 
         /// <summary>

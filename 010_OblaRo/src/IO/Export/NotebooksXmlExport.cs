@@ -50,9 +50,7 @@ namespace OblaRo.IO.Export
                     allNotebooks.SelectToReadOnlyWhereNotNull(n => n.Attachment);
 
                 NotebookExportDto notebooksDto = new NotebookExportDto();
-                // loadFiles: true makes the DTO load the notebooks' attached files before the XML
-                // is written.
-                await notebooksDto.Load(allNotebooks, loadFiles: true);
+                await notebooksDto.Load(allNotebooks, IncludeSubnotebooks);
                 // Writing goes through FileManager, like the folder creation.
                 XmlUtil.Save(notebooksDto, Path, FileManager);
             }

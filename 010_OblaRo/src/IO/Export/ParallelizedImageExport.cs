@@ -29,7 +29,7 @@ namespace OblaRo.IO.Export
 
 		#region Export
 
-		public Task Export(IExecutionStatus status) => TaskHelper.InvokeAndReturnAsTask(ExportInternal, status);
+		public Task Export(IExecutionStatus status) => TaskHelper.InvokeAndReturnAsTask(() => ExportInternal(status));
 
 		private void ExportInternal(IExecutionStatus status)
 		{

@@ -1,4 +1,3 @@
-using FileLib;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Models;

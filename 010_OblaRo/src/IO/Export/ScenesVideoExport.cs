@@ -2,7 +2,6 @@ using OblaRo.Collections;
 using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Settings;
-using OblaRo.Societies.NCRA;
 using System.Linq;
 using System.Threading.Tasks;
 

@@ -1,4 +1,3 @@
-using FileLib;
 using OblaRo.Collections;
 using OblaRo.Models;
 using OblaRo.Threading;
@@ -43,7 +42,7 @@ namespace OblaRo.IO.Export
 
                 // Fails unless there is exactly one record; the failure is caught below and
                 // rethrown inside an AggregateException.
-                Guard.IsCountBetween(1, 1, Records);
+                Guard.IsCountBetween(1, 1, Records, nameof(Records));
 
                 /* Create export dto */
                 var exportDto = new ScriptExportDto();

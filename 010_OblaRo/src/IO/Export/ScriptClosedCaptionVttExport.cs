@@ -1,4 +1,3 @@
-using FileLib;
 using System.Collections.Generic;
 using OblaRo.Media;
 using OblaRo.Models;

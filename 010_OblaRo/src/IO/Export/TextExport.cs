@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using FileLib;
 using System.Threading.Tasks;
 using OblaRo.Models;
 using OblaRo.Data;
 using OblaRo.Collections;
-using OblaRo.Records;
 using OblaRo.Threading;
 
 namespace OblaRo.IO.Export

@@ -1,4 +1,3 @@
-using FileLib;
 using OblaRo.Data;
 using OblaRo.Models;
 using OblaRo.Threading;

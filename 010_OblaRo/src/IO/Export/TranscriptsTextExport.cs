@@ -22,7 +22,7 @@ namespace OblaRo.IO.Export
 
         public override Task Export(IExecutionStatus status)
         {
-            return TaskHelper.InvokeAndReturnAsTask(ExportInternal, status);
+            return TaskHelper.InvokeAndReturnAsTask(() => ExportInternal(status));
         }
 
         private void ExportInternal(IExecutionStatus status)

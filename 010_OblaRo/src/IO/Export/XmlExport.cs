@@ -1,5 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Models;
+using OblaRo.Threading;
+using System.Threading.Tasks;
 
 namespace OblaRo.IO.Export
 {
@@ -16,5 +18,26 @@ namespace OblaRo.IO.Export
         }
 
         public IReadOnlyArray<TRecord> Records { get; }
+    }
+
+    /// <summary>
+    /// Base for exports that write one XML file.
+    /// </summary>
+    public abstract class XmlExport : XmlFile, IExportToFile
+    {
+        protected XmlExport(string outputPath, IExportContext exportContext)
+            : base(outputPath, exportContext.FileManager)
+        {
+            ExportContext = exportContext;
+            DisplayName = Filename ?? string.Empty;
+        }
+
+        public IExportContext ExportContext { get; }
+
+        public string DisplayName { get; }
+
+        public abstract IExportToFile Clone(string newOutputPath, bool deepCopy = false);
+
+        public abstract Task Export(IExecutionStatus status);
     }
 }

@@ -7,7 +7,6 @@ using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Threading;
 using OblaRo.Utils;
-using OblaRo.Utils.Performance;
 using OblaRo.ViewModels;
 namespace OblaRo.IO.Import;
 public partial class DepositionMediaImport : MediaImportBase<DepositionDto>

@@ -13,6 +13,11 @@ namespace OblaRo.IO.Import
         /// </summary>
         Unknown = 0,
 
+        /// <summary>
+        /// Another name of <see cref="Unknown"/>.
+        /// </summary>
+        None = Unknown,
+
         #region Format Flags
 
         /// <summary>

@@ -145,7 +145,7 @@ namespace OblaRo.Reporting.Legacy
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports);
+                Log.Handle(e, LogAspect.IO_Export);
             }
             return bSuccessful;
         }
@@ -201,7 +201,7 @@ namespace OblaRo.Reporting.Legacy
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports);
+                Log.Handle(e, LogAspect.IO_Export);
             }
 
             return rePresentation;
@@ -299,7 +299,7 @@ namespace OblaRo.Reporting.Legacy
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports);
+                Log.Handle(e, LogAspect.IO_Export);
             }
             return reScene;
         }

@@ -159,13 +159,13 @@ namespace OblaRo.Reporting.Legacy
                     catch (Exception e)
                     {
                         // A failure on one record is logged and the loop goes on with the next.
-                        Log.Handle(e, Feature.Reports);
+                        Log.Handle(e, LogAspect.IO_Export);
                     }
                 }
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports);
+                Log.Handle(e, LogAspect.IO_Export);
             }
         }
 
@@ -184,7 +184,7 @@ namespace OblaRo.Reporting.Legacy
             }
             catch (Exception e)
             {
-                Log.Handle(e, Feature.Reports);
+                Log.Handle(e, LogAspect.IO_Export);
             }
             return bSuccessful;
         }
@@ -219,7 +219,7 @@ namespace OblaRo.Reporting.Legacy
             {
                 // A failing notebook is logged and skipped; records already collected from it stay
                 // in the list.
-                Log.Handle(e, Feature.Reports);
+                Log.Handle(e, LogAspect.IO_Export);
             }
             return bSuccessful;
         }

@@ -92,7 +92,7 @@ namespace OblaRo.Reporting.Legacy
 
                 status.PercentComplete = 1.0f;
             }
-            catch (Exception e) { Log.Handle(e, Feature.Reports); }
+            catch (Exception e) { Log.Handle(e, LogAspect.IO_Export); }
         }
 
         /* Private ---------------------------------------------------------------------------- */
@@ -171,7 +171,7 @@ namespace OblaRo.Reporting.Legacy
                     }
                 }
             }
-            catch (Exception e) { Log.Handle(e, Feature.Reports); }
+            catch (Exception e) { Log.Handle(e, LogAspect.IO_Export); }
             
             return ReadOnlyArray<string>.Empty;
         }
@@ -233,7 +233,7 @@ namespace OblaRo.Reporting.Legacy
 
                 bSuccessful = true;
             }
-            catch (Exception e) { Log.Handle(e, Feature.Reports); }
+            catch (Exception e) { Log.Handle(e, LogAspect.IO_Export); }
 
             return bSuccessful;
         }
@@ -266,7 +266,7 @@ namespace OblaRo.Reporting.Legacy
 
                 bSuccessful = true;
             }
-            catch (Exception e) { Log.Handle(e, Feature.Reports); }
+            catch (Exception e) { Log.Handle(e, LogAspect.IO_Export); }
 
             return bSuccessful;
         }
@@ -316,7 +316,7 @@ namespace OblaRo.Reporting.Legacy
 
                 bSuccessful = true;
             }
-            catch (Exception e) { Log.Handle(e, Feature.Reports); }
+            catch (Exception e) { Log.Handle(e, LogAspect.IO_Export); }
 
             return bSuccessful;
         }
@@ -389,7 +389,7 @@ namespace OblaRo.Reporting.Legacy
                     }
                 }
             }
-            catch (Exception e) { Log.Handle(e, Feature.Reports); }
+            catch (Exception e) { Log.Handle(e, LogAspect.IO_Export); }
 
             return cxTranscript;
         }
@@ -485,7 +485,7 @@ namespace OblaRo.Reporting.Legacy
                 else
                     Warn("You must select at least one transcript for this report");
             }
-            catch (Exception e) { Log.Handle(e, Feature.Reports); }
+            catch (Exception e) { Log.Handle(e, LogAspect.IO_Export); }
             finally {
 
                 // This clears only the local copy. The Depositions collection itself is left as it
