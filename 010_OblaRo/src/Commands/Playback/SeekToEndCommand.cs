@@ -3,9 +3,13 @@ using OblaRo.Drawing.Animation;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.Commands.Playback
 {
+    public interface ISeekToEndCommand : ICommand<ICanvasViewModel> { }
+
     [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ISeekToEndCommand))]
     public class SeekToEndCommand : MediaPlaybackCommandBase, ISeekToEndCommand
     {

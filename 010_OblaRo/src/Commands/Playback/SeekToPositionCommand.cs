@@ -6,8 +6,11 @@ using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Presentation;
+using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 
 namespace OblaRo.Commands.Playback;
+
+public interface ISeekToPositionCommand : ICommand { }
 
 /// <summary>
 /// Singleton command that asks the user for a time through the key hook capture and seeks the media

@@ -4,8 +4,15 @@ using OblaRo.Services;
 using OblaRo.Threading;
 using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
+using OblaRo.Drawing.Animation;
+using OblaRo.Models;
+using OblaRo.Drawing;
+using DesignationScene = OblaRo.Models.DesignationScene;
+using MediaScene = OblaRo.Models.MediaScene;
 
 namespace OblaRo.Commands.Presentation;
+
+public interface IShowPreviousL2MediaCommand : ICommand<IPresentationViewModel> { }
 
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowPreviousL2MediaCommand))]
 public class ShowPreviousL2MediaCommand : PresentationViewModelCommandBase, IShowPreviousL2MediaCommand

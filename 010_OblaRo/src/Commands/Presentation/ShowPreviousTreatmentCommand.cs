@@ -2,8 +2,12 @@ using OblaRo.ViewModels.Presentation;
 using OblaRo.Threading;
 using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
+using OblaRo.Models;
+using OblaRo.Drawing;
 
 namespace OblaRo.Commands.Presentation;
+
+public interface IShowPreviousTreatmentCommand : ICommand<IPresentationViewModel> { }
 
 [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowPreviousTreatmentCommand))]
 public class ShowPreviousTreatmentCommand : PresentationViewModelCommandBase, IShowPreviousTreatmentCommand
