@@ -1,0 +1,50 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace OblaRo.Windows.Win32
+{
+    /// <summary>
+    /// Declarations from user32.dll.
+    /// </summary>
+    public static class User32
+    {
+        public enum MonitorOptions : uint
+        {
+            DefaultToNull = 0,
+            DefaultToPrimary = 1,
+            DefaultToNearest = 2,
+        }
+
+        /// <summary>
+        /// Translations of <see cref="MapVirtualKey"/> (MAPVK_*).
+        /// </summary>
+        public enum MapType : uint
+        {
+            MAPVK_VK_TO_VSC = 0,
+            MAPVK_VSC_TO_VK = 1,
+            MAPVK_VK_TO_CHAR = 2,
+            MAPVK_VSC_TO_VK_EX = 3,
+        }
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr MonitorFromWindow(IntPtr hwnd, MonitorOptions dwFlags);
+
+        /// <summary>
+        /// Fills 256 bytes, one a virtual key; the high bit marks a key that is down.
+        /// </summary>
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool GetKeyboardState(byte[] lpKeyState);
+
+        [DllImport("user32.dll")]
+        public static extern uint MapVirtualKey(uint uCode, MapType uMapType);
+
+        /// <summary>
+        /// Returns the number of UTF-16 units written, 0 for none, or -1 for a dead key.
+        /// </summary>
+        [DllImport("user32.dll")]
+        public static extern int ToUnicode(uint wVirtKey, uint wScanCode, byte[] lpKeyState,
+            [Out, MarshalAs(UnmanagedType.LPWStr, SizeParamIndex = 4)] StringBuilder pwszBuff, int cchBuff, uint wFlags);
+    }
+}
