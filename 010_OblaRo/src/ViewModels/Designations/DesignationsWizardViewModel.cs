@@ -1,3 +1,4 @@
+using OblaRo.Threading;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Comparers;
@@ -6,11 +7,8 @@ using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.IO.Import;
 using OblaRo.Models;
-using OblaRo.Serialization;
 using OblaRo.Services;
-using OblaRo.ViewModels.Collections;
 using OblaRo.ViewModels.MediaTrees;
-using OblaRo.ViewModels.Search;
 using OblaRo.Transcripts;
 using System;
 using System.Collections.Generic;

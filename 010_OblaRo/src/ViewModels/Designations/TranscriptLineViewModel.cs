@@ -173,7 +173,7 @@ namespace OblaRo.ViewModels.Designations
                         // The same wrapped match object is also added to the next line's matches,
                         // so both lines show it and the next line raises MatchInfoChanged.
                         var wrapMatches = wrapToNextLine.MatchInfo.Matches
-                            .Append(new[] {wrapAroundMatch})
+                            .Concat(new[] {wrapAroundMatch})
                             .ToReadOnly();
                         wrapToNextLine.MatchInfo = new TranscriptSearchMatchInfo(wrapMatches);
                         // Only the first wrapped match is recorded for each pair of lines.
