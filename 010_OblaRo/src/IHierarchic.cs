@@ -13,9 +13,8 @@ public interface IHierarchic : IHasParent, IHasChildren
 /// <summary>
 /// An element of a hierarchy whose descendants (children, their children, and so on) can change.
 /// </summary>
-public interface IAncestor : IParent
+public interface IAncestor : IParent, IHasDescendants
 {
-    event EventHandler<CollectionChangeEventArgs>? DescendantCollectionChanged;
 }
 
 /// <summary>
@@ -35,7 +34,7 @@ public interface IAncestor<out TDescendant> : IAncestor, IParent<TDescendant>
     /// <summary>
     /// Gets the set of all descendants
     /// </summary>
-    IReadOnlyArray<TDescendant> Descendants { get; }
+    new IReadOnlyArray<TDescendant> Descendants { get; }
 }
 
 /// <summary>

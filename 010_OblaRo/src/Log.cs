@@ -99,6 +99,7 @@ namespace OblaRo
         {
             var now = DateTime.Now;
             var time = $"[{now.ToString("HH:mm:ss.fff")}]";
+            System.Diagnostics.Debug.WriteLine(meta is null ? $"{time} {message}" : $"{time} {message} {meta}");
         }
 
         /// <summary>

@@ -5,7 +5,7 @@ namespace OblaRo.Collections;
 /// <summary>
 /// The children of a parent record, kept in display order.
 /// </summary>
-public interface IChildRecordList : IRecordList, IChildRecordListBase
+public interface IChildRecordList : IRecordList, IChildRecordListBase, IIndexedList
 {
 }
 

@@ -19,10 +19,12 @@ public interface ICollectionChanges : IEnumerable<ItemChange>
     IReadOnlyArray IndexChanged { get; }
 }
 
-public interface ICollectionChanges<T> : ICollectionChanges, IEnumerable<ItemChange<T>>
+/// <summary>
+/// The changes of a collection of <typeparamref name="T"/>; covariant, so the changes of a list of
+/// a derived type are also changes of its base type.
+/// </summary>
+public interface ICollectionChanges<out T> : ICollectionChanges
 {
-    new IReadOnlyArray<ItemChange<T>> Changes { get; }
-
     new IReadOnlyArray<T> Added { get; }
 
     new IReadOnlyArray<T> Removed { get; }

@@ -806,7 +806,7 @@ namespace OblaRo.Collections {
         #endregion
     }
 
-    public class CollectionChanges<T> : CollectionChanges, ICollectionChanges<T> {
+    public class CollectionChanges<T> : CollectionChanges, ICollectionChanges<T>, IEnumerable<ItemChange<T>> {
         public CollectionChanges(IReadOnlyCollection<ItemChange<T>> changes) {
             List<T>
                 added = [],

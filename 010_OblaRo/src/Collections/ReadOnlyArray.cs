@@ -223,6 +223,14 @@ public static class ReadOnlyArray
         return items.Select(selector).ToReadOnly();
     }
 
+    /// <summary>
+    /// A clone of each item, in order; each clone is of the item's own type.
+    /// </summary>
+    public static IReadOnlyArray<T> SelectClonesToReadOnly<T>(this IEnumerable<T> items, bool deepCopy = false) where T : ICanClone
+    {
+        return items.Select(i => (T)i.Clone(deepCopy)).ToReadOnly();
+    }
+
     public static IReadOnlyArray<TResult> SelectToReadOnlyWhereNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult?> selector)
         where TResult : class
     {

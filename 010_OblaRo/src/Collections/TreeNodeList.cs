@@ -1,10 +1,8 @@
-using OblaRo.Collections.Extensions;
-using OblaRo.ComponentModel;
+using OblaRo.Extensions;
 using OblaRo.Data;
 using OblaRo.Diagnostics;
 using OblaRo.Models;
 using OblaRo.Services;
-using OblaRo.Services.Exceptions;
 using OblaRo.Threading;
 
 namespace OblaRo.Collections;

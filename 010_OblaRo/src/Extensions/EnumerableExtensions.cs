@@ -78,4 +78,27 @@ public static class EnumerableExtensions
         return true;
     }
 
+    /// <summary>
+    /// The items in runs of <paramref name="size"/>, in order; the last run holds the rest. For
+    /// example, 5 items in batches of 2 give [a, b], [c, d], [e].
+    /// </summary>
+    public static IEnumerable<OblaRo.Collections.IReadOnlyArray<T>> Batch<T>(this IEnumerable<T> items, int size)
+    {
+        if (size < 1)
+            throw new ArgumentOutOfRangeException(nameof(size));
+
+        var batch = new List<T>(size);
+        foreach (var item in items)
+        {
+            batch.Add(item);
+            if (batch.Count == size)
+            {
+                yield return OblaRo.Collections.ReadOnlyArray.AsReadOnlyArray(batch.ToArray());
+                batch = new List<T>(size);
+            }
+        }
+
+        if (batch.Count > 0)
+            yield return OblaRo.Collections.ReadOnlyArray.AsReadOnlyArray(batch.ToArray());
+    }
 }

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace OblaRo.Extensions {
-    public static class HeirarchicalExtensions {
+    public static class HierarchicalExtensions {
         public static IReadOnlyArray<Object> FindRelations(this IHeirarchical node, [InstantHandle] Func<Object, Boolean> predicate) {
             return FindRelationsInternal<Object>(node, RelationScope.All, predicate);
         }
@@ -134,22 +134,22 @@ namespace OblaRo.Extensions {
             return new ReadOnlyArray<T>(results, true);
         }
 
-        public static IReadOnlyArray<IChild> FindDescendents(this IHasChildren node) => node.FindDescendents<IChild>();
+        public static IReadOnlyArray<IChild> FindDescendants(this IHasChildren node) => node.FindDescendants<IChild>();
 
-        public static IReadOnlyArray<T> FindDescendents<T>(this IHasChildren node) where T : class
-            => node.FindDescendents((T d) => true);
+        public static IReadOnlyArray<T> FindDescendants<T>(this IHasChildren node) where T : class
+            => node.FindDescendants((T d) => true);
 
 
-        public static IReadOnlyArray<IChild> FindDescendents(this IHasChildren node, [InstantHandle] Func<IChild, Boolean> predicate) => node.FindDescendents<IChild>(predicate);
+        public static IReadOnlyArray<IChild> FindDescendants(this IHasChildren node, [InstantHandle] Func<IChild, Boolean> predicate) => node.FindDescendants<IChild>(predicate);
 
-        public static IReadOnlyArray<T> FindDescendents<T>(this IHasChildren node, [InstantHandle] Func<T, Boolean> predicate) where T : class
-            => node.FindDescendents(predicate, Int32.MaxValue);
+        public static IReadOnlyArray<T> FindDescendants<T>(this IHasChildren node, [InstantHandle] Func<T, Boolean> predicate) where T : class
+            => node.FindDescendants(predicate, Int32.MaxValue);
         /// <summary>
         /// Children come before deeper levels, so results are breadth-first at the top level and
-        /// depth-first below it. The limit is shared across levels; FindFirstDescendent relies on
+        /// depth-first below it. The limit is shared across levels; FindFirstDescendant relies on
         /// it to stop early.
         /// </summary>
-        private static IReadOnlyArray<T> FindDescendents<T>(this IHasChildren node, [InstantHandle] Func<T, Boolean> predicate, Int32 limit) where T : class {
+        private static IReadOnlyArray<T> FindDescendants<T>(this IHasChildren node, [InstantHandle] Func<T, Boolean> predicate, Int32 limit) where T : class {
             if (node?.HasChildren != true || limit == 0) return ReadOnlyArray<T>.Empty;
 
             var limitRemaining = limit;
@@ -163,11 +163,11 @@ namespace OblaRo.Extensions {
 
             return new CompositeReadOnlyArray<T>(new[] { childResults, descendentResults }, true);
         }
-        public static T FindFirstDescendent<T>(this IHasChildren node, [InstantHandle] Func<T, Boolean> predicate) where T: class {
-            return node.FindDescendents(predicate, 1).FirstOrDefault();
+        public static T FindFirstDescendant<T>(this IHasChildren node, [InstantHandle] Func<T, Boolean>? predicate = null) where T: class {
+            return node.FindDescendants(predicate ?? (_ => true), 1).FirstOrDefault();
         }
         public static Boolean HasChild(this IHasChildren parent, Object child) => (child as IHasParent)?.Parent == parent;
-        public static Boolean HasDescendent(this IHasChildren parent, Object descendent) => descendent is IHasParent child && child.HasAncestor(parent);
+        public static Boolean HasDescendant(this IHasChildren parent, Object descendent) => descendent is IHasParent child && child.HasAncestor(parent);
         public static Boolean HasAncestor(this IHasParent child, Object ancestor)
             => child?.FindAncestors(a => a == ancestor).Any() ?? false;
         public static Boolean HasAncestorOfType<T>(this IHasParent child)
@@ -212,7 +212,7 @@ namespace OblaRo.Extensions {
                     results.Add(root.AsReadOnlyArrayOf(false));
                 }
                 // get entire subtree, including children and children's descendents
-                results.Add(top.FindDescendents(predicate));
+                results.Add(top.FindDescendants(predicate));
 
                 return new CompositeReadOnlyArray<TRelation>(results.ToArray(), true);
             } else {
@@ -277,7 +277,7 @@ namespace OblaRo.Extensions {
             for (var ix = 0; ix < children.Count; ix++) {
                 var child = children[ix];
                 if (child is IHasChildren childAsParent) {
-                    var results = childAsParent.FindDescendents(predicate, limitRemaining);
+                    var results = childAsParent.FindDescendants(predicate, limitRemaining);
                     limitRemaining -= results.Count;
                     descendentResults[ix] = results;
 

@@ -5,11 +5,11 @@ namespace OblaRo.Extensions;
 public static class NotifyExtensions
 {
     /// <summary>
-    /// Suspends the notifications of every item until the returned scope is disposed.
+    /// Suspends the notifications of every item that raises them (an <see cref="INotify"/>) until
+    /// the returned scope is disposed.
     /// </summary>
     public static NotifySuspensionScope BeginNotifySuspensionScopeOnEach<T>(this IEnumerable<T> items, bool propagate = false)
-        where T : INotify
     {
-        return new NotifySuspensionScope(items.Select(i => i.BeginNotifySuspensionScope(propagate)).ToArray());
+        return new NotifySuspensionScope(items.OfType<INotify>().Select(i => i.BeginNotifySuspensionScope(propagate)).ToArray());
     }
 }

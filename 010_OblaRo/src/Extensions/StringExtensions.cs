@@ -49,4 +49,19 @@ public static class StringExtensions
 
         return string.Join(separator, shown.Take(shown.Count - 1)) + lastSeparator + shown[shown.Count - 1];
     }
+
+    /// <summary>
+    /// "yes" or "no", the lower-case form the case files store flags in.
+    /// </summary>
+    public static string ToYesNo(this bool value) => value ? "yes" : "no";
+
+    /// <summary>
+    /// As <see cref="ToYesNo(bool)"/>; null when the value is unknown.
+    /// </summary>
+    public static string? ToYesNo(this bool? value) => value?.ToYesNo();
+
+    /// <summary>
+    /// "yes" when set, otherwise null, so an unset flag is left out.
+    /// </summary>
+    public static string? ToYesNull(this bool value) => value ? ToYesNo(true) : null;
 }

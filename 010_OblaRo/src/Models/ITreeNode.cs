@@ -5,7 +5,7 @@ namespace OblaRo.Models;
 /// <summary>
 /// Represents an item in an <see cref="ITreeRoot"/> hierarchy.
 /// </summary>
-public interface ITreeNode : IAncestor<ITreeNode>, ISelectable, IDraggable, ICanAcceptDrop, IEquivalence
+public interface ITreeNode : IAncestor<ITreeNode>, IChild<ITreeNode>, ISelectable, IDraggable, ICanAcceptDrop, IEquivalence
 {
     /// <summary>
     /// Occurs when the value of the <see cref="IsExpanded"/> property is changing.
@@ -43,6 +43,7 @@ public interface ITreeNode : IAncestor<ITreeNode>, ISelectable, IDraggable, ICan
     /// Gets the nested "depth" level of this instance.
     /// </summary>
     int Level { get; }
+    int ChildCount { get; }
     /// <summary>
     /// Null until the node is attached to a tree.
     /// </summary>

@@ -25,6 +25,7 @@ namespace OblaRo.Services
         IAppSettings AppSettings { get; }
         IMessenger AppMessenger { get; }
         ICaseProvider Case { get; }
+        ICommandManager CommandManager { get; }
         ServerStatus ServerStatus { get; }
         LicenseStatus LicenseStatus { get; }
         bool IsLicensed { get; }

@@ -9,7 +9,7 @@ namespace OblaRo.Threading
     /// Tracks the execution tokens issued for one named operation so they can be cancelled
     /// together.
     /// </summary>
-    public class BackgroundOperation : ObservableObject, IBackgroundOperation
+    public class BackgroundOperation : ObservableObject, IBackgroundOperation, IExecutionTokenSource
     {
         IndexedList<IExecutionToken> Tokens { get; } = new IndexedList<IExecutionToken>();
 
@@ -82,6 +82,10 @@ namespace OblaRo.Threading
 
         protected sealed override object SyncLock { get; }
         public IWorkQueue WorkQueue { get; }
+
+        IWorkList IExecutionTokenSource.WorkList => WorkQueue;
+
+        void IExecutionTokenSource.DestroyToken(ExecutionToken token) => DestroyToken(token);
 
         public string Name { get; }
 

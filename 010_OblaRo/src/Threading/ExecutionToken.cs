@@ -72,7 +72,7 @@ namespace OblaRo.Threading
     /// <remarks>
     /// Manual cancellation
     /// </remarks>
-    public class ExecutionToken : Disposable
+    public class ExecutionToken : Disposable, IExecutionToken
     {
         /// <summary>
         /// Shared counter, so each token in the process gets a distinct id starting at 1.
@@ -163,6 +163,10 @@ namespace OblaRo.Threading
             Source?.WorkList.RemoveActiveWork (task);
         }
 
+        void IExecutionToken.OnWorkBegin (IWork task) => RegisterWork (task);
+
+        void IExecutionToken.OnWorkEnd (IWork task) => UnregisterWork (task);
+
         /// <summary>
         /// The token must not be in use, meaning it is either cancelled or has no registered work
         /// left, before it is disposed.
@@ -190,6 +194,11 @@ namespace OblaRo.Threading
         public string OperationName => Source?.Name ?? GetType ().Name;
         public IDispatcher Dispatcher => Source?.Dispatcher ?? SynchronousDispatcher.Default;
         public bool IsActive => !IsDisposed && !IsCancellationRequested;
+        /// <summary>
+        /// Set by the operation that issued the token; work under it waits for, and holds, the
+        /// open case.
+        /// </summary>
+        public bool IsActiveCaseRequired => Source is IBackgroundOperation { IsActiveCaseRequired: true };
         /// <summary>
         /// A cancelled token never counts as in use, even while work is still registered.
         /// </summary>

@@ -24,6 +24,7 @@ public interface IWork : IExecutionStatus
     IDispatcher Dispatcher { get; }
     bool IsRunning { get; }
     bool IsCancellationRequested { get; }
+    bool IsActiveCaseRequired { get; }
     /// <summary>
     /// Time value exposed for ordering work items.
     /// </summary>

@@ -7,7 +7,7 @@ namespace OblaRo.Threading {
   /// Work is either active or inactive. Inactive work stays listed until DismissInactiveWork
   /// removes it.
   /// </summary>
-  public interface IWorkQueue : ICaseActivity {
+  public interface IWorkQueue : ICaseActivity, IWorkList {
     event EventHandler ActiveWorkCountChanged;
     event EventHandler InactiveWorkCountChanged;
     event EventHandler WorkCountChanged;

@@ -10,6 +10,12 @@ namespace OblaRo.Threading
         /// Runs inline when already on a pool thread to avoid another hop; otherwise queues on the
         /// pool. Inline exceptions throw to the caller rather than faulting the task.
         /// </summary>
+        public static Task InvokeOnThreadPool(Action action) => RunChecked(action);
+
+        public static Task InvokeOnThreadPool(Func<Task> asyncAction) => RunChecked(asyncAction);
+
+        public static Task<TResult> InvokeOnThreadPool<TResult>(Func<Task<TResult>> asyncFunc) => RunChecked(asyncFunc);
+
         /// <summary>
         /// Runs the action on the calling thread and hands back its outcome as a finished task:
         /// completed, or faulted with what it threw.

@@ -253,6 +253,7 @@ public class Work: ExecutionStatus, IWork
   public bool         IsRunning  { get => _isRunning;  private set { if (_isRunning  != value) { _isRunning  = value; OnProgress(); OnPropertyChanged(nameof(IsRunning )); } } }
   public IExecutionTokenSource ExecutionTokenSource => ExecutionToken.Source;
   public long         TokenId              => ExecutionToken.TokenId;
+  public bool         IsActiveCaseRequired => ExecutionToken.IsActiveCaseRequired;
   public string       OperationName        => ExecutionToken.OperationName;
   public IDispatcher  Dispatcher           { get; }
   public virtual Task Task                 => GetWorkTask();

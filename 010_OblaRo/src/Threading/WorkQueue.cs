@@ -147,6 +147,10 @@ namespace OblaRo.Threading
                 CaseActivityCounter.Decrement();
         }
 
+        public void AddActiveWork(IWork work) => OnWorkBegin(work);
+
+        public void RemoveActiveWork(IWork work) => OnWorkEnd(work);
+
         IBackgroundOperation CreateOperationInternal(string name, IDispatcher dispatcher, bool isCancellable, object tokenSyncRoot)
         {
             var op = new BackgroundOperation(name, isCancellable, dispatcher, tokenSyncRoot, this);

@@ -1,7 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Annotations;
-using OblaRo.Serialization;
 using OblaRo.Services;
 using OblaRo.Spatial;
 using System;
