@@ -43,6 +43,8 @@ public class AutofacMvxIocProvider : IMvxIoCProvider
 
     public object Resolve(Type type) => _container.Resolve(type);
 
+    public bool CanResolve(Type type) => _container.IsRegistered(type);
+
     public object Create(Type type)
     {
         if (_container.IsRegistered(type))

@@ -74,7 +74,7 @@ public class AddBatesNumbersCommand : RecordCommandBase<IRecordCommandParameter>
         var startingBates = vm.FirstBatesNumber;
 
         // create the assignments
-        if (vm.AssignTo == AssignBatesNumbersTo.ConsecutiveBatesNumbers)
+        if (vm.AssignTo == AssignBatesNumbersTo.SelectedRecords)
         {
             var allL2 = new List<IL2Media>();
             foreach (var record in recordsToBates)
@@ -127,7 +127,7 @@ public class AddBatesNumbersCommand : RecordCommandBase<IRecordCommandParameter>
                 var dialog = CommandContext.NavigationService.CreateMessageDialog();
                 // Duplicate numbers are shown once each, ignoring case, so "abc1" and "ABC1" count
                 // as one conflict.
-                var dupNumbers = conflicts.SelectDistinctToArray(c => c.BatesNumber, StringComparer.OrdinalIgnoreCase).AsReadOnlyArray();
+                var dupNumbers = conflicts.Select(c => c.BatesNumber).Distinct(StringComparer.OrdinalIgnoreCase).ToReadOnly();
                 BatesService.PrepareConflictDialog(dialog, dupNumbers);
 
                 if (await dialog.ShowDialog() != DialogResult.Yes)

@@ -1,3 +1,4 @@
+using OblaRo.Data;
 using System.Linq;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
@@ -52,13 +53,13 @@ public class AddExhibitStickerCommand : RecordCommandBase<IRecordCommandParamete
         {
             // Collections are copied by reference, so initialSettings and the dialog's template
             // share the same field lists.
-            currentSettings.CopyTo(initialSettings, collectionsAsReference: true);
-            currentSettings.CopyTo(vm.CustomTemplateSettings, collectionsAsReference: true);
+            currentSettings.CopyTo(initialSettings);
+            currentSettings.CopyTo(vm.CustomTemplateSettings);
         }
         else if (CommandContext.AppSettings.ImageStamper.ExhibitStickerTemplates.FirstOrDefault()?.Value is { } template)
         {
-            template.CopyTo(initialSettings, collectionsAsReference: true);
-            template.CopyTo(vm.CustomTemplateSettings, collectionsAsReference: true);
+            template.CopyTo(initialSettings);
+            template.CopyTo(vm.CustomTemplateSettings);
         }
 
         var hasAnyExistingStickers = false;
@@ -94,8 +95,8 @@ public class AddExhibitStickerCommand : RecordCommandBase<IRecordCommandParamete
 
         // Whatever both panes show is captured before the dialog, because stamping or removal can
         // change the media; both are shown again at the end.
-        var leftMedia = CommandContext.NavigationService.Presentation.ViewerContent.DescendantMediaDrawings.FirstOrDefault()?.RecordSet.ReferringRecord;
-        var rightMedia = CommandContext.NavigationService.Presentation.PresentationContent.DescendantMediaDrawings.FirstOrDefault()?.RecordSet.ReferringRecord;
+        var leftMedia = CommandContext.NavigationService.Presentation.ViewerContent.DescendantMediaDrawings.FirstOrDefault()?.RecordSet.ReferringRecord as IMediaRecord;
+        var rightMedia = CommandContext.NavigationService.Presentation.PresentationContent.DescendantMediaDrawings.FirstOrDefault()?.RecordSet.ReferringRecord as IMediaRecord;
 
         var result = await vm.ShowDialog();
         if (result == DialogResult.Cancel)

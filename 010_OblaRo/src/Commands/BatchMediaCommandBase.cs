@@ -1,3 +1,9 @@
+using OblaRo.Extensions;
+using OblaRo.Models;
+using OblaRo.Threading;
+using OblaRo.Collections;
+using OblaRo.Data;
+using OblaRo.Services;
 using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
 namespace OblaRo.Commands;

@@ -1,3 +1,12 @@
+using Humanizer;
+using OblaRo.Extensions;
+using OblaRo.Collections;
+using OblaRo.Drawing;
+using OblaRo.Threading;
+using OblaRo.Data;
+using OblaRo.Models;
+using OblaRo.Services;
+using OblaRo.ViewModels;
 using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
 namespace OblaRo.Commands;

@@ -1,3 +1,10 @@
+using System.Net;
+using OblaRo.Extensions;
+using OblaRo.Models;
+using OblaRo.Threading;
+using OblaRo.Collections;
+using OblaRo.Services;
+using OblaRo.ViewModels;
 using ICommandContext = OblaRo.Services.ICommandContext;
 namespace OblaRo.Commands;
 

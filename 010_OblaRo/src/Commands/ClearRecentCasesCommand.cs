@@ -1,3 +1,5 @@
+using OblaRo.Threading;
+using OblaRo.ViewModels;
 using ICommandContext = OblaRo.Services.ICommandContext;
 namespace OblaRo.Commands;
 

@@ -53,6 +53,13 @@ namespace OblaRo.Commands
     /// </summary>
     protected DateTime LastExecutionTime { get; private set; } = DateTime.MinValue;
 
+    /// <summary>
+    /// The records of the parameter, or of its attachments, falling back to the media bar selection.
+    /// </summary>
+    protected IReadOnlyArray<IRecord> GetRecords(object? parameter) => GetRecords<IRecord>(parameter, true, true, out _);
+
+    protected IReadOnlyArray<TRecord> GetRecords<TRecord>(object? parameter) where TRecord : class, IRecord => GetRecords<TRecord>(parameter, true, true, out _);
+
     protected IReadOnlyArray<IRecord> GetRecords(object? parameter, bool getAttachmentsIfPossible, bool fallbackToMediaBarSelection)
     {
       return GetRecords<IRecord>(parameter, getAttachmentsIfPossible, fallbackToMediaBarSelection, out _);

@@ -98,10 +98,12 @@ namespace OblaRo.Commands
 						.Where(t => t != typeof(ICommand) && t != typeof(ICommand<>))
 						.ToReadOnly();
 
-					// Each discovered interface is resolved from the MvvmCross container, so every
-					// one must be registered there or this first read fails. Results are ordered
-					// by DisplayName and cached for the life of this instance.
+					// Each discovered interface that the MvvmCross container serves is resolved
+					// (base interfaces such as IHotkeyCommand and IRecordCommand are served by
+					// none). Results are ordered by DisplayName and cached for the life of this
+					// instance.
 					_all = commands
+						.Where(t => Mvx.IoCProvider!.CanResolve(t))
 						.Select(t => (ICommand)Mvx.IoCProvider!.Resolve(t))
 						.OrderBy(c => c.DisplayName)
 						.ToReadOnly();

@@ -1,21 +1,18 @@
+using OblaRo.Graphics;
 	using OblaRo.Collections;
 	using OblaRo.Commands;
 	using OblaRo.Data;
 	using OblaRo.Drawing;
 	using OblaRo.Extensions;
 	using OblaRo.IO;
-	using OblaRo.Linq;
 	using OblaRo.Media;
 	using OblaRo.Models;
-	using OblaRo.Models.Validation;
 	using OblaRo.Properties;
 	using OblaRo.Services;
 	using OblaRo.Settings;
 	using OblaRo.Spatial;
 	using OblaRo.Threading;
-	using OblaRo.Validation;
 	using OblaRo.ViewModels;
-	using OblaRo.ViewModels.Media;
 	using System;
 	using System.Collections.Generic;
 	using System.IO;
@@ -56,7 +53,7 @@ namespace OblaRo.Commands;
 			// told records may come from elsewhere.
 			var hasRegs = parameter?.Records is null;
 
-			var records = GetRecords(parameter, supportsNull: false, hasNullRecords: hasRegs);
+			var records = GetRecords(parameter, true, hasRegs);
 			if (records.Count == 0)
 				return false;
 
@@ -67,7 +64,7 @@ namespace OblaRo.Commands;
 		protected override async Task<CommandResult> ExecuteOverride(ICreateDocumentCommandParameter? parameter, ICaseContext caseContext, IExecutionStatus status) {
 			// Unlike CanExecute, null records are tolerated here and only media records are kept;
 			// an empty result cancels quietly.
-			var records = GetRecords<IMediaRecord>(parameter, supportsNull: true, hasNullRecords: true);
+			var records = GetRecords<IMediaRecord>(parameter, true, true);
 			if (records.Count == 0)
 				return CommandResult.Cancelled;
 

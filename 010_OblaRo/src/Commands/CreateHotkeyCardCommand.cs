@@ -1,3 +1,4 @@
+using OblaRo.Threading;
 	using OblaRo.Collections;
 	using OblaRo.IO;
 	using OblaRo.Services;

@@ -16,23 +16,22 @@ namespace OblaRo.Commands
         public DebugCommand(ICommandContext commandContext) : base(commandContext)
         {
             ExecutionRequires.ValidLicense = false;
-            ExecutionRequires.ActiveCase = false;
         }
         
         protected override async Task<CommandResult> ExecuteOverride(IExecutionStatus status)
         {
-            var msg = CommandContext.NotificationService.Publish("Resetting hardware acceleration...", -1);
+            var msg = CommandContext.Messenger.Notify("Resetting hardware acceleration...", -1);
 
             // Turning the setting off and back on, with a one-second pause between, makes it
             // change twice so the acceleration state is reapplied.
-            OblaRoContext.AppSettings.IsHardwareAccelerationDisabled = true;
+            CommandContext.AppSettings.UserInterface.IsHardwareAccelerationDisabled = true;
             await Task.Delay(1000);
-            OblaRoContext.AppSettings.IsHardwareAccelerationDisabled = false;
+            CommandContext.AppSettings.UserInterface.IsHardwareAccelerationDisabled = false;
             // The progress notice is expired here rather than left to linger beside the completion
             // notice.
             msg.Expire();
 
-            CommandContext.NotificationService.Publish("Hardware acceleration reset.");
+            CommandContext.Messenger.Notify("Hardware acceleration reset.");
 
             return CommandResult.Completed;
         }

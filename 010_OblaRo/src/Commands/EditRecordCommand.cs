@@ -237,13 +237,13 @@ public class EditRecordsCommand : RecordCommandBase<IEditRecordsCommandParameter
 
 		if (records.Any(r => r.GetAttachmentOrSelf(false) is Deposition)) return false;
 
-		if (field.Name.Equals(nameof(IRecord.ID), StringComparison.OrdinalIgnoreCase))
+		if (field.Name.Equals(nameof(IL1Media.Id), StringComparison.OrdinalIgnoreCase))
 		{
 			// ID can only be bulk-edited when every record is IL1Media.
 			return records is IReadOnlyArray<IL1Media> || records.All(r => r is IL1Media);
 		}
 
-		if (field.Name.Equals(nameof(IRecord.Name), StringComparison.OrdinalIgnoreCase))
+		if (field.Name.Equals(nameof(ICaseRecord.Name), StringComparison.OrdinalIgnoreCase))
 		{
 			foreach (var record in records)
 			{

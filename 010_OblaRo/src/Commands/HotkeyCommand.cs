@@ -1,6 +1,6 @@
 using OblaRo.Services;
 using OblaRo.Threading;
-using OblaRo.Utility.Native;
+using JetBrains.Annotations;
 using System;
 
 namespace OblaRo.Commands
@@ -9,7 +9,7 @@ namespace OblaRo.Commands
     /// Generic twin of the non-generic HotkeyCommand below; changes to one should be mirrored in
     /// the other.
     /// </summary>
-    public abstract class HotkeyCommand<TParameter> : Command<TParameter>, IHotkeyCommand<TParameter>
+    public abstract class HotkeyCommand<TParameter> : Command<TParameter>, IHotkeyCommand<TParameter> where TParameter : class
     {
         private IHotkey _defaultHotkey;
         private IHotkey _hotkey;
@@ -19,8 +19,8 @@ namespace OblaRo.Commands
         {
             // Both hotkeys start as empty hotkeys, so the NotNull properties are never null after
             // construction.
-            Hotkey = CommandContext.CreateHotkey();
-            DefaultHotkey = CommandContext.CreateHotkey();
+            Hotkey = CommandContext.CommandManager.CreateHotkey();
+            DefaultHotkey = CommandContext.CommandManager.CreateHotkey();
         }
 
         [NotNull]
@@ -60,8 +60,8 @@ namespace OblaRo.Commands
 
         protected HotkeyCommand(ICommandContext commandContext) : base(commandContext)
         {
-            Hotkey = CommandContext.CreateHotkey();
-            DefaultHotkey = CommandContext.CreateHotkey();
+            Hotkey = CommandContext.CommandManager.CreateHotkey();
+            DefaultHotkey = CommandContext.CommandManager.CreateHotkey();
         }
 
         [NotNull]
@@ -107,7 +107,7 @@ namespace OblaRo.Commands
                     return false;
                 }
 
-                var h = c.CommandContext.CreateHotkey(hotkey);
+                var h = c.CommandContext.CommandManager.CreateHotkey(hotkey);
                 c.SetHotkey(h, isDefault);
                 return true;
             }
@@ -132,7 +132,7 @@ namespace OblaRo.Commands
 
             if (hotkey == null)
             {
-                hotkey = c.CommandContext.CreateHotkey();
+                hotkey = c.CommandContext.CommandManager.CreateHotkey();
             }
 
             if (isDefault)

@@ -1,3 +1,5 @@
+using OblaRo.Services;
+using OblaRo.Threading;
 using System.Collections;
 using OblaRo.Collections;
 using OblaRo.Data;
@@ -24,7 +26,7 @@ public class MarkMediaAsAdmittedCommand : RecordCommandBase<IRecordCommandParame
     {
         // Only leaf records are taken, with their dependencies, so that selecting a container
         // admits what it holds rather than the container itself.
-        IReadOnlyArray<ICaseRecord> selectedRecords = GetRecords<ICaseRecord>(parameter, selectLeavesOnly:true, includeDependencies:true);
+        IReadOnlyArray<ICaseRecord> selectedRecords = GetRecords<ICaseRecord>(parameter, true, true);
 
         List<IAdmittableRecord> recordsToAdmit = new();
 

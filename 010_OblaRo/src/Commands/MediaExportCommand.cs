@@ -1,3 +1,8 @@
+using Humanizer;
+using OblaRo.Settings;
+using OblaRo.Threading;
+using OblaRo.Collections;
+using OblaRo.Services;
 using OblaRo.IO.Export;
 using OblaRo.Models;
 using OblaRo.ViewModels;
@@ -119,7 +124,7 @@ public class MediaExportCommand : RecordCommandBase<IRecordCommandParameter>, IM
 
         // Containers are taken whole (not only their leaves) and come before the media records in
         // the result.
-        List<Notebook> container = GetRecords<Notebook>(param, selectLeavesOnly: false)
+        List<Notebook> container = GetRecords<Notebook>(param, false, true)
             .Where(n => n is { IsContainer: true })
             .ToList();
 

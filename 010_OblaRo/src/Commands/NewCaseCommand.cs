@@ -1,3 +1,4 @@
+using OblaRo.Threading;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.IO;

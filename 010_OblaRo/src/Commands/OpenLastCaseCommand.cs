@@ -1,3 +1,4 @@
+using OblaRo.Threading;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using ICommandContext = OblaRo.Services.ICommandContext;

@@ -1,3 +1,4 @@
+using OblaRo.Threading;
 using ICommandContext = OblaRo.Services.ICommandContext;
 namespace OblaRo.Commands;
 

@@ -1,3 +1,4 @@
+using OblaRo.Media.Transcripts;
 using System.Diagnostics;
 using Autofac;
 using CommunityToolkit.Mvvm.Messaging;

@@ -73,7 +73,7 @@ namespace OblaRo.Commands
         private IReadOnlyArray<ICaseRecord> GetRecordsToPrint(IRecordCommandParameter param)
         {
             //Get search results
-            var records = GetRecords<IMediaRecord>(param, false).AsReadOnlyArray();
+            var records = GetRecords<IMediaRecord>(param, false, true);
 
             MediaType[] allowedTypes =
             {
@@ -96,7 +96,7 @@ namespace OblaRo.Commands
 
             // Reached only when no selected record is printable media, so media and notebooks are
             // never printed together.
-            return GetRecords<Notebook>(param, false);
+            return GetRecords<Notebook>(param, false, true);
         }
     }
 }

@@ -5,7 +5,6 @@ using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.ViewModels;
-using Str = OblaRo.Models.Str;
 
 namespace OblaRo.Commands
 {

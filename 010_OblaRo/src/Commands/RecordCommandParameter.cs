@@ -2,7 +2,6 @@ using OblaRo.Collections;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.ViewModels;
-using OblaRo.ViewModels.Display;
 
 namespace OblaRo.Commands
 {

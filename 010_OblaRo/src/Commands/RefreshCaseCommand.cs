@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging;
 using OblaRo.Models;
-using OblaRo.ViewModels.Display;
 using OblaRo.Threading;
 using ICommandContext = OblaRo.Services.ICommandContext;
 

@@ -6,10 +6,8 @@ using OblaRo.Collections;
 using OblaRo.IO.Import;
 using OblaRo.Threading;
 using OblaRo.Comparers;
-using OblaRo.Results;
 using OblaRo.IO;
 using OblaRo.Extensions;
-using OblaRo.Win32;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -66,7 +64,7 @@ namespace OblaRo.Commands
                 // range and notebook filing the second; otherwise registration takes all of it.
                 var registerStatus = status.ToRange(param.CreateNotebooks ? 0.5f : 1.0f);
                 registrations = caseContext.MediaRegistrar
-                    .CreateRegistrations(paths, cancellationToken: registerStatus.CancellationToken)
+                    .CreateRegistrations(paths, token: registerStatus.CancellationToken)
                     .OrderBy(f => f.L1Media.Id, BarcodeComparer.Default)
                     .ToReadOnly();
 
@@ -358,7 +356,7 @@ namespace OblaRo.Commands
             if (relativePath == string.Empty)
                 return null;
 
-            var pathParts = relativePath.Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries);
+            var pathParts = relativePath.Split(new[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
             var directoryDepth = pathParts.Length;
             var currentNotebookCollection = all as ICollection<Notebook>;
 

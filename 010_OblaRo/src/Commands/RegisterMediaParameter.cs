@@ -1,6 +1,5 @@
 using OblaRo.Collections;
 using OblaRo.Models;
-using Str = OblaRo.Models.Str;
 
 namespace OblaRo.Commands
 {

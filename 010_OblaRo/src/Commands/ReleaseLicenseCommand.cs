@@ -1,3 +1,4 @@
+using OblaRo.Services;
 using OblaRo.Licensing;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
@@ -56,9 +57,9 @@ namespace OblaRo.Commands
             // below, once the work has finished.
             pleaseWaitViewModel.Configure(pleaseWaitMessage,
                 "Deactivate License",
-                okLabel: null,
-                cancelLabel: null,
-                yesToAllLabel: null);
+                yesCaption: null,
+                noCaption: null,
+                cancelCaption: null);
             pleaseWaitViewModel.Icon = MessageBoxIcon.Info;
             pleaseWaitViewModel.ProgressBarVisible = true;
 

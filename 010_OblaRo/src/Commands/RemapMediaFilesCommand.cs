@@ -1,4 +1,5 @@
-using OblaRo.Base;
+using OblaRo.Threading;
+using OblaRo.Collections;
 using OblaRo.Comparers;
 using OblaRo.Data;
 using OblaRo.Devices;

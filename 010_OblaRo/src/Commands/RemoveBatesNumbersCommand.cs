@@ -1,3 +1,5 @@
+using OblaRo.Threading;
+using OblaRo.Collections;
 using Humanizer;
 using OblaRo.Data;
 using OblaRo.Models;

@@ -1,7 +1,6 @@
-using OblaRo.Base;
+using OblaRo.Threading;
 using OblaRo.Devices;
 using OblaRo.Extensions;
-using OblaRo.FormatProviders;
 using OblaRo.Services;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Preferences;

@@ -1,3 +1,6 @@
+using OblaRo.Threading;
+using OblaRo.Data;
+using OblaRo.Services;
 using OblaRo.Collections;
 using OblaRo.Messaging;
 using OblaRo.Models;
@@ -32,7 +35,7 @@ public class RenumberIdsCommand : RecordCommandBase<IRecordCommandParameter>, IR
     {
         // Every selected record, folders expanded, must be a parent with children; one childless
         // record disables the command.
-        return GetRecords(param, includeCaseRecord: true, expandFolders: true)
+        return GetRecords(param, true, true)
             .All(r => r is IParentMediaRecord { HasChildren: true });
     }
     
@@ -44,9 +47,7 @@ public class RenumberIdsCommand : RecordCommandBase<IRecordCommandParameter>, IR
     {
         try
         {
-            var parents = GetRecords<IParentRecord>(param,
-                    includeCaseRecord: true,
-                    expandFolders: true)
+            var parents = GetRecords<IParentRecord>(param, true, true)
             .Where(p => p.HasChildren)
             .ToList();
 
@@ -97,7 +98,7 @@ public class RenumberIdsCommand : RecordCommandBase<IRecordCommandParameter>, IR
             foreach (var parent in parents)
             {
                 status.PercentComplete += progressIncrement;            
-                status.Message = $"Renumbering IDs for {parent.Barcode}...";
+                status.Message = $"Renumbering IDs for {(parent as IMediaRecord)?.Barcode}...";
 
                 // Each parent restarts at the same starting ID, so IDs are unique within one
                 // document, not across documents.

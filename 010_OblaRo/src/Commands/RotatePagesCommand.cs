@@ -1,3 +1,4 @@
+using OblaRo.Threading;
 using Humanizer;
 using OblaRo.Collections;
 using OblaRo.Models;
@@ -35,7 +36,7 @@ public class RotatePagesCommand
         ICaseContext caseContext,
         IExecutionStatus status)
     {
-        var records = GetRecords(param, includeCaseRecord: true, expandFolders: true);
+        var records = GetRecords(param, true, true);
 
         var documents = records.OfType<Document>().ToList();
         var imageFiles = records.OfType<Page>().ToList();

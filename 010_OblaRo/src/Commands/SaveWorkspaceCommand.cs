@@ -1,3 +1,4 @@
+using OblaRo.Threading;
 using System.Web;
 using OblaRo.Properties;
 using OblaRo.Services;

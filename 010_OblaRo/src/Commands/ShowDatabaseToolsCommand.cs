@@ -1,3 +1,4 @@
+using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Diagnostics;
 using ICommandContext = OblaRo.Services.ICommandContext;

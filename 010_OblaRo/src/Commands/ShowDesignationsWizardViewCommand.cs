@@ -1,3 +1,4 @@
+using OblaRo.Threading;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.ViewModels;

@@ -1,3 +1,5 @@
+using OblaRo.Threading;
+using OblaRo.Extensions;
 using System.Threading.Tasks;
 using OblaRo.ViewModels.Preferences;
 using ICommandContext = OblaRo.Services.ICommandContext;

@@ -9,7 +9,7 @@ namespace OblaRo.Commands
         { }
     }
 
-    public abstract class ShowViewCommandBase<TParameter, TViewModel> : HotkeyCommand<TParameter> where TViewModel : IViewModel
+    public abstract class ShowViewCommandBase<TParameter, TViewModel> : HotkeyCommand<TParameter> where TParameter : class where TViewModel : IViewModel
     {
         /// <summary>
         /// Showing a view works without an open case or a valid license.

@@ -1,3 +1,4 @@
+using OblaRo.Threading;
 using System.Threading.Tasks;
 using MvvmCross;
 using OblaRo.ViewModels;

@@ -3,7 +3,6 @@ namespace OblaRo.Commands;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
-using OblaRo.Log;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;

@@ -1,3 +1,4 @@
+using OblaRo.Models;
 namespace OblaRo.Messaging;
 
 public class ShowInMediaBarMessage : MediaBarMessage

@@ -1,3 +1,4 @@
+using OblaRo.IO;
 using OblaRo.Licensing;
 
 namespace OblaRo.Services;

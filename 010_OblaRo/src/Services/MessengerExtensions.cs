@@ -1,6 +1,7 @@
 using Autofac;
 using CommunityToolkit.Mvvm.Messaging;
 using OblaRo.Messaging;
+using IMessenger = OblaRo.Messaging.IMessenger;
 using System;
 using System.Threading.Tasks;
 

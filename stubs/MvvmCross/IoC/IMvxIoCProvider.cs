@@ -7,6 +7,8 @@ public interface IMvxIoCProvider
 
     object Resolve(Type type);
 
+    bool CanResolve(Type type);
+
     /// <summary>
     /// A registered type is resolved; any other class is constructed, its constructor's
     /// parameters resolved from the container.
