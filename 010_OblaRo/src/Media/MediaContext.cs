@@ -2,6 +2,8 @@ using System;
 using Autofac.Features.Indexed;
 using OblaRo.Collections;
 using OblaRo.IO;
+using OblaRo.IO.Formats;
+using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;

@@ -1,5 +1,4 @@
 using Autofac;
-using CommunityToolkit.Mvvm.Messaging;
 using OblaRo.Messaging;
 using IMessenger = OblaRo.Messaging.IMessenger;
 using System;

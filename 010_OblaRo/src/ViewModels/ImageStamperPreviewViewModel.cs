@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Services;
-using OblaRo.Serialization;
 using OblaRo.Spatial;
 using System.Text.Json;
 
@@ -96,7 +95,7 @@ namespace OblaRo.ViewModels
                     return;
                 }
 
-                if (!this.Notifier.SetProperty(ref _previewWidth, value, out _, updateChanges: true))
+                if (!this.Notifier.SetProperty(ref _previewWidth, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }
@@ -116,7 +115,7 @@ namespace OblaRo.ViewModels
                     return;
                 }
 
-                if (!this.Notifier.SetProperty(ref _previewHeight, value, out _, updateChanges: true))
+                if (!this.Notifier.SetProperty(ref _previewHeight, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }
@@ -137,7 +136,7 @@ namespace OblaRo.ViewModels
                     return;
                 }
 
-                if (!this.Notifier.SetProperty(ref _previewScale, value, out _, updateChanges: true))
+                if (!this.Notifier.SetProperty(ref _previewScale, value, out _, useEqualsComparison: true))
                 {
                     return;
                 }
