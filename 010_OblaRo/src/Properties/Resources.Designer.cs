@@ -203,5 +203,106 @@ namespace OblaRo.Properties {
         /// Looks up a string like "Bates Number Conflict".
         /// </summary>
         public static string MediaRegistration_ConflictBates_TitleBatesNumberConflict => ResourceManager.GetString(nameof(MediaRegistration_ConflictBates_TitleBatesNumberConflict), Culture)!;
+    
+
+        /// <summary>
+        /// Looks up a string like "Contact OblaRo".
+        /// </summary>
+        public static string About_ContactOblaRo => ResourceManager.GetString(nameof(About_ContactOblaRo), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "https://support.example/contact".
+        /// </summary>
+        public static string About_ContactUrl => ResourceManager.GetString(nameof(About_ContactUrl), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Exit OblaRo".
+        /// </summary>
+        public static string App_ExitOblaRo => ResourceManager.GetString(nameof(App_ExitOblaRo), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "https://support.example/".
+        /// </summary>
+        public static string App_SupportUri => ResourceManager.GetString(nameof(App_SupportUri), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "New Case".
+        /// </summary>
+        public static string Case_NewCase => ResourceManager.GetString(nameof(Case_NewCase), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Open Case".
+        /// </summary>
+        public static string Case_OpenCase => ResourceManager.GetString(nameof(Case_OpenCase), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "oc_dbase".
+        /// </summary>
+        public static string Database_FilenameWithoutExtension => ResourceManager.GetString(nameof(Database_FilenameWithoutExtension), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "oc_dbase".
+        /// </summary>
+        public static string Database_SchemaFilenameWithoutExtension => ResourceManager.GetString(nameof(Database_SchemaFilenameWithoutExtension), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Adding media failed.".
+        /// </summary>
+        public static string MediaRegistration_Error => ResourceManager.GetString(nameof(MediaRegistration_Error), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Adding media...".
+        /// </summary>
+        public static string Notification_AddingMedia => ResourceManager.GetString(nameof(Notification_AddingMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Finished adding media.".
+        /// </summary>
+        public static string Notification_FinishedAddingMedia => ResourceManager.GetString(nameof(Notification_FinishedAddingMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Loading workspace '{0}'...".
+        /// </summary>
+        public static string Notification_LoadingWorkspace => ResourceManager.GetString(nameof(Notification_LoadingWorkspace), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Diagnostics.ocws".
+        /// </summary>
+        public static string Workspace_Filename_Diagnostics => ResourceManager.GetString(nameof(Workspace_Filename_Diagnostics), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Load Workspace".
+        /// </summary>
+        public static string Workspace_LoadWorkspace => ResourceManager.GetString(nameof(Workspace_LoadWorkspace), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "The workspace file '{0}' could not be found.".
+        /// </summary>
+        public static string Workspace_LoadWorkspace_ErrorNotFound => ResourceManager.GetString(nameof(Workspace_LoadWorkspace_ErrorNotFound), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "The workspace could not be loaded.".
+        /// </summary>
+        public static string Workspace_LoadWorkspace_ErrorUnknown => ResourceManager.GetString(nameof(Workspace_LoadWorkspace_ErrorUnknown), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "OblaRo Workspace".
+        /// </summary>
+        public static string Workspace_OblaRoWorkspace => ResourceManager.GetString(nameof(Workspace_OblaRoWorkspace), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Save Workspace".
+        /// </summary>
+        public static string Workspace_SaveWorkspace => ResourceManager.GetString(nameof(Workspace_SaveWorkspace), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Show Diagnostics".
+        /// </summary>
+        public static string Workspace_ShowDiagnostics => ResourceManager.GetString(nameof(Workspace_ShowDiagnostics), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Show Workspace".
+        /// </summary>
+        public static string Workspace_ShowWorkspace => ResourceManager.GetString(nameof(Workspace_ShowWorkspace), Culture)!;
     }
 }
