@@ -1,3 +1,4 @@
+using OblaRo.Extensions;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
 using ICommandContext = OblaRo.Services.ICommandContext;
