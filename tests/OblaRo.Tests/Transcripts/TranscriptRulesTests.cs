@@ -1,0 +1,65 @@
+using System.Text;
+using System.Text.RegularExpressions;
+using OblaRo.Transcripts;
+using OblaRo.Transcripts.Gentle;
+using Xunit;
+
+namespace OblaRo.Tests.Transcripts;
+
+/// <summary>
+/// The rules automatic sync rests on: which transcript lines are spoken, where a recording's
+/// segments begin and end, how transcript text becomes recognizer words and the word grammar.
+/// </summary>
+public class TranscriptRulesTests
+{
+    [Theory]
+    [InlineData(nameof(TranscriptRegex.BeginsWithQaPrefix), "Q. Did you see it?", true)]
+    [InlineData(nameof(TranscriptRegex.BeginsWithQaPrefix), "Queen Street", false)]
+    [InlineData(nameof(TranscriptRegex.BeginsWithSpeakerIdentifier), "MR. SMITH: Objection.", true)]
+    [InlineData(nameof(TranscriptRegex.BeginsWithSpeakerIdentifier), "At 10:30 we left.", false)]
+    [InlineData(nameof(TranscriptRegex.IsSpeakerIdentifierOnly), "THE WITNESS:", true)]
+    [InlineData(nameof(TranscriptRegex.BeginsWithInaudibleAppearances), "A P P E A R A N C E S", true)]
+    [InlineData(nameof(TranscriptRegex.BeginsWithInaudibleAppearances), "Appearances of counsel were noted.", false)]
+    [InlineData(nameof(TranscriptRegex.BeginsWithInaudibleRecessTaken), "(Whereupon, a recess was taken.)", true)]
+    [InlineData(nameof(TranscriptRegex.BeginsWithInaudibleRecessTaken), "Q. Did you take a break?", false)]
+    [InlineData(nameof(TranscriptRegex.BeginsWithInaudibleWitnessExcused), "(The witness was excused.)", true)]
+    [InlineData(nameof(TranscriptRegex.IsInaudibleFurtherDeponentSaithNot), "  FURTHER DEPONENT SAITH NOT.  ", true)]
+    [InlineData(nameof(TranscriptRegex.IsPunctuationOnly), "-- * --", true)]
+    [InlineData(nameof(TranscriptRegex.IsPunctuationOnly), "Yes --", false)]
+    [InlineData(nameof(TranscriptRegex.IsSwearingIn), "JOHN SMITH, having been first duly sworn, testified as follows:", true)]
+    [InlineData(nameof(TranscriptRegex.BeginsWithSegmentOnRecord), "THE VIDEOGRAPHER: We are back on the record.", true)]
+    [InlineData(nameof(TranscriptRegex.BeginsWithSegmentOnRecord), "THE VIDEOGRAPHER: We are off the record.", false)]
+    [InlineData(nameof(TranscriptRegex.BeginsWithSegmentOffRecord), "THE VIDEOGRAPHER: We are off the record.", true)]
+    [InlineData(nameof(TranscriptRegex.BeginsWithDepoConcluded), "THE VIDEOGRAPHER: This concludes the deposition.", true)]
+    public void Transcript_lines_are_told_apart(string rule, string line, bool matches)
+    {
+        var regex = (Regex)typeof(TranscriptRegex).GetMethod(rule)!.Invoke(null, null)!;
+        Assert.Equal(matches, regex.IsMatch(line));
+    }
+
+    [Fact]
+    public void Transcript_text_becomes_lexicon_words_with_their_places()
+    {
+        var lexicon = new Lexicon { "don't", "go", "<unk>" };
+        var sentence = new Metasentence("Don’t go, Xyzzy well-known", lexicon);
+
+        Assert.Equal(["don't", "go", Metasentence.OovTerm, Metasentence.OovTerm, Metasentence.OovTerm], sentence.GetKaldiSequence());
+        Assert.Equal(["Don’t", "go", "Xyzzy", "well", "known"], sentence.GetDisplaySequence());
+        Assert.Equal((10, 15), sentence.GetTextOffsets()[2]);
+    }
+
+    [Fact]
+    public void Word_grammar_lets_each_word_follow_the_words_after_it_with_equal_weight()
+    {
+        var grammar = Encoding.UTF8.GetString(LanguageModel.MakeBigramLmFst(["a", "b", "a", "c"]));
+        var arcs = grammar.Split('\n', StringSplitOptions.RemoveEmptyEntries)
+                          .Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                          .Where(p => p.Length == 5)
+                          .ToList();
+
+        // "a" is followed by "b" and "c", each at -ln(1/2); the last word leads back to <unk>.
+        Assert.Equal(["b", "c"], arcs.Where(p => p[0] == "2").Select(p => p[2]));
+        Assert.All(arcs.Where(p => p[0] == "2"), p => Assert.Equal("0.69314718", p[4]));
+        Assert.Contains(arcs, p => p[0] == "4" && p[2] == Metasentence.OovTerm);
+    }
+}
