@@ -119,8 +119,8 @@ public partial class TranscriptToolkit
         catch (OperationCanceledException)
         {
             // For each deposition segment that had a designation added, notify that the segment has changed in the Case.
-            using var _ = depositionSegmentsToUpdate.BeginNotifySuspensionScopeOnEach(suspendMessageNotifications:true);
-            using var __ = newScriptWithoutChildren.BeginNotifySuspensionScope(suspendMessageNotifications:true);
+            using var _ = depositionSegmentsToUpdate.BeginNotifySuspensionScopeOnEach(propagate: true);
+            using var __ = newScriptWithoutChildren.BeginNotifySuspensionScope(propagate: true);
 
             // Ensure no designations nor scenes get added to their parents
             foreach (var designation in designationsToAdd)

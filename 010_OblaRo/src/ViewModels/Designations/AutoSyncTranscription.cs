@@ -61,9 +61,13 @@ public class AutoSyncTranscription
   public async Task<List<TranscribedRemark>> GetRemarksAsync(int startIndex, int count, CancellationToken cancellationToken = default)
   {
     var remarks = new List<TranscribedRemark>();
-    await foreach (var remark in GetRemarksAsync(cancellationToken).Skip(startIndex).Take(count))
+    var index = 0;
+    await foreach (var remark in GetRemarksAsync(cancellationToken))
     {
-      remarks.Add(remark);
+      if (remarks.Count >= count)
+        break;
+      if (index++ >= startIndex)
+        remarks.Add(remark);
     }
 
     return remarks;
@@ -90,7 +94,7 @@ public class AutoSyncTranscription
     // Clamps to what arrived: start 5, count 10 with 8 words gives 3 words.
     var remainingCount = Math.Max(0, Math.Min(count, words.Count - startIndex));
 
-    return words.Slice(startIndex, remainingCount);
+    return words.GetRange(startIndex, remainingCount);
   }
 
   public List<TranscribedRemark> GetRemarks()
@@ -108,7 +112,7 @@ public class AutoSyncTranscription
   public List<TranscribedWord> GetWords(int startIndex)
   {
     using var locker = TimedLocker.Lock(_remarksLock);
-    return _words.Slice(startIndex, _words.Count - startIndex);
+    return _words.GetRange(startIndex, _words.Count - startIndex);
   }
 
   public bool TryGetWords(int startIndex, int count, out List<TranscribedWord>? words)
@@ -118,7 +122,7 @@ public class AutoSyncTranscription
       // Fails until every requested word exists, with no partial result.
       if (_words.Count >= startIndex + count)
       {
-        words = _words.Slice(startIndex, count);
+        words = _words.GetRange(startIndex, count);
         return true;
       }
     }

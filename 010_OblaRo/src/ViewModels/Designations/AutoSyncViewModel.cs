@@ -8,6 +8,7 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.Transcripts;
+using TranscriptionSource = OblaRo.Transcripts.TranscriptionSource;
 
 namespace OblaRo.ViewModels.Designations;
 
@@ -115,7 +116,7 @@ public class AutoSyncViewModel : ViewModelBase, IAutoSyncViewModel
 
                     if (showWarning)
                     {
-                        const string warning =
+                        var warning =
                             "The ProSync purchase for this transcript is no longer valid. This can happen if the " +
                             "media is missing, or if the length of the transcript or media files has changed " +
                             "significantly." +

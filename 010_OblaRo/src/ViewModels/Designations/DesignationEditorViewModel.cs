@@ -1,4 +1,3 @@
-using OblaRo.Graphics.Layout;
 using Autofac;
 using OblaRo.Collections;
 using OblaRo.Commands;
@@ -14,6 +13,9 @@ using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.Transcripts;
 using OblaRo.Utils;
+using Fit = OblaRo.Graphics.Layout.Fit;
+using HorizontalAlign = OblaRo.Graphics.Layout.HorizontalAlign;
+using VerticalAlign = OblaRo.Graphics.Layout.VerticalAlign;
 
 namespace OblaRo.ViewModels.Designations
 {

@@ -8,6 +8,7 @@ using OblaRo.Devices;
 using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Models;
+using OblaRo.Services;
 using OblaRo.Transcripts;
 using OblaRo.Threading;
 using Autofac.Builder;

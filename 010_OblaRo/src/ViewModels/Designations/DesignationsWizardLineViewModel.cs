@@ -461,7 +461,7 @@ namespace OblaRo.ViewModels.Designations
 			text = text?.Trim('\r', '\n');
 			if (!Notifier.SetProperty(ref _text, text)) return;
 
-            using (BeginNotifySuspensionScope(doNotNotify: false))
+            using (BeginNotifySuspensionScope())
             {
                 HasValidated = false;
 
@@ -478,7 +478,7 @@ namespace OblaRo.ViewModels.Designations
 
 		private async Task ReparseText()
 		{
-			using (BeginNotifySuspensionScope(doNotNotify: false))
+			using (BeginNotifySuspensionScope())
 			{
 				string? text = Text?.Trim('\r', '\n');
 				try

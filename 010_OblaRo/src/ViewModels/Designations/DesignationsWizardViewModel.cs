@@ -947,7 +947,7 @@ namespace OblaRo.ViewModels.Designations
 
 			// Files are joined with AppendLine and split on CRLF only, so text using bare LF stays
 			// in a single line.
-			var lines = sb.ToString().Split( "\r\n" ).AsReadOnlyArray();
+			var lines = sb.ToString().Split( new[] { "\r\n" }, StringSplitOptions.None ).AsReadOnlyArray();
 			InsertLines( lines );
 		}
 

@@ -93,7 +93,7 @@ namespace OblaRo.ViewModels.Designations
 
                 if (value && string.IsNullOrWhiteSpace(NonDepoTranscriptName))
                 {
-                    var firstLastName = TranscriptToolkit.JoinName(DeponentFirstName, DeponentLastName, useComma: true);
+                    var firstLastName = TranscriptToolkit.JoinName(DeponentFirstName, DeponentLastName, lastBeforeFirst: true);
 
                     if (string.IsNullOrWhiteSpace(firstLastName))
                     {
@@ -289,7 +289,7 @@ namespace OblaRo.ViewModels.Designations
                         DateText = value.ToTranscriptDateTimeString();
                     }
                     
-                    DatePreview = value.ToTranscriptDateTimeString(addtime: true);
+                    DatePreview = value.ToTranscriptDateTimeString();
                 }
 
                 OnPropertyChanged(nameof(DepositionDatePreview));

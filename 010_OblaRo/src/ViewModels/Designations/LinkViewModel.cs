@@ -160,7 +160,7 @@ namespace OblaRo.ViewModels.Designations
                     // Listeners see the event even when the ID was rejected, and may cancel;
                     // cancelling skips both the save and the IsLinked notification but the finally
                     // block still raises MediaId.
-                    var cancelArgs = new ChangeEventArgs<string>( value: mediaId.ToString(), previousValue: previousValue, isCancellable: true );
+                    var cancelArgs = new ChangeEventArgs<string>( mediaId.ToString(), previousValue, isCancelable: true );
                     mediaHandler.Invoke( this, cancelArgs );
 
                     if ( cancelArgs.IsCancelled )
@@ -277,7 +277,7 @@ namespace OblaRo.ViewModels.Designations
                     return;
 
                 var page = new PageLine( Page, Line );
-                var lineIndex = lines.FindLineIndex( page: page );
+                var lineIndex = lines.FindLineIndex( pageLine: page );
 
                 if ( lineIndex < 0 )
                     return;
@@ -504,7 +504,7 @@ namespace OblaRo.ViewModels.Designations
 
                     if( mediaHandler is not null )
                     {
-                        var cancelArgs = new ChangeEventArgs<string>( value: null, previousValue: null, isCancellable: true );
+                        var cancelArgs = new ChangeEventArgs<string>( null, null, isCancelable: true );
                         mediaHandler.Invoke( this, cancelArgs );
 
                         if( cancelArgs.IsCancelled )

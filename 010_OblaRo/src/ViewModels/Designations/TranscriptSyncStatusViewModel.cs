@@ -609,7 +609,7 @@ namespace OblaRo.ViewModels.Designations
 
             // The timer ticks every half second to refresh the elapsed time. It is started only
             // when the view appears.
-            _progressTimer = new System.Timers.Timer(TimeSpan.FromSeconds(0.5));
+            _progressTimer = new System.Timers.Timer(TimeSpan.FromSeconds(0.5).TotalMilliseconds);
             _progressTimer.Elapsed += ProgressTimer_Elapsed;
 
             SetViewSynchronizationEnabled(Depositions, true);
