@@ -72,7 +72,7 @@ namespace OblaRo.IO
         /// Cleans invalid file name characters within the specified filename string.
         /// Invalid characters are: \ / : * ? " < > |
         /// </summary>
-        public static string SanitizeFilename(string filename, char replaceInvalidCharsWith = '_', bool allowSpacesBeforeAfter = false)
+        public static string SanitizeFilename(this string filename, char replaceInvalidCharsWith = '_', bool allowSpacesBeforeAfter = false)
         {
             if (filename == null)
             {

@@ -69,7 +69,7 @@ namespace OblaRo.Reporting
 
 		public static bool SetAttributes(this COCXmlLink xmlLink, Link source)
 		{
-			xmlLink.CaseDbID = source.DatabaseId; ;
+			xmlLink.CaseDbID = source.DatabaseId.ToString();
 			xmlLink.VideoPos = source.Start;
 			xmlLink.IsTuned = source.Options?.IsTuned ?? false;
 			xmlLink.PGLN = source.PageLine.PgLn;
@@ -78,7 +78,7 @@ namespace OblaRo.Reporting
 			xmlLink.HideVideo = source.Options?.HideVideo ?? false;
 			xmlLink.SplitScreen = source.Options?.IsSplitScreen ?? false;
 
-			xmlLink.SourceDbID = source.Attachment?.DatabaseId;
+			xmlLink.SourceDbID = source.Attachment?.DatabaseId.ToString();
 			if (source.Attachment != null)
 			{
 				xmlLink.SourceMediaID = source.Attachment.Barcode;
@@ -95,7 +95,7 @@ namespace OblaRo.Reporting
 		
 		public static bool SetAttributes(this COCXmlDesignation xmlDesignation, IClipRecord source)
 		{
-			Limit limit = source.Limit;
+			Limit limit = (Limit)source.Limit;
 
 			xmlDesignation.StartTime = limit.Start;
 			xmlDesignation.StopTime = limit.Stop;

@@ -1,3 +1,4 @@
+using OblaRo.IO;
 using System;
 using System.Xml;
 using OblaRo.Services;

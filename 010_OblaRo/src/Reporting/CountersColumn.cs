@@ -3,7 +3,6 @@ namespace OblaRo.Reporting;
 using OblaRo.Collections;
 using OblaRo.Models;
 using OblaRo.Utils;
-using Text = OblaRo.Resources.Text;
 
 /// <summary>Counter(s) column in exported objection report.</summary>
 public class CountersColumn : DesignationsColumnBase {

@@ -3,7 +3,6 @@ using OblaRo.Settings;
 using OblaRo.Collections;
 using OblaRo.Threading;
 using System.Threading.Tasks;
-using OblaRo.Framework;
 
 namespace OblaRo.Reporting
 {

@@ -27,4 +27,14 @@ public interface IReportContext
     IRepository Repository { get; }
     ICasePaths CasePaths { get; }
     IPaths Paths { get; }
+
+    /// <summary>
+    /// The open case, as the legacy report builders read it.
+    /// </summary>
+    Case Case { get; }
+
+    /// <summary>
+    /// The case's designations (highlighters) for the legacy report builders.
+    /// </summary>
+    IDesignationsContext DesignationsContext { get; }
 }

@@ -8,8 +8,9 @@ namespace OblaRo.Reporting
     public abstract class LegacyReport : Report
     {
         protected LegacyReport(string xmlPath)
-            : base(Path.GetFileNameWithoutExtension(xmlPath))
+            : base(null)
         {
+            ReportName = FilenameWithoutExtension = Path.GetFileNameWithoutExtension(xmlPath);
             XmlPath = xmlPath;
         }
 

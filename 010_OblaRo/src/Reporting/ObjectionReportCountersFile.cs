@@ -1,7 +1,6 @@
 namespace OblaRo.Reporting;
 
 using OblaRo.IO;
-using OblaRo.Resources;
 using OblaRo.Utils;
 
 /// <summary>Objection report counter designation file, used to import data for export.</summary>

@@ -1,11 +1,8 @@
 using OblaRo.Collections;
 using OblaRo.Data;
-using OblaRo.Exports;
 using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Models;
-using OblaRo.Queries;
-using OblaRo.Search;
 using OblaRo.Transcripts;
 using System;
 using System.Collections.Generic;
@@ -424,7 +421,7 @@ namespace OblaRo.Reporting
                 if (remark.UsageCount <= 0 || column.AllowDuplicateObjections)
                 {
                     var matches = remark.Matches(designationEl?.Designation?.Parent?.Parent?.Id, designationEl?.Designation?.Limit?.PageLineRange ??
-                        PageLineRange.Empty, isResponse: false);
+                        PageLineRange.Empty, exact: false);
 
                     if (matches)
                     {
@@ -454,7 +451,7 @@ namespace OblaRo.Reporting
                 // Responses are matched against the objection's own range, not the passage's
                 // range.
                 var matches = remark.Matches(objectionEl?.ObjectedTo?.Designation?.Parent?.Parent?.Id, objectionEl?.Objection?.Range ??
-                    PageLineRange.Empty, isResponse: true);
+                    PageLineRange.Empty, exact: true);
 
                 if (matches)
                 {
@@ -482,7 +479,7 @@ namespace OblaRo.Reporting
             foreach (var remark in column.Content)
             {
                 var matches = remark.Matches(objectionEl?.ObjectedTo?.Designation?.Parent?.Parent?.Id, objectionEl?.Objection?.Range ??
-                    PageLineRange.Empty, isResponse: true);
+                    PageLineRange.Empty, exact: true);
 
                 if (matches)
                 {

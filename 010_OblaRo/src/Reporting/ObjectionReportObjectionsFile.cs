@@ -1,7 +1,6 @@
 namespace OblaRo.Reporting;
 
 using OblaRo.IO;
-using OblaRo.Resources;
 using OblaRo.Utils;
 
 /// <summary>Objection report objection designation file, used to import objection data for export.</summary>

@@ -1,7 +1,6 @@
 namespace OblaRo.Reporting;
 
 using OblaRo.IO;
-using OblaRo.Resources;
 using OblaRo.Utils;
 
 /// <summary>Objection report response designation file, used to import response data for export.</summary>

@@ -2,7 +2,6 @@ namespace OblaRo.Reporting;
 
 using OblaRo.Collections;
 using OblaRo.Models;
-using OblaRo.Resources;
 
 /// <summary>Designation(s) within a single deposition.</summary>
 public class ObjectionReportTranscriptText : ObjectionReportDeposition {

@@ -5,6 +5,7 @@ using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Models;
 using OblaRo.Utils;
+using Colors = OblaRo.Graphics.Colors;
 
 /// <summary>Objection list column base class for objections, responses, and rulings columns.</summary>
 public abstract class ObjectionsColumnBase : ObjectionReportColumn {
@@ -142,10 +143,8 @@ public abstract class ObjectionsColumnBase : ObjectionReportColumn {
                                 var remark = new Remark {
                                     DepositionId = depositionId,
                                     Range = new PageLineRange(
-                                        beginPage,
-                                        beginLine,
-                                        endPage,
-                                        endLine
+                                        new PageLine(beginPage, beginLine),
+                                        new PageLine(endPage, endLine)
                                     ),
                                     Text = text,
                                     Side = party,

@@ -2,6 +2,7 @@ namespace OblaRo.Reporting;
 
 using OblaRo.Collections;
 using OblaRo.Data;
+using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.Reporting;
@@ -25,6 +26,7 @@ public class ReportContext : CaseScopedContext, IReportContext {
                                 Lazy<IWordReportingEngine> wordEngine,
                                 Lazy<IFileManager> fileManager,
                                 Lazy<ITranscriptToolkit> transcriptToolkit,
+                                Lazy<IDesignationsContext> designationsContext,
                                 IOblaRoContext oblaRoContext)
             : base(caseContext, oblaRoContext) {
 
@@ -40,6 +42,7 @@ public class ReportContext : CaseScopedContext, IReportContext {
         ReportFactory = Reporting.ReportFactory.CreateFactory(this);
 
         _transcriptToolkit = transcriptToolkit;
+        _designationsContext = designationsContext;
         _fileManager = fileManager;
 
         // Fixed at construction from the case reports folder.
@@ -52,6 +55,8 @@ public class ReportContext : CaseScopedContext, IReportContext {
 
     private readonly Lazy<IFileManager> _fileManager;
     private readonly Lazy<ITranscriptToolkit> _transcriptToolkit;
+    private readonly Lazy<IDesignationsContext> _designationsContext;
+    private Case? _case;
     private readonly Lazy<IPdfReportingEngine> _pdfEngine;
     private readonly Lazy<IExcelReportingEngine> _excelEngine;
     private readonly Lazy<IWordReportingEngine> _wordEngine;
@@ -199,6 +204,13 @@ public class ReportContext : CaseScopedContext, IReportContext {
     public Services.ICasePaths CasePaths => CaseContext.CasePaths;
 
     public IPaths Paths => OblaRoContext.Paths;
+
+    /// <summary>
+    /// Made from the case folder on first use.
+    /// </summary>
+    public Case Case => _case ??= new Case(CaseContext.CasePaths.CaseFolder, OblaRoContext);
+
+    public IDesignationsContext DesignationsContext => _designationsContext.Value;
 
     #endregion
 }

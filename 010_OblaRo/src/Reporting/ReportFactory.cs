@@ -596,8 +596,8 @@ namespace OblaRo.Reporting
                 case TranscriptReportType.Standard:
                     return $"{prefix} - standard";
 
-                case TranscriptReportType.CondensedWithLineNumbers:
-                case TranscriptReportType.CondensedWithoutLineNumbers:
+                case TranscriptReportType.Condensed:
+                case TranscriptReportType.CondensedVertical:
                     return $"{prefix} - condensed";
 
                 default:
@@ -719,6 +719,10 @@ namespace OblaRo.Reporting
                 case ObjectionReportSettings:
                 case CombinedReportSettings:
                     return new ReportFactory(reportContext);
+
+                case LegacyDesignationReportSettings:
+                case LegacyTranscriptReportSettings:
+                    return new Legacy.LegacyReportFactory(reportContext);
 
                 default:
                     throw new ArgumentOutOfRangeException(nameof(reportContext), "Report settings are of unknown type.");

@@ -35,9 +35,9 @@ public class TranscriptReport : Report
 			case TranscriptReportType.Standard:
 				ReportName = "Standard Transcript Report";
 				break;
-			// Two-up and four-up layouts share one report name; only ReportType tells them apart.
-			case TranscriptReportType.Condensed2UP:
-			case TranscriptReportType.Condensed4UP:
+			// The horizontal and vertical condensed layouts share one report name; only ReportType tells them apart.
+			case TranscriptReportType.Condensed:
+			case TranscriptReportType.CondensedVertical:
 				ReportName = "Condensed Transcript Report";
 				break;
 			}

@@ -6,6 +6,14 @@ namespace OblaRo.Reporting;
 
 public class TranscriptReportLine : TranscriptReportElement
 {
+	/// <summary>
+	/// A line with no highlighter yet; the report factory adds them as it applies designations.
+	/// </summary>
+	public TranscriptReportLine(TranscriptLine line)
+		: this(line, null, null)
+	{
+	}
+
 	public TranscriptReportLine(TranscriptLine line, ReportHighlighterSummary primaryHighlighter, IReadOnlyArray<ReportHighlighterSummary> highlighters)
 	{
 		PrimaryHighlighter = primaryHighlighter;

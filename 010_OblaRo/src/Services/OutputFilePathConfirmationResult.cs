@@ -2,6 +2,7 @@
 
 using System.IO;
 using OblaRo.Collections;
+using OblaRo.IO;
 using OblaRo.Messages;
 using OblaRo.ViewModels;
 

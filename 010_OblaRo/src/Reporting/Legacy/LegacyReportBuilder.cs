@@ -118,7 +118,7 @@ namespace OblaRo.Reporting.Legacy
                 // without text.
                 if (cxL3Record is Designation cxDesignation)
                 {
-                    IReadOnlyArray<TranscriptLine> transcript = cxDesignation.GetDesignationLines(ReportContext.FileManager);
+                    IReadOnlyArray<TranscriptLine> transcript = cxDesignation.GetDesignationLines();
                     if (transcript.Count > 0)
                     {
                         xmlDesignation.SetText(transcript);
@@ -251,7 +251,7 @@ namespace OblaRo.Reporting.Legacy
                         rePresentation.CxDeponents.Add(designationMedia.Parent.Parent);
 
                     // add lines?
-                    if ((prReport.Style == OblaRo.Reporting.ReportStyle.Deposition) && (xmlDesigMedia != null))
+                    if ((prReport.Style == OblaRo.Settings.DesignationReportType.Standard) && (xmlDesigMedia != null))
                         reScene.AddLines(xmlDesigMedia);
 
                     await designationMedia.LoadChildren(ReportContext.Repository);
@@ -366,7 +366,7 @@ namespace OblaRo.Reporting.Legacy
                 return "condensed";
             }
             else if ((reportType is LegacyTranscriptReportSettings transReportSettings2)
-                     && transReportSettings2.ReportType == TranscriptReportType.TwoPerPage)
+                     && transReportSettings2.ReportType == TranscriptReportType.Standard)
             {
                 return "transcript";
             }

@@ -41,6 +41,8 @@ namespace OblaRo.Reporting.Legacy
             }
         }
 
+        public Task<IReadOnlyArray<Report>> Create(IReadOnlyArray<ICaseRecord> records) => Create(records, ExecutionStatus.None);
+
         public async Task<IReadOnlyArray<Report>> Create(IReadOnlyArray<ICaseRecord> records, IExecutionStatus status)
         {
             switch (ReportContext.Settings)
@@ -200,7 +202,7 @@ namespace OblaRo.Reporting.Legacy
             Guard.IsNotNull(cxNotebook, nameof(cxNotebook));
             try
             {
-                await cxNotebook.LoadChildren(ReportContext.Repository, null);
+                await cxNotebook.LoadChildren(ReportContext.Repository);
                 foreach (var item in cxNotebook.Children)
                 {
                     if (item.IsAttachmentRequired)
