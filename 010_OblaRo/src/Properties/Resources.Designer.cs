@@ -30,6 +30,11 @@ namespace OblaRo.Properties {
         /// </summary>
         public static string Error_Unexpected => ResourceManager.GetString(nameof(Error_Unexpected), Culture)!;
 
+        /// <summary>
+        /// Looks up a string like "resources/ggml/{0}".
+        /// </summary>
+        public static string App_Server_GgmlPath => ResourceManager.GetString(nameof(App_Server_GgmlPath), Culture)!;
+
         public static string Path_StorageFolderPath => ResourceManager.GetString(nameof(Path_StorageFolderPath), Culture)!;
 
         public static string Path_LogFolderName => ResourceManager.GetString(nameof(Path_LogFolderName), Culture)!;
@@ -53,5 +58,150 @@ namespace OblaRo.Properties {
         public static string Path_LicenseFolderName => ResourceManager.GetString(nameof(Path_LicenseFolderName), Culture)!;
 
         public static string Workspace_Filename_User => ResourceManager.GetString(nameof(Workspace_Filename_User), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "OK".
+        /// </summary>
+        public static string Caption_OK => ResourceManager.GetString(nameof(Caption_OK), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "No".
+        /// </summary>
+        public static string Caption_No => ResourceManager.GetString(nameof(Caption_No), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Cancel".
+        /// </summary>
+        public static string Caption_Cancel => ResourceManager.GetString(nameof(Caption_Cancel), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Continue".
+        /// </summary>
+        public static string Caption_Continue => ResourceManager.GetString(nameof(Caption_Continue), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Recent".
+        /// </summary>
+        public static string Workspace_Recent => ResourceManager.GetString(nameof(Workspace_Recent), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "AnnotatePresent.ocws".
+        /// </summary>
+        public static string Workspace_Filename_AnnotatePresent => ResourceManager.GetString(nameof(Workspace_Filename_AnnotatePresent), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "ShowAll.ocws".
+        /// </summary>
+        public static string Workspace_Filename_ShowAll => ResourceManager.GetString(nameof(Workspace_Filename_ShowAll), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "OblaRo".
+        /// </summary>
+        public static string App_Name => ResourceManager.GetString(nameof(App_Name), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Copyright © {0}".
+        /// </summary>
+        public static string App_Copyright => ResourceManager.GetString(nameof(App_Copyright), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Media Bar".
+        /// </summary>
+        public static string MediaBar_Caption => ResourceManager.GetString(nameof(MediaBar_Caption), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Dark Gray".
+        /// </summary>
+        public static string Theme_DarkGray => ResourceManager.GetString(nameof(Theme_DarkGray), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "DarkGray".
+        /// </summary>
+        public static string Theme_DarkGray_ClassName => ResourceManager.GetString(nameof(Theme_DarkGray_ClassName), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Light Gray".
+        /// </summary>
+        public static string Theme_LightGray => ResourceManager.GetString(nameof(Theme_LightGray), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "LightGray".
+        /// </summary>
+        public static string Theme_LightGray_ClassName => ResourceManager.GetString(nameof(Theme_LightGray_ClassName), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Searching...".
+        /// </summary>
+        public static string MediaBar_Search_Searching => ResourceManager.GetString(nameof(MediaBar_Search_Searching), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "all media".
+        /// </summary>
+        public static string MediaBar_Search_AllMedia => ResourceManager.GetString(nameof(MediaBar_Search_AllMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "No matches found in {0}".
+        /// </summary>
+        public static string MediaBar_Search_NoMatchesFoundIn => ResourceManager.GetString(nameof(MediaBar_Search_NoMatchesFoundIn), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "match".
+        /// </summary>
+        public static string MediaBar_Search_Match => ResourceManager.GetString(nameof(MediaBar_Search_Match), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "{0} found in {1}".
+        /// </summary>
+        public static string MediaBar_Search_MatchesFoundIn => ResourceManager.GetString(nameof(MediaBar_Search_MatchesFoundIn), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Add Media".
+        /// </summary>
+        public static string MediaRegistration_TitleAddMedia => ResourceManager.GetString(nameof(MediaRegistration_TitleAddMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Error".
+        /// </summary>
+        public static string MediaRegistration_TitleError => ResourceManager.GetString(nameof(MediaRegistration_TitleError), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "No media was selected to add.".
+        /// </summary>
+        public static string MediaRegistration_ErrorNoMedia => ResourceManager.GetString(nameof(MediaRegistration_ErrorNoMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Some of the selected files cannot be added as media.".
+        /// </summary>
+        public static string MediaRegistration_ErrorInvalidMedia => ResourceManager.GetString(nameof(MediaRegistration_ErrorInvalidMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Continue".
+        /// </summary>
+        public static string MediaRegistration_RegistrationDialog_ContinueCaption => ResourceManager.GetString(nameof(MediaRegistration_RegistrationDialog_ContinueCaption), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Resolve Conflicts".
+        /// </summary>
+        public static string MediaRegistration_RegistrationDialog_ResolveConflictsCaption => ResourceManager.GetString(nameof(MediaRegistration_RegistrationDialog_ResolveConflictsCaption), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "page".
+        /// </summary>
+        public static string MediaRegistration_RegistrationDialog_CountPage => ResourceManager.GetString(nameof(MediaRegistration_RegistrationDialog_CountPage), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "document".
+        /// </summary>
+        public static string MediaRegistration_RegistrationDialog_CountDocument => ResourceManager.GetString(nameof(MediaRegistration_RegistrationDialog_CountDocument), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "All conflicts are resolved. Do you want to proceed?".
+        /// </summary>
+        public static string MediaRegistration_ConflictsResolved_DoYouWantToProceed => ResourceManager.GetString(nameof(MediaRegistration_ConflictsResolved_DoYouWantToProceed), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Bates Number Conflict".
+        /// </summary>
+        public static string MediaRegistration_ConflictBates_TitleBatesNumberConflict => ResourceManager.GetString(nameof(MediaRegistration_ConflictBates_TitleBatesNumberConflict), Culture)!;
     }
 }

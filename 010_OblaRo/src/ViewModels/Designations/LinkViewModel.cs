@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using OblaRo.Collections;
-using OblaRo.Collections.ObjectModel;
 using OblaRo.Commands;
 using OblaRo.Comparers;
 using OblaRo.Data;
@@ -293,7 +292,7 @@ namespace OblaRo.ViewModels.Designations
                 // Padding applies only when the range is wider than both pads; e.g. a 10 s range
                 // with 2 s padding clamps the start to 2..8 s, while with 6 s padding no clamp is
                 // applied.
-                if ( !designationRange.IsEmpty && designationRange.Duration > padding * 2 )
+                if ( !designationRange.IsEmpty && designationRange.Duration > padding + padding )
                 {
                     var limit = new TimeRange( designationRange.Begin + padding, designationRange.End - padding );
                     startTime = startTime.Constrain( limit );

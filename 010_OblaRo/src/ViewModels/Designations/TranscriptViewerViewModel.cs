@@ -5,7 +5,6 @@ using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Messaging;
 using OblaRo.Models;
-using OblaRo.NavigationServices;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
@@ -17,7 +16,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using static OblaRo.Utils.Imports;
 
 namespace OblaRo.ViewModels.Designations
 {
@@ -551,7 +549,7 @@ namespace OblaRo.ViewModels.Designations
 				var text = line.Item;
 
 				// Find in current line
-				if (line.TryFindText(needle, IsSearchCaseSensitive))
+				if (line.TryFindText(needle, IsSearchCaseSensitive, false))
 				{
 					results.Add(line);
 					continue;
@@ -804,7 +802,7 @@ namespace OblaRo.ViewModels.Designations
 			using var _ = caseContext;
 
 			// Find the deposition segment associated with this designation
-			var depoClone = depo.Clone(deep: true);
+			var depoClone = depo.Clone(deepCopy: true);
 			DepositionSegment firstDepoSegment;
 
 			using (var repo = await caseContext.Repository.OpenRead())
@@ -882,7 +880,7 @@ namespace OblaRo.ViewModels.Designations
 				.Distinct()
 				.ToArray();
 
-			var depoClone = depo.Clone(deep: true);
+			var depoClone = depo.Clone(deepCopy: true);
 			IReadOnlyArray<DepositionSegment> depoSegments;
 
 			using (var repo = await caseContext.Repository.OpenRead())
@@ -898,7 +896,7 @@ namespace OblaRo.ViewModels.Designations
 				var depoSegment = depoSegments.FirstOrDefault(c => c.Limit.SegmentBarcodeId == id);
 
 				// If a VideoId has no matching segment, FirstOrDefault returns null here.
-				if (!depoSegment.TryFindExistingMediaPath(out _))
+				if (!depoSegment.TryFindExistingMediaPath(out var existingPath))
 				{
 					(missingFileNames ??= new List<string>()).Add(depoSegment.Filename);
 				}
@@ -1023,7 +1021,7 @@ namespace OblaRo.ViewModels.Designations
 
 		public async Task<ISceneRecord> AddSelection(bool scrollTo)
 		{
-			if (!TryGetSelection(out var lines, out var depo, out var presentation))
+			if (!TryGetSelection(out var lines, out var depo, out IScriptRecord presentation))
 				return null;
 
 			// A caller that wants the view scrolled to the new scene leaves the timestamp alone,
@@ -1202,7 +1200,7 @@ namespace OblaRo.ViewModels.Designations
 
 		public async Task AddLinkAtSelection()
 		{
-			if (!TryGetSelection(out var lines, out var depo, out var parentDesignation))
+			if (!TryGetSelection(out var lines, out var depo, out Designation parentDesignation))
 				return;
 
 			// Links attach to exactly one line. Any other selection count fails the guard.
@@ -1234,7 +1232,7 @@ namespace OblaRo.ViewModels.Designations
 
 		public async Task ClearLinkedAtSelection()
 		{
-			if (!TryGetSelection(out var lines, out var depo, out var designation))
+			if (!TryGetSelection(out var lines, out var depo, out Designation designation))
 				return;
 
 			Guard.IsCountBetween(1, 1, lines, nameof(lines));
@@ -1383,7 +1381,7 @@ namespace OblaRo.ViewModels.Designations
 
 		public async Task SetLimitToSelection()
 		{
-			if (!TryGetSelection(out var lines, out _, out var designation))
+			if (!TryGetSelection(out var lines, out Deposition deposition, out Designation designation))
 				return;
 
 			// Save scenes
@@ -1396,9 +1394,8 @@ namespace OblaRo.ViewModels.Designations
 
 			using (var repo = await caseContext.Repository.OpenReadWrite())
 			{
-				// raiseEvent: false suppresses the designation's change event. The highlight
-				// refresh below is called directly instead.
-				await TranscriptToolkit.UpdateDesignation(designation, lines.ToItems(), raiseEvent: false, repo);
+				// Links left outside the new range are confirmed with the user first.
+				await TranscriptToolkit.UpdateDesignation(designation, lines.ToItems(), doNotConfirmLinkRange: false, repo);
 				await repo.CommitChanges();
 			}
 
