@@ -5,6 +5,7 @@ using OblaRo.Windows.Shaders;
 
 using System;
 using System.Windows.Media;
+using OblaRo.Controls;
 
 namespace OblaRo.Windows.Controls
 {

@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
 using WindowsBlurEffect = System.Windows.Media.Effects.BlurEffect;
+using OblaRo.Controls;
 
 namespace OblaRo.Windows.Controls
 {

@@ -8,6 +8,7 @@ using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.Windows.Extensions;
 using OblaRo.Windows.Services;
+using OblaRo.Controls;
 
 namespace OblaRo.Windows.Controls
 {

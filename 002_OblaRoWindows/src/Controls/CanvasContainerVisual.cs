@@ -12,6 +12,7 @@ using OblaRo.Windows.Extensions;
 using WpfDrawingContext = System.Windows.Media.DrawingContext;
 using WpfSize = System.Windows.Size;
 using WpfTransform = System.Windows.Media.Transform;
+using OblaRo.Controls;
 
 
 namespace OblaRo.Windows.Controls

@@ -6,6 +6,7 @@ using OblaRo.Spatial;
 using OblaRo.Threading;
 
 using WinMedia = System.Windows.Media;
+using OblaRo.Controls;
 
 namespace OblaRo.Windows.Controls {
     public class DropShadowEffectRenderer

@@ -3,6 +3,7 @@ using OblaRo.Services;
 using OblaRo.Spatial;
 
 using WinMedia = System.Windows.Media;
+using OblaRo.Controls;
 
 namespace OblaRo.Windows.Controls {
     public abstract class EffectRenderer<TEffect>

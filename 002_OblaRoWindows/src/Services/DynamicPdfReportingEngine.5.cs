@@ -15,6 +15,7 @@ using Rectangle = ceTe.DynamicPDF.PageElements.Rectangle;
 using Path = ceTe.DynamicPDF.PageElements.Path;
 using Font = ceTe.DynamicPDF.Font;
 using Color = System.Drawing.Color;
+using OblaRo.Reporting;
 
 namespace OblaRo.Windows.Services
 {

@@ -21,6 +21,8 @@ using OblaRo.Windows.Extensions;
 using OblaRo.Windows.Views.MediaTrees;
 
 using KeyStates = System.Windows.Input.KeyStates;
+using OblaRo.ViewModels.MediaTrees;
+using OblaRo.Views.MediaTrees;
 
 namespace OblaRo.Windows.Services
 {

@@ -15,6 +15,9 @@ using System.Security.Permissions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using OblaRo.IO;
+using OblaRo.Licensing;
+using OblaRo.Messaging;
 
 namespace OblaRo.Windows.Services
 {

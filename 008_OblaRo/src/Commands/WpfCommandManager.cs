@@ -13,6 +13,8 @@ using OblaRo.Settings;
 using OblaRo.Utilities;
 using OblaRo.ViewModels.Designations;
 using OblaRo.Views.Designations;
+using OblaRo.Utils;
+using OblaRo.ViewModels;
 
 namespace OblaRo.Commands;
 

@@ -8,6 +8,7 @@ using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Spatial;
+using OblaRo.Windows.Controls;
 
 namespace OblaRo.Controls;
 

@@ -26,6 +26,7 @@ using Brush = System.Windows.Media.Brush;
 using Point = OblaRo.Spatial.Point;
 using Size = OblaRo.Spatial.Size;
 using Vector = OblaRo.Spatial.Vector;
+using OblaRo.Windows.Controls;
 
 namespace OblaRo.Controls;
 

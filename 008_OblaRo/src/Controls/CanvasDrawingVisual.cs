@@ -19,6 +19,8 @@ using Rectangle = OblaRo.Spatial.Rectangle;
 using Size = OblaRo.Spatial.Size;
 using PlatformColor = System.Windows.Media.Color;
 using PlatformSize = System.Windows.Size;
+using OblaRo.Windows.Controls;
+using OblaRo.Services;
 
 namespace OblaRo.Controls
 {

@@ -18,6 +18,8 @@ using OblaRo.Threading;
 using Vector = OblaRo.Spatial.Vector;
 using Transition = OblaRo.Drawing.Effects.Transition;
 using TransitionEventArgs = OblaRo.Drawing.Effects.TransitionEventArgs;
+using OblaRo.Windows.Controls;
+using OblaRo.Services;
 
 namespace OblaRo.Controls
 {

@@ -1,6 +1,8 @@
 using OblaRo.Spatial;
 using OblaRo.Extensions;
 using OblaRo.Drawing;
+using OblaRo.Services;
+using OblaRo.Windows.Controls;
 
 namespace OblaRo.Controls;
 

@@ -2,6 +2,8 @@ using System.Windows.Threading;
 using OblaRo.Spatial;
 using OblaRo.Extensions;
 using OblaRo.Drawing;
+using OblaRo.Services;
+using OblaRo.Windows.Controls;
 
 namespace OblaRo.Controls;
 

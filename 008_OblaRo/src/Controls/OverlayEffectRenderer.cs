@@ -4,6 +4,7 @@ using OblaRo.Extensions;
 using OblaRo.Spatial;
 using System.Linq;
 using System.Windows.Media;
+using OblaRo.Windows.Controls;
 
 namespace OblaRo.Controls;
 

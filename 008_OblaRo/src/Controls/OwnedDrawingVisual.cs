@@ -4,6 +4,8 @@ using OblaRo.Threading;
 using OblaRo.Spatial;
 using System.Windows;
 using System.Windows.Media;
+using OblaRo.Windows.Controls;
+using OblaRo.Services;
 
 namespace OblaRo.Controls;
 

@@ -4,6 +4,7 @@ using OblaRo.Threading;
 using OblaRo.Spatial;
 using System.Windows;
 using System.Windows.Media;
+using OblaRo.Services;
 
 namespace OblaRo.Controls;
 

@@ -11,6 +11,7 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Vector = OblaRo.Spatial.Vector;
+using OblaRo.Services;
 
 namespace OblaRo.Converters;
 

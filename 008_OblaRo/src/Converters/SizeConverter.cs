@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Data;
 using System.Windows;
+using OblaRo.Windows.Converters;
 
 
 namespace OblaRo.Converters

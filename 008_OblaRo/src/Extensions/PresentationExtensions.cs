@@ -22,6 +22,7 @@ using Point = System.Windows.Point;
 using Rect = System.Windows.Rect;
 using Size = OblaRo.Spatial.Size;
 using SolidColorBrush = System.Windows.Media.SolidColorBrush;
+using OblaRo.Windows.Controls;
 
 namespace OblaRo.Extensions;
 

@@ -1,5 +1,6 @@
 using System.Windows;
 using OblaRo.Views;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Extensions;
 public static class ViewModelExtensions

@@ -22,6 +22,7 @@ using OblaRo.Logging;
 using OblaRo.ViewModels;
 using OblaRo.Views;
 using OblaRo.Views.Presentation;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Services
 {

@@ -9,6 +9,7 @@ using OblaRo.Extensions;
 using OblaRo.Notifications;
 using OblaRo.Spatial;
 using OblaRo.Threading;
+using OblaRo.Windows.Controls;
 
 namespace OblaRo.Services {
 	public abstract class WpfCanvasRenderer : BufferedCanvasRenderer,

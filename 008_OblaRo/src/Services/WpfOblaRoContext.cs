@@ -22,6 +22,7 @@ using OblaRo.ViewModels;
 using OblaRo.ViewModels.MediaTrees;
 using OblaRo.Views;
 using SkiaSharp;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Services
 {

@@ -1,6 +1,7 @@
 using System.ComponentModel.Design;
 using System.Windows;
 using OblaRo.ViewModels;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views
 {

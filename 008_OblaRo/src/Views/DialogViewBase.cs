@@ -1,9 +1,10 @@
 using System.Windows;
 using MvvmCross;
 using MvvmCross.Platforms.Wpf.Presenters.Attributes;
+using OblaRo.Extensions;
 using OblaRo.ViewModels;
 
-namespace OblaRo.Views
+namespace OblaRo.Windows.Views
 {
     [MvxWindowPresentation(Modal = true)]
     public partial class DialogViewBase<TViewModel> : DialogViewBase<TViewModel, DialogResult>
@@ -46,6 +47,14 @@ namespace OblaRo.Views
             ShowInTaskbar = false;
             // Centres on the owning window rather than the screen.
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        }
+
+        /// <summary>
+        /// Closes the view model with the given result; the view closes with it.
+        /// </summary>
+        protected void CloseVM(TResult result)
+        {
+            ViewModel?.TryClose(result).HandleFaulted();
         }
     }
 }

@@ -7,6 +7,7 @@ using Infragistics.Windows.DockManager;
 using OblaRo.Diagnostics;
 using OblaRo.Services;
 using OblaRo.ViewModels;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views
 {

@@ -2,8 +2,9 @@ using System.Windows;
 using System.Windows.Automation.Peers;
 using OblaRo.Diagnostics;
 using OblaRo.ViewModels;
+using OblaRo.Views;
 
-namespace OblaRo.Views
+namespace OblaRo.Windows.Views
 {
     [DockablePresentation]
     public class DockableViewBase<TViewModel> : ViewBase<TViewModel>

@@ -2,6 +2,7 @@ using System.ComponentModel.Design;
 using System.Threading.Tasks;
 using System.Windows;
 using OblaRo.ViewModels;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views
 {

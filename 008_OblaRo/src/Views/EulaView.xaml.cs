@@ -2,6 +2,7 @@ using Humanizer;
 using OblaRo.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views
 {

@@ -2,6 +2,7 @@ using OblaRo.Models;
 using OblaRo.ViewModels;
 using System.Windows;
 using System.Windows.Interop;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views
 {

@@ -4,6 +4,7 @@ using OblaRo.Spatial;
 using OblaRo.ViewModels;
 using System;
 using System.Windows;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views
 {

@@ -1,4 +1,5 @@
 using OblaRo.ViewModels;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views
 {

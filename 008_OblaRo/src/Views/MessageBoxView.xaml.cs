@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using OblaRo.Controls.Images;
 using OblaRo.Extensions;
 using OblaRo.ViewModels;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views
 {

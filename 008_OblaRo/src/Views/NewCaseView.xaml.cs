@@ -2,6 +2,7 @@ namespace OblaRo.Views
 {
   using System.Windows;
   using OblaRo.ViewModels;
+  using OblaRo.Windows.Views;
   /// <summary>
   /// Interaction logic for NewCaseView.xaml
   /// </summary>

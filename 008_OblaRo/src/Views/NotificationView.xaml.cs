@@ -2,6 +2,7 @@ namespace OblaRo.Views
 {
   using OblaRo.ViewModels;
   using System.Windows;
+  using OblaRo.Windows.Views;
 
   /// <summary>
   /// Interaction logic for NotificationView.xaml

@@ -6,6 +6,7 @@ namespace OblaRo.Views
   using System.Threading.Tasks;
   using System.Windows;
   using System.Windows.Controls;
+  using OblaRo.Windows.Views;
 
   /// <summary>
   /// Interaction logic for NumericPromptDialogView.xaml

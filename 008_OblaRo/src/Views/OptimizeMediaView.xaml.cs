@@ -4,6 +4,8 @@ namespace OblaRo.Views
   using OblaRo.ViewModels;
   using SkiaSharp;
   using System.Windows;
+  using OblaRo.Media.Transcripts;
+  using OblaRo.Windows.Views;
 
   /// <summary>
   /// Interaction logic for OptimizeMediaView.xaml

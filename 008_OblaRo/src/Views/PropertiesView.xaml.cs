@@ -7,6 +7,7 @@ namespace OblaRo.Views
   using System.Windows;
   using System.Windows.Controls;
   using System.Windows.Input;
+  using OblaRo.Windows.Views;
 
   /// <summary>
   /// Dockable view of the properties panel

@@ -4,6 +4,7 @@ namespace OblaRo.Views
   using System.Runtime.ExceptionServices;
   using System.Windows;
   using System.Windows.Controls;
+  using OblaRo.Windows.Views;
 
   /// <summary>
   /// Interaction logic for RemapMediaFilesView.xaml

@@ -4,6 +4,7 @@ namespace OblaRo.Views
   using System;
   using System.Windows;
   using System.Windows.Controls;
+  using OblaRo.Windows.Views;
 
   /// <summary>
   /// Interaction logic for SplashScreenView.xaml

@@ -3,6 +3,13 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Views;
 
+/// <summary>
+/// A platform view; its view model is the MvvmCross view's.
+/// </summary>
+public interface IView : IMvxView
+{
+}
+
 public interface IView<TViewModel> : IView
     where TViewModel : class, IViewModel
 {

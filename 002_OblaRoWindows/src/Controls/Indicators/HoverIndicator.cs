@@ -1,5 +1,6 @@
 using OblaRo.Drawing;
 using OblaRo.ViewModels;
+using OblaRo.Controls;
 
 namespace OblaRo.Windows.Controls.Indicators
 {

@@ -16,6 +16,7 @@ using OblaRo.Windows.Services;
 using OblaRo.Input.Events;
 
 using Point = OblaRo.Spatial.Point;
+using OblaRo.Controls;
 
 namespace OblaRo.Windows.Controls.Indicators
 {

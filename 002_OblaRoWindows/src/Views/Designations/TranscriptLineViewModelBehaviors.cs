@@ -1,6 +1,12 @@
 namespace OblaRo.Windows.Views.Designations;
 
 using OblaRo.ViewModels.Designations;
+using OblaRo.Utils;
+using Microsoft.Xaml.Behaviors;
+using System.Windows;
+using System.Windows.Documents;
+using System.ComponentModel;
+using System.Windows.Controls;
 
 public partial class TranscriptLineViewModelBehaviors : Behavior<RichTextBox>, ISender
 {

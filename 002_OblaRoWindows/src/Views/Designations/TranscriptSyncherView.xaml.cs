@@ -10,6 +10,9 @@ namespace OblaRo.Windows.Views.Designations;
 
 using OblaRo.ViewModels.Designations;
 using OblaRo.Spatial;
+using System.Windows.Controls;
+using System.Windows;
+using OblaRo.ViewModels;
 
 [ServiceRegistration(ServiceInstanceScope.Transient, new Type[] { })]
 public partial class TranscriptSyncherView : TranscriptSyncherViewBase

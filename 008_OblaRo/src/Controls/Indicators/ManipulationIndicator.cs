@@ -17,6 +17,7 @@ using OblaRo.ViewModels;
 using Point = OblaRo.Spatial.Point;
 using Rectangle = OblaRo.Spatial.Rectangle;
 using Vector = OblaRo.Spatial.Vector;
+using OblaRo.Windows.Controls.Indicators;
 
 namespace OblaRo.Controls.Indicators
 {

@@ -15,6 +15,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Brushes = System.Windows.Media.Brushes;
 using Point = OblaRo.Spatial.Point;
+using OblaRo.Windows.Controls.Indicators;
 
 namespace OblaRo.Controls.Indicators;
 

@@ -12,6 +12,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using Brushes = System.Windows.Media.Brushes;
+using OblaRo.Windows.Controls.Indicators;
 
 namespace OblaRo.Controls.Indicators;
 

@@ -7,6 +7,7 @@ using OblaRo.ViewModels;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
+using OblaRo.Services;
 
 namespace OblaRo.Controls.Indicators;
 

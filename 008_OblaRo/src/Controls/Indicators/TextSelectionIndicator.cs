@@ -14,6 +14,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Brushes = System.Windows.Media.Brushes;
 using Vector = OblaRo.Spatial.Vector;
+using OblaRo.Windows.Controls.Indicators;
 
 namespace OblaRo.Controls.Indicators;
 

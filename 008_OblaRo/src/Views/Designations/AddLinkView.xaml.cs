@@ -1,5 +1,6 @@
 using System.Windows.Threading;
 using OblaRo.ViewModels.Designations;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.Designations;
 

@@ -1,4 +1,5 @@
 using OblaRo.ViewModels.Designations;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.Designations;
 

@@ -3,6 +3,7 @@ using OblaRo.Extensions;
 using OblaRo.Spatial;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.Designations;
 

@@ -1,5 +1,6 @@
 using OblaRo.Extensions;
 using OblaRo.ViewModels.Designations;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.Designations;
 

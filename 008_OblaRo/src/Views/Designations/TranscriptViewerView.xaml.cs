@@ -6,6 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using OblaRo.Extensions;
 using OblaRo.ViewModels.Designations;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.Designations;
 

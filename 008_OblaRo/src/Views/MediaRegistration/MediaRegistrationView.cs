@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using OblaRo.ViewModels.MediaRegistration;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.MediaRegistration;
 

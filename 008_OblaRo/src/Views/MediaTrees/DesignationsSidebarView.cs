@@ -1,4 +1,5 @@
 using OblaRo.ViewModels.MediaTrees;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.MediaTrees
 {

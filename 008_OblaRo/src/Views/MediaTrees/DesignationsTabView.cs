@@ -1,6 +1,7 @@
 using GongSolutions.Wpf.DragDrop;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.MediaTrees;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.MediaTrees
 {

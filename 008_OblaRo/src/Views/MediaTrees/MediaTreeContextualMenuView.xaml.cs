@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using MvvmCross;
 using OblaRo.ViewModels.MediaTrees;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.MediaTrees {
   [ServiceRegistration]

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.MediaTrees;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.MediaTrees {
 

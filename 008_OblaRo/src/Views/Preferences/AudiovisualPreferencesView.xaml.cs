@@ -1,5 +1,6 @@
 using OblaRo.ViewModels.Preferences;
 using System.Windows.Controls;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.Preferences
 {

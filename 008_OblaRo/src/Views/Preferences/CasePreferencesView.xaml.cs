@@ -1,4 +1,5 @@
 using OblaRo.ViewModels.Preferences;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.Preferences
 {

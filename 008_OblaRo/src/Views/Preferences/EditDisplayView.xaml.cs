@@ -1,5 +1,6 @@
 using System.Windows;
 using OblaRo.ViewModels.Preferences;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.Preferences
 {

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Input;
 using OblaRo.Commands;
 using OblaRo.ViewModels.Preferences;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.Preferences
 {

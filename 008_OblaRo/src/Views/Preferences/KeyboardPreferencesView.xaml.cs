@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using OblaRo.ViewModels.Preferences;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.Preferences
 {

@@ -1,3 +1,4 @@
+using OblaRo.Windows.Views;
 namespace OblaRo.Views.Preferences {
 
     /// <summary>

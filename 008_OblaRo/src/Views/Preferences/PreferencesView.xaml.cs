@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using OblaRo.Extensions;
 using OblaRo.ViewModels.Preferences;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.Preferences
 {

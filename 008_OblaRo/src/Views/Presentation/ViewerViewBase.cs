@@ -1,4 +1,5 @@
 using OblaRo.ViewModels.Presentation;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.Presentation
 {
