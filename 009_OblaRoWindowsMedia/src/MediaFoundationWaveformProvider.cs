@@ -17,7 +17,6 @@ using OblaRo.Media;
 using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.Settings;
-using OblaRo.Windows.Controls;
 using OblaRo.Windows.Extensions;
 
 namespace OblaRo.Windows.Media

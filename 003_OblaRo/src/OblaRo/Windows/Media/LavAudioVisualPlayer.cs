@@ -5,13 +5,14 @@ using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Media;
 using OblaRo.Services;
+using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.Windows.Extensions;
 using WPFMediaKit.DirectShow.MediaPlayers;
 
 
 [ServiceRegistration(ServiceInstanceScope.Context, new[] { typeof(ILavAudiovisualPlayer) })]
-public class LavAudiovisualPlayer :
+public partial class LavAudiovisualPlayer :
     AudiovisualPlayer,
     ILavAudiovisualPlayer
 {
@@ -23,11 +24,13 @@ public class LavAudiovisualPlayer :
 
 
     public LavAudiovisualPlayer(
+        LavPlayerSettings settings,
         IDispatcher dispatcher,
         IMediaContext mediaContext,
         Lazy<IOblaRoContext> oblaRoContext)
         : base(dispatcher, oblaRoContext)
     {
+        Settings = settings;
         _mediaContext = mediaContext;
         // Speeds outside 1% to 300% are not offered.
         this.SupportedPlaybackRates = new Range(0.01f,3.0f);
@@ -122,20 +125,6 @@ public class LavAudiovisualPlayer :
         return brush;
     }
 
-    public override async Task<bool> Play()
-    {
-        var cm = await base.Play();
-
-        return cm;
-    }
-
-    public override async Task<bool> Pause()
-    {
-        var cm = await base.Pause();
-
-        return cm;
-    }
-
     // Event handlers are detached and the fields cleared before the dispatchers are touched, so
     // late callbacks find no renderer or player and return early.
     public override async Task Unload()
@@ -147,6 +136,16 @@ public class LavAudiovisualPlayer :
 
         this.Player = null;
         this.Renderer = null;
+
+        if (_pausedUpdateTimer is { } t)
+        {
+            // The field is cleared first so that a repeated Unload skips the timer teardown.
+            _pausedUpdateTimer = null;
+
+            t.Elapsed -= _pausedUpdateTimer_Elapsed;
+            t.Enabled = false;
+            t.Dispose();
+        }
 
         if (renderer is not null)
             renderer.IsRenderingEnabled = false;
@@ -213,7 +212,7 @@ public class LavAudiovisualPlayer :
         await this.Unload();
     }
 
-    protected override async Task Initialize(CancellationToken token, TimeSpan position)
+    protected override async Task Initialize(TimeSpan position, CancellationToken token)
     {
         LavPlayerCore p;
 
@@ -224,6 +223,13 @@ public class LavAudiovisualPlayer :
             token.ThrowIfCancellationRequested();
 
             if (this.Player is not null) return;
+
+            _pausedUpdateTimer = new System.Timers.Timer()
+            {
+                Enabled = true,
+                Interval = 5000
+            };
+            _pausedUpdateTimer.Elapsed += _pausedUpdateTimer_Elapsed;
 
             this.Renderer = new LavD3DRenderer
             {
@@ -248,9 +254,31 @@ public class LavAudiovisualPlayer :
         // multithreaded apartment.
         this.EnsurePlayerThread(p);
 
-        await p.Dispatcher.InvokeAsync(async () =>
+        await p.Dispatcher.InvokeAsync(() =>
         {
-            await this.Player.Open();
+            try
+            {
+                //	Apply initial transform state
+                p.Balance = (double)Balance;
+                p.Volume = (double)Volume;
+
+                // A case-insensitive "evr" setting selects the enhanced renderer. Any
+                // other value, including a missing one, selects VMR9.
+                if (Settings.VideoRenderer?.ToLower() == "evr")
+                    p.VideoRenderer = VideoRendererType.EnhancedVideoRenderer;
+                else
+                    p.VideoRenderer = VideoRendererType.VideoMixingRenderer9;
+                // Positions are exchanged in media time, which SeekInternal and
+                // TryGetPlayerTime assume.
+                p.PreferedPositionFormat = MediaPositionFormat.MediaTime;
+
+                //	Kick off load: setting the path opens the media
+                p.SourcePath = SourcePath;
+            }
+            catch (Exception e)
+            {
+                Log.Handle(e);
+            }
         });
     }
 
@@ -477,6 +505,11 @@ public class LavAudiovisualPlayer :
     }
 
     TaskCompletionSource<bool> Open { get; }
+
+    /// <summary>
+    /// The LAV player settings the media provider chose this player by.
+    /// </summary>
+    protected LavPlayerSettings Settings { get; }
 
     private LavD3DRenderer? Renderer { get; set; }
     private LavPlayerCore? Player { get; set; }

@@ -333,7 +333,7 @@ public class LavPlayerCore : MediaSeekingPlayer
         settings.SetRuntimeConfig(true);
         settings.SetHWAccel(LAVHWAccel.LAVHWAccel_None);
 
-        AudiovisualPlayerSettings playerSettings = this.MediaContext.AppSettings.AudiovisualSettings.PlayerSettings;
+        AudiovisualPlayerSettings playerSettings = this.MediaContext.AppSettings.Audiovisuals.PlayerSettings;
         bool auto = false;
         LAVHWAccel hwa;
         // A HardwareDecoder value that does not parse as an LAVHWAccel name selects automatic
