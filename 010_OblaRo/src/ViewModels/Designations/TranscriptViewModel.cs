@@ -414,9 +414,9 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
 
     var result = await prompt.ShowDialog();
 
-    // Only DialogResult.None is treated as cancel. Callers compare the result with Yes to tell the
-    // two other choices apart.
-    if (result == DialogResult.None)
+    // Cancel (also what closing the prompt gives) throws. Callers compare the result with Yes to
+    // tell the two other choices apart.
+    if (result == DialogResult.Cancel)
     {
       throw new OperationCanceledException();
     }
@@ -450,7 +450,7 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
 
     var result = await prompt.ShowDialog();
 
-    if (result == DialogResult.None)
+    if (result == DialogResult.Cancel)
     {
       throw new OperationCanceledException();
     }
@@ -500,7 +500,7 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
 
       // Reads the page just assigned to the line, so the overrides set by callers (such as an
       // enlarged first page) decide where the wrap falls.
-      var linesInPage = lineCountsByPage.GetValueOrDefault(line.Item.Page, linesPerPage);
+      var linesInPage = lineCountsByPage.TryGetValue(line.Item.Page, out var pageLineCount) ? pageLineCount : linesPerPage;
 
       if (lineNumber > linesInPage)
       {
@@ -609,7 +609,7 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
     if (blankLinesToRemove > blankStartingLines)
     {
       // Stops a request to remove more blank lines than exist at the start.
-      ArgumentOutOfRangeException.ThrowIfGreaterThan(blankLinesToRemove, blankStartingLines);
+      throw new ArgumentOutOfRangeException(nameof(blankLinesToRemove), blankLinesToRemove, null);
     }
 
     // remove remaining blank starting lines
