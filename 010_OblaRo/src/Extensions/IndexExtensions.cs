@@ -26,4 +26,11 @@ public static class IndexExtensions
 
         return true;
     }
+
+    /// <summary>
+    /// The text with the characters at the range's indexes (both ends included) replaced; an
+    /// empty range replaces nothing.
+    /// </summary>
+    public static string Replace(this string text, RangeI range, string replacement) =>
+        range.IsEmpty ? text : text.Substring(0, range.Begin) + replacement + text.Substring(range.End + 1);
 }

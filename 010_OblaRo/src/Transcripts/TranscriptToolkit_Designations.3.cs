@@ -2,6 +2,7 @@ using OblaRo.ViewModels;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Models;
+using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
 

@@ -182,7 +182,8 @@ namespace OblaRo.Transcripts
                 // the DTO reflects the current sync state.
                 lineVM.Item.IsSynced = lineVM.IsSynced;
                 lineVM.Item.VideoId = segment.Item.Limit.SegmentBarcodeId;
-                lineVM.Item.VideoRange = lineVM.SyncInfo.VideoTimeRange;
+                lineVM.Item.VideoStartTime = lineVM.SyncInfo.VideoTimeRange.Begin;
+                lineVM.Item.VideoStopTime = lineVM.SyncInfo.VideoTimeRange.End;
                 lineVM.Item.SyncScore = lineVM.IsSynced ? lineVM.SyncInfo.Score : null;
 
                 dtos.Add(new TranscriptLineDto(lineVM.Item));

@@ -3,6 +3,7 @@ using OblaRo.Commands;
 using OblaRo.Data;
 using OblaRo.Dto;
 using OblaRo.Models;
+using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;

@@ -60,7 +60,7 @@ namespace OblaRo.ViewModels.Designations
                 content: presentationContext.PresentationContent,
                 canvas: presentationContext.PresentationCanvas,
                 renderer: presentationContext.PresentationRenderer,
-                viewModelContext: presentationContext
+                canvasContext: presentationContext
             )
         {
             this.TranscriptToolkit = transcriptToolkit;

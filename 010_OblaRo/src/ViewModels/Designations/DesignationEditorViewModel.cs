@@ -993,7 +993,7 @@ namespace OblaRo.ViewModels.Designations
                     await TranscriptToolkit.InsertClearLink(
                         active.Designation,
                         line,
-                        time: relativeiTime,
+                        position: relativeiTime,
                         repo);
 
                     await repo.CommitChanges();

@@ -266,7 +266,7 @@ public class EditTranscriptTextViewModel :
 				// lines each, so the last page of lines goes to the highest new page number. The
 				// lines left over stay on the first page.
 				for (var i = firstPageNumber + extraPageCount; i > firstPageNumber; i--) {
-					var linesForPage = firstPageLines.TakeLast(linesPerPage);
+					var linesForPage = firstPageLines.Skip(Math.Max(0, firstPageLines.Count - linesPerPage));
 					var line = 1;
 					foreach (var l in linesForPage) {
 						l.Item.Page = i;

@@ -102,9 +102,9 @@ namespace OblaRo.ViewModels.Designations
                             }
                         }
 
-                        // RangeI appears to be inclusive, so Length is one less than the text
-                        // length: "abc" at index 4 gives range 4..6, Length 2, and endOfMatchIndex
-                        // 6 is the last matched character, not the one after it.
+                        // RangeI includes both ends and its Length counts them: "abc" at index 4
+                        // gives range 4..6, Length 3, so endOfMatchIndex 7 is the character just
+                        // after the match.
                         var endOfMatchIndex = index + range.Length;
 
                         if (index < lineText.Length && endOfMatchIndex != lineText.Length)

@@ -312,7 +312,7 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
         {
           // Takes a page-sized block from the end of the first page. Later iterations take earlier
           // blocks and give them larger page offsets.
-          var newPageFirstExtraLines = firstPageLines.TakeLast(linesPerPage).ToList();
+          var newPageFirstExtraLines = firstPageLines.Skip(Math.Max(0, firstPageLines.Count - linesPerPage)).ToList();
           var removeCount = newPageFirstExtraLines.Count;
 
           firstPageLines.RemoveRange(firstPageLines.Count - removeCount, removeCount);

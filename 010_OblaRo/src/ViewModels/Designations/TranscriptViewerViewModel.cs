@@ -1317,9 +1317,9 @@ namespace OblaRo.ViewModels.Designations
 
 			using (var repo = await caseContext.Repository.OpenReadWrite())
 			{
-				// firstLineConsumedCount: 1 keeps the last selected line in the first part, so the
-				// split falls after the selection.
-				newScene = await TranscriptToolkit.SplitDesignation(scene, designation, lastLine.Item.PageLine, firstLineConsumedCount: 1, extraOffsetMs: 0, repo);
+				// offset: 1 keeps the last selected line in the first part, so the split falls
+				// after the selection.
+				newScene = await TranscriptToolkit.SplitDesignation(scene, designation, lastLine.Item.PageLine, offset: 1, removeLineCountBeforeSplit: 0, repo);
 
 				// Save changes (commit actions)
 				await repo.CommitChanges();
@@ -1484,11 +1484,11 @@ namespace OblaRo.ViewModels.Designations
 					droppedOnDesignation,
 					droppedAtLine.Item,
 					droppedRecord,
-					isAttachingToRecord: false,
-					isAttachingMediaSource: false,
-					isAutoPlay: false,
+					hideLink: false,
+					hideText: false,
+					hideVideo: false,
 					isDefaultSplitScreen,
-					extraOffsetMs: null,
+					position: null,
 					repo);
 
 				await repo.CommitChanges();
