@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
+using OblaRo.Services;
 using OblaRo.Transcripts;
 
 namespace OblaRo.Models
