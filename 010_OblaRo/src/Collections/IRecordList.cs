@@ -6,9 +6,9 @@ namespace OblaRo.Collections;
 /// <summary>
 /// An observable list of records, indexed by primary key.
 /// </summary>
-public interface IRecordList
+public interface IRecordList : IIndexedList
 {
-    IReadOnlyArray<IRecord> ReadOnly { get; }
+    new IReadOnlyArray<IRecord> ReadOnly { get; }
 }
 
 /// <summary>

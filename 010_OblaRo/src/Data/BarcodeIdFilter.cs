@@ -8,7 +8,7 @@ namespace OblaRo.Data;
 /// </summary>
 public sealed class BarcodeIdFilter : IntegerRecordFilter
 {
-    public BarcodeIdFilter (int barcodeId) : base(nameof(IMediaChildRecord.BarcodeId), barcodeId)
+    public BarcodeIdFilter (int barcodeId) : base(nameof(IChildMediaRecord.BarcodeId), barcodeId)
     { }
     
     public override IRecordFilter Clone () => new BarcodeIdFilter(Value);

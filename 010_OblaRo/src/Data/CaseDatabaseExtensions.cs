@@ -34,7 +34,7 @@ namespace OblaRo.Data
             {
                 // A valid case holds exactly one version record; none or several means the case
                 // properties are unusable.
-                var versions = db.Select(t, dataContext.RecordSources.CaseVersion, RecordRange.First, status).ToReadOnly();
+                var versions = db.Select(t, dataContext.RecordSources.CaseVersion, RecordRange.First, status).ToReadOnly<CaseVersion>();
                 if (versions.Count != 1) throw new CaseDatabaseException(Resources.Case_OpenCase_ErrorCasePropertiesNotValid);
 
                 version = versions[0];
@@ -148,7 +148,7 @@ namespace OblaRo.Data
                 var propsA = db.Select(t, sources.CaseProperties, RecordRange.First);
                 // Zero or several property records both count as a corrupt case.
                 if (propsA.Count != 1) throw new CaseDatabaseException(Resources.Case_OpenCase_ErrorCasePropertiesNotValid);
-                var props = propsA[0];
+                var props = (CaseProperties)propsA[0];
                 return props;
             }
         }
@@ -234,8 +234,8 @@ namespace OblaRo.Data
                 var l1 = sources.GetSource<IL1Media>();
                 // Columns are only added when missing, so a step that repeats after an
                 // interruption does not fail.
-                if (!db.HasColumn(l1, nameof(IL1Media.Options), status.CancellationToken))
-                    db.AddTextColumn(l1, nameof(IL1Media.Options), ct: status.CancellationToken);
+                if (!db.HasColumn(l1, "Options", status.CancellationToken))
+                    db.AddTextColumn(l1, "Options", token: status.CancellationToken);
 
                 current = UpdateCaseVersion("1.3", caseVersion, db, sources, status);
             }
@@ -268,7 +268,7 @@ namespace OblaRo.Data
             {
                 var propsSource = sources.GetSource<CaseProperties>();
                 if (!db.HasColumn(propsSource, nameof(CaseProperties.Settings), status.CancellationToken))
-                    db.AddTextColumn(propsSource, nameof(CaseProperties.Settings), ct: status.CancellationToken);
+                    db.AddTextColumn(propsSource, nameof(CaseProperties.Settings), token: status.CancellationToken);
 
                 current = UpdateCaseVersion("1.7", caseVersion, db, sources, status);
             }
@@ -302,15 +302,15 @@ namespace OblaRo.Data
             if ((current.Major == 1) && (current.Minor < 9))
             {
                 var l4 = sources.GetSource<IL4Media>();
-                if (!db.HasColumn(l4, nameof(IL4Media.Filename), status.CancellationToken))
-                    db.AddTextColumn(l4, nameof(IL4Media.Filename), ct: status.CancellationToken);
+                if (!db.HasColumn(l4, "Filename", status.CancellationToken))
+                    db.AddTextColumn(l4, "Filename", token: status.CancellationToken);
 
                 if (!db.HasColumn(l4, nameof(IL4Media.Children), status.CancellationToken))
                     db.AddIntegerColumn(l4, nameof(IL4Media.Children), true, 0, status.CancellationToken);
 
                 var users = sources.GetSource<User>();
                 if (!db.HasColumn(users, nameof(User.Machine), status.CancellationToken))
-                    db.AddTextColumn(users, nameof(User.Machine), ct: status.CancellationToken);
+                    db.AddTextColumn(users, nameof(User.Machine), token: status.CancellationToken);
 
                 current = UpdateCaseVersion("1.9", caseVersion, db, sources, status);
             }
@@ -348,8 +348,8 @@ namespace OblaRo.Data
             if ((current.Major == 1) && (current.Minor < 14))
             {
                 var notebooks = sources.GetSource<Notebook>();
-                if (!db.HasColumn(notebooks, nameof(Notebook.Options), status.CancellationToken))
-                    db.AddTextColumn(notebooks, nameof(Notebook.Options), ct: status.CancellationToken);
+                if (!db.HasColumn(notebooks, "Options", status.CancellationToken))
+                    db.AddTextColumn(notebooks, "Options", token: status.CancellationToken);
 
                 current = UpdateCaseVersion("1.14", caseVersion, db, sources, status);
             }

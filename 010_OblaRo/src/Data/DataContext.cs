@@ -6,6 +6,7 @@ using Autofac;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.IO;
+using OblaRo.IO.Formats;
 using OblaRo.Models;
 using OblaRo.Settings;
 using OblaRo.Services;

@@ -21,6 +21,11 @@ public class DataField<TOwner, TValue> : DataField, IValueProvider<TOwner, TValu
 
     public override bool CanSetValue => _setter != null;
 
+    /// <summary>
+    /// The value the field stands for when a source holds none, as registered.
+    /// </summary>
+    public TValue? DefaultValue { get; init; }
+
     public override object? GetValue(ISerializable owner)
     {
         if (owner is not TOwner record) {

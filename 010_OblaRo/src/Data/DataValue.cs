@@ -831,6 +831,63 @@ namespace OblaRo.Data
 			value = values.AsReadOnlyArray();
 			return true;
 		}
+
+		/// <summary>
+		///   Reads text as the inverse of <see cref="Serialize(double, int)"/> and its siblings:
+		///   invariant numbers, seconds for a time span, "x, y" for a point.
+		/// </summary>
+		private static bool TryDeserialize<T>(string? str, out T value)
+			where T : struct
+		{
+			object? result = null;
+			if (str is not null)
+			{
+				if (typeof(T) == typeof(double) && double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
+					result = number;
+				else if (typeof(T) == typeof(TimeSpan) && double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds))
+					result = TimeSpan.FromSeconds(seconds);
+				else if (typeof(T) == typeof(Point) && Point.TryParse(str, out var point))
+					result = point;
+				else if (typeof(T) == typeof(TimeRange) && TimeRange.TryParse(str, out var range))
+					result = range;
+			}
+
+			value = result is T t ? t : default;
+			return result is T;
+		}
+
+		/// <summary>
+		///   Runs a type's own parser on the text.
+		/// </summary>
+		private static bool TryParse<TValue, TResult>(string input, TryParseDelegate<TValue> parse, out TResult? result)
+			where TValue : TResult
+		{
+			if (parse(input, out var value) && value is not null)
+			{
+				result = value;
+				return true;
+			}
+
+			result = default;
+			return false;
+		}
+
+		/// <summary>
+		///   Runs a number parser on the text, reading it the way numbers are written here:
+		///   invariant culture, with a decimal point and optional thousands separators.
+		/// </summary>
+		private static bool TryParseNumeric<TValue, TResult>(string input, TryParseNumericDelegate<TValue> parse, out TResult? result)
+			where TValue : TResult
+		{
+			if (parse(input, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value))
+			{
+				result = value;
+				return true;
+			}
+
+			result = default;
+			return false;
+		}
 		#endregion
 
 		#region Properties

@@ -1,3 +1,4 @@
+using System.Data;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Models;
@@ -11,6 +12,16 @@ namespace OblaRo.Data;
 public static class DatabaseExtensions
 {
   #region Methods
+
+  /// <summary>
+  /// Creates a command on the transaction's connection that runs within the transaction.
+  /// </summary>
+  public static IDbCommand CreateCommand(this IDbTransaction transaction)
+  {
+    var command = transaction.Connection.CreateCommand();
+    command.Transaction = transaction;
+    return command;
+  }
 
   public static IReadOnlyArray<TRecord> SelectRecords<TRecord>(this IDatabase db, ITransaction txn, IRecordSource<TRecord> source, IRecordRange range, IExecutionStatus status) where TRecord : class, IRecord => db.Select(txn, source, range, status).ToReadOnly<TRecord>();
 

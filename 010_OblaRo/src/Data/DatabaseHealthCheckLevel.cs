@@ -7,6 +7,10 @@ namespace OblaRo.Data;
 public enum DatabaseHealthCheckLevel
 {
     /// <summary>
+    /// No check is made.</para>
+    /// </summary>
+    None = -1,
+    /// <summary>
     /// Default, QuickCheck = 0 and RecordCounts, Full = 3 share values. Switching on them or
     /// calling ToString cannot tell the aliases apart.
     /// </summary>

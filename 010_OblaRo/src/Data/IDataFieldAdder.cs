@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq.Expressions;
 
 namespace OblaRo.Data;
 
@@ -16,10 +17,20 @@ public interface IDataFieldAdder<TOwner> where TOwner : ISerializable
     /// </summary>
     IDataFieldAdder<TOwner> Add<TValue>(string name, Func<TOwner, TValue> getter) where TValue : ISerializable;
 
-    IDataFieldAdder<TOwner> Add<TValue>(string name, Func<TOwner, TValue> getter, Action<TOwner, TValue> setter);
+    IDataFieldAdder<TOwner> Add<TValue>(string name, Func<TOwner, TValue> getValue, Action<TOwner, TValue> setValue);
+
+    /// <summary>
+    /// The field is named after the property that <paramref name="getValue"/> reads.
+    /// </summary>
+    IDataFieldAdder<TOwner> Add<TValue>(Expression<Func<TOwner, TValue>> getValue, Action<TOwner, TValue> setValue);
+
+    /// <summary>
+    /// defaultValue is the value the field stands for when a source holds none.
+    /// </summary>
+    IDataFieldAdder<TOwner> Add<TValue>(string name, Func<TOwner, TValue> getValue, Action<TOwner, TValue> setValue, TValue defaultValue);
 
     /// <summary>
     /// key marks this field as the primary or foreign key used to link parent and child records.
     /// </summary>
-    IDataFieldAdder<TOwner> Add<TValue>(string name, Func<TOwner, TValue> getter, Action<TOwner, TValue> setter, DataKeyField key);
+    IDataFieldAdder<TOwner> Add<TValue>(string name, Func<TOwner, TValue> getValue, Action<TOwner, TValue> setValue, DataKeyField key);
 }

@@ -28,7 +28,7 @@ public class NotebookRecordSource : RecordSource<Notebook, Notebook>
             return new PrimaryKeyInequalityFilter(0, ComparisonOperator.GreaterThan);
         }
         searchFilters = ReadOnlyArray.AsReadOnlyArrayOf(
-            new RecordSearchFilter(notebookType: RecordSearchNotebookType.Container, notebookIsMedia: true));
+            new RecordSearchFilter(null, notebookType: RecordSearchNotebookType.Container, isRoot: true));
         // Without descendants, only top-level notebooks, those with a parent of 0, are returned.
         return new ParentKeyFilter(this, 0);
     }

@@ -29,6 +29,10 @@ public class RecordFilterList : IRecordFilterList
 
     public void Add(IRecordFilter filter) => _filters.Add(filter);
 
+    public void AddRange(IEnumerable<IRecordFilter> filters) => _filters.AddRange(filters);
+
+    public void Insert(int index, IRecordFilter filter) => _filters.Insert(index, filter);
+
     /// <summary>
     /// An AND list excludes all records when any filter does; an OR list when every filter does.
     /// </summary>

@@ -16,7 +16,7 @@ public abstract class RecordFilterMultipleBase<TValue> : IRecordFilter
 
     public string FieldName { get; }
 
-    public IReadOnlyList<TValue> Values { get; }
+    public List<TValue> Values { get; }
 
     public virtual bool ExcludesAllRecords => Values.Count == 0;
 

@@ -31,8 +31,8 @@ public class RecordOrder : IRecordOrder
     /// <summary>
     /// Orders by the primary key of the source.
     /// </summary>
-    public static RecordOrder ByPrimaryKey(IRecordSource source, bool isAscending = true)
-        => new(source.FieldInfo.PrimaryKeyField.Name, (x, y) => x.PrimaryKey.CompareTo(y.PrimaryKey), !isAscending);
+    public static RecordOrder ByPrimaryKey(IRecordSource source, bool descending = false)
+        => new(source.FieldInfo.PrimaryKeyField.Name, (x, y) => x.PrimaryKey.CompareTo(y.PrimaryKey), descending);
 
     /// <summary>
     /// Orders child records by the key of their parent, then by their display order.

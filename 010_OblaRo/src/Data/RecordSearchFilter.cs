@@ -11,8 +11,8 @@ public class RecordSearchFilter : ICanClone<RecordSearchFilter>
 	/// </summary>
 	public static IReadOnlyArray<RecordSearchFilter> AllMediaTypes { get; } =
 		ForMediaType(
-			Enum.GetValues<MediaType>()
-			    .Where((i) => i != MediaType.None)
+			Enum.GetValues(typeof(Models.MediaType)).Cast<Models.MediaType>()
+			    .Where((i) => i != Models.MediaType.None)
 			    .ToArray());
 
 	public RecordSearchFilter(MediaType? mediaType, MediaType? sceneType = null, bool? isLinked = null, bool? hasSynchedTranscript = null,
@@ -80,7 +80,7 @@ public class RecordSearchFilter : ICanClone<RecordSearchFilter>
 
 	public static RecordSearchFilter ForDeposition(bool? hasSynchedTranscript = null)
 	{
-		return new RecordSearchFilter(MediaType.Deposition, hasSynchedTranscript: hasSynchedTranscript);
+		return new RecordSearchFilter(Models.MediaType.Deposition, hasSynchedTranscript: hasSynchedTranscript);
 	}
 
 	public static RecordSearchFilter ForMedia(MediaType? mediaType, MediaType? sceneType = null, bool? isLinked = null, bool? hasSynchedTranscript = null)

@@ -371,7 +371,7 @@ public class Repository : CaseScopedService, IRepository
                     AppMessenger.Send(new UserActivityMessage(sourceActivities.AsReadOnlyArray()));
 
                     // Propagate changes to the view model
-                    changeToken = ChangesOp.CreateToken(caseContext, throwIfNotStarted: false);
+                    changeToken = ChangesOp.CreateToken(caseContext);
                     // Propagation reports into the first 75% of the change operation's progress.
                     records = await changeToken.Run(s => Propagate(changes, repo, s.ToRange(0.75f)));
                 }

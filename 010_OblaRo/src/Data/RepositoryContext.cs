@@ -179,8 +179,8 @@ internal abstract class RepositoryContext : Repository.RepositoryContextInternal
         }
 
         var mode = IsWriteable
-            ? IO.LockFileMode.ReadWrite
-            : IO.LockFileMode.ReadOnly;
+            ? IO.LockFileMode.WriteExclusive
+            : IO.LockFileMode.ReadShared;
 
         var lockFile = new IO.LockFile(LockFilePath, mode, DataContext.FileManager);
         var success = false;

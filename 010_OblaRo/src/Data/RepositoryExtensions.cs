@@ -154,7 +154,7 @@ public static class RepositoryExtensions
         foreach (var m in media)
         {
             // The clone keeps the source id. It is inserted as a new record in its own right.
-            var clone = (IMediaRecord)((IRecord)m).Clone(includeId: true, includeChildren: true);
+            var clone = (IMediaRecord)((IRecord)m).Clone(false, true);
 
             if (m is IChildRecord child && child.HasParent)
             {
@@ -177,7 +177,7 @@ public static class RepositoryExtensions
 
             if (m is IHasLimit withLimit)
             {
-                var limit = (Limit)withLimit.Limit.Clone(includeId: true, includeChildren: true);
+                var limit = (Limit)withLimit.Limit.Clone(false, true);
                 ((IHasLimit)clone).Limit = limit;
                 toInsert.Add(limit);
             }
@@ -187,7 +187,7 @@ public static class RepositoryExtensions
                 await parent.LoadChildren(repo);
                 // Children are cloned from the loaded list and renumbered under the clone. The
                 // clone is then updated after insert so that its child list is saved as well.
-                var cloneChildren = parent.Children.ReadOnly.SelectToReadOnly(l => l.Clone(includeId: true, includeChildren: true));
+                var cloneChildren = parent.Children.ReadOnly.SelectToReadOnly(l => l.Clone(false, true));
                 var cloneParent = (IParentRecord)clone;
                 ((IIndexedList)cloneParent.Children).SetItems(cloneChildren);
 
@@ -261,12 +261,12 @@ public static class RepositoryExtensions
         status ??= ExecutionStatus.None;
         // Notebooks that are the target parent or one of its ancestors are skipped, because
         // cloning one into itself would nest it under its own copy.
-        var parentAncestors = parentOfClones?.FindRelations<Notebook>(RelationScope.CurrentAndAncestors) ?? ReadOnlyArray<Notebook>.Empty;
+        var parentAncestors = parentOfClones?.FindRelations<Notebook>(RelationScope.Current | RelationScope.Ancestors) ?? ReadOnlyArray<Notebook>.Empty;
         notebooks = notebooks.Where(n => !parentAncestors.ContainsEquivalent(n)).ToReadOnly();
 
         // Children are not cloned at this step. They are cloned per notebook further down, once
         // each parent clone has been inserted and has an id.
-        var clones = notebooks.SelectToReadOnly(n => n.Clone(includeId: true, includeChildren: false));
+        var clones = notebooks.SelectToReadOnly(n => n.Clone(false, false));
         foreach (var clone in clones)
         {
             clone.IsTargetNotebook = false;

@@ -17,10 +17,10 @@ namespace OblaRo.Data
             base(access, operation, transactions, owner)
         {
             this.Finder = new MediaFinder(
-                l1: new RecordFinderSource<IL1Media>(r => this.Select(this.Sources.L1Media, r)),
-                l2: new RecordFinderSource<IL2Media>(r => this.Select(this.Sources.L2Media, r)),
-                l3: new RecordFinderSource<IL3Media>(r => this.Select(this.Sources.L3Media, r)),
-                l4: new RecordFinderSource<IL4Media>(r => this.Select(this.Sources.L4Media, r)));
+                new RecordFinderSource<IL1Media>(r => this.Select(this.Sources.L1Media, r)),
+                new RecordFinderSource<IL2Media>(r => this.Select(this.Sources.L2Media, r)),
+                new RecordFinderSource<IL3Media>(r => this.Select(this.Sources.L3Media, r)),
+                new RecordFinderSource<IL4Media>(r => this.Select(this.Sources.L4Media, r)));
         }
 
         #endregion
@@ -1093,7 +1093,7 @@ namespace OblaRo.Data
         {
             var source = this.GetSource<TRecord>();
             // Only the keys of the returned map are used; the AutoId values are not read.
-            return (await this.SelectFieldByPrimaryKeyInternal<int>(source, nameof(IRecord.AutoId), range))
+            return (await this.SelectFieldByPrimaryKeyInternal<int>(source, source.FieldInfo.PrimaryKeyField.Name, range))
                 .Keys
                 .ToReadOnly();
         }
@@ -1847,7 +1847,7 @@ namespace OblaRo.Data
                 new ParentKeyInFilter((IChildSource)childSource, parentKeys)
             };
 
-            if (childMediaType != MediaType.All)
+            if (childMediaType != MediaType.None)
             {
                 wrapper.Add(new MediaTypeInFilter(childMediaType));
             }
@@ -1882,7 +1882,7 @@ namespace OblaRo.Data
             if (useSourceType && attachmentTypes.Count > 0)
             {
                 var sourceRange = new RecordRange(new PrimaryKeyInFilter([.. attachmentTypes]));
-                var sourceTypes = await this.SelectFieldByPrimaryKeyInternal<int>(childSource, nameof(IScriptRecord.SourceType), sourceRange);
+                var sourceTypes = await this.SelectFieldByPrimaryKeyInternal<int>(childSource, nameof(IChildMediaRecord.SourceType), sourceRange);
 
                 foreach (var kvp in sourceTypes)
                 {
@@ -1899,7 +1899,7 @@ namespace OblaRo.Data
 
             childMediaType = childMediaType.GetChildMediaType();
             // Recursion stops when the hierarchy has no deeper child type.
-            if (childMediaType == MediaType.All) return;
+            if (childMediaType == MediaType.None) return;
 
             childSource = (IMediaRecordSource)this.GetSource(childMediaType);
             await this.GetDescendantCounts(childSource, [.. nextGenerationParentKeys], counts, token);
@@ -1914,15 +1914,15 @@ namespace OblaRo.Data
             {
                 token.ThrowIfCancellationRequested();
 
-                var mediaType = notebook.Attachment?.MediaType ?? MediaType.All;
-                if (mediaType != MediaType.All)
+                var mediaType = notebook.Attachment?.MediaType ?? MediaType.None;
+                if (mediaType != MediaType.None)
                 {
                     // Since document attachment may not be entirely populated, only count items in "most central" doc (the selected notebook page)
                     AddMediaTypeCount(mediaType, 1, counts);
 
                     // Check for ancestors since re-used notebooks may have empty documents as attachments
                     if (notebook.Attachment is IParentMediaRecord parentAttachment
-                        && parentAttachment.MediaType.GetChildMediaType() != MediaType.All
+                        && parentAttachment.MediaType.GetChildMediaType() != MediaType.None
                         && this.GetChildSource(parentAttachment) is IMediaRecordSource mediaSource)
                     {
                         await this.GetDescendantCounts(mediaSource, [parentAttachment.PrimaryKey], counts, token);
@@ -1940,8 +1940,8 @@ namespace OblaRo.Data
         #region AddMediaTypeCount
         private static void AddMediaTypeCount(MediaType mediaType, int count, IDictionary<MediaType, int> counts)
         {
-            // MediaType.All marks "no type" in this code and must never be counted.
-            if (mediaType == MediaType.All)
+            // MediaType.None marks "no type" and must never be counted.
+            if (mediaType == MediaType.None)
             {
                 Guard.ThrowUnexpected(nameof(AddMediaTypeCount));
             }

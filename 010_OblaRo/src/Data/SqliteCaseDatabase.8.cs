@@ -57,15 +57,15 @@ namespace OblaRo.Data
                                         // every problem row.
                                         if (message != "ok"
                                         &&  !string.IsNullOrEmpty (message))
-                                            return new DatabaseHealthInfo (level, isHealthy: false,
-                                                isInteractive: false, message);
+                                            return new DatabaseHealthInfo (level, isOk: false,
+                                                isPending: false, message);
                                     }
                                 }
                             }
                             catch (Exception ex)
                             {
-                                return new DatabaseHealthInfo (level, isHealthy: false,
-                                    isInteractive: false, ex.Message);
+                                return new DatabaseHealthInfo (level, isOk: false,
+                                    isPending: false, ex.Message);
                             }
 
                             return DatabaseHealthInfo.Ok (level);
@@ -128,7 +128,7 @@ namespace OblaRo.Data
                                     if (!silent) status.Message = "Database has problems.";
 
                                     result = new DatabaseHealthInfo (level, isHealthy,
-                                        isInteractive: false, messages.AsReadOnlyArray ());
+                                        isPending: false, messages.AsReadOnlyArray ());
                                 }
                                 else
                                 {
@@ -268,7 +268,7 @@ namespace OblaRo.Data
                                 level,
                                 tableResults.AsReadOnlyArray (),
                                 isHealthy,
-                                isInteractive: false,
+                                isPending: false,
                                 messages.AsReadOnlyArray ());
                         }
                     }
@@ -278,7 +278,7 @@ namespace OblaRo.Data
             {
                 // Errors are handed to HandleError and then rethrown, so the health result is
                 // never returned when connecting itself fails.
-                HandleError (ex, onlyIfOpen: true);
+                HandleError (ex, null, canRetry: true, isWrite: false);
 
                 throw;
             }
@@ -298,7 +298,7 @@ namespace OblaRo.Data
 
             try
             {
-                using (var txn = BeginTransaction (DatabaseAccess.Unspecified, immediate: false))
+                using (var txn = BeginTransaction (DatabaseAccess.Unspecified))
                 {
                     // Orphan purging does not set modified. Only the attachment purge and the
                     // child count rebuild report changes.
@@ -330,7 +330,7 @@ namespace OblaRo.Data
             }
             catch (Exception exception)
             {
-                HandleError (exception, onlyIfOpen: true, rethrow: true);
+                HandleError (exception, null, canRetry: true, isWrite: true);
 
                 throw;
             }
@@ -394,7 +394,7 @@ namespace OblaRo.Data
             }
             catch (Exception exception)
             {
-                HandleError (exception, onlyIfOpen: true, rethrow: true);
+                HandleError (exception, null, canRetry: true, isWrite: true);
 
                 throw;
             }
@@ -411,7 +411,7 @@ namespace OblaRo.Data
 
             try
             {
-                using (var txn = BeginTransaction (DatabaseAccess.Unspecified, immediate: false))
+                using (var txn = BeginTransaction (DatabaseAccess.Unspecified))
                 {
                     GetDb (txn, out IDbConnection cn, out IDbTransaction dbTransaction);
 
@@ -443,7 +443,7 @@ namespace OblaRo.Data
             }
             catch (Exception exception)
             {
-                HandleError (exception, onlyIfOpen: true, rethrow: true);
+                HandleError (exception, null, canRetry: true, isWrite: true);
 
                 throw;
             }

@@ -654,8 +654,13 @@ public class SqliteDatabase : SqlFileDatabase, ISqliteDatabase
     /// interrupts and unhandled codes it returns without throwing, and the caller then rethrows the
     /// original exception.
     /// </summary>
-    protected virtual void HandleError(Exception e, IRecordSource? source, bool canRetry, bool isWrite)
+    protected virtual void HandleError(Exception e, IRecordSource? source, bool canRetry, bool isWrite = false, bool log = false)
     {
+        if (log)
+        {
+            Log.Error(e.Message, LogAspect.IO_Database, e.ToString());
+        }
+
         if (e is not SQLiteException sqlex)
         {
             return;

@@ -82,9 +82,7 @@ namespace OblaRo.Dto
         {
             destination.Name = Name;
 
-            // Passing true has the options created when absent, so the line below always has a
-            // target.
-            var designationOptions = destination.GetOptions<DesignationOptions>(true);
+            var designationOptions = destination.Attributes;
             // Yes/no text is matched lowercase, so "YES" and "yes" both set the flag, while a
             // missing value leaves it false.
             designationOptions.ScrollText = ScrollText?.ToLower() == true.ToYesNo();

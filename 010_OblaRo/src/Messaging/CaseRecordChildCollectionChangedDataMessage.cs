@@ -1,3 +1,5 @@
+using OblaRo.Collections;
+
 namespace OblaRo.Messaging;
 
 /// <summary>

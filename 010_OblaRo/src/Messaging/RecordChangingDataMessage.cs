@@ -1,3 +1,5 @@
+using OblaRo.Models;
+
 namespace OblaRo.Messaging;
 
 /// <summary>

@@ -1,3 +1,6 @@
+using OblaRo.Collections;
+using OblaRo.Models;
+
 namespace OblaRo.Messaging;
 
 /// <summary>

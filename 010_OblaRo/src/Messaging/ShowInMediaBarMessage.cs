@@ -1,4 +1,5 @@
 using OblaRo.Models;
+
 namespace OblaRo.Messaging;
 
 public class ShowInMediaBarMessage : MediaBarMessage

@@ -277,7 +277,7 @@ public static class AnnotationRecordExtensions
     public static bool TryFindExistingMediaPath(this IAnnotationRecord r, out string absolutePath, IDataContext dataContext)
     {
         // Check the current absolute file path
-        absolutePath = r.GetAbsoluteFilePath();
+        absolutePath = dataContext.GetAbsoluteFilePath(r as IRecordWithFile);
         // The recorded path is tried first; the folder search below runs only when it is missing.
         if (dataContext.FileManager.IsFile(absolutePath))
             return true;

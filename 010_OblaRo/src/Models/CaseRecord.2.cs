@@ -262,7 +262,7 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
         {
             // Fills Children from the store; the count is then set from the loaded list, so a
             // stale stored ChildCount is corrected here rather than trusted.
-            await repo.LoadChildren(this);
+            await repo.LoadChildren([this]);
 
             // update the child count if it isn't correct
             if (Children.Count != ChildCount)
@@ -348,7 +348,7 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
     protected virtual void OnChildCollectionChanging(ICollectionChanges<TChild> changes, IReadOnlyArray<TChild> items)
     {
         // skip changes that have no item
-        var itemChanges = changes.Where(i => i.Item != null).ToReadOnly<ItemChange<TChild>>().ToCollectionChanges();
+        var itemChanges = changes.Changes.Where(i => i.Item != null).ToReadOnly<ItemChange<TChild>>().ToCollectionChanges();
         // While InvalidateChildren clears the list, parent links and the count are left as they
         // are, so a clear for reload does not detach records or zero the count.
         if (_isInvalidatingChildren > 0)

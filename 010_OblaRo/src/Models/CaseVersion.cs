@@ -25,7 +25,7 @@ namespace OblaRo.Models
         {
             // A phantom key is assigned before the record is stored, so the object has a key
             // before the database gives it one.
-            _autoId = GetNextPhantomPrimaryKey();
+            _autoId = Record.GetNextPhantomPrimaryKey();
             Version = "1.0.0.0";
         }
 

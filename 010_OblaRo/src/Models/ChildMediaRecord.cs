@@ -251,7 +251,7 @@ public abstract class ChildMediaRecord<TSelf, TAttr, TParent, TChild> : CaseReco
 			.Add(nameof(BarcodeId), r => r.BarcodeId, (r, v) => r.BarcodeId = v)
 			.Add(nameof(SourceId), r => r.SourceId, (r, v) => r.SourceId = v)
 			.Add(nameof(SourceType), r => (int)r.SourceType, (r, v) => r.SourceType = (MediaType)v)
-			.Add(nameof(Record.Options), r => r.Attributes, (r, v) => r.Attributes = v);
+			.Add("Options", r => r.Attributes, (r, v) => r.Attributes = v);
 	}
 
 	protected override void BindParent(TParent parent)

@@ -44,7 +44,7 @@ namespace OblaRo.Models
             : base(dataContext)
         {
             // Inform the database of the a primary key which will be assigned to this record
-            _autoId = GetNextPhantomPrimaryKey();
+            _autoId = Record.GetNextPhantomPrimaryKey();
         }
 
         /// <summary>

@@ -75,7 +75,7 @@ public abstract class L1Media<TSelf, TAttr, TChild> : CaseRecord<TSelf, TChild>,
 		// "Options". Renaming them would break reading existing records.
 		fields.ForType<L1Media<TSelf, TAttr, TChild>>()
 			.Add("ID", r => r.Id, (r, v) => r.Id = v)
-			.Add(nameof(MediaId.MediaType), r => (int) r.MediaType, (r, v) => r.MediaType = (MediaType) v)
+			.Add(nameof(MediaType), r => (int) r.MediaType, (r, v) => r.MediaType = (MediaType) v)
 			.Add(nameof(Filename), r => r.Filename, (r, v) => r.Filename = v)
 			.Add(nameof(RelativePath), r => r.RelativePath, (r, v) => r.RelativePath = v)
 			.Add(nameof(RegisteredFrom), r => r.RegisteredFrom, (r, v) => r.RegisteredFrom = v)
@@ -245,7 +245,7 @@ public abstract class L1Media<TSelf, TAttr, TChild> : CaseRecord<TSelf, TChild>,
 			SetDirty();
 
 			OnPropertyChanged(nameof(IsHidden));
-			OnPropertyChanged(nameof(IsFileShared));
+			OnPropertyChanged("IsFileShared");
 			OnPropertyChanged();
 		}
 	}

@@ -5,7 +5,7 @@ namespace OblaRo.Models
 {
     public struct MediaKey
     {
-        public MediaKey(IMediaRecord record) : this(record.DatabaseId, record.Barcode)
+        public MediaKey(IMediaRecord record) : this(record.DatabaseId.ToString(), record.Barcode)
         {
 		}
 

@@ -6,6 +6,7 @@ namespace OblaRo.Models;
 [Flags] // Per usage context as a collection, nuance as a single scalar is secondary
 public enum MediaLabelField
 {
+    None = 0,
     /// <summary>
     /// Bit 0 is unused; Barcode starts at 2.
     /// </summary>

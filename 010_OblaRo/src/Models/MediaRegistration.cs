@@ -123,7 +123,7 @@ namespace OblaRo.Models
                         if (source.Length == 0)
                                 return source;
 
-                        while (source.StartsWith(delimiter))
+                        while (source.StartsWith(delimiter.ToString()))
                                 source = source[delimiter.ToString().Length..];
 
                         var singleDelimiterStr = new string(delimiter, 1);

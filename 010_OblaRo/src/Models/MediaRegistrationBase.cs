@@ -17,7 +17,7 @@ namespace OblaRo.Models
 
 		protected IOblaRoContext OblaRoContext { get; }
 		protected IMediaContext MediaContext { get; }
-		protected RegistrationSettings Settings => OblaRoContext.AppSettings.RegistrationSettings;
+		protected RegistrationSettings Settings => OblaRoContext.AppSettings.MediaRegistration;
 
 		public MediaType MediaType
 		{

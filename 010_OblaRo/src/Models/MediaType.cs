@@ -6,6 +6,10 @@ namespace OblaRo.Models;
 public enum MediaType
 {
     Unknown,
+    /// <summary>
+    /// No media type: what the lookups give for a type that is not media or a level that has none.
+    /// </summary>
+    None = Unknown,
     Document,
     Audiovisual,
     MediaScript,

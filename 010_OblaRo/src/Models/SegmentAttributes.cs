@@ -5,7 +5,7 @@ namespace OblaRo.Models;
 /// <summary>
 /// Holds only the rotation on top of the common media attributes.
 /// </summary>
-public class SegmentAttributes : MediaAttributes<SegmentAttributes>
+public class SegmentAttributes : MediaAttributes<SegmentAttributes>, IAnnotateableAttributes
 {
     public float RotationDegrees { get; set; }
 

@@ -304,5 +304,105 @@ namespace OblaRo.Properties {
         /// Looks up a string like "Show Workspace".
         /// </summary>
         public static string Workspace_ShowWorkspace => ResourceManager.GetString(nameof(Workspace_ShowWorkspace), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "The case properties are not valid: the case database does not hold exactly one properties record.".
+        /// </summary>
+        public static string Case_OpenCase_ErrorCasePropertiesNotValid => ResourceManager.GetString(nameof(Case_OpenCase_ErrorCasePropertiesNotValid), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Our Designations".
+        /// </summary>
+        public static string Highlighter_OurDesignations => ResourceManager.GetString(nameof(Highlighter_OurDesignations), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Their Designations".
+        /// </summary>
+        public static string Highlighter_TheirDesignations => ResourceManager.GetString(nameof(Highlighter_TheirDesignations), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Our Counters".
+        /// </summary>
+        public static string Highlighter_OurCounters => ResourceManager.GetString(nameof(Highlighter_OurCounters), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Their Counters".
+        /// </summary>
+        public static string Highlighter_TheirCounters => ResourceManager.GetString(nameof(Highlighter_TheirCounters), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Our Counter-Counters".
+        /// </summary>
+        public static string Highlighter_OurCounterCounters => ResourceManager.GetString(nameof(Highlighter_OurCounterCounters), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Their Counter-Counters".
+        /// </summary>
+        public static string Highlighter_TheirCounterCounters => ResourceManager.GetString(nameof(Highlighter_TheirCounterCounters), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Our Conditionals".
+        /// </summary>
+        public static string Highlighter_OurConditionals => ResourceManager.GetString(nameof(Highlighter_OurConditionals), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Their Conditionals".
+        /// </summary>
+        public static string Highlighter_TheirConditionals => ResourceManager.GetString(nameof(Highlighter_TheirConditionals), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Add Media".
+        /// </summary>
+        public static string Workspace_AddMedia => ResourceManager.GetString(nameof(Workspace_AddMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Annotate &amp; Present".
+        /// </summary>
+        public static string Workspace_AnnotatePresent => ResourceManager.GetString(nameof(Workspace_AnnotatePresent), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Build Notebooks".
+        /// </summary>
+        public static string Workspace_BuildNotebooks => ResourceManager.GetString(nameof(Workspace_BuildNotebooks), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Create &amp; Edit Designations".
+        /// </summary>
+        public static string Workspace_CreateEditDesignations => ResourceManager.GetString(nameof(Workspace_CreateEditDesignations), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Link Documents to Video".
+        /// </summary>
+        public static string Workspace_LinkDocsToVideo => ResourceManager.GetString(nameof(Workspace_LinkDocsToVideo), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Present Designations".
+        /// </summary>
+        public static string Workspace_PresentDesignations => ResourceManager.GetString(nameof(Workspace_PresentDesignations), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "AddMedia.ocws".
+        /// </summary>
+        public static string Workspace_Filename_AddMedia => ResourceManager.GetString(nameof(Workspace_Filename_AddMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "BuildNotebooks.ocws".
+        /// </summary>
+        public static string Workspace_Filename_BuildNotebooks => ResourceManager.GetString(nameof(Workspace_Filename_BuildNotebooks), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "CreateEditDesignations.ocws".
+        /// </summary>
+        public static string Workspace_Filename_CreateEditDesignations => ResourceManager.GetString(nameof(Workspace_Filename_CreateEditDesignations), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "LinkDocsToVideo.ocws".
+        /// </summary>
+        public static string Workspace_Filename_LinkDocsToVideo => ResourceManager.GetString(nameof(Workspace_Filename_LinkDocsToVideo), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "PresentDesignations.ocws".
+        /// </summary>
+        public static string Workspace_Filename_PresentDesignations => ResourceManager.GetString(nameof(Workspace_Filename_PresentDesignations), Culture)!;
     }
 }
