@@ -54,6 +54,14 @@ namespace OblaRo
 			OnPropertyChanged(nameof(IsSelected));
 		}
 
+		/// <summary>
+		/// Tells bindings that the value changed inside, as Value itself never changes.
+		/// </summary>
+		public void RaiseValuePropertyChanged()
+		{
+			OnPropertyChanged(nameof(Value));
+		}
+
 		public string Name
 		{
 			get => _name;
@@ -93,6 +101,18 @@ namespace OblaRo
 	public class Options<T> : ObservableList<Option<T>?>
 	{
 		public event EventHandler<ItemEventArgs<Option<T>>>? ItemSelectedChanged;
+
+		public Options()
+		{
+		}
+
+		/// <summary>
+		/// Starts with the given options, as a copy of another list.
+		/// </summary>
+		public Options(IEnumerable<Option<T>?> items)
+			: base(items)
+		{
+		}
 
 		public IReadOnlyArray<Option<T>> GetOptions()
 		{

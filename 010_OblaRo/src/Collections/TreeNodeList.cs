@@ -91,6 +91,27 @@ public abstract class TreeNodeList<TTreeNode, TItem> : DescendantList<ITreeNode,
     }
 
     /// <summary>
+    /// Removes the items equivalent to the given ones and rebuilds the child nodes.
+    /// </summary>
+    /// <returns>True if any item was removed, otherwise false</returns>
+    public virtual bool TryRemoveItems(IReadOnlyArray<TItem> items)
+    {
+        if (items.Count == 0)
+            return false;
+
+        using (TimedLocker.Lock(SyncRoot))
+        {
+            // Matched by equivalence, as TryAddItems matches the items it skips.
+            if (ItemsInternal.RemoveAll(i => items.ContainsEquivalent(i)) == 0)
+                return false;
+        }
+
+        RebuildChildNodesThrottled();
+
+        return true;
+    }
+
+    /// <summary>
     /// Get all the items that match the items provided
     /// </summary>
     /// <param name="items">The items to match</param>

@@ -5,7 +5,7 @@ namespace OblaRo.Models;
 /// <summary>
 /// Represents an item in an <see cref="ITreeRoot"/> hierarchy.
 /// </summary>
-public interface ITreeNode : IAncestor<ITreeNode>, ISelectable, IDraggable, ICanAcceptDrop, IEquivalence
+public interface ITreeNode : IAncestor<ITreeNode>, IChild<ITreeNode>, IHasDescendants, ISelectable, IDraggable, ICanAcceptDrop, IEquivalence
 {
     /// <summary>
     /// Occurs when the value of the <see cref="IsExpanded"/> property is changing.

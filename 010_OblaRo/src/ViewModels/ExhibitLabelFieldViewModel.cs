@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 using OblaRo.Drawing;
 using OblaRo.Extensions;
@@ -20,6 +21,46 @@ namespace OblaRo.ViewModels
     private Boolean _isBold;
     private Boolean _isItalic;
     private Int32 _labelNumber;
+
+    /// <summary>
+    /// The choices are built here and the current ones are read from the field; they are stored
+    /// without going through the setters, so making the view model writes nothing back to the
+    /// field.
+    /// </summary>
+    public ExhibitLabelFieldViewModel(ExhibitLabelField item, ExhibitStickerViewModel owner)
+      : base(item, owner.ViewModelContext)
+    {
+      Owner = owner;
+
+      ContentOptions = new Options<ExhibitLabelContent>(new[]
+      {
+        Option.Create("Blank", ExhibitLabelContent.Blank),
+        Option.Create("Case Name", ExhibitLabelContent.CaseName),
+        Option.Create("Custom Text", ExhibitLabelContent.CustomText),
+        Option.Create("Exhibit Number", ExhibitLabelContent.ExhibitNumber)
+      });
+
+      ExhibitNumberContentOptions = new Options<ExhibitNumberContent>(new[]
+      {
+        Option.Create("Media ID", ExhibitNumberContent.MediaId),
+        Option.Create("Name", ExhibitNumberContent.Name),
+        Option.Create("Bates Number", ExhibitNumberContent.BatesNumber),
+        Option.Create("Incremented Number", ExhibitNumberContent.IncrementedNumber)
+      });
+
+      // The families are those installed on the system.
+      FontFamilyOptions = new Options<String>(
+        owner.ViewModelContext.OblaRoContext.SystemInfo.FontFamilies.ReadOnly.Select(f => new Option<String>(f)));
+
+      var format = item.TextStyle.Format;
+      _selectedContent = ContentOptions.FirstOrDefault(o => o?.Value == item.Content);
+      _selectedExhibitNumberContent = ExhibitNumberContentOptions.FirstOrDefault(o => o?.Value == item.ExhibitNumberContent);
+      _selectedFontFamily = FontFamilyOptions.FirstOrDefault(o => o?.Value == format.FontFamily);
+      _selectedFontSize = FontSizes.FirstOrDefault(o => o?.Value == format.FontSize)
+        ?? BlankFontSizes.FirstOrDefault(o => o?.Value == format.FontSize);
+      _isBold = format.Weight >= TextWeight.Bold;
+      _isItalic = format.IsItalic;
+    }
 
     protected override void BindItem(ExhibitLabelField item)
     {

@@ -109,8 +109,8 @@ namespace OblaRo.ViewModels
                 this.ViewModelContext.FileManager.EnsureFolder(exportsPath);
 
                 var ofsrv = await NavigationService.ShowOpenFileDialog(
-                    fileFilter: new FileFilter("Settings Package", "ocp"),
-                    initialDirectory: exportsPath,
+                    filter: new FileFilter("Settings Package", "ocp"),
+                    folderPath: exportsPath,
                     title: "Select Package to Import");
 
                 if (ofsrv.Result == true)
@@ -228,8 +228,8 @@ namespace OblaRo.ViewModels
                 this.ViewModelContext.FileManager.EnsureFolder(Path.GetDirectoryName(suggestedFullPath));
 
                 var saveFileResult = await NavigationService.ShowSaveFileDialog(
-                    fileFilter: new FileFilter("Settings Package", "ocp"),
-                    suggestedFullPath: suggestedFullPath,
+                    filter: new FileFilter("Settings Package", "ocp"),
+                    folderPath: Path.GetDirectoryName(suggestedFullPath),
                     title: "Export Settings to Package");
 
                 if (saveFileResult.Result == false) {
@@ -239,12 +239,12 @@ namespace OblaRo.ViewModels
                 var directoryPath = Path.GetDirectoryName(saveFileResult.Paths[0]);
                 var fileName2 = Path.GetFileName(saveFileResult.Paths[0]);
                 var pathResult = await this.OblaRoContext.FileManager.ConfirmOutputFilePath(
-                    directoryPath, fileName2, isBatch: false, allowOverwrite: true);
+                    directoryPath, fileName2, showApplyToAll: false, confirmBeforeOverwrite: false);
 
                 var path = pathResult.Path;
 
                 string json;
-                ReadOnlyArray<Option<ExhibitStickerSettings>> readOnlyArray;
+                IReadOnlyArray<Option<ExhibitStickerSettings>> readOnlyArray;
                 string appSettingsPath;
 
                 using (var pkg = new PackageFileExtract(this.OblaRoContext.FileManager)) {

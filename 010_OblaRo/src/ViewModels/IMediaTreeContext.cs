@@ -12,7 +12,7 @@ public interface IMediaTreeContext : IMediaTreeContextBase
 /// <summary>
 /// The context of a media tree whose root holds records of type TRootData.
 /// </summary>
-public interface IMediaTreeContext<TRootData> : IMediaTreeContext, IMediaTreeContextBase<TRootData>
+public interface IMediaTreeContext<TRootData> : IMediaTreeContextBase<TRootData>
     where TRootData : class, ICaseRecord
 {
 }

@@ -71,7 +71,7 @@ public interface IMediaTreeContextBase : ITreeContext, IHasDispatcher
 /// <summary>
 /// The media tree context of a root holding records of type TRootData.
 /// </summary>
-public interface IMediaTreeContextBase<TRootData> : IMediaTreeContextBase, ITreeContext<ITreeRecordRootViewModel, TRootData, ITreeRecordViewModel>
+public interface IMediaTreeContextBase<TRootData> : IMediaTreeContext, ITreeContext<ITreeRecordRootViewModel, TRootData, ITreeRecordViewModel>
     where TRootData : class, ICaseRecord
 {
 }

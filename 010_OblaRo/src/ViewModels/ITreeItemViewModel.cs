@@ -29,6 +29,11 @@ public interface ITreeItemViewModel :
 
     IHierarchic Item { get; }
 
+    /// <summary>
+    /// Gets the name shown for this node.
+    /// </summary>
+    string? DisplayName { get; }
+
     bool IsReadOnly { get; }
 
     bool IsChildrenLoading { get; }

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using OblaRo.Collections;
 using OblaRo.Models;
 using OblaRo.Data;
+using OblaRo.Services;
 
 
 namespace OblaRo.ViewModels

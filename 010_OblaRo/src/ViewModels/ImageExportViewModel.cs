@@ -13,7 +13,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using OblaRo.Graphics;
 
 namespace OblaRo.ViewModels
 {

@@ -27,7 +27,7 @@ public class ImportMediaNameBatesViewModel : DialogViewModelBase, IImportMediaNa
 	private bool _assignBatesToEnd = false;
 	private bool _skipExistingBates = false;
 	private bool _warnOnDupeBates = false;
-	private ImportFormat _format = ImportFormat.None;
+	private ImportFormat _format = ImportFormat.Unknown;
 	private IReadOnlyArray<string> _paths = ReadOnlyArray<string>.Empty;
 	private IParentRecord? _importParent = null;
 

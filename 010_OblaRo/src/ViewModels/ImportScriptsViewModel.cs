@@ -17,7 +17,7 @@ namespace OblaRo.ViewModels;
 public class ImportScriptsViewModel : CaseScopedDialogViewModel, IImportScriptsViewModel
 {
 	private readonly Lazy<IFileManager> _fileManager;
-	private ImportFormat _format = ImportFormat.None;
+	private ImportFormat _format = ImportFormat.Unknown;
 	private IReadOnlyArray<string> _paths = ReadOnlyArray<string>.Empty;
 	private IParentRecord? _importParent = null;
 

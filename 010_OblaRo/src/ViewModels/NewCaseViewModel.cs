@@ -95,7 +95,7 @@ public class NewCaseViewModel : DialogViewModelBase, INewCaseViewModel {
       if (value != null) {
         // Invalid filename characters become underscores and whitespace is trimmed as the user
         // types. For example, "A/B " becomes "A_B".
-        value = IO.PathHelper.SanitizeFilename(value, '_', trim: true);
+        value = IO.PathHelper.SanitizeFilename(value, '_');
       }
 
       if (!Notifier.SetProperty(ref _caseName, value, out _, true, nameof(CaseName))) {

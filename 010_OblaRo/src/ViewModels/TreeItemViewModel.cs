@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.Input;
 using OblaRo.Collections;
@@ -447,7 +446,7 @@ public abstract class TreeItemViewModel<TSelf, TItem>
         // now anyway (under normal circumstances)
         if (parents.Count == 1 &&
             !ReferenceEquals(parents[0], Parent) &&
-            HierarchicalExtensions.FindAncestors<ITreeItemViewModel>((IHasParent)this).Any(a => a.Item.TryCheckEquivalence(parents[0], out var match) && match))
+            HeirarchicalExtensions.FindAncestors<ITreeItemViewModel>((IHasParent)this).Any(a => a.Item.TryCheckEquivalence(parents[0], out var match) && match))
         {
             return false;
         }
@@ -727,10 +726,10 @@ public abstract class TreeItemViewModel<TSelf, TItem>
             BringDescendantIntoViewRequested, e);
 
     private void HandleDescendantSelectionChanged(object? sender, EventArgs e) =>
-        Notifier.RaiseEvent(SelectedDescendantCollectionChanged, e);
+        Notifier.RaiseEvent(SelectedDescendantCollectionChanged);
 
     private void HandleDescendantsExpandedChanged(object? sender, EventArgs e) =>
-        Notifier.RaiseEvent(ExpandedDescendantCollectionChanged, e);
+        Notifier.RaiseEvent(ExpandedDescendantCollectionChanged);
 
     #endregion
 
@@ -750,7 +749,7 @@ public abstract class TreeItemViewModel<TSelf, TItem>
     /// root.
     /// </summary>
     public ITreeRootViewModel? Root => (this as ITreeRootViewModel) ??
-        HierarchicalExtensions.FindAncestors<ITreeRootViewModel>((IHasParent)this).SingleOrDefault();
+        HeirarchicalExtensions.FindAncestors<ITreeRootViewModel>((IHasParent)this).SingleOrDefault();
 
     public TSelf? Parent
     {

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace OblaRo.ViewModels.MediaRegistration
 {
-    public interface IKeepAssociatedRecordsDialogViewModel : IDialogViewModel, IDialogViewModel<bool?>
+    public interface IKeepAssociatedRecordsDialogViewModel : IDialogViewModel
     {
         bool ApplyToAll { get; }
         string Barcode { get; set; }
@@ -46,14 +46,14 @@ namespace OblaRo.ViewModels.MediaRegistration
         {
             // Set before closing so the result can be read once the dialog closes.
             ConflictResult = KeepAssociatedRecordsConflictResult.Keep;
-            // Both buttons close with true, so ConflictResult is what tells Keep from Discard.
-            await TryClose(true);
+            // Both buttons close with Yes, so ConflictResult is what tells Keep from Discard.
+            await TryClose(DialogResult.Yes);
         }
 
         public async Task HandleDiscardClick()
         {
             ConflictResult = KeepAssociatedRecordsConflictResult.Discard;
-            await TryClose(true);
+            await TryClose(DialogResult.Yes);
         }
 
         /// <summary>

@@ -19,6 +19,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 using Humanizer;
+using TaskExtensions = OblaRo.Extensions.TaskExtensions;
 using OblaRo.Devices;
 
 namespace OblaRo.ViewModels.MediaRegistration {

@@ -72,7 +72,7 @@ namespace OblaRo.ViewModels.MediaTrees
             if( documents.Any() )
             {
                 // Documents are looked for only among the direct children of the root.
-                nodes[0] = this.TreeRoot.FindChildren( c => documents.ContainsEquivalent( c.Item as Document ) );
+                nodes[0] = this.TreeRoot.FindChildren<ITreeRecordViewModel>( c => documents.ContainsEquivalent( c.Item as Document ) );
             }
 
             // Look up parents

@@ -33,14 +33,14 @@ namespace OblaRo.ViewModels.MediaTrees
             // appear in the order given here.
             LocalFilters.AddRange(ReadOnlyArray.AsReadOnlyArray(new[]
             {
-                Option.Create("Media Scripts", new RecordSearchFilter(includeType: MediaType.MediaScript)),
-                Option.Create("Pages", new RecordSearchFilter(includeType: MediaType.Page, restrictTo: MediaType.MediaScene)),
-                Option.Create("Annotations", new RecordSearchFilter(includeType: MediaType.Treatment, restrictTo: MediaType.MediaScene)),
-                Option.Create("AV Segments", new RecordSearchFilter(includeType: MediaType.AudiovisualSegment, restrictTo: MediaType.MediaScene)),
-                Option.Create("AV Clips", new RecordSearchFilter(includeType: MediaType.Clip, restrictTo: MediaType.MediaScene)),
-                Option.Create("Designations", new RecordSearchFilter(includeType: MediaType.Designation, restrictTo: MediaType.MediaScene)),
-                Option.Create("Linked Pages", new RecordSearchFilter(includeType: MediaType.Page, restrictTo: MediaType.MediaScene, requiresLinks: true)),
-                Option.Create("Linked Annotations", new RecordSearchFilter(includeType: MediaType.Treatment, restrictTo: MediaType.MediaScene, requiresLinks: true))
+                Option.Create("Media Scripts", new RecordSearchFilter(mediaType: MediaType.MediaScript)),
+                Option.Create("Pages", new RecordSearchFilter(mediaType: MediaType.Page, sceneType: MediaType.MediaScene)),
+                Option.Create("Annotations", new RecordSearchFilter(mediaType: MediaType.Treatment, sceneType: MediaType.MediaScene)),
+                Option.Create("AV Segments", new RecordSearchFilter(mediaType: MediaType.AudiovisualSegment, sceneType: MediaType.MediaScene)),
+                Option.Create("AV Clips", new RecordSearchFilter(mediaType: MediaType.Clip, sceneType: MediaType.MediaScene)),
+                Option.Create("Designations", new RecordSearchFilter(mediaType: MediaType.Designation, sceneType: MediaType.MediaScene)),
+                Option.Create("Linked Pages", new RecordSearchFilter(mediaType: MediaType.Page, sceneType: MediaType.MediaScene, isLinked: true)),
+                Option.Create("Linked Annotations", new RecordSearchFilter(mediaType: MediaType.Treatment, sceneType: MediaType.MediaScene, isLinked: true))
             }));
         }
 

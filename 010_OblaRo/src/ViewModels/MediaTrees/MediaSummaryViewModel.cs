@@ -1054,7 +1054,7 @@ public class MediaSummaryViewModel : ViewModelBase, IMediaSummaryViewModel
                 Task.Run(async () =>
                 {
                     await Task.Delay(250);
-                    NavigationService.ActiveMediaTree?.TreeRoot.Children
+                    NavigationService.MediaBar?.ActiveContent?.TreeRoot.Children
                         .SelectedDescendants.FirstOrDefault()?.BringIntoView();
                 }).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
             }

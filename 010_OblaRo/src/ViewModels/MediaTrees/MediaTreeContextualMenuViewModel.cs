@@ -91,8 +91,8 @@ namespace OblaRo.ViewModels.MediaTrees
                 {
                     await NotebookMenuItemViewModel.LoadChildren(
                         notebooks, 
-                        recursive: true, 
-                        repository: caseContext.Repository,
+                        containersOnly: true, 
+                        repo: caseContext.Repository,
                         presentationContext);
                 }
                 finally
@@ -149,12 +149,12 @@ namespace OblaRo.ViewModels.MediaTrees
                     PreparedScenes
                         .Where(s => s.Attachment is Designation)
                         .GroupBy(s => s.Parent)
-                        .ToDictionary();
+                        .ToDictionary(g => g.Key, g => g.ToArray());
                 foreach (var kvp in byScript)
                 {
                     await TranscriptToolkit.MergePageToPage(
                         kvp.Value.AsReadOnlyArray(),
-                        performSave: true,
+                        saveChanges: true,
                         caseContext: caseContext);
                 }
             }
@@ -187,7 +187,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     r => r.LoadChildren(scripts));
                 try
                 {
-                    await TranscriptToolkit.RemoveDesignationOverlaps(scripts, performSave: true, caseContext: caseContext);
+                    await TranscriptToolkit.RemoveDesignationOverlaps(scripts, saveChanges: true, caseContext: caseContext);
                 }
                 catch (OperationCanceledException)
                 {
@@ -217,7 +217,7 @@ namespace OblaRo.ViewModels.MediaTrees
                 }
                 var toBeRemoved = new List<Notebook>();
                 // Only loads direct descendants, so FindDescendants below sees that depth only.
-                await caseContext.Repository.Read(r => r.LoadDescendants(selectedNotebooks, recursive: false));
+                await caseContext.Repository.Read(r => r.LoadChildren(selectedNotebooks));
                 foreach (var notebook in selectedNotebooks.Concat(selectedNotebooks.SelectMany(r => r.FindDescendants<Notebook>(a => a.HasChildren))).ToReadOnly())
                 {
                     var usedAssociationIds = new List<DatabaseId>();
@@ -263,9 +263,9 @@ namespace OblaRo.ViewModels.MediaTrees
                 dialog.Configure(
                     $"Are you sure to want to remove {toBeRemoved.Count} duplicate " +
                     $"notebook {"entries".ToQuantity(toBeRemoved.Count, ShowQuantityAs.None)}?",
-                    caption: "Remove Duplicates",
-                    buttonYes: "Yes",
-                    buttonNo: "No");
+                    title: "Remove Duplicates",
+                    yesCaption: "Yes",
+                    noCaption: "No");
                 dialog.ButtonOrder = MessageBoxButtonOrder.YesNoCancel;
                 dialog.Icon = MessageBoxIcon.Question;
 
@@ -312,7 +312,7 @@ namespace OblaRo.ViewModels.MediaTrees
                      new FileFilter("All Page Files", OblaRoContext.AppSettings.MediaRegistration.ImageFileExtensions.ToArray());
                 var result = await NavigationService.ShowOpenFileDialog(
                     filter: fileFilter,
-                    multiselect: true,
+                    allowMultiple: true,
                     title: "Add Pages",
                     initialDirectory: dir);
                 if (!result.Result || result.Paths.Count == 0)
@@ -353,7 +353,7 @@ namespace OblaRo.ViewModels.MediaTrees
                 var fileFilter = new FileFilter("Audiovisual Files", extensions);
                 var result = await NavigationService.ShowOpenFileDialog(
                     filter: fileFilter,
-                    multiselect: true,
+                    allowMultiple: true,
                     title: "Add Segments",
                     initialDirectory: dir);
                 if (!result.Result || result.Paths.Count == 0)
@@ -2412,15 +2412,15 @@ namespace OblaRo.ViewModels.MediaTrees
                 Option.Create(
                     h.Name,
                     h,
-                    setter: SetNotebookTag,
-                    getter: IsNotebookTagSet))
+                    isSelectedSetter: SetNotebookTag,
+                    isSelectedGetter: IsNotebookTagSet))
                 .ToList();
             items.Add(null);
             items.Add(Option.Create(
                 "None",
                 Tag.Empty,
-                setter: SetNotebookTag,
-                getter: IsNotebookTagSet));
+                isSelectedSetter: SetNotebookTag,
+                isSelectedGetter: IsNotebookTagSet));
 
             NotebookTags.SetItems(items.AsReadOnlyArray());
             if (IsShown)

@@ -375,7 +375,7 @@ public sealed class AudiovisualPreferencesViewModel
 
         // The fast reverse list always holds 1, so normal-speed reverse stays available even if
         // the user omitted -1.
-        if (!frev.Contains(1f)) { frev = frev.Prepend(1f); }
+        if (!frev.Contains(1f)) { frev = frev.Prepend(1f).ToReadOnly(); }
 
         settings.SlowForwardRates =    sfwd;
         settings.SlowReverseRates =    srev;

@@ -8,6 +8,7 @@ using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.ViewModels;
 using OblaRo.Graphics.Text;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.ViewModels.Preferences;
 

@@ -657,7 +657,7 @@ namespace OblaRo.ViewModels.Printing
 				var confirmDialog = NavigationService.CreateMessageDialog(null);
 				confirmDialog.Icon = MessageBoxIcon.Warning;
 				var confirmMessage = $"The printer \"{printer.Name}\" reported the following, which may{Str.Nl}cause problems when printing:{Str.Nl2}\"{printer.Status}\"{Str.Nl2}Would you like to proceed with printing?";
-				if (await confirmDialog.ShowDialog(confirmMessage, "Print", primaryActionButtonCaption: "Continue Printing", cancelActionButtonCaption: "Cancel", buttonShowOrder: MessageBoxButtonOrder.CancelNoYes) != DialogResult.Yes)
+				if (await confirmDialog.ShowDialog(confirmMessage, "Print", yesCaption: "Continue Printing", cancelCaption: "Cancel", buttonOrder: MessageBoxButtonOrder.CancelNoYes) != DialogResult.Yes)
 					return false;
 			}
 
