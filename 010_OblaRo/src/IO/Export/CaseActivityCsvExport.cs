@@ -45,7 +45,7 @@ public class CaseActivityCsvExport(IReadOnlyArray<CaseActivity> records, string 
         fileManager.EnsureFolder(System.IO.Path.GetDirectoryName(outputPath));
         using StreamWriter writer = new(outputPath, true);
 
-        writer.WriteLine(string.Join(',', header));
+        writer.WriteLine(string.Join(",", header));
         // With no activity this is infinity, but the loop body never runs, and the value is reset
         // to 1 below.
         var statusIncrement = 1f / activity.Count;
@@ -60,7 +60,7 @@ public class CaseActivityCsvExport(IReadOnlyArray<CaseActivity> records, string 
                 if (content.Contains(',') || content.Contains('\"'))
                     lineValues[i] = $"\"{content.Replace("\"", "\"\"")}\"";
             }
-            writer.WriteLine(string.Join(',', lineValues));
+            writer.WriteLine(string.Join(",", lineValues));
             status.PercentComplete += statusIncrement;
         }
         status.PercentComplete = 1f;

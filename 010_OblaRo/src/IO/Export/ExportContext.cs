@@ -565,10 +565,10 @@ namespace OblaRo.IO.Export
             var exports = new List<IExport>(records.Count);
             var scripts = records.ToReadOnlyWhereOfType<IScriptRecord>();
             var scenes = records.ToReadOnlyWhereOfType<ISceneRecord>();
-            // Splitting by case divider puts all loose scenes in one caption file and each script
+            // With no separation method all loose scenes go in one caption file and each script
             // in its own. Any other method writes one file per scene, with scripts expanded into
             // their scenes.
-            if (Settings.VideoSeparationMethod == VideoSeparationMethod.ByCaseDivider)
+            if (Settings.VideoSeparationMethod == VideoSeparationMethod.None)
             {
                 if (await CreateClosedCaptionExport(scenes, records.Count > 1) is IExport sceneExport)
                     exports.Add(sceneExport);
@@ -744,7 +744,7 @@ namespace OblaRo.IO.Export
             var scripts = records.ToReadOnlyWhereOfType<IScriptRecord>();
             var scenes = records.ToReadOnlyWhereOfType<ISceneRecord>();
 
-            if (Settings.VideoSeparationMethod == VideoSeparationMethod.ByCaseDivider)
+            if (Settings.VideoSeparationMethod == VideoSeparationMethod.None)
             {
                 if (await CreateVideoExport(clips, records.Count > 1) is IExport clipExport)
                     exports.Add(clipExport);

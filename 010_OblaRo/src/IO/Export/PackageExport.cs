@@ -1,4 +1,3 @@
-using OblaRo.API;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Models;
@@ -12,7 +11,6 @@ using OblaRo.Dto;
 using OblaRo.Services;
 using OblaRo.Utils;
 using OblaRo.Extensions;
-using OblaRo.Diagnostics;
 
 namespace OblaRo.IO.Export
 {

@@ -46,25 +46,25 @@ namespace OblaRo.IO.Export
                 var infoCSVpath = temp.GetFirstAvailableFilePath("info.csv");
                 var infoSb = new StringBuilder();
                 BuildInfoTable(infoSb);
-                await File.WriteAllTextAsync(infoCSVpath, infoSb.ToString());
+                File.WriteAllText(infoCSVpath, infoSb.ToString());
 
                 var mpegsCSVpath = temp.GetFirstAvailableFilePath("mpegs.csv");
                 var mpegsSb = new StringBuilder();
                 await BuildMPEGsTable(mpegsSb);
-                await File.WriteAllTextAsync(mpegsCSVpath, mpegsSb.ToString());
+                File.WriteAllText(mpegsCSVpath, mpegsSb.ToString());
 
                 var mainCSVpath = temp.GetFirstAvailableFilePath("main.csv");
                 var mainSb = new StringBuilder();
                 BuildMainTable(mainSb);
-                await File.WriteAllTextAsync(mainCSVpath, mainSb.ToString());
+                File.WriteAllText(mainCSVpath, mainSb.ToString());
                 
                 // The template is copied over the output path, replacing any existing file, before
                 // the tool imports into it.
-                var sanctionSourceMDBpath = Path.Combine(this.FileManager.Paths.SchemaFolder, "_sanction.mdb");
+                var sanctionSourceMDBpath = System.IO.Path.Combine(this.FileManager.Paths.SchemaFolder, "_sanction.mdb");
                 var sanctionDestPath = this.Path;
                 File.Copy(sanctionSourceMDBpath, sanctionDestPath, true);
 
-                var mdbExePath = Path.Combine(this.FileManager.Paths.GetLibraryPath("mdb-import-x86"), "OblaRo_MdbImport.exe");
+                var mdbExePath = System.IO.Path.Combine(this.FileManager.Paths.GetLibraryPath("mdb-import-x86"), "OblaRo_MdbImport.exe");
                 var startInfo = new ProcessStartInfo
                 {
                     Arguments = $"--mdb \"{sanctionDestPath}\" --Info \"{infoCSVpath}\" --MPEGS \"{mpegsCSVpath}\" --Main \"{mainCSVpath}\"",
@@ -121,7 +121,7 @@ namespace OblaRo.IO.Export
                 "Complete"
             };
 
-            infoSb.AppendJoin(',', headers);
+            infoSb.Append(string.Join(\",\", headers));
             infoSb.AppendLine();
 
             var transcript = this.Record.Transcript;
@@ -175,7 +175,7 @@ namespace OblaRo.IO.Export
                 complete
             };
 
-            infoSb.AppendJoin(',', data);
+            infoSb.Append(string.Join(\",\", data));
             infoSb.AppendLine();
         }
 
@@ -204,7 +204,7 @@ namespace OblaRo.IO.Export
                 "LineEnd",
                 "SyncState"
             };
-            mpegsSb.AppendJoin(',', headers);
+            mpegsSb.Append(string.Join(\",\", headers));
             mpegsSb.AppendLine();
 
             var index = "1";
@@ -253,7 +253,7 @@ namespace OblaRo.IO.Export
                     syncState,
                 };
 
-                mpegsSb.AppendJoin(',', data);
+                mpegsSb.Append(string.Join(\",\", data));
                 mpegsSb.AppendLine();
 
                 index = indexInt.ToString();
@@ -280,7 +280,7 @@ namespace OblaRo.IO.Export
                 "Native", 
                 "Redact" 
             };
-            mainSb.AppendJoin(',', headers);
+            mainSb.Append(string.Join(\",\", headers));
             mainSb.AppendLine();
 
             this.Record.TryGetTranscriptLines(out var transcriptLines);
@@ -352,7 +352,7 @@ namespace OblaRo.IO.Export
                 data = PrepareStringForCSV(line.PrefixedText);
 
                 var dataArr = new string[] { index, timecode, timestamp, temp, pageNumString, lineNumString, noDisplay, data, native, redact };
-                mainSb.AppendJoin(',', dataArr);
+                mainSb.Append(string.Join(\",\", dataArr));
                 mainSb.AppendLine();
             }
         }

@@ -217,8 +217,7 @@ public partial class DepositionMediaImport : MediaImportBase<DepositionDto>
     /// at the end of the text. A run of fewer than four spaces, or a two-digit number, is left in
     /// place.
     /// </summary>
-    [GeneratedRegex("""\s\s\s\s+\d?\s*$""")]
-    private static partial Regex GetTrailingLineNumberRegex();
+    private static Regex GetTrailingLineNumberRegex() => new("""\s\s\s\s+\d?\s*$""");
 
     async Task<IReadOnlyArray<PathChange>> InsertDepositions(Dictionary<MediaId, Deposition> toInsertByMediaId, List<MediaDatabaseKey> mediaKeys, IExecutionStatus status) {
         status.ThrowIfCancellationRequested();

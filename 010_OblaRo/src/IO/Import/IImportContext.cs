@@ -40,7 +40,7 @@ namespace OblaRo.IO.Import
         /// <summary>
         /// Whether media found next to the imported file is ignored or copied.
         /// </summary>
-        ImportedMediaRemapping FoundMediaRemapping { get; set; }
+        ImportedMediaRemapping? FoundMediaRemapping { get; set; }
 
         #region Services Accessor Shortcuts
 

@@ -7,14 +7,11 @@ using OblaRo.IO.Export;
 using OblaRo.Media;
 using OblaRo.Messaging;
 using OblaRo.Models;
-using OblaRo.Notifications;
-using OblaRo.Serialization;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.Transcripts;
 using OblaRo.ViewModels;
-using OblaRo.Questions.Export;
 using System;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
@@ -329,9 +326,9 @@ namespace OblaRo.IO.Import
             string firstAvaiableId;
             using (var repo = await Repository.OpenRead())
             {
-                // Looks up the first free ID starting from the incoming one, with a date suffix.
-                // If that equals the incoming ID, nothing in the case holds it yet.
-                firstAvaiableId = await BarcodeHelper.GetFirstAvailableId(originalId, repo, includeDateSuffix: true);
+                // Looks up the first free ID starting from the incoming one. If that equals the
+                // incoming ID, nothing in the case holds it yet.
+                firstAvaiableId = await BarcodeHelper.GetFirstAvailableId(originalId, repo);
             }
 
             // eg A1234-20260101-1 is an existing DS ID and there is an existing DS with ID A1234-20260101-2 
@@ -398,7 +395,7 @@ namespace OblaRo.IO.Import
             string availableId;
             using (var repo = await Repository.OpenRead())
             {
-                availableId = await BarcodeHelper.GetFirstAvailableId(originalId, repo, includeDateSuffix: true);
+                availableId = await BarcodeHelper.GetFirstAvailableId(originalId, repo);
             }
 
             // No conflict found, so the remembered answer is overridden for this record only; the
@@ -409,7 +406,7 @@ namespace OblaRo.IO.Import
                 handling = IdImportStatus.Import_UsingOriginalId_WithoutBackup;
             }
 
-            if (handling != IdImportStatus.Unknown)
+            if (handling != IdImportStatus.Unspecified)
             {
                 // A remembered "next free ID" answer is applied here, using the free ID worked out
                 // for this record rather than one from an earlier record.

@@ -3,7 +3,6 @@ using OblaRo.Comparers;
 using OblaRo.Dto;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Serialization.Data;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using System;

@@ -88,7 +88,7 @@ public class PackageImport : PackageFile, IFileImport
     /// returns an empty result.
     /// </summary>
     protected async Task<IMediaImportResult> ImportDocuments(string docsPath, IExecutionStatus status) {
-        string docsFile = Path.Combine(docsPath, "documents.txt");
+        string docsFile = System.IO.Path.Combine(docsPath, "documents.txt");
         // A package without documents.txt is not an error; it simply yields no documents.
         if (!ImportContext.FileManager.IsFile(docsFile)) {
             return MediaImportResult.Empty;
@@ -99,7 +99,7 @@ public class PackageImport : PackageFile, IFileImport
         bool hasAppliedToAll = false;
         status.Message = "Checking for file conflicts...";
         foreach (DocImport docTsv in docTsvs) {
-            string absPath = Path.Combine(docsPath, docTsv.ImportedFilename);
+            string absPath = System.IO.Path.Combine(docsPath, docTsv.ImportedFilename);
             // A missing document file is recorded and skipped, so one bad entry does not stop the
             // conflict check for the rest.
             if (!File.Exists(absPath)) {

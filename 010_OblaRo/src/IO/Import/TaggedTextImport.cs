@@ -233,7 +233,7 @@ public abstract class TaggedTextImport
    {
       // Until a line names a media ID, records use the file name without its extension, e.g.
       // "day1" for "day1.txt".
-      CurrentMediaId = Path.GetFileNameWithoutExtension(Filename);
+      CurrentMediaId = System.IO.Path.GetFileNameWithoutExtension(Filename);
    }
 
    #endregion Constructors

@@ -50,7 +50,7 @@ namespace OblaRo.IO.Import
 
             using (var transaction = db.BeginTransaction(DatabaseAccess.ReadOnly))
             {
-                var infoRecords = db.SelectRecords(transaction, infoRecordSource, cancellationToken: status.CancellationToken);
+                var infoRecords = db.SelectRecords(transaction, infoRecordSource, token: status.CancellationToken);
                 if (infoRecords.Count == 0)
                 {
                     throw new ImportException("No transcript information was found.", this);
@@ -67,9 +67,9 @@ namespace OblaRo.IO.Import
                 // Page lines and mpegs are read inside the same read-only transaction as Info, so
                 // all three come from one consistent view of the file.
                 sanctionTranscript.PageLines.AddRange(
-                    db.SelectRecords(transaction, mainRecordSource, cancellationToken: status.CancellationToken));
+                    db.SelectRecords(transaction, mainRecordSource, token: status.CancellationToken));
                 sanctionTranscript.Mpegs.AddRange(
-                    db.SelectRecords(transaction, mpegsRecordSource, cancellationToken: status.CancellationToken));
+                    db.SelectRecords(transaction, mpegsRecordSource, token: status.CancellationToken));
             }
 
             var comparer = Comparer<int>.Default;

@@ -111,7 +111,7 @@ namespace OblaRo.IO.Import
                                 var strArry = tStamp.Split(':');
                                 int hours = int.Parse(strArry[0]);
                                 int minutes = int.Parse(strArry[1]);
-                                var secondsArry = strArry[2].Split(",");
+                                var secondsArry = strArry[2].Split(',');
 
                                 int seconds = int.Parse(secondsArry[0]);
                                 int milisecs = int.Parse(secondsArry[1]);

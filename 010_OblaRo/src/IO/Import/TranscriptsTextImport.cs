@@ -8,7 +8,6 @@ using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Threading;
 using OblaRo.Transcripts;
-using OblaRo.Transcripts.Commands;
 
 namespace OblaRo.IO.Import
 {
