@@ -18,8 +18,8 @@ public abstract class ClosedCaptionSrtExport<TRecord> : ClosedCaptionExport<TRec
     protected override void WriteLine(TranscriptLine line, Highlighter highlighter, int lineNumber, TimeRange range, StreamWriter writer)
     {
         writer.WriteLine(lineNumber);
-        // Times use a dot before the milliseconds, for example 00:01:05.250.
-        writer.WriteLine($"{range.Begin:hh\\:mm\\:ss\\.fff} --> {range.End:hh\\:mm\\:ss\\.fff}");
+        // Times use a comma before the milliseconds, for example 00:01:05,250.
+        writer.WriteLine($"{range.Begin:hh\\:mm\\:ss\\,fff} --> {range.End:hh\\:mm\\:ss\\,fff}");
         if (highlighter != null)
         {
             // The highlighter colour's hex text is used directly as the font colour.
