@@ -32,7 +32,7 @@ namespace OblaRo.Reporting
                 throw new Exception("Missing designation column.");
             }
 
-            var highlighterIds = designationColumns.SelectMany(c => c.HighlighterIds).SelectDistinctToArray().AsReadOnlyArray();
+            var highlighterIds = designationColumns.SelectMany(c => c.HighlighterIds).Distinct().ToArray().AsReadOnlyArray();
 
             // The children must be loaded before Children is read below.
             await script.LoadChildren(repo);
@@ -297,7 +297,7 @@ namespace OblaRo.Reporting
 
                 // The full designation lines are taken here; trimming for overlaps is done
                 // afterwards, against the other passages in the group.
-                var lines = designation.GetDesignationLines(restrictToPageLineRange: false);
+                var lines = designation.GetDesignationLines();
 
                 var pgLnRange = designation.Limit.PageLineRange;
 
@@ -336,11 +336,11 @@ namespace OblaRo.Reporting
                     // An earlier passage that continues past the end of this one is split. Its
                     // trailing lines move into a copy added after the current passage, which keeps
                     // the rows in page-line order.
-                    var priorLines = overlappingPriors.ToReadOnly(d => d.Lines.Any(l => pgLnRange.End < l.PageLine));
+                    var priorLines = overlappingPriors.Where(d => d.Lines.Any(l => pgLnRange.End < l.PageLine)).ToReadOnly();
 
                     foreach (var prior in priorLines)
                     {
-                        var removeLines = prior.Lines.ToReadOnly(l => pgLnRange.End < l.PageLine);
+                        var removeLines = prior.Lines.Where(l => pgLnRange.End < l.PageLine).ToReadOnly();
 
                         // The second argument is passed as false here; this call only moves the
                         // trailing lines into the copy.

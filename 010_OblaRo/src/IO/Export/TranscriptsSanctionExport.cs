@@ -1,3 +1,4 @@
+using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Models;
 using OblaRo.Threading;
@@ -121,7 +122,7 @@ namespace OblaRo.IO.Export
                 "Complete"
             };
 
-            infoSb.Append(string.Join(\",\", headers));
+            infoSb.Append(string.Join(",", headers));
             infoSb.AppendLine();
 
             var transcript = this.Record.Transcript;
@@ -175,7 +176,7 @@ namespace OblaRo.IO.Export
                 complete
             };
 
-            infoSb.Append(string.Join(\",\", data));
+            infoSb.Append(string.Join(",", data));
             infoSb.AppendLine();
         }
 
@@ -204,7 +205,7 @@ namespace OblaRo.IO.Export
                 "LineEnd",
                 "SyncState"
             };
-            mpegsSb.Append(string.Join(\",\", headers));
+            mpegsSb.Append(string.Join(",", headers));
             mpegsSb.AppendLine();
 
             var index = "1";
@@ -253,7 +254,7 @@ namespace OblaRo.IO.Export
                     syncState,
                 };
 
-                mpegsSb.Append(string.Join(\",\", data));
+                mpegsSb.Append(string.Join(",", data));
                 mpegsSb.AppendLine();
 
                 index = indexInt.ToString();
@@ -280,7 +281,7 @@ namespace OblaRo.IO.Export
                 "Native", 
                 "Redact" 
             };
-            mainSb.Append(string.Join(\",\", headers));
+            mainSb.Append(string.Join(",", headers));
             mainSb.AppendLine();
 
             this.Record.TryGetTranscriptLines(out var transcriptLines);
@@ -352,7 +353,7 @@ namespace OblaRo.IO.Export
                 data = PrepareStringForCSV(line.PrefixedText);
 
                 var dataArr = new string[] { index, timecode, timestamp, temp, pageNumString, lineNumString, noDisplay, data, native, redact };
-                mainSb.Append(string.Join(\",\", dataArr));
+                mainSb.Append(string.Join(",", dataArr));
                 mainSb.AppendLine();
             }
         }

@@ -82,7 +82,7 @@ namespace OblaRo.IO.Import
 				{
 					using (var repo = await ImportContext.Repository.OpenRead())
 					{
-						var foundMedia = await repo.FindByMediaId(mediaIds.AsReadOnlyArray(), cancelToken: status.CancellationToken);
+						var foundMedia = await repo.FindByMediaId(mediaIds.AsReadOnlyArray(), token: status.CancellationToken);
 						var mediaScripts = foundMedia.OfType<IL1Media>().ToReadOnly();
 						// Loads children so that ImportLine can resolve a script barcode to its
 						// first media record.
@@ -335,7 +335,7 @@ namespace OblaRo.IO.Import
 
 		private async Task<IReadOnlyArray<IL1Media>> FindReplacedMedia(string id, IRepositoryReadContext repo, CancellationToken token)
 		{
-			var replaced = (await repo.FindByMediaId(id, cancelToken: token)).ToReadOnlyWhereOfType<IL1Media>();
+			var replaced = (await repo.FindByMediaId(id, token: token)).ToReadOnlyWhereOfType<IL1Media>();
 			var replacedScripts = replaced.ToReadOnlyWhereOfType<TScript>();
 			await repo.LoadChildren(replacedScripts, token);
 

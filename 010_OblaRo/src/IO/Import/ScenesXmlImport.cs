@@ -188,7 +188,7 @@ namespace OblaRo.IO.Import
 
 					var clipDto = clipDtos[index];
 
-					MediaType clipMediaType = Enum.Parse<MediaType>(sceneDto.AttachmentType, true);
+					MediaType clipMediaType = (MediaType)Enum.Parse(typeof(MediaType), sceneDto.AttachmentType, true);
 
 					{
 						var segmentMediaType = clipMediaType.GetParentMediaType();
@@ -478,7 +478,7 @@ namespace OblaRo.IO.Import
 					{
 						// Exported highlighter data overwrites the defaults above. Auto IDs are
 						// left unchanged so the new records still insert as new rows.
-						info.CopyTo(newHighlighter, copyAutoIds: false);
+						info.CopyTo(newHighlighter);
 					}
 				}
 

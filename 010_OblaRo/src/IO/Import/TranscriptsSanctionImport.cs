@@ -4,7 +4,6 @@ namespace OblaRo.IO.Import
     using Comparers;
     using Data;
     using Dto;
-    using Dto.Translators;
     using Extensions;
     using OblaRo.Models;
     using OblaRo.Threading;
