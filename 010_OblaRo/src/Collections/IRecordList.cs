@@ -6,7 +6,7 @@ namespace OblaRo.Collections;
 /// <summary>
 /// An observable list of records, indexed by primary key.
 /// </summary>
-public interface IRecordList : IHasReadOnly
+public interface IRecordList : IIndexedList
 {
     new IReadOnlyArray<IRecord> ReadOnly { get; }
 }

@@ -1,3 +1,5 @@
+using OblaRo.Extensions;
+using OblaRo.Threading;
 using OblaRo.ViewModels;
 using ICommandContext = OblaRo.Services.ICommandContext;
 

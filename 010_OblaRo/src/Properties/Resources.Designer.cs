@@ -203,5 +203,206 @@ namespace OblaRo.Properties {
         /// Looks up a string like "Bates Number Conflict".
         /// </summary>
         public static string MediaRegistration_ConflictBates_TitleBatesNumberConflict => ResourceManager.GetString(nameof(MediaRegistration_ConflictBates_TitleBatesNumberConflict), Culture)!;
+    
+
+        /// <summary>
+        /// Looks up a string like "Contact OblaRo".
+        /// </summary>
+        public static string About_ContactOblaRo => ResourceManager.GetString(nameof(About_ContactOblaRo), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "https://support.example/contact".
+        /// </summary>
+        public static string About_ContactUrl => ResourceManager.GetString(nameof(About_ContactUrl), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Exit OblaRo".
+        /// </summary>
+        public static string App_ExitOblaRo => ResourceManager.GetString(nameof(App_ExitOblaRo), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "https://support.example/".
+        /// </summary>
+        public static string App_SupportUri => ResourceManager.GetString(nameof(App_SupportUri), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "New Case".
+        /// </summary>
+        public static string Case_NewCase => ResourceManager.GetString(nameof(Case_NewCase), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Open Case".
+        /// </summary>
+        public static string Case_OpenCase => ResourceManager.GetString(nameof(Case_OpenCase), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "oc_dbase".
+        /// </summary>
+        public static string Database_FilenameWithoutExtension => ResourceManager.GetString(nameof(Database_FilenameWithoutExtension), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "oc_dbase".
+        /// </summary>
+        public static string Database_SchemaFilenameWithoutExtension => ResourceManager.GetString(nameof(Database_SchemaFilenameWithoutExtension), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Adding media failed.".
+        /// </summary>
+        public static string MediaRegistration_Error => ResourceManager.GetString(nameof(MediaRegistration_Error), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Adding media...".
+        /// </summary>
+        public static string Notification_AddingMedia => ResourceManager.GetString(nameof(Notification_AddingMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Finished adding media.".
+        /// </summary>
+        public static string Notification_FinishedAddingMedia => ResourceManager.GetString(nameof(Notification_FinishedAddingMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Loading workspace '{0}'...".
+        /// </summary>
+        public static string Notification_LoadingWorkspace => ResourceManager.GetString(nameof(Notification_LoadingWorkspace), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Diagnostics.ocws".
+        /// </summary>
+        public static string Workspace_Filename_Diagnostics => ResourceManager.GetString(nameof(Workspace_Filename_Diagnostics), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Load Workspace".
+        /// </summary>
+        public static string Workspace_LoadWorkspace => ResourceManager.GetString(nameof(Workspace_LoadWorkspace), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "The workspace file '{0}' could not be found.".
+        /// </summary>
+        public static string Workspace_LoadWorkspace_ErrorNotFound => ResourceManager.GetString(nameof(Workspace_LoadWorkspace_ErrorNotFound), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "The workspace could not be loaded.".
+        /// </summary>
+        public static string Workspace_LoadWorkspace_ErrorUnknown => ResourceManager.GetString(nameof(Workspace_LoadWorkspace_ErrorUnknown), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "OblaRo Workspace".
+        /// </summary>
+        public static string Workspace_OblaRoWorkspace => ResourceManager.GetString(nameof(Workspace_OblaRoWorkspace), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Save Workspace".
+        /// </summary>
+        public static string Workspace_SaveWorkspace => ResourceManager.GetString(nameof(Workspace_SaveWorkspace), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Show Diagnostics".
+        /// </summary>
+        public static string Workspace_ShowDiagnostics => ResourceManager.GetString(nameof(Workspace_ShowDiagnostics), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Show Workspace".
+        /// </summary>
+        public static string Workspace_ShowWorkspace => ResourceManager.GetString(nameof(Workspace_ShowWorkspace), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "The case properties are not valid: the case database does not hold exactly one properties record.".
+        /// </summary>
+        public static string Case_OpenCase_ErrorCasePropertiesNotValid => ResourceManager.GetString(nameof(Case_OpenCase_ErrorCasePropertiesNotValid), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Our Designations".
+        /// </summary>
+        public static string Highlighter_OurDesignations => ResourceManager.GetString(nameof(Highlighter_OurDesignations), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Their Designations".
+        /// </summary>
+        public static string Highlighter_TheirDesignations => ResourceManager.GetString(nameof(Highlighter_TheirDesignations), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Our Counters".
+        /// </summary>
+        public static string Highlighter_OurCounters => ResourceManager.GetString(nameof(Highlighter_OurCounters), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Their Counters".
+        /// </summary>
+        public static string Highlighter_TheirCounters => ResourceManager.GetString(nameof(Highlighter_TheirCounters), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Our Counter-Counters".
+        /// </summary>
+        public static string Highlighter_OurCounterCounters => ResourceManager.GetString(nameof(Highlighter_OurCounterCounters), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Their Counter-Counters".
+        /// </summary>
+        public static string Highlighter_TheirCounterCounters => ResourceManager.GetString(nameof(Highlighter_TheirCounterCounters), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Our Conditionals".
+        /// </summary>
+        public static string Highlighter_OurConditionals => ResourceManager.GetString(nameof(Highlighter_OurConditionals), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Their Conditionals".
+        /// </summary>
+        public static string Highlighter_TheirConditionals => ResourceManager.GetString(nameof(Highlighter_TheirConditionals), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Add Media".
+        /// </summary>
+        public static string Workspace_AddMedia => ResourceManager.GetString(nameof(Workspace_AddMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Annotate &amp; Present".
+        /// </summary>
+        public static string Workspace_AnnotatePresent => ResourceManager.GetString(nameof(Workspace_AnnotatePresent), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Build Notebooks".
+        /// </summary>
+        public static string Workspace_BuildNotebooks => ResourceManager.GetString(nameof(Workspace_BuildNotebooks), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Create &amp; Edit Designations".
+        /// </summary>
+        public static string Workspace_CreateEditDesignations => ResourceManager.GetString(nameof(Workspace_CreateEditDesignations), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Link Documents to Video".
+        /// </summary>
+        public static string Workspace_LinkDocsToVideo => ResourceManager.GetString(nameof(Workspace_LinkDocsToVideo), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Present Designations".
+        /// </summary>
+        public static string Workspace_PresentDesignations => ResourceManager.GetString(nameof(Workspace_PresentDesignations), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "AddMedia.ocws".
+        /// </summary>
+        public static string Workspace_Filename_AddMedia => ResourceManager.GetString(nameof(Workspace_Filename_AddMedia), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "BuildNotebooks.ocws".
+        /// </summary>
+        public static string Workspace_Filename_BuildNotebooks => ResourceManager.GetString(nameof(Workspace_Filename_BuildNotebooks), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "CreateEditDesignations.ocws".
+        /// </summary>
+        public static string Workspace_Filename_CreateEditDesignations => ResourceManager.GetString(nameof(Workspace_Filename_CreateEditDesignations), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "LinkDocsToVideo.ocws".
+        /// </summary>
+        public static string Workspace_Filename_LinkDocsToVideo => ResourceManager.GetString(nameof(Workspace_Filename_LinkDocsToVideo), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "PresentDesignations.ocws".
+        /// </summary>
+        public static string Workspace_Filename_PresentDesignations => ResourceManager.GetString(nameof(Workspace_Filename_PresentDesignations), Culture)!;
     }
 }

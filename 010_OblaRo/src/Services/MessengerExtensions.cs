@@ -1,5 +1,6 @@
 using Autofac;
 using OblaRo.Messaging;
+using IMessenger = OblaRo.Messaging.IMessenger;
 using System;
 using System.Threading.Tasks;
 
