@@ -43,6 +43,7 @@ public interface ITreeNode : IAncestor<ITreeNode>, IChild<ITreeNode>, IHasDescen
     /// Gets the nested "depth" level of this instance.
     /// </summary>
     int Level { get; }
+    int ChildCount { get; }
     /// <summary>
     /// Null until the node is attached to a tree.
     /// </summary>
