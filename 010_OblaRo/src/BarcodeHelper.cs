@@ -242,7 +242,7 @@ public static partial class BarcodeHelper
     /// <summary>
     /// Null stays null. "ex007.02" becomes "EX7.2".
     /// </summary>
-    public static string? CleanBarcode(string barcode, bool preserveBarcodeSeparators, bool preserveCapitalization)
+    public static string? CleanBarcode(string barcode, bool preserveBarcodeSeparators = true, bool preserveCapitalization = false)
     {
         if (barcode == null)
         {

@@ -49,7 +49,7 @@ public static class Guard
     /// Assertion that the specified item (<paramref name="obj"/>) is of the type <c><typeparamref name="T"/></c>.
     /// </summary>
     [AssertionMethod]
-    public static void IsOfType<T>(object obj, string objName, string? message = null,
+    public static void IsOfType<T>(object obj, [CallerArgumentExpression(nameof(obj))] string objName = "", string? message = null,
         LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0) =>
         CheckCondition(obj is T, $"{objName} is {typeof(T).Name}", message, priorityIfFail, memberName,
@@ -59,7 +59,7 @@ public static class Guard
     /// Assertion that the specified references are the identical object references.
     /// </summary>
     [AssertionMethod]
-    public static void ReferencesAreEqual(object x, object y, string xName, string yName, string? message = null,
+    public static void ReferencesAreEqual(object x, object y, [CallerArgumentExpression(nameof(x))] string xName = "", [CallerArgumentExpression(nameof(y))] string yName = "", string? message = null,
         LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0) =>
         CheckCondition(x == y, $"{nameof(ReferenceEquals)}({xName}, {yName})", message, priorityIfFail, memberName,
@@ -69,7 +69,7 @@ public static class Guard
     /// Assertion that the specified references are not identical object references.
     /// </summary>
     [AssertionMethod]
-    public static void ReferencesAreNotEqual(object x, object y, string xName, string yName, string? message = null,
+    public static void ReferencesAreNotEqual(object x, object y, [CallerArgumentExpression(nameof(x))] string xName = "", [CallerArgumentExpression(nameof(y))] string yName = "", string? message = null,
         LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0) =>
         CheckCondition(x != y, $"!{nameof(ReferenceEquals)}({xName}, {yName})", message, priorityIfFail, memberName,
@@ -277,7 +277,7 @@ public static class Guard
     /// Assertion that the specified object (<paramref name="obj"/>) is <see langword="null"/>.
     /// </summary>
     [AssertionMethod]
-    public static void IsNull(object? obj, string objectName, LogLevel priorityIfFail = LogLevel.Error,
+    public static void IsNull(object? obj, [CallerArgumentExpression(nameof(obj))] string objectName = "", LogLevel priorityIfFail = LogLevel.Error,
         [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null,
         [CallerLineNumber] int sourceLineNumber = 0) =>
         CheckCondition(obj == null, objectName + " == null", null, priorityIfFail, memberName, sourceFilePath,
@@ -346,7 +346,7 @@ public static class Guard
     /// <see langword="null"/>.
     /// </summary>
     [AssertionMethod]
-    public static void DoesNotContainNull<T>(IEnumerable<T> collection, string collectionName, string? message = null,
+    public static void DoesNotContainNull<T>(IEnumerable<T> collection, [CallerArgumentExpression(nameof(collection))] string collectionName = "", string? message = null,
         LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0) where T : class =>
         CheckCondition(!collection.Contains(null), $"'{collectionName}' does not contain any null values", message,
@@ -489,11 +489,11 @@ public static class Guard
 
     /// <summary>
     /// Assertion that the specified float value (<paramref name="value"/>) is greater than
-    /// <paramref name="greaterThan"/> and not nearly equivalent to it, using <paramref name="tolerance"/>, or if
-    /// <see langword="null"/>, then using <see cref="Tolerance.DefaultOffset"/>.
+    /// <paramref name="greaterThan"/> (zero when not given) and not nearly equivalent to it, using
+    /// <paramref name="tolerance"/>, or if <see langword="null"/>, then using <see cref="Tolerance.DefaultOffset"/>.
     /// </summary>
     [AssertionMethod]
-    public static void IsGreaterThanAndNotEquivalent(float value, string valueName, float greaterThan,
+    public static void IsGreaterThanAndNotEquivalent(float value, [CallerArgumentExpression(nameof(value))] string valueName = "", float greaterThan = 0f,
         Tolerance? tolerance = null, string? message = null, LogLevel priorityIfFail = LogLevel.Error,
         [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null,
         [CallerLineNumber] int sourceLineNumber = 0) =>

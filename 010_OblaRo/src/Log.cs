@@ -106,7 +106,7 @@ namespace OblaRo
         /// The Caller* parameters are filled in by the compiler with the call site; callers leave
         /// them out.
         /// </summary>
-        public static void Message(string message, string? details, LogLevel level, LogAspect feature, bool suppressDialog = false, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
+        public static void Message(string message, string? details, LogLevel level, LogAspect feature = LogAspect.General, bool suppressDialog = false, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
         {
             // The task is discarded, so faults go to HandleFaulted rather than to the caller.
             _ = MessageInternal(message, details, level, feature, suppressDialog, memberName, sourceFilePath, sourceLineNumber).HandleFaulted();
@@ -127,7 +127,7 @@ namespace OblaRo
             _ = MessageInternal(message, details, LogLevel.Error, feature, false, memberName, sourceFilePath, sourceLineNumber).HandleFaulted();
         }
 
-        public static void Handle(Exception exception, LogAspect feature, bool suppressDialog = false, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
+        public static void Handle(Exception exception, LogAspect feature = LogAspect.General, bool suppressDialog = false, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
         {
             // The unwrapped exception decides whether this is a cancellation.
             // TaskCanceledException derives from OperationCanceledException and is skipped as

@@ -10,9 +10,9 @@ public class CompositeReadOnlyArray<T> : IReadOnlyArray<T>
 {
     private readonly IReadOnlyArray<T>?[] _parts;
 
-    public CompositeReadOnlyArray(IReadOnlyArray<T>?[] parts, bool isReadOnlyCollection = false)
+    public CompositeReadOnlyArray(IReadOnlyArray<T>?[] parts, bool singleEnumeration = false)
     {
-        _parts = isReadOnlyCollection ? parts : (IReadOnlyArray<T>?[])parts.Clone();
+        _parts = singleEnumeration ? parts : (IReadOnlyArray<T>?[])parts.Clone();
 
         foreach (var part in _parts)
         {
@@ -21,6 +21,8 @@ public class CompositeReadOnlyArray<T> : IReadOnlyArray<T>
     }
 
     public int Count { get; }
+
+    public bool IsEmpty => Count == 0;
 
     public T this[int index]
     {

@@ -8,6 +8,8 @@ namespace OblaRo.Collections;
 public interface IReadOnlyArray : ICollection
 {
     object? this[int index] { get; }
+
+    bool IsEmpty { get; }
 }
 
 /// <summary>

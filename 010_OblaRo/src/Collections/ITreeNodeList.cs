@@ -6,7 +6,7 @@ namespace OblaRo.Collections;
 /// The child nodes of a tree node, built from the node's items, with the expanded and selected
 /// nodes of the whole subtree.
 /// </summary>
-public interface ITreeNodeList : IHasReadOnly<ITreeNode>, System.Collections.IEnumerable
+public interface ITreeNodeList : IHasReadOnly<ITreeNode>, System.Collections.ICollection
 {
     IReadOnlyArray<ITreeNode> Descendants { get; }
 

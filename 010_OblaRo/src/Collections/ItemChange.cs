@@ -138,6 +138,11 @@ public abstract class ItemChange
 
 public static class ItemChangeExtensions
 {
+    /// <summary>
+    /// The changes that add each item, at its index in the array.
+    /// </summary>
+    public static CollectionChanges<T> Adds<T>(this IReadOnlyArray<T> items) => ItemChange.Adds(items);
+
     public static ICollectionChanges<T> ToCollectionChanges<T>(this IReadOnlyCollection<ItemChange<T>> changes)
     {
         return new CollectionChanges<T>(changes);

@@ -35,6 +35,16 @@ public class ObservableList<T> : IndexedList<T>, IObservableList<T>
 
     public event EventHandler<CollectionChangeEventArgs<T>>? ItemsChanged;
 
+    /// <summary>
+    /// Raised after an edit that added items, with the items added.
+    /// </summary>
+    public event EventHandler<ItemsEventArgs<T>>? ItemsAdded;
+
+    /// <summary>
+    /// Raised after an edit that removed items, with the items removed.
+    /// </summary>
+    public event EventHandler<ItemsEventArgs<T>>? ItemsRemoved;
+
     private event EventHandler<CollectionChangeEventArgs>? ItemsChangingUntyped;
 
     private event EventHandler<CollectionChangeEventArgs>? ItemsChangedUntyped;
@@ -73,6 +83,11 @@ public class ObservableList<T> : IndexedList<T>, IObservableList<T>
             var e = CollectionChangeEventArgs.Create(changes);
             _ = Notifier.RaiseEvent(ItemsChanged, e);
             _ = Notifier.RaiseEvent<CollectionChangeEventArgs>(ItemsChangedUntyped, e);
+
+            if (changes.Added.Count > 0)
+                _ = Notifier.RaiseEvent(ItemsAdded, new ItemsEventArgs<T>(changes.Added));
+            if (changes.Removed.Count > 0)
+                _ = Notifier.RaiseEvent(ItemsRemoved, new ItemsEventArgs<T>(changes.Removed));
         }
     }
 }

@@ -50,6 +50,8 @@ public class ReadOnlyArray<T> : IReadOnlyArray<T>
 
     public int Count => _items.Count;
 
+    public bool IsEmpty => Count == 0;
+
     public T this[int index] => _items[index];
 
     object? IReadOnlyArray.this[int index] => _items[index];
@@ -125,6 +127,17 @@ public static class ReadOnlyArray
         return new ReadOnlyArray<T>(items, true);
     }
 
+    /// <summary>
+    /// The array followed by each of the others, in order, as one array.
+    /// </summary>
+    public static IReadOnlyArray<T> Concat<T>(this IReadOnlyArray<T> first, IReadOnlyArray<T>[] others)
+    {
+        var arrays = new IReadOnlyArray<T>[others.Length + 1];
+        arrays[0] = first;
+        others.CopyTo(arrays, 1);
+        return Concat(arrays);
+    }
+
     public static IReadOnlyArray<T> AsReadOnlyArray<T>(this T[] items)
     {
         return items.Length == 0 ? ReadOnlyArray<T>.Empty : new ReadOnlyArray<T>(items, true);
@@ -156,7 +169,7 @@ public static class ReadOnlyArray
     /// <summary>
     /// An array holding the item, or an empty array when the item is null.
     /// </summary>
-    public static IReadOnlyArray<T> AsReadOnlyArrayOfWhereNotNull<T>(T? item)
+    public static IReadOnlyArray<T> AsReadOnlyArrayOfWhereNotNull<T>(this T? item)
     {
         return AsReadOnlyArrayOf(item, true)!;
     }
@@ -229,6 +242,14 @@ public static class ReadOnlyArray
     public static IReadOnlyArray<T> SelectClonesToReadOnly<T>(this IEnumerable<T> items, bool deepCopy = false) where T : ICanClone
     {
         return items.Select(i => (T)i.Clone(deepCopy)).ToReadOnly();
+    }
+
+    /// <summary>
+    /// As <see cref="SelectClonesToReadOnly{T}"/>, into a new array.
+    /// </summary>
+    public static T[] SelectClonesToArray<T>(this IEnumerable<T> items, bool deepCopy = false) where T : ICanClone
+    {
+        return items.Select(i => (T)i.Clone(deepCopy)).ToArray();
     }
 
     public static IReadOnlyArray<TResult> SelectToReadOnlyWhereNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult?> selector)

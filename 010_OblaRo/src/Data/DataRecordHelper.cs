@@ -100,7 +100,7 @@ namespace OblaRo.Data
 			catch (Exception e)
 			{
 				// Any read or conversion failure is logged and returned as Empty, not thrown.
-				Log.Handle(e, Feature.IO_Database);
+				Log.Handle(e, LogAspect.IO_Database);
 			}
 
 			return DataValue.Empty;

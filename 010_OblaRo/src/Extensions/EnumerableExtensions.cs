@@ -101,4 +101,53 @@ public static class EnumerableExtensions
         if (batch.Count > 0)
             yield return OblaRo.Collections.ReadOnlyArray.AsReadOnlyArray(batch.ToArray());
     }
+
+    /// <summary>
+    /// True when the sequence holds no items.
+    /// </summary>
+    public static bool None<T>(this IEnumerable<T> items) => !items.Any();
+
+    /// <summary>
+    /// True when every item is a <typeparamref name="T"/>; an empty sequence counts, as with All.
+    /// </summary>
+    public static bool AreAllOfType<T>(this System.Collections.IEnumerable items) => items.Cast<object?>().All(i => i is T);
+
+    /// <summary>
+    /// True when at least one item is a <typeparamref name="T"/>.
+    /// </summary>
+    public static bool ContainsAnyOfType<T>(this System.Collections.IEnumerable items) => items.OfType<T>().Any();
+
+    /// <summary>
+    /// True when at least one item is of any of the three types.
+    /// </summary>
+    public static bool ContainsAnyOfType<T1, T2, T3>(this System.Collections.IEnumerable items) =>
+        items.Cast<object?>().Any(i => i is T1 || i is T2 || i is T3);
+
+    /// <summary>
+    /// Removes each of the items from the collection: the first item equivalent to it (see
+    /// <see cref="IEquivalence"/>), or with <paramref name="byEquivalence"/> false, the first equal
+    /// to it.
+    /// </summary>
+    public static void RemoveEach<T>(this ICollection<T> collection, IEnumerable<T> items, bool byEquivalence = true)
+    {
+        var comparer = OblaRo.Comparers.EquivalenceComparer<T>.Default;
+        foreach (var item in items.ToArray())
+        {
+            if (!byEquivalence)
+            {
+                collection.Remove(item);
+                continue;
+            }
+
+            foreach (var candidate in collection)
+            {
+                if (comparer.Equals(candidate, item))
+                {
+                    // Stops enumerating at once, as the collection has just changed.
+                    collection.Remove(candidate);
+                    break;
+                }
+            }
+        }
+    }
 }

@@ -8,24 +8,24 @@ using System.Linq;
 
 namespace OblaRo.Extensions {
     public static class HierarchicalExtensions {
-        public static IReadOnlyArray<Object> FindRelations(this IHeirarchical node, [InstantHandle] Func<Object, Boolean> predicate) {
+        public static IReadOnlyArray<Object> FindRelations(this IHierarchic node, [InstantHandle] Func<Object, Boolean> predicate) {
             return FindRelationsInternal<Object>(node, RelationScope.All, predicate);
         }
 
 
-        public static IReadOnlyArray<TRelation> FindRelations<TRelation>(this IHeirarchical node, [InstantHandle]Func<TRelation, Boolean> predicate) where TRelation : class {
+        public static IReadOnlyArray<TRelation> FindRelations<TRelation>(this IHierarchic node, [InstantHandle]Func<TRelation, Boolean> predicate) where TRelation : class {
             return FindRelationsInternal(node, RelationScope.All, predicate);
         }
 
-        public static IReadOnlyArray<Object> FindRelations(this IHeirarchical node, RelationScope scope, [InstantHandle] Func<Object, Boolean> predicate) {
+        public static IReadOnlyArray<Object> FindRelations(this IHierarchic node, RelationScope scope, [InstantHandle] Func<Object, Boolean> predicate) {
             return FindRelationsInternal<Object>(node, scope, predicate);
         }
 
-        public static IReadOnlyArray<TRelation> FindRelations<TRelation>(this IHeirarchical node, RelationScope scope, [InstantHandle] Func<TRelation, Boolean> predicate) where TRelation : class {
+        public static IReadOnlyArray<TRelation> FindRelations<TRelation>(this IHierarchic node, RelationScope scope, [InstantHandle] Func<TRelation, Boolean> predicate) where TRelation : class {
             return FindRelationsInternal<TRelation>(node, scope, predicate);
         }
 
-        public static IReadOnlyArray<TRelation> FindRelations<TRelation>(this IHeirarchical node, RelationScope scope) where TRelation : class {
+        public static IReadOnlyArray<TRelation> FindRelations<TRelation>(this IHierarchic node, RelationScope scope) where TRelation : class {
             return FindRelationsInternal<TRelation>(node, scope, null);
         }
 

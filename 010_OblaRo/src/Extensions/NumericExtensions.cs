@@ -26,11 +26,21 @@ namespace OblaRo.Extensions
 
     public static bool IsEquivalent(this double value, double other, Tolerance tolerance) => tolerance.AreWithinTolerance(value, other);
 
+    /// <summary>
+    /// False when there is no other value to compare with.
+    /// </summary>
+    public static bool IsEquivalent(this double value, double? other, Tolerance tolerance) => other.HasValue && value.IsEquivalent(other.Value, tolerance);
+
     public static bool IsEquivalent(this int value, int other) => value == other;
 
     public static bool IsEquivalent(this int value, int other, Tolerance tolerance) => tolerance.AreWithinTolerance((double)value, other);
 
     public static bool IsEquivalent(this TimeSpan value, TimeSpan other) => value.IsEquivalent(other, DefaultTimeTolerance);
+
+    /// <summary>
+    /// False when there is no other value to compare with.
+    /// </summary>
+    public static bool IsEquivalent(this TimeSpan value, TimeSpan? other) => other.HasValue && value.IsEquivalent(other.Value);
 
     public static bool IsEquivalent(this TimeSpan value, TimeSpan other, Tolerance tolerance) =>
       tolerance.AreWithinTolerance(value.TotalSeconds, other.TotalSeconds);

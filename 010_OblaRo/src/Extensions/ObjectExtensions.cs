@@ -39,4 +39,14 @@ public static class ObjectExtensions
     {
         return values.Contains(value);
     }
+
+    /// <summary>
+    /// True when the object is of either type.
+    /// </summary>
+    public static bool IsOfAnyType<T1, T2>(this object? obj) => obj is T1 || obj is T2;
+
+    /// <summary>
+    /// True when the object is of any of the three types.
+    /// </summary>
+    public static bool IsOfAnyType<T1, T2, T3>(this object? obj) => obj is T1 || obj is T2 || obj is T3;
 }

@@ -57,7 +57,7 @@ namespace OblaRo.Models
             }
             else
             {
-                Log.Info("Case database not found.", Feature.Case_Lifecycle);
+                Log.Info("Case database not found.", LogAspect.Case_Lifecycle);
             }
         }
 

@@ -1718,7 +1718,7 @@ namespace OblaRo.Services
 				await Task.Delay(3000);
 				if (OblaRoContext.Case == e.Value)
 					await GetHighlighters();
-			}).HandleFaulted(Feature.Tasks_BackgroundOperation);
+			}).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
 		}
 
 		/// <summary>

@@ -36,7 +36,7 @@ namespace OblaRo.Spatial
 		/// <param name="top">The top thickness.</param>
 		/// <param name="right">The right thickness.</param>
 		/// <param name="bottom">The bottom thickness.</param>
-		public Thickness(float left, float top, float right, float bottom)
+		public Thickness(float left = 0, float top = 0, float right = 0, float bottom = 0)
 		{
 			// Values are stored as given. Negative or NaN lengths are not rejected.
 			Left = left;

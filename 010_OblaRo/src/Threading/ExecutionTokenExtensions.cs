@@ -11,6 +11,16 @@ namespace OblaRo.Threading;
 /// </summary>
 public static class ExecutionTokenExtensions
 {
+    /// <summary>
+    /// The work for the delegate under this token, not yet started, for a caller that starts it
+    /// itself (<see cref="Work.Run"/>) or hands it to a queue.
+    /// </summary>
+    public static Work CreateWork(this ExecutionToken token, Action<IExecutionStatus> action, ExecutionHint hint = ExecutionHint.None, int delayMilliseconds = 0, IExecutionStatus? status = null)
+        => new(token, WorkDelegate.Create(action), hint, delayMilliseconds, status);
+
+    public static Work CreateWork(this ExecutionToken token, Func<IExecutionStatus, Task> action, ExecutionHint hint = ExecutionHint.None, int delayMilliseconds = 0, IExecutionStatus? status = null)
+        => new(token, WorkDelegate.Create(action), hint, delayMilliseconds, status);
+
     public static Task Run(this ExecutionToken token, Action<IExecutionStatus> action, ExecutionHint hint = ExecutionHint.None, int delayMilliseconds = 0, IExecutionStatus? status = null)
         => new Work(token, WorkDelegate.Create(action), hint, delayMilliseconds, status).Run();
 

@@ -23,6 +23,6 @@ namespace OblaRo.Utils
         /// <summary>
         /// Each call invokes the callback again; there is no guard against repeated disposal.
         /// </summary>
-        public Task Dispose() => _releaseCallback?.Invoke() ?? Task.CompletedTask;
+        public ValueTask DisposeAsync() => new(_releaseCallback?.Invoke() ?? Task.CompletedTask);
     }
 }

@@ -109,7 +109,7 @@ public class PresentationContentViewModel : DockableViewModelBase, IPresentation
         catch (Exception ex)
         {
             // Handler errors are logged, not rethrown, so they do not reach the event source.
-            Log.Handle(ex, Feature.ViewModel_Selection, false);
+            Log.Handle(ex, LogAspect.ViewModel_Selection, false);
         }
     }
     private void HandleDisplaysChanged(object? sender, ItemsChangeEventArgs<IPresentationDisplayViewModelBase> e)
@@ -120,7 +120,7 @@ public class PresentationContentViewModel : DockableViewModelBase, IPresentation
         }
         catch (Exception ex)
         {
-            Log.Handle(ex, Feature.ViewModel_Selection, false);
+            Log.Handle(ex, LogAspect.ViewModel_Selection, false);
         }
     }
     private void HandleDescendentsChanged(object? sender, ItemsChangeEventArgs<CanvasDrawing> e)
@@ -131,7 +131,7 @@ public class PresentationContentViewModel : DockableViewModelBase, IPresentation
         }
         catch (Exception ex)
         {
-            Log.Handle(ex, Feature.ViewModel_Heirarchy, false);
+            Log.Handle(ex, LogAspect.ViewModel_Hierarchy, false);
         }
     }
 
@@ -156,7 +156,7 @@ public class PresentationContentViewModel : DockableViewModelBase, IPresentation
             }
             catch(Exception ex)
             {
-                Log.Handle(ex, Feature.ViewModel_Selection, false);
+                Log.Handle(ex, LogAspect.ViewModel_Selection, false);
             }
         }
     }
