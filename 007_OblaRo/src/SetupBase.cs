@@ -41,9 +41,8 @@ namespace OblaRo
 			yield return LibAssembly;			// OblaRo.Lib
 			yield return WpfAssembly;			// OblaRo.Wpf
 			yield return WindowsAssembly;		// GaldaVia
-			yield return typeof(Media.LavAudiovisualPlayer).Assembly;
+			yield return typeof(Windows.Media.LavAudiovisualPlayer).Assembly;
 			yield return typeof(Media.IFFmpegAudiovisualEncoder).Assembly;		// OblaRo_FFmpeg
-			yield return typeof(Media.ISkiaImageMedia).Assembly;		// OblaRo_Skia
 			yield return typeof(Media.TextSharpPdfDocument).Assembly;	// OblaRo_iTextSharp
 			yield return typeof(DocXReportingEngine).Assembly;	// OblaRo_DocX
 		}

@@ -326,9 +326,7 @@ namespace OblaRo.Data
 				StandardOutputEncoding = Encoding.UTF8,
 			};
 			// Binary columns become hex strings, which GetBytes relies on.
-			startInfo.ArgumentList.Add( "--bin=hex" );
-			startInfo.ArgumentList.Add( Path );
-			startInfo.ArgumentList.Add( TableName );
+			startInfo.Arguments = $"--bin=hex \"{Path}\" \"{TableName}\"";
 
 			if ( Folder?.Path is { } folderPath )
 				startInfo.WorkingDirectory = folderPath;

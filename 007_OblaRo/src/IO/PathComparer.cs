@@ -2,7 +2,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using OblaRo.IO;
 using OblaRo.Services;
-using OblaRo.Win32;
+using OblaRo.Windows.Win32;
 using System;
 
 namespace OblaRo.IO

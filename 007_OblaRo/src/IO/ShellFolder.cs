@@ -1,3 +1,6 @@
+using System.Runtime.InteropServices;
+using Win32 = OblaRo.Windows.Win32;
+
 namespace OblaRo.IO;
 
 /// <summary>

@@ -9,7 +9,7 @@ using OblaRo.IO;
 using OblaRo.Media;
 using OblaRo.Services;
 using OblaRo.Threading;
-using OblaRo.Win32;
+using OblaRo.Windows.Win32;
 
 namespace OblaRo.IO
 {

@@ -1,4 +1,13 @@
 using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Media.Imaging;
+using OblaRo.Collections;
+using OblaRo.Extensions;
+using OblaRo.Threading;
+using Win32 = OblaRo.Windows.Win32;
 
 namespace OblaRo.IO;
 

@@ -4,6 +4,7 @@ using OblaRo.Media;
 using OblaRo.Settings;
 using OblaRo.Services;
 using OblaRo.Threading;
+using OblaRo.Windows.Media;
 using System;
 using System.Windows.Media;
 

@@ -3,7 +3,7 @@ namespace OblaRo.Printing;
 using System.Windows.Threading;
 using OblaRo.Threading;
 
-[ServiceRegistration(ServiceInstanceScope.Singleton, As = typeof(IPrintDispatcher))]
+[ServiceRegistration(ServiceInstanceScope.Singleton, typeof(IPrintDispatcher))]
 public class PrintDispatcher : WpfDispatcher, IPrintDispatcher
 {
 	/// <summary>

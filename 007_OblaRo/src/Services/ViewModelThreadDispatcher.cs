@@ -4,7 +4,7 @@ using System.Windows.Threading;
 using OblaRo.Threading;
 using ViewModels;
 
-[ServiceRegistration(ServiceInstanceScope.Singleton, As = typeof(IViewModelThreadDispatcher))]
+[ServiceRegistration(ServiceInstanceScope.Singleton, typeof(IViewModelThreadDispatcher))]
 public class ViewModelThreadDispatcher : WpfDispatcher, IViewModelThreadDispatcher
 {
 	/// <summary>

@@ -7,12 +7,13 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Infragistics.Windows.DockManager;
 using Ookii.Dialogs.Wpf;
+using OblaRo.Devices;
 using OblaRo.IO;
 using OblaRo.Printing;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Views;
 using OblaRo.Views.Presentation;
-using OblaRo.Win32;
+using OblaRo.Windows.Win32;
 
 namespace OblaRo.Services {
 

@@ -16,14 +16,15 @@ using OblaRo.Utils;
 using OblaRo.ViewModels;
 using OblaRo.Views;
 using OblaRo.Views.Presentation;
-using OblaRo.Win32;
+using OblaRo.Windows.Win32;
 
 namespace OblaRo.Services
 {
 
-    // Registered once as a singleton under all three interfaces, so every consumer shares one
-    // sleep-suppression counter and one main window placement.
-    [ServiceRegistration(ServiceInstanceScope.Singleton, typeof(IWindowsOblaRoContext), typeof(IOblaRoContext), typeof(IAppContext))]
+    // Registered once as a singleton under all its context interfaces (the WPF one too, so that no
+    // second WpfOblaRoContext is made), so every consumer shares one sleep-suppression counter and
+    // one main window placement.
+    [ServiceRegistration(ServiceInstanceScope.Singleton, typeof(IWindowsOblaRoContext), typeof(IWpfOblaRoContext), typeof(IOblaRoContext), typeof(IAppContext))]
     #pragma warning disable IDE0025 // Use expression body for property
     public class WindowsOblaRoContext : WpfOblaRoContext, IWindowsOblaRoContext
     {

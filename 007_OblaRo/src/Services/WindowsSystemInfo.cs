@@ -20,7 +20,7 @@ using OblaRo.Printing;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.Utils;
-using OblaRo.Win32;
+using OblaRo.Windows.Win32;
 using SystemInformation = System.Windows.Forms.SystemInformation;
 
 namespace OblaRo.Services

@@ -9,9 +9,9 @@ using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using ViewModels;
-using Win32;
+using Windows.Win32;
 
-[ServiceRegistration(ServiceInstanceScope.Singleton, As = typeof(IUpdatesService))]
+[ServiceRegistration(ServiceInstanceScope.Singleton, typeof(IUpdatesService))]
 public class WindowsUpdatesService : UpdatesService
 {
 	private readonly INavigationService _nav;

@@ -4,7 +4,7 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
-using OblaRo.Windows.Controls;
+using OblaRo.Controls;
 using System;
 using System.ComponentModel;
 using System.Linq;

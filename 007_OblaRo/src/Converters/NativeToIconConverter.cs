@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Windows.Data;
 using OblaRo;
 using OblaRo.ViewModels;
-using OblaRo.Windows.IO;
+using OblaRo.IO;
 
 namespace OblaRo.Windows.Converters
 {

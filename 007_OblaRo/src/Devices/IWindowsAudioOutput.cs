@@ -1,0 +1,8 @@
+namespace OblaRo.Devices;
+
+/// <summary>
+/// A Windows sound device.
+/// </summary>
+public interface IWindowsAudioOutput : IAudioOutput
+{
+}
