@@ -6,6 +6,7 @@ using OblaRo.ViewModels;
 using OblaRo.ViewModels.Preferences;
 using OblaRo.Windows.Services;
 using OblaRo.Windows.Views;
+using OblaRo.Views;
 
 namespace OblaRo.Windows.PreferencesUtility;
 
@@ -25,18 +26,18 @@ public class PreferencesAppContext : WindowsOblaRoContextBase, IPreferencesAppCo
     public PreferencesAppContext(
         Func<IPreferencesViewModel> mainModel,
         Lazy<IAppSettings> appSettings,
-        Lazy<OblaRo.Services.IMessenger> messenger,
+        Lazy<OblaRo.Messaging.IMessenger> messenger,
         Lazy<OblaRo.Threading.IWorkList> workList,
         Lazy<OblaRo.Services.ICommandManager> commandManager,
-        Lazy<OblaRo.Services.IFileManager> fileManager,
+        Lazy<OblaRo.IO.IFileManager> fileManager,
         Lazy<OblaRo.Services.IKeyHookService> keyHookService,
-        Lazy<OblaRo.Services.ILicenseService> licenseService,
+        Lazy<OblaRo.Licensing.ILicenseService> licenseService,
         Lazy<OblaRo.Services.ILogger> logger,
         Lazy<OblaRo.Services.ISystemInfo> systemInfo,
         Lazy<OblaRo.Services.INavigationService> navigationService,
-        Lazy<OblaRo.Services.IPaths> paths,
+        Lazy<OblaRo.IO.IPaths> paths,
         Lazy<ILicenseActivationViewModel> licenseActivationModel,
-        Lazy<OblaRo.Services.IMainThreadDispatcher> mainThreadDispatcher,
+        Lazy<OblaRo.Threading.IMainThreadDispatcher> mainThreadDispatcher,
         Lazy<OblaRo.Services.ISignatureValidator> signatureValidator,
         Lazy<OblaRo.Services.ICaseProvider> caseProvider,
         Lazy<OblaRo.Services.IHelpDirectory> help)

@@ -1,5 +1,8 @@
 using Autofac;
 using MvvmCross.ViewModels;
+using OblaRo.IO;
+using OblaRo.Licensing;
+using OblaRo.Messaging;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
