@@ -1,10 +1,13 @@
 using Autofac;
 using MvvmCross.ViewModels;
+using OblaRo.IO;
+using OblaRo.Licensing;
+using OblaRo.Messaging;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
-using OblaRo.Windows.Controls;
+using OblaRo.Controls;
 using System;
 using System.ComponentModel;
 using System.Linq;
