@@ -261,6 +261,22 @@ public static class ReadOnlyArray
     /// <summary>
     /// Copies the items that are of type <typeparamref name="TResult"/>; others are left out.
     /// </summary>
+    /// <summary>
+    /// The items that match <paramref name="predicate"/>, in order.
+    /// </summary>
+    public static IReadOnlyArray<T> ToReadOnly<T>(this IEnumerable<T> items, Func<T, bool> predicate)
+    {
+        return items.Where(predicate).ToReadOnly();
+    }
+
+    /// <summary>
+    /// The groups by key, each group's items in order.
+    /// </summary>
+    public static IReadOnlyDictionary<TKey, IReadOnlyArray<TValue>> ToReadOnlyDictionary<TKey, TValue>(this IEnumerable<IGrouping<TKey, TValue>> groups)
+    {
+        return groups.ToDictionary(g => g.Key, g => g.ToReadOnly());
+    }
+
     public static IReadOnlyArray<TResult> ToReadOnlyWhereOfType<TResult>(this System.Collections.IEnumerable items)
     {
         return items.OfType<TResult>().ToReadOnly();

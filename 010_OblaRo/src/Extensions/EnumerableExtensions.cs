@@ -150,4 +150,40 @@ public static class EnumerableExtensions
             }
         }
     }
+
+    /// <summary>
+    /// The item as a sequence of one.
+    /// </summary>
+    public static IEnumerable<T> Yield<T>(this T item)
+    {
+        yield return item;
+    }
+
+    /// <summary>
+    /// Removes the items that repeat an earlier one, keeping the first of each.
+    /// </summary>
+    public static void Dedupe<T>(this List<T> items, IEqualityComparer<T>? comparer = null)
+    {
+        var seen = new HashSet<T>(comparer ?? EqualityComparer<T>.Default);
+        var kept = items.Where(seen.Add).ToList();
+        if (kept.Count == items.Count)
+            return;
+
+        items.Clear();
+        items.AddRange(kept);
+    }
+
+    /// <summary>
+    /// As <see cref="Dedupe{T}"/>, with items that are equivalent (see <see cref="IEquivalence"/>)
+    /// counting as repeats.
+    /// </summary>
+    public static void DedupeByEquivalence<T>(this List<T> items)
+    {
+        var kept = items.DistinctByEquivalence().ToList();
+        if (kept.Count == items.Count)
+            return;
+
+        items.Clear();
+        items.AddRange(kept);
+    }
 }

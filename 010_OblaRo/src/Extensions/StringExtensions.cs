@@ -64,4 +64,23 @@ public static class StringExtensions
     /// "yes" when set, otherwise null, so an unset flag is left out.
     /// </summary>
     public static string? ToYesNull(this bool value) => value ? ToYesNo(true) : null;
+
+    /// <summary>
+    /// Null for an empty string, otherwise the string.
+    /// </summary>
+    public static string? NullIfEmpty(this string? value) => string.IsNullOrEmpty(value) ? null : value;
+
+    /// <summary>
+    /// Removes the given punctuation (or, with none given, any character that is neither letter nor
+    /// digit) from the start, so "_(Smith" trimmed of "_(" becomes "Smith"; letters and digits are
+    /// never removed.
+    /// </summary>
+    public static string TrimStartNonAlphanumeric(this string value, params char[] characters)
+    {
+        var begin = 0;
+        while (begin < value.Length && !char.IsLetterOrDigit(value[begin]) &&
+               (characters.Length == 0 || characters.Contains(value[begin])))
+            begin++;
+        return value.Substring(begin);
+    }
 }
