@@ -186,4 +186,16 @@ public static class EnumerableExtensions
         items.Clear();
         items.AddRange(kept);
     }
+
+    /// <summary>
+    /// The values of the items that have one.
+    /// </summary>
+    public static IEnumerable<T> WhereHasValue<T>(this IEnumerable<T?> items) where T : struct
+    {
+        foreach (var item in items)
+        {
+            if (item.HasValue)
+                yield return item.Value;
+        }
+    }
 }

@@ -83,4 +83,14 @@ public static class StringExtensions
             begin++;
         return value.Substring(begin);
     }
+
+    /// <summary>
+    /// The words of a list typed or stored as text, split at spaces, commas and semicolons, each
+    /// trimmed, the empty ones dropped: " mp4, avi;mov " gives [mp4, avi, mov].
+    /// </summary>
+    public static OblaRo.Collections.IReadOnlyArray<string> SplitAndStrip(this string value) =>
+        OblaRo.Collections.ReadOnlyArray.ToReadOnly(value
+            .Split(new[] { ' ', '\t', ',', ';' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(v => v.Trim())
+            .Where(v => v.Length > 0));
 }
