@@ -27,17 +27,16 @@ public class DataRecordAdapter: IDataRecordAdapter
 		other == this;
 
 	/// <summary>
-	/// These members only construct an exception and discard it, so the adapter ignores writes
-	/// instead of throwing.
+	/// The adapter reads a database row, which cannot be written through it.
 	/// </summary>
 	public void Clear() =>
-		new InvalidOperationException();
+		throw new InvalidOperationException();
 
 	public void Remove(string name) =>
-		new InvalidOperationException();
+		throw new InvalidOperationException();
 
 	public void Set(string name, object? value) =>
-		new InvalidOperationException();
+		throw new InvalidOperationException();
 
 	public bool TryGet(Type type, string name, out object? value)
 	{

@@ -1,3 +1,4 @@
+using Humanizer;
 using System.ComponentModel;
 using System.Linq;
 using System.Timers;

@@ -248,9 +248,9 @@ FROM (
         IReadOnlyArray<DatabaseId> scriptOrSceneIds,
         CancellationToken token = default)
     {
-        var leftClipTypes = new[] { (int)MediaSourceType.AudioClip, (int)MediaSourceType.VideoClip };
-        var rightClipTypes = new[] { (int)MediaSourceType.Interstitial, (int)MediaSourceType.Commercial };
-        var leftInsertTypes = new[] { (int)MediaSourceType.TextElement, (int)MediaSourceType.ScriptLink };
+        var leftClipTypes = new[] { (int)MediaType.AudiovisualSegment, (int)MediaType.DepositionSegment };
+        var rightClipTypes = new[] { (int)MediaType.Clip, (int)MediaType.Designation };
+        var leftInsertTypes = new[] { (int)MediaType.Page, (int)MediaType.Treatment };
 
         var totalDuration = TimeSpan.Zero;
         var scalars = new List<double>();
@@ -264,9 +264,9 @@ FROM (
 
             var spotMediaTypes = new[]
             {
-                (int)MediaType.Interstitial,
-                (int)MediaType.VideoClip,
-                (int)MediaType.Commercial
+                (int)MediaType.MediaScene,
+                (int)MediaType.DesignationScene,
+                (int)MediaType.TimelineScene
             };
 
             // DISTINCT makes a source referenced by several spots count its limits only once per

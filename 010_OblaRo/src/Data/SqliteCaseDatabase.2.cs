@@ -47,14 +47,14 @@ INNER JOIN(
 FROM
   L2Media
 WHERE
-  SourceType = {(int)L2MediaSourceType.Maps} 
+  SourceType = {(int)MediaType.Designation} 
   AND SourceId IS NOT NULL
 ) desSceneIds ON desSceneIds.L1id = scripts.AutoId
 INNER JOIN
   Limits limits ON limits.L3Id = desSceneIds.DesignationId
 WHERE limits.HighlighterId IN({String.Join(",", ids)})";
 
-          foreach(var result in SelectValue(txn, query,
+          foreach(var result in SelectValue<Tuple<DatabaseId, int>>(txn, query,
             TryGetIntegerByMediaDatabaseId, false, token)
             .WhereNotNull())
           {
@@ -85,8 +85,8 @@ WHERE limits.HighlighterId IN({String.Join(",", ids)})";
     {
       try
       {
-        string s = string.Join(",", (int) MediaType.SharedPoints,
-          (int) MediaType.SharedExtents);
+        string s = string.Join(",", (int) MediaType.Treatment,
+          (int) MediaType.Clip);
         // shared_id is the first entry of SharedTreatments or SharedClips, in the form "l1.l2.l3".
         // For "1.2.3", l1id2 = 1, l2id2 = 2 and l3id2 = 3. Rows whose Options lack that entry are
         // dropped by the "shared_id is not null" filter. UNION, rather than UNION ALL, also drops
@@ -140,7 +140,7 @@ WHERE limits.HighlighterId IN({String.Join(",", ids)})";
    WHERE l3.shared_id is not null";
 
         List<Tuple<DatabaseId, DatabaseId>> shareableIdsAndSharedIds =
-          SelectValue(txn, queryShareableNoteClip, TryGetTwoMediaDatabaseIds, false, token)
+          SelectValue<Tuple<DatabaseId, DatabaseId>>(txn, queryShareableNoteClip, TryGetTwoMediaDatabaseIds, false, token)
             .WhereNotNull().ToList();
 
         // BinarySearch is only valid on a sorted list. Sorting once keeps each ancestor check at
@@ -199,9 +199,9 @@ WHERE limits.HighlighterId IN({String.Join(",", ids)})";
        FROM
          L2Media
        WHERE
-         MediaType IN ({(int)MediaType.Script + "," + (int)MediaType.Batch + "," + (int)MediaType.Case})
+         MediaType IN ({(int)MediaType.MediaScene + "," + (int)MediaType.DesignationScene + "," + (int)MediaType.TimelineScene})
          AND ({thenConditional})
-         AND SourceType = {(int)L2MediaSourceType.Maps}
+         AND SourceType = {(int)MediaType.Designation}
          AND SourceId is not null
      ) l2
    )
@@ -299,7 +299,7 @@ WHERE limits.HighlighterId IN({String.Join(",", ids)})";
           if (docIds.Count > 0)
           {
             string commaSeparatedIds = String.Join(",", docIds.Select(i => i.PrimaryKey));
-            int l1 = (int)MediaType.PdfDocument;
+            int l1 = (int)MediaType.Document;
 
             // Each path is first built with the case-relative folder as a marker prefix. The loop
             // below swaps that prefix for the absolute folder. RelativePath is inserted only when
@@ -319,7 +319,7 @@ WHERE
           if (pageIds.Count > 0)
           {
             string commaSeparatedIds = String.Join(",", pageIds.Select(i => i.PrimaryKey));
-            int l2 = (int)MediaType.PdfPage;
+            int l2 = (int)MediaType.Page;
 
             // Page filenames that begin with ':' do not name a file under the documents folder, so
             // they are excluded.
@@ -355,7 +355,7 @@ WHERE
           if (annotationIds.Count > 0)
           {
             string commaSeparatedIds = String.Join(",", annotationIds.Select(i => i.PrimaryKey));
-            string l3 = string.Join(",", (int)MediaType.SharedPoints, (int)MediaType.SharedExtents);
+            string l3 = string.Join(",", (int)MediaType.Treatment, (int)MediaType.Clip);
 
             queries.Add(
 @$"SELECT
@@ -392,7 +392,7 @@ FROM
           // below remove them.
           string fullQuery = String.Join(" UNION ALL ", queries);
 
-          var relativePaths = SelectValue(txn, fullQuery, TryGetString, false, token).WhereNotNull().ToList();
+          var relativePaths = SelectValue<string>(txn, fullQuery, TryGetString, false, token).WhereNotNull().ToList();
           relativePaths.Sort();
           relativePaths.Dedupe();
 
@@ -408,13 +408,13 @@ FROM
             // The prefixes are tested in this order, and the first match wins. A path matching no
             // prefix stays relative.
             if (path.StartsWith(docFolder))
-              relativePaths[i] = string.Concat(caseDocFolder, path.AsSpan(docFolder.Length));
+              relativePaths[i] = string.Concat(caseDocFolder, path.Substring(docFolder.Length));
             else if (path.StartsWith(avFolder))
-              relativePaths[i] = string.Concat(caseAvFolder, path.AsSpan(avFolder.Length));
+              relativePaths[i] = string.Concat(caseAvFolder, path.Substring(avFolder.Length));
             else if (path.StartsWith(noteFolder))
-              relativePaths[i] = string.Concat(caseNoteFolder, path.AsSpan(noteFolder.Length));
+              relativePaths[i] = string.Concat(caseNoteFolder, path.Substring(noteFolder.Length));
             else if (path.StartsWith(transFolder))
-              relativePaths[i] = string.Concat(caseTransFolder, path.AsSpan(transFolder.Length));
+              relativePaths[i] = string.Concat(caseTransFolder, path.Substring(transFolder.Length));
           }
 
           results.AddRange(relativePaths);
@@ -493,7 +493,7 @@ INNER JOIN
 INNER JOIN
   Limits lim on lim.l2Id = l2.AutoId AND lim.L3Id = 0
 WHERE
-  L2.MediaType IN ({(int)MediaType.Clip + "," + (int)MediaType.MergedClip})
+  L2.MediaType IN ({(int)MediaType.AudiovisualSegment + "," + (int)MediaType.DepositionSegment})
   AND l1.AutoId IN ({string.Join(",", ids)})";
 
           SelectValue(txn, query, TryGetSegmentSummary, results, token);

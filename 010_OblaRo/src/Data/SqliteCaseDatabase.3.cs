@@ -359,11 +359,11 @@ FROM (
     L2Media
   WHERE
     MediaType IN (
-      {((int)MediaType.Designation)},{((int)MediaType.Transcript)},{((int)MediaType.Timeline)}
+      {((int)MediaType.DesignationScene)},{((int)MediaType.MediaScene)},{((int)MediaType.TimelineScene)}
     )
     AND SourceType IN (
-      {((int)MediaSourceType.Document)},{((int)MediaSourceType.Timeline)},
-      {((int)MediaSourceType.Document4Designation)},{((int)MediaSourceType.Document4DesignationSync)}
+      {((int)MediaType.AudiovisualSegment)},{((int)MediaType.DepositionSegment)},
+      {((int)MediaType.AudiovisualSegment)},{((int)MediaType.DepositionSegment)}
     )
     AND ({scriptOrSceneIdsWhereClause})
 ) s
@@ -452,7 +452,7 @@ FROM
     L3Media l3 ON l2.AutoId = l3.L2Id AND scenes.att_l3id = l3.AutoId
 WHERE
   scripts.MediaType = {(int)scriptMediaType}
-  AND scripts.Flags <> {(int)FlagType.Attachment}
+  AND scripts.Flags <> {(int)L1Flags.IsHidden}
   AND (
     scenes.AutoId IS NULL
     OR scenes.att_l2id = coalesce(l2.AutoId, 0) AND scenes.att_l3id = coalesce(l3.AutoId, 0)
@@ -627,7 +627,7 @@ FROM (
   FROM
     L2Media
   WHERE
-    MediaType IN ({((int)MediaType.Designation)},{((int)MediaType.Transcript)},{((int)MediaType.Timeline)})
+    MediaType IN ({((int)MediaType.DesignationScene)},{((int)MediaType.MediaScene)},{((int)MediaType.TimelineScene)})
     AND ({scriptOrSceneIdsWhereClause})
 ) s
 INNER JOIN

@@ -212,7 +212,7 @@ FROM
   {recordSourceLocation} n1
 {string.Join(" ", joinClauses)}
 WHERE
-  n1.{flagsField} = {(int)NotebookFlags.Attachment} and n1.{nameField} IN ({clause})";
+  n1.{flagsField} = {(int)NotebookFlags.IsMedia} and n1.{nameField} IN ({clause})";
 
         SelectNotebookDatabaseIds(txn, sql, true /* ascGenerations */, results, token);
       }
@@ -225,7 +225,7 @@ FROM
   {recordSourceLocation} n1
 {string.Join(" ", joinClauses)}
 WHERE
-  n1.{flagsField} = {(int)NotebookFlags.Attachment} and ({filter})";
+  n1.{flagsField} = {(int)NotebookFlags.IsMedia} and ({filter})";
 
         SelectNotebookDatabaseIds(txn, sql, true /* ascGenerations */, results, token);
       }

@@ -57,11 +57,10 @@ $@"SELECT
     MediaType attachmentMediaType,
     MediaType? sceneMediaType = null
   ) {
-    //Since it's not yet decided how annotations will look, I've set it to wild for mediatype so that it always 
-    //finds both photos and videos
+    //Without a scene media type, every scene type is matched.
     string annotationSceneWhere = sceneMediaType != null ? 
       $"MediaType={(int)sceneMediaType}" : 
-      $"MediaType IN ({(int)MediaType.Annotation},{(int)MediaType.Photo},{(int)MediaType.Video})";
+      $"MediaType IN ({(int)MediaType.MediaScene},{(int)MediaType.DesignationScene},{(int)MediaType.TimelineScene})";
 
     // SourceId is split on '.' into three integer levels; appending '.0.0.0' pads short ids so
     // missing levels parse as 0, e.g. "12.5" gives l1=12, l2=5, l3=0.

@@ -196,7 +196,7 @@ namespace OblaRo.Data
                                 //------------------------------
                                 // Record count check
 
-                                cmd.CommandText = CreateCountSql (mediaTable.ToString ());
+                                cmd.CommandText = CreateCountSql (mediaTable.ToString (), null);
 
                                 // A table whose count query fails still gets a result, with a null
                                 // record count and its collected messages.

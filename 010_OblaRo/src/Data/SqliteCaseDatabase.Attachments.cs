@@ -67,7 +67,7 @@ partial class SqliteCaseDatabase
                 .ToList();
 
             foreach (var scene in scenes)
-                scene.Parent = parent;
+                ((IChildRecord)scene).Parent = parent;
 
             return scenes.ToReadOnly();
         }

@@ -51,7 +51,7 @@ partial class SqliteCaseDatabase
         {
             // Ids are ints joined into the IN list. An empty list never gets here because of the
             // Count check above.
-            string l1IdString = string.Join(',', l1s);
+            string l1IdString = string.Join(",", l1s);
             sqlParts.Add($"SELECT * FROM L1 WHERE AutoID IN ({l1IdString})");
             needsL1Table = true;
 
@@ -63,7 +63,7 @@ partial class SqliteCaseDatabase
                 .ToReadOnly();
             if (l1DepoIds.Count > 0)
             {
-                string l1depositionIdString = string.Join(',', l1DepoIds);
+                string l1depositionIdString = string.Join(",", l1DepoIds);
                 sqlParts.Add(
 $@"SELECT 
     tr.* 
@@ -80,7 +80,7 @@ WHERE
 
         if (l2s.Count > 0)
         {
-            string l2IdString = string.Join(',', l2s);
+            string l2IdString = string.Join(",", l2s);
             sqlParts.Add($"SELECT * from l2 where AutoID IN ({l2IdString})");
             needsCoreL2Table = true;
 
@@ -91,7 +91,7 @@ WHERE
                 .ToReadOnly();
             if (l2sWithLimits.Count > 0)
             {
-                string l2LimitIdString = string.Join(',', l2sWithLimits);
+                string l2LimitIdString = string.Join(",", l2sWithLimits);
                 sqlParts.AddRange(new string[]{
 $@"SELECT 
     lim.* 
@@ -126,7 +126,7 @@ WHERE
                 .ToReadOnly();
             if (sceneIds.Count > 0)
             {
-                string sceneSourcesIdString = string.Join(',', sceneIds);
+                string sceneSourcesIdString = string.Join(",", sceneIds);
                 sqlParts.AddRange(new string[]{
 $@"SELECT 
     l1.* 
@@ -188,7 +188,7 @@ WHERE
         if (l3s.Count > 0)
         {
             // order by ids for intermediate types
-            string l3IdString = string.Join(',', l3s);
+            string l3IdString = string.Join(",", l3s);
             sqlParts.Add($"SELECT * FROM l3 WHERE AutoID IN ({l3IdString})");
             needsCoreL3Table = true;
 
@@ -199,7 +199,7 @@ WHERE
                 .ToReadOnly();
             if (l3AnnotIds.Count > 0)
             {
-                string l3AnnotsIdString = string.Join(',', l3AnnotIds);
+                string l3AnnotsIdString = string.Join(",", l3AnnotIds);
                 sqlParts.AddRange(new string[]{
 $@"SELECT 
     l1.* 
@@ -237,7 +237,7 @@ WHERE
         // needed alongside l4_SourceIds.
         if (l4s.Count > 0)
         {
-            string l4IdString = string.Join(',', l4s);
+            string l4IdString = string.Join(",", l4s);
             sqlParts.Add($"SELECT * FROM l4 WHERE AutoID IN ({l4IdString})");
             needsCoreL4Table = true;
             // need l4 specific tables

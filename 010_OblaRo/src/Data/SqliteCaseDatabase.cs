@@ -62,7 +62,7 @@ namespace OblaRo.Data
         => rs.Location[0..2];
 
       var locationColumn = "__RSLoc";
-      var sources = new[]
+      var sources = new IRecordSource[]
       {
         DataContext.RecordSources.L1Media,
         DataContext.RecordSources.L2Media,
@@ -84,12 +84,12 @@ namespace OblaRo.Data
       FillAncestorIds(qualifiedKeys);
 
       qualifiedKeys
-        .GroupBy(k => sources[locationer(k.RecordSource)])
+        .GroupBy(k => sources[locationer(DataContext.RecordSources.GetSource(k.RecordType))])
         .ToReadOnlyDictionary();
 
       var records = new List<IRecord>();
 
-      foreach (var batch in qualifiedKeys.Chunk(MaxInArgumentCount))
+      foreach (var batch in qualifiedKeys.Batch(MaxInArgumentCount))
       {
         var strBuilder = CreateBulkSelectSql(batch, locationColumn);
         SelectValue(txn, strBuilder, TryGetFiledValue, records, token);
@@ -581,7 +581,7 @@ UNION ALL
 select {(int)l3MediaType} mediaType, count(l2id) from l3 
 {l4SqlPart}";
 
-          var queryResults = SelectValue(txn, sql, TryGetCountByKey, false, token);
+          var queryResults = SelectValue<Tuple<int, int>>(txn, sql, TryGetCountByKey, false, token);
 
           // Each where clause runs as its own query, so counts for the same media type are added
           // up across queries.
@@ -624,7 +624,7 @@ select {(int)l3MediaType} mediaType, count(l2id) from l3
             // SourceId holds dotted parts; the first part is read as the L1 id, the second as the
             // L2 id and the rest as the L3 id.
             var sql = $@" SELECT
-   {(int)MediaType.Depo} l1type,
+   {(int)MediaType.Deposition} l1type,
    t.l1id,
    t.l2id,
    t.l3id,
@@ -641,7 +641,7 @@ select {(int)l3MediaType} mediaType, count(l2id) from l3
      l2media l2
    WHERE
      ({whereClause})
-     AND SourceType = {(int)SourceType.L2Media}
+     AND SourceType = {(int)MediaType.Designation}
  ) t
  LEFT OUTER JOIN
    l4media l4 ON l4.l3id = t.l3id";

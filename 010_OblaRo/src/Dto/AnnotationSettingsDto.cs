@@ -266,7 +266,7 @@ namespace OblaRo.Dto
             // Choosing a pattern option assigns a clone, so later edits to the live pattern cannot
             // change the brush held by the option list. Matching uses IsEquivalent rather than
             // reference equality because of that cloning. When no pattern is set, nothing matches.
-            if (StrokePatternOptions.TryCreateEach(out var strokePatternOptions, v => s.StrokePattern = v?.Clone(), v => s.StrokePattern?.IsEquivalent(v) ?? false))
+            if (StrokePatternOptions.TryCreateEach<BrushDto, Brush>(out var strokePatternOptions, v => s.StrokePattern = v?.Clone(), v => s.StrokePattern?.IsEquivalent(v) ?? false))
                 s.StrokePatternOptions.SetOptions(strokePatternOptions);
         }
 
@@ -281,7 +281,7 @@ namespace OblaRo.Dto
 
             // Fill pattern options use the same clone-on-apply and equivalence matching as the
             // stroke patterns. An unset fill pattern matches no option.
-            if (FillPatternOptions.TryCreateEach(out var fillPatternOptions, v => s.FillPattern = v?.Clone(), v => s.FillPattern?.IsEquivalent(v) ?? false))
+            if (FillPatternOptions.TryCreateEach<BrushDto, Brush>(out var fillPatternOptions, v => s.FillPattern = v?.Clone(), v => s.FillPattern?.IsEquivalent(v) ?? false))
                 s.FillPatternOptions.SetOptions(fillPatternOptions);
         }
 
@@ -411,7 +411,7 @@ namespace OblaRo.Dto
 
             // Connector options are matched by equivalence. When no connector is set, nothing
             // matches.
-            if (ConnectorOptions.TryCreateEach(out var connectorOptions, v => c.Connector = v, v => c.Connector?.IsEquivalent(v) ?? false))
+            if (ConnectorOptions.TryCreateEach<DrawingDto, CanvasDrawing>(out var connectorOptions, v => c.Connector = v, v => c.Connector?.IsEquivalent(v) ?? false))
                 c.ConnectorOptions.SetOptions(connectorOptions);
 
             if (MaskBlurRadiusOptions.TryCreateEach(out var maskBlurRadiusOptions, v => c.MaskBlurRadius = v, v => c.MaskBlurRadius.IsEquivalent(v)))
@@ -420,13 +420,13 @@ namespace OblaRo.Dto
             if (PopupCornerRadiusOptions.TryCreateEach(out var cornerRadiusOptions, v => c.PopupCornerRadius = v, v => c.PopupCornerRadius.IsEquivalent(v)))
                 c.PopupCornerRadiusOptions.SetOptions(cornerRadiusOptions);
 
-            if (PopupEffectOptions.TryCreateEach(out var popupEffectOptions, v => c.PopupEffect = v, v => c.PopupEffect?.IsEquivalent(v) ?? false))
+            if (PopupEffectOptions.TryCreateEach<EffectDto, Effect>(out var popupEffectOptions, v => c.PopupEffect = v, v => c.PopupEffect?.IsEquivalent(v) ?? false))
                 c.PopupEffectOptions.SetOptions(popupEffectOptions);
 
             if (PopupStrokeThicknessOptions.TryCreateEach(out var popupStrokeThicknessOptions, v => c.PopupStrokeThickness = v, v => c.PopupStrokeThickness.IsEquivalent(v)))
                 c.PopupStrokeThicknessOptions.SetOptions(popupStrokeThicknessOptions);
 
-            if (SourceEffectOptions.TryCreateEach(out var sourceEffectOptions, v => c.SourceEffect = v, v => c.SourceEffect?.IsEquivalent(v) ?? false))
+            if (SourceEffectOptions.TryCreateEach<EffectDto, Effect>(out var sourceEffectOptions, v => c.SourceEffect = v, v => c.SourceEffect?.IsEquivalent(v) ?? false))
                 c.SourceEffectOptions.SetOptions(sourceEffectOptions);
 
             if (CalloutStyleOptions != null)

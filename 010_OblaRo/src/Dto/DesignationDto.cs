@@ -7,7 +7,7 @@ using System.Xml.Serialization;
 
 namespace OblaRo.Dto
 {
-    public class DesignationDto : Dto<Designation>
+    public class DesignationDto : DataTransferObject<Designation>
     {
         [XmlAttribute("name")]
         public string Name { get; set; }
@@ -98,14 +98,14 @@ namespace OblaRo.Dto
             // lost.
             if (destination.Limit == null)
             {
-                destination.Limit = new Limit();
+                destination.Limit = new Limit(destination.DataContext);
             }
 
             destination.Limit.IsStartTuned = StartTuned?.ToLower() == true.ToYesNo();
             destination.Limit.IsStopTuned = StopTuned?.ToLower() == true.ToYesNo();
             // The range runs from FirstPgLn to LastPgLn as stored, with no reordering or checking.
             destination.Limit.PageLineRange = new PageLineRange(FirstPgLn, LastPgLn);
-            destination.Limit.XmlId = VideoId;
+            destination.Limit.SegmentBarcodeId = VideoId;
             destination.Limit.Start = StartTime;
             destination.Limit.Stop = StopTime;
             destination.Limit.HighlighterId = HighlighterId;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
@@ -139,7 +140,7 @@ public class DesignationSettingsDto : DataTransferObject<DesignationSettings>
             try {
                 // float.Parse uses the current culture, so the text must parse under it;
                 // "12,14,18" yields three sizes.
-                var sizes = TranscriptTextSizes.Split(',').SelectToArray(float.Parse);
+                var sizes = TranscriptTextSizes.Split(',').SelectToArray<string, float>(float.Parse);
                 // Any unparsable entry throws before SetItems, so the live sizes are kept whole
                 // rather than partly replaced.
                 destination.TranscriptTextSizes.SetItems(sizes.AsReadOnlyArray());
@@ -163,7 +164,7 @@ public class DesignationSettingsDto : DataTransferObject<DesignationSettings>
         {
             try {
                 // "3,1,2" becomes the priority list [3, 1, 2] in that order.
-                var priorities = RemoveOverlapsHighlighterPriority.Split(',').SelectToArray(int.Parse);
+                var priorities = RemoveOverlapsHighlighterPriority.Split(',').SelectToArray<string, int>(int.Parse);
                 destination.RemoveOverlapsHighlighterPriority = priorities.AsReadOnlyArray();
             }
             catch (Exception) {

@@ -12,6 +12,7 @@ using OblaRo.Settings;
 using OblaRo.Transcripts;
 using OblaRo.Utils;
 using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.Dto;
 
@@ -25,7 +26,7 @@ public static class DtoHelper
     {
         // load script children (scenes)
         await source.LoadChildren(repo);
-        var scenes = source.Children.ReadOnly.ToReadOnly();
+        var scenes = source.Children.ReadOnly.OfType<ISceneRecord>().ToReadOnly();
 
         // add script dto
         dto.Scripts = new[] { await CreateScriptDto(source, includeAnnotations, repo, highlighters) };
@@ -130,7 +131,7 @@ public static class DtoHelper
         // get transcript info
         var info = await tk.GetTranscriptInfo(dto.DepoFirstName, dto.DepoLastName,
             transcript?.Date,
-            depo.Id, isNonDepoTranscript: isNdt, auditRepo: depo.RegisteredFrom,
+            depo.Id, isNonDepoTranscript: isNdt, transcriptPath: depo.RegisteredFrom,
             linesPerPage: transcript.LinesPerPage);
         // A null result means the user cancelled. Nothing on the depo, transcript or dto has been
         // changed before this return.
@@ -196,7 +197,7 @@ public static class DtoHelper
     {
         // load children (scene records)
         await source.LoadChildren(repo);
-        var scenes = source.Children.ToReadOnly();
+        var scenes = source.Children.ReadOnly.OfType<ISceneRecord>().ToReadOnly();
 
         // make array of clips attached to scenes 
         var clips = scenes.SelectToReadOnlyWhereNotNull(s => s.Attachment as IClipRecord);
@@ -296,13 +297,13 @@ public static class DtoHelper
         TreatmentDto dto = null;
 
         // first try: read and create dto from media file 
-        if (!source.TryFindExistingMediaPath(out string path))
+        if (!source.TryFindExistingMediaPath(out string path, source.DataContext))
         {
             // second try: create dto from clip presentation
             if (!source.IsTreatmentFileRequired() && source is Clip clip)
             {
                 dto = new TreatmentDto(clip);
-                path = source.GetAbsoluteFilePath();
+                path = source.DataContext.GetAbsoluteFilePath(source as IRecordWithFile);
             }
             else
             {
@@ -321,10 +322,10 @@ public static class DtoHelper
         // annotatable. Otherwise the fill keeps whatever the file held.
         if (windowFill != null &&
             source.Parent?.Attributes is IAnnotateableAttributes depoAttributes)
-            windowFill.RotationDegrees = depoAttributes.RotationDegrees.Create();
+            windowFill.RotationDegrees = Dto.Create(depoAttributes.RotationDegrees);
 
-        dto.Flags = ((int)source.Flags).Create();
-        dto.Name = source.Name.Create(xmlSafe: false);
+        dto.Flags = Dto.Create((int)source.Flags);
+        dto.Name = Dto.Create(source.Name);
         dto.MediaId = source.MediaId.ToString();
         dto.SharedTreatmentMediaIds = source.GetSharedMediaIds<Treatment>()
             .SelectToArray(s => s.ToString());
@@ -426,8 +427,8 @@ public static class DtoHelper
                     // forced off after its fields have been handled.
                     if (template.Name == defaultTemplate.Name)
                     {
-                        template.ScaleToFit = false.Create();
-                        template.CanEditFields = false.Create();
+                        template.ScaleToFit = Dto.Create(false);
+                        template.CanEditFields = Dto.Create(false);
                         continue;
                     }
                 }
@@ -481,8 +482,8 @@ public static class DtoHelper
                 {
                     // The mask opacity is inverted into the alpha of the blend color. For example,
                     // 0.25 gives (1 - 0.25) * 255 = 191.25, which the byte cast truncates to 191.
-                    var blendColor = Colors.White.SetAlpha((byte)((1 - maskOpacity) * 255));
-                    textStyleBrush.BlendColor = blendColor.Create();
+                    var blendColor = Colors.SetAlpha(Colors.White, (byte)((1 - maskOpacity) * 255));
+                    textStyleBrush.BlendColor = Dto.Create(blendColor);
                 }
             }
         }
@@ -497,8 +498,8 @@ public static class DtoHelper
             if (exportSettings != null &&
                 exportSettings.IncludeDesignationTextAndLinksInVideoExport.TryGetValue(out bool include))
             {
-                exportSettings.IncludeDesignationTextInVideoExport = include.Create();
-                exportSettings.IncludeDesignationLinksInVideoExport = include.Create();
+                exportSettings.IncludeDesignationTextInVideoExport = Dto.Create(include);
+                exportSettings.IncludeDesignationLinksInVideoExport = Dto.Create(include);
             }
 
             // issue #268 - provide support for .aif extension in audio registrations
@@ -512,8 +513,7 @@ public static class DtoHelper
                 !exts.Split(' ').Contains("aif"))
             {
                 registrationSettings.AudioFileExtensions =
-                    exts.Replace("aiff", "aiff aif")
-                        .Create();
+                    Dto.Create(exts.Replace("aiff", "aiff aif"));
             }
         }
 
@@ -538,14 +538,14 @@ public static class DtoHelper
         {
             var settings = s.DesignationSettings;
             if (settings != null &&
-                settings.DefaultHighlighters.TryCreateEach(out var defaultHighlighters, isHighlightable: true))
+                settings.DefaultHighlighters.TryCreateEach(out var defaultHighlighters))
             {
                 // do not replace any default items
                 if (!defaultHighlighters.Any(h => h.Id == 9))
                 {
                     // add overlap highlighter
                     var overlap = DesignationSettings.DefaultOverlapHighlighter;
-                    defaultHighlighters = defaultHighlighters.Append(overlap);
+                    defaultHighlighters = defaultHighlighters.Append(overlap).ToReadOnly();
 
                     // save changes
                     settings.DefaultHighlighters = defaultHighlighters
@@ -563,8 +563,8 @@ public static class DtoHelper
             if (presentationSettings != null && showRemainingStatusBar.TryGetValue(out bool showRemaining))
             {
                 presentationSettings.ShowPlaybackTimeInStatusBar = showRemaining
-                    ? StatusBarPlaybackTimeMode.Remaining.Create()
-                    : StatusBarPlaybackTimeMode.None.Create();
+                    ? Dto.Create(StatusBarPlaybackTimeMode.Remaining)
+                    : Dto.Create(StatusBarPlaybackTimeMode.None);
             }
 
             // migrate split name format to new location
@@ -646,7 +646,7 @@ public static class DtoHelper
                     string newExtString = extensions.Append("amr")
                         .OrderBy(a => a, StringComparer.OrdinalIgnoreCase)
                         .Join(" ");
-                    dbSettings.AudioFileExtensions = newExtString.Create();
+                    dbSettings.AudioFileExtensions = Dto.Create(newExtString);
                 }
             }
         }
@@ -666,7 +666,7 @@ public static class DtoHelper
             var toolbarSettings = s.DesignationSettings?.TranscriptToolbarSettings;
             if (toolbarSettings != null)
             {
-                toolbarSettings.IsAddFullTranscriptAsNewListButtonVisible = true.Create();
+                toolbarSettings.IsAddFullTranscriptAsNewListButtonVisible = Dto.Create(true);
             }
         }
 
@@ -679,7 +679,7 @@ public static class DtoHelper
             {
                 // The meaning is inverted, so showing errors becomes not suppressing them while
                 // presenting.
-                p.SuppressErrorsWhenPresenting = (!show).Create();
+                p.SuppressErrorsWhenPresenting = Dto.Create(!show);
             }
         }
 
@@ -690,8 +690,8 @@ public static class DtoHelper
                 var ds = new AudiovisualSettings();
                 ds.SetDefaults();
                 // The rates are replaced by the current defaults, discarding any user values.
-                av.FastForwardRates = ds.FastForwardRates.Serialize();
-                av.FastReverseRates = ds.FastReverseRates.Serialize();
+                av.FastForwardRates = DataValue.Serialize(ds.FastForwardRates, 4);
+                av.FastReverseRates = DataValue.Serialize(ds.FastReverseRates, 4);
             }
         }
 
@@ -714,7 +714,7 @@ public static class DtoHelper
             if (ds != null)
             {
                 // This is overwritten regardless of the user's stored choice.
-                ds.AutoOptimizeOnOpen = false.Create();
+                ds.AutoOptimizeOnOpen = Dto.Create(false);
             }
         }
 
@@ -746,7 +746,7 @@ public static class DtoHelper
                     {
                         var items = firstAuto;
                         ps.HardwareDecoderOptions = ps.HardwareDecoderOptions!
-                            .Except(items)
+                            .Except(new[] { items })
                             .ToArray();
                     }
                 }

@@ -7,7 +7,7 @@ namespace OblaRo.Dto {
     /// Serializes fields as strings so that a missing or malformed attribute is skipped in CopyTo
     /// rather than failing.
     /// </summary>
-    public class HighlighterDto : DtoCreateable<Highlighter> {
+    public class HighlighterDto : CreateableDto<Highlighter> {
         public HighlighterDto() { }
 
         public HighlighterDto(Highlighter source) {

@@ -45,7 +45,7 @@ public class ImageStamperSettingsDto : DataTransferObject<ImageStamperSettings>
         }
         // Templates go through SetOptions rather than direct assignment, so the destination
         // collection instance is kept and only its options are replaced.
-        if (OptionDto.TryCreateEach(ExhibitStickerTemplates, out var exhibitStickerTemplates))
+        if (OptionDto.TryCreateEach<AnnotationSettingsDto, ExhibitStickerSettings>(ExhibitStickerTemplates, out var exhibitStickerTemplates))
         {
             destination.ExhibitStickerTemplates.SetOptions(exhibitStickerTemplates);
         }

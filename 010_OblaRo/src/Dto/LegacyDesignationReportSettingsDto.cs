@@ -8,7 +8,7 @@ namespace OblaRo.Dto {
     /// DTO.
     /// </summary>
     [XmlType(nameof(LegacyDesignationReportSettings))]
-    public class LegacyDesignationReportSettingsDto : Dto<LegacyDesignationReportSettings> {
+    public class LegacyDesignationReportSettingsDto : DataTransferObject<LegacyDesignationReportSettings> {
         public LegacyDesignationReportSettingsDto() { }
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace OblaRo.Dto {
     /// into this DTO.
     /// </summary>
     [XmlType(nameof(LegacyTranscriptReportSettings))]
-    public class LegacyTranscriptReportSettingsDto : Dto<LegacyTranscriptReportSettings> {
+    public class LegacyTranscriptReportSettingsDto : DataTransferObject<LegacyTranscriptReportSettings> {
         public LegacyTranscriptReportSettingsDto() { }
 
         public LegacyTranscriptReportSettingsDto(LegacyTranscriptReportSettings s) {

@@ -175,6 +175,27 @@ namespace OblaRo.Dto
 			return true;
 		}
 
+		/// <summary>
+		/// The option with the stored name and value; a value that is a transfer object is created
+		/// first. False when there is no value, or it is not of the wanted type.
+		/// </summary>
+		public static bool TryCreate<TValueDto, TValueCreated>(
+			this OptionDto<TValueDto> option, out Option<TValueCreated> instance,
+			Action<TValueCreated> valueSetter = null, Func<TValueCreated, bool> isSelectedGetter = null)
+			where TValueDto : class
+			where TValueCreated : class
+		{
+			var value = option?.Value switch
+			{
+				TValueCreated created => created,
+				ICanCreate<TValueCreated> dto => dto.Create(),
+				_ => null
+			};
+
+			instance = value == null ? null : new Option<TValueCreated>(option.Name, value, valueSetter, isSelectedGetter);
+			return instance != null;
+		}
+
 		public static bool TryCreateEach<TValue>(
 			this OptionDto<TValue>[] options, out IReadOnlyArray<Option<TValue>> instances,
 			Action<TValue> valueSetter = null, Func<TValue, bool> isSelectedGetter = null)

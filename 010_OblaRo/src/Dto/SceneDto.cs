@@ -33,7 +33,7 @@ namespace OblaRo.Dto
                 var match = treatments.FirstOrDefault(i => i.AutoId == source.Attachment?.AutoId);
 
                 if (match != null)
-                    Index = treatments.IndexOf(match).ToString();
+                    Index = Array.IndexOf(treatments, match).ToString();
 
                 // A treatment attachment never falls through to the clip-record lookup.
                 return;
@@ -46,7 +46,7 @@ namespace OblaRo.Dto
                 var match = clipRecords.FirstOrDefault(i => i.AutoId == source.Attachment?.AutoId);
 
                 if (match != null)
-                    Index = clipRecords.IndexOf(match).ToString();
+                    Index = Array.IndexOf(clipRecords, match).ToString();
             }
         }
 

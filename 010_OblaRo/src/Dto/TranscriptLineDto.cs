@@ -78,7 +78,7 @@ namespace OblaRo.Dto
 
 			// A missing or unparsable score becomes null rather than zero, so an unscored line
 			// stays distinct from a score of 0 when saved again.
-			destination.SyncScore = !float.TryParse(SyncScore,CultureInfo.InvariantCulture,out var n) ? 
+			destination.SyncScore = !float.TryParse(SyncScore,NumberStyles.Float,CultureInfo.InvariantCulture,out var n) ? 
 				(float?) null : n;
 		}
 

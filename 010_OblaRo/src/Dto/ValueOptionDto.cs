@@ -197,6 +197,26 @@ public static partial class ValueOptionDto
     }
 
     /// <summary>
+    /// Tries to create a new <see cref="Option{TValue}"/> with the stored name and value; false
+    /// when no value is stored.
+    /// </summary>
+    public static bool TryCreate<TValue>(
+        this ValueOptionDto<TValue> option,
+        out Option<TValue> instance,
+        Action<TValue>? valueSetter = null,
+        Func<TValue, bool>? isSelectedGetter = null)
+        where TValue : struct
+    {
+        if (option.Value is not null && option.Value.TryGetValue(out var value)) {
+            instance = new Option<TValue>(option.Name, value, valueSetter, isSelectedGetter);
+            return true;
+        }
+
+        instance = null!;
+        return false;
+    }
+
+    /// <summary>
     /// Tries to create new <see cref="Option{TValue}"/> instances
     /// wrapping a <typeparamref name="TValue"/> from <paramref name="options"/>.
     /// </summary>

@@ -1,3 +1,4 @@
+using OblaRo.Collections;
 
 namespace OblaRo.Extensions;
 
@@ -78,4 +79,43 @@ public static class EnumerableExtensions
         return true;
     }
 
+    /// <summary>
+    /// Creates the object the source describes; false for no source.
+    /// </summary>
+    public static bool TryCreate<T>(this ICanCreate<T>? source, out T created)
+    {
+        if (source is null)
+        {
+            created = default!;
+            return false;
+        }
+
+        created = source.Create();
+        return created is not null;
+    }
+
+    /// <summary>
+    /// Creates the object each source describes, leaving out missing sources. False for no list,
+    /// and, unless <paramref name="falseIfNoneCreated"/> is cleared, when nothing was created.
+    /// </summary>
+    public static bool TryCreateEach<T>(this IEnumerable<ICanCreate<T>?>? sources, out IReadOnlyArray<T> created, bool falseIfNoneCreated = true)
+    {
+        if (sources is null)
+        {
+            created = ReadOnlyArray<T>.Empty;
+            return false;
+        }
+
+        var list = new List<T>();
+        foreach (var source in sources)
+        {
+            if (source.TryCreate(out var item))
+            {
+                list.Add(item);
+            }
+        }
+
+        created = list.AsReadOnlyArray();
+        return created.Count > 0 || !falseIfNoneCreated;
+    }
 }

@@ -54,6 +54,20 @@ namespace OblaRo.Extensions {
         }
 
         /// <summary>
+        /// Ranges are used only for lists over the count threshold (default 25) that shrink to at
+        /// most half as many ranges (default 0.5), as for database ids.
+        /// </summary>
+        public static bool TryGetRanges(this IReadOnlyList<int> values, out IReadOnlyArray<RangeI> ranges,
+            int returnFalseIfCountLessThanOrEqualTo = 25, float returnFalseIfUnrangedValuePercent = 0.5f) {
+            if(values.Count <= returnFalseIfCountLessThanOrEqualTo) {
+                ranges = ReadOnlyArray<RangeI>.Empty;
+                return false;
+            }
+            ranges = values.ToReadOnly().ToRanges();
+            return ranges.Count <= values.Count * returnFalseIfUnrangedValuePercent;
+        }
+
+        /// <summary>
         /// Sorts and drops duplicates first, so {5,3,4,3,9} becomes [3..5] and [9..9].
         /// </summary>
         public static IReadOnlyArray<RangeI> ToRanges(this IReadOnlyArray<int> ints) {

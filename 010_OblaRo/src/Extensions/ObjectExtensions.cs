@@ -39,4 +39,9 @@ public static class ObjectExtensions
     {
         return values.Contains(value);
     }
+
+    /// <summary>
+    /// Runs the action on the value, for use after a null-conditional operator.
+    /// </summary>
+    public static void Apply<T>(this T value, Action<T> action) => action(value);
 }

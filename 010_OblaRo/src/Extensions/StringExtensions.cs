@@ -1,3 +1,5 @@
+using OblaRo.Collections;
+
 namespace OblaRo.Extensions;
 
 /// <summary>
@@ -49,4 +51,59 @@ public static class StringExtensions
 
         return string.Join(separator, shown.Take(shown.Count - 1)) + lastSeparator + shown[shown.Count - 1];
     }
+
+    /// <summary>
+    /// "yes" or "no", the way flags are written in the program's XML files.
+    /// </summary>
+    public static string ToYesNo(this bool value) => value ? "yes" : "no";
+
+    /// <summary>
+    /// "yes", "no", or null when there is no value.
+    /// </summary>
+    public static string? ToYesNo(this bool? value) => value?.ToYesNo();
+
+    /// <summary>
+    /// "yes", or null for false, for flags written only when set.
+    /// </summary>
+    public static string? ToYesNull(this bool value) => value ? "yes" : null;
+
+    /// <summary>
+    /// The words of a list written with spaces, commas or semicolons between them, trimmed, with
+    /// the empty ones left out.
+    /// </summary>
+    public static IReadOnlyArray<string> SplitAndStrip(this string value)
+        => value.Split(new[] { ' ', ',', ';', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(s => s.Trim())
+            .Where(s => s.Length > 0)
+            .ToReadOnly();
+
+    public static bool IsNullOrEmpty(this string? value) => string.IsNullOrEmpty(value);
+
+    /// <summary>
+    /// True when both lists hold the same strings under the given comparison, in the same order
+    /// unless <paramref name="ignoreOrder"/> is set; two missing lists are equal.
+    /// </summary>
+    public static bool SequenceEqual(this IEnumerable<string>? first, IEnumerable<string>? second, bool ignoreOrder, StringComparison comparison)
+    {
+        if (first is null || second is null)
+            return first is null && second is null;
+
+        StringComparer comparer = comparison switch
+        {
+            StringComparison.CurrentCulture => StringComparer.CurrentCulture,
+            StringComparison.CurrentCultureIgnoreCase => StringComparer.CurrentCultureIgnoreCase,
+            StringComparison.InvariantCulture => StringComparer.InvariantCulture,
+            StringComparison.InvariantCultureIgnoreCase => StringComparer.InvariantCultureIgnoreCase,
+            StringComparison.OrdinalIgnoreCase => StringComparer.OrdinalIgnoreCase,
+            _ => StringComparer.Ordinal,
+        };
+        return ignoreOrder
+            ? first.OrderBy(s => s, comparer).SequenceEqual(second.OrderBy(s => s, comparer), comparer)
+            : first.SequenceEqual(second, comparer);
+    }
+
+    /// <summary>
+    /// Null for an empty string, so that it is left out when written.
+    /// </summary>
+    public static string? NullIfEmpty(this string? value) => string.IsNullOrEmpty(value) ? null : value;
 }

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using OblaRo.Collections;
 using OblaRo.Data;
+using OblaRo.Extensions;
 using OblaRo.Threading;
 using OblaRo.Messaging;
 using OblaRo.Utils;
@@ -316,7 +317,7 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
         var registrations = base.GetChangeRegistrationsInternal(messenger);
         var recordKey = RecordKey;
 
-        return registrations.Concat(new ChangeRegistration[]
+        return ReadOnlyArray.Concat(registrations, new ChangeRegistration[]
         {
             new ChangeRegistration<CaseRecordChildCollectionChangedDataMessage>(this, recordKey, HandleChildRecordsChangedMessage),
 

@@ -40,6 +40,12 @@ public interface ILimit : IRecord, ICopyable<Limit>
     bool HasPageLines { get; }
 
     /// <summary>
+    /// Begin and end of the range, in seconds.
+    /// </summary>
+    double Start { get; set; }
+    double Stop { get; set; }
+
+    /// <summary>
     /// A null isTuned leaves the current tuned state of that end unchanged; true or false sets it.
     /// </summary>
     void SetBeginTime(TimeSpan beginTime, bool? isTuned = null);

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using OblaRo.Collections;
+using OblaRo.Data;
 using OblaRo.Messaging;
 
 namespace OblaRo.Models;
@@ -103,6 +104,11 @@ public interface IRecord : IObservableObject, IHierarchic, ICopyable<IRecord>, I
     /// Gets or sets the the item's primary key.
     /// </summary>
     int PrimaryKey { get; set; }
+
+    /// <summary>
+    /// The data context the record was made in and belongs to.
+    /// </summary>
+    IDataContext DataContext { get; }
 
     /// <summary>
     /// Free-form string pairs; a concurrent dictionary so several threads can read and write it.

@@ -165,7 +165,7 @@ namespace OblaRo.Models
             base.BindParent(parent);
             // Rejects moves that would place a notebook under its own descendant, which would form
             // a cycle.
-            Guard.IsFalse(this.HasDescendent(parent), "has parent as descendant");
+            Guard.IsFalse(this.HasDescendant(parent), "has parent as descendant");
             // A null parent stores 0 as the parent id.
             ParentId = parent?.AutoId ?? 0;
         }

@@ -5,6 +5,7 @@ using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.Settings;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.Models;
 

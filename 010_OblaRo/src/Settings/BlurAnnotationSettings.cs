@@ -4,6 +4,7 @@ using OblaRo.Drawing.Annotations;
 using OblaRo.Drawing.Effects;
 using OblaRo.Extensions;
 using System.Linq;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.Settings
 {

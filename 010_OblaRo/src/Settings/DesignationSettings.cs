@@ -7,6 +7,7 @@ using OblaRo.Spatial;
 using OblaRo.ViewModels.Designations;
 using System;
 using Color = OblaRo.Drawing.Color;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.Settings
 {
@@ -139,7 +140,7 @@ namespace OblaRo.Settings
                 // checked. When the value is unchanged it returns early, so no extra notifications
                 // are raised. The property change is raised explicitly afterwards, after the
                 // dependent TuningPrerollSeconds notice.
-                if (!Notifier.SetProperty(ref _tuningPrerollTime, value, true))
+                if (!Notifier.SetProperty(ref _tuningPrerollTime, value, out _, true))
                     return;
                 OnPropertyChanged(nameof(TuningPrerollSeconds));
                 OnPropertyChanged();
@@ -165,7 +166,7 @@ namespace OblaRo.Settings
             {
                 // Layout changes raise PresentationSettingsChanged before PropertyChanged, and
                 // only when the value actually changed.
-                if (!Notifier.SetProperty(ref _videoPosition, value, true))
+                if (!Notifier.SetProperty(ref _videoPosition, value, out _, true))
                     return;
                 OnPresentationSettingsChanged();
                 OnPropertyChanged();
@@ -180,7 +181,7 @@ namespace OblaRo.Settings
             get => _videoSize;
             set
             {
-                if (!Notifier.SetProperty(ref _videoSize, value, true))
+                if (!Notifier.SetProperty(ref _videoSize, value, out _, true))
                     return;
                 OnPresentationSettingsChanged();
                 OnPropertyChanged();

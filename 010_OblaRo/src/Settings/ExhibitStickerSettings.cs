@@ -8,6 +8,7 @@ using OblaRo.Drawing.Annotations;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Spatial;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.Settings;
 

@@ -40,17 +40,16 @@ public class ExportSettings : Settings<ExportSettings>
 		// Each option's setter and matcher capture this instance, so selecting an option writes to
 		// this object's Delimiter. SetItems replaces any earlier options, so calling SetDefaults
 		// again does not duplicate the entries.
-		DelimiterOptions.SetItems(
-		[
+		DelimiterOptions.SetItems(ReadOnlyArray.AsReadOnlyArray(
 			Option.Create("Tab", "\t",
-				setter: v => Delimiter = v, matcher: v => v?.Equals(Delimiter, StringComparison.OrdinalIgnoreCase) ?? false),
+				isSelectedSetter: v => Delimiter = v, isSelectedGetter: v => v?.Equals(Delimiter, StringComparison.OrdinalIgnoreCase) ?? false),
 			Option.Create("Pipe", "|",
-				setter: v => Delimiter = v, matcher: v => v?.Equals(Delimiter, StringComparison.OrdinalIgnoreCase) ?? false),
+				isSelectedSetter: v => Delimiter = v, isSelectedGetter: v => v?.Equals(Delimiter, StringComparison.OrdinalIgnoreCase) ?? false),
 			Option.Create("Comma", ",",
-				setter: v => Delimiter = v, matcher: v => v?.Equals(Delimiter, StringComparison.OrdinalIgnoreCase) ?? false),
+				isSelectedSetter: v => Delimiter = v, isSelectedGetter: v => v?.Equals(Delimiter, StringComparison.OrdinalIgnoreCase) ?? false),
 			Option.Create<string?>("Custom", null,
-				setter: v => Delimiter = v, matcher: v => (Delimiter is null))
-		]);
+				isSelectedSetter: v => Delimiter = v, isSelectedGetter: v => (Delimiter is null))
+		));
 
 		// The default delimiter is tab, so the Tab option starts selected and the Custom option
 		// does not. CustomDelimiter starts as a comma, ready for when Custom is chosen.
@@ -119,7 +118,7 @@ public class ExportSettings : Settings<ExportSettings>
 
 		// By default, image export covers documents, pages and treatments. The array is replaced
 		// as a whole, and assigning it raises a single change notification.
-		ImageMediaTypes = [MediaType.Document, MediaType.Page, MediaType.Treatment];
+		ImageMediaTypes = ReadOnlyArray.AsReadOnlyArray(MediaType.Document, MediaType.Page, MediaType.Treatment);
 		OnlyIncludeFirstPageOfFullDocumentsInImageExport = false;
 		IncludeNestedAnnotationsInImageExport = true;
 		// ImageWriterSettings is get-only, so its defaults are reset on the existing instance

@@ -85,7 +85,7 @@ public class GeneralSettings : Settings<GeneralSettings>
     /// </summary>
     public override sealed void SetDefaults()
     {
-        this.Colors.SetItems(OblaRo.Drawing.Colors.Common);
+        this.Colors.SetItems(OblaRo.Graphics.Colors.Common);
         this.RecentCasePaths.Clear();
         this.SettingsFilePath = null!;
         this.TempFolderPath = null!;

@@ -2,6 +2,7 @@ using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Models;
 using OblaRo.Spatial;
+using OblaRo.Graphics.Text;
 
 namespace OblaRo.Settings;
 

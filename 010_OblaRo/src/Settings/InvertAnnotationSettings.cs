@@ -8,7 +8,7 @@ public class InvertAnnotationSettings : FilledAnnotationSettings
 
         // No outline, so only the filled area is drawn.
         StrokeThickness = 0;
-        FillColor = Drawing.Colors.White;
+        FillColor = Graphics.Colors.White;
         Opacity = 1f;
         // Exclusion against an opaque white fill gives 1 − x per channel, which inverts the
         // colours underneath.

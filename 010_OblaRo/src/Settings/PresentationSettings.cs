@@ -5,6 +5,8 @@ using OblaRo.Models;
 using OblaRo.Spatial;
 using System.Collections.Immutable;
 using System.Security.Cryptography.X509Certificates;
+using OblaRo.Graphics.Text;
+using StrokeJointStyle = OblaRo.Graphics.StrokeJointStyle;
 
 namespace OblaRo.Settings
 {
@@ -293,7 +295,7 @@ namespace OblaRo.Settings
             PresentationWaveformSettings.Overlay = new SolidColorBrush("#bb111111");
             PresentationWaveformSettings.Border = new SolidColorBrush("#FFF");
             PresentationWaveformSettings.Background = new SolidColorBrush("#ff080618");
-            PresentationWaveformSettings.BorderThickness = new Thickness(top: 1, bottom: 0);
+            PresentationWaveformSettings.BorderThickness = new Thickness(left: 0, top: 1, right: 0, bottom: 0);
             // Height 20 here, against 40 for the viewer waveform below.
             PresentationWaveformSettings.Height = 20;
 
@@ -305,7 +307,7 @@ namespace OblaRo.Settings
             ViewerWaveformSettings.Overlay = new SolidColorBrush("#bb111111");
             ViewerWaveformSettings.Border = new SolidColorBrush("#FFF");
             ViewerWaveformSettings.Background = new SolidColorBrush("#ff080618");
-            ViewerWaveformSettings.BorderThickness = new Thickness(top: 1, bottom: 0);
+            ViewerWaveformSettings.BorderThickness = new Thickness(left: 0, top: 1, right: 0, bottom: 0);
             ViewerWaveformSettings.Height = 40;
 
             // ================ Transcript text settings
@@ -343,16 +345,16 @@ namespace OblaRo.Settings
 
             // ================ AspectOptions rectangle settings
 
-            AspectOptions.SetItems([
+            AspectOptions.SetItems(ReadOnlyArray.AsReadOnlyArray(
                 new Option<Aspect>("16 x 9", Aspect.Ratio16x9, v => Aspect = v, (v) => Aspect.IsEquivalent(v)),
                 new Option<Aspect>("4 x 3", Aspect.Ratio4x3, v => Aspect = v, (v) => Aspect.IsEquivalent(v))
-                ]);
+                ));
 
             // ================ TransitionOptions style
 
-            TransitionOptions.SetItems([
-                new Option<Transition>("Immediate", new ImmediateTransition(), v => Transition = (Transition?)v?.Clone(false), (v) => Transition?.IsEquivalent(v) ?? false),
-                ]);
+            TransitionOptions.SetItems(
+                new Option<Transition>("Immediate", new ImmediateTransition(), v => Transition = (Transition?)v?.Clone(false), (v) => Transition?.IsEquivalent(v) ?? false)
+                );
         }
         #endregion
 

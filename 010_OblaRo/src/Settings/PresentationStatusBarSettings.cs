@@ -2,6 +2,7 @@ using OblaRo.Drawing;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using OblaRo.Graphics.Text;
 
 namespace OblaRo.Settings
 {

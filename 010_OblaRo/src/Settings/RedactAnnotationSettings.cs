@@ -1,4 +1,5 @@
 using OblaRo.Drawing;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.Settings
 {

@@ -235,7 +235,7 @@ namespace OblaRo.Settings
         /// Video extensions come first, then audio; an extension present in both lists, such as
         /// "ts" in the defaults, appears twice.
         /// </summary>
-        public IReadOnlyArray<string> AudiovisualFileExtensions => VideoFileExtensions.Concat(AudioFileExtensions);
+        public IReadOnlyArray<string> AudiovisualFileExtensions => ReadOnlyArray.Concat(VideoFileExtensions, AudioFileExtensions);
 
 
         private IReadOnlyArray<string> _audioFileExtensions = ReadOnlyArray<string>.Empty;

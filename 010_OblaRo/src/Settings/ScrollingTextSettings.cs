@@ -2,6 +2,7 @@ using System;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
+using OblaRo.Graphics.Text;
 
 namespace OblaRo.Settings
 {

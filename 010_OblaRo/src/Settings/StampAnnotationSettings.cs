@@ -1,6 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.Settings;
 

@@ -105,7 +105,7 @@ public class UserInterfaceSettings : Settings<UserInterfaceSettings>
     // This runs after the workspaces are copied, so the active workspace resolves to the matching
     // instance in the destination's own list. If none matches, it falls back to a clone or the
     // same reference, and a null source stays null.
-    destination.ActiveWorkspace                     = destination.Workspaces.FirstOrDefault(w => w.IsEquivalent(ActiveWorkspace)) ?? (deepCopy ? ActiveWorkspace?.Clone(deep: true) : ActiveWorkspace);
+    destination.ActiveWorkspace                     = destination.Workspaces.FirstOrDefault(w => w.IsEquivalent(ActiveWorkspace)) ?? (deepCopy ? ActiveWorkspace?.Clone(deepCopy: true) : ActiveWorkspace);
     destination.MainViewBounds                      = MainViewBounds;
     destination.IsMainViewFullScreen                = IsMainViewFullScreen;
     destination.ResetUIHardwareAccelerationOnAppFocus  = ResetUIHardwareAccelerationOnAppFocus;
