@@ -186,7 +186,9 @@ public static class EnumerableExtensions
 
         items.Clear();
         items.AddRange(kept);
+    }
 
+    /// <summary>
     /// Creates the object the source describes; false for no source.
     /// </summary>
     public static bool TryCreate<T>(this ICanCreate<T>? source, out T created)

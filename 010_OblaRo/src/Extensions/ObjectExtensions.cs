@@ -50,6 +50,7 @@ public static class ObjectExtensions
     /// </summary>
     public static bool IsOfAnyType<T1, T2, T3>(this object? obj) => obj is T1 || obj is T2 || obj is T3;
 
+    /// <summary>
     /// Runs the action on the value, for use after a null-conditional operator.
     /// </summary>
     public static void Apply<T>(this T value, Action<T> action) => action(value);
