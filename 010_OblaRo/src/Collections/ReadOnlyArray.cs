@@ -269,14 +269,6 @@ public static class ReadOnlyArray
         return items.Where(predicate).ToReadOnly();
     }
 
-    /// <summary>
-    /// The groups by key, each group's items in order.
-    /// </summary>
-    public static IReadOnlyDictionary<TKey, IReadOnlyArray<TValue>> ToReadOnlyDictionary<TKey, TValue>(this IEnumerable<IGrouping<TKey, TValue>> groups)
-    {
-        return groups.ToDictionary(g => g.Key, g => g.ToReadOnly());
-    }
-
     public static IReadOnlyArray<TResult> ToReadOnlyWhereOfType<TResult>(this System.Collections.IEnumerable items)
     {
         return items.OfType<TResult>().ToReadOnly();
