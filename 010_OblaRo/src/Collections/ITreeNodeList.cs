@@ -1,3 +1,4 @@
+using System.Collections;
 using OblaRo.Models;
 
 namespace OblaRo.Collections;
@@ -6,8 +7,10 @@ namespace OblaRo.Collections;
 /// The child nodes of a tree node, built from the node's items, with the expanded and selected
 /// nodes of the whole subtree.
 /// </summary>
-public interface ITreeNodeList : IHasReadOnly<ITreeNode>
+public interface ITreeNodeList : IHasReadOnly<ITreeNode>, IEnumerable
 {
+    int Count { get; }
+
     IReadOnlyArray<ITreeNode> Descendants { get; }
 
     IReadOnlyArray<ITreeNode> ExpandedDescendants { get; }

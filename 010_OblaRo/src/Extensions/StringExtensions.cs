@@ -21,6 +21,12 @@ public static class StringExtensions
     }
 
     /// <summary>
+    /// Fills the placeholders of the format ({0}, {1}, ...) with the arguments, as
+    /// <see cref="string.Format(string, object[])"/>.
+    /// </summary>
+    public static string Format(this string format, params object?[] args) => string.Format(format, args);
+
+    /// <summary>
     /// Joins the values with the separator between them. Beyond maxCount values, the rest are
     /// counted, as in "A, B, 3 more".
     /// </summary>

@@ -23,6 +23,16 @@ public interface ITreeNode : IAncestor<ITreeNode>, IChild<ITreeNode>, IHasDescen
     event EventHandler? ExpandableChanged;
 
     /// <summary>
+    /// Raised when any node below this one is added or removed.
+    /// </summary>
+    new event EventHandler<CollectionChangeEventArgs>? DescendantCollectionChanged;
+
+    /// <summary>
+    /// The nodes below this one.
+    /// </summary>
+    new IReadOnlyArray<ITreeNode> Descendants { get; }
+
+    /// <summary>
     /// Removes the child nodes but leaves the underlying Item untouched.
     /// </summary>
     void ClearChildren();

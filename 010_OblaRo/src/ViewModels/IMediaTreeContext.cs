@@ -5,7 +5,7 @@ namespace OblaRo.ViewModels;
 /// <summary>
 /// The context of a media tree: the dependencies its root and nodes share.
 /// </summary>
-public interface IMediaTreeContext : IMediaTreeContextBase
+public interface IMediaTreeContext : IMediaTreeContextBase, ITreeContext<ITreeRecordViewModel>
 {
 }
 
@@ -20,7 +20,7 @@ public interface IMediaTreeContext<TRootData> : IMediaTreeContextBase<TRootData>
 /// <summary>
 /// The context of a media tree with its own root and node view-model types.
 /// </summary>
-public interface IMediaTreeContext<out TRoot, TRootData, out TNode> : IMediaTreeContext, ITreeContext<TRoot, TRootData, TNode>
+public interface IMediaTreeContext<out TRoot, TRootData, out TNode> : IMediaTreeContextBase, ITreeContext<TRoot, TRootData, TNode>
     where TRoot : class, ITreeRecordRootViewModel, TNode
     where TRootData : class, ICaseRecord
     where TNode : class, ITreeRecordViewModel

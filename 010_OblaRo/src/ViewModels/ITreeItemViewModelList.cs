@@ -1,4 +1,3 @@
-using System.Collections;
 using OblaRo.Collections;
 using OblaRo.Models;
 
@@ -7,7 +6,7 @@ namespace OblaRo.ViewModels;
 /// <summary>
 /// The child nodes of a tree item, with their selection, expansion and descendants.
 /// </summary>
-public interface ITreeItemViewModelList : ITreeNodeList, IEnumerable
+public interface ITreeItemViewModelList : ITreeNodeList
 {
     event EventHandler<CollectionChangeEventArgs>? ItemsChanged;
 
@@ -27,8 +26,6 @@ public interface ITreeItemViewModelList : ITreeNodeList, IEnumerable
     /// The index of the node among the children, or -1.
     /// </summary>
     int IndexOf(ITreeNode node);
-
-    int Count { get; }
 
     ITreeContext TreeContext { get; }
 }

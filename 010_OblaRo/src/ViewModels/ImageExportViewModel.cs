@@ -13,6 +13,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.ViewModels
 {

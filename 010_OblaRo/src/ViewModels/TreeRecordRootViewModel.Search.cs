@@ -169,7 +169,7 @@ namespace OblaRo.ViewModels
                     {
                         if (!string.IsNullOrWhiteSpace(options.Query))
                         {
-                            if (options.QueryMatchLevel >= QueryMatchLevel.ContainsWholeWord)
+                            if (options.QueryMatchLevel >= RecordSearchQueryMatchLevel.ContainsWholeWord)
                             {
                                 notebookFilters.Add(new NotebookNameContainsFilter(options.Query));
                             }
@@ -188,7 +188,7 @@ namespace OblaRo.ViewModels
                     {
                         if (!string.IsNullOrWhiteSpace(options.Query))
                         {
-                            if (options.QueryMatchLevel >= QueryMatchLevel.ContainsWholeWord)
+                            if (options.QueryMatchLevel >= RecordSearchQueryMatchLevel.ContainsWholeWord)
                             {
                                 notebookFilters.Add(new NotebookNativeFilenameContainsFilter(options.Query));
                             }

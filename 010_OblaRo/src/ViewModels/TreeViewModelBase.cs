@@ -145,7 +145,7 @@ namespace OblaRo.ViewModels
                     .ToReadOnly();
 
                 // Determine whether the selection has changed and update the SelectedItems property if so
-                if (newItems.IsSequenceEquivalent(SelectedItems, false))
+                if (newItems.IsSequenceEquivalent(SelectedItems))
                     return;
                 else
                     SelectedItems = newItems;
