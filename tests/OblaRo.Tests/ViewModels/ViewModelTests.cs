@@ -1,0 +1,242 @@
+// The view models wait on the whole core: their base (ViewModelBase, IViewModelContext) reaches the
+// commands, the data layer and the settings. Define VIEWMODELS_IN_BUILD, or drop this #if, once
+// src/ViewModels compiles.
+#if VIEWMODELS_IN_BUILD
+using Autofac;
+using Autofac.Core;
+using Autofac.Core.Activators.Delegate;
+using Autofac.Core.Lifetime;
+using Autofac.Core.Registration;
+using Moq;
+using MvvmCross.Navigation;
+using MvvmCross.Presenters.Hints;
+using MvvmCross.ViewModels;
+using MvvmCross.Views;
+using OblaRo.Collections;
+using OblaRo.Commands;
+using OblaRo.Licensing;
+using OblaRo.Messaging;
+using OblaRo.Models;
+using OblaRo.Services;
+using OblaRo.Settings;
+using OblaRo.Threading;
+using OblaRo.Transcripts;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.Preferences;
+using Xunit;
+
+namespace OblaRo.Tests.ViewModels;
+
+/// <summary>
+/// View models as the program uses them: made by the container, shown and closed through
+/// navigation, with the platform part's services as mocks.
+/// </summary>
+public class ViewModelTests
+{
+    /// <summary>
+    /// A mock for each interface nothing registers.
+    /// </summary>
+    private sealed class PlatformMocks : IRegistrationSource
+    {
+        public bool IsAdapterForIndividualComponents => false;
+
+        public IEnumerable<IComponentRegistration> RegistrationsFor(Service service, Func<Service, IEnumerable<Autofac.Core.ServiceRegistration>> registrationAccessor)
+        {
+            if (service is not TypedService { ServiceType: { IsInterface: true } type } || type.ContainsGenericParameters || registrationAccessor(service).Any())
+                return [];
+
+            var activator = new DelegateActivator(type, (_, _) =>
+            {
+                var mock = (Mock)Activator.CreateInstance(typeof(Mock<>).MakeGenericType(type))!;
+                mock.DefaultValue = DefaultValue.Mock;
+                return mock.Object;
+            });
+            return [new ComponentRegistration(Guid.NewGuid(), activator, new RootScopeLifetime(), InstanceSharing.Shared,
+                InstanceOwnership.OwnedByLifetimeScope, [service], new Dictionary<string, object?>())];
+        }
+    }
+
+    /// <summary>
+    /// Shows a view model as a view would: attached, then appearing and appeared; a close hint
+    /// tells it its view closed.
+    /// </summary>
+    private sealed class ViewDispatcher : IMvxViewDispatcher
+    {
+        public Task<bool> ShowViewModel(MvxViewModelRequest request)
+        {
+            var vm = (IViewModel)((MvxViewModelInstanceRequest)request).ViewModelInstance;
+            vm.ViewAttached(new object());
+            vm.ViewAppearing();
+            vm.ViewAppeared();
+            return Task.FromResult(true);
+        }
+
+        public Task<bool> ChangePresentation(MvxPresentationHint hint)
+        {
+            ((ICloseableViewModel)((MvxClosePresentationHint)hint).ViewModelToClose).ViewClosed();
+            return Task.FromResult(true);
+        }
+    }
+
+    private static void Show(IViewModel vm)
+    {
+        vm.ViewAttached(new object());
+        vm.ViewAppearing();
+        vm.ViewAppeared();
+    }
+
+    /// <summary>
+    /// The program's view model context over mocks of the app and its navigation.
+    /// </summary>
+    private static (ViewModelContext Context, Mock<IOblaRoContext> App, Mock<INavigationService> Navigation) Context()
+    {
+        var app = new Mock<IOblaRoContext> { DefaultValue = DefaultValue.Mock };
+        app.Setup(a => a.AppMessenger).Returns(new CommunityToolkitMessenger(new Lazy<IOblaRoContext>(() => app.Object)));
+        var navigation = new Mock<INavigationService> { DefaultValue = DefaultValue.Mock };
+        navigation.Setup(n => n.Close(It.IsAny<IDialogViewModel<DialogResult>>(), It.IsAny<DialogResult>())).ReturnsAsync(true);
+        app.Setup(a => a.AppSettings.Presentation).Returns(new PresentationSettings());
+        var context = new ViewModelContext(() => new Mock<IDragDropListener>().Object, () => new Mock<IUndoService>().Object,
+            new Mock<IViewBoundCollectionFactory>().Object, new Mock<IClipboardService>().Object, navigation.Object,
+            new Mock<IViewModelThreadDispatcher>().Object, new Mock<ICommandManager> { DefaultValue = DefaultValue.Mock }.Object, app.Object);
+        var messageBox = new Mock<IMessageBoxViewModel> { DefaultValue = DefaultValue.Mock };
+        messageBox.Setup(m => m.ViewModelContext).Returns(context);
+        messageBox.Setup(m => m.NavigationService).Returns(navigation.Object);
+        messageBox.Setup(m => m.ShowDialog()).ReturnsAsync(DialogResult.Yes);
+        navigation.Setup(n => n.CreateMessageDialog(It.IsAny<IMessageBoxConfig>())).Returns(messageBox.Object);
+        return (context, app, navigation);
+    }
+
+    [Fact]
+    public async Task Navigation_prepares_and_initialises_a_dialog_the_container_made_and_returns_its_result()
+    {
+        var mvx = new MvxNavigationService(new ViewDispatcher());
+        var navigation = new Mock<INavigationService> { DefaultValue = DefaultValue.Mock };
+        navigation.Setup(n => n.Close(It.IsAny<IDialogViewModel<DialogResult>>(), It.IsAny<DialogResult>()))
+            .Returns((IDialogViewModel<DialogResult> d, DialogResult r) => mvx.Close(d, r));
+        var app = new Mock<IOblaRoContext> { DefaultValue = DefaultValue.Mock };
+        var builder = new ContainerBuilder();
+        builder.Register(ReadOnlyArray.AsReadOnlyArray(new[] { typeof(OblaRo.ServiceRegistration).Assembly }));
+        builder.RegisterInstance(app.Object).As<IOblaRoContext>();
+        builder.RegisterInstance(navigation.Object).As<INavigationService>();
+        builder.RegisterInstance(new Mock<ICommandManager> { DefaultValue = DefaultValue.Mock }.Object).As<ICommandManager>();
+        builder.RegisterSource(new PlatformMocks());
+        using var container = builder.Build();
+
+        var prompt = container.Resolve<ITextPromptDialogViewModel>();
+        var shown = mvx.Navigate<DialogResult>(prompt);
+        prompt.Value = "Trial day 1";
+
+        Assert.True(await prompt.TryClose(DialogResult.Yes));
+        Assert.Equal(DialogResult.Yes, await shown);
+        Assert.True(prompt.InitializeTask.Task.IsCompleted && !prompt.InitializeTask.Task.IsFaulted);
+        Assert.Equal("Trial day 1", prompt.Value);
+    }
+
+    [Theory]
+    [InlineData("", "/cases", false, false)]
+    [InlineData("Smith v Jones", null, false, false)]
+    [InlineData("Smith v Jones", "/missing", false, false)]
+    [InlineData("Smith v Jones", "/cases", true, false)]
+    [InlineData("Smith v Jones", "/cases", false, true)]
+    public async Task New_case_dialog_closes_on_OK_only_with_a_name_and_a_new_folder(string name, string? location, bool caseFolderExists, bool closes)
+    {
+        var (context, app, navigation) = Context();
+        app.Setup(a => a.FileManager.IsFolder("/cases")).Returns(true);
+        app.Setup(a => a.FileManager.IsFolder(Path.Combine("/cases", "Smith v Jones"))).Returns(caseFolderExists);
+        var dialog = new NewCaseViewModel(context);
+        Show(dialog);
+        dialog.CaseName = name;
+        dialog.Path = location!;
+
+        Assert.Equal(closes, await dialog.TryClose(DialogResult.Yes));
+        // A refused OK warns and leaves the dialog open for another answer; Cancel always closes.
+        navigation.Verify(n => n.CreateMessageDialog(It.IsAny<IMessageBoxConfig>()), closes ? Times.Never() : Times.Once());
+        if (!closes)
+        {
+            Assert.True(await dialog.TryClose(DialogResult.Cancel));
+            Assert.Equal(DialogResult.Cancel, dialog.Result);
+        }
+        else
+        {
+            Assert.Equal(DialogResult.Yes, dialog.Result);
+        }
+    }
+
+    [Theory]
+    [InlineData(250, 250)]
+    [InlineData(0, 1)]
+    [InlineData(2_000_000_000, 1_000_000_000)]
+    public async Task Preferences_save_a_changed_media_bar_setting_on_OK(int entered, int saved)
+    {
+        var mediaBar = new MediaBarSettings();
+        var settings = new Mock<IAppSettings> { DefaultValue = DefaultValue.Mock };
+        settings.Setup(s => s.MediaBar).Returns(mediaBar);
+        settings.Setup(s => s.MediaRegistration).Returns(new RegistrationSettings());
+        settings.Setup(s => s.General).Returns(new GeneralSettings());
+        var context = new Mock<IPreferencesViewModelContext> { DefaultValue = DefaultValue.Mock };
+        context.Setup(c => c.AppSettings).Returns(settings.Object);
+        context.Setup(c => c.OblaRoContext.AppSettings).Returns(settings.Object);
+        Mock.Get(context.Object.NavigationService)
+            .Setup(n => n.Close(It.IsAny<IDialogViewModel<DialogResult>>(), It.IsAny<DialogResult>())).ReturnsAsync(true);
+        var pane = new MediaBarPreferencesViewModel(context.Object);
+        var preferences = new PreferencesViewModel(Mock.Of<IGeneralPreferencesViewModel>(), Mock.Of<ICasePreferencesViewModel>(),
+            Mock.Of<IAudiovisualPreferencesViewModel>(), Mock.Of<IDesignationsPreferencesViewModel>(), Mock.Of<IPresentationPreferencesViewModel>(),
+            Mock.Of<IRegistrationPreferencesViewModel>(), Mock.Of<IKeyboardPreferencesViewModel>(), Mock.Of<IDiagnosticsPreferencesViewModel>(),
+            pane, () => null!, Mock.Of<ITranscriptToolkit>(), context.Object);
+        Show(preferences);
+
+        pane.MediaTreeNodeInitialBatchSize = entered;
+        Assert.True(await pane.IsDirty());
+        Assert.True(await preferences.TryClose(DialogResult.Yes));
+
+        Assert.Equal(saved, mediaBar.MediaTreeNodeInitialBatchSize);
+        settings.Verify(s => s.Save(), Times.Once());
+    }
+
+    [Fact]
+    public async Task Main_window_shows_the_case_that_opens_and_drops_it_when_it_closes()
+    {
+        var (context, app, _) = Context();
+        var caseContext = new Mock<ICaseContext> { DefaultValue = DefaultValue.Mock };
+        caseContext.Setup(c => c.CaseName).Returns("Smith v Jones");
+        caseContext.Setup(c => c.CasePaths.CaseFolderLocation).Returns("/cases/Smith v Jones");
+        var held = caseContext.Object;
+        var isOpen = true;
+        app.Setup(a => a.Case.TryHold(out held)).Returns(() => isOpen);
+        var main = new MainViewModel(Mock.Of<ISystemInfo>(), Mock.Of<IThemeManager>(), Mock.Of<IStatusBarViewModel>(), Mock.Of<IMenuViewModel>(),
+            Mock.Of<IToolbarViewModel>(), Mock.Of<IDockViewModel>(), context);
+        var properties = new CaseProperties(new Mock<OblaRo.Data.IDataContext> { DefaultValue = DefaultValue.Mock }.Object);
+
+        await app.Object.AppMessenger.SendAsync(new CaseOpenedMessage(properties));
+
+        Assert.True(main.IsCaseOpen);
+        Assert.Equal("Smith v Jones", main.CaseName);
+        Assert.Equal("/cases/Smith v Jones", main.CaseFolderPath);
+        Assert.EndsWith("Smith v Jones", main.DisplayName);
+
+        isOpen = false;
+        await app.Object.AppMessenger.SendAsync(new CaseClosedMessage(properties));
+
+        Assert.False(main.IsCaseOpen);
+        Assert.Null(main.CaseName);
+        Assert.Equal(Properties.Resources.App_Name, main.DisplayName);
+    }
+
+    [Theory]
+    [InlineData(true, true, false)]
+    [InlineData(false, false, false)]
+    public void Commands_run_only_while_enabled_and_licensed_when_they_need_a_licence(bool enabled, bool showsProperties, bool opensCase)
+    {
+        // No licence is active here: a command that needs one stays unavailable.
+        var context = new Mock<ICommandContext> { DefaultValue = DefaultValue.Mock };
+        context.Setup(c => c.IsExecutionEnabled).Returns(enabled);
+        context.Setup(c => c.LicenseStatus).Returns(new LicenseStatus(null!, LicenseState.Unknown));
+
+        System.Windows.Input.ICommand showProperties = new ShowPropertiesViewCommand(() => null!, context.Object);
+        ICommand<string> openCase = new OpenCaseCommand(context.Object);
+
+        Assert.Equal(showsProperties, showProperties.CanExecute(null));
+        Assert.Equal(opensCase, openCase.CanExecute("/cases/Smith v Jones"));
+    }
+}
+#endif
