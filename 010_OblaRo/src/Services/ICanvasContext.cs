@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using OblaRo.Collections;
 using OblaRo.Drawing;
+using OblaRo.Media;
 using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.ViewModels;

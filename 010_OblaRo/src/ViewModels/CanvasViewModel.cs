@@ -15,7 +15,7 @@ using OblaRo.Messaging;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Spatial;
-using OblaRo.Graphics.Animation;
+using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 using static System.Math;
 
 namespace OblaRo.ViewModels

@@ -1,3 +1,4 @@
+using OblaRo.Collections;
 using OblaRo.Models;
 namespace OblaRo.ViewModels;
 

@@ -6,6 +6,7 @@ using OblaRo.IO;
 using OblaRo.Messaging;
 using OblaRo.Models;
 using OblaRo.Services;
+using OblaRo.Threading;
 using OblaRo.Utils;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,8 @@ namespace OblaRo.ViewModels;
 /// </summary>
 public interface ITreeItemViewModel :
     IItemViewModel,
-    ITreeNode
+    ITreeNode,
+    INotify
 {
     /// <summary>
     /// Children created under this item attach to the returned parent, which is not always this

@@ -165,7 +165,7 @@ namespace OblaRo.ViewModels
             // relies on both.
             base.OnViewAppearing();
 
-            UpdateOptions(replaceAll: true);
+            UpdateOptions(resetFormats: true);
         }
 
         #endregion Overrides
@@ -288,7 +288,7 @@ namespace OblaRo.ViewModels
 
         protected bool CanExportDescendantRecords(ICaseRecord record, out IParentRecord parentRecord)
         {
-            parentRecord = record?.GetAttachmentOrSelf(exportingRecord: true) as IParentRecord;
+            parentRecord = record?.GetAttachmentOrSelf(recursive: true) as IParentRecord;
             if (parentRecord is null || parentRecord.ChildCount == 0)
             {
                 return false;

@@ -171,7 +171,7 @@ public class MediaFileExportViewModel : ExportViewModelBase,
             var imgType = parentMedia.MediaType.GetChildMediaType();
             // Walks down the child media types until Undetermined; descendants are exported only
             // if some level is one of the configured image types.
-            while (imgType != MediaType.Undetermined)
+            while (imgType != MediaType.None)
             {
                 if (Settings.ImageMediaTypes.Contains(imgType))
                     return true;

@@ -428,7 +428,7 @@ public class PropertiesViewModel : DockableViewModelBase, IPropertiesViewModel
     // position by position, and editable rows point at equivalent records. Otherwise the whole
     // list is replaced and reindexed.
     private static void SetProperties(IReadOnlyArray<PropertyValue> values,
-                                      IObservableList list)
+                                      IObservableList<PropertyValue> list)
         {
         {
             var current = list.ReadOnly;
@@ -989,7 +989,7 @@ public class PropertiesViewModel : DockableViewModelBase, IPropertiesViewModel
             var file = new FileInfo(path);
             // The leading dot is dropped and the rest is upper-cased. For example, ".mp4" gives
             // "MP4 File", and a file with no extension gives " File".
-            var ext = file.Extension.StartsWith('.') ? file.Extension[1..] : file.Extension;
+            var ext = file.Extension.StartsWith(".") ? file.Extension[1..] : file.Extension;
 
             // Sizes are whole kibibytes, rounded by N0. For example, 1536 bytes is 1.5 KB and
             // shows as "2 KB".
@@ -1026,7 +1026,7 @@ public class PropertiesViewModel : DockableViewModelBase, IPropertiesViewModel
             }
 
             var file = new FileInfo(path);
-            var ext = file.Extension.StartsWith('.') ? file.Extension[1..] : file.Extension;
+            var ext = file.Extension.StartsWith(".") ? file.Extension[1..] : file.Extension;
 
             return new PropertyValue[]
             {

@@ -23,6 +23,11 @@ namespace OblaRo.ViewModels
         { }
 
 
+        public PropertyValue(string fieldName, bool? value) :
+            this(fieldName, value.HasValue ? (value.GetValueOrDefault() ? "Yes" : "No") : null)
+        { }
+
+
         public PropertyValue(string fieldName, double? value) :
             this(fieldName, value.HasValue ? value.GetValueOrDefault().ToString("0.##") : null)
         { }

@@ -96,7 +96,7 @@ namespace OblaRo.ViewModels {
             var initialDir = Owner.HasBrowsedForFile ? null : basePath;
 
             var filter = ViewModelContext.FileManager.GetFileFilter(Record);
-            var result = await NavigationService.ShowOpenFileDialog(filter, initialDir, $"Remap path for '{filename}'", fileName: filename);
+            var result = await NavigationService.ShowOpenFileDialog(filter, initialDir, $"Remap path for '{filename}'", filename: filename);
             if (!result.Result) return;
 
             Owner.HasBrowsedForFile = true;

@@ -2,6 +2,7 @@ using OblaRo.Commands;
 using OblaRo.Messaging;
 using OblaRo.Services;
 using OblaRo.Licensing;
+using OblaRo.Extensions;
 
 using System.Diagnostics.CodeAnalysis;
 

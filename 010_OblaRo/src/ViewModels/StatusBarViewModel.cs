@@ -230,7 +230,7 @@ namespace OblaRo.ViewModels {
             // bound to the view.
             OblaRoContext.MainThreadDispatcher.InvokeAsyncChecked(
                 (Action)delegate {
-                    var workList = WorkList.GetWork(includeRunning: true, includeCompleted: true);
+                    var workList = WorkList.GetWork(includeActive: true, includeInactive: true);
                     var running = workList.Where(t => t.IsRunning && t.ExecutionHint.IsLongRunning()).ToReadOnly();
                     // Completed work is listed only when it left errors or results; completed work
                     // with neither drops out of the list.

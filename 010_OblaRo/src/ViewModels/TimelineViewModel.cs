@@ -36,7 +36,7 @@ public class TimelineViewModel
     public TimelineViewModel(IMediaProvider mediaProvider, IViewModelContext viewModelContext)
         : base(viewModelContext)
     {
-        _timeline = Timeline.Empty;
+        _timeline = OblaRo.Drawing.Animation.Timeline.Empty;
         _waveformProvider = mediaProvider.GetWaveformProvider();
     }
 

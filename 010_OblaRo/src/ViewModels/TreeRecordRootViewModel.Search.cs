@@ -117,7 +117,7 @@ namespace OblaRo.ViewModels
                     {
                         ResultRange = new(options.ResultRange.Begin, Math.Min(options.ResultRange.End + 1, int.MaxValue)),
                     };
-                    mediaMatches = (await repo.FindRecords(rangeOptions, status.CancellationToken)).ToReadOnly();
+                    mediaMatches = (await repo.FindRecords(rangeOptions, status.CancellationToken)).ToReadOnly<IMediaRecord>();
                 }
 
                 // Don't add them until after we've asynchronously gathered the sequence.  Otherwise we might get collection modified errors.

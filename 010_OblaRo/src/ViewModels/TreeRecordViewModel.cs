@@ -1015,7 +1015,7 @@ namespace OblaRo.ViewModels
               if (srcScene.OwnsAttachment)
               {
                 var srcAttachment = srcScene.Attachment;
-                var attachmentClone = srcAttachment?.Clone(recursive: true, copyKeyValues: true);
+                var attachmentClone = srcAttachment?.Clone(doNotCopyPrimaryKey: false, deepCopy: true);
                 childAttachmentCandidate = (IMediaRecord)attachmentClone;
                 var attachmentAsChild = srcAttachment as IChildRecord;
                 if (attachmentAsChild != null && attachmentAsChild.HasParent)
@@ -1037,7 +1037,7 @@ namespace OblaRo.ViewModels
                 var attachmentAsLimited = srcAttachment as IHasLimit;
                 if (attachmentAsLimited != null) // Create a copy of the limit, as well
                 {
-                  var limitClone = (Limit)attachmentAsLimited.Limit.Clone(recursive: true, copyKeyValues: true);
+                  var limitClone = (Limit)attachmentAsLimited.Limit.Clone(doNotCopyPrimaryKey: false, deepCopy: true);
                   ((IHasLimit)childAttachmentCandidate).Limit = limitClone;
                   toInsert.Add(limitClone);
                   if (attachmentAsLimited is Designation attachmentAsDesignation)
@@ -1069,7 +1069,7 @@ namespace OblaRo.ViewModels
                 if (attachmentAsParent != null && srcAttachment.HasChildren)
                 {
                   await attachmentAsParent.LoadChildren(repo);
-                  var attachmentChildClones = attachmentAsParent.Children.ReadOnly.SelectToReadOnly(l => l.Clone(recursive: true, copyKeyValues: true));
+                  var attachmentChildClones = attachmentAsParent.Children.ReadOnly.SelectToReadOnly(l => l.Clone(doNotCopyPrimaryKey: false, deepCopy: true));
                   var attachmentAsChildParent = (IParentRecord)childAttachmentCandidate!;
                   attachmentAsChildParent.Children.SetItems(attachmentChildClones);
                   attachmentAsChildParent.Children.ReassignDisplayOrder();
@@ -1344,7 +1344,7 @@ namespace OblaRo.ViewModels
     public bool IsAdmittable => Item?.GetAttachmentOrSelf(true) is IAdmittableRecord || IsAdmittableByParentOnly;
     public bool IsAdmittableByParentOnly => Item?.GetAttachmentOrSelf(true) is IChildMediaRecord { Parent: IAdmittableRecord } mediaChild
                         && !(mediaChild is IAdmittableRecord);
-    public string AdmittedOnLocalFriendly => (Item as IMediaRecord)?.AdmittedOn?.ToLocalTime()?.Humanize();
+    public string AdmittedOnLocalFriendly => (Item as IMediaRecord)?.AdmittedOn?.ToLocalTime().Humanize();
     public string AdmittedOnLocal
     {
       get

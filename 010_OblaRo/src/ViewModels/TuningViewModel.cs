@@ -243,9 +243,9 @@ namespace OblaRo.ViewModels
             // Mode changes raise async events, so the plain property setter pattern is not used
 
             var args = new ValueChangeEventArgs<TuningMode>(
-                newValue: mode, 
-                previousValue: previous,
-                isChanging: true);
+                value: mode,
+                previous: previous,
+                isCancelable: true);
 
             // Fire mode changing event
             await Notifier.RaiseEvent(ModeChanging, args);
@@ -258,12 +258,12 @@ namespace OblaRo.ViewModels
             // Set to updated value
             Notifier.SetProperty(ref _mode, mode, nameof(Mode));
 
-            // A new args object is built so that ModeChanged handlers see isChanging as false, and
+            // A new args object is built so that ModeChanged handlers see isCancelable as false, and
             // a cancellation in the first args cannot carry over.
             args = new ValueChangeEventArgs<TuningMode>(
-                newValue: mode, 
-                previousValue: previous,
-                isChanging: false);
+                value: mode,
+                previous: previous,
+                isCancelable: false);
 
             // Fire mode changed event
             await Notifier.RaiseEvent(ModeChanged, args);

@@ -73,12 +73,12 @@ public class PresentationContentViewModel : DockableViewModelBase, IPresentation
         // Unhooks before hooking, so a display listed in both sets ends up subscribed once.
         foreach (var presentationModel in removed)
         {
-            presentationModel.Content.DescendentsChanged -= HandleDescendentsChanged;
+            presentationModel.Content.DescendantCollectionChanged -= HandleDescendentsChanged;
         }
 
         foreach (var presentationModel in added)
         {
-            presentationModel.Content.DescendentsChanged += HandleDescendentsChanged;
+            presentationModel.Content.DescendantCollectionChanged += HandleDescendentsChanged;
         }
 
         RefreshContent();
@@ -123,7 +123,7 @@ public class PresentationContentViewModel : DockableViewModelBase, IPresentation
             Log.Handle(ex, Feature.ViewModel_Selection, false);
         }
     }
-    private void HandleDescendentsChanged(object? sender, ItemsChangeEventArgs<CanvasDrawing> e)
+    private void HandleDescendentsChanged(object? sender, CollectionChangeEventArgs<CanvasDrawing> e)
     {
         try
         {

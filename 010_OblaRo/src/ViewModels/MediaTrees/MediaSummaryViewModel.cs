@@ -287,7 +287,7 @@ public class MediaSummaryViewModel : ViewModelBase, IMediaSummaryViewModel
         try
         {
             using IRepositoryReadContext repo =
-                await caseContext.Repository.OpenRead(readOnly: true, cancellationToken: status.CancellationToken);
+                await caseContext.Repository.OpenRead(status.CancellationToken);
 
             return await repo.FindMediaSummary(
                 records.ToDatabaseIds(), status.CancellationToken);
@@ -669,7 +669,7 @@ public class MediaSummaryViewModel : ViewModelBase, IMediaSummaryViewModel
 
             CaseFolder folder = existingType.ToCaseFolder();
 
-            if (folder == CaseFolder.None)
+            if (folder == CaseFolder.Unknown)
             {
                 continue;
             }
@@ -769,7 +769,7 @@ public class MediaSummaryViewModel : ViewModelBase, IMediaSummaryViewModel
 
                 CaseFolder folder = existingType.ToCaseFolder();
 
-                if (folder == CaseFolder.None)
+                if (folder == CaseFolder.Unknown)
                 {
                     continue;
                 }

@@ -314,7 +314,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     filter: fileFilter,
                     allowMultiple: true,
                     title: "Add Pages",
-                    initialDirectory: dir);
+                    folderPath: dir);
                 if (!result.Result || result.Paths.Count == 0)
                 {
                     return;
@@ -355,7 +355,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     filter: fileFilter,
                     allowMultiple: true,
                     title: "Add Segments",
-                    initialDirectory: dir);
+                    folderPath: dir);
                 if (!result.Result || result.Paths.Count == 0)
                 {
                     return;

@@ -10,6 +10,7 @@ using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.ViewModels.Presentation;
+using OblaRo.Services;
 using IRepository = OblaRo.Services.IRepository;
 
 #nullable enable
@@ -135,7 +136,7 @@ namespace OblaRo.ViewModels.MediaTrees
                 filter.Add(new NotebookIsNativeFilter(false));
             }    
 
-            var children  = await repo.Read(r => r.Select<Notebook>(filter)); 
+            var children  = await repo.Read(r => r.Select<Notebook>(new RecordRange(filter))); 
 
             // Every parent gets a new array, including those left out of the query; they end up
             // with an empty list.
@@ -160,7 +161,7 @@ namespace OblaRo.ViewModels.MediaTrees
                 new NotebookIsMediaFilter(false),
             };
 
-            var children  = await repo.Read(r => r.Select<Notebook>(filter)); 
+            var children  = await repo.Read(r => r.Select<Notebook>(new RecordRange(filter))); 
 
             return children
                 .OrderBy(n => n.DisplayOrder)

@@ -52,7 +52,7 @@ public sealed class MediaBarPreferencesViewModel : PreferencesPaneViewModelBase,
         var defaultSettings = await GetDefaults();
         var defaultMediaBarSettings = defaultSettings.MediaBar;
         // The notebook setting is an enum shown as a checkbox: true means
-        // ScrollToManuallyAddedItems, and saving maps false to ShowWhenPerformingManualSearch.
+        // ScrollToManuallyAddedItems, and saving maps false to ScrollToManuallyAddedItemsIfNotPresenting.
         ShowTargetNotebookAddsWhilePresenting = defaultMediaBarSettings.AddToTargetNotebookBehavior == MediaBarAddToTargetNotebookBehavior.ScrollToManuallyAddedItems;
     }
 
@@ -102,7 +102,7 @@ public sealed class MediaBarPreferencesViewModel : PreferencesPaneViewModelBase,
     {
         settings.MediaTreeNodeInitialBatchSize = MediaTreeNodeInitialBatchSize;
         settings.IsTypeToSelectEnabled = IsTypeToSelectEnabled;
-        settings.AddToTargetNotebookBehavior = ShowTargetNotebookAddsWhilePresenting ? MediaBarAddToTargetNotebookBehavior.ScrollToManuallyAddedItems : MediaBarAddToTargetNotebookBehavior.ShowWhenPerformingManualSearch;
+        settings.AddToTargetNotebookBehavior = ShowTargetNotebookAddsWhilePresenting ? MediaBarAddToTargetNotebookBehavior.ScrollToManuallyAddedItems : MediaBarAddToTargetNotebookBehavior.ScrollToManuallyAddedItemsIfNotPresenting;
         settings.MediaScriptWaitTimeDefault = TimeSpan.FromSeconds(MediaScriptWaitSeconds);
         settings.MediaScriptAutoAdvanceDefault = MediaScriptAutoAdvance;
         settings.SearchMaxResultCount = SearchMaxResultCount;

@@ -9,6 +9,7 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
 using System;
+using Humanizer;
 using System.IO;
 using System.Threading.Tasks;
 using OblaRo.Views;
@@ -100,7 +101,7 @@ namespace OblaRo.ViewModels.Reporting
                 // Falls back to IdName when no filename format is selected.
                 settings.FilenameFormat = SelectedFilenameFormat?.Value ?? IO.FilenameFormat.IdName;
                 settings.IsFirstPageFull = IsFirstPageFull;
-                settings.Style = UseLegacyStyle ? ReportStyle.Legacy : ReportStyle.Modern;
+                settings.Style = UseLegacyStyle ? ReportStyle.Legacy : ReportStyle.Standard;
                 // Falls back to Default when no overlap priority is selected.
                 settings.DesignationOverlapPriority = SelectedDesignationOverlapPriority?.Value ?? TranscriptReportDesignationOverlapPriority.Default;
             }
@@ -120,7 +121,7 @@ namespace OblaRo.ViewModels.Reporting
                 settings.FilenameFormat = SelectedFilenameFormat?.Value ?? IO.FilenameFormat.IdName;
                 settings.IncludeLinks = IncludeLinks;
                 settings.ShowEditedLineLabels = ShowEditedLineLabels;
-                settings.Style = UseLegacyStyle ? ReportStyle.Legacy : ReportStyle.Modern;
+                settings.Style = UseLegacyStyle ? ReportStyle.Legacy : ReportStyle.Standard;
                 settings.ShowOnlyPageLines = ShowOnlyPageLines;
             }
 

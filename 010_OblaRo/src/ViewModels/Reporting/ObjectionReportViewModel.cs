@@ -44,12 +44,12 @@ namespace OblaRo.ViewModels.Reporting
 			YesOkCaption    = "Create Report";
 
 			FileTypes.SetItems(
-				new []
+				ReadOnlyArray.AsReadOnlyArray(new []
 				{
 					Option.Create("Microsoft Excel (.xlsx)", FileType.Xlsx),
 					Option.Create("Microsoft Word (.docx)",  FileType.Docx),
 					Option.Create("PDF",                     FileType.Pdf)
-				}
+				})
 			);
 
 			SelectedFileType = FileTypes[0];
@@ -404,12 +404,12 @@ namespace OblaRo.ViewModels.Reporting
 				Columns.SetItems(columns);
 
 				DesignationArrangements.SetItems(
-					new []
+					ReadOnlyArray.AsReadOnlyArray(new []
 					{
 						Option.Create("Offset stacked", DesignationArrangement.StackedOffset),
 						Option.Create("Stacked",        DesignationArrangement.Stacked),
 						Option.Create("Full Transcript", DesignationArrangement.Transcript)
-					}
+					})
 				);
 
 				// Falls back to the first option, "Offset stacked", when nothing is saved or the
