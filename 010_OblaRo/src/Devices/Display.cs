@@ -1,6 +1,5 @@
 using Autofac;
 using OblaRo.Extensions;
-using OblaRo.Markup;
 using OblaRo.Spatial;
 using System;
 

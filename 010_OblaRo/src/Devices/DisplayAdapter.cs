@@ -1,7 +1,6 @@
 using Autofac;
 using Humanizer.Bytes;
 using OblaRo.Extensions;
-using OblaRo.Markup;
 
 namespace OblaRo.Devices
 {

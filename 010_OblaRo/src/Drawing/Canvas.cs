@@ -9,6 +9,7 @@ using OblaRo.Media;
 using OblaRo.Spatial;
 using OblaRo.Services;
 using ITimeline = OblaRo.Graphics.Animation.ITimeline;
+using OblaRo.Extensions;
 
 namespace OblaRo.Drawing;
 

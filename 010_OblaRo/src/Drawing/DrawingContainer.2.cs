@@ -3,6 +3,7 @@ using OblaRo.Spatial;
 using System;
 using System.Linq;
 using OblaRo.Services;
+using OblaRo.Collections;
 
 namespace OblaRo.Drawing
 {

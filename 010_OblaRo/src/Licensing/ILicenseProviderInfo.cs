@@ -39,6 +39,12 @@ namespace OblaRo.Licensing
 
         bool HasLocalLicenseManagement { get; }
 
+        /// <summary>
+        /// The name of the file the provider keeps its license in; empty for providers that keep
+        /// no license file.
+        /// </summary>
+        string LicenseFileName { get; }
+
         IReadOnlyList<LicenseActivationMethod> SupportedActivationMethods { get; }
 
         /// <summary>

@@ -45,7 +45,7 @@ namespace OblaRo.Licensing
         /// </summary>
         public virtual bool TryGetActivationParameters(out LicenseActivationParameters param)
         {
-            param = null!;
+            param = default;
             return false;
         }
 
@@ -102,5 +102,10 @@ namespace OblaRo.Licensing
         public bool HasManageLicensesUrl { get; protected set; }
 
         public bool HasLocalLicenseManagement { get; protected set; }
+
+        /// <summary>
+        /// Providers that keep their license in a file name it; the others keep none.
+        /// </summary>
+        public virtual string LicenseFileName => string.Empty;
     }
 }

@@ -2,6 +2,7 @@ using com.softwarekey.Client.Licensing;
 using OblaRo.Models;
 using OblaRo.Services;
 using System.Security.Cryptography;
+using OblaRo.IO;
 
 namespace OblaRo.Licensing
 {
@@ -183,7 +184,7 @@ namespace OblaRo.Licensing
             }
             catch (Exception ex)
             {
-                return new LicenseStatus(this, LicenseState.Flag_IsLicenseFileInvalid, errorDetails: ex.Message);
+                return new LicenseStatus(this, LicenseState.Flag_IsLicenseFileInvalid, diagnosticMessage: ex.Message);
             }
         }
 
@@ -238,6 +239,8 @@ namespace OblaRo.Licensing
         #region Protected Instance Properties
         protected string LicenseFilename { get; }
         #endregion
+
+        public override string LicenseFileName => LicenseFilename;
 
         #region Public Instance Properties
         public string LicenseFolderPath { get; }

@@ -4,6 +4,7 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Licensing.SoftwareKey;
 using OblaRo.Properties;
+using OblaRo.IO;
 
 namespace OblaRo.Licensing;
 
@@ -110,6 +111,15 @@ public abstract class SoloLicenseProvider<TLicense> : LicenseProvider
 
         return diagnosticCode;
     }
+
+    /// <summary>
+    /// Errors 9101 to 9107 are the license server out of reach; any other failure is the
+    /// license's own.
+    /// </summary>
+    protected static LicenseState GetErrorState(License license)
+        => license.LastError?.ErrorNumber is >= 9101 and <= 9107
+            ? LicenseState.Inactive_ServerInaccessible
+            : LicenseState.Inactive_Other;
 
     #endregion
 
@@ -223,6 +233,8 @@ public abstract class SoloLicenseProvider<TLicense> : LicenseProvider
     }
 
     protected abstract string LicenseFilename { get; }
+
+    public override string LicenseFileName => LicenseFilename;
 
     public IReadOnlyArray<string> LicenseFolderPaths { get; }
     /// <summary>

@@ -1,4 +1,3 @@
-using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Services;
 using System;
@@ -6,6 +5,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using OblaRo.Collections;
+using OblaRo.Threading;
+using OblaRo.Extensions;
 
 namespace OblaRo.Messaging
 {
@@ -31,7 +33,7 @@ namespace OblaRo.Messaging
                 registration.Invoke(message, CancellationToken.None).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
         }
 
-        public Task SendChangedAsync(IReadOnlyArray<IRecord> records) => TaskHelper.InvokeOnThreadPool(async () =>
+        public Task SendChangedAsync(IReadOnlyArray<IRecord> records) => TaskHelper.RunChecked(async () =>
         {
             var regs = ReadOnlyArray<IChangeRegistration>.Empty;
             var changedRegs = ReadOnlyArray<IChangeRegistration>.Empty;
@@ -86,7 +88,7 @@ namespace OblaRo.Messaging
             var registrations = ReadOnlyArray<IChangeRegistration>.Empty;
             // A HashSet keeps the per-key test cheap, and duplicate keys in the input collapse to
             // one.
-            var recordKeyHashSet = recordKeys.ToHashSet();
+            var recordKeyHashSet = new HashSet<RecordKey>(recordKeys);
 
             using (TimedLocker.Lock(SyncLock, true, nameof(SendDeleted)))
             {
@@ -107,7 +109,7 @@ namespace OblaRo.Messaging
         }
 
         public Task SendAsync<TMessage>(TMessage message, RecordKey key) where TMessage : class => 
-            TaskHelper.InvokeOnThreadPool(async () =>
+            TaskHelper.RunChecked(async () =>
         {
             var registrations = GetRegistrations<TMessage>(key);
             // Unlike Send, each registration is awaited in turn, so a fault stops the loop and is
@@ -128,7 +130,7 @@ namespace OblaRo.Messaging
         {
             // Registrations are added in batches of 1000, with the lock taken once per message
             // type within each batch, so readers are not blocked for the whole input.
-            foreach (var batch in registrations.Batch(1000))
+            foreach (var batch in registrations.Select((r, i) => (r, i)).GroupBy(x => x.i / 1000, x => x.r))
             {
                 var regsByMessageType = batch.GroupBy(c => c.MessageType);
 

@@ -39,7 +39,7 @@ public class CommunityToolkitMessenger : ServiceBase, IMessenger
 	{
         // The send runs on the thread pool. For an AsyncMessage the task waits for every reply
         // added during Send, and any faulted reply faults it.
-        var retValue = TaskHelper.InvokeOnThreadPool(() =>
+        var retValue = TaskHelper.RunChecked(() =>
         {
             _messenger.Send(message);
             return message is AsyncMessage asyncMessage ? Task.WhenAll(asyncMessage.Responses) : Task.CompletedTask;
@@ -51,7 +51,7 @@ public class CommunityToolkitMessenger : ServiceBase, IMessenger
 		where TMessage : class
 		where TChannel : IEquatable<TChannel>
 	{
-        var retValue = TaskHelper.InvokeOnThreadPool(() =>
+        var retValue = TaskHelper.RunChecked(() =>
         {
             _messenger.Send<TMessage, TChannel>(message, channel);
             return message is AsyncMessage asyncMessage ? Task.WhenAll(asyncMessage.Responses) : Task.CompletedTask;

@@ -1,6 +1,8 @@
 using OblaRo.Collections;
 using OblaRo.Models;
 using OblaRo.Services;
+using OblaRo.Extensions;
+using OblaRo.Threading;
 
 namespace OblaRo.Messaging;
 
@@ -35,7 +37,7 @@ public class OldChangeMessenger(Lazy<IOblaRoContext> oblaRoContext) : ServiceBas
     {
         // The whole fan-out runs on the thread pool. The returned task completes only after every
         // handler has been awaited in turn.
-        return TaskHelper.InvokeOnThreadPool(async () =>
+        return TaskHelper.RunChecked(async () =>
         {
             var changingMessageType = typeof(RecordChangingDataMessage);
             var changedMessageType = typeof(RecordChangedDataMessage);
@@ -112,7 +114,7 @@ public class OldChangeMessenger(Lazy<IOblaRoContext> oblaRoContext) : ServiceBas
     public Task SendAsync<TMessage>(TMessage message, RecordKey key)
         where TMessage : class
     {
-        return TaskHelper.InvokeOnThreadPool(async () =>
+        return TaskHelper.RunChecked(async () =>
         {
             var registrations = GetRegistrations<TMessage>(key);
             foreach (var registration in registrations)

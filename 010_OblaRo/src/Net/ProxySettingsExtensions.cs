@@ -12,7 +12,6 @@ using System.Web;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Settings;
-using OblaRo.Utilities;
 
 #nullable restore
 

@@ -1,6 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Threading;
+using OblaRo.Services;
 
 namespace OblaRo.Printing;
 

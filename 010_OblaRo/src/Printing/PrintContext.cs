@@ -7,9 +7,7 @@ using OblaRo.ViewModels;
 using OblaRo.Threading;
 using System;
 using OblaRo.ViewModels.Printing;
-using static OblaRo.Services.ServiceRegistrationAttribute;
 using OblaRo.Spatial;
-using OblaRo.Factories;
 using OblaRo.Graphics;
 using OblaRo.Commands;
 using OblaRo.Models;
@@ -29,7 +27,8 @@ public class PrintContext : CanvasViewModelContext, IPrintViewModelContext, IPri
         Func<IDispatcher, IRenderer>? rendererFactory, IClipboardService clipboard,
         INavigationService navigationService, IMediaContext mediaContext, IPrintDispatcher dispatcher,
         ICommandManager commandManager, IOblaRoContext oblaRoContext)
-        : base(oblaRoContext.AppSettings.Presentation, workList, timelineModelFactory: timelineModelFactory,
+        : base(oblaRoContext.AppSettings.Presentation, workList, tuningModelFactory: null, timelineModelFactory: timelineModelFactory,
+            contextualMenuModelFactory: null,
             canvasRendererFactory: canvasRendererFactory, dropListenerFactory: dropListenerFactory,
             undoServiceFactory: undoServiceFactory, collectionFactory: collectionFactory,
             rendererFactory: rendererFactory, clipboard: clipboard, navigationService: navigationService,

@@ -7,7 +7,6 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Printing;
-using static OblaRo.Services.ServiceRegistrationAttribute;
 
 namespace OblaRo.Printing;
 

@@ -236,6 +236,36 @@ namespace OblaRo.Properties {
         public static string Case_OpenCase => ResourceManager.GetString(nameof(Case_OpenCase), Culture)!;
 
         /// <summary>
+        /// Looks up a string like "No case database could be found in the case folder '{0}'.".
+        /// </summary>
+        public static string Case_OpenCase_ErrorInvalidRepositoryPath => ResourceManager.GetString(nameof(Case_OpenCase_ErrorInvalidRepositoryPath), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "The case folder '{0}' could not be found.".
+        /// </summary>
+        public static string Case_OpenCase_ErrorInvalidCasePath => ResourceManager.GetString(nameof(Case_OpenCase_ErrorInvalidCasePath), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "The case folder '{0}' could not be found. Do you want to ...".
+        /// </summary>
+        public static string Case_OpenCase_ErrorRecentCaseNotFoundDialog_Message => ResourceManager.GetString(nameof(Case_OpenCase_ErrorRecentCaseNotFoundDialog_Message), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Case Not Found".
+        /// </summary>
+        public static string Case_OpenCase_ErrorRecentCaseNotFoundDialog_Title => ResourceManager.GetString(nameof(Case_OpenCase_ErrorRecentCaseNotFoundDialog_Title), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Remove".
+        /// </summary>
+        public static string Case_OpenCase_ErrorRecentCaseNotFoundDialog_RemoveFromRecents => ResourceManager.GetString(nameof(Case_OpenCase_ErrorRecentCaseNotFoundDialog_RemoveFromRecents), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Keep".
+        /// </summary>
+        public static string Case_OpenCase_ErrorRecentCaseNotFoundDialog_DoNotRemoveFromRecents => ResourceManager.GetString(nameof(Case_OpenCase_ErrorRecentCaseNotFoundDialog_DoNotRemoveFromRecents), Culture)!;
+
+        /// <summary>
         /// Looks up a string like "oc_dbase".
         /// </summary>
         public static string Database_FilenameWithoutExtension => ResourceManager.GetString(nameof(Database_FilenameWithoutExtension), Culture)!;
@@ -264,6 +294,11 @@ namespace OblaRo.Properties {
         /// Looks up a string like "Loading workspace '{0}'...".
         /// </summary>
         public static string Notification_LoadingWorkspace => ResourceManager.GetString(nameof(Notification_LoadingWorkspace), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Opened case '{0}'.".
+        /// </summary>
+        public static string Notification_OpenedCase => ResourceManager.GetString(nameof(Notification_OpenedCase), Culture)!;
 
         /// <summary>
         /// Looks up a string like "Diagnostics.ocws".
@@ -404,5 +439,10 @@ namespace OblaRo.Properties {
         /// Looks up a string like "PresentDesignations.ocws".
         /// </summary>
         public static string Workspace_Filename_PresentDesignations => ResourceManager.GetString(nameof(Workspace_Filename_PresentDesignations), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "The purchase could not be completed, and the license ({0}...".
+        /// </summary>
+        public static string Licensing_PlanFailedException => ResourceManager.GetString(nameof(Licensing_PlanFailedException), Culture)!;
     }
 }

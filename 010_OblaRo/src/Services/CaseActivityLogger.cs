@@ -3,7 +3,6 @@ using OblaRo.Commands;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Project;
 
 namespace OblaRo.Services
 {

@@ -1,20 +1,13 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using OblaRo.Collections.Queries;
-using OblaRo.CoreServices.DiagnosticFileGenerationExtensions;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Services;
-using OblaRo.Services.Pro;
 using OblaRo.Settings;
 using OblaRo.Models;
-using OblaRo.MVVM;
 using OblaRo.Threading;
-using OblaRo.Threading.Jobs;
-using OblaRo.Utility.Gun;
 
-using OblaRo.Data.Models;
 
 using System.Text.RegularExpressions;
 
@@ -178,8 +171,7 @@ public partial class CaseLifecycleContext : ReferenceCounter, ICaseLifecycleCont
         status.PercentComplete = 1.0f;
     }
 
-    [GeneratedRegex(@"[A-Za-z]")]
-    private static partial Regex CreateCaseNameRegex();
+    private static Regex CreateCaseNameRegex() => new(@"[A-Za-z]");
 
 
     /// <summary>
@@ -331,7 +323,7 @@ public partial class CaseLifecycleContext : ReferenceCounter, ICaseLifecycleCont
             // cleared either way.
             if (r is not null)
             {
-                await r.DisposeAsync();
+                await r.Dispose();
             }
 
             IsOpen = false;

@@ -8,6 +8,7 @@ using OblaRo.Properties;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
+using OblaRo.IO;
 
 namespace OblaRo.Services;
 

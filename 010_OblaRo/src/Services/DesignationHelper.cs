@@ -7,7 +7,6 @@ using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Messaging;
 using OblaRo.Models;
-using OblaRo.MVVM;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.Utils;
@@ -19,6 +18,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using OblaRo.IO;
+using OblaRo.Transcripts;
 
 
 namespace OblaRo.Services
@@ -542,7 +543,7 @@ namespace OblaRo.Services
 		{
 			// The refresh runs on the thread pool. If no case can be held, the cached lists are
 			// left as they are.
-			return TaskHelper.InvokeOnThreadPool(async () => {
+			return TaskHelper.RunChecked(async () => {
 
 				if (OblaRoContext.Case.TryHold(out ICaseContext caseContext))
 				{
@@ -558,7 +559,7 @@ namespace OblaRo.Services
 
 		private Task HandleHighlightersChanged(object sender, AsyncMessage e, CancellationToken t)
 		{
-			return TaskHelper.InvokeOnThreadPool(async () => {
+			return TaskHelper.RunChecked(async () => {
 
 				if (OblaRoContext.Case.TryHold(out ICaseContext caseContext))
 				{

@@ -6,7 +6,6 @@ using OblaRo.Data;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Runtime.CompilerServices;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.Utils;
@@ -17,6 +16,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
+using OblaRo.IO;
+using OblaRo.Transcripts;
 
 namespace OblaRo.Services
 {

@@ -5,6 +5,7 @@ using OblaRo.Drawing;
 using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.ViewModels;
+using OblaRo.Media;
 
 namespace OblaRo.Services
 {

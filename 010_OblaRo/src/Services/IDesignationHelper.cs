@@ -8,6 +8,9 @@ using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
+using OblaRo.Data;
+using OblaRo.IO;
+using OblaRo.Transcripts;
 
 namespace OblaRo.Services;
 

@@ -9,6 +9,8 @@ using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
+using OblaRo.IO;
+using OblaRo.Transcripts;
 
 namespace OblaRo.Services {
 	/// <summary>Defines properties used by the user interface for designating transcripts.</summary>

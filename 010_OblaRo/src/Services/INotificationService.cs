@@ -1,5 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Models;
+using OblaRo.Messaging;
 
 namespace OblaRo.Services {
     /// <summary>

@@ -1,6 +1,5 @@
 using OblaRo.Collections;
 using OblaRo.Commands;
-using OblaRo.Diagnostics;
 using OblaRo.IO;
 using OblaRo.Media;
 using OblaRo.Models;
@@ -13,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using OblaRo.Data;
 
 namespace OblaRo.Services
 {
@@ -334,7 +334,7 @@ namespace OblaRo.Services
 
 		// Only the first child page is used; a document with no pages fails the guard instead of
 		// throwing an index error.
-		private static async Task<Page> GetPage(Document doc, OblaRo.Data.IRepository repository)
+		private static async Task<Page> GetPage(Document doc, IRepository repository)
 		{
 			var pages = await doc.GetChildren(repository);
 			Guard.IsTrue(pages.Count > 0, "hasPages");

@@ -1,6 +1,5 @@
 using OblaRo.Collections;
 using OblaRo.Commands;
-using OblaRo.Diagnostics;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Annotations;
 using OblaRo.Graphics;

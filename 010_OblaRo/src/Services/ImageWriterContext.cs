@@ -18,7 +18,8 @@ public class ImageWriterContext : CanvasViewModelContext, IImageWriterContext
         Func<IUndoService> undoServiceFactory, IViewBoundCollectionFactory collectionFactory,
         Func<IDispatcher, IRenderer> rendererFactory, IClipboardService clipboard, INavigationService navigationService,
         IMediaContext mediaContext, IImageWriterDispatcher dispatcher, ICommandManager commandManager, IOblaRoContext oblaRoContext)
-        : base(oblaRoContext.AppSettings.Presentation, workList, dispatcher: dispatcher, timelineModelFactory: timelineModelFactory,
+        : base(oblaRoContext.AppSettings.Presentation, workList, dispatcher: dispatcher, tuningModelFactory: null, timelineModelFactory: timelineModelFactory,
+            contextualMenuModelFactory: null,
             canvasRendererFactory: canvasRendererFactory, rendererFactory: rendererFactory, dropListenerFactory: dropListenerFactory,
             undoServiceFactory: undoServiceFactory, collectionFactory: collectionFactory, clipboard: clipboard, navigationService: navigationService,
             mediaContext: mediaContext, commandManager: commandManager, oblaRoContext: oblaRoContext)

@@ -18,6 +18,7 @@ using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Presentation;
 using ITextFormat = OblaRo.Graphics.Text.ITextFormat;
+using OblaRo.Settings;
 
 namespace OblaRo.Services
 {
@@ -156,7 +157,7 @@ namespace OblaRo.Services
                     return PdfCache.FindOrAdd(path, _pdfDocumentFactory) ??
                            throw new ArgumentException("Failed to return PDF document.");
                 }
-                catch (LockTimeoutException)
+                catch (DeadlockException)
                 {
                 }
             }
@@ -636,7 +637,7 @@ namespace OblaRo.Services
                                     }
                                 }
                             }
-                            catch (LockTimeoutException)
+                            catch (DeadlockException)
                             {
                             }
                         }
@@ -693,7 +694,7 @@ namespace OblaRo.Services
                     {
                         media = MediaCache.FindOrAdd(record, r => CreateMedia(r, canvasContext, enhancement));
                     }
-                    catch (LockTimeoutException)
+                    catch (DeadlockException)
                     {
                     }
                 }

@@ -2,6 +2,7 @@ using OblaRo.Collections;
 using OblaRo.Models;
 using OblaRo.Threading;
 using System;
+using OblaRo.Messaging;
 
 namespace OblaRo.Services
 {

@@ -3,7 +3,6 @@
 using System.IO;
 using OblaRo.Collections;
 using OblaRo.IO;
-using OblaRo.Messages;
 using OblaRo.ViewModels;
 
 #nullable restore

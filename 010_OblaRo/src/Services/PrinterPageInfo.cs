@@ -1,6 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Models;
+using OblaRo.Printing;
 
 namespace OblaRo.Services;
 

@@ -48,7 +48,7 @@ public class RecordChangeNotifier
     {
         lock (_sync)
         {
-            foreach (var (parentKey, keys) in keysByParentKey)
+            foreach (var (parentKey, keys) in keysByParentKey.Select(p => (p.Key, p.Value)))
             {
                 if (parentKey.IsEmpty)
                 {
@@ -112,7 +112,7 @@ public class RecordChangeNotifier
         if (deletedKeys.Count > 0)
             DataMessenger.SendDeleted(deletedKeys);
 
-        foreach (var (parentKey, keys) in deletesByParentKey)
+        foreach (var (parentKey, keys) in deletesByParentKey.Select(p => (p.Key, p.Value)))
             DataMessenger.Send(new CaseRecordChildCollectionChangedDataMessage(parentKey, RecordCollectionChanges.CreateRemoved(keys.ToReadOnly())), parentKey);
 
         foreach (var group in inserts.OfType<IChildRecord>().Where(c => !c.ParentKey.IsEmpty).GroupBy(c => c.ParentKey))

@@ -2,6 +2,7 @@ using OblaRo.Collections;
 using OblaRo.Threading;
 using System;
 using System.Threading.Tasks;
+using OblaRo.Reporting;
 
 namespace OblaRo.Services
 {

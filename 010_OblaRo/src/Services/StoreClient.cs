@@ -5,7 +5,6 @@ using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Licensing;
 using OblaRo.Models;
-using OblaRo.Text;
 using OblaRo.Transcripts;
 using OblaRo.Utils;
 using OblaRo.Web;

@@ -4,7 +4,6 @@ using Humanizer.Bytes;
 using OblaRo.Collections;
 using OblaRo.Devices;
 using OblaRo.Models;
-using OblaRo.Serialization;
 using OblaRo.Spatial;
 using System;
 using System.Collections.Generic;

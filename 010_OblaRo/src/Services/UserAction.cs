@@ -1,4 +1,5 @@
 using Humanizer;
+using OblaRo.Commands;
 
 namespace OblaRo.Services;
 
@@ -11,6 +12,14 @@ public class UserAction
     public UserAction(string displayName)
     {
         DisplayName = displayName;
+    }
+
+    /// <summary>
+    /// Named after the command that made the change.
+    /// </summary>
+    public UserAction(ICommandBase command)
+        : this(command.DisplayName)
+    {
     }
 
     /// <summary>

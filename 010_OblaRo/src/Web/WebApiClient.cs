@@ -3,11 +3,7 @@ using OblaRo.Devices;
 using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Licensing;
-using OblaRo.Security;
 using OblaRo.Services;
-using OblaRo.Tasks;
-using OblaRo.Text;
-using OblaRo.Time;
 using OblaRo.Web.Contracts;
 using OblaRo.Web.Contracts.Auth;
 using OblaRo.Web.Contracts.V1;
@@ -367,7 +363,13 @@ namespace OblaRo.Web
                 using var res = await _http.SendAsync(req, ct);
                 // Non-success throws HttpRequestException carrying StatusCode, which the reauth
                 // filter and the polling loop both test.
-                res.EnsureSuccessStatusCode();
+                // (netstandard2.0's EnsureSuccessStatusCode carries no status, so it is put in the
+                // exception's data, where StatusCode below reads it.)
+                if (!res.IsSuccessStatusCode)
+                    throw new HttpRequestException($"Response status code does not indicate success: {(int)res.StatusCode} ({res.ReasonPhrase}).")
+                    {
+                        Data = { ["StatusCode"] = res.StatusCode }
+                    };
 
                 var payload = await res.Content.ReadFromJsonAsync<TOut>(_json, ct);
                 if (payload is null)
@@ -411,7 +413,7 @@ namespace OblaRo.Web
                     var newKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
                     // The private key is kept as base64 PKCS#8 so a restart reuses the key
                     // registered at sign-in.
-                    var derSecret = Convert.ToBase64String(newKey.ExportPkcs8PrivateKey());
+                    var derSecret = Convert.ToBase64String(ExportP256PrivateKey(newKey));
                     SecureStorage.Set(secureStorageKey, derSecret);
                     _key = newKey;
                     return newKey;
@@ -420,12 +422,25 @@ namespace OblaRo.Web
             // A stored key is loaded outside the lock; two threads may import at once, and the
             // first to set _key wins for both.
             var bytes = Convert.FromBase64String(SecureStorage.Get(secureStorageKey));
-            var k = ECDsa.Create();
-            k.ImportPkcs8PrivateKey(bytes, out _);
+            var k = ImportP256PrivateKey(bytes);
             if (_key == null)
                 _key = k;
             return _key;
         }
+        /// <summary>
+        /// The P-256 private key as D, X and Y (32 bytes each); netstandard2.0 has no PKCS#8 export.
+        /// </summary>
+        private static byte[] ExportP256PrivateKey(ECDsa key)
+        {
+            var p = key.ExportParameters(true);
+            return p.D!.Concat(p.Q.X!).Concat(p.Q.Y!).ToArray();
+        }
+        private static ECDsa ImportP256PrivateKey(byte[] bytes) => ECDsa.Create(new ECParameters
+        {
+            Curve = ECCurve.NamedCurves.nistP256,
+            D = bytes.Take(32).ToArray(),
+            Q = new ECPoint { X = bytes.Skip(32).Take(32).ToArray(), Y = bytes.Skip(64).Take(32).ToArray() },
+        });
         private static ClientJwk ExportP256PublicJwk(ECDsa key)
         {
             var p = key.ExportParameters(false);
@@ -495,5 +510,22 @@ namespace OblaRo.Web
         /// 0 when the failure did not come from an HTTP response.
         /// </summary>
         public int StatusCode { get; }
+    }
+
+    /// <summary>
+    /// What netstandard2.0 lacks of newer runtimes: an HTTP failure's status, and a random time span.
+    /// </summary>
+    internal static class WebApiClientExtensions
+    {
+        extension(HttpRequestException ex)
+        {
+            public HttpStatusCode? StatusCode => ex.Data["StatusCode"] as HttpStatusCode?;
+        }
+
+        /// <summary>
+        /// A time span from <paramref name="min"/> (inclusive) to <paramref name="max"/> (exclusive).
+        /// </summary>
+        public static TimeSpan NextTimeSpan(this Random random, TimeSpan min, TimeSpan max)
+            => min + TimeSpan.FromTicks((long)(random.NextDouble() * (max - min).Ticks));
     }
 }

@@ -7,6 +7,7 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Presentation;
+using OblaRo.Graphics.Layout;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -5,6 +5,7 @@ using OblaRo.Drawing;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.ViewModels.Presentation;
+using OblaRo.ViewModels;
 
 namespace OblaRo.Commands.Presentation;
 

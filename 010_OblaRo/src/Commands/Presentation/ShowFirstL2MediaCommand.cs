@@ -4,6 +4,7 @@ using OblaRo.Services;
 using OblaRo.Extensions;
 using OblaRo.Threading;
 using System.Threading.Tasks;
+using OblaRo.Data;
 
 namespace OblaRo.Commands.Presentation
 {

@@ -6,6 +6,7 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Presentation;
+using OblaRo.Data;
 
 namespace OblaRo.Commands.Presentation
 {

@@ -6,6 +6,8 @@ using ICaseContext = OblaRo.Services.ICaseContext;
 using OblaRo.Models;
 using OblaRo.Drawing;
 using OblaRo.Collections;
+using OblaRo.Extensions;
+using OblaRo.Services;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -9,6 +9,8 @@ using OblaRo.Models;
 using OblaRo.Drawing;
 using DesignationScene = OblaRo.Models.DesignationScene;
 using MediaScene = OblaRo.Models.MediaScene;
+using OblaRo.Data;
+using OblaRo.Transcripts;
 
 namespace OblaRo.Commands.Presentation;
 

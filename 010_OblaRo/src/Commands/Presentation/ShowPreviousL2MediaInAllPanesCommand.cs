@@ -5,6 +5,7 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
 using OblaRo.Models;
 using OblaRo.Collections;
+using OblaRo.Data;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -6,6 +6,8 @@ using ICaseContext = OblaRo.Services.ICaseContext;
 using OblaRo.Drawing.Animation;
 using OblaRo.Models;
 using OblaRo.Drawing;
+using OblaRo.Data;
+using OblaRo.Services;
 
 namespace OblaRo.Commands.Presentation;
 

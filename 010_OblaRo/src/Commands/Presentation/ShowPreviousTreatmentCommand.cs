@@ -4,6 +4,9 @@ using ICommandContext = OblaRo.Services.ICommandContext;
 using ICaseContext = OblaRo.Services.ICaseContext;
 using OblaRo.Models;
 using OblaRo.Drawing;
+using OblaRo.Data;
+using OblaRo.Extensions;
+using OblaRo.Services;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -5,6 +5,8 @@ using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 using Fit = OblaRo.Graphics.Layout.Fit;
 using HorizontalAlign = OblaRo.Graphics.Layout.HorizontalAlign;
 using VerticalAlign = OblaRo.Graphics.Layout.VerticalAlign;
+using OblaRo.Collections;
+using OblaRo.Extensions;
 
 public class DesignationAnimation : MediaAnimation, IDesignationAnimation
 {

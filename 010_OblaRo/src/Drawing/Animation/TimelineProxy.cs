@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using TimelineSeekOrigin = OblaRo.Graphics.Animation.TimelineSeekOrigin;
 using ITimeline = OblaRo.Graphics.Animation.ITimeline;
 using IPlaybackState = OblaRo.Graphics.Animation.IPlaybackState;
+using OblaRo.Extensions;
 
 namespace OblaRo.Drawing.Animation
 {

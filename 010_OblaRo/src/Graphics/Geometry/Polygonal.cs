@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Spatial;
+using OblaRo.Extensions;
 
 namespace OblaRo.Graphics.Geometry;
 

@@ -7,6 +7,7 @@ using OblaRo.Web;
 using System;
 using System.Net;
 using LibSettings = OblaRo.Settings;
+using OblaRo.Net;
 
 namespace OblaRo.Licensing.SoftwareKey
 {

@@ -33,7 +33,7 @@ using Canvas = OblaRo.Drawing.Canvas;
 using OblaRo.Drawing.Effects;
 using OblaRo.Drawing.Animation;
 using ICanvas = OblaRo.Graphics.ICanvas;
-using IMediaContext = OblaRo.Services.IMediaContext;
+using IMediaContext = OblaRo.Media.IMediaContext;
 using DesignationScene = OblaRo.Models.DesignationScene;
 
 namespace OblaRo.ViewModels.Presentation
@@ -685,7 +685,7 @@ namespace OblaRo.ViewModels.Presentation
         /// </summary>
         private Task RefreshPresentationDisplays(bool preserveSelectionIfPossible = false)
         {
-            return TaskHelper.InvokeOnThreadPool(() =>
+            return TaskHelper.RunChecked(() =>
             {
                 try
                 {
@@ -854,7 +854,7 @@ namespace OblaRo.ViewModels.Presentation
         /// </summary>
         private Task EnsureDisplaySelection()
         {
-            return TaskHelper.InvokeOnThreadPool(() =>
+            return TaskHelper.RunChecked(() =>
             {
                 var defaultDisplay = DefaultPresentationDisplay;
                 var readOnlyDisplays = _displays.ReadOnly;
@@ -1235,7 +1235,7 @@ namespace OblaRo.ViewModels.Presentation
                 if (!mediaRecord.IsEquivalent(existingActive) && 
                     !mediaRecord.IsEquivalent(pending))
                 {
-                    _ = TaskHelper.InvokeOnThreadPool(async () =>
+                    _ = TaskHelper.RunChecked(async () =>
                     {
                         if (Globals.HasFeature_NewGraphics)
                         {
@@ -1624,7 +1624,7 @@ namespace OblaRo.ViewModels.Presentation
 
         private void HandlePresentationSettingsPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            _ = TaskHelper.InvokeOnThreadPool(() =>
+            _ = TaskHelper.RunChecked(() =>
             {
                 switch (e.PropertyName)
                 {

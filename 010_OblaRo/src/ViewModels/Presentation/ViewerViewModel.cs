@@ -1,3 +1,5 @@
+using OblaRo.Threading;
+
 namespace OblaRo.ViewModels.Presentation
 {
     using System;
@@ -770,7 +772,7 @@ namespace OblaRo.ViewModels.Presentation
             // undo/redo properties are raised only after the viewer has had time to draw the
             // change that triggered it.
             TaskHelper
-                .InvokeOnThreadPool(async () => {
+                .RunChecked(async () => {
                     // Do UI update using an arbitrary delay after a change to
                     // ensure the media viewer is actively drawing the upcoming
                     // change, which is not observed synchronously and may otherwise
