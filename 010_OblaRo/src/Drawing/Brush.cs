@@ -46,7 +46,7 @@ public abstract class Brush : PlatformBase<Brush>,
             this,
             destination,
             deepCopy: deepCopy,
-            isImport: false);
+            doNotSetPrimaryKey: false);
     }
 
     /// <inheritdoc/>

@@ -393,8 +393,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 					designation = d;
 				}
 
-				// Invalidated lines are left out of the scrolling text.
-				var lines = d.GetDesignationLines(includeInvalidated: false);
+				var lines = d.GetDesignationLines();
 				ranges.Add(new ScrollingTextRange(lines, scene));
 			}
 		}
@@ -435,7 +434,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 
 		// Lines shown directly carry no scene, so no record set is passed and a plain
 		// ScrollingTextDrawing is created.
-		var textRange = new ScrollingTextRange(lines.ToItems<TranscriptLine>(), null);
+		var textRange = new ScrollingTextRange(lines.ToItems<TranscriptLine>().AsReadOnlyArray(), null);
 
 		var canvas = new Canvas(CanvasContext);
 		var text = CreateScrollingText(textRange.AsReadOnlyArrayOf<ScrollingTextRange>(), settings, null);
@@ -464,7 +463,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 
 			// Creating the token with interrupt set to true cancels any show already in progress.
 			// A cancelled show surfaces as OperationCanceledException and returns None.
-			using (var showToken = CanvasContext.ShowContentOp.CreateToken(interrupt: true))
+			using (var showToken = CanvasContext.ShowContentOp.CreateToken(cancelPrior: true))
 			{
 				// The script is marked as pending until the show finishes. The finally block
 				// clears it.
@@ -603,7 +602,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 
 			try
 			{
-				using (var showToken = CanvasContext.ShowContentOp.CreateToken(interrupt: true))
+				using (var showToken = CanvasContext.ShowContentOp.CreateToken(cancelPrior: true))
 				{
 					// A split screen has no single pending record.
 					PendingMediaRecord = null;
@@ -625,7 +624,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 									await d.LoadSource(CanvasContext, t.CancellationToken);
 								}
 
-								var change = await scriptCanvas!.ShowLinkedMedia(panes, createCloneForScene: true);
+								var change = await scriptCanvas!.ShowLinkedMedia(panes, reuseActivePanesIfPossible: true);
 
 								// Raise the appropriate event, since we don't go through drawings like other media types
 								var sets = new List<MediaRecordSet>(records.Count);
@@ -724,7 +723,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 
 				bool isAnnotationRecord = record is IAnnotationRecord;
 				bool isTreatedRecord = paneChildren.Count == 1 && paneChildren[0].IsTreated;
-				if (paneRecord?.IsEquivalent(record) == true && !isAnnotationRecord && !isTreatedRecord)
+				if (paneRecord?.MediaRecord?.IsEquivalent(record) == true && !isAnnotationRecord && !isTreatedRecord)
 				{
 					return CanvasChange.None;
 				}
@@ -732,7 +731,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 
 			try
 			{
-				using (var showToken = CanvasContext.ShowContentOp.CreateToken(interrupt: true))
+				using (var showToken = CanvasContext.ShowContentOp.CreateToken(cancelPrior: true))
 				{
 					// The record is pending while the show runs. The finally block clears it only
 					// if it has not been replaced.
@@ -811,7 +810,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 								// media, the code falls through to a new canvas.
 								if (scriptCanvas.CanShowLinkedMedia(newPanes, reuseActivePaneIfPossible))
 								{
-									var change = await scriptCanvas.ShowLinkedMedia(newPanes, createCloneForScene: true);
+									var change = await scriptCanvas.ShowLinkedMedia(newPanes, reuseActivePanesIfPossible: true);
 
 									// Raise the appropriate event, since we don't go through drawings like other media types
 									var sets = await caseContext.Repository.Read(r => MediaRecordSet.Create(record, r));
@@ -918,7 +917,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 	{
 		try
 		{
-			using (var showToken = CanvasContext.ShowContentOp.CreateToken(interrupt: true))
+			using (var showToken = CanvasContext.ShowContentOp.CreateToken(cancelPrior: true))
 			{
 				PendingMediaRecord = null;
 

@@ -56,4 +56,20 @@ public static class CanvasToolExtensions
         CanvasTool.FilledPolygon or CanvasTool.Text or CanvasTool.ExhibitSticker or CanvasTool.Stamp or CanvasTool.Redact => true,
         _ => false
     };
+
+    /// <summary>
+    /// True for the tools that work on document pages: every tool but None.
+    /// </summary>
+    public static bool IsImageTool(this CanvasTool tool) => tool != CanvasTool.None;
+
+    /// <summary>
+    /// True for the tools that work on audio/video: every tool but None and those whose
+    /// annotations a video takes none of (callout and highlight, see
+    /// AudiovisualDrawing.CanHaveAnnotation).
+    /// </summary>
+    public static bool IsVideoTool(this CanvasTool tool) => tool switch
+    {
+        CanvasTool.None or CanvasTool.Callout or CanvasTool.Highlight => false,
+        _ => true
+    };
 }

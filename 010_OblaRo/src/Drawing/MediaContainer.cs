@@ -144,7 +144,7 @@ namespace OblaRo.Drawing
 
 						var resetChange = Panes.ResetPanes(splitPanes.AsReadOnlyArray());
 						changes.Add(resetChange);
-						return CanvasChange.Create(changes, combine: true);
+						return CanvasChange.Create(changes);
 					}
 				case SplitScreenMode.SplitVertical:
 					{
@@ -164,7 +164,7 @@ namespace OblaRo.Drawing
 
 						var resetChange = Panes.ResetPanes(splitPanes.AsReadOnlyArray());
 						changes.Add(resetChange);
-						return CanvasChange.Create(changes, combine: true);
+						return CanvasChange.Create(changes);
 					}
 				case SplitScreenMode.NotSplit:
 					{
@@ -183,7 +183,7 @@ namespace OblaRo.Drawing
 						// Resetting to a single pane drops every other pane from the list.
 						var resetChange = Panes.ResetPanes(selectedPane.AsReadOnlyArrayOf());
 						changes.Add(resetChange);
-						return CanvasChange.Create(changes, combine: true);
+						return CanvasChange.Create(changes);
 					}
 				default:
 					Guard.Throw(new ArgumentOutOfRangeException("Unknown split screen mode."));

@@ -166,10 +166,10 @@ namespace OblaRo.Graphics
                 {
                     SuppressStampsWithName = ctx.Settings.SuppressPdfAnnotations,
                 },
-                type: record.MediaType,
+                mediaType: record.MediaType,
                 size: screenSize,
                 degrees,
-                pageNum: record.GetPageNumberInFile() );
+                pageNumber: record.GetPageNumberInFile() );
 
             return descriptor;
         }
@@ -218,7 +218,7 @@ namespace OblaRo.Graphics
                 record.MediaType,
                 size: screenSize,
                 degrees,
-                pageNum: 1 );
+                pageNumber: 1 );
 
             return descriptor;
         }
@@ -241,7 +241,7 @@ namespace OblaRo.Graphics
             {
                 Style = new Style().WithFill( mediaBrush ),
                 Shape = new Geometry.Rectangle( media.Size ),
-                Layout = new FitLayout( new Viewport( media.Size ) ),
+                Layout = new Layout.FitLayout( new Viewport( media.Size ) ),
             };
 
             return drawing;

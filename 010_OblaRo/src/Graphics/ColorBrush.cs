@@ -26,7 +26,7 @@ public abstract class ColorBrush<TSelf> : Brush<TSelf>, IColorBrush where TSelf 
   /// </summary>
   public IColorBrush WithPredominantColor(Color color) => this.CloneWith(b => {
     b.BlendColor = color;
-  }, fromChild: true);
+  }, deepCopy: true);
 
   protected override void FillSerializableFields(IDataFields fields) {
     base.FillSerializableFields(fields);

@@ -27,7 +27,7 @@ public abstract partial class Drawing<TSelf> : Transformable<TSelf>, IDrawing wh
   private readonly List<int> _validatedRendererIds = [];
   private int _id = Drawing<TSelf>.NextId;
   private IStyle _style = new Style();
-  private IGeometry _shape = new Rectangle();
+  private IGeometry _shape = new Geometry.Rectangle();
   private ILayout _layout = new BasicLayout();
   private IReadOnlyList<IDrawing> _children = Array.Empty<IDrawing>();
   private bool _isLayoutValid;
@@ -49,7 +49,7 @@ public abstract partial class Drawing<TSelf> : Transformable<TSelf>, IDrawing wh
 
   public void RemoveChild(IDrawing drawing) {
     if (drawing.Parent == this) {
-      _children = [.. _children.Except(drawing)];
+      _children = [.. _children.Except([drawing])];
       drawing.Parent = null;
       this.InvalidateRender();
     }

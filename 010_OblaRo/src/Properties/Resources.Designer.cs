@@ -57,6 +57,36 @@ namespace OblaRo.Properties {
 
         public static string Path_LicenseFolderName => ResourceManager.GetString(nameof(Path_LicenseFolderName), Culture)!;
 
+        /// <summary>
+        /// Looks up a string like "OblaRo Presentation".
+        /// </summary>
+        public static string Presentation_OblaRoPresentation => ResourceManager.GetString(nameof(Presentation_OblaRoPresentation), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "(On Air)".
+        /// </summary>
+        public static string Presentation_OnAir => ResourceManager.GetString(nameof(Presentation_OnAir), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "No Media Selected".
+        /// </summary>
+        public static string Presentation_NoMediaSelected => ResourceManager.GetString(nameof(Presentation_NoMediaSelected), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Publish".
+        /// </summary>
+        public static string Presentation_Publish => ResourceManager.GetString(nameof(Presentation_Publish), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Stop Presenting".
+        /// </summary>
+        public static string Presentation_Stop => ResourceManager.GetString(nameof(Presentation_Stop), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Blank".
+        /// </summary>
+        public static string Presentation_Toolbar_Blank => ResourceManager.GetString(nameof(Presentation_Toolbar_Blank), Culture)!;
+
         public static string Workspace_Filename_User => ResourceManager.GetString(nameof(Workspace_Filename_User), Culture)!;
 
         /// <summary>
@@ -153,6 +183,11 @@ namespace OblaRo.Properties {
         /// Looks up a string like "{0} found in {1}".
         /// </summary>
         public static string MediaBar_Search_MatchesFoundIn => ResourceManager.GetString(nameof(MediaBar_Search_MatchesFoundIn), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Set as Target Notebook".
+        /// </summary>
+        public static string MediaBar_SetLiveNotebook => ResourceManager.GetString(nameof(MediaBar_SetLiveNotebook), Culture)!;
 
         /// <summary>
         /// Looks up a string like "Add Media".

@@ -245,7 +245,7 @@ namespace OblaRo.Services
 					// collapse, e.g. 3,4,5,9 under "A" give "A.3"-"A.5" and "A.9".
 					if (parentRecords
 						.Select(i => i.BarcodeId)
-						.Order().ToList()
+						.OrderBy(i => i).ToList()
 						.TryGetRanges(out var ranges))
 					{
 						foreach (var range in ranges)

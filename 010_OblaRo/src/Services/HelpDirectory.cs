@@ -33,7 +33,7 @@ public class HelpDirectory : ServiceBase, IHelpDirectory
         if (!Globals.HasFeature(Feature.HelpLinks_OnlineDynamic) && !Globals.HasFeature(Feature.HelpLinks_OnlineStatic))
             return false;
 
-        using var __ = SyncLock.Lock(readOnly: true);
+        using var __ = SyncLock.Lock();
         return HelpTopics.ContainsKey(topic);
     }
 

@@ -11,5 +11,5 @@ public interface ICanvasRenderer : IReferenceCounter, IHasCanvasContext, IHasOwn
     /// When verticalResolution is null, the renderer's own resolution is used.
     /// </summary>
     Task CopyToClipboard(int? verticalResolution = null);
-    void SaveToFile(string path, int? verticalResolution = null);
+    Task SaveToFile(string path, int? verticalResolution = null);
 }

@@ -59,9 +59,8 @@ public class DuplicateContextualCommand : PresentationViewModelCommandBase, IDup
             if( parent is not null )
             {
                 var offset = new Vector( 20.0f, 20.0f );
-                // The copy gets a new id and no custom app data, but keeps its children and
-                // display name.
-                var clone = (Annotation)clipboard.Clone( copyChildren:true, copyId:false, copyCustomAppData:false, copyDisplayName:true );
+                // The copy gets a new id, but keeps its children and display name.
+                var clone = (Annotation)clipboard.Clone( assignNewId:true, doNotIncludeChildren:false, doNotIncludeMedia:false, deepCopy:true );
                 // The offset is applied through a move interaction before the copy joins the
                 // parent. For example, a source at (100, 50) gives a copy at (120, 70).
                 var interaction = clone.BeginInteraction<MoveInteraction>( viewModel.CanvasContext );
@@ -69,7 +68,7 @@ public class DuplicateContextualCommand : PresentationViewModelCommandBase, IDup
                 interaction.End();
                 added.Add( clone );
                 parent.Children.Add( clone );
-                changes.Add( CanvasChange.Create( added:clone, parent:parent ) );
+                changes.Add( CanvasChange.Create( clone, null, parent ) );
             }
         }
         // A single copy gets an undo label built from its name. Several copies share one combined

@@ -59,8 +59,8 @@ namespace OblaRo.Commands.Annotations
                 // cleared, so the undo entry still holds them afterwards.
                 changes.Add(
                     CanvasChange.Create(
-                        added: null,
-                        removed: child.Children.OfType<Annotation>().ToReadOnly(),
+                        addedChildren: null,
+                        removedChildren: child.Children.OfType<Annotation>().ToReadOnly<CanvasDrawing>(),
                         parent: child));
                 // This must follow the Create call above; clearing first would leave nothing to
                 // record for undo.

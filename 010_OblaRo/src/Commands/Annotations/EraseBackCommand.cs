@@ -1,3 +1,5 @@
+using OblaRo.Drawing;
+
 namespace OblaRo.Commands.Annotations
 {
     using System.Linq;

@@ -7,7 +7,9 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Presentation;
-using OblaRo.Graphics.Layout;
+using Fit = OblaRo.Graphics.Layout.Fit;
+using HorizontalAlign = OblaRo.Graphics.Layout.HorizontalAlign;
+using VerticalAlign = OblaRo.Graphics.Layout.VerticalAlign;
 
 namespace OblaRo.Commands.Presentation;
 
@@ -15,10 +17,10 @@ namespace OblaRo.Commands.Presentation;
 /// Registered as a single instance, so one command object serves every presentation view model and
 /// keeps no per-call state in fields.
 /// </summary>
-[ServiceRegistration(ServiceInstanceScope.SingleInstance,
-    typeof(ILayoutSplitHorizontalWithNextPageCommand))]
 public interface ILayoutSplitHorizontalWithNextPageCommand : ICommand<IPresentationViewModel> { }
 
+[ServiceRegistration(ServiceInstanceScope.SingleInstance,
+    typeof(ILayoutSplitHorizontalWithNextPageCommand))]
 public class LayoutSplitHorizontalWithNextPageCommand : PresentationViewModelCommandBase, ILayoutSplitHorizontalWithNextPageCommand
 {
     public LayoutSplitHorizontalWithNextPageCommand(
@@ -73,7 +75,7 @@ public class LayoutSplitHorizontalWithNextPageCommand : PresentationViewModelCom
 
         // Only a page fitted to full width and scrolled to the top is moved to show its full width
         // at the bottom; that change is folded into the same undo step.
-        if (activeMedia?.Layout is FitLayout { Fit: AspectFit.Y, FitRange.IsAtTop: true, HorizontalAlign: HorizontalAlign.Fit, VerticalAlign: VerticalAlign.Top })
+        if (activeMedia?.Layout is FitLayout { Fit: Fit.Scaled, FitRange.IsAtTop: true, HorizontalAlign: HorizontalAlign.Fit, VerticalAlign: VerticalAlign.Top })
             changeSplitScreen = CanvasChange.Create(changeSplitScreen,
                 FitLayout.ShowFullWidthAtBottom(activeMedia));
 

@@ -8,10 +8,10 @@ namespace OblaRo.Commands.Presentation;
 /// <summary>
 /// Alternate entry point for the swap, so the same action can be bound a second time.
 /// </summary>
-[ServiceRegistration(ServiceInstanceScope.SingleInstance,
-    typeof(ILayoutSplitSwap2Command))]
 public interface ILayoutSplitSwap2Command : ICommand<IPresentationViewModel> { }
 
+[ServiceRegistration(ServiceInstanceScope.SingleInstance,
+    typeof(ILayoutSplitSwap2Command))]
 public class LayoutSplitSwap2Command : PresentationViewModelCommandBase, ILayoutSplitSwap2Command
 {
     public LayoutSplitSwap2Command(ICommandContext commandContext) : base(commandContext)

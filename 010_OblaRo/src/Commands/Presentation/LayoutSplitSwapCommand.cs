@@ -7,10 +7,10 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation;
 
-[ServiceRegistration(ServiceInstanceScope.SingleInstance,
-    typeof(ILayoutSplitSwapCommand))]
 public interface ILayoutSplitSwapCommand : ICommand<IPresentationViewModel> { }
 
+[ServiceRegistration(ServiceInstanceScope.SingleInstance,
+    typeof(ILayoutSplitSwapCommand))]
 public class LayoutSplitSwapCommand : PresentationViewModelCommandBase, ILayoutSplitSwapCommand
 {
     public LayoutSplitSwapCommand(

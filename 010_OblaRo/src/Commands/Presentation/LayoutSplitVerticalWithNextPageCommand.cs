@@ -10,10 +10,10 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation;
 
-[ServiceRegistration(ServiceInstanceScope.SingleInstance,
-    typeof(ILayoutSplitVerticalWithNextPageCommand))]
 public interface ILayoutSplitVerticalWithNextPageCommand : ICommand<IPresentationViewModel> { }
 
+[ServiceRegistration(ServiceInstanceScope.SingleInstance,
+    typeof(ILayoutSplitVerticalWithNextPageCommand))]
 public class LayoutSplitVerticalWithNextPageCommand : PresentationViewModelCommandBase, ILayoutSplitVerticalWithNextPageCommand
 {
     public LayoutSplitVerticalWithNextPageCommand(

@@ -155,7 +155,7 @@ public class PublishCommand : RecordCommandBase<IPublishCommandParameter>, IPubl
                             clones = viewerContent.MediaContainer.ActivePanes.SelectClonesToArray(true).AsReadOnlyArray();
                         }
 
-                        if (canvas.CanShowLinkedMedia(clones))
+                        if (canvas.CanShowLinkedMedia(clones, !publishSinglePaneAsFull))
                         {
                             if (!await prez.CanPublish(clones)) return CommandResult.Cancelled;
 

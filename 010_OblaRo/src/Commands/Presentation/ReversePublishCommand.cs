@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using OblaRo.Drawing.Animation;
 using OblaRo.Services;
 using OblaRo.Threading;
+using OblaRo.Drawing;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -367,10 +367,11 @@ public abstract class SaveAnnotationCommandBase : PresentationViewModelCommandBa
         }
         prn.Send().HandleFaulted();
         status.PercentComplete = 0.8f;
-        // Render refresh is suppressed because records change, not visible content.
+        // The drawings already show the saved annotations, so they are not loaded again from the
+        // treatment file.
         foreach (var item in mediaRecords)
         {
-            item.Key.ReplaceRecord(item.Value, suppressRenderRefresh: true);
+            item.Key.ReplaceRecord(item.Value, setTreatmentsAsLoaded: true);
         }
         if (toDelete.Count > 0)
         {

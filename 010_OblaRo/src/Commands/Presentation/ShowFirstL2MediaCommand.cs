@@ -5,6 +5,7 @@ using OblaRo.Extensions;
 using OblaRo.Threading;
 using System.Threading.Tasks;
 using OblaRo.Data;
+using OblaRo.Drawing;
 
 namespace OblaRo.Commands.Presentation
 {

@@ -7,6 +7,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using OblaRo.Threading;
+using OblaRo.Drawing;
 
 namespace OblaRo.Commands.Presentation;
 

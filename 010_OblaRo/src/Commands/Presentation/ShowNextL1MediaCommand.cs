@@ -7,6 +7,7 @@ using OblaRo.ViewModels.Presentation;
 using System;
 using System.Threading.Tasks;
 using OblaRo.Threading;
+using OblaRo.Drawing;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -8,6 +8,7 @@ using OblaRo.ViewModels.Presentation;
 using System.Threading.Tasks;
 using OblaRo.Threading;
 using OblaRo.Drawing.Animation;
+using OblaRo.Drawing;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -19,7 +19,7 @@ namespace OblaRo.Commands.Presentation
     /// record by the next sibling of its L2. All panes are then reshown in the current split mode
     /// as one undoable change.
     /// </summary>
-    [ServiceRegistration(typeof(IShowNextL2MediaInAllPanesCommand), ServiceInstanceScope.SingleInstance)]
+    [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowNextL2MediaInAllPanesCommand))]
     public class ShowNextL2MediaInAllPanesCommand : PresentationViewModelCommandBase, IShowNextL2MediaInAllPanesCommand
     {
         #region Constructors

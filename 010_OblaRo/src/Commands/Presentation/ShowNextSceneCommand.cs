@@ -13,12 +13,9 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Presentation
 {
-    [ServiceRegistration(
-        typeof(IShowNextSceneCommand),
-        ServiceInstanceScope.SingleInstance
-    )]
     public interface IShowNextSceneCommand : ICommand<IPresentationViewModel> { }
 
+    [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowNextSceneCommand))]
     public class ShowNextSceneCommand : PresentationViewModelCommandBase, IShowNextSceneCommand
     {
         #region Constructors

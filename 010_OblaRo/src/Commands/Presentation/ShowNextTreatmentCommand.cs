@@ -15,7 +15,7 @@ namespace OblaRo.Commands.Presentation
     /// <summary>
     /// Loads and shows the next sibling annotation of the current annotation
     /// </summary>
-    [ServiceRegistration(typeof(IShowNextTreatmentCommand), ServiceInstanceScope.SingleInstance)]
+    [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowNextTreatmentCommand))]
     public class ShowNextTreatmentCommand : PresentationViewModelCommandBase, IShowNextTreatmentCommand
     {
         #region Constructors

@@ -21,7 +21,7 @@ namespace OblaRo.Commands.Presentation
     /// A digit hotkey that no other handler took opens a number capture seeded with that digit. On
     /// confirm, the child "{L1 Id}.{number}" of the current scene parent or page parent is shown.
     /// </summary>
-    [ServiceRegistration(typeof(IShowPageCommand), ServiceInstanceScope.SingleInstance)]
+    [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowPageCommand))]
     public class ShowPageCommand : PresentationCommandBase<IHotkey>, IShowPageCommand
     {
         private readonly IKeyHookService _keyHookService;

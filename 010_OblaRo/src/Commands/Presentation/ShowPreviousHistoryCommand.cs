@@ -11,7 +11,7 @@ namespace OblaRo.Commands.Presentation
 {
     public interface IShowPreviousHistoryCommand : ICommand { }
 
-    [ServiceRegistration(typeof(IShowPreviousHistoryCommand), ServiceInstanceScope.SingleInstance)]
+    [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowPreviousHistoryCommand))]
     public class ShowPreviousHistoryCommand : CaseScopedCommand, IShowPreviousHistoryCommand
     {
         public ShowPreviousHistoryCommand(ICommandContext commandContext)

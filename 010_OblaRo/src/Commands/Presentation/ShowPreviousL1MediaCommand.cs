@@ -46,7 +46,7 @@ public class ShowPreviousL1MediaCommand : PresentationViewModelCommandBase, ISho
 		};
 
 		// The query reports into the first 90% of the status range.
-		IReadOnlyArray<IL1Media> l1Medias = await caseContext.Repository.Read(async r => await r.Select<IL1Media>(range, queryStatus: status.ToRange(0.9f)));
+		IReadOnlyArray<IL1Media> l1Medias = await caseContext.Repository.Read(async r => await r.Select<IL1Media>(range, status: status.ToRange(0.9f)));
 		if (l1Medias.Count == 0)
 		{
 			return CommandResult.Cancelled;

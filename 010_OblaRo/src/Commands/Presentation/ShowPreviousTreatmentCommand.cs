@@ -7,6 +7,7 @@ using OblaRo.Drawing;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Services;
+using OblaRo.Collections;
 
 namespace OblaRo.Commands.Presentation;
 
@@ -53,8 +54,8 @@ public class ShowPreviousTreatmentCommand : PresentationViewModelCommandBase, IS
 		{
 			// Parent and L2 media are cloned together, so the original records are not modified
 			// when children are read.
-			IL1Media? l1 = (IL1Media)l2.Parent.Clone(cloneParent: true);
-			l2 = (IL2Media)l2.Clone(cloneParent: true);
+			IL1Media? l1 = (IL1Media)l2.Parent.Clone(true);
+			l2 = (IL2Media)l2.Clone(true);
 			l2.Parent = l1;
 			prevMedia = await caseContext.Repository.Read(r => l2.GetChildAt(l2.ChildCount - 1, r));
 		}
@@ -63,8 +64,8 @@ public class ShowPreviousTreatmentCommand : PresentationViewModelCommandBase, IS
 			IL3Media? l3 = mediaRecord?.FindL3Media();
 			if (l3 != null)
 			{
-				l2 = (IL2Media)l3.Parent.Clone(cloneParent: true);
-				l2.Parent = (IL1Media)l3.Parent.Parent.Clone(cloneParent: true);
+				l2 = (IL2Media)l3.Parent.Clone(true);
+				l2.Parent = (IL1Media)l3.Parent.Parent.Clone(true);
 
 				// Children are loaded on the cloned L2 media so the current annotation can be
 				// found by equivalence.

@@ -73,8 +73,8 @@ public class StopPresentingCommand : Command<IStopPresentingCommandParameter>, I
         (
             msg,
             "Confirm",
-            ok: "Stop Presenting",
-            cancel: "Cancel"
+            yesCaption: "Stop Presenting",
+            cancelCaption: "Cancel"
         );
 
         vm.ButtonOrder = MessageBoxButtonOrder.YesNoCancel;

@@ -26,4 +26,6 @@ public interface IScriptCanvas : ICanvas
     Change<bool> SetVideoVisibility(bool isVisible);
 
     Task<CanvasChange> ClearLinkedMedia();
+
+    Task<CanvasChange> ShowNextScene(bool doNotAutoPlay = false);
 }

@@ -18,14 +18,14 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline
         if (range is { } r)
         {
             this.TotalRange = r;
-            this.PlaybackState = Animation.PlaybackState.Paused();
+            this.PlaybackState = Graphics.Animation.PlaybackState.Paused();
         }
 
         if (position is { } p)
         {
             // The seek is not awaited; faults are only logged.
             this.Seek(p).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
-            this.PlaybackState = Animation.PlaybackState.Paused(lastKnownPosition: p);
+            this.PlaybackState = Graphics.Animation.PlaybackState.Paused(lastKnownPosition: p);
         }
     }
 
@@ -283,7 +283,7 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline
         using (this.BeginNotifySuspensionScopeLocked())
         {
             this.PlaybackRate = playbackRate;
-            this.PlaybackState = Animation.PlaybackState.Playing(playbackRate);
+            this.PlaybackState = Graphics.Animation.PlaybackState.Playing(playbackRate);
             this._isPlaying = true;
             this._playbackBeginPosition = this.Position;
             this._playbackBegin = DateTime.Now;
@@ -310,7 +310,7 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline
 
         using (this.BeginNotifySuspensionScopeLocked())
         {
-            this.PlaybackState = newStateIfNotPaused ?? Animation.PlaybackState.Paused();
+            this.PlaybackState = newStateIfNotPaused ?? Graphics.Animation.PlaybackState.Paused();
             this._isPlaying = false;
             this._playbackBeginPosition = null;
             this._playbackBegin = null;
@@ -348,7 +348,7 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline
             // ContinuousSeekRate.
             this.PlaybackRate = 1;
             this.OnContinuousSeeking();
-            this.PlaybackState = Animation.PlaybackState.ContinuouslySeeking(rate);
+            this.PlaybackState = Graphics.Animation.PlaybackState.ContinuouslySeeking(rate);
             this._isPlaying = false;
             this._playbackBeginPosition = null;
             this._playbackBegin = null;
@@ -421,7 +421,7 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline
     private TimeRange _totalRange;
     private TimeSpan _position = default;
     private bool _isPositionRestrictedToCueRange;
-    private IPlaybackState _playbackState = Animation.PlaybackState.NotInitialized;
+    private IPlaybackState _playbackState = Graphics.Animation.PlaybackState.NotInitialized;
     private DateTime? _playbackBegin;
     private TimeSpan? _playbackBeginPosition;
     private Timer? _playbackIntervalTimer;

@@ -181,7 +181,7 @@ public abstract class Rectangle<TSelf> : Rectangular<TSelf>
 
         //split our step into 4 pieces, one for each corner, and we will use symmetry to
         //partially calculate our coordinates.
-        var fullCircle = 2 * MathF.PI;
+        var fullCircle = 2 * (float)Math.PI;
         // This gives md steps per quarter turn. For example, md = 2 gives a step of PI/4, which
         // yields 8 points in total.
         var step = fullCircle / (md * 4f);

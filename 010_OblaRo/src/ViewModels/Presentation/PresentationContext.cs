@@ -337,7 +337,7 @@ namespace OblaRo.ViewModels.Presentation
             var targets = SelectedPresentationDisplays;
             foreach (var display in targets)
             {
-                await NavigationService.SetFocus(display);
+                await NavigationService.SetFocus(display, true);
             }
         }
 
@@ -371,7 +371,7 @@ namespace OblaRo.ViewModels.Presentation
             var all = currents.Concat(others ?? ReadOnlyArray<PresentationDisplayInfo>.Empty);
             if (settings is not null)
             {
-                settings.RecentDisplays = all;
+                settings.RecentDisplays = all.ToReadOnly();
             }
         }
 
@@ -816,14 +816,14 @@ namespace OblaRo.ViewModels.Presentation
                         // average of all displays is used instead. Example: combined bounds 2160
                         // high with an average of 1080 gives a scale of 200; with a 16:9 total,
                         // the width is about 355.6.
-                        float averageHeight = displaySizes
+                        float averageHeight = (float)displaySizes
                             .Where(static d => d.Aspect.IsLandscape)
                             .Select(static d => d.PixelBounds.Height)
                             .DefaultIfEmpty()
                             .Average();
                         if (averageHeight == 0)
                         {
-                            averageHeight = displaySizes
+                            averageHeight = (float)displaySizes
                                 .Select(static d => d.PixelBounds.Height)
                                 .Average();
                         }
@@ -1245,7 +1245,7 @@ namespace OblaRo.ViewModels.Presentation
                             }
                             using (caseContext)
                             {
-                                var mediaSets = await MediaRecordSet.Create(mediaRecord, caseContext.Repository);
+                                var mediaSets = await caseContext.Repository.Read(r => MediaRecordSet.Create(mediaRecord, r));
                                 viewer.Canvas!.ShowMedia(mediaSets);
                             }
                         }

@@ -254,7 +254,7 @@ namespace OblaRo.ViewModels.Presentation
             var mediaList = this.GetMediaLabelRecords();
             if (mediaList.Count > 0)
             {
-                var message = new ShowInMediaBarMessage(mediaList[0], IsFloating: false);
+                var message = new ShowInMediaBarMessage(mediaList[0]);
                 this.ViewModelContext.AppMessenger
                                      .SendAsync(message)
                                      .HandleFaulted(LogAspect.Tasks_BackgroundOperation);
@@ -268,7 +268,7 @@ namespace OblaRo.ViewModels.Presentation
             // A second pane exists only when at least two media records are shown.
             if (mediaList.Count > 1)
             {
-                var message = new ShowInMediaBarMessage(mediaList[1], IsFloating: false);
+                var message = new ShowInMediaBarMessage(mediaList[1]);
                 this.ViewModelContext.AppMessenger
                                      .SendAsync(message)
                                      .HandleFaulted(LogAspect.Tasks_BackgroundOperation);
@@ -281,7 +281,7 @@ namespace OblaRo.ViewModels.Presentation
             {
                 // Ensures the default labels are set before this causes any updates.
                 await Task.Delay(100);
-                var message = new ShowInMediaBarMessage(media, IsFloating: false);
+                var message = new ShowInMediaBarMessage(media);
                 this.ViewModelContext.AppMessenger
                                      .SendAsync(message)
                                      .HandleFaulted(LogAspect.Tasks_BackgroundOperation);
@@ -311,7 +311,7 @@ namespace OblaRo.ViewModels.Presentation
                         media = children.Cast<IMediaRecord>().FirstOrDefault();
                         if (media != null)
                         {
-                            var message = new ShowInMediaBarMessage(media, IsFloating: false);
+                            var message = new ShowInMediaBarMessage(media);
                             this.ViewModelContext.AppMessenger
                                                  .SendAsync(message)
                                                  .HandleFaulted(LogAspect.Tasks_BackgroundOperation);
@@ -344,7 +344,7 @@ namespace OblaRo.ViewModels.Presentation
                         media = parent.Children.Cast<IMediaRecord>().LastOrDefault();
                         if (media != null)
                         {
-                            var message = new ShowInMediaBarMessage(media, IsFloating: false);
+                            var message = new ShowInMediaBarMessage(media);
                             this.ViewModelContext.AppMessenger
                                                  .SendAsync(message)
                                                  .HandleFaulted(LogAspect.Tasks_BackgroundOperation);
@@ -593,7 +593,8 @@ namespace OblaRo.ViewModels.Presentation
             {
                 var scenes = activeRecords.Select(s => s.ReferringRecord)
                                           .OfType<ISceneRecord>()
-                                          .DistinctByEquivalence();
+                                          .DistinctByEquivalence()
+                                          .ToReadOnly();
                 // Only a single distinct scene is returned on its own; several scenes fall through
                 // to the general cases below.
                 if (scenes.Count == 1
@@ -706,8 +707,8 @@ namespace OblaRo.ViewModels.Presentation
                             // MediaLabelRecordChanged.
                             this.MediaLabelRecords = records.ToReadOnly();
 
-                            var firstLabel = BarcodeHelper.ReduceBarcode(this.FirstPaneMediaLabel);
-                            var secondLabel = BarcodeHelper.ReduceBarcode(this.SecondPaneMediaLabel);
+                            var firstLabel = BarcodeHelper.ReduceBarcode(this.FirstPaneMediaLabel, 2);
+                            var secondLabel = BarcodeHelper.ReduceBarcode(this.SecondPaneMediaLabel, 2);
                             // A child counts as active only when the active media is an IL2Media
                             // and its barcode matches the reduced barcode of either pane label; an
                             // active child gets no navigation label, since it is already on
