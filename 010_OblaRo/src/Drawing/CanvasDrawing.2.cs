@@ -411,7 +411,7 @@ namespace OblaRo.Drawing
 					return;
 				}
 
-				Notifier.RaiseEvent(RenderStateChanged, ValueChangeEventArgs.Create(value, oldValue));
+				Notifier.RaiseEvent(RenderStateChanged, new ValueChangeEventArgs<RenderState>(value, oldValue));
 				OnPropertyChanged(nameof(RenderState));
 			}
 		}

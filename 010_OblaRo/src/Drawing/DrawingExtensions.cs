@@ -62,13 +62,13 @@ namespace OblaRo.Drawing
             var media = new System.Collections.Generic.List<IMedia>();
             foreach (CanvasDrawing f in drawings)
             {
-                var m1 = f.FindRelations(RelationScope.CurrentAndDescendants)
+                var m1 = f.FindRelations<CanvasDrawing>(RelationScope.CurrentAndDescendants)
                     .Select(i => i.Media)
                     .WhereNotNull();
 
                 // Media painted through a brush fill counts too, not only media attached to a
                 // relation.
-                var m2 = f.FindRelations(RelationScope.CurrentAndDescendants)
+                var m2 = f.FindRelations<CanvasDrawing>(RelationScope.CurrentAndDescendants)
                     .Select(i => (i.Style as FilledStyle)?.Fill as MediaBrush)
                     .Select(b => b?.Media)
                     .WhereNotNull();

@@ -1,3 +1,5 @@
+using OblaRo.Services;
+
 namespace OblaRo.Drawing;
 
 public static class MediaDrawingExtensions {
@@ -94,5 +96,50 @@ public static class MediaDrawingExtensions {
 			if (m != null)
 				await m.RemoveReference();
 		}
+	}
+
+	/// <summary>
+	/// Loads the sources of the media drawings, one after another.
+	/// </summary>
+	public static async Task LoadSources(this IEnumerable<MediaDrawing> drawings, ICanvasContext canvasContext, CancellationToken token = default) {
+		foreach (var d in drawings) {
+			token.ThrowIfCancellationRequested();
+			await d.LoadSource(canvasContext, token);
+		}
+	}
+
+	/// <summary>
+	/// Loads the sources of the drawing, when it is a media drawing, and of the media drawings
+	/// under it.
+	/// </summary>
+	public static Task LoadSources(this CanvasDrawing drawing, ICanvasContext canvasContext, CancellationToken token = default) {
+		IEnumerable<MediaDrawing> drawings = drawing.Children.DescendantMediaDrawings;
+		if (drawing is MediaDrawing m)
+			drawings = drawings.Prepend(m);
+		return drawings.LoadSources(canvasContext, token);
+	}
+
+	/// <summary>
+	/// True while the canvas tool in use magnifies the media (zoom, crop zoom and callout), so the
+	/// media is likely to be shown above the resolution its layout needs.
+	/// </summary>
+	public static bool IsMediaEnhancementLikely(this ICanvasContext canvasContext)
+		=> canvasContext.Settings.ToolSettings.Tool is CanvasTool.Zoom or CanvasTool.CropZoom or CanvasTool.Callout;
+
+	/// <summary>
+	/// Asks the media brushes of the drawing, and of the media drawings under it, for the resolution
+	/// their layout needs, twice that while a magnifying tool is in use; a brush whose media is below
+	/// it has the media enhanced (see MediaBrush.EnsureResolution).
+	/// </summary>
+	public static Task EnhanceChecked(this CanvasDrawing drawing, ICanvasContext canvasContext, CancellationToken token = default) {
+		var factor = canvasContext.IsMediaEnhancementLikely() ? 2f : 1f;
+		IEnumerable<CanvasDrawing> drawings = drawing.Children.DescendantMediaDrawings;
+		foreach (var d in drawings.Prepend(drawing)) {
+			token.ThrowIfCancellationRequested();
+			if (d.GetFill() is MediaBrush brush && d.TryGetMediaResolution(out var resolution))
+				brush.EnsureResolution(resolution * factor);
+		}
+
+		return Task.CompletedTask;
 	}
 }

@@ -156,7 +156,7 @@ namespace OblaRo.Drawing
         /// </summary>
         public static bool CopyMediaLayoutTo(this MediaPane pane, MediaDrawing target, Side? panTo = null)
         {
-            IL1Media media = pane?.ActiveMedia?.RecordSet.MediaSourceRecord?.Parent;
+            IL1Media media = pane?.ActiveMedia?.RecordSet.MediaSourceRecord?.Parent as IL1Media;
             if (pane?.Canvas?.CanvasContext == null || media == null || target == null)
             {
                 return false;

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Models;
+using OblaRo.Data;
 
 namespace OblaRo.Drawing
 {

@@ -58,15 +58,8 @@ namespace OblaRo.Drawing
                     // distinct appearance.
                     scale = scale.Constrain(.01f, 100f, true);
 
-                    // scale the bounds
-                    var transforms = new List<TransformMatrix>();
-                    // Translating to the origin, scaling, then translating back scales the bounds
-                    // about the scale origin rather than about zero.
-                    transforms.Add(new TranslateMatrix(-scaleOrigin));
-                    transforms.Add(new ScaleMatrix(scale));
-                    transforms.Add(new TranslateMatrix(scaleOrigin));
-
-                    bounds = oldBounds.Transform(transforms.ToArray());
+                    // scale the bounds about the scale origin rather than about zero
+                    bounds = oldBounds.Transform(Matrix.CreateScaleMatrix(scale, scaleOrigin));
                 }
 
                 // Alter the shape of the drawing to match the given bounds

@@ -656,7 +656,7 @@ public class TimelineDrawing : DrawingContainer
         var timeDuration = this.VisibleRange.Duration;
         var timeOffset = TimeSpan.FromSeconds(contentX / contentWidth);
         this.VisibleRange = new(
-            start: newBeginOffset - timeOffset,
+            begin: newBeginOffset - timeOffset,
             end: newBeginOffset + timeDuration - timeOffset);
     }
 

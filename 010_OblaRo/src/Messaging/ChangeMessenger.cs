@@ -130,7 +130,7 @@ namespace OblaRo.Messaging
         {
             // Registrations are added in batches of 1000, with the lock taken once per message
             // type within each batch, so readers are not blocked for the whole input.
-            foreach (var batch in registrations.Select((r, i) => (r, i)).GroupBy(x => x.i / 1000, x => x.r))
+            foreach (var batch in registrations.Batch(1000))
             {
                 var regsByMessageType = batch.GroupBy(c => c.MessageType);
 

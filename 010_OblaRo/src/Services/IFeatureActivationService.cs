@@ -50,6 +50,6 @@ namespace OblaRo.Services
         /// <summary>
         /// The tuple pairs the pending flag with the store intent it relates to.
         /// </summary>
-        Task<(bool, IntentDto)> IsProSyncActivationPending(Deposition depo);
+        Task<(bool Pending, IntentDto? Intent)> IsProSyncActivationPending(Deposition depo);
     }
 }

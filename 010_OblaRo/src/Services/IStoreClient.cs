@@ -27,7 +27,7 @@ namespace OblaRo.Services
         /// <summary>
         /// A null timeout leaves the wait limit to the implementation.
         /// </summary>
-        Task<(FulfillmentOutcomeDto, decimal)> GetCheckoutResult(string intentId, TimeSpan? timeout = null, CancellationToken ct = default);
+        Task<(FulfillmentOutcomeDto Result, decimal WalletBalance)> GetCheckoutResult(string intentId, TimeSpan? timeout = null, CancellationToken ct = default);
         Task<EntitlementsPageDto> GetEntitlements(string walletId, CancellationToken ct = default);
     }
 }
