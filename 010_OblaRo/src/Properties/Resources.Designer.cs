@@ -57,6 +57,36 @@ namespace OblaRo.Properties {
 
         public static string Path_LicenseFolderName => ResourceManager.GetString(nameof(Path_LicenseFolderName), Culture)!;
 
+        /// <summary>
+        /// Looks up a string like "OblaRo Presentation".
+        /// </summary>
+        public static string Presentation_OblaRoPresentation => ResourceManager.GetString(nameof(Presentation_OblaRoPresentation), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "(On Air)".
+        /// </summary>
+        public static string Presentation_OnAir => ResourceManager.GetString(nameof(Presentation_OnAir), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "No Media Selected".
+        /// </summary>
+        public static string Presentation_NoMediaSelected => ResourceManager.GetString(nameof(Presentation_NoMediaSelected), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Publish".
+        /// </summary>
+        public static string Presentation_Publish => ResourceManager.GetString(nameof(Presentation_Publish), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Stop Presenting".
+        /// </summary>
+        public static string Presentation_Stop => ResourceManager.GetString(nameof(Presentation_Stop), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Blank".
+        /// </summary>
+        public static string Presentation_Toolbar_Blank => ResourceManager.GetString(nameof(Presentation_Toolbar_Blank), Culture)!;
+
         public static string Workspace_Filename_User => ResourceManager.GetString(nameof(Workspace_Filename_User), Culture)!;
 
         /// <summary>
@@ -155,6 +185,11 @@ namespace OblaRo.Properties {
         public static string MediaBar_Search_MatchesFoundIn => ResourceManager.GetString(nameof(MediaBar_Search_MatchesFoundIn), Culture)!;
 
         /// <summary>
+        /// Looks up a string like "Set as Target Notebook".
+        /// </summary>
+        public static string MediaBar_SetLiveNotebook => ResourceManager.GetString(nameof(MediaBar_SetLiveNotebook), Culture)!;
+
+        /// <summary>
         /// Looks up a string like "Add Media".
         /// </summary>
         public static string MediaRegistration_TitleAddMedia => ResourceManager.GetString(nameof(MediaRegistration_TitleAddMedia), Culture)!;
@@ -236,6 +271,36 @@ namespace OblaRo.Properties {
         public static string Case_OpenCase => ResourceManager.GetString(nameof(Case_OpenCase), Culture)!;
 
         /// <summary>
+        /// Looks up a string like "No case database could be found in the case folder '{0}'.".
+        /// </summary>
+        public static string Case_OpenCase_ErrorInvalidRepositoryPath => ResourceManager.GetString(nameof(Case_OpenCase_ErrorInvalidRepositoryPath), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "The case folder '{0}' could not be found.".
+        /// </summary>
+        public static string Case_OpenCase_ErrorInvalidCasePath => ResourceManager.GetString(nameof(Case_OpenCase_ErrorInvalidCasePath), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "The case folder '{0}' could not be found. Do you want to ...".
+        /// </summary>
+        public static string Case_OpenCase_ErrorRecentCaseNotFoundDialog_Message => ResourceManager.GetString(nameof(Case_OpenCase_ErrorRecentCaseNotFoundDialog_Message), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Case Not Found".
+        /// </summary>
+        public static string Case_OpenCase_ErrorRecentCaseNotFoundDialog_Title => ResourceManager.GetString(nameof(Case_OpenCase_ErrorRecentCaseNotFoundDialog_Title), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Remove".
+        /// </summary>
+        public static string Case_OpenCase_ErrorRecentCaseNotFoundDialog_RemoveFromRecents => ResourceManager.GetString(nameof(Case_OpenCase_ErrorRecentCaseNotFoundDialog_RemoveFromRecents), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Keep".
+        /// </summary>
+        public static string Case_OpenCase_ErrorRecentCaseNotFoundDialog_DoNotRemoveFromRecents => ResourceManager.GetString(nameof(Case_OpenCase_ErrorRecentCaseNotFoundDialog_DoNotRemoveFromRecents), Culture)!;
+
+        /// <summary>
         /// Looks up a string like "oc_dbase".
         /// </summary>
         public static string Database_FilenameWithoutExtension => ResourceManager.GetString(nameof(Database_FilenameWithoutExtension), Culture)!;
@@ -264,6 +329,11 @@ namespace OblaRo.Properties {
         /// Looks up a string like "Loading workspace '{0}'...".
         /// </summary>
         public static string Notification_LoadingWorkspace => ResourceManager.GetString(nameof(Notification_LoadingWorkspace), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Opened case '{0}'.".
+        /// </summary>
+        public static string Notification_OpenedCase => ResourceManager.GetString(nameof(Notification_OpenedCase), Culture)!;
 
         /// <summary>
         /// Looks up a string like "Diagnostics.ocws".
@@ -404,5 +474,10 @@ namespace OblaRo.Properties {
         /// Looks up a string like "PresentDesignations.ocws".
         /// </summary>
         public static string Workspace_Filename_PresentDesignations => ResourceManager.GetString(nameof(Workspace_Filename_PresentDesignations), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "The purchase could not be completed, and the license ({0}...".
+        /// </summary>
+        public static string Licensing_PlanFailedException => ResourceManager.GetString(nameof(Licensing_PlanFailedException), Culture)!;
     }
 }

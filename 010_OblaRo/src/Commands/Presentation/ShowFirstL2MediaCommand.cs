@@ -4,6 +4,8 @@ using OblaRo.Services;
 using OblaRo.Extensions;
 using OblaRo.Threading;
 using System.Threading.Tasks;
+using OblaRo.Data;
+using OblaRo.Drawing;
 
 namespace OblaRo.Commands.Presentation
 {
