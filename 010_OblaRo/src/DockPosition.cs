@@ -13,5 +13,9 @@ public enum DockPosition
     DockedTop,
     DockedBottom,
     FloatingOnly,
-    DockableFloating
+    DockableFloating,
+    /// <summary>
+    /// The centre group, which holds the DockedCenterLeft and DockedCenterRight panes.
+    /// </summary>
+    DockedCenter
 }

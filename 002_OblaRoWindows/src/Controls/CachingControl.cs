@@ -6,7 +6,6 @@ using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.Threading;
-using OblaRo.Windows.Extensions;
 using OblaRo.Windows.Services;
 using OblaRo.Controls;
 
@@ -258,9 +257,9 @@ namespace OblaRo.Windows.Controls
 		protected bool IsTransformValid { get; private set; }
 
 		/// <summary>
-		/// Gets the associated <see cref="IWindowsMediaProvider"/>.
+		/// Gets the associated <see cref="IWpfMediaProvider"/>.
 		/// </summary>
-		protected IWindowsMediaProvider MediaProvider => (IWindowsMediaProvider)CanvasContext?.MediaProvider;
+		protected IWpfMediaProvider MediaProvider => (IWpfMediaProvider)CanvasContext?.MediaProvider;
 
 		/// <summary>
 		/// Gets whether the render cache is enabled in the presentation settings.

@@ -7,7 +7,7 @@ using OblaRo.Drawing;
 using OblaRo.Drawing.Effects;
 using OblaRo.Services;
 using OblaRo.Spatial;
-using OblaRo.Windows.Extensions;
+using OblaRo.Extensions;
 
 using WpfDrawingContext = System.Windows.Media.DrawingContext;
 using WpfSize = System.Windows.Size;

@@ -20,8 +20,8 @@ namespace OblaRo.Windows.Controls {
     }
 
     public abstract class EffectRenderer : EffectRendererBase {
-        protected Services.IWindowsMediaProvider MediaProvider =>
-            (Services.IWindowsMediaProvider)Owner.CanvasContext.MediaProvider;
+        protected OblaRo.Services.IWpfMediaProvider MediaProvider =>
+            (OblaRo.Services.IWpfMediaProvider)Owner.CanvasContext.MediaProvider;
 
         protected WinMedia.Effects.Effect PlatformEffect { get; set; }
 

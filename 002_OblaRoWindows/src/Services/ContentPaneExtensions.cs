@@ -76,17 +76,13 @@ namespace OblaRo.Windows.Services
 		{
 			switch (position)
 			{
-				case DockPosition.Left: return PaneLocation.DockedLeft;
-				case DockPosition.Right: return PaneLocation.DockedRight;
-				// TopRight and BottomRight have no pane location of their own and collapse to
-				// DockedRight, so the round trip gives Right.
-				case DockPosition.TopRight: return PaneLocation.DockedRight;
-				case DockPosition.Top: return PaneLocation.DockedTop;
-				case DockPosition.BottomRight: return PaneLocation.DockedRight;
-				case DockPosition.Bottom: return PaneLocation.DockedBottom;
+				case DockPosition.DockedLeft: return PaneLocation.DockedLeft;
+				case DockPosition.DockedRight: return PaneLocation.DockedRight;
+				case DockPosition.DockedTop: return PaneLocation.DockedTop;
+				case DockPosition.DockedBottom: return PaneLocation.DockedBottom;
 				case DockPosition.FloatingOnly: return PaneLocation.FloatingOnly;
-				case DockPosition.Floating: return PaneLocation.Floating;
-				case DockPosition.None:
+				case DockPosition.DockableFloating: return PaneLocation.Floating;
+				case DockPosition.Unspecified:
 				default: return PaneLocation.Unknown;
 			}
 		}
@@ -95,16 +91,16 @@ namespace OblaRo.Windows.Services
 		{
 			switch (XamDockManager.GetPaneLocation(pane))
 			{
-				case PaneLocation.DockedLeft: return DockPosition.Left;
-				case PaneLocation.DockedTop: return DockPosition.Top;
-				case PaneLocation.DockedBottom: return DockPosition.Bottom;
+				case PaneLocation.DockedLeft: return DockPosition.DockedLeft;
+				case PaneLocation.DockedTop: return DockPosition.DockedTop;
+				case PaneLocation.DockedBottom: return DockPosition.DockedBottom;
 				case PaneLocation.DockedRight:
-				// An unpinned pane is reported as Right whatever side it was unpinned from.
-				case PaneLocation.Unpinned: return DockPosition.Right;
-				case PaneLocation.Floating:
-				case PaneLocation.FloatingOnly: return DockPosition.Floating;
+				// An unpinned pane is reported as right whatever side it was unpinned from.
+				case PaneLocation.Unpinned: return DockPosition.DockedRight;
+				case PaneLocation.Floating: return DockPosition.DockableFloating;
+				case PaneLocation.FloatingOnly: return DockPosition.FloatingOnly;
 				case PaneLocation.Unknown:
-				default: return DockPosition.None;
+				default: return DockPosition.Unspecified;
 			}
 		}
 	}

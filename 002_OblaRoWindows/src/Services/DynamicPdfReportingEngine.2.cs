@@ -12,9 +12,7 @@ using System.Xml;
 using ceTe.DynamicPDF.PageElements;
 using ceTe.DynamicPDF;
 using OblaRo.Threading;
-using OblaRo.Platform.Dialogs;
 using OblaRo.Services;
-using OblaRo.Serialization.Json;
 using System.Drawing;
 using Path = ceTe.DynamicPDF.PageElements.Path;
 using Rectangle = ceTe.DynamicPDF.PageElements.Rectangle;
@@ -43,7 +41,7 @@ namespace OblaRo.Windows.Services
                 // Get the dpi scale of the main window
                 Application.Current.Dispatcher.Invoke(() =>
 		        {
-			        var window = WindowsHelper.FindMainWindow();
+			        var window = WindowHelper.FindMainWindow();
 			        if (window is not null)
 			        {
 				        dpiScale = VisualTreeHelper.GetDpi(window);
@@ -73,7 +71,7 @@ namespace OblaRo.Windows.Services
                 // grp draws on the decoded image and can be used as a measuring surface for text
                 // width.
                 img = Base64ToImage();
-                grp = Graphics.FromImage(img);
+                grp = System.Drawing.Graphics.FromImage(img);
                 coverPageCount = 0;
                 m_ImageUrl = string.Empty;
                 isFirstSheetCovered = false;

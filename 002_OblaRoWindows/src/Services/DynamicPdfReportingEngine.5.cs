@@ -8,7 +8,6 @@ using System.Data;
 using System.Data.OleDb;
 using System.Data.SqlClient;
 using System.Text.RegularExpressions;
-using OblaRo.Windows.Helpers;
 using System.Drawing;
 using Image = ceTe.DynamicPDF.PageElements.Image;
 using Rectangle = ceTe.DynamicPDF.PageElements.Rectangle;
@@ -954,9 +953,9 @@ namespace OblaRo.Windows.Services
 
                         float lineDF = m_linrFontSize_C;
 
-                        Cell2 cellD = rowD.Cells.Add("", m_UserFontName, 9, rgbColorPR, RgbColor.White);
-                        cellD.Border.Color = RgbColor.White;
-                        cellD.Align = TextAlign.Center;
+                        Cell2 cellD1 = rowD.Cells.Add("", m_UserFontName, 9, rgbColorPR, RgbColor.White);
+                        cellD1.Border.Color = RgbColor.White;
+                        cellD1.Align = TextAlign.Center;
                         lineDF = m_linrFontSize_C;
 
                         // With wrapping "no", text longer than maxLen is cut to maxLen-1

@@ -3,12 +3,9 @@ using System.Data;
 using System.Linq;
 using ceTe.DynamicPDF;
 using ceTe.DynamicPDF.PageElements;
-using OblaRo.Data.Reporting;
 using OblaRo.Reporting;
-using OblaRo.ReportingEngine;
 using OblaRo.Services;
 using System.Drawing;
-using OblaRo.Reporting.Shared;
 using System.Xml;
 
 namespace OblaRo.Windows.Services

@@ -1,10 +1,7 @@
 using ceTe.DynamicPDF;
 using ceTe.DynamicPDF.PageElements;
-using OblaRo.Model;
 using OblaRo.Services;
-using OblaRo.Utilities;
-using OblaRo.Windows.Extensions;
-using OblaRo.Windows.MvxViews.Models;
+using OblaRo.Extensions;
 using System;
 using System.Xml;
 

@@ -1,19 +1,13 @@
 using ceTe.DynamicPDF;
 using ceTe.DynamicPDF.PageElements;
 using OblaRo.Collections;
-using OblaRo.Diagnostics;
 using OblaRo.Drawing;
-using OblaRo.Legacy;
-using OblaRo.Legacy.DigitalCaptionerWCF;
 using OblaRo.IO;
-using OblaRo.Light;
 using OblaRo.Reporting;
 using OblaRo.Threading;
 using OblaRo.Media;
 using OblaRo.Services;
-using OblaRo.Windows.Diagnostics;
 using OblaRo.Windows.Media;
-using OblaRo.Windows.Printing;
 using System;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
@@ -27,7 +21,7 @@ using WM = System.Windows.Media;
 
 namespace OblaRo.Windows.Services
 {
-    [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ILegacyPdfReportingEngine))]
+    [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ILegacyPdfReportingEngine), typeof(IPdfReportingEngine))]
     public partial class DynamicPdfReportingEngine : ServiceBase, ILegacyPdfReportingEngine
     {
         #region Internal Classes
@@ -270,11 +264,10 @@ namespace OblaRo.Windows.Services
             {
                 var spec = new TextStyle()
                 {
-                    FontFamily = fontFamily,
-                    FontSize = fontSize
+                    Format = { FontFamily = fontFamily, FontSize = fontSize }
                 };
 
-                var metrics = new WpfTextMetrics(text, spec, 1d);
+                var metrics = new WpfTextMetrics(text, spec.Format, 1d);
                 var inkBounds = metrics.NaturalGlyphBounds;
 
                 return new SD.SizeF((float)inkBounds.Width, (float)inkBounds.Height);
@@ -301,8 +294,8 @@ namespace OblaRo.Windows.Services
 
         /// <summary>
         /// Requires exactly one report, and it must be a LegacyReport. Failures while building the
-        /// PDF are added to status.Errors instead of thrown, so the task still completes with
-        /// outputPath. Callers must check status.Errors to know whether the file is usable.
+        /// PDF are added to status.Exceptions instead of thrown, so the task still completes with
+        /// outputPath. Callers must check status.Exceptions to know whether the file is usable.
         /// </summary>
         public Task<string> Generate(
             IReadOnlyArray<Report> reports,
@@ -324,7 +317,7 @@ namespace OblaRo.Windows.Services
             }
             catch (Exception ex)
             {
-                status.Errors.Add(ex);
+                status.Exceptions.Add(ex);
             }
 
             // Set to complete on failure as well as success, because the work has ended either

@@ -8,11 +8,9 @@ using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Effects;
 using OblaRo.Extensions;
-using OblaRo.Interop;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
-using OblaRo.Skinning;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
@@ -21,7 +19,7 @@ using Size = OblaRo.Spatial.Size;
 
 namespace OblaRo.Windows.Services;
 
-[ServiceRegistration(typeof(IImageWriter))]
+[ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IImageWriter))]
 public partial class ImageWriter: ServiceBase, IImageWriter
 {
     #region Public Constructors

@@ -17,12 +17,13 @@ using OblaRo.Services;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Windows.Controls;
-using OblaRo.Windows.Extensions;
 using OblaRo.Windows.Views.MediaTrees;
 
 using KeyStates = System.Windows.Input.KeyStates;
+using ICommand = OblaRo.Commands.ICommand;
 using OblaRo.ViewModels.MediaTrees;
 using OblaRo.Views.MediaTrees;
+using OblaRo.Controls;
 
 namespace OblaRo.Windows.Services
 {
@@ -37,6 +38,7 @@ namespace OblaRo.Windows.Services
         private          KeyHookCaptureComplete          _captureCallback;
         private          Regex                           _captureFilter;
         private          string                          _captureLabel   = string.Empty;
+        private          string                          _capturePlaceholder = string.Empty;
         private          bool                            _isCapturing;
         private          bool                            _isCapturingForPresentation;
         private          bool                            _hasCaptured;
@@ -71,6 +73,7 @@ namespace OblaRo.Windows.Services
             Log.Info($"Begin key capture: '{options?.Caption ?? "(none)"}'...");
 
             CaptureLabel      = options?.Caption ?? string.Empty;
+            CapturePlaceholder = options?.Placeholder ?? string.Empty;
             // A null or missing InitialValue leaves the buffer empty; longer values are cut to 100
             // characters by Captured.
             Captured          = options?.InitialValue;
@@ -480,27 +483,36 @@ namespace OblaRo.Windows.Services
         public string CaptureLabel
         {
             get { return _captureLabel; }
-            private set { SetProperty(ref _captureLabel, value); }
+            private set { Notifier.SetProperty(ref _captureLabel, value); }
+        }
+
+        /// <summary>
+        /// The text shown while nothing is captured yet, from the capture's options.
+        /// </summary>
+        public string CapturePlaceholder
+        {
+            get { return _capturePlaceholder; }
+            private set { Notifier.SetProperty(ref _capturePlaceholder, value); }
         }
 
         public bool IsCapturing
         {
             get { return _isCapturing; }
             private
-                 set { SetProperty(ref _isCapturing, value); }
+                 set { Notifier.SetProperty(ref _isCapturing, value); }
         }
 
         public bool IsCapturingForPresentation
         {
             get { return _isCapturingForPresentation; }
             private
-                 set { SetProperty(ref _isCapturingForPresentation, value); }
+                 set { Notifier.SetProperty(ref _isCapturingForPresentation, value); }
         }
 
         public bool HasCaptured
         {
             get { return _hasCaptured; }
-            private set { SetProperty(ref _hasCaptured, value); }
+            private set { Notifier.SetProperty(ref _hasCaptured, value); }
         }
 
         #endregion

@@ -1,10 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
-using OblaRo.Utilities.Commands;
 using OblaRo.ViewModels;
 using OblaRo.Views;
-using ViewsCommon = OblaRo.Views.Common;
-using CommonWin = OblaRo.Windows.Common.Win;
 
 namespace OblaRo.Windows.Views
 {

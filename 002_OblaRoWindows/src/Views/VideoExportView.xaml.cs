@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using OblaRo.ViewModels;
 
 using System.Windows;
-using OblaRo.Windows.Framework;
 using System.Windows.Controls;
 
 namespace OblaRo.Windows.Views {

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using MvvmCross;
 using MvvmCross.Platforms.Wpf.Views;
-using OblaRo.Utilities.Extensions;
 using OblaRo.ViewModels;
 
 namespace OblaRo.Windows.Views

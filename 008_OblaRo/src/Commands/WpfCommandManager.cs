@@ -7,14 +7,13 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using OblaRo.Extensions;
-using OblaRo.Models.Records.TreeNodes;
 using OblaRo.Services;
 using OblaRo.Settings;
-using OblaRo.Utilities;
 using OblaRo.ViewModels.Designations;
 using OblaRo.Views.Designations;
 using OblaRo.Utils;
 using OblaRo.ViewModels;
+using OblaRo.Windows;
 
 namespace OblaRo.Commands;
 

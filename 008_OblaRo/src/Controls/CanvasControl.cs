@@ -9,7 +9,6 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;
-using OblaRo.Validation;
 using OblaRo.ViewModels;
 using System;
 using System.Collections.Generic;

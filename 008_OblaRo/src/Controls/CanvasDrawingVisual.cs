@@ -11,7 +11,7 @@ using OblaRo.Drawing.Annotations;
 using OblaRo.Extensions;
 using OblaRo.Media;
 using OblaRo.Spatial;
-using Colors = OblaRo.Drawing.Colors;
+using Colors = OblaRo.Graphics.Colors;
 using Color = OblaRo.Drawing.Color;
 using Extent = OblaRo.Spatial.Extent;
 using Point = OblaRo.Spatial.Point;

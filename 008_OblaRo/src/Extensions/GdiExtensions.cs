@@ -1,7 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Spatial;
-using OblaRo.Windows.Input;
 using System.Linq;
 
 namespace OblaRo.Extensions;

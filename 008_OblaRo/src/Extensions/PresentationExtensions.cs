@@ -10,8 +10,6 @@ using OblaRo.Controls;
 using OblaRo.Devices;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Annotations;
-using OblaRo.Drawing.Animations;
-using OblaRo.Drawing.Channels;
 using OblaRo.Media;
 using OblaRo.Services;
 using OblaRo.Spatial;
@@ -171,7 +169,7 @@ public static class PresentationExtensions
     {
         var format = new TextStyle
         {
-            PredominantColor = Drawing.Colors.White,
+            PredominantColor = Graphics.Colors.White,
             Format = { FontFamily = "Source Sans Pro", FontSize = (float) size }
         }.Format;
 

@@ -11,7 +11,7 @@ namespace OblaRo.Graphics;
 /// <summary>
 /// Adds a timed render loop that raises Rendering at FrameRate.
 /// </summary>
-[ServiceRegistration(InterfaceTypes = [typeof(IInteractiveRenderer)])]
+[ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IInteractiveRenderer))]
 public class InteractiveWpfRenderer : SkiaRenderer, IWpfRenderer, IInteractiveRenderer
 {
 	public InteractiveWpfRenderer()

@@ -6,7 +6,7 @@ namespace OblaRo.Graphics;
 /// <summary>
 /// Plain renderer without a loop, always backed by a new writable-bitmap target.
 /// </summary>
-[ServiceRegistration(InterfaceTypes = [typeof(IRenderer), typeof(IWpfRenderer)])]
+[ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IRenderer), typeof(IWpfRenderer))]
 public class WpfRenderer : SkiaRenderer, IWpfRenderer, IRenderer
 {
 	public WpfRenderer()

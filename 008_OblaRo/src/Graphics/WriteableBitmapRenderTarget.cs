@@ -7,7 +7,7 @@ using System.Windows.Media.Imaging;
 
 namespace OblaRo.Graphics;
 
-[ServiceRegistration(InterfaceTypes = [typeof(IRenderTarget)])]
+[ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IRenderTarget))]
 public class WriteableBitmapRenderTarget : SkiaRenderTarget, IWriteableBitmapRenderTarget
 {
 	/// <summary>

@@ -21,7 +21,7 @@ namespace OblaRo.Media
     /// Registered under both the FFmpeg-specific and the general waveform provider interfaces, so
     /// either lookup resolves to this type.
     /// </summary>
-    [ServiceRegistration(typeof(IFFmpegWaveformProvider), typeof(IWaveformProvider))]
+    [ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IFFmpegWaveformProvider), typeof(IWaveformProvider))]
     public class FFmpegWaveformProvider
         : ServiceBase,
           IFFmpegWaveformProvider

@@ -1,8 +1,6 @@
 using System.Windows.Media;
-using OblaRo.Attributes;
 using OblaRo.Commands;
 using OblaRo.Settings;
-using OblaRo.Timeline;
 using ICommandManager = OblaRo.Services.ICommandManager;
 
 namespace OblaRo.Media
@@ -10,7 +8,7 @@ namespace OblaRo.Media
     /// <summary>
     /// Registered under both the WPF and the general media interfaces.
     /// </summary>
-    [ServiceRegistration(typeof(IWpfAudiovisualMedia), typeof(IAudiovisualMedia))]
+    [ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IWpfAudiovisualMedia), typeof(IAudiovisualMedia))]
     public class WpfAudioVisualMedia
         : AudiovisualMedia,
           IWpfAudiovisualMedia

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using OblaRo.Attributes;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Settings;
@@ -13,7 +12,7 @@ using OblaRo.Spatial;
 
 namespace OblaRo.Media
 {
-    [ServiceRegistration(typeof(IWpfAudiovisualPlayer))]
+    [ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IWpfAudiovisualPlayer))]
     public partial class WpfAudiovisualPlayer
         : ServiceBase,
           IWpfAudiovisualPlayer

@@ -16,7 +16,7 @@ using System.Windows.Media.Imaging;
 
 namespace OblaRo.Media;
 
-[ServiceRegistration(InterfaceTypes = [typeof(IWriteableBitmapWaveformRenderer), typeof(IWaveformRenderer)])]
+[ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IWriteableBitmapWaveformRenderer), typeof(IWaveformRenderer))]
 public class WriteableBitmapWaveformRenderer : ServiceBase, IWriteableBitmapWaveformRenderer
 {
 	public WriteableBitmapWaveformRenderer(Lazy<IOblaRoContext> oblaRoContext)

@@ -6,7 +6,6 @@ using OblaRo.Collections;
 using OblaRo.Controls;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
-using OblaRo.Notifications;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.Windows.Controls;

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using Infragistics.Windows.Automation.Peers.DockManager;
 using Infragistics.Windows.DockManager;
 using Infragistics.Windows.DockManager.Events;
-using OblaRo.Diagnostics;
 using OblaRo.Extensions;
 using OblaRo.Services;
 

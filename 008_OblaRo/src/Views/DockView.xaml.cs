@@ -4,7 +4,6 @@ using System.Windows.Input;
 using System.ComponentModel.Design;
 using Infragistics.Windows.Automation.Peers.DockManager;
 using Infragistics.Windows.DockManager;
-using OblaRo.Diagnostics;
 using OblaRo.Services;
 using OblaRo.ViewModels;
 using OblaRo.Windows.Views;

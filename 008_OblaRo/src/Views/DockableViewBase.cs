@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Automation.Peers;
-using OblaRo.Diagnostics;
 using OblaRo.ViewModels;
 using OblaRo.Views;
 

@@ -12,7 +12,7 @@ namespace OblaRo.Views
     }
 
     [ServiceRegistration(ServiceInstanceScope.Singleton)]
-    [DockablePresentation(Position = DockPosition.Left, InsertAtBeginning = true)]
+    [DockablePresentation(Position = DockPosition.DockedLeft, InsertAtBeginning = true)]
     public partial class FileBrowserView : FileBrowserViewBase
     {
         public FileBrowserView()

@@ -6,7 +6,7 @@ using OblaRo.Windows.Views;
 
 namespace OblaRo.Views
 {
-    [ServiceRegistration(ServiceInstanceScope.PerchedInstance), DockablePresentation(Position = DockPosition.Bottom, InsertAtBeginning = true, DesiredPaneWidth = 280)]
+    [ServiceRegistration(ServiceInstanceScope.PerchedInstance), DockablePresentation(Position = DockPosition.DockedBottom, InsertAtBeginning = true, DesiredPaneWidth = 280)]
     public partial class MediaBarView : DockableViewBase<IMediaBarViewModel>
     {
         public MediaBarView()

@@ -13,7 +13,7 @@ namespace OblaRo.Views
   /// Dockable view of the properties panel
   /// </summary>
   [ServiceRegistration(ServiceInstanceScope.Transient)]
-  [DockablePresentation(Position = DockPosition.Left, InsertAtBeginning = true, DesiredPaneWidth = 280f)]
+  [DockablePresentation(Position = DockPosition.DockedLeft, InsertAtBeginning = true, DesiredPaneWidth = 280f)]
   public partial class PropertiesView : PropertiesViewBase
   {
     //--------------------------------------------------------------------------------

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using OblaRo.Collections;
 using OblaRo.Extensions;
-using OblaRo.Windows.Extensions;
 
 namespace OblaRo.Windows.Controls.Behaviors {
   /// <summary>
@@ -53,10 +52,10 @@ namespace OblaRo.Windows.Controls.Behaviors {
       } else if (dataSource is IList list) {
         using var locker = list.SyncRoot.Lock();
 
-        data = list.ToArray<object>();
+        data = list.Cast<object>().ToArray();
       } else if (dataSource is not null) {
         try {
-          data = dataSource.ToArray<object>();
+          data = dataSource.Cast<object>().ToArray();
         } catch (IndexOutOfRangeException) {
           data = Array.Empty<object>();
         }

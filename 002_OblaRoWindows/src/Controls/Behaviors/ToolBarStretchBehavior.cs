@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Xaml.Behaviors;
-using OblaRo.Windows.Extensions;
+using OblaRo.Extensions;
 
 namespace OblaRo.Windows.Controls.Behaviors
 {

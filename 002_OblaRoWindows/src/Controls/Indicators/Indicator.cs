@@ -9,14 +9,12 @@ using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
 using OblaRo.ViewModels;
-using OblaRo.Windows.Devices;
-using OblaRo.Windows.Extensions;
 using OblaRo.Windows.Media;
 using OblaRo.Windows.Services;
-using OblaRo.Input.Events;
 
 using Point = OblaRo.Spatial.Point;
 using OblaRo.Controls;
+using OblaRo.Devices;
 
 namespace OblaRo.Windows.Controls.Indicators
 {
@@ -150,7 +148,7 @@ namespace OblaRo.Windows.Controls.Indicators
 			return shape.Transform(shapeToScreen);
 		}
 		
-		protected virtual bool TryGetMouseAtTarget(System.Windows.Input.MouseEventArgs e, out WindowsMouseAction action)
+		protected virtual bool TryGetMouseAtTarget(System.Windows.Input.MouseEventArgs e, out WpfMouseAction action)
 		{
 			var canvasVisual = this.Container?.Content.GetCanvasVisual();
 			action = null;

@@ -1,4 +1,4 @@
-using OblaRo.Windows.Extensions;
+using OblaRo.Extensions;
 
 namespace OblaRo.Windows.Views.Designations;
 

@@ -7,13 +7,10 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using OblaRo.Drawing.Animation;
-using OblaRo.ViewModels.Layout;
 using OblaRo.Windows.Controls;
-using OblaRo.Windows.Extensions;
 using OblaRo.ViewModels.Designations;
 using Microsoft.Xaml.Behaviors;
 using OblaRo.Collections;
-using OblaRo.Drawing.Presenters;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Spatial;
@@ -27,7 +24,7 @@ namespace OblaRo.Windows.Views.Designations
     /// Interaction logic for DesignationEditorView.xaml
     /// </summary>
     [ServiceRegistration]
-    [DockablePresentation(Position = DockPosition.Right)]
+    [DockablePresentation(Position = DockPosition.DockedRight)]
     public partial class DesignationEditorView : DesignationEditorViewBase
     {
         /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Controls;
 using OblaRo.Spatial;
-using OblaRo.Windows.Extensions;
+using OblaRo.Extensions;
 using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Windows.Views.Designations

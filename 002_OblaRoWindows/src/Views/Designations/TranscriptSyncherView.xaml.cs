@@ -1,9 +1,6 @@
-using OblaRo.ViewModels.Extensions;
 using System.Windows.Input;
 using OblaRo.Extensions;
-using OblaRo.Windows.Extensions;
 using TextBox = System.Windows.Controls.TextBox;
-using WpfExtensions = OblaRo.Windows.Extensions.WpfExtensions;
 using DataGrid = System.Windows.Controls.DataGrid;
 
 namespace OblaRo.Windows.Views.Designations;
@@ -13,6 +10,7 @@ using OblaRo.Spatial;
 using System.Windows.Controls;
 using System.Windows;
 using OblaRo.ViewModels;
+using OblaRo.Controls;
 
 [ServiceRegistration(ServiceInstanceScope.Transient, new Type[] { })]
 public partial class TranscriptSyncherView : TranscriptSyncherViewBase

@@ -1,5 +1,5 @@
 using OblaRo.Spatial;
-using OblaRo.Windows.Extensions;
+using OblaRo.Extensions;
 
 namespace OblaRo.Windows.Views.Diagnostics;
 

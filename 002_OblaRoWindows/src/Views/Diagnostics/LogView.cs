@@ -5,7 +5,7 @@ namespace OblaRo.Windows.Views.Diagnostics;
 /// </summary>
 [OblaRo.ServiceRegistration(OblaRo.ServiceInstanceScope.Shared)]
 [OblaRo.Views.DockablePresentation(
-    Position             = OblaRo.DockPosition.Bottom,
+    Position             = OblaRo.DockPosition.DockedBottom,
     DesiredPaneHeight    = 250F,
     InsertAtBeginning    = true)]
 public partial class LogView

@@ -5,7 +5,7 @@ namespace OblaRo.Windows.Views.MediaTrees;
 /// </summary>
 [OblaRo.ServiceRegistration(OblaRo.ServiceInstanceScope.Shared)]
 [OblaRo.Views.DockablePresentation(
-    Position          = OblaRo.DockPosition.Left,
+    Position          = OblaRo.DockPosition.DockedLeft,
     DesiredPaneWidth  = 200F)]
 public partial class MediaScriptsSidebarView
     : DockableViewBase<OblaRo.ViewModels.MediaTrees.IMediaScriptsSidebarViewModel> {

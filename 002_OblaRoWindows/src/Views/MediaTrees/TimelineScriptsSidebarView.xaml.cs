@@ -6,7 +6,7 @@ using System.Windows.Controls;
 namespace OblaRo.Windows.Views.MediaTrees
 {
     [ServiceRegistration]
-    [DockablePresentation(Position = DockPosition.Left, DesiredPaneWidth = 200.0f)]
+    [DockablePresentation(Position = DockPosition.DockedLeft, DesiredPaneWidth = 200.0f)]
     public partial class TimelineScriptsSidebarView : DockableViewBase<ITimelineScriptsSidebarViewModel>
     {
         /// <summary>

@@ -8,7 +8,7 @@ using OblaRo.Windows.Views;
 namespace OblaRo.Views.Designations;
 
 [ServiceRegistration(ServiceInstanceScope.Transient)]
-[DockablePresentation(Position = DockPosition.Right, DesiredPaneHeight = 252f, MinPaneHeight = 252f, InsertAtBeginning = true)]
+[DockablePresentation(Position = DockPosition.DockedRight, DesiredPaneHeight = 252f, MinPaneHeight = 252f, InsertAtBeginning = true)]
 public partial class DesignationDashboardView : DesignationDashboardViewBase
 {
 	/// <summary>

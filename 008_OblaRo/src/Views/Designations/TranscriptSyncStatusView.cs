@@ -4,7 +4,7 @@ using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.Designations;
 
-[DockablePresentation(Position = DockPosition.Bottom)]
+[DockablePresentation(Position = DockPosition.DockedBottom)]
 [ServiceRegistration]
 public partial class TranscriptSyncStatusView : TranscriptSyncStatusViewBase
 {

@@ -10,7 +10,7 @@ using OblaRo.Windows.Views;
 
 namespace OblaRo.Views.Designations;
 
-[DockablePresentation(Position = DockPosition.Bottom)]
+[DockablePresentation(Position = DockPosition.DockedBottom)]
 [ServiceRegistration]
 public partial class TranscriptViewerView : TranscriptViewerViewBase
 {

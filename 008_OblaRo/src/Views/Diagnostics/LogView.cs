@@ -6,7 +6,7 @@ namespace OblaRo.Views.Diagnostics;
 /// Interaction logic for LogView.xaml
 /// </summary>
 [ServiceRegistration]
-[DockablePresentation(DesiredPaneHeight = 250, InsertAtBeginning = true, Position = DockPosition.Bottom)]
+[DockablePresentation(DesiredPaneHeight = 250, InsertAtBeginning = true, Position = DockPosition.DockedBottom)]
 public partial class LogView : DockableViewBase<ILogViewModel>
 {
     #region Constructors

@@ -4,7 +4,7 @@ using OblaRo.Windows.Views;
 namespace OblaRo.Views.MediaTrees
 {
 	[ServiceRegistration( ServiceInstanceScope.Singleton )]
-	[DockablePresentation( Position = DockPosition.Bottom, DesiredPaneWidth = 200 )]
+	[DockablePresentation( Position = DockPosition.DockedBottom, DesiredPaneWidth = 200 )]
 	public partial class DesignationsSidebarView : DockableViewBase<IDesignationsSidebarViewModel>
 	{
 		/// <summary>

@@ -5,7 +5,7 @@ using OblaRo.ViewModels.MediaTrees;
 namespace OblaRo.Views.MediaTrees
 {
 	[ServiceRegistration( ServiceInstanceScope.Singleton )]
-	[DockablePresentation( Position = DockPosition.Bottom, DesiredPaneWidth = 200 )]
+	[DockablePresentation( Position = DockPosition.DockedBottom, DesiredPaneWidth = 200 )]
 	public partial class MediaScriptsSidebarView : DockableViewBase<IMediaScriptsSidebarViewModel>
 	{
 		/// <summary>

@@ -7,7 +7,7 @@ using OblaRo.Windows.Views;
 namespace OblaRo.Views.MediaTrees {
 
   [ServiceRegistration]
-  [DockablePresentation(Position = DockPosition.Left, DesiredPaneWidth = 200)]
+  [DockablePresentation(Position = DockPosition.DockedLeft, DesiredPaneWidth = 200)]
   public partial class TimelineScriptsSidebarView: DockableViewBase<ITimelineScriptsSidebarViewModel> {
 
     /// <summary>

@@ -2,17 +2,13 @@ using Infragistics.Windows.DockManager;
 using Infragistics.Windows.DockManager.Events;
 using OblaRo.Controls;
 using OblaRo.Devices;
-using OblaRo.Devices.Hardware.Inputs.Mice;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Animation;
-using OblaRo.Imaging;
 using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Presentation;
-using OblaRo.ViewModels.Presentation.Telestrations;
 using OblaRo.Settings;
-using OblaRo.Native.Windows;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
 using Mouse = System.Windows.Input.Mouse;
@@ -24,13 +20,12 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
-using OblaRo.Metal;
 using System.Threading.Tasks;
 
 namespace OblaRo.Views.Presentation;
 
 [ServiceRegistration]
-[DockablePresentation(Position = DockPosition.Left | DockPosition.Top, InsertAtBeginning = true)]
+[DockablePresentation(Position = DockPosition.DockedLeft | DockPosition.DockedTop, InsertAtBeginning = true)]
 public partial class ViewerView : ViewerViewBase
 {
 	private Extent _previousRenderBounds;
