@@ -32,6 +32,8 @@ namespace OblaRo.Windows.Views
 		public WindowViewBase()
 		{
 			_binder = ViewBinder.Bind(this);
+			// Derived windows take the application's window style (its chrome and caption buttons).
+			SetResourceReference(StyleProperty, typeof(Window));
 			StateChanged += HandleStateChanged;
 			Globals.StaticPropertyChanged += HandleGlobalsPropertyChanged;
 		}

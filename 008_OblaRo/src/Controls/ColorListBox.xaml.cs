@@ -151,6 +151,12 @@ public partial class ColorListBox : ListBox, INotifyPropertyChanged
     }
     #endregion
 
+    /// <summary>
+    /// The "More Colors..." button opens the colour dialog for the selected colour.
+    /// </summary>
+    private void HandleMoreColorsClick(object sender, RoutedEventArgs e)
+        => _ = EditColor().HandleFaulted();
+
     private void MoreColorsButton_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
     {
 

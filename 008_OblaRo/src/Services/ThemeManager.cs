@@ -103,7 +103,8 @@ namespace OblaRo.Services
                 if (components.Length <= 1)
                     return string.Empty;
 
-                return components[components.Length - 2];
+                // The theme's file is named after it: ".../Resources/Themes/ShinyRed.xaml".
+                return Path.GetFileNameWithoutExtension(components[components.Length - 1]);
             }
             set
             {
