@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using Infragistics.Windows.DockManager;
 using OblaRo.Extensions;
 using OblaRo.ViewModels;
+using OblaRo.Services;
 using OblaRo.Views;
 using MvvmCross;
 using MvvmCross.Platforms.Wpf.Views;

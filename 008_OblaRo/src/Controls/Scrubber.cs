@@ -9,6 +9,7 @@ using System.Windows.Media.Effects;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Settings;
+using OblaRo.Media;
 
 namespace OblaRo.Controls
 {

@@ -11,6 +11,7 @@ using OblaRo.ViewModels.Printing;
 using OblaRo.Threading;
 using OblaRo.Extensions;
 using System.Threading;
+using OblaRo.Services;
 
 
 

@@ -25,7 +25,7 @@ namespace OblaRo.Media
 
         // MARK: IWpfAudiovisualMedia Members
         /// <inheritdoc/>
-        public TileBrush ToWpfBrush(Drawing.MediaBrush source)
+        public TileBrush ToWpfBrush(OblaRo.Drawing.MediaBrush source)
         {
             // Null while no WPF player is attached.
             return this.Player?.ToWpfBrush(source);

@@ -23,6 +23,7 @@ using OblaRo.ViewModels;
 using OblaRo.Views;
 using OblaRo.Views.Presentation;
 using OblaRo.Windows.Views;
+using OblaRo.Windows.Services;
 
 namespace OblaRo.Services
 {
@@ -95,8 +96,10 @@ namespace OblaRo.Services
         /// <returns>The WPF presentation attribute appropriate for the given view and view model.</returns>
         public override MvxBasePresentationAttribute CreatePresentationAttribute(Type viewModelType, Type viewType)
         {
-            if (viewType.IsSubclassOf(typeof(DockableViewBase<>)))
-                return new DockablePresentationAttribute();
+            // DockableViewBase<> is generic, so its closed forms are looked for in the base types.
+            for (var type = viewType; type is not null; type = type.BaseType)
+                if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(DockableViewBase<>))
+                    return new DockablePresentationAttribute();
 
             return base.CreatePresentationAttribute(viewModelType, viewType);
         }

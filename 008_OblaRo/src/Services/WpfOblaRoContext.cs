@@ -114,7 +114,15 @@ namespace OblaRo.Services
 
         protected override async Task OnStartingUp()
         {
+            // Unhandled errors are logged rather than ending the program.
+            Application.Current.DispatcherUnhandledException += HandleDispatcherUnhandledException;
+            AppDomain.CurrentDomain.UnhandledException += HandleAppDomainUnhandledException;
+
             await base.OnStartingUp();
+
+            ResetMenuAlignment();
+            AppSettings.UserInterface.HardwareAccelerationChanged += HandleSettingsHardwareAccelerationChanged;
+            SubscribeSystemEvents();
         }
 
         protected override async Task OnStartup()
@@ -138,6 +146,12 @@ namespace OblaRo.Services
 
                 // Invoke is synchronous, so MainWindow is assigned before workspaces are restored.
                 Application.Current.MainWindow = WindowHelper.FindMainWindow();
+
+                // The main view's size, state and place are saved as they change.
+                if (Application.Current.MainWindow is MainView mainView && MainView != mainView)
+                {
+                    BindMainView(mainView);
+                }
             });
 
             Func<Task> restoreUserWorkspaces = async () =>
