@@ -39,4 +39,19 @@ public static class ObjectExtensions
     {
         return values.Contains(value);
     }
+
+    /// <summary>
+    /// True when the object is of either type.
+    /// </summary>
+    public static bool IsOfAnyType<T1, T2>(this object? obj) => obj is T1 || obj is T2;
+
+    /// <summary>
+    /// True when the object is of any of the three types.
+    /// </summary>
+    public static bool IsOfAnyType<T1, T2, T3>(this object? obj) => obj is T1 || obj is T2 || obj is T3;
+
+    /// <summary>
+    /// Runs the action on the value, for use after a null-conditional operator.
+    /// </summary>
+    public static void Apply<T>(this T value, Action<T> action) => action(value);
 }
