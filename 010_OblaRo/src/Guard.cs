@@ -298,7 +298,7 @@ public static class Guard
     /// and less than or equal to <paramref name="max"/>, inclusive.
     /// </summary>
     [AssertionMethod]
-    public static void IsCountBetween<T>(int min, int max, IReadOnlyArray<T> collection, string collectionName,
+    public static void IsCountBetween<T>(int min, int max, IReadOnlyArray<T> collection, [CallerArgumentExpression(nameof(collection))] string collectionName = "",
         string? message = null, LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0) =>
         CheckCondition(collection.Count.IsBetween(min, max),
@@ -310,7 +310,7 @@ public static class Guard
     /// and less than or equal to <paramref name="max"/>, inclusive.
     /// </summary>
     [AssertionMethod]
-    public static void IsCountBetween<T>(int min, int max, T[] array, string arrayName, string? message = null,
+    public static void IsCountBetween<T>(int min, int max, T[] array, [CallerArgumentExpression(nameof(array))] string arrayName = "", string? message = null,
         LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0) =>
         CheckCondition(array.Length.IsBetween(min, max),
@@ -322,7 +322,7 @@ public static class Guard
     /// and less than or equal to <paramref name="max"/>, inclusive.
     /// </summary>
     [AssertionMethod]
-    public static void IsCountBetween<T>(int min, int max, IReadOnlyList<T> collection, string collectionName,
+    public static void IsCountBetween<T>(int min, int max, IReadOnlyList<T> collection, [CallerArgumentExpression(nameof(collection))] string collectionName = "",
         string? message = null, LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0) =>
         CheckCondition(collection.Count.IsBetween(min, max),
@@ -334,7 +334,18 @@ public static class Guard
     /// and less than or equal to <paramref name="max"/>, inclusive.
     /// </summary>
     [AssertionMethod]
-    public static void IsCountBetween(int min, int max, ICollection collection, string collectionName,
+    public static void IsCountBetween<T>(int min, int max, List<T> list, [CallerArgumentExpression(nameof(list))] string listName = "",
+        string? message = null, LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
+        [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0) =>
+        IsCountBetween(min, max, (IReadOnlyList<T>)list, listName, message, priorityIfFail, memberName, sourceFilePath,
+            sourceLineNumber);
+
+    /// <summary>
+    /// Assertion that the count of <paramref name="collection"/> is greater than or equal to <paramref name="min"/>,
+    /// and less than or equal to <paramref name="max"/>, inclusive.
+    /// </summary>
+    [AssertionMethod]
+    public static void IsCountBetween(int min, int max, ICollection collection, [CallerArgumentExpression(nameof(collection))] string collectionName = "",
         string? message = null, LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0) =>
         CheckCondition(collection.Count.IsBetween(min, max),

@@ -127,7 +127,7 @@ namespace OblaRo
             _ = MessageInternal(message, details, LogLevel.Error, feature, false, memberName, sourceFilePath, sourceLineNumber).HandleFaulted();
         }
 
-        public static void Handle(Exception exception, LogAspect feature = LogAspect.General, bool suppressDialog = false, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
+        public static void Handle(this Exception exception, LogAspect feature = LogAspect.General, bool suppressDialog = false, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
         {
             // The unwrapped exception decides whether this is a cancellation.
             // TaskCanceledException derives from OperationCanceledException and is skipped as

@@ -227,4 +227,14 @@ public static class EnumerableExtensions
         created = list.AsReadOnlyArray();
         return created.Count > 0 || !falseIfNoneCreated;
     }
+
+    /// <summary>
+    /// The items in ascending order (the .NET 7 Order, which netstandard2.0 lacks).
+    /// </summary>
+    public static IOrderedEnumerable<T> Order<T>(this IEnumerable<T> items) => items.OrderBy(i => i);
+
+    /// <summary>
+    /// The items in descending order (the .NET 7 OrderDescending).
+    /// </summary>
+    public static IOrderedEnumerable<T> OrderDescending<T>(this IEnumerable<T> items) => items.OrderByDescending(i => i);
 }

@@ -127,4 +127,13 @@ public static class StringExtensions
             : first.SequenceEqual(second, comparer);
     }
 
+    /// <summary>
+    /// True when the text has letters and none of them is lower case, as "MR. SMITH:".
+    /// </summary>
+    public static bool IsUppercase(this string value) => value.Any(char.IsLetter) && !value.Any(char.IsLower);
+
+    /// <summary>
+    /// True when the text has letters and none of them is upper case.
+    /// </summary>
+    public static bool IsLowercase(this string value) => value.Any(char.IsLetter) && !value.Any(char.IsUpper);
 }
