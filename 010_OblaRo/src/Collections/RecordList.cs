@@ -8,7 +8,8 @@ namespace OblaRo.Collections
 {   
     public class RecordList<TRecord> :
         ObservableList<TRecord>,
-        IRecordList<TRecord>
+        IRecordList<TRecord>,
+        IReadOnlyRecordList<TRecord>
         where TRecord : class, IRecord
     {
         private readonly Lazy<MediaFinder> _finder;
