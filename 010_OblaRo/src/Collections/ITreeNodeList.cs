@@ -1,4 +1,3 @@
-using System.Collections;
 using OblaRo.Models;
 
 namespace OblaRo.Collections;
@@ -7,10 +6,8 @@ namespace OblaRo.Collections;
 /// The child nodes of a tree node, built from the node's items, with the expanded and selected
 /// nodes of the whole subtree.
 /// </summary>
-public interface ITreeNodeList : IHasReadOnly<ITreeNode>, IEnumerable
+public interface ITreeNodeList : IHasReadOnly<ITreeNode>, System.Collections.ICollection
 {
-    int Count { get; }
-
     IReadOnlyArray<ITreeNode> Descendants { get; }
 
     IReadOnlyArray<ITreeNode> ExpandedDescendants { get; }

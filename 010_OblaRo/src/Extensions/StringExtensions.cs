@@ -1,3 +1,5 @@
+using OblaRo.Collections;
+
 namespace OblaRo.Extensions;
 
 /// <summary>
@@ -55,4 +57,74 @@ public static class StringExtensions
 
         return string.Join(separator, shown.Take(shown.Count - 1)) + lastSeparator + shown[shown.Count - 1];
     }
+
+    /// <summary>
+    /// "yes" or "no", the lower-case form the case files store flags in.
+    /// </summary>
+    public static string ToYesNo(this bool value) => value ? "yes" : "no";
+
+    /// <summary>
+    /// As <see cref="ToYesNo(bool)"/>; null when the value is unknown.
+    /// </summary>
+    public static string? ToYesNo(this bool? value) => value?.ToYesNo();
+
+    /// <summary>
+    /// "yes" when set, otherwise null, so an unset flag is left out.
+    /// </summary>
+    public static string? ToYesNull(this bool value) => value ? ToYesNo(true) : null;
+
+    /// <summary>
+    /// Null for an empty string, otherwise the string.
+    /// </summary>
+    public static string? NullIfEmpty(this string? value) => string.IsNullOrEmpty(value) ? null : value;
+
+    /// <summary>
+    /// Removes the given punctuation (or, with none given, any character that is neither letter nor
+    /// digit) from the start, so "_(Smith" trimmed of "_(" becomes "Smith"; letters and digits are
+    /// never removed.
+    /// </summary>
+    public static string TrimStartNonAlphanumeric(this string value, params char[] characters)
+    {
+        var begin = 0;
+        while (begin < value.Length && !char.IsLetterOrDigit(value[begin]) &&
+               (characters.Length == 0 || characters.Contains(value[begin])))
+            begin++;
+        return value.Substring(begin);
+    }
+
+    /// <summary>
+    /// The words of a list written with spaces, commas or semicolons between them, trimmed, with
+    /// the empty ones left out.
+    /// </summary>
+    public static IReadOnlyArray<string> SplitAndStrip(this string value)
+        => value.Split(new[] { ' ', ',', ';', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(s => s.Trim())
+            .Where(s => s.Length > 0)
+            .ToReadOnly();
+
+    public static bool IsNullOrEmpty(this string? value) => string.IsNullOrEmpty(value);
+
+    /// <summary>
+    /// True when both lists hold the same strings under the given comparison, in the same order
+    /// unless <paramref name="ignoreOrder"/> is set; two missing lists are equal.
+    /// </summary>
+    public static bool SequenceEqual(this IEnumerable<string>? first, IEnumerable<string>? second, bool ignoreOrder, StringComparison comparison)
+    {
+        if (first is null || second is null)
+            return first is null && second is null;
+
+        StringComparer comparer = comparison switch
+        {
+            StringComparison.CurrentCulture => StringComparer.CurrentCulture,
+            StringComparison.CurrentCultureIgnoreCase => StringComparer.CurrentCultureIgnoreCase,
+            StringComparison.InvariantCulture => StringComparer.InvariantCulture,
+            StringComparison.InvariantCultureIgnoreCase => StringComparer.InvariantCultureIgnoreCase,
+            StringComparison.OrdinalIgnoreCase => StringComparer.OrdinalIgnoreCase,
+            _ => StringComparer.Ordinal,
+        };
+        return ignoreOrder
+            ? first.OrderBy(s => s, comparer).SequenceEqual(second.OrderBy(s => s, comparer), comparer)
+            : first.SequenceEqual(second, comparer);
+    }
+
 }

@@ -23,16 +23,6 @@ public interface ITreeNode : IAncestor<ITreeNode>, IChild<ITreeNode>, IHasDescen
     event EventHandler? ExpandableChanged;
 
     /// <summary>
-    /// Raised when any node below this one is added or removed.
-    /// </summary>
-    new event EventHandler<CollectionChangeEventArgs>? DescendantCollectionChanged;
-
-    /// <summary>
-    /// The nodes below this one.
-    /// </summary>
-    new IReadOnlyArray<ITreeNode> Descendants { get; }
-
-    /// <summary>
     /// Removes the child nodes but leaves the underlying Item untouched.
     /// </summary>
     void ClearChildren();
@@ -53,6 +43,7 @@ public interface ITreeNode : IAncestor<ITreeNode>, IChild<ITreeNode>, IHasDescen
     /// Gets the nested "depth" level of this instance.
     /// </summary>
     int Level { get; }
+    int ChildCount { get; }
     /// <summary>
     /// Null until the node is attached to a tree.
     /// </summary>
