@@ -6,6 +6,7 @@ using OblaRo.Media;
 using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.ViewModels;
+using OblaRo.Media;
 
 namespace OblaRo.Services
 {

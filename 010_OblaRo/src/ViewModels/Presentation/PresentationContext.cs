@@ -33,7 +33,7 @@ using Canvas = OblaRo.Drawing.Canvas;
 using OblaRo.Drawing.Effects;
 using OblaRo.Drawing.Animation;
 using ICanvas = OblaRo.Graphics.ICanvas;
-using IMediaContext = OblaRo.Services.IMediaContext;
+using IMediaContext = OblaRo.Media.IMediaContext;
 using DesignationScene = OblaRo.Models.DesignationScene;
 
 namespace OblaRo.ViewModels.Presentation
@@ -337,7 +337,7 @@ namespace OblaRo.ViewModels.Presentation
             var targets = SelectedPresentationDisplays;
             foreach (var display in targets)
             {
-                await NavigationService.SetFocus(display);
+                await NavigationService.SetFocus(display, true);
             }
         }
 
@@ -371,7 +371,7 @@ namespace OblaRo.ViewModels.Presentation
             var all = currents.Concat(others ?? ReadOnlyArray<PresentationDisplayInfo>.Empty);
             if (settings is not null)
             {
-                settings.RecentDisplays = all;
+                settings.RecentDisplays = all.ToReadOnly();
             }
         }
 
@@ -685,7 +685,7 @@ namespace OblaRo.ViewModels.Presentation
         /// </summary>
         private Task RefreshPresentationDisplays(bool preserveSelectionIfPossible = false)
         {
-            return TaskHelper.InvokeOnThreadPool(() =>
+            return TaskHelper.RunChecked(() =>
             {
                 try
                 {
@@ -816,14 +816,14 @@ namespace OblaRo.ViewModels.Presentation
                         // average of all displays is used instead. Example: combined bounds 2160
                         // high with an average of 1080 gives a scale of 200; with a 16:9 total,
                         // the width is about 355.6.
-                        float averageHeight = displaySizes
+                        float averageHeight = (float)displaySizes
                             .Where(static d => d.Aspect.IsLandscape)
                             .Select(static d => d.PixelBounds.Height)
                             .DefaultIfEmpty()
                             .Average();
                         if (averageHeight == 0)
                         {
-                            averageHeight = displaySizes
+                            averageHeight = (float)displaySizes
                                 .Select(static d => d.PixelBounds.Height)
                                 .Average();
                         }
@@ -854,7 +854,7 @@ namespace OblaRo.ViewModels.Presentation
         /// </summary>
         private Task EnsureDisplaySelection()
         {
-            return TaskHelper.InvokeOnThreadPool(() =>
+            return TaskHelper.RunChecked(() =>
             {
                 var defaultDisplay = DefaultPresentationDisplay;
                 var readOnlyDisplays = _displays.ReadOnly;
@@ -1235,7 +1235,7 @@ namespace OblaRo.ViewModels.Presentation
                 if (!mediaRecord.IsEquivalent(existingActive) && 
                     !mediaRecord.IsEquivalent(pending))
                 {
-                    _ = TaskHelper.InvokeOnThreadPool(async () =>
+                    _ = TaskHelper.RunChecked(async () =>
                     {
                         if (Globals.HasFeature_NewGraphics)
                         {
@@ -1245,7 +1245,7 @@ namespace OblaRo.ViewModels.Presentation
                             }
                             using (caseContext)
                             {
-                                var mediaSets = await MediaRecordSet.Create(mediaRecord, caseContext.Repository);
+                                var mediaSets = await caseContext.Repository.Read(r => MediaRecordSet.Create(mediaRecord, r));
                                 viewer.Canvas!.ShowMedia(mediaSets);
                             }
                         }
@@ -1624,7 +1624,7 @@ namespace OblaRo.ViewModels.Presentation
 
         private void HandlePresentationSettingsPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            _ = TaskHelper.InvokeOnThreadPool(() =>
+            _ = TaskHelper.RunChecked(() =>
             {
                 switch (e.PropertyName)
                 {
