@@ -6,6 +6,8 @@ using OblaRo.Licensing;
 using OblaRo.Net;
 using OblaRo.Web;
 using OblaRo.IO;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Services
 {
@@ -26,6 +28,8 @@ namespace OblaRo.Services
         IMessenger AppMessenger { get; }
         ICaseProvider Case { get; }
         ICommandManager CommandManager { get; }
+        IPresentationContext Presentation { get; }
+        IMediaBarViewModel MediaBar { get; }
         ServerStatus ServerStatus { get; }
         LicenseStatus LicenseStatus { get; }
         bool IsLicensed { get; }

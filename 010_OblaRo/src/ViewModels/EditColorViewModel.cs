@@ -1,3 +1,4 @@
+using OblaRo.Extensions;
 using OblaRo.Collections;
 using OblaRo.Drawing;
 namespace OblaRo.ViewModels;

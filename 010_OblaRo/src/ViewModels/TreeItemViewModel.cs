@@ -446,7 +446,7 @@ public abstract class TreeItemViewModel<TSelf, TItem>
         // now anyway (under normal circumstances)
         if (parents.Count == 1 &&
             !ReferenceEquals(parents[0], Parent) &&
-            HeirarchicalExtensions.FindAncestors<ITreeItemViewModel>((IHasParent)this).Any(a => a.Item.TryCheckEquivalence(parents[0], out var match) && match))
+            HierarchicalExtensions.FindAncestors<ITreeItemViewModel>((IHasParent)this).Any(a => a.Item.TryCheckEquivalence(parents[0], out var match) && match))
         {
             return false;
         }
@@ -749,7 +749,7 @@ public abstract class TreeItemViewModel<TSelf, TItem>
     /// root.
     /// </summary>
     public ITreeRootViewModel? Root => (this as ITreeRootViewModel) ??
-        HeirarchicalExtensions.FindAncestors<ITreeRootViewModel>((IHasParent)this).SingleOrDefault();
+        HierarchicalExtensions.FindAncestors<ITreeRootViewModel>((IHasParent)this).SingleOrDefault();
 
     public TSelf? Parent
     {
@@ -911,6 +911,12 @@ public abstract class TreeItemViewModel<TSelf, TItem>
     }
 
     IParent? IHasParent.Parent => Parent;
+
+    IParent? IChild.Parent
+    {
+        get => Parent;
+        set => Parent = (TSelf?)value;
+    }
 
     IReadOnlyArray<IChild> IHasDescendants.Descendants => Descendants;
 

@@ -45,7 +45,7 @@ public class TreeItemViewModelList<TTreeNode, TItem> : TreeNodeList<TTreeNode, T
 			}
 			else if (!items.TryCheckSequenceEquivalence(
 				SelectedDescendants.Select(i => i.Item).WhereNotNull().ToReadOnly(),
-				isStrict: true,
+				Tolerance.None,
 				out bool equal
 			))
 			{

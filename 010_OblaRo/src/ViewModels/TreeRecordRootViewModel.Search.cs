@@ -9,6 +9,7 @@ using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;
+using OblaRo.Diagnostics;
 
 namespace OblaRo.ViewModels
 {
@@ -404,7 +405,7 @@ namespace OblaRo.ViewModels
                             continue;
                         }
 
-                        var folder = vm.FindDescendants().FirstOrDefault(i => i.Item?.PrimaryKey == parentId);
+                        var folder = vm.FindDescendants<ITreeRecordViewModel>().FirstOrDefault(i => i.Item?.PrimaryKey == parentId);
 
                         if (folder == null)
                         {

@@ -49,7 +49,7 @@ namespace OblaRo.ViewModels
 
     public override string ToString()
     {
-      return Record.GetLabel(Item, useShortEnglish: true);
+      return Record.GetLabel(Item);
     }
 
     public bool CanAcceptPaste(int atChildIndex, IReadOnlyArray<ICaseRecord> items)
@@ -328,7 +328,7 @@ namespace OblaRo.ViewModels
         var droppedItemAncestors = this.FindAncestors<ITreeItemViewModel>();
         // The bitwise & evaluates both sides, so isEquivalent is read only after the check has
         // assigned it.
-        bool matchesTreeAncestor = droppedItemAncestors.Any(a => EquivalenceExtensions.TryCheckEquivalence<IHierarchic, ITreeRecordViewModel>(a.Item, parents[0], out bool isEquivalent) & isEquivalent);
+        bool matchesTreeAncestor = droppedItemAncestors.Any(a => EquivalenceExtensions.TryCheckEquivalence(a.Item, parents[0], out bool isEquivalent) & isEquivalent);
         if (matchesTreeAncestor)
           return false;
       }

@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Autofac.Core;
 using OblaRo.Collections;
+using OblaRo.Services;
 using OblaRo.Threading;
 
 namespace OblaRo.ViewModels.Diagnostics

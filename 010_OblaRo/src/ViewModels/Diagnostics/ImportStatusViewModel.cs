@@ -47,7 +47,7 @@ namespace OblaRo.ViewModels.Diagnostics
 					sb.AppendLine(message.Summary);
 				}
 				File.WriteAllText(path, sb.ToString());
-				ViewModelContext.Messenger.Notify($"Saved errors to '{path}'.");
+				ViewModelContext.AppMessenger.Notify($"Saved errors to '{path}'.");
 			});
 		}
 

@@ -788,7 +788,7 @@ namespace OblaRo.ViewModels.Diagnostics
 
 			await l1.LoadChildren(repo);
 
-			var l2s = l1.Children;
+			var l2s = ((IParent<TL2>)l1).Children;
 			if (l2s.Count == 0)
 				return null;
 

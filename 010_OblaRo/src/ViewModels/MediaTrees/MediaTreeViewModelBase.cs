@@ -130,7 +130,7 @@ public abstract class MediaTreeViewModelBase<TRootData>
                 // adding a delay to allow the selected item to be realized, whose path could have been disposed while browsing previously
                 await Task.Delay(250);
 
-                item = TreeRoot.FindDescendants(n => n.Item?.IsEquivalent(record) == true || n.Item?.GetAttachmentOrSelf(false)?.IsEquivalent(record) == true)
+                item = TreeRoot.FindDescendants<ITreeRecordViewModel>(n => n.Item?.IsEquivalent(record) == true || n.Item?.GetAttachmentOrSelf(false)?.IsEquivalent(record) == true)
                         .FirstOrDefault();
 
                 // The parent node was found, but its Children do not yet contain the record. The
@@ -699,7 +699,7 @@ public abstract class MediaTreeViewModelBase<TRootData>
 
     protected virtual IReadOnlyArray<ITreeRecordViewModel> FindNodes(IReadOnlyArray<IRecord> records)
     {
-        return TreeRoot.FindDescendants(d => records.Any(r => IsNodeForRecord(r, d)));
+        return TreeRoot.FindDescendants<ITreeRecordViewModel>(d => records.Any(r => IsNodeForRecord(r, d)));
     }
 
     protected bool IsNodeForRecord(IRecord record, ITreeRecordViewModel? node)
