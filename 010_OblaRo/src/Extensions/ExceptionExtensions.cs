@@ -1,17 +1,9 @@
 using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace OblaRo.Extensions;
 
 public static class ExceptionExtensions
 {
-    /// <summary>
-    /// Logs the exception as <see cref="Log.Handle"/> does.
-    /// </summary>
-    public static void Handle(this Exception exception, LogAspect feature = LogAspect.General, bool suppressDialog = false,
-        [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
-        => Log.Handle(exception, feature, suppressDialog, memberName, sourceFilePath, sourceLineNumber);
-
     /// <summary>
     /// The exception inside the wrappers that tasks and reflection put around it: an aggregate of
     /// one exception, or a target invocation.
