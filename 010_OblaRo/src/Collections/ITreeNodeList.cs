@@ -1,4 +1,3 @@
-using System.Collections;
 using OblaRo.Models;
 
 namespace OblaRo.Collections;
