@@ -297,7 +297,7 @@ namespace OblaRo.Services
                             }
                             catch (Exception ex)
                             {
-                                Log.Warning("Failed to load settings.", Feature.Settings, ex.ToString());
+                                Log.Warning("Failed to load settings.", LogAspect.Settings, ex.ToString());
                             }
                         }
 
@@ -312,7 +312,7 @@ namespace OblaRo.Services
                             }
                             catch (Exception ex)
                             {
-                                Log.Warning("Failed to load settings.", Feature.Settings, ex.ToString());
+                                Log.Warning("Failed to load settings.", LogAspect.Settings, ex.ToString());
                             }
                         }
 
@@ -344,7 +344,7 @@ namespace OblaRo.Services
                 if (!State.TrySetIf(AppState.ApplicationLoading, AppState.ApplicationNotStarted))
                     return;
 
-                Log.Info("App pre-initialization.", Feature.StartUp);
+                Log.Info("App pre-initialization.", LogAspect.App_Lifecycle);
 
                 // Signatures are checked before anything else loads. A failure throws and ends
                 // startup through the catch below.
@@ -358,7 +358,7 @@ namespace OblaRo.Services
                 // Set the default settings.
                 AppSettings.SetDefaults();
 
-                Log.Info("Begin app initialization.", Feature.StartUp);
+                Log.Info("Begin app initialization.", LogAspect.App_Lifecycle);
                 NotificationService.SendMessage(Properties.Resources.Notification_StartupBeginning, 0);
 
                 // Start the timer before OnStartingUp, so that derived contexts have access to it.
@@ -376,7 +376,7 @@ namespace OblaRo.Services
                 {
                     if (State.Current == AppState.ApplicationUnloading)
                     {
-                        Log.Info("Ending initialization due to app shutdown.", Feature.StartUp);
+                        Log.Info("Ending initialization due to app shutdown.", LogAspect.App_Lifecycle);
 
                         return;
                     }
@@ -384,17 +384,17 @@ namespace OblaRo.Services
                     Guard.ThrowUnexpected(nameof(Startup));
                 }
 
-                Log.Info("End app initialization.", Feature.StartUp);
+                Log.Info("End app initialization.", LogAspect.App_Lifecycle);
             }
             catch (TaskCanceledException)
             {
-                Log.Info("Ending initialization due to startup cancellation.", Feature.StartUp);
+                Log.Info("Ending initialization due to startup cancellation.", LogAspect.App_Lifecycle);
             }
             catch (Exception ex)
             {
-                Log.Handle(ex, Feature.StartUp, showNotificationPopup: false);
+                Log.Handle(ex, LogAspect.App_Lifecycle, showNotificationPopup: false);
                 NotificationService.SendMessage(Properties.Resources.Notification_StartupFailed);
-                Log.Info("Ending initialization due to error.", Feature.StartUp);
+                Log.Info("Ending initialization due to error.", LogAspect.App_Lifecycle);
 
                 throw;
             }
@@ -477,11 +477,11 @@ namespace OblaRo.Services
 
                 if (result)
                 {
-                    Log.Info($"Saved settings to '{path}'.", Feature.Settings);
+                    Log.Info($"Saved settings to '{path}'.", LogAspect.Settings);
                 }
                 else
                 {
-                    Log.Warning($"Could not save settings to '{path}'.", Feature.Settings);
+                    Log.Warning($"Could not save settings to '{path}'.", LogAspect.Settings);
                 }
             }
         }
@@ -547,10 +547,10 @@ namespace OblaRo.Services
 
             // Load user settings
             await LoadAppSettings();
-            Log.Info("Settings loaded.", Feature.StartUp);
+            Log.Info("Settings loaded.", LogAspect.App_Lifecycle);
 
             // Detect hardware information.
-            Log.Info("Loading system info...", Feature.StartUp);
+            Log.Info("Loading system info...", LogAspect.App_Lifecycle);
             await SystemInfo.RefreshAll();
 
             // Show the main window
@@ -569,24 +569,24 @@ namespace OblaRo.Services
             FileVersionInfo releaseInfo = FileVersionInfo.GetVersionInfo(typeof(Uri).Assembly.Location);
             string gitCommit = releaseInfo.ProductVersion;
 
-            Log.Info(Properties.Resources.App_ReleaseName + " " + Version, Feature.StartUp);
-            Log.Info($"Runtime version: {gitCommit} (System.dll), {Environment.Version} (CLR)", Feature.StartUp);
-            Log.Info($"Operating system: {SystemInfo.PlatformName}", Feature.StartUp);
-            Log.Info($"Working directory: {Environment.CurrentDirectory}", Feature.StartUp);
+            Log.Info(Properties.Resources.App_ReleaseName + " " + Version, LogAspect.App_Lifecycle);
+            Log.Info($"Runtime version: {gitCommit} (System.dll), {Environment.Version} (CLR)", LogAspect.App_Lifecycle);
+            Log.Info($"Operating system: {SystemInfo.PlatformName}", LogAspect.App_Lifecycle);
+            Log.Info($"Working directory: {Environment.CurrentDirectory}", LogAspect.App_Lifecycle);
 
             string[] lines = SystemInfo.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
-            Log.Info("Hardware information:", Feature.StartUp);
+            Log.Info("Hardware information:", LogAspect.App_Lifecycle);
 
             foreach (string line in lines)
             {
-                Log.Info($"  {line}", Feature.StartUp);
+                Log.Info($"  {line}", LogAspect.App_Lifecycle);
             }
 
-            Log.Info("Binding hotkey listener...", Feature.StartUp);
+            Log.Info("Binding hotkey listener...", LogAspect.App_Lifecycle);
             KeyHookService.Bind();
 
-            Log.Info("Starting database transaction queue...", Feature.StartUp);
+            Log.Info("Starting database transaction queue...", LogAspect.App_Lifecycle);
             tasks.Add(Repository.StartTransactionQueue());
 
             if (AppSettings.CheckForUpdatesAtLaunch && MainModel is IMainViewModel)
@@ -611,7 +611,7 @@ namespace OblaRo.Services
 
             if (LicenseService != null)
             {
-                Log.Info("Starting license service...", Feature.StartUp);
+                Log.Info("Starting license service...", LogAspect.App_Lifecycle);
                 NotificationService.SendMessage(Properties.Resources.Notification_CheckingLicense, 0);
                 LicenseService.LicenseStatusChanged += HandleLicenseStatusChanged;
                 tasks.Add(LicenseService.Validate());
@@ -729,7 +729,7 @@ namespace OblaRo.Services
 
                 if (Repository.HasPendingWriteTransactions)
                 {
-                    Log.Info("CLosing case with pending writes", Feature.Cases);
+                    Log.Info("CLosing case with pending writes", LogAspect.Case_Lifecycle);
                 }
 
                 if (TrySetCase(null, out Case previous) && raiseCaseChanged)
@@ -772,11 +772,11 @@ namespace OblaRo.Services
 
             try
             {
-                Log.Info("Closing application...", Feature.StartUp);
+                Log.Info("Closing application...", LogAspect.App_Lifecycle);
 
                 if (!userInitiatedShutdown)
                 {
-                    Log.Warning("App was not closed by the user.", Feature.StartUp);
+                    Log.Warning("App was not closed by the user.", LogAspect.App_Lifecycle);
                 }
 
                 finalStep = "setting timer";
@@ -787,37 +787,37 @@ namespace OblaRo.Services
                 Task.Run(async () =>
                    {
                        await Task.Delay(9 * 1000);
-                       Log.Info("Killing application (" + finalStep + ").", Feature.StartUp);
+                       Log.Info("Killing application (" + finalStep + ").", LogAspect.App_Lifecycle);
                        await Task.Delay(1000);
                        Environment.Exit(0);
                    }).HandleFaulted();
 
-                Log.Debug("Stopping hotkey listener.", Feature.StartUp);
+                Log.Debug("Stopping hotkey listener.", LogAspect.App_Lifecycle);
                 finalStep = "stopping keyhook";
                 KeyHookService.Unbind();
-                Log.Debug("Clearing presentation contexts.", Feature.StartUp);
+                Log.Debug("Clearing presentation contexts.", LogAspect.App_Lifecycle);
                 finalStep = "stopping presentation";
                 await Presentation.StopPresenting();
                 finalStep = "clearing media";
                 await Presentation.ClearAll();
-                Log.Debug("Suspending case activity.", Feature.StartUp);
+                Log.Debug("Suspending case activity.", LogAspect.App_Lifecycle);
                 finalStep = "suspending case activity";
                 // The scope is deliberately not disposed. Case activity stays suspended for the
                 // rest of shutdown.
                 await BeginCaseActivitySuspensionScope();
-                Log.Debug("Closing case.", Feature.StartUp);
+                Log.Debug("Closing case.", LogAspect.App_Lifecycle);
                 finalStep = "closing case";
                 await CloseCase();
                 // Work is cancelled only after the case is closed, so the settings save in
                 // CloseCaseInternal is not cut off.
-                Log.Debug("Cancelling remaining background operations.", Feature.StartUp);
+                Log.Debug("Cancelling remaining background operations.", LogAspect.App_Lifecycle);
                 finalStep = "cancelling background operations";
                 WorkQueue.CancelActiveWork();
                 finalStep = "performing shutdown callbacks";
                 await OnShuttingDown();
                 finalStep = "stopping transaction queues";
                 await Repository.StopTransactionQueue();
-                Log.Info("Closed application.", Feature.StartUp);
+                Log.Info("Closed application.", LogAspect.App_Lifecycle);
                 finalStep = "final shutdown";
                 OnShutdown(userInitiatedShutdown);
 
@@ -832,7 +832,7 @@ namespace OblaRo.Services
             }
             catch (Exception ex)
             {
-                Log.Handle(ex, Feature.StartUp, showNotificationPopup: true);
+                Log.Handle(ex, LogAspect.App_Lifecycle, showNotificationPopup: true);
             }
 
             finalStep = "runtime exit";

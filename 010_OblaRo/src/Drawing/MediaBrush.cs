@@ -27,7 +27,7 @@ public static class MediaBrushExtensions
 public class MediaBrush : Brush, IHasViewport
 {
     private SizeI _brushResolution;
-    private System.IAsyncDisposable? _heldMediaReference;
+    private IAsyncDisposable? _heldMediaReference;
     private SizeI _requestedResolution;
     private IMedia? _media;
     private float _rotation;
@@ -257,7 +257,7 @@ public class MediaBrush : Brush, IHasViewport
 
     protected override void OnLastReferenceRemoved()
     {
-        System.IAsyncDisposable? heldMediaReference;
+        IAsyncDisposable? heldMediaReference;
         using (TimedLocker.Lock(SyncLock))
         {
             var media = Media;

@@ -41,7 +41,7 @@ namespace OblaRo.Drawing
             // drawing wins. With no children it is cleared to null, which raises a change that
             // removes the previous value.
             ActiveMedia = ChildCount == 0 ? null :
-                FindDescendants<MediaDrawing>()
+                this.FindDescendants<MediaDrawing>()
                     .OrderBy(m => m.Id)
                     .LastOrDefault();
         }

@@ -261,6 +261,16 @@ namespace OblaRo.Properties {
         public static string App_SupportUri => ResourceManager.GetString(nameof(App_SupportUri), Culture)!;
 
         /// <summary>
+        /// Looks up a string like "https://updates.example/{0}/updates.json".
+        /// </summary>
+        public static string App_UpdatesUri => ResourceManager.GetString(nameof(App_UpdatesUri), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "https://updates.example/".
+        /// </summary>
+        public static string App_UpdatesRoot => ResourceManager.GetString(nameof(App_UpdatesRoot), Culture)!;
+
+        /// <summary>
         /// Looks up a string like "New Case".
         /// </summary>
         public static string Case_NewCase => ResourceManager.GetString(nameof(Case_NewCase), Culture)!;

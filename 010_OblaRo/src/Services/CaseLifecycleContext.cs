@@ -323,7 +323,7 @@ public partial class CaseLifecycleContext : ReferenceCounter, ICaseLifecycleCont
             // cleared either way.
             if (r is not null)
             {
-                await r.Dispose();
+                await r.DisposeAsync();
             }
 
             IsOpen = false;

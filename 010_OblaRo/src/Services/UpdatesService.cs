@@ -210,7 +210,7 @@ namespace OblaRo.Services
         private static bool IsInsideFolder(string path, string folder)
         {
             string root = System.IO.Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);
-            root = System.IO.Path.TrimEndingDirectorySeparator(root) + System.IO.Path.DirectorySeparatorChar;
+            root = root.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
             string full = System.IO.Path.GetFullPath(path);
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }

@@ -69,5 +69,38 @@ public class LicensingTests : IDisposable
             File.Delete(source);
         }
     }
+
+    public static TheoryData<LicenseProvider> UnavailableProviders => new()
+    {
+        new Oc30NameKeyLicenseProvider(null!, null!, null!),
+        new Oc30EmailKeyLicenseProvider(null!, null!, null!),
+        new OverrideLicenseProvider(null!, null!, null!),
+    };
+
+    [Theory]
+    [MemberData(nameof(UnavailableProviders))]
+    public void Provider_without_a_licence_scheme_refuses(LicenseProvider provider)
+    {
+        Assert.False(provider.ValidateLicense().IsActive());
+        Assert.False(provider.Activate(LicenseActivationParameters.Emergency()).IsActive());
+    }
+
+    private SoloOnlineLicenseProvider CreateSoloProvider()
+        => new(null!, new Paths(null!, null!) { UserStorageFolder = _folder, MachineStorageFolder = _folder }, null!);
+
+    [Theory]
+    [InlineData("not a number", "password", LicenseState.Inactive_KeyOrPasswordInvalid)]
+    [InlineData("12345", " ", LicenseState.Inactive_KeyOrPasswordInvalid)]
+    [InlineData("12345", "password", LicenseState.Inactive_ServerInaccessible)]
+    public void Online_activation_needs_the_licence_server(string licenseId, string password, LicenseState expected)
+    {
+        var provider = CreateSoloProvider();
+        var param = new LicenseActivationParameters(LicenseActivationMethod.SoloOnline, null!, licenseId, password, null, null, null!);
+
+        var status = provider.Activate(param);
+
+        Assert.Equal(expected, status.State);
+        Assert.Equal(LicenseState.Inactive_NoLicense, provider.ValidateLicense().State);
+    }
 }
 #endif

@@ -112,7 +112,7 @@ public class AnnotationList : DrawingChildList
             {
                 var annotations = ReadOnly.OfType<Annotation>()
                     .Where(a => aac.CanHaveAnnotation(a))
-                    .SelectClonesToReadOnly(circular: false);
+                    .SelectClonesToReadOnly(deepCopy: false);
 
                 aac.Children.SetItems(annotations);
             }
@@ -120,7 +120,7 @@ public class AnnotationList : DrawingChildList
             // Clones are not linked to their sources, so removal matches by id.
             foreach (var aac in Annotations.ReadOnly.OfType<AnnotatedAnnotation>().Where(a => a.IsSyncingAnnotationsWithMedia))
             {
-                var annotations = added.Where(a => aac.CanHaveAnnotation(a)).SelectClonesToReadOnly(circular: false);
+                var annotations = added.Where(a => aac.CanHaveAnnotation(a)).SelectClonesToReadOnly(deepCopy: false);
                 aac.Children.AddRange(annotations);
                 aac.Children.RemoveRange(removed.SelectToReadOnly(r => r.Id));
             }
@@ -132,14 +132,14 @@ public class AnnotationList : DrawingChildList
         // copied back to the media.
         if (Owner is AnnotatedAnnotation { IsSyncingAnnotationsWithMedia: true } && FindMedia(forMediaEffects: false) is { } media1)
         {
-            var annotations1 = added.Where(a => media1.CanHaveAnnotation(a)).SelectClonesToReadOnly(circular: false);
+            var annotations1 = added.Where(a => media1.CanHaveAnnotation(a)).SelectClonesToReadOnly(deepCopy: false);
             media1.Children.AddRange(annotations1);
             media1.Children.RemoveRange(removed.SelectToReadOnly(r => r.Id));
         }
 
         if (Owner is AnnotationDrawing { Owner: AnnotatedAnnotation { IsSyncingAnnotationsWithMedia: true } } && FindMedia(forMediaEffects: false) is { } media2)
         {
-            var annotations2 = added.Where(a => media2.CanHaveAnnotation(a)).SelectClonesToReadOnly(circular: false);
+            var annotations2 = added.Where(a => media2.CanHaveAnnotation(a)).SelectClonesToReadOnly(deepCopy: false);
             media2.Children.AddRange(annotations2);
             media2.Children.RemoveRange(removed.SelectToReadOnly(r => r.Id));
         }

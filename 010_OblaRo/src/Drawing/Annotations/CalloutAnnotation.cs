@@ -389,8 +389,9 @@ namespace OblaRo.Drawing.Annotations
             // Popup takes the parent's non-overlay effects together with the callout's own
             // effects. The list is replaced only when the count differs, so a change that keeps
             // the count is not applied.
-            var overlayEffects = (Parent?.Effects.Where(e => !(e is OverlayEffect)).ToReadOnly() ?? ReadOnlyArray<Effect>.Empty)
-                .Create(effects);
+            var overlayEffects = ReadOnlyArray.Concat(
+                Parent?.Effects.Where(e => !(e is OverlayEffect)).ToReadOnly() ?? ReadOnlyArray<Effect>.Empty,
+                effects);
             var popupEffects = Popup.Effects.ReadOnly;
 
             if (overlayEffects.Count != popupEffects.Count)
