@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace OblaRo.Licensing;
 
@@ -47,5 +48,24 @@ public static class LicenseStatusExtensions
         isExpired = expirationDate < DateTime.Now;
         expiresOn = expirationDate.ToLongDateString();
         return true;
+    }
+
+    /// <summary>
+    /// The license details the provider shows for the status, and whether the license has expired.
+    /// </summary>
+    public static Dictionary<string, string> GetInfo(this LicenseStatus s, out bool isExpired)
+        => s.Provider.GetLicenseInfo(s, out isExpired);
+
+    /// <summary>
+    /// The result line of an activation: activated, or why not, with the diagnostic code when there
+    /// is one, e.g. "Unknown error (9101)".
+    /// </summary>
+    public static string GetMessage(this LicenseStatus s)
+    {
+        if (s.IsActive())
+            return s.IsEulaPending() ? "License activated; the license agreement must be accepted." : "License activated.";
+
+        var caption = s.State.GetCaption();
+        return string.IsNullOrEmpty(s.DiagnosticCode) ? caption : $"{caption} ({s.DiagnosticCode})";
     }
 }

@@ -90,7 +90,7 @@ public class BatesNumberingService : ServiceBase, IBatesNumberingService
     public IReadOnlyArray<BatesNumberAssignment> GetConsecutiveAssignments(IReadOnlyArray<IL2Media> records, string startingBatesNumber, bool skipExisting)
     {
         // Deduplicate instances of same record
-        records = records.DistinctByEquivalence();
+        records = records.DistinctByEquivalence().ToReadOnly();
 
         var assignments = new List<BatesNumberAssignment>();
         var batesNumber = startingBatesNumber;

@@ -23,9 +23,15 @@ public interface IScriptCanvas : ICanvas
 
     Change<bool> ToggleLinkedSplitScreen();
 
+    Change<bool> SetLinkedSplitScreen(bool isSplitScreen);
+
+    Change<bool> ToggleVideo();
+
     Change<bool> SetVideoVisibility(bool isVisible);
 
     Task<CanvasChange> ClearLinkedMedia();
 
     Task<CanvasChange> ShowNextScene(bool doNotAutoPlay = false);
+
+    void InvalidateScenes();
 }

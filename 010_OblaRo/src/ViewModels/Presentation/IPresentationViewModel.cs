@@ -17,5 +17,9 @@ namespace OblaRo.ViewModels.Presentation
         /// </summary>
         IPresentationContext PresentationContext { get; }
         IPresentationContext ViewModelContext { get; }
+        /// <summary>
+        /// The display the view model is shown on.
+        /// </summary>
+        Devices.IDisplay ShownOn { get; }
     }
 }
