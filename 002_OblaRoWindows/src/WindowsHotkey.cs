@@ -48,13 +48,8 @@ namespace OblaRo.Windows
 		/// </summary>
 		public WindowsHotkey(KeyEventArgs e)
 		{
-			_key = e.Key switch
-			{
-				Key.System => e.SystemKey,
-				Key.ImeProcessed => e.ImeProcessedKey,
-				_ => e.Key,
-			};
-			_modifierKeys = Keyboard.Modifiers;
+			_key = WpfKeyHelper.GetKey(e);
+			_modifierKeys = WpfKeyHelper.GetModifierKeys(e);
 		}
 
 		public Key Key => _key;
@@ -66,7 +61,7 @@ namespace OblaRo.Windows
 		/// <summary>
 		/// A hotkey needs a key other than a modifier key alone, or a typed character.
 		/// </summary>
-		public bool IsValid => !string.IsNullOrEmpty(_text) || (_key != Key.None && !IsModifierKey(_key));
+		public bool IsValid => !string.IsNullOrEmpty(_text) || (_key != Key.None && !WpfKeyHelper.IsModifierKey(_key));
 
 		public override string DisplayName
 		{
@@ -150,12 +145,6 @@ namespace OblaRo.Windows
 				modifierKeys = ModifierKeys.None;
 				return false;
 			}
-		}
-
-		private static bool IsModifierKey(Key key)
-		{
-			return key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt
-				or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin;
 		}
 	}
 }

@@ -41,6 +41,8 @@ namespace OblaRo.Windows.Converters
         TreatmentSplit,
         TreatmentSplitLayoutLocked,
         TreatmentSplitClip,
-        TreatmentSplitClipLayoutLocked
+        TreatmentSplitClipLayoutLocked,
+        SuperscriptVideoFile,
+        VideoFile
     }
 }

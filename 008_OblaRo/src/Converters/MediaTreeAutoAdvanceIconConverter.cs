@@ -1,4 +1,5 @@
 using OblaRo.Models;
+using OblaRo.Windows.Converters;
 using System;
 using System.Globalization;
 using System.Windows.Data;

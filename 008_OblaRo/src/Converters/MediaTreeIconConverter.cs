@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using OblaRo.Models;
+using OblaRo.Windows.Converters;
 using OblaRo.ViewModels;
 
 namespace OblaRo.Converters

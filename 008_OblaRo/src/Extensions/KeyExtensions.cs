@@ -1,4 +1,5 @@
 using System.Windows.Input;
+using Win32 = OblaRo.Windows.Win32;
 
 namespace OblaRo.Extensions;
 
