@@ -22,7 +22,7 @@ namespace OblaRo.ViewModels
         {
             // A child status lets this search be cancelled on its own; it is cancelled in the
             // finally block once the search ends.
-            var searchStatus = new ExecutionStatus(status, true);
+            var searchStatus = new ExecutionStatus(status, true, ExecutionHint.None);
             bool hasMoreResults = false;
 
             if (searchStatus.CancellationToken.IsCancellationRequested)

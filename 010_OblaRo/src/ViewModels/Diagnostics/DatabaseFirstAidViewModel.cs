@@ -56,7 +56,7 @@ public class DatabaseFirstAidViewModel : DatabaseToolViewModelBase, IDatabaseFir
           // The upgrade runs only after the partial check passes. If it throws, the code falls
           // through to recovery with the partial-check result still held as the "before" health,
           // which may carry no record counts.
-          database.Upgrade( DataContext );
+          database.Upgrade( DataContext, ExecutionStatus.None );
 
           // We still need to check because the database might be internally corrupt
           health = await DoWithDatabase( database, DbCheckFull );

@@ -1,3 +1,4 @@
+using OblaRo.Extensions;
 using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.ViewModels.Presentation;
@@ -96,7 +97,7 @@ public class PresentationContentViewModel : DockableViewModelBase, IPresentation
 
         Content.SetItems(new ReadOnlyArray<ContentViewModel>(content, isReadOnlyCollection: true));
     }
-    private void HandleSelectedItemsChanged(object? sender, ItemsChangeEventArgs<CanvasDrawing> e)
+    private void HandleSelectedItemsChanged(object? sender, CollectionChangeEventArgs<CanvasDrawing> e)
     {
         try
         {
@@ -112,7 +113,7 @@ public class PresentationContentViewModel : DockableViewModelBase, IPresentation
             Log.Handle(ex, LogAspect.ViewModel_Selection, false);
         }
     }
-    private void HandleDisplaysChanged(object? sender, ItemsChangeEventArgs<IPresentationDisplayViewModelBase> e)
+    private void HandleDisplaysChanged(object? sender, CollectionChangeEventArgs<IPresentationDisplayViewModelBase> e)
     {
         try
         {

@@ -1,3 +1,4 @@
+using OblaRo.Collections;
 using OblaRo.Drawing;
 using System;
 
@@ -41,7 +42,7 @@ public class SelectionsViewModel : DockableViewModelBase, ISelectionsViewModel
     {
         OnPropertyChanged(nameof(HasAnySelectedRecords));
     }
-    private void HandleSelectedContentChanged(object? sender, ItemsChangeEventArgs<CanvasDrawing> e)
+    private void HandleSelectedContentChanged(object? sender, CollectionChangeEventArgs<CanvasDrawing> e)
     {
         OnPropertyChanged(nameof(HasAnySelectedContent));
     }
