@@ -33,6 +33,16 @@ public static class ObjectExtensions
     }
 
     /// <summary>
+    /// For values that cannot be null where they are used (an event's sender, say): throws
+    /// InvalidOperationException when the value is null, and returns it otherwise.
+    /// </summary>
+    public static T AssertNonNull<T>(this T? value, [CallerArgumentExpression(nameof(value))] string? expression = null)
+        where T : class
+    {
+        return value ?? throw new InvalidOperationException($"'{expression}' was expected to be non-null.");
+    }
+
+    /// <summary>
     /// True when the value equals any of the given values.
     /// </summary>
     public static bool EqualsAny<T>(this T value, params T[] values)
@@ -49,6 +59,11 @@ public static class ObjectExtensions
     /// True when the object is of any of the three types.
     /// </summary>
     public static bool IsOfAnyType<T1, T2, T3>(this object? obj) => obj is T1 || obj is T2 || obj is T3;
+
+    /// <summary>
+    /// True when the object is of any of the four types.
+    /// </summary>
+    public static bool IsOfAnyType<T1, T2, T3, T4>(this object? obj) => obj is T1 || obj is T2 || obj is T3 || obj is T4;
 
     /// <summary>
     /// Runs the action on the value, for use after a null-conditional operator.

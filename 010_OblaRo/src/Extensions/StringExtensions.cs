@@ -127,4 +127,20 @@ public static class StringExtensions
             : first.SequenceEqual(second, comparer);
     }
 
+    /// <summary>
+    /// Hides all but visibleCount characters behind maskChar; position says where the hidden part
+    /// lies: Begin keeps the last characters ("123456789".Mask(4, Begin) gives "*****6789", as the
+    /// licence providers show keys), End keeps the first ones. Null and empty values come back as
+    /// they are.
+    /// </summary>
+    public static string Mask(this string value, int visibleCount, StringMaskPosition position, char maskChar = '*')
+    {
+        if (string.IsNullOrEmpty(value))
+            return value;
+
+        var hidden = Math.Max(0, value.Length - Math.Max(0, visibleCount));
+        return position == StringMaskPosition.Begin
+            ? new string(maskChar, hidden) + value.Substring(hidden)
+            : value.Substring(0, value.Length - hidden) + new string(maskChar, hidden);
+    }
 }

@@ -31,6 +31,7 @@ public interface IRecordSources : IRecordSourceProvider
     IRecordSource<CaseVersion> CaseVersion { get; }
     IRecordSource<Transcript> Transcripts { get; }
     IRecordSource<User> Users { get; }
+    IRecordSource<CaseActivity> Activity { get; }
     IRecordSource<RecordSourceChange> Changes { get; }
     IMediaRecordSource<AudiovisualSegment> AudiovisualSegments { get; }
     IMediaRecordSource<Audiovisual> Audiovisuals { get; }

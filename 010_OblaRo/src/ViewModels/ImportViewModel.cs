@@ -66,7 +66,7 @@ public class ImportViewModel : DialogViewModelBase, IImportViewModel
     /// Reads live app settings; values are copied in on appearing and written back only on a Yes
     /// result, so cancelling leaves them untouched.
     /// </summary>
-    public ImportSettings Settings => OblaRoContext.AppSettings.ImportSettings;
+    public ImportSettings Settings => OblaRoContext.AppSettings.Import;
 
     #endregion
 

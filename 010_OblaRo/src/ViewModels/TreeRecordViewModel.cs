@@ -926,7 +926,7 @@ namespace OblaRo.ViewModels
 
     private async Task<IReadOnlyArray<ICaseRecord>> CopyRecords(IReadOnlyArray<ICaseRecord> sources, IParentRecord target, int toIndex, ICaseContext caseContext, IExecutionStatus status)
     {
-      Guard.IsNotNullOrEmpty(sources, nameof(sources));
+      Guard.IsCountBetween(1, int.MaxValue, sources, nameof(sources));
       using (var repo = await caseContext.Repository.OpenReadWrite(status.CancellationToken))
       {
         // Notebook copies in a notebook tree are deep-cloned by the repository in one step and

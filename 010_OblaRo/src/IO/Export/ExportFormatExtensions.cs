@@ -15,6 +15,8 @@ namespace OblaRo.IO.Export
 
         public static bool IsExhibitList(this ExportFormat e) => e.HasFlag(ExportFormat.ExhibitList);
 
+        public static bool IsNotebook(this ExportFormat e) => e.HasFlag(ExportFormat.Notebooks);
+
         public static bool IsPlainTextFormat(this ExportFormat e) => e.HasFlag(ExportFormat.Flag_AsText);
 
         public static bool IsTextMapFormat(this ExportFormat e) => e.HasFlag(ExportFormat.Flag_AsTextMap);

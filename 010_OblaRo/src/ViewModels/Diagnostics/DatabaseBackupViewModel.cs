@@ -183,7 +183,7 @@ namespace OblaRo.ViewModels.Diagnostics
                                 // list shows progress. newInfo is a separate object, so its result
                                 // is copied back onto the entry the user selected.
                                 backup.Health = DatabaseHealthInfo.Pending(rcLevel);
-                                DatabaseHealthInfo health = database.CheckHealth(rcLevel);
+                                DatabaseHealthInfo health = database.CheckHealth(rcLevel, silent: true, ExecutionStatus.None);
                                 newInfo.Health = health;
                                 backupIsOk = newInfo.Health.IsOk;
                                 backup.Health = newInfo.Health;
@@ -386,7 +386,7 @@ namespace OblaRo.ViewModels.Diagnostics
                     {
                         try
                         {
-                            DatabaseHealthInfo health = database.CheckHealth(DatabaseHealthCheckLevel.IntegrityCheck);
+                            DatabaseHealthInfo health = database.CheckHealth(DatabaseHealthCheckLevel.IntegrityCheck, silent: true, ExecutionStatus.None);
                             newInfo.Health = health;
                             targetOk = newInfo.Health.IsOk;
                         }
@@ -595,7 +595,7 @@ namespace OblaRo.ViewModels.Diagnostics
                         await Task.Delay(50);
                         DatabaseHealthCheckLevel levels = DatabaseHealthCheckLevel.IntegrityCheck;
                         info.Health = DatabaseHealthInfo.Pending(levels);
-                        DatabaseHealthInfo health = db.CheckHealth(levels, executionStatus: status.ToRange(each));
+                        DatabaseHealthInfo health = db.CheckHealth(levels, silent: true, status.ToRange(each));
                         if (health.IsOk) healthy++;
                         info.Health = health;
                         // Restore availability depends on the selected item's health, which has

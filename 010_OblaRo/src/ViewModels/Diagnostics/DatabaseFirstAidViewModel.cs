@@ -4,6 +4,7 @@ using System;
 using System.Threading.Tasks;
 using Data;
 using Humanizer;
+using OblaRo.Extensions;
 using OblaRo.Collections;
 using OblaRo.Threading;
 
@@ -280,7 +281,7 @@ public class DatabaseFirstAidViewModel : DatabaseToolViewModelBase, IDatabaseFir
       status.Progress += HandleCheckProgress;
       Status = "Checking database";
 
-      var health = db.CheckHealth( level, integrityLimit: false, status );
+      var health = db.CheckHealth( level, silent: false, status );
       Status = health.IsOk ? "Database is healthy." : "Database is damaged.";
 
       return health;

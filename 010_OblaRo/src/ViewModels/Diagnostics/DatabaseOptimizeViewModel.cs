@@ -208,11 +208,11 @@ public class DatabaseOptimizeViewModel
                 var uSource = db.RecordSources.Users;
                 var aSource = db.RecordSources.Activity;
 
-                users = db.Select(tx, uSource)
+                users = db.Select(tx, uSource, RecordRange.Default)
                     .ToReadOnlyWhereOfType<User>();
 
                 // Rows are sorted by ActivityOn so the exported file is in time order.
-                activity = db.Select(tx, aSource).OfType<CaseActivity>()
+                activity = db.Select(tx, aSource, RecordRange.Default).OfType<CaseActivity>()
                     .OrderBy(r => r.ActivityOn).ToReadOnly();
             }
 

@@ -92,7 +92,7 @@ public class PresentationContentViewModel : DockableViewModelBase, IPresentation
 
         foreach (var presentationModel in OblaRoContext.Presentation.Viewer.Yield().Concat<IPresentationViewModel>(OblaRoContext.Presentation.Displays))
         {
-            content.AddRange(presentationModel.Content.Descendents.Select(c => new ContentViewModel(c, presentationModel)));
+            content.AddRange(presentationModel.Content.Descendants.Select(c => new ContentViewModel(c, presentationModel)));
         }
 
         Content.SetItems(new ReadOnlyArray<ContentViewModel>(content, isReadOnlyCollection: true));

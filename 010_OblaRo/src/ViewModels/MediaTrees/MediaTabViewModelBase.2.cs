@@ -435,7 +435,7 @@ namespace OblaRo.ViewModels.MediaTrees
 
 					// Only this method moves the state to Searching, and the id check above rules
 					// out any other transition, so anything else here is a logic error.
-					Guard.AreEqual(state, SearchState.Searching);
+					Guard.AreEqual(state, SearchState.Searching, nameof(state));
 
 					_searchState	= SearchState.SearchComplete;
 					_searchStateId++;

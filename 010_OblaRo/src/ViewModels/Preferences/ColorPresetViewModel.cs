@@ -28,7 +28,7 @@ namespace OblaRo.ViewModels.Preferences
             // hotkey until it is applied.
             this.Hotkey = command.Hotkey.Clone(true);
 
-            this.AppSettings = command.CommandContext.OblaRoContext.AppSettings;
+            this.AppSettings = command.CommandContext.AppSettings;
         }
 
         /// <inheritdoc />
