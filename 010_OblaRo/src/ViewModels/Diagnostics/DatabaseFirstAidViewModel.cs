@@ -4,6 +4,7 @@ using System;
 using System.Threading.Tasks;
 using Data;
 using Humanizer;
+using OblaRo.Extensions;
 using OblaRo.Collections;
 using OblaRo.Threading;
 
@@ -56,7 +57,7 @@ public class DatabaseFirstAidViewModel : DatabaseToolViewModelBase, IDatabaseFir
           // The upgrade runs only after the partial check passes. If it throws, the code falls
           // through to recovery with the partial-check result still held as the "before" health,
           // which may carry no record counts.
-          database.Upgrade( DataContext );
+          database.Upgrade( DataContext, ExecutionStatus.None );
 
           // We still need to check because the database might be internally corrupt
           health = await DoWithDatabase( database, DbCheckFull );
@@ -280,7 +281,7 @@ public class DatabaseFirstAidViewModel : DatabaseToolViewModelBase, IDatabaseFir
       status.Progress += HandleCheckProgress;
       Status = "Checking database";
 
-      var health = db.CheckHealth( level, integrityLimit: false, status );
+      var health = db.CheckHealth( level, silent: false, status );
       Status = health.IsOk ? "Database is healthy." : "Database is damaged.";
 
       return health;
