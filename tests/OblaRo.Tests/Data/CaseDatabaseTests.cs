@@ -1,0 +1,147 @@
+// Waits until the case database, its records and sources compile (see the data area's report):
+// remove the #if then.
+#if DATA_IN_BUILD
+using Moq;
+using OblaRo.Collections;
+using OblaRo.Data;
+using OblaRo.IO;
+using OblaRo.Models;
+using OblaRo.Services;
+using OblaRo.Settings;
+using OblaRo.Threading;
+using Xunit;
+
+namespace OblaRo.Tests.Data;
+
+public class CaseDatabaseTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "oblaro-case-" + Guid.NewGuid().ToString("N"));
+    private readonly DataContext _context;
+    private readonly ICaseDatabase _database;
+
+    public CaseDatabaseTests()
+    {
+        // A new case as NewCaseCommand makes one: a copy of the shipped schema, then Initialize.
+        Directory.CreateDirectory(_folder);
+        var path = Path.Combine(_folder, "oc_dbase.sqlite");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Schema", "oc_dbase.sqlite"), path);
+
+        var fileManager = new Mock<IFileManager>();
+        fileManager.Setup(f => f.PreparePath(It.IsAny<string>(), It.IsAny<PathPrepareFlags>())).Returns<string, PathPrepareFlags>((p, _) => p);
+        fileManager.Setup(f => f.IsFile(It.IsAny<string>())).Returns<string>(File.Exists);
+        var oblaRo = new Mock<IOblaRoContext>();
+        oblaRo.Setup(c => c.FileManager).Returns(fileManager.Object);
+        var settings = new PlatformSettings(new SettingsSerializer(), oblaRo.Object);
+        settings.SetDefaults();
+        oblaRo.Setup(c => c.AppSettings).Returns(settings);
+
+        DataContext context = null!;
+        context = new DataContext(
+            (_, _) => throw new NotSupportedException(),
+            (p, s) => new SqliteDatabase(p, s, context),
+            (p, s) => new SqliteCaseDatabase(p, s, context),
+            new Mock<IWorkList>().Object,
+            new Lazy<IRecordSources>(() => new RecordSources(context, new Lazy<IOblaRoContext>(() => oblaRo.Object))),
+            oblaRo.Object);
+        _context = context;
+        _database = context.GetCaseDatabase(path, new DatabaseSettings());
+        _database.Initialize(context);
+    }
+
+    /// <summary>
+    /// Records written to a new case read back with their fields, by key and through a search.
+    /// </summary>
+    [Fact]
+    public void A_new_case_keeps_and_finds_its_media()
+    {
+        var contract = new Document(_context) { Id = "EX-1", Name = "Contract" };
+        var letter = new Document(_context) { Id = "EX-2", Name = "Letter" };
+        using (var txn = _database.BeginTransaction(DatabaseAccess.ReadWrite))
+        {
+            _database.Insert(txn, _context.RecordSources.Documents, ReadOnlyArray.AsReadOnlyArray<IRecord>(contract, letter));
+            var page = contract.CreateChild();
+            page.ParentPrimaryKey = contract.AutoId;
+            page.BarcodeId = 1;
+            page.Name = "First page";
+            _database.Insert(txn, _context.RecordSources.Pages, page.AsReadOnlyArrayOf<IRecord>());
+            _database.CommitTransaction(txn);
+        }
+
+        using (var txn = _database.BeginTransaction(DatabaseAccess.ReadOnly))
+        {
+            Assert.NotNull(_database.SelectCaseProperties(_context.RecordSources));
+
+            var read = _database.Select(txn, contract.DatabaseId.AsReadOnlyArrayOf());
+            var document = Assert.IsType<Document>(Assert.Single(read));
+            Assert.Equal(("EX-1", "Contract"), (document.Id, document.Name));
+
+            var pages = _database.Select(txn, _context.RecordSources.Pages, new RecordRange(new ParentKeyFilter(_context.RecordSources.Pages, contract.AutoId)));
+            Assert.Equal("First page", Assert.IsType<Page>(Assert.Single(pages)).Name);
+
+            var found = _database.SelectIds(txn, new RecordSearchOptions(RecordSearchFilter.ForMediaType(MediaType.Document))
+            {
+                Query = "Lett",
+                QueryMatchLevel = RecordSearchQueryMatchLevel.BeginsWith,
+            });
+            Assert.Equal(letter.DatabaseId, Assert.Single(found).MediaDatabaseId);
+        }
+    }
+
+    /// <summary>
+    /// A filter picks the same records in memory as its SQL picks in the database.
+    /// </summary>
+    [Theory]
+    [InlineData("name", "Contract", "Contract")]
+    [InlineData("name", "contract", "Contract")]
+    [InlineData("begins", "Le", "Letter|Lease")]
+    [InlineData("contains", "ont", "Contract")]
+    [InlineData("in", "Letter|Memo", "Letter")]
+    public void Filters_pick_the_same_records_in_memory_and_in_the_database(string kind, string value, string expected)
+    {
+        var documents = new[] { "Contract", "Letter", "Lease" }
+            .Select((name, i) => new Document(_context) { Id = "D" + i, Name = name })
+            .ToArray();
+        using (var txn = _database.BeginTransaction(DatabaseAccess.ReadWrite))
+        {
+            _database.Insert(txn, _context.RecordSources.Documents, documents.AsReadOnlyArray<IRecord>());
+            _database.CommitTransaction(txn);
+        }
+
+        IRecordFilter filter = kind switch
+        {
+            "name" => new MediaNameFilter(value),
+            "begins" => new MediaNameBeginsWithFilter(value),
+            "contains" => new MediaNameContainsFilter(value),
+            _ => new MediaNameInFilter(value.Split('|')),
+        };
+
+        var inMemory = documents.Where(filter.IsMatch).Select(d => d.Name).ToArray();
+        using var read = _database.BeginTransaction(DatabaseAccess.ReadOnly);
+        var inDatabase = _database.Select(read, _context.RecordSources.Documents, new RecordRange(filter))
+            .Cast<Document>().Select(d => d.Name).ToArray();
+
+        Assert.Equal(expected.Split('|').OrderBy(n => n), inMemory.OrderBy(n => n));
+        Assert.Equal(inMemory.OrderBy(n => n), inDatabase.OrderBy(n => n));
+    }
+
+    /// <summary>
+    /// The settings as a platform part makes them (AppSettings is completed by each platform).
+    /// </summary>
+    private sealed class PlatformSettings(ISettingsSerializer serializer, IOblaRoContext context) : AppSettings(serializer, context)
+    {
+        public override AppSettings CloneEmpty() => new PlatformSettings(Serializer, OblaRoContext);
+    }
+
+    public void Dispose()
+    {
+        SQLiteConnectionPool.Clear();
+        if (Directory.Exists(_folder))
+            Directory.Delete(_folder, true);
+    }
+
+    private static class SQLiteConnectionPool
+    {
+        public static void Clear() => System.Data.SQLite.SQLiteConnection.ClearAllPools();
+    }
+}
+#endif

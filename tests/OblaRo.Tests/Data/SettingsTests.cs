@@ -1,0 +1,86 @@
+// Waits until the settings and their DTOs compile (see the data area's report): remove the #if then.
+#if DATA_IN_BUILD
+using Moq;
+using OblaRo.Collections;
+using OblaRo.IO;
+using OblaRo.Services;
+using OblaRo.Settings;
+using Xunit;
+
+namespace OblaRo.Tests.Data;
+
+public class SettingsTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "oblaro-settings-" + Guid.NewGuid().ToString("N"));
+
+    /// <summary>
+    /// The preferences file written by Save reads back through Load into equal settings, the
+    /// changed values included.
+    /// </summary>
+    [Fact]
+    public async Task Saved_preferences_load_back()
+    {
+        var path = Path.Combine(_folder, "preferences.xml");
+        var saved = CreateSettings();
+        saved.Database.AutoOptimizeOnOpen = !saved.Database.AutoOptimizeOnOpen;
+        saved.MediaRegistration.VideoFileExtensions = new[] { "mp4", "mkv" }.AsReadOnlyArray();
+        saved.Designations.TuningPrerollSeconds = 7;
+
+        await saved.Save(path);
+        var loaded = CreateSettings();
+        await loaded.Load(path);
+
+        Assert.True(File.Exists(path));
+        Assert.Equal(saved.Database.AutoOptimizeOnOpen, loaded.Database.AutoOptimizeOnOpen);
+        Assert.Equal(new[] { "mp4", "mkv" }, loaded.MediaRegistration.VideoFileExtensions);
+        Assert.Equal(7d, loaded.Designations.TuningPrerollSeconds);
+        Assert.True(loaded.IsEquivalent(saved));
+    }
+
+    /// <summary>
+    /// A preferences file that is not XML leaves the settings as they were.
+    /// </summary>
+    [Fact]
+    public async Task A_damaged_preferences_file_leaves_the_settings_unchanged()
+    {
+        var path = Path.Combine(_folder, "preferences.xml");
+        Directory.CreateDirectory(_folder);
+        File.WriteAllText(path, "not xml");
+        var settings = CreateSettings();
+        var defaults = CreateSettings();
+
+        await settings.Load(path);
+
+        Assert.True(settings.IsEquivalent(defaults));
+    }
+
+    private static AppSettings CreateSettings()
+    {
+        var fileManager = new Mock<IFileManager>();
+        fileManager.Setup(f => f.IsFile(It.IsAny<string>())).Returns<string>(File.Exists);
+        fileManager.Setup(f => f.EnsureFolder(It.IsAny<string>())).Callback<string>(p => Directory.CreateDirectory(p));
+        fileManager.Setup(f => f.Replace(It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>()))
+            .Callback<string, string, string>((source, destination, _) => { File.Copy(source, destination, true); File.Delete(source); });
+        var context = new Mock<IOblaRoContext>();
+        context.Setup(c => c.FileManager).Returns(fileManager.Object);
+
+        var settings = new PlatformSettings(new SettingsSerializer(), context.Object);
+        settings.SetDefaults();
+        return settings;
+    }
+
+    /// <summary>
+    /// The settings as a platform part makes them (AppSettings is completed by each platform).
+    /// </summary>
+    private sealed class PlatformSettings(ISettingsSerializer serializer, IOblaRoContext context) : AppSettings(serializer, context)
+    {
+        public override AppSettings CloneEmpty() => new PlatformSettings(Serializer, OblaRoContext);
+    }
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_folder))
+            Directory.Delete(_folder, true);
+    }
+}
+#endif
