@@ -165,7 +165,7 @@ public static class Guard
     /// Assertion that the specified value of generic type <typeparamref name="T"/> is equal to the specified value.
     /// </summary>
     [AssertionMethod]
-    public static void AreEqual<T>(T source, T value, string sourceName, IEqualityComparer<T>? comparer = null,
+    public static void AreEqual<T>(T source, T value, [CallerArgumentExpression(nameof(source))] string sourceName = "", IEqualityComparer<T>? comparer = null,
         string? message = null, LogLevel priorityIfFail = LogLevel.Error, [CallerMemberName] string? memberName = null,
         [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
         where T : struct

@@ -28,4 +28,6 @@ public interface ICollectionBuilder<T> : IList<T>, IReadOnlyList<T>, System.Coll
     bool Sort(Comparison<T> sort);
 
     bool ShiftItems(IReadOnlyArray<int> indices, int shiftBy);
+
+    IReadOnlyArray<T> ToReadOnly(out CollectionChanges<T> changes);
 }

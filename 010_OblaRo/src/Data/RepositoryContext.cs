@@ -5,6 +5,8 @@ using OblaRo.Messaging;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.Utils;
+using static OblaRo.Guard;
+using static OblaRo.TimedLocker;
 
 /// <summary>
 /// Base for read and write sessions on a case database. A session holds at most one lock file and
@@ -220,7 +222,7 @@ internal abstract class RepositoryContext : Repository.RepositoryContextInternal
     {
         // ReleaseLock requires the Acquired state. EndTransaction calls it only after a
         // transaction was set, which itself happens only after the lock was acquired.
-        using (var locker = Lock(SyncLock, useWriteLock: true))
+        using (var locker = Lock(SyncLock))
         {
             AreEqual(_repositoryLockState, RepositoryLockState.Acquired);
             IsNotNull(_repositoryLockFile);

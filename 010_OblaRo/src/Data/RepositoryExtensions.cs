@@ -7,6 +7,7 @@ using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Threading;
 using OblaRo.Utils;
+using static OblaRo.Guard;
 
 public static class RepositoryExtensions
 {

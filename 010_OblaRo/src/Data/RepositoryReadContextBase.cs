@@ -195,7 +195,7 @@ namespace OblaRo.Data
 
         public async Task<int> GetChildCount(IParentRecord parent)
         {
-            ArgumentNullException.ThrowIfNull(parent, nameof(parent));
+            if (parent is null) throw new ArgumentNullException(nameof(parent));
 
             int key = parent.PrimaryKey;
             // Stored primary keys are positive; zero or a negative key means the parent was never
@@ -1409,7 +1409,7 @@ namespace OblaRo.Data
             if (records.Count == 0) return [];
 
             // Duplicates are removed first so each annotation is filled only once.
-            records = records.SelectDistinctToArray()
+            records = records.SelectDistinctToArray(r => r)
                 .AsReadOnlyArray();
 
             var all = new RecordList<IAnnotationRecord>();

@@ -1,6 +1,7 @@
 using System.Data;
 using System.Runtime.CompilerServices;
 using OblaRo.Collections;
+using OblaRo.Diagnostics;
 using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Models;

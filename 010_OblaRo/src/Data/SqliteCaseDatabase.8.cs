@@ -13,8 +13,10 @@ using System.Text;
 using System.Threading;
 using Humanizer;
 using OblaRo.Collections;
+using OblaRo.Diagnostics;
 using OblaRo.Extensions;
 using OblaRo.Models;
+using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
 

@@ -3,6 +3,7 @@ using Microsoft.IdentityModel.JsonWebTokens;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Models;
+using OblaRo.Services;
 using OblaRo.Settings;
 using System;
 using System.Collections.Generic;

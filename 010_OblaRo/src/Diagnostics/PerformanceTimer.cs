@@ -46,6 +46,17 @@ public sealed class PerformanceTimer
 
     public void Start() => _stopwatch.Start();
 
+    /// <summary>
+    /// With <paramref name="reset"/>, starts again from zero; without it, goes on adding up.
+    /// </summary>
+    public void Start(bool reset)
+    {
+        if (reset)
+            _stopwatch.Restart();
+        else
+            _stopwatch.Start();
+    }
+
     public void Stop()
     {
         _stopwatch.Stop();
@@ -68,6 +79,8 @@ public sealed class PerformanceTimer
     /// Writes the time the timer has run, added up over each Start and Stop.
     /// </summary>
     public void MarkAccumulated() => Log.DebugOut($"{Name}: {Format(_stopwatch.Elapsed)} accumulated");
+
+    public void MarkAccumulated(string label) => Log.DebugOut($"{Name}: {label} {Format(_stopwatch.Elapsed)} accumulated");
 
     private static string Format(TimeSpan span) =>
         span.TotalMilliseconds.ToString("0.0", CultureInfo.InvariantCulture) + " ms";

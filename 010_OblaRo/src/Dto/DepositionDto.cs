@@ -11,6 +11,7 @@ using OblaRo.Models;
 using OblaRo.Transcripts;
 using OblaRo.Utils;
 using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
+using static OblaRo.Services.TranscriptLineExtensions;
 
 namespace OblaRo.Dto
 {

@@ -37,4 +37,13 @@ public static class ExceptionExtensions
             1 => errors[0],
             _ => new AggregateException(errors)
         };
+
+    /// <summary>
+    /// Hands the exception to the log as <see cref="Log.Handle"/> does.
+    /// </summary>
+    public static void Handle(this Exception exception, LogAspect feature = LogAspect.General, bool suppressDialog = false,
+        [System.Runtime.CompilerServices.CallerMemberName] string? memberName = null,
+        [System.Runtime.CompilerServices.CallerFilePath] string? sourceFilePath = null,
+        [System.Runtime.CompilerServices.CallerLineNumber] int sourceLineNumber = 0)
+        => Log.Handle(exception, feature, suppressDialog, memberName, sourceFilePath, sourceLineNumber);
 }

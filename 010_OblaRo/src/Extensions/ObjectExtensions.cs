@@ -54,4 +54,9 @@ public static class ObjectExtensions
     /// Runs the action on the value, for use after a null-conditional operator.
     /// </summary>
     public static void Apply<T>(this T value, Action<T> action) => action(value);
+
+    /// <summary>
+    /// True when there is a value.
+    /// </summary>
+    public static bool NotNull(this object? value) => value is not null;
 }

@@ -15,10 +15,6 @@ public static class SequenceExtensions
         where TKey : notnull
         => groups.ToDictionary(g => g.Key, g => g.ToReadOnly());
 
-    public static IReadOnlyDictionary<TKey, IReadOnlyArray<T>> ToReadOnlyDictionary<TKey, T>(this IEnumerable<IGrouping<TKey, T>> groups)
-        where TKey : notnull
-        => groups.ToDictionary();
-
     /// <summary>
     /// The values that are there.
     /// </summary>

@@ -84,7 +84,7 @@ namespace OblaRo.Models
       if (indexRange.IsEmpty) return ReadOnlyArray<TranscriptLine>.Empty;
 
       // Clone the lines because the original transcript might change
-      var lines = allLines.Skip(indexRange.Begin).Take(indexRange.Length).SelectClonesToArray(preserveTypes: false);
+      var lines = allLines.Skip(indexRange.Begin).Take(indexRange.Length).SelectClonesToArray();
 
       // Update the selected lines that were edited
       var validLines = lines.AsReadOnlyArray();

@@ -1,6 +1,7 @@
 using System;
 using OblaRo.Data;
 using OblaRo.Drawing;
+using OblaRo.Graphics.Text;
 
 namespace  OblaRo.Models
 {

@@ -100,7 +100,7 @@ namespace OblaRo.Models
 					// Only fewer than four segments cause a reduction; four or more return the
 					// barcode unchanged.
 					if ((maxBarcodeSegments < 4) && value is not null)
-						value = value.ReduceBarcode(length: maxBarcodeSegments);
+						value = BarcodeHelper.ReduceBarcode(value, maxBarcodeSegments);
 
 					return value;
 

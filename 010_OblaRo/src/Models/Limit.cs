@@ -237,7 +237,7 @@ namespace OblaRo.Models
 			{
 				// Both ends are set under one suspension scope so watchers do not react to a
 				// half-updated range.
-				using (this.BeginNotifySuspensionScope(flushOnDispose: false))
+				using (this.BeginNotifySuspensionScope())
 				{
 					this.FirstPgLn = value.BeginPgLn;
 					this.LastPgLn = value.EndPgLn;

@@ -32,7 +32,7 @@ public class MediaCount : IReadOnlyDictionary<MediaType, int>
 	{
 		// Accumulates rather than replaces; a negative count decrements, and an undefined enum
 		// value gets a new entry.
-		_dict[mediaType] = _dict.GetValueOrDefault(mediaType) + count;
+		_dict[mediaType] = (_dict.TryGetValue(mediaType, out var current) ? current : 0) + count;
 	}
 
 	public bool ContainsKey(MediaType key) => _dict.ContainsKey(key);

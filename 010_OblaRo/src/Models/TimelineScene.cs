@@ -57,7 +57,7 @@ public class TimelineScene : SceneBase<TimelineScene, TimelineSceneAttributes, T
         if (!timelineInfo.DateRange.IsValid || Attachment is not { } attachment)
             return base.GetLabel(labelSettings);
 
-        var timestamp = timelineInfo.DateRange.Begin.ToTranscriptDateTimeString(omitTimeIfZero: false);
+        var timestamp = timelineInfo.DateRange.Begin.ToTranscriptDateTimeString();
         return $"{Barcode} ({timestamp} - {timelineInfo.Title})";
     }
 }

@@ -1,5 +1,6 @@
 using OblaRo.Drawing;
 using OblaRo.Drawing.Effects;
+using OblaRo.Extensions;
 using OblaRo.Spatial;
 using Colors = OblaRo.Graphics.Colors;
 

@@ -46,8 +46,8 @@ namespace OblaRo.Settings
             // Aspects are compared in sorted order, so the same set saved in a different order
             // still counts as equivalent. Folder paths above are compared in their stored order.
             if (!otherSettings.ActivityLogAspects
-                .Order()
-                .SequenceEqual(ActivityLogAspects.Order()))
+                .OrderBy(a => a)
+                .SequenceEqual(ActivityLogAspects.OrderBy(a => a)))
             {
                 return false;
             }

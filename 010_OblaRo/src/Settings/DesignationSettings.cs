@@ -429,7 +429,7 @@ namespace OblaRo.Settings
 
             ScrollingTextSettings.SetDefaults();
 
-            DefaultHighlighters.SetItems(ReadOnlyArray.ToReadOnly(
+            DefaultHighlighters.SetItems(ReadOnlyArray.Create(
                 new HighlighterSettings() { Id = 1, Color = Colors.Blue, Group = HighlighterGroup.Defendant, Description = Properties.Resources.Highlighter_OurDesignations },
                 new HighlighterSettings() { Id = 2, Color = Colors.Red, Group = HighlighterGroup.Plaintiff, Description = Properties.Resources.Highlighter_TheirDesignations },
                 new HighlighterSettings() { Id = 3, Color = Colors.DarkGreen, Group = HighlighterGroup.Defendant, Description = Properties.Resources.Highlighter_OurCounters },

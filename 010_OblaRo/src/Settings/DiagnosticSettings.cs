@@ -44,7 +44,7 @@ namespace OblaRo.Settings
             // files, the logs are capped at about ten megabytes.
             LogFileMaxSizeEach = 1.Megabytes();
 
-            LogViewLevels.SetItems(ReadOnlyArray.ToReadOnly(LogLevel.Error, LogLevel.Warning, LogLevel.Information));
+            LogViewLevels.SetItems(ReadOnlyArray.Create(LogLevel.Error, LogLevel.Warning, LogLevel.Information));
         }
 
         /// <summary>

@@ -170,7 +170,7 @@ public class ExhibitStickerSettings : FilledAnnotationSettings
 			// A shallow copy shares the same field items with the source. A deep copy gives the
 			// destination its own clones of them.
 			destinationStickerSettings.Fields.SetItems((deepCopy) ?
-				Fields.ReadOnly.SelectClonesToReadOnly(compress: true) : Fields.ReadOnly);
+				Fields.ReadOnly.SelectClonesToReadOnly(deepCopy: true) : Fields.ReadOnly);
 			destinationStickerSettings.RoundedCornerRadius = RoundedCornerRadius;
 			destinationStickerSettings.Scale = Scale;
 			destinationStickerSettings.Size = Size;

@@ -97,8 +97,8 @@ public class UserInterfaceSettings : Settings<UserInterfaceSettings>
   {
     // With deepCopy, the destination gets its own clones. Without it, both objects share the same
     // Workspace and CommandHotkey instances.
-    destination.Workspaces.SetItems(deepCopy ? Workspaces.SelectClonesToReadOnly(deep: true) : Workspaces.ReadOnly);
-    destination.CustomHotkeys.SetItems(deepCopy ? CustomHotkeys.SelectClonesToReadOnly(deep: true) : CustomHotkeys.ReadOnly);
+    destination.Workspaces.SetItems(deepCopy ? Workspaces.SelectClonesToReadOnly(deepCopy: true) : Workspaces.ReadOnly);
+    destination.CustomHotkeys.SetItems(deepCopy ? CustomHotkeys.SelectClonesToReadOnly(deepCopy: true) : CustomHotkeys.ReadOnly);
     destination.LockPanes                           = LockPanes;
     destination.UIScale                             = UIScale;
     destination.IsHardwareAccelerationDisabled      = IsHardwareAccelerationDisabled;

@@ -21,6 +21,9 @@ public static class ExecutionTokenExtensions
     public static Work CreateWork(this ExecutionToken token, Func<IExecutionStatus, Task> action, ExecutionHint hint = ExecutionHint.None, int delayMilliseconds = 0, IExecutionStatus? status = null)
         => new(token, WorkDelegate.Create(action), hint, delayMilliseconds, status);
 
+    public static Work<TOutput> CreateWork<TOutput>(this ExecutionToken token, Func<IExecutionStatus, TOutput> func, ExecutionHint hint = ExecutionHint.None, int delayMilliseconds = 0, IExecutionStatus? status = null)
+        => new(token, WorkDelegate.Create(func), hint, delayMilliseconds, status);
+
     public static Task Run(this ExecutionToken token, Action<IExecutionStatus> action, ExecutionHint hint = ExecutionHint.None, int delayMilliseconds = 0, IExecutionStatus? status = null)
         => new Work(token, WorkDelegate.Create(action), hint, delayMilliseconds, status).Run();
 
