@@ -5,7 +5,7 @@ namespace OblaRo.Collections;
 /// <summary>
 /// An immutable, indexable snapshot of items whose type is not known to the reader.
 /// </summary>
-public interface IReadOnlyArray : ICollection
+public interface IReadOnlyArray : ICollection, ICanBeEmpty
 {
     object? this[int index] { get; }
 

@@ -4,6 +4,7 @@ using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Threading;
 using OblaRo.Data;
+using OblaRo.Diagnostics;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.ViewModels;

@@ -73,7 +73,7 @@ namespace OblaRo.Commands;
 			var defaultId = records[0].MediaId.Id;
 			// Only documents and pages have descendants that must be loaded before their children
 			// are walked below.
-			var pdfOnly = records.Where(r => r.IsOfAnyType<Document, Page>()).ToReadOnly();
+			var pdfOnly = records.Where(r => r.IsOfAnyType<Document, Page>()).OfType<IParentRecord>().ToReadOnly();
 			using (var repo = await caseContext.Repository.OpenRead()) {
 				await repo.LoadDescendants(pdfOnly, false, status.CancellationToken);
 

@@ -54,12 +54,12 @@ public class OpenWorkspaceCommand : Command<Workspace>, IOpenWorkspaceCommand
             // A missing file ends as Cancelled after a warning, not as an error result.
             if (!CommandContext.FileManager.IsFile(fullPath))
             {
-                _ = await CommandContext.NavigationService.ShowWarningDialog(Resources.Workspace_LoadWorkspace_ErrorNotFound.Format(fullPath));
+                _ = await CommandContext.NavigationService.ShowWarningDialog(string.Format(Resources.Workspace_LoadWorkspace_ErrorNotFound, fullPath));
                 return CommandResult.Cancelled;
             }
 
             var name = workspace?.Name ?? Path.GetFileNameWithoutExtension(fullPath);
-            status.Message = Resources.Notification_LoadingWorkspace.Format(name);
+            status.Message = string.Format(Resources.Notification_LoadingWorkspace, name);
 
             if (fullPath == null || !await CommandContext.NavigationService.TryLoadLayout(fullPath))
             {
@@ -74,7 +74,7 @@ public class OpenWorkspaceCommand : Command<Workspace>, IOpenWorkspaceCommand
         }
         catch (FileNotFoundException)
         {
-            _ = await CommandContext.NavigationService.ShowWarningDialog(Resources.Workspace_LoadWorkspace_ErrorNotFound.Format(fullPath));
+            _ = await CommandContext.NavigationService.ShowWarningDialog(string.Format(Resources.Workspace_LoadWorkspace_ErrorNotFound, fullPath));
             return CommandResult.Cancelled;
         }
         catch (Exception ex)

@@ -48,7 +48,7 @@ public class RemoveBatesNumbersCommand : RecordCommandBase<IRecordCommandParamet
               var l1s = GetRecords<IL1Media>(l1, true, true);
               foreach (var l in l1s) {
                 await l.LoadChildren(repo);
-                recordsToBates.AddRange(l.Children);
+                recordsToBates.AddRange(l.Children.OfType<ICaseRecord>());
               }
               break;
             }

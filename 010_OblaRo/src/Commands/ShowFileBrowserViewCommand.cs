@@ -1,3 +1,4 @@
+using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Threading;
 using OblaRo.ViewModels;

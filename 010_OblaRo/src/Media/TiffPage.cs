@@ -1,5 +1,7 @@
+using OblaRo.Diagnostics;
 using OblaRo.IO;
 using OblaRo.Services;
+using OblaRo.Spatial;
 using System;
 using System.IO;
 using System.Threading;
@@ -21,7 +23,7 @@ namespace OblaRo.Media {
             try {
                 this.VerifyFile(token);
 
-                this.MediaContext.TiffRasterizer.RasterizeTiff(this.Path, stream);
+                this.MediaContext.TiffRasterizer.RasterizeTiff(this.Path, stream, new SizeI(maxVerticalResolution));
 
                 return Task.FromResult((Stream)stream);
             } catch (Exception) {

@@ -46,6 +46,19 @@ public interface ILimit : IRecord, ICopyable<Limit>
     double Stop { get; set; }
 
     /// <summary>
+    /// The same begin and end as times, with the span between them.
+    /// </summary>
+    TimeSpan StartTime { get; set; }
+    TimeSpan StopTime { get; set; }
+    TimeSpan Duration { get; }
+    TimeRange TimeRange { get; }
+
+    /// <summary>
+    /// True when the limit is coloured by a highlighter (a HighlighterId above zero).
+    /// </summary>
+    bool HasHighlighter { get; }
+
+    /// <summary>
     /// A null isTuned leaves the current tuned state of that end unchanged; true or false sets it.
     /// </summary>
     void SetBeginTime(TimeSpan beginTime, bool? isTuned = null);

@@ -251,6 +251,8 @@ namespace OblaRo.Models
 			set { this.Notifier.SetProperty( ref _highlighterId, value ); }
 		}
 
+		public bool HasHighlighter => this.HighlighterId > 0;
+
 		public int SegmentBarcodeId { get; set; }
 
 		public double MaxLineTime { get; set; }

@@ -11,4 +11,5 @@ public enum NotebookFlags
     IsTargetNotebook = 1 << 1,
     IsNative = 1 << 2,
     IsSmart = 1 << 3,
+    IsSynchChild = 1 << 4,
 }

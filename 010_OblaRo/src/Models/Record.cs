@@ -1,3 +1,4 @@
+using OblaRo.Extensions;
 using OblaRo.Settings;
 using System.Threading;
 
@@ -31,6 +32,19 @@ namespace OblaRo.Models
 
 			return attachment ?? r;
 		}
+
+		/// <summary>
+		/// The record itself when it is media of that level (L1, L2 or L3), else its nearest
+		/// ancestor of that level; null when there is none (or its parents are not loaded).
+		/// </summary>
+		public static IL1Media? FindL1Media(this IRecord r) => FindSelfOrAncestor<IL1Media>(r);
+
+		public static IL2Media? FindL2Media(this IRecord r) => FindSelfOrAncestor<IL2Media>(r);
+
+		public static IL3Media? FindL3Media(this IRecord r) => FindSelfOrAncestor<IL3Media>(r);
+
+		private static T? FindSelfOrAncestor<T>(IRecord r) where T : class
+			=> r as T ?? r?.FindAncestors<T>().FirstOrDefault();
 
 		/// <summary>
 		/// Interlocked keeps concurrent callers from receiving the same negative key.

@@ -36,7 +36,7 @@ namespace OblaRo.Reporting
 					if (!(transcript != null))
 						break;
 
-					strFilename = transcript.GetAbsoluteFilePath(c);
+					strFilename = transcript.GetAbsoluteFilePath();
 
 					if (!File.Exists(strFilename))
 						break;
@@ -71,12 +71,12 @@ namespace OblaRo.Reporting
 		{
 			xmlLink.CaseDbID = source.DatabaseId.ToString();
 			xmlLink.VideoPos = source.Start;
-			xmlLink.IsTuned = source.Options?.IsTuned ?? false;
+			xmlLink.IsTuned = source.Attributes?.IsTuned ?? false;
 			xmlLink.PGLN = source.PageLine.PgLn;
-			xmlLink.HideLink = source.Options?.Unlink ?? false;
-			xmlLink.HideText = source.Options?.HideText ?? false;
-			xmlLink.HideVideo = source.Options?.HideVideo ?? false;
-			xmlLink.SplitScreen = source.Options?.IsSplitScreen ?? false;
+			xmlLink.HideLink = source.Attributes?.Unlink ?? false;
+			xmlLink.HideText = source.Attributes?.HideText ?? false;
+			xmlLink.HideVideo = source.Attributes?.HideVideo ?? false;
+			xmlLink.SplitScreen = source.Attributes?.IsSplitScreen ?? false;
 
 			xmlLink.SourceDbID = source.Attachment?.DatabaseId.ToString();
 			if (source.Attachment != null)
@@ -105,11 +105,11 @@ namespace OblaRo.Reporting
 			xmlDesignation.LastPGLN = limit.LastPageLine.PgLn;
 			xmlDesignation.Highlighter = limit.HighlighterId;
 			xmlDesignation.Name = source.Name ?? "";
-			xmlDesignation.ScrollText = source is Designation d && d.Options?.ScrollText == true;
+			xmlDesignation.ScrollText = source is Designation d && d.Attributes?.ScrollText == true;
 
 			if (source is Designation)
 			{
-				xmlDesignation.VideoID = limit.XmlId.ToString();
+				xmlDesignation.VideoID = limit.SegmentBarcodeId.ToString();
 			}
 			else
 			{

@@ -61,7 +61,7 @@ namespace OblaRo.Reporting
             VideoStart = line.VideoStart;
             VideoStop = line.VideoStop;
             IsEdited = line.IsEdited;
-            IsSynched = line.IsSynched;
+            IsSynched = line.IsSynced;
             IsRedacted = line.IsRedacted;
         }
 

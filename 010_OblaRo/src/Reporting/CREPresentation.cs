@@ -166,7 +166,7 @@ namespace OblaRo.Reporting
 
             if ((cxTranscript = GetCxTranscript()) != null)
             {
-                strValue = COCHelper.FormatReportDate(cxTranscript.DepositionDate);
+                strValue = COCHelper.FormatReportDate(cxTranscript.Date);
             }
 
             return strValue;

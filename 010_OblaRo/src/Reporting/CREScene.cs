@@ -201,7 +201,7 @@ namespace OblaRo.Reporting
                             {
                                 try
                                 {
-                                    strSource = string.Format("{0} {1}", cxDeposition.Transcript.Deponent, COCHelper.FormatReportDate(cxDeposition.Transcript.DepositionDate));
+                                    strSource = string.Format("{0} {1}", cxDeposition.Transcript.Deponent, COCHelper.FormatReportDate(cxDeposition.Transcript.Date));
                                 }
                                 catch
                                 {

@@ -34,7 +34,7 @@ public interface IReportContext
     Case Case { get; }
 
     /// <summary>
-    /// The case's designations (highlighters) for the legacy report builders.
+    /// Where the reports are made.
     /// </summary>
-    IDesignationsContext DesignationsContext { get; }
+    string OutputFolderPath { get; }
 }

@@ -3,6 +3,7 @@ using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Models;
+using OblaRo.Services;
 using OblaRo.Transcripts;
 using System;
 using System.Collections.Generic;

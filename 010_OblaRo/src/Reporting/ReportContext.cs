@@ -26,7 +26,6 @@ public class ReportContext : CaseScopedContext, IReportContext {
                                 Lazy<IWordReportingEngine> wordEngine,
                                 Lazy<IFileManager> fileManager,
                                 Lazy<ITranscriptToolkit> transcriptToolkit,
-                                Lazy<IDesignationsContext> designationsContext,
                                 IOblaRoContext oblaRoContext)
             : base(caseContext, oblaRoContext) {
 
@@ -42,7 +41,6 @@ public class ReportContext : CaseScopedContext, IReportContext {
         ReportFactory = Reporting.ReportFactory.CreateFactory(this);
 
         _transcriptToolkit = transcriptToolkit;
-        _designationsContext = designationsContext;
         _fileManager = fileManager;
 
         // Fixed at construction from the case reports folder.
@@ -55,7 +53,6 @@ public class ReportContext : CaseScopedContext, IReportContext {
 
     private readonly Lazy<IFileManager> _fileManager;
     private readonly Lazy<ITranscriptToolkit> _transcriptToolkit;
-    private readonly Lazy<IDesignationsContext> _designationsContext;
     private Case? _case;
     private readonly Lazy<IPdfReportingEngine> _pdfEngine;
     private readonly Lazy<IExcelReportingEngine> _excelEngine;
@@ -209,8 +206,6 @@ public class ReportContext : CaseScopedContext, IReportContext {
     /// Made from the case folder on first use.
     /// </summary>
     public Case Case => _case ??= new Case(CaseContext.CasePaths.CaseFolder, OblaRoContext);
-
-    public IDesignationsContext DesignationsContext => _designationsContext.Value;
 
     #endregion
 }

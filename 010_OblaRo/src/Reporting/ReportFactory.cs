@@ -6,6 +6,7 @@ using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.Settings;
+using OblaRo.Services;
 using OblaRo.Transcripts;
 using System;
 using System.Collections.Generic;

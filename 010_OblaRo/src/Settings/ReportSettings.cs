@@ -12,6 +12,8 @@ namespace OblaRo.Settings
             TranscriptReportSettings.SetDefaults();
             DesignationReportSettings.SetDefaults();
             ObjectionReportSettings.SetDefaults();
+            LegacyTranscriptReportSettings.SetDefaults();
+            LegacyDesignationReportSettings.SetDefaults();
         }
 
         /// <summary>
@@ -23,6 +25,8 @@ namespace OblaRo.Settings
             TranscriptReportSettings.CopyTo(destination.TranscriptReportSettings, deepCopy);
             DesignationReportSettings.CopyTo(destination.DesignationReportSettings, deepCopy);
             ObjectionReportSettings.CopyTo(destination.ObjectionReportSettings, deepCopy);
+            LegacyTranscriptReportSettings.CopyTo(destination.LegacyTranscriptReportSettings, deepCopy);
+            LegacyDesignationReportSettings.CopyTo(destination.LegacyDesignationReportSettings, deepCopy);
         }
 
         /// <summary>
@@ -32,5 +36,7 @@ namespace OblaRo.Settings
         public TranscriptReportSettings TranscriptReportSettings { get; } = new TranscriptReportSettings();
         public DesignationReportSettings DesignationReportSettings { get; } = new DesignationReportSettings();
         public ObjectionReportSettings ObjectionReportSettings { get; } = new ObjectionReportSettings();
+        public LegacyTranscriptReportSettings LegacyTranscriptReportSettings { get; } = new LegacyTranscriptReportSettings();
+        public LegacyDesignationReportSettings LegacyDesignationReportSettings { get; } = new LegacyDesignationReportSettings();
     }
 }

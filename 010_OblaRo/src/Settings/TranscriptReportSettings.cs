@@ -15,6 +15,7 @@ public class TranscriptReportSettings : ReportTypeSettings<TranscriptReportSetti
 	private bool _highlightTranscriptText;
 	private bool _includeCoverPage;
 	private bool _includeDateOnCover;
+	private string _coverSubtitle;
 	private bool _isSingleFileOutput;
 	private bool _numberPagesPerReport;
 	private TranscriptReportDesignationOverlapPriority _designationOverlapPriority;
@@ -41,6 +42,8 @@ public class TranscriptReportSettings : ReportTypeSettings<TranscriptReportSetti
 
 	public bool IncludeDateOnCover { get => _includeDateOnCover; set => Notifier.SetProperty(ref _includeDateOnCover, value); }
 
+	public string CoverSubtitle { get => _coverSubtitle; set => Notifier.SetProperty(ref _coverSubtitle, value); }
+
 	public bool IsSingleFileOutput { get => _isSingleFileOutput; set => Notifier.SetProperty(ref _isSingleFileOutput, value); }
 
 	public bool NumberPagesPerReport { get => _numberPagesPerReport; set => Notifier.SetProperty(ref _numberPagesPerReport, value); }
@@ -57,6 +60,7 @@ public class TranscriptReportSettings : ReportTypeSettings<TranscriptReportSetti
 		HighlightTranscriptText = true;
 		IncludeCoverPage = true;
 		IncludeDateOnCover = false;
+		CoverSubtitle = null;
 		IsSingleFileOutput = false;
 		NumberPagesPerReport = false;
 		FilenameFormat = FilenameFormat.IdName;
@@ -78,6 +82,7 @@ public class TranscriptReportSettings : ReportTypeSettings<TranscriptReportSetti
 		destination.HighlightTranscriptText = HighlightTranscriptText;
 		destination.IncludeCoverPage = IncludeCoverPage;
 		destination.IncludeDateOnCover = IncludeDateOnCover;
+		destination.CoverSubtitle = CoverSubtitle;
 		destination.IsSingleFileOutput = IsSingleFileOutput;
 		destination.NumberPagesPerReport = NumberPagesPerReport;
 		destination.DesignationOverlapPriority = DesignationOverlapPriority;

@@ -145,7 +145,7 @@ public partial class TranscriptToolkit
             var scripts = new List<DesignationScript>();
 
             // cleanup the incoming starting desig id
-            startingId = BarcodeHelper.CleanBarcode(startingId, removeReservedText: false, allowBlank: false);
+            startingId = BarcodeHelper.CleanBarcode(startingId);
 
             // find starting ID
             var currentId = await BarcodeHelper.GetFirstAvailableId(startingId, repo);

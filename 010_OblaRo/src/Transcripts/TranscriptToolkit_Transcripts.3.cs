@@ -272,7 +272,7 @@ public partial class TranscriptToolkit
         // Duplicate segment ids collapse here, so only the set of distinct ids is checked.
         var allSegmentIds = allSegments
             .Select(s => s.Item.BarcodeId)
-            .Order();
+            .OrderBy(i => i);
 
         var sortedSegmentIds = allSegmentIds
             .Distinct()

@@ -109,7 +109,7 @@ public partial class TranscriptToolkit
         var firstSegment = segments[0];
 
         // read the segments currently stored for the deposition
-        var allOldSegments = await repository.Read(r => depo.GetChildren(r, load: true));
+        var allOldSegments = await repository.Read(r => depo.GetChildren(r));
         var newSegmentIds = segments.SelectToReadOnly(s => s.AutoId);
         var oldSegmentIds = allOldSegments.SelectToReadOnly(s => s.AutoId);
 

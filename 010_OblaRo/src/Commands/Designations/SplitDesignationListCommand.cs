@@ -51,7 +51,7 @@ public class SplitDesignationListCommand : CaseScopedCommand<IRecordCommandParam
     protected override async Task<CommandResult> ExecuteOverride(IRecordCommandParameter param, ICaseContext caseContext, IExecutionStatus status)
     {
         // Records are flattened, so exactly one script must result or the command cancels.
-        var sources = GetRecords<DesignationScript>(param, flatten: true);
+        var sources = GetRecords<DesignationScript>(param);
 
         if (sources.Count != 1)
         {

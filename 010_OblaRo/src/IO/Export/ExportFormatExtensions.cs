@@ -27,6 +27,28 @@ namespace OblaRo.IO.Export
         public static ExportFormat GetTypeFlag(this ExportFormat e) => e & ExportFormat.Mask_Type;
 
         /// <summary>
+        /// Whether the record is of the kind the format's type exports (as the export context takes
+        /// them); false for a format with no type.
+        /// </summary>
+        public static bool IsCompatible(this ExportFormat format, IRecord record) => format.GetTypeFlag() switch
+        {
+            ExportFormat.Audiovisuals | ExportFormat.Documents => record is IMediaRecordWithFile,
+            ExportFormat.Audiovisuals => record is Audiovisual,
+            ExportFormat.Documents => record is Document,
+            ExportFormat.Treatments => record is Treatment,
+            ExportFormat.Clips => record is IClipRecord,
+            ExportFormat.Transcripts => record is Deposition,
+            ExportFormat.DesignationScripts => record is DesignationScript,
+            ExportFormat.MediaScripts => record is MediaScript,
+            ExportFormat.TimelineScripts => record is TimelineScript,
+            ExportFormat.DesignationScenes => record is ISceneRecord { Attachment: Designation },
+            ExportFormat.Notebooks or ExportFormat.ExhibitList => record is Notebook,
+            ExportFormat.Images => record is IMediaRecord,
+            ExportFormat.Activity => record is CaseActivity,
+            _ => false,
+        };
+
+        /// <summary>
         /// A progress title such as "Export 3 designation scripts", from the format's type and the
         /// number of records; false for a format with no type.
         /// </summary>

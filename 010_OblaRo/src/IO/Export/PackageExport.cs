@@ -98,7 +98,7 @@ namespace OblaRo.IO.Export
 				// Descendant annotations are widened to their shared annotations and deduplicated,
 				// so an annotation reached from several notebooks is written once.
 				var treatments = notebooks
-					.SelectMany(n => n.FindRelations(RelationScope.CurrentAndDescendants, d => d.Attachment != null))
+					.SelectMany(n => n.FindRelations<IRecordWithAttachment>(RelationScope.CurrentAndDescendants, d => d.Attachment != null))
 					.SelectMany(a => (a.Attachment?.FindRelations<IAnnotationRecord>(
 					RelationScope.CurrentAndDescendants) ?? ReadOnlyArray<IAnnotationRecord>.Empty))
 					.SelectMany(a => a.SharedAnnotations)
@@ -113,7 +113,7 @@ namespace OblaRo.IO.Export
 				// Only attachments whose level-one media is a Document are kept; distinct
 				// documents are then exported once each.
 				var documents = notebooks
-					.SelectMany(n => n.FindRelations(RelationScope.CurrentAndDescendants, d => d.Attachment != null))
+					.SelectMany(n => n.FindRelations<IRecordWithAttachment>(RelationScope.CurrentAndDescendants, d => d.Attachment != null))
 					.SelectMany(a => a.Attachment?.FindRelations<IMediaRecord>(
 					RelationScope.CurrentAndDescendants, d =>
 					{
@@ -135,7 +135,7 @@ namespace OblaRo.IO.Export
 				// Unlike the document query, this starts from every relation, and a null
 				// Attachment falls back to an empty list.
 				var scripts = notebooks
-					.SelectMany(n => n.FindRelations(RelationScope.CurrentAndDescendants, d => d != null))
+					.SelectMany(n => n.FindRelations<IRecordWithAttachment>(RelationScope.CurrentAndDescendants, d => d != null))
 					.SelectMany(a => a.Attachment?.FindRelations<IMediaRecord>(
 					RelationScope.CurrentAndDescendants, d =>
 					{

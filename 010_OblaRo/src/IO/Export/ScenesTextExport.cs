@@ -100,7 +100,7 @@ namespace OblaRo.IO.Export
 			foreach (var script in Records.Cast<IScriptRecord>())
 			{
 				await script.LoadChildren(repo);
-				scenes[i] = script.Children.ToReadOnly();
+				scenes[i] = script.Children.ToReadOnly<ISceneRecord>();
 				i++;
 			}
 

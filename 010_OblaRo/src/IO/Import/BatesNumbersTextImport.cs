@@ -112,7 +112,7 @@ namespace OblaRo.IO.Import
                     await l1Media.LoadChildren(ImportContext.Repository);
                     // Children are numbered consecutively from the given number, for example a
                     // start of 100 over three children gives 100, 101, 102.
-                    var children = l1Media.Children.ReadOnly.ToReadOnly();
+                    var children = l1Media.Children.ReadOnly.ToReadOnly<IL2Media>();
 
                     foreach (var assignment in ImportContext.BatesService.GetConsecutiveAssignments(children, batesNumber, skipExisting))
                     {

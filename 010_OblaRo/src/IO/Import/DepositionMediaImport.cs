@@ -240,7 +240,7 @@ public partial class DepositionMediaImport : MediaImportBase<DepositionDto>
             await repo.Insert(transcripts);
             IReadOnlyArray<DepositionSegment> segments = toInsert.SelectMany(d => d.Children.ReadOnly).ToReadOnly();
             await repo.Insert(segments);
-            IReadOnlyArray<Limit> limits = segments.SelectToReadOnly(s => s.Limit!);
+            IReadOnlyArray<ILimit> limits = segments.SelectToReadOnly(s => s.Limit!);
             await repo.Insert(limits);
             
             await repo.CommitChanges();

@@ -58,7 +58,7 @@ namespace OblaRo.IO.Import
         AsSanction = 1 << 4,
 
         /// <summary>
-        /// Bits 8 through 13 lie inside Mask_AsFormat but are not used by any flag.
+        /// Bits 10 through 13 lie inside Mask_AsFormat but are not used by any flag.
         /// </summary>
         AsCms = 1 << 5,
 
@@ -71,6 +71,12 @@ namespace OblaRo.IO.Import
         /// The SubRip (.srt) caption file format, which OblaRo has repurposed for transcripts as well.
         /// </summary>
         AsSubRip = 1 << 7,
+
+        /// <summary>
+        /// HTML and Markdown documents.
+        /// </summary>
+        AsHtml = 1 << 8,
+        AsMarkdown = 1 << 9,
 
         #endregion
 
@@ -157,6 +163,8 @@ namespace OblaRo.IO.Import
         NotebooksAsText = Notebooks + AsText,
         NotebooksAsXml = Notebooks + AsXml,
         NotebooksAsPackage = Notebooks + AsPackage,
+        NotebookHtml = Notebooks + AsHtml,
+        NotebookMarkdown = Notebooks + AsMarkdown,
         TreatmentsAsXml = Treatments + AsXml,
         TreatmentsAsPackage = Treatments + AsPackage,
         TranscriptsAsSanction = Transcripts + AsSanction,

@@ -126,7 +126,7 @@ namespace OblaRo.IO.Import
     {
       // The synch-child flag is dropped from imported notebooks, and notebooks marked native are
       // skipped entirely.
-      var flags = dto.Flags & ~NotebookFlags.IsSynchChild;
+      var flags = (NotebookFlags)dto.Flags & ~NotebookFlags.IsSynchChild;
       if (flags.HasFlag(NotebookFlags.IsNative))
         return null;
 

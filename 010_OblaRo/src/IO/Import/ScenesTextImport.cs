@@ -9,6 +9,7 @@ using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Threading;
+using OblaRo.Services;
 using OblaRo.Transcripts;
 using IRepositoryReadContext = OblaRo.Services.IRepositoryReadContext;
 

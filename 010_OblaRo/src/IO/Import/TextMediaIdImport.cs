@@ -1,5 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Models;
+using OblaRo.Services;
 using OblaRo.Threading;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -164,7 +164,7 @@ namespace OblaRo.IO.Import
                         dto.DisplayOrder = Dto.Dto.Create(m2.DisplayOrder);
 
                         // Ensure basic structure is in place before loading and associated records to prevent other reads from loading invalid state
-                        var path = m2.GetAbsoluteFilePath();
+                        var path = m2.DataContext.GetAbsoluteFilePath(m2 as IRecordWithFile);
                         XmlUtil.Save(dto, path, ImportContext.FileManager);
 
                         insertStatus.SetPercentComplete(count += 1, insertByMediaId.Count);
@@ -348,7 +348,7 @@ namespace OblaRo.IO.Import
                 var parent = existing.Parent as IMediaSourceRecord;
                 var existingDrawing = new MediaDrawing(new MediaRecordSet(existing, existing, parent));
                 TreatmentDto exisitingDto = null;
-                if (existing.TryFindExistingMediaPath(out var path))
+                if (existing.TryFindExistingMediaPath(out var path, existing.DataContext))
                 {
                     exisitingDto = XmlUtil.Load<TreatmentDto>(path);
                     exisitingDto.CopyTo(existingDrawing, false);

@@ -335,7 +335,7 @@ namespace OblaRo.Reporting.Legacy
             if (strFileSuffix.Length > 0)
                 strFilename += " - " + strFileSuffix;
 
-            strFileSpec = ReportContext.Settings.OutputFolderPath;
+            strFileSpec = ReportContext.OutputFolderPath;
             // A trailing backslash is appended only to a non-empty folder, so an empty folder
             // yields a bare file name.
             if (strFileSpec.Length > 0 && !strFileSpec.EndsWith(@"\"))

@@ -126,7 +126,7 @@ namespace OblaRo.Reporting.Legacy
                         {
                             // Highlighters are fetched again for each record and copied into that
                             // report.
-                            var highlighters = await ReportContext.DesignationsContext.GetHighlighters();
+                            var highlighters = ReportContext.TranscriptToolkit.Highlighters;
 
                             prReport = new CRGPresentationRun(ReportContext.FileManager);
                             prReport.Style = settings.ReportType;

@@ -104,7 +104,7 @@ namespace OblaRo.Reporting.Legacy
             IL1Media l1 = reportGroup?.MediaRecord?.FindL1Media();
             Guard.IsNotNull(l1, nameof(l1));
             Guard.IsNotNull(reportGroup, nameof(reportGroup));
-            Guard.IsCountBetween(1, int.MaxValue, reportGroup.Sources, nameof(reportGroup.Sources));
+            Guard.IsCountBetween<SourceRecord>(1, int.MaxValue, reportGroup.Sources, nameof(reportGroup.Sources));
 
             try
             { 
@@ -134,7 +134,7 @@ namespace OblaRo.Reporting.Legacy
                     
                     // The highlighters have to be loaded before the transcripts are built, because
                     // CreateTranscript looks them up and adds durations to them.
-                    var highlighters = await ReportContext.DesignationsContext.GetHighlighters();
+                    var highlighters = ReportContext.TranscriptToolkit.Highlighters;
                     transcriptReport.Highlighters.Fill(highlighters);
 
                     // Source data
