@@ -605,6 +605,13 @@ public static class Guard
         [CallerLineNumber] int sourceLineNumber = 0) =>
         Throw("Encountered an unexpected state.", memberName, sourceFilePath, sourceLineNumber);
 
+    /// <summary>
+    /// The exception for a value that should not be null here; the caller throws it
+    /// (<c>throw Guard.UnexpectedNullValue(nameof(x))</c>).
+    /// </summary>
+    public static InvalidOperationException UnexpectedNullValue(string valueName) =>
+        new($"Unexpected null value: {valueName}.");
+
     [AssertionMethod]
     private static bool CheckCondition(bool condition, string conditionString, string? message,
         LogLevel priorityIfFail, string? memberName, string? sourceFilePath, int sourceLineNumber)

@@ -6,6 +6,8 @@ using OblaRo.Windows.Shaders;
 using System;
 using System.Windows.Media;
 using OblaRo.Controls;
+using Brush = System.Windows.Media.Brush;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace OblaRo.Windows.Controls
 {

@@ -57,7 +57,7 @@ namespace OblaRo.Windows.Controls
             WindowsBlurEffect platformEffect = Target.Effect as WindowsBlurEffect;
             // When the radius already matches, the existing effect is dropped and a new one is
             // built below.
-            bool isTargetEffectStale = OblaRo.Extensions.EquivalenceExtensions.IsEquivalent(targetRadius, (float)(platformEffect?.Radius ?? 0d));
+            bool isTargetEffectStale = OblaRo.Extensions.NumericExtensions.IsEquivalent(targetRadius, (float)(platformEffect?.Radius ?? 0d));
             if(isTargetEffectStale)
                 platformEffect = null;
 

@@ -271,7 +271,7 @@ namespace OblaRo.Windows.Controls
 					return false;
 				}
 
-				return canvasContext.AppSettings.PresentationSettings.IsRenderCacheEnabled;
+				return canvasContext.AppSettings.Presentation.IsRenderCacheEnabled;
 			}
 		}
 
@@ -314,7 +314,7 @@ namespace OblaRo.Windows.Controls
 			private set {
 				// Assigning the same context again does nothing. The previous context is always
 				// unbound before the new one is bound.
-				if (!Notifier.SetProperty(ref _canvasContext, value, out var previous, nameof(CanvasContext))) {
+				if (!Notifier.SetProperty(ref _canvasContext, value, out var previous, propertyName: nameof(CanvasContext))) {
 					return;
 				}
 
@@ -336,7 +336,7 @@ namespace OblaRo.Windows.Controls
 		public CacheContext<CachingControl> CacheContext {
 			get => _cacheContext;
 			set {
-				if (!Notifier.SetProperty(ref _cacheContext, value, out var previous, nameof(CacheContext))) {
+				if (!Notifier.SetProperty(ref _cacheContext, value, out var previous, propertyName: nameof(CacheContext))) {
 					return;
 				}
 

@@ -16,6 +16,7 @@ using OblaRo.Threading;
 using OblaRo.ViewModels;
 using Point = System.Windows.Point;
 using Size = OblaRo.Spatial.Size;
+using ImageDrawing = System.Windows.Media.ImageDrawing;
 
 namespace OblaRo.Windows.Services;
 

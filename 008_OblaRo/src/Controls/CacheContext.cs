@@ -9,6 +9,8 @@ using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.Windows.Controls;
+using ImageDrawing = System.Windows.Media.ImageDrawing;
+using OblaRo.Settings;
 
 namespace OblaRo.Controls;
 

@@ -26,6 +26,8 @@ using Point = OblaRo.Spatial.Point;
 using Size = OblaRo.Spatial.Size;
 using Vector = OblaRo.Spatial.Vector;
 using OblaRo.Windows.Controls;
+using MouseButton = System.Windows.Input.MouseButton;
+using Brushes = System.Windows.Media.Brushes;
 
 namespace OblaRo.Controls;
 

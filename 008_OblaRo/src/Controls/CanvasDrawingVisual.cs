@@ -21,6 +21,7 @@ using PlatformColor = System.Windows.Media.Color;
 using PlatformSize = System.Windows.Size;
 using OblaRo.Windows.Controls;
 using OblaRo.Services;
+using ImageDrawing = OblaRo.Drawing.ImageDrawing;
 
 namespace OblaRo.Controls
 {

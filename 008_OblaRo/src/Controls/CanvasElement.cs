@@ -13,6 +13,9 @@ using OblaRo.Threading;
 using Size = OblaRo.Spatial.SizeI;
 using Microsoft.Win32.SafeHandles;
 using OblaRo.Spatial;
+using Brush = System.Windows.Media.Brush;
+using Brushes = System.Windows.Media.Brushes;
+using OblaRo.Windows.Extensions;
 
 namespace OblaRo.Controls
 {

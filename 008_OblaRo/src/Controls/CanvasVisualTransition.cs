@@ -6,6 +6,7 @@ using OblaRo.Drawing;
 using OblaRo.Drawing.Effects;
 using OblaRo.Services;
 using static OblaRo.Extensions.ObjectExtensions;
+using OblaRo.Extensions;
 
 namespace OblaRo.Controls;
 

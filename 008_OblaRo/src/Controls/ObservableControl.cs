@@ -16,7 +16,7 @@ namespace OblaRo.Controls;
 /// Grid that tracks its laid-out size as Bounds and Size and raises PropertyChanged through
 /// AsyncNotifier. It forwards load and DataContext changes to overridable hooks.
 /// </summary>
-public class ObservableControl : Grid, ISender
+public class ObservableControl : Grid, ISender, IHasDispatcher
 {
     bool _isLoaded;
     Size _size;

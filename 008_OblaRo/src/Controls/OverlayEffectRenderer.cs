@@ -5,6 +5,7 @@ using OblaRo.Spatial;
 using System.Linq;
 using System.Windows.Media;
 using OblaRo.Windows.Controls;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace OblaRo.Controls;
 

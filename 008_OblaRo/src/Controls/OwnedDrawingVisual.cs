@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Media;
 using OblaRo.Windows.Controls;
 using OblaRo.Services;
+using Brush = System.Windows.Media.Brush;
 
 namespace OblaRo.Controls;
 

@@ -64,7 +64,7 @@ public abstract class OwnedDrawingVisualBase : DrawingVisual, IHasOwner
     protected bool IsRenderValid
     {
         get => _isRenderValid;
-        set => _isRenderValid.Set(value);
+        set => PropertyHelper.Set(ref _isRenderValid, value);
     }
 
     protected ICanvasContext CanvasContext { get; }
@@ -75,7 +75,7 @@ public abstract class OwnedDrawingVisualBase : DrawingVisual, IHasOwner
         set
         {
             // Re-rendering is needed only when visibility actually changes.
-            if (!_isVisible.Set(value))
+            if (!PropertyHelper.Set(ref _isVisible, value))
             {
                 return;
             }

@@ -8,6 +8,7 @@ using OblaRo.Extensions;
 using OblaRo.Graphics;
 using OblaRo.Spatial;
 using OblaRo.Threading;
+using OblaRo.Windows.Extensions;
 
 namespace OblaRo.Controls;
 

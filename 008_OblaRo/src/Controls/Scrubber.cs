@@ -10,6 +10,10 @@ using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Settings;
 using OblaRo.Media;
+using Brush = System.Windows.Media.Brush;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
+using Color = System.Windows.Media.Color;
+using Canvas = System.Windows.Controls.Canvas;
 
 namespace OblaRo.Controls
 {

@@ -36,7 +36,7 @@ public sealed class MediaRegistrationStatusToBrushConverter : IValueConverter
         {
             // Errors always win; a Brush passed as parameter overrides only the warning and ready
             // colours.
-            if ((status & MediaRegistrationStatus.FlagsError) != 0)
+            if ((status & MediaRegistrationStatus.FatalErrorMask) != 0)
             {
                 return ErrorBrush;
             }
@@ -44,11 +44,11 @@ public sealed class MediaRegistrationStatusToBrushConverter : IValueConverter
             {
                 return (Brush)parameter;
             }
-            else if ((status & MediaRegistrationStatus.FlagsWarning) != 0)
+            else if ((status & MediaRegistrationStatus.WarningMask) != 0)
             {
                 return WarningBrush;
             }
-            else if ((status & MediaRegistrationStatus.Ready) != 0)
+            else if ((status & MediaRegistrationStatus.Ok) != 0)
             {
                 return OkBrush;
             }

@@ -22,11 +22,11 @@ public sealed class MediaRegistrationStatusToTextConverter : IValueConverter
         bool multiline = (parameter as bool?) ?? false;
 
         // Null and Unknown produce null, not text, so the bound element shows nothing.
-        if (status != null && status != MediaRegistrationStatus.Unknown)
+        if (status != null && status != MediaRegistrationStatus.NoStatus)
         {
             // Ready, Processing and Waiting are tested first and in this order, so a status that
             // also carries error flags still shows the first of these that is set.
-            if ((status & MediaRegistrationStatus.Ready) != 0)
+            if ((status & MediaRegistrationStatus.Ok) != 0)
             {
                 return "Ready to add";
             }
@@ -40,7 +40,7 @@ public sealed class MediaRegistrationStatusToTextConverter : IValueConverter
             }
 
             MediaRegistrationStatus errorsAndWarnings =
-                MediaRegistrationStatus.FlagsError | MediaRegistrationStatus.FlagsWarning;
+                MediaRegistrationStatus.FatalErrorMask | MediaRegistrationStatus.WarningMask;
 
             // Past this point the status must carry an error or warning flag; Guard checks that
             // assumption.
@@ -51,47 +51,47 @@ public sealed class MediaRegistrationStatusToTextConverter : IValueConverter
             var conflicts = new List<string>();
             var errors = new List<string>();
 
-            if ((status & MediaRegistrationStatus.ErrorBatesNumberConflict) != 0)
+            if ((status & MediaRegistrationStatus.BatesConflict) != 0)
             {
                 conflicts.Add("Bates number is already in use");
             }
 
-            if ((status & MediaRegistrationStatus.ErrorBatesNumberInvalid) != 0)
+            if ((status & MediaRegistrationStatus.BatesInvalid) != 0)
             {
                 errors.Add("Bates number is not valid");
             }
 
-            if ((status & MediaRegistrationStatus.ErrorCorrupt) != 0)
+            if ((status & MediaRegistrationStatus.FileInvalid) != 0)
             {
                 errors.Add("File is corrupt");
             }
 
-            if ((status & MediaRegistrationStatus.ErrorEncodingUnknown) != 0)
+            if ((status & MediaRegistrationStatus.FileFormatNotSupported) != 0)
             {
                 errors.Add("File uses unknown encoding");
             }
 
-            if ((status & MediaRegistrationStatus.ErrorEncryptionUnknown) != 0)
+            if ((status & MediaRegistrationStatus.FileEncryptionNotSupported) != 0)
             {
                 errors.Add("File uses unknown encryption");
             }
 
-            if ((status & MediaRegistrationStatus.ErrorFileNotFound) != 0)
+            if ((status & MediaRegistrationStatus.FileMissing) != 0)
             {
                 errors.Add("File not found");
             }
 
-            if ((status & MediaRegistrationStatus.ErrorIdDuplicated) != 0)
+            if ((status & MediaRegistrationStatus.IdConflictWithNew) != 0)
             {
                 errors.Add("Duplicate media ID");
             }
 
-            if ((status & MediaRegistrationStatus.ErrorIdHasSceneGroup) != 0)
+            if ((status & MediaRegistrationStatus.IdConflictWithExisting) != 0)
             {
                 conflicts.Add("ID already assigned to existing media");
             }
 
-            if ((status & MediaRegistrationStatus.ErrorIdInvalid) != 0)
+            if ((status & MediaRegistrationStatus.IdInvalid) != 0)
             {
                 errors.Add("Media ID is not valid");
             }

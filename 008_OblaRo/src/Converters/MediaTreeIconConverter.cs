@@ -220,10 +220,12 @@ namespace OblaRo.Converters
                 case MediaType.Clip:
                     return TreeIcon.Page;
 
-                case MediaType.Note:
+                // The core's media types have no Note or Media; their icons go to the types that
+                // show them as records (treatments and deposition segments).
+                case MediaType.Treatment:
                     return TreeIcon.Treatment;
 
-                case MediaType.Media:
+                case MediaType.DepositionSegment:
                     return TreeIcon.DepositionSegment;
 
                 // Unlisted media types show no icon.

@@ -153,18 +153,18 @@ public static class DependencyObjectExtensions
 	{
 		// Text boxes are pushed first explicitly, then every binding on each descendant is
 		// updated.
-		UpdateBindings(dependencyObject, BindingUpdateDirection.SourceToTarget);
+		UpdateBindings(dependencyObject, BindingUpdateDirection.UpdateViewModelFromView);
 	}
 
 	public static void UpdateBindingTargets(this DependencyObject dependencyObject)
 	{
-		UpdateBindings(dependencyObject, BindingUpdateDirection.TargetToSource);
+		UpdateBindings(dependencyObject, BindingUpdateDirection.UpdateViewFromViewModel);
 	}
 
 	public static void UpdateBindings(this DependencyObject dependencyObject, BindingUpdateDirection direction = BindingUpdateDirection.Both)
 	{
-		var doUpdateSources = direction is BindingUpdateDirection.SourceToTarget or BindingUpdateDirection.Both;
-		var doUpdateTargets = direction is BindingUpdateDirection.TargetToSource or BindingUpdateDirection.Both;
+		var doUpdateSources = direction is BindingUpdateDirection.UpdateViewModelFromView or BindingUpdateDirection.Both;
+		var doUpdateTargets = direction is BindingUpdateDirection.UpdateViewFromViewModel or BindingUpdateDirection.Both;
 
 		// Flags are inverted because the private overload takes "do not" switches.
 		UpdateBindings(dependencyObject, !doUpdateSources, !doUpdateTargets);

@@ -14,6 +14,7 @@ using WM = System.Windows.Media;
 using WMI = System.Windows.Media.Imaging;
 using OblaRo.Collections;
 using OblaRo.Services;
+using OblaRo.Windows.Extensions;
 
 namespace OblaRo.Media
 {

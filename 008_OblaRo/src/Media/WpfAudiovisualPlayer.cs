@@ -9,6 +9,7 @@ using OblaRo.Settings;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.Spatial;
+using OblaRo.Windows.Extensions;
 
 namespace OblaRo.Media
 {

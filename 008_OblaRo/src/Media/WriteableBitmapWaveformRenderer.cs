@@ -13,6 +13,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using Colors = OblaRo.Graphics.Colors;
+using OblaRo.Windows.Extensions;
 
 namespace OblaRo.Media;
 

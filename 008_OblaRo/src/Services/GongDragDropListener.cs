@@ -186,9 +186,9 @@ public class GongDragDropListener : DragDropListener, IDropTarget, IDragSource
         }
 
         // Center wins over Before/After when several flags are set.
-        if (dragDrop.DropPosition.HasFlag(DropPosition.Center))
+        if (dragDrop.DropPosition.HasFlag(DropPosition.OnItem))
             dropInfo.DropTargetAdorner = typeof(DropTargetHighlightAdorner);
-        else if (dragDrop.DropPosition.HasFlag(DropPosition.Before) || dragDrop.DropPosition.HasFlag(DropPosition.After))
+        else if (dragDrop.DropPosition.HasFlag(DropPosition.BeforeItem) || dragDrop.DropPosition.HasFlag(DropPosition.AfterItem))
             dropInfo.DropTargetAdorner = typeof(DropTargetInsertionAdorner);
         else
             dropInfo.DropTargetAdorner = null;
@@ -250,22 +250,22 @@ public static class DropListenerExtensions
     {
         var output = DropPosition.None;
         if (position.HasFlag(RelativeInsertPosition.BeforeTargetItem))
-            output |= DropPosition.Before;
+            output |= DropPosition.BeforeItem;
         if (position.HasFlag(RelativeInsertPosition.AfterTargetItem))
-            output |= DropPosition.After;
+            output |= DropPosition.AfterItem;
         if (position.HasFlag(RelativeInsertPosition.TargetItemCenter))
-            output |= DropPosition.Center;
+            output |= DropPosition.OnItem;
         return output;
     }
 
     public static RelativeInsertPosition ToRelativeInsertPosition(this DropPosition position)
     {
         var output = RelativeInsertPosition.None;
-        if (position.HasFlag(DropPosition.Before))
+        if (position.HasFlag(DropPosition.BeforeItem))
             output |= RelativeInsertPosition.BeforeTargetItem;
-        if (position.HasFlag(DropPosition.After))
+        if (position.HasFlag(DropPosition.AfterItem))
             output |= RelativeInsertPosition.AfterTargetItem;
-        if (position.HasFlag(DropPosition.Center))
+        if (position.HasFlag(DropPosition.OnItem))
             output |= RelativeInsertPosition.TargetItemCenter;
         return output;
     }
@@ -304,7 +304,7 @@ public static class DropListenerExtensions
         else if (dragData is ITreeRecordViewModel)
         {
             output.Dragging = dropData.ToReadOnlyWhereOfType<ITreeRecordViewModel>();
-            output.DragType = DragType.Tree;
+            output.DragType = DragType.RecordTreeNodes;
             SetTreeItemDraggedFromCollection(output);
         }
         else if (dragData is IFilesystemItemViewModel)
@@ -314,7 +314,7 @@ public static class DropListenerExtensions
                 .WhereNotNull()
                 .ToArray();
             output.Dragging = new ReadOnlyArray<string>(strings, true);
-            output.DragType = DragType.FilesystemItem;
+            output.DragType = DragType.FilesystemPaths;
             SetTreeItemDraggedFromCollection(output);
         }
         else if (dragData is IFilesystemItem)
@@ -324,7 +324,7 @@ public static class DropListenerExtensions
                 .WhereNotNull()
                 .ToArray();
             output.Dragging = new ReadOnlyArray<string>(strings, true);
-            output.DragType = DragType.FilesystemItem;
+            output.DragType = DragType.FilesystemPaths;
         }
         else if (dragData is IDataObject data)
         {
@@ -333,7 +333,7 @@ public static class DropListenerExtensions
                 if (data.GetData(DataFormats.FileDrop) is string[] paths)
                 {
                     output.Dragging = new ReadOnlyArray<string>(paths, true);
-                    output.DragType = DragType.FilesystemItem;
+                    output.DragType = DragType.FilesystemPaths;
                 }
             }
             catch (System.Runtime.InteropServices.COMException) // Clipboard probably unavailable
@@ -355,17 +355,17 @@ public static class DropListenerExtensions
             {   // We can sometimes find a better target...
                 // Before needs an item at InsertIndex; After needs one at InsertIndex - 1, so the
                 // end of the list only matches After.
-                if (output.DropPosition.HasFlag(DropPosition.Before) &&
+                if (output.DropPosition.HasFlag(DropPosition.BeforeItem) &&
                    dropInfo.InsertIndex <= list.Items.Count - 1)
                 {
                     output.DroppedOnto = list.Items[dropInfo.InsertIndex];
-                    output.DropPosition = DropPosition.Before;
+                    output.DropPosition = DropPosition.BeforeItem;
                 }
-                else if (output.DropPosition.HasFlag(DropPosition.After) &&
+                else if (output.DropPosition.HasFlag(DropPosition.AfterItem) &&
                         dropInfo.InsertIndex - 1 >= 0)
                 {
                     output.DroppedOnto = list.Items[dropInfo.InsertIndex - 1];
-                    output.DropPosition = DropPosition.After;
+                    output.DropPosition = DropPosition.AfterItem;
                 }
             }
             if (output.DroppedOnto == null)

@@ -18,6 +18,7 @@ using Size = OblaRo.Spatial.Size;
 using Windows = System.Windows;
 using WpfPoint = System.Windows.Point;
 using WpfRect = System.Windows.Rect;
+using ImageDrawing = System.Windows.Media.ImageDrawing;
 
 namespace OblaRo.Services {
 	[ServiceRegistration(ServiceInstanceScope.Transient,

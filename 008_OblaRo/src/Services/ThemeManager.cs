@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows;
+using Colors = OblaRo.Graphics.Colors;
 
 namespace OblaRo.Services
 {

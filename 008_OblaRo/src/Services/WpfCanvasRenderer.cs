@@ -9,6 +9,8 @@ using OblaRo.Extensions;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.Windows.Controls;
+using ImageDrawing = System.Windows.Media.ImageDrawing;
+using OblaRo.Windows.Extensions;
 
 namespace OblaRo.Services {
 	public abstract class WpfCanvasRenderer : BufferedCanvasRenderer,

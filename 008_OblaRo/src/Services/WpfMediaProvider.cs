@@ -22,6 +22,8 @@ using DropShadowEffect = OblaRo.Drawing.Effects.DropShadowEffect;
 using WpfEffects = System.Windows.Media.Effects;
 using WpfPoint = System.Windows.Point;
 using ITextFormat = OblaRo.Graphics.Text.ITextFormat;
+using StrokeJointStyle = OblaRo.Graphics.StrokeJointStyle;
+using OblaRo.Windows.Extensions;
 
 namespace OblaRo.Services
 {
@@ -851,10 +853,10 @@ namespace OblaRo.Services
 
             // A non-mitered stroke is cloned so the drawing's own stroke keeps its joint style. A
             // mitered stroke already has the style, so setting it is a no-op.
-            var outlineStroke = (stroke.JointStyle != StrokeJointStyle.Mitered)
+            var outlineStroke = (stroke.JointStyle != StrokeJointStyle.Angled)
                                    ? stroke.Clone(true)
                                    : stroke;
-            outlineStroke.JointStyle = StrokeJointStyle.Mitered;
+            outlineStroke.JointStyle = StrokeJointStyle.Angled;
             var pen = GetPlatformStroke(outlineStroke, drawing, canvasContext);
 
             const double tolerance = 0.0001;

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using OblaRo.ViewModels;
+using OblaRo.Windows.Views;
 
 namespace OblaRo.Views
 {

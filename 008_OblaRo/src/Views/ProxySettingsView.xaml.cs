@@ -1,6 +1,6 @@
 namespace OblaRo.Views
 {
-  using OblaRo.Globals;
+
   using OblaRo.ViewModels;
   using System.Runtime.ExceptionServices;
   using System.Windows;

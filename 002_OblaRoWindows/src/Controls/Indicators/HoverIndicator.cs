@@ -21,7 +21,7 @@ namespace OblaRo.Windows.Controls.Indicators
 
 		protected override void UpdateIndicatorStyle()
 		{
-			var style = this.CanvasContext?.AppSettings.PresentationSettings.HoverIndicatorStyle;
+			var style = this.CanvasContext?.AppSettings.Presentation.HoverIndicatorStyle;
 			this.UpdateIndicatorStyle(style);
 		}
 

@@ -19,6 +19,7 @@ using OblaRo.Views;
 namespace OblaRo.Windows.Views.Designations
 {
     using IEditableCollectionView = System.ComponentModel.IEditableCollectionView;
+using OblaRo.Windows.Extensions;
 
     /// <summary>
     /// Interaction logic for DesignationEditorView.xaml

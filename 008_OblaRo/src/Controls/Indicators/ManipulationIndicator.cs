@@ -18,6 +18,7 @@ using Point = OblaRo.Spatial.Point;
 using Rectangle = OblaRo.Spatial.Rectangle;
 using Vector = OblaRo.Spatial.Vector;
 using OblaRo.Windows.Controls.Indicators;
+using Brush = System.Windows.Media.Brush;
 
 namespace OblaRo.Controls.Indicators
 {
@@ -516,7 +517,7 @@ namespace OblaRo.Controls.Indicators
     {
       base.OnPresentationSettingsChanged();
       UpdateIndicatorStyle();
-      InvalidateRender(refreshStyle: true);
+      InvalidateRender(true);
     }
 
     protected virtual IReadOnlyArray<IndicatorEdgeHandle> RefreshEdgeHandles(Shape shape)

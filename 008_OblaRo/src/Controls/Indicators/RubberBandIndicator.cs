@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using OblaRo.Services;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace OblaRo.Controls.Indicators;
 

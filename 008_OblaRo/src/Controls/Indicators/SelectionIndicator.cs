@@ -11,6 +11,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Brushes = System.Windows.Media.Brushes;
 using OblaRo.Windows.Controls.Indicators;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
+using Color = System.Windows.Media.Color;
 
 namespace OblaRo.Controls.Indicators;
 

@@ -15,6 +15,7 @@ using System.Windows.Media;
 using Brushes = System.Windows.Media.Brushes;
 using Vector = OblaRo.Spatial.Vector;
 using OblaRo.Windows.Controls.Indicators;
+using Thickness = System.Windows.Thickness;
 
 namespace OblaRo.Controls.Indicators;
 

@@ -95,7 +95,7 @@ public partial class TranscriptViewerView : TranscriptViewerViewBase
 
     private void HandleCopy(object sender, ExecutedRoutedEventArgs e)
     {
-        ViewModel?.CopySelectedText(copyWithTimeCodes: true);
+        ViewModel?.CopySelectedText(true);
     }
 
     private void GoToText_PreviewKeyDown(object sender, KeyEventArgs e)

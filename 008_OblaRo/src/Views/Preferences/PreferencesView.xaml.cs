@@ -6,6 +6,7 @@ using System.Windows.Input;
 using OblaRo.Extensions;
 using OblaRo.ViewModels.Preferences;
 using OblaRo.Windows.Views;
+using OblaRo.Windows.Extensions;
 
 namespace OblaRo.Views.Preferences
 {
