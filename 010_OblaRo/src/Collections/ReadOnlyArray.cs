@@ -192,6 +192,14 @@ public static class ReadOnlyArray
     }
 
     /// <summary>
+    /// Each group's items as a read-only array under the group's key.
+    /// </summary>
+    public static IReadOnlyDictionary<TKey, IReadOnlyArray<T>> ToReadOnlyDictionary<TKey, T>(this IEnumerable<IGrouping<TKey, T>> groups)
+    {
+        return groups.ToDictionary(g => g.Key, g => g.ToReadOnly());
+    }
+
+    /// <summary>
     /// Copies the items that are of type <typeparamref name="T"/>; others are left out.
     /// </summary>
     public static IReadOnlyArray<T> ToReadOnly<T>(this System.Collections.IEnumerable items)
