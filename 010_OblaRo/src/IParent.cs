@@ -7,6 +7,10 @@ namespace OblaRo;
 /// </summary>
 public interface IParent : IHasChildren
 {
+    /// <summary>
+    /// How many children the parent has.
+    /// </summary>
+    int ChildCount { get; }
 }
 
 /// <summary>

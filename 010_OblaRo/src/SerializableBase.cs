@@ -67,5 +67,5 @@ public abstract class SerializableBase<TSelf> : ConstructibleBase<TSelf>, ISeria
 	/// <summary>
 	/// Gets the array of data fields for this instance.
 	/// </summary>
-	IReadOnlyArray<DataField> ISerializable.DataFields => _fieldProvider.Fields;
+	public IReadOnlyArray<DataField> DataFields => _fieldProvider.Fields;
 }

@@ -90,4 +90,13 @@ public class ObservableList<T> : IndexedList<T>, IObservableList<T>
                 _ = Notifier.RaiseEvent(ItemsRemoved, new ItemsEventArgs<T>(changes.Removed));
         }
     }
+
+    /// <summary>
+    /// From now on the list raises its events on the thread that changes it, for lists filled
+    /// from a background task.
+    /// </summary>
+    public void SynchronizeNotificationsPermanently()
+    {
+        Notifier.SynchronizeNotificationsPermanently();
+    }
 }

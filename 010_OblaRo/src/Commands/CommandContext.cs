@@ -46,14 +46,17 @@ namespace OblaRo.Commands
 
     public LicenseStatus LicenseStatus => OblaRoContext.LicenseStatus;
 
+    public INotificationService NotificationService { get; }
+
     #endregion
 
     #region Constructors
 
-    public CommandContext(Lazy<ICommandManager> commandManager, IWorkList workList, INavigationService navigationService, IOblaRoContext oblaRoContext) : base(oblaRoContext)
+    public CommandContext(Lazy<ICommandManager> commandManager, IWorkList workList, INavigationService navigationService, IOblaRoContext oblaRoContext, INotificationService notificationService) : base(oblaRoContext)
     {
       WorkList = workList;
       NavigationService = navigationService;
+      NotificationService = notificationService;
 
       _commandManager = commandManager;
     }

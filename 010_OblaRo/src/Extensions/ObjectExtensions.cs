@@ -74,4 +74,14 @@ public static class ObjectExtensions
     /// True when there is a value.
     /// </summary>
     public static bool NotNull(this object? value) => value is not null;
+
+    /// <summary>
+    /// Runs the action on the value and returns the value, so settings can be chained on a new
+    /// object.
+    /// </summary>
+    public static T Assign<T>(this T value, Action<T> action)
+    {
+        action(value);
+        return value;
+    }
 }

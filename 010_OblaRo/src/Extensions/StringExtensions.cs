@@ -153,4 +153,15 @@ public static class StringExtensions
             ? new string(maskChar, hidden) + value.Substring(hidden)
             : value.Substring(0, value.Length - hidden) + new string(maskChar, hidden);
     }
+
+    /// <summary>
+    /// Joins the values as a list, "A, B, C".
+    /// </summary>
+    public static string Join(this IEnumerable<string?> values) => Join(values, ", ");
+
+    /// <summary>
+    /// The values that hold more than white space.
+    /// </summary>
+    public static IEnumerable<string> WhereNotNullOrWhiteSpace(this IEnumerable<string?> values)
+        => values.Where(v => !string.IsNullOrWhiteSpace(v)).Select(v => v!);
 }

@@ -109,5 +109,25 @@ namespace OblaRo.Media
             new($"{path}:{pageNumber}");
 
         private IFileManager FileManager { get; }
+
+        /// <summary>
+        /// The cached media as an observable list, kept in step with every addition and removal,
+        /// for views that show what the cache holds.
+        /// </summary>
+        public IReadOnlyObservableList<IMedia> Items => ItemList;
+
+        private ObservableList<IMedia> ItemList { get; } = new();
+
+        protected override void OnItemsAdded(System.Collections.Generic.IReadOnlyList<IMedia> added)
+        {
+            ItemList.AddRange(added.ToReadOnly());
+            base.OnItemsAdded(added);
+        }
+
+        protected override void OnItemsRemoved(System.Collections.Generic.IReadOnlyList<IMedia> removed)
+        {
+            ItemList.RemoveRange(removed.ToReadOnly());
+            base.OnItemsRemoved(removed);
+        }
     }
 }

@@ -65,4 +65,24 @@ public sealed class MediaDrawingCache : ReferenceHoldingCache<MediaDrawing>
         key = new CacheKey(record.MediaRecord.DatabaseId.ToString());
         return true;
     }
+
+    /// <summary>
+    /// The cached drawings as an observable list, kept in step with every addition and removal,
+    /// for views that show what the cache holds.
+    /// </summary>
+    public IReadOnlyObservableList<MediaDrawing> Items => ItemList;
+
+    private ObservableList<MediaDrawing> ItemList { get; } = new();
+
+    protected override void OnItemsAdded(System.Collections.Generic.IReadOnlyList<MediaDrawing> added)
+    {
+        ItemList.AddRange(added.ToReadOnly());
+        base.OnItemsAdded(added);
+    }
+
+    protected override void OnItemsRemoved(System.Collections.Generic.IReadOnlyList<MediaDrawing> removed)
+    {
+        ItemList.RemoveRange(removed.ToReadOnly());
+        base.OnItemsRemoved(removed);
+    }
 }

@@ -152,6 +152,15 @@ namespace OblaRo.Reporting
 		}
 
 
+		/// <summary>
+		/// An unknown date gives an empty string, as an empty date string does.
+		/// </summary>
+		public static string FormatReportDate(DateTime? dateTime)
+		{
+			return dateTime.HasValue ? FormatReportDate(dateTime.Value) : "";
+		}
+
+
 		public static int PGLNToLine(long lPGLN)
 		{
 			try

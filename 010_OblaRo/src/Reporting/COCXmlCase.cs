@@ -82,7 +82,7 @@ namespace OblaRo.Reporting
         {
             if (m_Case == null)
             {
-                m_Case = new CaseProperties();
+                m_Case = new CaseProperties(null);
             }
             return m_Case;
         }

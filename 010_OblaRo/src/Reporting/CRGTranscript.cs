@@ -107,14 +107,14 @@ namespace OblaRo.Reporting
                 {
                     // Empty fonts and sizes are given defaults (Arial, 12) inside the settings
                     // object itself, so the change outlasts this call.
-                    if (reportSettings.NormalTextStyle.FontFamily.Length == 0)
-                        reportSettings.NormalTextStyle.FontFamily = "Arial";
+                    if (reportSettings.NormalTextStyle.Format.FontFamily.Length == 0)
+                        reportSettings.NormalTextStyle.Format.FontFamily = "Arial";
 
-                    if (reportSettings.NormalTextStyle.FontSize <= 0)
-                        reportSettings.NormalTextStyle.FontSize = 12;
+                    if (reportSettings.NormalTextStyle.Format.FontSize <= 0)
+                        reportSettings.NormalTextStyle.Format.FontSize = 12;
 
-                    if( !AddAttribute( xfReportElement, XML_ATTRIBUTE_FONT_NAME, reportSettings.NormalTextStyle.FontFamily ) ||
-                        !AddAttribute( xfReportElement, XML_ATTRIBUTE_FONT_SIZE, reportSettings.NormalTextStyle.FontSize ) ||
+                    if( !AddAttribute( xfReportElement, XML_ATTRIBUTE_FONT_NAME, reportSettings.NormalTextStyle.Format.FontFamily ) ||
+                        !AddAttribute( xfReportElement, XML_ATTRIBUTE_FONT_SIZE, reportSettings.NormalTextStyle.Format.FontSize ) ||
                         !AddAttribute( xfReportElement, XML_ATTRIBUTE_WORD_WRAP_ENABLED, reportSettings.IsWordWrapEnabled ) ||
                         !AddAttribute( xfReportElement, XML_ATTRIBUTE_HIGHLIGHT_TRANSCRIPT_TEXT, reportSettings.HighlightTranscriptText ) ||
                         !AddAttribute( xfReportElement, XML_ATTRIBUTE_MIN_HIGHLIGHT_LIGHTNESS, reportSettings.MinHighlightLightness ) )
@@ -128,15 +128,15 @@ namespace OblaRo.Reporting
                 {
                     if (reportSettings != null)
                     {
-                        if (reportSettings.CondensedTextStyle.FontFamily.Length == 0)
-                            reportSettings.CondensedTextStyle.FontFamily = "Arial";
+                        if (reportSettings.CondensedTextStyle.Format.FontFamily.Length == 0)
+                            reportSettings.CondensedTextStyle.Format.FontFamily = "Arial";
 
                         // The condensed default size is 10, smaller than the normal default of 12.
-                        if (reportSettings.CondensedTextStyle.FontSize <= 0)
-                            reportSettings.CondensedTextStyle.FontSize = 10;
+                        if (reportSettings.CondensedTextStyle.Format.FontSize <= 0)
+                            reportSettings.CondensedTextStyle.Format.FontSize = 10;
 
-                        if ( !AddAttribute( xfReportElement, XML_ATTRIBUTE_CONDENSED_FONT_NAME, reportSettings.CondensedTextStyle.FontFamily ) ||
-                            !AddAttribute( xfReportElement, XML_ATTRIBUTE_CONDENSED_FONT_SIZE, reportSettings.CondensedTextStyle.FontSize ) ||
+                        if ( !AddAttribute( xfReportElement, XML_ATTRIBUTE_CONDENSED_FONT_NAME, reportSettings.CondensedTextStyle.Format.FontFamily ) ||
+                            !AddAttribute( xfReportElement, XML_ATTRIBUTE_CONDENSED_FONT_SIZE, reportSettings.CondensedTextStyle.Format.FontSize ) ||
                             !AddAttribute( xfReportElement, XML_ATTRIBUTE_FIRST_PAGE_FULL, reportSettings.IsFirstPageFull ) )
                             break;
                     }

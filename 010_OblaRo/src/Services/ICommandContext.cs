@@ -19,4 +19,5 @@ public interface ICommandContext
     ICaseProvider Case { get; }
     bool IsExecutionEnabled { get; }
     LicenseStatus LicenseStatus { get; }
+    INotificationService NotificationService { get; }
 }

@@ -14,5 +14,15 @@ namespace OblaRo.Services
         void ClearCache();
 
         IMedia CreateMedia(IMediaParameters parameters);
+
+        /// <summary>
+        /// The drawings prefetched for display, as the cache holds them.
+        /// </summary>
+        IReadOnlyObservableList<MediaDrawing> PrefetchCacheItems { get; }
+
+        /// <summary>
+        /// The media files held open in the cache.
+        /// </summary>
+        IReadOnlyObservableList<IMedia> MediaCacheItems { get; }
     }
 }

@@ -36,6 +36,7 @@ namespace OblaRo.Services
         IKeyboard Keyboard { get; }
         IReadOnlyObservableList<IDisplay> Displays { get; }
         IReadOnlyObservableList<IDisplayAdapter> DisplayAdapters { get; }
+        IReadOnlyObservableList<string> FontFamilies { get; }
         SystemMemoryInfo Memory { get; }
         ProcessorInfo Processors { get; }
         string PlatformName { get; }

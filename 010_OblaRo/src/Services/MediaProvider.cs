@@ -112,6 +112,8 @@ namespace OblaRo.Services
         protected INavigationService NavigationService => _navigationService.Value;
         protected ICommandManager CommandManager => _commandManager.Value;
         protected WorkOperation PrefetchMediaOp { get; }
+        public IReadOnlyObservableList<MediaDrawing> PrefetchCacheItems => PrefetchCache.Items;
+        public IReadOnlyObservableList<IMedia> MediaCacheItems => MediaCache.Items;
 
         #endregion
 

@@ -67,6 +67,10 @@ namespace OblaRo.Services
 
         public abstract IReadOnlyObservableList<IDisplay> Displays { get; }
         public abstract IReadOnlyObservableList<IDisplayAdapter> DisplayAdapters { get; }
+        /// <summary>
+        /// The names of the font families installed on the system, as the platform reads them.
+        /// </summary>
+        public abstract IReadOnlyObservableList<string> FontFamilies { get; }
 
         protected SystemInfo(string hardwareFingerprint, Lazy<IOblaRoContext> oblaRoContext) : base(oblaRoContext)
         {

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using OblaRo.Collections;
+using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
@@ -36,7 +37,7 @@ namespace OblaRo.Services
             var destinationPath = System.IO.Path.GetTempFileName();
             await OblaRoContext.FileManager.DownloadFile(fullUri, destinationPath, 10, null);
 
-            var serializer = new IO.JsonSerializer();
+            var serializer = new IO.Formats.JsonSerializer();
             var json = System.IO.File.ReadAllText(destinationPath);
             var updates = serializer.DeserializeObject<AppUpdates>(json);
             if (updates == null)
@@ -120,7 +121,7 @@ namespace OblaRo.Services
                 Update = update
             };
 
-            var serializer = new IO.JsonSerializer();
+            var serializer = new IO.Formats.JsonSerializer();
             string json = serializer.Serialize(config);
 
             if (System.IO.File.Exists(path))

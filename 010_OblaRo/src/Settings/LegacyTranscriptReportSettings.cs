@@ -34,10 +34,10 @@ namespace OblaRo.Settings
             // HighlightTranscriptText is assigned again further down, and that later value is the
             // one that stays.
             this.HighlightTranscriptText = true;
-            this.NormalTextStyle.FontFamily = "Arial";
-            this.NormalTextStyle.FontSize = 12f;
-            this.CondensedTextStyle.FontFamily = "Arial";
-            this.CondensedTextStyle.FontSize = 7f;
+            this.NormalTextStyle.Format.FontFamily = "Arial";
+            this.NormalTextStyle.Format.FontSize = 12f;
+            this.CondensedTextStyle.Format.FontFamily = "Arial";
+            this.CondensedTextStyle.Format.FontSize = 7f;
             this.IsFirstPageFull = true;
             this.HighlightTranscriptText = false;
             // Lightness is on a 0 to 1 scale, so 0.85 allows only pale highlight colours.

@@ -10,6 +10,7 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
+using OblaRo.ViewModels.Presentation;
 
 
 namespace OblaRo.Transcripts;
@@ -77,7 +78,7 @@ public partial class TranscriptToolkit
         var scenesAdded = new List<ISceneRecord>();
         // Lines are grouped by video segment. Lines whose segment is not among the deposition's
         // children are skipped.
-        foreach (var segmentLineGroup in transcriptLines.ToReadOnly().ToLookup(l => l.SyncInfo.SegmentBarcodeId))
+        foreach (var segmentLineGroup in transcriptLines.ToReadOnly().ToLookup(l => l.VideoId))
         {
             var segment = deposition.Children.ReadOnly.FirstOrDefault(s => s.BarcodeId == segmentLineGroup.Key);
             if (segment == null)
@@ -85,7 +86,7 @@ public partial class TranscriptToolkit
                 continue;
             }
 
-            var lineGroups = segmentLineGroup.OrderBy(l => l.LineIndex).ToReadOnly();
+            var lineGroups = segmentLineGroup.OrderBy(l => l.Index).ToReadOnly();
             // Loaded and unloaded lines become separate designations, because the timing of
             // unloaded lines has to come from the edited lines.
             foreach (var lineGroup in lineGroups.ToLookup(l => l.IsLoaded))

@@ -296,7 +296,7 @@ public partial class TranscriptToolkit
         // this loop enumerates it.
         foreach (var segment in segmentIdsByPageLineRange
                      .Where(kv => kv.Value > maxId)
-                     .ToDictionary())
+                     .ToDictionary(kv => kv.Key, kv => kv.Value))
         {
             var problemText = $"Media segment {segment.Value} does not exist.";
 

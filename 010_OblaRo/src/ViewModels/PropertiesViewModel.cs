@@ -660,7 +660,7 @@ public class PropertiesViewModel : DockableViewModelBase, IPropertiesViewModel
         // the total duration, summed over all children, depend on them. With no children the path
         // is null.
         await record!.LoadChildren(repo);
-        var children = record.Children.ReadOnly.ToReadOnly();
+        var children = record.Children.ReadOnly.ToReadOnly<ISegmentRecord>();
         var firstChild = children.FirstOrDefault();
 
         var path = firstChild?.GetAbsoluteFilePath();
@@ -820,7 +820,7 @@ public class PropertiesViewModel : DockableViewModelBase, IPropertiesViewModel
         var nameField = fields?.Find("Name");
 
         await record!.LoadChildren(repo);
-        var children = record.Children.ReadOnly.ToReadOnly();
+        var children = record.Children.ReadOnly.ToReadOnly<ISceneRecord>();
         var firstChild = children.FirstOrDefault();
         var duration = children.Select(s => s.Duration).Sum();
 

@@ -1,4 +1,5 @@
 using OblaRo.Collections;
+using OblaRo.Data;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;
