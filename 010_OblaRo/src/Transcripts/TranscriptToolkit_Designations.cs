@@ -71,8 +71,8 @@ public partial class TranscriptToolkit
         IRepositoryReadWriteContext repo)
     {
         // Load script children + attachments
-        await repo.LoadChildren(script, true).ConfigureAwait(false);
-        var existingDesignationIds = script.Children.ReadOnly.OfType<DesignationScene>().Select(s => s.AttachmentId).ToHashSet(StringComparer.Ordinal);
+        await repo.LoadChildren([script]).ConfigureAwait(false);
+        var existingDesignationIds = new HashSet<string>(script.Children.ReadOnly.OfType<DesignationScene>().Select(s => s.AttachmentDatabaseId.ToString()), StringComparer.Ordinal);
 
         // Set up common objects
         var scenesAdded = new List<ISceneRecord>();
@@ -119,18 +119,18 @@ public partial class TranscriptToolkit
                 range.StopTime = last?.VideoStopTime    ?? throw new NullReferenceException("No ending line identifier");
                 designation.Limit = range;
 
-                // Uses the given highlighter, otherwise the deposition's first highlighter. With
+                // Uses the given highlighter, otherwise the case's first highlighter. With
                 // neither, the designation keeps its default.
-                var highlighterId = highlighter?.Id ?? deposition.AttributesValue?.Highlighters?.FirstOrDefault()?.Id;
+                var highlighterId = highlighter?.Id ?? Highlighters.FirstOrDefault()?.Id;
                 if (highlighterId != null)
                 {
-                    designation.HighlighterId = highlighterId;
+                    range.HighlighterId = highlighterId.Value;
                 }
 
                 var scene = DataContext.CreateRecord<DesignationScene>().Assign(s => s.Attachment = designation);
                 // Skips a scene whose attachment id is already in the script, so running the
                 // insert again does not add duplicates.
-                if (existingDesignationIds.Contains(scene.AttachmentId))
+                if (existingDesignationIds.Contains(scene.AttachmentDatabaseId.ToString()))
                 {
                     continue; // Do not duplicate
                 }
