@@ -11,7 +11,13 @@ public enum RecordSearchQueryMatchLevel
     Contains = 2,
 
     /// <summary>
+    /// Names that hold the query as a whole word; the tree's notebook search adds its name
+    /// filters from this level on.
+    /// </summary>
+    ContainsWholeWord = 3,
+
+    /// <summary>
     /// The broadest search: names that hold the query anywhere, in any case.
     /// </summary>
-    CaseInsensitive = 3,
+    CaseInsensitive = 4,
 }

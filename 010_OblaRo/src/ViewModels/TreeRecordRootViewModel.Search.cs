@@ -170,7 +170,7 @@ namespace OblaRo.ViewModels
                     {
                         if (!string.IsNullOrWhiteSpace(options.Query))
                         {
-                            if (options.QueryMatchLevel >= RecordSearchQueryMatchLevel.Contains)
+                            if (options.QueryMatchLevel >= RecordSearchQueryMatchLevel.ContainsWholeWord)
                             {
                                 notebookFilters.Add(new NotebookNameContainsFilter(options.Query));
                             }
@@ -189,7 +189,7 @@ namespace OblaRo.ViewModels
                     {
                         if (!string.IsNullOrWhiteSpace(options.Query))
                         {
-                            if (options.QueryMatchLevel >= RecordSearchQueryMatchLevel.Contains)
+                            if (options.QueryMatchLevel >= RecordSearchQueryMatchLevel.ContainsWholeWord)
                             {
                                 notebookFilters.Add(new NotebookNativeFilenameContainsFilter(options.Query));
                             }
