@@ -583,7 +583,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 			// Annotations with shared treatments or clips cannot be split across panes. The Guard
 			// fails when such a record is shown in any split mode.
 			bool isInvalidSplit = records
-				.Select(r => (Record.GetAttachmentOrSelf(r, resolveSelf: true) as IAnnotationRecord)?.Attributes)
+				.Select(r => (Record.GetAttachmentOrSelf(r, recursive: true) as IAnnotationRecord)?.Attributes)
 				.WhereNotNull()
 				.Any(a => a.SharedTreatments?.Length > 0 || a.SharedClips?.Length > 0);
 
@@ -757,7 +757,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 							{
 								mediaDrawings = await CanvasContext.MediaProvider.GetMediaDrawings(record.AsReadOnlyArrayOf<IMediaRecord>(), false, CanvasContext, t.CancellationToken);
 								// Designations are not checked for a file.
-								if (Record.GetAttachmentOrSelf(record, resolveSelf: false) is IRecordWithFile fileRecord
+								if (Record.GetAttachmentOrSelf(record, recursive: false) is IRecordWithFile fileRecord
 									&& fileRecord is not Designation)
 								{
 									var filePath = fileRecord.GetAbsoluteFilePath();

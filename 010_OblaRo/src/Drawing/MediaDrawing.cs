@@ -482,7 +482,7 @@ namespace OblaRo.Drawing {
 				return false;
 
 			using (caseContext) {
-				if (!record.TryFindExistingMediaPath(out string mediaPath))
+				if (!record.TryFindExistingMediaPath(out string mediaPath, record.DataContext))
 					return false;
 				path = mediaPath;
 

@@ -237,4 +237,11 @@ public static class EnumerableExtensions
     /// The items in descending order (the .NET 7 OrderDescending).
     /// </summary>
     public static IOrderedEnumerable<T> OrderDescending<T>(this IEnumerable<T> items) => items.OrderByDescending(i => i);
+
+    /// <summary>
+    /// True when both sequences hold equal items, in the same order unless
+    /// <paramref name="ignoreOrder"/> is set.
+    /// </summary>
+    public static bool SequenceEqual<T>(this IEnumerable<T> first, IEnumerable<T> second, bool ignoreOrder) =>
+        ignoreOrder ? first.Order().SequenceEqual(second.Order()) : first.SequenceEqual(second);
 }

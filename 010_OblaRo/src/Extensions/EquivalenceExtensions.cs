@@ -131,4 +131,37 @@ public static class EquivalenceExtensions
             }
         }
     }
+
+    /// <summary>
+    /// As above with the default tolerance; see the overload below for <paramref name="ignoreOrder"/>.
+    /// </summary>
+    public static bool IsSequenceEquivalent<T>(this IEnumerable<T>? items, IEnumerable<T>? other, bool ignoreOrder) =>
+        items.IsSequenceEquivalent(other, null, ignoreOrder);
+
+    /// <summary>
+    /// As above; when <paramref name="ignoreOrder"/> is set, each item needs its own equivalent
+    /// item anywhere in the other sequence, and none may be left over.
+    /// </summary>
+    public static bool IsSequenceEquivalent<T>(this IEnumerable<T>? items, IEnumerable<T>? other, Tolerance? tolerance, bool ignoreOrder)
+    {
+        if (!ignoreOrder || ReferenceEquals(items, other) || items is null || other is null)
+        {
+            return items.IsSequenceEquivalent(other, tolerance);
+        }
+
+        var comparer = tolerance is { } t ? new EquivalenceComparer<T>(t) : EquivalenceComparer<T>.Default;
+        var unmatched = other.ToList();
+        foreach (var item in items)
+        {
+            var index = unmatched.FindIndex(o => comparer.Equals(item, o));
+            if (index < 0)
+            {
+                return false;
+            }
+
+            unmatched.RemoveAt(index);
+        }
+
+        return unmatched.Count == 0;
+    }
 }

@@ -408,7 +408,7 @@ namespace OblaRo.Graphics
 
             using ( mediaToken )
             {
-                if ( !record.TryFindExistingMediaPath( out String existingPath ) )
+                if ( !record.TryFindExistingMediaPath( out String existingPath, record.DataContext ) )
                 {
                     return false;
                 }

@@ -175,7 +175,7 @@ public static class MediaRecord
     /// Judged from the stored counts, without loading siblings: true when the record's display
     /// order is below its parent's child count.
     /// </summary>
-    public static bool HasNextSiblingProbably(IL2Media? media)
+    public static bool HasNextSiblingProbably(this IL2Media? media)
         => media?.Parent is { } parent && media.DisplayOrder < parent.ChildCount;
 
     private static Type[] TypesOfLevel(int level)

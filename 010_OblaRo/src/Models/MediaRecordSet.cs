@@ -13,7 +13,7 @@ public readonly struct MediaRecordSet : IEquatable<MediaRecordSet>, IEquivalence
 {
     public static MediaRecordSet Empty { get; }
 
-    public MediaRecordSet(IMediaRecord? mediaRecord, IRecord? referringRecord, IMediaSourceRecord? mediaSourceRecord, ISceneRecord? sceneRecord = null)
+    public MediaRecordSet(IMediaRecord? mediaRecord, IMediaRecord? referringRecord, IMediaSourceRecord? mediaSourceRecord, ISceneRecord? sceneRecord = null)
     {
         MediaRecord = mediaRecord;
         ReferringRecord = referringRecord;
@@ -23,7 +23,7 @@ public readonly struct MediaRecordSet : IEquatable<MediaRecordSet>, IEquivalence
 
     public IMediaRecord? MediaRecord { get; }
 
-    public IRecord? ReferringRecord { get; }
+    public IMediaRecord? ReferringRecord { get; }
 
     public IMediaSourceRecord? MediaSourceRecord { get; }
 
@@ -74,7 +74,7 @@ public readonly struct MediaRecordSet : IEquatable<MediaRecordSet>, IEquivalence
                 if (media is IL1Media l1)
                     await l1.LoadChildren(repo);
                 if (media.MediaSourceRecord is IMediaSourceRecord source)
-                    sets.Add(new MediaRecordSet(media, referringRecord, source, sceneRecord));
+                    sets.Add(new MediaRecordSet(media, referringRecord as IMediaRecord ?? media, source, sceneRecord));
                 return;
             }
         }

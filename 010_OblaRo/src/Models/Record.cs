@@ -87,6 +87,17 @@ namespace OblaRo.Models
 			return (label1 + " " + label2).Trim();
 		}
 
+		/// <summary>
+		/// The record that admission applies to: the record's attachment (followed to the end) or
+		/// the record itself when it can be admitted, else its nearest ancestor that can; null when
+		/// there is none.
+		/// </summary>
+		public static IAdmittableRecord? FindAdmittable(this IRecord r)
+			=> FindSelfOrAncestor<IAdmittableRecord>(r.GetAttachmentOrSelf(true));
+
+		public static IMediaRecord GetAttachmentOrSelf(this IMediaRecord r, bool recursive = false)
+			=> (IMediaRecord)GetAttachmentOrSelf((IRecord)r, recursive);
+
 		#endregion
 	}
 }

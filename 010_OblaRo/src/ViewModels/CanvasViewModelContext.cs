@@ -208,7 +208,8 @@ namespace OblaRo.ViewModels
                 pixelSize.Aspect,
                 Settings.ResolutionChangeThreshold,
                 Settings.MinVerticalResolution,
-                Settings.MaxVerticalResolution);
+                Settings.MaxVerticalResolution,
+                Settings.MediaMaxPixelCount);
 
         protected virtual void OnViewModelRegistered(ICanvasViewModel viewModel)
         {

@@ -1,5 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Drawing;
+using OblaRo.Graphics;
 using OblaRo.IO;
 using OblaRo.Messaging;
 using OblaRo.Services;
@@ -41,6 +42,11 @@ public interface ICanvasViewModelContext : ICanvasContext, IHasDispatcher, IView
 	/// Creates a new model for the timeline.
 	/// </summary>
 	ITimelineViewModel CreateTimelineModel();
+
+	/// <summary>
+	/// Creates a new renderer on this context's dispatcher.
+	/// </summary>
+	IRenderer CreateRenderer();
 
 	/// <summary>
 	/// Creates a new model for tuning.

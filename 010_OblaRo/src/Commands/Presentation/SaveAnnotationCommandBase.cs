@@ -340,7 +340,7 @@ public abstract class SaveAnnotationCommandBase : PresentationViewModelCommandBa
                     .ToReadOnly();
                 annotation.SharedAnnotations.SetItems(shared.ToReadOnly());
                 await repo.Save((IRecord)annotation);
-                var path = annotation.GetAbsoluteFilePath();
+                var path = annotation.DataContext.GetAbsoluteFilePath(annotation as IRecordWithFile);
                 // Paths map one-to-one to annotations; a repeated path would throw on Add.
                 dtoByPath.Add(path, new TreatmentDto(annotation, drawings[drawingIndex++]));
             }

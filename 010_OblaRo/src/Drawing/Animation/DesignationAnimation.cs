@@ -7,6 +7,7 @@ using HorizontalAlign = OblaRo.Graphics.Layout.HorizontalAlign;
 using VerticalAlign = OblaRo.Graphics.Layout.VerticalAlign;
 using OblaRo.Collections;
 using OblaRo.Extensions;
+using OblaRo.Models;
 
 public class DesignationAnimation : MediaAnimation, IDesignationAnimation
 {
@@ -247,7 +248,7 @@ public class DesignationAnimation : MediaAnimation, IDesignationAnimation
 			while (index >= 0 && mergeFromPrevious > 0)
 			{
 				var previous = Index == 0 ? null : await Canvas.Script.GetChildAt(index, repo);
-				var record = previous?.Attachment;
+				var record = (previous as IRecordWithAttachment)?.Attachment;
 
 				if (record is OblaRo.Models.Designation designation)
 				{
@@ -282,7 +283,7 @@ public class DesignationAnimation : MediaAnimation, IDesignationAnimation
 			while (index < Canvas.Script.ChildCount && mergeFromNext > 0)
 			{
 				var next = Index == Canvas.Script.ChildCount - 1 ? null : await Canvas.Script.GetChildAt(index, repo);
-				var record = next?.Attachment;
+				var record = (next as IRecordWithAttachment)?.Attachment;
 
 				if (record is OblaRo.Models.Designation designation)
 				{

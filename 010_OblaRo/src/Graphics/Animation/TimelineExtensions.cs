@@ -5,7 +5,7 @@ namespace OblaRo.Graphics.Animation;
 
 public static class TimelineExtensions
 {
-    public static IReadOnlyArray<ITimelineTarget> FindTimelineTargets(this IDrawing drawing) => drawing.FindRelations<ITimelineTarget>();
+    public static IReadOnlyArray<ITimelineTarget> FindTimelineTargets(this IDrawing drawing) => drawing.FindRelations<ITimelineTarget>(RelationScope.All);
     /// <summary>
     /// Picks the last related source whose timeline has its own clock, or null with source null.
     /// </summary>

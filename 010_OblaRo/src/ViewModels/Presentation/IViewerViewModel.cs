@@ -5,7 +5,7 @@ using OblaRo.Services;
 
 namespace OblaRo.ViewModels.Presentation;
 
-public interface IViewerViewModel : IPresentationViewModel
+public interface IViewerViewModel : IPresentationViewModel, IDockableViewModel
 {
 /* Commands */
 
