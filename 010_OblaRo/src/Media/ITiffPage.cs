@@ -3,6 +3,6 @@ namespace OblaRo.Media;
 /// <summary>
 /// A page of a TIFF document, opened as an image.
 /// </summary>
-public interface ITiffPage : IMediaFile<IImageMedia>
+public interface ITiffPage : IImageableFile
 {
 }
