@@ -302,6 +302,18 @@ namespace OblaRo.Models
 
     public bool UseEditedLinesForAllText { get; set; }
 
+    /// <summary>
+    /// Keeps the designation's lines from its deposition's transcript (with its edits unless
+    /// excludeEdits) as its edited lines; where the transcript gives none, the edited lines stay.
+    /// </summary>
+    public Task LoadEditedLines(bool excludeEdits)
+    {
+      var lines = GetDesignationLines(excludeEdits);
+      if (lines.Count > 0)
+        GetAttributes().EditedLines = lines.ToList();
+      return Task.CompletedTask;
+    }
+
     #endregion
   }
 }

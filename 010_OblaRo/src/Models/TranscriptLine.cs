@@ -142,6 +142,11 @@ namespace OblaRo.Models
             set => Notifier.SetProperty(ref _isSynced, value);
         }
 
+        /// <summary>
+        /// True when the line was read with its synchronised times (see IsSynced).
+        /// </summary>
+        public bool IsLoaded => IsSynced;
+
         public bool IsRedacted
         {
             get => _isRedacted;
