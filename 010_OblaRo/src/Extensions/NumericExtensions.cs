@@ -158,5 +158,26 @@ namespace OblaRo.Extensions
     public static string ToStringInvariant(this int value, string format) => value.ToString(format, CultureInfo.InvariantCulture);
 
     public static string ToStringInvariant(this long value) => value.ToString(CultureInfo.InvariantCulture);
+
+    /// <summary>
+    /// The middle value of the sorted values; with an even count, the mean of the two middle ones.
+    /// </summary>
+    public static float Median(this IEnumerable<float> values) => values.Percentile(0.5f);
+
+    /// <summary>
+    /// The value below which the given fraction of the values lies, interpolated between the two
+    /// nearest sorted values: Percentile(0.1f) of 1..11 is 2. An empty sequence gives 0.
+    /// </summary>
+    public static float Percentile(this IEnumerable<float> values, float fraction)
+    {
+        var sorted = values.OrderBy(v => v).ToList();
+        if (sorted.Count == 0)
+            return 0f;
+
+        var position = fraction.Constrain(0f, 1f) * (sorted.Count - 1);
+        var lower = (int)Math.Floor(position);
+        var upper = Math.Min(lower + 1, sorted.Count - 1);
+        return sorted[lower] + (sorted[upper] - sorted[lower]) * (position - lower);
+    }
   }
 }

@@ -153,4 +153,11 @@ public static class StringExtensions
             ? new string(maskChar, hidden) + value.Substring(hidden)
             : value.Substring(0, value.Length - hidden) + new string(maskChar, hidden);
     }
+
+    /// <summary>
+    /// The text with every character that is not a digit taken out, as "12a:3" gives "123"; null
+    /// stays null.
+    /// </summary>
+    public static string? RemoveNonDigits(this string? value) =>
+        value == null ? null : new string(value.Where(char.IsDigit).ToArray());
 }

@@ -1,3 +1,5 @@
+using OblaRo.Data;
+using OblaRo.Services;
 using OblaRo.Models;
 using OblaRo.Transcripts;
 using ICaseContext = OblaRo.Services.ICaseContext;

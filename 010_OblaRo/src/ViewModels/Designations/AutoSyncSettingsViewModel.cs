@@ -1,3 +1,4 @@
+using OblaRo.Extensions;
 using OblaRo.Settings;
 namespace OblaRo.ViewModels.Designations;
 

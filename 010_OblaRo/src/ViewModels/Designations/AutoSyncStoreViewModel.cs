@@ -1,3 +1,5 @@
+using OblaRo.Data;
+using OblaRo.Services;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 
@@ -734,7 +736,7 @@ namespace OblaRo.ViewModels.Designations
 			 && int.TryParse(parts[0], out var num)
 			 && !string.IsNullOrWhiteSpace(parts[1]))
 			{
-				WalletLicenseParams = new(OblaRo.Licensing.LicenseActivationMethod.SoloOnline, licenseKey: num.ToString(), password: parts[1]);
+				WalletLicenseParams = new(OblaRo.Licensing.LicenseActivationMethod.SoloOnline, string.Empty, num.ToString(), parts[1], null, null, string.Empty);
 			}
 		}
 

@@ -12,7 +12,7 @@ using TranscriptionSource = OblaRo.Transcripts.TranscriptionSource;
 
 namespace OblaRo.ViewModels.Designations;
 
-[ServiceRegistration(type: typeof(IAutoSyncViewModel), scope: ServiceInstanceScope.InstancePerDependency)]
+[ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IAutoSyncViewModel))]
 public class AutoSyncViewModel : ViewModelBase, IAutoSyncViewModel
 {
     #region Fields

@@ -3,7 +3,7 @@ using OblaRo.Models;
 
 namespace OblaRo.ViewModels.Designations;
 
-[ServiceRegistration(type: typeof(IConfirmAddHighlightersViewModel), scope: ServiceInstanceScope.InstancePerDependency)]
+[ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IConfirmAddHighlightersViewModel))]
 public class ConfirmAddHighlightersViewModel : DialogViewModelBase, IConfirmAddHighlightersViewModel
 {
     public ConfirmAddHighlightersViewModel(IViewModelContext viewModelContext) : base(viewModelContext)

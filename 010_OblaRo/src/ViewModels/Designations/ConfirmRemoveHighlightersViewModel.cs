@@ -3,7 +3,7 @@ using OblaRo.Models;
 
 namespace OblaRo.ViewModels.Designations;
 
-[ServiceRegistration(type: typeof(IConfirmRemoveHighlightersViewModel), scope: ServiceInstanceScope.InstancePerDependency)]
+[ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IConfirmRemoveHighlightersViewModel))]
 public class ConfirmRemoveHighlightersViewModel : DialogViewModelBase, IConfirmRemoveHighlightersViewModel
 {
     private bool _assignHighlighter;

@@ -3,7 +3,7 @@ using OblaRo.Models;
 
 namespace OblaRo.ViewModels.Designations;
 
-[ServiceRegistration(type: typeof(IConfirmUpdateTunePositionViewModel), scope: ServiceInstanceScope.InstancePerDependency)]
+[ServiceRegistration(ServiceInstanceScope.InstancePerDependency, typeof(IConfirmUpdateTunePositionViewModel))]
 public class ConfirmUpdateTunePositionViewModel : DialogViewModelBase, IConfirmUpdateTunePositionViewModel
 {
     private string _message;

@@ -110,7 +110,7 @@ namespace OblaRo.ViewModels.Designations
             get => _selectedHighlighter;
             set
             {
-                if (!SetProperty(ref _selectedHighlighter, value, out var previous))
+                if (!Notifier.SetProperty(ref _selectedHighlighter, value, out var previous))
                     return;
 
                 if (previous?.Value != null && previous?.Value?.Id == value?.Value?.Id)
@@ -126,13 +126,13 @@ namespace OblaRo.ViewModels.Designations
         public DesignationRecordSet ActiveRecordSet
         {
             get => _activeRecordSet;
-            private set => SetProperty(ref _activeRecordSet, value);
+            private set => Notifier.SetProperty(ref _activeRecordSet, value);
         }
 
         public string? ActiveSegmentFilename
         {
             get => _activeSegmentFilename;
-            private set => SetProperty(ref _activeSegmentFilename, value);
+            private set => Notifier.SetProperty(ref _activeSegmentFilename, value);
         }
 
         public ObservableList<ITranscriptLineViewModel> DesignationLines { get; } = new();
@@ -153,7 +153,7 @@ namespace OblaRo.ViewModels.Designations
                     return;
                 }
 
-                if (!SetProperty(ref _selectedLink, value, out var previous))
+                if (!Notifier.SetProperty(ref _selectedLink, value, out var previous))
                     return;
 
                 if (value != null)
@@ -173,7 +173,7 @@ namespace OblaRo.ViewModels.Designations
             get => _isScrollingTextEnabled;
             set
             {
-                if (!SetProperty(ref _isScrollingTextEnabled, value, out _))
+                if (!Notifier.SetProperty(ref _isScrollingTextEnabled, value, out _))
                     return;
 
                 OnScrollingTextChanged().HandleFaulted(LogAspect.Tasks_BackgroundOperation);
@@ -186,7 +186,7 @@ namespace OblaRo.ViewModels.Designations
             get => _isDesignationVideoVisible;
             private set
             {
-                if (!SetProperty(ref _isDesignationVideoVisible, value, out _))
+                if (!Notifier.SetProperty(ref _isDesignationVideoVisible, value, out _))
                     return;
 
                 OnPropertyChanged(nameof(IsDesignationVideoVisible));
@@ -198,7 +198,7 @@ namespace OblaRo.ViewModels.Designations
             get => _selectedDesignationHasVideo;
             private set
             {
-                if (!SetProperty(ref _selectedDesignationHasVideo, value, out _))
+                if (!Notifier.SetProperty(ref _selectedDesignationHasVideo, value, out _))
                     return;
 
                 OnPropertyChanged(nameof(SelectedDesignationHasVideo));
@@ -210,7 +210,7 @@ namespace OblaRo.ViewModels.Designations
             get => _selectedDesignationVideoIsMissing;
             private set
             {
-                if (!SetProperty(ref _selectedDesignationVideoIsMissing, value, out _))
+                if (!Notifier.SetProperty(ref _selectedDesignationVideoIsMissing, value, out _))
                     return;
 
                 OnPropertyChanged(nameof(SelectedDesignationVideoIsMissing));
@@ -226,7 +226,7 @@ namespace OblaRo.ViewModels.Designations
             get => _isEditingPageLine;
             private set
             {
-                if (!SetProperty(ref _isEditingPageLine, value, out _))
+                if (!Notifier.SetProperty(ref _isEditingPageLine, value, out _))
                     return;
 
                 if (!value)
@@ -252,7 +252,7 @@ namespace OblaRo.ViewModels.Designations
             {
                 value = value.RemoveNonDigits();
 
-                if (!SetProperty(ref _startPageText, value, out _))
+                if (!Notifier.SetProperty(ref _startPageText, value, out _))
                     return;
 
                 OnPropertyChanged(nameof(StartPageText));
@@ -266,7 +266,7 @@ namespace OblaRo.ViewModels.Designations
             {
                 value = value.RemoveNonDigits();
 
-                if (!SetProperty(ref _startLineText, value, out _))
+                if (!Notifier.SetProperty(ref _startLineText, value, out _))
                     return;
 
                 OnPropertyChanged(nameof(StartLineText));
@@ -280,7 +280,7 @@ namespace OblaRo.ViewModels.Designations
             {
                 value = value.RemoveNonDigits();
 
-                if (!SetProperty(ref _stopPageText, value, out _))
+                if (!Notifier.SetProperty(ref _stopPageText, value, out _))
                     return;
 
                 OnPropertyChanged(nameof(StopPageText));
@@ -294,7 +294,7 @@ namespace OblaRo.ViewModels.Designations
             {
                 value = value.RemoveNonDigits();
 
-                if (!SetProperty(ref _stopLineText, value, out _))
+                if (!Notifier.SetProperty(ref _stopLineText, value, out _))
                     return;
 
                 OnPropertyChanged(nameof(StopLineText));
@@ -337,7 +337,7 @@ namespace OblaRo.ViewModels.Designations
             get => _videoZoom;
             set
             {
-                if (!SetProperty(ref _videoZoom, value.Constrain(1.0f, 100.0f), out _))
+                if (!Notifier.SetProperty(ref _videoZoom, value.Constrain(1.0f, 100.0f), out _))
                     return;
 
                 OnVideoZoomChanged(value);
@@ -351,7 +351,7 @@ namespace OblaRo.ViewModels.Designations
             get => _videoCenterX;
             set
             {
-                if (!SetProperty(ref _videoCenterX, value.Constrain(0.0f, 1.0f), out _))
+                if (!Notifier.SetProperty(ref _videoCenterX, value.Constrain(0.0f, 1.0f), out _))
                     return;
 
                 OnVideoCenterChanged(VideoCenterX, VideoCenterY);
@@ -364,7 +364,7 @@ namespace OblaRo.ViewModels.Designations
             get => _videoCenterY;
             set
             {
-                if (!SetProperty(ref _videoCenterY, value.Constrain(0.0f, 1.0f), out _))
+                if (!Notifier.SetProperty(ref _videoCenterY, value.Constrain(0.0f, 1.0f), out _))
                     return;
 
                 OnVideoCenterChanged(VideoCenterX, VideoCenterY);
@@ -441,8 +441,7 @@ namespace OblaRo.ViewModels.Designations
                     TimelineModel.Position = selectedLink.StartTime;
                 }
 
-                var message = new ShowInMediaBarMessage(selectedLink, ActiveRecordSet.Scene,
-                    showAsText: false, showAsVideo: true, visible: false, grouped: false);
+                var message = new ShowInMediaBarMessage(selectedLink, ActiveRecordSet.Scene);
                 ViewModelContext.AppMessenger.SendAsync(message).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
             }
         }
@@ -472,9 +471,9 @@ namespace OblaRo.ViewModels.Designations
             timeline.Play(
                 begin: clipStart.Value,
                 end: clipStop.Value,
-                seekTo: linkStart.Value,
+                seekToOnEnded: linkStart.Value,
                 seekToOnPause: linkStart.Value,
-                returnToCueRange: originalCueRange)
+                setCueRangeOnPause: originalCueRange)
                 .HandleFaulted(LogAspect.Tasks_BackgroundOperation);
         }
 
@@ -502,9 +501,9 @@ namespace OblaRo.ViewModels.Designations
                 await timeline.Play(
                     begin: previewRange.Begin,
                     end: previewRange.End,
-                    seekTo: previewOrigin,
+                    seekToOnEnded: previewOrigin,
                     seekToOnPause: previewOrigin,
-                    returnToCueRange: originalRange);
+                    setCueRangeOnPause: originalRange);
             }
         }
 
@@ -589,8 +588,7 @@ namespace OblaRo.ViewModels.Designations
                     return false;
 
                 // Tell the media bar to show this designation
-                var show = new ShowInMediaBarMessage(scene, showAsText: false, showAsVideo: true,
-                    visible: false, grouped: false);
+                var show = new ShowInMediaBarMessage(scene);
                 ViewModelContext.AppMessenger.SendAsync(show).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
 
                 return true;
@@ -630,8 +628,7 @@ namespace OblaRo.ViewModels.Designations
                     return false;
 
                 // Tell the media bar to show this designation
-                var show = new ShowInMediaBarMessage(scene, showAsText: false, showAsVideo: true,
-                    visible: false, grouped: false);
+                var show = new ShowInMediaBarMessage(scene);
                 ViewModelContext.AppMessenger.SendAsync(show).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
 
                 return true;
@@ -2057,7 +2054,7 @@ namespace OblaRo.ViewModels.Designations
 
                     TimelineModel.Timeline = Content.Timeline;
                     await RebuildScrollingTextFromTimeline(false);
-                    ResetTimelineRanges();
+                    ResetTimelineRanges(null, false);
 
                     var linkVisible = record.Link != null;
                     if (linkVisible)

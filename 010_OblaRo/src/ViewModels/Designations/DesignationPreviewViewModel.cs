@@ -135,8 +135,8 @@ namespace OblaRo.ViewModels.Designations
 				ILimit limit = designation.Limit;
 				IReadOnlyList<ITranscriptLineViewModel> transcriptLineViewModels = lines;
 				limit.LastPageLine = transcriptLineViewModels[transcriptLineViewModels.Count - 1].Item.PageLine;
-				designation.Limit.SetBeginTime(new TimeSpan?(TimeSpan.FromSeconds(startTime)), null);
-				designation.Limit.SetEndTime(new TimeSpan?(TimeSpan.FromSeconds(stopTime)), null);
+				designation.Limit.SetBeginTime(TimeSpan.FromSeconds(startTime), null);
+				designation.Limit.SetEndTime(TimeSpan.FromSeconds(stopTime), null);
 				// Playback is paused before the media is swapped so the old timeline does not keep
 				// running under the new content.
 				await base.Content.Timeline.Pause();
@@ -149,7 +149,7 @@ namespace OblaRo.ViewModels.Designations
 					TimeSpan val = TimeSpan.FromSeconds(startTime);
 					// Playback runs from startTime to stopTime and also begins at startTime, both
 					// in seconds.
-					await base.Content.Timeline.Play(new TimeSpan?(val), new TimeSpan?(TimeSpan.FromSeconds(stopTime)), null, new TimeSpan?(val), null);
+					await base.Content.Timeline.Play(val, TimeSpan.FromSeconds(stopTime), null, new TimeSpan?(val), null);
 				}
 			}
 		}

@@ -16,7 +16,9 @@ namespace OblaRo.ViewModels.Designations
 		public ITranscriptToolkit TranscriptToolkit { get; }
 
         public DesignationsTreeViewModel(ITranscriptToolkit transcriptToolkit, IMediaTreeContext<IDesignationsTreeItemRootViewModel, DesignationScript, IDesignationsTreeItemViewModel> viewModelContext)
-			: base(viewModelContext)
+			// The registered context (a MediaTreeContextBase) is also the media tree context of
+			// its root data, which the base works with.
+			: base((IMediaTreeContextBase<DesignationScript>)viewModelContext)
 		{
 			// The designation tree has selection turned off.
 			viewModelContext.SelectionMode = TreeSelectionMode.None;

@@ -3,6 +3,7 @@ using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Comparers;
 using OblaRo.Data;
+using OblaRo.Diagnostics;
 using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.IO.Import;
@@ -1137,7 +1138,7 @@ namespace OblaRo.ViewModels.Designations
 
 						var msgbox = NavigationService.CreateMessageDialog();
 						var yesToken = collisions.Count == 1 ? "Replace List" : "Replace Lists";
-						msgbox.Configure( message, "Confirm", yesToken, noToken: "Cancel" );
+						msgbox.Configure( message, "Confirm", yesToken, noCaption: "Cancel" );
 						msgbox.ButtonOrder = MessageBoxButtonOrder.CancelNoYes;
 						msgbox.Icon = MessageBoxIcon.Question;
 						if( await msgbox.ShowDialog() != DialogResult.Yes )

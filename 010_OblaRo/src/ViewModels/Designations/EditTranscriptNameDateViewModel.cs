@@ -19,7 +19,7 @@ namespace OblaRo.ViewModels.Designations
             : base(viewModelContext)
         {
             DisplayName = "Transcript Name and Date";
-            YesCaption = "Save Changes";
+            YesOkCaption = "Save Changes";
         }
 
         protected override async Task<bool> ValidateYesResult()

@@ -21,7 +21,7 @@ namespace OblaRo.ViewModels.Designations {
 
         string?     CopyFromPath    {  get; set; }
 
-        PageLineRange?  PageLineRange   {  get; set; }
+        PageLineRange   PageLineRange   {  get; set; }
 
         IAudiovisualInfo?   Info    {  get; }
 

@@ -379,8 +379,10 @@ namespace OblaRo.ViewModels.Designations
                     return;
                 }
 
-                if( !this.Notifier.SetProperty( ref _mediaId, value, out string previous, notify: true ) )
+                if( !this.Notifier.SetProperty( ref _mediaId, value, out string previous ) )
                     return;
+
+                OnPropertyChanged( nameof( MediaId ) );
 
                 OnMediaIdChanged( value, previous ).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
             }

@@ -567,7 +567,7 @@ namespace OblaRo.ViewModels.Designations
 						newDesignation.Limit.SegmentBarcodeId = overlap.Segment.Limit.SegmentBarcodeId;
 						newDesignation.SetDefaultName();
 						// For display purposes
-						newDesignation.Metadata.AddOrUpdate( DesignationMetadata.RemoveOverlaps_IsOverlap, true.ToString() );
+						newDesignation.Metadata.AddOrUpdate( DesignationMetadata.RemoveOverlaps_IsOverlap, true.ToString(), ( k, v ) => true.ToString() );
 
 						var newDesignationScene = (ISceneRecord)script.CreateChild();
 						newDesignationScene.Attachment = newDesignation;
@@ -617,11 +617,11 @@ namespace OblaRo.ViewModels.Designations
 			// the clone that follows.
 			if( hasBefore ) {
 				designation.Limit.PageLineRange = rangeA;
-				designation.Metadata.AddOrUpdate( DesignationMetadata.RemoveOverlaps_IsStopChanged, true.ToString() );
+				designation.Metadata.AddOrUpdate( DesignationMetadata.RemoveOverlaps_IsStopChanged, true.ToString(), ( k, v ) => true.ToString() );
 			}
 			else if( hasAfter ) {
 				designation.Limit.PageLineRange = rangeB;
-				designation.Metadata.AddOrUpdate( DesignationMetadata.RemoveOverlaps_IsStartChanged, true.ToString() );
+				designation.Metadata.AddOrUpdate( DesignationMetadata.RemoveOverlaps_IsStartChanged, true.ToString(), ( k, v ) => true.ToString() );
 			}
 			designation.SetDefaultName();
 
@@ -638,8 +638,8 @@ namespace OblaRo.ViewModels.Designations
 				cloneScene.Attachment = clone;
 
 				clone.SetDefaultName();
-				clone.Metadata.AddOrUpdate( DesignationMetadata.RemoveOverlaps_IsStartChanged, true.ToString() );
-				clone.Metadata.AddOrUpdate( DesignationMetadata.RemoveOverlaps_IsSplitByRemoval, true.ToString() );
+				clone.Metadata.AddOrUpdate( DesignationMetadata.RemoveOverlaps_IsStartChanged, true.ToString(), ( k, v ) => true.ToString() );
+				clone.Metadata.AddOrUpdate( DesignationMetadata.RemoveOverlaps_IsSplitByRemoval, true.ToString(), ( k, v ) => true.ToString() );
 				TranscriptToolkit.SetRange( clone, clone.Limit.PageLineRange, true );
 				if( isStopTuned ) {
 					var startTime = clone.TimeRange.Begin;
@@ -717,7 +717,7 @@ namespace OblaRo.ViewModels.Designations
 				if( !designation.Limit.PageLineRange.Overlaps( pageLineRange1 ) ) continue;
 				if( overlappingHighlighterIds != null && !overlappingHighlighterIds.Contains( designation.Limit.HighlighterId ) ) continue;
 				var existingOverlap = overlaps.FirstOrDefault( o => o.Range.Overlaps( designation.Limit.PageLineRange ) );
-				var scenes = existingOverlap?.OverlappingScenes.Append( scene ) ?? ( ReadOnlyArray.AsReadOnlyArrayOf( scene ) as IReadOnlyArray<ISceneRecord> );
+				var scenes = existingOverlap?.OverlappingScenes.Append( scene ).ToReadOnly() ?? ( ReadOnlyArray.AsReadOnlyArrayOf( scene ) as IReadOnlyArray<ISceneRecord> );
 				var overlappingRange = pageLineRange1.Intersect( designation.Limit.PageLineRange );
 				var range = existingOverlap == null ? overlappingRange : existingOverlap.Range.Union( overlappingRange );
 				if( existingOverlap != null ) overlaps.Remove( existingOverlap );

@@ -268,7 +268,7 @@ namespace OblaRo.ViewModels.Designations
         public DepositionSegment? Segment
         {
             get => this._segment;
-            set => this.ChangeProperty(ref this._segment, value);
+            set => this.Notifier.SetProperty(ref this._segment, value);
         }
 
         /// <summary>
@@ -292,25 +292,25 @@ namespace OblaRo.ViewModels.Designations
         public bool IsFirstInSelection
         {
             get => this._isFirstInSelection;
-            set => this.SetProperty(ref this._isFirstInSelection, value);
+            set => this.Notifier.SetProperty(ref this._isFirstInSelection, value);
         }
 
         public bool IsFirstInSegment
         {
             get => this._isFirstInSegment;
-            set => this.SetProperty(ref this._isFirstInSegment, value);
+            set => this.Notifier.SetProperty(ref this._isFirstInSegment, value);
         }
 
         public bool IsActiveDesignation
         {
             get => this._isActiveDesignation;
-            set => this.SetProperty(ref this._isActiveDesignation, value);
+            set => this.Notifier.SetProperty(ref this._isActiveDesignation, value);
         }
 
         public bool ForcePageNumber
         {
             get => this._forcePageNumber;
-            set => this.SetProperty(ref this._forcePageNumber, value);
+            set => this.Notifier.SetProperty(ref this._forcePageNumber, value);
         }
 
         /// <summary>
@@ -336,19 +336,19 @@ namespace OblaRo.ViewModels.Designations
         public Highlighter? Highlighter
         {
             get => this._highlighter;
-            set => this.ChangeProperty(ref this._highlighter, value);
+            set => this.Notifier.SetProperty(ref this._highlighter, value);
         }
 
         public Link? Link
         {
             get => this._link;
-            set => this.ChangeProperty(ref this._link, value);
+            set => this.Notifier.SetProperty(ref this._link, value);
         }
 
         public Designation? Designation
         {
             get => this._designation;
-            set => this.ChangeProperty(ref this._designation, value);
+            set => this.Notifier.SetProperty(ref this._designation, value);
         }
 
         public IMediaRecord? LinkedMedia => this.Link?.Attachment;
@@ -358,7 +358,7 @@ namespace OblaRo.ViewModels.Designations
         public bool IsTextModified
         {
             get => this._isTextModified;
-            set => this.SetProperty(ref this._isTextModified, value);
+            set => this.Notifier.SetProperty(ref this._isTextModified, value);
         }
 
         public bool IsSynced => this.SyncInfo.IsSynced;
@@ -372,10 +372,10 @@ namespace OblaRo.ViewModels.Designations
             {
                 // IsSynced and IsSyncModified are derived from SyncInfo, so they are raised
                 // whenever SyncInfo changes.
-                if (this.Change(ref this._syncInfo, value))
+                if (this.Notifier.SetProperty(ref this._syncInfo, value))
                 {
-                    this.OnPropertyChanged(this.IsSynced, nameof(this.SyncInfo));
-                    this.OnPropertyChanged(this.IsSyncModified, nameof(this.SyncInfo));
+                    this.OnPropertyChanged(nameof(this.IsSynced));
+                    this.OnPropertyChanged(nameof(this.IsSyncModified));
                 }
             }
         }
@@ -385,7 +385,7 @@ namespace OblaRo.ViewModels.Designations
             get => this._matchInfo;
             set
             {
-                if (!this.Change(ref this._matchInfo, value))
+                if (!this.Notifier.SetProperty(ref this._matchInfo, value))
                     return;
 
                 this.MatchInfoChanged?.Invoke(this, new EventArgs());

@@ -109,7 +109,7 @@ namespace OblaRo.ViewModels.Designations
         public string? Status
         {
             get => this._status;
-            private set => this.SetProperty(ref this._status, value);
+            private set => this.Notifier.SetProperty(ref this._status, value);
         }
 
         public string? Error
@@ -117,7 +117,7 @@ namespace OblaRo.ViewModels.Designations
             get => this._error;
             private set
             {
-                if (this.Change(ref this._error, value))
+                if (this.Notifier.SetProperty(ref this._error, value))
                 {
                     this.OnPropertyChanged(nameof(this.HasError));
                 }
@@ -127,13 +127,13 @@ namespace OblaRo.ViewModels.Designations
         public bool IsInMediaFolder
         {
             get => this._isInMediaFolder;
-            private set => this.SetProperty(ref this._isInMediaFolder, value);
+            private set => this.Notifier.SetProperty(ref this._isInMediaFolder, value);
         }
 
         public bool IsDurationSet
         {
             get => this._isDurationSet;
-            private set => this.SetProperty(ref this._isDurationSet, value);
+            private set => this.Notifier.SetProperty(ref this._isDurationSet, value);
         }
 
         public bool IsDurationValid => this.IsDurationSet && (this.Info?.IsDurationValid ?? false);
@@ -141,25 +141,25 @@ namespace OblaRo.ViewModels.Designations
         public bool IsMissing
         {
             get => this._isMissing;
-            private set => this.SetProperty(ref this._isMissing, value);
+            private set => this.Notifier.SetProperty(ref this._isMissing, value);
         }
 
         public string? CopyFromPath
         {
             get => this._copyFromPath;
-            set => this.SetProperty(ref this._copyFromPath, value);
+            set => this.Notifier.SetProperty(ref this._copyFromPath, value);
         }
 
         public float PrepareProgress
         {
             get => this._prepareProgress;
-            private set => this.SetProperty(ref this._prepareProgress, value);
+            private set => this.Notifier.SetProperty(ref this._prepareProgress, value);
         }
 
         public PageLineRange PageLineRange
         {
             get => this._pageLineRange;
-            set => this.SetProperty(ref this._pageLineRange, value);
+            set => this.Notifier.SetProperty(ref this._pageLineRange, value);
         }
 
         public IAudiovisualInfo? Info { get; private set; }
@@ -169,7 +169,7 @@ namespace OblaRo.ViewModels.Designations
         public TranscriptSegmentSyncInfo SyncInfo
         {
             get => this._syncInfo;
-            set => this.ChangeProperty(ref this._syncInfo, value);
+            set => this.Notifier.SetProperty(ref this._syncInfo, value);
         }
 
         #endregion

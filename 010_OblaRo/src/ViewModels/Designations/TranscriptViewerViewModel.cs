@@ -2,6 +2,7 @@ using Humanizer;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Data;
+using OblaRo.Diagnostics;
 using OblaRo.Extensions;
 using OblaRo.Messaging;
 using OblaRo.Models;
@@ -971,7 +972,7 @@ namespace OblaRo.ViewModels.Designations
 				// Wait at least a second before playing the media
 				await System.Threading.Tasks.Task.Delay(1000);
 
-				var msg = new ShowInMediaBarMessage(scene, autoPlay: true);
+				var msg = new ShowInMediaBarMessage(scene);
 				ViewModelContext.AppMessenger.SendAsync(msg).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
 			}
 		}
@@ -1012,7 +1013,7 @@ namespace OblaRo.ViewModels.Designations
 				// Wait at least a second before playing the media
 				await System.Threading.Tasks.Task.Delay(1000);
 
-				var msg = new ShowInMediaBarMessage(scene, autoPlay: true);
+				var msg = new ShowInMediaBarMessage(scene);
 				ViewModelContext.AppMessenger.SendAsync(msg).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
 			}
 		}
@@ -1056,7 +1057,7 @@ namespace OblaRo.ViewModels.Designations
 				// Wait at least a second before playing the media
 				await System.Threading.Tasks.Task.Delay(1000);
 
-				var msg = new ShowInMediaBarMessage(scene, autoPlay: true);
+				var msg = new ShowInMediaBarMessage(scene);
 				ViewModelContext.AppMessenger.SendAsync(msg).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
 			}
 
@@ -1191,7 +1192,7 @@ namespace OblaRo.ViewModels.Designations
 				// Wait at least a second before playing the media
 				await System.Threading.Tasks.Task.Delay(1000);
 
-				var msg = new ShowInMediaBarMessage(scene, autoPlay: true);
+				var msg = new ShowInMediaBarMessage(scene);
 				ViewModelContext.AppMessenger.SendAsync(msg).HandleFaulted(LogAspect.Tasks_BackgroundOperation);
 			}
 
@@ -1676,7 +1677,7 @@ namespace OblaRo.ViewModels.Designations
 						// The active deposition is fetched again by primary key, so a deleted
 						// deposition comes back null and is cleared below.
 						var filter = new PrimaryKeyFilter(depo.AutoId) & new MediaTypeInFilter(MediaType.Deposition);
-						var range = new RecordRange(filter, childCount: 1);
+						var range = new RecordRange(filter, maxCount: 1);
 
 						using var repo = await caseContext.Repository.OpenRead();
 						(depo) = (await repo.Select<Deposition>(range, default)).FirstOrDefault();
@@ -1832,7 +1833,7 @@ namespace OblaRo.ViewModels.Designations
 							{
 								var scenes = await repo.FindRecordsHavingAttachment(
 									designation.DatabaseId.AsReadOnlyArrayOf(),
-									includeFiles: false);
+									includeDescendants: false);
 
 								foundScene = scenes.OfType<ISceneRecord>().FirstOrDefault();
 							}
@@ -2007,7 +2008,7 @@ namespace OblaRo.ViewModels.Designations
 				{
 					var mainScene = await repo.FindRecordsHavingAttachment(
 						designation.DatabaseId.AsReadOnlyArrayOf(),
-						includeFiles: false);
+						includeDescendants: false);
 
 					sceneRec = mainScene.OfType<ISceneRecord>().FirstOrDefault();
 
