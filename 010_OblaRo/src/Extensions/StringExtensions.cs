@@ -155,6 +155,17 @@ public static class StringExtensions
     }
 
     /// <summary>
+    /// Joins the values as a list, "A, B, C".
+    /// </summary>
+    public static string Join(this IEnumerable<string?> values) => Join(values, ", ");
+
+    /// <summary>
+    /// The values that hold more than white space.
+    /// </summary>
+    public static IEnumerable<string> WhereNotNullOrWhiteSpace(this IEnumerable<string?> values)
+        => values.Where(v => !string.IsNullOrWhiteSpace(v)).Select(v => v!);
+
+    /// <summary>
     /// The text with every character that is not a digit taken out, as "12a:3" gives "123"; null
     /// stays null.
     /// </summary>
