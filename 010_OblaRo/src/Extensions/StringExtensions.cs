@@ -164,4 +164,11 @@ public static class StringExtensions
     /// </summary>
     public static IEnumerable<string> WhereNotNullOrWhiteSpace(this IEnumerable<string?> values)
         => values.Where(v => !string.IsNullOrWhiteSpace(v)).Select(v => v!);
+
+    /// <summary>
+    /// The text with every character that is not a digit taken out, as "12a:3" gives "123"; null
+    /// stays null.
+    /// </summary>
+    public static string? RemoveNonDigits(this string? value) =>
+        value == null ? null : new string(value.Where(char.IsDigit).ToArray());
 }
