@@ -5,6 +5,8 @@ using OblaRo.Windows.Win32;
 
 namespace OblaRo.IO;
 
+using Constants = OblaRo.Windows.Win32.Constants;
+
 /// <summary>
 /// The shell's system image list, which holds the icons that shell items' icon indexes point at.
 /// </summary>
