@@ -1,6 +1,3 @@
-// These tests need ObservableList, ReadOnlyArrayBuilder and CollectionChanges in the build, which
-// wait on Guard (see NotYetCompiling.props); define COLLECTIONS_IN_BUILD, or drop this #if, once they compile.
-#if COLLECTIONS_IN_BUILD
 using System.ComponentModel;
 using OblaRo.Collections;
 using Xunit;
@@ -166,4 +163,3 @@ public class EquivalenceTests
         Assert.True(Comparers.EquivalenceComparer<Option<int>>.Default.Equals(a, b));
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if COMMANDS_IN_BUILD
 using Autofac;
 using Autofac.Core;
 using Autofac.Core.Activators.Delegate;
@@ -106,4 +105,3 @@ public class CommandManagerTests
         Assert.Equal(expected, manager.Commands.EditHighlighters.CanExecute());
     }
 }
-#endif

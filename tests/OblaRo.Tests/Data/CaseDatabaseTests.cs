@@ -1,6 +1,5 @@
 // Waits until the case database, its records and sources compile (see the data area's report):
 // remove the #if then.
-#if DATA_IN_BUILD
 using Moq;
 using OblaRo.Collections;
 using OblaRo.Data;
@@ -144,4 +143,3 @@ public class CaseDatabaseTests : IDisposable
         public static void Clear() => System.Data.SQLite.SQLiteConnection.ClearAllPools();
     }
 }
-#endif

@@ -1,5 +1,4 @@
 // Waits until the settings and their DTOs compile (see the data area's report): remove the #if then.
-#if DATA_IN_BUILD
 using Moq;
 using OblaRo.Collections;
 using OblaRo.IO;
@@ -83,4 +82,3 @@ public class SettingsTests : IDisposable
             Directory.Delete(_folder, true);
     }
 }
-#endif

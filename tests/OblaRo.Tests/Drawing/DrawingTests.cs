@@ -1,7 +1,3 @@
-// The drawing model rests on the core's foundation, services and view-model contexts, which do not
-// all compile yet (see 010_OblaRo/NotYetCompiling.props): define DRAWING_IN_BUILD, or drop this
-// #if, once Canvas, the annotations, LayoutTransforms and Timeline are in the build.
-#if DRAWING_IN_BUILD
 using System;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -175,4 +171,3 @@ public class FakeContext : DispatchProxy
         return type.IsValueType ? Activator.CreateInstance(type) : null;
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if IO_IN_BUILD
 using System.Reflection;
 using Moq;
 using OblaRo.Collections;
@@ -129,4 +128,3 @@ public class IoJobTests : IDisposable
         Assert.True(loaded.GetSynchronized(true));
     }
 }
-#endif

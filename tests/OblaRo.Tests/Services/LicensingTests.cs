@@ -1,6 +1,3 @@
-// The licence file check waits on the foundation (Guard, Globals, Log) and the services it uses
-// (ISystemInfo, IOblaRoContext); define SERVICES_IN_BUILD, or drop this #if, once they compile.
-#if SERVICES_IN_BUILD
 using System.Security.Cryptography;
 using System.Text;
 using OblaRo.IO;
@@ -103,4 +100,3 @@ public class LicensingTests : IDisposable
         Assert.Equal(LicenseState.Inactive_NoLicense, provider.ValidateLicense().State);
     }
 }
-#endif

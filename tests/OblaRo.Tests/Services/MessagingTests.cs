@@ -1,6 +1,3 @@
-// The messenger waits on ServiceBase and IOblaRoContext; define SERVICES_IN_BUILD, or drop this
-// #if, once they compile.
-#if SERVICES_IN_BUILD
 using OblaRo.Messaging;
 using OblaRo.Services;
 using Xunit;
@@ -28,4 +25,3 @@ public class MessagingTests
         Assert.False(messenger.IsRegistered<MainViewReadyMessage>(recipient));
     }
 }
-#endif

@@ -48,16 +48,12 @@ public class ServiceRegistrationTests
         var core = typeof(ServiceRegistration).Assembly;
         var builder = new ContainerBuilder();
         builder.Register(ReadOnlyArray.AsReadOnlyArray(new[] { core }));
-#if SERVICES_IN_BUILD
         // The app context comes from the platform part; the services only take it lazily.
         builder.Register<OblaRo.Services.IOblaRoContext>(_ => throw new NotSupportedException());
-#endif
         using var container = builder.Build();
-#if SERVICES_IN_BUILD
         // The program's messengers: one app messenger and change messenger per dependent.
         var messenger = container.Resolve<OblaRo.Messaging.IMessenger>();
         Assert.NotSame(messenger, container.Resolve<OblaRo.Messaging.IMessenger>());
         Assert.NotNull(container.Resolve<OblaRo.Messaging.IChangeMessenger>());
-#endif
     }
 }

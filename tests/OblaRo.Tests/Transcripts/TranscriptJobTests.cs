@@ -1,4 +1,3 @@
-#if TRANSCRIPTS_IN_BUILD
 using OblaRo.Models;
 using OblaRo.Services;
 using Xunit;
@@ -40,4 +39,3 @@ public class TranscriptJobTests
         Assert.Equal(inRange, line.IsInRange(TimeSpan.FromSeconds(seconds), segment));
     }
 }
-#endif

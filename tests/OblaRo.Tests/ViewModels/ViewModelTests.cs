@@ -1,7 +1,3 @@
-// The view models wait on the whole core: their base (ViewModelBase, IViewModelContext) reaches the
-// commands, the data layer and the settings. Define VIEWMODELS_IN_BUILD, or drop this #if, once
-// src/ViewModels compiles.
-#if VIEWMODELS_IN_BUILD
 using Autofac;
 using Autofac.Core;
 using Autofac.Core.Activators.Delegate;
@@ -239,4 +235,3 @@ public class ViewModelTests
         Assert.Equal(opensCase, openCase.CanExecute("/cases/Smith v Jones"));
     }
 }
-#endif
