@@ -46,6 +46,14 @@ public abstract class SerializableBase<TSelf> : ConstructibleBase<TSelf>, ISeria
 	}
 
 	/// <summary>
+	/// Compares all data fields with another instance of the same type.
+	/// </summary>
+	public override bool IsEquivalent(object? other, Tolerance tolerance)
+	{
+		return other is TSelf otherTyped && _fieldProvider.AreValuesEquivalent(this, otherTyped);
+	}
+
+	/// <summary>
 	/// Populates the provided data fields collection with the object's values.
 	/// </summary>
 	/// <param name="fields">The data fields collection to populate. Cannot be null.</param>

@@ -47,9 +47,8 @@ public class DataFieldProvider(Type type, DataObjectType serializingType, Action
 			}
 			else
 			{
-				// Values without their own equivalence rule are compared by reference, so two
-				// equal boxed numbers count as different.
-				if (xValue != yValue) { return false; }
+				// Values without their own equivalence rule are compared by their Equals.
+				if (!Equals(xValue, yValue)) { return false; }
 			}
 		}
 

@@ -1,9 +1,8 @@
-// Waits until the case database, its records and sources compile (see the data area's report):
-// remove the #if then.
 using Moq;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.IO;
+using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
@@ -25,10 +24,10 @@ public class CaseDatabaseTests : IDisposable
         var path = Path.Combine(_folder, "oc_dbase.sqlite");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Schema", "oc_dbase.sqlite"), path);
 
-        var fileManager = new Mock<IFileManager>();
-        fileManager.Setup(f => f.PreparePath(It.IsAny<string>(), It.IsAny<PathPrepareFlags>())).Returns<string, PathPrepareFlags>((p, _) => p);
-        fileManager.Setup(f => f.IsFile(It.IsAny<string>())).Returns<string>(File.Exists);
+        // The core's own FileManager, as each platform part subclasses it.
         var oblaRo = new Mock<IOblaRoContext>();
+        var fileManager = new Mock<FileManager>(new Mock<IWorkList>().Object, new Lazy<INavigationService>(() => null!),
+            new Lazy<IMediaContext>(() => null!), new Lazy<IOblaRoContext>(() => oblaRo.Object)) { CallBase = true };
         oblaRo.Setup(c => c.FileManager).Returns(fileManager.Object);
         var settings = new PlatformSettings(new SettingsSerializer(), oblaRo.Object);
         settings.SetDefaults();

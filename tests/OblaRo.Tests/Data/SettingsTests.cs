@@ -1,4 +1,3 @@
-// Waits until the settings and their DTOs compile (see the data area's report): remove the #if then.
 using Moq;
 using OblaRo.Collections;
 using OblaRo.IO;

@@ -15,7 +15,7 @@ namespace OblaRo.Tests.IO;
 /// <summary>
 /// The io jobs through the program's own classes: a SubRip transcript file read for import, the
 /// caption files written by the exports and read back, and the designation file of the legacy
-/// designations report saved and loaded again. (Waits on the models and data the core compiles.)
+/// designations report saved and loaded again.
 /// </summary>
 public class IoJobTests : IDisposable
 {

@@ -145,7 +145,8 @@ namespace OblaRo.IO.Import
                     Text = text
                 };
 
-                return true;
+                // Blank lines after the last cue hold no sequence number and give no line.
+                return foundLine;
             }
             catch (Exception error)
             {
