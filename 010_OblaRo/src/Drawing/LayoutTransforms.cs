@@ -138,6 +138,7 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
                 transform = CanvasToRoot;
             else
                 transform = GetTransformToCanvas(out toCanvasUpdated, true).Apply(CanvasToRoot);
+            CanvasToRoot.CopyTo(_lastCanvasToRoot);
 
             // If the value is equivalent to the cache, the cache is returned and the flag stays
             // set, so the next call recomputes again.
@@ -187,6 +188,7 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
             transform = Drawing is Canvas
                 ? ScaleTranslateMatrix.Identity
                 : ToParent.Apply(ParentToCanvas);
+            ParentToCanvas.CopyTo(_lastParentToCanvas);
 
             if (transform.IsEquivalent(_lastToCanvas))
                 return _lastToCanvas;

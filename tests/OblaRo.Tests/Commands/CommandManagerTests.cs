@@ -8,8 +8,11 @@ using Moq;
 using MvvmCross;
 using OblaRo.Collections;
 using OblaRo.Commands;
+using OblaRo.IO;
 using OblaRo.Licensing;
+using OblaRo.Messaging;
 using OblaRo.Services;
+using OblaRo.Settings;
 using Xunit;
 
 namespace OblaRo.Tests.Commands;
@@ -43,16 +46,28 @@ public class CommandManagerTests
         }
     }
 
+    /// <summary>
+    /// The settings as a platform part makes them (AppSettings is completed by each platform).
+    /// </summary>
+    private sealed class PlatformSettings(ISettingsSerializer serializer, IOblaRoContext context) : AppSettings(serializer, context)
+    {
+        public override AppSettings CloneEmpty() => new PlatformSettings(Serializer, OblaRoContext);
+    }
+
     private static (ICommandManager Manager, Mock<IOblaRoContext> App, Mock<ICaseProvider> Case) Build()
     {
         var app = new Mock<IOblaRoContext>();
         var caseProvider = new Mock<ICaseProvider>();
         app.Setup(a => a.Case).Returns(caseProvider.Object);
+        app.Setup(a => a.AppSettings).Returns(new PlatformSettings(new SettingsSerializer(), app.Object));
+        app.Setup(a => a.AppMessenger).Returns(new CommunityToolkitMessenger(new Lazy<IOblaRoContext>(() => app.Object)));
 
         var builder = new ContainerBuilder();
         builder.Register(ReadOnlyArray.AsReadOnlyArray(new[] { typeof(OblaRo.ServiceRegistration).Assembly }));
         builder.RegisterType<TestCommandManager>().As<ICommandManager>().SingleInstance();
-        builder.RegisterInstance(app.Object).As<IOblaRoContext>();
+        // A single instance built by the container, as the context's own registration is (the
+        // provider carries registrations into a new container, which a provided instance can't survive).
+        builder.Register(_ => app.Object).As<IOblaRoContext>().SingleInstance();
         builder.RegisterSource(new PlatformMocks());
         Mvx.IoCProvider = new AutofacMvxIocProvider(builder.Build());
 

@@ -3,7 +3,9 @@ using System.Reflection;
 using System.Threading.Tasks;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Animation;
+using OblaRo.Data;
 using OblaRo.Drawing.Annotations;
+using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Spatial;
 using Xunit;
@@ -18,7 +20,9 @@ public class AnnotationOnCanvasTests
     {
         var context = FakeContext.Create<ICanvasContext>();
         var canvas = new Canvas(context);
-        var page = new RectangleAnnotation();
+        // Annotations are drawn on a shown medium, as the viewer's page drawing holds them.
+        var record = new Page(FakeContext.Create<IDataContext>());
+        var page = new ImageDrawing(new MediaRecordSet(record, record, record));
         canvas.ActivePane.Children.Add(page);
 
         var arrow = new ArrowAnnotation();
@@ -76,12 +80,27 @@ public class LayoutTransformTests
         Assert.True(first.DidLayoutBoundsChange && first.DidTransformToParentChange && first.DidAnyChange);
         Assert.Equal(new Extent(0, 0, 200, 100), transforms.LayoutBounds);
 
-        // Without a parent the transform to the canvas is the transform to the parent.
+        // Without a parent the transform to the canvas is the transform to the parent, and without
+        // a canvas the transform to the resolution is that too (read, as a drawing reads it for its
+        // media resolution once told of a change).
         var corner = new Point(5, 5).Transform(transforms.ToCanvas);
         Assert.Equal(20f, corner.X, 3);
         Assert.Equal(30f, corner.Y, 3);
+        Assert.Equal(20f, new Point(5, 5).Transform(transforms.ToResolution).X, 3);
 
         Assert.False(transforms.Update(new Size(200, 100), toParent).DidAnyChange);
+
+        // A child composes its transform with its parent's; once read, the same update is no change.
+        var parent = new CanvasDrawing();
+        var child = new CanvasDrawing();
+        parent.Children.Add(child);
+        ((LayoutTransforms)parent.Transforms).Update(new Size(200, 100), toParent);
+        var childTransforms = new LayoutTransforms(child);
+        var childToParent = new ScaleTranslateMatrix(new Vector(1, 1), new Vector(1, 1));
+        Assert.True(childTransforms.Update(new Size(50, 50), childToParent).DidTransformToCanvasChange);
+        Assert.Equal(22f, Point.Origin.Transform(childTransforms.ToCanvas).Y, 3);
+        Assert.Equal(22f, Point.Origin.Transform(childTransforms.ToResolution).Y, 3);
+        Assert.False(childTransforms.Update(new Size(50, 50), childToParent).DidAnyChange);
     }
 
     [Theory]

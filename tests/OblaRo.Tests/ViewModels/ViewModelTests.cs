@@ -226,7 +226,7 @@ public class ViewModelTests
         // No licence is active here: a command that needs one stays unavailable.
         var context = new Mock<ICommandContext> { DefaultValue = DefaultValue.Mock };
         context.Setup(c => c.IsExecutionEnabled).Returns(enabled);
-        context.Setup(c => c.LicenseStatus).Returns(new LicenseStatus(null!, LicenseState.Unknown));
+        context.Setup(c => c.LicenseStatus).Returns(new LicenseStatus(Mock.Of<ILicenseProviderInfo>(), LicenseState.Unknown));
 
         System.Windows.Input.ICommand showProperties = new ShowPropertiesViewCommand(() => null!, context.Object);
         ICommand<string> openCase = new OpenCaseCommand(context.Object);
