@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using OblaRo.Finder.Modules;
-using OblaRo.Modules;
 using OblaRo.Settings;
 
 namespace OblaRo;

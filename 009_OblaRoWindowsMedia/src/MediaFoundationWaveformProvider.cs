@@ -19,6 +19,8 @@ using OblaRo.Spatial;
 using OblaRo.Settings;
 using OblaRo.Windows.Extensions;
 
+using Colors = OblaRo.Graphics.Colors;
+
 namespace OblaRo.Windows.Media
 {
     /// <summary>

@@ -34,5 +34,7 @@ public enum Feature
     Transcripts_Autosync_QCTool,
     Transcripts_Autosync_AdvancedSettings,
 
-    Updates_Online
+    Updates_Online,
+
+    ActiveCase
 }

@@ -87,4 +87,9 @@ public readonly struct Sku(string name, int code)
 		// Ordinal comparison makes the match independent of the current culture.
 		return string.Equals(Name, skuName, StringComparison.OrdinalIgnoreCase);
 	}
+
+	/// <summary>
+	/// The final macOS edition (the edition <c>SkuInfo</c> names).
+	/// </summary>
+	public static Sku MacOS_Final { get; } = new("MacOS_Final", 3);
 }

@@ -43,7 +43,7 @@ namespace OblaRo.Media
 
         #region Properties
 
-        private TaskCompletionSource<bool> Open { get; }
+        protected TaskCompletionSource<bool> Open { get; }
         /// <summary>
         /// A seek already sent and not yet confirmed by a position report.
         /// </summary>

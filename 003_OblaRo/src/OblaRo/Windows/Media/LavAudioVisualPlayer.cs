@@ -504,8 +504,6 @@ public partial class LavAudiovisualPlayer :
         }
     }
 
-    TaskCompletionSource<bool> Open { get; }
-
     /// <summary>
     /// The LAV player settings the media provider chose this player by.
     /// </summary>

@@ -1,4 +1,5 @@
 using DirectShowLib;
+using OblaRo.Media;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Windows;
