@@ -85,4 +85,10 @@ public sealed class PlatformDescription
     }
 
     public override string ToString() => GetName(true);
+
+    /// <summary>
+    /// For the WPF user interface: true where WPF runs through Avalonia XPF, that is anywhere but
+    /// on .NET Framework on Windows.
+    /// </summary>
+    public bool IsAvaloniaXpf => !IsMicrosoftWpf;
 }

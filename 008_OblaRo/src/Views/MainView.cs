@@ -14,7 +14,6 @@ using MvvmCross.Platforms.Wpf.Presenters.Attributes;
 using MvvmCross.Platforms.Wpf.Views;
 using OblaRo.Controls;
 using OblaRo.Extensions;
-using OblaRo.Globals.Platform;
 using OblaRo.Services;
 
 [ServiceRegistration]
@@ -25,7 +24,7 @@ public partial class MainView : MainViewBase
     {
         // Left and Top are honoured only with Manual startup location, which the off-screen
         // placement below relies on.
-        if (Runtime.IsMicrosoftWpf)
+        if (Globals.Platform.Runtime.IsMicrosoftWpf)
         {
             // Move window off-screen while it's loading up
             this.WindowStartupLocation = WindowStartupLocation.Manual;
@@ -36,7 +35,7 @@ public partial class MainView : MainViewBase
 
         this.InitializeComponent();
 
-        if (Runtime.IsMicrosoftWpf)
+        if (Globals.Platform.Runtime.IsMicrosoftWpf)
         {
             // Temporary off-screen size/position while loading
             this.Left = -10000;
@@ -57,9 +56,9 @@ public partial class MainView : MainViewBase
     {
         base.OnSourceInitialized(e);
 
-        if (Runtime.IsAvaloniaXpf)
+        if (Globals.Platform.Runtime.IsAvaloniaXpf)
         {
-            if (Target.IsMacOs)
+            if (Globals.Platform.Target.IsMacOs)
             {
                 // Register this window with the context and map the canvas elements into it
                 WpfOblaRoContext context = WpfOblaRoContext.Instance;

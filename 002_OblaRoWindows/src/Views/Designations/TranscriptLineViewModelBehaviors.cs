@@ -5,6 +5,7 @@ using OblaRo.Utils;
 using Microsoft.Xaml.Behaviors;
 using System.Windows;
 using System.Windows.Documents;
+using System.Windows.Media;
 using System.ComponentModel;
 using System.Windows.Controls;
 
@@ -210,6 +211,44 @@ public partial class TranscriptLineViewModelBehaviors : Behavior<RichTextBox>, I
     }
 
     protected AsyncNotifier Notifier { get; }
+
+    /// <summary>
+    /// Copies the edited text of the box back to the line, which is then marked modified; runs on
+    /// the box's thread and never feeds back into the rebuild of the runs.
+    /// </summary>
+    private void ParseTextToLines()
+    {
+        this.Dispatcher.Invoke(() =>
+        {
+            var line = this.GetLine();
+            if (line is null || this.AssociatedObject?.Document is not { } document)
+            {
+                return;
+            }
+
+            var text = new TextRange(document.ContentStart, document.ContentEnd).Text.TrimEnd('\r', '\n');
+            if (text == line.Item.Text)
+            {
+                return;
+            }
+
+            this.IsUpdatingLines = true;
+            try
+            {
+                line.Item.Text = text;
+                line.IsTextModified = true;
+            }
+            finally
+            {
+                this.IsUpdatingLines = false;
+            }
+        });
+    }
+
+    private void LineMatchInfoChanged(object sender, EventArgs e)
+    {
+        this.Dispatcher.InvokeAsync(this.CopyLinesToXaml);
+    }
 
     public static void LinePropertyChanged(
         DependencyObject o,
