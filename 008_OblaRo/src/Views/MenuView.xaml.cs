@@ -16,5 +16,10 @@ namespace OblaRo.Views
         {
             InitializeComponent();
         }
+
+        private void HandleOpenLogFileLocationClick(object sender, RoutedEventArgs e)
+        {
+            ViewModel?.OpenLogFileLocation();
+        }
     }
 }
