@@ -1,0 +1,113 @@
+using Autofac;
+using Autofac.Core;
+using Autofac.Core.Activators.Delegate;
+using Autofac.Core.Lifetime;
+using Autofac.Core.Registration;
+using Autofac.Extras.MvvmCross;
+using Moq;
+using MvvmCross;
+using OblaRo.Collections;
+using OblaRo.Commands;
+using OblaRo.IO;
+using OblaRo.Licensing;
+using OblaRo.Media;
+using OblaRo.Messaging;
+using OblaRo.Services;
+using OblaRo.Settings;
+using OblaRo.Threading;
+using OblaRo.ViewModels;
+
+namespace OblaRo.Tests.Jobs;
+
+/// <summary>
+/// The core as the program builds it, its container made from the core's registrations; the
+/// platform part's services are mocks, its file manager the core's own. A case made in a temp
+/// folder by the New Case command is open through the case provider.
+/// </summary>
+public sealed class CaseJobHost : IAsyncDisposable
+{
+    public class TestCommandManager(Lazy<ICommands> commands, Func<IHotkey> hotkeyFactory, Func<string, IHotkey> stringHotkeyFactory,
+        Lazy<ICommandContext> commandContext, Lazy<IOblaRoContext> oblaRoContext)
+        : CommandManager(commands, hotkeyFactory, stringHotkeyFactory, commandContext, oblaRoContext);
+
+    private sealed class PlatformSettings(ISettingsSerializer serializer, IOblaRoContext context) : AppSettings(serializer, context)
+    {
+        public override AppSettings CloneEmpty() => new PlatformSettings(Serializer, OblaRoContext);
+    }
+
+    private sealed class MainThread : SynchronousDispatcher, IMainThreadDispatcher;
+
+    /// <summary>
+    /// A mock for each interface nothing registers, commands excepted.
+    /// </summary>
+    private sealed class PlatformMocks : IRegistrationSource
+    {
+        public bool IsAdapterForIndividualComponents => false;
+
+        public IEnumerable<IComponentRegistration> RegistrationsFor(Service service, Func<Service, IEnumerable<Autofac.Core.ServiceRegistration>> registrationAccessor)
+        {
+            if (service is not TypedService { ServiceType: { IsInterface: true } type } || type.ContainsGenericParameters
+                || typeof(ICommand).IsAssignableFrom(type) || registrationAccessor(service).Any())
+                return [];
+
+            var activator = new DelegateActivator(type, (_, _) => ((Mock)Activator.CreateInstance(typeof(Mock<>).MakeGenericType(type))!).Object);
+            return [new ComponentRegistration(Guid.NewGuid(), activator, new RootScopeLifetime(), InstanceSharing.Shared,
+                InstanceOwnership.OwnedByLifetimeScope, [service], new Dictionary<string, object?>())];
+        }
+    }
+
+    public string Folder { get; } = Directory.CreateTempSubdirectory("oblaro-jobs").FullName;
+    public Mock<IOblaRoContext> App { get; } = new() { DefaultValue = DefaultValue.Mock };
+    public Mock<INavigationService> Navigation { get; } = new() { DefaultValue = DefaultValue.Mock };
+    public ICommandManager Manager { get; }
+    public IContainer Container { get; }
+
+    private readonly Dictionary<Type, object> _answers = [];
+
+    /// <summary>
+    /// Serves this instance for T, one of the types the host was made to answer (a dialog view model
+    /// the test fills in).
+    /// </summary>
+    public T Answer<T>(T instance) where T : class
+    {
+        _answers[typeof(T)] = instance;
+        return instance;
+    }
+
+    /// <param name="answered">The interfaces whose instances the test serves through <see cref="Answer{T}"/>.</param>
+    public CaseJobHost(params Type[] answered)
+    {
+        var builder = new ContainerBuilder();
+        builder.Register(ReadOnlyArray.AsReadOnlyArray(new[] { typeof(OblaRo.ServiceRegistration).Assembly }));
+        foreach (var type in answered)
+            builder.Register(_ => _answers[type]).As(type);
+        builder.RegisterType<TestCommandManager>().As<ICommandManager>().SingleInstance();
+        builder.Register(_ => App.Object).As<IOblaRoContext>().SingleInstance();
+        builder.Register(_ => Navigation.Object).As<INavigationService>().SingleInstance();
+        builder.Register(c => new Mock<FileManager>(c.Resolve<IWorkList>(), c.Resolve<Lazy<INavigationService>>(),
+            c.Resolve<Lazy<IMediaContext>>(), c.Resolve<Lazy<IOblaRoContext>>()) { CallBase = true }.Object).As<IFileManager>().SingleInstance();
+        builder.RegisterSource(new PlatformMocks());
+        Container = builder.Build();
+        Mvx.IoCProvider = new AutofacMvxIocProvider(Container);
+
+        var settings = new PlatformSettings(new SettingsSerializer(), App.Object);
+        settings.SetDefaults();
+        App.Setup(a => a.AppSettings).Returns(settings);
+        App.Setup(a => a.AppMessenger).Returns(new CommunityToolkitMessenger(new Lazy<IOblaRoContext>(() => App.Object)));
+        App.Setup(a => a.MainThreadDispatcher).Returns(new MainThread());
+        App.Setup(a => a.LicenseStatus).Returns(new LicenseStatus(Mock.Of<ILicenseProviderInfo>(), LicenseState.Activated));
+        App.Setup(a => a.Case).Returns(() => Container.Resolve<ICaseProvider>());
+        App.Setup(a => a.FileManager).Returns(() => Container.Resolve<IFileManager>());
+        App.Setup(a => a.Paths).Returns(() => Container.Resolve<IPaths>());
+        App.Setup(a => a.CommandManager).Returns(() => Container.Resolve<ICommandManager>());
+        Manager = Container.Resolve<ICommandManager>();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await App.Object.Case.CloseCase();
+        Container.Dispose();
+        System.Data.SQLite.SQLiteConnection.ClearAllPools();
+        Directory.Delete(Folder, true);
+    }
+}
