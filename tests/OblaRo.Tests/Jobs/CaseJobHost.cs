@@ -100,6 +100,8 @@ public sealed class CaseJobHost : IAsyncDisposable
         App.Setup(a => a.FileManager).Returns(() => Container.Resolve<IFileManager>());
         App.Setup(a => a.Paths).Returns(() => Container.Resolve<IPaths>());
         App.Setup(a => a.CommandManager).Returns(() => Container.Resolve<ICommandManager>());
+        // No media bar tab shows, so a command given no records has no selection to fall back on.
+        Navigation.Setup(n => n.MediaBar.ActiveContent).Returns(() => null!);
         Manager = Container.Resolve<ICommandManager>();
     }
 
