@@ -21,6 +21,7 @@ namespace OblaRo.Tests.Commands;
 /// The command manager and its registry in the container the core's registrations build; what the
 /// platform part adds (app context, navigation, dialogs) is served as mocks.
 /// </summary>
+[Collection(nameof(Jobs.MvxContainer))]
 public class CommandManagerTests
 {
     public class TestCommandManager(Lazy<ICommands> commands, Func<IHotkey> hotkeyFactory, Func<string, IHotkey> stringHotkeyFactory,

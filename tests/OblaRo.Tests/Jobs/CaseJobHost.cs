@@ -16,6 +16,7 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
+using Xunit;
 
 namespace OblaRo.Tests.Jobs;
 
@@ -24,6 +25,9 @@ namespace OblaRo.Tests.Jobs;
 /// platform part's services are mocks, its file manager the core's own. A case made in a temp
 /// folder by the New Case command is open through the case provider.
 /// </summary>
+/// <remarks>
+/// The provider is static: test classes that set it run in the <see cref="MvxContainer"/> collection.
+/// </remarks>
 public sealed class CaseJobHost : IAsyncDisposable
 {
     public class TestCommandManager(Lazy<ICommands> commands, Func<IHotkey> hotkeyFactory, Func<string, IHotkey> stringHotkeyFactory,
@@ -88,6 +92,7 @@ public sealed class CaseJobHost : IAsyncDisposable
             c.Resolve<Lazy<IMediaContext>>(), c.Resolve<Lazy<IOblaRoContext>>()) { CallBase = true }.Object).As<IFileManager>().SingleInstance();
         builder.RegisterSource(new PlatformMocks());
         Container = builder.Build();
+        // The command registry resolves the commands through MvvmCross's provider once, on first use.
         Mvx.IoCProvider = new AutofacMvxIocProvider(Container);
 
         var settings = new PlatformSettings(new SettingsSerializer(), App.Object);
@@ -103,6 +108,7 @@ public sealed class CaseJobHost : IAsyncDisposable
         // No media bar tab shows, so a command given no records has no selection to fall back on.
         Navigation.Setup(n => n.MediaBar.ActiveContent).Returns(() => null!);
         Manager = Container.Resolve<ICommandManager>();
+        _ = Manager.Commands.All;
     }
 
     public async ValueTask DisposeAsync()
@@ -113,3 +119,9 @@ public sealed class CaseJobHost : IAsyncDisposable
         Directory.Delete(Folder, true);
     }
 }
+
+/// <summary>
+/// The test classes that set MvvmCross's static provider, run one at a time.
+/// </summary>
+[CollectionDefinition(nameof(MvxContainer))]
+public sealed class MvxContainer;

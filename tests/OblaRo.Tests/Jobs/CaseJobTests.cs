@@ -16,6 +16,7 @@ namespace OblaRo.Tests.Jobs;
 /// The case jobs the menus run, one each, through the commands the program registers, on a case
 /// the New Case command makes in a temp folder.
 /// </summary>
+[Collection(nameof(MvxContainer))]
 public class CaseJobTests : IAsyncLifetime
 {
     private readonly CaseJobHost _host = new(typeof(INewCaseViewModel), typeof(IAddBatesNumbersViewModel), typeof(IExportViewModel));
