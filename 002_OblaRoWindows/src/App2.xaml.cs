@@ -6,7 +6,7 @@ using System.Windows.Threading;
 using OblaRo.Windows.Extensions;
 
 namespace OblaRo.Windows {
-    public partial class App2 : Application {
+    public partial class App2 : MainApp {
         private const string UniqueEventName = "{C42A6BFD-9197-4249-864C-3CFD178B2A21}";
         private const string UniqueMutexName = "{DA210B9E-4A69-47FA-B588-98E93D6C66E7}";
         
@@ -45,7 +45,7 @@ namespace OblaRo.Windows {
                     // Runs on a background thread, so it never keeps the process alive. Activate
                     // is queued to the UI thread, and MainWindow may still be null.
                     while(_eventWaitHandle.WaitOne())
-                        Dispatcher.InvokeAsync(() => MainWindow?.Activate()).HandleFaulted(Feature.PrimaryWindow);
+                        Dispatcher.InvokeAsync(() => MainWindow?.Activate()).HandleFaulted(LogAspect.UserInterface);
                 }) {IsBackground = true};
 
             thread.Start();

@@ -42,6 +42,7 @@ namespace OblaRo
 			yield return WpfAssembly;			// OblaRo.Wpf
 			yield return WindowsAssembly;		// GaldaVia
 			yield return typeof(Windows.Media.LavAudiovisualPlayer).Assembly;
+			yield return typeof(Windows.Media.IMediaFoundationWaveformProvider).Assembly;	// OblaRo.Windows.Media
 			yield return typeof(Media.IFFmpegAudiovisualEncoder).Assembly;		// OblaRo_FFmpeg
 			yield return typeof(Media.TextSharpPdfDocument).Assembly;	// OblaRo_iTextSharp
 			yield return typeof(DocXReportingEngine).Assembly;	// OblaRo_DocX

@@ -5,11 +5,11 @@ using System.Windows;
 using System.Windows.Threading;
 using MvvmCross.ViewModels;
 using OblaRo.Commands;
-using OblaRo.Essentials;
 using OblaRo.Extensions;
 using OblaRo.Media;
 using OblaRo.Services;
 using OblaRo.Threading;
+using OblaRo.Utils;
 
 namespace OblaRo;
 
@@ -54,7 +54,7 @@ public class WindowsApp<TSetup, TAppContext> : MvxApplication<TSetup, App<TAppCo
 		{
 			try
 			{
-				Log.Info("Running AppStart.");
+				Log.Info("Running AppStart.", LogAspect.App_Lifecycle);
 				await appStart.StartAsync();
 			}
 			catch (Exception ex)
@@ -80,7 +80,7 @@ public class WindowsApp<TSetup, TAppContext> : MvxApplication<TSetup, App<TAppCo
 					Environment.Exit(0);			// Kill the app and any remaining processes.
 				});
 			}
-			Log.Info("AppStart Complete.");
+			Log.Info("AppStart Complete.", LogAspect.App_Lifecycle);
 		}
 	}
 }

@@ -76,6 +76,13 @@ namespace OblaRo.Windows.Win32
         public static extern IntPtr MonitorFromWindow(IntPtr hwnd, MonitorOptions dwFlags);
 
         /// <summary>
+        /// Places a window at a box in screen pixels.
+        /// </summary>
+        [DllImport("user32.dll", SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool MoveWindow(IntPtr hWnd, int x, int y, int nWidth, int nHeight, [MarshalAs(UnmanagedType.Bool)] bool bRepaint);
+
+        /// <summary>
         /// Fills 256 bytes, one a virtual key; the high bit marks a key that is down.
         /// </summary>
         [DllImport("user32.dll")]

@@ -6,7 +6,6 @@ using System.Windows.Shell;
 using MvvmCross.Platforms.Wpf.Views;
 using OblaRo.Devices;
 using OblaRo.Extensions;
-using OblaRo.Globals.Platform;
 using OblaRo.Services;
 using OblaRo.Spatial;
 
@@ -23,7 +22,7 @@ namespace OblaRo.Controls
 		{
 			// WindowChrome with zero caption height removes the title bar only on the Microsoft
 			// WPF runtime.
-			if ( Runtime.IsMicrosoftWpf )
+			if ( Globals.Platform.Runtime.IsMicrosoftWpf )
 			{
 				var chrome = new WindowChrome
 				{

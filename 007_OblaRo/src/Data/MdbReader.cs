@@ -10,7 +10,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.VisualBasic.FileIO;
 using OblaRo.Extensions;
-using OblaRo.Globals.Platform;
+using OblaRo.Collections;
 using OblaRo.IO;
 
 namespace OblaRo.Data
@@ -312,7 +312,7 @@ namespace OblaRo.Data
 		private void ExportDatabase()
 		{
 			var mdbExportPath = System.IO.Path.Combine( FileManager.Paths.InstallFolder,
-				"mdb-export-" + Runtime.GetArchitectureName( true ), "mdb-export" );
+				"mdb-export-" + Globals.Platform.Runtime.GetArchitectureName( true ), "mdb-export" );
 
 			var startInfo = new ProcessStartInfo
 			{

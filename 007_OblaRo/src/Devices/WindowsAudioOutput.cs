@@ -1,3 +1,5 @@
+using OblaRo.Collections;
+
 namespace OblaRo.Devices;
 
 [ServiceRegistration(

@@ -2,7 +2,6 @@ using System;
 using System.Security.Cryptography;
 using OblaRo.Data;
 using OblaRo.IO;
-using OblaRo.Scripting.Expressions;
 using OblaRo.Services;
 
 namespace OblaRo.IO

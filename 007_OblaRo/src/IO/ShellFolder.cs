@@ -66,7 +66,7 @@ public class ShellFolder
 		var localPIdl = Win32.Shell32.ILFindChild(parent.IdList, Item.IdList);
 		if (localPIdl == IntPtr.Zero)
 		{
-			Log.Warning($"Failed to get {nameof(Win32.IShellFolder)} interface for item: {this}");
+			Log.Warning($"Failed to get {nameof(Win32.IShellFolder)} interface for item: {this}", LogAspect.IO_Filesystem);
 			throw new Exception();
 		}
 

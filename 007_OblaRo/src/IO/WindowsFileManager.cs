@@ -9,6 +9,7 @@ using OblaRo.IO;
 using OblaRo.Media;
 using OblaRo.Services;
 using OblaRo.Threading;
+using OblaRo.Windows.Extensions;
 using OblaRo.Windows.Win32;
 
 namespace OblaRo.IO
@@ -44,7 +45,7 @@ namespace OblaRo.IO
             }
 
             // Fast return if already UNC
-            if (FileManager.IsUncPath(path))
+            if (IsUncPath(path))
             {
                 uncPath = path;
                 return true;
@@ -164,7 +165,7 @@ namespace OblaRo.IO
             // Check for UNC prefix
             var isPrefixedAsUnc = path.StartsWith(@"\\?\");
 
-            if (options.HasFlag(PathPrepareFlags.StripUncPrefix))
+            if (options.HasFlag(PathPrepareFlags.PreferShortNames))
             {
                 if (isPrefixedAsUnc)
                 {
@@ -231,9 +232,9 @@ namespace OblaRo.IO
                 }
             }
 
-            if (options.HasFlag(PathPrepareFlags.EnsureExe))
+            if (options.HasFlag(PathPrepareFlags.IsExecutable))
             {
-                if (Path.EndsInDirectorySeparator(path))
+                if (path.EndsWith(@"\") || path.EndsWith("/"))
                 {
                     throw new ArgumentException("Path is not an executable.");
                 }

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
@@ -159,7 +160,7 @@ public class WindowsFilesystemItem : FilesystemItem<WindowsFilesystemItem>, IWpf
 				return CreateDesktop(FileManager);
 			}
 
-			Log.Warning($"Failed to get parent ID List for item: {DisplayName}");
+			Log.Warning($"Failed to get parent ID List for item: {DisplayName}", LogAspect.IO_Filesystem);
 			return null;
 		}
 
@@ -253,7 +254,7 @@ public class WindowsFilesystemItem : FilesystemItem<WindowsFilesystemItem>, IWpf
 
 		// If there are already children, or if we found some, update them.
 		if (list.Count > 0 || _children.IsValueCreated)
-			Children.SetItems(new ReadOnlyArray<IFilesystemItem>(list, verifyThreadSafety: true));
+			Children.SetItems(new ReadOnlyArray<IFilesystemItem>(list));
 
 		// If we've forcibly marked ourselves as having a subfolder, or we found subfolders, then update ourselves.
 		HasSubfolder = _forceHasSubfolder || list.Any(c => c.IsFolder);
@@ -474,7 +475,7 @@ public class WindowsFilesystemItem : FilesystemItem<WindowsFilesystemItem>, IWpf
 
 			string name = DisplayName;
 
-			return !string.IsNullOrWhiteSpace(name) && !name.StartsWith('.');
+			return !string.IsNullOrWhiteSpace(name) && !name.StartsWith(".");
 		}
 	}
 

@@ -2,6 +2,7 @@ using System.IO;
 using ceTe.DynamicPDF.Rasterizer;
 using OblaRo.Media;
 using OblaRo.Spatial;
+using OblaRo.Utils;
 
 namespace OblaRo.Media
 {

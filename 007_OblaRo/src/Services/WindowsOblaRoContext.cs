@@ -70,7 +70,7 @@ namespace OblaRo.Services
         {
             // Set during construction so that any text handling that reads the default encoding
             // after the context exists uses Latin-1.
-            Globals.DefaultEncoding = Encoding.Latin1;
+            Globals.DefaultEncoding = Encoding.GetEncoding("ISO-8859-1");
         }
 
         /// <summary>
@@ -151,17 +151,17 @@ namespace OblaRo.Services
             var captionHeight = 34;
             var nonClientFrameEdges = NonClientFrameEdges.Bottom;
             // A maximized window gets no glass edge, and other windows get a 1-unit edge.
-            var glassFrameThickness = new Thickness(isMaximized ? 0 : 1);
+            var glassFrameThickness = new System.Windows.Thickness(isMaximized ? 0 : 1);
             // Resize borders are removed when the window is maximized or cannot be resized. The
             // main view overrides this below.
-            var resizeBorderThickness = new Thickness((isMaximized || !isResizable) ? 0 : 4);
+            var resizeBorderThickness = new System.Windows.Thickness((isMaximized || !isResizable) ? 0 : 4);
             
             if (view is MainView)
             {
                 // The main view always keeps a 4-unit resize border, even when maximized, and has
                 // a taller caption area than other windows.
                 captionHeight = 38;
-                resizeBorderThickness = new Thickness(4);
+                resizeBorderThickness = new System.Windows.Thickness(4);
             }
             else if (view is PresentationDisplayView)
             {
@@ -169,7 +169,7 @@ namespace OblaRo.Services
                 // resize border, so its content fills the whole window.
                 captionHeight = 0;
                 nonClientFrameEdges = NonClientFrameEdges.None;
-                resizeBorderThickness = new Thickness(0);
+                resizeBorderThickness = new System.Windows.Thickness(0);
             }
 
             wc = new WindowChrome()

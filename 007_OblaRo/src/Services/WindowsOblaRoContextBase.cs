@@ -83,7 +83,7 @@ namespace OblaRo.Windows.Services
             if (!userInitiatedShutdown)
                 return;
 
-            Log.Info("Application shutdown.", aspect: LogAspect.APIUsage);
+            Log.Info("Application shutdown.", feature: LogAspect.APIUsage);
             Application.Current.Shutdown();
         }
 
@@ -110,7 +110,7 @@ namespace OblaRo.Windows.Services
             {
                 // A failure while filtering or logging is logged again instead of being allowed to
                 // escape the handler.
-                Log.Handle(exHandling, LogAspect.UIFailure | LogAspect.APIUsage, throwIfInvalidApiUsage: true);
+                Log.Handle(exHandling, LogAspect.UIFailure | LogAspect.APIUsage);
             }
         }
 
@@ -143,7 +143,7 @@ namespace OblaRo.Windows.Services
             }
             catch (Exception exHandling)
             {
-                Log.Handle(exHandling, LogAspect.UIFailure | LogAspect.APIUsage, throwIfInvalidApiUsage: true);
+                Log.Handle(exHandling, LogAspect.UIFailure | LogAspect.APIUsage);
             }
         }
 

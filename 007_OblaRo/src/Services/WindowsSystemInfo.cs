@@ -286,16 +286,16 @@ namespace OblaRo.Services
                 // In software-only mode, a GPU that could accelerate is reported as Disabled, and
                 // tier 0 is reported as None.
                 GpuAccelerationStatus = gpuTier == 0 ?
-                    GpuAccelerationStatus.None :
-                    GpuAccelerationStatus.Disabled;
+                    GpuAccelerationStatus.NotSupported :
+                    GpuAccelerationStatus.SupportedButDisabled;
             }
             else
             {
                 GpuAccelerationStatus = gpuTier switch
                 {
-                    0 => GpuAccelerationStatus.None,
-                    1 => GpuAccelerationStatus.General,
-                    2 => GpuAccelerationStatus.DirectX9,
+                    0 => GpuAccelerationStatus.NotSupported,
+                    1 => GpuAccelerationStatus.SupportedAndPartiallyEnabled,
+                    2 => GpuAccelerationStatus.SupportedAndFullyEnabled,
                     _ => GpuAccelerationStatus.Unknown,
                 };
             }
@@ -384,14 +384,14 @@ namespace OblaRo.Services
                 }
                 catch (Exception ex)
                 {
-                    Log.Warning($"Error enumerating displays: {ex}");
+                    Log.Warning($"Error enumerating displays: {ex}", LogAspect.Displays);
                 }
 
                 // An enumeration failure or a zero result keeps the previous list instead of
                 // clearing it.
                 if (all.Count == 0)
                 {
-                    Log.Warning("Found zero displays!");
+                    Log.Warning("Found zero displays!", LogAspect.Displays);
                     return;
                 }
 
@@ -400,7 +400,7 @@ namespace OblaRo.Services
                 var newCount = all.Count;
                 var message = oldCount > newCount ? $" (removed {oldCount - newCount})" :
                               oldCount < newCount ? $" (added {newCount - oldCount})" : "";
-                Log.Info("Display settings changed" + message);
+                Log.Info("Display settings changed" + message, LogAspect.Displays);
 
                 // Change notifications are suspended while the list is cleared and refilled, so
                 // observers never see the empty state in between.
@@ -485,7 +485,7 @@ namespace OblaRo.Services
             }
             catch (Exception)
             {
-                Log.Info("Unable to detect default browser.");
+                Log.Info("Unable to detect default browser.", LogAspect.SystemInfo);
             }
             finally
             {
@@ -625,7 +625,7 @@ namespace OblaRo.Services
             }
             catch (Exception ex)
             {
-                Log.Info($"Failed to retrieve platform info: {ex.Message}");
+                Log.Info($"Failed to retrieve platform info: {ex.Message}", LogAspect.SystemInfo);
             }
             return false;
         }
@@ -666,7 +666,7 @@ namespace OblaRo.Services
                 return await task; // propagates resulted or faulted exception here
             }
 
-            Log.Info($"WMI query timed out: {query}");
+            Log.Info($"WMI query timed out: {query}", LogAspect.SystemInfo);
             throw new TimeoutException($"WMI query timed out after {timeoutMs}ms: {query}");
         }
     }

@@ -1,6 +1,7 @@
 namespace OblaRo.Services;
 
 using System;
+using System.Linq;
 using Collections;
 using Devices;
 
@@ -19,4 +20,12 @@ public abstract class WindowsSystemInfoBase : SystemInfo
 
 	public override IReadOnlyObservableList<IDisplay> Displays => DisplaysInternal;
 	public override IReadOnlyObservableList<IDisplayAdapter> DisplayAdapters => DisplayAdaptersInternal;
+
+	/// <summary>
+	/// The installed font families, read from WPF's system font list on first use.
+	/// </summary>
+	private readonly Lazy<ObservableList<string>> _fontFamilies =
+		new(() => new ObservableList<string>(System.Windows.Media.Fonts.SystemFontFamilies.Select(f => f.Source)));
+
+	public override IReadOnlyObservableList<string> FontFamilies => _fontFamilies.Value;
 }

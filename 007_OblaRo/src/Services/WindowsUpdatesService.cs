@@ -44,13 +44,13 @@ public class WindowsUpdatesService : UpdatesService
 			var cancelError = MessageBox.Warning($"The installation can't continue because permission wasn't granted." +
 				$"{Str.Nl2}If you are shown a popup requesting permission for OblaRo Setup to make changes to your computer, click Yes to allow the install to proceed." +
 				$"{Str.Nl2}Do you want to try the update again?",
-				title: "Update Error", okText: "Try Again");
+				HeaderText: "Update Error", YesText: "Try Again");
 
 			cancelError.IsCancelOptionVisible = true;
 			cancelError.ButtonOrder = MessageBoxButtonOrder.CancelDefault;
 
 			var result = await this._nav.ShowMessageDialog(cancelError);
-			if (result == DialogResult.OK)
+			if (result == DialogResult.Yes)
 			{
 				// Recursive so a second refusal shows the same prompt again.
 				await this.BeginUpdate(update, true, status);

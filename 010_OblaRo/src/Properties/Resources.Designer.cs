@@ -489,5 +489,10 @@ namespace OblaRo.Properties {
         /// Looks up a string like "The purchase could not be completed, and the license ({0}...".
         /// </summary>
         public static string Licensing_PlanFailedException => ResourceManager.GetString(nameof(Licensing_PlanFailedException), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "OblaRo Technology" (the common name of the app's signing certificate).
+        /// </summary>
+        public static string App_CN => ResourceManager.GetString(nameof(App_CN), Culture)!;
     }
 }
