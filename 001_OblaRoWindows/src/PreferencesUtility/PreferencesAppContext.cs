@@ -76,14 +76,14 @@ public class PreferencesAppContext : WindowsOblaRoContextBase, IPreferencesAppCo
                        "Would you like the reset all preferences to the default values?" +
                        "This will erase and recreate the preference file, then the application will close.";
             var messageModel = NavigationService.CreateMessageDialog();
-            messageModel.ImageQuestionVisible = true;
-            messageModel.ButtonOrder = MessageDialogButtonOrder.VistaGuidelines;
+            messageModel.Icon = MessageBoxIcon.Question;
+            messageModel.ButtonOrder = MessageBoxButtonOrder.YesNoCancel;
             messageModel.Link = "Show preferences file location";
             // Lets the user locate Paths.LocalSettings, e.g. to back it up before resetting.
             messageModel.LinkAction = HandleLinkClick;
-            messageModel.SetUp(text, "Error", "Reset Preferences", "Close");
+            messageModel.Configure(text, "Error", "Reset Preferences", "Close");
 
-            if (await messageModel.ShowDialog() == DialogResult.Primary)
+            if (await messageModel.ShowDialog() == DialogResult.Yes)
             {
                 await CommandManager.Commands.ResetSettings.Execute();
             }

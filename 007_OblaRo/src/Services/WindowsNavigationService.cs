@@ -2,17 +2,27 @@ using System.IO;
 using System.Printing;
 using System.Printing.Interop;
 using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Infragistics.Windows.DockManager;
 using Ookii.Dialogs.Wpf;
+using OblaRo.Collections;
 using OblaRo.Devices;
+using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Printing;
+using OblaRo.Threading;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.Diagnostics;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Views;
 using OblaRo.Views.Presentation;
+using OblaRo.Windows.Extensions;
 using OblaRo.Windows.Win32;
 
 namespace OblaRo.Services {
@@ -82,6 +92,8 @@ namespace OblaRo.Services {
         /// <see cref="IWpfDisplay"/> for.</param>
         /// <returns>The WPF <see cref="IWpfDisplay"/> associated with the specified WPF
         /// <see cref="Visual"/>.</returns>
+        IDisplay? IWpfNavigationService.GetDisplay(Visual visual) => GetDisplay(visual);
+
         public IWpfDisplay? GetDisplay(Visual visual) {
             // Visuals not yet hosted in a window have no handle and produce null rather than a
             // display.
@@ -356,12 +368,12 @@ namespace OblaRo.Services {
                     RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
                     await Task.Delay(100);
                     RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.Default;
-                    Log.Info("Reset hardware acceleration.");
+                    Log.Info("Reset hardware acceleration.", LogAspect.Rendering);
                 }
                 catch( Exception ex ) {
                     // Failures are only logged as warnings; the returned task still completes
                     // normally.
-                    Log.Warning("Error occurred during hardware acceleration auto-reset.", exceptionDetails: ex.ToString());
+                    Log.Warning("Error occurred during hardware acceleration auto-reset.", LogAspect.Rendering, details: ex.ToString());
                 }
             });
         }
@@ -446,7 +458,7 @@ namespace OblaRo.Services {
             var folder = dialog.SelectedPath;
             // Null entries are filtered out, so a missing selected path yields an empty list with
             // a true result.
-            return new FileDialogResult(true, new[] { folder }.AsReadOnlyArrayOfWhereNotNull());
+            return new FileDialogResult(true, folder.AsReadOnlyArrayOfWhereNotNull());
         }
 
         /// <summary>
@@ -462,11 +474,11 @@ namespace OblaRo.Services {
                     // since the native dialog needs an absolute location. Example: ".\out" with
                     // current directory C:\app becomes C:\app\out.
                     if( folderPath.StartsWith(".\\") || folderPath.StartsWith(".//") )
-                        folderPath = Path.Combine(Environment.CurrentDirectory, folderPath[2..]);
+                        folderPath = Path.Combine(Environment.CurrentDirectory, folderPath.Substring(2));
 
                     // The trailing separator makes the dialog treat the value as a folder to open
                     // in, not as a file name to prefill.
-                    folderPath = folderPath.EnsureTrailingSeparator();
+                    folderPath = PathHelper.EnsureTrailingSeparator(folderPath);
                 }
 
                 // A path that is not an existing directory is passed through unchanged as a
@@ -493,7 +505,7 @@ namespace OblaRo.Services {
                 return new FileDialogResult(false);
 
             var file = dialog.FileName;
-            return new FileDialogResult(true, new[] { file }.AsReadOnlyArrayOfWhereNotNull());
+            return new FileDialogResult(true, file.AsReadOnlyArrayOfWhereNotNull());
         }
 
         /// <summary>
@@ -509,7 +521,7 @@ namespace OblaRo.Services {
                 if( filename != null )
                     dialog.FileName = Path.Combine(folderPath, filename);
                 else {
-                    folderPath = folderPath.EnsureTrailingSeparator();
+                    folderPath = PathHelper.EnsureTrailingSeparator(folderPath);
                     dialog.FileName = folderPath;
                 }
             }
@@ -541,7 +553,7 @@ namespace OblaRo.Services {
                 return new FileDialogResult(true, dialog.FileNames.AsReadOnlyArray());
 
             var file = dialog.FileName;
-            return new FileDialogResult(true, new[] { file }.AsReadOnlyArrayOfWhereNotNull());
+            return new FileDialogResult(true, file.AsReadOnlyArrayOfWhereNotNull());
         }
 
         /// <summary>

@@ -54,4 +54,14 @@ public interface IMessageBoxViewModel : IMessageBoxConfig, IYesNoCancelCaptionCo
 	/// <param name="doNotAutoHideButtons">A value indicating whether to not auto-hide buttons after 1 second.</param>
 	/// <returns>A basic task.</returns>
 	Task ShowUntilCompleted(Task task, bool doNotAutoHideButtons = false);
+
+	/// <summary>
+	/// The text of the dialog's link; a blank link is hidden.
+	/// </summary>
+	string Link { get; set; }
+
+	/// <summary>
+	/// Run when the link is clicked; without one, the link opens as a web address.
+	/// </summary>
+	Action? LinkAction { get; set; }
 }
