@@ -51,7 +51,7 @@ public sealed class FFmpegAudiovisualEncoder : ServiceBase, IFFmpegAudiovisualEn
 
         var ffmpegPath = settings.FFmpegPath ?? throw new InvalidOperationException("FFmpeg path is not set.");
         ffmpegPath = OblaRoContext.Paths.GetLibraryPath(ffmpegPath);
-        ffmpegPath = OblaRoContext.FileManager.PreparePath(ffmpegPath, PathPrepareFlags.Normalize);
+        ffmpegPath = OblaRoContext.FileManager.PreparePath(ffmpegPath, PathPrepareFlags.None);
         _ffmpegExePath = ffmpegPath;
     }
 

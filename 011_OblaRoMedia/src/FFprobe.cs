@@ -54,7 +54,7 @@ public class FFprobe : ServiceBase, IAudiovisualProbe
         }
 
          ffprobePath = OblaRoContext.Paths.GetLibraryPath(ffprobePath);
-         ffprobePath = OblaRoContext.FileManager.PreparePath(ffprobePath, PathPrepareFlags.All);
+         ffprobePath = OblaRoContext.FileManager.PreparePath(ffprobePath, PathPrepareFlags.PreferShortNames | PathPrepareFlags.IsExecutable);
 
         if(!forceRefresh && TryGetCachedInfo(filePath, out var cachedInfo))
         {

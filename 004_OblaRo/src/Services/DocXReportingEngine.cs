@@ -3,7 +3,7 @@ using System.IO;
 using System.Drawing;
 using OblaRo.Collections;
 using OblaRo.Drawing;
-using Colors = OblaRo.Drawing.Colors;
+using Colors = OblaRo.Graphics.Colors;
 using Color = OblaRo.Drawing.Color;
 using NovaColor = System.Drawing.Color;
 using OblaRo.Models;

@@ -12,6 +12,8 @@ using RandomAccessFile = iTextSharp.text.pdf.RandomAccessFileOrArray;
 
 namespace OblaRo.Media;
 
+using Matrix = System.Drawing.Drawing2D.Matrix;
+
 /// <summary>
 /// One instance per context. A reference count controls the file: the first reference opens a
 /// shared PdfReader, and the last one closes it, the file and every reader handed out.
@@ -35,8 +37,8 @@ public class TextSharpPdfDocument: FileBase, IPdfDocument
     {
         _referenceCounter = new
         (
-            onFirstReferenceAdding: OnFirstReferenceAdded,
-            onLastReferenceRemoving: OnLastReferenceRemoved
+            firstReferenceAddedCallback: OnFirstReferenceAdded,
+            lastReferenceRemovedCallback: OnLastReferenceRemoved
         );
         MediaContext = mediaContext;
     }

@@ -1,5 +1,6 @@
 using iTextSharp.text;
 using iTextSharp.text.pdf;
+using OblaRo.Diagnostics;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.IO;
@@ -74,7 +75,7 @@ namespace OblaRo.Media
                         {
                             // This size ignores page rotation, unlike GetSizeInternal, which uses
                             // the rotated size.
-                            Rectangle pageSize = reader.GetPageSize(PageNumber);
+                            iTextSharp.text.Rectangle pageSize = reader.GetPageSize(PageNumber);
                             _size = new Size(pageSize.Width, pageSize.Height);
                         }
                         catch (Exception e)
@@ -97,7 +98,7 @@ namespace OblaRo.Media
 
         public override string ToString()
         {
-            string path = FileManager.GetPartialPath(Path, FilePathComponents.Folder | FilePathComponents.Name, out _);
+            string path = FileManager.GetPartialPath(Path, 2, out _);
             return this.ToDiagnostic(path, PageNumber);
         }
 
@@ -127,7 +128,7 @@ namespace OblaRo.Media
         /// <returns>A stream containing image data, or null.</returns>
         public Stream GetImage(IImageParameters parameters, int maxVerticalResolution = 4096, CancellationToken token = default)
         {
-            var timer = PerformanceTimer.StartNew(thresholdInMilliseconds: 1000);
+            var timer = PerformanceTimer.StartNew(thresholdMilliseconds: 1000);
             try
             {
                 VerifyFile(token);
