@@ -10,54 +10,49 @@ using Humanizer;
 using OblaRo.Commands;
 using OblaRo.Dto;
 using OblaRo.Extensions;
+using OblaRo.IO;
 using OblaRo.Licensing;
+using OblaRo.Messaging;
+using OblaRo.Net;
 using OblaRo.Models;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.Utils;
 using OblaRo.ViewModels;
+using OblaRo.ViewModels.Presentation;
+using Timer = OblaRo.Utils.Timer;
 
 namespace OblaRo.Services
 {
     [ServiceRegistration(ServiceInstanceScope.Singleton, typeof(IOblaRoContext))]
-    public class OblaRoContext : ContextBase, IOblaRoContext
+    public class OblaRoContext : ObservableObject, IOblaRoContext
     {
         #region Constructors
 
-        public OblaRoContext(Lazy<IAppSettings> appSettings, Lazy<IWorkQueue> workQueue, Lazy<ICommandManager> commandManager,
-            Lazy<IFileManager> fileManager, Lazy<IKeyHookService> keyHookService, Lazy<ILicenseService> licenseService, Lazy<IPresentationContext> presentationContext, Lazy<ILogger> logger, Lazy<ISystemInfo> systemInfo,
-            Lazy<IMediaBarViewModel> mediaBarModel, Lazy<IMediaProvider> mediaProvider, Lazy<INotificationService> notificationService,
-            Lazy<INavigationService> navigationService, Lazy<IPaths> paths, Lazy<IRepository> repository, Func<IWindowViewModel> mainModel, Lazy<ILicenseActivationViewModel> licenseActivationModel,
-            Lazy<IMainThreadDispatcher> mainThreadDispatcher, Lazy<ISignatureValidator> signatureValidator, Lazy<IOblaRoContext> oblaRoContext)
-            : base(oblaRoContext)
+        public OblaRoContext(Func<IWindowViewModel> mainModel, Lazy<IAppSettings> appSettings, Lazy<IMessenger> messenger, Lazy<IWorkList> workList,
+            Lazy<ICommandManager> commandManager, Lazy<IFileManager> fileManager, Lazy<IKeyHookService> keyHookService, Lazy<ILicenseService> licenseService,
+            Lazy<ILogger> logger, Lazy<ISystemInfo> systemInfo, Lazy<INavigationService> navigationService, Lazy<IPaths> paths,
+            Lazy<ILicenseActivationViewModel> licenseActivationModel, Lazy<IMainThreadDispatcher> mainThreadDispatcher,
+            Lazy<ISignatureValidator> signatureValidator, Lazy<ICaseProvider> caseProvider, Lazy<IHelpDirectory> help)
         {
             RegisterAssembly<IOblaRoContext>();
             RegisterAssembly<OblaRoContext>();
 
-            // Both operations are created on first use and share SyncLock.
-            _loadCaseOp = new Lazy<IBackgroundOperation>(
-                () => WorkQueue.CreateOperation("Load case", syncObject: SyncLock));
-
-            _loadSettingsOp = new Lazy<IBackgroundOperation>(
-                () => WorkQueue.CreateOperation("Load settings", syncObject: SyncLock));
-
             _signatureValidator = signatureValidator;
             _appSettings = appSettings;
-            _workQueue = workQueue;
+            _messenger = messenger;
+            _workList = workList;
             _commandManager = commandManager;
             _fileManager = fileManager;
             _keyHookService = keyHookService;
             _mainThreadDispatcher = mainThreadDispatcher;
-            _mediaBarModel = mediaBarModel;
-            _mediaProvider = mediaProvider;
-            _notificationService = notificationService;
-            _repository = repository;
             _paths = paths;
-            _presentation = presentationContext;
             _logger = logger;
             _systemInfo = systemInfo;
             _licenseService = licenseService;
             _navigationService = navigationService;
+            _caseProvider = caseProvider;
+            _help = help;
             _mainModel = new Lazy<IWindowViewModel>(() => mainModel());
             _licenseActivationModel = licenseActivationModel;
             // The interval comes from DefaultHeartbeatIntervalMs (3000 ms). The heartbeat handler
@@ -67,273 +62,10 @@ namespace OblaRo.Services
             State.Changed += HandleStateChanged;
         }
 
-        public event EventHandler<ChangeEventArgs<Case>> CaseChanging;
-        public event EventHandler CaseChangeCancelled;
-        public event EventHandler<ChangeEventArgs<Case>> CaseChanged;
         public event EventHandler LicenseChanged;
         #endregion
 
         #region Methods
-
-        public async Task OpenCase(string casePath, IExecutionStatus status)
-        {
-            bool wasCancelled = false;
-            // Save the previous state for potential rollback on error.
-            Case previous = Case;
-            string message = string.Empty;
-
-            using (BeginNotifySynchronizationScope())
-            {
-                try
-                {
-                    // A null or empty path asks the user for a folder. A null result means the
-                    // dialog was dismissed and is treated as a cancellation.
-                    casePath = await EnsureCasePath(casePath);
-                    if (casePath == null)
-                    {
-                        wasCancelled = true;
-                        return;
-                    }
-
-                    message =
-                        StringExtensions.Format(Properties.Resources.Notification_OpeningCase, casePath);
-                    Log.Info(message);
-                    NotificationService.SendMessage(message);
-
-                    Case previousCase = Case;
-                    Case newCase = new Case(casePath, this);
-
-                    if (!await ValidateCasePaths(newCase))
-                    {
-                        wasCancelled = true;
-                        return;
-                    }
-
-                    // Cancellation is checked before the old case is closed. After this point,
-                    // cancellation relies on the rollback in the finally block.
-                    if (status.CancellationToken.IsCancellationRequested)
-                    {
-                        wasCancelled = true;
-                        return;
-                    }
-
-                    ChangeEventArgs<Case> args = new ChangeEventArgs<Case>(newCase, previousCase, true);
-
-                    // Raised synchronously so a handler can set IsCancelled before anything is
-                    // closed.
-                    await Notifier.RaiseEvent(CaseChanging, args, async: false);
-
-                    if (args.IsCancelled)
-                    {
-                        wasCancelled = true;
-                        return;
-                    }
-
-                    // Media, work queue, commands and repository are suspended while the old case
-                    // closes. The state must also move from CaseNotLoaded to CaseLoading inside
-                    // the scope. If another transition won, this call returns with wasCancelled
-                    // still false.
-                    using (await BeginCaseActivitySuspensionScope())
-                    {
-                        // CaseChanged is not raised here. It is raised once below with the case
-                        // that was open before this call, so listeners see one transition instead
-                        // of two.
-                        await CloseCaseInternal(raiseCaseChanged: false);
-
-                        if (!State.TrySetIf(AppState.CaseLoading, AppState.CaseNotLoaded))
-                            return;
-                    }
-
-                    await Repository.SetCase(newCase);
-
-                    if (status.CancellationToken.IsCancellationRequested)
-                    {
-                        wasCancelled = true;
-                        return;
-                    }
-
-                    TrySetCase(newCase, out Case _);
-                    RaiseCaseChanged(previousCase);
-
-                    if (newCase != null)
-                    {
-                        await LoadAppSettings();
-
-                        // Output folders belong to the case just closed. They are cleared after
-                        // settings reload so exports and reports do not default into the previous
-                        // case's folder.
-                        AppSettings.ExportSettings.OutputFolderPath = null;
-                        AppSettings.ReportSettings.TranscriptReportSettings.OutputFolderPath = null;
-                        AppSettings.ReportSettings.DesignationReportSettings.OutputFolderPath = null;
-                        AppSettings.ReportSettings.ObjectionReportSettings.OutputFolderPath = null;
-                        AppSettings.ReportSettings.LegacyDesignationReportSettings.OutputFolderPath = null;
-                        AppSettings.ReportSettings.LegacyTranscriptReportSettings.OutputFolderPath = null;
-
-                    }
-
-                    await UpdateRecentCases(casePath);
-
-                    message = StringExtensions.Format(Properties.Resources.Notification_OpenedCase, casePath);
-                    Log.Info(message);
-                    NotificationService.SendMessage(message);
-                }
-                catch (OperationCanceledException)
-                {
-                    wasCancelled = true;
-                    throw;
-                }
-                catch (DbException clex)
-                {
-                    wasCancelled = true;
-                    await NavigationService.ShowErrorDialog(clex.Message, Properties.Resources.Case_OpenCase);
-
-                    Log.Handle(clex);
-                }
-                catch (CaseLoadException clex)
-                {
-                    wasCancelled = true;
-                    await NavigationService.ShowErrorDialog(clex.Message, Properties.Resources.Case_OpenCase);
-
-                    Log.Info(clex.Message);
-                }
-                catch (Exception ex)
-                {
-                    wasCancelled = true;
-                    await NavigationService.ShowErrorDialog(
-                        StringExtensions.Format(Properties.Resources.Case_OpenCase_ErrorUnknown, ex.Message),
-                        Properties.Resources.Case_OpenCase);
-
-                    Log.Handle(ex);
-                }
-                finally
-                {
-                    // Compared against the case captured before any work, so a rollback that
-                    // restores the same case does not count as a change.
-                    bool wasChanged = Case != previous;
-
-                    // Rollback order matters. The repository is pointed back at the previous case
-                    // before the Case property is restored, so listeners reacting to CaseChanged
-                    // see a consistent repository. Rollback failures are only logged, so the state
-                    // reconciliation below still runs.
-                    if (wasCancelled)
-                    {
-                        try
-                        {
-                            message = StringExtensions.Format(Properties.Resources.Notification_CaseOpenCanceled, casePath);
-                            Log.Info(message);
-                            NotificationService.SendMessage(message);
-                            await Notifier.RaiseEvent(CaseChangeCancelled);
-                            await Repository.SetCase(previous);
-                            if (TrySetCase(previous, out Case replaced))
-                            {
-                                RaiseCaseChanged(replaced);
-                            }
-                        }
-                        catch (Exception)
-                        {
-                            Log.Warning("Failed to rollback case after load failure.");
-                        }
-                    }
-
-                    // Only a changed, non-null case drives the state to CaseLoaded. If the state
-                    // is not CaseLoading, for example because the rollback path already moved it,
-                    // the state is forced so that another case can still be opened.
-                    if (wasChanged && Case != null && !State.TrySetIf(AppState.CaseLoaded, AppState.CaseLoading))
-                    {
-                        // If we are not currently loading, we need to force the state to CaseLoaded so that users can open another case.
-                        if (!State.TrySet(AppState.CaseLoaded))
-                        {
-                            Guard.ThrowUnexpected(nameof(OpenCase));
-                        }
-
-                        Log.Info($"Forced case state override: {State.Current} to {AppState.CaseLoading}");
-                    }
-                    else if (Case == null
-                        && !State.TrySetIf(AppState.CaseNotLoaded, new[] {AppState.CaseNotLoaded, AppState.CaseLoading}))
-                    {
-                        Guard.ThrowUnexpected(nameof(OpenCase));
-                    }
-                }
-            }
-
-            // Cancellation and handled errors both surface to the caller as
-            // OperationCanceledException, after the error dialog and the rollback have run.
-            if (wasCancelled)
-                throw new OperationCanceledException();
-        }
-
-        public Task CloseCase()
-        {
-            return CloseCaseInternal(raiseCaseChanged: true);
-        }
-
-        public async Task LoadAppSettings(bool resetToDefaults = false)
-        {
-            using (IExecutionToken token = LoadSettingsOp.CreateToken(swallowException: true))
-            {
-                // resetToDefaults skips only the local user file. The default settings file is
-                // still applied.
-                bool includeUserSettings = !resetToDefaults;
-                IPaths paths = OblaRoContext.Paths;
-
-                try
-                {
-                    // Layering: defaults are set first, then the default settings file, then the
-                    // local user file. Both files use CopyTo with overwrite: false. A file that
-                    // fails to load is logged and skipped, so settings fall back to the earlier
-                    // layers.
-                    await token.Run(t =>
-                    {
-                        AppSettings.SetDefaults();
-
-                        t.ThrowIfCancellationRequested();
-
-                        if (OblaRoContext.FileManager.IsFile(paths.DefaultSettings))
-                        {
-                            try
-                            {
-                                AppSettingsDto dto = XmlUtil.Load<AppSettingsDto>(paths.DefaultSettings);
-                                dto.CopyTo(AppSettings, overwrite: false);
-                            }
-                            catch (Exception ex)
-                            {
-                                Log.Warning("Failed to load settings.", LogAspect.Settings, ex.ToString());
-                            }
-                        }
-
-                        t.ThrowIfCancellationRequested();
-
-                        if (includeUserSettings && OblaRoContext.FileManager.IsFile(paths.LocalSettings))
-                        {
-                            try
-                            {
-                                AppSettingsDto dto = XmlUtil.Load<AppSettingsDto>(paths.LocalSettings);
-                                dto.CopyTo(AppSettings, overwrite: false);
-                            }
-                            catch (Exception ex)
-                            {
-                                Log.Warning("Failed to load settings.", LogAspect.Settings, ex.ToString());
-                            }
-                        }
-
-                        Globals.UIScale = AppSettings.UIScale;
-                        Globals.IsFullKeyboardNavigationEnabled = AppSettings.IsFullKeyboardNavigationEnabled;
-                    });
-                }
-                catch (OperationCanceledException)
-                {
-
-                }
-            }
-        }
-
-        /// <summary>
-        /// Saves settings in the background.
-        /// </summary>
-        public Task SaveAppSettings()
-        {
-            return SaveAppSettings(updateUserWorkspace: false);
-        }
 
         public async Task Startup()
         {
@@ -353,22 +85,23 @@ namespace OblaRo.Services
                 // Load the version number early, since some components need it.
                 FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
                 string productVersion = fileVersionInfo.FileVersion;
-                Version = $"{fileVersionInfo.ProductMajorPart}.{fileVersionInfo.ProductMinorPart}.{fileVersionInfo.ProductBuildPart}";
+                Version = new Version(fileVersionInfo.ProductMajorPart, fileVersionInfo.ProductMinorPart, fileVersionInfo.ProductBuildPart);
 
                 // Set the default settings.
                 AppSettings.SetDefaults();
 
                 Log.Info("Begin app initialization.", LogAspect.App_Lifecycle);
-                NotificationService.SendMessage(Properties.Resources.Notification_StartupBeginning, 0);
+                AppMessenger.Notify(Properties.Resources.Notification_StartupBeginning, 0);
 
                 // Start the timer before OnStartingUp, so that derived contexts have access to it.
                 _heartbeat.IntervalElapsed += HandleHeartbeatIntervalElapsed;
+                _heartbeat.Start();
 
                 await OnStartingUp();
                 await OnStartup();
 
-                NotificationService.ClearNotifications();
-                NotificationService.SendMessage(Properties.Resources.Notification_StartupComplete);
+                (MainModel as IMainViewModel)?.StatusBarModel.ClearNotifications();
+                AppMessenger.Notify(Properties.Resources.Notification_StartupComplete);
 
                 // If shutdown began during startup, the state is ApplicationUnloading and
                 // initialization ends quietly. Any other state here is unexpected.
@@ -392,8 +125,8 @@ namespace OblaRo.Services
             }
             catch (Exception ex)
             {
-                Log.Handle(ex, LogAspect.App_Lifecycle, showNotificationPopup: false);
-                NotificationService.SendMessage(Properties.Resources.Notification_StartupFailed);
+                Log.Handle(ex, LogAspect.App_Lifecycle, suppressDialog: true);
+                AppMessenger.Notify(Properties.Resources.Notification_StartupFailed);
                 Log.Info("Ending initialization due to error.", LogAspect.App_Lifecycle);
 
                 throw;
@@ -415,90 +148,12 @@ namespace OblaRo.Services
             await MainThreadDispatcher.InvokeAsync(() => ShutdownInternal(didUserInitiateShutown));
         }
 
-        public Task SaveUserWorkspace()
+        /// <summary>
+        /// Keeping the system awake is the platform's work: its context overrides this.
+        /// </summary>
+        public virtual IDisposable SuppressSystemSleep()
         {
-            return SaveAppSettings(updateUserWorkspace: true);
-        }
-
-        public async Task LoadUserWorkspace()
-        {
-            string workspaceFilename = AppSettings.ActiveWorkspace?.Path;
-            // A workspace filename that is not in the local folder is looked up in the app folder.
-            // If it is in neither, the active workspace falls back to the default named by the
-            // resource.
-            string workspacePath = Path.Combine(OblaRoContext.Paths.LocalWorkspaceFolder, workspaceFilename);
-
-            if (!FileManager.IsFile(workspacePath))
-            {
-                workspacePath = Path.Combine(OblaRoContext.Paths.AppWorkspaceFolder, workspaceFilename);
-
-                if (!FileManager.IsFile(workspacePath))
-                {
-                    AppSettings.ActiveWorkspace =
-                        new Workspace(Properties.Resources.Workspace_Filename_AnnotatePresent);
-                }
-            }
-
-            await CommandManager.Commands.OpenWorkspace.Execute(AppSettings.ActiveWorkspace);
-        }
-
-        protected async Task SaveAppSettings(bool updateUserWorkspace)
-        {
-            // The workspace is saved first, so the settings written below record the new active
-            // workspace path.
-            if (updateUserWorkspace == true)
-            {
-                string path = OblaRoContext.Paths.UserWorkspace;
-                FileManager.EnsureFolder(Path.GetDirectoryName(path));
-                CommandResult result = await CommandManager.Commands.SaveWorkspace.Execute(path);
-                AppSettings.ActiveWorkspace = new Workspace(path, Properties.Resources.Workspace_Recent);
-            }
-
-            // Shares the settings operation with LoadAppSettings, so a save and a load go through
-            // the same background operation and sync object.
-            using (IExecutionToken token = LoadSettingsOp.CreateToken(swallowException: true))
-            {
-                string path = OblaRoContext.Paths.LocalSettings;
-                bool result = false;
-
-                try
-                {
-                    await token.Run(t =>
-                    {
-                        XmlUtil.Save(new AppSettingsDto(AppSettings), path, OblaRoContext.FileManager);
-                    });
-
-                    result = true;
-                }
-                catch (OperationCanceledException)
-                {
-
-                }
-
-                if (result)
-                {
-                    Log.Info($"Saved settings to '{path}'.", LogAspect.Settings);
-                }
-                else
-                {
-                    Log.Warning($"Could not save settings to '{path}'.", LogAspect.Settings);
-                }
-            }
-        }
-
-        protected async Task UpdateRecentCases(string casePath)
-        {
-            // Nothing changes when the path is already listed exactly once and is first, which
-            // avoids a settings write on every reopen. Otherwise every match is removed and the
-            // path is inserted at index 0. For example, [B, A, C] opened with A becomes [A, B, C].
-            if (AppSettings.RecentCasePaths.Count(p => Paths.Comparer.Equals(p, casePath)) == 1 &&
-                Paths.Comparer.Equals(casePath, AppSettings.RecentCasePaths.ReadOnly.FirstOrDefault()))
-                return;
-
-            AppSettings.RecentCasePaths.RemoveAll(p => Paths.Comparer.Equals(p, casePath));
-            AppSettings.RecentCasePaths.Insert(0, casePath);
-
-            await SaveAppSettings();
+            throw new PlatformNotSupportedException("This platform's context does not keep the system awake.");
         }
 
         /// <summary>
@@ -523,8 +178,6 @@ namespace OblaRo.Services
             Environment.CurrentDirectory =
                 Path.GetDirectoryName(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 
-            List<Task> tasks = new List<Task>();
-
             // Create the temp folder before loading settings
             FileManager.EnsureFolder(Paths.TempFolder);
 
@@ -543,15 +196,15 @@ namespace OblaRo.Services
             XmlUtil.PrefetchSerializers();
             
 
-            NotificationService.SendMessage(Properties.Resources.Notification_LoadingSettings, 0);
+            AppMessenger.Notify(Properties.Resources.Notification_LoadingSettings, 0);
 
             // Load user settings
-            await LoadAppSettings();
+            await AppSettings.Load();
             Log.Info("Settings loaded.", LogAspect.App_Lifecycle);
 
             // Detect hardware information.
             Log.Info("Loading system info...", LogAspect.App_Lifecycle);
-            await SystemInfo.RefreshAll();
+            await SystemInfo.Refresh();
 
             // Show the main window
             // If this is a dialog, don't wait for it to be closed.
@@ -569,7 +222,7 @@ namespace OblaRo.Services
             FileVersionInfo releaseInfo = FileVersionInfo.GetVersionInfo(typeof(Uri).Assembly.Location);
             string gitCommit = releaseInfo.ProductVersion;
 
-            Log.Info(Properties.Resources.App_ReleaseName + " " + Version, LogAspect.App_Lifecycle);
+            Log.Info(Properties.Resources.App_Name + " " + Version, LogAspect.App_Lifecycle);
             Log.Info($"Runtime version: {gitCommit} (System.dll), {Environment.Version} (CLR)", LogAspect.App_Lifecycle);
             Log.Info($"Operating system: {SystemInfo.PlatformName}", LogAspect.App_Lifecycle);
             Log.Info($"Working directory: {Environment.CurrentDirectory}", LogAspect.App_Lifecycle);
@@ -586,10 +239,7 @@ namespace OblaRo.Services
             Log.Info("Binding hotkey listener...", LogAspect.App_Lifecycle);
             KeyHookService.Bind();
 
-            Log.Info("Starting database transaction queue...", LogAspect.App_Lifecycle);
-            tasks.Add(Repository.StartTransactionQueue());
-
-            if (AppSettings.CheckForUpdatesAtLaunch && MainModel is IMainViewModel)
+            if (AppSettings.Updater.CheckForUpdatesAtLaunch && MainModel is IMainViewModel)
             {
                 // The update check starts 2 seconds after launch in the background and only
                 // applies to the main view model. It is not in tasks, so startup does not wait for
@@ -600,9 +250,6 @@ namespace OblaRo.Services
                     await CommandManager.Commands.CheckForUpdates.Execute();
                 }).HandleFaulted();
             }
-
-            // Waits for the repository transaction queue to start.
-            await Task.WhenAll(tasks);
         }
 
         protected virtual async Task OnStartup()
@@ -612,24 +259,25 @@ namespace OblaRo.Services
             if (LicenseService != null)
             {
                 Log.Info("Starting license service...", LogAspect.App_Lifecycle);
-                NotificationService.SendMessage(Properties.Resources.Notification_CheckingLicense, 0);
-                LicenseService.LicenseStatusChanged += HandleLicenseStatusChanged;
+                AppMessenger.Notify(Properties.Resources.Notification_CheckingLicense, 0);
+                AppMessenger.Register<LicenseStatusChangedMessage>(this, HandleLicenseStatusChanged);
                 tasks.Add(LicenseService.Validate());
             }
 
             // The workspace loads in parallel with license validation. Workspace lists refresh
             // only after both finish.
-            tasks.Add(LoadUserWorkspace());
+            tasks.Add(NavigationService.LoadUserWorkspace());
 
             await Task.WhenAll(tasks);
             await NavigationService.RefreshUserWorkspaces();
         }
 
         // This is called from within the repository exclusive write context.
-        protected virtual Task OnShuttingDown()
+        protected virtual async Task OnShuttingDown()
         {
             Presentation.SaveRecentDisplays();
-            return SaveUserWorkspace();
+            await NavigationService.SaveUserWorkspace();
+            await AppSettings.Save();
         }
 
         protected virtual void OnShutdown(bool userInitiatedShutdown)
@@ -637,7 +285,7 @@ namespace OblaRo.Services
 
         }
 
-        protected virtual void OnHeartbeat(TimeSpan interval)
+        protected virtual void OnHeartbeat()
         {
 
         }
@@ -645,126 +293,6 @@ namespace OblaRo.Services
         #endregion
 
         #region Helpers
-
-        private async Task<string> EnsureCasePath(string casePath)
-        {
-            if (!string.IsNullOrEmpty(casePath))
-                return casePath;
-
-            string defaultCasePath = Paths.DefaultCaseFolderLocation;
-
-            FileDialogResult dialogResult =
-                await NavigationService.ShowOpenFolderDialog(defaultCasePath, Properties.Resources.Case_OpenCase);
-
-            if (!dialogResult.Result)
-            {
-                return null;
-            }
-
-            // The folder dialog is expected to return exactly one path on success.
-            Guard.AreEqual(dialogResult.Paths.Count, 1, "path count");
-
-            return dialogResult.Paths[0];
-        }
-
-        private async Task<bool> ValidateCasePaths(Case c)
-        {
-            string casePath = c.FolderPath;
-
-            if (!c.IsFolderPathValid)
-            {
-                // Only the first five recent entries (indexes 0 to 4) get the remove-from-recents
-                // prompt, and that path returns false as a cancellation. A path that is not in
-                // recents, or is lower in the list, throws CaseLoadException instead.
-                if (AppSettings.RecentCasePaths.IndexOf(casePath).IsBetween(0, 4))
-                {
-                    IMessageBoxViewModel model = NavigationService.CreateMessageDialog();
-                    string message =
-                        StringExtensions.Format(Properties.Resources.Case_OpenCase_ErrorRecentCaseNotFoundDialog_Message,
-                            casePath);
-                    model.SetUp(message,
-                        Properties.Resources.Case_OpenCase_ErrorRecentCaseNotFoundDialog_Title,
-                        Properties.Resources.Case_OpenCase_ErrorRecentCaseNotFoundDialog_RemoveFromRecents,
-                        Properties.Resources.Case_OpenCase_ErrorRecentCaseNotFoundDialog_DoNotRemoveFromRecents);
-                    model.ImageWarningVisible = true;
-
-                    if (await model.ShowDialog() == true)
-                    {
-                        AppSettings.RecentCasePaths.RemoveAll(casePath);
-                        await SaveAppSettings();
-                    }
-
-                    return false;
-                }
-
-                throw new CaseLoadException(
-                    StringExtensions.Format(Properties.Resources.Case_OpenCase_ErrorInvalidCasePath, casePath));
-            }
-
-            if (!c.IsRepositoryPathValid)
-            {
-                throw new CaseLoadException(
-                    StringExtensions.Format(Properties.Resources.Case_OpenCase_ErrorInvalidRepositoryPath, casePath));
-            }
-
-            return true;
-        }
-
-        private async Task CloseCaseInternal(bool raiseCaseChanged)
-        {
-            // Only a loaded case can be closed. From any other state this is a no-op. The finally
-            // block always returns the state to CaseNotLoaded, even if saving throws.
-            if (!State.TrySetIf(AppState.CaseUnloading, AppState.CaseLoaded))
-            {
-                return;
-            }
-
-            try
-            {
-                // Settings are saved only while a case is still set, before it is cleared below.
-                if (Case != null)
-                {
-                    await SaveAppSettings();
-                }
-
-                if (Repository.HasPendingWriteTransactions)
-                {
-                    Log.Info("CLosing case with pending writes", LogAspect.Case_Lifecycle);
-                }
-
-                if (TrySetCase(null, out Case previous) && raiseCaseChanged)
-                {
-                    RaiseCaseChanged(previous);
-                }
-            }
-            finally
-            {
-                if (!State.TrySetIf(AppState.CaseNotLoaded, AppState.CaseUnloading))
-                {
-                    Guard.ThrowUnexpected(nameof(CloseCaseInternal));
-                }
-            }
-        }
-
-        /// <summary>
-        /// Suspension runs media, work queue, commands, repository. The returned scope resumes them
-        /// in the reverse order.
-        /// </summary>
-        private async Task<IDisposable> BeginCaseActivitySuspensionScope()
-        {
-            await MediaProvider.SuspendCaseActivity();
-            await WorkQueue.SuspendCaseActivity();
-            await CommandManager.SuspendCaseActivity();
-            await Repository.SuspendCaseActivity();
-
-            return new Utils.ResourceHoldingScope(() =>
-            {
-                Repository.ResumeCaseActivity();
-                CommandManager.ResumeCaseActivity();
-                WorkQueue.ResumeCaseActivity();
-                MediaProvider.ResumeCaseActivity();
-            });
-        }
 
         private async Task ShutdownInternal(bool userInitiatedShutdown)
         {
@@ -792,31 +320,24 @@ namespace OblaRo.Services
                        Environment.Exit(0);
                    }).HandleFaulted();
 
-                Log.Debug("Stopping hotkey listener.", LogAspect.App_Lifecycle);
+                Log.DebugOut("Stopping hotkey listener.");
                 finalStep = "stopping keyhook";
                 KeyHookService.Unbind();
-                Log.Debug("Clearing presentation contexts.", LogAspect.App_Lifecycle);
+                Log.DebugOut("Clearing presentation contexts.");
                 finalStep = "stopping presentation";
                 await Presentation.StopPresenting();
                 finalStep = "clearing media";
                 await Presentation.ClearAll();
-                Log.Debug("Suspending case activity.", LogAspect.App_Lifecycle);
-                finalStep = "suspending case activity";
-                // The scope is deliberately not disposed. Case activity stays suspended for the
-                // rest of shutdown.
-                await BeginCaseActivitySuspensionScope();
-                Log.Debug("Closing case.", LogAspect.App_Lifecycle);
+                Log.DebugOut("Closing case.");
                 finalStep = "closing case";
-                await CloseCase();
+                await Case.CloseCase();
                 // Work is cancelled only after the case is closed, so the settings save in
                 // CloseCaseInternal is not cut off.
-                Log.Debug("Cancelling remaining background operations.", LogAspect.App_Lifecycle);
+                Log.DebugOut("Cancelling remaining background operations.");
                 finalStep = "cancelling background operations";
-                WorkQueue.CancelActiveWork();
+                WorkList.CancelActiveWork();
                 finalStep = "performing shutdown callbacks";
                 await OnShuttingDown();
-                finalStep = "stopping transaction queues";
-                await Repository.StopTransactionQueue();
                 Log.Info("Closed application.", LogAspect.App_Lifecycle);
                 finalStep = "final shutdown";
                 OnShutdown(userInitiatedShutdown);
@@ -832,25 +353,11 @@ namespace OblaRo.Services
             }
             catch (Exception ex)
             {
-                Log.Handle(ex, LogAspect.App_Lifecycle, showNotificationPopup: true);
+                Log.Handle(ex, LogAspect.App_Lifecycle);
             }
 
             finalStep = "runtime exit";
             Environment.Exit(0);
-        }
-
-        private bool TrySetCase(Case c, out Case previous)
-        {
-            // Returns false when the value does not change, so callers raise CaseChanged only for
-            // a real change.
-            return Notifier.SetProperty(ref _case, c, out previous);
-        }
-
-        private void RaiseCaseChanged(Case previous)
-        {
-            Notifier.RaiseEvent(CaseChanged, ChangeEventArgs.Create(Case, previous));
-            OnPropertyChanged(nameof(IsCaseLoaded));
-            OnPropertyChanged(nameof(Case));
         }
 
         private async Task OnLicenseStatusChanged()
@@ -859,7 +366,7 @@ namespace OblaRo.Services
 
             // None means no result yet. Handling stays subscribed so a later status change is
             // seen.
-            if (status.State == LicenseState.None)
+            if (status.State == LicenseState.Unknown)
             {
                 // Indeterminate state - validation in progress, /login not yet attempted
                 return;
@@ -870,7 +377,7 @@ namespace OblaRo.Services
                 // sent with 0 and expired once the dialog closes.
                 if (!LicenseActivationModel.IsViewAttached)
                 {
-                    NotificationMessage startupStatusMsg = NotificationService.SendMessage(Properties.Resources.Notification_LicenseCheckFailed, 0);
+                    NotificationMessage startupStatusMsg = AppMessenger.Notify(Properties.Resources.Notification_LicenseCheckFailed, 0);
                     await Task.Delay(1000);
                     await LicenseActivationModel.ShowDialog();
                     startupStatusMsg.Expire();
@@ -885,7 +392,7 @@ namespace OblaRo.Services
             {
                 // Once a license is active and the EULA is accepted, the handler unsubscribes, so
                 // warnings show at most once per subscription.
-                LicenseService.LicenseStatusChanged -= HandleLicenseStatusChanged;
+                AppMessenger.Unregister<LicenseStatusChangedMessage>(this);
                 Notifier.RaiseEvent(LicenseChanged).HandleFaulted();
                 OnPropertyChanged(nameof(IsLicensed));
                 await ShowLicenseStatusWarnings(status);
@@ -906,8 +413,8 @@ namespace OblaRo.Services
 
         private async Task ShowLicenseStatusWarnings(LicenseStatus status)
         {
-            if (status.State.HasFlag(LicenseState.ActiveExpiring)
-                && status.TryGetExpirationDate(out DateTime expires))
+            if (status.State.HasFlag(LicenseState.Flag_IsWithinExpiredWarningPeriod)
+                && status.TryGetExpirationDateFriendly(out _, out DateTime expires, out _))
             {
                 // Whole days are rounded down. For example, an expiry 2.7 days away shows "2
                 // days".
@@ -922,12 +429,11 @@ namespace OblaRo.Services
                                  "Please visit " + LicenseService.PurchaseUrl + " to renew your subscription.";
 
                 IMessageBoxViewModel warningMsg = NavigationService.CreateMessageDialog();
-                warningMsg.SetUp(message, "License Expires Soon");
-                warningMsg.ImageWarningVisible = true;
+                warningMsg.Configure(message, "License Expires Soon");
+                warningMsg.Icon = MessageBoxIcon.Warning;
                 await warningMsg.ShowDialog();
             }
-            else if (status.State.HasFlag(LicenseState.ActiveRequiresOnlineValidation)
-                     && status.State.HasFlag(LicenseState.ActiveStale)
+            else if (status.State.HasFlag(LicenseState.Flag_IsWithinOfflineWarningPeriod)
                      && status.OnlineValidationRequiredBefore is DateTime requireValidationDate)
             {
                 TimeSpan remainingTime = requireValidationDate - DateTime.Now;
@@ -955,20 +461,21 @@ namespace OblaRo.Services
                 }
 
                 IMessageBoxViewModel warningMsg = NavigationService.CreateMessageDialog();
-                warningMsg.SetUp(message, "License");
-                warningMsg.ImageWarningVisible = true;
+                warningMsg.Configure(message, "License");
+                warningMsg.Icon = MessageBoxIcon.Warning;
                 await warningMsg.ShowDialog();
             }
         }
 
         private void HandleHeartbeatIntervalElapsed(object sender, TimerEventArgs e)
         {
-            OnHeartbeat(e.ActualElapsed);
+            OnHeartbeat();
         }
 
-        private void HandleLicenseStatusChanged(object sender, EventArgs e)
+        private Task HandleLicenseStatusChanged(object sender, LicenseStatusChangedMessage e, CancellationToken token)
         {
             OnLicenseStatusChanged().HandleFaulted();
+            return Task.CompletedTask;
         }
 
         private void HandleStateChanged(object sender, EventArgs e)
@@ -989,38 +496,29 @@ namespace OblaRo.Services
 
         private readonly List<string> _assemblyPaths = new List<string>();
 
-        // Explicitly sync access to this field since we expose it via the public property Case.
-        private Case _case;
-
-
         private readonly Lazy<IWindowViewModel> _mainModel;
         private readonly Lazy<ILicenseActivationViewModel> _licenseActivationModel;
         private readonly Lazy<IAppSettings> _appSettings;
         private readonly Lazy<ICommandManager> _commandManager;
         private readonly Lazy<IFileManager> _fileManager;
-        private readonly Lazy<IRepository> _repository;
         private readonly Lazy<IPaths> _paths;
-
-        private readonly Lazy<IPresentationContext> _presentation;
+        private readonly Lazy<IMessenger> _messenger;
+        private readonly Lazy<IWorkList> _workList;
+        private readonly Lazy<ICaseProvider> _caseProvider;
+        private readonly Lazy<IHelpDirectory> _help;
 
         private readonly Lazy<ILogger> _logger;
         private readonly Lazy<ISystemInfo> _systemInfo;
         private readonly Lazy<IKeyHookService> _keyHookService;
-        private readonly Lazy<IMediaProvider> _mediaProvider;
         private readonly Lazy<INavigationService> _navigationService;
-        private readonly Lazy<IWorkQueue> _workQueue;
-        private readonly Lazy<IMediaBarViewModel> _mediaBarModel;
-        private readonly Lazy<INotificationService> _notificationService;
         private readonly Lazy<ILicenseService> _licenseService;
         private readonly Lazy<IMainThreadDispatcher> _mainThreadDispatcher;
         private readonly Lazy<ISignatureValidator> _signatureValidator;
 
         private string _platformName;
-        private string _version;
+        private Version _version;
+        private ServerStatus _serverStatus;
         private Timer _heartbeat;
-
-        private readonly Lazy<IBackgroundOperation> _loadCaseOp;
-        private readonly Lazy<IBackgroundOperation> _loadSettingsOp;
 
         #endregion
 
@@ -1037,7 +535,6 @@ namespace OblaRo.Services
         private StateHolder<AppState> State { get; } =
             new StateHolder<AppState>(AppState.ApplicationNotStarted);
 
-        protected IMediaProvider MediaProvider => _mediaProvider.Value;
         protected IKeyHookService KeyHookService => _keyHookService.Value;
         protected ILicenseActivationViewModel LicenseActivationModel => _licenseActivationModel.Value;
         protected IWindowViewModel MainModel => _mainModel.Value;
@@ -1046,12 +543,9 @@ namespace OblaRo.Services
         /// is skipped at startup.
         /// </summary>
         protected ILicenseService LicenseService => _licenseService?.Value;
-        protected IWorkQueue WorkQueue => _workQueue.Value;
-        protected INotificationService NotificationService => _notificationService.Value;
+        protected IWorkList WorkList => _workList.Value;
         protected ILogger Logger => _logger.Value;
-        protected ISystemInfo SystemInfo => _systemInfo.Value;
-        protected IBackgroundOperation LoadCaseOp => _loadCaseOp.Value;
-        protected IBackgroundOperation LoadSettingsOp => _loadSettingsOp.Value;
+        protected IHelpDirectory Help => _help.Value;
 
         protected TimeSpan HeartbeatInterval
         {
@@ -1075,11 +569,11 @@ namespace OblaRo.Services
 
         public IFileManager FileManager => _fileManager.Value;
 
-        public User User => Repository.User;
+        public ICaseProvider Case => _caseProvider.Value;
 
-        public Case Case => _case;
+        public IMessenger AppMessenger => _messenger.Value;
 
-        public bool IsCaseLoaded => Case != null;
+        public ISystemInfo SystemInfo => _systemInfo.Value;
 
         public string PlatformName
         {
@@ -1087,11 +581,28 @@ namespace OblaRo.Services
             protected set => Notifier.SetProperty(ref _platformName, value);
         }
 
-        public string Version
+        public Version Version
         {
             get => _version;
             protected set => Notifier.SetProperty(ref _version, value);
         }
+
+        public string VersionSuffix => Globals.VersionSuffix;
+
+        /// <summary>
+        /// Unknown until the platform's context reports on the servers.
+        /// </summary>
+        public ServerStatus ServerStatus
+        {
+            get => _serverStatus;
+            protected set => Notifier.SetProperty(ref _serverStatus, value);
+        }
+
+        /// <summary>
+        /// The status of the licence service; without one (the Preferences Utility) no licence is
+        /// found.
+        /// </summary>
+        public LicenseStatus LicenseStatus => LicenseService?.Status ?? new LicenseStatus(null, LicenseState.Inactive_NoLicense);
 
         /// <summary>
         /// Busy covers every state except CaseNotLoaded and CaseLoaded.
@@ -1122,13 +633,11 @@ namespace OblaRo.Services
             }
         }
 
-        public IDispatcher MainThreadDispatcher => _mainThreadDispatcher.Value;
+        public IMainThreadDispatcher MainThreadDispatcher => _mainThreadDispatcher.Value;
 
-        public IPresentationContext Presentation => _presentation.Value;
+        public IPresentationContext Presentation => NavigationService.Presentation;
 
-        public IMediaBarViewModel MediaBar => _mediaBarModel.Value;
-
-        public IRepository Repository => _repository.Value;
+        public IMediaBarViewModel MediaBar => NavigationService.MediaBar;
 
         public IAppSettings AppSettings => _appSettings.Value;
 

@@ -346,6 +346,36 @@ namespace OblaRo.Properties {
         public static string Notification_OpenedCase => ResourceManager.GetString(nameof(Notification_OpenedCase), Culture)!;
 
         /// <summary>
+        /// Looks up a string like "Starting up...".
+        /// </summary>
+        public static string Notification_StartupBeginning => ResourceManager.GetString(nameof(Notification_StartupBeginning), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Ready.".
+        /// </summary>
+        public static string Notification_StartupComplete => ResourceManager.GetString(nameof(Notification_StartupComplete), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Start-up failed.".
+        /// </summary>
+        public static string Notification_StartupFailed => ResourceManager.GetString(nameof(Notification_StartupFailed), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Loading settings...".
+        /// </summary>
+        public static string Notification_LoadingSettings => ResourceManager.GetString(nameof(Notification_LoadingSettings), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Checking license...".
+        /// </summary>
+        public static string Notification_CheckingLicense => ResourceManager.GetString(nameof(Notification_CheckingLicense), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "License check failed.".
+        /// </summary>
+        public static string Notification_LicenseCheckFailed => ResourceManager.GetString(nameof(Notification_LicenseCheckFailed), Culture)!;
+
+        /// <summary>
         /// Looks up a string like "Diagnostics.ocws".
         /// </summary>
         public static string Workspace_Filename_Diagnostics => ResourceManager.GetString(nameof(Workspace_Filename_Diagnostics), Culture)!;
