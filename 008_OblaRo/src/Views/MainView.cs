@@ -15,6 +15,7 @@ using MvvmCross.Platforms.Wpf.Views;
 using OblaRo.Controls;
 using OblaRo.Extensions;
 using OblaRo.Services;
+using OblaRo.Spatial;
 
 [ServiceRegistration]
 [MvxWindowPresentation]
@@ -116,4 +117,24 @@ public partial class MainView : MainViewBase
     /// Uses the window's own coordinates, e.g. an 800x600 window gives (0, 0, 800, 600).
     /// </summary>
     public Rect RelativeBoundingRect => new Rect(0, 0, this.ActualWidth, this.ActualHeight);
+
+    /// <summary>
+    /// The window's normal (not maximized or minimized) bounds in screen pixels, the units the
+    /// context places it in on start; empty while the window is not shown.
+    /// </summary>
+    public ExtentI GetWindowBounds()
+    {
+        var target = PresentationSource.FromVisual(this)?.CompositionTarget;
+        var bounds = this.WindowState == WindowState.Normal
+            ? new Rect(this.Left, this.Top, this.ActualWidth, this.ActualHeight)
+            : this.RestoreBounds;
+        if (target is null || bounds.IsEmpty)
+        {
+            return default;
+        }
+
+        var topLeft = target.TransformToDevice.Transform(bounds.TopLeft);
+        var bottomRight = target.TransformToDevice.Transform(bounds.BottomRight);
+        return new ExtentI((int)topLeft.X, (int)topLeft.Y, (int)(bottomRight.X - topLeft.X), (int)(bottomRight.Y - topLeft.Y));
+    }
 }
