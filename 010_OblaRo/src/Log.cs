@@ -112,17 +112,17 @@ namespace OblaRo
             _ = MessageInternal(message, details, level, feature, suppressDialog, memberName, sourceFilePath, sourceLineNumber).HandleFaulted();
         }
 
-        public static void Info(string message, LogAspect feature, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
+        public static void Info(string message, LogAspect feature = LogAspect.General, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
         {
             _ = MessageInternal(message, null, LogLevel.Information, feature, false, memberName, sourceFilePath, sourceLineNumber).HandleFaulted();
         }
 
-        public static void Warning(string message, LogAspect feature, string? details = null, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
+        public static void Warning(string message, LogAspect feature = LogAspect.General, string? details = null, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
         {
             _ = MessageInternal(message, details, LogLevel.Warning, feature, false, memberName, sourceFilePath, sourceLineNumber).HandleFaulted();
         }
 
-        public static void Error(string message, LogAspect feature, string? details = null, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
+        public static void Error(string message, LogAspect feature = LogAspect.General, string? details = null, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
         {
             _ = MessageInternal(message, details, LogLevel.Error, feature, false, memberName, sourceFilePath, sourceLineNumber).HandleFaulted();
         }

@@ -53,7 +53,6 @@ namespace OblaRo.Windows.Controls
 		protected virtual void BindCanvasList(ICanvasList list)
 		{
 			list.ItemsChanged += HandleListItemsChanged;
-			list.ItemsTransitionBegin += HandleListItemsTransitionBegin;
 
 			CanvasContext.SizeChanged += HandleSizeChanged;
 
@@ -73,7 +72,6 @@ namespace OblaRo.Windows.Controls
 			CanvasContext.SizeChanged -= HandleSizeChanged;
 
 			list.ItemsChanged -= HandleListItemsChanged;
-			list.ItemsTransitionBegin -= HandleListItemsTransitionBegin;
 		}
 
 		/// <inheritdoc />
@@ -168,23 +166,8 @@ namespace OblaRo.Windows.Controls
 			}
 			catch (Exception ex)
 			{
-				Log.Handle(ex, aspect: LogAspect.Rendering);
+				OblaRo.Log.Handle(ex, LogAspect.Rendering);
 			}
-		}
-
-		private void HandleListItemsTransitionBegin(object sender, TransitionEventArgs e)
-		{
-			// Transitions are only started while attached; detached instances ignore them.
-			if (!IsAttached)
-				return;
-
-			// A transition still needs both ends: when the outgoing canvas has no child visual, or
-			// the incoming one is null, an empty filled drawing stands in so the transition always
-			// has something to animate.
-			var fromVisual = this.FindFirstChild(e.From, false) ?? new ItemVisual<CanvasDrawing>(new CanvasDrawing<FilledStyle>(), CanvasContext);
-			var toVisual   = new CanvasDrawingVisual(e.To ?? new CanvasDrawing<FilledStyle>(), CanvasContext);
-
-			BeginContentTransition(fromVisual, toVisual, e).HandleFaulted();
 		}
 
 		private void HandleListPresentationRendererChanged(object sender, ChangeEventArgs<object> e)
@@ -237,7 +220,7 @@ namespace OblaRo.Windows.Controls
 
 				// Returns false when the value is unchanged, so re-assigning the same list neither
 				// rebinds its handlers nor refreshes content.
-				if (!PropertyHelper.Set(ref _canvasList, value, ref oldValue))
+				if (!PropertyHelper.Set(ref _canvasList, value, out oldValue))
 					return;
 
 				// Unbinding before binding keeps handlers from piling up; without it, the old list
@@ -295,6 +278,30 @@ namespace OblaRo.Windows.Controls
 				else
 					OnDetached();
 			}
+		}
+
+		/// <summary>
+		///   Shows the list's canvases at the context's current size: a visual for each canvas the
+		///   list holds and none for one it no longer holds, then the whole content renders again.
+		/// </summary>
+		/// <param name="invalidateCache">
+		///   <c>true</c> to drop the cached image first, so the render is not drawn from it.
+		/// </param>
+		public void RefreshContent(bool invalidateCache)
+		{
+			RefreshSize();
+
+			var canvases = CanvasList?.ReadOnly ?? ReadOnlyArray<Canvas>.Empty;
+			var shown = Children.OfType<CanvasDrawingVisual>().Select(c => c.Item).ToReadOnly();
+
+			OnItemsChanged(
+				canvases.Where(c => !shown.Contains(c)).ToReadOnly<CanvasDrawing>(),
+				shown.Where(c => !canvases.Contains(c)).ToReadOnly());
+
+			if (invalidateCache)
+				CacheContext?.InvalidateCache(false);
+
+			InvalidateRender(true, true);
 		}
 
 		private void RefreshSize()

@@ -360,14 +360,14 @@ namespace OblaRo.Windows.Services
 
             // Space with no modifier would otherwise both press the focused button and fire a
             // hotkey; this only applies when full keyboard navigation is switched on.
-            if (OblaRoContext.AppSettings.IsFullKeyboardNavigationEnabled    &&
+            if (OblaRoContext.AppSettings.UserInterface.IsFullKeyboardNavigationEnabled    &&
                 isSpace                                                     &&
                 isNarrow                                                    &&
                 DisallowSpaceHotkeysWithNoModifiers.Any(t=>t.IsAssignableFrom(elementType)))
                 return false;
 
             bool isFavoritesOrExplorerOrFileExplorerTabActive   = (NavigationService.HotkeyFocusedViewModel.IsOfAnyType<IMediaSidebarViewModel, IMediaBarViewModel, IFileBrowserViewModel>());
-            bool favoritesOrExplorerOrFileExplorerCharHotkeys   = OblaRoContext.AppSettings.MediaBarSettings.IsTypeToSelectEnabled;
+            bool favoritesOrExplorerOrFileExplorerCharHotkeys   = OblaRoContext.AppSettings.MediaBar.IsTypeToSelectEnabled;
                 
             // Type-to-select in the media bar, sidebar or file browser needs unmodified letters,
             // digits and arrows to reach the tree, so those are held back from hotkeys only while

@@ -89,7 +89,7 @@ public partial class WpfCommandManager : CommandManager
                     // Raising a change for HasPause forces each line's bindings to re-read it;
                     // lines that are not ISender, or have no subscribers, are skipped by the null
                     // checks.
-                    var pcArgs = new PropertyChangedEventArgs(nameof(TreeNode.HasPause));
+                    var pcArgs = new PropertyChangedEventArgs(nameof(ITranscriptLineViewModel.HasPause));
                     (transcriptLine as ISender)?.PropertyChanged?.Invoke(transcriptLine, pcArgs);
                 }
 
@@ -322,6 +322,41 @@ public partial class WpfCommandManager : CommandManager
         // Listen for changes in hotkey settings and re-register them as needed.
         OblaRoContext.AppSettings.UserInterface.CustomHotkeys
             .ItemsChanged += HandleCustomHotkeysChanged;
+    }
+
+    /// <summary>
+    /// Every change to the saved custom keys reapplies all of them: a command with a saved entry
+    /// takes that key (or its default when the text makes no hotkey), an edited command without
+    /// one goes back to its default.
+    /// </summary>
+    private void HandleCustomHotkeysChanged(object? sender, EventArgs e)
+    {
+        var customHotkeys = OblaRoContext.AppSettings.UserInterface.CustomHotkeys.ReadOnly;
+
+        foreach (var command in Commands.All)
+        {
+            var customHotkey = customHotkeys.FirstOrDefault(h => h.Command == command.CommandName);
+            var hotkey = command.Hotkey;
+
+            if (hotkey == null)
+            {
+                continue;
+            }
+
+            if (customHotkey == null)
+            {
+                if (command.IsHotkeyOverridden && !command.IsHotkeyReadOnly)
+                {
+                    command.DefaultHotkey?.CopyTo(hotkey, false);
+                }
+            }
+            else
+            {
+                (CreateHotkey(customHotkey.Hotkey) ?? command.DefaultHotkey)?.CopyTo(hotkey, false);
+            }
+        }
+
+        ForceRequery().HandleFaulted(LogAspect.CommandManager);
     }
 
 }

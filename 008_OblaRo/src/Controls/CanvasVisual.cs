@@ -19,6 +19,7 @@ using Vector = OblaRo.Spatial.Vector;
 using Transition = OblaRo.Drawing.Effects.Transition;
 using TransitionEventArgs = OblaRo.Drawing.Effects.TransitionEventArgs;
 using OblaRo.Windows.Controls;
+using OblaRo.Windows.Extensions;
 using OblaRo.Services;
 
 namespace OblaRo.Controls
@@ -30,7 +31,8 @@ namespace OblaRo.Controls
 	/// </summary>
 	public partial class CanvasVisual : Visual, ICachingVisual,
 		IHasDispatcher,
-		IParent<CanvasVisual>
+		IParent<CanvasVisual>,
+		IChild<CanvasVisual>
 	{
 		/// <summary>
 		/// Holds one reference for each scope opened by BeginRenderSuspensionScope.
@@ -347,6 +349,7 @@ namespace OblaRo.Controls
 		}
 
 		IParent IHasParent.Parent => Parent;
+		IParent IChild.Parent { get => Parent; set => Parent = (CanvasVisual)value; }
 		IReadOnlyArray<IChild> IHasChildren.Children => Children.ReadOnly;
 		IReadOnlyArray<CanvasVisual> IParent<CanvasVisual>.Children => Children.ReadOnly;
 
@@ -374,6 +377,16 @@ namespace OblaRo.Controls
 
 		protected virtual void SetContentVisible(bool visible)
 		{
+		}
+
+		/// <summary>
+		/// Renders the visual now, unless a render suspension scope is open.
+		/// </summary>
+		public void Render()
+		{
+			if (_renderSuspensions.HasReference()) return;
+
+			RenderInternal();
 		}
 
 		public IDisposable BeginRenderSuspensionScope()

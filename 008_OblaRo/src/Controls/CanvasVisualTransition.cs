@@ -126,6 +126,36 @@ public partial class CanvasVisualTransition
 
     private Storyboard? BuildImmediateStoryboard() => null;
 
+    /// <summary>
+    /// The other timed transitions (wipe, slide, blinds, pixelate, ...) are pixel-shader effects,
+    /// and no compiled shaders ship with the program: the incoming visual fades in over the
+    /// transition's duration instead.
+    /// </summary>
+    private Storyboard? BuildShaderTransitionStoryboard()
+    {
+        if (IsImmediate)
+        {
+            return BuildImmediateStoryboard();
+        }
+
+        DoubleAnimation fadeIn = new()
+        {
+            From = 0,
+            To = 1,
+            Duration = new Duration(Duration)
+        };
+
+        fadeIn.SetValue(Storyboard.TargetProperty, To);
+        fadeIn.SetValue(Storyboard.TargetPropertyProperty, new PropertyPath(UIElement.OpacityProperty));
+
+        Storyboard storyboard = new();
+        storyboard.Children.Add(fadeIn);
+        storyboard.Completed += new EventHandler(Storyboard_Completed);
+        storyboard.Freeze();
+
+        return storyboard;
+    }
+
     private void OnEnded()
     {
         // Clears any effect left on the incoming visual, whichever way the transition ended.

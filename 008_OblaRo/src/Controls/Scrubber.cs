@@ -303,7 +303,7 @@ namespace OblaRo.Controls
 			}
 			finally
 			{
-				overlayContext?.Dispose();
+				overlayContext?.Close();
 			}
 		}
 
@@ -564,9 +564,9 @@ namespace OblaRo.Controls
 				// Hundredths, with one trailing zero trimmed. 1:02.25 stays as it is, .50 gives
 				// "1:02.5", and .00 becomes "0" and is dropped, giving "1:02".
 				var millisecondValue = t.ToString("ff");
-				if (millisecondValue.EndsWith('0'))
+				if (millisecondValue.EndsWith("0"))
 				{
-					millisecondValue = millisecondValue[..1];
+					millisecondValue = millisecondValue.Substring(0, 1);
 				}
 
 				if (millisecondValue != "0")
@@ -592,7 +592,7 @@ namespace OblaRo.Controls
 				}
 			}
 
-			return _tickIntervals[^1][0];
+			return _tickIntervals[_tickIntervals.Length - 1][0];
 		}
 
 		private void FormatAutoToolTipContent()

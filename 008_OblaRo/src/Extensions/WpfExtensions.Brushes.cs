@@ -85,4 +85,12 @@ public static partial class WpfExtensions
     /// </summary>
     public static PenLineCap ToWpfPenLineCap(this StrokeJointStyle style) =>
         style == StrokeJointStyle.Rounded ? PenLineCap.Round : PenLineCap.Flat;
+
+    /// <summary>
+    /// The pixel size of the bitmap a tile brush paints; empty for other brushes or sources.
+    /// </summary>
+    public static Spatial.SizeI GetSourceSize(this TileBrush? brush) =>
+        (brush as ImageBrush)?.ImageSource is System.Windows.Media.Imaging.BitmapSource bitmap
+            ? new Spatial.SizeI(bitmap.PixelWidth, bitmap.PixelHeight)
+            : new Spatial.SizeI();
 }

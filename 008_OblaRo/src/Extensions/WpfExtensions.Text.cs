@@ -3,6 +3,8 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 using OblaRo.Graphics.Text;
+using OblaRo.Media;
+using OblaRo.Spatial;
 
 namespace OblaRo.Extensions;
 
@@ -61,4 +63,31 @@ public static partial class WpfExtensions
 
         return formatted;
     }
+
+    /// <summary>
+    /// The text measured in the format at its natural size.
+    /// </summary>
+    public static WpfTextMetrics GetTextMetrics(this ITextFormat format, string text, double pixelsPerDip) =>
+        new(text, format, pixelsPerDip);
+
+    /// <summary>
+    /// The boundary's text laid out in its bounds: scaled to fill them, or at natural size from
+    /// their top-left when the bounds are empty.
+    /// </summary>
+    public static WpfTextMetrics GetTextMetrics(this TextBoundary shape, Visual? visual = null)
+    {
+        var pixelsPerDip = PixelsPerDipOf(visual);
+        var bounds = shape.Bounds;
+        return bounds.IsEmpty
+            ? new WpfTextMetrics(shape.Text, shape.Format, bounds.TopLeft, pixelsPerDip)
+            : new WpfTextMetrics(shape.Text, shape.Format, bounds.TopLeft, bounds.Size, pixelsPerDip);
+    }
+
+    /// <summary>
+    /// The boundary's text from its top-left at a fixed scale, so the bounds follow the text.
+    /// </summary>
+    public static WpfTextMetrics GetTextMetrics(this TextBoundary shape, Spatial.Vector scale, Visual? visual = null) =>
+        new(shape.Text, shape.Format, shape.Bounds.TopLeft, scale, PixelsPerDipOf(visual));
+
+    static double PixelsPerDipOf(Visual? visual) => visual?.GetPixelsPerDip() ?? 1d;
 }

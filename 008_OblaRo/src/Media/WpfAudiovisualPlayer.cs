@@ -235,6 +235,31 @@ namespace OblaRo.Media
             }
         }
 
+        /// <summary>
+        /// The clock reached a new time: it becomes the position, the seek that was waiting on it
+        /// is done, and a seek queued meanwhile runs next.
+        /// </summary>
+        protected void OnSourcePositionChanged(TimeSpan position)
+        {
+            var previous = _position;
+            _position = position;
+            TimeSpan? next;
+
+            using (var locker = TimedLocker.Lock(this.SyncLock))
+            {
+                next = this.NextRequestedPosition;
+                this.NextRequestedPosition = null;
+                this.PendingRequestedPosition = next;
+            }
+
+            this.RaisePositionChanged(position, previous);
+
+            if (next is { } nextPosition)
+            {
+                this.SeekToInternal(nextPosition).HandleFaulted();
+            }
+        }
+
         private void RaisePositionChanged(TimeSpan value, TimeSpan previous)
         {
             this.PositionChanged?.Invoke(this, new ValueChangeEventArgs<TimeSpan>(value, previous));

@@ -175,9 +175,9 @@ public class GongDragDropListener : DragDropListener, IDropTarget, IDragSource
             case DragDropOperation.Link:
                 dropInfo.Effects = DragDropEffects.Link;
                 break;
-            case DragDropOperation.Move:
-            // A rename shows the same cursor as a move.
-            case DragDropOperation.Rename:
+            // Reparenting and reordering both move the dragged items.
+            case DragDropOperation.Reparent:
+            case DragDropOperation.Reorder:
                 dropInfo.Effects = DragDropEffects.Move;
                 break;
             default:
@@ -377,7 +377,7 @@ public static class DropListenerExtensions
 
         if (output.DroppedIntoCollection != null)
         {
-            object[] children = output.DroppedIntoCollection.ToArray<object>();
+            object[] children = output.DroppedIntoCollection.Cast<object>().ToArray();
             // Recomputed from DroppedOnto, so the library's InsertIndex is replaced; it is -1 when
             // the target is not in the collection.
             output.DroppedAtIndex = children.IndexOf(output.DroppedOnto);
@@ -441,8 +441,8 @@ public static class DropListenerExtensions
 
         dragDrop.DraggedFromCollection = parent.Children;
         // Indexes now count within the parent's Children rather than the flattened view.
-        dragDrop.DraggedFromIndex = parent.Children.IndexOf(first);
-        dragDrop.DraggedFromLastIndex = parent.Children.IndexOf(last);
+        dragDrop.DraggedFromIndex = parent.Children.ReadOnly.IndexOf(first);
+        dragDrop.DraggedFromLastIndex = parent.Children.ReadOnly.IndexOf(last);
     }
 
     private static void SetTreeItemDroppedIntoCollection(DragDropInfo dragDrop)
@@ -453,7 +453,7 @@ public static class DropListenerExtensions
         if (parent == null || node is null)
             return;
 
-        int index = parent.Children.IndexOf(node);
+        int index = parent.Children.ReadOnly.IndexOf(node);
         dragDrop.DroppedAtIndex = index;
         dragDrop.DroppedIntoCollection = parent.Children;
     }

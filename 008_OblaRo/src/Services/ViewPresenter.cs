@@ -17,7 +17,7 @@ using MvvmCross.Presenters.Attributes;
 using OblaRo;
 using OblaRo.Collections;
 using OblaRo.Extensions;
-using OblaRo.Globals.Platform;
+using static OblaRo.Globals;
 using OblaRo.Logging;
 using OblaRo.ViewModels;
 using OblaRo.Views;
@@ -150,7 +150,7 @@ namespace OblaRo.Services
 
             // A pane that already sits inside a window is shown where it is. Only a pane that is
             // not yet in the visual tree is inserted into the layout.
-            var existingWindow = pane.FindVisualAncestor<Window>(allowSelf: false);
+            var existingWindow = pane.FindVisualAncestor<Window>();
             if (existingWindow is null)
             {
                 DockPosition position = attribute.Position;
@@ -222,13 +222,13 @@ namespace OblaRo.Services
 
                 } catch (InvalidOperationException ex)
                 {
-                    Log.Warning($"Error assigning window owner: {ex.Message}", LogAspect.All, ex.ToString());
+                    Log.Warning($"Error assigning window owner: {ex.Message}", LogAspect.General, ex.ToString());
                 }
             }
 
-            // Under Avalonia XPF a default attribute replaces the incoming one, so its settings
+            // Where the WPF API does not run on Microsoft's WPF (Avalonia XPF) a default attribute replaces the incoming one, so its settings
             // are not passed to base.ShowWindow.
-            if (Runtime.IsAvaloniaXpf)
+            if (!Platform.Runtime.IsMicrosoftWpf)
                 attribute = new MvxWindowPresentationAttribute();
 
             return await base.ShowWindow(element, attribute, request);
@@ -279,7 +279,7 @@ namespace OblaRo.Services
                 // For an instance request whose view model is registered with View scope, an
                 // existing pane hosting this view type is returned instead of a new view.
                 // ShowDockableView then reuses that pane as is.
-                if (viewModelRequest.ViewModelInstance is IViewModel view && ServiceRegistration.TryGetRegistration(view.GetType(), ref registration))
+                if (viewModelRequest.ViewModelInstance is IViewModel view && ServiceRegistration.TryGetRegistration(view.GetType(), out registration))
                 {
                     if (registration.InstanceScope == ServiceInstanceScope.View)
                     {

@@ -627,7 +627,7 @@ namespace OblaRo.Services
             {
                 // Conversion failures are logged without rethrowing, and the brush comes back
                 // null.
-                Log.Handle(e, false);
+                Log.Handle(e, LogAspect.General, false);
             }
             finally
             {

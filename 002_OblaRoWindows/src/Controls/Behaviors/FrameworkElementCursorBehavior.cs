@@ -1,4 +1,5 @@
 using System.Windows;
+using OblaRo.Extensions;
 
 namespace OblaRo.Windows.Controls.Behaviors {
   public partial class FrameworkElementCursorBehavior {
@@ -16,5 +17,14 @@ namespace OblaRo.Windows.Controls.Behaviors {
     /// </summary>
     public static void SetFrameworkElementCursor ( DependencyObject obj , object value ) => obj.SetValue(FrameworkElementCursorProperty ,
     value);
+
+    /// <summary>
+    /// The element held becomes the cursor of the element it is set on; null gives back the
+    /// default cursor.
+    /// </summary>
+    static void VisualCursorChanged ( DependencyObject d , DependencyPropertyChangedEventArgs e ) {
+      if (d is FrameworkElement target)
+        target.Cursor = (e.NewValue as FrameworkElement)?.ToCursor(target);
+    }
   }
 }
