@@ -346,6 +346,36 @@ namespace OblaRo.Properties {
         public static string Notification_OpenedCase => ResourceManager.GetString(nameof(Notification_OpenedCase), Culture)!;
 
         /// <summary>
+        /// Looks up a string like "Starting up...".
+        /// </summary>
+        public static string Notification_StartupBeginning => ResourceManager.GetString(nameof(Notification_StartupBeginning), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Ready.".
+        /// </summary>
+        public static string Notification_StartupComplete => ResourceManager.GetString(nameof(Notification_StartupComplete), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Start-up failed.".
+        /// </summary>
+        public static string Notification_StartupFailed => ResourceManager.GetString(nameof(Notification_StartupFailed), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Loading settings...".
+        /// </summary>
+        public static string Notification_LoadingSettings => ResourceManager.GetString(nameof(Notification_LoadingSettings), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "Checking license...".
+        /// </summary>
+        public static string Notification_CheckingLicense => ResourceManager.GetString(nameof(Notification_CheckingLicense), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "License check failed.".
+        /// </summary>
+        public static string Notification_LicenseCheckFailed => ResourceManager.GetString(nameof(Notification_LicenseCheckFailed), Culture)!;
+
+        /// <summary>
         /// Looks up a string like "Diagnostics.ocws".
         /// </summary>
         public static string Workspace_Filename_Diagnostics => ResourceManager.GetString(nameof(Workspace_Filename_Diagnostics), Culture)!;
@@ -489,5 +519,10 @@ namespace OblaRo.Properties {
         /// Looks up a string like "The purchase could not be completed, and the license ({0}...".
         /// </summary>
         public static string Licensing_PlanFailedException => ResourceManager.GetString(nameof(Licensing_PlanFailedException), Culture)!;
+
+        /// <summary>
+        /// Looks up a string like "OblaRo Technology" (the common name of the app's signing certificate).
+        /// </summary>
+        public static string App_CN => ResourceManager.GetString(nameof(App_CN), Culture)!;
     }
 }
