@@ -65,10 +65,20 @@ namespace OblaRo.Windows.Controls {
             Target = null;
             DropShadowVisual = null;
 
-            Owner.AllContent.Children.Remove(dsVisual);
+            Owner.ContentRoot.Children.Remove(dsVisual);
 
             target.Effect = null;
             base.OnDetached();
+        }
+
+        /// <summary>
+        /// The shadow follows the drawing each time the drawing renders.
+        /// </summary>
+        protected override bool OnUpdating() {
+            base.OnUpdating();
+
+            DropShadowVisual?.Refresh();
+            return DropShadowVisual != null;
         }
     }
 }

@@ -20,6 +20,7 @@ using Size = OblaRo.Spatial.Size;
 using PlatformColor = System.Windows.Media.Color;
 using PlatformSize = System.Windows.Size;
 using OblaRo.Windows.Controls;
+using OblaRo.Windows.Extensions;
 using OblaRo.Services;
 using ImageDrawing = OblaRo.Drawing.ImageDrawing;
 
@@ -264,7 +265,7 @@ namespace OblaRo.Controls
 					// The page Id is 0 when the callout has no parent.
 					target = this.FindAncestors<CanvasDrawingVisual>(a => a.Item is MediaContainer)
 						.FirstOrDefault()?.FindDescendants<CanvasDrawingVisual>(
-							d => d.Item is Page page && page.Id == pageId).FirstOrDefault()?.Background;
+							d => d.Item is ImageDrawing page && page.Id == pageId).FirstOrDefault()?.Background;
 				}
 			}
 
@@ -388,7 +389,7 @@ namespace OblaRo.Controls
 				}
 			}
 			catch (Exception ex)
-				{ Log.Handle(ex); }
+				{ OblaRo.Log.Handle(ex); }
 		}
 
 		#endregion
@@ -715,7 +716,7 @@ namespace OblaRo.Controls
 		/// <param name="clip">Clip to apply to the output visual.</param>
 		/// <param name="hit">Geometry to use for hit detection.</param>
 		/// <returns>A drawing instance to render.</returns>
-		protected virtual Drawing GetRenderDrawing(out Geometry clip, out GeometryDrawing hit)
+		protected virtual System.Windows.Media.Drawing GetRenderDrawing(out Geometry clip, out GeometryDrawing hit)
 		{
 			clip = null;
 			hit = null;
@@ -804,6 +805,64 @@ namespace OblaRo.Controls
 				Foreground.InvalidateRender();
 				Background.InvalidateRender();
 			}
+		}
+
+		/// <summary>
+		/// Follows the item the way <see cref="OnDetaching"/> and <see cref="OnDetached"/> stop
+		/// following it: its changes, its children (a visual each) and its effects (a renderer
+		/// each).
+		/// </summary>
+		protected override void OnAttached()
+		{
+			base.OnAttached();
+
+			_itemChangeObserver = Observable
+				.FromEventPattern<EventHandler, EventArgs>(h => Item.ShapeChanged += h, h => Item.ShapeChanged -= h)
+				.Subscribe(Item_ShapeChanged);
+
+			_transformToParentChangeObserver = Observable
+				.FromEventPattern<EventHandler, EventArgs>(h => Item.Transforms.TransformToParentChanged += h, h => Item.Transforms.TransformToParentChanged -= h)
+				.Subscribe(e => HandleItemTransformChanged(e.Sender, e.EventArgs));
+
+			Item.VisibleChanged += HandleItemVisibleChanged;
+			Item.ZIndexChanged += HandleItemZIndexChanged;
+			Item.OpacityChanged += HandleItemOpacityChanged;
+			Item.BlendModeChanged += HandleItemBlendModeChanged;
+			Item.CanvasChanged += HandleItemCanvasChanged;
+
+			Item.Style.Changed += HandleItemStyleChanged;
+			Item.Effects.ItemsChanged += HandleItemEffectsChanged;
+			Item.ChildCollectionChanged += HandleItemChildCollectionChanged;
+			Item.ChildrenTransitionBegin += HandleItemsTransitionBegin;
+
+			BindMedia();
+
+			Foreground.OnAttached();
+			Background.OnAttached();
+
+			Opacity = Item.Style.Opacity;
+
+			OnItemsChanged(((IParent<CanvasDrawing>)Item).Children, ReadOnlyArray<CanvasDrawing>.Empty);
+			AddEffects(Item.Effects.ReadOnly);
+		}
+
+		/// <summary>
+		/// The item's children change with a transition: the incoming child gets a new visual and
+		/// the outgoing one's visual (or an empty stand-in when it has none) goes once the
+		/// transition ends.
+		/// </summary>
+		private void HandleItemsTransitionBegin(object sender, TransitionEventArgs e)
+		{
+			if (!IsAttached)
+				return;
+
+			Dispatcher.InvokeAsync(() =>
+			{
+				var fromVisual = (CanvasVisual)this.FindFirstChild(e.From) ?? new ItemVisual<CanvasDrawing>(new CanvasDrawing<FilledStyle>(), CanvasContext);
+				var toVisual = new CanvasDrawingVisual(e.To ?? new CanvasDrawing<FilledStyle>(), CanvasContext);
+
+				BeginContentTransition(fromVisual, toVisual, e).HandleFaulted();
+			}).Task.HandleFaulted();
 		}
 
 		protected override void OnDetaching()

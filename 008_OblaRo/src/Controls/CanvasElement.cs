@@ -70,7 +70,7 @@ namespace OblaRo.Controls
 
 			using (TimedLocker.Lock(_syncLock, true, "InitializeRender"))
 			{
-				canvasContext = ((IHasCanvasContext) _activeContentInternal)?.CanvasContext;
+				canvasContext = _activeContentInternal?.CanvasContext;
 
 				if (_isLoaded
 					&& RenderedCanvas == null
@@ -143,7 +143,7 @@ namespace OblaRo.Controls
 		protected void OnResolutionChanged()
 		{
 			// A null active content gives the default size, which ends in the empty check below.
-			var resolution = ((IHasCanvasContext) _activeContentInternal)?.CanvasContext.Resolution ?? default(Size);
+			var resolution = _activeContentInternal?.CanvasContext.Resolution ?? default(Size);
 			var bounds = Bounds;
 
 			// Zero-sized content or bounds leaves the container unchanged rather than dividing by
@@ -155,7 +155,7 @@ namespace OblaRo.Controls
 			// The container takes the fitted size and is moved to its top-left corner, so the
 			// whole resolution stays inside Bounds.
 			var fittedRenderBounds = renderBounds
-				.FitWithinBounds(Bounds, fitInside: true);
+				.FitWithinBounds(Bounds, true);
 
 			var renderScale = fittedRenderBounds.Size
 				.ToVector() / renderBounds.Size.ToVector();
@@ -175,6 +175,59 @@ namespace OblaRo.Controls
 					translate.Y);
 				
 			}, DispatcherPriority.Normal);
+		}
+
+		static void OnActiveContentChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		{
+			((CanvasElement)d).OnActiveContentChanged((ICanvasList)e.OldValue, (ICanvasList)e.NewValue);
+		}
+
+		/// <summary>
+		/// The element follows the new content's renderer brush and resolution instead of the old
+		/// content's, and shows the new content (building the render first when it can).
+		/// </summary>
+		protected void OnActiveContentChanged(ICanvasList oldContent, ICanvasList newContent)
+		{
+			if (oldContent != null)
+			{
+				if (oldContent.Renderer is IBufferedCanvasRenderer oldRenderer)
+					oldRenderer.BrushChanged -= HandleRendererBrushChanged;
+
+				oldContent.CanvasContext.ResolutionChanged -= HandleResolutionChanged;
+			}
+
+			using (TimedLocker.Lock(_syncLock, true, "OnActiveContentChanged"))
+			{
+				_activeContentInternal = newContent;
+			}
+
+			if (newContent != null)
+			{
+				if (newContent.Renderer is IBufferedCanvasRenderer newRenderer)
+					newRenderer.BrushChanged += HandleRendererBrushChanged;
+
+				newContent.CanvasContext.ResolutionChanged += HandleResolutionChanged;
+			}
+
+			InitializeRender().HandleFaulted();
+			OnResolutionChanged();
+			OnRendererBrushChanged();
+		}
+
+		/// <summary>
+		/// From load on, each layout pass checks the element's bounds, and the render is built
+		/// once content is there.
+		/// </summary>
+		protected void OnLoaded()
+		{
+			if (_isLoaded) return;
+
+			_isLoaded = true;
+
+			LayoutUpdated += HandleLayoutUpdated;
+
+			UpdateBounds();
+			InitializeRender().HandleFaulted();
 		}
 
 		protected void OnUnloaded()

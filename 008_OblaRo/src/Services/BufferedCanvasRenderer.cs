@@ -10,6 +10,7 @@ using OblaRo.Drawing;
 using OblaRo.Printing;
 using OblaRo.Spatial;
 using OblaRo.Threading;
+using OblaRo.Extensions;
 using Brush = System.Windows.Media.Brush;
 using ImageDrawing = System.Windows.Media.ImageDrawing;
 
@@ -41,7 +42,7 @@ namespace OblaRo.Services {
 			get => _brush;
 			protected set {
 				Brush oldValue = default;
-				if (Notifier.SetProperty(ref _brush, value, ref oldValue,
+				if (Notifier.SetProperty(ref _brush, value, out oldValue,
 						true, nameof(Brush))) {
 					Notifier.RaiseEvent(BrushChanged, false);
 					OnPropertyChanged(nameof(Brush));
@@ -155,6 +156,12 @@ namespace OblaRo.Services {
 		#region Logic
 
 		protected abstract Task RefreshBrush();
+
+		/// <summary>
+		/// The brush is brought to the canvas context's new resolution.
+		/// </summary>
+		protected virtual void OnResolutionChanged() =>
+			RefreshBrush().HandleFaulted(LogAspect.Rendering);
 		protected abstract void CreateBuffer();
 		protected abstract void DestroyBuffer();
 

@@ -152,7 +152,7 @@ namespace OblaRo.Services {
 		#region IWpfCanvasRenderer Implementation
 
 		public VisualElement VisualElement { get; protected set; }
-		public CanvasContainerVisual Visual => _visual;
+		public CanvasContainerVisual Visual { get => _visual; protected set => _visual = value; }
 
 		public static List<VisualElement> Elements { get; } = new();
 

@@ -96,4 +96,9 @@ public interface ICanvasList : IObservableList<Canvas>
 	Task<CanvasChange> ShowMedia(IMediaRecord? record, bool reuseActivePaneIfPossible = false, Transition? transition = null);
 
 	Task<CanvasChange> ShowCanvas(Canvas canvas, Transition? transition = null);
+
+	/// <summary>
+	/// The context the canvases are drawn in.
+	/// </summary>
+	ICanvasContext CanvasContext { get; }
 }
