@@ -14,8 +14,8 @@ using MvvmCross.Platforms.Wpf.Presenters.Attributes;
 using MvvmCross.Platforms.Wpf.Views;
 using OblaRo.Controls;
 using OblaRo.Extensions;
-using OblaRo.Globals.Platform;
 using OblaRo.Services;
+using OblaRo.Spatial;
 
 [ServiceRegistration]
 [MvxWindowPresentation]
@@ -25,7 +25,7 @@ public partial class MainView : MainViewBase
     {
         // Left and Top are honoured only with Manual startup location, which the off-screen
         // placement below relies on.
-        if (Runtime.IsMicrosoftWpf)
+        if (Globals.Platform.Runtime.IsMicrosoftWpf)
         {
             // Move window off-screen while it's loading up
             this.WindowStartupLocation = WindowStartupLocation.Manual;
@@ -36,7 +36,7 @@ public partial class MainView : MainViewBase
 
         this.InitializeComponent();
 
-        if (Runtime.IsMicrosoftWpf)
+        if (Globals.Platform.Runtime.IsMicrosoftWpf)
         {
             // Temporary off-screen size/position while loading
             this.Left = -10000;
@@ -57,9 +57,9 @@ public partial class MainView : MainViewBase
     {
         base.OnSourceInitialized(e);
 
-        if (Runtime.IsAvaloniaXpf)
+        if (Globals.Platform.Runtime.IsAvaloniaXpf)
         {
-            if (Target.IsMacOs)
+            if (Globals.Platform.Target.IsMacOs)
             {
                 // Register this window with the context and map the canvas elements into it
                 WpfOblaRoContext context = WpfOblaRoContext.Instance;
@@ -117,4 +117,24 @@ public partial class MainView : MainViewBase
     /// Uses the window's own coordinates, e.g. an 800x600 window gives (0, 0, 800, 600).
     /// </summary>
     public Rect RelativeBoundingRect => new Rect(0, 0, this.ActualWidth, this.ActualHeight);
+
+    /// <summary>
+    /// The window's normal (not maximized or minimized) bounds in screen pixels, the units the
+    /// context places it in on start; empty while the window is not shown.
+    /// </summary>
+    public ExtentI GetWindowBounds()
+    {
+        var target = PresentationSource.FromVisual(this)?.CompositionTarget;
+        var bounds = this.WindowState == WindowState.Normal
+            ? new Rect(this.Left, this.Top, this.ActualWidth, this.ActualHeight)
+            : this.RestoreBounds;
+        if (target is null || bounds.IsEmpty)
+        {
+            return default;
+        }
+
+        var topLeft = target.TransformToDevice.Transform(bounds.TopLeft);
+        var bottomRight = target.TransformToDevice.Transform(bounds.BottomRight);
+        return new ExtentI((int)topLeft.X, (int)topLeft.Y, (int)(bottomRight.X - topLeft.X), (int)(bottomRight.Y - topLeft.Y));
+    }
 }
