@@ -24,7 +24,8 @@ internal static class RegexEngine
 
     private const string Time = @"-?\d+:\d{2}:\d{2}(?:\.\d+)?";
 
-    // Progress and final report differ only in "size=" and "Lsize="; \b keeps the progress pattern
+    // Progress and final report differ only in "size=" and "Lsize=" (put in for {0}; Time's {2} rules
+    // out string.Format); \b keeps the progress pattern
     // off the final one.
     private const string Report =
         @"(?:frame=\s*(?<frame>\d+)\s+fps=\s*(?<fps>[\d.]+)\s.*?)?{0}=\s*(?:(?<size>\d+)\s*(?:kB|KiB)|N/A)\s+" +
@@ -39,8 +40,8 @@ internal static class RegexEngine
         [Find.NegativeStart] = new(@"Duration: .*?, start: (?<start>-\d+(?:\.\d+)?)", RegexOptions.Compiled),
         [Find.VideoStream] = new(@"Stream #\d+:\d+.*?: Video: (?<format>\w+).*?, \w+(?:\([^)]*\))?, (?<width>\d+)x(?<height>\d+)(?:.*?(?<fps>[\d.]+) fps)?", RegexOptions.Compiled),
         [Find.AudioStream] = new(@"Stream #\d+:\d+.*?: Audio: (?<format>\w+).*?, (?<rate>\d+) Hz, (?<layout>[^,]+)", RegexOptions.Compiled),
-        [Find.ConvertProgress] = new(string.Format(Report, @"\bsize"), RegexOptions.Compiled),
-        [Find.ConvertComplete] = new(string.Format(Report, "Lsize"), RegexOptions.Compiled),
+        [Find.ConvertProgress] = new(Report.Replace("{0}", @"\bsize"), RegexOptions.Compiled),
+        [Find.ConvertComplete] = new(Report.Replace("{0}", "Lsize"), RegexOptions.Compiled),
         [Find.ErrorEncoder] = new(@"Error while opening encoder.*|Unknown encoder '[^']*'|Encoder not found.*", RegexOptions.Compiled),
         [Find.ErrorWhileOpeningDecoder] = new(@"Error while opening decoder.*|Device setup failed for decoder.*", RegexOptions.Compiled),
         [Find.Error] = new(@"^(?:Conversion failed!|Error initializing complex filters\.|Error splitting the argument list.*|(?!Error while decoding).+: (?:No such file or directory|Invalid data found when processing input|Permission denied))$", RegexOptions.Compiled),

@@ -1,0 +1,99 @@
+using System.Diagnostics;
+using Moq;
+using OblaRo.IO;
+using OblaRo.Media;
+using OblaRo.Services;
+using OblaRo.Settings;
+using OblaRo.Spatial;
+using OblaRo.Threading;
+using Xunit;
+
+namespace OblaRo.Tests.FFmpeg;
+
+/// <summary>
+/// The FFmpeg part as the program runs it: the probe and the encoder start this machine's ffprobe
+/// and ffmpeg (found on PATH; .ci/run installs them where they are missing).
+/// </summary>
+public class FFmpegTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("ffmpeg").FullName;
+    private readonly Mock<IMediaContext> _media = new() { DefaultValue = DefaultValue.Mock };
+    private readonly Mock<IOblaRoContext> _app = new() { DefaultValue = DefaultValue.Mock };
+    private readonly FFmpegEncoderSettings _encoder = new() { FFmpegPath = Tool("ffmpeg"), HardwareDevice = FFmpegDevices.SoftwareOnly.ToString() };
+
+    public FFmpegTests()
+    {
+        var files = new Mock<FileManager>(new Mock<IWorkList>().Object, new Lazy<INavigationService>(() => null!),
+            new Lazy<IMediaContext>(() => _media.Object), new Lazy<IOblaRoContext>(() => _app.Object)) { CallBase = true };
+        var settings = new PlatformSettings(new SettingsSerializer(), _app.Object);
+        settings.SetDefaults();
+        // As the Windows settings make them, with the device option "None": this machine has no
+        // NVIDIA, Intel or Media Foundation encoder.
+        settings.Audiovisuals.EncoderSettings = _encoder;
+        _app.Setup(a => a.FileManager).Returns(files.Object);
+        _app.Setup(a => a.AppSettings).Returns(settings);
+        _app.Setup(a => a.Paths.InstallFolder).Returns(_folder);
+        _app.Setup(a => a.Paths.Log).Returns(Path.Combine(_folder, "oblaro.log"));
+        _media.Setup(m => m.FileManager).Returns(files.Object);
+        _media.Setup(m => m.AppSettings).Returns(settings);
+        _media.Setup(m => m.AudiovisualProbe).Returns(new FFprobe(new FFprobeSettings { FFprobePath = Tool("ffprobe") }, new(() => _app.Object)));
+        _media.Setup(m => m.MediaProvider.GetAudiovisualFile(It.IsAny<string>())).Returns((string p) => new AudiovisualFile(p, _media.Object));
+    }
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private sealed class PlatformSettings(ISettingsSerializer serializer, IOblaRoContext context) : AppSettings(serializer, context)
+    {
+        public override AppSettings CloneEmpty() => new PlatformSettings(Serializer, OblaRoContext);
+    }
+
+    private static string Tool(string name)
+        => Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator)
+               .Select(d => Path.Combine(d, name)).First(File.Exists);
+
+    /// <summary>
+    /// A clip the test makes with ffmpeg: 320x240 test pattern with a tone, 3 seconds.
+    /// </summary>
+    private string MakeClip()
+    {
+        var path = Path.Combine(_folder, "clip.mp4");
+        using var ffmpeg = Process.Start(new ProcessStartInfo(Tool("ffmpeg"),
+            $"-y -hide_banner -loglevel error -f lavfi -i testsrc=size=320x240:rate=25 -f lavfi -i sine=frequency=440 -t 3 -c:v libx264 -pix_fmt yuv420p -c:a aac \"{path}\"")
+            { UseShellExecute = false })!;
+        ffmpeg.WaitForExit();
+        Assert.Equal(0, ffmpeg.ExitCode);
+        return path;
+    }
+
+    [Fact]
+    public void FFprobe_reads_the_streams_of_a_clip()
+    {
+        var info = _media.Object.AudiovisualProbe.GetMediaInfo(MakeClip());
+
+        Assert.True(info.HasAudio);
+        Assert.Equal(new SizeI(320, 240), info.VideoStream.Resolution);
+        Assert.InRange(info.Duration.TotalSeconds, 2.9, 3.1);
+    }
+
+    [Fact]
+    public async Task The_encoder_cuts_a_range_of_a_clip_into_a_new_video()
+    {
+        var clip = MakeClip();
+        var output = Path.Combine(_folder, "cut.mp4");
+        var encoder = new FFmpegAudiovisualEncoder(_encoder, _app.Object.FileManager,
+            _media.Object, new Mock<ISystemInfo> { DefaultValue = DefaultValue.Mock }.Object, new(() => _app.Object));
+
+        var parameters = new AudiovisualEncodingParameters { VideoEncoding = VideoCodec.H264, AudioEncoding = AudioCodec.Aac };
+
+        await encoder.EncodeVideo(clip, new TimeRange(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2)), output, parameters, ExecutionStatus.None);
+
+        var info = _media.Object.AudiovisualProbe.GetMediaInfo(output);
+        Assert.True(info.HasAudio);
+        Assert.NotNull(info.VideoStream);
+        Assert.InRange(info.Duration.TotalSeconds, 0.9, 1.2);
+    }
+
+    [Fact]
+    public void FFprobe_refuses_a_missing_file()
+        => Assert.Throws<FileNotFoundException>(() => _media.Object.AudiovisualProbe.GetMediaInfo(Path.Combine(_folder, "none.mp4")));
+}
