@@ -780,7 +780,6 @@ namespace OblaRo.Services
 			copy.BarcodeId = 0;
 			copy.DisplayOrder = 0;
 			copy.Parent = destination;
-			copy.ParentPrimaryKey = destination.DatabaseId.PrimaryKey;
 			copy.GetAttributes().SharedTreatments = null;
 			copy.GetAttributes().SharedClips = null;
 

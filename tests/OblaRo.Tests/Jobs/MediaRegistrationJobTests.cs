@@ -110,4 +110,31 @@ public class MediaRegistrationJobTests : IAsyncLifetime
         Assert.True(File.Exists(Path.Combine(_case.CasePaths.DocumentsFolder, "Exhibits", "EX-3 Photos", "p2.png")));
         Assert.Equal(Path.Combine("Exhibits", "EX-3 Photos"), documents[1].RelativePath);
     }
+
+    /// <summary>
+    /// A stored media's ID and one two new files share are both flagged; registered with new IDs,
+    /// each takes the next free one.
+    /// </summary>
+    [Fact]
+    public async Task Ids_held_by_stored_or_other_new_media_are_flagged_and_registration_takes_free_ones()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_host.Folder, "Scans")).FullName;
+        var paths = new[] { "EX-1 Contract.pdf", "EX-1 a.png", "EX-1 b.png" }.Select(n => Path.Combine(folder, n)).ToArray();
+        WritePdf(paths[0], 1);
+        File.WriteAllBytes(paths[1], Png);
+        File.WriteAllBytes(paths[2], Png);
+        await _host.Manager.Commands.RegisterMedia.Execute(new RegisterMediaParameter(ReadOnlyArray.AsReadOnlyArrayOf(paths[0])));
+        var registrar = _case.MediaRegistrar;
+
+        var registrations = registrar.CreateRegistrations(paths[1..].AsReadOnlyArray());
+        foreach (var reg in registrations)
+            registrar.PrepareRegistration(reg, new ExecutionStatus());
+        await registrar.ValidateL1Ids(registrations);
+
+        Assert.All(registrations, r => Assert.Equal(MediaRegistrationStatus.Ok | MediaRegistrationStatus.IdConflictWithNew | MediaRegistrationStatus.IdConflictWithExisting, r.Status));
+        foreach (var reg in registrations)
+            reg.ConflictResolutionMethod = MediaRegistrationConflictResolutionMethod.AddAndAutoUpdateId;
+        await registrar.RegisterMedia(registrations, new ExecutionStatus());
+        Assert.Equal(["EX-1", "EX-1_1", "EX-1_2"], (await Read<Document>()).Select(d => d.Id).Order());
+    }
 }
