@@ -1,6 +1,10 @@
+using Autofac;
 using Moq;
 using OblaRo.Collections;
 using OblaRo.Commands;
+using OblaRo.Data;
+using OblaRo.Settings;
+using OblaRo.Transcripts;
 using OblaRo.IO.Import;
 using OblaRo.Models;
 using OblaRo.Services;
@@ -18,11 +22,15 @@ namespace OblaRo.Tests.Transcripts;
 [Collection(nameof(MvxContainer))]
 public class DesignationJobTests : IAsyncLifetime
 {
-    private readonly CaseJobHost _host = new(typeof(INewCaseViewModel), typeof(IEditTranscriptInfoViewModel));
+    private readonly CaseJobHost _host = new(typeof(INewCaseViewModel), typeof(IEditTranscriptInfoViewModel),
+        typeof(ISplitDesignationListViewModel));
     private ICaseContext _case = null!;
 
     public async Task InitializeAsync()
     {
+        // The toolkit is up before a case opens, as at the program's start; it reads the case's
+        // highlighters when one opens.
+        _host.Container.Resolve<ITranscriptToolkit>();
         var dialog = _host.Answer(Mock.Of<INewCaseViewModel>(d => d.CaseName == "smith" && d.Path == _host.Folder && d.DatabaseExtension == ".sqlite"));
         Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
         Assert.True((await _host.Manager.Commands.NewCase.Execute()).IsCompleted);
@@ -72,5 +80,85 @@ public class DesignationJobTests : IAsyncLifetime
         Assert.Equal(50, lines.Count);
         Assert.Equal((1, 1, "Q", "Page 1 line 1."), (lines[0].Page, lines[0].Line, lines[0].Prefix, lines[0].Text));
         Assert.Equal((2, 25, "Q", "Page 2 line 25."), (lines[^1].Page, lines[^1].Line, lines[^1].Prefix, lines[^1].Text));
+    }
+
+    /// <summary>
+    /// A designation list of the given ranges of the transcript's first page (highlighter 1 unless
+    /// given), stored the way the toolkit stores a new list: designations, their limits, then scenes.
+    /// </summary>
+    private async Task<DesignationScript> Designate(Deposition deposition, params (int First, int Last, int Highlighter)[] ranges)
+    {
+        var toolkit = _host.Container.Resolve<ITranscriptToolkit>();
+        var data = _host.Container.Resolve<IDataContext>();
+        var script = new DesignationScript(data) { Id = "DL1", Name = "Smith" };
+        using (var repo = await _case.Repository.OpenReadWrite())
+        {
+            await repo.LoadChildren([deposition]);
+            var segment = deposition.Children.ReadOnly[0];
+            var designations = ranges.Select(r => new Designation(data) { Parent = segment }).ToArray();
+            await repo.Insert(designations);
+            foreach (var (designation, range) in designations.Zip(ranges))
+            {
+                designation.Limit = designation.CreateLimit();
+                (designation.Limit.L2Id, designation.Limit.L3Id, designation.Limit.HighlighterId) = (designation.L2Id, designation.AutoId, range.Highlighter);
+                toolkit.SetRange(designation, new PageLineRange(new PageLine(1, range.First), new PageLine(1, range.Last)), true);
+            }
+            await repo.Insert(designations.Select(d => d.Limit!).ToArray<IRecord>());
+            await repo.UpdateChildCounts(segment.DatabaseId.AsReadOnlyArrayOf());
+            await repo.Insert([script]);
+            await repo.Insert(designations.Select((d, i) => new DesignationScene(data) { Parent = script, Attachment = d, DisplayOrder = i, BarcodeId = i + 1 }).ToArray<IRecord>());
+            await repo.UpdateChildCounts(script.DatabaseId.AsReadOnlyArrayOf());
+            await repo.CommitChanges();
+        }
+        return Assert.Single(await Read<DesignationScript>());
+    }
+
+    private async Task<string[]> Ranges(DesignationScript script)
+    {
+        using var repo = await _case.Repository.OpenRead();
+        var scenes = (await repo.FindScenes(script)).OrderBy(s => s.DisplayOrder);
+        return scenes.Select(s => ((Designation)s.Attachment!).Limit!.PageLineRange.ToString()).ToArray();
+    }
+
+    [Fact]
+    public async Task Splitting_a_designation_list_makes_a_list_of_each_designation()
+    {
+        var script = await Designate(await ImportTranscript(), (1, 3, 1), (5, 8, 1));
+        var dialog = _host.Answer(Mock.Of<ISplitDesignationListViewModel>(d => d.SplitMethod == ScriptSplitMethod.SplitAll && d.BeginMediaId == "DL7" && d.NameFormat == "Smith [BPG]:[BLN]-[ELN]"));
+        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
+
+        var result = await _host.Manager.Commands.Designations.SplitDesignationList.Execute(new RecordCommandParameter { Records = script.AsReadOnlyArrayOf<IRecord>() });
+
+        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+        var scripts = (await Read<DesignationScript>()).OrderBy(s => s.Id).ToArray();
+        Assert.Equal(["DL1", "DL7", "DL8"], scripts.Select(s => s.Id));
+        Assert.Equal(["Smith 1:01-03", "Smith 1:05-08"], scripts[1..].Select(s => s.Name));
+        Assert.Equal(["1:01-1:03"], await Ranges(scripts[1]));
+        Assert.Equal(["1:05-1:08"], await Ranges(scripts[2]));
+    }
+
+    [Fact]
+    public async Task Removing_overlaps_trims_the_lower_priority_designation()
+    {
+        var script = await Designate(await ImportTranscript(), (1, 5, 1), (3, 8, 2));
+        // The dialog as the view shows it: it loads its settings, then the user saves.
+        _host.Navigation.Setup(n => n.Show(It.IsAny<IDialogViewModel<DialogResult>>())).Returns(async (IDialogViewModel<DialogResult> dialog) =>
+        {
+            var vm = (RemoveDesignationOverlapsViewModel)dialog;
+            vm.ViewAttached(new object());
+            vm.ViewAppearing();
+            vm.ViewAppeared();
+            for (var i = 0; i < 250 && (vm.HighlighterPriorities.Count == 0 || vm.IsLoading); i++)
+                await Task.Delay(20);
+            Assert.True(await vm.TryClose(DialogResult.Yes));
+            return vm.Result;
+        });
+
+        _host.Navigation.Setup(n => n.Close(It.IsAny<IDialogViewModel<DialogResult>>(), DialogResult.Yes)).ReturnsAsync(true);
+
+        var scripts = await _host.Container.Resolve<ITranscriptToolkit>().RemoveDesignationOverlaps(script.AsReadOnlyArrayOf<ICaseRecord>(), saveChanges: true, _case);
+
+        Assert.Equal("DL1", Assert.Single(scripts).Id);
+        Assert.Equal(["1:01-1:05", "1:06-1:08"], await Ranges(Assert.Single(await Read<DesignationScript>())));
     }
 }
