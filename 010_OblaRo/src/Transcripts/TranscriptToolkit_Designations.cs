@@ -135,11 +135,10 @@ public partial class TranscriptToolkit
                     continue; // Do not duplicate
                 }
 
-                // index is bumped before each insert, so new scenes go in order right after the
-                // given position.
-                index++;
+                // index is bumped after each insert, so new scenes go in order from the given
+                // position.
                 scenesAdded.Add(scene);
-                script.Children.Insert(index, scene);
+                script.Children.Insert(index++, scene);
             }
         }
 
@@ -150,6 +149,15 @@ public partial class TranscriptToolkit
             return null;
         }
 
+        // The designations are stored first, so their limits and scenes can take their keys.
+        var designations = scenesAdded.Select(s => (Designation)s.Attachment).ToReadOnly();
+        await repo.Insert(designations.ToReadOnly<IRecord>()).ConfigureAwait(false);
+        await repo.Insert(designations.Select(d => d.Limit).ToReadOnly<IRecord>()).ConfigureAwait(false);
+        await repo.UpdateChildCounts(designations.Select(d => d.Parent!.DatabaseId).Distinct().ToReadOnly()).ConfigureAwait(false);
+        scenesAdded.ForEach(s => s.SourceId = s.Attachment.DatabaseId.ToString());
+        var reordered = script.Children.ReassignDisplayOrder().Except(scenesAdded).ToReadOnly<IRecord>();
+        await repo.Insert(scenesAdded.ToReadOnly<IRecord>()).ConfigureAwait(false);
+        await repo.Update(reordered).ConfigureAwait(false);
         await repo.Save(script).ConfigureAwait(false);
         return scenesAdded;
     }
