@@ -432,8 +432,8 @@ namespace OblaRo.Reporting
             secondCell.Style.HorizontalAlignment = ExcelHorizontalAlignment.Left;
 
             // This prints whole minutes and then seconds. For example, 75.5 seconds prints as
-            // "1:15". TotalMinutes is rounded by N0, so 90 seconds gives "2:30".
-            thirdCell.Value = $"{duration.TotalMinutes:N0}:{duration.Seconds:00}";
+            // "1:15".
+            thirdCell.Value = $"{(int)duration.TotalMinutes:N0}:{duration.Seconds:00}";
             thirdCell.Style.HorizontalAlignment = ExcelHorizontalAlignment.Right;
 
             return new RangeI( row, row );

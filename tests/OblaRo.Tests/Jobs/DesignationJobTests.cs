@@ -2,7 +2,11 @@ using Autofac;
 using Moq;
 using OblaRo.Collections;
 using OblaRo.Data;
+using OblaRo.IO;
 using OblaRo.Models;
+using OblaRo.Reporting;
+using OblaRo.Threading;
+using OfficeOpenXml;
 using OblaRo.Services;
 using OblaRo.Transcripts;
 using OblaRo.ViewModels;
@@ -43,8 +47,11 @@ public abstract class OpenCaseTests : IAsyncLifetime
 [Collection(nameof(MvxContainer))]
 public class DesignationJobTests : OpenCaseTests
 {
-    [Fact]
-    public async Task Selected_lines_become_designation_scenes_per_segment_in_line_order()
+    /// <summary>
+    /// Lines 1:2-1:5 of a deposition with two segments, added to the designation script P-1 with
+    /// the highlighter it returns.
+    /// </summary>
+    private async Task<Highlighter> Designate()
     {
         var data = Data;
         var depo = new Deposition(data) { Id = "Smith 2020-05-01" };
@@ -57,30 +64,64 @@ public class DesignationJobTests : OpenCaseTests
             await repo.UpdateChildCounts(depo.DatabaseId.AsReadOnlyArrayOf());
             await repo.CommitChanges();
         }
-        // Page 1 lines 1..6, two seconds each; lines 4 on run in segment 2 from its start. The
-        // viewer hands the selection (1:2-1:5) over in page:line order.
+        // 45 seconds a line; lines 4 on run in segment 2 from its start. The viewer hands the
+        // selection over in page:line order.
         var selected = Enumerable.Range(2, 4).Select(n => new TranscriptLine
         {
             Page = 1, Line = n, Index = n - 1, IsSynced = true, VideoId = n < 4 ? 1 : 2,
-            VideoStart = n < 4 ? 2 * n : 2 * (n - 4), VideoStop = n < 4 ? 2 * n + 2 : 2 * (n - 4) + 2,
+            VideoStart = 45 * (n < 4 ? n : n - 4), VideoStop = 45 * (n < 4 ? n + 1 : n - 3),
         }).ToArray();
-        var toolkit = Host.Container.Resolve<ITranscriptToolkit>();
 
         using (var repo = await Case.Repository.OpenReadWrite())
         {
             depo = (await repo.Select<Deposition>()).Single();
             await repo.LoadChildren([depo]);
-            var added = await toolkit.InsertDesignationScenes(script.ChildCount, script, depo, highlighter, selected, repo);
+            var added = await Host.Container.Resolve<ITranscriptToolkit>().InsertDesignationScenes(script.ChildCount, script, depo, highlighter, selected, repo);
             Assert.Equal(2, added?.Count);
             await repo.CommitChanges();
         }
+        return highlighter;
+    }
+
+    [Fact]
+    public async Task Selected_lines_become_designation_scenes_per_segment_in_line_order()
+    {
+        var highlighter = await Designate();
 
         using var read = await Case.Repository.OpenRead();
         var scenes = (await read.FindScenes((await read.Select<DesignationScript>()).Single())).OrderBy(s => s.DisplayOrder).ToArray();
         var limits = scenes.Select(s => ((Designation)s.Attachment!).Limit!).ToArray();
         Assert.Equal(["1:02-1:03", "1:04-1:05"], limits.Select(l => $"{l.FirstPageLine}-{l.LastPageLine}"));
-        Assert.Equal([(4.0, 8.0), (0.0, 4.0)], limits.Select(l => (l.StartTime.TotalSeconds, l.StopTime.TotalSeconds)));
+        Assert.Equal([(90.0, 180.0), (0.0, 90.0)], limits.Select(l => (l.StartTime.TotalSeconds, l.StopTime.TotalSeconds)));
         Assert.All(limits, l => Assert.Equal(highlighter.Id, l.HighlighterId));
         Assert.Equal([1, 2], scenes.Select(s => ((Designation)s.Attachment!).Parent!.BarcodeId));
+    }
+
+    /// <summary>
+    /// The objection report as its dialog makes it: elements from the script's designations, the
+    /// workbook written by the Excel engine.
+    /// </summary>
+    [Fact]
+    public async Task An_objection_report_lists_each_designation_with_its_lines_deposition_and_length()
+    {
+        var highlighter = await Designate();
+        IScriptRecord script;
+        using (var read = await Case.Repository.OpenRead())
+            script = (await read.Select<DesignationScript>()).Single();
+        var report = new ObjectionReport(Host.Container.Resolve<IPaths>()) { Script = script, DesignationArrangement = DesignationArrangement.Stacked };
+        report.Columns.Add(new DesignationsColumn { Header = "Plaintiff", HighlighterIds = highlighter.Id.AsReadOnlyArrayOf() });
+        report.Elements.AddRange(await ObjectionReportHelper.CreateRootElements(script, report.Columns.AsReadOnlyArray(), report.DesignationArrangement,
+            highlighter.AsReadOnlyArrayOf(), Case.Repository, Host.Container.Resolve<ITranscriptToolkit>()));
+
+        var path = await Host.Container.Resolve<IExcelReportingEngine>().Generate(ReadOnlyArray.AsReadOnlyArrayOf<Report>(report),
+            Path.Combine(Host.Folder, "objections.xlsx"), new ExecutionStatus(CancellationToken.None));
+
+        using var package = new ExcelPackage(new FileInfo(path));
+        var sheet = package.Workbook.Worksheets["Report"];
+        Assert.Equal("Plaintiff", sheet.Cells[1, 1].Text);
+        // Each designation's header row (its text rows, with no transcript file, are blank).
+        var rows = Enumerable.Range(2, sheet.Dimension.End.Row - 1).Where(r => sheet.Cells[r, 1].Text != "");
+        Assert.Equal(["1:02 - 1:03|Smith 2020-05-01|1:30", "1:04 - 1:05|Smith 2020-05-01|1:30"],
+            rows.Select(r => string.Join("|", Enumerable.Range(1, 3).Select(c => sheet.Cells[r, c].Text))));
     }
 }
