@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Effects;
@@ -63,6 +64,13 @@ public partial class ImageWriter: ServiceBase, IImageWriter
     {
         return Write(record, path, new Extent(1, 1), status);
     }
+
+    // overload with explicit settings: they replace this writer's settings for this and later writes
+    public Task Write(IMediaRecord record, string path, ImageWriterSettings settings, IExecutionStatus status)
+    {
+        settings.CopyTo(Settings);
+        return Write(record, path, status);
+    }
     
     // end-to-end rendering
     public async Task Write(IMediaRecord record, string path, Extent normalizedLayoutRange, IExecutionStatus status)
@@ -103,7 +111,7 @@ public partial class ImageWriter: ServiceBase, IImageWriter
         model.AvailableSize = size;
             
         // verify renderer if we need to draw
-        var renderer = model.Content.Renderer as IWindowsCanvasRenderer;
+        var renderer = model.Content.Renderer as IWpfCanvasRenderer;
         Guard.IsNotNull(renderer, nameof(renderer), LogLevel.Error);
 
         // create a new presentation (we only need one item for this model - all clips are just snapshots of the media)
@@ -134,13 +142,87 @@ public partial class ImageWriter: ServiceBase, IImageWriter
         do
         {
             status.ThrowIfCancellationRequested();
-            content = renderer.Capture(false, isClipped, false);
+            content = await renderer.Capture(false, isClipped, false);
         } while (content.Count is 0);
 
         // Cached visuals are dropped once captured, so the next record is drawn fresh.
         renderer.Visual.CacheContext.InvalidateCache();
         return content;
     }
+
+    /// <summary>
+    /// Runs on the image writer's dispatcher: captures the record's media at the settings' scale,
+    /// puts the labels above and below it on the background colour and encodes the image by the
+    /// path's extension (PNG where the extension names no other format).
+    /// </summary>
+    private async Task WriteInternal(IMediaRecord record, string path, Extent normalizedLayoutRange, ICaseContext caseContext, IExecutionStatus status)
+    {
+        ImageWriterContext.RegisterViewModel(ViewModel);
+
+        var canvasHeight = ImageWriterContext.Size.Height * Settings.Scale;
+        var drawings = await GetMediaDrawings(record, canvasHeight, normalizedLayoutRange, ViewModel, status);
+        var mediaRect = drawings.Select(d => d.Rect).Aggregate(Rect.Union);
+
+        var labelBrush = new System.Windows.Media.SolidColorBrush(Settings.LabelColor.ToWpfColor());
+        var labels = Settings.Labels
+            .Select(f => (Field: f, Value: f.GetValue(record, 1, caseContext.CaseName, out var isBarcode), IsBarcode: isBarcode))
+            .Where(l => l.Value.Length > 0)
+            .Select(l => new LabelText(l.Field, FormatLabel(l.Value, l.Field, l.IsBarcode, labelBrush)))
+            .ToList();
+
+        // Top labels take room above the media, bottom labels below it.
+        var topHeight = labels.Where(l => IsTop(l.Field.Position)).Select(l => l.Text.Height).DefaultIfEmpty(0).Max();
+        var bottomHeight = labels.Where(l => !IsTop(l.Field.Position)).Select(l => l.Text.Height).DefaultIfEmpty(0).Max();
+        var canvasBounds = new Extent(0, (float)topHeight, (float)mediaRect.Width, (float)mediaRect.Height);
+        var imageWidth = (int)Math.Ceiling(mediaRect.Width);
+        var imageHeight = (int)Math.Ceiling(topHeight + mediaRect.Height + bottomHeight);
+
+        status.ThrowIfCancellationRequested();
+
+        var visual = new DrawingVisual();
+        using (var ctx = visual.RenderOpen())
+        {
+            ctx.DrawRectangle(new System.Windows.Media.SolidColorBrush(Settings.BackgroundColor.ToWpfColor()), null, new Rect(0, 0, imageWidth, imageHeight));
+            ctx.PushTransform(new TranslateTransform(-mediaRect.X, topHeight - mediaRect.Y));
+            foreach (var drawing in drawings)
+                ctx.DrawDrawing(drawing);
+            ctx.Pop();
+
+            foreach (var label in labels)
+                ctx.DrawText(label.Text, label.GetOffset(canvasBounds));
+        }
+
+        var bitmap = new RenderTargetBitmap(imageWidth, imageHeight, 96, 96, PixelFormats.Pbgra32);
+        bitmap.Render(visual);
+
+        BitmapEncoder encoder = System.IO.Path.GetExtension(path).ToLowerInvariant() switch
+        {
+            ".jpg" or ".jpeg" => new JpegBitmapEncoder(),
+            ".bmp" => new BmpBitmapEncoder(),
+            ".tif" or ".tiff" => new TiffBitmapEncoder(),
+            _ => new PngBitmapEncoder()
+        };
+        encoder.Frames.Add(BitmapFrame.Create(bitmap));
+
+        using (var stream = System.IO.File.Create(path))
+            encoder.Save(stream);
+    }
+
+    private FormattedText FormatLabel(string value, LabelField field, bool isBarcode, System.Windows.Media.Brush brush)
+    {
+        var text = field.TextStyle.Format.FormatText(value, brush, 1);
+        if (isBarcode)
+        {
+            // Barcodes are drawn 1.2 times the style's size in the barcode typeface, as printed.
+            text.SetFontSize(field.TextStyle.Format.FontSize * 1.2);
+            text.SetFontTypeface(BarcodeTypeface);
+        }
+
+        return text;
+    }
+
+    private static bool IsTop(LabelPosition position)
+        => position is LabelPosition.TopLeft or LabelPosition.TopCenter or LabelPosition.TopRight;
 
     private struct LabelText
     {

@@ -1,3 +1,11 @@
+using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Media;
+using OblaRo.Extensions;
+using OblaRo.Services;
+using OblaRo.Properties;
+using OblaRo.Threading;
+
 namespace OblaRo.Drawing;
 
 [ServiceRegistration(
@@ -79,7 +87,7 @@ public class WindowedCanvasRenderer
 					_isCreatingBuffer = true;
 					var resolution = CanvasContext.Resolution;
 
-					var v = Visual ?? new Controls.CanvasContainerVisual(CanvasContext);
+					var v = Visual ?? new Windows.Controls.CanvasContainerVisual(CanvasContext);
 					var el = VisualElement ?? new Controls.VisualElement();
 
 					el.Child = v;
@@ -141,7 +149,7 @@ public class WindowedCanvasRenderer
 					{
 						if (w.Content is Controls.VisualElement el)
 						{
-							if (el.Child is Controls.CanvasContainerVisual c)
+							if (el.Child is Windows.Controls.CanvasContainerVisual c)
 								c.IsAttached = false;
 
 							el.Child = null;

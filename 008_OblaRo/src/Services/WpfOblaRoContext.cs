@@ -373,7 +373,7 @@ namespace OblaRo.Services
             }
             catch (Exception ex) {
               // No toast here, so a failure while reporting cannot start another visible error.
-              Log.Handle(ex, LogAspect.Exception, suppressToast: true);
+              Log.Handle(ex, LogAspect.Exception, suppressDialog: true);
             }
         }
 
@@ -457,12 +457,12 @@ namespace OblaRo.Services
                     }
                 }
 
-                Log.Handle(ex, LogAspect.Exception, suppressToast: false);
+                Log.Handle(ex, LogAspect.Exception, suppressDialog: false);
             }
             catch (Exception eh) {
               // An error inside the handler is logged with the toast suppressed, so it cannot
               // recurse into another visible error.
-              Log.Handle(eh, LogAspect.Exception, suppressToast: true);
+              Log.Handle(eh, LogAspect.Exception, suppressDialog: true);
             }
         }
     }

@@ -20,5 +20,20 @@ namespace OblaRo.Threading
 
             return d.InvokeAsync(func, priority).Task;
         }
+
+        /// <summary>
+        /// Runs the action inline on the dispatcher's own thread; from any other thread it runs
+        /// at the given priority and the call waits for it.
+        /// </summary>
+        public static void InvokeChecked(this Dispatcher d, Action action, DispatcherPriority priority = DispatcherPriority.Normal)
+        {
+            if (d.CheckAccess())
+            {
+                action();
+                return;
+            }
+
+            d.Invoke(action, priority);
+        }
     }
 }
