@@ -5,13 +5,10 @@ using OblaRo.Drawing.Effects;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.ServiceModel;
-using OblaRo.ServiceRegistration;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.Threading;
-using OblaRo.Utilities;
 using OblaRo.ViewModels.Printing;
 using System;
 using System.Collections.Concurrent;
@@ -28,6 +25,7 @@ using System.Windows.Xps;
 using Point = OblaRo.Spatial.Point;
 using Size = OblaRo.Spatial.Size;
 using Thickness = OblaRo.Spatial.Thickness;
+using ImageDrawing = System.Windows.Media.ImageDrawing;
 
 namespace OblaRo.Printing
 {
