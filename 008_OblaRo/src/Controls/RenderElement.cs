@@ -23,7 +23,7 @@ public partial class RenderElement : VisualElement, IHasDispatcher
 	public RenderElement()
 	{
 		Loaded += HostElement_Loaded;
-		_dispatcher = new DispatcherProxy(Dispatcher, assumeDispatcherThread: true);
+		_dispatcher = new DispatcherProxy(Dispatcher, dispatchAllSynchronouslyWhenSynchronized: true);
 	}
 
 	public async Task Refresh()
