@@ -39,7 +39,7 @@ namespace OblaRo.Windows.Controls.Indicators
 		{
 			// The point grows into a rectangle by the hit tolerance, so thin strokes can be hit
 			// from a few pixels away.
-			var rect = pointAtScreen.Expand(this.CanvasViewModel.AppSettings.PresentationSettings.HitTolerance);
+			var rect = pointAtScreen.Expand(this.CanvasViewModel.CanvasContext.Settings.HitTolerance);
 			// Parts are searched last to first, so the one drawn on top wins an overlap.
 			var part = this.Parts.Reverse().FirstOrDefault(p => p.HitTest(rect));
 			return part;
@@ -213,7 +213,7 @@ namespace OblaRo.Windows.Controls.Indicators
 		protected virtual void UpdateCursor(IndicatorPart mouseOver)
 		{
 			// Part cursors apply only with the Cursor tool; other tools clear any forced cursor.
-			var isCursorTool = this.CanvasContext?.AppSettings.PresentationSettings.ToolSettings.Tool == PresentationTool.Cursor;
+			var isCursorTool = this.CanvasContext?.Settings.ToolSettings.Tool == CanvasTool.Select;
 			if(isCursorTool)
 			{ 
 				if (mouseOver?.Cursor != null)
@@ -284,7 +284,7 @@ namespace OblaRo.Windows.Controls.Indicators
 			// base load so CanvasContext is available.
 			this.Item.ShapeChanged += this.HandleItemShapeChanged;
 			this.Item.Transforms.TransformToResolutionChanged += this.HandleItemLayoutTransformChanged;
-			this.CanvasContext.AppSettings.PresentationSettings.PropertyChanged += this.HandlePresentationSettingsPropertyChanged;
+			this.CanvasContext.Settings.PropertyChanged += this.HandlePresentationSettingsPropertyChanged;
 
 			base.OnLoaded();
 
@@ -297,7 +297,7 @@ namespace OblaRo.Windows.Controls.Indicators
 		{
 			this.Item.ShapeChanged -= this.HandleItemShapeChanged;
 			this.Item.Transforms.TransformToResolutionChanged -= this.HandleItemLayoutTransformChanged;
-			this.CanvasContext.AppSettings.PresentationSettings.PropertyChanged -= this.HandlePresentationSettingsPropertyChanged;
+			this.CanvasContext.Settings.PropertyChanged -= this.HandlePresentationSettingsPropertyChanged;
 
 			base.OnUnloaded();
 		}

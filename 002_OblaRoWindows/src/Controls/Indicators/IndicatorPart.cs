@@ -49,6 +49,19 @@ namespace OblaRo.Windows.Controls.Indicators
             return true;
         }
 
+        /// <summary>
+        /// Whether the area touches the part where it is hittable; a handle is hit anywhere on
+        /// its shape.
+        /// </summary>
+        public bool HitTest(Spatial.Extent area)
+        {
+            if (HitPart == HittablePart.None || Drawing?.Geometry is not { } geometry)
+                return false;
+
+            var parts = HitPart.HasFlag(HittablePart.Handle) ? HittablePart.Fill | HittablePart.Stroke : HitPart;
+            return geometry.IsHit(Drawing.Pen, area, parts);
+        }
+
         #endregion
 
         #region Properties - Accessible

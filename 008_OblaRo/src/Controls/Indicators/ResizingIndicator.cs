@@ -44,7 +44,7 @@ public class ResizingIndicator : ManipulationIndicator {
 
     protected override void UpdateCursor(IndicatorPart? mouseOver) {
         bool isManualPlacedCallout = (Target?.Item as AnnotationDrawing)?.Owner is CalloutAnnotation;
-        bool isEditMode = CanvasContext?.Settings.ToolSettings.Tool == CanvasTool.Edit;
+        bool isEditMode = CanvasContext?.Settings.ToolSettings.Tool == CanvasTool.Select;
         
         // Callouts placed by the user force the hovered part's cursor in Edit mode; otherwise the
         // base decides.

@@ -1,0 +1,114 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using OblaRo.Controls.Indicators;
+using OblaRo.Drawing;
+using OblaRo.Services;
+using OblaRo.Spatial;
+using OblaRo.ViewModels;
+using OblaRo.Windows.Controls;
+using OblaRo.Windows.Controls.Indicators;
+
+namespace OblaRo.Controls;
+
+/// <summary>
+/// The layer of a canvas control that holds its indicators (hover, rubber band, placement) over
+/// the canvas, in the control's own space. An indicator's edits are passed on when its edit ends,
+/// and the indicator leaves the layer then.
+/// </summary>
+public class IndicatorContainer : ViewControl<ICanvasViewModel>
+{
+    /// <summary>
+    /// An indicator ended an edit of its drawing.
+    /// </summary>
+    public event EventHandler<InteractionChangeEventArgs>? IndicatorEdited;
+
+    /// <summary>
+    /// The canvas list the indicators' drawings belong to.
+    /// </summary>
+    public ICanvasList? Content => ViewModel?.Content;
+
+    /// <summary>
+    /// The layer covers its canvas control, whose view model maps the canvas into the control's
+    /// area; the inverse maps the layer's points to the canvas.
+    /// </summary>
+    public IScaleTranslateMatrix GetTransformToCanvas()
+    {
+        return ViewModel?.TransformToScreen.Inverse ?? ScaleTranslateMatrix.Identity;
+    }
+
+    public Task ClearHovered()
+    {
+        return Dispatcher.InvokeAsync(() =>
+        {
+            foreach (HoverIndicator indicator in Children.OfType<HoverIndicator>().ToList())
+            {
+                Children.Remove(indicator);
+            }
+        }).Task;
+    }
+
+    /// <summary>
+    /// Shows a rubber band of the shape, placed by the transforms.
+    /// </summary>
+    public Task<RubberBandIndicator> SetRubberBand(Shape shape, ILayoutTransforms transforms)
+    {
+        return SetPlacementIndicator(viewModel => new RubberBandIndicator(shape, transforms, viewModel));
+    }
+
+    /// <summary>
+    /// Shows a rubber band of the visual's shape, placed by the transforms, for the visual that is
+    /// placed when the band ends.
+    /// </summary>
+    public Task<RubberBandIndicator> SetRubberBand(CanvasDrawingVisual pendingTarget, ILayoutTransforms transforms)
+    {
+        return SetPlacementIndicator(viewModel => new RubberBandIndicator(pendingTarget, transforms, viewModel));
+    }
+
+    /// <summary>
+    /// Shows the placement indicator of the visual being placed.
+    /// </summary>
+    public Task<PlacementIndicator> SetPlacement(CanvasDrawingVisual target)
+    {
+        return SetPlacementIndicator(viewModel => new PlacementIndicator(target, viewModel));
+    }
+
+    /// <summary>
+    /// One placement at a time: a new placement indicator replaces the one shown.
+    /// </summary>
+    private Task<TIndicator> SetPlacementIndicator<TIndicator>(Func<ICanvasViewModel, TIndicator> create)
+        where TIndicator : PlacementIndicator
+    {
+        return Dispatcher.InvokeAsync(() =>
+        {
+            foreach (PlacementIndicator placement in Children.OfType<PlacementIndicator>().ToList())
+            {
+                Remove(placement);
+            }
+
+            TIndicator indicator = create(ViewModel);
+            indicator.EndEdit += HandleIndicatorEndEdit;
+            Children.Add(indicator);
+            return indicator;
+        }).Task;
+    }
+
+    private void Remove(ManipulationIndicator indicator)
+    {
+        indicator.EndEdit -= HandleIndicatorEndEdit;
+        Children.Remove(indicator);
+    }
+
+    private void HandleIndicatorEndEdit(object? sender, InteractionChangeEventArgs e)
+    {
+        if (sender is ManipulationIndicator indicator)
+        {
+            Remove(indicator);
+        }
+
+        if (e.Change != CanvasChange.None)
+        {
+            IndicatorEdited?.Invoke(this, e);
+        }
+    }
+}
