@@ -20,6 +20,6 @@ namespace OblaRo.ViewModels.Presentation
         /// <summary>
         /// The display the view model is shown on.
         /// </summary>
-        Devices.IDisplay ShownOn { get; }
+        Devices.IDisplay ShownOn { get; set; }
     }
 }
