@@ -21,7 +21,7 @@ using Xunit;
 namespace OblaRo.Tests.Jobs;
 
 /// <summary>
-/// The core as the program builds it, its container made from the core's registrations; the
+/// The core as the program builds it, its container made from the core's and the iTextSharp part's registrations; the
 /// platform part's services are mocks, its file manager the core's own. A case made in a temp
 /// folder by the New Case command is open through the case provider.
 /// </summary>
@@ -82,7 +82,7 @@ public sealed class CaseJobHost : IAsyncDisposable
     public CaseJobHost(params Type[] answered)
     {
         var builder = new ContainerBuilder();
-        builder.Register(ReadOnlyArray.AsReadOnlyArray(new[] { typeof(OblaRo.ServiceRegistration).Assembly }));
+        builder.Register(ReadOnlyArray.AsReadOnlyArray(new[] { typeof(OblaRo.ServiceRegistration).Assembly, typeof(TextSharpPdfDocument).Assembly }));
         foreach (var type in answered)
             builder.Register(_ => _answers[type]).As(type);
         builder.RegisterType<TestCommandManager>().As<ICommandManager>().SingleInstance();
