@@ -3,11 +3,11 @@ using Moq;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Data;
-using OblaRo.Settings;
-using OblaRo.Transcripts;
 using OblaRo.IO.Import;
 using OblaRo.Models;
 using OblaRo.Services;
+using OblaRo.Settings;
+using OblaRo.Transcripts;
 using OblaRo.Tests.Jobs;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
@@ -16,11 +16,12 @@ using Xunit;
 namespace OblaRo.Tests.Transcripts;
 
 /// <summary>
-/// The transcript and designation jobs, one each, through the commands and view models the program
-/// registers, on a case the New Case command makes and a transcript imported from text.
+/// The transcript and designation-list jobs, one each, through the commands, toolkit and view models
+/// the program registers, on a case the New Case command makes and a transcript imported from text:
+/// the text import, a list split, overlaps removed, a line's timecode set.
 /// </summary>
 [Collection(nameof(MvxContainer))]
-public class DesignationJobTests : IAsyncLifetime
+public class DesignationListJobTests : IAsyncLifetime
 {
     private readonly CaseJobHost _host = new(typeof(INewCaseViewModel), typeof(IEditTranscriptInfoViewModel),
         typeof(ISplitDesignationListViewModel));
@@ -160,5 +161,29 @@ public class DesignationJobTests : IAsyncLifetime
 
         Assert.Equal("DL1", Assert.Single(scripts).Id);
         Assert.Equal(["1:01-1:05", "1:06-1:08"], await Ranges(Assert.Single(await Read<DesignationScript>())));
+    }
+
+    [Fact]
+    public async Task Setting_a_timecode_syncs_the_line_up_to_the_next_synced_line()
+    {
+        var deposition = await ImportTranscript();
+        var toolkit = _host.Container.Resolve<ITranscriptToolkit>();
+        using (var repo = await _case.Repository.OpenRead())
+            await repo.LoadChildren([deposition]);
+        deposition.TryGetTranscriptLines(out var transcript);
+        var lines = toolkit.CreateLineModels(transcript, deposition);
+        var segment = toolkit.CreateSegmentModel(deposition.Children.ReadOnly[0]);
+        var barcodeId = segment.Item.Limit.SegmentBarcodeId;
+        // Line 31 (2:06) was synced at 40 s before.
+        lines[30].SyncInfo = TranscriptLineSyncInfo.Synced(new TimeRange(TimeSpan.FromSeconds(40), TimeSpan.FromSeconds(42)), barcodeId);
+
+        await toolkit.SetTimecode(TimeSpan.FromSeconds(10), lines[5], segment, lines, [segment]);
+
+        Assert.True(lines[5].IsSynced);
+        Assert.Equal(new TimeRange(TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(40)), lines[5].SyncInfo.VideoTimeRange);
+        // The unsynced lines between take the times at either end.
+        Assert.Equal(new TimeRange(TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10)), lines[2].SyncInfo.VideoTimeRange);
+        Assert.Equal(new TimeRange(TimeSpan.FromSeconds(40), TimeSpan.FromSeconds(40)), lines[20].SyncInfo.VideoTimeRange);
+        Assert.Equal(TimeSpan.FromSeconds(40), lines[30].SyncInfo.VideoTimeRange.Begin);
     }
 }
