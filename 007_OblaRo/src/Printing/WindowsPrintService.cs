@@ -26,6 +26,7 @@ using Point = OblaRo.Spatial.Point;
 using Size = OblaRo.Spatial.Size;
 using Thickness = OblaRo.Spatial.Thickness;
 using ImageDrawing = System.Windows.Media.ImageDrawing;
+using Brushes = System.Windows.Media.Brushes;
 
 namespace OblaRo.Printing
 {
@@ -139,15 +140,20 @@ namespace OblaRo.Printing
                 // belong to that thread.
                 await PrintContext.Dispatcher.InvokeAsyncChecked(async () =>
                 {
-                    var job = session.PrintJob;
-                    var pages = session.CurrentJobPages;
+                    var pages = PrintContext.GetPageInfo(session, status);
                     if (pages.Count == 0)
                     {
                         return;
                     }
 
+                    // Each job of the session goes to the printer as its own print job, with the
+                    // pages laid out for it.
                     var pageModel = PageModelFactory();
-                    await SubmitPrintJob(job, pages, session, pageModel, status);
+                    var jobs = session.Jobs.ReadOnly;
+                    foreach (var job in jobs)
+                    {
+                        await SubmitPrintJob(job, pages.ToReadOnly(p => p.Job == job), session, pageModel, status.ToRange(1f / jobs.Count));
+                    }
                 });
             }
             finally
@@ -180,7 +186,11 @@ namespace OblaRo.Printing
         /// </param>
         public async Task DrawPage(PrintJobPage page, IPrintPageViewModelBase pageModel, DrawingVisual visual, double pixelsPerDip, IExecutionStatus status)
         {
-            using (var context = OblaRoContext.Case.Hold())
+            if (!OblaRoContext.Case.TryHold(out var context))
+            {
+                throw new CaseNotAvailableException();
+            }
+            using (context)
             {
                 var settings = pageModel.Settings;
                 var paperDisplaySize = new Size(
@@ -378,7 +388,7 @@ namespace OblaRo.Printing
             foreach (var field in template.Fields)
             {
                 var value = field.GetValue(state.record, cellIndex, caseContext.CaseName, out var isBarcode, settings.MaxIncludedBarcodeSegments);
-                DrawField(value, field.Position, field.TextStyle, isBarcode, bounds, ref printBounds, ctx);
+                DrawField(value, field.Position, field.TextStyle, isBarcode, bounds, ref printBounds, ctx, pixelsPerDip);
             }
 
             if (state.token.IsCancellationRequested)
@@ -568,9 +578,9 @@ namespace OblaRo.Printing
             status.PercentComplete = 1f;
         }
 
-        private void DrawField(string value, LabelPosition position, TextStyle textStyle, bool isBarcode, Extent printBounds, ref Extent innerBounds, DrawingContext drawingContext)
+        private void DrawField(string value, LabelPosition position, TextStyle textStyle, bool isBarcode, Extent printBounds, ref Extent innerBounds, DrawingContext drawingContext, double pixelsPerDip)
         {
-            var formattedText = textStyle.Format.FormatText(value);
+            var formattedText = textStyle.Format.FormatText(value, pixelsPerDip);
             if (isBarcode)
             {
                 // Barcode text is drawn 1.2 times larger than the style's size, using the barcode

@@ -1,3 +1,4 @@
+using System;
 using System.Printing;
 using OblaRo.Devices;
 using OblaRo.Printing;
@@ -7,7 +8,7 @@ namespace OblaRo.Services
 	/// <summary>
 	/// Print session bound to one Windows printer and the ticket used for the job.
 	/// </summary>
-	public interface IWindowsPrintSession : IPrintSession
+	public interface IWindowsPrintSession : IPrintSession, IDisposable
 	{
 		IWindowsPrinter Printer { get; }
 		PrintTicket Ticket { get; }
