@@ -1,5 +1,7 @@
 using System.Windows.Input;
 using OblaRo.Extensions;
+using OblaRo.Graphics.Animation;
+using OblaRo.Collections;
 using TextBox = System.Windows.Controls.TextBox;
 using DataGrid = System.Windows.Controls.DataGrid;
 
@@ -44,13 +46,13 @@ public partial class TranscriptSyncherView : TranscriptSyncherViewBase
         switch (e.Key)
         {
             case Key.Space:
-                viewModel.SetTimeCode();
+                viewModel.SetTimecode();
                 e.Handled = true;
                 break;
 
             case Key.Delete:
             case Key.Back:
-                viewModel.ClearTimeCode();
+                viewModel.ClearTimecode();
                 e.Handled = true;
                 break;
 
@@ -88,12 +90,12 @@ public partial class TranscriptSyncherView : TranscriptSyncherViewBase
 
             // Oem4 and Oem6 are the bracket keys on US layouts; they nudge the time code by 0.1 s.
             case Key.Oem4:
-                viewModel.StepTimeCode(TimeSpan.FromSeconds(-0.1));
+                viewModel.StepTimecode(TimeSpan.FromSeconds(-0.1));
                 e.Handled = true;
                 break;
 
             case Key.Oem6:
-                viewModel.StepTimeCode(TimeSpan.FromSeconds(0.1));
+                viewModel.StepTimecode(TimeSpan.FromSeconds(0.1));
                 e.Handled = true;
                 break;
 
@@ -188,7 +190,7 @@ public partial class TranscriptSyncherView : TranscriptSyncherViewBase
         if (element.DataContext is IDesignationsTreeItemViewModel viewModel)
         {
             // Selecting the item also shows its details in the details tab.
-            viewModel.Root?.Children.SetSelection(viewModel.AsReadOnlyArray<ITreeRecordViewModel>());
+            viewModel.Root?.Children.SetSelection(viewModel.AsReadOnlyArrayOf<ITreeRecordViewModel>());
         }
     }
 

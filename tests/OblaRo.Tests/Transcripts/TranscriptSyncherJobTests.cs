@@ -1,0 +1,95 @@
+using Autofac;
+using Moq;
+using OblaRo.Collections;
+using OblaRo.Commands;
+using OblaRo.IO.Import;
+using OblaRo.Models;
+using OblaRo.Services;
+using OblaRo.Transcripts;
+using OblaRo.Tests.Jobs;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.Designations;
+using Xunit;
+
+namespace OblaRo.Tests.Transcripts;
+
+/// <summary>
+/// The transcript syncher job: the syncher shown by its command on a case with an imported
+/// transcript sets a line's timecode, and the saved transcript reads back synced.
+/// </summary>
+[Collection(nameof(MvxContainer))]
+public class TranscriptSyncherJobTests : IAsyncLifetime
+{
+    private readonly CaseJobHost _host = new(typeof(INewCaseViewModel), typeof(IEditTranscriptInfoViewModel));
+    private ICaseContext _case = null!;
+
+    public async Task InitializeAsync()
+    {
+        _host.Container.Resolve<ITranscriptToolkit>();
+        var dialog = _host.Answer(Mock.Of<INewCaseViewModel>(d => d.CaseName == "smith" && d.Path == _host.Folder && d.DatabaseExtension == ".sqlite"));
+        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
+        Assert.True((await _host.Manager.Commands.NewCase.Execute()).IsCompleted);
+        Assert.True(_host.App.Object.Case.TryHold(out var held));
+        _case = held!;
+
+        // The transcript import of the designation-list job tests.
+        var path = Path.Combine(_host.Folder, "smith.txt");
+        File.WriteAllLines(path, Enumerable.Range(1, 2).SelectMany(p => Enumerable.Range(1, 25)
+            .Select(l => $"{l,2}   {(l % 2 == 1 ? "Q" : "A")}.  Page {p} line {l}.").Prepend($"Page {p}")));
+        var info = _host.Answer(new Mock<IEditTranscriptInfoViewModel>().SetupAllProperties().Object);
+        Mock.Get(info).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes)
+            .Callback(() => (info.DeponentFirstName, info.DeponentLastName) = ("John", "Smith"));
+        var result = await _host.Manager.Commands.Import.Execute(new ImportCommandParameter { Format = ImportFormat.TranscriptsAsText, Paths = path.AsReadOnlyArrayOf(), Records = ReadOnlyArray<IRecord>.Empty });
+        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+    }
+
+    public async Task DisposeAsync()
+    {
+        _case?.Dispose();
+        await _host.DisposeAsync();
+    }
+
+    /// <summary>
+    /// Shows the syncher as the view does and waits for its transcript lines.
+    /// </summary>
+    private static async Task<ITranscriptSyncherViewModel> Appear(ITranscriptSyncherViewModel vm)
+    {
+        vm.ViewAttached(new object());
+        vm.ViewAppearing();
+        vm.ViewAppeared();
+        for (var i = 0; i < 250 && vm.TranscriptLines.Count == 0; i++)
+            await Task.Delay(20);
+        Assert.Equal(50, vm.TranscriptLines.Count);
+        return vm;
+    }
+
+    [Fact]
+    public async Task Setting_a_lines_timecode_in_the_syncher_saves_it_with_the_transcript()
+    {
+        _host.Navigation.Setup(n => n.Show(It.IsAny<IDialogViewModel<DialogResult>>())).Returns(async (IDialogViewModel<DialogResult> dialog) =>
+        {
+            var vm = await Appear((ITranscriptSyncherViewModel)dialog);
+            var lines = vm.TranscriptLines;
+            // Line 31 (2:06) was synced at 40 s before; the video stands at its start.
+            lines[30].SyncInfo = TranscriptLineSyncInfo.Synced(new TimeRange(TimeSpan.FromSeconds(40), TimeSpan.FromSeconds(42)), vm.Segments[0].Item.Limit.SegmentBarcodeId);
+            vm.SelectLine(lines[5]);
+
+            await vm.SetTimecode();
+
+            Assert.Same(lines[6], Assert.Single(vm.SelectedTranscriptLines));
+            Assert.True(vm.HasUnsavedChanges);
+            await vm.SaveTranscript();
+            Assert.False(vm.HasUnsavedChanges);
+            Assert.True(await vm.TryClose(DialogResult.Yes));
+            return DialogResult.Yes;
+        });
+        _host.Navigation.Setup(n => n.Close(It.IsAny<ICloseableViewModel>())).ReturnsAsync(true);
+
+        var result = await _host.Manager.Commands.ShowTranscriptSyncherView.Execute(new ShowTranscriptSyncherCommandParameter { Records = ReadOnlyArray<IRecord>.Empty });
+
+        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+        var reread = await Appear(_host.Container.Resolve<Func<ICaseContext, ITranscriptSyncherViewModel>>()(_case));
+        Assert.True(reread.TranscriptLines[5].IsSynced);
+        Assert.Equal(new TimeRange(TimeSpan.Zero, TimeSpan.FromSeconds(40)), reread.TranscriptLines[5].SyncInfo.VideoTimeRange);
+    }
+}
