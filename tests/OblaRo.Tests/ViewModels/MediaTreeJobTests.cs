@@ -1,0 +1,76 @@
+using Autofac;
+using Moq;
+using OblaRo.Collections;
+using OblaRo.Data;
+using OblaRo.Models;
+using OblaRo.Services;
+using OblaRo.Tests.Jobs;
+using OblaRo.ViewModels;
+using Xunit;
+
+namespace OblaRo.Tests.ViewModels;
+
+/// <summary>
+/// The media bar the container makes for the main window, shown on a case the New Case command
+/// makes, with documents written through the case's repository.
+/// </summary>
+[Collection(nameof(MvxContainer))]
+public class MediaTreeJobTests : IAsyncLifetime
+{
+    private readonly CaseJobHost _host = new(typeof(INewCaseViewModel));
+    private ICaseContext _case = null!;
+
+    public async Task InitializeAsync()
+    {
+        var dialog = _host.Answer(Mock.Of<INewCaseViewModel>(d => d.CaseName == "smith v jones" && d.Path == _host.Folder && d.DatabaseExtension == ".sqlite"));
+        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
+        Assert.True((await _host.Manager.Commands.NewCase.Execute()).IsCompleted);
+        Assert.True(_host.App.Object.Case.TryHold(out var held));
+        _case = held!;
+    }
+
+    public async Task DisposeAsync()
+    {
+        _case?.Dispose();
+        await _host.DisposeAsync();
+    }
+
+    private static void Show(IViewModel vm)
+    {
+        vm.ViewAttached(new object());
+        vm.ViewAppearing();
+        vm.ViewAppeared();
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++)
+            await Task.Delay(25);
+    }
+
+    [Fact]
+    public async Task Documents_tab_shows_the_cases_documents_and_a_documents_pages()
+    {
+        var data = _host.Container.Resolve<IDataContext>();
+        var documents = new[] { new Document(data) { Id = "EX-1", Name = "Contract" }, new Document(data) { Id = "EX-2", Name = "Letter" } };
+        using (var repo = await _case.Repository.OpenReadWrite())
+        {
+            await repo.Insert(documents);
+            await repo.Insert(Enumerable.Range(1, 2).Select(n => new Page(data) { Parent = documents[0], BarcodeId = n, DisplayOrder = n }).ToArray<IRecord>());
+            await repo.UpdateChildCounts(documents.Select(d => d.DatabaseId).ToReadOnly());
+            await repo.CommitChanges();
+        }
+
+        var mediaBar = _host.Container.Resolve<IMediaBarViewModel>();
+        var tab = mediaBar.DocumentsTabModel;
+        Show(mediaBar);
+        Show(tab);
+        await Until(() => tab.TreeItems.Count == 2);
+
+        Assert.Equal(["EX-1", "EX-2"], tab.TreeItems.Select(n => ((Document)n.Item).Id).Order());
+        var contract = tab.TreeItems.Single(n => ((Document)n.Item).Id == "EX-1");
+        contract.IsExpanded = true;
+        await Until(() => contract.Children.Count == 2);
+        Assert.Equal([1, 2], contract.Children.Select(n => ((Page)n.Item).BarcodeId));
+    }
+}
