@@ -1,3 +1,4 @@
+using BitMiracle.LibTiff.Classic;
 using OblaRo.Diagnostics;
 using OblaRo.Drawing;
 using OblaRo.IO;
@@ -40,8 +41,10 @@ namespace OblaRo.Media {
 
         public Size GetDimensions() {
             this.VerifyFile();
-            using var file = File.OpenRead(this.Path);
-            var (width, height) = ReadFirstPageSize(file);
+            // The first image's size, read by the library the TIFF rasterizer decodes with.
+            using var tiff = Tiff.Open(this.Path, "r") ?? throw new FileFormatException("Invalid TIFF format.");
+            var width = tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt();
+            var height = tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt();
             return this.MediaContext.GetMediaSizeInPoints(new Aspect(width, height));
         }
 
@@ -64,37 +67,6 @@ namespace OblaRo.Media {
         public Task RemoveStamps(string name, bool removePdfAnnotations = false) {
             this.VerifyFile();
             return Task.CompletedTask;
-        }
-
-        /// <summary>
-        /// Width and height of the first image in a TIFF: tags 256 and 257 of the first IFD.
-        /// </summary>
-        private static (int Width, int Height) ReadFirstPageSize(Stream file) {
-            using var reader = new BinaryReader(file);
-            var littleEndian = reader.ReadUInt16() == 0x4949;
-            int Read(int bytes) {
-                var b = reader.ReadBytes(bytes);
-                if (littleEndian == !BitConverter.IsLittleEndian)
-                    Array.Reverse(b);
-                return bytes == 2 ? BitConverter.ToUInt16(b, 0) : (int)BitConverter.ToUInt32(b, 0);
-            }
-            if (Read(2) != 42)
-                throw new FileFormatException("Invalid TIFF format.");
-            file.Position = Read(4);
-            int width = 0, height = 0;
-            for (var count = Read(2); count > 0; count--) {
-                var tag = Read(2);
-                var type = Read(2);
-                Read(4);
-                var value = type == 3 ? Read(2) : Read(4);
-                // A SHORT value sits in the first two bytes of the four-byte value field.
-                if (type == 3) Read(2);
-                if (tag == 256) width = value;
-                if (tag == 257) height = value;
-            }
-            if (width <= 0 || height <= 0)
-                throw new FileFormatException("Invalid TIFF format.");
-            return (width, height);
         }
 
         /// <summary>
