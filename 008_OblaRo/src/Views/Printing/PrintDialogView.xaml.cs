@@ -1,5 +1,7 @@
 using OblaRo.ViewModels.Printing;
 using OblaRo.Windows.Views;
+using System.Windows;
+using OblaRo.Extensions;
 
 namespace OblaRo.Views.Printing;
 
@@ -13,6 +15,16 @@ public partial class PrintDialogView : PrintDialogViewBase
     {
         InitializeComponent();
     }
+
+    private PrintDialogViewModel? Dialog => ViewModel as PrintDialogViewModel;
+
+    private void HandlePrinterPropertiesClick(object sender, RoutedEventArgs e) => Dialog?.HandlePrinterPropertiesClick();
+
+    private void HandlePreviousPreviewPageClick(object sender, RoutedEventArgs e) => Dialog?.HandlePreviousPreviewPageClick();
+
+    private void HandleNextPreviewPageClick(object sender, RoutedEventArgs e) => Dialog?.HandleNextPreviewPageClick();
+
+    private void HandleEditFieldClick(object sender, RoutedEventArgs e) => Dialog?.EditSelectedField().HandleFaulted();
 }
 
 /// <summary>
