@@ -21,7 +21,7 @@ using WM = System.Windows.Media;
 
 namespace OblaRo.Windows.Services
 {
-    [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ILegacyPdfReportingEngine), typeof(IPdfReportingEngine))]
+    [ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(ILegacyPdfReportingEngine))]
     public partial class DynamicPdfReportingEngine : ServiceBase, ILegacyPdfReportingEngine
     {
         #region Internal Classes

@@ -14,8 +14,8 @@ namespace OblaRo.Tests.Jobs;
 
 /// <summary>
 /// The designation list report as the report command makes it: a report context from the
-/// command's factory builds the report file from a script's designations and hands it to the PDF
-/// engine (the platform part's, a mock here).
+/// command's factory builds the report file from a script's designations and hands it, through the
+/// PDF engine, to the legacy PDF engine (the platform part's, a mock here).
 /// </summary>
 [Collection(nameof(MvxContainer))]
 public class ReportJobTests : OpenCaseTests
@@ -59,7 +59,7 @@ public class ReportJobTests : OpenCaseTests
 
         // The engine gets the report file; the context deletes it once the engine is done.
         string? xml = null;
-        Mock.Get(Host.Container.Resolve<IPdfReportingEngine>())
+        Mock.Get(Host.Container.Resolve<ILegacyPdfReportingEngine>())
             .Setup(e => e.Generate(It.IsAny<IReadOnlyArray<Report>>(), It.IsAny<string>(), It.IsAny<IExecutionStatus>()))
             .Callback((IReadOnlyArray<Report> reports, string _, IExecutionStatus _) => xml = File.ReadAllText(((LegacyDesignationReport)reports.Single()).XmlPath))
             .ReturnsAsync((IReadOnlyArray<Report> _, string path, IExecutionStatus _) => path);
