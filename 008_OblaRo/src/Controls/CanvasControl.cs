@@ -28,6 +28,7 @@ using Vector = OblaRo.Spatial.Vector;
 using OblaRo.Windows.Controls;
 using MouseButton = System.Windows.Input.MouseButton;
 using Brushes = System.Windows.Media.Brushes;
+using Highlight = OblaRo.Drawing.Annotations.HighlightAnnotation;
 
 namespace OblaRo.Controls;
 
@@ -83,7 +84,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         set
         {
             ICanvasList? oldValue = default;
-            if (!Notifier.SetProperty(ref _activeContent, value, ref oldValue, true, nameof(ActiveContent)))
+            if (!Notifier.SetProperty(ref _activeContent, value, out oldValue, true, nameof(ActiveContent)))
             {
                 return;
             }
@@ -525,6 +526,15 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         }
 
         return false;
+
+        // A placement starts as the hit-test area around the press point, in the annotated
+        // visual's own units; false when that area is empty (no hit tolerance).
+        bool TryGetBoundsAtVisual(out Extent? areaAtVisual)
+        {
+            Extent areaAtCanvas = pointAtCanvas.Expand(HitTolerance);
+            areaAtVisual = areaAtCanvas.Transform(annotatedVisual!.Item.Transforms.ToCanvas.Inverse);
+            return !areaAtVisual.Value.IsEmpty;
+        }
     }
 
     private async Task<bool> BeginDrag(Point pointAtCanvas, CanvasDrawingVisual visual)
@@ -538,7 +548,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             }
 
             TaskCompletionSource<bool> tcs = new();
-            Point previousAtItem = GetMouseAtContent(this, item, pointAtCanvas)!.Value.Position;
+            Point previousAtItem = GetMouseAtContent(this, item, pointAtCanvas)!.Position;
             MoveInteraction? action = item.BeginInteraction<MoveInteraction>(visual.CanvasContext);
 
             void HandleMouseMove(object s, MouseEventArgs e)
@@ -587,6 +597,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             {
                 MouseMove -= HandleMouseMove;
                 MouseUp -= HandleMouseUp;
+                action.End();
             }
         }
         catch (TaskCanceledException)
@@ -606,7 +617,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             }
 
             TaskCompletionSource<bool> tcs = new();
-            Point previousAtItem = GetMouseAtContent(this, item, pointAtCanvas)!.Value.Position;
+            Point previousAtItem = GetMouseAtContent(this, item, pointAtCanvas)!.Position;
             PanInteraction? action = item.BeginInteraction(new PanInteraction(), visual.CanvasContext);
 
             Cursor? handCursor = GetHandCursor(true);
@@ -652,6 +663,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
                 MouseMove -= HandleMouseMove;
                 MouseUp -= HandleMouseUp;
                 Cursor = prevCursor;
+                action.End();
             }
         }
         catch (TaskCanceledException)
@@ -681,7 +693,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             }
 
             TaskCompletionSource<bool> tcs = new();
-            Point previousAtItem = GetMouseAtContent(this, item, pointAtCanvas)!.Value.Position;
+            Point previousAtItem = GetMouseAtContent(this, item, pointAtCanvas)!.Position;
             PanTimelineInteraction? action = item.BeginInteraction(new PanTimelineInteraction(), visual.CanvasContext);
 
             void HandleMouseMove(object s, MouseEventArgs e)
@@ -724,6 +736,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
                 Cursor = prevCursor;
                 MouseMove -= HandleMouseMove;
                 MouseUp -= HandleMouseUp;
+                action.End();
             }
         }
         catch (TaskCanceledException)
@@ -800,7 +813,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
                 : settings.ToolSettings.ScrollingTextSettings;
 
             TaskCompletionSource<bool> tcs = new();
-            Point previousAtItem = GetMouseAtContent(this, item, pointAtCanvas)!.Value.Position;
+            Point previousAtItem = GetMouseAtContent(this, item, pointAtCanvas)!.Position;
             PanTextInteraction? action =
                 item.BeginInteraction(new PanTextInteraction(textSettings.GetDuration()), visual.CanvasContext);
 
@@ -843,6 +856,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
                 Cursor = prevCursor;
                 MouseMove -= HandleMouseMove;
                 MouseUp -= HandleMouseUp;
+                action.End();
             }
         }
         catch (TaskCanceledException)
@@ -897,7 +911,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             // Movement is measured in the parent canvas's coordinates and only the delta is mapped
             // into item space. The reference point therefore does not shift when the pane itself
             // moves.
-            Point previousAtCanvas = GetMouseAtContent(this, item.Canvas, pointAtCanvas)!.Value.Position;
+            Point previousAtCanvas = GetMouseAtContent(this, item.Canvas, pointAtCanvas)!.Position;
 
             PaneScrollInteraction? action = new();
 
@@ -1328,6 +1342,8 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             return;
         }
 
+        Indicators?.SetSelection(textSelectionIndicator);
+
         await textSelectionIndicator.Dispatcher.InvokeAsync(() => textSelectionIndicator.BeginEditingText());
 
         // The tool switches to Placement only after a 100 ms pause once text editing has begun.
@@ -1390,7 +1406,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         {
             // Setting the arrow can fail too. That failure is ignored so a cursor problem never
             // escapes this method.
-            Log.Warning("Failed to set presentation cursor. Using arrow.", detail: ex.ToString());
+            Log.Warning("Failed to set presentation cursor. Using arrow.", details: ex.ToString());
 
             try
             {
@@ -1466,13 +1482,15 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
                 return PlacementMode.Click;
 
             case CanvasTool.Draw:
+            case CanvasTool.Freehand:
                 return PlacementMode.Draw;
 
             // Guarded cases must stay before the unguarded cases for the same tool, because the
-            // first matching label wins. Zoom, WaveformX, GraphX and Text always carry
+            // first matching label wins. Zoom, CropZoom, WaveformX, GraphX and Text always carry
             // RubberBandFlag: ClickToAddRubberBand (0x81) with Ctrl, DragExtentRubberBand (0x21)
             // without.
             case CanvasTool.Zoom when rubberBand:
+            case CanvasTool.CropZoom when rubberBand:
             case CanvasTool.WaveformX when rubberBand:
             case CanvasTool.GraphX when rubberBand:
             case CanvasTool.Text when rubberBand:
@@ -1483,6 +1501,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             // other Ctrl cases.
             case CanvasTool.Line when rubberBand:
             case CanvasTool.Polygon:
+            case CanvasTool.FilledPolygon:
             case CanvasTool.Polyline:
                 return PlacementMode.ClickToAdd;
 
@@ -1492,7 +1511,13 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             case CanvasTool.Arrow:
             case CanvasTool.Line:
             case CanvasTool.Rectangle:
+            case CanvasTool.FilledRectangle:
             case CanvasTool.Ellipse:
+            case CanvasTool.FilledEllipse:
+            case CanvasTool.Invert:
+            case CanvasTool.Obscure:
+            case CanvasTool.Focus:
+            case CanvasTool.ExhibitSticker:
             case CanvasTool.Callout:
             case CanvasTool.Redact:
             case CanvasTool.Stamp:
@@ -1502,6 +1527,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
 
             case CanvasTool.Highlight:
             case CanvasTool.Zoom:
+            case CanvasTool.CropZoom:
             case CanvasTool.WaveformX:
             case CanvasTool.GraphX:
             case CanvasTool.Text:
@@ -1509,6 +1535,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
                 return PlacementMode.DragExtentRubberBand;
 
             case CanvasTool.None:
+            case CanvasTool.Select:
             case CanvasTool.Placement:
             case CanvasTool.Pan:
             case CanvasTool.TimelinePan:

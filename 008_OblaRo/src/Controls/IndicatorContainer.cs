@@ -74,6 +74,29 @@ public class IndicatorContainer : ViewControl<ICanvasViewModel>
     }
 
     /// <summary>
+    /// Takes the placement indicator shown, if any, off the layer.
+    /// </summary>
+    public Task ClearPlacement()
+    {
+        return Dispatcher.InvokeAsync(() =>
+        {
+            foreach (PlacementIndicator placement in Children.OfType<PlacementIndicator>().ToList())
+            {
+                Remove(placement);
+            }
+        }).Task;
+    }
+
+    /// <summary>
+    /// Shows a selection indicator; like a placement, it leaves the layer when its edit ends.
+    /// </summary>
+    public void SetSelection(SelectionIndicator indicator)
+    {
+        indicator.EndEdit += HandleIndicatorEndEdit;
+        Children.Add(indicator);
+    }
+
+    /// <summary>
     /// One placement at a time: a new placement indicator replaces the one shown.
     /// </summary>
     private Task<TIndicator> SetPlacementIndicator<TIndicator>(Func<ICanvasViewModel, TIndicator> create)

@@ -1012,7 +1012,8 @@ namespace OblaRo.Drawing
 			return (TInteraction)BeginInteraction(new TInteraction(), canvasContext);
 		}
 
-		public Interaction BeginInteraction(Interaction<CanvasDrawing> interaction, ICanvasContext canvasContext)
+		public TInteraction BeginInteraction<TInteraction>(TInteraction interaction, ICanvasContext canvasContext)
+			where TInteraction : Interaction<CanvasDrawing>
 		{
 			interaction?.Cancel();
 			CurrentInteraction = interaction;

@@ -29,6 +29,20 @@ public enum CanvasTool
     Text,
     Zoom,
     ExhibitSticker,
+    // The canvas control's tools: placement (the annotation and zoom tools on a press), click,
+    // freehand drawing and polygons, the waveform and graph visualisations, scrolling and countdown
+    // text, pane splits and timeline panning. Added after the others, so stored values keep their
+    // numbers.
+    Placement,
+    Click,
+    Draw,
+    Polygon,
+    WaveformX,
+    GraphX,
+    ScrollingText,
+    CountdownText,
+    Split,
+    TimelinePan,
 }
 
 public static class CanvasToolExtensions
@@ -41,9 +55,17 @@ public static class CanvasToolExtensions
         CanvasTool.Arrow or CanvasTool.Callout or CanvasTool.Ellipse or CanvasTool.FilledEllipse or
         CanvasTool.FilledPolygon or CanvasTool.FilledRectangle or CanvasTool.Highlight or CanvasTool.Invert or
         CanvasTool.Freehand or CanvasTool.Line or CanvasTool.Obscure or CanvasTool.Focus or CanvasTool.Polyline or
-        CanvasTool.Rectangle or CanvasTool.Redact or CanvasTool.Stamp or CanvasTool.Text or CanvasTool.ExhibitSticker => true,
+        CanvasTool.Rectangle or CanvasTool.Redact or CanvasTool.Stamp or CanvasTool.Text or CanvasTool.ExhibitSticker or
+        CanvasTool.Draw or CanvasTool.Polygon or CanvasTool.WaveformX or CanvasTool.GraphX => true,
         _ => false
     };
+
+    /// <summary>
+    /// True for the tools whose press places a visualisation (a highlight, waveform or graph) on
+    /// the drawing under it.
+    /// </summary>
+    public static bool IsVisualizationCreationTool(this CanvasTool tool) =>
+        tool is CanvasTool.Highlight or CanvasTool.WaveformX or CanvasTool.GraphX;
 
     /// <summary>
     /// True for the tools whose annotations take the tool's color (see

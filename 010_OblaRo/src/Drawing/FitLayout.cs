@@ -427,6 +427,29 @@ namespace OblaRo.Drawing
         }
 
         /// <summary>
+        /// Sets the layout of the drawing so that only <paramref name="bounds"/> (in the drawing's own
+        /// units, e.g. a zoom rubber band) is visible, scaled to fill the drawing area as
+        /// <see cref="ShowAll"/> does the whole drawing
+        /// </summary>
+        /// <param name="drawing">The drawing to zoom</param>
+        /// <param name="bounds">The area of the drawing to show</param>
+        /// <returns>A <see cref="CanvasChange"/></returns>
+        public static CanvasChange ShowBounds(CanvasDrawing drawing, Extent bounds)
+        {
+            var full = drawing.Bounds;
+            if (full.IsEmpty)
+            {
+                return CanvasChange.None;
+            }
+
+            // Normalized to the drawing's bounds, as the fit range keeps it: the left half of a
+            // 400 x 200 drawing at the origin is 0, 0, 0.5, 1.
+            var normalizedBounds = new Extent((bounds.X - full.X) / full.Width, (bounds.Y - full.Y) / full.Height,
+                bounds.Width / full.Width, bounds.Height / full.Height);
+            return FitLayout.SetFitLayout(drawing, VerticalAlign.Fit, normalizedBounds);
+        }
+
+        /// <summary>
         /// Captures the layout, shape and style before any change so the returned change can
         /// restore them as one undoable step.
         /// </summary>

@@ -1,3 +1,4 @@
+using System;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
@@ -11,6 +12,24 @@ namespace OblaRo.Drawing;
 public class PanTextInteraction : PanInteraction
 {
     private IDataObject? _initialTextContainerLayout;
+
+    public PanTextInteraction()
+    {
+    }
+
+    /// <summary>
+    /// A pan of text that moves on its own over <paramref name="duration"/> (see
+    /// BehavioralTextSettings).
+    /// </summary>
+    public PanTextInteraction(TimeSpan duration)
+    {
+        Duration = duration;
+    }
+
+    /// <summary>
+    /// The time the panned text's own movement takes; zero for a plain pan.
+    /// </summary>
+    public TimeSpan Duration { get; }
 
     public override bool Pan(ref Vector offset)
     {

@@ -50,6 +50,10 @@ public abstract class CanvasSettingsBase<TSelf> : SettingsBase<TSelf>, ICanvasSe
 
     public CanvasToolSettings ToolSettings { get; } = new();
 
+    public VisualizationSettings GraphSettings { get; } = new();
+
+    public VisualizationSettings WaveSettings { get; } = new();
+
     public Style HoverIndicatorStyle { get; set; } = new();
 
     public StrokedStyle SelectionIndicatorExtentStyle { get; set; } = new();
@@ -107,6 +111,8 @@ public abstract class CanvasSettingsBase<TSelf> : SettingsBase<TSelf>, ICanvasSe
     public override void SetDefaults()
     {
         ToolSettings.SetDefaults();
+        GraphSettings.SetDefaults();
+        WaveSettings.SetDefaults();
         Aspect = Constants.CanvasAspectDefault;
         VertexEditingThreshold = Constants.VertexEditingThresholdDefault;
         UseDoubleClickToEraseAnnotations = true;
@@ -142,6 +148,8 @@ public abstract class CanvasSettingsBase<TSelf> : SettingsBase<TSelf>, ICanvasSe
     public override void CopyTo(TSelf destination, bool deepCopy = false)
     {
         ToolSettings.CopyTo(destination.ToolSettings, deepCopy);
+        GraphSettings.CopyTo(destination.GraphSettings, deepCopy);
+        WaveSettings.CopyTo(destination.WaveSettings, deepCopy);
         destination.HoverIndicatorStyle = deepCopy ? HoverIndicatorStyle.Clone(true) : HoverIndicatorStyle;
         destination.SelectionIndicatorExtentStyle = deepCopy ? (StrokedStyle)SelectionIndicatorExtentStyle.Clone(true) : SelectionIndicatorExtentStyle;
         destination.SelectionIndicatorStyle = deepCopy ? SelectionIndicatorStyle.Clone(true) : SelectionIndicatorStyle;

@@ -123,6 +123,8 @@ namespace OblaRo.Settings
             ExhibitStickerSettings.SetDefaults();
             RedactSettings.SetDefaults();
             StampSettings.SetDefaults();
+            CountdownTextSettings.SetDefaults();
+            ScrollingTextSettings.SetDefaults();
             PreviousTool = CanvasTool.None;
         }
 
@@ -184,6 +186,8 @@ namespace OblaRo.Settings
                 destination.ExhibitStickerSettings,
                 deepCopy);
             StampSettings.CopyTo(destination.StampSettings, deepCopy);
+            CountdownTextSettings.CopyTo(destination.CountdownTextSettings, deepCopy);
+            ScrollingTextSettings.CopyTo(destination.ScrollingTextSettings, deepCopy);
         }
 
         /// <inheritdoc/>
@@ -561,6 +565,16 @@ namespace OblaRo.Settings
         /// Gets the annotation settings for the stamp tool.
         /// </summary>
         public StampAnnotationSettings StampSettings { get; } = new();
+
+        /// <summary>
+        /// Gets the settings of countdown text for the countdown text tool.
+        /// </summary>
+        public BehavioralTextSettings CountdownTextSettings { get; } = new();
+
+        /// <summary>
+        /// Gets the settings of scrolling text for the scrolling text tool.
+        /// </summary>
+        public BehavioralTextSettings ScrollingTextSettings { get; } = new();
 
         #endregion
 

@@ -15,6 +15,7 @@ public class HighlightAnnotationSettings : FilledAnnotationSettings
     private bool _useRoundedCorners;
     private bool _useFollowAlong;
     private Size _roundedCornerRadius;
+    private VisualizationType _visualizationType;
 
     public ObservableList<Color> Colors { get; } = new();
 
@@ -42,6 +43,15 @@ public class HighlightAnnotationSettings : FilledAnnotationSettings
         set => Notifier.SetProperty(ref _roundedCornerRadius, value);
     }
 
+    /// <summary>
+    /// Gets or sets what the highlight tool places: a plain highlight, a waveform or a graph.
+    /// </summary>
+    public VisualizationType VisualizationType
+    {
+        get => _visualizationType;
+        set => Notifier.SetProperty(ref _visualizationType, value);
+    }
+
     public override void SetDefaults()
     {
         base.SetDefaults();
@@ -52,6 +62,7 @@ public class HighlightAnnotationSettings : FilledAnnotationSettings
         UseRoundedCorners = true;
         UseFollowAlong = false;
         RoundedCornerRadius = new Size(8);
+        VisualizationType = VisualizationType.Standard;
         Colors.SetItems(ReadOnlyArray.Create(OblaRo.Graphics.Colors.Yellow, OblaRo.Graphics.Colors.Green, OblaRo.Graphics.Colors.Blue, OblaRo.Graphics.Colors.Red));
         RecentColors.Clear();
     }
@@ -66,6 +77,7 @@ public class HighlightAnnotationSettings : FilledAnnotationSettings
         d.UseRoundedCorners = UseRoundedCorners;
         d.UseFollowAlong = UseFollowAlong;
         d.RoundedCornerRadius = RoundedCornerRadius;
+        d.VisualizationType = VisualizationType;
         d.Colors.SetItems(Colors.ReadOnly);
         d.RecentColors.SetItems(RecentColors.ReadOnly);
     }
@@ -88,6 +100,7 @@ public class HighlightAnnotationSettings : FilledAnnotationSettings
             && UseRoundedCorners == o.UseRoundedCorners
             && UseFollowAlong == o.UseFollowAlong
             && RoundedCornerRadius.IsEquivalent(o.RoundedCornerRadius, tolerance)
+            && VisualizationType == o.VisualizationType
             && Colors.ReadOnly.SequenceEqual(o.Colors.ReadOnly);
     }
 }

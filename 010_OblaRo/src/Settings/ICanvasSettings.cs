@@ -19,6 +19,11 @@ namespace OblaRo.Settings
         event EventHandler UndoLimitChanged;
         Aspect Aspect { get; set; }
         CanvasToolSettings ToolSettings { get; }
+        /// <summary>
+        /// Settings of the graph and waveform visualisations the highlight tool can place.
+        /// </summary>
+        VisualizationSettings GraphSettings { get; }
+        VisualizationSettings WaveSettings { get; }
         Style HoverIndicatorStyle { get; }
         StrokedStyle SelectionIndicatorExtentStyle { get; }
         Style SelectionIndicatorStyle { get; }

@@ -467,6 +467,10 @@ namespace OblaRo.Spatial
 		/// keeps its default points.
 		/// </summary>
 		public static TShape Create<TShape>() where TShape : Shape, new() => Create<TShape>(ReadOnlyArray<Point>.Empty);
+		/// <summary>
+		/// A new empty line: the shape of the line kind, which line annotations take.
+		/// </summary>
+		public static Line Line => new();
 		public static TShape Create<TShape>(IReadOnlyArray<Point> points) where TShape : Shape, new()
 		{
 			var shape = new TShape();

@@ -8,6 +8,8 @@ using OblaRo.Media;
 using OblaRo.Spatial;
 using OblaRo.ViewModels;
 using System.Collections.Generic;
+using System.Linq;
+using OblaRo.Settings;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -35,6 +37,26 @@ public class TextSelectionIndicator : SelectionIndicator {
         TextBox = new TextBox();
         FormatTextBox(TextBox, text);
         Children.Add(TextBox);
+    }
+
+    /// <summary>
+    /// The selection indicator of a drawing for the canvas view model that shows it and takes
+    /// input: one that edits the text in place for a text drawing while the text or select tool is
+    /// in use, a plain selection indicator otherwise. Null when no such view model shows the
+    /// drawing's canvas.
+    /// </summary>
+    public static SelectionIndicator? CreateFromTextSelection(ItemVisual<CanvasDrawing> target, CanvasToolSettings? toolSettings) {
+        var canvas = target.Item.Canvas;
+        var viewModel = target.CanvasContext.VisibleViewModels.FirstOrDefault(vm =>
+            vm.IsInteractionEnabled && vm.Content?.ReadOnly.Contains(canvas) == true);
+        if (viewModel == null) {
+            return null;
+        }
+
+        bool isTextTool = toolSettings?.IsTextToolSelected == true || toolSettings?.IsSelectToolSelected == true;
+        return target.Item.Shape is TextBoundary && isTextTool
+            ? new TextSelectionIndicator(target, viewModel)
+            : new SelectionIndicator(target, viewModel);
     }
 
     public bool BeginEditingText() {

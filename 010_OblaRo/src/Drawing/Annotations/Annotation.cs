@@ -97,6 +97,11 @@ public abstract class Annotation<TSelf, TDefaultShape> : Annotation<TSelf>
     protected Annotation(Style style, TDefaultShape shape) : base(style, shape)
     {
     }
+
+    /// <summary>
+    /// The annotation takes shapes of its default shape's kind.
+    /// </summary>
+    public override bool CanHaveShape(Shape shape) => shape is TDefaultShape;
 }
 
 /// <summary>
@@ -282,4 +287,9 @@ public abstract class Annotation : AnnotationDrawingBase, IAnnotation
     /// Gets the effects currently being applied to the drawing.
     /// </summary>
     public IObservableList<Effect> MediaEffects => MediaEffectsInternal;
+
+    /// <summary>
+    /// Whether the annotation can take <paramref name="shape"/>: a shape of the kind it has.
+    /// </summary>
+    public virtual bool CanHaveShape(Shape shape) => Shape?.GetType().IsInstanceOfType(shape) == true;
 }
