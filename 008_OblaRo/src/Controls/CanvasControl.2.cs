@@ -9,6 +9,7 @@ using OblaRo.Devices;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Annotations;
 using OblaRo.Services;
+using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.ViewModels;
 using OblaRo.Windows.Controls;
@@ -209,6 +210,41 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         }
 
         _ = indicators.ClearPlacement();
+    }
+
+    /// <summary>
+    /// Places the active annotation tool's annotation, with that tool's settings, at a press over
+    /// <paramref name="boundsAtVisual"/>. The tools whose annotation is placed elsewhere (the
+    /// visualization and text tools above, the exhibit sticker by its own view) place nothing here.
+    /// </summary>
+    private Task<bool> BeginToolAnnotationPlacement(Extent boundsAtVisual, CanvasDrawingVisual annotatedVisual,
+        CancellationToken token)
+    {
+        if (ToolSettings is not { } s)
+        {
+            return Task.FromResult(false);
+        }
+
+        Task<bool> Place<TAnnotation>(AnnotationSettings settings) where TAnnotation : Annotation, new() =>
+            BeginAnnotationPlacement<TAnnotation>(settings, boundsAtVisual, annotatedVisual, token);
+
+        return ActiveTool switch
+        {
+            CanvasTool.Arrow => Place<ArrowAnnotation>(s.ArrowSettings),
+            CanvasTool.Line => Place<LineAnnotation>(s.LineSettings),
+            CanvasTool.Freehand => Place<FreehandAnnotation>(s.FreehandSettings),
+            CanvasTool.Rectangle or CanvasTool.FilledRectangle => Place<RectangleAnnotation>(s.ActiveRectangleSettings),
+            CanvasTool.Ellipse or CanvasTool.FilledEllipse => Place<EllipseAnnotation>(s.ActiveEllipseSettings),
+            CanvasTool.Polyline => Place<PolylineAnnotation>(s.ActivePolygonSettings),
+            CanvasTool.FilledPolygon => Place<PolygonAnnotation>(s.ActivePolygonSettings),
+            CanvasTool.Callout => Place<CalloutAnnotation>(s.CalloutSettings),
+            CanvasTool.Invert => Place<InvertAnnotation>(s.InvertSettings),
+            CanvasTool.Redact => Place<RedactAnnotation>(s.RedactSettings),
+            CanvasTool.Obscure => Place<ObscureAnnotation>(s.BlurSettings),
+            CanvasTool.Focus => Place<FocusAnnotation>(s.BlurSettings),
+            CanvasTool.Stamp => Place<StampAnnotation>(s.StampSettings),
+            _ => Task.FromResult(false)
+        };
     }
 
     private void HandleToolChanged(object? sender, EventArgs e)

@@ -396,9 +396,11 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
                     annotatedVisual.Item.EnhanceChecked(CanvasContext);
                     await indicators.ClearHovered();
 
-                    // Order matters. A Ctrl rubber band wins over visualization and text
-                    // placement, and those win over continuing a click-to-add line.
-                    if (placementMode.HasFlag(PlacementMode.RubberBandFlag) &&
+                    // Order matters. The zoom tools and a Ctrl rubber band win over visualization
+                    // and text placement, those over continuing a click-to-add line, and that over
+                    // placing the active tool's annotation.
+                    if ((ActiveTool is CanvasTool.Zoom or CanvasTool.CropZoom ||
+                         placementMode == PlacementMode.ClickToAddRubberBand) &&
                         TryGetBoundsAtVisual(out Extent? areaAtVisual))
                     {
                         await BeginZoomPlacement(areaAtVisual.Value, annotatedVisual, token);
@@ -447,6 +449,11 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
                         NewAnnotation.CanHaveShape(Shape.Line))
                     {
                         return true;
+                    }
+
+                    if (TryGetBoundsAtVisual(out areaAtVisual))
+                    {
+                        return await BeginToolAnnotationPlacement(areaAtVisual.Value, annotatedVisual, token);
                     }
                 }
 
