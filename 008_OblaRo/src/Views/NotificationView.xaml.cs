@@ -24,6 +24,14 @@ namespace OblaRo.Views
       this.InitializeComponent();
     }
 
+    private NotificationViewModel? Notification => this.ViewModel as NotificationViewModel;
+
+    private void HandleOpenOutputFolderClick(object sender, RoutedEventArgs e) => this.Notification?.OpenOutputFolder();
+
+    private void HandleCancelClick(object sender, RoutedEventArgs e) => this.ViewModel?.Cancel();
+
+    private void HandleDismissClick(object sender, RoutedEventArgs e) => this.Notification?.Dismiss();
+
   }
   /// <summary>
   /// Base class for <see cref="NotificationView"/>.

@@ -8,6 +8,7 @@ namespace OblaRo.Views
   using System.Windows.Controls;
   using System.Windows.Input;
   using OblaRo.Windows.Views;
+  using OblaRo.Extensions;
 
   /// <summary>
   /// Dockable view of the properties panel
@@ -64,6 +65,14 @@ namespace OblaRo.Views
           this.container.Child = scroll;
         });
       });
+    }
+
+    /// <summary>
+    /// The row's own editor: the file browser or the date and time prompt.
+    /// </summary>
+    private void HandleShowPopupEditorClick(object sender, RoutedEventArgs e)
+    {
+      ((sender as FrameworkElement)?.DataContext as WriteablePropertyValue)?.ShowPopupEditor().HandleFaulted(LogAspect.UI);
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System.Windows;
 using OblaRo.ViewModels.Diagnostics;
 using OblaRo.Windows.Views;
 
@@ -13,6 +14,8 @@ public partial class SelectionsView : SelectionsViewBase
     {
         InitializeComponent();
     }
+
+    private void HandleClearContentSelectionClick(object sender, RoutedEventArgs e) => (ViewModel as SelectionsViewModel)?.ClearContentSelection();
 }
 
 /// <summary>

@@ -2,6 +2,7 @@ using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using MvvmCross;
+using OblaRo.Extensions;
 using OblaRo.ViewModels.MediaTrees;
 using OblaRo.Windows.Views;
 
@@ -16,5 +17,32 @@ namespace OblaRo.Views.MediaTrees {
 
       this.InitializeComponent();
     }
+
+    MediaTreeContextualMenuViewModel? Menu => this.ViewModel as MediaTreeContextualMenuViewModel;
+
+    void HandleAddSelectedToNewNotebookClick(object sender, RoutedEventArgs e) => this.Menu?.AddSelectedToNewNotebook().HandleFaulted(LogAspect.UI);
+    void HandleCopyClick(object sender, RoutedEventArgs e) => this.Menu?.Target.CopySelected().HandleFaulted(LogAspect.UI);
+    void HandlePasteClick(object sender, RoutedEventArgs e) => this.Menu?.Target.PasteIntoSelection().HandleFaulted(LogAspect.UI);
+    void HandlePasteBeforeClick(object sender, RoutedEventArgs e) => this.Menu?.Target.PasteBeforeSelection().HandleFaulted(LogAspect.UI);
+    void HandlePasteAfterClick(object sender, RoutedEventArgs e) => this.Menu?.Target.PasteAfterSelection().HandleFaulted(LogAspect.UI);
+    void HandleAddNotebookClick(object sender, RoutedEventArgs e) => this.Menu?.AddNotebookToSelected().HandleFaulted(LogAspect.UI);
+    void HandleAddDesignationScriptClick(object sender, RoutedEventArgs e) => this.Menu?.AddDesignationScriptToSelected().HandleFaulted(LogAspect.UI);
+    void HandleAddMediaScriptClick(object sender, RoutedEventArgs e) => this.Menu?.AddMediaScriptToSelected().HandleFaulted(LogAspect.UI);
+    void HandleAddTimelineScriptClick(object sender, RoutedEventArgs e) => this.Menu?.AddTimelineScriptToSelected().HandleFaulted(LogAspect.UI);
+    void HandleAddPagesClick(object sender, RoutedEventArgs e) => this.Menu?.AddPagesToSelected().HandleFaulted(LogAspect.UI);
+    void HandleAddSegmentsClick(object sender, RoutedEventArgs e) => this.Menu?.AddSegmentsToSelected().HandleFaulted(LogAspect.UI);
+    void HandleAddClipsClick(object sender, RoutedEventArgs e) => this.Menu?.AddClipsToSelected().HandleFaulted(LogAspect.UI);
+    void HandleAddDesignationsClick(object sender, RoutedEventArgs e) => this.Menu?.AddDesignationsToSelected().HandleFaulted(LogAspect.UI);
+    void HandleAddMediaIdsClick(object sender, RoutedEventArgs e) => this.Menu?.AddMediaIdsToSelected().HandleFaulted(LogAspect.UI);
+    void HandleSortByIdClick(object sender, RoutedEventArgs e) => this.Menu?.SortChildrenById().HandleFaulted(LogAspect.UI);
+    void HandleSortByNameClick(object sender, RoutedEventArgs e) => this.Menu?.SortChildrenByName().HandleFaulted(LogAspect.UI);
+    void HandleSortByDateClick(object sender, RoutedEventArgs e) => this.Menu?.SortChildrenByDate().HandleFaulted(LogAspect.UI);
+    void HandleSortByHighlighterClick(object sender, RoutedEventArgs e) => this.Menu?.SortChildrenByHighlighter().HandleFaulted(LogAspect.UI);
+    void HandleSortClipsByTimecodeClick(object sender, RoutedEventArgs e) => this.Menu?.SortClipsByTimecode().HandleFaulted(LogAspect.UI);
+    void HandleShowScrollingTextClick(object sender, RoutedEventArgs e) => this.Menu?.ShowScrollingText().HandleFaulted(LogAspect.UI);
+    void HandleHideScrollingTextClick(object sender, RoutedEventArgs e) => this.Menu?.HideScrollingText().HandleFaulted(LogAspect.UI);
+    void HandleRemoveDesignationOverlapsClick(object sender, RoutedEventArgs e) => this.Menu?.RemoveDesignationOverlaps().HandleFaulted(LogAspect.UI);
+    void HandleRemoveDuplicatesClick(object sender, RoutedEventArgs e) => this.Menu?.RemoveDuplicates().HandleFaulted(LogAspect.UI);
+    void HandleCreateDesignationScriptClick(object sender, RoutedEventArgs e) => this.Menu?.CreateNewDesignationScriptFromSelected().HandleFaulted(LogAspect.UI);
   }
 }

@@ -1,6 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using OblaRo.Commands;
+using OblaRo.Extensions;
 using OblaRo.ViewModels.Preferences;
 using OblaRo.Windows.Views;
 
@@ -16,6 +18,24 @@ namespace OblaRo.Views.Preferences
         public KeyboardPreferencesView()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// A double-click on a command row opens the hotkey editor for it.
+        /// </summary>
+        private void HandleHotkeyDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (((ListBox)sender).SelectedItem is CommandHotkeyViewModel hotkey)
+                ViewModel?.EditHotkey(hotkey).HandleFaulted(LogAspect.UI);
+        }
+
+        /// <summary>
+        /// Each category's Default button carries its category in Tag.
+        /// </summary>
+        private void HandleCategoryDefaultClick(object sender, RoutedEventArgs e)
+        {
+            if (ViewModel is KeyboardPreferencesViewModel vm && ((FrameworkElement)sender).Tag is CommandCategory category)
+                vm.ResetCategory(category);
         }
 
         /// <summary>

@@ -1,3 +1,6 @@
+using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.ViewModels.Preferences;
 using OblaRo.Windows.Views;
 namespace OblaRo.Views.Preferences {
 
@@ -11,5 +14,15 @@ namespace OblaRo.Views.Preferences {
         public MediaBarPreferencesView() {
             this.InitializeComponent();
         }
+
+        private MediaBarPreferencesViewModel? Pane => this.ViewModel as MediaBarPreferencesViewModel;
+
+        private void HandleNavigationAndSearchDefaultClick(object sender, RoutedEventArgs e) => this.Pane?.HandleNavigationAndSearchDefaultClick().HandleFaulted(LogAspect.UI);
+
+        private void HandleMediaScriptsDefaultClick(object sender, RoutedEventArgs e) => this.Pane?.HandleMediaScriptsDefaultClick().HandleFaulted(LogAspect.UI);
+
+        private void HandleNotebooksDefaultClick(object sender, RoutedEventArgs e) => this.Pane?.HandleNotebooksDefaultClick().HandleFaulted(LogAspect.UI);
+
+        private void HandleDocumentsDefaultClick(object sender, RoutedEventArgs e) => this.Pane?.HandleDocumentsDefaultClick().HandleFaulted(LogAspect.UI);
     }
 }

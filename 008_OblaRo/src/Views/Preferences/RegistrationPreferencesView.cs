@@ -1,3 +1,5 @@
+using System.Windows;
+using OblaRo.Extensions;
 using OblaRo.ViewModels.Preferences;
 using OblaRo.Windows.Views;
 
@@ -13,5 +15,13 @@ namespace OblaRo.Views.Preferences
 		{
 			this.InitializeComponent();
 		}
+
+		private RegistrationPreferencesViewModel? Pane => this.ViewModel as RegistrationPreferencesViewModel;
+
+		private void HandleFileExtensionsDefaultClick( object sender, RoutedEventArgs e ) => this.Pane?.HandleFileExtensionsDefaultClick().HandleFaulted( LogAspect.UI );
+
+		private void HandleTempFolderDefaultClick( object sender, RoutedEventArgs e ) => this.Pane?.HandleTempFolderDefaultClick().HandleFaulted( LogAspect.UI );
+
+		private void HandleSettingsFilePathDefaultClick( object sender, RoutedEventArgs e ) => this.Pane?.HandleSettingsFilePathDefaultClick().HandleFaulted( LogAspect.UI );
 	}
 }
