@@ -1,3 +1,5 @@
+using System.Windows;
+using OblaRo.Extensions;
 using OblaRo.ViewModels.Designations;
 using OblaRo.Windows.Views;
 
@@ -13,6 +15,22 @@ public partial class DesignationsWizardView : DesignationsWizardViewBase
     {
         InitializeComponent();
     }
+
+    private DesignationsWizardViewModel? Wizard => ViewModel as DesignationsWizardViewModel;
+
+    private void HandleAddNewScriptClick(object sender, RoutedEventArgs e) => Wizard?.AddNewScript().HandleFaulted(LogAspect.UI);
+
+    private void HandleAddImportedScriptClick(object sender, RoutedEventArgs e) => Wizard?.AddImportedScript().HandleFaulted(LogAspect.UI);
+
+    private void HandleSortScenesClick(object sender, RoutedEventArgs e) => Wizard?.SortScenes(true, true, true).HandleFaulted(LogAspect.UI);
+
+    private void HandleRemoveOverlapsClick(object sender, RoutedEventArgs e) => Wizard?.RemoveOverlaps().HandleFaulted(LogAspect.UI);
+
+    private void HandleMergePageToPageClick(object sender, RoutedEventArgs e) => Wizard?.MergePageToPage().HandleFaulted(LogAspect.UI);
+
+    private void HandleValidateLinesClick(object sender, RoutedEventArgs e) => ViewModel?.ValidateLines();
+
+    private void HandleCopyWarningsErrorsClick(object sender, RoutedEventArgs e) => Wizard?.CopyWarningsErrorsToClipboard().HandleFaulted(LogAspect.UI);
 }
 
 /// <summary>

@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using OblaRo.Extensions;
 using OblaRo.ViewModels.Diagnostics;
 using OblaRo.Windows.Views;
 
@@ -20,6 +22,8 @@ public partial class FileStatusView : FileStatusViewBase
     // Loads the file status dialog layout declared in XAML.
     InitializeComponent();
   }
+
+  private void HandleSaveErrorsClick(object sender, RoutedEventArgs e) => (ViewModel as FileStatusViewModel)?.SaveErrors().HandleFaulted(LogAspect.UI);
 
   #endregion
 }

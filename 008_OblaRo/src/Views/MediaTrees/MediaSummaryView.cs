@@ -1,3 +1,5 @@
+using System.Windows;
+using OblaRo.Extensions;
 using OblaRo.ViewModels.MediaTrees;
 using OblaRo.Windows.Views;
 
@@ -14,5 +16,11 @@ namespace OblaRo.Views.MediaTrees
 		{
 			this.InitializeComponent();
 		}
+
+		private MediaSummaryViewModel? Summary => this.ViewModel as MediaSummaryViewModel;
+
+		private void HandleCopyMissingFilenamesClick( object sender, RoutedEventArgs e ) => this.Summary?.CopyMissingFilenamesToClipboard().HandleFaulted( LogAspect.UI );
+
+		private void HandleCopyLinkedDocIdsClick( object sender, RoutedEventArgs e ) => this.Summary?.CopyLinkedDocIdsToClipboard().HandleFaulted( LogAspect.UI );
 	}
 }
