@@ -3,6 +3,7 @@ using OblaRo.ViewModels;
 
 using System.Windows;
 using System.Windows.Controls;
+using OblaRo.Extensions;
 
 namespace OblaRo.Windows.Views {
   /// <summary>
@@ -18,6 +19,8 @@ namespace OblaRo.Windows.Views {
       // InitializeComponent loads the XAML before any named element is used.
       this.InitializeComponent();
     }
+
+    private void HandleBrowseForFolderClick(object sender, RoutedEventArgs e) => (this.ViewModel as ExportViewModelBase)?.BrowseForFolder().HandleFaulted(LogAspect.UI);
 
   }
 

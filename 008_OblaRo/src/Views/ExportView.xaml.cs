@@ -3,6 +3,7 @@ using OblaRo.ViewModels;
 using System.Windows;
 using System.Windows.Interop;
 using OblaRo.Windows.Views;
+using OblaRo.Extensions;
 
 namespace OblaRo.Views
 {
@@ -22,5 +23,7 @@ namespace OblaRo.Views
         {
             this.InitializeComponent();
         }
+
+        private void HandleBrowseForFolderClick(object sender, RoutedEventArgs e) => (this.ViewModel as ExportViewModelBase)?.BrowseForFolder().HandleFaulted(LogAspect.UI);
     }
 }

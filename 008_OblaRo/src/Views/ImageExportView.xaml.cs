@@ -3,6 +3,7 @@ using OblaRo.ViewModels;
 using System.Windows;
 using System.Windows.Interop;
 using OblaRo.Windows.Views;
+using OblaRo.Extensions;
 
 namespace OblaRo.Views
 {
@@ -22,5 +23,11 @@ namespace OblaRo.Views
         {
             this.InitializeComponent();
         }
+
+        private ImageExportViewModel? Export => this.ViewModel as ImageExportViewModel;
+
+        private void HandleBrowseForFolderClick(object sender, RoutedEventArgs e) => this.Export?.BrowseForFolder().HandleFaulted(LogAspect.UI);
+
+        private void HandleEditSelectedLabelClick(object sender, RoutedEventArgs e) => this.Export?.EditSelectedLabel().HandleFaulted(LogAspect.UI);
     }
 }

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using OblaRo.ViewModels;
 using OblaRo.Windows.Views;
+using OblaRo.Extensions;
 
 namespace OblaRo.Views
 {
@@ -16,6 +17,18 @@ namespace OblaRo.Views
             IsAutoScaleEnabled = false;
             InitializeComponent();
         }
+
+        private void HandleActivateLicenseClick(object sender, RoutedEventArgs e) => ViewModel?.ActivateLicense().HandleFaulted(LogAspect.UI);
+
+        private void HandleActivateEmergencyLicenseClick(object sender, RoutedEventArgs e) => ViewModel?.ActivateEmergencyLicense().HandleFaulted(LogAspect.UI);
+
+        private void HandleBrowseToFileClick(object sender, RoutedEventArgs e) => ViewModel?.BrowseToFile().HandleFaulted(LogAspect.UI);
+
+        private void HandleManageLicensesClick(object sender, RoutedEventArgs e) => ViewModel?.ManageLicenses().HandleFaulted(LogAspect.UI);
+
+        private void HandleShowProxySettingsClick(object sender, RoutedEventArgs e) => ViewModel?.ShowProxySettings().HandleFaulted(LogAspect.UI);
+
+        private void HandleShowStatusDetailsClick(object sender, RoutedEventArgs e) => ViewModel?.ShowStatusDetails();
 
         /// <summary>
         /// Lets the user move the window by dragging its content; DragMove must run while the left

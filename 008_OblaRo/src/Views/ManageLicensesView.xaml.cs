@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using OblaRo.ViewModels;
 using OblaRo.Windows.Views;
+using OblaRo.Extensions;
 
 namespace OblaRo.Views
 {
@@ -12,6 +13,18 @@ namespace OblaRo.Views
         {
             InitializeComponent();
         }
+
+        private ManageLicensesViewModel? Licenses => ViewModel as ManageLicensesViewModel;
+
+        private void HandleDeactivateLicenseClick(object sender, RoutedEventArgs e)
+        {
+            if (Licenses?.SelectedLicense is { } license)
+                Licenses.DeactivateLicense(license).HandleFaulted(LogAspect.UI);
+        }
+
+        private void HandleRefreshActivationsClick(object sender, RoutedEventArgs e) => Licenses?.RefreshActivations().HandleFaulted(LogAspect.UI);
+
+        private void HandleOpenLicensePortalClick(object sender, RoutedEventArgs e) => Licenses?.OpenLicensePortal().HandleFaulted(LogAspect.UI);
     }
 
     /// <summary>

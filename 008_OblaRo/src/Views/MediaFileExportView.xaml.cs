@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using OblaRo.ViewModels;
 using OblaRo.Windows.Views;
+using OblaRo.Extensions;
 
 namespace OblaRo.Views
 {
@@ -12,6 +13,8 @@ namespace OblaRo.Views
         {
             InitializeComponent();
         }
+
+        private void HandleBrowseForFolderClick(object sender, RoutedEventArgs e) => (ViewModel as ExportViewModelBase)?.BrowseForFolder().HandleFaulted(LogAspect.UI);
     }
 
     /// <summary>

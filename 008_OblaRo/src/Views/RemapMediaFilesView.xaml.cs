@@ -5,6 +5,7 @@ namespace OblaRo.Views
   using System.Windows;
   using System.Windows.Controls;
   using OblaRo.Windows.Views;
+  using OblaRo.Extensions;
 
   /// <summary>
   /// Interaction logic for RemapMediaFilesView.xaml
@@ -25,6 +26,15 @@ namespace OblaRo.Views
       // attached here as well, so none fire before this call.
       this.InitializeComponent();
     }
+
+    /// <summary>
+    /// Each row's buttons act on the row's own file.
+    /// </summary>
+    private void HandleBrowseToFileClick(object sender, RoutedEventArgs e)
+      => ((sender as FrameworkElement)?.DataContext as RemappedMediaFileViewModel)?.BrowseToFile().HandleFaulted(LogAspect.UI);
+
+    private void HandleRevertClick(object sender, RoutedEventArgs e)
+      => ((sender as FrameworkElement)?.DataContext as RemappedMediaFileViewModel)?.Revert();
   }
 
   /// <summary>

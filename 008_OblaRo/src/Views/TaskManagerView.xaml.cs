@@ -1,4 +1,5 @@
 using System.Windows;
+using OblaRo.ViewModels;
 
 namespace OblaRo.Views
 {
@@ -15,5 +16,9 @@ namespace OblaRo.Views
         {
             InitializeComponent();
         }
+
+        private void HandleStopSelectedWorkClick(object sender, RoutedEventArgs e) => (ViewModel as TaskManagerViewModel)?.StopSelectedWork();
+
+        private void HandleStopAllWorkClick(object sender, RoutedEventArgs e) => (ViewModel as TaskManagerViewModel)?.StopAllWork();
     }
 }

@@ -1,6 +1,7 @@
 using OblaRo.ViewModels.Reporting;
 using System.Windows;
 using System.Windows.Controls;
+using OblaRo.Extensions;
 
 namespace OblaRo.Windows.Views.Reporting
 {
@@ -12,6 +13,8 @@ namespace OblaRo.Windows.Views.Reporting
             // Loads the XAML content; must run before any named element is touched.
             InitializeComponent();
         }
+
+        private void HandleBrowseForFolderClick(object sender, RoutedEventArgs e) => (ViewModel as DesignationsReportViewModel)?.BrowseForFolder().HandleFaulted(LogAspect.UI);
     }
 
     /// <summary>

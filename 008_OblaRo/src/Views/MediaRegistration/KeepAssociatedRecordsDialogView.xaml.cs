@@ -1,5 +1,7 @@
 using OblaRo.ViewModels.MediaRegistration;
 using OblaRo.Windows.Views;
+using System.Windows;
+using OblaRo.Extensions;
 
 namespace OblaRo.Views.MediaRegistration;
 
@@ -13,6 +15,12 @@ public partial class KeepAssociatedRecordsDialogView : KeepAssociatedRecordsDial
     {
         InitializeComponent();
     }
+
+    private KeepAssociatedRecordsDialogViewModel? Dialog => ViewModel as KeepAssociatedRecordsDialogViewModel;
+
+    private void HandleKeepClick(object sender, RoutedEventArgs e) => Dialog?.HandleKeepClick().HandleFaulted(LogAspect.UI);
+
+    private void HandleDiscardClick(object sender, RoutedEventArgs e) => Dialog?.HandleDiscardClick().HandleFaulted(LogAspect.UI);
 }
 
 /// <summary>

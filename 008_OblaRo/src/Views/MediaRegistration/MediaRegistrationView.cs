@@ -1,6 +1,8 @@
 using System.Windows.Controls;
 using OblaRo.ViewModels.MediaRegistration;
 using OblaRo.Windows.Views;
+using System.Windows;
+using OblaRo.Extensions;
 
 namespace OblaRo.Views.MediaRegistration;
 
@@ -38,6 +40,14 @@ public partial class MediaRegistrationView : MediaRegistrationViewBase
     // Re-enables the confirm area when the edit ends, whether it was committed or cancelled.
     YesButtonContainer.IsEnabled = true;
   }
+
+  private MediaRegistrationViewModel? Registration => ViewModel as MediaRegistrationViewModel;
+
+  private void HandleAssignUniqueIDsClick(object sender, RoutedEventArgs e) => Registration?.AssignUniqueIDs().HandleFaulted(LogAspect.UI);
+
+  private void HandleClearAllNamesClick(object sender, RoutedEventArgs e) => Registration?.ClearAllNames().HandleFaulted(LogAspect.UI);
+
+  private void HandleDeselectErroredMediaClick(object sender, RoutedEventArgs e) => Registration?.DeselectErroredMedia().HandleFaulted(LogAspect.UI);
 
   #endregion
 }

@@ -1,6 +1,7 @@
 using System.Windows;
 using OblaRo.ViewModels.Preferences;
 using OblaRo.Windows.Views;
+using OblaRo.Extensions;
 
 namespace OblaRo.Views.Preferences
 {
@@ -11,6 +12,10 @@ namespace OblaRo.Views.Preferences
         {
             InitializeComponent();
         }
+
+        private void HandleResetToDefaultClick(object sender, RoutedEventArgs e) => ViewModel?.ResetToDefault();
+
+        private void HandleResetAllToDefaultClick(object sender, RoutedEventArgs e) => ViewModel?.ResetAllToDefault().HandleFaulted(LogAspect.UI);
     }
 
     /// <summary>
