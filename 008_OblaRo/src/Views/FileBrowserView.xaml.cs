@@ -1,5 +1,10 @@
 using OblaRo.ViewModels;
 using OblaRo.Windows.Views;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using OblaRo.Collections;
 
 namespace OblaRo.Views
 {
@@ -19,5 +24,21 @@ namespace OblaRo.Views
         {
             this.InitializeComponent();
         }
+
+        private FileBrowserViewModel? Browser => this.ViewModel as FileBrowserViewModel;
+
+        private void HandlePathUpClick(object sender, RoutedEventArgs e) => this.Browser?.HandlePathUpClick();
+
+        private void HandleRefreshClick(object sender, RoutedEventArgs e) => this.Browser?.HandleRefreshClick();
+
+        private void HandleAddSelectedPathsClick(object sender, RoutedEventArgs e) => this.Browser?.AddSelectedPaths();
+
+        private void HandleFileListMouseDoubleClick(object sender, MouseButtonEventArgs e) => this.Browser?.HandleFileListMouseDoubleClick();
+
+        /// <summary>
+        /// The list's selection is the view model's selected files.
+        /// </summary>
+        private void HandleFileListSelectionChanged(object sender, SelectionChangedEventArgs e)
+            => this.Browser?.SelectedFileNodes.SetItems(((ListBox)sender).SelectedItems.OfType<IFilesystemItemViewModel>().ToReadOnly());
     }
 }

@@ -1,5 +1,6 @@
 using OblaRo.ViewModels.MediaTrees;
 using OblaRo.Windows.Views;
+using System.Windows;
 
 namespace OblaRo.Views.MediaTrees
 {
@@ -15,5 +16,7 @@ namespace OblaRo.Views.MediaTrees
 		{
 			this.InitializeComponent();
 		}
+
+		private void HandleAddClick(object sender, RoutedEventArgs e) => (this.ViewModel as DesignationsSidebarViewModel)?.HandleAddClick();
 	}
 }

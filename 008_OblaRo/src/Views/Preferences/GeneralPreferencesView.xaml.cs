@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using OblaRo.ViewModels.Preferences;
 using OblaRo.Windows.Views;
+using OblaRo.Extensions;
 
 namespace OblaRo.Views.Preferences
 {
@@ -17,6 +18,20 @@ namespace OblaRo.Views.Preferences
         {
             InitializeComponent();
         }
+
+        private GeneralPreferencesViewModel? Pane => ViewModel as GeneralPreferencesViewModel;
+
+        private void HandleGeneralDefaultClick(object sender, RoutedEventArgs e) => Pane?.HandleGeneralDefaultClick().HandleFaulted(LogAspect.UI);
+
+        private void HandleUserInterfaceDefaultClick(object sender, RoutedEventArgs e) => Pane?.HandleUserInterfaceDefaultClick().HandleFaulted(LogAspect.UI);
+
+        private void HandleUIScaleDefaultClick(object sender, RoutedEventArgs e) => ViewModel?.HandleUIScaleDefaultClick();
+
+        private void HandleAccesibilityDefaultClick(object sender, RoutedEventArgs e) => Pane?.HandleAccesibilityDefaultClick().HandleFaulted(LogAspect.UI);
+
+        private void HandleDatabasePollingDefaultClick(object sender, RoutedEventArgs e) => Pane?.HandleDatabasePollingDefaultClick().HandleFaulted(LogAspect.UI);
+
+        private void HandleReleaseChannelDefaultClick(object sender, RoutedEventArgs e) => Pane?.HandleReleaseChannelDefaultClick().HandleFaulted(LogAspect.UI);
 
         private Point _uiPreviewInitialPanPosition;
         private double _uiPreviewInitialScrollOffsetX = 1;
