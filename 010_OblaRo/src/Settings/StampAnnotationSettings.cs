@@ -1,5 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Drawing;
+using OblaRo.Drawing.Annotations;
+using OblaRo.Spatial;
 using OblaRo.Extensions;
 using Colors = OblaRo.Graphics.Colors;
 
@@ -27,6 +29,22 @@ public class StampAnnotationSettings : FilledAnnotationSettings
       // destinations get just the base filled-annotation fields.
       dest.Stamp = Stamp?.Clone(deepCopy);
     }
+  }
+
+  /// <summary>
+  /// A stamp annotation takes the stamp's SVG data as its shape, in the bounds it has, and the
+  /// stamp's fill when the stamp has one.
+  /// </summary>
+  public override void CopyTo(Annotation destination, bool deepCopy = false)
+  {
+    base.CopyTo(destination, deepCopy);
+
+    if (destination is not StampAnnotation || Stamp?.Data is not { } data)
+      return;
+
+    destination.Shape = new Svg(destination.Shape.Bounds, data);
+    if (Stamp.Fill != null && destination.Style is FilledStyle style)
+      style.Fill = Stamp.Fill;
   }
 
   #region Private

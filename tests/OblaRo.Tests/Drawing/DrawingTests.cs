@@ -66,6 +66,21 @@ public class AnnotationOnCanvasTests
         erase.ApplyFinal(null).Wait();
         Assert.Equal(2, page.ChildCount);
     }
+
+    [Fact]
+    public void AStampPlacedWithTheToolSettingsTakesTheChosenStampsShape()
+    {
+        var tools = new OblaRo.Settings.CanvasToolSettings();
+        tools.SetDefaults();
+        tools.StampSettings.StampOptions.GetOptions()[1].IsSelected = true;
+
+        var stamp = new StampAnnotation { Shape = new Rectangle(5, 5, 40, 40) };
+        tools.StampSettings.CopyTo(stamp, true);
+
+        var svg = Assert.IsType<Svg>(stamp.Shape);
+        Assert.Equal(Stamps.X.Data, svg.Data);
+        Assert.Equal(new Extent(5, 5, 40, 40), svg.Bounds);
+    }
 }
 
 public class LayoutTransformTests
