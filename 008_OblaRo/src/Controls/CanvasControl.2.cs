@@ -88,8 +88,8 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
     }
 
     /// <summary>
-    /// Runs the active tool at a press. The tools with a gesture of their own (pan, timeline pan,
-    /// text scrolling, split) run it; the tools that place by a gesture (the annotation tools,
+    /// Runs the active tool at a press. The tools with a gesture of their own (select, pan, timeline
+    /// pan, text scrolling, split) run it; the tools that place by a gesture (the annotation tools,
     /// zoom) run a placement on the drawing under the press that takes annotations or zooms.
     /// </summary>
     private async Task BeginToolInteraction(Point pointAtCanvas, CancellationToken token)

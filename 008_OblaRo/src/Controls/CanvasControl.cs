@@ -530,6 +530,26 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
 
                 return await BeginSplitScroll(pointAtCanvas, targetContent);
             }
+            case CanvasTool.Select:
+            {
+                // The topmost drawing the user can select becomes the selection (a press on empty
+                // space clears it), and a movable one follows the mouse until the release.
+                CanvasDrawingVisual? targetContent =
+                    GetInteractiveContentAtPoint(pointAtCanvas, p => p.Item.CanUserSelect);
+                if (!TryGetViewModel(out ICanvasViewModel? selectingViewModel))
+                {
+                    return false;
+                }
+
+                if (targetContent == null)
+                {
+                    selectingViewModel.SelectedContent.Clear();
+                    return false;
+                }
+
+                selectingViewModel.SelectedContent.SetItems(targetContent.Item);
+                return targetContent.Item.CanUserDrag && await BeginDrag(pointAtCanvas, targetContent);
+            }
         }
 
         return false;
@@ -557,6 +577,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             TaskCompletionSource<bool> tcs = new();
             Point previousAtItem = GetMouseAtContent(this, item, pointAtCanvas)!.Position;
             MoveInteraction? action = item.BeginInteraction<MoveInteraction>(visual.CanvasContext);
+            bool moved = false;
 
             void HandleMouseMove(object s, MouseEventArgs e)
             {
@@ -577,6 +598,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
                 // movement accumulates into the next delta instead of being lost.
                 if (action.Translate(ref delta))
                 {
+                    moved = true;
                     // cancel snap if it would seem to allow the visual to move off the visible screen
                     if (bounds.IsEquivalent(item.Bounds))
                     {
@@ -604,7 +626,12 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             {
                 MouseMove -= HandleMouseMove;
                 MouseUp -= HandleMouseUp;
-                action.End();
+                // A drag that moved the item is recorded for undo; a plain press records nothing.
+                CanvasChange change = action.End();
+                if (moved)
+                {
+                    OnItemEdited(change, UserActionType.SelectionIndicatorEdited, item.DisplayName);
+                }
             }
         }
         catch (TaskCanceledException)

@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using OblaRo.Collections;
 using OblaRo.Controls.Indicators;
 using OblaRo.Drawing;
+using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.ViewModels;
@@ -12,9 +14,10 @@ using OblaRo.Windows.Controls.Indicators;
 namespace OblaRo.Controls;
 
 /// <summary>
-/// The layer of a canvas control that holds its indicators (hover, rubber band, placement) over
-/// the canvas, in the control's own space. An indicator's edits are passed on when its edit ends,
-/// and the indicator leaves the layer then.
+/// The layer of a canvas control that holds its indicators (hover, rubber band, placement,
+/// selection) over the canvas, in the control's own space. An indicator's edits are passed on when
+/// its edit ends, and the indicator leaves the layer then (the view model's selection's stay while
+/// their drawings are selected).
 /// </summary>
 public class IndicatorContainer : ViewControl<ICanvasViewModel>
 {
@@ -35,6 +38,22 @@ public class IndicatorContainer : ViewControl<ICanvasViewModel>
     public IScaleTranslateMatrix GetTransformToCanvas()
     {
         return ViewModel?.TransformToScreen.Inverse ?? ScaleTranslateMatrix.Identity;
+    }
+
+    /// <inheritdoc />
+    protected override void BindViewModel(ICanvasViewModel viewModel)
+    {
+        base.BindViewModel(viewModel);
+        viewModel.SelectedContent.ItemsChanged += HandleSelectedContentChanged;
+        _ = RefreshSelection();
+    }
+
+    /// <inheritdoc />
+    protected override void UnbindViewModel(ICanvasViewModel viewModel)
+    {
+        base.UnbindViewModel(viewModel);
+        viewModel.SelectedContent.ItemsChanged -= HandleSelectedContentChanged;
+        _ = RefreshSelection();
     }
 
     public Task ClearHovered()
@@ -116,10 +135,52 @@ public class IndicatorContainer : ViewControl<ICanvasViewModel>
         }).Task;
     }
 
+    /// <summary>
+    /// Shows a selection indicator (outline and handles) for each drawing of the view model's
+    /// selection that the canvas shows, in place of those shown before. They stay while their
+    /// drawing is selected; their edits are passed on.
+    /// </summary>
+    private Task RefreshSelection()
+    {
+        return Dispatcher.InvokeAsync(() =>
+        {
+            foreach (SelectionIndicator shown in Children.OfType<SelectionIndicator>()
+                         .Where(i => i is not TextSelectionIndicator).ToList())
+            {
+                Remove(shown);
+            }
+
+            ICanvasViewModel? viewModel = ViewModel;
+            CanvasContainerVisual? canvasVisual = Content?.GetCanvasVisual();
+            if (viewModel == null || canvasVisual == null)
+            {
+                return;
+            }
+
+            foreach (CanvasDrawing drawing in viewModel.SelectedContent.ReadOnly)
+            {
+                CanvasDrawingVisual? visual =
+                    canvasVisual.FindFirstDescendant<CanvasDrawingVisual>(v => ReferenceEquals(v.Item, drawing));
+                if (visual != null)
+                {
+                    var indicator = new SelectionIndicator(visual, viewModel);
+                    indicator.EndEdit += HandleSelectionEndEdit;
+                    Children.Add(indicator);
+                }
+            }
+        }).Task;
+    }
+
     private void Remove(ManipulationIndicator indicator)
     {
         indicator.EndEdit -= HandleIndicatorEndEdit;
+        indicator.EndEdit -= HandleSelectionEndEdit;
         Children.Remove(indicator);
+    }
+
+    private void HandleSelectedContentChanged(object? sender, CollectionChangeEventArgs<CanvasDrawing> e)
+    {
+        _ = RefreshSelection();
     }
 
     private void HandleIndicatorEndEdit(object? sender, InteractionChangeEventArgs e)
@@ -129,6 +190,11 @@ public class IndicatorContainer : ViewControl<ICanvasViewModel>
             Remove(indicator);
         }
 
+        HandleSelectionEndEdit(sender, e);
+    }
+
+    private void HandleSelectionEndEdit(object? sender, InteractionChangeEventArgs e)
+    {
         if (e.Change != CanvasChange.None)
         {
             IndicatorEdited?.Invoke(this, e);
