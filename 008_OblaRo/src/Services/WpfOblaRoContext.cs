@@ -152,6 +152,9 @@ namespace OblaRo.Services
                 {
                     BindMainView(mainView);
                 }
+
+                // The timeline scripts tab shows only with the Timelines feature.
+                UpdateTimelineScriptsTabVisibility();
             });
 
             Func<Task> restoreUserWorkspaces = async () =>

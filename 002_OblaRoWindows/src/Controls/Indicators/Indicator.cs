@@ -285,6 +285,7 @@ namespace OblaRo.Windows.Controls.Indicators
 			this.Item.ShapeChanged += this.HandleItemShapeChanged;
 			this.Item.Transforms.TransformToResolutionChanged += this.HandleItemLayoutTransformChanged;
 			this.CanvasContext.Settings.PropertyChanged += this.HandlePresentationSettingsPropertyChanged;
+			this.CanvasViewModel.TransformChanged += this.HandleViewModelTransformChange;
 
 			base.OnLoaded();
 
@@ -298,6 +299,7 @@ namespace OblaRo.Windows.Controls.Indicators
 			this.Item.ShapeChanged -= this.HandleItemShapeChanged;
 			this.Item.Transforms.TransformToResolutionChanged -= this.HandleItemLayoutTransformChanged;
 			this.CanvasContext.Settings.PropertyChanged -= this.HandlePresentationSettingsPropertyChanged;
+			this.CanvasViewModel.TransformChanged -= this.HandleViewModelTransformChange;
 
 			base.OnUnloaded();
 		}
