@@ -97,13 +97,7 @@ public class IndicatorContainer : ViewControl<ICanvasViewModel>
     /// </summary>
     public Task ClearPlacement()
     {
-        return Dispatcher.InvokeAsync(() =>
-        {
-            foreach (PlacementIndicator placement in Children.OfType<PlacementIndicator>().ToList())
-            {
-                Remove(placement);
-            }
-        }).Task;
+        return Dispatcher.InvokeAsync(RemovePlacements).Task;
     }
 
     /// <summary>
@@ -123,10 +117,7 @@ public class IndicatorContainer : ViewControl<ICanvasViewModel>
     {
         return Dispatcher.InvokeAsync(() =>
         {
-            foreach (PlacementIndicator placement in Children.OfType<PlacementIndicator>().ToList())
-            {
-                Remove(placement);
-            }
+            RemovePlacements();
 
             TIndicator indicator = create(ViewModel);
             indicator.EndEdit += HandleIndicatorEndEdit;
@@ -169,6 +160,14 @@ public class IndicatorContainer : ViewControl<ICanvasViewModel>
                 }
             }
         }).Task;
+    }
+
+    private void RemovePlacements()
+    {
+        foreach (PlacementIndicator placement in Children.OfType<PlacementIndicator>().ToList())
+        {
+            Remove(placement);
+        }
     }
 
     private void Remove(ManipulationIndicator indicator)
