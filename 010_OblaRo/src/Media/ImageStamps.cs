@@ -194,7 +194,7 @@ internal sealed class ImageStamps
         canvas.DrawText(text.Text, x, baseline, align, font, paint);
     }
 
-    private static SKColor ToSk(Color c) => new(c.R, c.G, c.B, c.A);
+    internal static SKColor ToSk(Color c) => new(c.R, c.G, c.B, c.A);
 
     private static bool IsPng(byte[] image)
         => image.Length >= PngSignature.Length && image.Take(PngSignature.Length).SequenceEqual(PngSignature);

@@ -1,5 +1,6 @@
 using OblaRo.Data;
 using OblaRo.Drawing;
+using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Settings;
 using OblaRo.Threading;
@@ -98,8 +99,8 @@ public class TranscriptLineRenderer : ITranscriptLineRenderer
         using var bitmap = new SKBitmap(imageWidth, imageHeight);
         using (var canvas = new SKCanvas(bitmap))
         {
-            canvas.Clear(settings.BackgroundFill?.PredominantColor is { } background ? ToSk(background) : SKColors.Transparent);
-            using var paint = new SKPaint { Color = ToSk(style.Fill?.PredominantColor ?? new Color(0xff, 0, 0, 0)), IsAntialias = true };
+            canvas.Clear(settings.BackgroundFill?.PredominantColor is { } background ? ImageStamps.ToSk(background) : SKColors.Transparent);
+            using var paint = new SKPaint { Color = ImageStamps.ToSk(style.Fill?.PredominantColor ?? new Color(0xff, 0, 0, 0)), IsAntialias = true };
             // Skia's ascent is negative: the first baseline lies that far below the top padding.
             var baseline = padding.Top * scale - font.Metrics.Ascent;
             foreach (var (pageLine, text) in rows)
@@ -146,6 +147,4 @@ public class TranscriptLineRenderer : ITranscriptLineRenderer
 
         yield return piece;
     }
-
-    private static SKColor ToSk(Color c) => new(c.R, c.G, c.B, c.A);
 }
