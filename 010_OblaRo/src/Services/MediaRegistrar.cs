@@ -302,9 +302,7 @@ namespace OblaRo.Services
 			var segment = CreateSegment(audiovisual, path);
 			try
 			{
-				var info = MediaContext.AudiovisualProbe.GetMediaInfo(path, token);
-				if (info?.IsDurationValid == true)
-					segment.Limit!.SetEndTime(info.Duration);
+				SetLengthFromProbe(segment, path, token);
 			}
 			catch (OperationCanceledException)
 			{
@@ -327,6 +325,16 @@ namespace OblaRo.Services
 			segment.Parent = audiovisual;
 			segment.Limit = segment.CreateLimit();
 			return segment;
+		}
+
+		/// <summary>
+		/// The segment plays to the end of the file when the probe reads its length.
+		/// </summary>
+		private void SetLengthFromProbe(AudiovisualSegment segment, string path, CancellationToken token = default)
+		{
+			var info = MediaContext.AudiovisualProbe.GetMediaInfo(path, token);
+			if (info?.IsDurationValid == true)
+				segment.Limit!.SetEndTime(info.Duration);
 		}
 
 		#endregion
@@ -528,7 +536,7 @@ namespace OblaRo.Services
 			var relativeFolder = FileManager.IsFolder(registration.SourcePath)
 				? registration.RelativeSourcePath
 				: Path.GetDirectoryName(registration.RelativeSourcePath) ?? string.Empty;
-			var planned = copies.SelectToReadOnly(c => c.To);
+			var planned = copies.Select(c => c.To).ToList();
 			var sourcePaths = registration.AllSourcePaths;
 			var filenames = new string[sourcePaths.Count];
 			string? folder = null;
@@ -539,9 +547,9 @@ namespace OblaRo.Services
 				if (!FileManager.TryGetRelativePath(caseFolderPath, source, out var relativePath))
 				{
 					var destination = FileManager.GetFirstAvailableFilePath(
-						Path.Combine(caseFolderPath, relativeFolder, Path.GetFileName(source)), planned);
+						Path.Combine(caseFolderPath, relativeFolder, Path.GetFileName(source)), planned.AsReadOnlyArray());
 					copies.Add(new PathChange(source, destination));
-					planned = copies.SelectToReadOnly(c => c.To);
+					planned.Add(destination);
 					FileManager.TryGetRelativePath(caseFolderPath, destination, out relativePath);
 				}
 
@@ -694,9 +702,7 @@ namespace OblaRo.Services
 			return AddChildren(paths, parent, (audiovisual, path) =>
 			{
 				var segment = CreateSegment(audiovisual, path);
-				var info = MediaContext.AudiovisualProbe.GetMediaInfo(path);
-				if (info?.IsDurationValid == true)
-					segment.Limit!.SetEndTime(info.Duration);
+				SetLengthFromProbe(segment, path);
 				return segment;
 			});
 		}
@@ -714,6 +720,7 @@ namespace OblaRo.Services
 				var folderPath = parent.GetAbsoluteFolderPath();
 				var children = new List<TChild>();
 				var copies = new List<PathChange>();
+				var planned = new List<string>();
 
 				foreach (var path in paths)
 				{
@@ -721,8 +728,9 @@ namespace OblaRo.Services
 					if (!OblaRoContext.Paths.Comparer.Equals(Path.GetDirectoryName(path), folderPath))
 					{
 						destination = FileManager.GetFirstAvailableFilePath(Path.Combine(folderPath, Path.GetFileName(path)),
-							copies.SelectToReadOnly(c => c.To));
+							planned.AsReadOnlyArray());
 						copies.Add(new PathChange(path, destination));
+						planned.Add(destination);
 					}
 
 					var child = createChild(parent, destination);
