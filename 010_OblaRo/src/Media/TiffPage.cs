@@ -1,4 +1,3 @@
-using BitMiracle.LibTiff.Classic;
 using OblaRo.Diagnostics;
 using OblaRo.Drawing;
 using OblaRo.IO;
@@ -42,10 +41,9 @@ namespace OblaRo.Media {
         public Size GetDimensions() {
             this.VerifyFile();
             // The first image's size, read by the library the TIFF rasterizer decodes with.
-            using var tiff = Tiff.Open(this.Path, "r") ?? throw new FileFormatException("Invalid TIFF format.");
-            var width = tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt();
-            var height = tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt();
-            return this.MediaContext.GetMediaSizeInPoints(new Aspect(width, height));
+            using var tiff = TiffRasterizer.Open(this.Path);
+            var size = TiffRasterizer.ReadSize(tiff);
+            return this.MediaContext.GetMediaSizeInPoints(new Aspect(size.Width, size.Height));
         }
 
         // The image stamper stamps a TIFF page by rasterizing it to a PNG that takes the page's

@@ -18,7 +18,7 @@ public class TiffRasterizer : ITiffRasterizer
     /// <inheritdoc />
     public void RasterizeTiff(string tiffPath, Stream outStream, SizeI resolution)
     {
-        using var tiff = Tiff.Open(tiffPath, "r") ?? throw new FileFormatException("Invalid TIFF format.");
+        using var tiff = Open(tiffPath);
         using var image = ReadFirstImage(tiff);
         Write(image, new SizeI(image.Width, image.Height), outStream, resolution);
     }
@@ -32,13 +32,22 @@ public class TiffRasterizer : ITiffRasterizer
         Write(image, inResolution, outStream, outResolution);
     }
 
+    internal static Tiff Open(string tiffPath) =>
+        Tiff.Open(tiffPath, "r") ?? throw new FileFormatException("Invalid TIFF format.");
+
+    /// <summary>
+    /// The size of the first directory's image.
+    /// </summary>
+    internal static SizeI ReadSize(Tiff tiff) =>
+        new(tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt(), tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt());
+
     /// <summary>
     /// Decodes the first directory to RGBA rows, top row first.
     /// </summary>
     private static SKBitmap ReadFirstImage(Tiff tiff)
     {
-        var width = tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt();
-        var height = tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt();
+        var size = ReadSize(tiff);
+        var (width, height) = (size.Width, size.Height);
         var raster = new int[width * height];
         if (!tiff.ReadRGBAImageOriented(width, height, raster, Orientation.TOPLEFT))
             throw new FileFormatException("Invalid TIFF format.");
