@@ -26,7 +26,7 @@ partial class SqliteCaseDatabase
         var keys = new List<int>(4);
         for (var i = first + 1; i <= first + 4; i++)
         {
-            var key = record.IsDBNull(i) ? 0 : Convert.ToInt32(record.GetValue(i));
+            var key = GetInt32OrZero(record, i);
             if (key <= 0)
                 break;
             keys.Add(key);
