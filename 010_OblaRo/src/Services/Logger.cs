@@ -161,7 +161,7 @@ public class Logger : ServiceBase, ILogger
 
                 if (file.Exists && file.Length >= Settings.LogFileMaxSizeEach.Bytes)
                     RollLogFiles(path);
-                else
+                else if (!file.Exists)
                     Directory.CreateDirectory(file.DirectoryName!);
 
                 File.AppendAllText(path, message.ToString(true) + Str.Nl);
