@@ -1,8 +1,4 @@
 using Autofac;
-using Autofac.Core;
-using Autofac.Core.Activators.Delegate;
-using Autofac.Core.Lifetime;
-using Autofac.Core.Registration;
 using Autofac.Extras.MvvmCross;
 using Moq;
 using MvvmCross;
@@ -24,43 +20,12 @@ namespace OblaRo.Tests.Commands;
 [Collection(nameof(Jobs.MvxContainer))]
 public class CommandManagerTests
 {
-    public class TestCommandManager(Lazy<ICommands> commands, Func<IHotkey> hotkeyFactory, Func<string, IHotkey> stringHotkeyFactory,
-        Lazy<ICommandContext> commandContext, Lazy<IOblaRoContext> oblaRoContext)
-        : CommandManager(commands, hotkeyFactory, stringHotkeyFactory, commandContext, oblaRoContext);
-
-    /// <summary>
-    /// A mock for each interface nothing registers, commands excepted.
-    /// </summary>
-    private sealed class PlatformMocks : IRegistrationSource
-    {
-        public bool IsAdapterForIndividualComponents => false;
-
-        public IEnumerable<IComponentRegistration> RegistrationsFor(Service service, Func<Service, IEnumerable<Autofac.Core.ServiceRegistration>> registrationAccessor)
-        {
-            if (service is not TypedService { ServiceType: { IsInterface: true } type } || type.ContainsGenericParameters
-                || typeof(ICommand).IsAssignableFrom(type) || registrationAccessor(service).Any())
-                return [];
-
-            var activator = new DelegateActivator(type, (_, _) => ((Mock)Activator.CreateInstance(typeof(Mock<>).MakeGenericType(type))!).Object);
-            return [new ComponentRegistration(Guid.NewGuid(), activator, new RootScopeLifetime(), InstanceSharing.Shared,
-                InstanceOwnership.OwnedByLifetimeScope, [service], new Dictionary<string, object?>())];
-        }
-    }
-
-    /// <summary>
-    /// The settings as a platform part makes them (AppSettings is completed by each platform).
-    /// </summary>
-    private sealed class PlatformSettings(ISettingsSerializer serializer, IOblaRoContext context) : AppSettings(serializer, context)
-    {
-        public override AppSettings CloneEmpty() => new PlatformSettings(Serializer, OblaRoContext);
-    }
-
     private static (ICommandManager Manager, Mock<IOblaRoContext> App, Mock<ICaseProvider> Case) Build()
     {
         var app = new Mock<IOblaRoContext>();
         var caseProvider = new Mock<ICaseProvider>();
         app.Setup(a => a.Case).Returns(caseProvider.Object);
-        app.Setup(a => a.AppSettings).Returns(new PlatformSettings(new SettingsSerializer(), app.Object));
+        app.Setup(a => a.AppSettings).Returns(new TestAppSettings(new SettingsSerializer(), app.Object));
         app.Setup(a => a.AppMessenger).Returns(new CommunityToolkitMessenger(new Lazy<IOblaRoContext>(() => app.Object)));
 
         var builder = new ContainerBuilder();
@@ -69,7 +34,7 @@ public class CommandManagerTests
         // A single instance built by the container, as the context's own registration is (the
         // provider carries registrations into a new container, which a provided instance can't survive).
         builder.Register(_ => app.Object).As<IOblaRoContext>().SingleInstance();
-        builder.RegisterSource(new PlatformMocks());
+        builder.RegisterSource(new PlatformMocks(skipCommands: true));
         Mvx.IoCProvider = new AutofacMvxIocProvider(builder.Build());
 
         return (Mvx.IoCProvider.Resolve<ICommandManager>(), app, caseProvider);

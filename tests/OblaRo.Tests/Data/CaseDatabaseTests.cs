@@ -29,7 +29,7 @@ public class CaseDatabaseTests : IDisposable
         var fileManager = new Mock<FileManager>(new Mock<IWorkList>().Object, new Lazy<INavigationService>(() => null!),
             new Lazy<IMediaContext>(() => null!), new Lazy<IOblaRoContext>(() => oblaRo.Object)) { CallBase = true };
         oblaRo.Setup(c => c.FileManager).Returns(fileManager.Object);
-        var settings = new PlatformSettings(new SettingsSerializer(), oblaRo.Object);
+        var settings = new TestAppSettings(new SettingsSerializer(), oblaRo.Object);
         settings.SetDefaults();
         oblaRo.Setup(c => c.AppSettings).Returns(settings);
 
@@ -120,14 +120,6 @@ public class CaseDatabaseTests : IDisposable
 
         Assert.Equal(expected.Split('|').OrderBy(n => n), inMemory.OrderBy(n => n));
         Assert.Equal(inMemory.OrderBy(n => n), inDatabase.OrderBy(n => n));
-    }
-
-    /// <summary>
-    /// The settings as a platform part makes them (AppSettings is completed by each platform).
-    /// </summary>
-    private sealed class PlatformSettings(ISettingsSerializer serializer, IOblaRoContext context) : AppSettings(serializer, context)
-    {
-        public override AppSettings CloneEmpty() => new PlatformSettings(Serializer, OblaRoContext);
     }
 
     public void Dispose()

@@ -62,17 +62,9 @@ public class SettingsTests : IDisposable
         var context = new Mock<IOblaRoContext>();
         context.Setup(c => c.FileManager).Returns(fileManager.Object);
 
-        var settings = new PlatformSettings(new SettingsSerializer(), context.Object);
+        var settings = new TestAppSettings(new SettingsSerializer(), context.Object);
         settings.SetDefaults();
         return settings;
-    }
-
-    /// <summary>
-    /// The settings as a platform part makes them (AppSettings is completed by each platform).
-    /// </summary>
-    private sealed class PlatformSettings(ISettingsSerializer serializer, IOblaRoContext context) : AppSettings(serializer, context)
-    {
-        public override AppSettings CloneEmpty() => new PlatformSettings(Serializer, OblaRoContext);
     }
 
     public void Dispose()

@@ -25,7 +25,7 @@ public class FFmpegTests : IDisposable
     {
         var files = new Mock<FileManager>(new Mock<IWorkList>().Object, new Lazy<INavigationService>(() => null!),
             new Lazy<IMediaContext>(() => _media.Object), new Lazy<IOblaRoContext>(() => _app.Object)) { CallBase = true };
-        var settings = new PlatformSettings(new SettingsSerializer(), _app.Object);
+        var settings = new TestAppSettings(new SettingsSerializer(), _app.Object);
         settings.SetDefaults();
         // As the Windows settings make them, with the device option "None": this machine has no
         // NVIDIA, Intel or Media Foundation encoder.
@@ -41,11 +41,6 @@ public class FFmpegTests : IDisposable
     }
 
     public void Dispose() => Directory.Delete(_folder, true);
-
-    private sealed class PlatformSettings(ISettingsSerializer serializer, IOblaRoContext context) : AppSettings(serializer, context)
-    {
-        public override AppSettings CloneEmpty() => new PlatformSettings(Serializer, OblaRoContext);
-    }
 
     private static string Tool(string name)
         => Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator)

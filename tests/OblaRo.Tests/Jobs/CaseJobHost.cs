@@ -1,8 +1,4 @@
 using Autofac;
-using Autofac.Core;
-using Autofac.Core.Activators.Delegate;
-using Autofac.Core.Lifetime;
-using Autofac.Core.Registration;
 using Autofac.Extras.MvvmCross;
 using Moq;
 using MvvmCross;
@@ -30,35 +26,7 @@ namespace OblaRo.Tests.Jobs;
 /// </remarks>
 public sealed class CaseJobHost : IAsyncDisposable
 {
-    public class TestCommandManager(Lazy<ICommands> commands, Func<IHotkey> hotkeyFactory, Func<string, IHotkey> stringHotkeyFactory,
-        Lazy<ICommandContext> commandContext, Lazy<IOblaRoContext> oblaRoContext)
-        : CommandManager(commands, hotkeyFactory, stringHotkeyFactory, commandContext, oblaRoContext);
-
-    private sealed class PlatformSettings(ISettingsSerializer serializer, IOblaRoContext context) : AppSettings(serializer, context)
-    {
-        public override AppSettings CloneEmpty() => new PlatformSettings(Serializer, OblaRoContext);
-    }
-
     private sealed class MainThread : SynchronousDispatcher, IMainThreadDispatcher;
-
-    /// <summary>
-    /// A mock for each interface nothing registers, commands excepted.
-    /// </summary>
-    private sealed class PlatformMocks : IRegistrationSource
-    {
-        public bool IsAdapterForIndividualComponents => false;
-
-        public IEnumerable<IComponentRegistration> RegistrationsFor(Service service, Func<Service, IEnumerable<Autofac.Core.ServiceRegistration>> registrationAccessor)
-        {
-            if (service is not TypedService { ServiceType: { IsInterface: true } type } || type.ContainsGenericParameters
-                || typeof(ICommand).IsAssignableFrom(type) || registrationAccessor(service).Any())
-                return [];
-
-            var activator = new DelegateActivator(type, (_, _) => ((Mock)Activator.CreateInstance(typeof(Mock<>).MakeGenericType(type))!).Object);
-            return [new ComponentRegistration(Guid.NewGuid(), activator, new RootScopeLifetime(), InstanceSharing.Shared,
-                InstanceOwnership.OwnedByLifetimeScope, [service], new Dictionary<string, object?>())];
-        }
-    }
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("oblaro-jobs").FullName;
     public Mock<IOblaRoContext> App { get; } = new() { DefaultValue = DefaultValue.Mock };
@@ -90,12 +58,12 @@ public sealed class CaseJobHost : IAsyncDisposable
         builder.Register(_ => Navigation.Object).As<INavigationService>().SingleInstance();
         builder.Register(c => new Mock<FileManager>(c.Resolve<IWorkList>(), c.Resolve<Lazy<INavigationService>>(),
             c.Resolve<Lazy<IMediaContext>>(), c.Resolve<Lazy<IOblaRoContext>>()) { CallBase = true }.Object).As<IFileManager>().SingleInstance();
-        builder.RegisterSource(new PlatformMocks());
+        builder.RegisterSource(new PlatformMocks(skipCommands: true));
         Container = builder.Build();
         // The command registry resolves the commands through MvvmCross's provider once, on first use.
         Mvx.IoCProvider = new AutofacMvxIocProvider(Container);
 
-        var settings = new PlatformSettings(new SettingsSerializer(), App.Object);
+        var settings = new TestAppSettings(new SettingsSerializer(), App.Object);
         settings.SetDefaults();
         App.Setup(a => a.AppSettings).Returns(settings);
         App.Setup(a => a.AppMessenger).Returns(new CommunityToolkitMessenger(new Lazy<IOblaRoContext>(() => App.Object)));

@@ -26,11 +26,6 @@ public class MediaFileTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    private sealed class PlatformSettings(ISettingsSerializer serializer, IOblaRoContext context) : AppSettings(serializer, context)
-    {
-        public override AppSettings CloneEmpty() => new PlatformSettings(Serializer, OblaRoContext);
-    }
-
     /// <summary>
     /// A media context over the core's own FileManager; nothing is shown, so unloading finds no
     /// views.
@@ -42,7 +37,7 @@ public class MediaFileTests : IDisposable
         var files = new Mock<FileManager>(new Mock<IWorkList>().Object, new Lazy<INavigationService>(() => null!),
             new Lazy<IMediaContext>(() => media.Object), new Lazy<IOblaRoContext>(() => app.Object)) { CallBase = true };
         app.Setup(a => a.FileManager).Returns(files.Object);
-        var settings = new PlatformSettings(new SettingsSerializer(), app.Object);
+        var settings = new TestAppSettings(new SettingsSerializer(), app.Object);
         settings.SetDefaults();
         app.Setup(a => a.AppSettings).Returns(settings);
         media.Setup(m => m.FileManager).Returns(files.Object);

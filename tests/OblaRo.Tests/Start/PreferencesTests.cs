@@ -64,7 +64,7 @@ public class PreferencesTests : IDisposable
         var app = new Mock<IOblaRoContext> { DefaultValue = DefaultValue.Mock };
         app.Setup(a => a.Paths).Returns(paths.Object);
         app.Setup(a => a.FileManager).Returns(fileManager.Object);
-        var settings = new PlatformSettings(new SettingsSerializer(), app.Object);
+        var settings = new TestAppSettings(new SettingsSerializer(), app.Object);
         settings.SetDefaults();
         app.Setup(a => a.AppSettings).Returns(settings);
         app.Setup(a => a.AppMessenger).Returns(new CommunityToolkitMessenger(new Lazy<IOblaRoContext>(() => app.Object)));
@@ -85,11 +85,6 @@ public class PreferencesTests : IDisposable
         builder.Register(_ => Mock.Of<OblaRo.Threading.IWorkList>()).As<OblaRo.Threading.IWorkList>().SingleInstance();
         builder.Register(_ => Mock.Of<ICommandManager>()).As<ICommandManager>().SingleInstance();
         return (builder.Build().Resolve<IResetSettingsCommand>(), settings);
-    }
-
-    private sealed class PlatformSettings(ISettingsSerializer serializer, IOblaRoContext context) : AppSettings(serializer, context)
-    {
-        public override AppSettings CloneEmpty() => new PlatformSettings(Serializer, OblaRoContext);
     }
 
     public void Dispose()

@@ -1,8 +1,4 @@
 using Autofac;
-using Autofac.Core;
-using Autofac.Core.Activators.Delegate;
-using Autofac.Core.Lifetime;
-using Autofac.Core.Registration;
 using Moq;
 using OblaRo.Collections;
 using OblaRo.Services;
@@ -18,26 +14,6 @@ namespace OblaRo.Tests.Start;
 /// </summary>
 public class StartTests
 {
-    private sealed class PlatformMocks : IRegistrationSource
-    {
-        public bool IsAdapterForIndividualComponents => false;
-
-        public IEnumerable<IComponentRegistration> RegistrationsFor(Service service, Func<Service, IEnumerable<Autofac.Core.ServiceRegistration>> registrationAccessor)
-        {
-            if (service is not TypedService { ServiceType: { IsInterface: true } type } || type.ContainsGenericParameters || registrationAccessor(service).Any())
-                return [];
-
-            var activator = new DelegateActivator(type, (_, _) =>
-            {
-                var mock = (Mock)Activator.CreateInstance(typeof(Mock<>).MakeGenericType(type))!;
-                mock.DefaultValue = DefaultValue.Mock;
-                return mock.Object;
-            });
-            return [new ComponentRegistration(Guid.NewGuid(), activator, new RootScopeLifetime(), InstanceSharing.Shared,
-                InstanceOwnership.OwnedByLifetimeScope, [service], new Dictionary<string, object?>())];
-        }
-    }
-
     [Fact]
     public void The_setup_container_resolves_the_app_context_and_the_main_view_model()
     {
@@ -51,7 +27,7 @@ public class StartTests
         };
         var builder = new ContainerBuilder();
         builder.Register(assemblies.AsReadOnlyArray());
-        builder.RegisterSource(new PlatformMocks());
+        builder.RegisterSource(new PlatformMocks(skipCommands: false, DefaultValue.Mock));
         using var container = builder.Build();
 
         var context = container.Resolve<IOblaRoContext>();

@@ -1,8 +1,4 @@
 using Autofac;
-using Autofac.Core;
-using Autofac.Core.Activators.Delegate;
-using Autofac.Core.Lifetime;
-using Autofac.Core.Registration;
 using Moq;
 using MvvmCross.Navigation;
 using MvvmCross.Presenters.Hints;
@@ -29,29 +25,6 @@ namespace OblaRo.Tests.ViewModels;
 /// </summary>
 public class ViewModelTests
 {
-    /// <summary>
-    /// A mock for each interface nothing registers.
-    /// </summary>
-    private sealed class PlatformMocks : IRegistrationSource
-    {
-        public bool IsAdapterForIndividualComponents => false;
-
-        public IEnumerable<IComponentRegistration> RegistrationsFor(Service service, Func<Service, IEnumerable<Autofac.Core.ServiceRegistration>> registrationAccessor)
-        {
-            if (service is not TypedService { ServiceType: { IsInterface: true } type } || type.ContainsGenericParameters || registrationAccessor(service).Any())
-                return [];
-
-            var activator = new DelegateActivator(type, (_, _) =>
-            {
-                var mock = (Mock)Activator.CreateInstance(typeof(Mock<>).MakeGenericType(type))!;
-                mock.DefaultValue = DefaultValue.Mock;
-                return mock.Object;
-            });
-            return [new ComponentRegistration(Guid.NewGuid(), activator, new RootScopeLifetime(), InstanceSharing.Shared,
-                InstanceOwnership.OwnedByLifetimeScope, [service], new Dictionary<string, object?>())];
-        }
-    }
-
     /// <summary>
     /// Shows a view model as a view would: attached, then appearing and appeared; a close hint
     /// tells it its view closed.
@@ -115,7 +88,7 @@ public class ViewModelTests
         builder.RegisterInstance(app.Object).As<IOblaRoContext>();
         builder.RegisterInstance(navigation.Object).As<INavigationService>();
         builder.RegisterInstance(new Mock<ICommandManager> { DefaultValue = DefaultValue.Mock }.Object).As<ICommandManager>();
-        builder.RegisterSource(new PlatformMocks());
+        builder.RegisterSource(new PlatformMocks(skipCommands: false, DefaultValue.Mock));
         using var container = builder.Build();
 
         var prompt = container.Resolve<ITextPromptDialogViewModel>();
