@@ -1,17 +1,13 @@
 using System.Linq;
 using OblaRo.Drawing;
-using SkiaSharp;
 
 namespace OblaRo.Extensions;
 
 /// <summary>
-/// Colours for SkiaSharp, and which drawings the Skia background layer of a canvas drawing takes
-/// part in.
+/// Which drawings the Skia background layer of a canvas drawing takes part in.
 /// </summary>
 public static class SkiaExtensions
 {
-    public static SKColor ToSKColor(this Color color) => new(color.R, color.G, color.B, color.A);
-
     /// <summary>
     /// An image drawing, whose background layer is the image that blended children are drawn over.
     /// </summary>

@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using OblaRo.Drawing;
+using OblaRo.Extensions;
 using SkiaSharp;
 using ShapeRectangle = OblaRo.Spatial.Rectangle;
 
@@ -159,12 +160,12 @@ internal sealed class ImageStamps
 
         if (fill is { } f)
         {
-            using var paint = new SKPaint { Color = ToSk(f), IsAntialias = true, Style = SKPaintStyle.Fill };
+            using var paint = new SKPaint { Color = f.ToSKColor(), IsAntialias = true, Style = SKPaintStyle.Fill };
             canvas.DrawRoundRect(rect, radius, radius, paint);
         }
         if (strokeColor is { } c && stroke!.Thickness > 0)
         {
-            using var paint = new SKPaint { Color = ToSk(c), IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = stroke.Thickness };
+            using var paint = new SKPaint { Color = c.ToSKColor(), IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = stroke.Thickness };
             canvas.DrawRoundRect(rect, radius, radius, paint);
         }
     }
@@ -181,7 +182,7 @@ internal sealed class ImageStamps
             format.FontVariant.HasFlag(FontVariant.Italic) ? SKFontStyleSlant.Italic : SKFontStyleSlant.Upright);
         using var typeface = SKTypeface.FromFamilyName(format.FontFamily, style);
         using var font = new SKFont(typeface, format.FontSize);
-        using var paint = new SKPaint { Color = ToSk(text.Style.Fill?.PredominantColor ?? new Color(0xff, 0, 0, 0)), IsAntialias = true };
+        using var paint = new SKPaint { Color = (text.Style.Fill?.PredominantColor ?? new Color(0xff, 0, 0, 0)).ToSKColor(), IsAntialias = true };
         var b = text.Bounds;
         // The text box's top is at the ascent above the baseline (Skia's ascent is negative).
         var baseline = b.Top - font.Metrics.Ascent;
@@ -194,7 +195,6 @@ internal sealed class ImageStamps
         canvas.DrawText(text.Text, x, baseline, align, font, paint);
     }
 
-    internal static SKColor ToSk(Color c) => new(c.R, c.G, c.B, c.A);
 
     private static bool IsPng(byte[] image)
         => image.Length >= PngSignature.Length && image.Take(PngSignature.Length).SequenceEqual(PngSignature);

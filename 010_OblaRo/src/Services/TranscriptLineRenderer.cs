@@ -1,6 +1,6 @@
 using OblaRo.Data;
 using OblaRo.Drawing;
-using OblaRo.Media;
+using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Settings;
 using OblaRo.Threading;
@@ -99,8 +99,8 @@ public class TranscriptLineRenderer : ITranscriptLineRenderer
         using var bitmap = new SKBitmap(imageWidth, imageHeight);
         using (var canvas = new SKCanvas(bitmap))
         {
-            canvas.Clear(settings.BackgroundFill?.PredominantColor is { } background ? ImageStamps.ToSk(background) : SKColors.Transparent);
-            using var paint = new SKPaint { Color = ImageStamps.ToSk(style.Fill?.PredominantColor ?? new Color(0xff, 0, 0, 0)), IsAntialias = true };
+            canvas.Clear(settings.BackgroundFill?.PredominantColor is { } background ? background.ToSKColor() : SKColors.Transparent);
+            using var paint = new SKPaint { Color = (style.Fill?.PredominantColor ?? new Color(0xff, 0, 0, 0)).ToSKColor(), IsAntialias = true };
             // Skia's ascent is negative: the first baseline lies that far below the top padding.
             var baseline = padding.Top * scale - font.Metrics.Ascent;
             foreach (var (pageLine, text) in rows)
