@@ -61,7 +61,7 @@ namespace OblaRo.Windows
 		/// <summary>
 		/// A hotkey needs a key other than a modifier key alone, or a typed character.
 		/// </summary>
-		public bool IsValid => !string.IsNullOrEmpty(_text) || (_key != Key.None && !WpfKeyHelper.IsModifierKey(_key));
+		public bool IsValid => !string.IsNullOrEmpty(_text) || WpfKeyHelper.IsValidHotkey(_key);
 
 		public override string DisplayName
 		{

@@ -33,11 +33,9 @@ public static class WpfKeyHelper
     /// <summary>
     /// A hotkey needs a key other than a modifier key on its own.
     /// </summary>
-    public static bool IsValidHotkey(KeyEventArgs e)
-    {
-        var key = GetKey(e);
-        return key != Key.None && !IsModifierKey(key);
-    }
+    public static bool IsValidHotkey(KeyEventArgs e) => IsValidHotkey(GetKey(e));
+
+    public static bool IsValidHotkey(Key key) => key != Key.None && !IsModifierKey(key);
 
     public static bool IsModifierKey(Key key)
     {
