@@ -26,19 +26,15 @@ public class SkiaDrawingVisual : OwnedDrawingVisual
 
     public void InvalidateCache(Extent area)
     {
-        InvalidateRender();
+        InvalidateCache();
     }
 
     /// <summary>
-    /// Marks the layer for drawing again, its cache too when asked.
+    /// Marks the layer for drawing again; the layer keeps no cache apart from its drawing, so
+    /// invalidating the cache asks for nothing more.
     /// </summary>
     public void InvalidateRender(bool invalidateCache)
     {
-        if (invalidateCache)
-        {
-            InvalidateCache();
-        }
-
         InvalidateRender();
     }
 }
