@@ -40,12 +40,11 @@ public class TextSelectionIndicator : SelectionIndicator {
     }
 
     /// <summary>
-    /// The selection indicator of a drawing for the canvas view model that shows it and takes
-    /// input: one that edits the text in place for a text drawing while the text or select tool is
-    /// in use, a plain selection indicator otherwise. Null when no such view model shows the
-    /// drawing's canvas.
+    /// The indicator that edits a text drawing's text in place, for the canvas view model that
+    /// shows it and takes input, while the text or select tool is in use. Null for any other
+    /// drawing or tool, or when no such view model shows the drawing's canvas.
     /// </summary>
-    public static SelectionIndicator? CreateFromTextSelection(ItemVisual<CanvasDrawing> target, CanvasToolSettings? toolSettings) {
+    public static TextSelectionIndicator? CreateFromTextSelection(ItemVisual<CanvasDrawing> target, CanvasToolSettings? toolSettings) {
         var canvas = target.Item.Canvas;
         var viewModel = target.CanvasContext.VisibleViewModels.FirstOrDefault(vm =>
             vm.IsInteractionEnabled && vm.Content?.ReadOnly.Contains(canvas) == true);
@@ -56,7 +55,7 @@ public class TextSelectionIndicator : SelectionIndicator {
         bool isTextTool = toolSettings?.IsTextToolSelected == true || toolSettings?.IsSelectToolSelected == true;
         return target.Item.Shape is TextBoundary && isTextTool
             ? new TextSelectionIndicator(target, viewModel)
-            : new SelectionIndicator(target, viewModel);
+            : null;
     }
 
     public bool BeginEditingText() {
