@@ -124,8 +124,8 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
     /// <paramref name="minSize"/> on both sides is undone. A zoom (no placed visual) shows the
     /// rubber band's area of the drawing and is recorded for undo. A new annotation joins its
     /// parent if it is not there yet (a rubber-band placement), is recorded for undo as added, and
-    /// a text note then opens for typing. The rubber band leaves the canvas and the placement
-    /// indicator the indicator layer.
+    /// a text note then opens for typing. The placement indicator leaves the indicator layer, a
+    /// rubber band with the proxy it drew on the canvas.
     /// </summary>
     private bool EndPlacement(PlacementIndicator? indicator, CanvasDrawingVisual? placedVisual, Size minSize,
         CanvasDrawingVisual annotatedVisual, CancellationToken token)
@@ -135,11 +135,6 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             Log.Info("Placement below the minimum size; undone.");
             CancelPlacement();
             return false;
-        }
-
-        if (indicator is RubberBandIndicator)
-        {
-            annotatedVisual.Children.Remove(indicator.Target);
         }
 
         _ = Indicators?.ClearPlacement();
@@ -186,7 +181,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
     /// <summary>
     /// Undoes a placement that did not finish: the new annotation leaves its parent (its visual
     /// follows) with nothing recorded for undo, and a placement indicator still shown leaves the
-    /// indicator layer with the rubber band it drew on the canvas.
+    /// indicator layer (a rubber band with the proxy it drew on the canvas).
     /// </summary>
     private void CancelPlacement()
     {
@@ -198,18 +193,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             annotation.Parent?.Children.Remove(annotation);
         }
 
-        IndicatorContainer? indicators = Indicators;
-        if (indicators == null)
-        {
-            return;
-        }
-
-        foreach (RubberBandIndicator band in indicators.Children.OfType<RubberBandIndicator>())
-        {
-            band.Target.Parent?.Children.Remove(band.Target);
-        }
-
-        _ = indicators.ClearPlacement();
+        _ = Indicators?.ClearPlacement();
     }
 
     /// <summary>

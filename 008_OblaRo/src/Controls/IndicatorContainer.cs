@@ -170,11 +170,19 @@ public class IndicatorContainer : ViewControl<ICanvasViewModel>
         }
     }
 
+    /// <summary>
+    /// Takes the indicator off the layer; a rubber band also takes the proxy it drew on the canvas
+    /// off its visual.
+    /// </summary>
     private void Remove(ManipulationIndicator indicator)
     {
         indicator.EndEdit -= HandleIndicatorEndEdit;
         indicator.EndEdit -= HandleSelectionEndEdit;
         Children.Remove(indicator);
+        if (indicator is RubberBandIndicator band)
+        {
+            band.Target.Parent?.Children.Remove(band.Target);
+        }
     }
 
     private void HandleSelectedContentChanged(object? sender, CollectionChangeEventArgs<CanvasDrawing> e)
