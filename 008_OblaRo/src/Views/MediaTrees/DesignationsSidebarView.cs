@@ -1,6 +1,5 @@
 using OblaRo.ViewModels.MediaTrees;
 using OblaRo.Windows.Views;
-using System.Windows;
 
 namespace OblaRo.Views.MediaTrees
 {
@@ -16,7 +15,5 @@ namespace OblaRo.Views.MediaTrees
 		{
 			this.InitializeComponent();
 		}
-
-		private void HandleAddClick(object sender, RoutedEventArgs e) => (this.ViewModel as DesignationsSidebarViewModel)?.HandleAddClick();
 	}
 }

@@ -17,7 +17,5 @@ namespace OblaRo.Views.MediaTrees {
 
       this.InitializeComponent();
     }
-
-    private void HandleAddClick(object sender, RoutedEventArgs e) => (this.ViewModel as TimelineScriptsSidebarViewModel)?.HandleAddClick();
   }
 }

@@ -27,6 +27,7 @@ public interface IMediaSidebarViewModel : IMediaTreeViewModel, IDockableViewMode
     string AddCaption { get; set; }
     bool CanAdd { get; set; }
     bool IsAddEnabled { get; set; }
+    void HandleAddClick();
 }
 
 /// <summary>
