@@ -1,11 +1,14 @@
+using System.Collections.Specialized;
+
 namespace OblaRo.Collections;
 
 /// <summary>
 /// An indexed list that raises <see cref="ItemsChanging"/> while each edit is applied (inside its
-/// lock) and <see cref="ItemsChanged"/> after it, with the changes the edit made.
+/// lock) and <see cref="ItemsChanged"/> after it, with the changes the edit made; views bound to it
+/// are told through <see cref="CollectionChanged"/>.
 /// </summary>
 [Serializable]
-public class ObservableList<T> : IndexedList<T>, IObservableList<T>
+public class ObservableList<T> : IndexedList<T>, IObservableList<T>, INotifyCollectionChanged
 {
     public ObservableList()
     {
@@ -44,6 +47,8 @@ public class ObservableList<T> : IndexedList<T>, IObservableList<T>
     /// Raised after an edit that removed items, with the items removed.
     /// </summary>
     public event EventHandler<ItemsEventArgs<T>>? ItemsRemoved;
+
+    public event NotifyCollectionChangedEventHandler? CollectionChanged;
 
     private event EventHandler<CollectionChangeEventArgs>? ItemsChangingUntyped;
 
@@ -88,6 +93,7 @@ public class ObservableList<T> : IndexedList<T>, IObservableList<T>
                 _ = Notifier.RaiseEvent(ItemsAdded, new ItemsEventArgs<T>(changes.Added));
             if (changes.Removed.Count > 0)
                 _ = Notifier.RaiseEvent(ItemsRemoved, new ItemsEventArgs<T>(changes.Removed));
+            CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
     }
 
