@@ -1,25 +1,24 @@
 namespace OblaRo.Data
 {
     /// <summary>
-    /// Classifies filter operators into overlapping groups; NotMatches is both an inequality and a
-    /// text match, so callers may see true from more than one of these.
+    /// Classifies filter operators as inequalities, bitwise operators or text matches; EqualTo is
+    /// none of these, and no operator is in more than one group.
     /// </summary>
     public static class FilterOperatorExtensions
     {
         /// <summary>
         /// True for every operator whose match excludes the compared value or bounds it, not only
-        /// NotEqual; Equal, Matches, Like and the bitwise operators return false.
+        /// NotEqualTo; EqualTo, the text matches and the bitwise operators return false.
         /// </summary>
         public static bool IsInequality(this FilterOperator op)
         {
             switch(op)
             {
-                case FilterOperator.NotEqual:
-                case FilterOperator.GreaterThanOrEqual:
+                case FilterOperator.NotEqualTo:
+                case FilterOperator.GreaterThanOrEqualTo:
                 case FilterOperator.GreaterThan:
-                case FilterOperator.LessThanOrEqual:
+                case FilterOperator.LessThanOrEqualTo:
                 case FilterOperator.LessThan:
-                case FilterOperator.NotMatches:
                     return true;
                 default:
                     return false;
@@ -39,16 +38,15 @@ namespace OblaRo.Data
         }
 
         /// <summary>
-        /// Like is grouped with Matches and NotMatches, so it counts as a text match but not as an
-        /// inequality.
+        /// Contains and BeginsWith (the pattern matches) are grouped with Matches as text matches.
         /// </summary>
         public static bool IsTextMatch(this FilterOperator op)
         {
             switch (op)
             {
                 case FilterOperator.Matches:
-                case FilterOperator.NotMatches:
-                case FilterOperator.Like:
+                case FilterOperator.Contains:
+                case FilterOperator.BeginsWith:
                     return true;
                 default:
                     return false;

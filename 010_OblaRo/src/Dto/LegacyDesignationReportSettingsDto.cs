@@ -19,7 +19,6 @@ namespace OblaRo.Dto {
             ShowInViewer = NullableDto.Create(s.ShowInViewer);
             ShowInFilesystem = NullableDto.Create(s.ShowInFilesystem);
             PrintColorKey = NullableDto.Create(s.PrintColorKey);
-            OutputFolderPath = s.OutputFolderPath;
             ReportType = NullableDto.Create(s.ReportType);
             IncludeCoverPage = NullableDto.Create(s.IncludeCoverPage);
             FilenameFormat = NullableDto.Create(s.FilenameFormat);
@@ -38,8 +37,6 @@ namespace OblaRo.Dto {
             if(ShowInViewer.TryGetValue(out bool showInViewer)) destination.ShowInViewer = showInViewer;
             if(ShowInFilesystem.TryGetValue(out bool showInFilesystem)) destination.ShowInFilesystem = showInFilesystem;
             if(PrintColorKey.TryGetValue(out bool printColorKey)) destination.PrintColorKey = printColorKey;
-            // Only a null path is skipped, so an empty string still overwrites the destination.
-            if(OutputFolderPath != null) destination.OutputFolderPath = OutputFolderPath;
             if(ReportType.TryGetValue(out DesignationReportType type)) destination.ReportType = type;
             if(FilenameFormat.TryGetValue(out FilenameFormat filenameFormat)) destination.FilenameFormat = filenameFormat;
             if(FileType.TryGetValue(out FileType fileType)) destination.FileType = fileType;
@@ -51,6 +48,10 @@ namespace OblaRo.Dto {
         public NullableDto<bool> ConfirmBeforeOverwrite { get; set; }
         public NullableDto<bool> ShowInFilesystem { get; set; }
         public NullableDto<bool> PrintColorKey { get; set; }
+        /// <summary>
+        /// Neither set nor copied: the legacy settings hold no folder; a legacy report is written to
+        /// its report context's folder (the case's reports folder).
+        /// </summary>
         public string OutputFolderPath { get; set; }
         public NullableDto<DesignationReportType> ReportType { get; set; }
         public NullableDto<FilenameFormat> FilenameFormat { get; set; }

@@ -16,7 +16,6 @@ namespace OblaRo.Dto {
             ShowInViewer = NullableDto.Create(s.ShowInViewer);
             ShowInFilesystem = NullableDto.Create(s.ShowInFilesystem);
             PrintColorKey = NullableDto.Create(s.PrintColorKey);
-            OutputFolderPath = s.OutputFolderPath;
             ReportType = NullableDto.Create(s.ReportType);
             IsFirstPageFull = NullableDto.Create(s.IsFirstPageFull);
             IsWordWrapEnabled = NullableDto.Create(s.IsWordWrapEnabled);
@@ -41,7 +40,6 @@ namespace OblaRo.Dto {
             if(ShowInViewer.TryGetValue(out bool showInViewer)) destination.ShowInViewer = showInViewer;
             if(ShowInFilesystem.TryGetValue(out bool showInFilesystem)) destination.ShowInFilesystem = showInFilesystem;
             if(PrintColorKey.TryGetValue(out bool printColorKey)) destination.PrintColorKey = printColorKey;
-            if(OutputFolderPath != null) destination.OutputFolderPath = OutputFolderPath;
             if(ReportType.TryGetValue(out TranscriptReportType type)) destination.ReportType = type;
             if(IsFirstPageFull.TryGetValue(out bool isFirstPageFull)) destination.IsFirstPageFull = isFirstPageFull;
             if(IsWordWrapEnabled.TryGetValue(out bool isWordWrapEnabled)) destination.IsWordWrapEnabled = isWordWrapEnabled;
@@ -67,6 +65,10 @@ namespace OblaRo.Dto {
         public NullableDto<bool> ConfirmBeforeOverwrite { get; set; }
         public NullableDto<bool> ShowInFilesystem { get; set; }
         public NullableDto<bool> PrintColorKey { get; set; }
+        /// <summary>
+        /// Neither set nor copied: the legacy settings hold no folder; a legacy report is written to
+        /// its report context's folder (the case's reports folder).
+        /// </summary>
         public string OutputFolderPath { get; set; }
         public NullableDto<TranscriptReportType> ReportType { get; set; }
         public NullableDto<bool> IsFirstPageFull { get; set; }
