@@ -1,3 +1,7 @@
+using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.ViewModels.Diagnostics;
+
 namespace OblaRo.Windows.Views.Diagnostics;
 
 /// <summary>
@@ -13,4 +17,18 @@ public partial class DatabaseBackupView
     public DatabaseBackupView() {
         InitializeComponent();
     }
+
+    private DatabaseBackupViewModel? Backup => this.ViewModel as DatabaseBackupViewModel;
+
+    private void HandleCreateBackupClick(object sender, RoutedEventArgs e) => this.Backup?.CreateBackup().HandleFaulted();
+
+    private void HandleCheckBackupsClick(object sender, RoutedEventArgs e) => this.Backup?.CheckBackups().HandleFaulted();
+
+    private void HandleCancelCheckClick(object sender, RoutedEventArgs e) => this.Backup?.CancelCheck();
+
+    private void HandleRestoreClick(object sender, RoutedEventArgs e) => this.Backup?.RestoreSelectedBackup().HandleFaulted();
+
+    private void HandleDeleteClick(object sender, RoutedEventArgs e) => this.Backup?.DeleteSelectedBackup().HandleFaulted();
+
+    private void HandleShowInFilesystemClick(object sender, RoutedEventArgs e) => this.Backup?.ShowSelectedBackupInFilesystem().HandleFaulted();
 }

@@ -1,3 +1,7 @@
+using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.ViewModels.Diagnostics;
+
 namespace OblaRo.Windows.Views.Diagnostics;
 
 /// <summary>
@@ -13,4 +17,10 @@ public partial class DatabaseFirstAidView
     public DatabaseFirstAidView() {
         InitializeComponent();
     }
+
+    private DatabaseFirstAidViewModel? FirstAid => this.ViewModel as DatabaseFirstAidViewModel;
+
+    private void HandleBrowseClick(object sender, RoutedEventArgs e) => this.FirstAid?.BrowseForDatabase().HandleFaulted();
+
+    private void HandleRecoverClick(object sender, RoutedEventArgs e) => this.FirstAid?.RecoverDatabase().HandleFaulted();
 }

@@ -12,6 +12,12 @@ public partial class DatabaseToolsView : DatabaseToolsViewBase
     public DatabaseToolsView() {
         InitializeComponent();
     }
+
+    private void HandleOptimizeClick(object sender, System.Windows.RoutedEventArgs e) => this.ViewModel.SelectedToolModel = this.ViewModel.OptimizeModel;
+
+    private void HandleBackupClick(object sender, System.Windows.RoutedEventArgs e) => this.ViewModel.SelectedToolModel = this.ViewModel.BackupModel;
+
+    private void HandleFirstAidClick(object sender, System.Windows.RoutedEventArgs e) => this.ViewModel.SelectedToolModel = this.ViewModel.FirstAidModel;
 }
 
 /// <summary>
