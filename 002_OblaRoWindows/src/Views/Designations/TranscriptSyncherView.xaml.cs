@@ -233,6 +233,41 @@ public partial class TranscriptSyncherView : TranscriptSyncherViewBase
         }
     }
 
+    // A line the view model selects (keys, go-to, find) is selected and shown in the grid.
+    public override void OnViewModelAttached(ITranscriptSyncherViewModel viewModel)
+    {
+        base.OnViewModelAttached(viewModel);
+        if (viewModel is TranscriptSyncherViewModel syncher)
+        {
+            syncher.SelectedTranscriptLines.ItemsChanged += (s, e) => this.Dispatcher.InvokeAsync(() =>
+            {
+                var line = syncher.SelectedTranscriptLines.ReadOnly.FirstOrDefault();
+                if (line is not null && this.TranscriptGrid.SelectedItem != line)
+                {
+                    this.TranscriptGrid.SelectedItem = line;
+                    this.TranscriptGrid.ScrollIntoView(line);
+                }
+            });
+        }
+    }
+
+    // The grid's selected line is the view model's selected line.
+    private void TranscriptGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (this.TranscriptGrid.SelectedItem is ITranscriptLineViewModel line)
+        {
+            this.ViewModel?.SelectLine(line);
+        }
+    }
+
+    private void HandleFindNextClick(object sender, RoutedEventArgs e) => this.ViewModel?.FindNext();
+
+    private void HandleFindPreviousClick(object sender, RoutedEventArgs e) => this.ViewModel?.FindPrevious();
+
+    private void HandleValidateSyncClick(object sender, RoutedEventArgs e) => this.ViewModel?.ValidateSync().HandleFaulted();
+
+    private void HandleSaveClick(object sender, RoutedEventArgs e) => this.ViewModel?.SaveTranscript().HandleFaulted();
+
     private void TranscriptGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         var viewModel = this.ViewModel;
