@@ -1,3 +1,6 @@
+using System.Windows;
+using OblaRo.ViewModels.Designations;
+
 namespace OblaRo.Windows.Views.Designations;
 
 /// <summary>
@@ -13,6 +16,18 @@ public partial class EditDepositionOrderView
     public EditDepositionOrderView() {
         InitializeComponent();
     }
+
+    private EditDepositionOrderViewModel? Order => this.ViewModel as EditDepositionOrderViewModel;
+
+    private void HandleSortByIdClick(object sender, RoutedEventArgs e) => this.Order?.SortById();
+
+    private void HandleSortByDeponentNameClick(object sender, RoutedEventArgs e) => this.Order?.SortByDeponentName();
+
+    private void HandleSortByDateClick(object sender, RoutedEventArgs e) => this.Order?.SortByDate();
+
+    private void HandleMoveUpClick(object sender, RoutedEventArgs e) => this.Order?.MoveSelectedUp();
+
+    private void HandleMoveDownClick(object sender, RoutedEventArgs e) => this.Order?.MoveSelectedDown();
 }
     
 /// <summary>

@@ -12,4 +12,13 @@ public partial class DisplaysView
     public DisplaysView() {
         InitializeComponent();
     }
+
+    private void HandleDisplayLayoutSizeChanged(object sender, System.Windows.SizeChangedEventArgs e)
+    {
+        if (this.ViewModel is OblaRo.ViewModels.Diagnostics.DisplaysViewModel displays)
+        {
+            displays.LayoutWidth = (float)e.NewSize.Width;
+            displays.LayoutHeight = (float)e.NewSize.Height;
+        }
+    }
 }

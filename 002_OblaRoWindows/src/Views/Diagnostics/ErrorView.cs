@@ -1,3 +1,5 @@
+using OblaRo.Extensions;
+
 namespace OblaRo.Windows.Views.Diagnostics;
 
 /// <summary>
@@ -12,6 +14,9 @@ public partial class ErrorView : ErrorViewBase
     public ErrorView() {
         InitializeComponent();
     }
+
+    private void HandleCopyAllClick(object sender, System.Windows.RoutedEventArgs e)
+        => (this.ViewModel as OblaRo.ViewModels.Diagnostics.ErrorViewModel)?.CopyAllToClipboard().HandleFaulted();
 }
     
 /// <summary>

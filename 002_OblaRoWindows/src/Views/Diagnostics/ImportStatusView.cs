@@ -1,3 +1,5 @@
+using OblaRo.Extensions;
+
 namespace OblaRo.Windows.Views.Diagnostics;
 
 /// <summary>
@@ -13,6 +15,9 @@ public partial class ImportStatusView
     public ImportStatusView() {
         InitializeComponent();
     }
+
+    private void HandleSaveErrorsClick(object sender, System.Windows.RoutedEventArgs e)
+        => (this.ViewModel as OblaRo.ViewModels.Diagnostics.ImportStatusViewModel)?.SaveErrors().HandleFaulted();
 }
 
 /// <summary>
