@@ -1,3 +1,5 @@
+using OblaRo.Extensions;
+
 namespace OblaRo.Windows.Views.Diagnostics;
 
 /// <summary>
@@ -12,6 +14,12 @@ public partial class MonkeyView : MonkeyViewBase
     public MonkeyView() {
         InitializeComponent();
     }
+
+    private OblaRo.ViewModels.Diagnostics.MonkeyViewModel? Monkey => this.ViewModel as OblaRo.ViewModels.Diagnostics.MonkeyViewModel;
+
+    private void HandleStartClick(object sender, System.Windows.RoutedEventArgs e) => this.Monkey?.StartMonkey().HandleFaulted();
+
+    private void HandleStopClick(object sender, System.Windows.RoutedEventArgs e) => this.Monkey?.StopMonkey().HandleFaulted();
 }
     
 /// <summary>

@@ -7,7 +7,7 @@ namespace OblaRo.Windows.Views.Diagnostics
     {
         public TasksView()
         {
-            // Loads the XAML, whose content is just an empty grid.
+            // Loads the XAML: the list of the view model's background tasks.
             InitializeComponent();
         }
     }
