@@ -1,5 +1,6 @@
 using System.Windows;
 
+using OblaRo.Extensions;
 using OblaRo.ViewModels.MediaRegistration;
 
 namespace OblaRo.Windows.Views.MediaRegistration;
@@ -14,4 +15,10 @@ public partial class IdConflictDialogView : IdConflictDialogViewBase
     {
         InitializeComponent();
     }
+
+    private void HandleKeepBothClick(object sender, RoutedEventArgs e)
+        => (this.ViewModel as IdConflictDialogViewModel)?.HandleKeepBothClick().HandleFaulted();
+
+    private void HandleReplaceClick(object sender, RoutedEventArgs e)
+        => (this.ViewModel as IdConflictDialogViewModel)?.HandleReplaceClick().HandleFaulted();
 } // CLASS: IdConflictDialogView

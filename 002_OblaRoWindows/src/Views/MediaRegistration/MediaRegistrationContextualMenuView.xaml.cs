@@ -1,5 +1,6 @@
 using System.Windows;
 
+using OblaRo.Extensions;
 using OblaRo.ViewModels.MediaRegistration;
 
 namespace OblaRo.Windows.Views.MediaRegistration;
@@ -26,4 +27,14 @@ public partial class MediaRegistrationContextualMenuView
         RoutedEventArgs e
     ) { // METHOD: MenuItem_Click
     } // METHOD: MenuItem_Click
+
+    private MediaRegistrationViewModel? Registration => this.ViewModel?.Target as MediaRegistrationViewModel;
+
+    private void HandleCheckSelectedClick(object sender, RoutedEventArgs e) => this.Registration?.CheckSelected().HandleFaulted();
+
+    private void HandleUncheckSelectedClick(object sender, RoutedEventArgs e) => this.Registration?.UncheckSelected().HandleFaulted();
+
+    private void HandleEditSelectedIdsClick(object sender, RoutedEventArgs e) => this.Registration?.EditSelectedIds().HandleFaulted();
+
+    private void HandleEditSelectedNamesClick(object sender, RoutedEventArgs e) => this.Registration?.EditSelectedNames().HandleFaulted();
 } // CLASS: MediaRegistrationContextualMenuView
