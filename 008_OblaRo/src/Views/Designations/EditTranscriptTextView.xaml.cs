@@ -1,7 +1,10 @@
+using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using OblaRo.Extensions;
+using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Views.Designations;
 
@@ -12,6 +15,49 @@ public partial class EditTranscriptTextView
 	public EditTranscriptTextView() {
 		InitializeComponent();
 	}
+
+	private EditTranscriptTextViewModel? Model => ViewModel as EditTranscriptTextViewModel;
+
+	/// <summary>
+	/// The lines load when the dialog appears and their list raises its own change events (not
+	/// WPF's): the grid re-reads them on each change, and scrolls to the top line the view model
+	/// asks for (go to page, find).
+	/// </summary>
+	public override void OnViewModelAttached(IEditTranscriptTextViewModel viewModel) {
+		base.OnViewModelAttached(viewModel);
+		viewModel.Lines.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(LinesGrid.Items.Refresh);
+		viewModel.PropertyChanged += HandleViewModelPropertyChanged;
+	}
+
+	private void HandleViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e) {
+		if (e.PropertyName == nameof(EditTranscriptTextViewModel.TranscriptTopLine)) {
+			Dispatcher.InvokeAsync(() => {
+				if (Model?.TranscriptTopLine is { } line && LinesGrid.Items.Contains(line)) {
+					LinesGrid.ScrollIntoView(line);
+				}
+			});
+		}
+	}
+
+	private void HandleFindNextClick(object sender, RoutedEventArgs e) => ViewModel?.FindNext();
+
+	private void HandleFindPreviousClick(object sender, RoutedEventArgs e) => ViewModel?.FindPrevious();
+
+	private void HandleReplaceClick(object sender, RoutedEventArgs e) => Model?.Replace();
+
+	private void HandleReplaceAndFindNextClick(object sender, RoutedEventArgs e) => Model?.ReplaceAndFindNext();
+
+	private void HandleReplaceAllClick(object sender, RoutedEventArgs e) => Model?.ReplaceAll();
+
+	private void HandleRevertClick(object sender, RoutedEventArgs e) => Model?.RevertText();
+
+	private void HandleShiftLinesBackwardClick(object sender, RoutedEventArgs e) => Model?.ShiftLineNumbersBackward().HandleFaulted(LogAspect.UI);
+
+	private void HandleShiftLinesForwardClick(object sender, RoutedEventArgs e) => Model?.ShiftLineNumbersForward().HandleFaulted(LogAspect.UI);
+
+	private void HandleShiftPagesBackwardClick(object sender, RoutedEventArgs e) => Model?.ShiftPageNumbersBackward().HandleFaulted(LogAspect.UI);
+
+	private void HandleShiftPagesForwardClick(object sender, RoutedEventArgs e) => Model?.ShiftPageNumbersForward().HandleFaulted(LogAspect.UI);
 
 	#region UI Event Handlers
 

@@ -1,9 +1,12 @@
+using System.ComponentModel;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
+using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.ViewModels.Designations;
 using OblaRo.Windows.Views;
@@ -14,10 +17,79 @@ namespace OblaRo.Views.Designations;
 [ServiceRegistration]
 public partial class TranscriptViewerView : TranscriptViewerViewBase
 {
+    private bool _isSyncingSelection;
+
     public TranscriptViewerView()
     {
         InitializeComponent();
     }
+
+    private TranscriptViewerViewModel? Model => ViewModel as TranscriptViewerViewModel;
+
+    /// <summary>
+    /// The view model's line lists raise their own change events (not WPF's), on any thread: the
+    /// grid re-reads its lines and selection when they change, and scrolls to the top line the
+    /// view model asks for (go to page, find).
+    /// </summary>
+    public override void OnViewModelAttached(ITranscriptViewerViewModel viewModel)
+    {
+        base.OnViewModelAttached(viewModel);
+
+        if (viewModel is not TranscriptViewerViewModel model)
+            return;
+
+        model.TranscriptLines.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(TranscriptGrid.Items.Refresh);
+        model.SelectedTranscriptLines.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(RefreshSelection);
+        model.PropertyChanged += HandleViewModelPropertyChanged;
+    }
+
+    private void HandleViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(ITranscriptViewerViewModel.TranscriptTopLine))
+            Dispatcher.InvokeAsync(() =>
+            {
+                if (ViewModel?.TranscriptTopLine is { } line && TranscriptGrid.Items.Contains(line))
+                    TranscriptGrid.ScrollIntoView(line);
+            });
+    }
+
+    private void TranscriptGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_isSyncingSelection || Model is not { } model)
+            return;
+
+        _isSyncingSelection = true;
+        try
+        {
+            model.SelectedTranscriptLines.SetItems(TranscriptGrid.SelectedItems.OfType<ITranscriptLineViewModel>().ToReadOnly());
+        }
+        finally
+        {
+            _isSyncingSelection = false;
+        }
+    }
+
+    private void RefreshSelection()
+    {
+        if (_isSyncingSelection || Model is not { } model)
+            return;
+
+        _isSyncingSelection = true;
+        try
+        {
+            TranscriptGrid.SelectedItems.Clear();
+            foreach (var line in model.SelectedTranscriptLines.ReadOnly.Where(TranscriptGrid.Items.Contains))
+                TranscriptGrid.SelectedItems.Add(line);
+        }
+        finally
+        {
+            _isSyncingSelection = false;
+        }
+    }
+
+    private void HandleFindNextClick(object sender, RoutedEventArgs e) => ViewModel?.FindNext();
+
+    private void HandleFindPreviousClick(object sender, RoutedEventArgs e) => ViewModel?.FindPrevious();
 
     /// <summary>
     /// Auto-scrolls the grid one unit per mouse move while a drag-selection is held near its top or
