@@ -1,5 +1,8 @@
 using System.ComponentModel.Design;
+using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
+using OblaRo.Collections;
 using OblaRo.ViewModels;
 using OblaRo.Windows.Views;
 
@@ -15,6 +18,26 @@ namespace OblaRo.Views
         {
             InitializeComponent();
         }
+
+        private EditColorViewModel? Model => ViewModel as EditColorViewModel;
+
+        /// <summary>
+        /// The custom colours load when the dialog appears and their list raises its own change
+        /// events (not WPF's), so the list re-reads it on each change.
+        /// </summary>
+        public override void OnViewModelAttached(IEditColorViewModel viewModel)
+        {
+            base.OnViewModelAttached(viewModel);
+            if (viewModel is EditColorViewModel model)
+                model.CustomColors.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(CustomColorList.Items.Refresh);
+        }
+
+        private void HandleCustomColorSelectionChanged(object sender, SelectionChangedEventArgs e)
+            => Model?.SelectedCustomColors.SetItems(CustomColorList.SelectedItems.OfType<IColorViewModel>().ToReadOnly());
+
+        private void HandleAddCustomColorClick(object sender, RoutedEventArgs e) => Model?.AddSelectedToCustomColors();
+
+        private void HandleRemoveCustomColorsClick(object sender, RoutedEventArgs e) => Model?.RemoveSelectedCustomColors();
     }
 
     /// <summary>

@@ -1,11 +1,13 @@
 using System.Windows;
+using OblaRo.Models;
+using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Views.Designations;
 
 /// <summary>
 /// Edits the case's designation highlighters: the list with its ID and name, and the buttons that
-/// add, remove, reorder or reset them.
+/// add, remove, reorder or reset them; a row's colour button opens the colour dialog.
 /// </summary>
 [ServiceRegistration(ServiceInstanceScope.Transient)]
 public partial class EditHighlightersView : EditHighlightersViewBase
@@ -16,6 +18,31 @@ public partial class EditHighlightersView : EditHighlightersViewBase
     }
 
     private EditHighlightersViewModel? Model => ViewModel as EditHighlightersViewModel;
+
+    /// <summary>
+    /// The highlighters load after the dialog appears and their list raises its own change events
+    /// (not WPF's), so the list re-reads it on each change.
+    /// </summary>
+    public override void OnViewModelAttached(IEditHighlightersViewModel viewModel)
+    {
+        base.OnViewModelAttached(viewModel);
+        if (viewModel is EditHighlightersViewModel model)
+            model.Highlighters.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(HighlighterList.Items.Refresh);
+    }
+
+    /// <summary>
+    /// Opens the colour dialog on the row's highlighter colour, over the program's palette; OK
+    /// sets the colour, Cancel leaves it.
+    /// </summary>
+    private async void HandleEditColorClick(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is not IItemViewModel<Highlighter> { Item: { } highlighter } || Model is not { } model)
+            return;
+
+        var color = await model.NavigationService.ShowColorDialog(highlighter.Color, model.AppSettings.General.Colors);
+        if (color is { } picked)
+            highlighter.Color = picked;
+    }
 
     private void HandleAddClick(object sender, RoutedEventArgs e) => Model?.AddHighlighter();
 
