@@ -1,5 +1,6 @@
 using System.ComponentModel.Design;
 using System.Windows;
+using OblaRo.Extensions;
 using OblaRo.ViewModels;
 using OblaRo.Windows.Views;
 
@@ -15,6 +16,12 @@ namespace OblaRo.Views
         {
             InitializeComponent();
         }
+
+        private AppUpdateViewModel? Model => ViewModel as AppUpdateViewModel;
+
+        private void HandleReleaseNotesClick(object sender, RoutedEventArgs e) => Model?.ShowSelectedReleaseNotes().HandleFaulted(LogAspect.UI);
+
+        private void HandleSkipClick(object sender, RoutedEventArgs e) => Model?.SuppressSelected();
     }
 
     /// <summary>
