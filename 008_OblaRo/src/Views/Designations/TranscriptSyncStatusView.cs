@@ -1,3 +1,8 @@
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.ViewModels.Designations;
 using OblaRo.Windows.Views;
@@ -12,6 +17,44 @@ public partial class TranscriptSyncStatusView : TranscriptSyncStatusViewBase
     {
         InitializeComponent();
     }
+
+    private TranscriptSyncStatusViewModel? Model => ViewModel as TranscriptSyncStatusViewModel;
+
+    /// <summary>
+    /// The depositions load after the pane appears and their list raises its own change events
+    /// (not WPF's), so the grid re-reads it on each change.
+    /// </summary>
+    public override void OnViewModelAttached(ITranscriptSyncStatusViewModel viewModel)
+    {
+        base.OnViewModelAttached(viewModel);
+        if (viewModel is TranscriptSyncStatusViewModel model)
+            model.Depositions.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(TranscriptGrid.Items.Refresh);
+    }
+
+    private void TranscriptGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        => Model?.SelectedDepositions.SetItems(TranscriptGrid.SelectedItems.OfType<TranscriptSyncStatusItemViewModel>().ToReadOnly());
+
+    private static void Run(Task? task) => task?.HandleFaulted(LogAspect.UI);
+
+    private void HandleAutoSyncSelectedClick(object sender, RoutedEventArgs e) => Run(Model?.AutoSyncSelected());
+
+    private void HandleStopClick(object sender, RoutedEventArgs e) => Run(Model?.StopAutoSync());
+
+    private void HandleRefreshClick(object sender, RoutedEventArgs e) => Run(Model?.Refresh());
+
+    private void HandleLoadHistoryForSelectedClick(object sender, RoutedEventArgs e) => Run(Model?.LoadHistoryForSelected());
+
+    private void HandleLoadHistoryForAllClick(object sender, RoutedEventArgs e) => Run(Model?.LoadHistoryForAll());
+
+    private void HandleDeleteHistoryForSelectedClick(object sender, RoutedEventArgs e) => Run(Model?.DeleteHistoryForSelected());
+
+    private void HandleCopySelectedClick(object sender, RoutedEventArgs e) => Run(Model?.CopySelectedToClipboard());
+
+    private void HandleCopySelectedWithHistoryClick(object sender, RoutedEventArgs e) => Run(Model?.CopySelectedWithHistoryToClipboard());
+
+    private void HandleCopyAllClick(object sender, RoutedEventArgs e) => Run(Model?.CopyAllToClipboard());
+
+    private void HandleCopyAllWithHistoryClick(object sender, RoutedEventArgs e) => Run(Model?.CopyAllWithHistoryToClipboard());
 
 }
 
