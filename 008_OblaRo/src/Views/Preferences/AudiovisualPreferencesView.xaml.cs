@@ -1,4 +1,6 @@
+using OblaRo.Extensions;
 using OblaRo.ViewModels.Preferences;
+using System.Windows;
 using System.Windows.Controls;
 using OblaRo.Windows.Views;
 
@@ -13,5 +15,11 @@ namespace OblaRo.Views.Preferences
             // they are null before this call.
             InitializeComponent();
         }
+
+        private AudiovisualPreferencesViewModel? Pane => ViewModel as AudiovisualPreferencesViewModel;
+
+        private void HandlePlaybackDefaultClick(object sender, RoutedEventArgs e) => Pane?.HandlePlaybackDefaultClick().HandleFaulted(LogAspect.UI);
+
+        private void HandlePlaybackRatesDefaultClick(object sender, RoutedEventArgs e) => Pane?.HandlePlaybackRatesDefaultClick().HandleFaulted(LogAspect.UI);
     }
 }

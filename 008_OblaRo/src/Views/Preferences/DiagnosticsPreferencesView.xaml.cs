@@ -1,3 +1,5 @@
+using System.Windows;
+using OblaRo.Extensions;
 using OblaRo.ViewModels.Preferences;
 using OblaRo.Windows.Views;
 
@@ -11,5 +13,11 @@ namespace OblaRo.Views.Preferences
             // Loads the log output, size and location controls from the markup before any use.
             InitializeComponent();
         }
+
+        private DiagnosticsPreferencesViewModel? Pane => ViewModel as DiagnosticsPreferencesViewModel;
+
+        private void HandleLogMaxSizeDefaultClick(object sender, RoutedEventArgs e) => Pane?.SetLogFileMaxSizeDefault().HandleFaulted(LogAspect.UI);
+
+        private void HandleOpenLogFileLocationClick(object sender, RoutedEventArgs e) => Pane?.HandleOpenLogFileLocationClick().HandleFaulted(LogAspect.UI);
     }
 }
