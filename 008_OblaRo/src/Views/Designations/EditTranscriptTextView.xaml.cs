@@ -25,8 +25,16 @@ public partial class EditTranscriptTextView
 	/// </summary>
 	public override void OnViewModelAttached(IEditTranscriptTextViewModel viewModel) {
 		base.OnViewModelAttached(viewModel);
-		viewModel.Lines.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(LinesGrid.Items.Refresh);
+		viewModel.Lines.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(RefreshLines);
 		viewModel.PropertyChanged += HandleViewModelPropertyChanged;
+	}
+
+	/// <summary>
+	/// A row still being edited is committed first: the grid can't re-read its lines during an edit.
+	/// </summary>
+	private void RefreshLines() {
+		LinesGrid.CommitEdit(DataGridEditingUnit.Row, true);
+		LinesGrid.Items.Refresh();
 	}
 
 	private void HandleViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e) {
