@@ -21,17 +21,6 @@ namespace OblaRo.Views
 
         private EditColorViewModel? Model => ViewModel as EditColorViewModel;
 
-        /// <summary>
-        /// The custom colours load when the dialog appears and their list raises its own change
-        /// events (not WPF's), so the list re-reads it on each change.
-        /// </summary>
-        public override void OnViewModelAttached(IEditColorViewModel viewModel)
-        {
-            base.OnViewModelAttached(viewModel);
-            if (viewModel is EditColorViewModel model)
-                model.CustomColors.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(CustomColorList.Items.Refresh);
-        }
-
         private void HandleCustomColorSelectionChanged(object sender, SelectionChangedEventArgs e)
             => Model?.SelectedCustomColors.SetItems(CustomColorList.SelectedItems.OfType<IColorViewModel>().ToReadOnly());
 

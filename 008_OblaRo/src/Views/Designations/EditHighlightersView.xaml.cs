@@ -20,17 +20,6 @@ public partial class EditHighlightersView : EditHighlightersViewBase
     private EditHighlightersViewModel? Model => ViewModel as EditHighlightersViewModel;
 
     /// <summary>
-    /// The highlighters load after the dialog appears and their list raises its own change events
-    /// (not WPF's), so the list re-reads it on each change.
-    /// </summary>
-    public override void OnViewModelAttached(IEditHighlightersViewModel viewModel)
-    {
-        base.OnViewModelAttached(viewModel);
-        if (viewModel is EditHighlightersViewModel model)
-            model.Highlighters.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(HighlighterList.Items.Refresh);
-    }
-
-    /// <summary>
     /// Opens the colour dialog on the row's highlighter colour, over the program's palette; OK
     /// sets the colour, Cancel leaves it.
     /// </summary>

@@ -19,22 +19,11 @@ public partial class EditTranscriptTextView
 	private EditTranscriptTextViewModel? Model => ViewModel as EditTranscriptTextViewModel;
 
 	/// <summary>
-	/// The lines load when the dialog appears and their list raises its own change events (not
-	/// WPF's): the grid re-reads them on each change, and scrolls to the top line the view model
-	/// asks for (go to page, find).
+	/// The grid scrolls to the top line the view model asks for (go to page, find).
 	/// </summary>
 	public override void OnViewModelAttached(IEditTranscriptTextViewModel viewModel) {
 		base.OnViewModelAttached(viewModel);
-		viewModel.Lines.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(RefreshLines);
 		viewModel.PropertyChanged += HandleViewModelPropertyChanged;
-	}
-
-	/// <summary>
-	/// A row still being edited is committed first: the grid can't re-read its lines during an edit.
-	/// </summary>
-	private void RefreshLines() {
-		LinesGrid.CommitEdit(DataGridEditingUnit.Row, true);
-		LinesGrid.Items.Refresh();
 	}
 
 	private void HandleViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e) {

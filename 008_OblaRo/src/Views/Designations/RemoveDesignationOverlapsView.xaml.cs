@@ -16,17 +16,6 @@ public partial class RemoveDesignationOverlapsView
 
 	private RemoveDesignationOverlapsViewModel? Model => ViewModel as RemoveDesignationOverlapsViewModel;
 
-	/// <summary>
-	/// The priorities load after the dialog appears and move in place; their list raises its own
-	/// change events (not WPF's), so the list box re-reads it on each change.
-	/// </summary>
-	public override void OnViewModelAttached(IRemoveDesignationOverlapsViewModel viewModel) {
-		base.OnViewModelAttached(viewModel);
-		if (viewModel is RemoveDesignationOverlapsViewModel model) {
-			model.HighlighterPriorities.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(PriorityList.Items.Refresh);
-		}
-	}
-
 	private void HandleMoveUpClick(object sender, RoutedEventArgs e) => Model?.MoveSelectedHighlighterUp();
 
 	private void HandleMoveDownClick(object sender, RoutedEventArgs e) => Model?.MoveSelectedHighlighterDown();

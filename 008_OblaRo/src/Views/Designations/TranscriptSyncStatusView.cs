@@ -20,17 +20,6 @@ public partial class TranscriptSyncStatusView : TranscriptSyncStatusViewBase
 
     private TranscriptSyncStatusViewModel? Model => ViewModel as TranscriptSyncStatusViewModel;
 
-    /// <summary>
-    /// The depositions load after the pane appears and their list raises its own change events
-    /// (not WPF's), so the grid re-reads it on each change.
-    /// </summary>
-    public override void OnViewModelAttached(ITranscriptSyncStatusViewModel viewModel)
-    {
-        base.OnViewModelAttached(viewModel);
-        if (viewModel is TranscriptSyncStatusViewModel model)
-            model.Depositions.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(TranscriptGrid.Items.Refresh);
-    }
-
     private void TranscriptGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
         => Model?.SelectedDepositions.SetItems(TranscriptGrid.SelectedItems.OfType<TranscriptSyncStatusItemViewModel>().ToReadOnly());
 

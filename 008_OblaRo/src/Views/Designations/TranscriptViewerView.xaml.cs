@@ -27,9 +27,8 @@ public partial class TranscriptViewerView : TranscriptViewerViewBase
     private TranscriptViewerViewModel? Model => ViewModel as TranscriptViewerViewModel;
 
     /// <summary>
-    /// The view model's line lists raise their own change events (not WPF's), on any thread: the
-    /// grid re-reads its lines and selection when they change, and scrolls to the top line the
-    /// view model asks for (go to page, find).
+    /// The grid's selection follows the view model's selected lines (a grid's SelectedItems can't be
+    /// bound), and the grid scrolls to the top line the view model asks for (go to page, find).
     /// </summary>
     public override void OnViewModelAttached(ITranscriptViewerViewModel viewModel)
     {
@@ -38,7 +37,6 @@ public partial class TranscriptViewerView : TranscriptViewerViewBase
         if (viewModel is not TranscriptViewerViewModel model)
             return;
 
-        model.TranscriptLines.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(TranscriptGrid.Items.Refresh);
         model.SelectedTranscriptLines.ItemsChanged += (_, _) => Dispatcher.InvokeAsync(RefreshSelection);
         model.PropertyChanged += HandleViewModelPropertyChanged;
     }
