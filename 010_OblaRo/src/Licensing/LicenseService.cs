@@ -268,7 +268,7 @@ namespace OblaRo.Licensing
                 // in place and raises the change notification.
                 Status = status;
                 var code = status.DiagnosticCode;
-                Log.Info($"License activation result: {status.State:X8} ({code})", LogAspect.Licensing_Activation);
+                Log.Info($"License activation result: {(int)status.State:X8} ({code})", LogAspect.Licensing_Activation);
             }
         }
         /// <summary>
