@@ -3,20 +3,21 @@ using System.Collections.Generic;
 
 using com.softwarekey.Client.Compatibility.ProtectionPLUS4;
 
+using OblaRo.IO;
 using OblaRo.Licensing;
 using OblaRo.Services;
-using OblaRo.Windows.Licensing.SoftwareKey;
+using OblaRo.Licensing.SoftwareKey;
 
 using ISystemInfo = OblaRo.Services.ISystemInfo;
 
-namespace OblaRo.Windows.Licensing
+namespace OblaRo.Licensing
 {
   public class SoloOfflineLicenseProvider
     : SoloLicenseProvider<SoftwareKeyWriteableLicense>
   {
 
     public override IReadOnlyList<LicenseActivationMethod> SupportedActivationMethods { get; }
-      = new[] { LicenseActivationMethod.Offline };
+      = new[] { LicenseActivationMethod.SoloOfflineCodes };
 
     public SoloOfflineLicenseProvider(ISystemInfo systemInfo, IPaths paths, ILicenseService licenseService)
       : base(systemInfo, paths, licenseService)
@@ -28,22 +29,20 @@ namespace OblaRo.Windows.Licensing
     /// Maps the stored license to a status. Any failure, even an exception, returns an inactive
     /// status rather than throwing.
     /// </summary>
-    public override LicenseStatus ValidateLicense()
+    protected override LicenseStatus ValidateLicenseInternal(SoftwareKeyWriteableLicense license)
     {
-
-      SoftwareKeyWriteableLicense license = null;
 
       try
       {
 
-        license = GetLicense();
+        license ??= GetLicense();
 
         if (!license.Validate())
         {
           // An error state that still counts as active must not be reported after a failed
-          // validation, so it is forced to Unlicensed.
+          // validation, so it is forced to no license.
           if (!license.TryGetErrorState(out LicenseState errorState) || errorState.IsActive())
-            errorState = LicenseState.Unlicensed;
+            errorState = LicenseState.Inactive_NoLicense;
 
           return new LicenseStatus(this, errorState, GetDiagnosticCode(license));
         }
@@ -53,9 +52,9 @@ namespace OblaRo.Windows.Licensing
         // An end date more than a day in the past, after the license passed validation, is
         // reported as a wrong system clock rather than as expiry.
         if (expires && license.EffectiveEndDate < DateTime.Now.AddDays(-1))
-          return new LicenseStatus(this, LicenseState.InvalidSystemDate, GetDiagnosticCode(license));
+          return new LicenseStatus(this, LicenseState.Inactive_SystemTimeInvalid, GetDiagnosticCode(license));
 
-        var state = LicenseState.Authorized;
+        var state = LicenseState.Activated;
         var licenseType = "Temporary Activation";
         var installationId = "";
         var licenseId = license.LicenseID;
@@ -63,7 +62,7 @@ namespace OblaRo.Windows.Licensing
         var licenseKey = licenseId == default ? "N/A" : MaskLicenseKey(licenseId.ToString());
 
         if (license.IsTimeLimitedWarningRequired())
-          state |= LicenseState.TimeLimitedWarning;
+          state |= LicenseState.Activated_WithinExpiredWarningPeriod;
 
         return new LicenseStatus(this, state, licenseKey, licenseType, expirationDateUtc, installationId, null, null, null, null,
           GetDiagnosticCode(license), null);
@@ -74,12 +73,12 @@ namespace OblaRo.Windows.Licensing
           details: ex.ToString());
         var diagnosticCode = GetDiagnosticCode(license);
         var systemMessage = ex.ToString();
-        return new LicenseStatus(this, LicenseState.Unlicensed, diagnosticCode, systemMessage);
+        return new LicenseStatus(this, LicenseState.Inactive_NoLicense, diagnosticCode, systemMessage);
       }
     }
 
     /// <summary>
-    /// Removes the local license. Any failure reports Unauthorized with a diagnostic code, falling
+    /// Removes the local license. Any failure reports Unknown with a diagnostic code, falling
     /// back to the exception message when no license error was recorded.
     /// </summary>
     public override LicenseStatus Deactivate()
@@ -94,8 +93,8 @@ namespace OblaRo.Windows.Licensing
         license = GetLicense();
         if (license.RemoveLicense())
         {
-          DiscardLicense();
-          return new LicenseStatus(this, LicenseState.Unlicensed);
+          DeleteLicenseFiles();
+          return new LicenseStatus(this, LicenseState.Inactive_NoLicense);
         }
 
         diagnosticCode = GetDiagnosticCode(license);
@@ -109,7 +108,7 @@ namespace OblaRo.Windows.Licensing
           diagnosticCode = ex.Message;
       }
 
-      return new LicenseStatus(this, LicenseState.Unauthorized, diagnosticCode, systemMessage);
+      return new LicenseStatus(this, LicenseState.Unknown, diagnosticCode, systemMessage);
     }
 
     /// <summary>
@@ -127,7 +126,7 @@ namespace OblaRo.Windows.Licensing
         if (!int.TryParse(param.LicenseKey, out licenseId) || string.IsNullOrWhiteSpace(licenseKey))
           throw new ArgumentException("Invalid license ID or password.");
 
-        if (param.Method != LicenseActivationMethod.Offline)
+        if (param.Method != LicenseActivationMethod.SoloOfflineCodes)
           throw new ArgumentException("This provider is unable to process online activation.");
 
         license = GetLicense();
@@ -175,7 +174,7 @@ namespace OblaRo.Windows.Licensing
         var diagnosticCode = GetDiagnosticCode(license);
 
         if (!activated)
-          return new LicenseStatus(this, license.TryGetErrorState(out var errorState) ? errorState : LicenseState.Unlicensed, diagnosticCode);
+          return new LicenseStatus(this, license.TryGetErrorState(out var errorState) ? errorState : LicenseState.Inactive_NoLicense, diagnosticCode);
 
         // The status is taken from a fresh validation so the caller sees the same result a later
         // check would give.
@@ -191,7 +190,7 @@ namespace OblaRo.Windows.Licensing
         var diagnosticCode = GetDiagnosticCode(license);
         var systemMessage = ex.ToString();
         return new LicenseStatus(this,
-          license != null && license.TryGetErrorState(out var errorState) ? errorState : LicenseState.Unlicensed,
+          license != null && license.TryGetErrorState(out var errorState) ? errorState : LicenseState.Inactive_NoLicense,
           diagnosticCode, systemMessage);
       }
     }
@@ -209,9 +208,9 @@ namespace OblaRo.Windows.Licensing
       return new[] { code1.ToString(), code2.ToString() };
     }
 
-    protected override SoftwareKey.SoftwareKeyWriteableLicense CreateLicense()
+    protected override SoftwareKey.SoftwareKeyWriteableLicense CreateLicense(string path)
     {
-      return new SoftwareKeyWriteableLicense(this);
+      return new SoftwareKeyWriteableLicense(path);
     }
 
     protected override string LicenseFilename => "License.lfxt";

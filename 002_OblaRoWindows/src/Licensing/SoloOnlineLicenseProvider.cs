@@ -3,20 +3,21 @@ using System.Collections.Generic;
 
 using com.softwarekey.Client.Licensing;
 
+using OblaRo.IO;
 using OblaRo.Licensing;
 using OblaRo.Services;
-using OblaRo.Windows.Licensing.SoftwareKey;
+using OblaRo.Licensing.SoftwareKey;
 
 using ISystemInfo = OblaRo.Services.ISystemInfo;
 
-namespace OblaRo.Windows.Licensing
+namespace OblaRo.Licensing
 {
   public class SoloOnlineLicenseProvider
     : SoloLicenseProvider<SoftwareKeyReadOnlyLicense>
   {
 
     public override IReadOnlyList<LicenseActivationMethod> SupportedActivationMethods { get; }
-      = new[] { LicenseActivationMethod.Online };
+      = new[] { LicenseActivationMethod.SoloOnline };
 
     public SoloOnlineLicenseProvider(ISystemInfo systemInfo, IPaths paths, ILicenseService licenseService)
       : base(systemInfo, paths, licenseService)
@@ -58,21 +59,19 @@ namespace OblaRo.Windows.Licensing
       return string.Format(url, licenseId, activationPassword);
     }
 
-    public override LicenseStatus ValidateLicense()
+    protected override LicenseStatus ValidateLicenseInternal(SoftwareKeyReadOnlyLicense license)
     {
-
-      SoftwareKeyReadOnlyLicense license = null;
 
       try
       {
 
-        license = GetLicense();
+        license ??= GetLicense();
 
         if (!license.Validate())
         {
 
           if (!license.TryGetErrorState(out LicenseState errorState) || errorState.IsActive())
-            errorState = LicenseState.Unlicensed;
+            errorState = LicenseState.Inactive_NoLicense;
 
           return new LicenseStatus(this, errorState, GetDiagnosticCode(license));
         }
@@ -82,20 +81,20 @@ namespace OblaRo.Windows.Licensing
         // A future date still in force passes; dates more than a day past are reported as a clock
         // problem.
         if (expires && license.EffectiveEndDate < DateTime.Now.AddDays(-1))
-          return new LicenseStatus(this, LicenseState.InvalidSystemDate, GetDiagnosticCode(license));
+          return new LicenseStatus(this, LicenseState.Inactive_SystemTimeInvalid, GetDiagnosticCode(license));
 
-        var state = LicenseState.Authorized;
+        var state = LicenseState.Activated;
         var licenseType = license.Product.ProductName + " " + license.ProductOption.OptionName;
         var installationId = license.InstallationID;
         var licenseId = license.LicenseID;
         var licenseKey = licenseId == default ? "N/A" : MaskLicenseKey(licenseId.ToString());
 
-        // A refresh warning is added as a flag next to Authorized, so the license stays active.
+        // A refresh warning is added as a flag next to Activated, so the license stays active.
         if (license.IsRefreshLicenseRequireWarningDue(out _))
-          state |= LicenseState.RefreshLicenseRequiredWarning;
+          state |= LicenseState.Activated_WithinOfflineWarningPeriod;
 
         if (license.IsTimeLimitedWarningRequired())
-          state |= LicenseState.TimeLimitedWarning;
+          state |= LicenseState.Activated_WithinExpiredWarningPeriod;
 
         return new LicenseStatus(this, state, licenseKey, licenseType, expirationDateUtc, installationId, null, null, null, null,
           GetDiagnosticCode(license), null);
@@ -106,12 +105,12 @@ namespace OblaRo.Windows.Licensing
           details: ex.ToString());
         var diagnosticCode = GetDiagnosticCode(license);
         var systemMessage = ex.ToString();
-        return new LicenseStatus(this, LicenseState.Unlicensed, diagnosticCode, systemMessage);
+        return new LicenseStatus(this, LicenseState.Inactive_NoLicense, diagnosticCode, systemMessage);
       }
     }
 
     /// <summary>
-    /// Deactivates with the licensing service online; the cached license is dropped only when that
+    /// Deactivates with the licensing service online; the license files are removed only when that
     /// succeeds.
     /// </summary>
     public override LicenseStatus Deactivate()
@@ -126,8 +125,8 @@ namespace OblaRo.Windows.Licensing
         license = GetLicense();
         if (license.DeactivateOnline())
         {
-          DiscardLicense();
-          return new LicenseStatus(this, LicenseState.Unlicensed);
+          DeleteLicenseFiles();
+          return new LicenseStatus(this, LicenseState.Inactive_NoLicense);
         }
 
         diagnosticCode = GetDiagnosticCode(license);
@@ -141,7 +140,7 @@ namespace OblaRo.Windows.Licensing
           diagnosticCode = ex.Message;
       }
 
-      return new LicenseStatus(this, LicenseState.Unauthorized, diagnosticCode, systemMessage);
+      return new LicenseStatus(this, LicenseState.Unknown, diagnosticCode, systemMessage);
     }
 
     public override LicenseStatus Activate(LicenseActivationParameters param)
@@ -153,9 +152,9 @@ namespace OblaRo.Windows.Licensing
         // Invalid parameters return a status here, while the offline provider throws for the same
         // input.
         if (!int.TryParse(param.LicenseKey, out var licenseId) || string.IsNullOrWhiteSpace(licenseKey))
-          return new LicenseStatus(this, LicenseState.LicenseActivationParametersInvalid);
+          return new LicenseStatus(this, LicenseState.Inactive_KeyOrPasswordInvalid);
 
-        if (param.Method != LicenseActivationMethod.Online)
+        if (param.Method != LicenseActivationMethod.SoloOnline)
           throw new ArgumentException("This provider is unable to process offline activation.");
 
         license = GetLicense();
@@ -178,7 +177,7 @@ namespace OblaRo.Windows.Licensing
         var diagnosticCode = GetDiagnosticCode(license);
 
         if (!activated)
-          return new LicenseStatus(this, license.TryGetErrorState(out var errorState) ? errorState : LicenseState.Unlicensed, diagnosticCode);
+          return new LicenseStatus(this, license.TryGetErrorState(out var errorState) ? errorState : LicenseState.Inactive_NoLicense, diagnosticCode);
 
         licenseStatus = ValidateLicense();
 
@@ -192,14 +191,14 @@ namespace OblaRo.Windows.Licensing
         var diagnosticCode = GetDiagnosticCode(license);
         var systemMessage = ex.ToString();
         return new LicenseStatus(this,
-          license != null && license.TryGetErrorState(out var errorState) ? errorState : LicenseState.Unlicensed,
+          license != null && license.TryGetErrorState(out var errorState) ? errorState : LicenseState.Inactive_NoLicense,
           diagnosticCode, systemMessage);
       }
     }
 
-    protected override SoftwareKeyReadOnlyLicense CreateLicense()
+    protected override SoftwareKeyReadOnlyLicense CreateLicense(string path)
     {
-      return new SoftwareKeyReadOnlyLicense(this);
+      return new SoftwareKeyReadOnlyLicense(path);
     }
 
     protected override string LicenseFilename => "License.lfx";

@@ -178,6 +178,11 @@ public abstract class SoloLicenseProvider<TLicense> : LicenseProvider
         return TryLoadLicense(latestLicense?.LicenseFilePath, out TLicense lic) ? lic : default;
     }
 
+    /// <summary>
+    /// The latest copy that loads, or a new license at the first path when none does; never null.
+    /// </summary>
+    protected TLicense GetLicense() => GetLatestLicense() ?? CreateLicense(LicenseFilePaths[0]);
+
     protected IReadOnlyList<TLicense> GetAllLicenses()
     {
 

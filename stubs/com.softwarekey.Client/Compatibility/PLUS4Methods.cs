@@ -1,5 +1,7 @@
 // Stand-in for the SoftwareKey licensing client (not served by the package registry).
 using System;
+using System.Collections.Generic;
+using com.softwarekey.Client.Licensing;
 
 namespace com.softwarekey.Client.Compatibility.ProtectionPLUS4
 {
@@ -12,7 +14,7 @@ namespace com.softwarekey.Client.Compatibility.ProtectionPLUS4
         public static int GenerateUserCode1Value() =>
             throw new NotSupportedException("The licensing client makes no activation request codes.");
 
-        public static int GenerateUserCode2Value() =>
+        public static int GenerateUserCode2Value(List<SystemIdentifier> identifiers) =>
             throw new NotSupportedException("The licensing client makes no activation request codes.");
     }
 }

@@ -1,7 +1,11 @@
 using System.Security.Cryptography;
 using System.Text;
+using Autofac;
+using Moq;
 using OblaRo.IO;
 using OblaRo.Licensing;
+using OblaRo.Services;
+using OblaRo.ViewModels;
 using Xunit;
 
 namespace OblaRo.Tests.Services;
@@ -98,5 +102,41 @@ public class LicensingTests : IDisposable
 
         Assert.Equal(expected, status.State);
         Assert.Equal(LicenseState.Inactive_NoLicense, provider.ValidateLicense().State);
+    }
+}
+
+/// <summary>
+/// The licence jobs of the menus, through the commands and licence service the program registers,
+/// with the licence providers of the Windows program's edition; the SoftwareKey stand-in refuses.
+/// </summary>
+[Collection(nameof(Jobs.MvxContainer))]
+public class LicenseJobTests
+{
+    [Fact]
+    public async Task Manage_release_and_online_activation_end_in_the_providers_refusals()
+    {
+        Globals.Init(Mock.Of<ISkuInfo>(s => s.Features == new[] { Feature.Licensing_Provider_OcLic, Feature.Licensing_Provider_SoloOffline,
+            Feature.Licensing_Provider_SoloOnline, Feature.Licensing_Provider_OfflineEmergency }), false);
+        await using var host = new Jobs.CaseJobHost();
+        var messages = new List<string>();
+        host.Navigation.Setup(n => n.CreateMessageDialog(It.IsAny<IMessageBoxConfig>())).Returns((IMessageBoxConfig? config) =>
+        {
+            var dialog = new Mock<IMessageBoxViewModel> { DefaultValue = DefaultValue.Mock }.SetupAllProperties();
+            dialog.Object.Message = config?.Message!;
+            dialog.Setup(d => d.ShowDialog()).Callback(() => messages.Add(dialog.Object.Message)).ReturnsAsync(DialogResult.Yes);
+            dialog.Setup(d => d.ShowUntilCompleted(It.IsAny<Action>(), It.IsAny<bool>())).Returns((Action work, bool _) => Task.Run(work));
+            return dialog.Object;
+        });
+        var licensing = host.Container.Resolve<ILicenseService>();
+
+        await host.Manager.Commands.ManageLicenses.Execute(null!);
+        Assert.IsType<SoloOnlineLicenseProvider>(licensing.DefaultProvider);
+        Assert.Equal("Unable to open online license portal.", messages.Last());
+
+        await host.Manager.Commands.ReleaseLicense.Execute();
+        Assert.Equal("OblaRo was unable to deactivate your license." + Str.Nl2 + "Please check your Internet connection.", messages.Last());
+
+        await licensing.Activate(new LicenseActivationParameters(LicenseActivationMethod.SoloOnline, null!, "12345", "password", null, null, null!));
+        Assert.Equal("Unknown error (9101)", licensing.Status.GetMessage());
     }
 }

@@ -4,7 +4,7 @@ using com.softwarekey.Client.Licensing;
 
 using OblaRo.Licensing;
 
-namespace OblaRo.Windows.Licensing.SoftwareKey
+namespace OblaRo.Licensing.SoftwareKey
 {
   #region SoftwareKeyExtensions
 
@@ -179,7 +179,7 @@ namespace OblaRo.Windows.Licensing.SoftwareKey
     }
 
     /// <summary>
-    /// Returns false for an unmapped error number, with state set to Unauthorized; callers then use
+    /// Returns false for an unmapped error number, with state set to Unknown; callers then use
     /// their own fallback.
     /// </summary>
     public static bool TryGetErrorState(this License license, out LicenseState state)
@@ -193,31 +193,31 @@ namespace OblaRo.Windows.Licensing.SoftwareKey
       {
         case 9010:
         case 9011:
-          state = LicenseState.LicenseCorrupt;
+          state = LicenseState.Inactive_LicenseFileInvalid;
           return true;
         case 9101:
-          state = LicenseState.NotAuthorized;
+          state = LicenseState.Inactive_ServerInaccessible;
           return true;
         case 9102:
           // Error 9102 always maps, and its state depends on the extended error number.
           state = GetErrorStateFromExtendedErrorNumber(error);
           return true;
         case 9202:
-          state = LicenseState.LicenseExpired;
+          state = LicenseState.Inactive_Expired;
           return true;
         case 9203:
-          state = LicenseState.InvalidSystemDate;
+          state = LicenseState.Inactive_SystemTimeInvalid;
           return true;
         case 9205:
         case 9300:
         case 9301:
-          state = LicenseState.ActivationFailed;
+          state = LicenseState.Inactive_Other;
           return true;
         case 9400:
-          state = LicenseState.SystemChanged;
+          state = LicenseState.Inactive_HardwareMismatch;
           return true;
         default:
-          state = LicenseState.Unauthorized;
+          state = LicenseState.Unknown;
           return false;
       }
     }
@@ -227,29 +227,29 @@ namespace OblaRo.Windows.Licensing.SoftwareKey
       switch (error.ExtendedErrorNumber)
       {
         case 5006:
-          return LicenseState.ProductInvalid;
+          return LicenseState.Inactive_SkuMismatch;
         case 5007:
-          return LicenseState.LicenseCorrupt;
+          return LicenseState.Inactive_LicenseFileInvalid;
         case 5008:
-          return LicenseState.LicenseActivationParametersInvalid;
+          return LicenseState.Inactive_KeyOrPasswordInvalid;
         case 5013:
-          return LicenseState.TamperDetected;
+          return LicenseState.Inactive_LicenseFileInvalid;
         case 5015:
-          return LicenseState.DuplicateLicense;
+          return LicenseState.Inactive_DeactivatedRemotely;
         case 5016:
-          return LicenseState.Unlicensed;
+          return LicenseState.Inactive_NoLicense;
         case 5017:
-          return LicenseState.DisabledIllegal;
+          return LicenseState.Inactive_Revoked;
         case 5018:
-          return LicenseState.LicenseInvalid;
+          return LicenseState.Inactive_Other;
         case 5019:
-          return LicenseState.InvalidSystemDate;
+          return LicenseState.Inactive_SystemTimeInvalid;
         case 5021:
-          return LicenseState.MaximumActivationLimitReached;
+          return LicenseState.Inactive_NoSeatsRemaining;
         case 5022:
-          return LicenseState.ActivationFailed;
+          return LicenseState.Inactive_Other;
         default:
-          return LicenseState.LicenseInvalid;
+          return LicenseState.Inactive_Other;
       }
     }
 

@@ -22,3 +22,13 @@ public class SoftwareKeyLicense : License, ISoloLicense
     /// </summary>
     public bool Validate(bool extendedValidation) => Validate();
 }
+
+/// <summary>
+/// The online provider's license: the license server issues the file, activates and releases it.
+/// </summary>
+public class SoftwareKeyReadOnlyLicense(string licenseFilePath) : SoftwareKeyLicense(licenseFilePath);
+
+/// <summary>
+/// The offline provider's license: written here from the codes of an activation by phone.
+/// </summary>
+public class SoftwareKeyWriteableLicense(string licenseFilePath) : SoftwareKeyLicense(licenseFilePath);
