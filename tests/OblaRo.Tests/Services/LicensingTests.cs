@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using Autofac;
 using Moq;
 using OblaRo.IO;
 using OblaRo.Licensing;
@@ -127,7 +126,8 @@ public class LicenseJobTests
             dialog.Setup(d => d.ShowUntilCompleted(It.IsAny<Action>(), It.IsAny<bool>())).Returns((Action work, bool _) => Task.Run(work));
             return dialog.Object;
         });
-        var licensing = host.Container.Resolve<ILicenseService>();
+        // The licence service the commands hold: MvvmCross's container carries the registrations into its own.
+        var licensing = MvvmCross.Mvx.IoCProvider!.Resolve<ILicenseService>();
 
         await host.Manager.Commands.ManageLicenses.Execute(null!);
         Assert.IsType<SoloOnlineLicenseProvider>(licensing.DefaultProvider);
