@@ -62,6 +62,9 @@ public sealed class CaseJobHost : IAsyncDisposable
         Container = builder.Build();
         // The command registry resolves the commands through MvvmCross's provider once, on first use.
         Mvx.IoCProvider = new AutofacMvxIocProvider(Container);
+        // Preferences (recent cases) are saved in the host's folder, not the user's, which other test runs share.
+        var paths = (Paths)Container.Resolve<IPaths>();
+        paths.UserStorageFolder = paths.MachineStorageFolder = Folder;
 
         var settings = new TestAppSettings(new SettingsSerializer(), App.Object);
         settings.SetDefaults();
