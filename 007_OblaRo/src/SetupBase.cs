@@ -29,6 +29,14 @@ namespace OblaRo
 		public static Assembly WpfAssembly { get; } = typeof(MainView).Assembly;		// OblaRo.Wpf
 		public static Assembly WindowsAssembly { get; } = typeof(Setup).Assembly;		// GaldaVia
 
+		/// <summary>
+		/// The edition is set first, so the services read its features (the licence providers).
+		/// </summary>
+		protected SetupBase()
+		{
+			Globals.Init(new WindowsSkuInfo(), isPublic: !BuildInfo.IsDebug);
+		}
+
 		public override IEnumerable<Assembly> GetViewModelAssemblies() { yield return LibAssembly; }
 		public override IEnumerable<Assembly> GetViewAssemblies() { yield return WpfAssembly; }
 

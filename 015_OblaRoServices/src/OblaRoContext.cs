@@ -198,6 +198,9 @@ namespace OblaRo.Services
 
             AppMessenger.Notify(Properties.Resources.Notification_LoadingSettings, 0);
 
+            // The preferences' feature flags apply as they load and whenever they change.
+            AppSettings.General.FeatureFlagsChanged += (_, _) => Globals.SetFeatureFlags(AppSettings.General.FeatureFlags);
+
             // Load user settings
             await AppSettings.Load();
             Log.Info("Settings loaded.", LogAspect.App_Lifecycle);
@@ -599,10 +602,10 @@ namespace OblaRo.Services
         }
 
         /// <summary>
-        /// The status of the licence service; without one (the Preferences Utility) no licence is
-        /// found.
+        /// The status of the licence service; without one (the Preferences Utility) the default
+        /// status, of no provider and no licence.
         /// </summary>
-        public LicenseStatus LicenseStatus => LicenseService?.Status ?? new LicenseStatus(null, LicenseState.Inactive_NoLicense);
+        public LicenseStatus LicenseStatus => LicenseService?.Status ?? default;
 
         /// <summary>
         /// Busy covers every state except CaseNotLoaded and CaseLoaded.

@@ -22,9 +22,13 @@ namespace OblaRo.Commands
             Diagnostics = new Workspace(Resources.Workspace_Filename_Diagnostics);
         }
 
+        /// <summary>
+        /// Opens the Diagnostics workspace (its tasks, displays and log panes) through Open
+        /// Workspace.
+        /// </summary>
         protected override Task<CommandResult> ExecuteOverride(IExecutionStatus status)
         {
-            return Task.FromResult(CommandResult.Completed);
+            return CommandContext.CommandManager.Commands.OpenWorkspace.Execute(Diagnostics);
         }
 
         protected Workspace Diagnostics { get; }

@@ -117,7 +117,9 @@ public abstract class CanvasSettingsBase<TSelf> : SettingsBase<TSelf>, ICanvasSe
         VertexEditingThreshold = Constants.VertexEditingThresholdDefault;
         UseDoubleClickToEraseAnnotations = true;
         IsToolRequiredToDoubleClickToErase = false;
-        ColorPresets = new[] { Colors.Red, Colors.Yellow, Colors.Green, Colors.Blue, Colors.Black, Colors.White };
+        // One colour for each colour preset command (Set Color #0 to #9).
+        ColorPresets = new[] { Colors.Red, Colors.Yellow, Colors.Green, Colors.Blue, Colors.Black, Colors.White,
+            Colors.Orange, Colors.Purple, Colors.Gray, Colors.Brown };
         SplitScreenGap = Constants.PresentationSplitScreenGapDefault;
         ScrollingPageGap = Constants.PresentationScrollingPageGapDefault;
         NudgeDegrees = 1f;

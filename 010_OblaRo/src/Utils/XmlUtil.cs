@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Xml.Serialization;
 using XmlSerializer = System.Xml.Serialization.XmlSerializer;
-using System.Linq;
 using OblaRo.IO;
 
 namespace OblaRo.Utils
@@ -47,19 +46,10 @@ namespace OblaRo.Utils
         }
 
         /// <summary>
-        /// Builds the serializers of the program's XML documents (the types marked as an XML root)
-        /// ahead of their first use.
+        /// Builds the serializer of the XML document the program reads at start, its settings (the
+        /// workspaces among them), ahead of its first use.
         /// </summary>
-        public static void PrefetchSerializers()
-        {
-            var roots = typeof(XmlUtil).Assembly.GetTypes()
-                .Where(t => !t.IsAbstract && !t.ContainsGenericParameters && t.IsDefined(typeof(XmlRootAttribute), false));
-
-            foreach (var type in roots)
-            {
-                GetSerializer(type);
-            }
-        }
+        public static void PrefetchSerializers() => GetSerializer(typeof(Dto.AppSettingsDto));
 
         private static XmlSerializer GetSerializer(Type type) => Serializers.GetOrAdd(type, t => new XmlSerializer(t));
     }

@@ -12,7 +12,7 @@ namespace OblaRo.Commands.Annotations;
 /// <summary>
 /// Base class for the preset colour commands. Each subclass fixes one index into ColorPresets.
 /// </summary>
-public abstract class ColorPresetCommandBase : PresentationCommandBase
+public abstract class ColorPresetCommandBase : PresentationCommandBase, IColorPresetCommandBase
 {
 	protected ColorPresetCommandBase( int presetIndex, ICommandContext commandContext ) : base( commandContext )
 	{
