@@ -13,7 +13,7 @@ namespace OblaRo.Commands.Presentation;
 
 public interface IShowLastL2MediaCommand : ICommand<IPresentationViewModel> { }
 
-[ServiceRegistration(ServiceInstanceScope.SingleInstance)]
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowLastL2MediaCommand))]
 public class ShowLastL2MediaCommand : PresentationViewModelCommandBase, IShowLastL2MediaCommand
 {
     public ShowLastL2MediaCommand(ICommandContext commandContext) : base(commandContext)

@@ -9,7 +9,7 @@ namespace OblaRo.Commands.Presentation;
 
 public interface IShowNextHistoryCommand : ICommand { }
 
-[ServiceRegistration(ServiceInstanceScope.SingleInstance)]
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowNextHistoryCommand))]
 public class ShowNextHistoryCommand : CaseScopedCommand, IShowNextHistoryCommand
 {
     public ShowNextHistoryCommand(ICommandContext commandContext) : base(commandContext)

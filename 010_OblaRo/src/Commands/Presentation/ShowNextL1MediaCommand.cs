@@ -13,7 +13,7 @@ namespace OblaRo.Commands.Presentation;
 
 public interface IShowNextL1MediaCommand : ICommand<IPresentationViewModel> { }
 
-[ServiceRegistration(ServiceInstanceScope.SingleInstance)]
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowNextL1MediaCommand))]
 public class ShowNextL1MediaCommand : PresentationViewModelCommandBase, IShowNextL1MediaCommand
 {
     public ShowNextL1MediaCommand(ICommandContext commandContext) : base(commandContext)

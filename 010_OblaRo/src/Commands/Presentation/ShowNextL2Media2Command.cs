@@ -10,7 +10,7 @@ namespace OblaRo.Commands.Presentation;
 
 public interface IShowNextL2Media2Command : ICommand<IPresentationViewModel> { }
 
-[ServiceRegistration(ServiceInstanceScope.SingleInstance)]
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowNextL2Media2Command))]
 public class ShowNextL2Media2Command : PresentationViewModelCommandBase, IShowNextL2Media2Command
 {
     public ShowNextL2Media2Command(ICommandContext commandContext) : base(commandContext)

@@ -14,7 +14,7 @@ namespace OblaRo.Commands.Presentation;
 
 public interface IShowNextL2MediaCommand : ICommand<IPresentationViewModel> { }
 
-[ServiceRegistration(ServiceInstanceScope.SingleInstance)]
+[ServiceRegistration(ServiceInstanceScope.SingleInstance, typeof(IShowNextL2MediaCommand))]
 public class ShowNextL2MediaCommand : PresentationViewModelCommandBase, IShowNextL2MediaCommand
 {
     public ShowNextL2MediaCommand(ITranscriptToolkit transcriptToolkit, ICommandContext commandContext) : base(commandContext)
