@@ -1169,7 +1169,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 		{
 			// SetProperty returns false when the value does not change. Nothing is resubscribed
 			// and no event is raised then.
-			if (!this.Notifier.SetProperty(ref _activeCanvas, value, out var oldValue)) return;
+			if (!this.Notifier.SetProperty(ref _activeCanvas, value, out var oldValue, true)) return;
 			if (oldValue != null)
 			{
 				// Pane changes are only followed on the current canvas, so the old canvas's
@@ -1203,7 +1203,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 		get => _activePane;
 		set
 		{
-			if (!this.Notifier.SetProperty(ref _activePane, value, out var oldValue)) return;
+			if (!this.Notifier.SetProperty(ref _activePane, value, out var oldValue, true)) return;
 			if (oldValue != null)
 			{
 				// Only the current pane's media changes trigger a refresh.

@@ -8,7 +8,7 @@ namespace OblaRo.Drawing;
 /// <summary>
 /// A drawing on a canvas: a node of the drawing tree with a style, effects and child drawings.
 /// </summary>
-public interface ICanvasDrawing : IObservableObject, IReferenceCounter, IChild<CanvasDrawing>, IParent<CanvasDrawing>, IHasDescendants, IHeirarchical
+public interface ICanvasDrawing : IObservableObject, IReferenceCounter, IChild<CanvasDrawing>, IParent<CanvasDrawing>, IAncestor<CanvasDrawing>, IHeirarchical
 {
     ICanvasContext CanvasContext { get; }
 

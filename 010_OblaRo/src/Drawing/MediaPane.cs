@@ -128,7 +128,7 @@ namespace OblaRo.Drawing
             {
                 // Only a real change goes on. Setting the same value raises no event or property
                 // notification.
-                if (!Notifier.SetProperty(ref _activeMedia, value, out var old))
+                if (!Notifier.SetProperty(ref _activeMedia, value, out var old, true))
                 {
                     return;
                 }

@@ -192,7 +192,7 @@ namespace OblaRo.Drawing
             get => _activePane;
             set
             {
-                if (!Notifier.SetProperty(ref _activePane, value, out var old))
+                if (!Notifier.SetProperty(ref _activePane, value, out var old, true))
                 {
                     return;
                 }
