@@ -342,6 +342,15 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
                     viewModel.ContextualContent.Clear();
                 }
             }
+
+            // The right-click target opens the view model's contextual menu on it.
+            if (viewModel.ContextualContent.Count > 0 && viewModel.ContextualMenuModel is { } menu && menu.PrepareForShow() &&
+                MvvmCross.Mvx.IoCProvider.Resolve<MvvmCross.Platforms.Wpf.Views.IMvxWpfViewLoader>()
+                    .CreateView(new MvvmCross.ViewModels.MvxViewModelInstanceRequest(menu)) is ContextMenu menuView)
+            {
+                menuView.PlacementTarget = this;
+                menuView.IsOpen = true;
+            }
         }
         finally
         {

@@ -1,0 +1,23 @@
+using System.Windows;
+using System.Windows.Controls;
+using OblaRo.Drawing;
+using OblaRo.ViewModels.Presentation;
+using OblaRo.Windows.Views;
+
+namespace OblaRo.Views.Presentation {
+  /// <summary>
+  /// Right-click menu of a canvas, bound to IPresentationContextualMenuViewModel.
+  /// </summary>
+  public partial class PresentationContextualMenuView: ContextualMenuViewBase<IPresentationContextualMenuViewModel> {
+
+    public PresentationContextualMenuView(): base() {
+
+      this.InitializeComponent();
+    }
+
+    PresentationContextualMenuViewModel? Menu => this.ViewModel as PresentationContextualMenuViewModel;
+
+    void HandleBlendModeClick(object sender, RoutedEventArgs e) => this.Menu?.SetBlendMode((BlendMode)((MenuItem)sender).Tag);
+    void HandleClearEffectsClick(object sender, RoutedEventArgs e) => this.Menu?.ClearEffects();
+  }
+}
