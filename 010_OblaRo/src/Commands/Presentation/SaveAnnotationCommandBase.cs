@@ -281,9 +281,11 @@ public abstract class SaveAnnotationCommandBase : PresentationViewModelCommandBa
             for (var i = 0; i < drawings.Count; ++i)
             {
                 var media = drawings[i];
-                // A drawing with no annotatable top-level media cancels the whole save.
+                // A drawing with no annotatable top-level media cancels the whole save. The shown
+                // page is that media also when a document was shown by its ID, as Can Execute
+                // finds it.
                 var parentRecord =
-                    (media.RecordSet.MediaRecord?.FindL2Media() as IAnnotateableRecord)
+                    (media.RecordSet.MediaSourceRecord?.FindL2Media() as IAnnotateableRecord)
                     ?? throw new OperationCanceledException();
                 media.ParentLayout = media.Parent?.Layout?.Clone(true);
                 IAnnotationRecord annotation = media.RecordSet.MediaRecord as IAnnotationRecord;
