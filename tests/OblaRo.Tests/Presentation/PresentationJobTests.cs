@@ -1,0 +1,210 @@
+using System.Reflection;
+using Autofac;
+using iTextSharp.text.pdf;
+using Moq;
+using MvvmCross;
+using OblaRo.Collections;
+using OblaRo.Commands;
+using OblaRo.Commands.Presentation;
+using OblaRo.Devices;
+using OblaRo.Drawing;
+using OblaRo.Drawing.Annotations;
+using OblaRo.IO;
+using OblaRo.Media;
+using OblaRo.Models;
+using OblaRo.Services;
+using OblaRo.Settings;
+using OblaRo.Tests.Jobs;
+using OblaRo.Threading;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.MediaRegistration;
+using OblaRo.ViewModels.Presentation;
+using Xunit;
+using MediaRegistration = OblaRo.Models.MediaRegistration;
+
+namespace OblaRo.Tests.Presentation;
+
+/// <summary>
+/// Two PDFs of a case the New Case and Add Media commands make, shown in the viewer through the
+/// presentation commands as their hotkeys run them; the core's media provider makes the page
+/// drawings (the platform part's image media a loaded mock).
+/// </summary>
+[Collection(nameof(MvxContainer))]
+public class PresentationJobTests : IAsyncLifetime
+{
+    private readonly CaseJobHost _host = new(typeof(INewCaseViewModel), typeof(IMediaRegistrationViewModel));
+    private ICaseContext _case = null!;
+    private IPresentationContext _presentation = null!;
+    private IViewerViewModel _viewer = null!;
+    private string _typed = "";
+
+    private ICommands Commands => _host.Manager.Commands;
+
+    public async Task InitializeAsync()
+    {
+        var dialog = _host.Answer(Mock.Of<INewCaseViewModel>(d => d.CaseName == "smith v jones" && d.Path == _host.Folder && d.DatabaseExtension == ".sqlite"));
+        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
+        Assert.True((await Commands.NewCase.Execute()).IsCompleted);
+        Assert.True(_host.App.Object.Case.TryHold(out var held));
+        _case = held!;
+        var candidates = new ObservableList<MediaRegistration>();
+        var registration = _host.Answer(Mock.Of<IMediaRegistrationViewModel>(r => r.RegistrationCandidates == candidates));
+        Mock.Get(registration).Setup(r => r.Registrations).Returns(() => candidates.ReadOnly);
+        Mock.Get(registration).Setup(r => r.ShowDialog()).Returns(async () =>
+        {
+            foreach (var reg in candidates.ReadOnly)
+                _case.MediaRegistrar.PrepareRegistration(reg, new ExecutionStatus());
+            await _case.MediaRegistrar.ValidateL1Ids(candidates.ReadOnly);
+            return DialogResult.Yes;
+        });
+        // The host's container and MvvmCross's copy of it (through which the commands come) each
+        // hold their own platform mocks: both are set up.
+        foreach (var scope in new Func<Type, object>[] { _host.Container.Resolve, Mvx.IoCProvider.Resolve })
+        {
+            Mock.Get(((IPaths)scope(typeof(IPaths))).Comparer).Setup(c => c.PathBeginsWith(It.IsAny<string>(), It.IsAny<string>()))
+                .Returns((string path, string start) => path.StartsWith(start, StringComparison.Ordinal));
+            // The core's media provider, over the platform's factories; its image media report loaded.
+            var media = (IMediaContext)scope(typeof(IMediaContext));
+            var ctor = typeof(MediaProvider).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single();
+            var provider = new Mock<MediaProvider>(ctor.GetParameters().Select(p => p.ParameterType == typeof(Func<IImageParameters, IImageMedia>)
+                ? (Func<IImageParameters, IImageMedia>)LoadedImage : scope(p.ParameterType)).ToArray()) { CallBase = true }.Object;
+            var platform = Mock.Get(media.MediaProvider);
+            platform.Setup(p => p.GetPdfDocument(It.IsAny<string>(), It.IsAny<bool>())).Returns((string path, bool _) => new TextSharpPdfDocument(path, media));
+            platform.Setup(p => p.GetMediaDrawings(It.IsAny<IReadOnlyArray<IRecord>>(), It.IsAny<bool>(), It.IsAny<ICanvasContext>(), It.IsAny<CancellationToken>()))
+                .Returns((IReadOnlyArray<IRecord> r, bool keep, ICanvasContext c, CancellationToken t) => provider.GetMediaDrawings(r, keep, c, t));
+        }
+
+        var exhibits = Directory.CreateDirectory(Path.Combine(_host.Folder, "Exhibits")).FullName;
+        WritePdf(Path.Combine(exhibits, "EX-1 Contract.pdf"));
+        WritePdf(Path.Combine(exhibits, "EX-2 Letter.pdf"));
+        Assert.True((await Commands.RegisterMedia.Execute(new RegisterMediaParameter(ReadOnlyArray.AsReadOnlyArrayOf(exhibits)))).IsCompleted);
+
+        // The viewer as the commands find it: the navigation's presentation, focused for hotkeys.
+        Mock.Get(Mvx.IoCProvider.Resolve<ISystemInfo>()).Setup(s => s.Displays).Returns(new ObservableList<IDisplay>());
+        _presentation = Mvx.IoCProvider.Resolve<IPresentationContext>();
+        _viewer = _presentation.Viewer;
+        _presentation.RegisterViewModel(_viewer);
+        // The viewer's view comes up.
+        _viewer.ViewAttached(new object());
+        ((ViewModelBase)_viewer).ViewAppearing();
+        ((ViewModelBase)_viewer).ViewAppeared();
+        _host.Navigation.Setup(n => n.Presentation).Returns(_presentation);
+        _host.Navigation.Setup(n => n.HotkeyFocusedViewModel).Returns(_viewer);
+        // The key hook hands Show Media what was typed.
+        Mock.Get(Mvx.IoCProvider.Resolve<IKeyHookService>()).Setup(k => k.BeginCapture(It.IsAny<KeyHookCaptureComplete>(), It.IsAny<KeyHookCaptureOptions>()))
+            .Callback((KeyHookCaptureComplete done, KeyHookCaptureOptions _) => done(_typed));
+    }
+
+    public async Task DisposeAsync()
+    {
+        _case?.Dispose();
+        await _host.DisposeAsync();
+    }
+
+    private static IImageMedia LoadedImage(IImageParameters parameters)
+    {
+        var image = new Mock<IImageMedia> { DefaultValue = DefaultValue.Mock };
+        image.Setup(m => m.Parameters).Returns(parameters);
+        image.As<IMedia>().Setup(m => m.Parameters).Returns(parameters);
+        image.Setup(m => m.Status).Returns(MediaStatus.Loaded);
+        var held = Mock.Of<IAsyncDisposable>();
+        image.Setup(m => m.TryHoldReferenceIfAny(out held)).Returns(true);
+        return image.Object;
+    }
+
+    private static void WritePdf(string path)
+    {
+        using var stream = File.Create(path);
+        var document = new iTextSharp.text.Document();
+        PdfWriter.GetInstance(document, stream);
+        document.Open();
+        document.Add(new iTextSharp.text.Paragraph("Page 1"));
+        document.NewPage();
+        document.Add(new iTextSharp.text.Paragraph("Page 2"));
+        document.Close();
+    }
+
+    private async Task<CommandResult> ShowMedia(string typed)
+    {
+        _typed = typed;
+        var run = Commands.Presentation.ShowRecord.Execute();
+        Assert.Same(run, await Task.WhenAny(run, Task.Delay(10000)));
+        return await run;
+    }
+
+    [Fact]
+    public async Task Show_Media_and_Go_To_make_a_page_active_that_zooms_splits_publishes_to_history_and_goes_back()
+    {
+        Assert.NotNull(Commands.Presentation.ShowLastL2Media);
+        Assert.NotNull(Commands.Presentation.ShowNextL1Media);
+        Assert.NotNull(Commands.Presentation.ShowNextL2Media);
+        Assert.NotNull(Commands.Presentation.ShowNextL2Media2);
+        Assert.NotNull(Commands.Get<IShowNextHistoryCommand>());
+
+        var shown = await ShowMedia("EX-1");
+        Assert.True(shown.IsCompleted, shown.Status + " " + shown.HandledException);
+        Assert.Equal(("EX-1", "EX-1.1"), (_viewer.Content.ActiveRecordSet.MediaRecord?.Barcode, _viewer.Content.ActiveRecordSet.MediaSourceRecord?.Barcode));
+        Assert.Equal(CommandResult.Cancelled, await ShowMedia(""));
+        _viewer.GoToText = "EX-2";
+        await _viewer.GoToSelectedRecord();
+        var page = _viewer.Content.ActivePane?.ActiveMedia;
+        Assert.Equal("EX-2.1", page?.RecordSet.MediaSourceRecord?.Barcode);
+        Assert.True(_viewer.IsMediaLoaded);
+
+        Assert.Equal(CommandResult.Completed, await Commands.Presentation.ZoomFullWidthAtTop.Execute(_viewer));
+        Assert.Equal(CommandResult.Completed, await Commands.Presentation.LayoutSplitVertical.Execute(_viewer));
+        Assert.True(_viewer.Content.MediaContainer?.Panes.IsSplit);
+
+        var published = await Commands.Presentation.Publish.Execute(null);
+        Assert.True(published.IsCompleted, published.Status + " " + published.HandledException);
+        Assert.Contains("EX-2.1", _presentation.PresentationContent.DescendantMediaRecords.Select(r => r.MediaSourceRecord?.Barcode));
+        Assert.Single(_presentation.History.ReadOnly);
+
+        // A second page published, Back shows the first again.
+        Assert.True((await ShowMedia("EX-1")).IsCompleted);
+        // Past the commands' repeat delay.
+        await Task.Delay(250);
+        Assert.True((await Commands.Presentation.Publish.Execute(null)).IsCompleted);
+        Assert.Equal(2, _presentation.History.ReadOnly.Count);
+        Assert.True((await Commands.Get<IShowPreviousHistoryCommand>().Execute()).IsCompleted);
+        Assert.Equal(["EX-2.1"], _presentation.PresentationContent.DescendantMediaRecords.Select(r => r.MediaSourceRecord?.Barcode));
+    }
+
+    /// <summary>
+    /// Two annotations placed on the shown page as the canvas places a tool's annotation (a child
+    /// of the page with the tool's settings, recorded for undo), one erased and brought back, then
+    /// saved as a treatment of the page.
+    /// </summary>
+    [Fact]
+    public async Task Annotations_placed_on_a_shown_page_come_back_on_undo_after_an_erase_and_save_as_a_treatment()
+    {
+        Assert.True((await ShowMedia("EX-2")).IsCompleted);
+        var page = Assert.IsAssignableFrom<AnnotatedDrawing>(_viewer.Content.ActivePane?.ActiveMedia);
+        var tools = _presentation.Settings.ToolSettings;
+        TAnnotation Place<TAnnotation>(AnnotationSettings settings) where TAnnotation : Annotation, new()
+        {
+            var annotation = page.CreateChild<TAnnotation>();
+            settings.CopyTo(annotation, true);
+            Assert.True(page.CanHaveAnnotation(annotation));
+            page.Children.Add(annotation);
+            _viewer.AddUndoAction(annotation);
+            return annotation;
+        }
+        var arrow = Place<ArrowAnnotation>(tools.ArrowSettings);
+        var ellipse = Place<EllipseAnnotation>(tools.ActiveEllipseSettings);
+        Assert.Equal([arrow, ellipse], _viewer.Content.ActiveCanvas!.Descendants.OfType<Annotation>());
+
+        _viewer.SelectedContent.SetItems(ellipse);
+        Assert.True((await Commands.Annotations.EraseSelected.Execute(_viewer)).IsCompleted);
+        Assert.Null(ellipse.Parent);
+        await _viewer.UndoService.Undo();
+        Assert.Same(page, ellipse.Parent);
+
+        Assert.True(Commands.Presentation.SaveTreatment.CanExecute(_viewer), $"{_viewer.Content.IsBlanked()} {_viewer.Content.ActiveRecordSet.MediaSourceRecord?.FindL2Media()}");
+        var saved = await Commands.Presentation.SaveTreatment.Execute(_viewer);
+        Assert.True(saved.IsCompleted, saved.Status + " " + saved.HandledException);
+        using var read = await _case.Repository.OpenRead();
+        var treatment = Assert.Single(await read.Select<Treatment>());
+        Assert.Equal("EX-2.1", ((IMediaRecord)treatment.Parent!).Barcode);
+    }
+}
