@@ -1,9 +1,11 @@
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Controls;
 using OblaRo.Commands;
 using OblaRo.Services;
-using OblaRo.Windows.Extensions;
-using OblaRo.Windows.Views;
+using OblaRo.Threading;
+using OblaRo.Extensions;
+using OblaRo.Views;
 
 namespace OblaRo.Windows.Commands
 {
@@ -15,15 +17,19 @@ namespace OblaRo.Windows.Commands
         {
         }
 
-        protected override CommandResult Do(string parameter)
+        // The text box is the UI thread's, so the command's work runs there.
+        protected override Task<CommandResult> ExecuteOverride(string parameter, IExecutionStatus status)
+            => CommandContext.MainThreadDispatcher.InvokeAsync(() => Do(parameter));
+
+        private CommandResult Do(string parameter)
         {
             // Returns Cancelled if the main window is not a MainView or the box is not found.
-            var mainWindow = WindowsHelper.FindMainWindow() as MainView;
+            var mainWindow = WindowHelper.FindMainWindow() as MainView;
             if (mainWindow == null)
                 return CommandResult.Cancelled;
 
             // Only a visible box with this name is taken, so a hidden copy in the tree is skipped.
-            var searchMediaBar = mainWindow.FindVisualChildren<TextBox>(t => t.IsVisible && t.Name == nameof(MainView.SearchMediaBarField)).FirstOrDefault();
+            var searchMediaBar = mainWindow.FindVisualChildren<TextBox>(t => t.IsVisible && t.Name == "SearchMediaBarField").FirstOrDefault();
             if (searchMediaBar == null)
                 return CommandResult.Cancelled;
 

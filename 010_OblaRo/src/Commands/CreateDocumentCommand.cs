@@ -236,9 +236,7 @@ namespace OblaRo.Commands;
 
 			if (d.IsPdf) {
 				var pdfPath = d.GetAbsoluteFilePath();
-				// The page's BarcodeId is used as the page number within the source PDF.
-				int barcodeId = p.BarcodeId;
-				return MediaProvider.GetPdfPage(pdfPath, barcodeId);
+				return MediaProvider.GetPdfPage(pdfPath, p.GetPageNumberInFile());
 			} else {
 				var imagePath = p.GetAbsoluteFilePath();
 

@@ -793,6 +793,7 @@ namespace OblaRo.IO
 						new FileFilter()
 					};
 				}
+			case ImportFormat.TimelineScripts:
 			case ImportFormat.TimelineScriptsAsXml:
 				{
 					return new FileFilterList()

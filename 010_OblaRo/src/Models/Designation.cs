@@ -154,7 +154,6 @@ namespace OblaRo.Models
     {
       // Reject if the limit is undefined or the time range is valid
       var limit = LimitInternal;
-      var timeRange = TimeRange;
       // Only backward ranges are repaired; a range with Start equal to Stop counts as valid.
       if (limit == null || limit.Start <= limit.Stop)
         return false;

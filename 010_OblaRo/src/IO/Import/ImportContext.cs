@@ -228,6 +228,7 @@ namespace OblaRo.IO.Import
                     var mediaScriptsAsXmlParent = parent as MediaScript ?? (parent as MediaScene)?.Parent;
                     return paths.Where(FileManager.IsXmlPath).SelectToArray(p => new ScenesXmlImport<MediaScript, MediaScene>(p, mediaScriptsAsXmlParent, parent as Notebook, this)).AsReadOnlyArray<IImport>();
 
+                case ImportFormat.TimelineScripts:
                 case ImportFormat.TimelineScriptsAsXml:
                     var timelineScriptsAsXmlParent = parent as TimelineScript ?? (parent as TimelineScene)?.Parent;
                     return paths.Where(FileManager.IsXmlPath).SelectToArray(p => new ScenesXmlImport<TimelineScript, TimelineScene>(p, timelineScriptsAsXmlParent, parent as Notebook, this)).AsReadOnlyArray<IImport>();

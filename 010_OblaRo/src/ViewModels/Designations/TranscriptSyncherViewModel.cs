@@ -449,6 +449,7 @@ namespace OblaRo.ViewModels.Designations
 			if (vm is null || GetSegment(vm) is not { } segment)
 				return;
 
+			await segment.PrepareSegment();
 			TimecodePrompt.Minimum = TimeSpan.Zero;
 			TimecodePrompt.Maximum = segment.IsDurationSet ? segment.Duration : TimeSpan.MaxValue;
 			TimecodePrompt.TimecodeValue = vm.IsSynced ? vm.SyncInfo.VideoTimeRange.Begin : Content.Timeline.Position;

@@ -1680,7 +1680,7 @@ namespace OblaRo.ViewModels.Designations
 						var range = new RecordRange(filter, maxCount: 1);
 
 						using var repo = await caseContext.Repository.OpenRead();
-						(depo) = (await repo.Select<Deposition>(range, default)).FirstOrDefault();
+						(depo) = (await repo.Select<Deposition>(range)).FirstOrDefault();
 					}
 
 					if (depo is null)
