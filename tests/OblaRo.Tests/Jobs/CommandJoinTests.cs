@@ -1,0 +1,211 @@
+using Autofac;
+using iTextSharp.text.pdf;
+using Moq;
+using OblaRo.Collections;
+using OblaRo.Commands;
+using OblaRo.Data;
+using OblaRo.Dto;
+using OblaRo.IO;
+using OblaRo.IO.Import;
+using OblaRo.Media;
+using OblaRo.Models;
+using OblaRo.Services;
+using OblaRo.Threading;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.MediaRegistration;
+using Xunit;
+using Color = OblaRo.Drawing.Color;
+using MediaRegistration = OblaRo.Models.MediaRegistration;
+
+namespace OblaRo.Tests.Jobs;
+
+/// <summary>
+/// Jobs run from their commands and view models on a case the New Case command makes, with media
+/// added through the Add Media command; PDFs open through iTextSharp, as the platform's media
+/// provider opens them.
+/// </summary>
+[Collection(nameof(MvxContainer))]
+public class CommandJoinTests : IAsyncLifetime
+{
+    private readonly CaseJobHost _host = new(typeof(INewCaseViewModel), typeof(IMediaRegistrationViewModel), typeof(ICreateDocumentViewModel));
+    private ICaseContext _case = null!;
+    private Mock<IMediaProvider> _provider = null!;
+
+    public async Task InitializeAsync()
+    {
+        var dialog = _host.Answer(Mock.Of<INewCaseViewModel>(d => d.CaseName == "smith v jones" && d.Path == _host.Folder && d.DatabaseExtension == ".sqlite"));
+        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
+        Assert.True((await _host.Manager.Commands.NewCase.Execute()).IsCompleted);
+        Assert.True(_host.App.Object.Case.TryHold(out var held));
+        _case = held!;
+
+        var comparer = Mock.Get(_host.Container.Resolve<IPaths>().Comparer);
+        comparer.Setup(c => c.PathBeginsWith(It.IsAny<string>(), It.IsAny<string>())).Returns((string path, string start) => path.StartsWith(start, StringComparison.Ordinal));
+        comparer.As<IEqualityComparer<string>>().Setup(c => c.Equals(It.IsAny<string>(), It.IsAny<string>())).Returns((string a, string b) => string.Equals(a, b, StringComparison.Ordinal));
+
+        var media = _host.Container.Resolve<IMediaContext>();
+        // The media context's provider, and the one the commands (resolved through MvvmCross) are given.
+        _provider = Mock.Get(MvvmCross.Mvx.IoCProvider!.Resolve<IMediaProvider>());
+        foreach (var provider in new[] { Mock.Get(media.MediaProvider), _provider }.Distinct())
+        {
+            provider.Setup(p => p.GetPdfDocument(It.IsAny<string>(), It.IsAny<bool>())).Returns((string path, bool _) => new TextSharpPdfDocument(path, media));
+            provider.Setup(p => p.GetPdfPage(It.IsAny<string>(), It.IsAny<int>()))
+                .Returns((string path, int n) => new TextSharpPdfPage(new TextSharpPdfDocument(path, media), n, media));
+        }
+
+        var candidates = new ObservableList<MediaRegistration>();
+        var registration = new Mock<IMediaRegistrationViewModel>();
+        registration.Setup(r => r.RegistrationCandidates).Returns(candidates);
+        registration.Setup(r => r.Registrations).Returns(() => candidates.ReadOnly);
+        registration.Setup(r => r.ShowDialog()).Returns(async () =>
+        {
+            foreach (var reg in candidates.ReadOnly)
+                _case.MediaRegistrar.PrepareRegistration(reg, new ExecutionStatus());
+            await _case.MediaRegistrar.ValidateL1Ids(candidates.ReadOnly);
+            return DialogResult.Yes;
+        });
+        _host.Answer(registration.Object);
+    }
+
+    public async Task DisposeAsync()
+    {
+        _case?.Dispose();
+        await _host.DisposeAsync();
+    }
+
+    private async Task<T[]> Read<T>() where T : class, IRecord
+    {
+        using var repo = await _case.Repository.OpenRead();
+        return (await repo.Select<T>()).ToArray();
+    }
+
+    /// <summary>
+    /// EX-1, a PDF whose pages are 100 and 200 points square, registered through Add Media.
+    /// </summary>
+    private async Task<(Document Document, Page[] Pages)> AddPdf()
+    {
+        var path = Path.Combine(_host.Folder, "EX-1 Contract.pdf");
+        using (var stream = File.Create(path))
+        {
+            var document = new iTextSharp.text.Document();
+            PdfWriter.GetInstance(document, stream);
+            foreach (var side in new[] { 100, 200 })
+            {
+                document.SetPageSize(new iTextSharp.text.Rectangle(side, side));
+                if (!document.IsOpen()) document.Open(); else document.NewPage();
+                document.Add(new iTextSharp.text.Paragraph($"{side}"));
+            }
+            document.Close();
+        }
+        Assert.True((await _host.Manager.Commands.RegisterMedia.Execute(new RegisterMediaParameter(ReadOnlyArray.AsReadOnlyArrayOf(path)))).IsCompleted);
+        return ((await Read<Document>()).Single(), (await Read<Page>()).OrderBy(p => p.DisplayOrder).ToArray());
+    }
+
+    /// <summary>
+    /// Find in Media Bar puts its term in the tab's search box, which searches the tab.
+    /// </summary>
+    [Fact]
+    public async Task A_term_in_the_media_bars_search_finds_the_record_it_names()
+    {
+        var data = _host.Container.Resolve<IDataContext>();
+        using (var repo = await _case.Repository.OpenReadWrite())
+        {
+            await repo.Insert([new Document(data) { Id = "EX-1", Name = "Contract" }, new Document(data) { Id = "EX-2", Name = "Letter" }]);
+            await repo.CommitChanges();
+        }
+        var mediaBar = _host.Container.Resolve<IMediaBarViewModel>();
+        var tab = mediaBar.DocumentsTabModel;
+        foreach (var vm in new IViewModel[] { mediaBar, tab })
+        {
+            vm.ViewAttached(new object());
+            vm.ViewAppearing();
+            vm.ViewAppeared();
+        }
+
+        for (var i = 0; i < 200 && tab.TreeItems.Count != 2; i++)
+            await Task.Delay(25);
+
+        tab.SearchText = "Letter";
+
+        for (var i = 0; i < 200 && tab.TreeItems.Count != 1; i++)
+            await Task.Delay(25);
+        Assert.Equal("EX-2", ((Document)Assert.Single(tab.TreeItems).Item).Id);
+    }
+
+    /// <summary>
+    /// Two timeline scripts as XML, each showing document EX-1.
+    /// </summary>
+    [Fact]
+    public async Task Import_timeline_scripts_imports_each_xml_file_as_a_timeline()
+    {
+        var data = _host.Container.Resolve<IDataContext>();
+        await _case.Repository.Write(w => w.Insert([new Document(data) { Id = "EX-1", Name = "Contract" }]));
+        var paths = new[] { ("TL-1", "Opening"), ("TL-2", "Closing") }.Select(t =>
+        {
+            var path = Path.Combine(_host.Folder, t.Item1 + ".xml");
+            using var file = File.Create(path);
+            new System.Xml.Serialization.XmlSerializer(typeof(ScriptExportDto)).Serialize(file, new ScriptExportDto { Scripts =
+            [
+                new ScriptDto { MediaId = t.Item1, Name = t.Item2, Scenes = [new SceneDto { AttachmentMediaId = "EX-1", AttachmentType = "Document", BarcodeId = 1 }] }
+            ] });
+            return path;
+        }).ToReadOnly();
+
+        var result = await _host.Manager.Commands.Import.Execute(new ImportCommandParameter
+            { Format = ImportFormat.TimelineScripts, Paths = paths, Records = ReadOnlyArray<IRecord>.Empty });
+
+        Assert.True(result.IsCompleted);
+        Assert.Equal(["Closing", "Opening"], (await Read<TimelineScript>()).Select(s => s.Name).Order());
+        Assert.Contains(".xml", _host.Container.Resolve<IFileManager>().GetFileFilter(ImportFormat.TimelineScripts).ToString());
+    }
+
+    /// <summary>
+    /// Deskew Pages measures each page's image (here ink along lines turned 3 degrees clockwise)
+    /// and turns the page back by that angle.
+    /// </summary>
+    [Fact]
+    public async Task Deskew_pages_turns_each_page_back_by_its_measured_skew()
+    {
+        var (_, pages) = await AddPdf();
+        const int width = 200, height = 200;
+        var pixels = Enumerable.Repeat(new Color(255, 255, 255, 255), width * height).ToArray();
+        var tan = Math.Tan(3 * Math.PI / 180);
+        for (var line = 20; line < height; line += 20)
+            for (var x = 0; x < width; x++)
+                if ((int)Math.Round(line + x * tan) is var y && y < height)
+                    pixels[y * width + x] = new Color(255, 0, 0, 0);
+        var context = Mock.Of<IImageContext>(c => c.Width == width && c.Height == height && c.GetAllPixels() == pixels);
+        var image = new Mock<IImageMedia>();
+        image.Setup(i => i.Edit(It.IsAny<Action<IImageContext>>())).Callback((Action<IImageContext> edit) => edit(context));
+        _provider.Setup(p => p.GetImageableFile(It.IsAny<Page>())).Returns(Mock.Of<IImageableFile>());
+        _provider.Setup(p => p.CreateImage(It.IsAny<IImageParameters>())).Returns(image.Object);
+
+        var result = await _host.Manager.Commands.DeskewPages.Execute(new RecordCommandParameter { Records = pages.ToReadOnly<IRecord>() });
+
+        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+        Assert.All(await Read<Page>(), p => Assert.Equal(-3f, p.GetAttributes().RotationDegrees, 0.15f));
+    }
+
+    /// <summary>
+    /// After the document's pages are renumbered, a document made of them in reverse still reads
+    /// each one from its own place in the file.
+    /// </summary>
+    [Fact]
+    public async Task Create_document_from_renumbered_pages_copies_each_page_from_its_place_in_the_file()
+    {
+        var (_, pages) = await AddPdf();
+        pages[0].BarcodeId = 11;
+        pages[1].BarcodeId = 12;
+        await _case.Repository.Write(w => w.Update(pages.ToReadOnly()));
+        var dialog = _host.Answer(new Mock<ICreateDocumentViewModel>().SetupAllProperties().Object);
+        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
+
+        var result = await _host.Manager.Commands.CreateDocument.Execute(new CreateDocumentCommandParameter { Records = pages.Reverse().ToReadOnly<IRecord>() });
+
+        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+        var created = (await Read<Document>()).Single(d => d.Id != "EX-1");
+        var reader = new PdfReader(created.GetAbsoluteFilePath());
+        try { Assert.Equal([200f, 100f], Enumerable.Range(1, reader.NumberOfPages).Select(n => reader.GetPageSize(n).Width)); }
+        finally { reader.Close(); }
+    }
+}
