@@ -9,6 +9,7 @@ using OblaRo.IO;
 using OblaRo.IO.Import;
 using OblaRo.Media;
 using OblaRo.Models;
+using OblaRo.Reporting;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
@@ -207,5 +208,62 @@ public class CommandJoinTests : IAsyncLifetime
         var reader = new PdfReader(created.GetAbsoluteFilePath());
         try { Assert.Equal([200f, 100f], Enumerable.Range(1, reader.NumberOfPages).Select(n => reader.GetPageSize(n).Width)); }
         finally { reader.Close(); }
+    }
+
+    /// <summary>
+    /// An objection report as the report factory lays it out (a designation block of two lines, a
+    /// plaintiff's objection beside it), written by the PDF engine the container serves and read
+    /// back: the title page, then the columns' headers, the block's range and deposition, its lines
+    /// and the objection's label and text.
+    /// </summary>
+    [Fact]
+    public async Task An_objection_report_is_written_to_pdf_with_its_columns_designations_and_objections()
+    {
+        var data = _host.Container.Resolve<IDataContext>();
+        var report = new ObjectionReport(_host.Container.Resolve<IPaths>())
+        {
+            Script = Mock.Of<IScriptRecord>(s => s.Id == "P-1" && s.Name == "Smith"),
+            CoverPage = new ReportCoverPageOptions { Title = "Objections to Smith" },
+            DesignationArrangement = DesignationArrangement.Stacked,
+            MaxPerceivedTextLightness = 1f,
+        };
+        var designations = (DesignationsColumn)ObjectionReportColumn.Create(ObjectionReportColumnType.Designations);
+        designations.Header = "Plaintiff";
+        var objections = (ObjectionsColumn)ObjectionReportColumn.Create(ObjectionReportColumnType.Objections);
+        objections.Header = "Objections";
+        report.Columns.AddRange([designations, objections]);
+        var range = new PageLineRange(new PageLine(1, 3), new PageLine(1, 4));
+        var block = new ObjectionReportDesignations { Column = designations, Deposition = new Deposition(data) { Id = "SMITH" }, PageLineRange = range };
+        var designation = new ObjectionReportDesignation { Column = designations, Highlighter = new Highlighter(data) };
+        designation.Lines.AddRange([new TranscriptLine { Page = 1, Line = 3, Prefix = "Q", Text = "Where were you?" }, new TranscriptLine { Page = 1, Line = 4, Prefix = "A", Text = "At home." }]);
+        block.Designations.Add(designation);
+        block.Objections.Add(new ObjectionReportObjection { Column = objections, ObjectedTo = designation, Objection = new Remark { Range = range, Side = Party.Plaintiff, Text = "Hearsay" } });
+        report.Elements.Add(block);
+        var status = new ExecutionStatus(CancellationToken.None);
+
+        var path = await _host.Container.Resolve<IPdfReportingEngine>()
+            .Generate(ReadOnlyArray.AsReadOnlyArrayOf<Report>(report), Path.Combine(_host.Folder, "objections.pdf"), status);
+
+        using var reader = new PdfReader(path);
+        var pages = Enumerable.Range(1, reader.NumberOfPages).Select(n => PdfText(reader, n)).ToArray();
+        Assert.Equal(2, pages.Length);
+        Assert.Contains("Objections to Smith", pages[0]);
+        Assert.Contains("Plaintiff\nObjections\n1:03 - 1:04\nSMITH\nRe: [1:03-1:04]\nPltf Obj \nHearsay\n1:03\nQ. Where were you?\n1:04\nA. At home.", pages[1]);
+        Assert.Equal(792f, reader.GetPageSizeWithRotation(2).Width);
+        Assert.Equal("P-1 Smith", status.Message);
+    }
+
+    /// <summary>
+    /// A page's text strings in order, one a line.
+    /// </summary>
+    private static string PdfText(PdfReader reader, int page)
+    {
+        var parser = new PdfContentParser(new PrTokeniser(reader.GetPageContent(page)));
+        var text = new System.Text.StringBuilder();
+        var operands = new List<PdfObject>();
+        while (parser.Parse(operands).Count > 0)
+            if (operands[^1].ToString() == "Tj")
+                text.Append(((PdfString)operands[0]).ToUnicodeString()).Append('\n');
+        return text.ToString();
     }
 }
