@@ -14,6 +14,9 @@ using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.MediaRegistration;
+using OblaRo.ViewModels.MediaTrees;
+using OblaRo.ViewModels.Reporting;
+using OblaRo.Settings;
 using Xunit;
 using Color = OblaRo.Drawing.Color;
 using MediaRegistration = OblaRo.Models.MediaRegistration;
@@ -28,7 +31,8 @@ namespace OblaRo.Tests.Jobs;
 [Collection(nameof(MvxContainer))]
 public class CommandJoinTests : IAsyncLifetime
 {
-    private readonly CaseJobHost _host = new(typeof(INewCaseViewModel), typeof(IMediaRegistrationViewModel), typeof(ICreateDocumentViewModel));
+    private readonly CaseJobHost _host = new(typeof(INewCaseViewModel), typeof(IMediaRegistrationViewModel), typeof(ICreateDocumentViewModel),
+        typeof(IDesignationsReportViewModel));
     private ICaseContext _case = null!;
     private Mock<IMediaProvider> _provider = null!;
 
@@ -116,12 +120,8 @@ public class CommandJoinTests : IAsyncLifetime
         }
         var mediaBar = _host.Container.Resolve<IMediaBarViewModel>();
         var tab = mediaBar.DocumentsTabModel;
-        foreach (var vm in new IViewModel[] { mediaBar, tab })
-        {
-            vm.ViewAttached(new object());
-            vm.ViewAppearing();
-            vm.ViewAppeared();
-        }
+        Show(mediaBar);
+        Show(tab);
 
         for (var i = 0; i < 200 && tab.TreeItems.Count != 2; i++)
             await Task.Delay(25);
@@ -131,6 +131,46 @@ public class CommandJoinTests : IAsyncLifetime
         for (var i = 0; i < 200 && tab.TreeItems.Count != 1; i++)
             await Task.Delay(25);
         Assert.Equal("EX-2", ((Document)Assert.Single(tab.TreeItems).Item).Id);
+    }
+
+    private static void Show(IViewModel vm)
+    {
+        vm.ViewAttached(new object());
+        vm.ViewAppearing();
+        vm.ViewAppeared();
+    }
+
+    /// <summary>
+    /// Create Report from the File menu takes the parameter of the active tab's contextual menu,
+    /// with the records selected in the tab, and writes the designation report of list P-1.
+    /// </summary>
+    [Fact]
+    public async Task Create_report_from_the_file_menu_writes_the_report_of_the_selected_list()
+    {
+        var data = _host.Container.Resolve<IDataContext>();
+        await _case.Repository.Write(w => w.Insert([new DesignationScript(data) { Id = "P-1", Name = "Plaintiff's designations" }]));
+        var mediaBar = (MediaBarViewModelBase)_host.Container.Resolve<IMediaBarViewModel>();
+        var tab = mediaBar.DesignationsTabModel;
+        Show(mediaBar);
+        Show(tab);
+        // The user opens the tab.
+        tab.IsOpened = true;
+        for (var i = 0; i < 200 && tab.TreeItems.Count != 1; i++)
+            await Task.Delay(25);
+        tab.TreeItems.SetSelection(tab.TreeItems.ReadOnly);
+        var menu = (MediaTreeContextualMenuViewModel)tab.ContextualMenuModel;
+        Assert.True(menu.PrepareForShow());
+        var settings = new DesignationReportSettings();
+        settings.SetDefaults();
+        var dialog = _host.Answer(Mock.Of<IDesignationsReportViewModel>(d => d.OutputSettings == settings));
+        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
+
+        var parameter = menu.CreateDesignationReportCommandParameter;
+        Assert.True(_host.Manager.Commands.CreateReport.CanExecute(parameter));
+        var result = await _host.Manager.Commands.CreateReport.Execute(parameter);
+
+        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+        Assert.Single(Directory.GetFiles(_case.CasePaths.ReportsFolder, "*.pdf"));
     }
 
     /// <summary>
