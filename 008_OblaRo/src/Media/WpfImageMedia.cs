@@ -51,7 +51,8 @@ public class WpfImageMedia : ImageMedia, IWpfImageMedia
         using var stream = Parameters.Source.GetImage(Parameters, DesiredVerticalResolution, status.CancellationToken)
                            ?? throw new FileNotFoundException("The image could not be read.");
         var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
-        BitmapSource bitmap = new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
+        // Copied into a bitmap of its own and frozen, so the UI thread can draw what this one read.
+        var bitmap = new WriteableBitmap(new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0));
         bitmap.Freeze();
         using (SyncLock.Lock(false))
             _bitmap = bitmap;

@@ -118,19 +118,24 @@ public class CommandJoinTests : IAsyncLifetime
             await repo.Insert([new Document(data) { Id = "EX-1", Name = "Contract" }, new Document(data) { Id = "EX-2", Name = "Letter" }]);
             await repo.CommitChanges();
         }
-        var mediaBar = _host.Container.Resolve<IMediaBarViewModel>();
-        var tab = mediaBar.DocumentsTabModel;
-        Show(mediaBar);
+        var tab = _host.Container.Resolve<IMediaBarViewModel>().DocumentsTabModel;
         Show(tab);
-
-        for (var i = 0; i < 200 && tab.TreeItems.Count != 2; i++)
-            await Task.Delay(25);
+        await Settled(() => tab.TreeItems.Count == 2);
 
         tab.SearchText = "Letter";
 
-        for (var i = 0; i < 200 && tab.TreeItems.Count != 1; i++)
-            await Task.Delay(25);
+        await Settled(() => tab.TreeItems.Count == 1);
         Assert.Equal("EX-2", ((Document)Assert.Single(tab.TreeItems).Item).Id);
+    }
+
+    /// <summary>
+    /// Waits until the condition has held for a quarter second (the tab's loads run in the
+    /// background, one after another).
+    /// </summary>
+    private static async Task Settled(Func<bool> condition)
+    {
+        for (int i = 0, held = 0; i < 400 && held < 10; i++, held = condition() ? held + 1 : 0)
+            await Task.Delay(25);
     }
 
     private static void Show(IViewModel vm)
@@ -155,8 +160,7 @@ public class CommandJoinTests : IAsyncLifetime
         Show(tab);
         // The user opens the tab.
         tab.IsOpened = true;
-        for (var i = 0; i < 200 && tab.TreeItems.Count != 1; i++)
-            await Task.Delay(25);
+        await Settled(() => tab.TreeItems.Count == 1);
         tab.TreeItems.SetSelection(tab.TreeItems.ReadOnly);
         var menu = (MediaTreeContextualMenuViewModel)tab.ContextualMenuModel;
         Assert.True(menu.PrepareForShow());
