@@ -17,6 +17,15 @@ namespace OblaRo.Views
             InitializeComponent();
         }
 
+        /// <summary>
+        /// The media bar tab's menu takes the tab's selection, as it does when it opens, so Create
+        /// Report's parameter holds the selected records.
+        /// </summary>
+        private void HandleFileMenuOpened(object sender, RoutedEventArgs e)
+        {
+            ViewModel?.NavigationService.MediaBar.ActiveContent?.ContextualMenuModel?.PrepareForShow();
+        }
+
         private void HandleOpenLogFileLocationClick(object sender, RoutedEventArgs e)
         {
             ViewModel?.OpenLogFileLocation();
