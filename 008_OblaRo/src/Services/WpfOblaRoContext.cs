@@ -153,8 +153,10 @@ namespace OblaRo.Services
                     BindMainView(mainView);
                 }
 
-                // The timeline scripts tab shows only with the Timelines feature.
+                // The timeline scripts tab shows only with the Timelines feature, which the
+                // preferences' feature flags may turn on or off.
                 UpdateTimelineScriptsTabVisibility();
+                AppSettings.General.FeatureFlagsChanged += (_, _) => Application.Current.Dispatcher.InvokeAsync(UpdateTimelineScriptsTabVisibility);
             });
 
             Func<Task> restoreUserWorkspaces = async () =>
