@@ -93,7 +93,9 @@ public class ObservableList<T> : IndexedList<T>, IObservableList<T>, INotifyColl
                 _ = Notifier.RaiseEvent(ItemsAdded, new ItemsEventArgs<T>(changes.Added));
             if (changes.Removed.Count > 0)
                 _ = Notifier.RaiseEvent(ItemsRemoved, new ItemsEventArgs<T>(changes.Removed));
-            CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+            // Views are told as of property changes: on the main thread, unless the list notifies synchronously.
+            if (CollectionChanged is { } handler)
+                _ = Notifier.RaiseEvent<NotifyCollectionChangedEventArgs>((s, a) => handler(s, a), new(NotifyCollectionChangedAction.Reset), false);
         }
     }
 
