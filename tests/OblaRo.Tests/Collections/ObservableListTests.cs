@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.ComponentModel;
 using OblaRo.Collections;
 using Xunit;
@@ -23,6 +24,19 @@ public class ObservableListTests
         Assert.Equal(new[] { "x" }, e.Added);
         Assert.Equal(new[] { "a", "b" }, e.Removed.OrderBy(s => s));
         Assert.Equal(new[] { "c" }, e.IndexChanged);
+    }
+
+    [Fact]
+    public void A_bound_view_is_told_to_reread_the_list_after_each_edit()
+    {
+        var list = new ObservableList<string>(new[] { "a" });
+        var resets = new List<NotifyCollectionChangedAction>();
+        ((INotifyCollectionChanged)list).CollectionChanged += (_, e) => resets.Add(e.Action);
+
+        list.Add("b");
+        list.Remove("a");
+
+        Assert.Equal(new[] { NotifyCollectionChangedAction.Reset, NotifyCollectionChangedAction.Reset }, resets);
     }
 
     [Fact]
