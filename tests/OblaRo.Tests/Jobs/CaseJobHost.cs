@@ -46,6 +46,20 @@ public sealed class CaseJobHost : IAsyncDisposable
         return instance;
     }
 
+    /// <summary>
+    /// Makes the case <paramref name="name"/> in the host's folder through the New Case command and
+    /// holds it; the host must answer <see cref="INewCaseViewModel"/>.
+    /// </summary>
+    public async Task<ICaseContext> NewCase(string name)
+    {
+        var dialog = Answer(Mock.Of<INewCaseViewModel>(d => d.CaseName == name && d.Path == Folder && d.DatabaseExtension == ".sqlite"));
+        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
+        var result = await Manager.Commands.NewCase.Execute();
+        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+        Assert.True(App.Object.Case.TryHold(out var held));
+        return held!;
+    }
+
     /// <param name="answered">The interfaces whose instances the test serves through <see cref="Answer{T}"/>.</param>
     public CaseJobHost(params Type[] answered)
     {

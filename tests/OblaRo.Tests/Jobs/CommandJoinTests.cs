@@ -38,11 +38,7 @@ public class CommandJoinTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var dialog = _host.Answer(Mock.Of<INewCaseViewModel>(d => d.CaseName == "smith v jones" && d.Path == _host.Folder && d.DatabaseExtension == ".sqlite"));
-        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
-        Assert.True((await _host.Manager.Commands.NewCase.Execute()).IsCompleted);
-        Assert.True(_host.App.Object.Case.TryHold(out var held));
-        _case = held!;
+        _case = await _host.NewCase("smith v jones");
 
         var comparer = Mock.Get(_host.Container.Resolve<IPaths>().Comparer);
         comparer.Setup(c => c.PathBeginsWith(It.IsAny<string>(), It.IsAny<string>())).Returns((string path, string start) => path.StartsWith(start, StringComparison.Ordinal));

@@ -25,12 +25,7 @@ public abstract class OpenCaseTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var dialog = Host.Answer(Mock.Of<INewCaseViewModel>(d => d.CaseName == "smith v jones" && d.Path == Host.Folder && d.DatabaseExtension == ".sqlite"));
-        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
-        var result = await Host.Manager.Commands.NewCase.Execute();
-        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
-        Assert.True(Host.App.Object.Case.TryHold(out var held));
-        Case = held!;
+        Case = await Host.NewCase("smith v jones");
     }
 
     public async Task DisposeAsync()

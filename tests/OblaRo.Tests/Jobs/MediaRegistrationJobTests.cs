@@ -30,11 +30,7 @@ public class MediaRegistrationJobTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var dialog = _host.Answer(Mock.Of<INewCaseViewModel>(d => d.CaseName == "smith v jones" && d.Path == _host.Folder && d.DatabaseExtension == ".sqlite"));
-        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
-        Assert.True((await _host.Manager.Commands.NewCase.Execute()).IsCompleted);
-        Assert.True(_host.App.Object.Case.TryHold(out var held));
-        _case = held!;
+        _case = await _host.NewCase("smith v jones");
 
         // Paths compare as on this file system, as the platform's path comparer compares them.
         var comparer = Mock.Get(_host.Container.Resolve<IPaths>().Comparer);

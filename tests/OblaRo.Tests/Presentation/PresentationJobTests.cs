@@ -42,11 +42,7 @@ public class PresentationJobTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var dialog = _host.Answer(Mock.Of<INewCaseViewModel>(d => d.CaseName == "smith v jones" && d.Path == _host.Folder && d.DatabaseExtension == ".sqlite"));
-        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
-        Assert.True((await Commands.NewCase.Execute()).IsCompleted);
-        Assert.True(_host.App.Object.Case.TryHold(out var held));
-        _case = held!;
+        _case = await _host.NewCase("smith v jones");
         var candidates = new ObservableList<MediaRegistration>();
         var registration = _host.Answer(Mock.Of<IMediaRegistrationViewModel>(r => r.RegistrationCandidates == candidates));
         Mock.Get(registration).Setup(r => r.Registrations).Returns(() => candidates.ReadOnly);

@@ -32,11 +32,7 @@ public class DesignationListJobTests : IAsyncLifetime
         // The toolkit is up before a case opens, as at the program's start; it reads the case's
         // highlighters when one opens.
         _host.Container.Resolve<ITranscriptToolkit>();
-        var dialog = _host.Answer(Mock.Of<INewCaseViewModel>(d => d.CaseName == "smith" && d.Path == _host.Folder && d.DatabaseExtension == ".sqlite"));
-        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
-        Assert.True((await _host.Manager.Commands.NewCase.Execute()).IsCompleted);
-        Assert.True(_host.App.Object.Case.TryHold(out var held));
-        _case = held!;
+        _case = await _host.NewCase("smith");
     }
 
     public async Task DisposeAsync()

@@ -26,11 +26,7 @@ public class TranscriptSyncherJobTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _host.Container.Resolve<ITranscriptToolkit>();
-        var dialog = _host.Answer(Mock.Of<INewCaseViewModel>(d => d.CaseName == "smith" && d.Path == _host.Folder && d.DatabaseExtension == ".sqlite"));
-        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
-        Assert.True((await _host.Manager.Commands.NewCase.Execute()).IsCompleted);
-        Assert.True(_host.App.Object.Case.TryHold(out var held));
-        _case = held!;
+        _case = await _host.NewCase("smith");
 
         // The transcript import of the designation-list job tests.
         var path = Path.Combine(_host.Folder, "smith.txt");
