@@ -83,7 +83,7 @@ namespace OblaRo.Reporting
         /// the element just before it, whatever its column. Transcript places transcript text like
         /// Stacked.
         /// </summary>
-        public int GetCurrentRow( int startRow, int currentElementIndex, IReadOnlyList<ObjectionReportDeposition> elements, ObjectionReport report )
+        public static int GetCurrentRow( int startRow, int currentElementIndex, IReadOnlyList<ObjectionReportDeposition> elements, ObjectionReport report )
         {
             var element = elements[currentElementIndex];
             var currentCol = element.Column;

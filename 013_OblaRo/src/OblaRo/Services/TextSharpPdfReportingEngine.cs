@@ -428,12 +428,11 @@ public class TextSharpPdfReportingEngine : ServiceBase, IPdfReportingEngine
 
         // Row 1 is the header row, so the elements start on row 2, placed as the Excel report
         // places them.
-        var placer = new EPPlusReportingEngine(new Lazy<IOblaRoContext>(() => OblaRoContext));
         var previous = new RangeI(1, 1);
         for (var i = 0; i < report.Elements.Count; i++)
         {
             var element = report.Elements[i];
-            var row = placer.GetCurrentRow(2, i, report.Elements, report);
+            var row = EPPlusReportingEngine.GetCurrentRow(2, i, report.Elements, report);
             previous = element switch
             {
                 ObjectionReportDesignations block => WriteDesignations(block, row),
