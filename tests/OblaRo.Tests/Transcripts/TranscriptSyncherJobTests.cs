@@ -25,7 +25,7 @@ public class TranscriptSyncherJobTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _host.Container.Resolve<ITranscriptToolkit>();
+        var toolkit = _host.Container.Resolve<ITranscriptToolkit>();
         _case = await _host.NewCase("smith");
 
         // The transcript import of the designation-list job tests.
@@ -37,6 +37,9 @@ public class TranscriptSyncherJobTests : IAsyncLifetime
             .Callback(() => (info.DeponentFirstName, info.DeponentLastName) = ("John", "Smith"));
         var result = await _host.Manager.Commands.Import.Execute(new ImportCommandParameter { Format = ImportFormat.TranscriptsAsText, Paths = path.AsReadOnlyArrayOf(), Records = ReadOnlyArray<IRecord>.Empty });
         Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+        // The toolkit rereads its depositions in the background when the import's message comes.
+        for (var i = 0; i < 250 && toolkit.Depositions.Count == 0; i++)
+            await Task.Delay(20);
     }
 
     public async Task DisposeAsync()
@@ -46,16 +49,20 @@ public class TranscriptSyncherJobTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// Shows the syncher as the view does and waits for its transcript lines.
+    /// Shows the syncher as the view does and waits for its transcript lines and then its segments,
+    /// which the view's reload sets after the lines; one more reload awaited here ends with the
+    /// state the test starts from (the view's reload resets the unsaved flag after the segments).
     /// </summary>
     private static async Task<ITranscriptSyncherViewModel> Appear(ITranscriptSyncherViewModel vm)
     {
         vm.ViewAttached(new object());
         vm.ViewAppearing();
         vm.ViewAppeared();
-        for (var i = 0; i < 250 && vm.TranscriptLines.Count == 0; i++)
+        for (var i = 0; i < 250 && vm.Segments.Count == 0; i++)
             await Task.Delay(20);
+        await vm.ReloadTranscriptLines();
         Assert.Equal(50, vm.TranscriptLines.Count);
+        Assert.Single(vm.Segments);
         return vm;
     }
 
