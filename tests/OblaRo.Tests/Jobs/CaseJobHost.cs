@@ -5,13 +5,17 @@ using MvvmCross;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.IO;
+using OblaRo.IO.Import;
 using OblaRo.Licensing;
 using OblaRo.Media;
 using OblaRo.Messaging;
+using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
+using OblaRo.ViewModels.Designations;
+using OblaRo.ViewModels.MediaRegistration;
 using Xunit;
 
 namespace OblaRo.Tests.Jobs;
@@ -58,6 +62,50 @@ public sealed class CaseJobHost : IAsyncDisposable
         Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
         Assert.True(App.Object.Case.TryHold(out var held));
         return held!;
+    }
+
+    /// <summary>
+    /// Imports smith.txt, a two-page transcript of 25 numbered lines a page (Q and A in turn), each
+    /// page headed "Page N", through the Import command; the transcript dialog names the deponent
+    /// John Smith. The host must answer <see cref="IEditTranscriptInfoViewModel"/>.
+    /// </summary>
+    public async Task ImportTranscript()
+    {
+        var path = Path.Combine(Folder, "smith.txt");
+        File.WriteAllLines(path, Enumerable.Range(1, 2).SelectMany(p => Enumerable.Range(1, 25)
+            .Select(l => $"{l,2}   {(l % 2 == 1 ? "Q" : "A")}.  Page {p} line {l}.").Prepend($"Page {p}")));
+        var info = Answer(new Mock<IEditTranscriptInfoViewModel>().SetupAllProperties().Object);
+        Mock.Get(info).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes)
+            .Callback(() => (info.DeponentFirstName, info.DeponentLastName) = ("John", "Smith"));
+
+        var result = await Manager.Commands.Import.Execute(new ImportCommandParameter { Format = ImportFormat.TranscriptsAsText, Paths = path.AsReadOnlyArrayOf(), Records = ReadOnlyArray<IRecord>.Empty });
+
+        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+    }
+
+    /// <summary>
+    /// Add Media as the platform runs it: paths compare as on this file system, and the registration
+    /// dialog, accepted, prepares and checks the candidates through the case's registrar as its view
+    /// model does; the host must answer <see cref="IMediaRegistrationViewModel"/>.
+    /// </summary>
+    public void AnswerMediaRegistration(ICaseContext caseContext)
+    {
+        var comparer = Mock.Get(Container.Resolve<IPaths>().Comparer);
+        comparer.Setup(c => c.PathBeginsWith(It.IsAny<string>(), It.IsAny<string>())).Returns((string path, string start) => path.StartsWith(start, StringComparison.Ordinal));
+        comparer.As<IEqualityComparer<string>>().Setup(c => c.Equals(It.IsAny<string>(), It.IsAny<string>())).Returns((string a, string b) => string.Equals(a, b, StringComparison.Ordinal));
+
+        var candidates = new ObservableList<MediaRegistration>();
+        var registration = new Mock<IMediaRegistrationViewModel>();
+        registration.Setup(r => r.RegistrationCandidates).Returns(candidates);
+        registration.Setup(r => r.Registrations).Returns(() => candidates.ReadOnly);
+        registration.Setup(r => r.ShowDialog()).Returns(async () =>
+        {
+            foreach (var reg in candidates.ReadOnly)
+                caseContext.MediaRegistrar.PrepareRegistration(reg, new ExecutionStatus());
+            await caseContext.MediaRegistrar.ValidateL1Ids(candidates.ReadOnly);
+            return DialogResult.Yes;
+        });
+        Answer(registration.Object);
     }
 
     /// <param name="answered">The interfaces whose instances the test serves through <see cref="Answer{T}"/>.</param>

@@ -40,9 +40,7 @@ public class CommandJoinTests : IAsyncLifetime
     {
         _case = await _host.NewCase("smith v jones");
 
-        var comparer = Mock.Get(_host.Container.Resolve<IPaths>().Comparer);
-        comparer.Setup(c => c.PathBeginsWith(It.IsAny<string>(), It.IsAny<string>())).Returns((string path, string start) => path.StartsWith(start, StringComparison.Ordinal));
-        comparer.As<IEqualityComparer<string>>().Setup(c => c.Equals(It.IsAny<string>(), It.IsAny<string>())).Returns((string a, string b) => string.Equals(a, b, StringComparison.Ordinal));
+        _host.AnswerMediaRegistration(_case);
 
         var media = _host.Container.Resolve<IMediaContext>();
         // The media context's provider, and the one the commands (resolved through MvvmCross) are given.
@@ -53,19 +51,6 @@ public class CommandJoinTests : IAsyncLifetime
             provider.Setup(p => p.GetPdfPage(It.IsAny<string>(), It.IsAny<int>()))
                 .Returns((string path, int n) => new TextSharpPdfPage(new TextSharpPdfDocument(path, media), n, media));
         }
-
-        var candidates = new ObservableList<MediaRegistration>();
-        var registration = new Mock<IMediaRegistrationViewModel>();
-        registration.Setup(r => r.RegistrationCandidates).Returns(candidates);
-        registration.Setup(r => r.Registrations).Returns(() => candidates.ReadOnly);
-        registration.Setup(r => r.ShowDialog()).Returns(async () =>
-        {
-            foreach (var reg in candidates.ReadOnly)
-                _case.MediaRegistrar.PrepareRegistration(reg, new ExecutionStatus());
-            await _case.MediaRegistrar.ValidateL1Ids(candidates.ReadOnly);
-            return DialogResult.Yes;
-        });
-        _host.Answer(registration.Object);
     }
 
     public async Task DisposeAsync()

@@ -32,28 +32,12 @@ public class MediaRegistrationJobTests : IAsyncLifetime
     {
         _case = await _host.NewCase("smith v jones");
 
-        // Paths compare as on this file system, as the platform's path comparer compares them.
-        var comparer = Mock.Get(_host.Container.Resolve<IPaths>().Comparer);
-        comparer.Setup(c => c.PathBeginsWith(It.IsAny<string>(), It.IsAny<string>())).Returns((string path, string start) => path.StartsWith(start, StringComparison.Ordinal));
-        comparer.As<IEqualityComparer<string>>().Setup(c => c.Equals(It.IsAny<string>(), It.IsAny<string>())).Returns((string a, string b) => string.Equals(a, b, StringComparison.Ordinal));
+        _host.AnswerMediaRegistration(_case);
 
         // PDFs open through iTextSharp, as the platform's media provider opens them.
         var media = _host.Container.Resolve<IMediaContext>();
         Mock.Get(media.MediaProvider).Setup(p => p.GetPdfDocument(It.IsAny<string>(), It.IsAny<bool>()))
             .Returns((string path, bool _) => new TextSharpPdfDocument(path, media));
-
-        var candidates = new ObservableList<MediaRegistration>();
-        var registration = new Mock<IMediaRegistrationViewModel>();
-        registration.Setup(r => r.RegistrationCandidates).Returns(candidates);
-        registration.Setup(r => r.Registrations).Returns(() => candidates.ReadOnly);
-        registration.Setup(r => r.ShowDialog()).Returns(async () =>
-        {
-            foreach (var reg in candidates.ReadOnly)
-                _case.MediaRegistrar.PrepareRegistration(reg, new ExecutionStatus());
-            await _case.MediaRegistrar.ValidateL1Ids(candidates.ReadOnly);
-            return DialogResult.Yes;
-        });
-        _host.Answer(registration.Object);
     }
 
     public async Task DisposeAsync()

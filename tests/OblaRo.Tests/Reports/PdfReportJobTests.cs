@@ -49,14 +49,7 @@ public class PdfReportJobTests : IAsyncLifetime
     /// </summary>
     private async Task<DesignationScript> Designate()
     {
-        var path = Path.Combine(_host.Folder, "smith.txt");
-        File.WriteAllLines(path, Enumerable.Range(1, 2).SelectMany(p => Enumerable.Range(1, 25)
-            .Select(l => $"{l,2}   {(l % 2 == 1 ? "Q" : "A")}.  Page {p} line {l}.").Prepend($"Page {p}")));
-        var info = _host.Answer(new Mock<IEditTranscriptInfoViewModel>().SetupAllProperties().Object);
-        Mock.Get(info).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes)
-            .Callback(() => (info.DeponentFirstName, info.DeponentLastName) = ("John", "Smith"));
-        Assert.True((await _host.Manager.Commands.Import.Execute(new ImportCommandParameter
-            { Format = ImportFormat.TranscriptsAsText, Paths = path.AsReadOnlyArrayOf(), Records = ReadOnlyArray<IRecord>.Empty })).IsCompleted);
+        await _host.ImportTranscript();
 
         var toolkit = _host.Container.Resolve<ITranscriptToolkit>();
         var data = _host.Container.Resolve<IDataContext>();

@@ -48,21 +48,11 @@ public class DesignationListJobTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// Imports a two-page transcript of 25 numbered lines a page, each page headed "Page N", through
-    /// the Import command; the transcript dialog names the deponent.
+    /// Imports the host's two-page transcript and reads back its deposition.
     /// </summary>
     private async Task<Deposition> ImportTranscript()
     {
-        var path = Path.Combine(_host.Folder, "smith.txt");
-        File.WriteAllLines(path, Enumerable.Range(1, 2).SelectMany(p => Enumerable.Range(1, 25)
-            .Select(l => $"{l,2}   {(l % 2 == 1 ? "Q" : "A")}.  Page {p} line {l}.").Prepend($"Page {p}")));
-        var info = _host.Answer(new Mock<IEditTranscriptInfoViewModel>().SetupAllProperties().Object);
-        Mock.Get(info).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes)
-            .Callback(() => (info.DeponentFirstName, info.DeponentLastName) = ("John", "Smith"));
-
-        var result = await _host.Manager.Commands.Import.Execute(new ImportCommandParameter { Format = ImportFormat.TranscriptsAsText, Paths = path.AsReadOnlyArrayOf(), Records = ReadOnlyArray<IRecord>.Empty });
-
-        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+        await _host.ImportTranscript();
         return Assert.Single(await Read<Deposition>());
     }
 

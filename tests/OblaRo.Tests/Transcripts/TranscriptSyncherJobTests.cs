@@ -28,15 +28,7 @@ public class TranscriptSyncherJobTests : IAsyncLifetime
         var toolkit = _host.Container.Resolve<ITranscriptToolkit>();
         _case = await _host.NewCase("smith");
 
-        // The transcript import of the designation-list job tests.
-        var path = Path.Combine(_host.Folder, "smith.txt");
-        File.WriteAllLines(path, Enumerable.Range(1, 2).SelectMany(p => Enumerable.Range(1, 25)
-            .Select(l => $"{l,2}   {(l % 2 == 1 ? "Q" : "A")}.  Page {p} line {l}.").Prepend($"Page {p}")));
-        var info = _host.Answer(new Mock<IEditTranscriptInfoViewModel>().SetupAllProperties().Object);
-        Mock.Get(info).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes)
-            .Callback(() => (info.DeponentFirstName, info.DeponentLastName) = ("John", "Smith"));
-        var result = await _host.Manager.Commands.Import.Execute(new ImportCommandParameter { Format = ImportFormat.TranscriptsAsText, Paths = path.AsReadOnlyArrayOf(), Records = ReadOnlyArray<IRecord>.Empty });
-        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+        await _host.ImportTranscript();
         // The toolkit rereads its depositions in the background when the import's message comes.
         for (var i = 0; i < 250 && toolkit.Depositions.Count == 0; i++)
             await Task.Delay(20);

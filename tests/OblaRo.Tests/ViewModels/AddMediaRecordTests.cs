@@ -75,11 +75,7 @@ public class AddMediaRecordTests : IAsyncLifetime
     [Fact]
     public async Task Designations_of_page_line_ranges_follow_each_other_from_the_index()
     {
-        var path = Path.Combine(_host.Folder, "smith.txt");
-        File.WriteAllLines(path, Enumerable.Range(1, 2).SelectMany(p => Enumerable.Range(1, 25).Select(l => $"{l,2}   Q.  Page {p} line {l}.").Prepend($"Page {p}")));
-        var info = _host.Answer(new Mock<IEditTranscriptInfoViewModel>().SetupAllProperties().Object);
-        Mock.Get(info).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes).Callback(() => (info.DeponentFirstName, info.DeponentLastName) = ("John", "Smith"));
-        Assert.True((await _host.Manager.Commands.Import.Execute(new ImportCommandParameter { Format = ImportFormat.TranscriptsAsText, Paths = path.AsReadOnlyArrayOf(), Records = ReadOnlyArray<IRecord>.Empty })).IsCompleted);
+        await _host.ImportTranscript();
         var script = new DesignationScript(Data) { Id = "DL1", Name = "Smith" };
         await Insert(script);
 
