@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Input;
 
 namespace OblaRo.Windows
@@ -12,6 +14,16 @@ namespace OblaRo.Windows
 	{
 		private static readonly KeyConverter KeyConverter = new KeyConverter();
 		private static readonly ModifierKeysConverter ModifierKeysConverter = new ModifierKeysConverter();
+
+		/// <summary>
+		/// Keys written as the symbol on them, which KeyConverter neither reads nor writes.
+		/// </summary>
+		private static readonly Dictionary<string, Key> SymbolKeys = new Dictionary<string, Key>
+		{
+			["→"] = Key.Right, ["←"] = Key.Left, ["↑"] = Key.Up, ["↓"] = Key.Down,
+			["."] = Key.OemPeriod, [","] = Key.OemComma, ["["] = Key.OemOpenBrackets, ["]"] = Key.OemCloseBrackets,
+			["\\"] = Key.OemPipe, ["/"] = Key.OemQuestion, ["="] = Key.OemPlus,
+		};
 
 		private Key _key;
 		private ModifierKeys _modifierKeys;
@@ -72,7 +84,7 @@ namespace OblaRo.Windows
 				if (_key == Key.None)
 					return string.Empty;
 
-				var key = KeyConverter.ConvertToInvariantString(_key);
+				var key = SymbolKeys.FirstOrDefault(s => s.Value == _key).Key ?? KeyConverter.ConvertToInvariantString(_key);
 				return _modifierKeys == ModifierKeys.None
 					? key
 					: ModifierKeysConverter.ConvertToInvariantString(_modifierKeys) + "+" + key;
@@ -133,7 +145,7 @@ namespace OblaRo.Windows
 
 			try
 			{
-				if (KeyConverter.ConvertFromInvariantString(keyText) is not Key parsedKey || parsedKey == Key.None)
+				if ((SymbolKeys.TryGetValue(keyText, out var symbolKey) ? symbolKey : KeyConverter.ConvertFromInvariantString(keyText)) is not Key parsedKey || parsedKey == Key.None)
 					return false;
 				if (modifiersText is not null)
 					modifierKeys = (ModifierKeys)ModifierKeysConverter.ConvertFromInvariantString(modifiersText);
