@@ -117,30 +117,71 @@ public sealed class StartJobTests : IDisposable
         Assert.False(Context.IsLicensed);
     }
 
-    [Fact]
-    public async Task A_feature_flag_saved_in_the_general_preferences_turns_its_feature_on()
+    /// <summary>
+    /// The preferences dialog as its view opens it: attached, shown (the General pane first) and
+    /// reloaded; OK closes it.
+    /// </summary>
+    private async Task<PreferencesViewModel> OpenPreferences()
     {
-        await Start();
-        var general = (GeneralPreferencesViewModel)_container.Resolve<IGeneralPreferencesViewModel>();
-        await general.Reload(false);
-
-        general.FeatureFlags = "+Timelines";
-        await general.SaveChanges();
-
-        Assert.True(Globals.HasFeature_Timelines);
-        Assert.True(Globals.HasFeature(Feature.Licensing_Provider_SoloOnline));
-    }
-
-    [Fact]
-    public async Task Saving_the_preferences_writes_the_presentation_pane_to_the_file()
-    {
-        await Start();
         _navigation.Setup(n => n.Close(It.IsAny<IDialogViewModel<DialogResult>>(), It.IsAny<DialogResult>())).ReturnsAsync(true);
         var preferences = (PreferencesViewModel)_container.Resolve<IPreferencesViewModel>();
         preferences.ViewAttached(new object());
         preferences.ViewAppearing();
         preferences.ViewAppeared();
         await preferences.Reload(false);
+        return preferences;
+    }
+
+    /// <summary>
+    /// The General pane's feature flags box typed in and saved with OK.
+    /// </summary>
+    private async Task SaveFeatureFlags(string flags)
+    {
+        var preferences = await OpenPreferences();
+        var general = Assert.IsType<GeneralPreferencesViewModel>(preferences.SelectedPaneModel);
+        general.FeatureFlags = flags;
+        Assert.True(await preferences.TryClose(DialogResult.Yes));
+    }
+
+    [Fact]
+    public async Task A_feature_flag_saved_in_the_general_preferences_turns_its_feature_on_until_removed()
+    {
+        await Start();
+        Assert.False(Globals.HasFeature_Timelines);
+
+        // The main view's context shows the timeline scripts tab as HasFeature_Timelines says.
+        await SaveFeatureFlags("+Timelines");
+
+        Assert.True(Globals.HasFeature_Timelines);
+        Assert.True(Globals.HasFeature(Feature.Licensing_Provider_SoloOnline));
+        var loaded = _container.Resolve<IAppSettings>();
+        XmlUtil.Load<AppSettingsDto>(Context.Paths.LocalSettings).CopyTo(loaded);
+        Assert.Equal(new[] { "+Timelines" }, loaded.General.FeatureFlags);
+
+        await SaveFeatureFlags("");
+
+        Assert.False(Globals.HasFeature_Timelines);
+        Assert.True(Globals.HasFeature(Feature.Licensing_Provider_SoloOnline));
+    }
+
+    [Fact]
+    public async Task Feature_flags_split_on_any_separator_and_turn_no_licence_provider_on_or_off()
+    {
+        await Start();
+
+        await SaveFeatureFlags("Monkey,+Timelines; -Licensing.Provider.SoloOnline +Licensing.Provider.Oc30NameKey");
+
+        Assert.True(Globals.HasFeature_Monkey);
+        Assert.True(Globals.HasFeature_Timelines);
+        Assert.True(Globals.HasFeature(Feature.Licensing_Provider_SoloOnline));
+        Assert.False(Globals.HasFeature(Feature.Licensing_Provider_Oc30NameKey));
+    }
+
+    [Fact]
+    public async Task Saving_the_preferences_writes_the_presentation_pane_to_the_file()
+    {
+        await Start();
+        var preferences = await OpenPreferences();
         var presentation = (PresentationPreferencesViewModel)preferences.PresentationModel;
         presentation.ColorPresets[9].Color = Graphics.Colors.LightGreen;
 
