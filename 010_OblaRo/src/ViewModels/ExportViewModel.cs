@@ -154,6 +154,16 @@ namespace OblaRo.ViewModels
                         this.Commands.ShowHelpTopic.Invalidate();
                     }
                     break;
+                case ExportFormat.TimelineScripts:
+                    DisplayName = "Export Timeline Scripts";
+                    UpdateDesignationOptions<TimelineScript>(resetFormats, format);
+
+                    if (resetFormats)
+                    {
+                        HelpTopicParameter.Topic = HelpTopic.ExportTimelineScripts;
+                        this.Commands.ShowHelpTopic.Invalidate();
+                    }
+                    break;
                 case ExportFormat.ExhibitList:
                     DisplayName = "Export Exhibit List";
                     HasExhibitListOptions = true;
@@ -230,8 +240,8 @@ namespace OblaRo.ViewModels
         }
 
         /// <summary>
-        /// Sets the options shared by designation and media script exports. TScript decides which
-        /// records are counted for the single-file rule.
+        /// Sets the options shared by designation, media and timeline script exports. TScript decides
+        /// which records are counted for the single-file rule.
         /// </summary>
         protected void UpdateDesignationOptions<TScript>(bool resetFormats, ExportFormat format) where TScript : IScriptRecord
         {
@@ -249,7 +259,7 @@ namespace OblaRo.ViewModels
             HasDesignationOptions = format.IsPlainTextFormat();
             IsFilenameFormatVisible = true;
 
-            // Both XML flags are set together for either script kind. HasScriptXmlOptions reads
+            // Both XML flags are set together for every script kind. HasScriptXmlOptions reads
             // true if either flag is set.
             if (format.IsXmlFormat())
             {
@@ -268,6 +278,11 @@ namespace OblaRo.ViewModels
                         Option.Create("Designation XML File", ExportFormat.DesignationScriptsAsXml, isSelected: format == ExportFormat.DesignationScriptsAsXml),
                         Option.Create("TextMap Annotations File (CSV)", ExportFormat.DesignationScriptsAsTextMap, isSelected: format == ExportFormat.DesignationScriptsAsTextMap)
                     ));
+                }
+                else if (format.GetTypeFlag() == ExportFormat.TimelineScripts)
+                {
+                    // Timeline scripts export as XML only, the form Import Timeline Scripts reads.
+                    Formats.SetItems(Option.Create("Timeline Script XML File", ExportFormat.TimelineScriptsAsXml));
                 }
                 else
                 {

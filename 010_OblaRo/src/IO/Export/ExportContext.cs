@@ -256,6 +256,7 @@ namespace OblaRo.IO.Export
                     
                 case ExportFormat.DesignationScriptsAsXml when isDefaultExport:
                 case ExportFormat.MediaScriptsAsXml when isDefaultExport:
+                case ExportFormat.TimelineScriptsAsXml when isDefaultExport:
                     var scenesToXmlExport = new List<IExport>(records.Count);
                     var scriptsForXmlExport = records.ToReadOnlyWhereOfType<IScriptRecord>();
                     // Duplicate media IDs have to be resolved before the XML is written. If the
