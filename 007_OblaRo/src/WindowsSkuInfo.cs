@@ -4,8 +4,8 @@ using OblaRo.Settings;
 namespace OblaRo;
 
 /// <summary>
-/// The Windows program's edition: the retail product, licensed through the licence providers
-/// this program holds.
+/// The Windows program's edition: the retail product, with the retail SKU's online contact, help
+/// links and updates, licensed through the licence providers this program holds.
 /// </summary>
 public sealed class WindowsSkuInfo : ISkuInfo
 {
@@ -13,6 +13,10 @@ public sealed class WindowsSkuInfo : ISkuInfo
 
     public IReadOnlyList<Feature> Features { get; } =
     [
+        Feature.Contact_Online,
+        Feature.HelpLinks_OnlineDynamic,
+        Feature.HelpLinks_OnlineStatic,
+        Feature.Updates_Online,
         Feature.Licensing_Provider_OcLic,
         Feature.Licensing_Provider_SoloOffline,
         Feature.Licensing_Provider_SoloOnline,

@@ -105,8 +105,33 @@ public class LicensingTests : IDisposable
 }
 
 /// <summary>
+/// The Windows program's edition as 007's <c>WindowsSkuInfo</c> (a net48 class the tests can't load)
+/// lists it: the retail SKU with its online contact, help links and updates, and the licence
+/// providers the program holds.
+/// </summary>
+internal static class WindowsEdition
+{
+    public static readonly Feature[] Features =
+    [
+        Feature.Contact_Online, Feature.HelpLinks_OnlineDynamic, Feature.HelpLinks_OnlineStatic, Feature.Updates_Online,
+        Feature.Licensing_Provider_OcLic, Feature.Licensing_Provider_SoloOffline,
+        Feature.Licensing_Provider_SoloOnline, Feature.Licensing_Provider_OfflineEmergency,
+    ];
+
+    /// <summary>Gives <see cref="Globals"/> the edition, as the setup does, with <paramref name="features"/> (by default its own).</summary>
+    public static void Init(params Feature[] features)
+    {
+        var sku = new Mock<ISkuInfo>();
+        sku.Setup(s => s.Sku).Returns(Constants.RetailSku);
+        sku.Setup(s => s.ProductName).Returns("OblaRo");
+        sku.Setup(s => s.Features).Returns(features.Length > 0 ? features : Features);
+        Globals.Init(sku.Object, false);
+    }
+}
+
+/// <summary>
 /// The licence jobs of the menus, through the commands and licence service the program registers,
-/// with the licence providers of the Windows program's edition; the SoftwareKey stand-in refuses.
+/// with the Windows program's edition; the SoftwareKey stand-in refuses.
 /// </summary>
 [Collection(nameof(Jobs.MvxContainer))]
 public class LicenseJobTests
@@ -114,8 +139,7 @@ public class LicenseJobTests
     [Fact]
     public async Task Manage_release_and_online_activation_end_in_the_providers_refusals()
     {
-        Globals.Init(Mock.Of<ISkuInfo>(s => s.Features == new[] { Feature.Licensing_Provider_OcLic, Feature.Licensing_Provider_SoloOffline,
-            Feature.Licensing_Provider_SoloOnline, Feature.Licensing_Provider_OfflineEmergency }), false);
+        WindowsEdition.Init();
         await using var host = new Jobs.CaseJobHost();
         var messages = new List<string>();
         host.Navigation.Setup(n => n.CreateMessageDialog(It.IsAny<IMessageBoxConfig>())).Returns((IMessageBoxConfig? config) =>
@@ -139,4 +163,5 @@ public class LicenseJobTests
         await licensing.Activate(new LicenseActivationParameters(LicenseActivationMethod.SoloOnline, null!, "12345", "password", null, null, null!));
         Assert.Equal("Unknown error (9101)", licensing.Status.GetMessage());
     }
+
 }
