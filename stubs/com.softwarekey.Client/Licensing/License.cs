@@ -45,8 +45,8 @@ namespace com.softwarekey.Client.Licensing
         /// <summary>The identifiers of the system the licence was activated on; none.</summary>
         public List<SystemIdentifier> AuthorizedIdentifiers { get; } = new List<SystemIdentifier>();
 
-        /// <summary>The identifiers of this system; the stand-in makes none.</summary>
-        public List<SystemIdentifier> CurrentIdentifiers { get; } = new List<SystemIdentifier>();
+        /// <summary>The identifiers of this system, read when first asked for.</summary>
+        public List<SystemIdentifier> CurrentIdentifiers => _currentIdentifiers ??= SystemIdentifier.ReadCurrent();
 
         /// <summary>
         /// Reads a licence file. The stand-in cannot read the licence server's files, so no file
@@ -76,6 +76,8 @@ namespace com.softwarekey.Client.Licensing
 
         /// <summary>Removes the licence written here; the stand-in writes none, so nothing is removed.</summary>
         public bool RemoveLicense() => false;
+
+        private List<SystemIdentifier> _currentIdentifiers;
 
         private bool ServerUnreachable()
         {

@@ -1,6 +1,9 @@
 // Stand-in for the SoftwareKey licensing client (not served by the package registry).
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.NetworkInformation;
+using com.softwarekey.Client.Acquirement;
 
 namespace com.softwarekey.Client.Licensing
 {
@@ -16,6 +19,25 @@ namespace com.softwarekey.Client.Licensing
         public string Type { get; }
 
         public string Value { get; }
+
+        /// <summary>
+        /// Reads this system's identifiers: the computer's name and the physical address of each
+        /// network adapter (loopback and tunnel adapters have none), in address order.
+        /// </summary>
+        internal static List<SystemIdentifier> ReadCurrent()
+        {
+            var nic = new NicIdentifierAlgorithm().IdentifierType;
+            var identifiers = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
+                .Select(n => n.GetPhysicalAddress().ToString())
+                .Where(a => a.Length > 0 && a.Any(c => c != '0'))
+                .Distinct()
+                .OrderBy(a => a, StringComparer.Ordinal)
+                .Select(a => new SystemIdentifier(nic, a))
+                .ToList();
+            identifiers.Insert(0, new SystemIdentifier(new ComputerNameIdentifierAlgorithm().IdentifierType, Environment.MachineName));
+            return identifiers;
+        }
     }
 
     /// <summary>

@@ -130,8 +130,9 @@ internal static class WindowsEdition
 }
 
 /// <summary>
-/// The licence jobs of the menus, through the commands and licence service the program registers,
-/// with the Windows program's edition; the SoftwareKey stand-in refuses.
+/// The licence jobs of the menus and the activation dialog, through the commands, view model and
+/// licence service the program registers, with the Windows program's edition; the SoftwareKey
+/// stand-in refuses.
 /// </summary>
 [Collection(nameof(Jobs.MvxContainer))]
 public class LicenseJobTests
@@ -164,4 +165,33 @@ public class LicenseJobTests
         Assert.Equal("Unknown error (9101)", licensing.Status.GetMessage());
     }
 
+    [Fact]
+    public async Task Phone_activation_shows_this_systems_request_codes_and_refuses_the_response_codes()
+    {
+        WindowsEdition.Init();
+        await using var host = new Jobs.CaseJobHost();
+        var licensing = MvvmCross.Mvx.IoCProvider!.Resolve<ILicenseService>();
+        await licensing.Validate();
+
+        // The activation dialog; the user chooses "Activate with offline codes".
+        var dialog = (LicenseActivationViewModel)MvvmCross.Mvx.IoCProvider.Resolve<ILicenseActivationViewModel>();
+        dialog.ActivateUsingOfflineCodes = true;
+
+        Assert.Matches("^[0-9]+$", dialog.OfflineRequestCode);
+        Assert.Matches("^[0-9]+$", dialog.OfflineRequestCode2);
+        // Opened again on the same system, the dialog shows the same codes.
+        var again = (LicenseActivationViewModel)MvvmCross.Mvx.IoCProvider.Resolve<ILicenseActivationViewModel>();
+        again.ActivateUsingOfflineCodes = true;
+        Assert.Equal((dialog.OfflineRequestCode, dialog.OfflineRequestCode2), (again.OfflineRequestCode, again.OfflineRequestCode2));
+
+        // The codes the user was given on the phone.
+        (dialog.LicenseKey, dialog.Password) = ("12345", "password");
+        (dialog.OfflineResponseCode, dialog.OfflineResponseCode2) = ("123456789", "987654321");
+        await dialog.ActivateLicense();
+
+        Assert.IsType<SoloOfflineLicenseProvider>(licensing.Status.Provider);
+        Assert.Equal(LicenseState.Inactive_NoLicense, licensing.Status.State);
+        Assert.Equal("Unknown error", licensing.Status.GetMessage());
+        Assert.False(dialog.IsActivated);
+    }
 }
