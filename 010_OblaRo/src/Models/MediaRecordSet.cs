@@ -37,8 +37,10 @@ public readonly struct MediaRecordSet : IEquatable<MediaRecordSet>, IEquivalence
     /// <summary>
     /// The sets to show for a record, in the order they are shown: a script gives one for each of
     /// its scenes; a scene or link gives those of the media attached to it, referred to by the
-    /// scene or link; any other media record gives one, with the record whose file holds its media
-    /// (for a document, its first page). Records without media give none.
+    /// scene or link; any other media record gives one, with the record whose file holds its media.
+    /// A document gives its first page's, as that page shown by its ID gives it (the page is the
+    /// media shown, and the record that led to it unless a link or scene did). Records without
+    /// media give none.
     /// </summary>
     public static async Task<IReadOnlyArray<MediaRecordSet>> Create(IRecord record, IRepositoryReadContext repo)
     {
@@ -73,6 +75,8 @@ public readonly struct MediaRecordSet : IEquatable<MediaRecordSet>, IEquivalence
                 // be loaded.
                 if (media is IL1Media l1)
                     await l1.LoadChildren(repo);
+                if (media is Document && media.MediaSourceRecord is Page page)
+                    (referringRecord, media) = (referringRecord == media ? page : referringRecord, page);
                 if (media.MediaSourceRecord is IMediaSourceRecord source)
                     sets.Add(new MediaRecordSet(media, referringRecord as IMediaRecord ?? media, source, sceneRecord));
                 return;

@@ -139,7 +139,7 @@ public class PresentationJobTests : IAsyncLifetime
 
         var shown = await ShowMedia("EX-1");
         Assert.True(shown.IsCompleted, shown.Status + " " + shown.HandledException);
-        Assert.Equal(("EX-1", "EX-1.1"), (_viewer.Content.ActiveRecordSet.MediaRecord?.Barcode, _viewer.Content.ActiveRecordSet.MediaSourceRecord?.Barcode));
+        Assert.Equal(("EX-1.1", "EX-1.1"), (_viewer.Content.ActiveRecordSet.MediaRecord?.Barcode, _viewer.Content.ActiveRecordSet.MediaSourceRecord?.Barcode));
         Assert.Equal(CommandResult.Cancelled, await ShowMedia(""));
         _viewer.GoToText = "EX-2";
         await _viewer.GoToSelectedRecord();
