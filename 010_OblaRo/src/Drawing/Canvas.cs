@@ -341,9 +341,10 @@ public class Canvas : DrawingContainer, ICanvas
 			get => _mediaContainer;
 			private set
 			{
-				// SetProperty reports no change when the value is the same, so handlers are not
-				// subscribed twice.
-				if (!this.Notifier.SetProperty(ref _mediaContainer, value, out var previous))
+				// SetProperty reports no change when the value is the same instance, so handlers are
+				// not subscribed twice. Containers are compared by reference: an empty container is
+				// equivalent to one holding panes (children take no part in equivalence).
+				if (!this.Notifier.SetProperty(ref _mediaContainer, value, out var previous, true))
 					return;
 
 				// Unsubscribe from previous.
