@@ -14,13 +14,17 @@ using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
+using OblaRo.Spatial;
 using OblaRo.Tests.Jobs;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.MediaRegistration;
 using OblaRo.ViewModels.Presentation;
 using Xunit;
+using Fit = OblaRo.Graphics.Layout.Fit;
+using HorizontalAlign = OblaRo.Graphics.Layout.HorizontalAlign;
 using MediaRegistration = OblaRo.Models.MediaRegistration;
+using VerticalAlign = OblaRo.Graphics.Layout.VerticalAlign;
 
 namespace OblaRo.Tests.Presentation;
 
@@ -202,5 +206,106 @@ public class PresentationJobTests : IAsyncLifetime
         using var read = await _case.Repository.OpenRead();
         var treatment = Assert.Single(await read.Select<Treatment>());
         Assert.Equal("EX-2.1", ((IMediaRecord)treatment.Parent!).Barcode);
+    }
+
+    // Page commands on a document shown by its ID, and the page made active when a show is undone
+    // or redone and when the viewer's content is published.
+
+    /// <summary>
+    /// Runs a command as its hotkey does: on the hotkey-focused view model, when it can run.
+    /// </summary>
+    private static async Task Press(ICommand command)
+    {
+        Assert.True(command.CanExecute(), command.DisplayName);
+        Assert.Equal(CommandResult.Completed, await command.Execute());
+    }
+
+    private static string? ShownPage(ICanvasViewModel viewModel) =>
+        viewModel.Content.ActivePane?.ActiveMedia?.RecordSet.MediaSourceRecord?.Barcode;
+
+    /// <summary>
+    /// Full Width as its hotkey runs it on the focused view model: the active page's layout
+    /// shows its top edge across the width.
+    /// </summary>
+    private async Task PressFullWidth(ICanvasViewModel viewModel)
+    {
+        _host.Navigation.Setup(n => n.HotkeyFocusedViewModel).Returns(viewModel);
+        await Press(Commands.Presentation.ZoomFullWidthAtTop);
+        var layout = Assert.IsType<FitLayout>(viewModel.Content.ActivePane?.ActiveMedia?.Layout);
+        Assert.Equal((Fit.Scaled, HorizontalAlign.Fit, VerticalAlign.Top), (layout.Fit, layout.HorizontalAlign, layout.VerticalAlign));
+    }
+
+    /// <summary>
+    /// Two displays connected: the presentation makes a display view model for each; the first
+    /// one's view comes up, as presenting shows it.
+    /// </summary>
+    private async Task<IPresentationDisplayViewModel> ConnectDisplays()
+    {
+        var added = new System.Threading.Tasks.TaskCompletionSource();
+        _presentation.DisplaysChanged += (_, _) => added.TrySetResult();
+        var displays = (ObservableList<IDisplay>)Mvx.IoCProvider.Resolve<ISystemInfo>().Displays;
+        displays.AddRange(ReadOnlyArray.AsReadOnlyArray(new[] { 0, 1920 }.Select(x => Mock.Of<IDisplay>(d =>
+            d.PixelBounds == new ExtentI(x, 0, 1920, 1080) && d.Aspect == new Aspect(1920, 1080) && d.Name == $"Display {x}")).ToArray()));
+        Assert.Same(added.Task, await Task.WhenAny(added.Task, Task.Delay(10000)));
+        var display = _presentation.Displays.OfType<IPresentationDisplayViewModel>().First();
+        display.ViewAttached(new object());
+        ((ViewModelBase)display).ViewAppearing();
+        ((ViewModelBase)display).ViewAppeared();
+        return display;
+    }
+
+    [Fact]
+    public async Task Show_Next_and_Show_Previous_step_through_the_pages_of_a_document_shown_by_its_ID()
+    {
+        Assert.True((await ShowMedia("EX-1")).IsCompleted);
+        Assert.Equal("EX-1.1", ShownPage(_viewer));
+        Assert.True(Commands.Presentation.ShowLastL2Media.CanExecute(_viewer));
+        Assert.True(Commands.Presentation.ShowNextL2Media2.CanExecute(_viewer));
+
+        await Press(Commands.Presentation.ShowNextL2Media);
+        Assert.Equal("EX-1.2", ShownPage(_viewer));
+        Assert.True(Commands.Presentation.ShowFirstL2Media.CanExecute(_viewer));
+        await Press(Commands.Presentation.ShowPreviousL2Media);
+        Assert.Equal("EX-1.1", ShownPage(_viewer));
+    }
+
+    [Fact]
+    public async Task Go_Back_and_Go_Forward_in_history_show_the_pages_shown_on_the_display_in_turn()
+    {
+        var display = await ConnectDisplays();
+        _host.Navigation.Setup(n => n.HotkeyFocusedViewModel).Returns(display);
+        Assert.True((await ShowMedia("EX-1")).IsCompleted);
+        Assert.True((await ShowMedia("EX-2")).IsCompleted);
+        Assert.Equal(2, _presentation.History.ReadOnly.Count);
+
+        await Press(Commands.Get<IShowPreviousHistoryCommand>());
+        Assert.Equal("EX-1.1", ShownPage(display));
+        await Press(Commands.Get<IShowNextHistoryCommand>());
+        Assert.Equal("EX-2.1", ShownPage(display));
+    }
+
+    [Fact]
+    public async Task Undoing_and_redoing_a_show_make_the_page_shown_active_for_Full_Width()
+    {
+        Assert.True((await ShowMedia("EX-1")).IsCompleted);
+        Assert.True((await ShowMedia("EX-2")).IsCompleted);
+
+        await _viewer.Undo();
+        Assert.Equal("EX-1.1", ShownPage(_viewer));
+        await _viewer.Redo();
+        Assert.Equal("EX-2.1", ShownPage(_viewer));
+        await _viewer.Undo();
+        await PressFullWidth(_viewer);
+    }
+
+    [Fact]
+    public async Task A_published_page_is_active_on_the_display_for_Full_Width()
+    {
+        var display = await ConnectDisplays();
+        Assert.True((await ShowMedia("EX-1")).IsCompleted);
+        Assert.True((await Commands.Presentation.Publish.Execute(null)).IsCompleted);
+
+        Assert.Equal("EX-1.1", ShownPage(display));
+        await PressFullWidth(display);
     }
 }
