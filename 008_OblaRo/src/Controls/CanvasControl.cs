@@ -344,12 +344,9 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             }
 
             // The right-click target opens the view model's contextual menu on it.
-            if (viewModel.ContextualContent.Count > 0 && viewModel.ContextualMenuModel is { } menu && menu.PrepareForShow() &&
-                MvvmCross.Mvx.IoCProvider.Resolve<MvvmCross.Platforms.Wpf.Views.IMvxWpfViewLoader>()
-                    .CreateView(new MvvmCross.ViewModels.MvxViewModelInstanceRequest(menu)) is ContextMenu menuView)
+            if (viewModel.ContextualContent.Count > 0)
             {
-                menuView.PlacementTarget = this;
-                menuView.IsOpen = true;
+                viewModel.ContextualMenuModel.ShowContextualMenu(this);
             }
         }
         finally

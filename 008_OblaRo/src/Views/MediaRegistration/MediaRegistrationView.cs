@@ -3,6 +3,9 @@ using OblaRo.ViewModels.MediaRegistration;
 using OblaRo.Windows.Views;
 using System.Windows;
 using OblaRo.Extensions;
+using OblaRo.Collections;
+using System.Linq;
+using System.Windows.Input;
 
 namespace OblaRo.Views.MediaRegistration;
 
@@ -39,6 +42,17 @@ public partial class MediaRegistrationView : MediaRegistrationViewBase
   {
     // Re-enables the confirm area when the edit ends, whether it was committed or cancelled.
     YesButtonContainer.IsEnabled = true;
+  }
+
+  // The selected rows are the candidates the contextual menu's items act on.
+  private void DataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+  {
+    ViewModel?.SelectedRegistrationCandidates.SetItems(((DataGrid)sender).SelectedItems.OfType<OblaRo.Models.MediaRegistration>().ToReadOnly());
+  }
+
+  private void DataGrid_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
+  {
+    ViewModel?.ContextualMenuModel.ShowContextualMenu((DataGrid)sender);
   }
 
   private MediaRegistrationViewModel? Registration => ViewModel as MediaRegistrationViewModel;

@@ -100,6 +100,16 @@ namespace OblaRo.Views.MediaTrees {
     }
 
     /// <summary>
+    /// A right-click opens the tree's contextual menu on its selection, which the list box sets on
+    /// the right button's press.
+    /// </summary>
+    protected override void OnMouseRightButtonUp(MouseButtonEventArgs e) {
+
+      base.OnMouseRightButtonUp(e);
+      (DataContext as IViewModel)?.ContextualMenuModel.ShowContextualMenu(this);
+    }
+
+    /// <summary>
     /// Returns the view model bound to the clicked element, whether visual or content element; null
     /// when neither is bound to an IViewModel.
     /// </summary>
