@@ -19,11 +19,13 @@ namespace OblaRo.Views
 
         /// <summary>
         /// The media bar tab's menu takes the tab's selection, as it does when it opens, so Create
-        /// Report's parameter holds the selected records.
+        /// Report's parameter holds the selected records. The parameter is the same object, changed
+        /// in place, so Create Report is asked again whether it can run.
         /// </summary>
-        private void HandleFileMenuOpened(object sender, RoutedEventArgs e)
+        private void HandleExportMenuOpened(object sender, RoutedEventArgs e)
         {
             ViewModel?.NavigationService.MediaBar.ActiveContent?.ContextualMenuModel?.PrepareForShow();
+            ViewModel?.Commands.CreateReport.Invalidate();
         }
 
         private void HandleOpenLogFileLocationClick(object sender, RoutedEventArgs e)
