@@ -78,7 +78,7 @@ public class PdfReportJobTests : IAsyncLifetime
     /// The text each page of the PDF shows, its text strings in order (iTextSharp's LGPL port has
     /// no text extractor, so the page contents are parsed for their text operators).
     /// </summary>
-    private static string[] PageTexts(string path)
+    internal static string[] PageTexts(string path)
     {
         using var reader = new PdfReader(path);
         return Enumerable.Range(1, reader.NumberOfPages).Select(n =>
