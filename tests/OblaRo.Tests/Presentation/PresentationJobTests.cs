@@ -14,6 +14,7 @@ using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
+using OblaRo.Spatial;
 using OblaRo.Tests.Jobs;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
@@ -103,6 +104,8 @@ public class PresentationJobTests : IAsyncLifetime
         image.Setup(m => m.Parameters).Returns(parameters);
         image.As<IMedia>().Setup(m => m.Parameters).Returns(parameters);
         image.Setup(m => m.Status).Returns(MediaStatus.Loaded);
+        // A loaded page has its size (a letter page at the media height).
+        image.Setup(m => m.Size).Returns(new Size(612, 792));
         var held = Mock.Of<IAsyncDisposable>();
         image.Setup(m => m.TryHoldReferenceIfAny(out held)).Returns(true);
         return image.Object;
@@ -126,6 +129,104 @@ public class PresentationJobTests : IAsyncLifetime
         var run = Commands.Presentation.ShowRecord.Execute();
         Assert.Same(run, await Task.WhenAny(run, Task.Delay(10000)));
         return await run;
+    }
+
+    /// <summary>
+    /// A key as the key hook runs it: the command <c>RegisterHotkeys</c> gives that key, if it can
+    /// run, with no parameter.
+    /// </summary>
+    private static async Task<CommandResult> Press(ICommand command, string key)
+    {
+        Assert.True(command.TrySetHotkey(key, true, true));
+        Assert.True(command.CanExecute(), key);
+        var result = await command.Execute();
+        Assert.True(result.IsCompleted, key + " " + result.Status + " " + result.HandledException);
+        return result;
+    }
+
+    /// <summary>
+    /// A press at <paramref name="start"/> (canvas units) dragged by <paramref name="drag"/> with the
+    /// pan tool, as the canvas control pans the drawing under the press: the drag in the drawing's
+    /// units at the press, one pan interaction from press to release.
+    /// </summary>
+    private void DragPan(CanvasDrawing page, Point start, Vector drag)
+    {
+        var atPress = start.Transform(page.Transforms.ToCanvas.Inverse);
+        var pan = page.BeginInteraction(new PanInteraction(), _viewer.CanvasContext);
+        var delta = (start + drag).Transform(page.Transforms.ToCanvas.Inverse) - atPress;
+        pan.Pan(ref delta);
+        pan.End();
+    }
+
+    [Fact]
+    public async Task A_colour_preset_key_with_the_arrow_tool_colours_the_arrow_placed_next()
+    {
+        Assert.True((await ShowMedia("EX-1")).IsCompleted);
+        await Press(Commands.Annotations.ArrowTool, "Shift+A");
+        var tools = _viewer.CanvasContext.Settings.ToolSettings;
+        Assert.Equal(CanvasTool.Arrow, tools.Tool);
+        // The canvas places the arrow tool's annotation with the arrow settings of its tools.
+        var page = Assert.IsAssignableFrom<AnnotatedDrawing>(_viewer.Content.ActivePane?.ActiveMedia);
+        Color PlaceArrow()
+        {
+            var arrow = page.CreateChild<ArrowAnnotation>();
+            tools.ArrowSettings.CopyTo(arrow, true);
+            page.Children.Add(arrow);
+            _viewer.AddUndoAction(arrow);
+            return Assert.IsType<SolidColorBrush>(((StrokedStyle)arrow.Style).Stroke?.Brush).Color;
+        }
+        var before = PlaceArrow();
+
+        await Press(Commands.Annotations.ColorPreset2, "Shift+2");
+        Assert.NotEqual(_presentation.Settings.ColorPresets[2], before);
+        Assert.Equal(_presentation.Settings.ColorPresets[2], PlaceArrow());
+    }
+
+    [Fact]
+    public async Task The_pan_key_and_a_drag_move_the_zoomed_shown_page_with_the_pointer()
+    {
+        Assert.True((await ShowMedia("EX-1")).IsCompleted);
+        var page = _viewer.Content.ActivePane!.ActiveMedia!;
+        // Zoomed in with the zoom tool's rubber band over the middle of the page.
+        await Press(Commands.Presentation.ZoomTool, "Z");
+        var full = page.Bounds;
+        _viewer.AddUndoAction(FitLayout.ShowBounds(page, new Extent(full.Width / 4, full.Height * 3 / 8, full.Width / 2, full.Height / 4)), new UserAction("Zoom"));
+
+        await Press(Commands.Presentation.PanTool, "S");
+        Assert.Equal(CanvasTool.Pan, _viewer.CanvasContext.Settings.ToolSettings.Tool);
+        var start = page.Bounds.Center.Transform(page.Transforms.ToCanvas);
+        var pressed = start.Transform(page.Transforms.ToCanvas.Inverse);
+        DragPan(page, start, new Vector(40, 30));
+
+        // The point of the page that was under the press is under the pointer where the drag ends.
+        var under = (start + new Vector(40, 30)).Transform(page.Transforms.ToCanvas.Inverse);
+        Assert.True(under.IsEquivalent(pressed, Tolerance.Offset(0.5f)), $"{pressed} moved to {under}");
+    }
+
+    [Fact]
+    public async Task The_rotate_keys_turn_the_shown_page_which_stays_turned_when_shown_again()
+    {
+        Assert.True((await ShowMedia("EX-1")).IsCompleted);
+        var page = _viewer.Content.ActivePane!.ActiveMedia!;
+        Assert.True(page.Bounds.Height > page.Bounds.Width);
+
+        await Press(Commands.Presentation.RotateRight, "]");
+        Assert.Equal(90, ((MediaBrush)page.GetFill()!).Rotation);
+        Assert.True(page.Bounds.Width > page.Bounds.Height);
+
+        using (var read = await _case.Repository.OpenRead())
+            Assert.Equal(90, (await read.Select<Page>()).Single(p => p.Barcode == "EX-1.1").Attributes?.RotationDegrees);
+
+        // Another page shown, then this one again: a new drawing of the page, turned as saved.
+        Assert.True((await ShowMedia("EX-2")).IsCompleted);
+        Assert.True((await ShowMedia("EX-1")).IsCompleted);
+        page = _viewer.Content.ActivePane!.ActiveMedia!;
+        Assert.Equal(90, ((MediaBrush)page.GetFill()!).Rotation);
+        Assert.True(page.Bounds.Width > page.Bounds.Height);
+
+        await Press(Commands.Presentation.RotateLeft, "[");
+        Assert.Equal(0, ((MediaBrush)page.GetFill()!).Rotation);
+        Assert.True(page.Bounds.Height > page.Bounds.Width);
     }
 
     [Fact]
