@@ -47,7 +47,7 @@ public class TreeItemViewModelList<TTreeNode, TItem> : TreeNodeList<TTreeNode, T
 				SelectedDescendants.Select(i => i.Item).WhereNotNull().ToReadOnly(),
 				Tolerance.None,
 				out bool equal
-			))
+			) || !equal)
 			{
 				var matching = Owner.FindDescendants<TTreeNode>(d => items.ContainsEquivalent(d.Item));
 				// When no descendant matches, the existing selection is kept.

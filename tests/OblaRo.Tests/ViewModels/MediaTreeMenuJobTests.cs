@@ -198,6 +198,19 @@ public class MediaTreeMenuJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_tabs_reload_keeps_the_selection_the_menu_acts_on()
+    {
+        await TwoDocuments();
+        var menu = await MenuOnBoth(bar => bar.DocumentsTabModel);
+        var tab = (IMediaTreeViewModel)menu.Target;
+
+        await tab.TreeRoot.Refresh();
+
+        Assert.Equal(2, tab.TreeItems.Count);
+        Assert.Equal(["EX-1", "EX-2"], tab.TreeItems.SelectedDescendants.Select(n => ((Document)n.Item).Id).Order());
+    }
+
+    [Fact]
     public async Task A_menu_prepares_only_while_no_view_holds_it_and_again_once_its_view_lets_go()
     {
         await TwoDocuments();
