@@ -1015,7 +1015,7 @@ namespace OblaRo.Drawing
 		public TInteraction BeginInteraction<TInteraction>(TInteraction interaction, ICanvasContext canvasContext)
 			where TInteraction : Interaction<CanvasDrawing>
 		{
-			interaction?.Cancel();
+			CurrentInteraction?.Cancel();
 			CurrentInteraction = interaction;
 
 			// EndInteraction is passed as the callback the interaction uses to finish.

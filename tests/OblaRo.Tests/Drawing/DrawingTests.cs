@@ -118,6 +118,18 @@ public class LayoutTransformTests
         Assert.False(childTransforms.Update(new Size(50, 50), childToParent).DidAnyChange);
     }
 
+    [Fact]
+    public void AnInteractionBegunOnADrawingCancelsTheOneStillRunning()
+    {
+        var drawing = new CanvasDrawing();
+        var first = drawing.BeginInteraction(new PanInteraction(), null!);
+        var second = drawing.BeginInteraction(new PanInteraction(), null!);
+
+        Assert.False(first.IsActive);
+        Assert.True(second.IsActive);
+        Assert.Same(second, drawing.CurrentInteraction);
+    }
+
     [Theory]
     [InlineData(0, 0f, 100f)]
     [InlineData(1, 110f, 100f)]
