@@ -29,12 +29,6 @@ namespace OblaRo.Tests.Start;
 [Collection(nameof(MvxContainer))]
 public sealed class StartJobTests : IDisposable
 {
-    private static readonly Feature[] WindowsLicenceProviders =
-    [
-        Feature.Licensing_Provider_OcLic, Feature.Licensing_Provider_SoloOffline,
-        Feature.Licensing_Provider_SoloOnline, Feature.Licensing_Provider_OfflineEmergency,
-    ];
-
     private readonly string _folder = Directory.CreateTempSubdirectory("oblaro-start").FullName;
     private readonly string _workingDirectory = Environment.CurrentDirectory;
     private readonly Mock<INavigationService> _navigation = new() { DefaultValue = DefaultValue.Mock };
@@ -46,7 +40,7 @@ public sealed class StartJobTests : IDisposable
         var sku = new Mock<ISkuInfo>();
         sku.Setup(s => s.Sku).Returns(Constants.RetailSku);
         sku.Setup(s => s.ProductName).Returns("OblaRo");
-        sku.Setup(s => s.Features).Returns(WindowsLicenceProviders);
+        sku.Setup(s => s.Features).Returns(Services.WindowsEdition.Features);
         Globals.Init(sku.Object, isPublic: true);
 
         var signatures = new Mock<ISignatureValidator>();
