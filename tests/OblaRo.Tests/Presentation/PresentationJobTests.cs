@@ -135,13 +135,14 @@ public class PresentationJobTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// A key as the key hook runs it: the command <c>RegisterHotkeys</c> gives that key, if it can
-    /// run, with no parameter.
+    /// A key as the key hook runs it: the command (given the key <c>RegisterHotkeys</c> gives it,
+    /// where named), on the hotkey-focused view model, if it can run, with no parameter.
     /// </summary>
-    private static async Task<CommandResult> Press(ICommand command, string key)
+    private static async Task<CommandResult> Press(ICommand command, string? key = null)
     {
-        Assert.True(command.TrySetHotkey(key, true, true));
-        Assert.True(command.CanExecute(), key);
+        if (key is not null)
+            Assert.True(command.TrySetHotkey(key, true, true));
+        Assert.True(command.CanExecute(), key ?? command.DisplayName);
         var result = await command.Execute();
         Assert.True(result.IsCompleted, key + " " + result.Status + " " + result.HandledException);
         return result;
@@ -310,15 +311,6 @@ public class PresentationJobTests : IAsyncLifetime
 
     // Page commands on a document shown by its ID, and the page made active when a show is undone
     // or redone and when the viewer's content is published.
-
-    /// <summary>
-    /// Runs a command as its hotkey does: on the hotkey-focused view model, when it can run.
-    /// </summary>
-    private static async Task Press(ICommand command)
-    {
-        Assert.True(command.CanExecute(), command.DisplayName);
-        Assert.Equal(CommandResult.Completed, await command.Execute());
-    }
 
     private static string? ShownPage(ICanvasViewModel viewModel) =>
         viewModel.Content.ActivePane?.ActiveMedia?.RecordSet.MediaSourceRecord?.Barcode;
