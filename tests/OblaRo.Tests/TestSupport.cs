@@ -51,3 +51,15 @@ internal sealed class PlatformMocks(bool skipCommands, DefaultValue defaultValue
             InstanceOwnership.OwnedByLifetimeScope, [service], new Dictionary<string, object?>())];
     }
 }
+
+/// <summary>
+/// Waits for background work that tells no one when it ends: polls the condition, for five seconds at most.
+/// </summary>
+internal static class Poll
+{
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++)
+            await Task.Delay(25);
+    }
+}

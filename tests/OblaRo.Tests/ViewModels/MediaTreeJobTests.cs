@@ -38,12 +38,6 @@ public class MediaTreeJobTests : IAsyncLifetime
         vm.ViewAppeared();
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++)
-            await Task.Delay(25);
-    }
-
     [Fact]
     public async Task Documents_tab_shows_the_cases_documents_and_a_documents_pages()
     {
@@ -61,12 +55,12 @@ public class MediaTreeJobTests : IAsyncLifetime
         var tab = mediaBar.DocumentsTabModel;
         Show(mediaBar);
         Show(tab);
-        await Until(() => tab.TreeItems.Count == 2);
+        await Poll.Until(() => tab.TreeItems.Count == 2);
 
         Assert.Equal(["EX-1", "EX-2"], tab.TreeItems.Select(n => ((Document)n.Item).Id).Order());
         var contract = tab.TreeItems.Single(n => ((Document)n.Item).Id == "EX-1");
         contract.IsExpanded = true;
-        await Until(() => contract.Children.Count == 2);
+        await Poll.Until(() => contract.Children.Count == 2);
         Assert.Equal([1, 2], contract.Children.Select(n => ((Page)n.Item).BarcodeId));
     }
 }

@@ -43,12 +43,6 @@ public class MediaTreeMenuJobTests : IAsyncLifetime
         await _host.DisposeAsync();
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++)
-            await Task.Delay(25);
-    }
-
     /// <summary>
     /// The media bar's tab opened and shown with its two records loaded and both selected, as the
     /// tree's list selects them; its menu is the one the tab made when its view attached.
@@ -65,7 +59,7 @@ public class MediaTreeMenuJobTests : IAsyncLifetime
         }
         tab.IsOpened = true;
         // A load ends by restoring the selection it found, none, so the two are selected after it.
-        await Until(() => tab.TreeItems.Count == 2 && !tab.TreeRoot.IsChildrenLoading);
+        await Poll.Until(() => tab.TreeItems.Count == 2 && !tab.TreeRoot.IsChildrenLoading);
         tab.TreeItems.SetSelection(tab.TreeItems.ToReadOnly());
         return (MediaTreeContextualMenuViewModel)tab.ContextualMenuModel;
     }
