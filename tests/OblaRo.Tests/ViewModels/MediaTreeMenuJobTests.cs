@@ -3,6 +3,7 @@ using Moq;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.IO;
+using OblaRo.Messaging;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
@@ -49,6 +50,16 @@ public class MediaTreeMenuJobTests : IAsyncLifetime
     /// </summary>
     private async Task<MediaTreeContextualMenuViewModel> MenuOnBoth(Func<MediaBarViewModelBase, IMediaTreeViewModel> tabOf)
     {
+        var tab = await OpenTab(tabOf);
+        tab.TreeItems.SetSelection(tab.TreeItems.ToReadOnly());
+        return (MediaTreeContextualMenuViewModel)tab.ContextualMenuModel;
+    }
+
+    /// <summary>
+    /// The media bar and its tab shown, the tab opened with its two records loaded.
+    /// </summary>
+    private async Task<IMediaTreeViewModel> OpenTab(Func<MediaBarViewModelBase, IMediaTreeViewModel> tabOf)
+    {
         var mediaBar = (MediaBarViewModelBase)_host.Container.Resolve<IMediaBarViewModel>();
         var tab = tabOf(mediaBar);
         foreach (var vm in new IViewModel[] { mediaBar, tab })
@@ -60,8 +71,7 @@ public class MediaTreeMenuJobTests : IAsyncLifetime
         tab.IsOpened = true;
         // A load ends by restoring the selection it found, none, so the two are selected after it.
         await Poll.Until(() => tab.TreeItems.Count == 2 && !tab.TreeRoot.IsChildrenLoading);
-        tab.TreeItems.SetSelection(tab.TreeItems.ToReadOnly());
-        return (MediaTreeContextualMenuViewModel)tab.ContextualMenuModel;
+        return tab;
     }
 
     /// <summary>
@@ -192,16 +202,18 @@ public class MediaTreeMenuJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_tabs_reload_keeps_the_selection_the_menu_acts_on()
+    public async Task Show_in_media_bar_selects_the_record_in_its_tab_for_the_menu()
     {
-        await TwoDocuments();
-        var menu = await MenuOnBoth(bar => bar.DocumentsTabModel);
-        var tab = (IMediaTreeViewModel)menu.Target;
+        var documents = await TwoDocuments();
+        var tab = await OpenTab(bar => bar.DocumentsTabModel);
 
-        await tab.TreeRoot.Refresh();
+        // What Add New Record and the presentation's Show in Media Bar send.
+        await _host.App.Object.AppMessenger.SendAsync(new ShowInMediaBarMessage(documents[1]));
 
-        Assert.Equal(2, tab.TreeItems.Count);
-        Assert.Equal(["EX-1", "EX-2"], tab.TreeItems.SelectedDescendants.Select(n => ((Document)n.Item).Id).Order());
+        Assert.Equal(["EX-2"], tab.TreeItems.SelectedDescendants.Select(n => ((Document)n.Item).Id));
+        var menu = (MediaTreeContextualMenuViewModel)tab.ContextualMenuModel;
+        Assert.True(menu.PrepareForShow());
+        Assert.Equal(["EX-2"], menu.RecordCommandParameter.Records.Select(r => ((Document)r).Id));
     }
 
     [Fact]
