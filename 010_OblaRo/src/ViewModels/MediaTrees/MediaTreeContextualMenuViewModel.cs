@@ -2090,7 +2090,6 @@ namespace OblaRo.ViewModels.MediaTrees
                 }
                 case MediaType.Clip:
                 {
-                    CanInsertClips = true;
                     CanAddToNotebook = true;
                     CanOptimizeVideo = false;
                     CanOptimizeAudio = false;
@@ -2157,6 +2156,7 @@ namespace OblaRo.ViewModels.MediaTrees
                     HasDesignationSceneOptions = isDesignationScene;
                     CanInsertDesignations = isDesignationScene && !isInNotebook;
                     CanInsertVarious = !isDesignationScene || isInNotebook;
+                    CanInsertClips = !isDesignationScene && !isInNotebook;
                     CanAddToNotebook = true;
 
                     PrepareSceneOptions(scenes);
