@@ -39,10 +39,10 @@ public class PresentationJobTests : IAsyncLifetime
     private readonly CaseJobHost _host = new(typeof(INewCaseViewModel), typeof(IMediaRegistrationViewModel));
     private ICaseContext _case = null!;
     private IPresentationContext _presentation = null!;
-    private IViewerViewModel _viewer = null!;
+    internal IViewerViewModel _viewer = null!;
     private string _typed = "";
 
-    private ICommands Commands => _host.Manager.Commands;
+    internal ICommands Commands => _host.Manager.Commands;
 
     public async Task InitializeAsync()
     {
@@ -126,7 +126,7 @@ public class PresentationJobTests : IAsyncLifetime
         document.Close();
     }
 
-    private async Task<CommandResult> ShowMedia(string typed)
+    internal async Task<CommandResult> ShowMedia(string typed)
     {
         _typed = typed;
         var run = Commands.Presentation.ShowRecord.Execute();
@@ -331,7 +331,7 @@ public class PresentationJobTests : IAsyncLifetime
     /// Two displays connected: the presentation makes a display view model for each; the first
     /// one's view comes up, as presenting shows it.
     /// </summary>
-    private async Task<IPresentationDisplayViewModel> ConnectDisplays()
+    internal async Task<IPresentationDisplayViewModel> ConnectDisplays()
     {
         var added = new System.Threading.Tasks.TaskCompletionSource();
         _presentation.DisplaysChanged += (_, _) => added.TrySetResult();

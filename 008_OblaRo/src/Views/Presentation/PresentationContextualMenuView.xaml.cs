@@ -1,6 +1,8 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using OblaRo.Drawing;
+using OblaRo.Drawing.Effects;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Windows.Views;
 
@@ -18,6 +20,7 @@ namespace OblaRo.Views.Presentation {
     PresentationContextualMenuViewModel? Menu => this.ViewModel as PresentationContextualMenuViewModel;
 
     void HandleBlendModeClick(object sender, RoutedEventArgs e) => this.Menu?.SetBlendMode((BlendMode)((MenuItem)sender).Tag);
+    void HandleAddEffectClick(object sender, RoutedEventArgs e) => this.Menu?.AddEffect((Effect)Activator.CreateInstance((Type)((MenuItem)sender).Tag));
     void HandleClearEffectsClick(object sender, RoutedEventArgs e) => this.Menu?.ClearEffects();
   }
 }
