@@ -48,9 +48,8 @@ public partial class TranscriptToolkit
             }
             else
             {
-                // d[0] assumes at least one transcript is referenced. A script with no designation
-                // scenes has an empty d here.
-                deposByScript.Add(s, new List<Deposition>(1) { d[0] });
+                // A script with no designation scenes references no transcript: its list is empty.
+                deposByScript.Add(s, d.ToList());
             }
         }
 

@@ -1153,7 +1153,7 @@ namespace OblaRo.ViewModels
                 foreach (var p in Placements) {
                     // Without apply-to-all, each placement gets its own clones, so later edits
                     // stay on that placement only.
-                    p.Settings.Fields.SetItems(preview.Settings.Fields.ReadOnly.SelectClonesToReadOnly());
+                    p.Settings.Fields.SetItems(preview.Settings.Fields.ReadOnly.SelectClonesToReadOnly(deepCopy: true));
                 }
             }
 

@@ -143,6 +143,7 @@ namespace OblaRo.ViewModels.MediaTrees
             }
             using (caseContext)
             {
+                await PrepareSelectedScriptScenes();
                 // Only scenes with a Designation attachment take part. Merging runs once per
                 // parent script, because each call takes the scenes of a single script.
                 var byScript =
@@ -2310,6 +2311,7 @@ namespace OblaRo.ViewModels.MediaTrees
                 if (properties.Contains(nameof(IsAutoAdvance)) ||
                     properties.Contains(nameof(AutoAdvanceWaitTime)))
                 {
+                    await PrepareSelectedScriptScenes();
                     foreach (var scene in PreparedScenes)
                     {
                         var isAutoAdvance = scene.Attributes?.IsAutoAdvance;
@@ -2583,6 +2585,18 @@ namespace OblaRo.ViewModels.MediaTrees
                 }
             }
             return selected;
+        }
+
+        /// <summary>
+        /// Lists selected while collapsed had no scenes loaded when the menu was prepared: their
+        /// scenes are loaded here and join the prepared scenes.
+        /// </summary>
+        private async Task PrepareSelectedScriptScenes()
+        {
+            foreach (var script in await GetSelectedRecords<IScriptRecord>(loadChildren: true))
+            {
+                PreparedScenes.AddRange(script.Children.ReadOnly.OfType<ISceneRecord>().Except(PreparedScenes));
+            }
         }
 
         private void NotebookTags_ItemsChanged(object sender, CollectionChangeEventArgs<Tag> e)
