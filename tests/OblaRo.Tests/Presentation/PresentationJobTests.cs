@@ -138,7 +138,7 @@ public class PresentationJobTests : IAsyncLifetime
     /// A key as the key hook runs it: the command (given the key <c>RegisterHotkeys</c> gives it,
     /// where named), on the hotkey-focused view model, if it can run, with no parameter.
     /// </summary>
-    private static async Task<CommandResult> Press(ICommand command, string? key = null)
+    internal static async Task<CommandResult> Press(ICommand command, string? key = null)
     {
         if (key is not null)
             Assert.True(command.TrySetHotkey(key, true, true));

@@ -27,9 +27,9 @@ namespace OblaRo.Tests.ViewModels;
 [Collection(nameof(MvxContainer))]
 public class MediaTreeMenuJobTests : IAsyncLifetime
 {
-    private readonly CaseJobHost _host = new(typeof(INewCaseViewModel), typeof(IEditTranscriptInfoViewModel),
+    internal readonly CaseJobHost _host = new(typeof(INewCaseViewModel), typeof(IEditTranscriptInfoViewModel),
         typeof(IDesignationsReportViewModel), typeof(IAddBatesNumbersViewModel));
-    private ICaseContext _case = null!;
+    internal ICaseContext _case = null!;
     private IDataContext Data => _host.Container.Resolve<IDataContext>();
 
     public async Task InitializeAsync()
@@ -48,7 +48,7 @@ public class MediaTreeMenuJobTests : IAsyncLifetime
     /// The media bar's tab opened and shown with its two records loaded and both selected, as the
     /// tree's list selects them; its menu is the one the tab made when its view attached.
     /// </summary>
-    private async Task<MediaTreeContextualMenuViewModel> MenuOnBoth(Func<MediaBarViewModelBase, IMediaTreeViewModel> tabOf)
+    internal async Task<MediaTreeContextualMenuViewModel> MenuOnBoth(Func<MediaBarViewModelBase, IMediaTreeViewModel> tabOf)
     {
         var tab = await OpenTab(tabOf);
         tab.TreeItems.SetSelection(tab.TreeItems.ToReadOnly());
@@ -58,7 +58,7 @@ public class MediaTreeMenuJobTests : IAsyncLifetime
     /// <summary>
     /// The media bar and its tab shown, the tab opened with its two records loaded.
     /// </summary>
-    private async Task<IMediaTreeViewModel> OpenTab(Func<MediaBarViewModelBase, IMediaTreeViewModel> tabOf)
+    internal async Task<IMediaTreeViewModel> OpenTab(Func<MediaBarViewModelBase, IMediaTreeViewModel> tabOf)
     {
         var mediaBar = (MediaBarViewModelBase)_host.Container.Resolve<IMediaBarViewModel>();
         var tab = tabOf(mediaBar);
@@ -77,7 +77,7 @@ public class MediaTreeMenuJobTests : IAsyncLifetime
     /// <summary>
     /// Lists P-1 and D-1 over the imported transcript, designating its lines 1:03-1:05 and 2:10-2:12.
     /// </summary>
-    private async Task DesignateTwoLists()
+    internal async Task DesignateTwoLists()
     {
         await _host.ImportTranscript();
         var toolkit = _host.Container.Resolve<ITranscriptToolkit>();
@@ -145,7 +145,7 @@ public class MediaTreeMenuJobTests : IAsyncLifetime
     /// <summary>
     /// Documents EX-1 and EX-2, of two pages each.
     /// </summary>
-    private async Task<Document[]> TwoDocuments()
+    internal async Task<Document[]> TwoDocuments()
     {
         var data = Data;
         var documents = new[] { new Document(data) { Id = "EX-1", Name = "Contract" }, new Document(data) { Id = "EX-2", Name = "Letter" } };
