@@ -253,6 +253,27 @@ namespace OblaRo.Services
                     await CommandManager.Commands.CheckForUpdates.Execute();
                 }).HandleFaulted();
             }
+
+            if (Globals.HasFeature_HelpLinks_Online)
+            {
+                // The help configuration (the servers' status and the help topics' addresses) loads
+                // once in the background. A failure is logged and leaves the help topics off.
+                Task.Run(async () =>
+                {
+                    string path = Path.GetTempFileName();
+                    try
+                    {
+                        await FileManager.DownloadFile(Properties.Resources.App_HelpConfigUri, path, 10, null);
+                        HelpConfig config = new IO.Formats.JsonSerializer().DeserializeObject<HelpConfig>(File.ReadAllText(path));
+                        ServerStatus = config.ServerStatus;
+                        Help.SetHelpTopics(config.Help);
+                    }
+                    finally
+                    {
+                        File.Delete(path);
+                    }
+                }).HandleFaulted();
+            }
         }
 
         protected virtual async Task OnStartup()
@@ -593,7 +614,7 @@ namespace OblaRo.Services
         public string VersionSuffix => Globals.VersionSuffix;
 
         /// <summary>
-        /// Unknown until the platform's context reports on the servers.
+        /// Unknown until the help configuration reports on the servers.
         /// </summary>
         public ServerStatus ServerStatus
         {

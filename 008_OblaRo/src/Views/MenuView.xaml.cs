@@ -32,5 +32,10 @@ namespace OblaRo.Views
         {
             ViewModel?.OpenLogFileLocation();
         }
+
+        private void HandleAboutClick(object sender, RoutedEventArgs e)
+        {
+            ViewModel?.ShowAbout();
+        }
     }
 }

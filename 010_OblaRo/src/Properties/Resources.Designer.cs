@@ -271,6 +271,11 @@ namespace OblaRo.Properties {
         public static string App_UpdatesRoot => ResourceManager.GetString(nameof(App_UpdatesRoot), Culture)!;
 
         /// <summary>
+        /// Looks up a string like "https://help.example/help.json".
+        /// </summary>
+        public static string App_HelpConfigUri => ResourceManager.GetString(nameof(App_HelpConfigUri), Culture)!;
+
+        /// <summary>
         /// Looks up a string like "New Case".
         /// </summary>
         public static string Case_NewCase => ResourceManager.GetString(nameof(Case_NewCase), Culture)!;

@@ -12,6 +12,8 @@ public interface IMenuViewModel : IViewModel
 {
     void OpenLogFileLocation();
 
+    void ShowAbout();
+
     CheckForUpdatesCommandParameter CheckForUpdatesCommandParameter { get; }
 
     ImportCommandParameter ImportDesignationScriptsCommandParameter { get; }

@@ -1,4 +1,5 @@
 using OblaRo.Commands;
+using OblaRo.Extensions;
 using OblaRo.Collections;
 using OblaRo.IO.Export;
 using OblaRo.IO.Import;
@@ -18,10 +19,12 @@ namespace OblaRo.ViewModels
         /// <summary>
         /// Initializes a new instance of the <see cref="MenuViewModel"/> class.
         /// </summary>
+        /// <param name="aboutModelFactory">The About dialog's view model.</param>
         /// <param name="viewModelContext">The view model context.</param>
-        public MenuViewModel(IViewModelContext viewModelContext)
+        public MenuViewModel(Func<IAboutViewModel> aboutModelFactory, IViewModelContext viewModelContext)
             : base(viewModelContext)
         {
+            _aboutModelFactory = aboutModelFactory;
             // The menu is registered as a single instance and subscribes to the settings list
             // without ever unsubscribing, so it lives as long as the settings.
             OblaRoContext.AppSettings.General.RecentCasePaths.ItemsChanged += HandleRecentCasePathsChanged;
@@ -31,6 +34,10 @@ namespace OblaRo.ViewModels
         #endregion
 
         public void OpenLogFileLocation() => Commands.OpenInFilesystem.Execute(OblaRoContext.Paths.Log);
+
+        public void ShowAbout() => _aboutModelFactory().ShowDialog().HandleFaulted();
+
+        private readonly Func<IAboutViewModel> _aboutModelFactory;
 
         /// <summary>
         /// Any change to the recent list can shift every slot, so all ten slot properties are

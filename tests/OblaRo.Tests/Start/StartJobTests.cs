@@ -3,6 +3,7 @@ using Autofac;
 using Autofac.Extras.MvvmCross;
 using Moq;
 using MvvmCross;
+using MvvmCross.IoC;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Commands.Annotations;
@@ -33,7 +34,7 @@ public sealed class StartJobTests : IDisposable
     private readonly string _workingDirectory = Environment.CurrentDirectory;
     private readonly Mock<INavigationService> _navigation = new() { DefaultValue = DefaultValue.Mock };
     private readonly TaskCompletionSource<IDialogViewModel<DialogResult>> _activationDialog = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    private readonly IContainer _container;
+    private readonly IMvxIoCProvider _container;
 
     public StartJobTests()
     {
@@ -66,8 +67,8 @@ public sealed class StartJobTests : IDisposable
         builder.Register(_ => _navigation.Object).As<INavigationService>().SingleInstance();
         builder.Register(_ => Mock.Of<ILogger>()).As<ILogger>();
         builder.RegisterSource(new PlatformMocks(skipCommands: true, DefaultValue.Mock));
-        _container = builder.Build();
-        Mvx.IoCProvider = new AutofacMvxIocProvider(_container);
+        // The program resolves through MvvmCross's provider (its own copy of the container), as the commands do.
+        Mvx.IoCProvider = _container = new AutofacMvxIocProvider(builder.Build());
         ((Paths)_container.Resolve<IPaths>()).UserStorageFolder = _folder;
     }
 
@@ -84,7 +85,7 @@ public sealed class StartJobTests : IDisposable
         await saved.Save(Context.Paths.LocalSettings);
     }
 
-    private async Task<IDialogViewModel<DialogResult>> Start()
+    internal async Task<IDialogViewModel<DialogResult>> Start()
     {
         await SavePreferences();
         // The Windows command manager gives the colour presets their default hotkeys as it
@@ -190,7 +191,6 @@ public sealed class StartJobTests : IDisposable
     {
         Globals.SetFeatureFlags([]);
         Environment.CurrentDirectory = _workingDirectory;
-        _container.Dispose();
         Directory.Delete(_folder, true);
     }
 }
