@@ -70,16 +70,25 @@ public class AddEffectJobTests : IAsyncLifetime
         var arrow = Place<ArrowAnnotation>(page, tools.ArrowSettings);
         var rectangle = Place<RectangleAnnotation>(page, tools.ActiveRectangleSettings);
 
-        // Drop Shadow on the arrow, Blur on the rectangle, as the items' clicks add them.
+        // Drop Shadow on the arrow, Blur and Overlay on the rectangle, as the items' clicks add
+        // them: Blur with the blur tool's radius, Overlay with the menu's colour.
         RightClick(arrow).AddEffect(new DropShadowEffect());
-        RightClick(rectangle).AddEffect(new BlurEffect());
+        var menu = RightClick(rectangle);
+        menu.AddEffect(new BlurEffect(menu.Target.CanvasContext.Settings.ToolSettings.BlurSettings.BlurRadius));
+        menu.AddEffect(new OverlayEffect(menu.ActiveColor));
+        var colour = menu.ActiveColor;
 
         var shown = await SaveAndShowAgain();
         Assert.Equal(2, shown.Count);
         Assert.DoesNotContain(arrow, shown);
         var shadow = Assert.IsType<DropShadowEffect>(Assert.Single(Assert.IsType<ArrowAnnotation>(shown[0]).Effects.ReadOnly));
         Assert.True(shadow.IsEquivalent(new DropShadowEffect()), $"{shadow.Depth} {shadow.Direction} {shadow.BlurRadius} {shadow.Color}");
-        Assert.True(Assert.Single(Assert.IsType<RectangleAnnotation>(shown[1]).Effects.ReadOnly).IsEquivalent(new BlurEffect()));
+        var effects = Assert.IsType<RectangleAnnotation>(shown[1]).Effects.ReadOnly;
+        Assert.Equal(2, effects.Count);
+        Assert.Equal(tools.BlurSettings.BlurRadius, Assert.IsType<BlurEffect>(effects[0]).BlurRadius);
+        Assert.NotEqual(0, tools.BlurSettings.BlurRadius);
+        Assert.Equal(colour, Assert.IsType<OverlayEffect>(effects[1]).Color);
+        Assert.NotEqual(default, colour);
 
         foreach (var annotation in shown)
             RightClick(annotation).ClearEffects();
