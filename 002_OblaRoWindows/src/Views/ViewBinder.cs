@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Input;
 
 using MvvmCross.Binding.BindingContext;
 
@@ -8,8 +9,9 @@ namespace OblaRo.Windows.Views
 {
 	/// <summary>
 	/// Joins a view to the view model held in its DataContext: the view model is attached to the
-	/// view when it becomes the DataContext and detached when it is replaced, and the view's Loaded
-	/// and Unloaded reach the view model as its appearing and disappearing.
+	/// view when it becomes the DataContext and detached when it is replaced, the view's Loaded
+	/// and Unloaded reach the view model as its appearing and disappearing, and keyboard focus
+	/// coming into the view reaches it as its activation.
 	/// </summary>
 	public abstract class ViewBinder
 	{
@@ -45,6 +47,8 @@ namespace OblaRo.Windows.Views
 			view.Loaded += HandleLoaded;
 			view.Unloaded += HandleUnloaded;
 			view.DataContextChanged += HandleDataContextChanged;
+			// Bubbles from the element the user clicks or tabs into, so a tree's view hears it.
+			((UIElement)view).GotKeyboardFocus += HandleGotKeyboardFocus;
 		}
 
 		private void HandleDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -91,6 +95,11 @@ namespace OblaRo.Windows.Views
 				_viewModel.ViewDisappeared();
 			}
 			_view.OnUnloaded();
+		}
+
+		private void HandleGotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
+		{
+			_viewModel?.ViewActivated();
 		}
 
 		private void Appear(TViewModel viewModel)
