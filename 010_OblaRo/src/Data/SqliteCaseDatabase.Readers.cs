@@ -5,8 +5,8 @@ using OblaRo.Services;
 namespace OblaRo.Data;
 
 /// <summary>
-/// Row readers for the case queries. Media keys come as a level-one media type followed by the
-/// keys of levels one to four, where a missing level is 0 or NULL.
+/// Row readers for the case queries. Media keys come as a media type (read as its level-one type)
+/// followed by the keys of levels one to four, where a missing level is 0 or NULL.
 /// </summary>
 partial class SqliteCaseDatabase
 {
@@ -22,7 +22,7 @@ partial class SqliteCaseDatabase
         if (record.IsDBNull(first))
             return false;
 
-        var rootType = MediaRecord.GetRecordType((MediaType)Convert.ToInt32(record.GetValue(first)));
+        var rootType = MediaRecord.GetRecordType(((MediaType)Convert.ToInt32(record.GetValue(first))).GetL1MediaType());
         var keys = new List<int>(4);
         for (var i = first + 1; i <= first + 4; i++)
         {
