@@ -1,6 +1,7 @@
 // Stand-in for the DynamicPDF Rasterizer (ceTe.DynamicPDF.Rasterizer, not served by the package registry).
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using PDFtoImage;
 
@@ -67,7 +68,7 @@ namespace ceTe.DynamicPDF.Rasterizer
     /// <summary>The size of rendered images.</summary>
     public abstract class ImageSize
     {
-        internal abstract RenderOptions ToRenderOptions();
+        internal abstract RenderOptions ToRenderOptions(SizeF pageSize);
     }
 
     /// <summary>A box a page's image fits in, keeping the page's aspect ratio.</summary>
@@ -86,8 +87,14 @@ namespace ceTe.DynamicPDF.Rasterizer
 
         public UnitType Unit { get; }
 
-        internal override RenderOptions ToRenderOptions() =>
-            new RenderOptions(Width: (int)Math.Round(MaxWidth), Height: (int)Math.Round(MaxHeight), WithAspectRatio: true);
+        /// <summary>
+        /// The side that meets the box first is given; the other follows the page's aspect. The
+        /// page's annotations (stamps among them) are drawn with it, as DynamicPDF draws them.
+        /// </summary>
+        internal override RenderOptions ToRenderOptions(SizeF pageSize) =>
+            MaxWidth / pageSize.Width < MaxHeight / pageSize.Height
+                ? new RenderOptions(Width: (int)Math.Round(MaxWidth), WithAnnotations: true, WithAspectRatio: true)
+                : new RenderOptions(Height: (int)Math.Round(MaxHeight), WithAnnotations: true, WithAspectRatio: true);
     }
 
     /// <summary>Renders pages of a PDF, from a first page (numbered from 1), to images.</summary>
@@ -116,7 +123,9 @@ namespace ceTe.DynamicPDF.Rasterizer
                     using (var image = new MemoryStream())
                     {
                         _input.Stream.Position = 0;
-                        Conversion.SavePng(image, _input.Stream, page - 1, leaveOpen: true, options: size.ToRenderOptions());
+                        var pageSize = Conversion.GetPageSize(_input.Stream, page - 1, leaveOpen: true);
+                        _input.Stream.Position = 0;
+                        Conversion.SavePng(image, _input.Stream, page - 1, leaveOpen: true, options: size.ToRenderOptions(pageSize));
                         images.Add(image.ToArray());
                     }
                 }

@@ -183,7 +183,8 @@ internal sealed class ImageStamps
         using var typeface = SKTypeface.FromFamilyName(format.FontFamily, style);
         using var font = new SKFont(typeface, format.FontSize);
         using var paint = new SKPaint { Color = (text.Style.Fill?.PredominantColor ?? new Color(0xff, 0, 0, 0)).ToSKColor(), IsAntialias = true };
-        var b = text.Bounds;
+        // The label's box, where the sticker's layout places it.
+        var b = text.Layout is PositionedLayout p ? text.Bounds.Translate(new Spatial.Vector(p.X, p.Y)) : text.Bounds;
         // The text box's top is at the ascent above the baseline (Skia's ascent is negative).
         var baseline = b.Top - font.Metrics.Ascent;
         var (align, x) = format.Alignment switch

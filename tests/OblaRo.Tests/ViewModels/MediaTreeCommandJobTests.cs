@@ -1,11 +1,13 @@
 using System.Reflection;
 using Autofac;
+using iTextSharp.text.pdf;
 using Moq;
 using MvvmCross;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Data;
 using OblaRo.Drawing;
+using OblaRo.IO;
 using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Services;
@@ -13,11 +15,13 @@ using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.Tests.Jobs;
 using OblaRo.Tests.Presentation;
+using OblaRo.Threading;
 using OblaRo.Transcripts;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.MediaTrees;
 using SkiaSharp;
 using Xunit;
+using DynamicPdf = ceTe.DynamicPDF.Rasterizer;
 using ITextFormat = OblaRo.Graphics.Text.ITextFormat;
 
 namespace OblaRo.Tests.ViewModels;
@@ -47,9 +51,9 @@ public class MediaTreeCommandJobTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// The documents' pages as scanned images: a PNG file each, lines of ink on white turned 2
-    /// degrees clockwise, shown turned by <paramref name="rotation"/>; a document's file name is its
-    /// first page's, as Add Media names it.
+    /// The documents' pages as scanned images, lines of ink on white turned 2 degrees clockwise,
+    /// shown turned by <paramref name="rotation"/>: EX-1's in one PDF, a page each, EX-2's a PNG
+    /// file each; a document's file name is its first page's, or its PDF's, as Add Media names it.
     /// </summary>
     private async Task ScanPages(float rotation = 0)
     {
@@ -77,6 +81,12 @@ public class MediaTreeCommandJobTests : IAsyncLifetime
         }
         foreach (var document in documents)
             document.Filename = document.Children.ReadOnly[0].Filename;
+        var pdf = documents.Single(d => d.Id == "EX-1");
+        var scans = pdf.Children.ReadOnly.Select(p => p.GetAbsoluteFilePath()!).ToArray();
+        Host.Container.Resolve<IPdfToolkit>().CreatePdf(scans, Path.ChangeExtension(scans[0], ".pdf"), new ExecutionStatus());
+        pdf.Filename = Path.ChangeExtension(pdf.Filename, ".pdf");
+        foreach (var page in pdf.Children.ReadOnly)
+            page.Filename = $":{page.BarcodeId}";
         await repo.Update(pages);
         await repo.Update(documents);
         await repo.CommitChanges();
@@ -96,9 +106,21 @@ public class MediaTreeCommandJobTests : IAsyncLifetime
     }
 
     /// <summary>
+    /// The documents' pages in order, each with its document (whose file a PDF's pages share).
+    /// </summary>
+    private async Task<Page[]> Pages()
+    {
+        using var repo = await Case.Repository.OpenRead();
+        var documents = (await repo.Select<Document>()).OrderBy(d => d.Id).ToReadOnly();
+        await repo.LoadChildren(documents);
+        return documents.SelectMany(d => d.Children.ReadOnly).Cast<Page>().ToArray();
+    }
+
+    /// <summary>
     /// The platform's media provider, as the commands (resolved through MvvmCross) find it, opening
-    /// page files through the core's provider; its images are the files' pixels, its text
-    /// measured as <see cref="MeasuredText"/>.
+    /// page files through the core's provider; its images are the pages' images as the page files
+    /// give them, its text measured as <see cref="MeasuredText"/>. The platform's PDF rasterizer
+    /// renders a page through DynamicPDF's, fitting it in a square of the resolution's larger side.
     /// </summary>
     private static void OpenPagesThroughTheCore()
     {
@@ -108,10 +130,23 @@ public class MediaTreeCommandJobTests : IAsyncLifetime
         var platform = Mock.Get(scope.Resolve<IMediaProvider>());
         platform.Setup(p => p.GetImageableFile(It.IsAny<Page>())).Returns((Page page) => core.GetImageableFile(page));
         platform.Setup(p => p.GetImageFile(It.IsAny<string>())).Returns((string path) => core.GetImageFile(path));
+        platform.Setup(p => p.GetPdfDocument(It.IsAny<string>(), It.IsAny<bool>())).Returns((string path, bool doNotCache) => core.GetPdfDocument(path, doNotCache));
+        platform.Setup(p => p.GetPdfPage(It.IsAny<string>(), It.IsAny<int>())).Returns((string path, int pageNumber) => core.GetPdfPage(path, pageNumber));
+        platform.Setup(p => p.GetPdfPage(It.IsAny<IPdfDocument>(), It.IsAny<int>())).Returns((IPdfDocument pdf, int pageNumber) => core.GetPdfPage(pdf, pageNumber));
+        platform.Setup(p => p.ClearCache()).Callback(core.ClearCache);
         platform.Setup(p => p.GetTextMetrics(It.IsAny<string>(), It.IsAny<ITextFormat>())).Returns((string text, ITextFormat format) => new MeasuredText(text, format));
+        Mock.Get(scope.Resolve<IPdfRasterizer>()).Setup(r => r.RasterizePdf(It.IsAny<Stream>(), It.IsAny<Stream>(), It.IsAny<SizeI>(), It.IsAny<int>()))
+            .Callback((Stream pdf, Stream image, SizeI resolution, int pageNumber) =>
+            {
+                using var rasterizer = new DynamicPdf.PdfRasterizer(new DynamicPdf.InputPdf(pdf), pageNumber, 1);
+                var png = rasterizer.Draw(new DynamicPdf.PngImageFormat(DynamicPdf.PngColorFormat.Rgb),
+                    new DynamicPdf.MaxImageSize(resolution.LargestDimension, resolution.LargestDimension, DynamicPdf.UnitType.Pixel))[0];
+                image.Write(png, 0, png.Length);
+            });
         platform.Setup(p => p.CreateImage(It.IsAny<IImageParameters>())).Returns((IImageParameters parameters) =>
         {
-            using var bitmap = SKBitmap.Decode(parameters.Source.Path);
+            using var file = parameters.Source.GetImage(parameters, parameters.DesiredVerticalResolution);
+            using var bitmap = SKBitmap.Decode(file);
             var pixels = bitmap.Pixels.Select(c => new Color(c.Alpha, c.Red, c.Green, c.Blue)).ToArray();
             var context = Mock.Of<IImageContext>(c => c.Width == bitmap.Width && c.Height == bitmap.Height && c.GetAllPixels() == pixels);
             var image = new Mock<IImageMedia>();
@@ -193,6 +228,23 @@ public class MediaTreeCommandJobTests : IAsyncLifetime
         new(new PageLine(page, line), new PageLine(lastPage, lastLine));
 
     /// <summary>
+    /// The fonts a PDF stamp embeds, in the install folder's Assets/Fonts (the program's installer
+    /// puts Source Sans Pro and Arial Narrow there; the repository has none): the system's DejaVu
+    /// Sans under each of their names.
+    /// </summary>
+    private void InstallFonts()
+    {
+        var paths = (Paths)Host.Container.Resolve<IPaths>();
+        paths.InstallFolder = Host.Folder;
+        foreach (var variant in new[] { FontVariant.Regular, FontVariant.Bold, FontVariant.Italic, FontVariant.BoldItalic })
+            foreach (var font in new[] { paths.GetDefaultFont(variant), paths.GetSansCondensedFont(variant) })
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(font.Path)!);
+                File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", font.Path, true);
+            }
+    }
+
+    /// <summary>
     /// Add Exhibit Sticker run from the documents tab's menu on both documents, their pages as
     /// <see cref="ScanPages"/> makes them. The dialog as its view shows it: it appears with a
     /// sticker for each document; the user drops the sticker near the page's top right corner
@@ -203,6 +255,7 @@ public class MediaTreeCommandJobTests : IAsyncLifetime
         await _tree.TwoDocuments();
         await ScanPages(rotation);
         OpenPagesThroughTheCore();
+        InstallFonts();
         Host.Navigation.Setup(n => n.Show(It.IsAny<IDialogViewModel<DialogResult>>())).Returns(async (IDialogViewModel<DialogResult> dialog) =>
         {
             var vm = (ExhibitStickerViewModel)dialog;
@@ -236,12 +289,33 @@ public class MediaTreeCommandJobTests : IAsyncLifetime
             Assert.Equal((AnchorPoint.TopRight, new Vector(-120, 20)), (sticker?.ReferencePoint, sticker?.Offset));
         }
         var provider = Mvx.IoCProvider.Resolve<IMediaProvider>();
-        var pages = (await Read<Page>()).OrderBy(p => p.Filename).ToArray();
+        var pages = await Pages();
         Assert.Equal([true, false, true, false], pages.Select(p => provider.GetImageableFile(p).HasStamp("OblaRoSticker")));
         // The sticker's fill is in the pixels near the top right corner (on a page laid out 792
         // high: the page's 400 pixels, so the sticker at 474,20 is at 240,10).
-        using var stamped = SKBitmap.Decode(pages[0].GetAbsoluteFilePath());
+        using var stamped = SKBitmap.Decode(pages[2].GetAbsoluteFilePath());
         Assert.Equal(SKColor.Parse("#B6E4F6"), stamped.GetPixel(244, 30));
+        // The PDF's page, stamped as a raster of the page, keeps the scan's 3:4, and its sticker
+        // shows its labels. (The PNG's labels are drawn by Skia, which has no fonts here.)
+        using (var reader = new PdfReader(pages[0].GetAbsoluteFilePath()))
+            Assert.Equal(0.75f, reader.GetPageSize(1).Width / reader.GetPageSize(1).Height, 0.001f);
+        Assert.InRange(TextPixels(provider.GetImageableFile(pages[0])), 100, int.MaxValue);
+    }
+
+    /// <summary>
+    /// The black pixels of the page's image (the sticker's labels') in the middle of the sticker's
+    /// fill, away from its stroked, rounded edge.
+    /// </summary>
+    private static int TextPixels(IImageableFile page)
+    {
+        using var image = page.GetImage(new ImageParameters(page), 400);
+        using var bitmap = SKBitmap.Decode(image);
+        var (width, pixels) = (bitmap.Width, bitmap.Pixels);
+        var fill = Enumerable.Range(0, pixels.Length).Where(i => pixels[i] == SKColor.Parse("#B6E4F6")).ToArray();
+        var (left, right, top, bottom) = (fill.Min(i => i % width), fill.Max(i => i % width), fill[0] / width, fill[^1] / width);
+        var inset = (right - left) / 10;
+        return Enumerable.Range(0, pixels.Length).Count(i => pixels[i].Red < 64 && pixels[i].Green < 64 && pixels[i].Blue < 64
+            && i % width > left + inset && i % width < right - inset && i / width > top + inset && i / width < bottom - inset);
     }
 
     /// <summary>
@@ -283,7 +357,7 @@ public class MediaTreeCommandJobTests : IAsyncLifetime
 
     /// <summary>
     /// The deskew measure reads the page image's pixels, which the platform's image media give
-    /// (here the scanned file's).
+    /// (here the page file's image: EX-1's PDF page as the PDF rasterizer renders it).
     /// </summary>
     [Fact]
     public async Task Deskew_pages_on_a_document_turns_each_of_its_pages_back_by_the_skew_of_its_scan()
@@ -299,7 +373,7 @@ public class MediaTreeCommandJobTests : IAsyncLifetime
         var result = await Commands.DeskewPages.Execute(menu.RecordCommandParameter);
 
         Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
-        var pages = (await Read<Page>()).OrderBy(p => p.Filename).ToArray();
+        var pages = await Pages();
         Assert.All(pages[..2], p => Assert.Equal(-2f, p.GetAttributes().RotationDegrees, 0.15f));
         Assert.All(pages[2..], p => Assert.Equal(0f, p.GetAttributes().RotationDegrees));
     }

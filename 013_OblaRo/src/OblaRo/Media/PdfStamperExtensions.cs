@@ -100,7 +100,8 @@ namespace OblaRo.Media
 
             var font = fonts.GetFont(format.FontFamily, format.FontVariant);
             var color = text.Style.Fill?.PredominantColor ?? new Color(0xff, 0, 0, 0);
-            var b = text.Bounds;
+            // The label's box, where the sticker's layout places it.
+            var b = text.Layout is PositionedLayout p ? text.Bounds.Translate(new Spatial.Vector(p.X, p.Y)) : text.Bounds;
             // The text box's top is at the ascent above the baseline.
             var baseline = LayoutPageHeight - b.Top - font.GetFontDescriptor(BaseFont.ASCENT, format.FontSize);
             var (align, x) = format.Alignment switch
