@@ -143,7 +143,7 @@ namespace OblaRo.ViewModels.MediaTrees
             }
             using (caseContext)
             {
-                await PrepareSelectedScriptScenes();
+                await _selectedScriptScenesPrepared;
                 // Only scenes with a Designation attachment take part. Merging runs once per
                 // parent script, because each call takes the scenes of a single script.
                 var byScript =
@@ -1400,6 +1400,7 @@ namespace OblaRo.ViewModels.MediaTrees
         #region Properties
 
         private IReadOnlyArray<NotebookMenuItemViewModel> _notebooks;        
+        private Task _selectedScriptScenesPrepared = Task.CompletedTask;
         private readonly Func<ICaseContext, IAddMediaRecordViewModel> _addMediaModelFactory;
 
         protected ITranscriptToolkit TranscriptToolkit { get; }
@@ -2128,11 +2129,10 @@ namespace OblaRo.ViewModels.MediaTrees
                     CanAutoAdvance = true;
 
                     // These add to the prepared scenes and designations, which CommitChanges and
-                    // the scroll-text commands act on.
-                    PrepareSceneOptions(scenes);
-                    PrepareDesignationOptions(
-                        scenes.Select(s => s.Attachment as Designation)
-                              .WhereNotNull());
+                    // the scroll-text commands act on. A list selected while collapsed has its
+                    // scenes loaded first, and the menu shows their values once they load.
+                    _selectedScriptScenesPrepared = PrepareSelectedScriptScenes();
+                    _selectedScriptScenesPrepared.HandleFaulted(LogAspect.Tasks_BackgroundOperation);
                     break;
                 }
                 case MediaType.DesignationScene:
@@ -2311,7 +2311,7 @@ namespace OblaRo.ViewModels.MediaTrees
                 if (properties.Contains(nameof(IsAutoAdvance)) ||
                     properties.Contains(nameof(AutoAdvanceWaitTime)))
                 {
-                    await PrepareSelectedScriptScenes();
+                    await _selectedScriptScenesPrepared;
                     foreach (var scene in PreparedScenes)
                     {
                         var isAutoAdvance = scene.Attributes?.IsAutoAdvance;
@@ -2588,15 +2588,19 @@ namespace OblaRo.ViewModels.MediaTrees
         }
 
         /// <summary>
-        /// Lists selected while collapsed had no scenes loaded when the menu was prepared: their
-        /// scenes are loaded here and join the prepared scenes.
+        /// Lists selected while collapsed have no scenes loaded when the menu is prepared: their
+        /// scenes are loaded here, then prepared with the rest. The wait and the check they set are
+        /// not counted as the user's changes.
         /// </summary>
         private async Task PrepareSelectedScriptScenes()
         {
-            foreach (var script in await GetSelectedRecords<IScriptRecord>(loadChildren: true))
-            {
-                PreparedScenes.AddRange(script.Children.ReadOnly.OfType<ISceneRecord>().Except(PreparedScenes));
-            }
+            var scenes = (await GetSelectedRecords<IScriptRecord>(loadChildren: true))
+                .SelectMany(s => s.Children.ReadOnly.OfType<ISceneRecord>())
+                .ToReadOnly();
+            var logged = ChangedProperties.Count;
+            PrepareSceneOptions(scenes);
+            PrepareDesignationOptions(scenes.Select(s => s.Attachment as Designation));
+            ChangedProperties.RemoveRange(logged, ChangedProperties.Count - logged);
         }
 
         private void NotebookTags_ItemsChanged(object sender, CollectionChangeEventArgs<Tag> e)
