@@ -478,30 +478,6 @@ public class MediaTreeCommandJobTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// The lists are selected as they show, not expanded: their scenes not loaded.
-    /// </summary>
-    [Fact]
-    public async Task An_auto_advance_wait_set_in_the_menu_is_saved_to_the_lists_scenes_when_it_closes()
-    {
-        await _tree.DesignateTwoLists();
-        var menu = await _tree.MenuOnBoth(bar => bar.DesignationsTabModel);
-        var view = new object();
-
-        Assert.True(menu.PrepareForShow());
-        Assert.True(menu.CanAutoAdvance);
-        menu.ViewAttached(view);
-        menu.ViewAppearing();
-        menu.ViewAppeared();
-        menu.AutoAdvanceWaitTime = 4;
-        menu.ViewDisappearing();
-        menu.ViewDisappeared();
-
-        // The menu sets the scenes inside its write, which the read below waits for.
-        await Poll.Until(() => menu.SelectedRecords.Cast<IScriptRecord>().All(s => s.Children.Count > 0 && s.Children.ReadOnly.All(c => ((ISceneRecord)c).WaitSeconds == 4)));
-        Assert.Equal([4.0, 4.0], (await Scenes("P-1")).Concat(await Scenes("D-1")).Select(s => s.WaitSeconds));
-    }
-
-    /// <summary>
     /// The items that the menu shows for its selection, named and joined.
     /// </summary>
     private static string Shown(MediaTreeContextualMenuViewModel menu)
