@@ -29,6 +29,7 @@ public abstract class MediaTreeViewModelBase<TRootData>
     private bool _isOpened;
     private bool _canSort;
     private bool _autoLoad;
+    private readonly SemaphoreSlim _reloadLock = new(1, 1);
 
     protected MediaTreeViewModelBase(IMediaTreeContextBase<TRootData> mediaTreeContext) : base(mediaTreeContext)
     {
@@ -516,38 +517,48 @@ public abstract class MediaTreeViewModelBase<TRootData>
             return;
         }
 
-        await TaskHelper.InvokeOnThreadPool(
-            async () =>
-            {
-                // Reload runs even without an open case, so the tree still gets cleared. The using
-                // declaration disposes the hold only when one was taken.
-                using var caseContext = ViewModelContext.Case.TryHold(out var held) ? held : null;
-
-                // Cheap skip: if the root count in the repository equals the loaded item count,
-                // the tree is treated as current and is not rebuilt. A change that keeps the count
-                // equal is not detected, unless forceRefresh is set.
-                if (!forceRefresh && TreeItems.Count > 0 && caseContext is not null)
+        // One reload at a time: another reload's clear would empty the tree while this one's load
+        // sets its items, and that reload's refresh is skipped while this load runs.
+        await _reloadLock.WaitAsync();
+        try
+        {
+            await TaskHelper.InvokeOnThreadPool(
+                async () =>
                 {
-                    var count = await caseContext.Repository.Read(r => r.Count(TreeRoot.RecordSource));
-                    if (TreeItems.Count == count)
+                    // Reload runs even without an open case, so the tree still gets cleared. The using
+                    // declaration disposes the hold only when one was taken.
+                    using var caseContext = ViewModelContext.Case.TryHold(out var held) ? held : null;
+
+                    // Cheap skip: if the root count in the repository equals the loaded item count,
+                    // the tree is treated as current and is not rebuilt. A change that keeps the count
+                    // equal is not detected, unless forceRefresh is set.
+                    if (!forceRefresh && TreeItems.Count > 0 && caseContext is not null)
+                    {
+                        var count = await caseContext.Repository.Read(r => r.Count(TreeRoot.RecordSource));
+                        if (TreeItems.Count == count)
+                        {
+                            return;
+                        }
+                    }
+
+                    ((ITreeNode)TreeRoot).ClearChildren();
+
+                    // Children are cleared before this check, so a closed case leaves an empty tree.
+                    if (caseContext is null)
                     {
                         return;
                     }
-                }
 
-                ((ITreeNode)TreeRoot).ClearChildren();
+                    // active case: refresh root to load counts and other data
+                    await TreeRoot.Refresh();
 
-                // Children are cleared before this check, so a closed case leaves an empty tree.
-                if (caseContext is null)
-                {
-                    return;
-                }
-
-                // active case: refresh root to load counts and other data
-                await TreeRoot.Refresh();
-
-                ViewModelContext.AppMessenger.Notify($"Loaded {DisplayName}.");
-            });
+                    ViewModelContext.AppMessenger.Notify($"Loaded {DisplayName}.");
+                });
+        }
+        finally
+        {
+            _reloadLock.Release();
+        }
     }
 
     public async Task<bool> TryAddRecord(ICaseRecord record, IParentRecord? addToParent, int? atIndex, ICaseContext caseContext)
