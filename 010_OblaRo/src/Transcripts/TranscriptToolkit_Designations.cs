@@ -424,11 +424,11 @@ public partial class TranscriptToolkit
             // This keeps their links from being lost if the save fails.
             if (deletedScenes.Count > 0)
             {
-                await CommandManager.Commands.DeleteRecords.Execute(new DeleteRecordsCommandParameter()
+                using (var repo = await caseContext.Repository.OpenReadWrite())
                 {
-                    Records = deletedScenes.AsReadOnlyArray(),
-                    SuppressConfirmationPrompt = true,
-                });
+                    await repo.Delete(deletedScenes.AsReadOnlyArray());
+                    await repo.CommitChanges();
+                }
             }
         }
     }

@@ -207,15 +207,17 @@ public class MediaTreeCommandJobTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// Scenes added at the end of list P-1 of <see cref="MediaTreeMenuJobTests.DesignateTwoLists"/>,
+    /// Scenes added at the end of a list of <see cref="MediaTreeMenuJobTests.DesignateTwoLists"/> (P-1 unless named),
     /// each designating the transcript's lines in one range, as the transcript viewer adds a
     /// selection of lines.
     /// </summary>
-    private async Task AddToP1(params PageLineRange[] ranges)
+    private async Task AddToP1(params PageLineRange[] ranges) => await AddTo("P-1", ranges);
+
+    private async Task AddTo(string listId, params PageLineRange[] ranges)
     {
         var toolkit = Host.Container.Resolve<ITranscriptToolkit>();
         using var repo = await Case.Repository.OpenReadWrite();
-        var script = (await repo.Select<DesignationScript>()).Single(s => s.Id == "P-1");
+        var script = (await repo.Select<DesignationScript>()).Single(s => s.Id == listId);
         var deposition = (await repo.Select<Deposition>()).Single();
         await repo.LoadChildren([deposition]);
         Assert.True(deposition.TryGetTranscriptLines(out var lines));
@@ -411,6 +413,27 @@ public class MediaTreeCommandJobTests : IAsyncLifetime
         await menu.MergeSelectedPageToPage();
 
         Assert.Equal(["1:03-1:05", "1:20-2:04"], (await Scenes("P-1")).Select(Lines));
+    }
+
+    /// <summary>
+    /// Each list merges in turn and deletes the scenes it absorbed (the case's scene rows of each list
+    /// are read back), the second list's within the delete command's repeat delay of the first.
+    /// </summary>
+    [Fact]
+    public async Task Merge_page_to_page_on_two_lists_one_expanded_deletes_the_absorbed_scenes_of_each()
+    {
+        await _tree.DesignateTwoLists();
+        await AddToP1(Range(1, 20, 1, 25), Range(2, 1, 2, 4));
+        await AddTo("D-1", Range(1, 22, 1, 25), Range(2, 1, 2, 2));
+        var tab = await _tree.OpenTab(bar => bar.DesignationsTabModel);
+        await Expand(List(tab, "D-1"), 3);
+        var menu = MenuOn(tab, List(tab, "P-1"), List(tab, "D-1"));
+
+        Assert.True(menu.PrepareForShow());
+        await menu.MergeSelectedPageToPage();
+
+        Assert.Equal(["1:03-1:05", "1:20-2:04"], (await Scenes("P-1")).Select(Lines));
+        Assert.Equal(["2:10-2:12", "1:22-2:02"], (await Scenes("D-1")).Select(Lines));
     }
 
     [Fact]
