@@ -22,17 +22,18 @@ namespace OblaRo.Drawing
         }
 
         /// <summary>
-        /// Copies this style; with <paramref name="doNotCopyMedia"/> a media fill is left out, so
-        /// the destination keeps no reference to the media.
+        /// Copies this style; with <paramref name="doNotCopyMedia"/> a media fill is copied without
+        /// its media, so the destination keeps the media of its own media fill.
         /// </summary>
         public void CopyTo(Style destination, bool doNotCopyMedia, bool deepCopy)
         {
             using (destination.BeginNotifySuspensionScope(false))
             {
+                var media = ((destination as FilledStyle)?.Fill as MediaBrush)?.Media;
                 base.CopyTo(destination, deepCopy);
 
-                if (doNotCopyMedia && Fill is MediaBrush && destination is FilledStyle filled)
-                    filled.Fill = null;
+                if (doNotCopyMedia && Fill is MediaBrush brush && destination is FilledStyle filled)
+                    filled.Fill = brush.Clone(media, deepCopy);
             }
         }
 

@@ -22,7 +22,7 @@ namespace OblaRo.Tests.Jobs;
 [Collection(nameof(MvxContainer))]
 public class MediaRegistrationJobTests : IAsyncLifetime
 {
-    private static readonly byte[] Png = Convert.FromBase64String(
+    internal static readonly byte[] Png = Convert.FromBase64String(
         "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
 
     private readonly CaseJobHost _host = new(typeof(INewCaseViewModel), typeof(IMediaRegistrationViewModel));

@@ -309,6 +309,51 @@ public class PresentationJobTests : IAsyncLifetime
         Assert.Equal("EX-2.1", ((IMediaRecord)treatment.Parent!).Barcode);
     }
 
+    /// <summary>
+    /// Annotations saved with Ctrl+S on a PDF page and on a photo, each treatment shown again by its
+    /// ID: a new drawing read from the saved file, the page under the annotations; a callout placed
+    /// on it magnifies that page.
+    /// </summary>
+    [Fact]
+    public async Task A_saved_treatment_shown_again_draws_its_page_under_its_annotations_and_takes_a_callout()
+    {
+        var photo = Path.Combine(Directory.CreateDirectory(Path.Combine(_host.Folder, "Photos")).FullName, "EX-3 Photo.png");
+        File.WriteAllBytes(photo, MediaRegistrationJobTests.Png);
+        // Past the commands' repeat delay (Add Media ran at the start), as before each Ctrl+S.
+        await Task.Delay(250);
+        Assert.True((await Commands.RegisterMedia.Execute(new RegisterMediaParameter(ReadOnlyArray.AsReadOnlyArrayOf(photo)))).IsCompleted);
+        var tools = _presentation.Settings.ToolSettings;
+        foreach (var (shown, source) in new[] { ("EX-1", "EX-1.1"), ("EX-3", "EX-3.1") })
+        {
+            Assert.True((await ShowMedia(shown)).IsCompleted);
+            var page = Assert.IsAssignableFrom<AnnotatedDrawing>(_viewer.Content.ActivePane?.ActiveMedia);
+            var arrow = page.CreateChild<ArrowAnnotation>();
+            tools.ArrowSettings.CopyTo(arrow, true);
+            var ellipse = page.CreateChild<EllipseAnnotation>();
+            tools.ActiveEllipseSettings.CopyTo(ellipse, true);
+            page.Children.Add(arrow);
+            page.Children.Add(ellipse);
+            await Task.Delay(250);
+            await Press(Commands.Presentation.SaveTreatment, "Ctrl+S");
+            var treatment = Assert.IsType<Treatment>(_viewer.Content.ActiveRecordSet.MediaRecord);
+
+            Assert.True((await ShowMedia("EX-2")).IsCompleted);
+            Assert.True((await ShowMedia(treatment.Barcode)).IsCompleted);
+            var again = Assert.IsAssignableFrom<MediaDrawing>(_viewer.Content.ActivePane?.ActiveMedia);
+            Assert.NotSame(page, again);
+            Assert.Equal(source, again.RecordSet.MediaSourceRecord?.Barcode);
+            Assert.Equal(2, again.Children.ReadOnly.OfType<Annotation>().Count());
+            var media = Assert.IsType<MediaBrush>(again.GetFill()).Media;
+            Assert.NotNull(media);
+            Assert.Same(again.Media, media);
+
+            var callout = again.CreateChild<CalloutAnnotation>();
+            tools.CalloutSettings.CopyTo(callout, true);
+            again.Children.Add(callout);
+            Assert.Same(media, Assert.IsType<MediaBrush>(callout.Style.Fill).Media);
+        }
+    }
+
     // Page commands on a document shown by its ID, and the page made active when a show is undone
     // or redone and when the viewer's content is published.
 
