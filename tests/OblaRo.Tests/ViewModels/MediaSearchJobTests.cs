@@ -26,7 +26,7 @@ public class MediaSearchJobTests : IAsyncLifetime
         tab.SearchText = "EX-1";
 
         // The document and its two pages.
-        await Poll.Until(() => tab.SearchStatus == "3 matches found in Documents");
+        await Poll.Until(() => tab.SearchStatus == "3 matches found in Documents" && tab.TreeItems.Count == 3);
         Assert.Equal("3 matches found in Documents", tab.SearchStatus);
         Assert.Equal(3, tab.TreeItems.Count);
     }
