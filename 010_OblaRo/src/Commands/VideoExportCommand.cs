@@ -76,11 +76,14 @@ public class VideoExportCommand : RecordCommandBase<IRecordCommandParameter>, IV
       var exportContext = _exportContextFactory(exportSettings, caseContext);
       var directory = vm.OutputFolderPath;
 
-      // Each kind of record has its own video format.
+      // Each kind of record has its own video format; with captions ticked, its caption format
+      // writes beside it (clips have none, so they give no caption exports).
       var exports = new List<IExport>();
       foreach (var group in records.GroupBy(GetVideoFormat))
       {
         exports.AddRange(await exportContext.CreateExports(group.Key!.Value, group.ToReadOnly(), directory));
+        if (exportSettings.IncludeClosedCaptionsInVideo)
+          exports.AddRange(await exportContext.CreateExports((group.Key!.Value & ExportFormat.Mask_Type) | ExportFormat.Flag_AsClosedCaptions, group.ToReadOnly(), directory));
       }
 
       if (this.CommandContext.AppSettings.Export.OpenOutputFolder)
@@ -118,11 +121,13 @@ public class VideoExportCommand : RecordCommandBase<IRecordCommandParameter>, IV
 
 
   /// <summary>
-  /// The selected records that export as video.
+  /// The selected records that export as video: designation scenes as they are (so their captions
+  /// can be written), other scenes as their attachments.
   /// </summary>
   private IReadOnlyArray<ICaseRecord> GetRecordsToExport(IRecordCommandParameter param)
   {
-    return GetRecords<ICaseRecord>(param, true, true)
+    return GetRecords<ICaseRecord>(param, false, true)
+      .Select(r => r is ISceneRecord { Attachment: Designation } ? r : r.GetAttachmentOrSelf(true))
       .Where(r => GetVideoFormat(r) != null)
       .ToReadOnly();
   }

@@ -42,7 +42,7 @@ public class FFmpegTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    private static string Tool(string name)
+    internal static string Tool(string name)
         => Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator)
                .Select(d => Path.Combine(d, name)).First(File.Exists);
 
