@@ -28,6 +28,20 @@ namespace OblaRo.Windows.Controls.Behaviors
         {
             base.OnAttached();
 
+            if (AssociatedObject != null)
+                AssociatedObject.Loaded += AssociatedObject_Loaded;
+
+            AttachToTray();
+        }
+
+        private void AssociatedObject_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (_tray == null)
+                AttachToTray();
+        }
+
+        private void AttachToTray()
+        {
             var tray = AssociatedObject?.FindVisualAncestor<ToolBarTray>(t => true, true);
 
             if (tray != null)
@@ -46,6 +60,9 @@ namespace OblaRo.Windows.Controls.Behaviors
         protected override void OnDetaching()
         {
             base.OnDetaching();
+
+            if (AssociatedObject != null)
+                AssociatedObject.Loaded -= AssociatedObject_Loaded;
 
             // Clear the field before unsubscribing so that any later layout callback stops at the
             // null check.
