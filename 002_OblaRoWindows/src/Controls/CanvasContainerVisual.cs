@@ -135,13 +135,12 @@ namespace OblaRo.Windows.Controls
 				}
 			}
 
-			// Removals run after additions, so an item present in both sets ends up without a
-			// child visual.
+			// Removals run after additions; an item present in both sets keeps its child visual.
 			foreach (var item in removed)
 			{
 				var existingChild = Children.OfType<CanvasDrawingVisual>().FirstOrDefault(c => c.Item == item);
 
-				if (existingChild != null)
+				if (existingChild != null && !added.Contains(item))
 				{
 					Children.Remove(existingChild);
 				}
