@@ -53,6 +53,7 @@ namespace OblaRo.Windows.Controls
                     return;
                 }
 
+                this.Storyboard.Begin();
                 await _completed.Task;
             }
             catch(Exception ex)

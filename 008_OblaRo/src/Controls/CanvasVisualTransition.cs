@@ -44,6 +44,7 @@ public partial class CanvasVisualTransition
                 return;
             }
 
+            Storyboard.Begin();
             await _completed.Task;
         }
         catch (Exception ex)
