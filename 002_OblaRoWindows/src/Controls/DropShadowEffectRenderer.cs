@@ -43,7 +43,7 @@ namespace OblaRo.Windows.Controls {
 
         protected override void OnAttached() {
             var dsVisual =
-                new DropShadowVisual(Owner, Effect);
+                new DropShadowVisual(Owner, ScaledEffect);
 
             var target = dsVisual.DrawingVisual;
 
