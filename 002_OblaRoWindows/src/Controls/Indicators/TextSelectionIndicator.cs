@@ -57,6 +57,7 @@ namespace OblaRo.Windows.Controls.Indicators
 			// change built when editing ends.
 			this.OriginalValue = shape.Text;
 			this.OriginalScale = shape.GetTextMetrics().Transform.Scale;
+			this.OriginalShape = (TextBoundary)shape.Clone(true);
 			this.TextBox.Visibility = Visibility.Visible;
 			this.TextBox.Focus();
 			this.TextBox.SelectAll();
@@ -91,8 +92,8 @@ namespace OblaRo.Windows.Controls.Indicators
 			Guard.IsNotNull(shape, nameof(shape), LogLevel.Critical);
 
 			// An edit that leaves only whitespace deletes the item outright, and no undo change is
-			// raised for it.
-			if (string.IsNullOrWhiteSpace(shape.Text))
+			// raised for it. A cancelled edit deletes it only if its original text was blank.
+			if (string.IsNullOrWhiteSpace(cancelChanges ? this.OriginalValue : shape.Text))
 			{
 				this.Target.Item.Parent.Children.Remove(this.Target.Item);
 				return true;
@@ -109,9 +110,9 @@ namespace OblaRo.Windows.Controls.Indicators
 
 			this.InvalidateRender(true);
 
-			// The undo record is a clone of the current shape with its text reset to the value
-			// from edit start, so only the text and the fitting that followed it differ.
-			var originalShape = (TextBoundary)((TextBoundary)(this.Target.Item.Shape)).Clone(true);
+			// The undo record is the clone of the shape taken at edit start, so both the text and
+			// the fitting that followed it are restored.
+			var originalShape = this.OriginalShape;
 			originalShape.Text = this.OriginalValue;
 			var originalData = originalShape.ToDataObject();
 			var change = CanvasChange.CreateShapeChange(this.Target.Item, originalData);
@@ -176,11 +177,10 @@ namespace OblaRo.Windows.Controls.Indicators
 				e.Handled = true;
 			}
 
-			// Escape also ends through EndEditingText without cancelChanges, so the typed text is
-			// kept rather than reverted.
+			// Escape cancels the edit and restores the original text.
 			if (e.Key == Key.Escape && this.IsEditingText)
 			{
-				this.EndEditingText();
+				this.EndEditingText(true);
 			}
 		}
 		
@@ -197,6 +197,8 @@ namespace OblaRo.Windows.Controls.Indicators
 		private Vector OriginalScale { get; set; }
 
 		private string OriginalValue { get; set; }
+
+		private TextBoundary OriginalShape { get; set; }
 		
 		/// <summary>
 		/// Corner-drag rotation snaps unless Shift is held.

@@ -74,6 +74,7 @@ public class TextSelectionIndicator : SelectionIndicator {
         // The scale is fixed at the start, so the text box keeps its size while typing changes the
         // bounds.
         OriginalScale = shape.GetTextMetrics().Transform.Scale;
+        OriginalShape = (TextBoundary)shape.Clone(true)!;
         
         TextBox.Visibility = Visibility.Visible;
         TextBox.Focus();
@@ -99,9 +100,9 @@ public class TextSelectionIndicator : SelectionIndicator {
         var original = TargetShape;
         Guard.IsNotNull(original, "shape");
 
-        // If only whitespace is left when editing ends, the item is removed, even on cancel, and
-        // no undo change is recorded.
-        if (string.IsNullOrWhiteSpace(original.Text)) {
+        // If only whitespace is left when editing ends, the item is removed, and no undo change is
+        // recorded. A cancelled edit removes it only if its original text was blank.
+        if (string.IsNullOrWhiteSpace(cancelChanges ? OriginalValue : original.Text)) {
             Target.Item.Parent?.Children.Remove(Target.Item);
             return true;
         }
@@ -115,9 +116,9 @@ public class TextSelectionIndicator : SelectionIndicator {
         Target.Item.BeginInteraction<DrawingInteraction>(CanvasContext).End();
         InvalidateRender(true);
 
-        // Capture the original state for undo.
-        var shape = (TextBoundary)Target.Item.Shape.Clone(true)!;
-        // The undo record is a copy of the current shape with the old text put back.
+        // The undo record is the copy of the shape taken at edit start, so both the text and the
+        // fitting that followed it are restored.
+        var shape = OriginalShape!;
         shape.Text = OriginalValue;
 
         var originalData = shape.ToDataObject(); 
@@ -194,6 +195,8 @@ public class TextSelectionIndicator : SelectionIndicator {
     private TextBoundary? TargetShape => Target.Item.Shape as TextBoundary;
     private bool IsEditingText { get; set; }
     private Vector OriginalScale { get; set; }
+
+    private TextBoundary? OriginalShape { get; set; }
     
     private void HandleTextChanged(object sender, TextChangedEventArgs e) {
         UpdateTargetText(TextBox.Text);
