@@ -33,7 +33,7 @@ namespace OblaRo.Windows.Converters
 
          // While the host is hidden and a visual exists, null is returned without cancelling the
          // render or touching the cached page.
-         if (!canvas.IsVisible && _currentVisual != null)
+         if (canvas?.IsVisible == false && _currentVisual != null)
          {
             return null;
          }
