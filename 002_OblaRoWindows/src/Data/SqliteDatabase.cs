@@ -37,7 +37,7 @@ namespace OblaRo.Windows.Data
 				cmd.CommandText = "PRAGMA journal_mode";
 				// Upper-cased so the comparison below does not depend on the case SQLite reports
 				// the mode in.
-				string mode = cmd.ExecuteScalar().ToString().ToUpper();
+				string mode = cmd.ExecuteScalar().ToString().ToUpperInvariant();
 				if (mode ==   "WAL")		return DatabaseJournalMode.Wal;
 				if (mode ==   "TRUNCATE")	return DatabaseJournalMode.Truncate;
 				if (mode ==   "PERSIST")	return DatabaseJournalMode.Persist;
@@ -328,8 +328,8 @@ namespace OblaRo.Windows.Data
 				var errorStream = process.StandardError;
 
 				// Grab the output while the process is running so the buffer doesn't get overwhelmed
-				recoveredFilePath = outputStream.ReadToEnd();
-				stdErrString = errorStream.ReadToEnd();
+				var stdOutTask = outputStream.ReadToEndAsync();
+				var stdErrTask = errorStream.ReadToEndAsync();
 
 				// Poll for process end, but if the user cancelled we'll kill it
 				while (!process.WaitForExit(1000))
@@ -338,6 +338,14 @@ namespace OblaRo.Windows.Data
 					{
 						process.Kill();
 					}
+				}
+
+				// Kill ends only cmd.exe; the sqlite3 processes it started may still hold the pipes, so
+				// after a cancel the reads are not awaited.
+				if (!status.CancellationToken.IsCancellationRequested)
+				{
+					recoveredFilePath = stdOutTask.Result;
+					stdErrString = stdErrTask.Result;
 				}
 			}
 			finally
