@@ -21,7 +21,7 @@ namespace OblaRo.Windows.Services
 		{
 			// A pane whose content already carries a dockable view model is returned as is;
 			// anything else is rebuilt from SerializationId.
-			var vm = ((IView)pane.Content)?.ViewModel as IDockableViewModel;
+			var vm = (pane.Content as IView)?.ViewModel as IDockableViewModel;
 			if (vm is not null) { return vm; }
 
 			var typeName = pane.SerializationId;
