@@ -57,7 +57,7 @@ namespace OblaRo.Windows.Services
                 }
 
             }
-            catch( PdfRasterizerException ex )
+            catch( global::ceTe.DynamicPDF.Rasterizer.PdfRasterizerException ex )
             {
                 // Fully qualified because the library exception has the same name; callers see
                 // only the application's type.
