@@ -1159,9 +1159,9 @@ namespace OblaRo.Windows.Services
                         }
 
                         // sHlt starts empty, so the filter below stays well formed when there is
-                        // no highlighter attribute. sLabel has no default: a time element without
-                        // a label attribute leaves it null, and the ToLower call below throws.
-                        String sLabel = null;
+                        // no highlighter attribute. sLabel also starts empty, so a time element
+                        // without a label attribute prints an empty label.
+                        String sLabel = string.Empty;
                         String sDuration = null;
                         String sHlt = "";
                         foreach (XmlNode myAtt in myAttributes)
