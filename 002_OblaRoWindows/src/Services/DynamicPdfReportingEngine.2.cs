@@ -265,9 +265,8 @@ namespace OblaRo.Windows.Services
                     createCurvedTranscriptStandard(nodeRoot, intLevel, objDocument);
 
                     // This closes the last partly filled page: whatever tblInner2 holds is placed
-                    // into tblInner and added to the current page. The page number label is added
-                    // too, before ProcessCoverPage changes the page count, so its value is the
-                    // count at that moment.
+                    // into tblInner and added to the current page. A blank label is added too, so
+                    // only the later "Page n/m" label shows a number there.
                     if (tblInner != null && tblInner2 != null)
                     {
                         // Row:1 of inner table containing all cuips
@@ -279,8 +278,8 @@ namespace OblaRo.Windows.Services
                         page.Elements.Add(tblInner);
 
                         // This label and the later "Page n/m" label are both placed at x 450, y
-                        // 685, so they overlap on this page.
-                        page.Elements.Add(new Label((objDocument.Pages.Count).ToString() + "  ", 450, 685, 160, 12, m_UserBFontName, 9, RgbColor.White));
+                        // 685; this one is blank, so only the later text shows.
+                        page.Elements.Add(new Label("  ", 450, 685, 160, 12, m_UserBFontName, 9, RgbColor.White));
 
                     }
 
