@@ -272,7 +272,7 @@ namespace OblaRo.Windows.Services
                         // Row:1 of inner table containing all cuips
                         Row2 iRow1 = tblInner.Rows.Add(600F);
                         // Column:1 containing table2
-                        Cell2 iCell1 = iRow1.Cells.Add(tblInner2, 3);
+                        Cell2 iCell1 = iRow1.Cells.Add(tblInner2, 4);
                         iCell1.Align = TextAlign.Center;
                         // add inner table to the document
                         page.Elements.Add(tblInner);

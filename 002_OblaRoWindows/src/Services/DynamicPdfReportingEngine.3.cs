@@ -220,17 +220,15 @@ namespace OblaRo.Windows.Services
 
 						// A transcript that follows another one first closes the previous
 						// transcript's last page. It nests the line table inside the outer table
-						// and stamps the page number, using the current page count.
+						// and adds a blank label, so only the later "Page n/m" label shows there.
 						if (this.tblInner != null && this.tblInner2 != null)
 						{
 							DynamicPDF.PageElements.Row2 row = this.tblInner.Rows.Add(600f);
-							DynamicPDF.PageElements.Cell2 cell = row.Cells.Add(this.tblInner2, 3);
+							DynamicPDF.PageElements.Cell2 cell = row.Cells.Add(this.tblInner2, 4);
 							cell.Align = new TextAlign?(TextAlign.Center);
 							this.page.Elements.Add(this.tblInner);
 
-							String pageNum = document.Pages.Count.ToString();
-
-							this.page.Elements.Add(new Label(pageNum ?? "", 450f, 680f, 200f, 12f, this.m_UserBFontName, 9f, RgbColor.White));
+							this.page.Elements.Add(new Label("  ", 450f, 680f, 200f, 12f, this.m_UserBFontName, 9f, RgbColor.White));
 
 							// Each new page gets the same decoration: a path, a dark outer frame,
 							// and a white inner panel with rounded corners.
