@@ -962,7 +962,7 @@ namespace OblaRo.Windows.Services
                         // characters. This branch is also entered when maxLen is 0 or less.
                         if (lineDString.Length > maxLen || maxLen <= 0)
                         {
-                            if (m_UserwordWrapEnabled == "no")
+                            if (m_UserwordWrapEnabled == "no" && maxLen > 0)
                             {
                                 lineDString = lineDString.Substring(0, maxLen - 1);
                             }
