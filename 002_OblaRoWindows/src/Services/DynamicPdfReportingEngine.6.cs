@@ -275,13 +275,13 @@ namespace OblaRo.Windows.Services
             //DynamicPDF back ground summary and add filename as last page
             private void addRunList(Document document)
             {
-                // Once presentations have been counted, noPresentation is reset relative to
-                // noCoverSheet before the counter moves on. reclusiveRunList only adds scenes from
+                // Once presentations have been counted, noPresentation is reset to zero
+                // before the counter moves on. reclusiveRunList only adds scenes from
                 // a summary run when both values match, so this call picks up the scenes of one
                 // presentation.
                 if (noPresentation > 0)
                 {
-                    noPresentation = noCoverSheet - 1;
+                    noPresentation = 0;
                 }
                 // The counter goes up on every call, which moves the target to the next
                 // presentation next time.
@@ -374,13 +374,53 @@ namespace OblaRo.Windows.Services
                 }
                 else if (PdfType == PDFType.PRESENTATION_RUN_SUMMARY)
                 {
-                    // A summary run prints tblTranscriptLists with no page-break check, so a long
-                    // list keeps going past 500 on the same page. It prints nothing while
-                    // coverPageCount is zero.
+                    // A summary run prints tblTranscriptLists and starts a new styled page at 500,
+                    // like the standard run. It prints nothing while coverPageCount is zero.
                     if (tblTranscriptLists.Rows.Count > 0 && coverPageCount > 0)
                     {
                         foreach (DataRow dr in tblTranscriptLists.Rows)
                         {
+                            if (coverSheetPageYPos >= 500)
+                            {
+                                coverSheetPageYPos = 70;
+                                page = new Page();
+                                document.Pages.Add(page);
+                                coverSheetPageIndex = (document.Pages.Count - 1);
+                                Path arrowPath = new Path(50, 150, RgbColor.Blue, RgbColor.Yellow, 3, LineStyle.Solid, true);
+                                document.Pages[coverSheetPageIndex].Elements.Add(arrowPath);
+
+                                //Drawing instruction: background rectangle. 
+                                ceTe.DynamicPDF.PageElements.Rectangle recBG = new ceTe.DynamicPDF.PageElements.Rectangle(0, 5, 510, 670, RgbColor.Black, RgbColor.DimGray, 1, LineStyle.Solid);
+                                recBG.CornerRadius = 20;
+                                ceTe.DynamicPDF.PageElements.Rectangle rec = new ceTe.DynamicPDF.PageElements.Rectangle(0, 25, 510, 630, RgbColor.Black, RgbColor.White, 1, LineStyle.Solid);
+                                rec.CornerRadius = 25;
+                                //Drawing instruction: page label. 
+                                Label label = new Label("", 30, 685, 200, 12, m_UserBFontName, 9, RgbColor.White);
+
+                                ceTe.DynamicPDF.PageElements.Image image = null;
+                                if (m_ImageUrl != null && m_ImageUrl != string.Empty)
+                                {
+                                    try
+                                    {
+                                        image = new ceTe.DynamicPDF.PageElements.Image(m_ImageUrl, 200, 570);
+                                    }
+                                    catch
+                                    {
+                                        image = null;
+                                    }
+                                }
+                                document.Pages[coverSheetPageIndex].Elements.Add(recBG);
+                                document.Pages[coverSheetPageIndex].Elements.Add(rec);
+                                document.Pages[coverSheetPageIndex].Elements.Add(label);
+                                if (image != null)
+                                {
+                                    image.Height = 60;
+                                    image.Width = 120;
+                                    document.Pages[coverSheetPageIndex].Elements.Add(image);
+                                }
+                                document.Pages[coverSheetPageIndex].Elements.Add(new Label(((coverID == null || coverID == string.Empty) ? "" : "ID:" + coverID), 20, 682, 300, 12, m_UserBFontName, 9, TextAlign.Left, RgbColor.White));
+                                document.Pages[coverSheetPageIndex].Elements.Add(new Label("Designation Run Report", 10, -7, 500, 50, m_UserBFontName, 11, TextAlign.Center, RgbColor.White));
+                            }
                             if (dr["Name"] != null && dr["Name"].ToString() != string.Empty)
                             {
                                 document.Pages[coverSheetPageIndex].Elements.Add(new Label(dr["Name"]?.ToString() ?? "", 0F, coverSheetPageYPos + 5, 500F, 12F, m_UserBFontName, 11F, TextAlign.Center, RgbColor.Black));
