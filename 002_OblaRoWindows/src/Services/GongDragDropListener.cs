@@ -355,7 +355,7 @@ namespace OblaRo.Windows.Services
         {
             // A single non-collection payload is wrapped in an array, so the code below always
             // sees a sequence.
-            var dragging = (dropInfo.Data as IEnumerable) ?? new object[] { dropInfo.Data };
+            var dragging = (dropInfo.Data is string ? null : dropInfo.Data as IEnumerable) ?? new object[] { dropInfo.Data };
             var firstDragged = dragging.Cast<object>().FirstOrDefault();
 
             var result = new DragDropInfo

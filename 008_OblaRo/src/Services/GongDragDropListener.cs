@@ -274,7 +274,7 @@ public static class DropListenerExtensions
     {
         // A single non-enumerable payload is wrapped so every branch can treat it as a sequence;
         // the first element picks the drag type.
-        var dropData = dropInfo.Data as IEnumerable ?? new object[] { dropInfo.Data };
+        var dropData = (dropInfo.Data is string ? null : dropInfo.Data as IEnumerable) ?? new object[] { dropInfo.Data };
         object? dragData = dropData.Cast<object>().FirstOrDefault();
         var output = new DragDropInfo
         {
