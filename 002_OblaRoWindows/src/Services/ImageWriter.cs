@@ -242,7 +242,7 @@ public partial class ImageWriter: ServiceBase, IImageWriter
             // canvas bottom.
             var mt = Math.Max(0, canvasBounds.Top - th);
             var mb = canvasBounds.Bottom;
-            var ml = Math.Max(0, canvasBounds.Center.X - tw);
+            var ml = Math.Max(0, canvasBounds.Center.X - tw / 2);
             // Right labels keep an 8-unit inset, e.g. Right 1920, text width 200 gives x = 1712.
             var mr = Math.Max(0, canvasBounds.Right - tw - hs);
             // An unlisted position yields (0, 0).
