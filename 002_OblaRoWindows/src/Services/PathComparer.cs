@@ -182,7 +182,7 @@ namespace OblaRo.Windows.Services
                 System.IO.FileShare.ReadWrite,
                 IntPtr.Zero,
                 System.IO.FileMode.Open,
-                0,
+                (System.IO.FileAttributes)0x02000000, // FILE_FLAG_BACKUP_SEMANTICS, allows directories
                 IntPtr.Zero);
 
             if (file1.IsInvalid)
@@ -194,7 +194,7 @@ namespace OblaRo.Windows.Services
                 System.IO.FileShare.ReadWrite,
                 IntPtr.Zero,
                 System.IO.FileMode.Open,
-                0,
+                (System.IO.FileAttributes)0x02000000, // FILE_FLAG_BACKUP_SEMANTICS, allows directories
                 IntPtr.Zero);
 
             if (file2.IsInvalid)
