@@ -399,7 +399,7 @@ namespace OblaRo.Windows.Services
                     var rotatedAspectRatio = imageSize.Transpose().Aspect.Ratio / usedExtent.Aspect.Ratio;
 
                     // If the rotated image would come closer to filling the render extent then rotate 90 degrees.
-                    if (rotatedAspectRatio < imageAspectRatio)
+                    if (Math.Abs( Math.Log( rotatedAspectRatio ) ) < Math.Abs( Math.Log( imageAspectRatio ) ))
                     {
                         // After a -90 degree turn, the image's width lies along the cell's height,
                         // so scaling by height/width keeps the rotated image inside the cell. For
@@ -511,22 +511,30 @@ namespace OblaRo.Windows.Services
             // Reserves one extra share of progress beyond the pages for the final send step.
             var progressEach = 1.0f / (pages.Count + 1);
 
-            foreach (var page in pages)
+            try
             {
-                status.Message = $"Preparing page {pageNumber:N0} of {pages.Count:N0}...";
-                status.PercentComplete = (pageNumber - 1) / (Single) pages.Count;
-                status.ThrowIfCancellationRequested();
+                foreach (var page in pages)
+                {
+                    status.Message = $"Preparing page {pageNumber:N0} of {pages.Count:N0}...";
+                    status.PercentComplete = (pageNumber - 1) / (Single) pages.Count;
+                    status.ThrowIfCancellationRequested();
 
-                var visual = new DrawingVisual();
+                    var visual = new DrawingVisual();
 
-                await DrawPage( page, pageModel, visual, dpiScale, status.ToRange( progressEach ) );
+                    await DrawPage( page, pageModel, visual, dpiScale, status.ToRange( progressEach ) );
 
-                collator.Write( visual );
+                    collator.Write( visual );
 
-                pageNumber++;
+                    pageNumber++;
 
-                // Periodically force garbage collection to avoid memory exhaustion.
-                if (pageNumber % 10 == 9) GC.Collect();
+                    // Periodically force garbage collection to avoid memory exhaustion.
+                    if (pageNumber % 10 == 9) GC.Collect();
+                }
+            }
+            catch
+            {
+                collator.Cancel();
+                throw;
             }
 
             GC.Collect();
