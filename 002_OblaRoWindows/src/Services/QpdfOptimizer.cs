@@ -193,7 +193,7 @@ namespace OblaRo.Windows.Services
                     if (_qpdfProcess.ExitCode == 0 || _qpdfProcess.ExitCode == 1) return;
 
                     // A cancelled run surfaces as OperationCanceledException rather than an
-                    // optimization error, though the catch below wraps it.
+                    // optimization error.
                     token.ThrowIfCancellationRequested();
                     if (_qpdfProcess.ExitCode == -1073741571) throw new Exception("Optimization failed due to an unknown problem.");
                     // Exit code 3 falls through and returns normally. Other codes report the most
@@ -205,7 +205,7 @@ namespace OblaRo.Windows.Services
             {
                 throw new Exception("Failed to locate the cross-reference table within the PDF.", ex);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException))
             {
                 throw new Exception("Optimization failed due to an unknown problem.", ex);
             }
