@@ -73,10 +73,21 @@ namespace OblaRo.Windows.Services
 
         public override MvxBasePresentationAttribute CreatePresentationAttribute(Type viewModelType, Type viewType)
         {
-            if (viewType.IsSubclassOf(typeof(Windows.Views.DockableViewBase<>)))
+            if (IsDockableView(viewType))
                 return new DockablePresentationAttribute();
 
             return base.CreatePresentationAttribute(viewModelType, viewType);
+        }
+
+        private static bool IsDockableView(Type viewType)
+        {
+            for (var t = viewType?.BaseType; t != null; t = t.BaseType)
+            {
+                if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Windows.Views.DockableViewBase<>))
+                    return true;
+            }
+
+            return false;
         }
 
         public override async Task<bool> Close(IMvxViewModel toClose)
@@ -643,14 +654,14 @@ namespace OblaRo.Windows.Services
                     location = InitialPaneLocation.DockedBottom;
                     return true;
 
-                // The center-left and center-right containers are given the FloatingOnly and
-                // DockableFloating initial locations.
+                // The center-left and center-right containers are given the DockedTop initial
+                // location, like the containers created in GetPaneGroup.
                 case DockPosition.DockedCenterLeft:
-                    location = InitialPaneLocation.FloatingOnly;
+                    location = InitialPaneLocation.DockedTop;
                     return true;
 
                 case DockPosition.DockedCenterRight:
-                    location = InitialPaneLocation.DockableFloating;
+                    location = InitialPaneLocation.DockedTop;
                     return true;
 
                 // Center has no initial location of its own, and its split pane is created with
