@@ -139,6 +139,8 @@ namespace OblaRo.Windows.Services
 
             if (path.Length > MAX_PATH && !path.StartsWith(@"\\?\"))
             {
+                if (path.StartsWith(@"\\"))
+                    return @"\\?\UNC\" + path.Substring(2);
                 return @"\\?\" + path;
             }
 
