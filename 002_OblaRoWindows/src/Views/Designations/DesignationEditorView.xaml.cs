@@ -51,13 +51,13 @@ using OblaRo.Windows.Extensions;
         /* Focusing doesn't work until the Page and Line text boxes are visible. */
         protected async Task FocusDelayed(TextBox textBox)
         {
-            // The box only becomes visible after edit mode begins, so focus first and wait before
+            // The box only becomes visible after edit mode begins, so wait before focusing and
             // selecting the text.
-            textBox.Focus();
             await Task.Delay(100);
 
             if (textBox.IsVisible)
             {
+                textBox.Focus();
                 textBox.SelectAll();
             }
         }
@@ -70,6 +70,7 @@ using OblaRo.Windows.Extensions;
 
             if (_playingByLongPress)
             {
+                _playingByLongPress = false;
                 ViewModel.Content.Timeline.Pause();
             }
 
