@@ -113,6 +113,9 @@ public partial class TranscriptLineViewModelBehaviors : Behavior<RichTextBox>, I
             return;
         }
 
+        this.IsUpdatingLines = true;
+        try
+        {
         // Clear and populate the FlowDocument blocks
         this.AssociatedObject?.Document?.Blocks?.Clear();
         var line = this.GetLine();
@@ -195,6 +198,11 @@ public partial class TranscriptLineViewModelBehaviors : Behavior<RichTextBox>, I
 
         // Populate the RichTextBoxParagraph inlines
         paragraph.Inlines.AddRange(runs);
+        }
+        finally
+        {
+            this.IsUpdatingLines = false;
+        }
     }
 
     private void AssociatedObject_TextChanged(
