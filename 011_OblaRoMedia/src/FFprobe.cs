@@ -62,6 +62,7 @@ public class FFprobe : ServiceBase, IAudiovisualProbe
         }
 
         using var process = Process.Start(CreateStartInfo(ffprobePath, filePath));
+        process.BeginErrorReadLine();
         // The token is checked only here and on a failed exit. A running ffprobe is not stopped by
         // it.
         token.ThrowIfCancellationRequested();

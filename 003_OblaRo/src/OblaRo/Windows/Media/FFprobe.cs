@@ -70,6 +70,7 @@ namespace OblaRo.Windows.Media {
       // Standard output is read to the end before WaitForExit, so a full output pipe can't block
       // ffprobe while this thread waits on it.
       using(var process = Process.Start(CreateStartInfo(ffprobePath, filePath))) {
+        process.BeginErrorReadLine();
         token.ThrowIfCancellationRequested();
         jsonString = process.StandardOutput.ReadToEnd();
 
@@ -209,12 +210,12 @@ namespace OblaRo.Windows.Media {
 
       // "N/A", an empty string or a non-positive value leaves Duration unset. For example, "12.5"
       // becomes 12 500 ms.
-      if(float.TryParse(this.Format?.Duration ?? "", out float durationSeconds)) {
+      if(float.TryParse(this.Format?.Duration ?? "", NumberStyles.Float, CultureInfo.InvariantCulture, out float durationSeconds)) {
         if(durationSeconds > 0.0f) {
           result.Duration = TimeSpan.FromMilliseconds(durationSeconds * 1000d);
         }
       }
-      if(float.TryParse(this.Format?.StartTime ?? "", out float startTimeSeconds)) {
+      if(float.TryParse(this.Format?.StartTime ?? "", NumberStyles.Float, CultureInfo.InvariantCulture, out float startTimeSeconds)) {
         result.StartTime = TimeSpan.FromMilliseconds(startTimeSeconds * 1000d);
       }
       // Size arrives as a string. When it is missing, Bytes keeps its default, and the cache
@@ -379,10 +380,10 @@ namespace OblaRo.Windows.Media {
 
       result.PixelFormat = this.PixelFormat?.ToUpper();
       result.Index = this.Index;
-      if(float.TryParse(this.Duration, out float durationSeconds) && durationSeconds > 0.0f) {
+      if(float.TryParse(this.Duration, NumberStyles.Float, CultureInfo.InvariantCulture, out float durationSeconds) && durationSeconds > 0.0f) {
         result.Duration = TimeSpan.FromMilliseconds(durationSeconds * 1000d);
       }
-      if(float.TryParse(this.StartTime, out float startTimeSeconds)) {
+      if(float.TryParse(this.StartTime, NumberStyles.Float, CultureInfo.InvariantCulture, out float startTimeSeconds)) {
         result.StartTime = TimeSpan.FromMilliseconds(startTimeSeconds * 1000d);
       }
       // Bit rates above int.MaxValue fail to parse and leave BitsPerSecond unset.
@@ -454,10 +455,10 @@ namespace OblaRo.Windows.Media {
       result.CodecDescription = this.CodecLongName;
       result.Index = this.Index;
       // A zero or negative stream duration leaves Duration unset, matching the container rule.
-      if(float.TryParse(this.Duration, out float durationSeconds) && durationSeconds > 0.0f) {
+      if(float.TryParse(this.Duration, NumberStyles.Float, CultureInfo.InvariantCulture, out float durationSeconds) && durationSeconds > 0.0f) {
         result.Duration = TimeSpan.FromMilliseconds(durationSeconds * 1000d);
       }
-      if(float.TryParse(this.StartTime, out float startTimeSeconds)) {
+      if(float.TryParse(this.StartTime, NumberStyles.Float, CultureInfo.InvariantCulture, out float startTimeSeconds)) {
         result.StartTime = TimeSpan.FromMilliseconds(startTimeSeconds * 1000d);
       }
       if(int.TryParse(this.BitsPerSecond, out int bitRate)) {
