@@ -208,8 +208,7 @@ namespace OblaRo.Services
                 var color = Colors.ConstrainPerceivedBrightness( designation.Highlighter.Color, report.MaxPerceivedTextLightness, 0f );
                 var range = WriteTranscriptText( table, designation, column, row, 0, color, bold );
                 // A designation with no lines returns an empty range and does not advance the row.
-                // The one exception is the last designation, whose range End always sets the row.
-                if ( !range.IsEmpty || designation == el.Designations.Last() )
+                if ( !range.IsEmpty )
                 {
                     row = range.End + 1;
                 }
