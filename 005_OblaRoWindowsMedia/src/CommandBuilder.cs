@@ -121,6 +121,9 @@ namespace OblaRo.Windows.Media
             duration = layer.SourceRange.Duration;
         }
 
+        if (layer.Type == AudiovisualLayerType.Image && layer.SourceRange.Duration > duration)
+          duration = layer.SourceRange.Duration;
+
         // Input options apply to the next "-i", so they must come before it.
         if (TryGetInputHwAccelArg(layer.Type, devices, out var argStr))
           cmd.Append(argStr);
@@ -239,8 +242,8 @@ namespace OblaRo.Windows.Media
 
         var hasInputStreamRange = TryGetStreamRange(layer, out var _, out var videoSourceTrimRange, out var audioSourceTrimRange, layerSource);
 
-        // If a filter for trimming or reframing is necessary, then create an
-        // output label for the video layer.
+        // Create an output label for the video layer, passing the stream through
+        // when no trimming or reframing is necessary.
         if (isSourceVideoVisible)
         {
           var videoFilters = new List<string>();
@@ -255,8 +258,9 @@ namespace OblaRo.Windows.Media
           if (param.VideoFramesPerSecond != null)
             videoFilters.Add($"fps='fps={param.VideoFramesPerSecond}'");
 
-          if (videoFilters.Count > 0)
-            filters.Add($"[{i}:v] {videoFilters.Join(", ")} [v{i}]");
+          if (videoFilters.Count == 0)
+            videoFilters.Add("null");
+          filters.Add($"[{i}:v] {videoFilters.Join(", ")} [v{i}]");
         }
 
         // If a filter for trimming or sampling is necessary, then create an
@@ -392,7 +396,7 @@ namespace OblaRo.Windows.Media
           stateIndex++;
 
           var remainingDuration = totalDuration - timeOffset;
-          if (TryGetOverlayFilter(s, timeOffset, remainingDuration, out var filter))
+          if (!s.IsVideoHidden && TryGetOverlayFilter(s, timeOffset, remainingDuration, out var filter))
           {
             var currentLayerOutput = $"[v{i}-{stateIndex}]";
             var nextLayerOutput = $"[vo{i}-{stateIndex}]";

@@ -118,6 +118,8 @@ internal partial class CommandBuilder
 					if (item.SourceRange.Duration > duration)
 						duration = item.SourceRange.Duration;
 				}
+				if (item.Type == AudiovisualLayerType.Image && item.SourceRange.Duration > duration)
+					duration = item.SourceRange.Duration;
 				if (TryGetInputHwAccelArg(item.Type, devices, out var inputArg))
 					sb.Append(inputArg);
 				// Input order must match the indices used in GetFilters. Layers without a source
@@ -231,8 +233,11 @@ internal partial class CommandBuilder
 				}
 				if (param.VideoFramesPerSecond != null)
 					filterList.Add($"fps='fps={param.VideoFramesPerSecond}'");
-				if (filterList.Count > 0)
-					commandSegments.Add($"[{index}:v] {filterList.Join(", ")} [v{index}]");
+				// With nothing to trim or reframe, the stream passes through so [v{index}] exists
+				// for the split below.
+				if (filterList.Count == 0)
+					filterList.Add("null");
+				commandSegments.Add($"[{index}:v] {filterList.Join(", ")} [v{index}]");
 			}
 			if (item.HasAudio)
 			{

@@ -88,6 +88,32 @@ public class FFmpegTests : IDisposable
         Assert.InRange(info.Duration.TotalSeconds, 0.9, 1.2);
     }
 
+    /// <summary>
+    /// Two still images as picture layers, no video or sound among them: they are laid over a
+    /// black canvas with silence for the images' two seconds.
+    /// </summary>
+    [Fact(Timeout = 60000)]
+    public async Task The_encoder_lays_still_images_over_black_for_their_duration()
+    {
+        var layers = new[] { "red", "blue" }.Select(color =>
+        {
+            var path = Path.Combine(_folder, color + ".png");
+            using (var ffmpeg = Process.Start(new ProcessStartInfo(Tool("ffmpeg"),
+                $"-y -hide_banner -loglevel error -f lavfi -i color=c={color}:s=160x120 -frames:v 1 \"{path}\"") { UseShellExecute = false })!)
+                ffmpeg.WaitForExit();
+            var layer = new AudiovisualLayer(path, new TimeRange(TimeSpan.Zero, TimeSpan.FromSeconds(2)), AudiovisualLayerType.Image);
+            layer.States.Add(AudiovisualLayerState.ShownAt(new ExtentI(0, 0, 160, 120)));
+            return layer;
+        }).ToArray();
+        var output = Path.Combine(_folder, "stills.mp4");
+        var encoder = new FFmpegAudiovisualEncoder(_encoder, _app.Object.FileManager,
+            _media.Object, new Mock<ISystemInfo> { DefaultValue = DefaultValue.Mock }.Object, new(() => _app.Object));
+
+        await encoder.EncodeVideo(layers, output, new AudiovisualEncodingParameters { VideoEncoding = VideoCodec.H264, AudioEncoding = AudioCodec.Aac }, ExecutionStatus.None);
+
+        Assert.InRange(_media.Object.AudiovisualProbe.GetMediaInfo(output).Duration.TotalSeconds, 1.9, 2.2);
+    }
+
     [Fact]
     public void FFprobe_refuses_a_missing_file()
         => Assert.Throws<FileNotFoundException>(() => _media.Object.AudiovisualProbe.GetMediaInfo(Path.Combine(_folder, "none.mp4")));
