@@ -304,7 +304,7 @@ namespace OblaRo.Data
 				for ( var i = 0; i < InputFieldNames.Length; i++ )
 				{
 					// Example: header "b,a" with requested fields ["A","B"] gives indices [1,0].
-					OutputFieldIndices[i] = OutputFieldNames!.IndexOf( InputFieldNames[i], StringComparer.OrdinalIgnoreCase );
+					OutputFieldIndices[i] = OutputFieldNames!.IndexOf( DecodeEncodedNonAsciiCharacters( InputFieldNames[i] ) ?? string.Empty, StringComparer.OrdinalIgnoreCase );
 				}
 			}
 		}
@@ -370,7 +370,7 @@ namespace OblaRo.Data
 			var sb = new StringBuilder();
 			foreach ( var c in value )
 			{
-				if ( c > 127 )
+				if ( c > 127 || c == '\\' )
 				{
 					var style = ((int) c).ToString( "x4" );
 					var code = @"\u" + style;
