@@ -47,7 +47,7 @@ namespace OblaRo.Windows.Services
             // The hash uses the same UNC form that Equals compares, so that equal paths produce
             // equal hashes.
             if (OblaRoContext.FileManager.TryGetUncPath(obj, out var uncPath))
-                return uncPath.GetHashCode();
+                return _comparer.GetHashCode(uncPath);
 
             return obj.GetHashCode();
         }

@@ -61,7 +61,7 @@ namespace OblaRo.IO
             // Get UNC path, if possible
             if (OblaRoContext.FileManager.TryGetUncPath(obj, out var uncPath))
             {
-                return uncPath.GetHashCode();
+                return _comparer!.GetHashCode(uncPath);
             }
 
             return obj.GetHashCode();

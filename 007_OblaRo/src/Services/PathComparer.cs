@@ -48,7 +48,7 @@ public class PathComparer : IPathComparer, IEqualityComparer<string>
 
     if (this.OblaRoContext.FileManager.TryGetUncPath(obj, out string unc))
     {
-      return unc.GetHashCode();
+      return this._comparer.GetHashCode(unc);
     }
 
     return obj.GetHashCode();
