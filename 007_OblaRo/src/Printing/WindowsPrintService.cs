@@ -410,7 +410,7 @@ namespace OblaRo.Printing
                     // wide drawings can be auto-rotated to fill the available space better
                     var targetAspectRatio = imageSize.Aspect.Ratio / printBounds.Aspect.Ratio;
                     var rotateAspectRatio = imageSize.Transpose().Aspect.Ratio / printBounds.Aspect.Ratio;
-                    if (rotateAspectRatio < targetAspectRatio)
+                    if (Math.Max(rotateAspectRatio, 1 / rotateAspectRatio) < Math.Max(targetAspectRatio, 1 / targetAspectRatio))
                     {
                         // After a -90 degree turn, the box's width runs along the height. Scaling
                         // by height/width makes the rotated box fit again; a 200 x 100 box is
@@ -541,6 +541,7 @@ namespace OblaRo.Printing
 
             var collator = writer.CreateVisualsCollator();
             collator.BeginBatchWrite();
+            try
             {
                 var pageNumber = 1;
                 // Progress has one more step than there are pages, which leaves room for the
@@ -565,6 +566,11 @@ namespace OblaRo.Printing
                         GC.Collect();
                     }
                 }
+            }
+            catch
+            {
+                collator.Cancel();
+                throw;
             }
 
             GC.Collect();
