@@ -196,6 +196,10 @@ public class QpdfOptimizer : ServiceBase, IPdfOptimizer
         }
       }
     }
+    catch (OperationCanceledException)
+    {
+      throw;
+    }
     catch (Exception ex) when (ex.Message.EndsWith("xref not found"))
     {
       throw new Exception($"Failed to locate the cross-reference table within the PDF.", ex);
