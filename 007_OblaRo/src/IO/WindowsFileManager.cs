@@ -169,7 +169,7 @@ namespace OblaRo.IO
             {
                 if (isPrefixedAsUnc)
                 {
-                    path = path.Substring(4);
+                    path = path.StartsWith(@"\\?\UNC\") ? @"\\" + path.Substring(8) : path.Substring(4);
                     hasLongPath = path.Length > pathLenLimit;
                 }
 
@@ -227,7 +227,7 @@ namespace OblaRo.IO
 
                     if (hasLongPath && !isPrefixedAsUnc)
                     {
-                        path = @"\\?\" + path;
+                        path = path.StartsWith(@"\\") ? @"\\?\UNC\" + path.Substring(2) : @"\\?\" + path;
                     }
                 }
             }

@@ -133,7 +133,7 @@ namespace OblaRo.Services
             {
                 // Strip long path prefix for loading
                 if(path.StartsWith(@"\\?\"))
-                    path = path.Substring(4);
+                    path = path.StartsWith(@"\\?\UNC\") ? @"\\" + path.Substring(8) : path.Substring(4);
 
                 // Paths over 259 characters exceed the classic MAX_PATH limit once the terminator
                 // is counted, so loading falls back to the 8.3 short form of the path.
@@ -158,7 +158,7 @@ namespace OblaRo.Services
             {
                 // Prefix with ext path if required
                 if(path.Length > 259 && !path.StartsWith(@"\\?\"))
-                    path = @"\\?\" + path;
+                    path = path.StartsWith(@"\\") ? @"\\?\UNC\" + path.Substring(2) : @"\\?\" + path;
             }
 
             if(options.HasFlag(PathPrepareFlags.Execute))
