@@ -126,10 +126,10 @@ namespace OblaRo.Services {
             // Fallback Option #1: Look through open window DataContexts.
             return await OblaRoContext.MainThreadDispatcher.InvokeAsync(() => {
                 // Window DataContexts can only be read on the UI thread, hence the dispatcher hop.
-                // The first window in Application.Windows order wins, and the predicate is not
-                // applied in this fallback.
+                // The first window in Application.Windows order whose view model passes the
+                // predicate wins.
                 foreach( var window in Application.Current.Windows.OfType<Window>() ) {
-                    if( window.DataContext is TViewModel vm )
+                    if( window.DataContext is TViewModel vm && ( predicate == null || predicate(vm) ) )
                         return vm;
                 }
 

@@ -90,13 +90,13 @@ public class MacNavigationService : NavigationService, IMacNavigationService
 
         // This is the fallback when no focused match exists. It runs on the main dispatcher
         // because WPF windows must be read on their thread. It returns the first window whose
-        // DataContext has the type, and the predicate is not applied here.
-        return await ((IAppContext)OblaRoContext).MainThreadDispatcher.InvokeAsync(static () =>
+        // DataContext has the type and passes the predicate.
+        return await ((IAppContext)OblaRoContext).MainThreadDispatcher.InvokeAsync(() =>
         {
             // No proper way to use Avalonia to get a window, so use WPF
             foreach (var w in System.Windows.Application.Current.Windows.OfType<Window>())
             {
-                if (w.DataContext is TViewModel vm)
+                if (w.DataContext is TViewModel vm && (predicate == null || predicate(vm)))
                     return vm;
             }
 
