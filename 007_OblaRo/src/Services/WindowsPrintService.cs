@@ -291,11 +291,11 @@ namespace OblaRo.Services
                     // Need to decide if the image can be rotated to fit the record bounds better.
                     var imageRatio = imageSize.Aspect.Ratio;
                     // Each ratio compares the image aspect with the cell aspect; whichever
-                    // orientation gives the smaller quotient is the one used.
-                    var originalRatioDiff = imageRatio / recordBounds.Aspect.Ratio;
+                    // orientation gives the quotient closest to 1 is the one used.
+                    var originalRatioDiff = Math.Abs(Math.Log(imageRatio / recordBounds.Aspect.Ratio));
 
                     var rotatedImageRatio = imageSize.Transpose().Aspect.Ratio;
-                    var rotatedRatioDiff = rotatedImageRatio / recordBounds.Aspect.Ratio;
+                    var rotatedRatioDiff = Math.Abs(Math.Log(rotatedImageRatio / recordBounds.Aspect.Ratio));
 
                     if (rotatedRatioDiff < originalRatioDiff)
                     {
@@ -411,22 +411,30 @@ namespace OblaRo.Services
             // write ends.
             var progressEach = 1f / (pages.Count + 1);
             
-            foreach (var page in pages)
+            try
             {
-                status.Message = $"Preparing page {pageNumber:N0} of {pages.Count:N0}...";
-                status.PercentComplete = (float)(pageNumber - 1) / pages.Count;
-                status.ThrowIfCancellationRequested();
-                var visual = new DrawingVisual();
-                await DrawPage(page, pageModel, visual, dpiScale, status.ToRange(progressEach));
-                collator.Write(visual);
-                pageNumber++;
-
-                // A collection is forced on every tenth page (pageNumber 9, 19, ...) to limit
-                // memory held by rendered visuals.
-                if (pageNumber % 10 == 9)
+                foreach (var page in pages)
                 {
-                    GC.Collect();
+                    status.Message = $"Preparing page {pageNumber:N0} of {pages.Count:N0}...";
+                    status.PercentComplete = (float)(pageNumber - 1) / pages.Count;
+                    status.ThrowIfCancellationRequested();
+                    var visual = new DrawingVisual();
+                    await DrawPage(page, pageModel, visual, dpiScale, status.ToRange(progressEach));
+                    collator.Write(visual);
+                    pageNumber++;
+
+                    // A collection is forced on every tenth page (pageNumber 9, 19, ...) to limit
+                    // memory held by rendered visuals.
+                    if (pageNumber % 10 == 9)
+                    {
+                        GC.Collect();
+                    }
                 }
+            }
+            catch
+            {
+                collator.Cancel();
+                throw;
             }
             GC.Collect();
             status.Message = $"Sending to printer...";
