@@ -953,7 +953,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             // moves.
             Point previousAtCanvas = GetMouseAtContent(this, item.Canvas, pointAtCanvas)!.Position;
 
-            PaneScrollInteraction? action = new();
+            PaneScrollInteraction? action = item.BeginInteraction(new PaneScrollInteraction(), visual.CanvasContext);
 
             void HandleMouseMove(object s, MouseEventArgs e)
             {
