@@ -609,6 +609,7 @@ namespace OblaRo.Controls
 					{
 						OnDrawingCache();
 						cacheContext?.DrawDrawing(cache);
+						cacheContext.Close();
 						// Drawing from the cache leaves IsRenderValid false, so a later call takes
 						// this path again.
 						return;
@@ -633,6 +634,7 @@ namespace OblaRo.Controls
 						OnDrawingCache();
 
 						cacheContext?.DrawDrawing(cache);
+						cacheContext.Close();
 					}
 				}
 			}
