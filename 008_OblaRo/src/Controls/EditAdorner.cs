@@ -33,6 +33,7 @@ public class EditAdorner : Adorner
         m_AdornerLayer.Add(this);
 
         m_Adornment = adornment;
+        AddVisualChild(m_Adornment);
         // Mouse input passes through the overlay to the element beneath.
         IsHitTestVisible = false;
     }
