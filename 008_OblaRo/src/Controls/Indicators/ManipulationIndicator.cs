@@ -327,13 +327,12 @@ namespace OblaRo.Controls.Indicators
 
       // The corner move is previewed on a copy of the bounds first. A move that would collapse the
       // size to empty is rejected before the shape itself is changed.
-      if (bounds.PreviewSetPoint(ref cornerIndex, targetPoint, lockAngle)!.Size.IsEmpty)
+      bounds = bounds.PreviewSetPoint(ref cornerIndex, targetPoint, lockAngle)!;
+      if (bounds.Size.IsEmpty)
         return false;
 
-      shape.SetPoint(ref cornerIndex, targetPoint, lockAngle);
-
       // Corners are indexed 0 to 3. Going from the 0/3 pair to the 1/2 pair crosses horizontally,
-      // and going from the 0/1 pair to the 2/3 pair crosses vertically. SetPoint may rewrite
+      // and going from the 0/1 pair to the 2/3 pair crosses vertically. PreviewSetPoint may rewrite
       // cornerIndex when the cursor passes the opposite side.
       bool flipHorizontal = (cornerIndex.EqualsAny(0, 3) && DragCornerIndex.EqualsAny(1, 2)) ||
                                   (cornerIndex.EqualsAny(1, 2) && DragCornerIndex.EqualsAny(0, 3));
@@ -386,6 +385,9 @@ namespace OblaRo.Controls.Indicators
       // on the next mouse event even if the button is still held.
       if (_mouseInteractionToken.IsCancellationRequested)
       {
+        DragEdgeIndex = null;
+        DragCornerIndex = null;
+        DragVertexIndex = null;
         EndMouseInteraction(cancelInteraction: true);
         return false;
       }
@@ -485,6 +487,9 @@ namespace OblaRo.Controls.Indicators
 
         if (_mouseInteractionToken.IsCancellationRequested)
         {
+          DragEdgeIndex = null;
+          DragCornerIndex = null;
+          DragVertexIndex = null;
           EndMouseInteraction(cancelInteraction: true);
           return;
         }
