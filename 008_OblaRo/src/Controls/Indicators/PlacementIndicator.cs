@@ -131,7 +131,12 @@ public class PlacementIndicator : ManipulationIndicator {
 
         var targetPoint = points.LastOrDefault();
         var handle = CreateVertexHandle(targetPoint.X!.ToInt32(), targetPoint.Y!.ToInt32());
-        VertexHandles.Add(new IndicatorVertexHandle(handle, points.Count - 1));
+        if (VertexHandles.Count > lastIndex) {
+            VertexHandles[lastIndex] = new IndicatorVertexHandle(handle, lastIndex);
+        }
+        else {
+            VertexHandles.Add(new IndicatorVertexHandle(handle, points.Count - 1));
+        }
 
         return VertexHandles.WhereNotNull().ToReadOnly();
     }
