@@ -215,9 +215,9 @@ public class TextSelectionIndicator : SelectionIndicator {
             e.Handled = true;
         }
 
-        // Escape also commits rather than cancels, because cancelChanges is never passed.
+        // Escape cancels the edit and restores the original text.
         if (e.Key == Key.Escape && IsEditingText) {
-            EndEditingText();
+            EndEditingText(true);
         }
     }
     
