@@ -66,6 +66,7 @@ public sealed class OverlayEffectRenderer : EffectRenderer<OverlayEffect>
         if (visuals.Any())
         {
             Overlay.SourceDrawing = null;
+            Overlay.Render();
             
             return false;
         }
