@@ -381,7 +381,7 @@ namespace OblaRo.Controls
 			// Ticks are whole multiples of the interval counted from zero, so they stay put while
 			// the view pans. None are drawn at or past the active range end, and those outside the
 			// view are skipped.
-			for (var t = 0.0; t < rangeEnd; t += tickInterval)
+			for (var t = Math.Max(0.0, Math.Ceiling(viewRange.Begin.TotalMilliseconds / tickInterval) * tickInterval); t < rangeEnd && t <= viewRange.End.TotalMilliseconds; t += tickInterval)
 			{
 				if (t < viewRange.Begin.TotalMilliseconds || t > viewRange.End.TotalMilliseconds)
 				{
