@@ -59,7 +59,7 @@ namespace OblaRo.Converters
          {
             // Drawing runs on the visual's own dispatcher, because a DrawingVisual belongs to the
             // thread that created it.
-            await dispatcher.InvokeAsync
+            await await dispatcher.InvokeAsync
             (
                async () =>
                {
