@@ -164,9 +164,9 @@ namespace OblaRo.Media
                         begin += chunkSecondsMax;
                     }
                 }, token);
-                // Every loaded peak goes through renderPeaks once more after loading, which also
+                // Loaded peaks not yet rendered go through renderPeaks after loading, which
                 // draws a trailing batch smaller than the buffer count.
-                renderPeaks(peakList);
+                renderPeaks(peakList.Skip(renderedPeaks.Count).ToList());
             }
             finally
             {
