@@ -80,7 +80,20 @@ namespace OblaRo.Media
                 clock.Completed -= this.HandleClockCompleted;
                 clock.Controller.Stop();
             }
+            // The player is closed and detached; a load still waiting for it is cancelled. The
+            // player is frozen, so a clone, which shares its media state, takes the changes; the
+            // clock is released first, as Close refuses a clock-driven player.
+            var player = (MediaPlayer?)this.MediaPlayer?.Clone();
             this.MediaPlayer = null;
+            if (player is not null)
+            {
+                player.MediaFailed -= this.HandlePlayerMediaFailed;
+                player.MediaEnded -= this.HandlePlayerMediaEnded;
+                player.MediaOpened -= this.HandlePlayerMediaOpened;
+                player.Clock = null;
+                player.Close();
+            }
+            this.Open.TrySetCanceled();
             return Task.CompletedTask;
         }
 
@@ -158,6 +171,7 @@ namespace OblaRo.Media
             CancellationToken token = default)
         {
             this.SourcePath = info.Path;
+            this.Open = new TaskCompletionSource<bool>();
 
             // MediaPlayer and the clock must be created on the dispatcher thread.
             await this.Dispatcher.InvokeAsync(() =>
@@ -224,6 +238,9 @@ namespace OblaRo.Media
                 this.MediaPlayer.Clock = this.Clock;
                 // Paused at once so loading never starts playback.
                 this.Clock.Controller.Pause();
+                // The clock drives the player from its own start, so the requested position is
+                // sought on the clock.
+                this.Clock.Controller.Seek(position, TimeSeekOrigin.BeginTime);
 
                 // Freezing makes these objects read-only.
                 this.Timeline.Freeze();
@@ -329,7 +346,7 @@ namespace OblaRo.Media
         }
 
         // MARK: Properties
-        protected TaskCompletionSource<bool> Open { get; }
+        protected TaskCompletionSource<bool> Open { get; private set; }
         private MediaClock? Clock { get; set; }
         private MediaTimeline? Timeline { get; set; }
         public MediaPlayer? MediaPlayer { get; private set; }
