@@ -197,6 +197,8 @@ public class WriteableBitmapWaveformRenderer : ServiceBase, IWriteableBitmapWave
 						{
 							valueCache.RemoveRange(0, removeIndex);
 						}
+
+						break;
 					}
 				}
 			}
