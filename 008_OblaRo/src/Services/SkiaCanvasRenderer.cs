@@ -126,10 +126,18 @@ namespace OblaRo.Services {
 
 							// clear the canvas fill and draw the media
 							// container on white
-							source.Style.Fill = null;
-							source.MediaContainer.Style.Fill =
-									new Drawing.SolidColorBrush(Colors.White);
-							surface.Canvas.Draw(source, parameters);
+							var oldFill = source.Style.Fill;
+							var oldMediaFill = source.MediaContainer.Style.Fill;
+							try {
+								source.Style.Fill = null;
+								source.MediaContainer.Style.Fill =
+										new Drawing.SolidColorBrush(Colors.White);
+								surface.Canvas.Draw(source, parameters);
+							}
+							finally {
+								source.Style.Fill = oldFill;
+								source.MediaContainer.Style.Fill = oldMediaFill;
+							}
 						}
 						// The whole bitmap is marked dirty so WPF takes up the new pixels once the
 						// lock is released.
