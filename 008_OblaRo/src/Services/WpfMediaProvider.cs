@@ -483,11 +483,10 @@ namespace OblaRo.Services
                     RenderingBias = RenderingBias.Performance,
                     KernelType = KernelType.Gaussian
                 },
-                DropShadowEffect shadowEffect => new WpfEffects.BlurEffect
+                DropShadowEffect shadowEffect => new WpfEffects.DropShadowEffect
                 {
-                    Radius = shadowEffect.BlurRadius,
-                    RenderingBias = RenderingBias.Performance,
-                    KernelType = KernelType.Box
+                    BlurRadius = shadowEffect.BlurRadius,
+                    RenderingBias = RenderingBias.Performance
                 },
                 _ => null
             };
@@ -842,6 +841,10 @@ namespace OblaRo.Services
                                              ICanvasContext canvasContext)
         {
             var stroke = drawing.GetStroke();
+            if (stroke == null)
+            {
+                return SysDraw.Geometry.Empty;
+            }
 
             var strokeWidth = stroke.Thickness;
             var arrowGeometry = CreateStreamGeometry(
@@ -874,7 +877,16 @@ namespace OblaRo.Services
         {
             var converter = TypeDescriptor.GetConverter(typeof(SysDraw.Geometry));
             // Null data is parsed as an empty string. A failed conversion gives an empty geometry.
-            var geometry = (converter.ConvertFrom(svg.Data ?? string.Empty) as SysDraw.Geometry)?.Clone();
+            SysDraw.Geometry geometry;
+            try
+            {
+                geometry = (converter.ConvertFrom(svg.Data ?? string.Empty) as SysDraw.Geometry)?.Clone();
+            }
+            catch (FormatException)
+            {
+                return SysDraw.Geometry.Empty;
+            }
+
             if (geometry == null)
             {
                 return SysDraw.Geometry.Empty;
