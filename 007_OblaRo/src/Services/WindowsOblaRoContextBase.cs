@@ -118,9 +118,9 @@ namespace OblaRo.Windows.Services
         {
             try
             {
-                // Exceptions that end the process are not logged here.
+                // Exceptions that end the process are noted and then logged like any other.
                 if (e.IsTerminating)
-                    return;
+                    Log.Info("Unhandled exception is terminating the process.");
 
                 switch (e.ExceptionObject)
                 {

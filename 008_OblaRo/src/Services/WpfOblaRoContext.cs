@@ -348,9 +348,9 @@ namespace OblaRo.Services
         private void HandleAppDomainUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             try {
-              // Terminating exceptions return without any logging.
+              // Terminating exceptions are noted and then logged like any other.
               if (e.IsTerminating) {
-                return;
+                Log.Info("Unhandled exception is terminating the process.");
               }
 
               switch (e.ExceptionObject)
