@@ -33,7 +33,7 @@ namespace OblaRo.Views.Preferences
             async Task mg()
             {
                 // workaround, transition for paging is FAILING unless this delay is present.
-                vm.SelectedPaneModel.IsVisible = false;
+                if (vm.SelectedPaneModel != null) vm.SelectedPaneModel.IsVisible = false;
 
                 await Task.Delay(10);
                 vm.SelectedPaneModel = selected;
