@@ -80,6 +80,7 @@ public partial class ViewerView : ViewerViewBase
 		IViewerViewModel vm = ViewModel;
 		if (vm is not null && _playingByLongPress)
 			vm.Content.Timeline.Pause();
+		_playingByLongPress = false;
 
 		base.OnPreviewMouseUp(e);
 	}
