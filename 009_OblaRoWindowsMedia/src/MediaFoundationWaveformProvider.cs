@@ -47,15 +47,15 @@ namespace OblaRo.Windows.Media
         public Task RenderWaveform(string sourcePath, TimeRange range, TimeSpan mediaOffset, WriteableBitmap target, CancellationToken token = default)
         {
             // Cancellation is checked before any bitmap work, so a cancelled request leaves the
-            // target untouched and returns no task.
+            // target untouched and returns a completed task.
             if (token.IsCancellationRequested)
             {
-                return null;
+                return Task.CompletedTask;
             }
             var targetSize = new SizeI((int)target.Width, (int)target.Height);            
             if (token.IsCancellationRequested)
             {
-                return null;
+                return Task.CompletedTask;
             }
             // The target is cleared on the calling thread before the background work starts, so
             // old content never shows beside new peaks.
@@ -199,9 +199,10 @@ namespace OblaRo.Windows.Media
                         {
                             return;
                         }
-                        // New peaks are prepended when they start earlier and appended otherwise.
-                        // Only peaks outside the current span are taken, so the list stays in time
-                        // order without duplicates.
+                        // New peaks are prepended when they start earlier, inserted into the gap
+                        // when they end inside the current span, and appended otherwise. Only
+                        // peaks not already covered are taken, so the list stays in time order
+                        // without duplicates.
                         if (peaks.Count > 0)
                         {
                             var peaksBegin = peaks.First().Time;
@@ -211,6 +212,13 @@ namespace OblaRo.Windows.Media
                             if (cachedPeaksBegin < peaksBegin)
                             {
                                 peaks.InsertRange(0, cached.Where(p => p.Time < peaksBegin));
+                            }
+                            else if (cachedPeaksEnd < peaksEnd)
+                            {
+                                var insertIndex = peaks.FindIndex(p => p.Time > cachedPeaksEnd);
+                                var afterTime = peaks[insertIndex - 1].Time;
+                                var beforeTime = peaks[insertIndex].Time;
+                                peaks.InsertRange(insertIndex, cached.Where(p => p.Time > afterTime && p.Time < beforeTime));
                             }
                             else
                             {
