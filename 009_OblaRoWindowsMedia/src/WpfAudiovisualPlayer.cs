@@ -61,7 +61,7 @@ namespace OblaRo.Windows.Media {
         /// lands.
         /// </summary>
         private TimeSpan? NextRequestedPosition { get; set; }
-        protected TaskCompletionSource<bool> Open { get; }
+        protected TaskCompletionSource<bool> Open { get; private set; }
         public SizeI Size { get; protected set; }
         public TimeSpan Duration { get; protected set; }
 
@@ -119,8 +119,19 @@ namespace OblaRo.Windows.Media {
                 clock.Completed -= HandleClockCompleted;
                 clock.Controller.Stop();
             }
-            // Dropping the player makes a late MediaOpened cancel Open instead of completing it.
+            // The player is closed and detached; a load still waiting for it is cancelled. The
+            // player is frozen, so a clone, which shares its media state, takes the changes; the
+            // clock is released first, as Close refuses a clock-driven player.
+            var player = (MediaPlayer)MediaPlayer?.Clone();
             MediaPlayer = null;
+            if (player != null) {
+                player.MediaFailed -= HandlePlayerMediaFailed;
+                player.MediaEnded -= HandlePlayerMediaEnded;
+                player.MediaOpened -= HandlePlayerMediaOpened;
+                player.Clock = null;
+                player.Close();
+            }
+            Open.TrySetCanceled();
             return Task.CompletedTask;
         }
 
@@ -178,6 +189,9 @@ namespace OblaRo.Windows.Media {
 
         public async Task Load(IAudiovisualInfo info, TimeSpan position, CancellationToken token = default) {
             SourcePath = info.Path;
+            if (Open.Task.IsCompleted) {
+                Open = new TaskCompletionSource<bool>();
+            }
             // The player and clock are created on the dispatcher thread; Open completes later from
             // MediaOpened.
             await Dispatcher.InvokeAsync(() => { Initialize(token, position); });
@@ -252,6 +266,7 @@ namespace OblaRo.Windows.Media {
                     MediaPlayer.Clock = Clock;
                     // Media starts paused at the requested position; Play resumes it.
                     Clock.Controller.Pause();
+                    Clock.Controller.Seek(position, TimeSeekOrigin.BeginTime);
                     // Timeline and player are frozen after the clock is attached so no later
                     // change is made to them.
                     Timeline.Freeze();
