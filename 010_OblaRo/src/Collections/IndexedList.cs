@@ -191,17 +191,14 @@ namespace OblaRo.Collections {
             // other object, null included, is added as default(T).
             if (!typeof(System.Collections.IEnumerable).IsAssignableFrom(typeof(T)) &&
                 item is IEnumerable<T> items) {
-                AddRange(items.ToReadOnly(), out var count);
-                return count;
+                return AddRange(items.ToReadOnly(), out var count) ? count - 1 : -1;
             }
 
             if (item is T value) {
-                AddRange(ReadOnlyArray.Create(value), out var count);
-                return count;
+                return AddRange(ReadOnlyArray.Create(value), out _) ? LastIndexOf(value) : -1;
             }
 
-            AddRange(ReadOnlyArray.Create(default(T)), out var countDefault);
-            return countDefault;
+            return AddRange(ReadOnlyArray.Create(default(T)), out _) ? LastIndexOf(default(T)) : -1;
         }
 
         public void Add(T item) => TryAdd(item);

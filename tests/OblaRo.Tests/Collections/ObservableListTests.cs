@@ -64,6 +64,14 @@ public class ObservableListTests
     }
 
     [Fact]
+    public void Adding_through_the_non_generic_list_gives_the_new_items_index()
+    {
+        var list = new ObservableList<int>(new[] { 3, 1 }) { Sorter = (x, y) => x.CompareTo(y) };
+
+        Assert.Equal(1, ((System.Collections.IList)list).Add(2));
+    }
+
+    [Fact]
     public void Notifications_are_held_while_suspended_and_raised_once_per_property()
     {
         var list = new ObservableList<int>();
