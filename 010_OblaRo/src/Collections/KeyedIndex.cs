@@ -408,6 +408,10 @@ namespace OblaRo.Collections
                 return false;
             }
             allEntries!.Remove( itemEntry! );
+            if( allEntries.Count == 0 && TryGetKey( item, out TKey? key ) )
+            {
+                map.Remove( key );
+            }
 
             if( map == KeyMap )
             {
@@ -446,9 +450,13 @@ namespace OblaRo.Collections
             using( TimedLocker.Lock( SyncLock ) )
             {
                 allEntries = GetEntryList( key, map );
-                // An item is identified by its key plus its position; if no entry or more than one
-                // shares that position, the lookup fails.
+                // An item is identified by its key plus its position; if several entries share that
+                // position, the item itself decides; if none or still several remain, the lookup fails.
                 KeyMapEntry[] args = allEntries.Where( e => e.Index == index ).ToArray();
+                if( args.Length > 1 )
+                {
+                    args = args.Where( e => ItemsMatch( e.Item, item ) ).ToArray();
+                }
                 if( args.Length == 1 )
                 {
                     itemEntry = args[ 0 ];

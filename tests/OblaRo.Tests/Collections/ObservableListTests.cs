@@ -72,6 +72,20 @@ public class ObservableListTests
     }
 
     [Fact]
+    public void A_keyed_list_drops_an_emptied_key_and_swaps_two_items_of_one_key()
+    {
+        var list = new ObservableList<string>(l => new KeyedIndex<string, char>((string s, out char k) => (k = s[0]) != 0, l) { AllowDuplicateKeys = true });
+        list.AddRange(ReadOnlyArray.Create("a1", "a2", "b1"));
+        var index = (KeyedIndex<string, char>)list.Index;
+
+        list.Remove("b1");
+        list.ShiftItems(ReadOnlyArray.Create(0), 1);
+
+        Assert.Equal(1, index.KeyCount);
+        Assert.Equal(new[] { "a2", "a1" }, list.ReadOnly);
+    }
+
+    [Fact]
     public void Notifications_are_held_while_suspended_and_raised_once_per_property()
     {
         var list = new ObservableList<int>();
