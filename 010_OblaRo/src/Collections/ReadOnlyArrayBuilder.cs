@@ -160,8 +160,8 @@ public class ReadOnlyArrayBuilder<T> : ICollectionBuilder<T>
         var endIndex = index + removeCount;
         Guard.IsBetween(0, Count, endIndex, nameof(endIndex));
 
-        // Swapping one item for one that matches records nothing. The base ItemsMatch always
-        // returns true, so in the base class every single-item swap is a no-op.
+        // Swapping one item for one that matches records nothing. The base ItemsMatch uses
+        // default equality.
         if (removeCount == insert.Count
             && removeCount == 1
             && ItemsMatch(insert[0], Items[index]))
@@ -520,12 +520,12 @@ public class ReadOnlyArrayBuilder<T> : ICollectionBuilder<T>
     }
 
     /// <summary>
-    /// Matching decides when a write counts as no change. The base version treats every pair as
-    /// matching, so subclasses should override it.
+    /// Matching decides when a write counts as no change. The base version uses default equality;
+    /// subclasses can override it.
     /// </summary>
     protected virtual bool ItemsMatch(T x, T y)
     {
-        return true;
+        return EqualityComparer<T>.Default.Equals(x, y);
     }
 
     /// <summary>
@@ -598,17 +598,15 @@ public class ReadOnlyArrayBuilder<T> : ICollectionBuilder<T>
     /// <summary>
     /// Changes keep building up across edits until ToReadOnly hands them out together.
     /// </summary>
-    public List<ItemChange<T>> Changes => _changes ?? (_changes = _readOnlyChanges != null
-        ? new List<ItemChange<T>>(_readOnlyChanges)
-        : new List<ItemChange<T>>());
+    public List<ItemChange<T>> Changes => _changes ?? (_changes = new List<ItemChange<T>>());
 
     public virtual bool IsSorted => false;
 
 
     /// <summary>
-    /// Using the snapshot count avoids creating a list just to count.
+    /// Counting through the reader avoids creating a list just to count.
     /// </summary>
-    public int Count => _readOnlyItems?.Count ?? Items.Count;
+    public int Count => ItemsReader.Count;
 
     public bool IsSynchronized => false;
     public object SyncRoot => this;

@@ -147,6 +147,19 @@ public class ReadOnlyArrayBuilderTests
     }
 
     [Fact]
+    public void Writes_after_a_snapshot_are_all_kept_and_reported_once()
+    {
+        var builder = new ReadOnlyArrayBuilder<string>(new[] { "a", "b" });
+        builder[0] = "x";
+        builder.ToReadOnly(out _);
+
+        Assert.Equal(4, builder.OverwriteRange(1, ReadOnlyArray.Create("y", "z", "w")));
+
+        Assert.Equal(new[] { "x", "y", "z", "w" }, builder.ToReadOnly(out var changes));
+        Assert.Equal(new[] { "w", "y", "z" }, changes.Added.Order());
+    }
+
+    [Fact]
     public void ToReadOnly_hands_out_the_same_snapshot_until_the_next_edit()
     {
         var builder = new ReadOnlyArrayBuilder<int>(new[] { 2, 1 });
