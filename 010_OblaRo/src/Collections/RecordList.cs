@@ -161,8 +161,9 @@ namespace OblaRo.Collections
         }
 
         /// <summary>
-        /// Returns true only when the filter is a key filter or a list holding at least one key or
-        /// nested list; results then holds every key found at any depth, duplicates included.
+        /// Returns true only when the filter is a key filter or an and-list holding a key filter
+        /// among its own children; results then holds every key found at any depth, duplicates
+        /// included.
         /// </summary>
         private static bool TryGetPrimaryKeyFilterValues(IRecordFilter? filter, out IReadOnlyArray<int> results)
         {
@@ -183,9 +184,10 @@ namespace OblaRo.Collections
             //Top-level filter is or, and, not with non-primary key filter types
             if (filter is IRecordFilterList list)
             {
-                // A list whose children are all non-key filters has no keys to gather, so the
-                // caller falls back to scanning.
-                if (list.All(f => f is not IRecordFilterList && f is not PrimaryKeyFilter && f is not PrimaryKeyInFilter))
+                // Only an and-list with a key filter of its own keeps its matches among the keyed
+                // records; for any other list the caller falls back to scanning.
+                if (list.CombineMethod != RecordFilterCombineMethod.And
+                    || list.All(f => f is not PrimaryKeyFilter && f is not PrimaryKeyInFilter))
                 {
                     return false;
                 }

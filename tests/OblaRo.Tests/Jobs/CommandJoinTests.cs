@@ -213,6 +213,21 @@ public class CommandJoinTests : IAsyncLifetime
     }
 
     /// <summary>
+    /// A record list searched with "key of page 1 or barcode id 2" finds both pages.
+    /// </summary>
+    [Fact]
+    public async Task A_record_list_finds_the_records_of_each_branch_of_an_or_filter()
+    {
+        var (_, pages) = await AddPdf();
+        var list = new RecordList<Page>();
+        list.AddRange(pages.ToReadOnly());
+
+        var found = list.Find(new RecordFilterList(RecordFilterCombineMethod.Or, new PrimaryKeyFilter(pages[0].PrimaryKey), new BarcodeIdFilter(2)));
+
+        Assert.Equal(2, found.Count);
+    }
+
+    /// <summary>
     /// After the document's pages are renumbered, a document made of them in reverse still reads
     /// each one from its own place in the file.
     /// </summary>
