@@ -45,11 +45,12 @@ namespace OblaRo.Commands.Annotations
             }
 
             // A drawing is mapped to the annotation that owns it; anything that is neither gives
-            // null.
+            // null and is skipped.
             var annotations = viewModel.ContextualContent.ReadOnly.Select(
                                            r =>
                                                (r as AnnotationDrawing)?.Owner ??
                                                 r as Annotation)
+                                       .Where(a => a != null)
                                        .ToReadOnly();
 
             annotations ??= ReadOnlyArray<Annotation>.Empty;
