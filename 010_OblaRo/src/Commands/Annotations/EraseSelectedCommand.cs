@@ -46,6 +46,7 @@ namespace OblaRo.Commands.Annotations
             
             var changes = new List<CanvasChange>();
             var parents = new List<AnnotatedDrawing>();
+            var erased = new List<Annotation>();
             foreach (var annotation in annotations)
             {
                 var parent = annotation.Parent;
@@ -53,6 +54,7 @@ namespace OblaRo.Commands.Annotations
                 if (parent != null)
                 {
                     parents.Add(parent);
+                    erased.Add(annotation);
                     changes.Add(CanvasChange.Create(null, annotation, parent));
                     parent.Children.Remove(annotation);
                 }
@@ -62,7 +64,7 @@ namespace OblaRo.Commands.Annotations
             // entry, so one undo restores them together.
             if (changes.Count == 1)
             {
-                viewModel?.AddUndoAction(annotations[0], parents[0]);
+                viewModel?.AddUndoAction(erased[0], parents[0]);
             }
             else
             {
