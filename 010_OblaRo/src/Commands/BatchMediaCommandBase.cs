@@ -61,14 +61,14 @@ public abstract class BatchMediaCommandBase<T>(ICommandContext commandContext) :
 		var anno = records.ToReadOnlyWhereOfType<IAnnotationRecord>();
 		if (anno.Any())
 		{
-			// An annotation's parent may already be in the list; duplicates are removed only among
-			// the parents, not against earlier entries.
+			// An annotation's parent may already be in the list; duplicates are removed from the
+			// whole list before the update.
 			l2s.AddRange(anno.Select(l => l.Parent as IL2MediaWithFile)
 				.WhereNotNull()
 				.DistinctByEquivalence());
 		}
 
-		await Update(l2s.AsReadOnlyArray(), param, caseContext, status);
+		await Update(l2s.DistinctByEquivalence().ToList().AsReadOnlyArray(), param, caseContext, status);
 
 		return CommandResult.Completed;
 	}

@@ -213,6 +213,22 @@ public class CommandJoinTests : IAsyncLifetime
     }
 
     /// <summary>
+    /// Rotate Pages on a document and one of its pages turns that page once, as the others.
+    /// </summary>
+    [Fact]
+    public async Task Rotating_a_document_with_one_of_its_pages_turns_each_page_once()
+    {
+        var (document, _) = await AddPdf();
+        // The page as the media bar holds it, a child of the document.
+        await document.LoadChildren(_case.Repository);
+
+        var result = await _host.Manager.Commands.RotatePages.Execute(new RotatePagesCommandParameter { DegreesClockwise = 90, Records = ReadOnlyArray.Create<IRecord>(document, document.Children.ReadOnly[0]) });
+
+        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+        Assert.All(await Read<Page>(), p => Assert.Equal(90f, p.GetAttributes().RotationDegrees));
+    }
+
+    /// <summary>
     /// A record list searched with "key of page 1 or barcode id 2" finds both pages.
     /// </summary>
     [Fact]
