@@ -102,8 +102,8 @@ public class CheckForUpdatesCommand : Command<CheckForUpdatesCommandParameter>, 
 			return CommandResult.Cancelled;
 		}
 
-		// Choosing No without the suppress flag does not return, so execution continues and
-		// installs the selected update.
+		// Choosing No declines the update; with the suppress flag the version is also recorded
+		// so it is skipped in later checks.
 		if (result == DialogResult.No)
 		{
 			if (vm.SuppressSelectedAppUpdate)
@@ -119,6 +119,8 @@ public class CheckForUpdatesCommand : Command<CheckForUpdatesCommandParameter>, 
 
 				return CommandResult.Cancelled;
 			}
+
+			return CommandResult.Cancelled;
 		}
 
 		// execute the update
