@@ -64,9 +64,9 @@ public class LayoutSplitVerticalWithNextPageCommand : PresentationViewModelComma
             viewModel.Content.MediaContainer?.SetSplitScreenMode(SplitScreenMode.SplitVertical) ??
             CanvasChange.None;
 
-        // Takes the second active pane by position, unlike the horizontal command, which excludes
-        // the current pane; with fewer than two panes this gives null and nothing is loaded.
-        var newPane = activeCanvas?.MediaContainer?.ActivePanes.Skip(1).Take(1).SingleOrDefault();
+        // Takes the first active pane other than the current pane, as the horizontal command does;
+        // with fewer than two panes this gives null and nothing is loaded.
+        var newPane = activeCanvas?.MediaContainer?.ActivePanes.FirstOrDefault(p => p != activePane);
 
         // The page is only shown once the new pane has been made active, so ShowMedia targets that
         // pane.
