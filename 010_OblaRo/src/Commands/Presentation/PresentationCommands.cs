@@ -241,23 +241,26 @@ public class CopyCanvasAsImageCommand : PresentationViewModelCommandBase, ICopyC
       // renders after TakeSnapshot.
       int rez = this.CommandContext.AppSettings.Presentation.CaptureVerticalResolution;
       // MinVerticalResolution is a shared app setting raised for the duration of the capture; it
-      // is restored only on the normal path, so an exception or cancellation before the reset
-      // leaves the capture resolution in place.
+      // is restored when the capture ends, including after an exception or cancellation.
       int originalRez = this.CommandContext.AppSettings.Presentation.MinVerticalResolution;
       this.CommandContext.AppSettings.Presentation.MinVerticalResolution = rez;
-
-      // Give 1/2 sec for the renderer to start at higher rez
-      await Task.Delay(500);
-      
-      // Wait for all media to load, including non-players such as compositors that
-      // are visible while taking a snapshot or looking at the presentation
-      await Task.WhenAll(media.Select(m => 
-         m.LoadSource(viewModel.PresentationContext, status.CancellationToken)));
-      // The same resolution is passed to the copy so the clipboard image is rendered at capture
-      // height rather than at whatever the renderer last used.
-      await viewModel.Content.Renderer.CopyToClipboard(rez);
-      
-      this.CommandContext.AppSettings.Presentation.MinVerticalResolution = originalRez;
+      try
+      {
+         // Give 1/2 sec for the renderer to start at higher rez
+         await Task.Delay(500);
+         
+         // Wait for all media to load, including non-players such as compositors that
+         // are visible while taking a snapshot or looking at the presentation
+         await Task.WhenAll(media.Select(m => 
+            m.LoadSource(viewModel.PresentationContext, status.CancellationToken)));
+         // The same resolution is passed to the copy so the clipboard image is rendered at capture
+         // height rather than at whatever the renderer last used.
+         await viewModel.Content.Renderer.CopyToClipboard(rez);
+      }
+      finally
+      {
+         this.CommandContext.AppSettings.Presentation.MinVerticalResolution = originalRez;
+      }
       // The message distinguishes the viewer from other presentation view models by reference
       // identity.
       if (viewModel == this.CommandContext.NavigationService.Presentation.Viewer)
