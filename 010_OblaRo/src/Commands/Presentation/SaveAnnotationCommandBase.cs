@@ -89,6 +89,7 @@ public abstract class SaveAnnotationCommandBase : PresentationViewModelCommandBa
                     .Concat(existingPageAnnotations)
                     .DistinctByEquivalence()
                     .Except(treatments)
+                    .Except(clips)
                     .ToReadOnly();
                 if (deleteRecords.Count > 0)
                 {
