@@ -52,18 +52,23 @@ public class SaveCanvasAsImageCommand : PresentationViewModelCommandBase, ISaveC
             // The minimum resolution is raised to capture resolution so sources reload sharp
             // enough for the export.
             CommandContext.AppSettings.Presentation.MinVerticalResolution = rez;
-            // The pause gives the setting change time to take effect before sources reload.
-            await Task.Delay(500);
-            await Task.WhenAll(
-                media.Select(m => m.LoadSource(viewModel.PresentationContext, status.CancellationToken))
-            );
-            await renderer.SaveToFile(
-                result.Paths[0],
-                rez
-            );
-            // The original resolution is restored only on success; an exception from loading or
-            // saving leaves the raised value in place.
-            CommandContext.AppSettings.Presentation.MinVerticalResolution = originalRez;
+            try
+            {
+                // The pause gives the setting change time to take effect before sources reload.
+                await Task.Delay(500);
+                await Task.WhenAll(
+                    media.Select(m => m.LoadSource(viewModel.PresentationContext, status.CancellationToken))
+                );
+                await renderer.SaveToFile(
+                    result.Paths[0],
+                    rez
+                );
+            }
+            finally
+            {
+                // The original resolution is restored whether loading and saving succeed or fail.
+                CommandContext.AppSettings.Presentation.MinVerticalResolution = originalRez;
+            }
             if (viewModel == CommandContext.NavigationService.Presentation.Viewer)
             {
                 CommandContext.Messenger.Notify(
