@@ -24,7 +24,7 @@ namespace OblaRo.Commands.Presentation
 			}
 
 			// Switching panes only makes sense with at least two panes.
-			return parameter.Content.MediaContainer.Panes.Count > 1;
+			return parameter.Content.MediaContainer?.Panes.Count > 1;
 		}
 
 		protected override Task<CommandResult> ExecuteOverride(IPresentationViewModel viewModel, ICaseContext caseContext, IExecutionStatus status)
