@@ -95,10 +95,14 @@ namespace OblaRo.Commands.Presentation
                         {
                             IChildRecord child = await l1Media.GetChildAt(0, repo);
                             // If the first child is not a media record, the L1 itself is kept.
-                            // Panes with no record, an L1 with no children, or no L2 add nothing,
-                            // so the list can be shorter than the pane count.
+                            // An L1 with no children, or media with no L2, keeps its place too,
+                            // so the list lines up with the panes.
                             mediaRecords.Add(child as IMediaRecord ?? l1Media);
                             hasAnyPrimaryMedia = true;
+                        }
+                        else
+                        {
+                            mediaRecords.Add(l1Media);
                         }
                     }
                     else if (mediaRecord != null)
@@ -111,6 +115,10 @@ namespace OblaRo.Commands.Presentation
                             // its current record.
                             mediaRecords.Add(next as IMediaRecord ?? mediaRecord);
                             hasAnyPrimaryMedia = true;
+                        }
+                        else
+                        {
+                            mediaRecords.Add(mediaRecord);
                         }
                     }
                 }

@@ -57,7 +57,7 @@ public class ShowPreviousL2MediaInAllPanesCommand : PresentationViewModelCommand
 		}
 
 		IReadOnlyArray<MediaPane> activePanes = viewModel.Content.MediaContainer.ActivePanes;
-		// One entry per pane with L2 media, in pane order, so the list lines up with the panes
+		// One entry per pane with media, in pane order, so the list lines up with the panes
 		// passed to the split-screen display.
 		List<IMediaRecord> previousMedia = [];
 		bool anyAvailable = false;
@@ -74,6 +74,10 @@ public class ShowPreviousL2MediaInAllPanesCommand : PresentationViewModelCommand
 				previousMedia.Add((previousSibling as IMediaRecord) ?? media!);
 				anyAvailable = true;
 			}
+			else if (media != null)
+			{
+				previousMedia.Add(media);
+			}
 		}
 
 		if (!anyAvailable)
@@ -81,8 +85,8 @@ public class ShowPreviousL2MediaInAllPanesCommand : PresentationViewModelCommand
 			return CommandResult.Cancelled;
 		}
 
-		// Panes without L2 media add no entry, so the list may hold fewer items than there are
-		// active panes.
+		// Panes without L2 media keep their current media, so their position in the layout is
+		// kept.
 		CanvasChange canvasChange = await viewModel.Content.ShowMediaSplitScreen(previousMedia.AsReadOnlyArray(), splitScreenMode);
 		viewModel.AddUndoAction(canvasChange, this);
 		return CommandResult.Completed;
