@@ -170,9 +170,12 @@ public class ShowRecordCommand : PresentationCommandBase, IShowRecordCommand
             return null;
 
         var ancestorBarcode = barcodeSegments[0];
-        // The child segments are parsed as integers; a segment that is not numeric throws
-        // FormatException.
-        var barcodeIds = barcodeSegments.Skip(1).Select(int.Parse).ToArray();
+        // The child segments are parsed as integers; a segment that is not numeric means no
+        // match.
+        var barcodeIds = new int[barcodeSegments.Length - 1];
+        for (var i = 0; i < barcodeIds.Length; i++)
+            if (!int.TryParse(barcodeSegments[i + 1], out barcodeIds[i]))
+                return null;
 
         var l0Records = await repo.Find(ancestorBarcode, null, status.CancellationToken);
         // Sorting makes the first matching ancestor deterministic when the ancestor barcode
