@@ -128,6 +128,10 @@ namespace OblaRo.Commands
                         caseContext,
                         notebooksStatus);
                 }
+                catch (OperationCanceledException)
+                {
+                    return CommandResult.Cancelled;
+                }
                 catch (Exception e)
                 {
                     Log.Error(
