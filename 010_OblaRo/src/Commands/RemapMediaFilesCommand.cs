@@ -250,6 +250,8 @@ public class RemapMediaFilesCommand : RecordCommandBase, IRemapMediaFilesCommand
     var foundSiblings = new List<IL2MediaWithFile>();
 
     var l1 = record.Parent;
+    if (l1 == null)
+      return foundSiblings;
     await l1.LoadChildren(caseContext.Repository);
     foreach (var child in l1.Children.OfType<IL2MediaWithFile>()) {
       // Skips the record being remapped itself.
