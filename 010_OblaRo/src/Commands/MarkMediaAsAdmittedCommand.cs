@@ -85,6 +85,6 @@ public class MarkMediaAsAdmittedCommand : RecordCommandBase<IRecordCommandParame
 
         Globals.HasAdmittedExhibits = true;
 
-        return CommandResult.Cancelled;
+        return CommandResult.Completed;
     }
 }

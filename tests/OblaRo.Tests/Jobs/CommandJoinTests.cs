@@ -229,6 +229,22 @@ public class CommandJoinTests : IAsyncLifetime
     }
 
     /// <summary>
+    /// Unmark as Admitted on an admitted document clears it and reports done.
+    /// </summary>
+    [Fact]
+    public async Task Unmarking_an_admitted_document_completes_and_clears_it()
+    {
+        var (document, _) = await AddPdf();
+        document.AdmittedOn = DateTime.UtcNow;
+        await _case.Repository.Write(w => w.Update(ReadOnlyArray.Create(document)));
+
+        var result = await _host.Manager.Commands.UnmarkMediaAsAdmitted.Execute(new RecordCommandParameter { Records = ReadOnlyArray.Create<IRecord>(document) });
+
+        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+        Assert.Null((await Read<Document>()).Single().AdmittedOn);
+    }
+
+    /// <summary>
     /// A record list searched with "key of page 1 or barcode id 2" finds both pages.
     /// </summary>
     [Fact]
