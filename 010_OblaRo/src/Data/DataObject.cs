@@ -20,7 +20,7 @@ public class DataObject : IDataObject
 
 	public bool IsEquivalent(object other, Tolerance tolerance)
 	{
-		// Tolerance is not passed to the per-value comparison; each value uses its own default.
+		// Tolerance is passed to each per-value comparison.
 		if (other == this) { return true; }
 		if (other is not IDataObject otherData) { return false; }
 		if (otherData.Type != this.Type || otherData.SubType != this.SubType) { return false; }
@@ -31,7 +31,7 @@ public class DataObject : IDataObject
 		{
 			if (otherData.Values.ContainsKey(value.Key))
 			{
-				if (otherData.Values[value.Key].IsEquivalent(value.Value)) { continue; }
+				if (otherData.Values[value.Key].IsEquivalent(value.Value, tolerance)) { continue; }
 			}
 			return false;
 		}

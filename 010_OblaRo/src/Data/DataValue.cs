@@ -113,7 +113,7 @@ namespace OblaRo.Data
 
 		#region Methods
 		/// <inheritdoc cref="IEquivalence.IsEquivalent"/>
-		public bool IsEquivalent(DataValue other)
+		public bool IsEquivalent(DataValue other, Tolerance tolerance = default)
 		{
 			// Values of different types never match, so the number 1 and the string "1" are not
 			// equivalent.
@@ -122,7 +122,7 @@ namespace OblaRo.Data
 			{
 				case DataValueType.Object:
 				{
-					return this.TryGetObject(out var value) && other.TryGetObject(out var otherValue) && value.IsEquivalent(otherValue);
+					return this.TryGetObject(out var value) && other.TryGetObject(out var otherValue) && value.IsEquivalent(otherValue, tolerance);
 				}
 				case DataValueType.Boolean:
 				{
@@ -134,9 +134,9 @@ namespace OblaRo.Data
 				}
 				case DataValueType.Number:
 				{
-					// Numbers are compared as doubles, so an int 2 and a double 2.0 match, while
+					// Numbers are compared as doubles within the tolerance, so an int 2 and a double 2.0 match, while
 					// NaN never matches itself.
-					return this.TryGetDouble(out var value) && other.TryGetDouble(out var otherValue) && value == otherValue;
+					return this.TryGetDouble(out var value) && other.TryGetDouble(out var otherValue) && tolerance.AreWithinTolerance(value, otherValue);
 				}
 				case DataValueType.Bytes:
 				{
@@ -148,7 +148,7 @@ namespace OblaRo.Data
 					{
 						for (var i = 0; i < value.Length; i++)
 						{
-							if (!value[i].IsEquivalent(otherValue[i])) return false;
+							if (!value[i].IsEquivalent(otherValue[i], tolerance)) return false;
 						}
 						return true;
 					}
