@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using ByteSize = Humanizer.Bytes.ByteSize;
 using Color = OblaRo.Drawing.Color;
 using OblaRo.Collections;
@@ -266,7 +267,7 @@ namespace OblaRo.Data
 
 			// The element type comes from the first IEnumerable`1 interface found; a non-generic
 			// IEnumerable target yields null here and the conversion fails.
-			var elementType = type.GetInterface("IEnumerable`1")?.GetGenericArguments()[0];
+			var elementType = (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IEnumerable<>) ? type : type.GetInterface("IEnumerable`1"))?.GetGenericArguments()[0];
 			if (elementType is null) return false;
 
 			// Elements are first gathered into a List of the element type; the later steps only
@@ -297,11 +298,11 @@ namespace OblaRo.Data
 				return true;
 			}
 
-			// Read-only array targets get the items through a cast to object, so the result is
-			// built from the converted values rather than the list itself.
+			// Read-only array targets get the items through a cast to the element type, so the
+			// result is built from the converted values rather than the list itself.
 			if (typeof(IReadOnlyArray).IsAssignableFrom(type))
 			{
-				value = values.Cast<object?>().ToReadOnly();
+				value = typeof(DataValue).GetMethod(nameof(ToReadOnlyOf), BindingFlags.NonPublic | BindingFlags.Static)!.MakeGenericMethod(elementType).Invoke(null, new object[] { values });
 				return true;
 			}
 
@@ -334,6 +335,11 @@ namespace OblaRo.Data
 				
 			return false;
 		}
+
+		/// <summary>
+		///   Builds a read-only array of the specified element type from the values.
+		/// </summary>
+		private static object ToReadOnlyOf<T>(IList values) => values.Cast<T>().ToReadOnly();
 
 		/// <summary>
 		///   Attempts to create and instance of the encapsulated data as the specified type.

@@ -7,6 +7,21 @@ namespace OblaRo.Tests.Data;
 public class DataValueTests
 {
     /// <summary>
+    /// An array value converts to a typed read-only array and to the plain enumerable interface.
+    /// </summary>
+    [Fact]
+    public void An_array_value_converts_to_typed_collections()
+    {
+        Assert.True(DataValue.TryCreate(new[] { 1.5f, 2.5f }, out var data));
+
+        Assert.True(data.TryCreateInstanceAs(typeof(IReadOnlyArray<float>), out var readOnly));
+        Assert.Equal(new[] { 1.5f, 2.5f }, Assert.IsAssignableFrom<IReadOnlyArray<float>>(readOnly));
+
+        Assert.True(data.TryCreateInstanceAs(typeof(IEnumerable<float>), out var enumerable));
+        Assert.Equal(new[] { 1.5f, 2.5f }, Assert.IsAssignableFrom<IEnumerable<float>>(enumerable));
+    }
+
+    /// <summary>
     /// Data objects whose numbers differ within the given tolerance are equivalent.
     /// </summary>
     [Fact]
