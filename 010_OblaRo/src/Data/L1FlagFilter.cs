@@ -21,9 +21,9 @@ public class L1FlagFilter : IRecordFilter
   public bool IsMatch(IRecord record) => this.TryGetRecordValue(record, out bool v) && v == this.HasFlag;
 
   /// <summary>
-  /// Calls GetGenericTypeDefinition, which throws for a source type that is not generic.
+  /// Calls GetGenericTypeDefinition only when the source type is generic.
   /// </summary>
-  public virtual bool IsValidForSource(IRecordSource source) => (source.GetType().GetGenericTypeDefinition() == typeof(L1MediaSource<>));
+  public virtual bool IsValidForSource(IRecordSource source) => (source.GetType().IsGenericType && source.GetType().GetGenericTypeDefinition() == typeof(L1MediaSource<>));
 
   public bool TryGetRecordValue(IRecord record, out bool recordValue)
   {
