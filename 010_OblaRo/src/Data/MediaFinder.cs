@@ -95,7 +95,11 @@ namespace OblaRo.Data
 			{
 				RecordFilterList filter = new RecordFilterList(RecordFilterCombineMethod.And, new MediaTypeInFilter(MediaRecord.AllMediaTypes));
 				if (opts.PartialMatches != null)
-					filter.AddRange(L1Ids.Select(b => new L1BarcodeContainsFilter(b.ToString())));
+				{
+					RecordFilterList anyL1Barcode = new RecordFilterList(RecordFilterCombineMethod.Or);
+					anyL1Barcode.AddRange(L1Ids.Select(b => new L1BarcodeContainsFilter(b.ToString())));
+					filter.Add(anyL1Barcode);
+				}
 				else
 					filter.Add(new L1BarcodeInFilter(L1Ids.ToArray()));
 
@@ -393,7 +397,11 @@ namespace OblaRo.Data
 				filter.Insert(0, opts.Range.Filter);
 
 			if (opts.PartialMatches != null)
-				filter.AddRange(batesNumbers.Select(b => new BatesNumberContainsFilter(b)));
+			{
+				RecordFilterList anyBatesNumber = new RecordFilterList(RecordFilterCombineMethod.Or);
+				anyBatesNumber.AddRange(batesNumbers.Select(b => new BatesNumberContainsFilter(b)));
+				filter.Add(anyBatesNumber);
+			}
 			else
 				filter.Add(new BatesNumberInFilter(batesNumbers.ToArray()));
 

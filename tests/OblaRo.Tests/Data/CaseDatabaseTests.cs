@@ -122,6 +122,37 @@ public class CaseDatabaseTests : IDisposable
         Assert.Equal(inMemory.OrderBy(n => n), inDatabase.OrderBy(n => n));
     }
 
+    /// <summary>
+    /// A partial search for two Bates numbers finds the page holding either one.
+    /// </summary>
+    [Fact]
+    public async Task A_partial_search_for_two_Bates_numbers_finds_each_page()
+    {
+        var contract = new Document(_context) { Id = "EX-1", Name = "Contract" };
+        using (var txn = _database.BeginTransaction(DatabaseAccess.ReadWrite))
+        {
+            _database.Insert(txn, _context.RecordSources.Documents, contract.AsReadOnlyArrayOf<IRecord>());
+            for (var i = 1; i <= 3; i++)
+            {
+                var page = contract.CreateChild();
+                page.ParentPrimaryKey = contract.AutoId;
+                page.BarcodeId = i;
+                page.BatesNumber = $"ABC000{i}";
+                _database.Insert(txn, _context.RecordSources.Pages, page.AsReadOnlyArrayOf<IRecord>());
+            }
+            _database.CommitTransaction(txn);
+        }
+
+        using var read = _database.BeginTransaction(DatabaseAccess.ReadOnly);
+        var finder = new MediaFinder(null!,
+            r => Task.FromResult(_database.Select(read, _context.RecordSources.L2Media, r).Cast<IL2Media>().ToReadOnly()),
+            null!, null!);
+        var options = new FindMediaOptions { PartialMatches = [] };
+        await finder.FindByBatesNumber(ReadOnlyArray.AsReadOnlyArray("0001", "0003"), options);
+
+        Assert.Equal(new[] { "ABC0001", "ABC0003" }, options.PartialMatches.Cast<IL2Media>().Select(p => p.BatesNumber).OrderBy(b => b));
+    }
+
     public void Dispose()
     {
         SQLiteConnectionPool.Clear();
