@@ -38,9 +38,8 @@ public class NotebookNameContainsFilter : NameContainsFilter<Notebook>
     public override string ToDataExpression(IDataExpressionProvider exp)
     {
         var nameExp = base.ToDataExpression(exp);
-        // The query also drops Flags=4 rows, although the in-memory test above excludes only
-        // attachment notebooks.
-        return $"Flags<>1 AND Flags<>4 AND {nameExp}";
+        // Like the in-memory test above, the query excludes only attachment notebooks.
+        return $"Flags<>1 AND {nameExp}";
     }
 
     #endregion

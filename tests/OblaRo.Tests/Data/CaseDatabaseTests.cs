@@ -153,6 +153,35 @@ public class CaseDatabaseTests : IDisposable
         Assert.Equal(new[] { "ABC0001", "ABC0003" }, options.PartialMatches.Cast<IL2Media>().Select(p => p.BatesNumber).OrderBy(b => b));
     }
 
+    /// <summary>
+    /// A native notebook whose name holds the text is picked by the name-contains filter in
+    /// memory and in the database alike; attachment notebooks are not.
+    /// </summary>
+    [Fact]
+    public void Notebook_name_contains_picks_the_same_notebooks_in_memory_and_in_the_database()
+    {
+        var notebooks = new[]
+        {
+            new Notebook(_context) { Name = "Letters" },
+            new Notebook(_context) { Name = "letters.pdf", IsNative = true },
+            new Notebook(_context) { Name = "Memos" },
+        };
+        using (var txn = _database.BeginTransaction(DatabaseAccess.ReadWrite))
+        {
+            _database.Insert(txn, _context.RecordSources.Notebooks, notebooks.AsReadOnlyArray<IRecord>());
+            _database.CommitTransaction(txn);
+        }
+
+        var filter = new NotebookNameContainsFilter("letter");
+        var inMemory = notebooks.Where(filter.IsMatch).Select(n => n.Name).OrderBy(n => n).ToArray();
+        using var read = _database.BeginTransaction(DatabaseAccess.ReadOnly);
+        var inDatabase = _database.Select(read, _context.RecordSources.Notebooks, new RecordRange(filter))
+            .Cast<Notebook>().Select(n => n.Name).OrderBy(n => n).ToArray();
+
+        Assert.Equal(new[] { "Letters", "letters.pdf" }, inMemory);
+        Assert.Equal(inMemory, inDatabase);
+    }
+
     public void Dispose()
     {
         SQLiteConnectionPool.Clear();
