@@ -196,6 +196,7 @@ public class RecordSources : OblaRo.Services.ServiceBase, IRecordSources, IRecor
             RecordSourceLocation.CaseProperties => this.CaseProperties,
             RecordSourceLocation.Users => this.Users,
             RecordSourceLocation.Changes => this.Changes,
+            RecordSourceLocation.Activity => this.Activity,
             _ => throw new ArgumentOutOfRangeException(nameof(location)),
         };
 
