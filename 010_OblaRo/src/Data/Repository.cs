@@ -291,7 +291,9 @@ public class Repository : CaseScopedService, IRepository
             foreach (var parentKey in parentKeys)
             {
                 var deletedIds = sourceChanges
-                    .Where(c => c.ParentId == parentKey.PrimaryKey)
+                    .Where(c => parentKey.Equals(RecordKey.Empty)
+                        ? !idsWithParent.Any(i => i.RecordKey.PrimaryKey == c.ParentId)
+                        : c.ParentId == parentKey.PrimaryKey)
                     .SelectMany(c => RecordKey.CreateEach(source.RecordType, c.IdRange))
                     .ToReadOnly();
 

@@ -306,13 +306,15 @@ public class Repository : CaseScopedService, IRepository
             }
 
             // RecordKey.Empty is always added as the first entry, so deletes with no resolvable
-            // parent are still reported. Their ParentId is expected to match the empty key's
-            // PrimaryKey, and parent ids that are not positive are never looked up.
+            // parent (none, or one deleted with them) are still reported under it. Parent ids that
+            // are not positive are never looked up.
             var act = parent.Select(i => i.RecordKey).Prepend(RecordKey.Empty).ToReadOnly();
             var byParent = new Dictionary<RecordKey, IReadOnlyArray<RecordKey>>();
             foreach (var p in act)
             {
-                var keys = sc.Where(c => c.ParentId == p.PrimaryKey)
+                var keys = sc.Where(c => p.Equals(RecordKey.Empty)
+                        ? !parent.Any(i => i.RecordKey.PrimaryKey == c.ParentId)
+                        : c.ParentId == p.PrimaryKey)
                     .SelectMany(c => RecordKey.CreateEach(source.RecordType, c.IdRange))
                     .ToReadOnly();
                 // Dictionary.Add throws if two parent DatabaseIds map to the same RecordKey, or if
