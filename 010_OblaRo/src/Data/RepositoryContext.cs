@@ -132,6 +132,15 @@ internal abstract class RepositoryContext : Repository.RepositoryContextInternal
             AppMessenger.Send(new CaseDatabaseBusyMessage());
             throw new DatabaseBusyException(disallowRetries);
         }
+        catch
+        {
+            if (acquiredLock)
+            {
+                tx?.Dispose();
+                ReleaseLock();
+            }
+            throw;
+        }
     }
 
     protected void AcquireDatabaseLockWithRetries(CancellationToken token)

@@ -275,6 +275,17 @@ internal abstract class RepositoryContext : Repository.RepositoryContextInternal
             // an immediate failure from one after retries.
             throw new DatabaseBusyException(disallowRetries);
         }
+        catch
+        {
+            // Any other failure after the lock was taken releases it too.
+            if (locked)
+            {
+                context?.Dispose();
+                ReleaseLock();
+            }
+
+            throw;
+        }
     }
 
     /// <summary>
