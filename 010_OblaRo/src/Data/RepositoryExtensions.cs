@@ -343,15 +343,16 @@ public static class RepositoryExtensions
                 parent.Children.Insert(insertIndex, notebook);
                 await repo.Save(parent);
                 inserted.Add(notebook);
+                insertIndex++;
             }
             else if (cr is Notebook { Attachment: null } remoteNotebook) // notebook branch
             {
                 var insertedChildren = await repo
                 .InsertClones(remoteNotebook.AsReadOnlyArrayOf(), parent, insertIndex);
                 inserted.AddRange(insertedChildren);
+                insertIndex += insertedChildren.Count;
             }
-            // The index advances once per content item, including items that match neither case.
-            insertIndex++;
+            // The index advances by the number of notebooks actually inserted for each content item.
         }
 
         return inserted.AsReadOnlyArray();

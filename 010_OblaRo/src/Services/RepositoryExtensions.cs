@@ -607,6 +607,7 @@ public static class RepositoryExtensions
                 await repo.Save(parent);
 
                 inserted.Add(notebook);
+                insertIndex++;
             }
 
             //
@@ -627,11 +628,10 @@ public static class RepositoryExtensions
                 );
 
                 inserted.AddRange(notebooks);
+                insertIndex += notebooks.Count;
             }
 
-            // The index also advances for items that were skipped, leaving later items one slot
-            // further on, limited by the list size.
-            insertIndex++;
+            // The index advances by the number of notebooks actually inserted for each item.
         }
 
         return inserted.AsReadOnlyArray();

@@ -1,6 +1,7 @@
 using Autofac;
 using Moq;
 using OblaRo.Collections;
+using OblaRo.Data;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Tests.Jobs;
@@ -150,6 +151,27 @@ public class MediaTreeInsertJobTests : IAsyncLifetime
 
         var entries = await Children<Notebook, Notebook>(n => n.Name == "Exhibits");
         Assert.Equal(["EX-1", "EX-3", "EX-2"], entries.Select(n => ((Document)n.Attachment).Id));
+    }
+
+    /// <summary>
+    /// Adding a notebook with a document into that notebook skips the notebook (it cannot go into
+    /// itself) and adds the document after the entries already there.
+    /// </summary>
+    [Fact]
+    public async Task Add_to_notebook_skips_the_notebook_itself_and_adds_the_document_after_its_entries()
+    {
+        await TwoNotebooks();
+        using (var repo = await _jobs._case.Repository.OpenReadWrite())
+        {
+            var exhibits = (await repo.Select<Notebook>()).Single(n => n.Name == "Exhibits");
+            var invoice = new Document(_jobs.Data) { Id = "EX-3", Name = "Invoice" };
+            await repo.Insert([invoice]);
+            await repo.InsertNotebooks(ReadOnlyArray.AsReadOnlyArray<ICaseRecord>(exhibits, invoice), exhibits);
+            await repo.CommitChanges();
+        }
+
+        var entries = await Children<Notebook, Notebook>(n => n.Name == "Exhibits");
+        Assert.Equal(["EX-1", "EX-2", "EX-3"], entries.Select(n => ((Document)n.Attachment).Id));
     }
 
     [Fact]
