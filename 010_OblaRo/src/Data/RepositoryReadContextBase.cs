@@ -1778,17 +1778,21 @@ namespace OblaRo.Data
         {
             if (hasTranscripts.Count == 0) return ReadOnlyArray<Transcript>.Empty;
 
-            var transcriptOfsByL1Id = new Dictionary<int, IHasTranscript>();
+            var transcriptOfsByL1Id = new Dictionary<int, List<IHasTranscript>>();
             var idsFilter = new L1IdInFilter();
 
             foreach (var item in hasTranscripts)
             {
                 if (item is IL1Media doc)
                 {
-                    // Add throws if two holders share an AutoId, so the holders passed in must be
-                    // unique by AutoId.
-                    transcriptOfsByL1Id.Add(doc.AutoId, item);
-                    idsFilter.Values.Add(doc.AutoId);
+                    // Holders are grouped by AutoId, so each id is requested once and every
+                    // in-memory instance of the same record receives the transcript.
+                    if (!transcriptOfsByL1Id.TryGetValue(doc.AutoId, out var holders))
+                    {
+                        transcriptOfsByL1Id.Add(doc.AutoId, holders = new List<IHasTranscript>());
+                        idsFilter.Values.Add(doc.AutoId);
+                    }
+                    holders.Add(item);
                 }
             }
 
@@ -1803,7 +1807,10 @@ namespace OblaRo.Data
             {
                 // The indexer assumes every transcript returned belongs to a requested id, and
                 // throws otherwise.
-                transcriptOfsByL1Id[trans.L1Id].Transcript = trans;
+                foreach (var item in transcriptOfsByL1Id[trans.L1Id])
+                {
+                    item.Transcript = trans;
+                }
             }
 
             return transcripts;

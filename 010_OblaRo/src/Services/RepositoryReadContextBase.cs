@@ -1232,23 +1232,29 @@ internal abstract class RepositoryReadContextBase : RepositoryContext, IReposito
         if (hasTranscripts.Count == 0)
             return ReadOnlyArray<Transcript>.Empty;
 
-        var transcriptOfsByL1Id = new Dictionary<int, IHasTranscript>();
+        var transcriptOfsByL1Id = new Dictionary<int, List<IHasTranscript>>();
         var filter = new L1IdInFilter();
         foreach (var a in hasTranscripts)
         {
             if (a is IL1Media l1)
             {
-                // Dictionary.Add throws when two inputs share the same L1 AutoId. The indexer
-                // below throws if a transcript comes back for an L1Id that was not requested.
-                transcriptOfsByL1Id.Add(l1.AutoId, a);
-                filter.Values.Add(l1.AutoId);
+                // Inputs sharing an L1 AutoId are grouped, so each id is requested once and all of
+                // them receive the transcript. The indexer below throws if a transcript comes back
+                // for an L1Id that was not requested.
+                if (!transcriptOfsByL1Id.TryGetValue(l1.AutoId, out var holders))
+                {
+                    transcriptOfsByL1Id.Add(l1.AutoId, holders = new List<IHasTranscript>());
+                    filter.Values.Add(l1.AutoId);
+                }
+                holders.Add(a);
             }
         }
 
         var transcripts = await SelectInternal<Transcript>(Sources.Transcripts, new RecordRange(filter), doNotLoadAssociated: false, doNotSetParents: false, doNotInvokeCallback: false);
         foreach (var t in transcripts)
         {
-            transcriptOfsByL1Id[t.L1Id].Transcript = t;
+            foreach (var a in transcriptOfsByL1Id[t.L1Id])
+                a.Transcript = t;
         }
 
         return transcripts;
