@@ -68,6 +68,9 @@ public abstract class SqlFileDatabase : FileDatabase
         using IDbCommand? cmd = txn.CreateCommand();
 
         var range = new RecordRange(new ParentKeyInFilter(source, parentKeys));
+        if (range is { Filter.ExcludesAllRecords: true })
+            return results;
+
         var fieldNames = new[] { keyField.Name, Expr.Max(fieldNameMax) }.AsReadOnlyArray();
         var groupField = keyField.Name;
         cmd.CommandText = CreateSelectSql(fieldNames, source.Location, range, groupField);

@@ -182,6 +182,16 @@ public class CaseDatabaseTests : IDisposable
         Assert.Equal(inMemory, inDatabase);
     }
 
+    /// <summary>
+    /// The highest value under no parents is asked for as a new record is numbered: none.
+    /// </summary>
+    [Fact]
+    public void The_highest_value_under_no_parents_is_none()
+    {
+        using var read = _database.BeginTransaction(DatabaseAccess.ReadOnly);
+        Assert.Empty(_database.SelectMaxByParentKey(read, (IChildSource)_context.RecordSources.Pages, nameof(Page.BarcodeId), Array.Empty<int>()));
+    }
+
     public void Dispose()
     {
         SQLiteConnectionPool.Clear();
