@@ -574,7 +574,8 @@ $@"SELECT DISTINCT * FROM (
                 IReadOnlyArray<DatabaseId> ancestors = DatabaseId.GetIntermediateIds(lastId, key);
                 if (ancestors.Count > 0)
                 {
-                    output.AddRange(ancestors.Where(j => j.Count >= minPartCount));
+                    output.AddRange(ancestors.Where(j => j.Count >= minPartCount &&
+                        output.BinarySearch(j) < 0));
                 }
             }
             output.Add(key);
