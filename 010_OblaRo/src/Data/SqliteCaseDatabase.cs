@@ -190,7 +190,7 @@ namespace OblaRo.Data
           var mediaIds = avKeys.SelectToReadOnly(k => k.PrimaryKey);
           // Only descendant ids with two parts are kept, so time is taken from the level just
           // below each media item.
-          var descendants = SelectDescendantIds(txn, DataContext.RecordSources.L2Media, mediaIds, token)
+          var descendants = SelectDescendantIds(txn, DataContext.RecordSources.L1Media, mediaIds, token)
             .Where(k => k.Count == 2)
             .ToReadOnly();
 
@@ -498,7 +498,7 @@ WHERE
           mediaAttachments, includeAttachmentDescendants, token);
         // Media found to hold the attachments are searched again as attachments themselves, so
         // notebooks holding those media are found as well.
-        var fullAttachments = mediaAttachments.Concat(new[] { mediaResults }).ToReadOnly();
+        var fullAttachments = mediaAttachments.Concat(mediaResults).ToReadOnly();
 
         var notebookResults = SelectNotebookKeysHavingAttachment(txn,
           fullAttachments, includeAttachmentDescendants, token);
