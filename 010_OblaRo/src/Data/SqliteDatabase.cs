@@ -34,7 +34,7 @@ public class SqliteDatabase : SqlFileDatabase, ISqliteDatabase
             using IDbCommand cmd = conn.CreateCommand();
             cmd.CommandText = $"PRAGMA journal_mode";
             // The result is upper-cased so that a reply such as "wal" still matches.
-            string mode = cmd.ExecuteScalar()!.ToString()!.ToUpper();
+            string mode = cmd.ExecuteScalar()!.ToString()!.ToUpperInvariant();
 
             if (mode == "WAL")
             {
@@ -54,6 +54,16 @@ public class SqliteDatabase : SqlFileDatabase, ISqliteDatabase
             if (mode == "DELETE")
             {
                 return DatabaseJournalMode.Delete;
+            }
+
+            if (mode == "MEMORY")
+            {
+                return DatabaseJournalMode.Memory;
+            }
+
+            if (mode == "OFF")
+            {
+                return DatabaseJournalMode.Off;
             }
 
             throw new Exception($"Unknown journal mode: {mode}");
@@ -513,12 +523,12 @@ public class SqliteDatabase : SqlFileDatabase, ISqliteDatabase
 
             StreamReader reader = process!.StandardOutput;
             StreamReader errors = process!.StandardError;
-            // Stdout is drained before stderr is read, so a full output pipe cannot block the
+            // Stdout and stderr are drained concurrently, so a full pipe on either cannot block the
             // child process.
-            reader.ReadToEnd();
-            output = errors.ReadToEnd();
+            Task<string> outputTask = reader.ReadToEndAsync();
+            Task<string> errorsTask = errors.ReadToEndAsync();
 
-            // Cancellation is checked only after both streams have reached end of file. Kill is
+            // Cancellation is checked on every one-second poll while the process runs. Kill is
             // called on every one-second poll until the process exits.
             while (!process.WaitForExit(1000))
             {
@@ -526,6 +536,14 @@ public class SqliteDatabase : SqlFileDatabase, ISqliteDatabase
                 {
                     process.Kill();
                 }
+            }
+
+            // Kill ends only cmd.exe; the sqlite3 processes it started may still hold the pipes, so
+            // after a cancel the reads are not awaited.
+            if (!status.CancellationToken.IsCancellationRequested)
+            {
+                outputTask.Wait();
+                output = errorsTask.Result;
             }
         }
         finally
@@ -715,9 +733,9 @@ public class SqliteDatabase : SqlFileDatabase, ISqliteDatabase
         {
             string? message = sqlex.Message;
 
-            // If the database file cannot be set read-only, the OS is treated as blocking access
+            // If the database file cannot be made writable, the OS is treated as blocking access
             // and a permission message replaces the SQLite one.
-            if (!FileManager.TrySetReadOnly(true, Path))
+            if (!FileManager.TrySetReadOnly(false, Path))
             {
                 // The database is read-only from the perspective of the OS
                 message = $"Unable to save to the case database.{Str.Nl2}Please ensure that you have write permission to the case folder.";

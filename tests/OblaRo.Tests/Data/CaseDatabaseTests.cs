@@ -16,12 +16,13 @@ public class CaseDatabaseTests : IDisposable
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "oblaro-case-" + Guid.NewGuid().ToString("N"));
     private readonly DataContext _context;
     private readonly ICaseDatabase _database;
+    private readonly string _path;
 
     public CaseDatabaseTests()
     {
         // A new case as NewCaseCommand makes one: a copy of the shipped schema, then Initialize.
         Directory.CreateDirectory(_folder);
-        var path = Path.Combine(_folder, "oc_dbase.sqlite");
+        var path = _path = Path.Combine(_folder, "oc_dbase.sqlite");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Schema", "oc_dbase.sqlite"), path);
 
         // The core's own FileManager, as each platform part subclasses it.
@@ -190,6 +191,29 @@ public class CaseDatabaseTests : IDisposable
     {
         using var read = _database.BeginTransaction(DatabaseAccess.ReadOnly);
         Assert.Empty(_database.SelectMaxByParentKey(read, (IChildSource)_context.RecordSources.Pages, nameof(Page.BarcodeId), Array.Empty<int>()));
+    }
+
+    /// <summary>
+    /// A case opened with a journal mode the settings offer reads that mode back, as opening a
+    /// case does, under the user's culture.
+    /// </summary>
+    [Theory]
+    [InlineData(DatabaseJournalMode.Memory)]
+    [InlineData(DatabaseJournalMode.Off)]
+    [InlineData(DatabaseJournalMode.Persist)]
+    public void A_case_reads_back_its_journal_mode(DatabaseJournalMode mode)
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+        try
+        {
+            var database = new SqliteCaseDatabase(_path, new DatabaseSettings { JournalMode = mode }, _context);
+            Assert.Equal(mode, database.GetJournalMode());
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
     }
 
     public void Dispose()
