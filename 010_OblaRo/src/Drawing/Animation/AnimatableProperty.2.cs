@@ -44,7 +44,7 @@ namespace OblaRo.Drawing.Animation
         {
             // Percent is passed through unclamped, so any range checking is up to the
             // interpolator.
-            _setter?.Invoke(instance, InterpolateValue(initial, final, percent));
+            SetValue(instance, InterpolateValue(initial, final, percent));
         }
 
         public virtual TValue GetValue(TTarget instance)
