@@ -154,7 +154,7 @@ public class DesignationAnimation : MediaAnimation, IDesignationAnimation
 
 				// Only the first element takes a reference, and OnUnload releases the reference on
 				// that same first element.
-				if (index == 0)
+				if (linkEls.Count == 0)
 				{
 					await element.AddReference();
 				}
