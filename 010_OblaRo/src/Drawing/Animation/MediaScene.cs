@@ -57,9 +57,8 @@ namespace OblaRo.Drawing.Animation
 
 			var av = mediaDrawings.ReadOnly.OfType<AudioVisualDrawing>().FirstOrDefault();
 			// With no audio-visual drawing, a new timeline spanning the scene record's duration is
-			// used. This dereferences SceneRecord, so a non-scene record needs an audio-visual
-			// drawing here.
-			var timeline = av?.Timeline ?? new Timeline(true, new TimeRange(TimeSpan.Zero, this.SceneRecord.Duration));
+			// used, or the scene range's duration when there is no scene record.
+			var timeline = av?.Timeline ?? new Timeline(true, new TimeRange(TimeSpan.Zero, this.SceneRecord?.Duration ?? this.Range.Duration));
 			var sourceRange = (av?.RecordSet.MediaRecord as IHasLimit)?.Limit?.TimeRange ?? timeline.TotalRange;	// Use limit range or default to entire timeline.
 
 			// The timeline must be positioned before the media element is created, so the element
