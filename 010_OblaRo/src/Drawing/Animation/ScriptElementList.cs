@@ -50,7 +50,8 @@ namespace OblaRo.Drawing.Animation
                 {
                     ScriptElement oldElement = layer.ActiveElement;
                     layer.Position = position;
-                    if (oldElement != layer.ActiveElement) returnValue = true;
+                    ScriptElement dueElement = layer.Elements.LastOrDefault(e => e.Begin <= layer.Position);
+                    if (oldElement != dueElement) returnValue = true;
                 }
             }
             return returnValue;
@@ -157,6 +158,7 @@ namespace OblaRo.Drawing.Animation
         {
             using (TimedLocker.Lock(SyncLock, true))
             {
+                Elements.Clear();
                 Elements.AddRange(elements);
                 UpdateActive();
             }
