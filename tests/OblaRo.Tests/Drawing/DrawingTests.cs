@@ -173,6 +173,17 @@ public class TimelineSeekTests
     }
 
     [Fact]
+    public async Task AtTheEndOnlyASeekBackIsOffered()
+    {
+        var timeline = new Timeline(true, new TimeRange(TimeSpan.Zero, TimeSpan.FromSeconds(10)));
+
+        await timeline.Seek(TimeSpan.FromSeconds(10));
+
+        Assert.False(timeline.CanSeekForward);
+        Assert.True(timeline.CanSeekBackward);
+    }
+
+    [Fact]
     public async Task ASceneTimelineSeeksItsSourceShiftedByTheOffset()
     {
         var source = new Timeline(true, new TimeRange(TimeSpan.Zero, TimeSpan.FromSeconds(10)));

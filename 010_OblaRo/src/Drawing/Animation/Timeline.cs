@@ -110,7 +110,10 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline, INotify, INoti
 	{
 		var seekToStatePosition = SeekToOnPause;
 		if (seekToStatePosition is not null)
+		{
+			SeekToOnPause = null;
 			await SeekToInternal(seekToStatePosition.Value);
+		}
 
 		var cueRangeAfterPause	= SetCueRangeOnPause;
 		if (cueRangeAfterPause is not null)
@@ -368,7 +371,7 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline, INotify, INoti
 
 			// An existing timer is kept, so changing the rate while seeking only restarts the
 			// timing base in the rate setter.
-			if (_continuousSeekIntervalTimer == null)
+			if (_continuousSeekIntervalTimer == null && !rate.IsEquivalentToZero())
 			{
 				var interval = _continuousSeekInterval;
 				// With the default interval of 1/60 seconds the timer ticks about every 16.7 ms.
@@ -400,8 +403,8 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline, INotify, INoti
 		if (!IsPlaying)
 			CanPlay = !IsContinuouslySeeking;
 
-		CanSeekForward	= !isBegin && PlaybackState.IsInitialized;
-		CanSeekBackward	= !isEnd && PlaybackState.IsInitialized;
+		CanSeekForward	= !isEnd && PlaybackState.IsInitialized;
+		CanSeekBackward	= !isBegin && PlaybackState.IsInitialized;
 		return true;
 	}
 	#endregion
@@ -537,7 +540,7 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline, INotify, INoti
 			TimeSpan cueRangeBegin = range.Begin,
 					 cueRangeEnd = range.End;
 
-			if (cueRangeBegin > value.Begin)
+			if (cueRangeBegin < value.Begin)
 				cueRangeBegin = value.Begin;
 
 			if (cueRangeEnd == TimeSpan.Zero

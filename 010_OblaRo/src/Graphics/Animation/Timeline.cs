@@ -254,13 +254,15 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline
     }
 
     /// <summary>
-    /// The pause target is kept for later pauses, while the cue range to apply on pause is used
-    /// only once.
+    /// The pause target and the cue range to apply on pause are each used only once.
     /// </summary>
     protected virtual async Task OnPausing()
     {
         if (this.SeekToOnPause is { } seekPause)
+        {
+            this.SeekToOnPause = null;
             await this.SeekToInternal(seekPause);
+        }
 
         if (this.SetCueRangeOnPause is { } cueRangePause)
         {
@@ -475,13 +477,13 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline
             if (!this.Notifier.SetProperty(ref this._totalRange, value, out _))
                 return;
 
-            // The cue range is widened to fit the new total range; a cue end of zero means unset
+            // The cue range is clamped to the new total range; a cue end of zero means unset
             // and takes the total end.
             var range = this.CueRange;
             var cueBeginTime = range.Begin;
             var cueEndTime = range.End;
 
-            if (cueBeginTime > value.Begin)
+            if (cueBeginTime < value.Begin)
                 cueBeginTime = value.Begin;
 
             if (cueEndTime == TimeSpan.Zero || cueEndTime > value.End)
