@@ -253,10 +253,10 @@ namespace OblaRo.Drawing.Animation
 
                 // The old value is reported as zero, not the previous source's position. Listeners
                 // should treat this as a reset rather than a seek delta.
-                RaisePositionChanged(new ValueChangeEventArgs<System.TimeSpan>(Position, System.TimeSpan.Zero, false));
+                RaisePositionChanged(new ValueChangeEventArgs<System.TimeSpan>(value != null ? Position : System.TimeSpan.Zero, System.TimeSpan.Zero, false));
                 // The old value is reported as TimeRange.Empty for the same reason: the range
                 // comes from a different timeline.
-                RaiseCueRangeChanged(new ValueChangeEventArgs<TimeRange>(CueRange, TimeRange.Empty, false));
+                RaiseCueRangeChanged(new ValueChangeEventArgs<TimeRange>(value != null ? CueRange : TimeRange.Empty, TimeRange.Empty, false));
                 // Every forwarded property may differ on the new source, so each one is announced.
                 // Add any newly forwarded property to this list.
                 OnPropertyChanged(nameof(CueRange));
