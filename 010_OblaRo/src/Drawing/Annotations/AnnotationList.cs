@@ -171,7 +171,7 @@ public class AnnotationList : DrawingChildList
             }
         }
         
-        media = (Owner as AnnotationDrawing)?.Owner.Parent as MediaDrawing;
+        media = (Owner as AnnotationDrawing)?.Owner?.Parent as MediaDrawing;
         if (media is not null)
         {
             return media;
