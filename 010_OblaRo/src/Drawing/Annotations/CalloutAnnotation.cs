@@ -387,14 +387,13 @@ namespace OblaRo.Drawing.Annotations
             // Std effects should go on Popup (so show through convex hull)
             var effects = Effects.ReadOnly;
             // Popup takes the parent's non-overlay effects together with the callout's own
-            // effects. The list is replaced only when the count differs, so a change that keeps
-            // the count is not applied.
+            // effects. The list is replaced only when its contents differ.
             var overlayEffects = ReadOnlyArray.Concat(
                 Parent?.Effects.Where(e => !(e is OverlayEffect)).ToReadOnly() ?? ReadOnlyArray<Effect>.Empty,
                 effects);
             var popupEffects = Popup.Effects.ReadOnly;
 
-            if (overlayEffects.Count != popupEffects.Count)
+            if (overlayEffects.Count != popupEffects.Count || !overlayEffects.SequenceEqual(popupEffects))
             {
                 Popup.Effects.SetItems(overlayEffects);
             }
@@ -573,9 +572,9 @@ namespace OblaRo.Drawing.Annotations
 
             var bounds = Shape.Bounds;
 
-            // Skipped while the viewport or the media size is still zero, since the media is not
+            // Skipped while the media size is still zero, since the media is not
             // yet measured.
-            if (brush.Viewport.FullSize.IsEquivalentToZero() || brush.MediaSize.IsEquivalentToZero())
+            if (brush.MediaSize.IsEquivalentToZero())
             {
                 return;
             }
@@ -713,7 +712,7 @@ namespace OblaRo.Drawing.Annotations
             using (layout.BeginNotifySuspensionScope(true))
             {
                 layout.FitRange.FullSize = mediaSize;
-                layout.FitRange.Bounds = bounds.LargestInsideSquare;
+                layout.FitRange.Bounds = bounds;
             }
 
             return true;
