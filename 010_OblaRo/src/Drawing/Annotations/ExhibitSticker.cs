@@ -147,10 +147,11 @@ public class ExhibitSticker : RectangleAnnotationBase<ExhibitSticker, ExhibitSti
 							td.Text = $"{pre}{bates}{app}";
 							break;
 						case ExhibitNumberContent.IncrementedNumber:
-							var start = f.IncrementStart;
+							var start = f.IncrementStart ?? string.Empty;
 							// The width of the start string sets the zero padding: start "09" plus
 							// index 2 formats as "11", and start "0099" plus 1 as "0100".
-							var cur = int.Parse(start) + stickerIndex;
+							int.TryParse(start, out var startNumber);
+							var cur = startNumber + stickerIndex;
 							var curStr = cur.ToString($"D{start.Length}");
 							td.Text = $"{pre}{curStr}{app}";
 							break;
