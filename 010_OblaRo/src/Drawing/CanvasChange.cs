@@ -101,15 +101,14 @@ namespace OblaRo.Drawing
         public static CanvasChange Create<T>(T? added, T? removed, DrawingState? removedPriorState, DrawingChildListBase<T> list, Transition? transition = null)
             where T : CanvasDrawing
         {
-            // Only when both sides are canvases does this become a canvas list change. The list
-            // argument is then ignored.
-            if (added is Canvas addedCanvas && removed is Canvas removedCanvas)
+            // When at least one side is a canvas and the other is a canvas or null, this becomes a
+            // canvas list change. The list argument is then ignored.
+            if ((added is Canvas || removed is Canvas) && (added is null || added is Canvas) && (removed is null || removed is Canvas))
             {
-                return Create(addedCanvas, removedCanvas, removedPriorState, transition);
+                return Create(added as Canvas, removed as Canvas, removedPriorState, transition);
             }
 
-            // Mixed or null arguments fall through to a plain list change even when one side is a
-            // canvas.
+            // All other arguments fall through to a plain list change.
             return new DrawingListChange<T>(added, removed, removedPriorState, transition, list);
         }
 
