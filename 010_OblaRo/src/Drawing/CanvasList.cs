@@ -786,7 +786,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 							bool isActiveSceneAudio = activeScene is DesignationAnimation;
 							bool hasActiveScene = activeScene != null && !isActiveSceneAudio;
 
-							bool isTargetingSplitScreen = activeCanvas?.MediaContainer?.SplitScreenMode == SplitScreenMode.NotSplit;
+							bool isTargetingSplitScreen = activeCanvas?.MediaContainer?.SplitScreenMode is { } splitMode && splitMode != SplitScreenMode.NotSplit;
 							bool skipPaneReuse = !isPresenting && isActiveSceneAudio;
 
 							// We are not allowed to create new panes from a single media record when showing a split screen
