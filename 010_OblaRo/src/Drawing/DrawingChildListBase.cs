@@ -256,15 +256,13 @@ namespace OblaRo.Drawing
         var t = Notifier.RaiseEvent(ItemsTransitionBegin, args);
 
         // ReplaceFirst keeps the position of from when it succeeds. Otherwise to is appended and
-        // from removed. A null to with a non-null from changes nothing in the list.
+        // from removed. A null to with a non-null from only removes from.
         if (from == null || to == null || !ReplaceFirst(from, to))
         {
           if (to != null)
-          {
             Add(to);
-            if (from != null)
-              Remove(from);
-          }
+          if (from != null)
+            Remove(from);
         }
 
         await t;
@@ -404,12 +402,12 @@ namespace OblaRo.Drawing
 
     private void HandleItemDescendantMediaChanged(object sender, EventArgs e)
     {
-      RebuildDescendantMedia(ReadOnly);
+      RebuildDescendantMedia(Descendants);
     }
 
     private void HandleItemMediaChanged(object sender, EventArgs e)
     {
-      RebuildDescendantMedia(ReadOnly);
+      RebuildDescendantMedia(Descendants);
     }
 
     private void HandleMediaStatusChanged(object sender, ValueChangeEventArgs<MediaStatus> e)
