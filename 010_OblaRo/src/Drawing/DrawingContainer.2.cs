@@ -44,7 +44,8 @@ namespace OblaRo.Drawing
 
     private void Initialize()
     {
-      Shape = new Rectangle();
+      if (Shape == null)
+        Shape = new Rectangle();
     }
 
     public override Extent GetForegroundBounds()
