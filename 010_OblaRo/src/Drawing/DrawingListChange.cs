@@ -44,6 +44,10 @@ namespace OblaRo.Drawing
                     await List.Transition(Added, Removed, Transition);
                 }
             }
+            else if (Removed == null)
+            {
+                await List.Transition(Added, Removed, Transition);
+            }
         }
 
         protected override async Task OnApplyFinal(ICanvasList content)
@@ -64,6 +68,10 @@ namespace OblaRo.Drawing
                     Added.Children.SetItems(aas.Children);
                     await List.Transition(Removed, Added, Transition);
                 }
+            }
+            else if (Added == null)
+            {
+                await List.Transition(Removed, Added, Transition);
             }
         }
 

@@ -68,6 +68,21 @@ public class AnnotationOnCanvasTests
     }
 
     [Fact]
+    public async Task AShownDrawingIsTakenOffByUndoAndPutBackByRedo()
+    {
+        var parent = new CanvasDrawing();
+        var drawing = new CanvasDrawing();
+
+        var change = await parent.Children.Transition(null!, drawing, null!);
+        Assert.Same(parent, drawing.Parent);
+
+        await change.ApplyInitial(null!);
+        Assert.Equal(0, parent.ChildCount);
+        await change.ApplyFinal(null!);
+        Assert.Same(parent, drawing.Parent);
+    }
+
+    [Fact]
     public void AStampPlacedWithTheToolSettingsTakesTheChosenStampsShape()
     {
         var tools = new OblaRo.Settings.CanvasToolSettings();
