@@ -38,7 +38,7 @@ public abstract class TimedTransition : Transition
         }
 
         // Compare the properties
-        return otherTimedTransition.Duration == Duration;
+        return base.IsEquivalent(other, tolerance) && otherTimedTransition.Duration == Duration;
     }
 
     /// <summary>
