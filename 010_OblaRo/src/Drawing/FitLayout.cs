@@ -112,19 +112,19 @@ namespace OblaRo.Drawing
         public override FitLayout Interpolate(float percent, FitLayout final)
         {
             // Alignment and fit modes cannot be blended, so differing modes hold the starting
-            // layout until percent reaches 1 is never reached here; only the fit range is
+            // layout until percent reaches 1; only the fit range is
             // interpolated.
-            if (percent <= 0 || 
+            if (percent >= 1)
+            {
+                return final;
+            }
+            else if (percent <= 0 || 
                 this.IsEquivalent(final) || 
                 this.HorizontalAlign != final.HorizontalAlign ||
                 this.VerticalAlign != final.VerticalAlign || 
                 this.Fit != final.Fit)
             {
                 return this;
-            }
-            else if (percent >= 1)
-            {
-                return final;
             }
             else
             {
@@ -228,11 +228,12 @@ namespace OblaRo.Drawing
                     break;
                 case Fit.Stretched:
 
-                    // Stretched uses the range height for both dimensions, producing a square of
-                    // that height before scaling.
+                    // Stretched scales each dimension of the range independently so it fills the
+                    // parent.
                     ph = fitBounds.Height;
-                    pw = ph;
-                    xScale = yScale = Math.Min(parentSize.Width / pw, parentSize.Height / ph);
+                    pw = fitBounds.Width;
+                    xScale = parentSize.Width / pw;
+                    yScale = parentSize.Height / ph;
                     break;
             }
 
@@ -254,9 +255,9 @@ namespace OblaRo.Drawing
                     translateX = parentSize.Width - fitBounds.Width;
                     break;
                 case HorizontalAlign.Center:
-                    // Center and Middle offset by the fit scale rather than the fitted bounds,
-                    // unlike the default branches.
-                    translateX = (parentSize.Width - fitScale.Width) * half;
+                    // Center and Middle offset by the fitted bounds,
+                    // like the default branches.
+                    translateX = (parentSize.Width - fitBounds.Width) * half;
                     break;
 
                 default:
@@ -276,7 +277,7 @@ namespace OblaRo.Drawing
                     translateY = parentSize.Height - fitBounds.Height;
                     break;
                 case VerticalAlign.Middle:
-                    translateY = (parentSize.Height - fitScale.Height) * half;
+                    translateY = (parentSize.Height - fitBounds.Height) * half;
                     break;
 
                 default:

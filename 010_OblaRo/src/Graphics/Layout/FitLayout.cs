@@ -125,9 +125,8 @@ namespace OblaRo.Graphics.Layout
                     x = containerSize.Width - nativeBounds.Width;
                     break;
                 case HorizontalAlign.Center:
-                    // Center uses the whole media size, unlike the default case, which centers the
-                    // visible part.
-                    x = (containerSize.Width - adjustedSize.Width) / 2.0f;
+                    // Center centers the fitted visible part, as the default case does.
+                    x = (containerSize.Width - nativeBounds.Width) / 2.0f;
                     break;
                 default:
                     x = (containerSize.Width - nativeBounds.Width) / 2.0f;
@@ -144,9 +143,8 @@ namespace OblaRo.Graphics.Layout
                     y = containerSize.Height - nativeBounds.Height;
                     break;
                 case VerticalAlign.Middle:
-                    // Middle uses the whole media size, while the default case centers the visible
-                    // part.
-                    y = (containerSize.Height - adjustedSize.Height) / 2.0f;
+                    // Middle centers the fitted visible part, as the default case does.
+                    y = (containerSize.Height - nativeBounds.Height) / 2.0f;
                     break;
                 default:
                     y = (containerSize.Height - nativeBounds.Height) / 2.0f;
