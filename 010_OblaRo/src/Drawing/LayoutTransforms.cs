@@ -134,11 +134,12 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
             if (!hasChanged)
                 return _lastToResolution;
 
+            var canvasToRoot = CanvasToRoot;
             if (Drawing is Canvas)
-                transform = CanvasToRoot;
+                transform = canvasToRoot;
             else
-                transform = GetTransformToCanvas(out toCanvasUpdated, true).Apply(CanvasToRoot);
-            CanvasToRoot.CopyTo(_lastCanvasToRoot);
+                transform = GetTransformToCanvas(out toCanvasUpdated, true).Apply(canvasToRoot);
+            canvasToRoot.CopyTo(_lastCanvasToRoot);
 
             // If the value is equivalent to the cache, the cache is returned and the flag stays
             // set, so the next call recomputes again.
@@ -185,10 +186,11 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
                 return _lastToCanvas;
 
             // A canvas is its own canvas space, so its transform to the canvas is the identity.
+            var parentToCanvas = ParentToCanvas;
             transform = Drawing is Canvas
                 ? ScaleTranslateMatrix.Identity
-                : ToParent.Apply(ParentToCanvas);
-            ParentToCanvas.CopyTo(_lastParentToCanvas);
+                : ToParent.Apply(parentToCanvas);
+            parentToCanvas.CopyTo(_lastParentToCanvas);
 
             if (transform.IsEquivalent(_lastToCanvas))
                 return _lastToCanvas;

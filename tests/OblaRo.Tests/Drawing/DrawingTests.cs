@@ -134,6 +134,26 @@ public class LayoutTransformTests
     }
 
     [Fact]
+    public void OnADrawnCanvasTheSameUpdateIsNoChangeOnceRead()
+    {
+        var canvas = new Canvas(FakeContext.Create<ICanvasContext>());
+        var toParent = new ScaleTranslateMatrix(new Vector(2, 2), new Vector(10, 20));
+        ((LayoutTransforms)canvas.Transforms).Update(new Size(200, 100), toParent);
+        var parent = new CanvasDrawing();
+        canvas.ActivePane.Children.Add(parent);
+        ((LayoutTransforms)parent.Transforms).Update(new Size(200, 100), toParent);
+        var child = new CanvasDrawing();
+        parent.Children.Add(child);
+        var childTransforms = new LayoutTransforms(child);
+        var childToParent = new ScaleTranslateMatrix(new Vector(1, 1), new Vector(1, 1));
+
+        childTransforms.Update(new Size(50, 50), childToParent);
+        _ = childTransforms.ToResolution;
+
+        Assert.False(childTransforms.Update(new Size(50, 50), childToParent).DidAnyChange);
+    }
+
+    [Fact]
     public void AnInteractionBegunOnADrawingCancelsTheOneStillRunning()
     {
         var drawing = new CanvasDrawing();
