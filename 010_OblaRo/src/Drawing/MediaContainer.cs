@@ -173,6 +173,7 @@ namespace OblaRo.Drawing
 						// missing; fall back to the active pane otherwise.
 						if (selectedPane?.ActiveMedia == null)
 							selectedPane = activePanes.FirstOrDefault(a => a.ActiveMedia != null) ?? selectedPane;
+						selectedPane ??= activePanes.FirstOrDefault() ?? new MediaPane() { Layout = new FullLayout() };
 						if (selectedPane.Layout is not FullLayout)
 						{
 							var oldLayout = selectedPane.Layout.ToDataObject();
