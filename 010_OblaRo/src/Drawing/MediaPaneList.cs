@@ -232,7 +232,7 @@ namespace OblaRo.Drawing
 
             // The last split pane in order decides the orientation for all of them. Panes with a
             // different orientation are reset and the change is recorded so it can be undone.
-            var orientation = panes.Select(r => r.Layout as SplitLayout).LastOrDefault()?.Orientation;
+            var orientation = panes.Select(r => r.Layout).OfType<SplitLayout>().LastOrDefault()?.Orientation;
             if (orientation == null)
             {
                 return CanvasChange.None;
