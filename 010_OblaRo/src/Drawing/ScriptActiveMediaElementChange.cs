@@ -74,12 +74,12 @@ namespace OblaRo.Drawing
                 var removed = RemovedMediaElement;
                 if (removed != null)
                 {
-                    // When ReplaceActive returns a change of this type, its added element becomes
+                    // When ReplaceActive returns a change of this type, its removed element becomes
                     // this change's added element, so a later redo brings back the element that
                     // was actually displaced.
                     if ((await canvas.Elements.ReplaceActive(canvas.MediaElementContainer, _ => removed)) is ScriptActiveMediaElementChange c)
                     {
-                        AddedMediaElement = c.AddedMediaElement;
+                        AddedMediaElement = c.RemovedMediaElement;
                     }
 
                     // Initial layouts are restored only when a removed element was put back.
@@ -104,7 +104,7 @@ namespace OblaRo.Drawing
             InitialTextLayout = canvas.TextLayout.ToDataObject();
             InitialVideoLayout = canvas.VideoLayout.ToDataObject();
             InitialTextVisibility = canvas.TextElementContainer.IsVisible;
-            return base.BeforeApplyInitial(content);
+            return base.BeforeApplyFinal(content);
         }
 
         protected override async Task OnApplyFinal(ICanvasList content)
