@@ -616,8 +616,7 @@ namespace OblaRo.Drawing
 				if (synced)
 				{
 					// RebuildKeyframes and SyncTextDrawings match normal and emphasized containers
-					// by index. Both lists must sort the same way and have the same count when
-					// emphasis is on.
+					// by range, and both lists are sorted the same way.
 					normalContainers.Sort(SortContainers);
 					emphasizedContainers.Sort(SortContainers);
 				}
@@ -709,8 +708,9 @@ namespace OblaRo.Drawing
 			}
 			else
 			{
-				// With no keyframe ranges, a single keyframe is added, which pins the text to
-				// offsetY.
+				// With no keyframe ranges, the earlier keyframes are cleared and a single keyframe
+				// is added, which pins the text to offsetY.
+				ScrollAnimation.KeyFrames.Clear();
 				ScrollAnimation.AddKeyFrame(Boxed.Box(offsetY), TimeSpan.Zero);
 			}
 
@@ -719,9 +719,8 @@ namespace OblaRo.Drawing
 			for (var i = 0; i < normalContainers.Count; i++)
 			{
 				var normalContainer = normalContainers[i];
-				// This needs the emphasized list in the same order and of the same length as the
-				// normal list.
-				var emphasizedContainer = emphasizedContainers.Count > 0 ? emphasizedContainers[i] : null;
+				// The emphasized container is matched to the normal one by range.
+				var emphasizedContainer = emphasizedContainers.FirstOrDefault(c => c.Range == normalContainer.Range);
 				var range = normalContainer.Range;
 
 				normalContainer.Layout.Y = positionY;
@@ -816,7 +815,7 @@ namespace OblaRo.Drawing
 			for (var i = 0; i < normalContainers.Count; i++)
 			{
 				var normalItemsContainer = normalContainers[i];
-				var emphasizedItemsContainer = emphasizedContainers.Count > 0 ? emphasizedContainers[i] : null;
+				var emphasizedItemsContainer = emphasizedContainers.FirstOrDefault(c => c.Range == normalItemsContainer.Range);
 
 				var normalLinesHeight = lineHeight * normalItemsContainer.Range.Lines.Count;
 				var emphasizedLinesHeight = emphasizedItemsContainer?.Range.Lines.Count * lineHeight ?? 0.0F;
@@ -926,7 +925,7 @@ namespace OblaRo.Drawing
 			var canvasContext = Canvas?.CanvasContext;
 			var ranges = Ranges.ReadOnly;
 
-			if (ranges.Count == 0 || canvasContext == null) { return; }
+			if (canvasContext == null) { return; }
 
 			var normalContainers = TextContainer.Children.OfType<ScrollingTextRangeContainer>().ToList();
 			var emphasizedContainers = EmphasizedTextContainer.Children.OfType<ScrollingTextRangeContainer>().ToList();
@@ -1015,8 +1014,7 @@ namespace OblaRo.Drawing
 		private void Ranges_ItemsChanged(object sender, CollectionChangeEventArgs<ScrollingTextRange> e)
 		{
 			_isRangesSynched = false;
-			// UpdateText returns early if there are no ranges, so containers from ranges already
-			// removed stay until ranges are added again.
+			// UpdateText removes the containers of ranges that are no longer present.
 			UpdateText();
 		}
 
