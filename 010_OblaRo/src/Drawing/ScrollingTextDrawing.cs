@@ -223,6 +223,7 @@ namespace OblaRo.Drawing
 
 		private void UpdateParts()
 		{
+			bool ownsFlag = false;
 			try
 			{
 				var canvasContext = CanvasContext;
@@ -240,6 +241,7 @@ namespace OblaRo.Drawing
 						return;
 
 					_isUpdatingParts = true;
+					ownsFlag = true;
 				}
 
 				using(TextContainer.Layout.BeginNotifySuspensionScope(propagate: true))
@@ -310,9 +312,12 @@ namespace OblaRo.Drawing
 			}
 			finally
 			{
-				using (TimedLocker.Lock(SyncLock, false, nameof(UpdateParts)))
+				if (ownsFlag)
 				{
-					_isUpdatingParts = false;
+					using (TimedLocker.Lock(SyncLock, false, nameof(UpdateParts)))
+					{
+						_isUpdatingParts = false;
+					}
 				}
 			}
 		}
@@ -422,8 +427,7 @@ namespace OblaRo.Drawing
 				if (retVal)
 				{
 					// Containers are ordered by start time, then scene display order. Stacking and
-					// keyframes depend on this order, and both lists are sorted the same way so
-					// index i refers to the same range in each.
+					// keyframes depend on this order, and both lists are sorted the same way.
 					normalContainers.Sort(SortContainers);
 					emphasizedContainers.Sort(SortContainers);
 				}
@@ -491,7 +495,10 @@ namespace OblaRo.Drawing
 				];
 			}
 			else
+			{
+				ScrollAnimation.KeyFrames.Clear();
 				ScrollAnimation.AddKeyFrame<float>(takenRangeHeight, TimeSpan.Zero);
+			}
 
 
 			float textContainerHeight = 0;
@@ -499,9 +506,8 @@ namespace OblaRo.Drawing
 			for (int i = 0; i < normalContainers.Count; i++)
 			{
 				var r = normalContainers[i];
-				// Assumes the emphasized list is either empty or matches the normal list index for
-				// index.
-				var emphR = emphasizedContainers.Count > 0 ? emphasizedContainers[i] : null;
+				// The emphasized container is matched to the normal one by range.
+				var emphR = emphasizedContainers.FirstOrDefault(c => c.Range == r.Range);
 
 				ScrollingTextRange range = r.Range;
 
@@ -570,7 +576,7 @@ namespace OblaRo.Drawing
 			for (int i = 0; i < normalContainers.Count; i++)
 			{
 				var r = normalContainers[i];
-				var emphR = emphasizedContainers.Count > 0 ? emphasizedContainers[i] : null;
+				var emphR = emphasizedContainers.FirstOrDefault(c => c.Range == r.Range);
 
 				float rH = lineHeight * r.Range.Lines.Count;
 				float rEmphH = lineHeight * (emphR?.Range.Lines.Count ?? 0);
@@ -650,7 +656,7 @@ namespace OblaRo.Drawing
 				var canvasContext = Canvas?.CanvasContext;
 
 				var ranges = Ranges.ReadOnly;
-				if (ranges.Count == 0 || canvasContext is null)
+				if (canvasContext is null)
 					return;
 
 				var normalContainers = TextContainer.Children.OfType<ScrollingTextRangeContainer>().ToList();
