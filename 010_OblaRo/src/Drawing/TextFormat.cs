@@ -50,11 +50,6 @@ namespace OblaRo.Drawing
             if (FontFamily != other.FontFamily || !FontSize.IsEquivalent(other.FontSize, tolerance) || other.Alignment != Alignment)
                 return false;
 
-            // This exact comparison means that in practice two sizes must be equal, whatever the
-            // tolerance, for the formats to be equivalent.
-            if (FontSize != other.FontSize)
-                return false;
-
             return true;
         }
 
