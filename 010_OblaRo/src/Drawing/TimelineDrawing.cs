@@ -83,7 +83,7 @@ public class TimelineDrawing : DrawingContainer
             return DateTime.MinValue;
 
         var rangeSeconds = range.Duration.TotalSeconds;
-        var percent     = x / bounds.Width;
+        var percent     = (x - bounds.X) / bounds.Width;
         var offset      = TimeSpan.FromSeconds(rangeSeconds * percent);
         return range.Begin + offset;
     }

@@ -42,7 +42,7 @@ namespace OblaRo.Drawing
             var duration = oldRange.Duration.TotalSeconds;
             // Fraction of the drawing width left of the cursor; for example X = 100 on a 400 wide
             // timeline gives 0.25.
-            var position = relativePosition.X / timeline.Bounds.Width;
+            var position = (relativePosition.X - timeline.Bounds.X) / timeline.Bounds.Width;
             // Only the sign of factor matters: negative narrows the visible range to 75%,
             // otherwise it widens it to 133%.
             var changeFactor = factor < 0 ? .75f : 1.33f;

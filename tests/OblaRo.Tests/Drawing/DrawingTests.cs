@@ -183,6 +183,27 @@ public class LayoutTransformTests
     }
 }
 
+public class TimelineDrawingTests
+{
+    [Fact]
+    public void APointOnATimelineDrawnAwayFromTheOriginMapsToItsDateAndBack()
+    {
+        var media = new Moq.Mock<IMediaProvider>();
+        media.Setup(m => m.GetTextMetrics(Moq.It.IsAny<string>(), Moq.It.IsAny<OblaRo.Graphics.Text.ITextFormat>()))
+            .Returns((string text, OblaRo.Graphics.Text.ITextFormat format) => new Metrics(text, format));
+        var context = new Moq.Mock<ICanvasContext> { DefaultValue = Moq.DefaultValue.Mock };
+        context.Setup(c => c.MediaProvider).Returns(media.Object);
+        var timeline = new TimelineDrawing(context.Object) { Shape = new Rectangle(100, 0, 1200, 50) };
+        var begin = new DateTime(2020, 1, 1);
+        timeline.SetVisibleRange(new DateTimeRange(begin, begin.AddHours(1)));
+
+        Assert.Equal(700f, timeline.DateToX(begin.AddMinutes(30)), 3);
+        Assert.Equal(begin.AddMinutes(30), timeline.XToDate(700));
+    }
+
+    private sealed class Metrics(string text, OblaRo.Graphics.Text.ITextFormat format) : TextMetrics(text, format);
+}
+
 public class TimelineSeekTests
 {
     [Fact]
