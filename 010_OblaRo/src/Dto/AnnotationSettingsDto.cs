@@ -61,6 +61,7 @@ namespace OblaRo.Dto
 
             RoundedCornerRadius = Dto.Create(opts.RoundedCornerRadius);
             UseRoundedCorners = Dto.Create(opts.UseRoundedCorners);
+            UseFollowAlong = Dto.Create(opts.UseFollowAlong);
 
             Colors = opts.Colors.SelectToArray(c => Dto.Create(c));
             RecentColors = opts.RecentColors.SelectToArray(c => Dto.Create(c));
@@ -226,6 +227,9 @@ namespace OblaRo.Dto
 
             if (Scale.TryGetValue(out var scale))
                 s.Scale = scale;
+
+            if (ReferencePoint.TryGetValue(out var referencePoint))
+                s.ReferencePoint = referencePoint;
 
             if (Offset.TryGetValue(out var offset))
                 s.Offset = offset;

@@ -36,6 +36,23 @@ public class SettingsTests : IDisposable
     }
 
     /// <summary>
+    /// The highlight tool's follow-along choice is written by Save and read back by Load.
+    /// </summary>
+    [Fact]
+    public async Task Saved_preferences_keep_the_highlight_follow_along_choice()
+    {
+        var path = Path.Combine(_folder, "preferences.xml");
+        var saved = CreateSettings();
+        saved.Presentation.ToolSettings.HighlightSettings.UseFollowAlong = true;
+
+        await saved.Save(path);
+        var loaded = CreateSettings();
+        await loaded.Load(path);
+
+        Assert.True(loaded.Presentation.ToolSettings.HighlightSettings.UseFollowAlong);
+    }
+
+    /// <summary>
     /// A preferences file that is not XML leaves the settings as they were.
     /// </summary>
     [Fact]
