@@ -87,6 +87,7 @@ namespace OblaRo.Dto
             Colors = settings.General.Colors.SelectToArray(c => Dto.Create(c));
             TempFolderPath = settings.General.TempFolderPath;
             SettingsFilePath = settings.General.SettingsFilePath;
+            SharedCaseActivityNotifyThresholdSeconds = Dto.Create(settings.General.SharedCaseActivityNofifyThreshold.TotalSeconds);
             // Flags are joined with single spaces into one string, so a flag name must not contain
             // a space or it would split in two on load.
             FeatureFlags = Dto.Create(settings.General.FeatureFlags.Join(" "), true);

@@ -36,6 +36,23 @@ public class SettingsTests : IDisposable
     }
 
     /// <summary>
+    /// The shared case activity notify threshold is written by Save and read back by Load.
+    /// </summary>
+    [Fact]
+    public async Task Saved_preferences_keep_the_shared_case_activity_threshold()
+    {
+        var path = Path.Combine(_folder, "preferences.xml");
+        var saved = CreateSettings();
+        saved.General.SharedCaseActivityNofifyThreshold = TimeSpan.FromMinutes(40);
+
+        await saved.Save(path);
+        var loaded = CreateSettings();
+        await loaded.Load(path);
+
+        Assert.Equal(TimeSpan.FromMinutes(40), loaded.General.SharedCaseActivityNofifyThreshold);
+    }
+
+    /// <summary>
     /// The highlight tool's follow-along choice is written by Save and read back by Load.
     /// </summary>
     [Fact]
