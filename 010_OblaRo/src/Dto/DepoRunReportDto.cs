@@ -1,4 +1,5 @@
 using System;
+using System.Xml;
 using System.Xml.Serialization;
 
 namespace OblaRo.Dto
@@ -75,8 +76,18 @@ namespace OblaRo.Dto
         {
         }
 
-        [XmlAttribute("number")]
+        [XmlIgnore]
         public int? Number { get; set; }
+
+        /// <summary>
+        /// Carries Number as the "number" attribute; the attribute is left out when Number is null.
+        /// </summary>
+        [XmlAttribute("number")]
+        public string NumberText
+        {
+            get { return Number.HasValue ? XmlConvert.ToString(Number.Value) : null; }
+            set { Number = string.IsNullOrEmpty(value) ? (int?)null : XmlConvert.ToInt32(value); }
+        }
 
         [XmlAttribute("name")]
         public string Name { get; set; }
