@@ -131,8 +131,7 @@ namespace OblaRo.Dto
 
         public static bool operator !=(string x, NullableDto y)
         {
-            return !y.TryGetValue(out string v) ||
-                x != v;
+            return !(x == y);
         }
 
         public static bool operator ==(NullableDto x, string y)
