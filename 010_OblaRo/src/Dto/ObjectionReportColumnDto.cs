@@ -33,6 +33,7 @@ namespace OblaRo.Dto
 				PlaintiffFormat = ob.PlaintiffFormat;
 				DefendantFormat = ob.DefendantFormat;
 				ParseExpression = ob.ParseExpression;
+				FilePath = ob.FilePath;
 			}
 			if (s is ObjectionsColumn obc)
 			{
@@ -73,7 +74,7 @@ namespace OblaRo.Dto
 				if (PlaintiffFormat != null) ob.PlaintiffFormat = PlaintiffFormat;
 				if (DefendantFormat != null) ob.DefendantFormat = DefendantFormat;
 				if (ParseExpression != null) ob.ParseExpression = ParseExpression;
-				// FilePath is applied here, but the constructor never sets it.
+				// FilePath is applied here and captured by the constructor.
 				if (FilePath != null) ob.FilePath = FilePath;
 			}
 
