@@ -24,9 +24,8 @@ public class PrintSettingsDto : DataTransferObject<PrintSettings>
     /// </summary>
     public PrintSettingsDto(PrintSettings s)
     {
-        // Template is always created, so a null s.Template reaches the PrinterTemplateDto
-        // constructor.
-        Template                  = new PrinterTemplateDto(s.Template);
+        // Template is only created when s.Template is set; a null s.Template leaves it null.
+        Template                  = s.Template is null ? null : new PrinterTemplateDto(s.Template);
         Templates                 = s.Templates.SelectToArray(t => new PrinterTemplateDto(t));
         Printer                   = s.Printer;
         PaperSizeInches           = Dto.Create(s.PaperSizeInches);
