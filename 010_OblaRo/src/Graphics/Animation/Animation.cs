@@ -72,5 +72,9 @@ public abstract class Animation : IAnimation
     /// <summary>
     /// Initializes a new instance of the <see cref="Animation"/> class.
     /// </summary>
-    protected Animation() { }
+    protected Animation()
+    {
+        _timeline.PositionChanged += Timeline_PositionChanged;
+        _timeline.EndCueRange += Timeline_EndCueRange;
+    }
 }
