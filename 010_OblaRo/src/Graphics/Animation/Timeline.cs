@@ -404,8 +404,8 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline
         if (!this.IsPlaying)
             this.CanPlay = !this.IsContinuouslySeeking;
 
-        this.CanSeekForward = !isBegin && this.PlaybackState.IsInitialized;
-        this.CanSeekBackward = !isEnd && this.PlaybackState.IsInitialized;
+        this.CanSeekForward = !isEnd && this.PlaybackState.IsInitialized;
+        this.CanSeekBackward = !isBegin && this.PlaybackState.IsInitialized;
         return true;
     }
 
