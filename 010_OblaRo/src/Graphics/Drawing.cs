@@ -41,6 +41,7 @@ public abstract partial class Drawing<TSelf> : Transformable<TSelf>, IDrawing wh
   public void AddChild(IDrawing drawing) {
     // Adding an element that is already a child is a no-op, which prevents duplicates.
     if (drawing.Parent != this) {
+      drawing.Parent?.RemoveChild(drawing);
       _children = [.. _children.Append(drawing)];
       drawing.Parent = this;
       this.InvalidateRender();
@@ -59,10 +60,16 @@ public abstract partial class Drawing<TSelf> : Transformable<TSelf>, IDrawing wh
     this.SetChildren(((IReadOnlyList<IDrawing>)drawings));
   }
   /// <summary>
-  /// The previous children keep this element as Parent, and each new child's old parent keeps it in
-  /// its list.
+  /// Previous children that are not in the new list have their Parent cleared, and each new child's
+  /// old parent keeps it in its list.
   /// </summary>
   public void SetChildren(IReadOnlyList<IDrawing> drawings) {
+    foreach (var child in _children) {
+      if (child.Parent == this && !drawings.Contains(child)) {
+        child.Parent = null;
+      }
+    }
+
     foreach (var drawing in drawings) {
       drawing.Parent = this;
     }
