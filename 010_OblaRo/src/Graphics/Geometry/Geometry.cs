@@ -288,6 +288,7 @@ public abstract class Geometry<TSelf>
     /// <param name="fields">The storage mechanism holding the documents properties.</param>
     protected override void FillSerializableFields(IDataFields fields)
     {
+        base.FillSerializableFields(fields);
         fields.ForType<TSelf>()
             .Add("Path", GetSerializedPoints,SetSerializedPoints);
     }
