@@ -399,10 +399,9 @@ namespace OblaRo.Spatial
             using (BeginNotifySuspensionScopeLocked())
             {
                 List<Point> points = [.. this];
-                // The last index is never reached as the second item of a pair, so a duplicate
-                // final point survives this loop. Stepping i back after a removal re-checks the
-                // shifted point against the same predecessor.
-                for (int i = 1; i < points.Count - 1; ++i)
+                // Each point, the last one included, is compared with the one before it. Stepping
+                // i back after a removal re-checks the shifted point against the same predecessor.
+                for (int i = 1; i < points.Count; ++i)
                 {
                     if (points[i - 1].IsEquivalent(points[i], tolerance))
                     {
@@ -633,10 +632,10 @@ namespace OblaRo.Spatial
                 }
             }
 
-            // The recursion continues while the farthest distance is still within tolerance of
-            // zero. An index of 0 means no point beat a distance of 0, or the farthest point is
-            // the span start itself.
-            if (tolerance.AreWithinTolerance(0, maxDistance) && indexFarthest != 0)
+            // The farthest point is kept, and the recursion continues, only while its distance is
+            // outside the tolerance. An index of 0 means no point beat a distance of 0, or the
+            // farthest point is the span start itself.
+            if (!tolerance.AreWithinTolerance(0, maxDistance) && indexFarthest != 0)
             {
                 pointIndexsToKeep.Add(indexFarthest);
                 DouglasPeuckerReduction(points, firstPoint, indexFarthest, tolerance, ref pointIndexsToKeep);

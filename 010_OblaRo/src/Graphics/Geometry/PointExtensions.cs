@@ -248,9 +248,8 @@ public static class PointExtensions
     public static IReadOnlyList<Point> DedupeContiguous(this IReadOnlyList<Point> source, bool isClosed, Tolerance tolerance)
     {
         var squashed = new List<Point>(source);
-        // The last point is never compared with the one before it, so a duplicate at the very end
-        // stays unless the path is closed.
-        for (var i = 1; i < squashed.Count - 1; i++)
+        // Each point, the last one included, is compared with the one before it.
+        for (var i = 1; i < squashed.Count; i++)
         {
             if (squashed[i - 1].IsEquivalent(squashed[i], tolerance))
             {
@@ -357,7 +356,7 @@ public static class PointExtensions
 
         // If the farthest point lies within tolerance of the line, the points between are dropped.
         // Index 0 means no point stood off the line.
-        if (!tolerance.AreWithinTolerance(0, maxDistance) || indexFarthest == 0)
+        if (tolerance.AreWithinTolerance(0, maxDistance) || indexFarthest == 0)
         {
             return;
         }
