@@ -90,11 +90,11 @@ public abstract class RectangleBase<TSelf> : RectangularShape<TSelf>
 			// If strokeThickness == 0 then there are no stroke joints.
 			var bounds = Bounds;
 			bounds = bounds.Expand(halfStroke);
-			if (strokeThickness > 0 && strokeStyle == StrokeJointStyle.Angled) {
-				// An angled joint on a stroked square corner is produced by rounding the expanded
+			if (strokeThickness > 0 && strokeStyle != StrokeJointStyle.Angled) {
+				// A rounded joint on a stroked square corner is produced by rounding the expanded
 				// bounds with a radius of half the stroke, then flattening that with no stroke.
 				return new Rectangle(bounds) { CornerRadius = new(halfStroke) }
-					.ToFlattened(0, StrokeJointStyle.Angled, arcSegments);
+					.ToFlattened(0, StrokeJointStyle.Angled, roundedShapeSegments);
 			} else {
 				return new Polygon(bounds.Points);
 			}

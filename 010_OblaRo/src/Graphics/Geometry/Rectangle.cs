@@ -163,13 +163,13 @@ public abstract class Rectangle<TSelf> : Rectangular<TSelf>
 
             bounds = bounds.Expand(radius);
 
-            if (strokeThickness > 0 && strokeStyle == StrokeJointStyle.Angled)
+            if (strokeThickness > 0 && strokeStyle != StrokeJointStyle.Angled)
             {
-                // An angled stroke on a sharp rectangle is drawn as a rectangle with corners
-                // rounded by the stroke radius, flattened at the per-corner count.
+                // A rounded stroke on a sharp rectangle is drawn as a rectangle with corners
+                // rounded by the stroke radius, flattened at the requested segment count.
                 var r = new Rectangle(bounds) { CornerRadius = new(radius) };
 
-                return r.ToFlattened(0, StrokeJointStyle.Angled, md);
+                return r.ToFlattened(0, StrokeJointStyle.Angled, roundedShapeSegments);
             }
 
             return new Polygon(bounds.Points);
