@@ -102,14 +102,13 @@ public abstract class RectangularShape : Shape, IBounded {
 		Guard.IsFalse(IsEmpty);
 		float x = amount.X;
 		float y = amount.Y;
-		// An inset larger than half a side is capped just past half, so the shape collapses to
-		// slightly negative size rather than flipping by an arbitrary amount; amount is written
-		// back with the value actually used.
+		// An inset larger than half a side is capped just under half, so the shape keeps a
+		// small positive size; amount is written back with the value actually used.
 		if (x > Width / 2) {
-			x = Width / 2 + Tolerance.DefaultOffset.Value;
+			x = Width / 2 - Tolerance.DefaultOffset.Value;
 		}
 		if (y > Height / 2) {
-			y = Height / 2 + Tolerance.DefaultOffset.Value;
+			y = Height / 2 - Tolerance.DefaultOffset.Value;
 		}
 		if (!x.IsEquivalent(amount.X) || !y.IsEquivalent(amount.Y)) {
 			amount = new Vector(x, y);
@@ -135,17 +134,17 @@ public abstract class RectangularShape : Shape, IBounded {
 				float ratio = amount.Left / amount.Horizontal;
 				float horizontal = Width - Tolerance.DefaultOffset.Value;
 				amount = new Thickness(horizontal * ratio, amount.Top,
-					horizontal * (1 / ratio), amount.Bottom);
+					horizontal * (1 - ratio), amount.Bottom);
 			}
 			if (amount.Vertical > Height) {
 				float ratio = amount.Top / amount.Vertical;
 				float vertical = Height - Tolerance.DefaultOffset.Value;
 				amount = new Thickness(amount.Left, vertical * ratio,
-					amount.Right, vertical * (1 / ratio));
+					amount.Right, vertical * (1 - ratio));
 			}
 
 			// Move origin.
-			var vector = new Vector(amount.Top, amount.Left);
+			var vector = new Vector(amount.Left, amount.Top);
 			if (!Translate(ref vector)) {
 				return false;
 			}

@@ -131,12 +131,12 @@ public abstract class Rectangular<TSelf> : Geometry<TSelf>, IRectangular
         // check inset values aren't invalid
         if (inW > Width / 2)
         {
-            inW = (Width / 2) + Tolerance.DefaultOffset.Value;
+            inW = (Width / 2) - Tolerance.DefaultOffset.Value;
         }
 
         if (inH > Height / 2)
         {
-            inH = (Height / 2) + Tolerance.DefaultOffset.Value;
+            inH = (Height / 2) - Tolerance.DefaultOffset.Value;
         }
 
         if (!(inW.IsEquivalent(amount.X) && inH.IsEquivalent(amount.Y)))
@@ -178,7 +178,7 @@ public abstract class Rectangular<TSelf> : Geometry<TSelf>, IRectangular
             inW = maxW * hRatio;
             inH = amount.Top;
 
-            var thickness = new Thickness(inW, inH, maxW * (1 / hRatio), amount.Bottom);
+            var thickness = new Thickness(inW, inH, maxW * (1 - hRatio), amount.Bottom);
 
             amount = thickness;
         }
@@ -191,15 +191,14 @@ public abstract class Rectangular<TSelf> : Geometry<TSelf>, IRectangular
             inW = amount.Left;
             inH = maxH * vRatio;
 
-            var thickness = new Thickness(inW, inH, amount.Right, maxH * (1.0f / vRatio));
+            var thickness = new Thickness(inW, inH, amount.Right, maxH * (1.0f - vRatio));
 
             amount = thickness;
         }
 
-        // These are swapped on purpose: the X offset reads Top and the Y offset reads Left, so the
-        // two differ when those sides are not equal.
-        inW = amount.Top;
-        inH = amount.Left;
+        // The X offset reads Left and the Y offset reads Top.
+        inW = amount.Left;
+        inH = amount.Top;
 
         var inAmt = new Vector(inW, inH);
 
@@ -219,9 +218,9 @@ public abstract class Rectangular<TSelf> : Geometry<TSelf>, IRectangular
         var w = bounds.Width - inW - amount.Right;
         var h = bounds.Height - inH - amount.Bottom;
 
-        // The extent's position is the inset itself, not the translated bounds' position, so the
-        // result is placed relative to the origin.
-        var extent = new Extent(inW, inH, w, h);
+        // The extent's position is the translated bounds' position, so the result keeps the
+        // rectangle's location.
+        var extent = new Extent(bounds.X, bounds.Y, w, h);
 
         return WithPoints(extent.ToPoints());
     }
