@@ -101,10 +101,11 @@ namespace OblaRo.Graphics.Layout
 
                 case Fit.Stretched:
                     height = nativeBounds.Height;
-                    // Width is set equal to the height, so the box here is square.
-                    width = height;
+                    // Each side is scaled on its own so the box fills the container exactly.
+                    width = nativeBounds.Width;
 
-                    sx = sy = Math.Min(containerSize.Width / width, containerSize.Height / height);
+                    sx = containerSize.Width / width;
+                    sy = containerSize.Height / height;
                     break;
             }
 
