@@ -109,6 +109,7 @@ public class MediaBrush : Brush, IHasViewport
         get => _rotation;
         set
         {
+            value %= 360;
             while (value < 0) value += 360;
             while (value >= 360) value -= 360;
 

@@ -56,6 +56,8 @@ namespace OblaRo.Graphics
             get => _rotation;
             set
             {
+                value %= 360.0f;
+
                 // Brings negative angles into range by whole turns, e.g. -90 becomes 270.
                 for (; value < 0.0f; value += 360.0f)
                 {
