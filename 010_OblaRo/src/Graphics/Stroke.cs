@@ -26,7 +26,8 @@ namespace OblaRo.Graphics
         /// <inheritdoc />
         protected override void FillSerializableFields(IDataFields fields)
         {
-            // Base fields are not registered here, unlike the other transformable types.
+            // Base fields are registered first, like the other transformable types.
+            base.FillSerializableFields(fields);
             fields.ForType<Stroke>()
                 .Add<IBrush>(nameof(Brush), r => r.Brush, (r, v) => r.Brush = v)
                 .Add<StrokeJointStyle>(nameof(JointStyle), r => r.JointStyle, (r, v) => r.JointStyle = v)
