@@ -28,9 +28,9 @@ namespace OblaRo.IO
 
                 var strip = delimitedFile.StripEmptyFields ? StringSplitOptions.RemoveEmptyEntries : StringSplitOptions.None;
                 var delimiter = delimitedFile.Delimiter.ToArray();
-                // Trimming also removes leading and trailing tab delimiters, so empty fields at
-                // either end of a line are dropped.
-                line = line.Trim();
+                // Trimming leaves delimiter characters in place, so empty fields at either end
+                // of a line are kept.
+                line = TrimExceptDelimiters(line, string.Concat(delimiter));
                 // Every double quote is removed before splitting, so a delimiter inside quotes
                 // still splits the field.
                 line = line.Replace("\"", "");
@@ -46,6 +46,21 @@ namespace OblaRo.IO
                 // Any parsing failure reports the line as unparsed instead of throwing.
                 return false;
             }
+        }
+
+        private static string TrimExceptDelimiters(string value, string delimiters)
+        {
+            var start = 0;
+            var end = value.Length;
+            while (start < end && char.IsWhiteSpace(value[start]) && delimiters.IndexOf(value[start]) < 0)
+            {
+                start++;
+            }
+            while (end > start && char.IsWhiteSpace(value[end - 1]) && delimiters.IndexOf(value[end - 1]) < 0)
+            {
+                end--;
+            }
+            return value.Substring(start, end - start);
         }
 
         /// <inheritdoc />

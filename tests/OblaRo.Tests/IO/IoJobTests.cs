@@ -1,6 +1,7 @@
 using System.Reflection;
 using Moq;
 using OblaRo.Collections;
+using OblaRo.Data;
 using OblaRo.IO;
 using OblaRo.IO.Export;
 using OblaRo.IO.Import;
@@ -53,6 +54,43 @@ public class IoJobTests : IDisposable
         Assert.Equal(2, lines[1].TranscriptLineNumber);
     }
 
+    [Fact]
+    public void A_SubRip_transcript_whose_cue_numbers_skip_one_keeps_the_cues_after_the_gap()
+    {
+        var path = Path.Combine(_folder, "gap.srt");
+        File.WriteAllLines(path, ["1", "00:00:01,000 --> 00:00:02,000", "First.", "", "3", "00:00:03,000 --> 00:00:04,000", "Third.", ""]);
+
+        var lines = ReadSubRip(path);
+
+        Assert.Equal(2, lines.Count);
+        Assert.Equal("Third.", lines[1].Text.Trim());
+        Assert.Equal(TimeSpan.FromSeconds(3), lines[1].TranscriptVideoTime);
+    }
+
+    [Fact]
+    public void A_text_transcript_whose_last_page_ends_early_keeps_the_lines_per_page_of_its_full_pages()
+    {
+        var path = Path.Combine(_folder, "Smith John.txt");
+        var text = new List<string>();
+        foreach (var (page, count) in new[] { (1, 25), (2, 25), (3, 17) })
+        {
+            text.Add("Page " + page);
+            for (var line = 1; line <= count; line++)
+                text.Add($"{line,2}   Q. Line {line} of page {page}.");
+        }
+        File.WriteAllLines(path, text);
+        var context = new Mock<IImportContext>();
+        context.Setup(c => c.FileManager).Returns(Files());
+        context.Setup(c => c.Settings).Returns(new ImportSettings());
+        var import = new TranscriptsTextImport(path, context.Object);
+
+        var lines = import.LoadLines(ExecutionStatus.None);
+        var loaded = typeof(TranscriptsTextImport).GetMethod("OnLinesLoaded", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        ((Task)loaded.Invoke(import, [lines, ExecutionStatus.None])!).GetAwaiter().GetResult();
+
+        Assert.Equal(25, typeof(TranscriptsTextImport).GetProperty("LinesPerPage", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(import));
+    }
+
     [Theory]
     [InlineData("srt")]
     [InlineData("vtt")]
@@ -94,6 +132,60 @@ public class IoJobTests : IDisposable
                 Assert.Contains("<SYNC Start=2500><P Class=ENCC>Good morning.", text);
                 Assert.Contains("</SAMI>", text);
                 break;
+        }
+    }
+
+    [Fact]
+    public void A_SAMI_caption_start_is_written_as_whole_milliseconds()
+    {
+        var path = Path.Combine(_folder, "script.smi");
+        var context = new Mock<IExportContext>();
+        context.Setup(c => c.FileManager).Returns(Files());
+        var export = new ScriptClosedCaptionSamiExport(new Mock<IScriptRecord>().Object, path, context.Object);
+
+        using (var writer = new StreamWriter(path))
+        {
+            Call(export, "WriteLine", new TranscriptLine { Text = "Good morning." }, null, 1,
+                new TimeRange(TimeSpan.FromTicks(25_005_000), TimeSpan.FromSeconds(5)), writer);
+        }
+
+        Assert.Contains("<SYNC Start=2500><P Class=ENCC>Good morning.", File.ReadAllText(path));
+    }
+
+    [Fact]
+    public void A_case_activity_export_onto_an_existing_file_replaces_it()
+    {
+        var path = Path.Combine(_folder, "activity.csv");
+        CaseActivityCsvExport.Export(Array.Empty<CaseActivity>(), Array.Empty<User>(), path, Files(), ExecutionStatus.None);
+        CaseActivityCsvExport.Export(Array.Empty<CaseActivity>(), Array.Empty<User>(), path, Files(), ExecutionStatus.None);
+
+        Assert.Equal(["Time,Machine,User,Activity,Details"], File.ReadAllLines(path));
+    }
+
+    [Fact]
+    public void A_delimited_line_keeps_an_empty_first_field_in_its_place()
+    {
+        var file = new DelimitedTextFile(Path.Combine(_folder, "names.txt"), Files());
+
+        Assert.True(TextLine.TryParse<DelimitedTextLine>("\tSmith", file, out var line));
+
+        Assert.Equal(["", "Smith"], line.Tokens);
+    }
+
+    [Fact]
+    public void A_number_is_written_to_xml_with_a_decimal_point_whatever_the_culture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var xml = new XmlSerializer().Serialize(new DataValue(2.5));
+
+            Assert.Equal("2.5", xml.Value);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
         }
     }
 
