@@ -40,10 +40,10 @@ public class CaseActivityCsvExport(IReadOnlyArray<CaseActivity> records, string 
             a => a.Details?.GetSummary() ?? string.Empty
         ];
 
-        // Writing opens in append mode, so an existing file keeps its rows and gets a second
-        // header line.
+        // Writing replaces any existing file, so the export always starts with a single header
+        // line.
         fileManager.EnsureFolder(System.IO.Path.GetDirectoryName(outputPath));
-        using StreamWriter writer = new(outputPath, true);
+        using StreamWriter writer = new(outputPath, false);
 
         writer.WriteLine(string.Join(",", header));
         // With no activity this is infinity, but the loop body never runs, and the value is reset
