@@ -49,12 +49,12 @@ public abstract class ClosedCaptionSamiExport<TRecord> : ClosedCaptionExport<TRe
             // SAMI uses only a start time in milliseconds; each caption stays until the next SYNC,
             // so range.End is not written.
             writer.WriteLine("\t  <SYNC Start={0}><P Class=ENCC Style=\"color: {1};\"><FONT Color=\"#{2}\">{3}",
-                range.Begin.TotalMilliseconds, hexColor, hexColor, line.Text);
+                (long)range.Begin.TotalMilliseconds, hexColor, hexColor, line.Text);
         }
         else
         {
             writer.WriteLine("\t  <SYNC Start={0}><P Class=ENCC>{1}",
-                range.Begin.TotalMilliseconds, line.Text);
+                (long)range.Begin.TotalMilliseconds, line.Text);
         }
     }
 }
