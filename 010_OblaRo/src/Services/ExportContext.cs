@@ -153,9 +153,13 @@ public class ExportContext : CaseScopedContext, IExportContext
 			}
 		}
 
+		// A designation group under a barcode already used by an annotation group is merged into
+		// that group, so all items sharing the barcode are renumbered together.
 		foreach (var conflicts in designations.GroupBy(t => t.Barcode, BarcodeComparer.Default).Where(g => g.Count() > 1))
 		{
-			conflictsByBarcode.Add(conflicts.Key, conflicts.ToReadOnly());
+			conflictsByBarcode[conflicts.Key] = conflictsByBarcode.TryGetValue(conflicts.Key, out var existing)
+				? existing.Concat(conflicts).Distinct().ToReadOnly()
+				: conflicts.ToReadOnly();
 		}
 
 		if (conflictsByBarcode.Count == 0)

@@ -129,10 +129,15 @@ namespace OblaRo.IO.Export
                 }
             }
 
-            // Adding a designation group under a barcode already used as a key by an annotation
-            // group throws, because Dictionary.Add rejects duplicate keys.
+            // A designation group under a barcode already used as a key by an annotation group is
+            // merged into that group, so all items sharing the barcode are renumbered together.
             foreach (var designationGroup in designations.GroupBy(t => t.Barcode, BarcodeComparer.Default).Where(g=>g.Count()  > 1))
-                conflictsByBarcode.Add(designationGroup.Key, designationGroup.ToReadOnly());
+            {
+                if (conflictsByBarcode.TryGetValue(designationGroup.Key, out var existingGroup))
+                    conflictsByBarcode[designationGroup.Key] = existingGroup.Concat(designationGroup).Distinct().ToReadOnly();
+                else
+                    conflictsByBarcode.Add(designationGroup.Key, designationGroup.ToReadOnly());
+            }
 
             // Nothing to reassign
 
