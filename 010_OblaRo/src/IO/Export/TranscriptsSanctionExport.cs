@@ -88,6 +88,7 @@ namespace OblaRo.IO.Export
                 {
                     using (Process process = Process.Start(startInfo))
                     {
+                        process.StandardOutput.ReadToEnd();
                         process.WaitForExit();
                         // Exit codes 0 and 1 both count as success; any other code fails the
                         // export.
