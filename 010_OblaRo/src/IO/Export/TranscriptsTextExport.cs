@@ -31,6 +31,7 @@ namespace OblaRo.IO.Export
             bool includePageNumbers = ExportContext.Settings.IncludePageNumbersInTranscriptTextExport;
             bool includePageBreaks = ExportContext.Settings.IncludePageBreaksInTranscriptTextExport;
             bool includeTimeStamps = ExportContext.Settings.IncludeTimestampsInTranscriptTextExport;
+            bool append = false;
 
             foreach (Deposition deposition in Records)
             {
@@ -42,8 +43,9 @@ namespace OblaRo.IO.Export
 
                 FileManager.EnsureFolder(System.IO.Path.GetDirectoryName(Path)!); // Make sure there is an output folder
 
-                using (var fileStream = new StreamWriter(Path))
+                using (var fileStream = new StreamWriter(Path, append))
                 {
+                    append = true;
                     int lastPageWritten = 0;
 
                     foreach (TranscriptLine transcriptLine in transcriptLines)
