@@ -386,16 +386,17 @@ namespace OblaRo.IO
 			paths = paths!.Distinct(OblaRoContext.Paths.Comparer).ToArray();
 
 			// This tries prefixes from longest to shortest, taken from the first path, and keeps
-			// the first one every path starts with; the match is by character, so it can end
-			// partway through a folder name, and the comparison is case-sensitive.
-			var longest = Enumerable.Range(0, paths!.Min(s => s.Length)).Reverse().Select(len => new 
+			// the first one every path starts with at a folder boundary, compared with the path
+			// comparer.
+			var longest = Enumerable.Range(0, paths!.Min(s => s.Length) + 1).Reverse().Select(len => new 
 			{
 				len,
 				possibleMatch = paths.First().Substring(0, len)
 			});
 
 			var match = longest.Where(a =>
-				paths.All(f => f.StartsWith(a.possibleMatch))
+				a.len == 0 || paths.All(f => OblaRoContext.Paths.Comparer.Equals(f.Substring(0, a.len), a.possibleMatch) &&
+					(f.Length == a.len || PathHelper.PathSeparators.Contains(f[a.len])))
 			);
 
 			var commonPrefix = match.Select(a => a.possibleMatch).First();
@@ -1188,13 +1189,13 @@ namespace OblaRo.IO
 				status.Message = $"Copying \"{Path.GetFileName(from)}\"...";
 
 				// Copying a file onto itself would truncate it through FileMode.CreateNew, so the
-				// copy is skipped; this returns from the whole batch, and any remaining pairs are
-				// not copied.
+				// copy is skipped and the batch moves on to the next pair.
 				if (OblaRoContext.Paths.Comparer.IsSameFile(from, to))
 				{
 					// No need to copy same file to itself
-					status.SetPercentComplete(1);
-					return Task.CompletedTask;
+					progress += step;
+					status.SetPercentComplete(progress, 1);
+					continue;
 				}
 
 				var buffer = new byte[1_048_576];
@@ -1434,8 +1435,8 @@ namespace OblaRo.IO
 						using (var inStream = response.GetResponseStream())
 						{
 							// The loop relies on ContentLength; when the server sends no length,
-							// total is -1 and the loop body never runs.
-							while (count < total)
+							// total is -1 and the loop reads until the stream ends.
+							while (total < 0 || count < total)
 							{
 								status.ThrowIfCancellationRequested();
 								var length = inStream.Read(buffer, 0, bufSize);

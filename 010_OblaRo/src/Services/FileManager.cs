@@ -443,17 +443,18 @@ namespace OblaRo.Services
             // differently count once.
             paths = paths.SelectDistinctToArray(Paths.Comparer);
 
-            // Tries prefix lengths from the shortest path's length minus 1 down to 0 and keeps the
-            // longest prefix shared by all paths. The match is by characters, not by segments.
-            // "C:\ab" and "C:\ac" give "C:\a", then a separator is appended.
-            string match = Enumerable.Range(0, paths.Min(s => s.Length))
+            // Tries prefix lengths from the shortest path's length down to 0 and keeps the longest
+            // prefix shared by all paths, compared with the path comparer, that ends at a folder
+            // boundary. "C:\ab\x" and "C:\ac\y" give "C:", then a separator is appended.
+            string match = Enumerable.Range(0, paths.Min(s => s.Length) + 1)
                                 .Reverse()
                                 .Select(len => new
                                 {
                                     len,
                                     possibleMatch = paths.First().Substring(0, len)
                                 })
-                                .Where(a => paths.All(f => f.StartsWith(a.possibleMatch)))
+                                .Where(a => a.len == 0 || paths.All(f => Paths.Comparer.Equals(f.Substring(0, a.len), a.possibleMatch) &&
+                                    (f.Length == a.len || IO.PathHelper.PathSeparators.Contains(f[a.len]))))
                                 .Select(a => a.possibleMatch)
                                 .First();
 
@@ -1217,11 +1218,13 @@ namespace OblaRo.Services
 
                 status.Message = $"Copying \"{Path.GetFileName(sourcePath)}\"...";
 
-                // Copying a file onto itself is treated as already done and reports full progress.
+                // Copying a file onto itself is treated as already done, and the batch moves on to
+                // the next pair.
                 if (Paths.Comparer.IsSameFile(sourcePath, destinationPath))
                 {
-                    status.SetPercentComplete(1);
-                    return Task.CompletedTask;
+                    ofs += inc;
+                    status.SetPercentComplete(ofs);
+                    continue;
                 }
 
                 // A 1 MiB buffer (1 << 20 = 1,048,576 bytes) is reused for every block of this
@@ -1452,8 +1455,9 @@ namespace OblaRo.Services
                 using FileStream outFile = File.Create(paths.To.LocalPath);
                 using Stream inFileStream = response.GetResponseStream();
 
-                // If we have a real content length, monitor progress
-                while (totalBytesRead < contentLength)
+                // If we have a real content length, monitor progress; without one (-1) the stream
+                // is read to its end.
+                while (contentLength < 0 || totalBytesRead < contentLength)
                 {
                     status.ThrowIfCancellationRequested();
 
