@@ -28,6 +28,11 @@ namespace OblaRo.IO
                 ((FilesystemItem<TSelf>?) this.Owner)?.OnChildCollectionChanged(items, this.ReadOnly);
             }
         }
+
+        private sealed class OwnedChildList : FilesystemItemListInternal
+        {
+            public OwnedChildList(TSelf owner) : base(owner) { }
+        }
         #endregion
 
         #region Fields
@@ -58,7 +63,7 @@ namespace OblaRo.IO
         #region Constructors
         protected FilesystemItem(IFileManager fileManager)
         {
-            _children = new Lazy<ObservableList<IFilesystemItem>>();
+            _children = new Lazy<ObservableList<IFilesystemItem>>(() => new OwnedChildList((TSelf)this));
             this.FileManager = fileManager;
         }
         #endregion
