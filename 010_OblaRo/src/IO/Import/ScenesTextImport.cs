@@ -348,9 +348,9 @@ namespace OblaRo.IO.Import
 					if (scene.Attachment is Designation assetToMatch)
 					{ assetsToMatch.Add(assetToMatch); }
 				}
-				// Add throws if a script ID is already a key. This happens when the same ID is
-				// replaced twice in one import.
-				ReplacedScenesByOriginalParentId.Add(mediaScript.Id, mediaScript.Children.ToList());
+				// An entry left when the same ID was replaced earlier in this import is
+				// overwritten.
+				ReplacedScenesByOriginalParentId[mediaScript.Id] = mediaScript.Children.ToList();
 			}
 			// Loads the designations' children so their links can be cloned onto the new
 			// designations in CreateChild.
