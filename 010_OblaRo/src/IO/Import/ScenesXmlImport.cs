@@ -164,7 +164,7 @@ namespace OblaRo.IO.Import
 			var links = new List<Link>();
 			var segments = new List<ISegmentRecord>();
 
-			var sceneDtosByClipRecord = new Dictionary<IClipRecord, SceneDto>();
+			var sceneDtosByClipRecord = new List<KeyValuePair<IClipRecord, SceneDto>>();
 
 			foreach (var sceneDto in sceneDtos)
 			{
@@ -304,7 +304,7 @@ namespace OblaRo.IO.Import
 								if (existingClip != null)
 								{
 									sceneDto.AttachmentMediaId = existingClip.MediaId.ToString();
-									sceneDtosByClipRecord.Add(existingClip, sceneDto);
+									sceneDtosByClipRecord.Add(new KeyValuePair<IClipRecord, SceneDto>(existingClip, sceneDto));
 									continue;
 								}
 							}
@@ -335,7 +335,7 @@ namespace OblaRo.IO.Import
 						// child.
 						segment.Children.Add(clipRecord);
 
-						sceneDtosByClipRecord.Add(clipRecord, sceneDto);
+						sceneDtosByClipRecord.Add(new KeyValuePair<IClipRecord, SceneDto>(clipRecord, sceneDto));
 
 						if (clipRecord is Designation)
 						{
@@ -459,9 +459,9 @@ namespace OblaRo.IO.Import
 			var nameLessHighlighterIds = missingHighlighterIds.Except(namedHighlighterIds).ToList();
 
 			var newHighlighters = new List<Highlighter>();
-			// Max throws when the highlighter collection is empty. New highlighters are numbered
+			// An empty highlighter collection counts as display order 0. New highlighters are numbered
 			// after the current highest display order.
-			int displayOrder = highlighters.Max(h => h.DisplayOrder) + 1;
+			int displayOrder = highlighters.Select(h => h.DisplayOrder).DefaultIfEmpty().Max() + 1;
 			foreach (var missingHighlighterId in missingHighlighterIds)
 			{
 				var newHighlighter = ImportContext.Repository.CreateRecord<Highlighter>();
