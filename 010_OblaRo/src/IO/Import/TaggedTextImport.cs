@@ -197,9 +197,9 @@ public abstract class TaggedTextImport<TParent, TChild> : TaggedTextImport
       {
          throw;
       }
-      catch(Exception ex)
+      catch(Exception)
       {
-         status.Exceptions.AddImportExceptions(ex, this);
+         throw;
       }
    }
 
