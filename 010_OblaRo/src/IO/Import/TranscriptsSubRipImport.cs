@@ -92,7 +92,7 @@ namespace OblaRo.IO.Import
                     {
                         //During this sequence we are looking for the current line number
 
-                        if (int.TryParse(s, out var res) && lineSequence == res)
+                        if (int.TryParse(s, out var res) && res >= lineSequence)
                         {
                             foundLine = true;
                         }
