@@ -139,9 +139,9 @@ namespace OblaRo.IO.Import
             // stored as a new line.
             if(PreviousImportedLine?.TranscriptLineNumber == line.TranscriptLineNumber)
             {
-                // Continuations are dropped once the page number reaches LinesPerPage; with
+                // Continuations are dropped once the line number passes LinesPerPage; with
                 // LinesPerPage at zero every continuation is dropped.
-                if(LinesPerPage <= line.TranscriptPageNumber)
+                if(LinesPerPage < line.TranscriptLineNumber)
                 {
                     return Task.CompletedTask;
                 }
@@ -224,15 +224,16 @@ namespace OblaRo.IO.Import
 
             //Determine lines per page by measuring page sizes
             int linesPerPage = LinesPerPage;
-            // LinesPerPage ends up as the smallest highest line number over all numbered pages, so
-            // a single short page lowers it for the whole transcript.
+            // LinesPerPage ends up as the smallest highest line number over all numbered pages
+            // except the last, which may end early.
+            int lastPageNumber = lines.Max(l => l.TranscriptPageNumber);
             var zones =
                 from l in lines
                 group l by l.TranscriptPageNumber;
             foreach(var eachZone in zones)
             {
                 int pageNumber = eachZone.Key;
-                if(pageNumber == 0)
+                if(pageNumber == 0 || pageNumber == lastPageNumber)
                 {
                     continue;
                 }
@@ -285,6 +286,7 @@ namespace OblaRo.IO.Import
             {
                 DeponentFirstName = transcriptInfo.Value.DeponentFirstName;
                 DeponentLastNameOrTranscriptName = transcriptInfo.Value.DeponentLastName;
+                IsNonDepoTranscript = false;
             }
 
             TranscriptDate = transcriptInfo.Value.Date;
@@ -805,7 +807,7 @@ namespace OblaRo.IO.Import
             int begin, end, beginLineNumber, endLineNumber;
             int prev = beginIndex - 1;
             const int maxLinesToBackTrace = 5;
-            while(prev < lines.Count)
+            while(prev < lines.Count - 1)
             {
                 ++prev;
 
