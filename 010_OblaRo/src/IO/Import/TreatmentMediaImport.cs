@@ -283,7 +283,7 @@ namespace OblaRo.IO.Import
             var sources = GetSources(dto, false);
             // If any shared source is absent from this import, the match cannot be checked and a
             // new record is created.
-            if (dto.SharedTreatmentMediaIds?.Length != sources.Count)
+            if (sharedAnnotationCount != sources.Count)
             {
                 return new FindAnnotationRecordResult(null, isIdInUse);
             }
@@ -376,14 +376,14 @@ namespace OblaRo.IO.Import
                 // Shared IDs are reduced to parent IDs and compared in order, so the same set in a
                 // different order does not match.
                 var currentMediaIds = existing.GetSharedMediaIds().SelectDistinctToArray(i => i.Reduce(2));
-                var importTreatmentMediaIds = imported.SharedTreatmentMediaIds.Select(i => MediaId.TryParse(i, out var m) ? m.Reduce(2) : (MediaId?)null)
+                var importTreatmentMediaIds = imported.SharedTreatmentMediaIds?.Select(i => MediaId.TryParse(i, out var m) ? m.Reduce(2) : (MediaId?)null)
                     .WhereHasValue()
                     .Distinct(MediaIdComparer.Default)
-                    .ToArray();
-                var importClipMediaIds = imported.SharedClipMediaIds.Select(i => MediaId.TryParse(i, out var m) ? m.Reduce(2) : (MediaId?)null)
+                    .ToArray() ?? Array.Empty<MediaId>();
+                var importClipMediaIds = imported.SharedClipMediaIds?.Select(i => MediaId.TryParse(i, out var m) ? m.Reduce(2) : (MediaId?)null)
                     .WhereHasValue()
                     .Distinct(MediaIdComparer.Default)
-                    .ToArray();
+                    .ToArray() ?? Array.Empty<MediaId>();
 
                 var importedMediaIds = importTreatmentMediaIds.Concat(importClipMediaIds).ToArray();
 
@@ -404,7 +404,7 @@ namespace OblaRo.IO.Import
                 var currentLayout = exisitingDto?.ParentLayout?.Create();
 
                 // Check that the layouts are equivalent
-                if (currentLayout is null && existingDrawing.ParentLayout is null)
+                if (currentLayout is null && importedDrawing.ParentLayout is null)
                 {
                     // Layouts are equivalent since they're both null
                 }
