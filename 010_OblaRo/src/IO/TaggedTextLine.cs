@@ -100,7 +100,7 @@ namespace OblaRo.IO
             if (!string.IsNullOrWhiteSpace(line))
             {
                 line = line.Trim();
-                if (!line.StartsWith(file.CommentPrefix))
+                if (file.CommentPrefix == null || !line.StartsWith(file.CommentPrefix))
                 {
                     return true;
                 }
