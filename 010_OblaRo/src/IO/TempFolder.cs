@@ -52,9 +52,8 @@ namespace OblaRo.IO
 
         public TempFolder AddSubfolder()
         {
-            // GeneratePath roots at the temp root, so Path.Combine discards this folder's path and
-            // the "subfolder" is created beside it, not inside it.
-            var folder = new TempFolder(EnsureSubfolder(GeneratePath(null, FileManager)), true, FileManager);
+            // The subfolder gets a GUID name and is created inside this folder.
+            var folder = new TempFolder(EnsureSubfolder(Guid.NewGuid().ToString("N")), true, FileManager);
             return folder;
         }
 
