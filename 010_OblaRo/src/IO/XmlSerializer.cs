@@ -1,5 +1,6 @@
 using OblaRo.Data;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -73,8 +74,8 @@ namespace OblaRo.IO
                 {
                     if (!value.TryGetDouble(out var d))   { return null; }
                     // Up to six decimals with trailing zeros dropped, for example 2.50 becomes
-                    // "2.5" and 1.0000001 becomes "1"; formatting uses the current culture.
-                    return new XElement(name) { Value = d.ToString("0.######") };
+                    // "2.5" and 1.0000001 becomes "1"; formatting uses the invariant culture.
+                    return new XElement(name) { Value = d.ToString("0.######", CultureInfo.InvariantCulture) };
                 }
 
                 case DataValueType.Object:
