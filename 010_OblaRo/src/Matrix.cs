@@ -117,7 +117,17 @@ public readonly struct Matrix : IMatrix, ITransform, IEquivalence
         return obj is Matrix m && Equals(this, m);
     }
 
-    public override int GetHashCode() => _m?.GetHashCode() ?? Identity.GetHashCode();
+    public override int GetHashCode()
+    {
+        var hash = new HashCode();
+
+        foreach (var value in ToColumnMajorArray())
+        {
+            hash.Add(value);
+        }
+
+        return hash.ToHashCode();
+    }
 
     public override string ToString() => MatrixHelper.AsString(ToColumnArrays());
 
