@@ -98,6 +98,8 @@ namespace OblaRo.Media
             destination.StartTime = StartTime;
             destination.Duration = Duration;
             destination.Format = Format;
+            destination.Bytes = Bytes;
+            destination.FormatDescription = FormatDescription;
             // A deep copy clones the stream list, and the audio and video streams are then taken
             // from that cloned list, so they stay the same objects as its elements.
             destination.Streams = deepCopy

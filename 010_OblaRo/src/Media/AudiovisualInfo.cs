@@ -17,6 +17,8 @@ namespace OblaRo.Media
             // Any copy is marked as having a valid duration, whatever this instance's flag says.
             destination.IsDurationValid = true;
             destination.Format = Format;
+            destination.Bytes = Bytes;
+            destination.FormatDescription = FormatDescription;
 
             // A deep copy clones the stream list first, so the video and audio streams are taken
             // from that cloned list and stay the same objects as its entries; they are cloned on
