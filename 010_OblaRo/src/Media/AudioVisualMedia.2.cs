@@ -381,6 +381,12 @@ namespace OblaRo.Media
                     player.PositionChanged -= HandlePlayerPositionChanged;
                     player.Dispose();
                 }
+                if (_continuousSeekIntervalTimer != null)
+                {
+                    _continuousSeekIntervalTimer.Dispose();
+                    _continuousSeekIntervalTimer = null;
+                }
+                ContinuousSeekRate = null;
                 PlaybackState = PlaybackState.NotInitialized;
             }
         }
@@ -873,8 +879,7 @@ namespace OblaRo.Media
             // them and forward seek is possible.
             if (canSeekForward && SmoothPlaybackRateRange.Contains(rate))
             {
-                await PlayInternal(rate);
-                return true;
+                return await PlayInternal(rate);
             }
 
             if ((rate > 0 && !canSeekForward) || (rate < 0 && !canSeekBackward))

@@ -279,8 +279,7 @@ namespace OblaRo.Media
             // instead.
             if ((canSeekForward && SmoothPlaybackRateRange.Contains(rate)))
             {
-                await PlayInternal(rate);
-                return true;
+                return await PlayInternal(rate);
             }
 
             // A direction is refused once the media sits at that end. For example, rewinding is
@@ -518,6 +517,12 @@ namespace OblaRo.Media
                 }
 
                 Player = null;
+                if (_continuousSeekIntervalTimer != null)
+                {
+                    _continuousSeekIntervalTimer.Dispose();
+                    _continuousSeekIntervalTimer = null;
+                }
+                ContinuousSeekRate = null;
                 PlaybackState = OblaRo.Drawing.Animation.PlaybackState.NotInitialized;
             }
 
