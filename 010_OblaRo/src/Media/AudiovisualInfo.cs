@@ -14,8 +14,8 @@ namespace OblaRo.Media
 
             destination.StartTime = StartTime;
             destination.Duration = Duration;
-            // Any copy is marked as having a valid duration, whatever this instance's flag says.
-            destination.IsDurationValid = true;
+            // The copy keeps this instance's duration validity flag.
+            destination.IsDurationValid = IsDurationValid;
             destination.Format = Format;
             destination.Bytes = Bytes;
             destination.FormatDescription = FormatDescription;
@@ -112,6 +112,9 @@ namespace OblaRo.Media
             destination.AverageFramePerSecond = AverageFramePerSecond;
             destination.BitsPerSecond = BitsPerSecond;
             destination.RotationDegreesClockwise = RotationDegreesClockwise;
+            destination.PixelFormat = PixelFormat;
+            destination.SampleAspect = SampleAspect;
+            destination.DisplayAspect = DisplayAspect;
         }
 
         public VideoCodec Codec { get; set; }
