@@ -258,7 +258,14 @@ namespace OblaRo.Media
             {
                 try
                 {
-                    Initialize(position, token);
+                    Initialize(position, token).ContinueWith(t =>
+                    {
+                        // A fault or cancel after Initialize's first await completes Open the same way.
+                        if (t.IsCanceled)
+                            Open.TrySetCanceled();
+                        else if (t.IsFaulted)
+                            Open.TrySetException(t.Exception!.InnerExceptions);
+                    }, TaskScheduler.Default);
                 }
                 catch (OperationCanceledException)
                 {
