@@ -131,9 +131,9 @@ namespace OblaRo.Media
                 {
                     var thresh = threshold.Value;
                     // Rounds up to the next power of the factor; for example, min 240, factor 2
-                    // and 1000 give 2^3, so 1920. The division is integer division and truncates
-                    // first.
-                    var power = Math.Ceiling(Math.Log(verticalResolution / minVerticalResolution, thresh));
+                    // and 1000 give 2^3, so 1920. Heights below the minimum give the
+                    // minimum.
+                    var power = Math.Ceiling(Math.Log(Math.Max(1.0, (double) verticalResolution / minVerticalResolution), thresh));
                     var res = minVerticalResolution * (float) Math.Pow((double) thresh, power);
 
                     // Constrain the value to the max value
