@@ -609,7 +609,7 @@ namespace OblaRo.Windows.Media
             {
                 if (i2 - i1 <= 1)
                 {
-                    return IsPeakAtTime(time, i1) ? i1 : -1;
+                    return IsPeakAtTime(time, i1) ? i1 : IsPeakAtTime(time, i2) ? i2 : -1;
                 }
                 var midIndex = (i1 + i2) / 2;
                 var midTime = Peaks[midIndex].Time;

@@ -29,11 +29,10 @@ public class PeakCache
     /// </summary>
     private int FindFirstPeakIndex(TimeSpan time, int i1, int i2)
     {
-        // When at most two entries remain, only i1 is tested, so a match at i2 in that final pair
-        // is missed and -1 is returned.
+        // When at most two entries remain, i1 and then i2 are tested directly.
         if (i2 - i1 <= 1)
         {
-            return IsPeakAtTime(time, i1) ? i1 : -1;
+            return IsPeakAtTime(time, i1) ? i1 : IsPeakAtTime(time, i2) ? i2 : -1;
         }
 
         int mid = (i1 + i2) / 2;
