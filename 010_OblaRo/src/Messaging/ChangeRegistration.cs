@@ -44,7 +44,7 @@ public class ChangeRegistration<TMessage> : ChangeRegistration
                 }
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
             // Task.FromCanceled accepts only a token that is already canceled.
             return Task.FromCanceled(token);
