@@ -340,7 +340,7 @@ public static class AnnotationRecordExtensions
 
         var attrs = r.Attributes;
         if (attrs != null)
-            count = attrs.SharedTreatments?.Length ?? attrs.SharedClips?.Length ?? 0;
+            count = (attrs.SharedTreatments?.Length ?? 0) + (attrs.SharedClips?.Length ?? 0);
 
         if (includeThis) ++count;
 
