@@ -30,6 +30,7 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
 
     private int _childCount;
     private TaskCompletionSource _loadChildren = new TaskCompletionSource();
+    private TaskCompletionSource _loadingChildren;
 
     private int _isInvalidatingChildren;
 
@@ -239,6 +240,7 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
 
         // wait on children to load from another thread, only if this isn't the thread doing the loading
         var hasLocked = false;
+        TaskCompletionSource loading;
         // Only one caller becomes the loader; the flag is tested and set under SyncLock so two
         // threads cannot both start a load.
         using (TimedLocker.Lock(SyncLock))
@@ -248,14 +250,17 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
                 // don't await at this point (we're inside a lock)
                 hasLocked = true;
                 IsLoadingChildren = true;
+                _loadingChildren = _loadChildren;
             }
+
+            loading = _loadingChildren;
         }
 
-        // Callers that did not take the loading role wait on the current source, so they observe
+        // Callers that did not take the loading role wait on the loader's source, so they observe
         // the loader's result or exception.
         if (!hasLocked)
         {
-            await _loadChildren.Task;
+            await loading.Task;
             return;
         }
 
@@ -271,18 +276,20 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
 
             // Completing the source releases any callers awaiting it in the branch above and makes
             // HasLoadedChildren true.
-            _loadChildren.TrySetResult();
+            loading.TrySetResult();
         }
         catch (Exception ex)
         {
-            // this is thrown in the next attempt to read the children
+            // this is passed to any waiters and rethrown to this caller
             using (TimedLocker.Lock(SyncLock))
             {
                 // Waiters get the exception, and a fresh source replaces the failed one, so the
                 // next call starts a new load instead of seeing a completed task.
-                _loadChildren.TrySetException(ex);
+                loading.TrySetException(ex);
                 _loadChildren = new TaskCompletionSource();
             }
+
+            throw;
         }
         finally
         {

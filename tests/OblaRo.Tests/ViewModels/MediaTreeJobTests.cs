@@ -39,6 +39,19 @@ public class MediaTreeJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_failed_read_of_a_documents_pages_fails_the_call_and_leaves_them_to_be_read_again()
+    {
+        var data = _host.Container.Resolve<IDataContext>();
+        var document = new Document(data) { Id = "EX-1", ChildCount = 2 };
+        var repo = new Mock<IRepositoryReadContext> { DefaultValue = DefaultValue.Mock };
+        repo.Setup(r => r.LoadChildren(It.IsAny<IReadOnlyList<IParentRecord>>(), It.IsAny<CancellationToken>()))
+            .ThrowsAsync(new IOException("The database is locked."));
+
+        await Assert.ThrowsAsync<IOException>(() => document.GetChildren(repo.Object));
+        Assert.False(document.HasLoadedChildren);
+    }
+
+    [Fact]
     public async Task Documents_tab_shows_the_cases_documents_and_a_documents_pages()
     {
         var data = _host.Container.Resolve<IDataContext>();
