@@ -230,8 +230,8 @@ public readonly struct DatabaseId : IComparable<DatabaseId>, IEquatable<Database
     public override bool Equals(object? obj) =>
         obj is DatabaseId id && Equals(id);
     /// <summary>
-    /// Orders by root type name, then key by key along the ancestors, then by depth, then by own
-    /// key, so "3.7" sorts before "3.7.1" and "3.7.1" before "3.8".
+    /// Orders by root type name, then key by key along the path, then by depth when one path is a
+    /// prefix of the other, so "3.7" sorts before "3.7.1" and "3.7.1" before "3.8".
     /// </summary>
     public int CompareTo(DatabaseId other)
     {
@@ -248,10 +248,15 @@ public readonly struct DatabaseId : IComparable<DatabaseId>, IEquatable<Database
                 is var nonzero and not 0) return nonzero;
         }
 
-        // if all ancestors equal, shorter path comes first
+        // if shared ancestors equal, compare the next key; on a prefix, shorter path comes first
         if (ancestors.Count != otherAncestors.Count)
-            return Comparer<int>.Default.Compare(
+        {
+            int next = ancestors.Count < otherAncestors.Count
+                ? Comparer<int>.Default.Compare(PrimaryKey, otherAncestors[count])
+                : Comparer<int>.Default.Compare(ancestors[count], other.PrimaryKey);
+            return next != 0 ? next : Comparer<int>.Default.Compare(
                 ancestors.Count, otherAncestors.Count);
+        }
 
         // if paths equal, compare primary keys
         return Comparer<int>.Default.Compare(PrimaryKey, other.PrimaryKey);
