@@ -27,8 +27,8 @@ namespace OblaRo.Models
 			{
 				int i;
 				bool wasReplaced;
-				// Paths are cut repeatedly until no marker remains past the start, so nested or
-				// repeated markers are all shortened. A marker at index zero is left in place,
+				// Paths are cut repeatedly until no marker remains past the start of its path, so nested or
+				// repeated markers are all shortened. A marker that already begins its path is left in place,
 				// which ends the loop.
 				while(true)
 				{
@@ -37,16 +37,18 @@ namespace OblaRo.Models
 					i = details.LastIndexOf( _stripPrefix1 );
 					if(i > 0)
 					{
-						wasReplaced = true;
+						string shortened = ShortenPaths( details, _stripPrefix1, i );
+						wasReplaced |= shortened != details;
 						// For example, "C:/x/OblaRo/a.cs" becomes "/OblaRo/a.cs".
-						details = $"/OblaRo/{details[(i + _stripPrefix1.Length)..]}";
+						details = shortened;
 					}
 
 					i = details.LastIndexOf( _stripPrefix2 );
 					if (i > 0)
 					{
-						wasReplaced = true;
-						details = $"\\OblaRo\\{details[(i + _stripPrefix2.Length)..]}";
+						string shortened = ShortenPaths( details, _stripPrefix2, i );
+						wasReplaced |= shortened != details;
+						details = shortened;
 					}
 
 					if (wasReplaced is false)
@@ -99,6 +101,17 @@ namespace OblaRo.Models
 		}
 
 		#endregion
+
+		private static string ShortenPaths(string details, string marker, int i)
+		{
+			while (i > 0)
+			{
+				int start = details.LastIndexOfAny( new[] { ' ', '\t', '\r', '\n' }, i - 1 ) + 1;
+				details = details[..start] + details[i..];
+				i = start > 0 ? details.LastIndexOf( marker, start - 1 ) : -1;
+			}
+			return details;
+		}
 
 		private static readonly string _stripPrefix1 = "/OblaRo/";
 		private static readonly string _stripPrefix2 = @"\OblaRo\";

@@ -73,6 +73,20 @@ public class LoggerTests
     }
 
     [Fact]
+    public void An_exceptions_details_keep_its_text_and_every_frame_with_paths_cut_back_to_the_project_folder()
+    {
+        var details = "System.IO.IOException: The case folder is read-only.\r\n"
+            + "   at OblaRo.IO.Save() in C:\\build\\OblaRo\\IO\\Save.cs:line 12\r\n"
+            + "   at OblaRo.Commands.Run() in C:\\build\\OblaRo\\Commands\\Run.cs:line 40";
+
+        var message = new LogMessage("The case folder is read-only.", details, LogLevel.Error, LogAspect.IO_Filesystem);
+
+        Assert.Equal("System.IO.IOException: The case folder is read-only.\r\n"
+            + "   at OblaRo.IO.Save() in \\OblaRo\\IO\\Save.cs:line 12\r\n"
+            + "   at OblaRo.Commands.Run() in \\OblaRo\\Commands\\Run.cs:line 40", message.Details);
+    }
+
+    [Fact]
     public async Task Rolling_starts_a_new_file_and_keeps_only_as_many_files_as_the_settings_allow()
     {
         var folder = Directory.CreateTempSubdirectory("oblaro-log").FullName;
