@@ -220,6 +220,12 @@ public readonly struct MediaId : IComparable<MediaId>, IEquatable<MediaId>
 			idParts[0] = RemoveInvalidIdChars(idParts[0]);
 		}
 
+		if (options.HasFlag(MediaIdParseOption.RemoveLeadingZeroes))
+		{
+			string trimmed = idParts[0].TrimStart('0');
+			idParts[0] = trimmed.Length > 0 ? trimmed : EmptyL1Id;
+		}
+
 		try
 		{
 			switch (idParts.Length)
