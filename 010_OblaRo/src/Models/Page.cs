@@ -66,7 +66,7 @@ namespace OblaRo.Models
         private int? GetPageNumberFromFilename() => Filename is not null && Filename.StartsWith(":") && int.TryParse(Filename[1..], out int index) ? index : null;
         private bool IsFileShared => Parent?.IsFileShared ?? false;
         public bool IsMultiPageFile => IsFileShared;
-        public override bool OwnsFile => IsFileShared;
+        public override bool OwnsFile => !IsFileShared;
         /// <summary>
         /// Matches both ".tif" and ".tiff", case-insensitively.
         /// </summary>
