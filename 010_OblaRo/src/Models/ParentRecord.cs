@@ -133,6 +133,7 @@ namespace OblaRo.Models
                     _loadChildren.TrySetException(ex);
                     _loadChildren = new TaskCompletionSource();
                 }
+                throw;
             }
             finally
             {
