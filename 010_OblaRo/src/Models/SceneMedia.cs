@@ -67,8 +67,8 @@ public abstract class SceneBase<TSelf, TAttr, TParent> : L2Media<TSelf, TAttr, T
     public override void CopyTo(TSelf destination, bool doNotCopyPrimaryKey, bool deepCopy)
     {
         base.CopyTo(destination, doNotCopyPrimaryKey, deepCopy);
-        // The destination shares the same attachment record, even on a deep copy.
-        destination.Attachment = Attachment;
+        // When present, the destination shares the same attachment record, even on a deep copy.
+        if (Attachment is not null) destination.Attachment = Attachment;
     }
     #endregion
 
