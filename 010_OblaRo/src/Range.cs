@@ -159,6 +159,9 @@ public readonly struct Range : IEquivalence
         if (!float.TryParse(values[1].Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out end))
             return false;
 
+        if (begin > end)
+            return false;
+
         // We have our range values, create the new tolerance.
         parsed = new Range(begin, end);
 
