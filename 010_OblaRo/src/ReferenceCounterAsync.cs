@@ -178,6 +178,9 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
 		// Snapshot of a teardown in progress; a new first-add must not start setup until it
 		// finishes.
 		System.Threading.Tasks.Task? removeLast;
+		// Set when a teardown at count one is running and no first-add is; the call then waits it
+		// out and starts over.
+		bool retryAfterRemoveLast;
 		// Cancellation is checked before anything is registered, so a call cancelled up front
 		// leaves no pending count behind.
 		using (var __ = _refLock.Lock(sourceDescriptor: nameof(AddReference)))
@@ -211,8 +214,19 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
 				}
 			}
 
+			// A teardown still running at count one is waited out without registering, and the
+			// add is then retried from the start.
+			retryAfterRemoveLast = (addFirstTcs == null) && (myAddFirstTcs == null) && (removeLast != null);
+
 			// Hold/Register pending add now before waiting.
-			_pendingAdds++;
+			if (!retryAfterRemoveLast) _pendingAdds++;
+		}
+
+		if (retryAfterRemoveLast)
+		{
+			try { await removeLast!; } catch { }
+			await AddReference(status);
+			return;
 		}
 
 		// Non-owner path: join the running first-add, or, when none runs, increment the count
@@ -257,6 +271,7 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
 		else
 		{
 			// Owner path: every exit must complete addFirstTcs, otherwise waiters block forever.
+			bool counted = false;
 			try
 			{
 				// Either await removal en-route, or cancel on cancellation requested.
@@ -295,6 +310,7 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
 					// From here on, adders take the non-owner path and RemoveReference can own a
 					// last-remove.
 					_refCount++; // Now referenced: visible to all other threads.
+					counted = true;
 
 					// The field is cleared only if it still holds this call's source, so a newer
 					// transition is never erased.
@@ -323,7 +339,7 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
 				using (var __ = _refLock.Lock(sourceDescriptor: nameof(AddReference)))
 				{
 					// Re-serialize addition of first reference.
-					_pendingAdds--;
+					if (!counted) _pendingAdds--;
 					// The same ownership check as on success; only this call's own marker may be
 					// cleared.
 					if (ReferenceEquals(_addFirstTcs, addFirstTcs))
@@ -338,8 +354,9 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
 
 				// Exit
 				addFirstTcs.TrySetCanceled();
-				// The count was never incremented, so a failed first-add leaves the counter at
-				// zero.
+				// An increment already made is released through the usual last-remove path, so a
+				// failed first-add leaves no reference of its own.
+				if (counted) await RemoveReference();
 				throw;
 			}
 			catch (System.Exception ex)
@@ -350,9 +367,9 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
 				using (var __ = _refLock.Lock(sourceDescriptor: nameof(AddReference)))
 				{
 					// Re-serialize addition of first reference.
-					_pendingAdds--;
+					if (!counted) _pendingAdds--;
 					// After a fault in AfterFirstReferenceAdded the marker is already null, so
-					// this clear is skipped and the count stays one.
+					// this clear is skipped and the reference is released below.
 					if (ReferenceEquals(_addFirstTcs, addFirstTcs))
 					{
 						// Signal this call interrupted: transition not in progress anymore.
@@ -365,6 +382,7 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
 
 				// Exit
 				addFirstTcs.TrySetException(ex);
+				if (counted) await RemoveReference();
 				// Waiters get this exception through TrySetException; the owner rethrows it with
 				// its original stack.
 				throw;
