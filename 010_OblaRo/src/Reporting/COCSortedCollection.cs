@@ -443,7 +443,7 @@ namespace OblaRo.Reporting
             string strList = "{";
             for (int ii = 0; ii < Count; ii++)
             {
-                strList += m_aList[ii].ToString();
+                strList += m_aList[ii]?.ToString();
                 if (ii != Count - 1)
                 {
                     strList += "; ";
