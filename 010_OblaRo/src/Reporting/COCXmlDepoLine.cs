@@ -94,8 +94,8 @@ namespace OblaRo.Reporting
             m_dVideoStart = 0.00;
             m_dVideoStop = 0.00;
             m_bIsEdited = false;
-            m_bIsSynched = true;
-            m_bIsRedacted = true;
+            m_bIsSynched = false;
+            m_bIsRedacted = false;
         }
 
         /// <summary>
