@@ -165,11 +165,11 @@ namespace OblaRo.Reporting
                 }
                 if ((strTmp = xpNavigator.GetAttribute(XML_ATTRIBUTE_DEPO_LINE_VIDEO_START, "")) != null && strTmp.Length > 0)
                 {
-                    m_dVideoStart = Convert.ToDouble(strTmp);
+                    m_dVideoStart = Convert.ToDouble(strTmp, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 if ((strTmp = xpNavigator.GetAttribute(XML_ATTRIBUTE_DEPO_LINE_VIDEO_STOP, "")) != null && strTmp.Length > 0)
                 {
-                    m_dVideoStop = Convert.ToDouble(strTmp);
+                    m_dVideoStop = Convert.ToDouble(strTmp, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 if ((strTmp = xpNavigator.GetAttribute(XML_ATTRIBUTE_DEPO_LINE_IS_EDITED, "")) != null && strTmp.Length > 0)
                 {

@@ -143,8 +143,8 @@ namespace OblaRo.Reporting
 		}
 		/// <summary>
 		/// Missing or empty attributes leave the current field values in place, so defaults ("0"
-		/// ID, -1 page-lines) survive partial XML. Conversion uses the current culture, so "1.5"
-		/// may fail where the decimal separator is a comma; any conversion error logs and returns
+		/// ID, -1 page-lines) survive partial XML. Times are parsed with the invariant culture,
+		/// matching ToXmlNode; any conversion error logs and returns
 		/// false, with earlier attributes already applied.
 		/// </summary>
 		public bool SetProperties(XPathNavigator xpNavigator)
@@ -165,12 +165,12 @@ namespace OblaRo.Reporting
 				strVal = xpNavigator.GetAttribute(XML_ATTRIBUTE_DEPO_VIDEO_START_TIME,"");
 				if (strVal != null && strVal.Length > 0)
 				{
-					m_dStartTime = System.Convert.ToDouble(strVal);
+					m_dStartTime = System.Convert.ToDouble(strVal, System.Globalization.CultureInfo.InvariantCulture);
 				}
 				strVal = xpNavigator.GetAttribute(XML_ATTRIBUTE_DEPO_VIDEO_STOP_TIME,"");
 				if (strVal != null && strVal.Length > 0)
 				{
-					m_dStopTime = System.Convert.ToDouble(strVal);
+					m_dStopTime = System.Convert.ToDouble(strVal, System.Globalization.CultureInfo.InvariantCulture);
 				}
 				strVal = xpNavigator.GetAttribute(XML_ATTRIBUTE_DEPO_VIDEO_FIRST_PGLN,"");
 				if (strVal != null && strVal.Length > 0)
