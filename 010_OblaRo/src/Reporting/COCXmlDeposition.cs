@@ -112,11 +112,11 @@ namespace OblaRo.Reporting
             {
                 if (bVideos)
                 {
-                    foreach (COCXmlDepoVideo iV in O.Videos)
+                    if (O.Transcript != null)
                     {
                         foreach (COCXmlDepoLine iT in O.Transcript)
                         {
-                            m_depoLines.Add(iT);
+                            m_depoLines.Add(new COCXmlDepoLine(iT));
                         }
                     }
                 }
