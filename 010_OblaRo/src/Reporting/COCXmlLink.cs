@@ -164,7 +164,7 @@ namespace OblaRo.Reporting
 					m_strSourceMediaID = strTemp;
 				
 				if((strTemp = xpNavigator.GetAttribute(XML_ATTRIBUTE_LINK_VIDEO_POSITION, "")) != null && strTemp.Length > 0)
-					m_dVideoPos = Convert.ToDouble(strTemp);
+					m_dVideoPos = Convert.ToDouble(strTemp, System.Globalization.CultureInfo.InvariantCulture);
 				
 				if((strTemp = xpNavigator.GetAttribute(XML_ATTRIBUTE_LINK_IS_TUNED, "")) != null && strTemp.Length > 0)
 					m_bIsTuned = AsBool(strTemp);
