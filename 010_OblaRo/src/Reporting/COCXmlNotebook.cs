@@ -92,9 +92,15 @@ namespace OblaRo.Reporting
         {
             XmlTextWriter xmlTextWriter = null;
             XmlNode xmlNode = null;
+            byte[] abOldFile = null;
 
             this.GetFileSpec();
             if (this.FileSpec.Length == 0)
+            {
+                return false;
+            }
+
+            if (m_notebookObjects == null)
             {
                 return false;
             }
@@ -103,6 +109,13 @@ namespace OblaRo.Reporting
             // is ignored, and the later write then overwrites the file or throws.
             if (System.IO.File.Exists(this.FileSpec))
             {
+                try
+                {
+                    abOldFile = System.IO.File.ReadAllBytes(this.FileSpec);
+                }
+                catch
+                {
+                }
                 try
                 {
                     System.IO.File.Delete(this.FileSpec);
@@ -116,6 +129,10 @@ namespace OblaRo.Reporting
             {
                 if (!Open(true))
                 {
+                    if (abOldFile != null)
+                    {
+                        System.IO.File.WriteAllBytes(this.FileSpec, abOldFile);
+                    }
                     return false;
                 }
                 if (m_notebookObjects == null)
