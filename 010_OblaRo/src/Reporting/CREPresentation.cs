@@ -67,10 +67,10 @@ namespace OblaRo.Reporting
                 {
                     if (!AddAttribute(xmlElement, XML_ATTRIBUTE_PRESENTATION_MEDIA_ID, MediaId)) break;
                     if (!AddAttribute(xmlElement, XML_ATTRIBUTE_PRESENTATION_NAME, Name)) break;
-                    // The deponent is written as an empty string here, not from the Deponent
-                    // property.
+                    // The deponent is taken from the Deponent property.
+                    strDeponent = Deponent;
                     if (!AddAttribute(xmlElement, XML_ATTRIBUTE_PRESENTATION_DEPONENT, strDeponent)) break;
-                    if (!AddAttribute(xmlElement, XML_ATTRIBUTE_PRESENTATION_DEPONENT, strDeponent)) break;
+                    if (!AddAttribute(xmlElement, XML_ATTRIBUTE_PRESENTATION_DEPOSITION_DATE, DepositionDate)) break;
                     // Written before the child lists, so the width reflects scene lines as they
                     // are when the XML is built.
                     if (!AddAttribute(xmlElement, XML_ATTRIBUTE_PRESENTATION_MAX_LINE_LENGTH, GetMaxLineLength())) break;
