@@ -47,6 +47,7 @@ namespace OblaRo.Reporting
 
         public CRGFile(IFileManager fileManager) : base()
         {
+            FileManager = fileManager;
             m_strRootName = XML_ROOT_NAME_REPORT;
             m_strExtension = CRGFile.REPORT_DEFAULT_FILE_EXTENSION;
             FillFormatter();
