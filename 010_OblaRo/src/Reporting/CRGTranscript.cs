@@ -84,7 +84,7 @@ namespace OblaRo.Reporting
             bool bSuccessful = false;
 
             if (ReportSettings != null)
-                reportSettings = (LegacyTranscriptReportSettings)ReportSettings;
+                reportSettings = ReportSettings as LegacyTranscriptReportSettings;
 
             // Maps the style to the names stored in saved files; any other style leaves the format
             // attribute empty.
