@@ -81,6 +81,17 @@ namespace OblaRo.Reporting.Legacy
                 }
                 bSuccessful = true;
             }
+            if (strXmlFileSpec.Length > 0)
+            {
+                try
+                {
+                    File.Delete(strXmlFileSpec);
+                }
+                catch (IOException e)
+                {
+                    Log.Handle(e, LogAspect.IO_Export);
+                }
+            }
             // On failure any partially loaded designation is cleared so a caller never receives
             // half-built data.
             if (!bSuccessful && xmlDesignation != null)
@@ -240,7 +251,7 @@ namespace OblaRo.Reporting.Legacy
                     }
 
                     // check for highlighter
-                    if ((reHighlighter = prReport.Highlighters.Find(-1, designationMedia.Limit.HighlighterId)) != null)
+                    if (designationMedia.Limit != null && (reHighlighter = prReport.Highlighters.Find(-1, designationMedia.Limit.HighlighterId)) != null)
                     {
                         reScene.Highlighter = reHighlighter.Number;
                         reHighlighter.Duration += dDuration;
@@ -275,7 +286,7 @@ namespace OblaRo.Reporting.Legacy
                             // Exhibits are deduplicated by barcode using BarcodeComparer, so
                             // differently cased or formatted barcodes that compare equal are added
                             // once.
-                            if (rePresentation.Exhibits != null && !rePresentation.Exhibits.OfType<CREExhibit>().Any(e => BarcodeComparer.Default.Equals(e.Barcode, cxExhibit.Id)))
+                            if (cxExhibit != null && rePresentation.Exhibits != null && !rePresentation.Exhibits.OfType<CREExhibit>().Any(e => BarcodeComparer.Default.Equals(e.Barcode, cxExhibit.Id)))
                                 rePresentation.Exhibits.Add(cxExhibit);
                         }
                         else
