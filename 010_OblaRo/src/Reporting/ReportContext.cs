@@ -105,9 +105,9 @@ public class ReportContext : CaseScopedContext, IReportContext {
                 // remembered.
                 string path = await ConfirmOutputFilePath(folderPath, filename, showApplyToAll: false);
 
-                await engine.Generate(reports, path, status);
+                string returnedPath = await engine.Generate(reports, path, status);
 
-                return path.AsReadOnlyArrayOf();
+                return returnedPath.AsReadOnlyArrayOf();
             }
             else { //create separate output file for each report (even if only one output selected)
                 var paths = new List<string>();

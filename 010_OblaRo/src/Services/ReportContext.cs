@@ -120,8 +120,8 @@ namespace OblaRo.Services
 				if (Settings is CombinedReportSettings { IsSingleFileOutput: true}) {
 					var filename = reports.First().FilenameWithoutExtension + engine.OutputFileExtension;
 					var filePath = await ConfirmOutputFilePath(folderPath, filename, showApplyToAll: false);
-					await engine.Generate(reports, filePath, status);
-					return filePath.AsReadOnlyArrayOf();
+					var returnedPath = await engine.Generate(reports, filePath, status);
+					return returnedPath.AsReadOnlyArrayOf();
 				}
 				
 				var paths = new List<string>();
