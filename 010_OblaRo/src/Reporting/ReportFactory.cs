@@ -133,7 +133,7 @@ namespace OblaRo.Reporting
 
             // The suffix distinguishes objection output from other report types built from the
             // same script. The name is sanitized before use as a filename.
-            var filename = $"{Settings.FilenameFormat.GetFilenameWithoutExtension(script)} Objection Report";
+            var filename = $"{settings.FilenameFormat.GetFilenameWithoutExtension(script)} Objection Report";
             var hasName = !string.IsNullOrWhiteSpace(script.Name);
 
             var coverPageOptions = new ReportCoverPageOptions
@@ -254,7 +254,7 @@ namespace OblaRo.Reporting
 
             var report = new DesignationReport(ReportContext.Paths)
             {
-                FilenameWithoutExtension = Settings.FilenameFormat.GetFilenameWithoutExtension(script),
+                FilenameWithoutExtension = settings.FilenameFormat.GetFilenameWithoutExtension(script),
                 CoverPage = cover,
                 Style = settings.Style,
                 PageHeader = hasName ? $"{script.Id} - {script.Name}" : script.Id,
