@@ -33,9 +33,9 @@ public static class ServiceRegistrationExtensions
 			// Any value other than SingleInstance means a new instance for each resolve.
 			if (instanceScope != ServiceInstanceScope.SingleInstance)
 			{
-				// With no aliases, As gets an empty array.
+				// With no aliases, the type is registered as itself.
 				builder.RegisterGeneric(type)
-					.As(aliases)
+					.As(aliases.Length == 0 ? new[] { type } : aliases)
 					.InstancePerDependency();
 			}
 			else
@@ -51,9 +51,9 @@ public static class ServiceRegistrationExtensions
 			// Same scope mapping as the generic branch.
 			if (instanceScope != ServiceInstanceScope.SingleInstance)
 			{
-				// With no aliases, As gets an empty array.
+				// With no aliases, the type is registered as itself.
 				builder.RegisterType(type)
-					.As(aliases)
+					.As(aliases.Length == 0 ? new[] { type } : aliases)
 					.InstancePerDependency();
 			}
 			else
