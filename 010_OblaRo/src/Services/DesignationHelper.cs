@@ -212,10 +212,9 @@ namespace OblaRo.Services
 			vm.AffectedDesignationsCaption = $"There {verb} {"designation".ToQuantity(affectedScenes.Count)} within the following lists/scripts that {verb} assigned one of the" + " removed highlighter IDs";
 			var scripts = affectedScripts.Select(d => d.Id).ToReadOnly();
 			vm.AssociatedScriptsCaption = scripts.Join(Str.Nl, 5);
-			vm.AssignHighlighter = true;
-			// The first edited highlighter is preselected as the reassignment target, so the
-			// edited list must not be empty here.
-			vm.SelectedHighlighter = editedHighlighterViewModels[0];
+			vm.AssignHighlighter = editedHighlighterViewModels.Count > 0;
+			// The first edited highlighter, if any, is preselected as the reassignment target.
+			vm.SelectedHighlighter = editedHighlighterViewModels.FirstOrDefault();
 
 			if (captions != null)
 			{
@@ -230,6 +229,9 @@ namespace OblaRo.Services
 			// Setup list of scenes to update (delete or set new highlighter ID)
 			if (vm.DeleteDesignations)
 				return RemovedHighlighterBehavior.FromDeleteAssociated(affectedScenes);
+
+			if (vm.SelectedHighlighter == null)
+				return RemovedHighlighterBehavior.FromCancel();
 
 			return RemovedHighlighterBehavior.FromReassignAssociated(vm.SelectedHighlighter.Item.Id, affectedScenes);
 		}
@@ -263,7 +265,7 @@ namespace OblaRo.Services
 				}
 				else
 				{
-					deposByScript.Add(s, new List<Deposition>(1) { depos[0] });
+					deposByScript.Add(s, depos.ToList());
 				}
 			}
 
