@@ -137,7 +137,16 @@ namespace OblaRo.Services
 			if (!isLoading)
 				return await highlightersPromise.Task;
 
-			highlighters = await OblaRoContext.Repository.Highlighters.SelectRecords();
+			try
+			{
+				highlighters = await OblaRoContext.Repository.Highlighters.SelectRecords();
+			}
+			catch (Exception ex)
+			{
+				_highlightersPromise = null;
+				highlightersPromise.TrySetException(ex);
+				throw;
+			}
 			highlighters = highlighters.OrderBy(h => h.Id).ToReadOnly();
 
 			// The result is published to waiting callers before the cache is stored. The promise
@@ -178,7 +187,16 @@ namespace OblaRo.Services
 			if (!isLoading)
 				return await depositionsPromise.Task;
 
-			depos = await OblaRoContext.Repository.Depositions.SelectRecords();
+			try
+			{
+				depos = await OblaRoContext.Repository.Depositions.SelectRecords();
+			}
+			catch (Exception ex)
+			{
+				_depositionsPromise = null;
+				depositionsPromise.TrySetException(ex);
+				throw;
+			}
 			depos = depos.OrderBy(
 				h => h.Id, IdComparer.Default).ToReadOnly();
 			// Every returned deposition must already carry its transcript. Later code reads
@@ -1207,7 +1225,7 @@ namespace OblaRo.Services
 			var firstIndex = lines.FindLineIndex(limit.PageLineRange.Begin);
 			var lastIndex = lines.FindLineIndex(limit.PageLineRange.End);
 
-			if (firstIndex < lastIndex || firstIndex < 0)
+			if (firstIndex > lastIndex || firstIndex < 0)
 				return false;
 
 			var first = lines[firstIndex];
