@@ -456,7 +456,7 @@ namespace OblaRo.Services
             cell1.Value = depo.Id;
             cell1.Style.HorizontalAlignment = ExcelHorizontalAlignment.Left;
             // Minutes are total minutes, not capped at 59. Example: 1 h 5 min 7 s prints "65:07".
-            cell2.Value = $"{duration.TotalMinutes:N0}:{duration.Seconds:00}";
+            cell2.Value = $"{(int)duration.TotalMinutes:N0}:{duration.Seconds:00}";
             cell2.Style.HorizontalAlignment = ExcelHorizontalAlignment.Right;
 
             return new RangeI(row, row);
