@@ -532,7 +532,7 @@ namespace OblaRo.Reporting
                 {
                     var testChars = newlineChars.ToList();
                     word = word.Substring( 0, newlineIndex );
-                    nextPos = position + word.Length + 1;
+                    nextPos = fullText.IndexOfAny( newlineChars, position ) + 1;
                     // testChars removes each newline character as it is used, so "\r\n" is taken
                     // as one break but "\n\n" leaves the second \n for the next line.
                     while( nextPos < fullText.Length && testChars.Contains( fullText[nextPos] ) )

@@ -557,7 +557,7 @@ namespace OblaRo.Services
                     // one newline but a blank line is kept.
                     var extraNewlines = newlines.ToList();
                     str = str.Substring(0, endOfLinePos);
-                    nextPos = position + str.Length + 1;
+                    nextPos = fullText.IndexOfAny(newlines, position) + 1;
                     while (nextPos < fullText.Length && extraNewlines.Contains(fullText[nextPos]))
                     {
                         extraNewlines.Remove(fullText[nextPos]);

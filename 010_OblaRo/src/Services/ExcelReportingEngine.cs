@@ -740,7 +740,7 @@ namespace OblaRo.Services
 			idCell.Style.HorizontalAlignment = OfficeOpenXml.Style.ExcelHorizontalAlignment.Left;
 
 			var ts = lines.Sum(d => d.Duration);
-			durationCell.Value = $"{ts.TotalMinutes:N0}:{ts.Seconds:00}";
+			durationCell.Value = $"{(int)ts.TotalMinutes:N0}:{ts.Seconds:00}";
 			durationCell.Style.HorizontalAlignment = OfficeOpenXml.Style.ExcelHorizontalAlignment.Right;
 			
 			return new Int32Range(row,row);
@@ -849,7 +849,7 @@ namespace OblaRo.Services
 				if (idx >= 0) {
 					var del = delimiters.ToList();
 					str = str.Substring(0, idx);
-					ePos = position + str.Length + 1;
+					ePos = fullText.IndexOfAny(delimiters, position) + 1;
 
 					// Only one '\r' and one '\n' are consumed after a break, so "\r\n\r\n" leaves
 					// a second break that yields an empty chunk, which shows as a blank row.
