@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using OblaRo.Collections;
@@ -1786,8 +1787,8 @@ public partial class GentleAligner : ServiceBase, IGentleAligner, IForcedAligner
             var previousLine = sortedKeys[i - 1];
             
             // if the line is super long, it's probably a bad sync.
-            var doesLineHaveBadSyncTiming = pruneLine.SyncInfo.VideoTimeRange.Begin - previousLine.SyncInfo.VideoTimeRange.Begin > settings.BatchEndRealignmentLineDuration;
-            var doesLineDurationLookBadForALine = pruneLine.SyncInfo.VideoTimeRange.Duration > settings.BatchEndRealignmentLineDuration;
+            var doesLineHaveBadSyncTiming = lineAlignment[pruneLine].VideoTimeRange.Begin - lineAlignment[previousLine].VideoTimeRange.Begin > settings.BatchEndRealignmentLineDuration;
+            var doesLineDurationLookBadForALine = lineAlignment[pruneLine].VideoTimeRange.Duration > settings.BatchEndRealignmentLineDuration;
             if (!doesLineHaveBadSyncTiming && !doesLineDurationLookBadForALine)
             {
                 continue;
@@ -1964,7 +1965,9 @@ public partial class GentleAligner : ServiceBase, IGentleAligner, IForcedAligner
 
             // A word found without valid begin and end times is not counted as aligned. The cursor
             // still moves past it.
-            if (didFindWord && parts.Length >= 4 && double.TryParse(parts[2], out var b) && double.TryParse(parts[3], out var e))
+            if (didFindWord && parts.Length >= 4 &&
+                double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var b) &&
+                double.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var e))
             {
                 var range = new TimeRange(TimeSpan.FromSeconds(b), TimeSpan.FromSeconds(e));
                 aligned.Add(new AlignedWord(wordOut, range, alignmentIndex));
