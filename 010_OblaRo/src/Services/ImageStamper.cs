@@ -75,6 +75,7 @@ namespace OblaRo.Services
 							await SaveBackup(file);
 
 						//Create raster
+						// GetImage takes the raster's height in pixels: the DPI over a page 11 inches high.
 						int dpi = MediaContext.AppSettings.ImageStamper.RasterizeDpi * 11;
 						// When annotations are being removed, every stamp is left out of the
 						// raster; otherwise only an earlier exhibit sticker is left out, so
@@ -165,11 +166,13 @@ namespace OblaRo.Services
 								destinationPath = MediaContext.FileManager.GetFirstAvailableFilePath(destinationPath);
 								await MediaContext.FileManager.CopyFile(pngPath, destinationPath);
 								string filename = System.IO.Path.GetFileName(destinationPath);
+								string originalDocFilename = doc.Filename;
+								string originalPageFilename = page.Filename;
 								doc.Filename = filename;
 								page.Filename = filename;
 								// If a later step fails, the records go back to their old names so
 								// they do not point to a file that was never stamped.
-								onRollback.Add(() => { doc.Filename = originalDocPath; page.Filename = originalPagePath; });
+								onRollback.Add(() => { doc.Filename = originalDocFilename; page.Filename = originalPageFilename; });
 								updated.Add(doc);
 								updated.Add(page);
 							}
