@@ -212,7 +212,7 @@ public class MediaContext : ContextBase, IMediaContext
                 // With a percent threshold the steps are geometric; for example a minimum of 480,
                 // a factor of 2 and a request of 700 gives ceiling(log2(1.46)) = 1, so 960.
                 var log = Math.Log((double)verticalResolution / minVerticalResolution, expansionFactor);
-                var tilesAdded = Math.Ceiling(log);
+                var tilesAdded = Math.Max(0, Math.Ceiling(log));
                 var pixelsAdded = minVerticalResolution * Math.Pow(expansionFactor, tilesAdded);
 
                 var modestResolution = pixelsAdded;
