@@ -342,7 +342,7 @@ namespace OblaRo.Services
                         {
                             (await task).Clear();
                         }
-                        catch (TaskCanceledException)
+                        catch (OperationCanceledException)
                         {
                         }
                     }
