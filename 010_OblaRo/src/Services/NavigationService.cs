@@ -118,10 +118,10 @@ public abstract class NavigationService: ServiceBase, INavigationService
     string? wsPath = OblaRoContext.AppSettings.UserInterface.ActiveWorkspace?.Path;
     // The stored path is tried under the user folder first and then under the application folder;
     // a rooted stored path makes Path.Combine return it unchanged.
-    string p = Path.Combine(OblaRoContext.Paths.UserWorkspaceFolder, wsPath!);
+    string p = Path.Combine(OblaRoContext.Paths.UserWorkspaceFolder, wsPath ?? string.Empty);
     if(!OblaRoContext.FileManager.IsFile(p))
     {
-      p = Path.Combine(OblaRoContext.Paths.AppWorkspaceFolder, wsPath!);
+      p = Path.Combine(OblaRoContext.Paths.AppWorkspaceFolder, wsPath ?? string.Empty);
       if(!OblaRoContext.FileManager.IsFile(p))
       {
         // Use the default workspace.

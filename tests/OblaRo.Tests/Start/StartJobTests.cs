@@ -216,4 +216,22 @@ public sealed class ShowDiagnosticsJobTests
         Assert.Contains("Diagnostics.TasksViewModel", panes);
         Assert.Contains("Diagnostics.DisplaysViewModel", panes);
     }
+
+    /// <summary>
+    /// The start's workspace step when the preferences hold no active workspace: the default
+    /// workspace opens.
+    /// </summary>
+    [Fact]
+    public async Task With_no_stored_workspace_the_start_opens_the_default_workspace()
+    {
+        await using var host = new CaseJobHost();
+        host.Navigation.Setup(n => n.TryLoadLayout(It.IsAny<string>())).ReturnsAsync(true);
+        host.App.Object.AppSettings.UserInterface.ActiveWorkspace = null;
+        var navigation = new Mock<NavigationService>(null!, null!, null!, null!, null!, null!, null!,
+            new Lazy<ICommandManager>(() => host.Manager), new Lazy<IOblaRoContext>(() => host.App.Object)) { CallBase = true };
+
+        await navigation.Object.LoadUserWorkspace();
+
+        host.Navigation.Verify(n => n.TryLoadLayout(Path.Combine(host.App.Object.Paths.AppWorkspaceFolder, "AnnotatePresent.ocws")));
+    }
 }
