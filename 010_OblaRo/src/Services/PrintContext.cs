@@ -64,10 +64,11 @@ public class PrintContext : CanvasViewModelContext, IPrintViewModelContext
             var currentRecord = allRecords[i];
             var document = currentRecord.FindL1Media();
             // The count goes up for each record whose document differs from lastDocument.
-            // lastDocument is only reset when a job is closed.
+            // lastDocument then moves to that document.
             if (!document.IsEquivalent(lastDocument))
             {
                 documentCount++;
+                lastDocument = document;
             }
 
             // The job is closed before the current record is added, so that record starts the next
