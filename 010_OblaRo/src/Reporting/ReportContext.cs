@@ -114,7 +114,7 @@ public class ReportContext : CaseScopedContext, IReportContext {
                 foreach (Report report in reports) {
 
                     string filename = report.FilenameWithoutExtension + engine.OutputFileExtension;
-                    string path = await ConfirmOutputFilePath(folderPath, filename, showApplyToAll: false);
+                    string path = await ConfirmOutputFilePath(folderPath, filename, showApplyToAll: reports.Count > 1);
 
                     // Keeps the path returned by the engine, which may differ from the requested
                     // one.

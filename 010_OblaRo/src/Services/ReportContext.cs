@@ -127,7 +127,7 @@ namespace OblaRo.Services
 				var paths = new List<string>();
 				foreach (var report in reports) {
 					var filename = report.FilenameWithoutExtension + engine.OutputFileExtension;
-					var filePath = await ConfirmOutputFilePath(folderPath, filename, showApplyToAll: false);
+					var filePath = await ConfirmOutputFilePath(folderPath, filename, showApplyToAll: reports.Count > 1);
 					// The path kept is the one Generate returns, not necessarily filePath.
 					var tempPath = await engine.Generate(report.AsReadOnlyArrayOf(), filePath, status);
 					paths.Add(tempPath);
