@@ -105,7 +105,7 @@ public class Repository : CaseScopedService, IRepository
         // empty table yields 0 through LastOrDefault.
         var range = new RecordRange
         {
-            Order = RecordOrder.ByPrimaryKey(Sources.Changes, true),
+            Order = RecordOrder.ByPrimaryKey(Sources.Changes, false),
             MaxCount = 1,
         };
         var ids = await repo.SelectPrimaryKeys<RecordSourceChange>(range);
