@@ -662,9 +662,9 @@ internal abstract class RepositoryReadContextBase : RepositoryContext, IReposito
     }
 
     /// <summary>
-    /// The range argument is ignored and is not forwarded to the overload.
+    /// The range argument is forwarded to the overload.
     /// </summary>
-    public Task<IReadOnlyArray<IChildRecord>> SelectChildren(IParentRecord parent, IRecordRange? range = null) => SelectChildren(parent, null, ExecutionStatus.None);
+    public Task<IReadOnlyArray<IChildRecord>> SelectChildren(IParentRecord parent, IRecordRange? range = null) => SelectChildren(parent, range, ExecutionStatus.None);
     public async Task<IReadOnlyArray<IChildRecord>> SelectChildren(IParentRecord? parent, IRecordRange? range, IExecutionStatus status)
     {
         // A null parent, an IsPhantom parent or a parent without children gives an empty result.
