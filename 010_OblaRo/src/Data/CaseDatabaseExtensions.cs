@@ -27,7 +27,8 @@ namespace OblaRo.Data
         {
             // Upgrade steps run in order from the stored version: each step tests the minor number
             // and stores its new version as soon as it completes, so an interrupted upgrade
-            // resumes at the next unfinished step.
+            // resumes at the next unfinished step. Once an index rebuild is queued, versions are
+            // stored only after the rebuild.
             var sources = dataContext.RecordSources;
             CaseVersion version;
             using (var t = db.BeginTransaction(DatabaseAccess.ReadOnly))
@@ -215,7 +216,7 @@ namespace OblaRo.Data
                     }
                 }
 
-                current = UpdateCaseVersion("1.18", caseVersion, db, sources, status);
+                current = UpdateCaseVersion("1.18", caseVersion, db, sources, status, rebuildIndices);
             }
 
             return current;
@@ -237,7 +238,7 @@ namespace OblaRo.Data
                 if (!db.HasColumn(l1, "Options", status.CancellationToken))
                     db.AddTextColumn(l1, "Options", token: status.CancellationToken);
 
-                current = UpdateCaseVersion("1.3", caseVersion, db, sources, status);
+                current = UpdateCaseVersion("1.3", caseVersion, db, sources, status, rebuildIndices);
             }
 
             if ((current.Major == 1) && (current.Minor < 5))
@@ -255,13 +256,13 @@ namespace OblaRo.Data
                     RecordSourceLocation.Transcripts
                 });
 
-                current = UpdateCaseVersion("1.5", caseVersion, db, sources, status);
+                current = UpdateCaseVersion("1.5", caseVersion, db, sources, status, rebuildIndices);
             }
 
             if ((current.Major == 1) && (current.Minor < 6))
             {
                 rebuildIndices.Add(RecordSourceLocation.L2Media);
-                current = UpdateCaseVersion("1.6", caseVersion, db, sources, status);
+                current = UpdateCaseVersion("1.6", caseVersion, db, sources, status, rebuildIndices);
             }
 
             if ((current.Major == 1) && (current.Minor < 7))
@@ -270,7 +271,7 @@ namespace OblaRo.Data
                 if (!db.HasColumn(propsSource, nameof(CaseProperties.Settings), status.CancellationToken))
                     db.AddTextColumn(propsSource, nameof(CaseProperties.Settings), token: status.CancellationToken);
 
-                current = UpdateCaseVersion("1.7", caseVersion, db, sources, status);
+                current = UpdateCaseVersion("1.7", caseVersion, db, sources, status, rebuildIndices);
             }
 
             if ((current.Major == 1) && (current.Minor < 8))
@@ -296,7 +297,7 @@ namespace OblaRo.Data
                     }
                 }
 
-                current = UpdateCaseVersion("1.8", caseVersion, db, sources, status);
+                current = UpdateCaseVersion("1.8", caseVersion, db, sources, status, rebuildIndices);
             }
 
             if ((current.Major == 1) && (current.Minor < 9))
@@ -312,26 +313,26 @@ namespace OblaRo.Data
                 if (!db.HasColumn(users, nameof(User.Machine), status.CancellationToken))
                     db.AddTextColumn(users, nameof(User.Machine), token: status.CancellationToken);
 
-                current = UpdateCaseVersion("1.9", caseVersion, db, sources, status);
+                current = UpdateCaseVersion("1.9", caseVersion, db, sources, status, rebuildIndices);
             }
 
             if ((current.Major == 1) && (current.Minor < 10))
             {
                 // The Changes table is created without checking whether it already exists.
                 db.AddTable(RecordSourceLocation.Changes);
-                current = UpdateCaseVersion("1.10", caseVersion, db, sources, status);
+                current = UpdateCaseVersion("1.10", caseVersion, db, sources, status, rebuildIndices);
             }
 
             if ((current.Major == 1) && (current.Minor < 11))
             {
                 rebuildIndices.Add(RecordSourceLocation.Changes);
-                current = UpdateCaseVersion("1.11", caseVersion, db, sources, status);
+                current = UpdateCaseVersion("1.11", caseVersion, db, sources, status, rebuildIndices);
             }
 
             if ((current.Major == 1) && (current.Minor < 12))
             {
                 rebuildIndices.Add(RecordSourceLocation.Notebooks);
-                current = UpdateCaseVersion("1.12", caseVersion, db, sources, status);
+                current = UpdateCaseVersion("1.12", caseVersion, db, sources, status, rebuildIndices);
             }
 
             if ((current.Major == 1) && (current.Minor < 13))
@@ -342,7 +343,7 @@ namespace OblaRo.Data
                 if (!db.HasColumn(highlighters, nameof(Highlighter.DisplayOrder), status.CancellationToken))
                     db.AddIntegerColumn(highlighters, nameof(Highlighter.DisplayOrder), true, 0, status.CancellationToken);
 
-                current = UpdateCaseVersion("1.13", caseVersion, db, sources, status);
+                current = UpdateCaseVersion("1.13", caseVersion, db, sources, status, rebuildIndices);
             }
 
             if ((current.Major == 1) && (current.Minor < 14))
@@ -351,7 +352,7 @@ namespace OblaRo.Data
                 if (!db.HasColumn(notebooks, "Options", status.CancellationToken))
                     db.AddTextColumn(notebooks, "Options", token: status.CancellationToken);
 
-                current = UpdateCaseVersion("1.14", caseVersion, db, sources, status);
+                current = UpdateCaseVersion("1.14", caseVersion, db, sources, status, rebuildIndices);
             }
 
             if ((current.Major == 1) && (current.Minor < 15))
@@ -368,14 +369,14 @@ namespace OblaRo.Data
                 rebuildIndices.Add(RecordSourceLocation.L1Media);
                 rebuildIndices.Add(RecordSourceLocation.L2Media);
 
-                current = UpdateCaseVersion("1.15", caseVersion, db, sources, status);
+                current = UpdateCaseVersion("1.15", caseVersion, db, sources, status, rebuildIndices);
             }
 
             // No step targets 1.16, so a case at 1.15 moves straight to 1.17.
             if ((current.Major == 1) && (current.Minor < 17))
             {
                 db.AddTable(RecordSourceLocation.Activity);
-                current = UpdateCaseVersion("1.17", caseVersion, db, sources, status);
+                current = UpdateCaseVersion("1.17", caseVersion, db, sources, status, rebuildIndices);
             }
 
             return current;
@@ -385,10 +386,13 @@ namespace OblaRo.Data
         /// Changes the shared version record in place so later steps see the new value, and returns
         /// it parsed.
         /// </summary>
-        private static Version UpdateCaseVersion(string newVersion, CaseVersion version, ICaseDatabase database, IRecordSources sources, IExecutionStatus status)
+        private static Version UpdateCaseVersion(string newVersion, CaseVersion version, ICaseDatabase database, IRecordSources sources, IExecutionStatus status, List<RecordSourceLocation>? pendingRebuilds = null)
         {
             // Skips the database write when the version text is already the target.
             if (version.Version == newVersion) return new Version(version.Version);
+            // While index rebuilds are queued, the stored version stays as it is and the final
+            // write follows the rebuild, so an interrupted upgrade runs them again.
+            if (pendingRebuilds?.Count > 0) return new Version(newVersion);
 
             version.Version = newVersion;
             using (var t = database.BeginTransaction())

@@ -67,8 +67,9 @@ namespace OblaRo.Services
                 var casePropertiesRecordSource = repo.CaseProperties;
                 if (!db.HasColumn(casePropertiesRecordSource, nameof(CaseProperties.Settings), status.CancellationToken))
                     db.AddTextColumn(casePropertiesRecordSource, nameof(CaseProperties.Settings), null, status.CancellationToken);
-                SetVersion("1.7", version, db, repo, status);
-                currVersion = new Version(version.Version);
+                if (tablesToReindex.Count == 0)
+                    SetVersion("1.7", version, db, repo, status);
+                currVersion = new Version("1.7");
             }
 
             if (currVersion.Major == 1 && currVersion.Minor < 8)
@@ -85,8 +86,9 @@ namespace OblaRo.Services
                         db.CommitTransaction(transaction);
                     }
                 }
-                SetVersion("1.8", version, db, repo, status);
-                currVersion = new Version(version.Version);
+                if (tablesToReindex.Count == 0)
+                    SetVersion("1.8", version, db, repo, status);
+                currVersion = new Version("1.8");
             }
 
             if (tablesToReindex.Count > 0)
