@@ -342,8 +342,9 @@ namespace OblaRo.Services {
 			if (!fullRange.Overlaps(toRemove)) {
 				if (toRemove.End < fullRange.Begin) {
 					afterRange = lines;
+				} else {
+					beforeRange = lines;
 				}
-				beforeRange = lines;
 				return;
 			}
 			// Both sides can be non-empty when toRemove lies strictly inside the lines, which
