@@ -587,9 +587,9 @@ namespace OblaRo.Services
                     // first comma sits between them.
                     int iComma = transcriptName.IndexOf(',');
                     bool lastNameFirst = iFirst < iSecond;
-                    bool commaIsBetween = iComma > iFirst && iComma < iSecond;
+                    bool commaIsBetween = iComma > Math.Min(iFirst, iSecond) && iComma < Math.Max(iFirst, iSecond);
 
-                    if (lastNameFirst && !commaIsBetween)
+                    if (lastNameFirst != commaIsBetween)
                     {
                         firstName = first.Trim(split);
                         lastName = last.Trim(split);
