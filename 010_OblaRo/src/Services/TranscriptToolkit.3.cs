@@ -22,13 +22,13 @@ namespace OblaRo.Services
         /// <summary>
         /// Creates its own read-write context from the case and delegates cloning and saving to it.
         /// The context's remaining unsaved changes are then passed to the case's action executor as
-        /// a Delete command.
+        /// an Add command.
         /// </summary>
         public async Task<DesignationScript> AddNewDesignationScript(ICaseContext caseContext, DesignationScript newScriptWithoutChildren, IReadOnlyList<ISceneRecord> scenesToClone, IExecutionStatus status)
         {
             var repo = await caseContext.CreateExecuteReadWriteContext();
             var newScript = await AddNewDesignationScript(repo, newScriptWithoutChildren, scenesToClone, status);
-            await (caseContext as IRepositoryContext).Actions.Execute(CommandType.Delete, repo.UnsavedChanges.ToReadOnlyArray());
+            await (caseContext as IRepositoryContext).Actions.Execute(CommandType.Add, repo.UnsavedChanges.ToReadOnlyArray());
             return newScript;
         }
 
@@ -245,6 +245,7 @@ namespace OblaRo.Services
                 dupRecords.Add(dupScene);
                 dupRecords.AddRange(dupScene.Attributes!);
             }
+            scenes = scenes.WhereNotNull().ToReadOnlyArray();
             dupScript.Children.SetItems(scenes);
             if (!string.IsNullOrEmpty(newId)) dupScript.Id = newId;
 
