@@ -354,8 +354,9 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
     vm.AffectedDesignationsCaption = description;
     var ids = affectedScripts.Select(d => d.Id).ToReadOnly();
     vm.AssociatedScriptsCaption = ids.Join(Str.Nl, 5);
-    vm.AssignHighlighter = true;
-    vm.SelectedHighlighter = items[0];
+    vm.AssignHighlighter = items.Count > 0;
+    if (items.Count > 0)
+      vm.SelectedHighlighter = items[0];
 
     if (captions != null)
     {
@@ -370,6 +371,10 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 
     if (vm.DeleteDesignations)
       return RemovedHighlighterBehavior.FromDeleteAssociated(affectedScenes);
+
+    // With no highlighter left to reassign to, nothing is chosen and the save is cancelled.
+    if (vm.SelectedHighlighter == null)
+      return RemovedHighlighterBehavior.FromCancel();
 
     return RemovedHighlighterBehavior.FromReassignAssociated(vm.SelectedHighlighter.Item.Id, affectedScenes);
   }
@@ -407,7 +412,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
       }
       else
       {
-        deposByScript.Add(s, [depos[0]]);
+        deposByScript.Add(s, depos.ToList());
       }
     }
 
