@@ -47,7 +47,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
                 var lastBeginGtCurrent = isFromSegment && line.SyncInfo.IsSynched && lineBegin < lastBeginTime;
                 // A backwards timecode closes the run before this line, and this line begins the
                 // next one. At the last line the run also closes. It includes this line only when
-                // the line is in order, so a final backwards line is left outside every group.
+                // the line is in order, so a final backwards line forms a group of its own.
                 if (isEnd || lastBeginGtCurrent == true) {
                     if (isEnd == true && lastBeginGtCurrent == false) {
                         rangeEnd = line.Item.PageLine;
@@ -56,6 +56,10 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
                     var rangeValue = groupLines.FindRange(rangeKey);
                     groups.Add(rangeKey, rangeValue);
                     rangeBegin = line.Item.PageLine;
+                    if (isEnd == true && lastBeginGtCurrent == true) {
+                        var lastKey = new PageLineRange(rangeBegin, rangeBegin);
+                        groups.Add(lastKey, groupLines.FindRange(lastKey));
+                    }
                 }
                 if (line.SyncInfo.IsSynched == true && isFromSegment == true) {
                     lastBeginTime = lineBegin;
@@ -89,7 +93,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 
                 var nextGroupFirstSegmentLine = nextGroupLines.FirstOrDefault(g => g.IsSynched == true && g.SyncInfo.SegmentBarcodeId == segmentId);
                 var nextGroupBeginTime = nextGroupFirstSegmentLine?.SyncInfo.VideoTimeRange.Begin;
-                var nextGroupLastSegmentLine = groupCurrentLines.LastOrDefault(g => g.IsSynched == true && g.SyncInfo.SegmentBarcodeId == segmentId);
+                var nextGroupLastSegmentLine = nextGroupLines.LastOrDefault(g => g.IsSynched == true && g.SyncInfo.SegmentBarcodeId == segmentId);
                 var nextGroupEndTime = nextGroupLastSegmentLine?.SyncInfo.VideoTimeRange.Begin;
                 if (currentGroupBeginTime != null && groupEndTime != null && nextGroupBeginTime != null && nextGroupEndTime != null) {
                     // If the next group starts inside the current group's time span, the current

@@ -93,9 +93,7 @@ namespace OblaRo.Transcripts
 				    var groupEndTime = currentGroup.LastOrDefault(g => g.IsSynced && g.SyncInfo.SegmentBarcodeId == segmentId)?.SyncInfo.VideoTimeRange.Begin;
 
 				    var nextGroupBeginTime = nextGroup.FirstOrDefault(g => g.IsSynced && g.SyncInfo.SegmentBarcodeId == segmentId)?.SyncInfo.VideoTimeRange.Begin;
-				    // This reads currentGroup, not nextGroup, so the next group's end time is the
-				    // current group's last synced time.
-				    var nextGroupEndTime = currentGroup.LastOrDefault(g => g.IsSynced && g.SyncInfo.SegmentBarcodeId == segmentId)?.SyncInfo.VideoTimeRange.Begin;
+				    var nextGroupEndTime = nextGroup.LastOrDefault(g => g.IsSynced && g.SyncInfo.SegmentBarcodeId == segmentId)?.SyncInfo.VideoTimeRange.Begin;
 
 				    if (groupBeginTime.HasValue && groupEndTime.HasValue && nextGroupBeginTime.HasValue && nextGroupEndTime.HasValue)
 				    {
