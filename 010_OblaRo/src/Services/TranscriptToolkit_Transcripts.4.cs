@@ -145,7 +145,7 @@ namespace OblaRo.Services
 
                         // If the first full range for this barcode begins after the last synched line,
                         // use that as the begin for this segment.
-                        if (firstFullBegin > lineAfterLast && firstFullBegin < range.Begin)
+                        if (firstFullBegin >= lineAfterLast && firstFullBegin < range.Begin)
                         {
                             begin = firstFullBegin;
                         }

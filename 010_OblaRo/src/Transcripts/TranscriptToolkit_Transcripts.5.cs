@@ -106,8 +106,8 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
                     var rangeBegin = segmentRanges[0].Begin;
                     // Example: the previous segment ends at 10:5, so the next line is 10:6. If
                     // this segment starts at 11:1 and its earliest full range starts at 10:8, the
-                    // begin moves to 10:8. A start at 10:6 or earlier is refused.
-                    if (rangeBegin > nextAfterLast && rangeBegin < range.Begin) // Only allow change if it doesn't encroach on discarded lines
+                    // begin moves to 10:8. A start before 10:6 is refused.
+                    if (rangeBegin >= nextAfterLast && rangeBegin < range.Begin) // Only allow change if it doesn't encroach on discarded lines
                         begin = rangeBegin;
                 }
             }
