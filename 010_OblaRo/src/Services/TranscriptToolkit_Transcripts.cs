@@ -243,13 +243,13 @@ namespace OblaRo.Services
 
             var transcriptBackups = Directory.EnumerateFiles(directoryName!, fileNameWithoutExt + "_" + backupMarker + "*" + extension, SearchOption.TopDirectoryOnly);
 
-            // Old backups are pruned and a new backup path is chosen only when backups already
-            // exist. With none on disk, the backup path stays null. Files are sorted newest first,
+            // Old backups are pruned and a new backup path is chosen when backups already exist
+            // or a positive count is given. With neither, the backup path stays null. Files are sorted newest first,
             // and Skip(maxBackupCount - 1) leaves room for the backup the replace adds. With 3
             // allowed and 5 on disk, the 2 newest stay, 3 are deleted, and the replace brings the
             // total back to 3. A count of 0 or 1 deletes every existing backup, because Skip
             // treats a negative count as zero.
-            if (transcriptBackups.Count() > 0)
+            if (transcriptBackups.Count() > 0 || maxBackupCount > 0)
             {
                 //reduce backup count if greater than specified no.
                 var backupsToDelete = transcriptBackups

@@ -277,8 +277,8 @@ namespace OblaRo.Transcripts
             var existingBackupPath = (string)null;
             var files = Directory.EnumerateFiles(folder, $"{filename}_{backupPath}*{extension}", SearchOption.TopDirectoryOnly);
             // existingBackupPath stays null unless backup files matching "<name>_backup*<ext>"
-            // already exist in the folder.
-            if (files.Count() > 0)
+            // already exist in the folder or a positive maxBackupCount is given.
+            if (files.Count() > 0 || maxBackupCount > 0)
             {
                 // Newest backups come first, so Skip keeps the newest maxBackupCount - 1 and
                 // deletes the rest, leaving room for the copy made by this save. Example: with

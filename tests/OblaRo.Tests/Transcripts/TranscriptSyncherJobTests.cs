@@ -58,6 +58,21 @@ public class TranscriptSyncherJobTests : IAsyncLifetime
         return vm;
     }
 
+    /// <summary>
+    /// Saving over a transcript that has no backup yet keeps the old file as its first backup (the
+    /// syncher's save allows three).
+    /// </summary>
+    [Fact]
+    public void Saving_over_a_transcript_keeps_the_old_file_as_its_first_backup()
+    {
+        var path = Path.Combine(_host.Folder, "jones.xml");
+        File.WriteAllText(path, "old");
+
+        _host.Container.Resolve<ITranscriptToolkit>().SaveTranscriptDto(path, new OblaRo.Dto.TranscriptDto(), 3);
+
+        Assert.Equal("old", File.ReadAllText(Assert.Single(Directory.GetFiles(_host.Folder, "jones_backup*.xml"))));
+    }
+
     [Fact]
     public async Task Setting_a_lines_timecode_in_the_syncher_saves_it_with_the_transcript()
     {
