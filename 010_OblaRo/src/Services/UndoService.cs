@@ -485,10 +485,10 @@ namespace OblaRo.Services
                 // otherwise remove items from the greater count until they're even.
                 if (undoCount > over)
                 {
-                    // Worked case: 5 undos, 4 redos, limit 6 gives over 3; this removes 2 undos
-                    // and leaves over at 1, and the split below adds 0 undos and 1 redo, leaving 3
+                    // Worked case: 5 undos, 4 redos, limit 6 gives over 3; this removes 1 undo
+                    // and leaves over at 2, and the split below adds 1 undo and 1 redo, leaving 3
                     // and 3.
-                    undosToRemove = undoCount - over;
+                    undosToRemove = undoCount - redoCount;
                     over -= undosToRemove;
                 }
                 else if (over > undoCount)

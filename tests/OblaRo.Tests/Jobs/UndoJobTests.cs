@@ -18,6 +18,30 @@ namespace OblaRo.Tests.Jobs;
 [Collection(nameof(MvxContainer))]
 public class UndoJobTests : OpenCaseTests
 {
+    /// <summary>
+    /// A limit lowered a little below a long, even history drops only the excess: 20 undos and 19
+    /// redos under a limit of 36 keep 18 of each.
+    /// </summary>
+    [Fact]
+    public async Task Lowering_the_history_limit_drops_only_the_excess()
+    {
+        var history = new UndoService(new Lazy<IOblaRoContext>(() => Host.App.Object)) { MaxItems = 50 };
+        for (var i = 0; i < 39; i++)
+            history.AddAction(() => { }, () => { }, new UserAction("Draw"));
+        for (var i = 0; i < 19; i++)
+            await history.Undo();
+
+        history.MaxItems = 36;
+
+        var undos = 0;
+        for (; history.CanUndo; undos++)
+            await history.Undo();
+        var redos = 0;
+        for (; history.CanRedo; redos++)
+            await history.Redo();
+        Assert.Equal((18, 36), (undos, redos));
+    }
+
     [Fact]
     public async Task An_erased_annotation_comes_back_on_undo_and_goes_again_on_redo()
     {
