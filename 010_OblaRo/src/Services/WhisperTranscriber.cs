@@ -81,7 +81,7 @@ namespace OblaRo.Services {
 			// end of the input, so the range is clipped to what was actually written.
 			var info = MediaContext.AudiovisualProbe.GetMediaInfo(outputPath, true, status.CancellationToken);
 			if (range.Duration > info.Duration) {
-				range = new TimeRange(range.Begin, info.Duration);
+				range = new TimeRange(range.Begin, range.Begin + info.Duration);
 			}
 
 			return new TranscriptionSource(outputPath, inputPath, range);
@@ -224,7 +224,7 @@ namespace OblaRo.Services {
 						var e = end!;
 						// A segment holding both its opening and closing text is not skipped here
 						// and falls through as ordinary text.
-						if (!segment.Text.Contains(e)) {
+						if (!segment.Text[prefix.Length..].Contains(e)) {
 							endsWith = end;
 							continue;
 						}
@@ -329,9 +329,9 @@ namespace OblaRo.Services {
 
 		private async Task<WhisperProcessor> GetProcessor(IExecutionStatus status) {
 
-			// The setting must parse as a GgmlType directly here, so names such as "ggml-base.en"
-			// fail, unlike in TryGetModelType.
-			if (!Enum.TryParse(Settings.Model, true, out GgmlType modelType)) {
+			// The setting is read through TryGetModelType, so names such as "ggml-base.en" are
+			// accepted here as well.
+			if (!TryGetModelType(out GgmlType modelType)) {
 				throw new InvalidOperationException("No such model type.");
 			}
 

@@ -89,6 +89,24 @@ public class FFmpegTests : IDisposable
     }
 
     /// <summary>
+    /// Audio for Whisper sync cut from a range that runs past the clip's end: the range kept is the
+    /// part the clip holds, on the clip's timeline.
+    /// </summary>
+    [Fact]
+    public async Task Audio_prepared_for_transcription_keeps_the_part_of_the_range_the_clip_holds()
+    {
+        var clip = MakeClip();
+        _media.Setup(m => m.MediaProvider.GetAudiovisualEncoder()).Returns(new FFmpegAudiovisualEncoder(_encoder, _app.Object.FileManager,
+            _media.Object, new Mock<ISystemInfo> { DefaultValue = DefaultValue.Mock }.Object, new(() => _app.Object)));
+        var whisper = new WhisperTranscriber(new TranscriberSettings(), _media.Object, new(() => _app.Object));
+
+        var source = await whisper.PrepareAudio(clip, Path.Combine(_folder, "sync.wav"), new TimeRange(TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(10)), ExecutionStatus.None);
+
+        Assert.Equal(TimeSpan.FromSeconds(2), source.Range.Begin);
+        Assert.InRange(source.Range.End.TotalSeconds, 2.9, 3.1);
+    }
+
+    /// <summary>
     /// Two still images as picture layers, no video or sound among them: they are laid over a
     /// black canvas with silence for the images' two seconds.
     /// </summary>
