@@ -170,9 +170,8 @@ namespace OblaRo.Settings
 		}
 
 		/// <summary>
-		/// BlankScreenWhenPresentedDesignationCompletes and the player, encoder and probe settings
-		/// are not compared, and the tolerance is not passed down, so changes to them alone count
-		/// as equivalent.
+		/// The player, encoder and probe settings are not compared, and the tolerance is not
+		/// passed down, so changes to them alone count as equivalent.
 		/// </summary>
 		public override bool IsEquivalent(object other, Tolerance tolerance)
 		{
@@ -218,6 +217,9 @@ namespace OblaRo.Settings
 				return false;
 
 			if(settings.BeginPlaybackWhenPresenting != BeginPlaybackWhenPresenting)
+				return false;
+
+			if(settings.BlankScreenWhenPresentedDesignationCompletes != BlankScreenWhenPresentedDesignationCompletes)
 				return false;
 			
 			return true;

@@ -86,6 +86,45 @@ public class SettingsTests : IDisposable
         Assert.True(settings.IsEquivalent(defaults));
     }
 
+    /// <summary>
+    /// A value edited on a copy of the settings makes the copy differ, and copying it back
+    /// carries the edit over.
+    /// </summary>
+    [Fact]
+    public void An_edited_copy_of_the_settings_differs_and_copies_back()
+    {
+        var audiovisuals = new AudiovisualSettings();
+        audiovisuals.SetDefaults();
+        var editedAudiovisuals = audiovisuals.Clone();
+        editedAudiovisuals.BlankScreenWhenPresentedDesignationCompletes = !audiovisuals.BlankScreenWhenPresentedDesignationCompletes;
+        Assert.False(audiovisuals.IsEquivalent(editedAudiovisuals));
+
+        var registration = new RegistrationSettings();
+        registration.SetDefaults();
+        var editedRegistration = registration.Clone();
+        editedRegistration.FilenamesAreBates = !registration.FilenamesAreBates;
+        Assert.False(registration.IsEquivalent(editedRegistration));
+
+        var designations = new DesignationSettings();
+        designations.SetDefaults();
+        var editedDesignations = designations.Clone();
+        editedDesignations.UseSplitScreenForDynamicLinks = !designations.UseSplitScreenForDynamicLinks;
+        editedDesignations.RemoveOverlapsMethod = OblaRo.ViewModels.Designations.RemoveDesignationOverlapsMethod.ToOverlapHighlighter;
+        editedDesignations.CopyTo(designations);
+        Assert.Equal(editedDesignations.UseSplitScreenForDynamicLinks, designations.UseSplitScreenForDynamicLinks);
+        Assert.Equal(OblaRo.ViewModels.Designations.RemoveDesignationOverlapsMethod.ToOverlapHighlighter, designations.RemoveOverlapsMethod);
+
+        var presentation = new PresentationSettings();
+        presentation.SetDefaults();
+        var editedPresentation = presentation.Clone(true);
+        editedPresentation.AutoPrefetchMedia = !presentation.AutoPrefetchMedia;
+        editedPresentation.ViewerWaveformSettings.ShowZeroLine = !presentation.ViewerWaveformSettings.ShowZeroLine;
+        Assert.False(presentation.IsEquivalent(editedPresentation));
+        editedPresentation.CopyTo(presentation, true);
+        Assert.Equal(editedPresentation.AutoPrefetchMedia, presentation.AutoPrefetchMedia);
+        Assert.Equal(editedPresentation.ViewerWaveformSettings.ShowZeroLine, presentation.ViewerWaveformSettings.ShowZeroLine);
+    }
+
     private static AppSettings CreateSettings()
     {
         var fileManager = new Mock<IFileManager>();
