@@ -296,15 +296,33 @@ namespace OblaRo.Settings
             // This forces a real Tool change so that anything listening to ToolChanged or Tool
             // reloads the new color. Tool is set to None after 250 ms, then back to the captured
             // tool 250 ms later. For those 250 ms, Tool reads None. After about 500 ms,
-            // PreviousTool is None rather than the tool used before. The continuations run off the
-            // caller's thread. If CanChangeTool is false, both assignments are ignored and no
-            // toggle happens.
+            // PreviousTool is None rather than the tool used before. The continuations run on the
+            // caller's synchronization context when there is one. The captured tool is restored
+            // only if this toggle set None and Tool still reads None. If CanChangeTool is false,
+            // both assignments are ignored and no toggle happens.
+            var scheduler = SynchronizationContext.Current != null
+                ? TaskScheduler.FromCurrentSynchronizationContext()
+                : TaskScheduler.Default;
+            var toggled = false;
             Task
                 .Delay(250)
-                .ContinueWith(_ => Tool = CanvasTool.None)
+                .ContinueWith(_ =>
+                {
+                    if (Tool == tool)
+                    {
+                        Tool = CanvasTool.None;
+                        toggled = Tool == CanvasTool.None;
+                    }
+                }, scheduler)
                 .ContinueWith(_ => Task
                     .Delay(250)
-                    .ContinueWith(_2 => Tool = tool));
+                    .ContinueWith(_2 =>
+                    {
+                        if (toggled && Tool == CanvasTool.None)
+                        {
+                            Tool = tool;
+                        }
+                    }, scheduler), scheduler);
         }
 
         /// <summary>
