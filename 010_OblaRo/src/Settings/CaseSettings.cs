@@ -220,7 +220,6 @@ namespace OblaRo.Settings
                 if (fileManager.IsFolder(folderPath))
                 {
                     isRelative = true;
-                    path = folderPath;
                 }
             }
 

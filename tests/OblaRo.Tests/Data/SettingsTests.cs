@@ -125,6 +125,41 @@ public class SettingsTests : IDisposable
         Assert.Equal(editedPresentation.ViewerWaveformSettings.ShowZeroLine, presentation.ViewerWaveformSettings.ShowZeroLine);
     }
 
+    /// <summary>
+    /// A delimiter picked on a copy of the export settings is the copy's, not the original's.
+    /// </summary>
+    [Fact]
+    public void A_delimiter_picked_on_a_copy_of_the_export_settings_is_the_copys()
+    {
+        var export = new ExportSettings();
+        var copy = export.Clone();
+
+        copy.DelimiterOptions.GetOptions().First(o => o.Value == "|").IsSelected = true;
+
+        Assert.Equal("|", copy.Delimiter);
+        Assert.Equal("\t", export.Delimiter);
+        Assert.True(copy.DelimiterOptions.GetOptions().Single(o => o.IsSelected).Value == "|");
+    }
+
+    /// <summary>
+    /// A case folder given relative to the case folder is stored relative, so it still points
+    /// into the case once the case folder moves.
+    /// </summary>
+    [Fact]
+    public void A_relative_case_folder_is_stored_relative()
+    {
+        var caseContext = new Mock<ICaseContext>();
+        caseContext.Setup(c => c.CasePaths.CaseFolder).Returns("/cases/Smith");
+        var fileManager = new Mock<IFileManager>();
+        fileManager.Setup(f => f.IsFolder(Path.Combine("/cases/Smith", "Exhibits"))).Returns(true);
+        var paths = new List<OblaRo.Models.CaseFolderPath>();
+
+        paths.SetFolderPath(CaseFolder.Documents, "Exhibits", caseContext.Object, fileManager.Object);
+
+        Assert.True(paths.Single().IsRelative);
+        Assert.Equal("Exhibits", paths.Single().Path);
+    }
+
     private static AppSettings CreateSettings()
     {
         var fileManager = new Mock<IFileManager>();
