@@ -453,15 +453,15 @@ namespace OblaRo.Settings
         }
 
         /// <summary>
-        /// Not every property is copied. UseSplitScreenForDynamicLinks, RemoveOverlapsMethod, the
-        /// transcript size list and the selected split name options are left as they are in the
-        /// destination.
+        /// Not every property is copied. The transcript size list and the selected split name
+        /// options are left as they are in the destination.
         /// </summary>
         public override void CopyTo(DesignationSettings destination, bool deepCopy = false)
         {
             destination.AutoOpenDashboardWhenPresenting = AutoOpenDashboardWhenPresenting;
             destination.PauseIndicatorThreshold = PauseIndicatorThreshold;
             destination.IsLinkDefaultSplitScreen = IsLinkDefaultSplitScreen;
+            destination.UseSplitScreenForDynamicLinks = UseSplitScreenForDynamicLinks;
             destination.ShowTranscriptSearch = ShowTranscriptSearch;
             destination.TuningPrerollTime = TuningPrerollTime;
             destination.VideoPosition = VideoPosition;
@@ -481,6 +481,7 @@ namespace OblaRo.Settings
             destination.OverlapHighlighterId = OverlapHighlighterId;
             destination.RemoveOverlapsHighlighterPriority = RemoveOverlapsHighlighterPriority;
             destination.RemoveOverlapsBackupBeforeSaving = RemoveOverlapsBackupBeforeSaving;
+            destination.RemoveOverlapsMethod = RemoveOverlapsMethod;
             destination.BeginPlaybackWhenPresenting = BeginPlaybackWhenPresenting;
             destination.MaxSyncBackupCount = MaxSyncBackupCount;
             destination.TranscriptSyncherAutoSaveInterval = TranscriptSyncherAutoSaveInterval;
