@@ -186,7 +186,7 @@ public class ExhibitStickerSettings : FilledAnnotationSettings
 
 	/// <inheritdoc/>
 	public sealed override void CopyTo(AnnotationSettings destination, bool deepCopy = false) =>
-			CopyTo(destination, false, false);
+			CopyTo(destination, false, deepCopy);
 
 	/// <inheritdoc/>
 	public override void CopyTo(Annotation destination, bool deepCopy = false)
