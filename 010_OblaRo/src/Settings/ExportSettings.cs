@@ -169,8 +169,17 @@ public class ExportSettings : Settings<ExportSettings>
 		destination.CustomDelimiter = CustomDelimiter;
 		destination.Delimiter = Delimiter;
 		destination.OpenOutputFolder = OpenOutputFolder;
-		// SetItems fills the destination with the same option objects held by this instance.
-		destination.DelimiterOptions.SetItems(DelimiterOptions.ReadOnly);
+		// SetItems fills the destination with option objects whose setters and matchers use the destination.
+		destination.DelimiterOptions.SetItems(ReadOnlyArray.AsReadOnlyArray(
+			Option.Create("Tab", "\t",
+				isSelectedSetter: v => destination.Delimiter = v, isSelectedGetter: v => v?.Equals(destination.Delimiter, StringComparison.OrdinalIgnoreCase) ?? false),
+			Option.Create("Pipe", "|",
+				isSelectedSetter: v => destination.Delimiter = v, isSelectedGetter: v => v?.Equals(destination.Delimiter, StringComparison.OrdinalIgnoreCase) ?? false),
+			Option.Create("Comma", ",",
+				isSelectedSetter: v => destination.Delimiter = v, isSelectedGetter: v => v?.Equals(destination.Delimiter, StringComparison.OrdinalIgnoreCase) ?? false),
+			Option.Create<string?>("Custom", null,
+				isSelectedSetter: v => destination.Delimiter = v, isSelectedGetter: v => (destination.Delimiter is null))
+		));
 		destination.FilenameFormat = FilenameFormat;
 
 		destination.IncludeClosedCaptionsInVideo = IncludeClosedCaptionsInVideo;
