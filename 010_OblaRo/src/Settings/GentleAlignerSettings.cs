@@ -8,12 +8,12 @@ using OblaRo.Data;
 namespace OblaRo.Settings;
 
 /// <summary>
-/// Cloning returns a plain base settings object, not this derived type.
+/// Cloning returns an empty instance of this derived type.
 /// </summary>
 public class GentleAlignerSettings : ForcedAlignerSettings
 {
     public override ForcedAlignerSettings CloneEmpty()
     {
-        return new ForcedAlignerSettings();
+        return new GentleAlignerSettings();
     }
 }
