@@ -205,6 +205,9 @@ namespace OblaRo.Settings
             // derived admitted-only flag.
             destination.PublishRestrictions = PublishRestrictions;
             destination.ConfirmWhenClosingPresentation = ConfirmWhenClosingPresentation;
+            destination.AutoPrefetchMedia = AutoPrefetchMedia;
+            destination.DisplayMatchThreshold = DisplayMatchThreshold;
+            destination.RecentDisplays = RecentDisplays;
 
             // Nested groups are get-only and each instance owns its own objects. They are copied
             // into the destination's existing objects rather than replaced, so bindings held on
@@ -213,6 +216,9 @@ namespace OblaRo.Settings
             ViewerToolbarSettings.CopyTo(destination.ViewerToolbarSettings, deepCopy);
             PresentationToolbarSettings.CopyTo(destination.PresentationToolbarSettings, deepCopy);
             StatusBarSettings.CopyTo(destination.StatusBarSettings, deepCopy);
+            TranscriptTextSettings.CopyTo(destination.TranscriptTextSettings, deepCopy);
+            PresentationWaveformSettings.CopyTo(destination.PresentationWaveformSettings, deepCopy);
+            ViewerWaveformSettings.CopyTo(destination.ViewerWaveformSettings, deepCopy);
         }
 
         /// <inheritdoc/>
@@ -235,6 +241,24 @@ namespace OblaRo.Settings
                 return false;
             
             if (!o.StatusBarSettings.IsEquivalent(StatusBarSettings, tolerance))
+                return false;
+
+            if (!o.PresentationBorderStyle.IsEquivalent(PresentationBorderStyle, tolerance))
+                return false;
+
+            if (!o.TranscriptTextSettings.IsEquivalent(TranscriptTextSettings, tolerance))
+                return false;
+
+            if (!o.PresentationWaveformSettings.IsEquivalent(PresentationWaveformSettings, tolerance))
+                return false;
+
+            if (!o.ViewerWaveformSettings.IsEquivalent(ViewerWaveformSettings, tolerance))
+                return false;
+
+            if (o.AutoPrefetchMedia != AutoPrefetchMedia)
+                return false;
+
+            if (o.DisplayMatchThreshold != DisplayMatchThreshold)
                 return false;
 
             if (o.SuppressErrorsWhenPresenting != SuppressErrorsWhenPresenting)
