@@ -200,13 +200,20 @@ public class PresentationToolSettings : Settings<PresentationToolSettings>
         if(!tool.HasColor())
             return;
 
-        // The continuations run on thread-pool threads, so Tool and its change notifications are
-        // raised off the calling thread; if CanChangeTool is false by then, both assignments are
-        // ignored.
-        Task.Delay(250)
-            .ContinueWith(_ => Tool = Drawing.PresentationTool.None)
-            .ContinueWith(_ => Task.Delay(250)
-            .ContinueWith(_ => { return Tool = tool; }));
+        // The steps resume on the calling thread's context when it has one; each step is skipped
+        // if the tool was changed meanwhile, and if CanChangeTool is false by then, both
+        // assignments are ignored.
+        async Task ReselectAsync() {
+            await Task.Delay(250);
+            if (Tool != tool)
+                return;
+            Tool = Drawing.PresentationTool.None;
+            await Task.Delay(250);
+            if (Tool == Drawing.PresentationTool.None)
+                Tool = tool;
+        }
+
+        _ = ReselectAsync();
     }
     
     #endregion
