@@ -306,7 +306,8 @@ namespace OblaRo.Settings
             destination.FontSizeSmall = FontSizeSmall;
             destination.FontSizeTiny = FontSizeTiny;
             destination.MaxIncludedBarcodeSegments = MaxIncludedBarcodeSegments;
-            // The Fields list is not copied here, so destination keeps its own fields.
+            // The Fields list is cloned the same way as Templates, so the two objects do not share fields.
+            destination.Fields.SetItems(Fields.ReadOnly.SelectClonesToReadOnly(deepCopy));
             destination.Margins = Margins;
             destination.IncludeNestedAnnotations = IncludeNestedAnnotations;
             destination.IncludeOnlyAnnotations = IncludeOnlyAnnotations;
