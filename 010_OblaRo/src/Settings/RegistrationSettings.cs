@@ -65,6 +65,8 @@ namespace OblaRo.Settings
                 return false;
             if (other2.CombineFolderedMediaAsL1 != CombineFolderedMediaAsL1)
                 return false;
+            if (other2.FilenamesAreBates != FilenamesAreBates)
+                return false;
             if (!other2.ImageFileExtensions.SequenceEqual(ImageFileExtensions, true, StringComparison.OrdinalIgnoreCase))
                 return false;
             if (!other2.VideoFileExtensions.SequenceEqual(VideoFileExtensions, true, StringComparison.OrdinalIgnoreCase))
