@@ -51,7 +51,7 @@ public class WaveformSettings : Settings<WaveformSettings>
 
     /// <summary>
     /// With deepCopy set, Background, Overlay, Border, ZeroLine and TickLine are cloned, but the
-    /// two peak fills are always shared by reference. ShowZeroLine is not copied at all.
+    /// two peak fills are always shared by reference. ShowZeroLine is copied as a plain value.
     /// </summary>
     public override void CopyTo(WaveformSettings destination, bool deepCopy = false)
     {
@@ -71,6 +71,7 @@ public class WaveformSettings : Settings<WaveformSettings>
         destination.Overlay = deepCopy ? Overlay?.Clone(true) : Overlay;
         destination.Border = deepCopy ? Border?.Clone(true) : Border;
         destination.BorderThickness = BorderThickness;
+        destination.ShowZeroLine = ShowZeroLine;
         destination.ZeroLine = deepCopy ? ZeroLine?.Clone(true) : ZeroLine;
         destination.TickLine = deepCopy ? TickLine?.Clone(true) : TickLine;
     }
