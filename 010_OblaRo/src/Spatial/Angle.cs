@@ -17,8 +17,9 @@ namespace OblaRo.Spatial
             var deg = units == AngleUnits.Degrees
                 ? angle
                 : (float)(angle * 180.0 / Math.PI);
-            // Wrapping adds or removes one turn per pass, so a very large input takes many passes;
+            // Wrapping first drops whole turns, then adds or removes at most one more turn;
             // -30 becomes 330 and 725 becomes 5.
+            deg %= 360.0f;
             while (deg < 0)
             {
                 deg += 360.0f;
