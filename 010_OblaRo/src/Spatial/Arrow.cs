@@ -28,9 +28,9 @@ namespace OblaRo.Spatial
 
         public static bool TryParse(string s, out Arrowhead value)
         {
-            // Accepts spaces or commas as separators, so the "2x4 0.2 0.4" form written by
-            // ToString gives only three fields and fails to parse.
-            var fields = s?.Split(' ', ',');
+            // Accepts spaces, commas or 'x' as separators, so the "2x4 0.2 0.4" form written by
+            // ToString gives four fields.
+            var fields = s?.Split(' ', ',', 'x');
             if (fields?.Length == 4 && float.TryParse(fields[0], NumberStyles.Any, CultureInfo.InvariantCulture, out var widthScale) &&
                 float.TryParse(fields[1], NumberStyles.Any, CultureInfo.InvariantCulture, out var lengthScale) &&
                 float.TryParse(fields[2], NumberStyles.Any, CultureInfo.InvariantCulture, out var indent) &&

@@ -22,6 +22,19 @@ public class DataValueTests
     }
 
     /// <summary>
+    /// An arrowhead stored as its text reads back as the same head.
+    /// </summary>
+    [Fact]
+    public void A_stored_arrowhead_reads_back()
+    {
+        var head = new OblaRo.Spatial.Arrowhead(3, 5, 0.25f, 0.5f);
+        Assert.True(DataValue.TryCreate(head, out var data));
+
+        Assert.True(data.TryCreateInstanceAs(typeof(OblaRo.Spatial.Arrowhead), out var read));
+        Assert.Equal(head, read);
+    }
+
+    /// <summary>
     /// Data objects whose numbers differ within the given tolerance are equivalent.
     /// </summary>
     [Fact]
