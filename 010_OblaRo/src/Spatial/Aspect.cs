@@ -468,8 +468,8 @@ namespace OblaRo.Spatial
         public static Aspect LegalLandscape => new Aspect(14.0f, 8.5f);
         public static Aspect LetterPortrait => new Aspect(8.5f, 11.0f);
         public static Aspect LetterLandscape => new Aspect(11.0f, 8.5f);
-        public static Aspect TabloidPortrait => new Aspect(17.0f, 11.0f);
-        public static Aspect TabloidLandscape => new Aspect(11.0f, 17.0f);
+        public static Aspect TabloidPortrait => new Aspect(11.0f, 17.0f);
+        public static Aspect TabloidLandscape => new Aspect(17.0f, 11.0f);
 
         public static Aspect Anamorphic => new Aspect(2.39f, 1.0f);
         public static Aspect Cinema => new Aspect(1.85f, 1.0f);
