@@ -587,20 +587,20 @@ namespace OblaRo.Spatial
 			{
 				float ratio = amount.Left / amount.Horizontal;
 				float newHorizontal = Width - Tolerance.DefaultOffset.Value;
-				amount = new Thickness(newHorizontal * ratio, amount.Top, newHorizontal * (1f / ratio), amount.Bottom);
+				amount = new Thickness(newHorizontal * ratio, amount.Top, newHorizontal * (1f - ratio), amount.Bottom);
 			}
 
 			if (amount.Vertical > Height)
 			{
 				float ratio = amount.Top / amount.Vertical;
 				float newHorizontal = Height - Tolerance.DefaultOffset.Value;
-				amount = new Thickness(amount.Left, newHorizontal * ratio, amount.Right, newHorizontal * (1f / ratio));
+				amount = new Thickness(amount.Left, newHorizontal * ratio, amount.Right, newHorizontal * (1f - ratio));
 			}
 
-			var thicknessInset = new Vector(amount.Top, amount.Left);
+			var thicknessInset = new Vector(amount.Left, amount.Top);
 			Extent inset = Translate(thicknessInset);
 			amount = new Thickness(thicknessInset.X, thicknessInset.Y, amount.Right, amount.Bottom);
-			return new Extent(inset.X, inset.Y, Width - amount.Right, Height - amount.Bottom);
+			return new Extent(inset.X, inset.Y, Width - amount.Horizontal, Height - amount.Vertical);
 		}
 
 		/// <summary>

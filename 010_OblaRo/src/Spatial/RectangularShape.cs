@@ -150,8 +150,8 @@ public abstract class RectangularShape : Shape, IBounded {
 			}
 			amount = new Thickness(vector.X, vector.Y, amount.Right, amount.Bottom);
 
-			Width -= amount.Right;
-			Height -= amount.Bottom;
+			Width -= amount.Horizontal;
+			Height -= amount.Vertical;
 			return true;
 		}
 	}
