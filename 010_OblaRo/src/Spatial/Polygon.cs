@@ -58,7 +58,7 @@ namespace OblaRo.Spatial
             {
                 float x = convexHull[convexHull.Count - 1].X;
                 float y = convexHull[convexHull.Count - 1].Y;
-                startPoint = HullPoints[0];
+                startPoint = HullPoints.Count != 0 ? HullPoints[0] : startPoint;
 
                 // 3600 is larger than any AngleValue result, so any qualifying point replaces it.
                 float minAngle = 3600f;

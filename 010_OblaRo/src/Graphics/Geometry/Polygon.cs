@@ -100,7 +100,7 @@ public sealed class Polygon : Polygonal<Polygon>
             var topY = hull[^1].Y;
 
             // Search the array
-            pt0 = list[0];
+            pt0 = list.Count != 0 ? list[0] : pt0;
             // 3600 is above any value AngleValue returns (0 to 360), so the first candidate at or
             // above max always replaces it.
             var min = 3600f;
