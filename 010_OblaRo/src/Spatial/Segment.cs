@@ -66,17 +66,21 @@ public struct Segment : IEquivalence {
 		var segmentVector = End - Begin;
 		var pointVector = p - Begin;
 
-		// Returns true when either axis has no extent in both vectors, before the ratio test would
-		// divide by zero.
-		if ((pointVector.X == 0 && segmentVector.X == 0) ||
-			(pointVector.Y == 0 && segmentVector.Y == 0)) {
-			return true;
+		// When either axis has no extent in both vectors, only the other axis is tested, before the
+		// ratio test would divide by zero.
+		if (pointVector.X == 0 && segmentVector.X == 0) {
+			var ratio = pointVector.Y / segmentVector.Y;
+			return segmentVector.Y == 0 ? pointVector.Y == 0 : ratio >= 0 && ratio <= 1;
+		}
+		if (pointVector.Y == 0 && segmentVector.Y == 0) {
+			var ratio = pointVector.X / segmentVector.X;
+			return ratio >= 0 && ratio <= 1;
 		}
 
 		float xRatio = pointVector.X / segmentVector.X;
 		float yRatio = pointVector.Y / segmentVector.Y;
 
-		return Math.Abs(xRatio - yRatio) < 0.00001f;
+		return Math.Abs(xRatio - yRatio) < 0.00001f && xRatio >= 0 && xRatio <= 1;
 	}
 	#endregion
 
