@@ -96,16 +96,15 @@ namespace OblaRo.Spatial
 				return false;
 			if (IsEmpty && shape.IsEmpty)
 				return true;
-			return PointsInternal.IsEquivalent(shape.PointsInternal);
+			return PointsInternal.IsEquivalent(shape.PointsInternal, tolerance);
 		}
 		#endregion
 
 		#region Constrain and Set
 		public virtual bool Contrain(ref int index, Point point, bool isAngleConstraintPreferred = false)
 		{
-			// The upper bound is inclusive, so an index equal to MaxCount passes this guard and is
-			// left to the point list indexer.
-			Guard.IsBetween(MinCount, MaxCount, index);
+			// The index must refer to an existing point, from 0 to Count - 1 inclusive.
+			Guard.IsBetween(0, Count - 1, index);
 
 			// Notifications are held back while the point is adjusted, and the lock is held on the
 			// point list's SyncRoot.
@@ -175,7 +174,7 @@ namespace OblaRo.Spatial
 		/// <returns></returns>
 		public virtual bool SetPoint(ref int index, Point point, bool isAngleConstraintPreferred = false, Vector? snapPadding = null)
 		{
-			Guard.IsBetween(MinCount, MaxCount, index);
+			Guard.IsBetween(0, Count - 1, index);
 
 			using var _ = BeginNotifySuspensionScopeLocked();
 			if (PointsInternal[index].IsEquivalent(point))
