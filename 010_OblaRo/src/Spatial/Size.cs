@@ -147,10 +147,10 @@ namespace OblaRo.Spatial
 			// Both 'x' and ' ' split, so "10x20" and "10 20" parse, but "10 x 20" gives four parts
 			// and fails.
 			string[]? split = s?.Split([' ', 'x']);
-			if (split is not null && split.Length == 2 && int.TryParse(split[0], out var width) && int.TryParse(split[1], out var height))
+			if (split is not null && split.Length == 2 && int.TryParse(split[0], out var width) && int.TryParse(split[1], out var height) && width >= 0 && height >= 0)
 			{
-				// Negative values pass int.TryParse and then make the constructor throw instead of
-				// this method returning false.
+				// Negative values pass int.TryParse, so they are rejected above and this method
+				// returns false instead of the constructor throwing.
 				size = new SizeI(width, height);
 				return true;
 			}
@@ -540,7 +540,7 @@ namespace OblaRo.Spatial
 			string[]? split = s?.Split([' ', 'x']);
 			// Uses the invariant culture with NumberStyles.Any, so "1.5x2" parses the same way on
 			// every locale; a comma decimal separator is not read as a decimal point.
-			if (split is not null && split.Length == 2 && float.TryParse(split[0], NumberStyles.Any, CultureInfo.InvariantCulture, out var width) && float.TryParse(split[1], NumberStyles.Any, CultureInfo.InvariantCulture, out var height))
+			if (split is not null && split.Length == 2 && float.TryParse(split[0], NumberStyles.Any, CultureInfo.InvariantCulture, out var width) && float.TryParse(split[1], NumberStyles.Any, CultureInfo.InvariantCulture, out var height) && !width.IsNanOrInfinity() && !height.IsNanOrInfinity() && width >= 0 && height >= 0)
 			{
 				size = new Size(width, height);
 				return true;
