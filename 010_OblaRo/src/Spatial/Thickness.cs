@@ -95,8 +95,8 @@ namespace OblaRo.Spatial
 		[Pure]
 		public Thickness Transform(ITransform matrix)
 		{
-			var topLeft = matrix.Transform(new Size(Top, Left));
-			var bottomRight = matrix.Transform(new Size(Bottom, Right));
+			var topLeft = matrix.Transform(new Size(Left, Top));
+			var bottomRight = matrix.Transform(new Size(Right, Bottom));
 			return new(topLeft.Width, topLeft.Height, bottomRight.Width, bottomRight.Height);
 		}
 
