@@ -117,7 +117,7 @@ namespace OblaRo.Spatial
 				var result = _inverse;
 				if (!_isInverseValid)
 				{
-					_inverse ??= new(_matrix.Invert());
+					_inverse = new(_matrix.Invert());
 					_isInverseValid = true;
 					result = _inverse;
 				}
@@ -218,11 +218,11 @@ namespace OblaRo.Spatial
 			// func runs while SyncLock is held, so it should only compute a new matrix and should
 			// not raise events or wait on other threads.
 			Matrix? matrixx = default;
-			var current = _matrix;
 			var updated = false;
 
 			using (var padlock = TimedLocker.Lock(SyncLock))
 			{
+				var current = _matrix;
 				matrixx = func(current);
 				// A null result, or one equivalent within tolerance to the current matrix, leaves
 				// the state untouched. The inverse is not invalidated, Changed is not raised, and
