@@ -101,8 +101,8 @@ namespace OblaRo.Threading
         }
 
         /// <summary>
-        /// A disposed token does not throw here. The exception is swallowed and only logged if the
-        /// token was never cancelled.
+        /// A disposed token that was never cancelled does not throw here. The exception is swallowed
+        /// and logged; a disposed token that was cancelled throws OperationCanceledException.
         /// </summary>
         public void ThrowIfCancellationRequested ()
         {
@@ -114,6 +114,8 @@ namespace OblaRo.Threading
             {
                 if (IsCancellationRequested == false)
                     Log.DebugOut ($"[NOTICE] Accessed a disposed token that was never cancelled: {this}");
+                else
+                    throw new OperationCanceledException ();
             }
         }
 
