@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using OblaRo.Collections;
 using OblaRo.Services;
 
@@ -31,9 +32,18 @@ namespace OblaRo.Threading
         /// </summary>
         public void CancelActiveWork()
         {
-            // GetWork returns a read-only view rather than a copy made under the lock, so items
-            // that finish during this loop may still be visited or skipped.
-            foreach (var workItem in GetWork())
+            // GetWork returns a read-only view rather than a copy, so the items are copied under
+            // the lock and cancelled afterwards.
+            var workItems = new List<IWork>();
+            using (TimedLocker.Lock(SyncLock))
+            {
+                foreach (var workItem in GetWork())
+                {
+                    workItems.Add(workItem);
+                }
+            }
+
+            foreach (var workItem in workItems)
             {
                 workItem.TryCancel();
             }
