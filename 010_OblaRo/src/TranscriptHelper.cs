@@ -52,8 +52,8 @@ public static class TranscriptHelper
 
         if (string.IsNullOrEmpty(time)) return false;
 
-        // For "12.5" this gives 12 seconds; the part after the dot is passed as the milliseconds
-        // argument of TimeSpan, not scaled by its digit count.
+        // For "12.5" this gives 12 seconds; the part after the dot is read as a decimal fraction
+        // of a second and passed as milliseconds.
         var parts = time.Split('.') ?? [];
 
         if (parts.Length == 0)
@@ -69,7 +69,7 @@ public static class TranscriptHelper
         var microseconds = 0;
 
         if (parts.Length > 1
-            && !int.TryParse(parts[1], out microseconds))
+            && !int.TryParse(parts[1].PadRight(3, '0')[..3], out microseconds))
         {
             // An unreadable fraction is ignored and the whole seconds are kept.
             microseconds = 0;
@@ -419,9 +419,9 @@ public static class TranscriptHelper
                 var comma       = transcriptName.IndexOf(',');
                 var first1      = i1 < i2;
                 // A comma between the two names means last-name-first, as in "Smith, John".
-                var commaBetter = comma > i1 && comma < i2;
+                var commaBetter = comma > Math.Min(i1, i2) && comma < Math.Max(i1, i2);
 
-                if (first1 && false == commaBetter)
+                if (first1 != commaBetter)
                 {
                     firstName = rough1.Trim(trim);
                     lastName  = rough2.Trim(trim);

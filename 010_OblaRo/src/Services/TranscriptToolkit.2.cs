@@ -191,8 +191,8 @@ namespace OblaRo.Services
         }
 
         /// <summary>
-        /// Parses "seconds.fraction", but the digits after the dot are read as a whole millisecond
-        /// count. So "5.5" gives 5 s 5 ms, not 5.5 s. An unparsable fraction falls back to 0.
+        /// Parses "seconds.fraction", the digits after the dot read as a decimal fraction of a
+        /// second to the millisecond. So "5.5" gives 5.5 s. An unparsable fraction falls back to 0.
         /// </summary>
         public static bool TryParseSeconds(string time, out TimeSpan t)
         {
@@ -209,7 +209,7 @@ namespace OblaRo.Services
                 return false;
 
             int milliseconds = 0;
-            if (split.Length > 1 && !int.TryParse(split[1], out milliseconds))
+            if (split.Length > 1 && !int.TryParse(split[1].PadRight(3, '0')[..3], out milliseconds))
                 milliseconds = 0;
 
             t = new TimeSpan(0, 0, 0, seconds, milliseconds);

@@ -74,7 +74,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 
 
 	/// <summary>
-	/// Tries to parse a timestring in the form of 1.2 = 1 second and 2 milliseconds.  Returns false
+	/// Tries to parse a timestring in the form of 1.2 = 1 second and 200 milliseconds.  Returns false
 	/// if the seconds is NaN or not specified, otherwise returns true if the milliseconds and decimal
 	/// are not specified.
 	/// </summary>
@@ -98,11 +98,11 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 
 		int milliseconds = 0;
 		// An unreadable fraction counts as zero, so "3.x" is 3 seconds.
-		if (parts.Length > 1 && !int.TryParse(parts[1], out milliseconds))
+		if (parts.Length > 1 && !int.TryParse(parts[1].PadRight(3, '0')[..3], out milliseconds))
 			milliseconds = 0;
 
-		// The fraction is read as a whole number of milliseconds, not as a decimal. "1.2" is 1 s 2
-		// ms and "1.25" is 1 s 25 ms. A fraction over 999 carries into seconds: "1.1500" is 2.5 s.
+		// The fraction is read as a decimal fraction of a second: "1.2" is 1 s 200 ms and "1.25" is
+		// 1 s 250 ms.
 		t = new TimeSpan(0, 0, 0, seconds, milliseconds);
 		return true;
 	}
