@@ -186,7 +186,7 @@ namespace OblaRo.Transcripts.Gentle
                                         videoId,
                                         line.TranscriptRange.Begin,
                                         line.VideoRange.Begin,
-                                        line.Words);
+                                        lines[j].Words);
                                 }
                             }
 
@@ -238,7 +238,7 @@ namespace OblaRo.Transcripts.Gentle
                                         videoId,
                                         line.TranscriptRange.End,
                                         line.VideoRange.End,
-                                        line.Words);
+                                        lines[j].Words);
                                 }
                             }
 
