@@ -156,8 +156,8 @@ public sealed class MultipassRealigner
         IGentleResources resources)
     {
         using var wav = new WavReader(wavPath);
-        double chunkStart = chunk.Start?.TranscriptTimeRange?.Begin.TotalSeconds ?? 0.0;
-        // The span runs from the begin time of the preceding anchor to the begin time of the
+        double chunkStart = chunk.Start?.TranscriptTimeRange?.End.TotalSeconds ?? 0.0;
+        // The span runs from the end time of the preceding anchor to the begin time of the
         // following anchor. A missing anchor defaults to the start or end of the file.
         double chunkEnd = chunk.End?.TranscriptTimeRange?.Begin.TotalSeconds ?? wav.DurationSeconds;
         double chunkDurationS = chunkEnd - chunkStart;
