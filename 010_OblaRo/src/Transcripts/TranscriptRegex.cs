@@ -126,7 +126,7 @@ E\s*R\s*R\s*A\s*T\s*A
 (?:THE\s+)?
 (?:VIDEOGRAPHER|OPERATOR|REPORTER|VIDEO(?:\s?TAPE)?\s(?:TECHNICIAN|OPERATOR|SPECIALIST)):
 (?i)
-(?=\bTODAY\b)
+(?=.*?\bTODAY\b)
 .*?
 \bdeposition\sof\b
 .*?

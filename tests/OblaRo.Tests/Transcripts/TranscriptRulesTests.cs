@@ -31,6 +31,7 @@ public class TranscriptRulesTests
     [InlineData(nameof(TranscriptRegex.BeginsWithSegmentOnRecord), "THE VIDEOGRAPHER: We are off the record.", false)]
     [InlineData(nameof(TranscriptRegex.BeginsWithSegmentOffRecord), "THE VIDEOGRAPHER: We are off the record.", true)]
     [InlineData(nameof(TranscriptRegex.BeginsWithDepoConcluded), "THE VIDEOGRAPHER: This concludes the deposition.", true)]
+    [InlineData(nameof(TranscriptRegex.BeginsWithDepoTakenInTheMatter), "THE VIDEOGRAPHER: Today is May 1, 2020. This is the deposition of John Smith in the matter of Smith v. Jones.", true)]
     public void Transcript_lines_are_told_apart(string rule, string line, bool matches)
     {
         var regex = (Regex)typeof(TranscriptRegex).GetMethod(rule)!.Invoke(null, null)!;
