@@ -184,9 +184,8 @@ public static class TranscriptHelper
                 return [string.Empty, parts[0].Trim([' ', ','])];
             }
 
-            // Leading words are rejoined with commas, not spaces, so "Mary Ann Smith" gives first
-            // "Mary,Ann".
-            first = string.Join(",", parts.Take(parts.Length - 1)).Trim([' ', ',']);
+            // Leading words are rejoined with spaces, so "Mary Ann Smith" gives first "Mary Ann".
+            first = string.Join(" ", parts.Take(parts.Length - 1)).Trim([' ', ',']);
             last  = parts.Last().Trim([',', ' ']);
 
             return [first, last];

@@ -326,9 +326,9 @@ namespace OblaRo.Services
                     return [string.Empty, split[0].Trim(' ', ',')];
                 }
 
-                // Every word except the final one becomes the first name, joined with ',' rather
-                // than a space, e.g. "Mary Ann Lee" gives "Mary,Ann" and "Lee".
-                string first = string.Join(",", split.Take(split.Length - 1)).Trim(' ', ',');
+                // Every word except the final one becomes the first name, joined with a space,
+                // e.g. "Mary Ann Lee" gives "Mary Ann" and "Lee".
+                string first = string.Join(" ", split.Take(split.Length - 1)).Trim(' ', ',');
                 string last = split.Last().Trim(',', ' ');
                 return [first, last];
             }

@@ -228,7 +228,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 			if (names.Length == 1)
 				return ["", names[0].Trim(' ', ',')];
 
-			string first = string.Join(",", names.Take(names.Length - 1)).Trim(' ', ',');
+			string first = string.Join(" ", names.Take(names.Length - 1)).Trim(' ', ',');
 			return [first, last];
 		}
 	}
@@ -468,8 +468,8 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 				// A comma between the two names means the title reads "Last, First", so the pair
 				// is swapped. For "Smith, John 01-02-2024" the names are Smith at 0 and John at 7,
 				// with the comma at 5, which gives lastName Smith and firstName John.
-				bool isReversed = firstNameIsFirst && comma > index1 && comma < index2;
-				if (firstNameIsFirst && !isReversed)
+				bool isReversed = comma > Math.Min(index1, index2) && comma < Math.Max(index1, index2);
+				if (firstNameIsFirst != isReversed)
 				{
 					firstName = first1.Trim(TRIMCHARS.ToCharArray());
 					lastName = last1.Trim(TRIMCHARS.ToCharArray());

@@ -23,6 +23,15 @@ public class TranscriptJobTests
     }
 
     [Theory]
+    [InlineData("Smith, Johnathan 05-01-2020", "Johnathan", "Smith")]
+    [InlineData("Johnathan Smith 05-01-2020", "Johnathan", "Smith")]
+    public void A_transcript_title_gives_the_deponents_first_and_last_name(string title, string first, string last)
+    {
+        OblaRo.Transcripts.TranscriptToolkit.GetDeponentNameAndDate(title, null, out var f, out var l, out _, out _);
+        Assert.Equal((first, last), (f, l));
+    }
+
+    [Theory]
     [InlineData(61.9, false)]
     [InlineData(62, true)]
     [InlineData(65, true)]
