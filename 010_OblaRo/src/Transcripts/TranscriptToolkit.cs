@@ -451,10 +451,13 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 		var scriptIds = affectedScripts.Select(d => d.Id).ToReadOnly();
 		vm.AssociatedScriptsCaption = scriptIds.Join(Str.Nl, 5);
 
-		vm.AssignHighlighter = true;
-		// Preselects the first edited highlighter as the reassignment target. This indexing
-		// requires editedHighlighters to be non-empty.
-		vm.SelectedHighlighter = models[0];
+		vm.AssignHighlighter = models.Count > 0;
+		// Preselects the first edited highlighter as the reassignment target. With no edited
+		// highlighters there is nothing to reassign to, so none is preselected.
+		if (models.Count > 0)
+		{
+			vm.SelectedHighlighter = models[0];
+		}
 
 		if (captions is not null)
 		{
@@ -472,6 +475,12 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 		if (vm.DeleteDesignations)
 		{
 			return RemovedHighlighterBehavior.FromDeleteAssociated(affectedScenes);
+		}
+
+		// With no highlighter left to reassign to, nothing is chosen and the save is cancelled.
+		if (vm.SelectedHighlighter is null)
+		{
+			return RemovedHighlighterBehavior.FromCancel();
 		}
 
 		return RemovedHighlighterBehavior.FromReassignAssociated(vm.SelectedHighlighter.Item.Id, affectedScenes);

@@ -93,6 +93,25 @@ public class DesignationJobTests : OpenCaseTests
     }
 
     /// <summary>
+    /// Edit Highlighters saved with every highlighter removed while designations use one: the
+    /// confirmation has none to reassign them to, and OK with no choice cancels the save.
+    /// </summary>
+    [Fact]
+    public async Task Removing_every_highlighter_in_use_asks_and_cancels_with_none_to_reassign_to()
+    {
+        // The toolkit rereads the case's highlighters in the background when one is inserted.
+        var toolkit = Host.Container.Resolve<ITranscriptToolkit>();
+        await Designate();
+        for (var i = 0; i < 250 && toolkit.Highlighters.All(h => h.Id != 1); i++)
+            await Task.Delay(20);
+        Host.Navigation.Setup(n => n.Show(It.IsAny<IDialogViewModel<DialogResult>>())).ReturnsAsync(DialogResult.Yes);
+
+        var behavior = await toolkit.ConfirmHighlighterEdits([], null!, Case);
+
+        Assert.True(behavior.Cancel);
+    }
+
+    /// <summary>
     /// The objection report as its dialog makes it: elements from the script's designations, the
     /// workbook written by the Excel engine.
     /// </summary>
