@@ -47,7 +47,7 @@ namespace OblaRo.Transcripts
 				    if (isEndOfGroup || isOlderThanPrevious)
 				    {
 					    // When the last line is itself out of order, the current run closes before
-					    // it. That line then forms no run of its own.
+					    // it. That line then forms a run of its own.
 					    if (isEndOfGroup && !isOlderThanPrevious)
 					    {
 						    groupEndLine = line.Item.PageLine;
@@ -60,6 +60,12 @@ namespace OblaRo.Transcripts
 					    // The out-of-order line opens the next run. lastSyncedTime moves to its
 					    // time, so later lines are compared against it.
 					    groupBeginLine = line.Item.PageLine;
+
+					    if (isEndOfGroup && isOlderThanPrevious)
+					    {
+						    var lastRange = new PageLineRange(line.Item.PageLine, line.Item.PageLine);
+						    orderedPageLineRangeLineGroups.Add(lastRange, pageLineGroupLines.FindRange(lastRange));
+					    }
 				    }
 
 				    if (line.SyncInfo.IsSynced && isCurrentGroupSegment)

@@ -59,6 +59,29 @@ public class TranscriptSyncherJobTests : IAsyncLifetime
     }
 
     /// <summary>
+    /// A transcript whose last synced line is timed before the line above it: validating the sync
+    /// reports that line's timecode as out of range.
+    /// </summary>
+    [Fact]
+    public async Task A_last_line_timed_before_the_one_above_it_is_reported_out_of_range()
+    {
+        var vm = await Appear(_host.Container.Resolve<Func<ICaseContext, ITranscriptSyncherViewModel>>()(_case));
+        var lines = vm.TranscriptLines;
+        var segmentId = vm.Segments[0].Item.Limit.SegmentBarcodeId;
+        for (var i = 0; i < lines.Count; i++)
+        {
+            var begin = TimeSpan.FromSeconds(i < lines.Count - 1 ? 10 + i : 5);
+            lines[i].SyncInfo = TranscriptLineSyncInfo.Synced(new TimeRange(begin, begin + TimeSpan.FromSeconds(1)), segmentId);
+        }
+
+        var problems = await _host.Container.Resolve<ITranscriptToolkit>().ValidateSync(lines, vm.Segments);
+
+        var problem = Assert.Single(problems);
+        Assert.Equal(TranscriptSyncProblem.TimecodeOutOfRange, problem.Problem);
+        Assert.Same(lines[^1], Assert.Single(problem.Lines));
+    }
+
+    /// <summary>
     /// Saving over a transcript that has no backup yet keeps the old file as its first backup (the
     /// syncher's save allows three).
     /// </summary>
