@@ -9,6 +9,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Xml;
 
 namespace OblaRo.Utils
@@ -142,6 +143,8 @@ namespace OblaRo.Utils
 					// Callouts with no matching rectangle source are left out.
 					Annotations.Add(calloutAnno);
 				}
+				else if (callout.lAnnBytes > 0)
+					_ = reader.ReadBytes(callout.lAnnBytes);
 			}
 
 			Footer = ReadObject<OczFooter>(reader);
@@ -174,7 +177,7 @@ namespace OblaRo.Utils
 
 			_ = reader.ReadBytes(3); //start bytes are not part of xml
 			// lengthBytes counts the three lead bytes; e.g. 103 leaves 100 characters of XML.
-			var xmlString = new string(reader.ReadChars(lengthBytes - 3));
+			var xmlString = Encoding.UTF8.GetString(reader.ReadBytes(lengthBytes - 3));
 
 			var xml = new XmlDocument();
 			xml.LoadXml(xmlString);
@@ -267,8 +270,8 @@ namespace OblaRo.Utils
 				if (oczXml.ChildNodes[i].Attributes == null)
 					continue;
 
-				var xml_X = float.Parse(oczXml.ChildNodes[i].Attributes["X"].Value);
-				var xml_Y = float.Parse(oczXml.ChildNodes[i].Attributes["Y"].Value);
+				var xml_X = float.Parse(oczXml.ChildNodes[i].Attributes["X"].Value, CultureInfo.InvariantCulture);
+				var xml_Y = float.Parse(oczXml.ChildNodes[i].Attributes["Y"].Value, CultureInfo.InvariantCulture);
 
 				//ocz x,y values seem to be already scaled to media size, normalize to unit coords
 				if (scaleToMediaBounds != null)
@@ -350,7 +353,7 @@ namespace OblaRo.Utils
 
 			if (annotation.Shape.IsRectangular)
 			{
-				var bounds = CreateRectFromOcz(oczXml);
+				var bounds = points.Count == 3 ? new Extent(points[0].X, points[0].Y, points[2].X - points[0].X, points[2].Y - points[0].Y) : (Extent?)null;
 				if (bounds != null)
 					annotation.Shape.FitWithinBounds(bounds.Value, false);
 			}
@@ -391,7 +394,7 @@ namespace OblaRo.Utils
 				if (oczXml["LineWidth"] != null)
 				{
 					borderedStyle.Stroke ??= new Stroke();
-					borderedStyle.Stroke.Thickness = float.Parse(oczXml["LineWidth"].InnerText);
+					borderedStyle.Stroke.Thickness = float.Parse(oczXml["LineWidth"].InnerText, CultureInfo.InvariantCulture);
 				}
 			}
 
