@@ -59,7 +59,7 @@ namespace OblaRo
 
 			// Values that know a tolerance-based comparison use it; others fall back to plain
 			// equality.
-			if (this.Value.TryCheckEquivalence(other, tolerance, out var isEquivalent))
+			if (this.Value.TryCheckEquivalence(value.Value, tolerance, out var isEquivalent))
 				return isEquivalent;
 
 			return EqualityComparer<TValue>.Default.Equals(this.Value, value.Value);
