@@ -72,7 +72,7 @@ namespace OblaRo.ViewModels
 			var numberOfExamplesToShow = 5;
 			var mediaIds =
 				string.Join(", ",
-					records
+					(records ?? Enumerable.Empty<ICaseRecord>())
 						.Take(numberOfExamplesToShow)
 						.Select(r => (r as IL2Media)?.Barcode ?? (r as Notebook)?.Name ?? string.Empty)
 				);
