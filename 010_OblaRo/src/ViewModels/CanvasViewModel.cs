@@ -767,7 +767,7 @@ namespace OblaRo.ViewModels
 
          bool hasScript = !isBlanked && Content?.ActiveCanvas is ScriptCanvas { CurrentScene: DesignationAnimation };
          bool hasImages = !isBlanked && hasScript && mediaDrawings.OfType<ImageDrawing>().Any();
-         IsPageContentActive = !isBlanked && hasImages;
+         IsPageContentActive = !isBlanked && (content is Document || hasImages);
          IsAudiovisualContentActive = !isBlanked && content is Audiovisual;
          // A designation scene without images is treated as deposition content.
          IsDepositionContentActive = !isBlanked &&
