@@ -1756,14 +1756,21 @@ namespace OblaRo.ViewModels.Designations
 
             if (isConfirmingSave)
             {
-                var shouldContinue = await CheckAndSaveTunePosition();
-                using (TimedLocker.Lock(SyncLock))
+                var shouldContinue = false;
+                try
                 {
-                    // Releases every waiter, including TuningModel_ModeChanging, with the dialog
-                    // outcome. False means the user cancelled, so the pending load or mode change
-                    // stops.
-                    _confirmSaveTcs!.TrySetResult(shouldContinue);
-                    _confirmSaveTcs = null;
+                    shouldContinue = await CheckAndSaveTunePosition();
+                }
+                finally
+                {
+                    using (TimedLocker.Lock(SyncLock))
+                    {
+                        // Releases every waiter, including TuningModel_ModeChanging, with the dialog
+                        // outcome. False means the user cancelled or the save failed, so the pending
+                        // load or mode change stops.
+                        _confirmSaveTcs!.TrySetResult(shouldContinue);
+                        _confirmSaveTcs = null;
+                    }
                 }
             }
 
