@@ -143,6 +143,7 @@ namespace OblaRo.ViewModels.Designations
       // before any candidate may claim a scene by a looser rule.
       var levelsToCheck = new TreeItemMatchLevel[]
       {
+        TreeItemMatchLevel.Reference,
         TreeItemMatchLevel.HighlighterAndPageLineRange,
         TreeItemMatchLevel.PageLineRange,
         TreeItemMatchLevel.PageLineBegin,
@@ -375,6 +376,11 @@ namespace OblaRo.ViewModels.Designations
       {
         Guard.Break();
         endSegment = await param.Tree.TranscriptToolkit.FindSegment(totalRange.End, param.Deposition, repo);
+
+        if (endSegment == null)
+        {
+          return new List<TreeItemCandidate>();
+        }
       }
 
       var ranges = ReadOnlyArray.AsReadOnlyArrayOf(totalRange);
