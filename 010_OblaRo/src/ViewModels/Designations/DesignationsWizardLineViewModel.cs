@@ -513,6 +513,8 @@ namespace OblaRo.ViewModels.Designations
 						if (DesignationSerializer.TryParseDeposition(text, out var deposition, depositions))
 						{
 							await deposition.LoadChildren(CaseContext.Repository);
+							if (Text?.Trim('\r', '\n') != text) return;
+							IsSettingText = true;
 							SetAsDeposition(deposition);
 							return;
 						}
