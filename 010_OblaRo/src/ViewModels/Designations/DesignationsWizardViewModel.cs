@@ -1168,9 +1168,8 @@ namespace OblaRo.ViewModels.Designations
 					using( var repo = await CaseContext.Repository.OpenReadWrite() )
 					{
 						var items = await TreeModel.CreateTreeItems( Lines.ReadOnly, repo );
-						// The replaced ids come from the last previewed tree rather than from the
-						// items just built from the lines.
-						var impactedIds = TreeModel.TreeItems.Select( t => (t.Item as DesignationScript)?.Id ).WhereNotNull().ToReadOnly();
+						// The replaced ids come from the items just built from the lines.
+						var impactedIds = items.Select( d => d.Id ).WhereNotNull().ToReadOnly();
 						await TranscriptToolkit.InsertScripts( items, BackUpBeforeUpdate, impactedIds, repo );
 						await repo.CommitChanges();
 					}
