@@ -55,6 +55,12 @@ namespace OblaRo.ViewModels.Designations
 			var editedLines = new List<TranscriptLine>();
 
 			var originalLines = this.OriginalLines;
+			if (originalLines == null)
+			{
+				await base.OnYesResult();
+				return;
+			}
+
 			var currentLines = this.Lines.ReadOnly;
 			// Edits are found by comparing positions, which requires the current lines to map one
 			// to one onto the original lines.
@@ -130,7 +136,7 @@ namespace OblaRo.ViewModels.Designations
 			this.OriginalLines = allLines.Skip(firstLineIndex).Take(lastLineIndex - firstLineIndex + 1).ToReadOnly();
             // Line models wrap clones, so editing them leaves OriginalLines as the comparison
             // baseline.
-            var lines = this.OriginalLines.Select((i, l) => DesignationsContext.CreateLineModel(l.Clone(true), deposition, firstLineIndex + i)).ToReadOnly();
+            var lines = this.OriginalLines.Select((l, i) => DesignationsContext.CreateLineModel(l.Clone(true), deposition, firstLineIndex + i)).ToReadOnly();
             if (lines.Count == 0)
             {
 				this.Lines.Clear();
