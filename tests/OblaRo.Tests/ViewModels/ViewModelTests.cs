@@ -14,6 +14,7 @@ using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.Transcripts;
 using OblaRo.ViewModels;
+using OblaRo.ViewModels.Designations;
 using OblaRo.ViewModels.Preferences;
 using Xunit;
 
@@ -129,6 +130,43 @@ public class ViewModelTests
         {
             Assert.Equal(DialogResult.Yes, dialog.Result);
         }
+    }
+
+    [Fact]
+    public async Task Import_dialog_saves_the_custom_delimiter_choice_for_the_import_and_the_next_dialog()
+    {
+        var (context, app, _) = Context();
+        var settings = new ImportSettings();
+        app.Setup(a => a.AppSettings.Import).Returns(settings);
+        var dialog = new ImportViewModel(new Lazy<IFileManager>(Mock.Of<IFileManager>), context) { Format = ImportFormat.MediaNames };
+        Show(dialog);
+        dialog.SelectedDelimiter = settings.DelimiterOptions.Single(o => o!.Value == null);
+        dialog.CustomDelimiter = ";";
+
+        Assert.True(await dialog.TryClose(DialogResult.Yes));
+
+        var import = new Mock<IImportContext> { DefaultValue = DefaultValue.Mock };
+        import.Setup(c => c.Settings).Returns(settings);
+        Assert.Equal([";"], new TranscriptsSubRipImport("names.txt", import.Object).Delimiter);
+        var next = new ImportViewModel(new Lazy<IFileManager>(Mock.Of<IFileManager>), context) { Format = ImportFormat.MediaNames };
+        Show(next);
+        Assert.True(next.IsCustomDelimiterVisible);
+        Assert.Equal(";", next.CustomDelimiter);
+    }
+
+    [Fact]
+    public void Find_previous_in_an_excerpt_of_a_transcript_wraps_to_the_match_above()
+    {
+        var (context, _, _) = Context();
+        var dialog = new EditTranscriptTextViewModel(Mock.Of<ICaseContext>(), Mock.Of<ITranscriptToolkit>(), context, () => null!);
+        var deposition = new Deposition(new Mock<OblaRo.Data.IDataContext> { DefaultValue = DefaultValue.Mock }.Object);
+        // Lines 4:01-4:03, the 101st to 103rd of the transcript; only the second holds the word.
+        dialog.Lines.SetItems(new[] { "Good morning.", "I object.", "Go on." }.Select((text, i) => (ITranscriptLineViewModel)new TranscriptLineViewModel(deposition, context)
+            { Item = new TranscriptLine { PageLine = new PageLine(4, i + 1), Text = text }, LineIndex = 100 + i }).ToReadOnly());
+        dialog.SearchText = "object";
+
+        Assert.True(Task.Run(dialog.FindPrevious).Wait(TimeSpan.FromSeconds(10)));
+        Assert.Same(dialog.Lines[1], dialog.TranscriptTopLine);
     }
 
     [Theory]

@@ -202,6 +202,10 @@ public class EditTranscriptTextViewModel :
 			}
 			await ShowMoveToFirstPagePrompt("page", originalshiftPagesBackwardBy, movedLineCount);
 		}
+		maxRemoveFirstBlankPageCount = Math.Min(
+			maxRemoveFirstBlankPageCount,
+			originalshiftPagesBackwardBy - shiftFirstPageBackwardBy
+		);
 		if (maxRemoveFirstBlankPageCount > 0 || movePageCount > 0) {
 			if (maxRemoveFirstBlankPageCount > 0) {
 				// Whole pages of blanks at the start are removed, and each page's count slides
@@ -258,14 +262,14 @@ public class EditTranscriptTextViewModel :
 					// transcript that is a single oversized page ends up here.
 					throw new Exception("Unable to locate second transcript page.");
 				}
-				// All pages after the first are moved up by extraPageCount to make room for the
+				// All pages after the first are moved up by movePageCount to make room for the
 				// pages split off the first one.
-				SimpleShiftPages(lines, secondPageIndex, extraPageCount, lineCounts);
+				SimpleShiftPages(lines, secondPageIndex, movePageCount, lineCounts);
 				var firstPageLines = lines.TakeWhile(l => l.Item.Page == firstPageNumber).ToList();
 				// The new pages are filled from the end of the first page backward, one page of
 				// lines each, so the last page of lines goes to the highest new page number. The
 				// lines left over stay on the first page.
-				for (var i = firstPageNumber + extraPageCount; i > firstPageNumber; i--) {
+				for (var i = firstPageNumber + movePageCount; i > firstPageNumber; i--) {
 					var linesForPage = firstPageLines.Skip(Math.Max(0, firstPageLines.Count - linesPerPage));
 					var line = 1;
 					foreach (var l in linesForPage) {
@@ -279,7 +283,7 @@ public class EditTranscriptTextViewModel :
 				}
 				// The new pages count toward the requested shift, so only the remainder is applied
 				// to all pages below.
-				shiftPagesForwardBy -= extraPageCount;
+				shiftPagesForwardBy -= movePageCount;
 			}
 		}
 		if (shiftPagesForwardBy > 0) {
@@ -975,12 +979,12 @@ public class EditTranscriptTextViewModel :
 			FindAll();
 		}
 		var topLine = TranscriptTopLine ?? SelectedTranscriptLine ?? lines.FirstOrDefault();
-		var topIndex = topLine?.LineIndex ?? 0;
+		var topIndex = topLine == null ? 0 : Math.Max(0, lines.IndexOf(topLine));
 		var iter = topIndex == 0 ? lines.Count - 1 : topIndex - 1;
 		for (var i = topIndex; i != iter; i--) {
 			if (i < 0) {
 				var count = lines.Count;
-				i = lines[count - 1].LineIndex;
+				i = count;
 				continue;
 			}
 			iter = topIndex;
@@ -993,8 +997,8 @@ public class EditTranscriptTextViewModel :
 				var previousMatch = line.MatchInfo.ActiveMatch;
 				var previousIndex = line.MatchInfo.Matches.IndexOf(previousMatch);
 				if (0 <= previousIndex) {
-					if (previousIndex < line.MatchInfo.Matches.Count - 1) {
-						ActiveMatch = line.MatchInfo.Matches[previousIndex + 1];
+					if (previousIndex > 0) {
+						ActiveMatch = line.MatchInfo.Matches[previousIndex - 1];
 						break;
 					}
 					continue;
@@ -1035,9 +1039,9 @@ public class EditTranscriptTextViewModel :
 		}
 		SearchResults.Clear();
 		OnPropertyChanged(nameof(HasSearchText));
-		// The view is scrolled back to the top after the results are cleared, so there must be at
-		// least one line.
-		TranscriptTopLine = Lines[0];
+		// The view is scrolled back to the top after the results are cleared, or to no line when
+		// none are loaded.
+		TranscriptTopLine = Lines.FirstOrDefault();
 	}
 
 	/// <summary>
