@@ -274,7 +274,10 @@ namespace OblaRo.ViewModels.Designations
 							if( scene.Attachment is Designation designation ) {
 								// Clears the display markers added while the overlaps were
 								// removed, so they are not written with the designations.
-								designation.Metadata.Clear();
+								designation.Metadata.TryRemove( DesignationMetadata.RemoveOverlaps_IsOverlap, out _ );
+								designation.Metadata.TryRemove( DesignationMetadata.RemoveOverlaps_IsStopChanged, out _ );
+								designation.Metadata.TryRemove( DesignationMetadata.RemoveOverlaps_IsStartChanged, out _ );
+								designation.Metadata.TryRemove( DesignationMetadata.RemoveOverlaps_IsSplitByRemoval, out _ );
 							}
 						}
 					}
