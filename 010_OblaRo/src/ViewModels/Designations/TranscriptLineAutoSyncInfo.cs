@@ -39,8 +39,8 @@ public class TranscriptLineAutoSyncInfo
     }
 
     /// <summary>
-    /// Mirror of GetSyncBegin using the last word and the next line; the final fallback still reads
-    /// the first audible word's end.
+    /// Mirror of GetSyncBegin using the last word and the next line; the final fallback reads
+    /// the last audible word's end.
     /// </summary>
     private Nullable<TimeSpan> GetSyncEnd(bool allowFallbackToNextLineSyncBegin)
     {
@@ -60,7 +60,7 @@ public class TranscriptLineAutoSyncInfo
             }
         }
 
-        firstMatchedWord = this.Words.FirstOrDefault(w => w.IsInaudible is false)?.MatchedWord;
+        firstMatchedWord = this.Words.LastOrDefault(w => w.IsInaudible is false)?.MatchedWord;
         if (firstMatchedWord is { } fm2)
         {
             return fm2.End;
