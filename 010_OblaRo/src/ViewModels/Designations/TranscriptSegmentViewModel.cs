@@ -202,8 +202,8 @@ namespace OblaRo.ViewModels.Designations
 
         private Task PrepareSegmentInternal(CancellationToken token)
         {
-            // The token is passed to Task.Run, so if it is cancelled before the task starts the
-            // body never runs and the promise is left incomplete.
+            // The token is not passed to Task.Run, so the body always runs and the promise is
+            // always completed; cancellation is observed through the execution status.
             return Task.Run(async () =>
             {
                 var status = new ExecutionStatus(true, ExecutionHint.None, token);
@@ -268,7 +268,7 @@ namespace OblaRo.ViewModels.Designations
                     // no reference to this view model.
                     status.Progress -= this.Status_Progress;
                 }
-            }, token);
+            }, CancellationToken.None);
         }
 
         #endregion
