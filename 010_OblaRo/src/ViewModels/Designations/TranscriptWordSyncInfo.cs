@@ -18,8 +18,8 @@ public class TranscriptWordSyncInfo
         // An empty text counts as punctuation.
         IsPunctuation = text.All(c => char.IsLetterOrDigit(c) is false);
 
-        LeftParenthesisIndex = text.IndexOf('(');
-        RightParenthesisIndex = text.IndexOf(')');
+        LeftParenthesisIndex = Text.IndexOf('(');
+        RightParenthesisIndex = Text.IndexOf(')');
 
         var startIn = this.LeftParenthesisIndex == 0;
         var endIn   = this.RightParenthesisIndex == this.Text.Length-1;
@@ -29,8 +29,8 @@ public class TranscriptWordSyncInfo
         this.IsInParentheses = (startIn && (endIn || this.HasRightParenthesis is false))
                                || (endIn && (startIn || this.HasLeftParenthesis is false));
 
-        LeftBracketIndex = text.IndexOf('[');
-        RightBracketIndex = text.IndexOf(']');
+        LeftBracketIndex = Text.IndexOf('[');
+        RightBracketIndex = Text.IndexOf(']');
 
         var startInBrackets = this.LeftBracketIndex == 0;
         var endInBrackets   = this.RightBracketIndex == this.Text.Length-1;
