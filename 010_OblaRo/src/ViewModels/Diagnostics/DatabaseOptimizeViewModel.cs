@@ -88,10 +88,10 @@ public class DatabaseOptimizeViewModel
 
                 if (usePurgeCaseActivityLog)
                 {
-                    // A null path means either the user chose to purge without exporting or the
-                    // browse returned no path. In both cases the purge still runs.
-                    if (exportActivityPath != null)
-                        await this.DoWithDatabase<bool>(db, (d, s)
+                    // A null path means the user chose to purge without exporting. If an export
+                    // was requested and does not complete, the purge is skipped.
+                    var exported = exportActivityPath == null
+                        || await this.DoWithDatabase<bool>(db, (d, s)
                             => this.DbActivityExportInternal(d, exportActivityPath, s));
 
                     // The threshold is the cutoff passed to the purge. For example, with 10 days
@@ -100,11 +100,14 @@ public class DatabaseOptimizeViewModel
                     var threshold = DateTime.UtcNow.Subtract(
                         TimeSpan.FromDays(useLogPurgePastDays));
 
-                    await this.DoWithDatabase<bool>(db, (d, s)
-                        => this.DbActivityPurgeInternal(d, threshold, s));
+                    if (exported)
+                        await this.DoWithDatabase<bool>(db, (d, s)
+                            => this.DbActivityPurgeInternal(d, threshold, s));
+                    else
+                        this.AddMessageToLog("Case activity was not purged because the export did not complete.");
                 }
 
-                // The export, purge, reindex and compact steps report failure by returning false,
+                // The purge, reindex and compact steps report failure by returning false,
                 // and those results are not read. A failing step is logged and the remaining steps
                 // still run.
                 await this.DoWithDatabase<bool>(db, this.DbReindexInternal);
