@@ -353,8 +353,8 @@ namespace OblaRo.ViewModels.Diagnostics
 				var elapsed = now - StartTime;
 				TimerElapsed = elapsed;
 
-				if (StopAtTimerElapsed)
-					TimerRemaining = StopTime!.Value - now;
+				if (StopAtTimerElapsed && StopTime != null)
+					TimerRemaining = StopTime.Value - now;
 
 				// A null StopTime makes this comparison false, so without a timer only StopMonkey
 				// ends the loop.
