@@ -13,6 +13,7 @@ namespace OblaRo.ViewModels.Diagnostics;
 public class PresentationContentViewModel : DockableViewModelBase, IPresentationContentViewModel
 {
     private ContentViewModel? _selectedContent;
+    private bool              _mirroringViewerSelection;
 
 
     /// <summary>
@@ -50,6 +51,7 @@ public class PresentationContentViewModel : DockableViewModelBase, IPresentation
 
         // Handlers are attached only while the view is visible and detached in OnViewDisappeared.
         OblaRoContext.Presentation.DisplaysChanged                    += HandleDisplaysChanged;
+        OblaRoContext.Presentation.Viewer.Content.DescendantCollectionChanged += HandleDescendentsChanged;
         OblaRoContext.Presentation.Viewer.SelectedContent.ItemsChanged += HandleSelectedItemsChanged;
 
         // Treats every current display as newly added and none as removed, so each one's
@@ -59,6 +61,7 @@ public class PresentationContentViewModel : DockableViewModelBase, IPresentation
     protected override void OnViewDisappeared()
     {
         OblaRoContext.Presentation.DisplaysChanged -= HandleDisplaysChanged;
+        OblaRoContext.Presentation.Viewer.Content.DescendantCollectionChanged -= HandleDescendentsChanged;
         OblaRoContext.Presentation.Viewer.SelectedContent.ItemsChanged -= HandleSelectedItemsChanged;
 
         // The reverse of OnViewAppeared: every display counts as removed, so no descendant
@@ -105,7 +108,15 @@ public class PresentationContentViewModel : DockableViewModelBase, IPresentation
             // SelectedContent becomes null.
             var selected = OblaRoContext.Presentation.Viewer.SelectedContent.FirstOrDefault();
 
-            SelectedContent = Content.FirstOrDefault(c => c.Item == selected);
+            _mirroringViewerSelection = true;
+            try
+            {
+                SelectedContent = Content.FirstOrDefault(c => c.Item == selected);
+            }
+            finally
+            {
+                _mirroringViewerSelection = false;
+            }
         }
         catch (Exception ex)
         {
@@ -147,7 +158,7 @@ public class PresentationContentViewModel : DockableViewModelBase, IPresentation
 
             try
             {
-                if (value is not null)
+                if (value is not null && !_mirroringViewerSelection)
                 {
                     // A null value leaves the viewer selection as it is.
                     OblaRoContext.Presentation.Viewer.SelectedContent.SetItems(value.Item);
