@@ -1348,9 +1348,9 @@ public class EditRecordViewModel :
 				batesConflictWithNameIdBatesCount = mediaNameMatched.Count + mediaIdMatched.Count + l2Matched.Count;
 			}
 
-			// This block runs after the Bates check and assigns HasConflictWithName and
-			// HasConflictWithID again. When both checks run, the name result replaces the Bates
-			// result for those two flags. HasConflictWithBatesNumber keeps the Bates result.
+			// This block runs after the Bates check and adds to HasConflictWithName and
+			// HasConflictWithID. When both checks run, a conflict found by either check is kept
+			// for those two flags. HasConflictWithBatesNumber keeps the Bates result.
 			if (validateName)
 			{
 				var mediaFound =
@@ -1368,8 +1368,8 @@ public class EditRecordViewModel :
 						.Where(c => BarcodeComparer.Default.Equals(c.Barcode, Name))
 						.ToReadOnly();
 
-				HasConflictWithName = mediaNameMatched.Count > 0;
-				HasConflictWithID = mediaIdMatched.Count > 0;
+				HasConflictWithName |= mediaNameMatched.Count > 0;
+				HasConflictWithID |= mediaIdMatched.Count > 0;
 
 				nameConflictWithNameIdCount = mediaNameMatched.Count + mediaIdMatched.Count;
 			}
@@ -1383,8 +1383,8 @@ public class EditRecordViewModel :
 				string msg = "The ";
 
 				// Both counts above zero means both the Bates number and the name matched
-				// something. When the name flags were reset to false by the name check, the Bates
-				// count still drives the wording.
+				// something. When only the Bates number matched, the Bates count drives the
+				// wording.
 				if (batesConflictWithNameIdBatesCount > 0 && nameConflictWithNameIdCount > 0)
 				{
 					msg += "name and Bates number conflict";
@@ -1575,11 +1575,9 @@ public class EditRecordViewModel :
 		{
 			string id = Id?.Trim() ?? string.Empty;
 
-			// Because of the first operand, this is true only for a blank ID on a record that is
-			// not a deposition. Deposition IDs are checked separately through
-			// HasInvalidIdAndDeposition.
-			HasInvalidId = string.IsNullOrWhiteSpace(id) &&
-			               Record is not Deposition &&
+			// This is true only for an ID on a record that is not a deposition. Deposition IDs
+			// are checked separately through HasInvalidIdAndDeposition.
+			HasInvalidId = Record is not Deposition &&
 			               !BarcodeHelper.IsValidId(id);
 
 			if (!string.IsNullOrWhiteSpace(id))

@@ -29,6 +29,28 @@ public class ActiveTreeJobTests : IAsyncLifetime
     public Task DisposeAsync() => _tree.DisposeAsync();
 
     [Fact]
+    public async Task Editing_a_page_to_a_Bates_number_that_is_another_documents_ID_warns_before_saving()
+    {
+        await _tree.TwoDocuments();
+        Page page;
+        using (var read = await _tree._case.Repository.OpenRead())
+            page = (await read.Select<Page>()).First();
+        var warning = new Mock<IMessageBoxViewModel> { DefaultValue = DefaultValue.Mock };
+        warning.Setup(m => m.ShowDialog()).ReturnsAsync(DialogResult.No);
+        Host.Navigation.Setup(n => n.CreateMessageDialog(It.IsAny<IMessageBoxConfig>())).Returns(warning.Object);
+        var vm = (EditRecordViewModel)Host.Container.Resolve<Func<ICaseContext, IEditRecordViewModel>>()(_tree._case);
+        vm.Record = page;
+        vm.ViewAttached(new object());
+        vm.ViewAppearing();
+        vm.ViewAppeared();
+        (vm.Name, vm.BatesNumber) = ("Cover page", "EX-2");
+
+        // The conflict warning, answered No, keeps the dialog open.
+        Assert.False(await vm.TryClose(DialogResult.Yes));
+        warning.Verify(m => m.ShowDialog(), Times.Once());
+    }
+
+    [Fact]
     public async Task F2_and_the_single_edit_edit_the_selection_of_the_tree_clicked_into()
     {
         await _tree.TwoDocuments();
