@@ -283,8 +283,8 @@ namespace OblaRo.ViewModels
       get => _selectedFontSize;
       set
       {
-        // The font size is written to the format without raising the format change or refreshing
-        // here, unlike the font family.
+        // The font size is written to the format, then the format change is raised and the preview
+        // refreshed, like the font family.
         if (!Notifier.SetProperty(ref _selectedFontSize, value, out _))
         {
           return;
@@ -293,7 +293,11 @@ namespace OblaRo.ViewModels
         if (value != null)
         {
           Item.TextStyle.Format.FontSize = value.Value;
+          Item.TextStyle.RaiseFormatPropertyChanged();
         }
+
+        Owner.RefreshPreview()
+          .HandleFaulted(LogAspect.Tasks_BackgroundOperation);
 
         OnPropertyChanged(nameof(SelectedFontSize));
       }
