@@ -125,12 +125,13 @@ namespace OblaRo.ViewModels
             get => _records;
             set
             {
-                // Only a real change to Records refreshes the options and raises the extra
-                // notification.
+                // Only a real change to Records refreshes the options and raises the change
+                // notifications.
                 if (!Notifier.SetProperty(ref _records, value, out _, true)) return;
 
                 UpdateOptions(true);
                 OnPropertyChanged();
+                OnPropertyChanged(nameof(AreNotebooksSelected));
             }
         }
 
