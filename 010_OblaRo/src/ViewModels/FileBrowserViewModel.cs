@@ -202,7 +202,7 @@ namespace OblaRo.ViewModels
             // Waits for an in-progress reload; if that reload is cancelled or failed, awaiting it
             // throws and no path is selected.
             var task = _reloadTcs?.Task;
-            if (task != null) await task;
+            if (task != null && !task.IsCompleted) await task;
 
             using (BeginLoad())
             {
