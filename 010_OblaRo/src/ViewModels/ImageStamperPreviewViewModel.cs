@@ -34,7 +34,7 @@ namespace OblaRo.ViewModels
         protected void RefreshPage(int contentRefreshDelayMilliseconds = 500)
         {
             // Sizes are only pushed while the view is shown; OnViewAppeared calls RefreshContent
-            // to apply the last computed size.
+            // to apply the current preview size.
             if (!IsShown)
             {
                 return;
@@ -53,6 +53,8 @@ namespace OblaRo.ViewModels
 
         protected void RefreshContent()
         {
+            ContentWidth = PreviewWidth * PreviewScale;
+            ContentHeight = PreviewHeight * PreviewScale;
             AvailableSize = new Size(ContentWidth, ContentHeight);
         }
 
