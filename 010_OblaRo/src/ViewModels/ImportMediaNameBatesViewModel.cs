@@ -216,10 +216,10 @@ public class ImportMediaNameBatesViewModel : DialogViewModelBase, IImportMediaNa
 
 	protected override Task OnYesResult()
 	{
-		// A null custom delimiter or selection keeps the stored value, so closing with nothing
-		// chosen never erases a saved delimiter.
+		// A null custom delimiter or no selection keeps the stored value, so closing with nothing
+		// chosen never erases a saved delimiter; the custom option's null value is saved as is.
 		Settings.CustomDelimiter = CustomDelimiter ?? Settings.CustomDelimiter;
-		Settings.Delimiter = SelectedDelimiter?.Value ?? Settings.Delimiter;
+		Settings.Delimiter = SelectedDelimiter is null ? Settings.Delimiter : SelectedDelimiter.Value;
 		Settings.AssignBatesNumbersToEnd = AssignBatesToEnd;
 		Settings.SkipExistingBatesNumbers = SkipExistingBates;
 		Settings.WarnOnDuplicateBatesNumbers = WarnOnDupeBates;

@@ -272,9 +272,10 @@ public class ImportViewModel : DialogViewModelBase, IImportViewModel
 
     protected override Task OnYesResult()
     {
-        // A null custom delimiter or selection keeps the saved value rather than clearing it.
+        // A null custom delimiter or no selection keeps the saved value rather than clearing it;
+        // the custom option's null value is saved as is.
         Settings.CustomDelimiter = CustomDelimiter ?? Settings.CustomDelimiter;
-        Settings.Delimiter = SelectedDelimiter?.Value ?? Settings.Delimiter;
+        Settings.Delimiter = SelectedDelimiter is null ? Settings.Delimiter : SelectedDelimiter.Value;
         Settings.AssignBatesNumbersToEnd = AssignBatesToEnd;
         Settings.SkipExistingBatesNumbers = SkipExistingBates;
         Settings.WarnOnDuplicateBatesNumbers = WarnOnDupeBates;

@@ -6,6 +6,8 @@ using MvvmCross.ViewModels;
 using MvvmCross.Views;
 using OblaRo.Collections;
 using OblaRo.Commands;
+using OblaRo.IO;
+using OblaRo.IO.Import;
 using OblaRo.Licensing;
 using OblaRo.Messaging;
 using OblaRo.Models;

@@ -64,8 +64,9 @@ public abstract class TextImport : TaggedTextFile, IFileImport
       // DisplayName is empty rather than null when there is no file name.
       DisplayName = Filename ?? string.Empty;
 
-      // The single delimiter from settings becomes a one-element delimiter list.
-      Delimiter = importContext.Settings.Delimiter.AsReadOnlyArrayOf();
+      // The single delimiter from settings becomes a one-element delimiter list; a null one
+      // means the custom delimiter is chosen.
+      Delimiter = (importContext.Settings.Delimiter ?? importContext.Settings.CustomDelimiter).AsReadOnlyArrayOf();
    }
 
    public abstract Task Import(IExecutionStatus status);
