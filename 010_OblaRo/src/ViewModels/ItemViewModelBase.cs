@@ -52,7 +52,7 @@ public abstract class ItemViewModelBase<TItem> : ViewModelBase, IItemViewModelBa
 
 		// An item that can check equivalence itself decides the result; otherwise plain Equals on
 		// the two items is used.
-		if (Item.TryCheckEquivalence(other, tolerance, out bool isOtherItemEquivalent))
+		if (Item.TryCheckEquivalence(o.Item, tolerance, out bool isOtherItemEquivalent))
 		{
 			return isOtherItemEquivalent;
 		}
