@@ -182,8 +182,10 @@ namespace OblaRo.ViewModels
       var activeTree = ActiveContent;
       // If the active tree has been closed, the open tab is used instead; CurrentMediaTab returns
       // null when no tab is open.
-      if (!ActiveContent.IsOpened)
+      if (activeTree == null || !activeTree.IsOpened)
         activeTree = CurrentMediaTab;
+      if (activeTree == null)
+        return;
 
       var selection = activeTree.SelectedItems;
       // Suppresses a duplicate message when the throttled call finds the same selection already
