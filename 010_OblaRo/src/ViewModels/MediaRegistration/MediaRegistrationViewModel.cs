@@ -165,16 +165,15 @@ namespace OblaRo.ViewModels.MediaRegistration {
 								// assigned ID collides with either set.
 								do {
 									firstUnusedDbId = BarcodeHelper.GetFirstAvailableId(recommendedId, allMediaIds, true);
-									// The result of this lookup is discarded, so IDs among the
-									// checked items do not shape the recommended ID.
-									_ = BarcodeHelper.GetFirstAvailableId(firstUnusedDbId, unselectedIds, true);
-									firstUnusedId = BarcodeHelper.GetFirstAvailableId(firstUnusedDbId, 
+									// IDs among the checked items also shape the recommended ID.
+									firstUnusedId = BarcodeHelper.GetFirstAvailableId(
+										BarcodeHelper.GetFirstAvailableId(firstUnusedDbId, unselectedIds, true), 
 										selectedIds.AsReadOnlyArray(), true);
 									recommendedId = firstUnusedId;
 									
 									firstUnusedDbId = BarcodeHelper.GetFirstAvailableId(recommendedId, allMediaIds, true);
-									_ = BarcodeHelper.GetFirstAvailableId(firstUnusedDbId, unselectedIds, true);
-									firstUnusedId = BarcodeHelper.GetFirstAvailableId(firstUnusedDbId, 
+									firstUnusedId = BarcodeHelper.GetFirstAvailableId(
+										BarcodeHelper.GetFirstAvailableId(firstUnusedDbId, unselectedIds, true), 
 										selectedIds.AsReadOnlyArray(), true);
 								} while (!BarcodeComparer.Default.Equals(firstUnusedDbId, firstUnusedId));
 								recommendedId = firstUnusedId;
