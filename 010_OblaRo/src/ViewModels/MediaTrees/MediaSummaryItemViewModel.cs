@@ -98,9 +98,9 @@ namespace OblaRo.ViewModels.MediaTrees
         public bool IsFileAutoRemapped { get => _isFileAutoRemapped; set { if (Notifier.SetProperty(ref _isFileAutoRemapped, value, out _, true)) OnPropertyChanged(nameof(IsFileAutoRemapped)); } }
         public string? OriginalName { get => _originalName; set { if (Notifier.SetProperty(ref _originalName, value, out _, true)) OnPropertyChanged(nameof(OriginalName)); } }
         /// <summary>
-        /// Setting this does not raise a change for DurationText, even though DurationText reads
+        /// Setting this also raises a change for DurationText, because DurationText reads
         /// it.
         /// </summary>
-        public bool IsUnsynchedTranscript { get => _isUnsynchedTranscript; set { if (Notifier.SetProperty(ref _isUnsynchedTranscript, value, out _, true)) OnPropertyChanged(nameof(IsUnsynchedTranscript)); } }
+        public bool IsUnsynchedTranscript { get => _isUnsynchedTranscript; set { if (Notifier.SetProperty(ref _isUnsynchedTranscript, value, out _, true)) { OnPropertyChanged(nameof(DurationText)); OnPropertyChanged(nameof(IsUnsynchedTranscript)); } } }
     }
 }
