@@ -615,7 +615,7 @@ namespace OblaRo.ViewModels.MediaTrees
 			object												sender,
 			CollectionChangeEventArgs<Option<RecordSearchFilter>>	e)
 		{
-			OnPropertyChanged(HasAnyLocalFilters, nameof(LocalFilters_ItemsChanged));
+			OnPropertyChanged(nameof(HasAnyLocalFilters));
 		}
 
 		/// <summary>
