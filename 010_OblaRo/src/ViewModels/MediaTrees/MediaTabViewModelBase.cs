@@ -45,6 +45,7 @@ public abstract class MediaTabViewModelBase<TRoot, TSidebar> : MediaTabViewModel
         if (!option.HasFlag(MediaSidebarOptions.NewSidebarFlag) && NavigationService.MediaBar.Sidebars.OfType<TSidebar>().LastOrDefault() is { } existing)
         {
             await existing.Reload(records, showAll, false);
+            return;
         }
 
         var command = GetSidebarCommand();
