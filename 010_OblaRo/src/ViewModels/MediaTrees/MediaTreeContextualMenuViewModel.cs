@@ -2851,8 +2851,7 @@ namespace OblaRo.ViewModels.MediaTrees
             }
         }
         /// <summary>
-        /// Computed, so each setter of a term must raise it. The *Only flags have plain setters
-        /// that do not raise it.
+        /// Computed, so each setter of a term must raise it. The *Only flags raise it too.
         /// </summary>
         public bool HasAddInsertOptions =>
             CanAddClips ||
@@ -2900,22 +2899,22 @@ namespace OblaRo.ViewModels.MediaTrees
         public bool CanAddNotebookOnly
         {
             get { return _canAddNotebookOnly; }
-            set { Notifier.SetProperty(ref _canAddNotebookOnly, value, nameof(CanAddNotebookOnly)); }
+            set { Notifier.SetProperty(ref _canAddNotebookOnly, value, nameof(CanAddNotebookOnly)); OnPropertyChanged(nameof(HasAddInsertOptions)); }
         }
         public bool CanAddDesignationScriptOnly
         {
             get { return _canAddDesignationScriptOnly; }
-            set { Notifier.SetProperty(ref _canAddDesignationScriptOnly, value, nameof(CanAddDesignationScriptOnly)); }
+            set { Notifier.SetProperty(ref _canAddDesignationScriptOnly, value, nameof(CanAddDesignationScriptOnly)); OnPropertyChanged(nameof(HasAddInsertOptions)); }
         }
         public bool CanAddMediaScriptOnly
         {
             get { return _canAddMediaScriptOnly; }
-            set { Notifier.SetProperty(ref _canAddMediaScriptOnly, value, nameof(CanAddMediaScriptOnly)); }
+            set { Notifier.SetProperty(ref _canAddMediaScriptOnly, value, nameof(CanAddMediaScriptOnly)); OnPropertyChanged(nameof(HasAddInsertOptions)); }
         }
         public bool CanAddTimelineScriptOnly
         {
             get { return _canAddTimelineScriptOnly; }
-            set { Notifier.SetProperty(ref _canAddTimelineScriptOnly, value, nameof(CanAddTimelineScriptOnly)); }
+            set { Notifier.SetProperty(ref _canAddTimelineScriptOnly, value, nameof(CanAddTimelineScriptOnly)); OnPropertyChanged(nameof(HasAddInsertOptions)); }
         }
         public bool CanStampDocuments
         {
