@@ -181,7 +181,7 @@ namespace OblaRo.ViewModels
             {
                 // Returns early when the value is unchanged, so the icon flags are raised only on
                 // a real change.
-                if (Notifier.SetProperty(ref _icon, value, out _, true)) return;
+                if (!Notifier.SetProperty(ref _icon, value, out _, true)) return;
                 OnPropertyChanged(nameof(IsInfoIconVisible));
                 OnPropertyChanged(nameof(IsQuestionIconVisible));
                 OnPropertyChanged(nameof(IsWarningIconVisible));
