@@ -408,7 +408,7 @@ public sealed class AudiovisualPreferencesViewModel
             // The hardware encoder is reset before the list is rebuilt. When the value is null the
             // old encoder list is kept but nothing in it is selected.
             SelectedHardwareEncoder = null;
-            if (value is not null)
+            if (value?.Value is not null)
             {
                 var hardwareEncoders = value.Value.HardwareDeviceOptions
                                             .ReadOnly
