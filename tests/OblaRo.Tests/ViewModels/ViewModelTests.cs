@@ -203,6 +203,19 @@ public class ViewModelTests
     }
 
     [Fact]
+    public async Task Checking_the_general_pane_for_changes_leaves_the_program_at_its_saved_scale()
+    {
+        var context = new Mock<IPreferencesViewModelContext> { DefaultValue = DefaultValue.Mock };
+        var pane = new GeneralPreferencesViewModel(Mock.Of<IThemeManager>(), Mock.Of<ISystemInfo>(), context.Object);
+        var saved = Globals.UIScale;
+        pane.UIScale = saved + 0.5f;
+
+        Assert.True(await pane.IsDirty());
+
+        Assert.Equal(saved, Globals.UIScale);
+    }
+
+    [Fact]
     public async Task Main_window_shows_the_case_that_opens_and_drops_it_when_it_closes()
     {
         var (context, app, _) = Context();

@@ -256,14 +256,19 @@ namespace OblaRo.ViewModels.Preferences
             settings.Updater.CheckForUpdatesAtLaunch = CheckForUpdates;
             settings.UserInterface.ResetUIHardwareAccelerationOnAppFocus = ResetUIHardwareAccelerationOnAppFocus;
             settings.UserInterface.IsHardwareAccelerationDisabled = IsHardwareAccelerationDisabled;
-            // The scale and keyboard-navigation values below are applied to Globals at once, as
-            // well as being written to the settings.
-            settings.UserInterface.UIScale = Globals.UIScale = UIScale;
+            // The scale and keyboard-navigation values below are also applied to Globals at once
+            // when the live settings are being written.
+            settings.UserInterface.UIScale = UIScale;
+            if (ReferenceEquals(settings, AppSettings))
+            {
+                Globals.UIScale = UIScale;
+                Globals.IsFullKeyboardNavigationEnabled = IsFullKeyboardNavigationEnabled;
+            }
             settings.Updater.ReleaseTrack = ReleaseTrack;
             // A null selection keeps the stored journal mode unchanged.
             settings.Database.JournalMode = DbJournalMode?.Value ?? settings.Database.JournalMode;
             settings.UserInterface.IsWorkspaceToolbarVisible = IsWorkspaceToolbarVisible;
-            settings.UserInterface.IsFullKeyboardNavigationEnabled = Globals.IsFullKeyboardNavigationEnabled = IsFullKeyboardNavigationEnabled;
+            settings.UserInterface.IsFullKeyboardNavigationEnabled = IsFullKeyboardNavigationEnabled;
 
             // The canvas tool is reset to None on every save and every dirtiness check.
             settings.Presentation.ToolSettings.Tool = CanvasTool.None;
@@ -291,8 +296,8 @@ namespace OblaRo.ViewModels.Preferences
             var originalSettings = ViewModelContext.AppSettings;
             var currentSettings = originalSettings.Clone(true);
 
-            // This runs the same writes as SaveChangesInternal, so the Globals assignments there
-            // also happen on every dirtiness check.
+            // This runs the same writes as SaveChangesInternal on the clone, so the Globals
+            // assignments there are skipped.
             await SaveChangesInternal(currentSettings);
 
             var hasChanges = !originalSettings.IsEquivalent(currentSettings);
