@@ -933,7 +933,7 @@ namespace OblaRo.ViewModels.Presentation
                     {
                         using (caseContext)
                         {
-                            await GetOrAddTargetNotebook(caseContext);
+                            await GetOrAddTargetNotebook(caseContext).HandleFaulted(LogAspect.Presentation_Modes);
                         }
                     }
                 }
@@ -1400,14 +1400,28 @@ namespace OblaRo.ViewModels.Presentation
             }
             catch (OperationCanceledException)
             {
-                promise.TrySetCanceled();
+                if (promise.TrySetCanceled())
+                {
+                    using (TimedLocker.Lock(SyncLock, false))
+                    {
+                        if (_addTargetNotebookPromise == promise) _addTargetNotebookPromise = null;
+                    }
+                    throw;
+                }
             }
             catch (Exception ex)
             {
-                promise.TrySetException(ex);
+                if (promise.TrySetException(ex))
+                {
+                    using (TimedLocker.Lock(SyncLock, false))
+                    {
+                        if (_addTargetNotebookPromise == promise) _addTargetNotebookPromise = null;
+                    }
+                    throw;
+                }
             }
-            // If creation failed or was cancelled, the promise carries the fault for waiters, but
-            // this caller gets whatever target holds at this point, which may be null.
+            // If creation failed or was cancelled, the promise carries the fault for waiters, it is
+            // cleared so a later call can retry, and this caller receives the fault.
             return target;
         }
 
