@@ -66,6 +66,8 @@ namespace OblaRo.ViewModels.Presentation
                 {
                     OnPropertyChanged(nameof(Annotation));
                     OnPropertyChanged(nameof(ActiveColor));
+                    OnPropertyChanged(nameof(ActiveOpacity));
+                    OnPropertyChanged(nameof(IsCanvas));
                     OnPropertyChanged(nameof(IsAnnotation));
                     OnPropertyChanged(nameof(IsColorable));
                     OnPropertyChanged(nameof(IsEditable));
