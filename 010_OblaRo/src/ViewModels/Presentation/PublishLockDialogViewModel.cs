@@ -227,13 +227,18 @@ public class PublishLockDialogViewModel
 
             AdmitL1ButtonCaption = $"{l1.Count} {mediaString}";
          }
-         else
+         else if( l1.Count is 1 )
          {
-            // Reached also when no parent is found, where types[0] and l1[0] would throw.
+            // Reached only when exactly one parent is found.
             var mediaString = types[0].GetLabel();
             var barcode = l1[0].Barcode;
             AdmitL1Caption = "all of " + mediaString.ToLower() + " " + barcode;
             AdmitL1ButtonCaption = "Full " + mediaString;
+         }
+         else
+         {
+            AdmitL1Caption = string.Empty;
+            AdmitL1ButtonCaption = string.Empty;
          }
 
          // Only admittable L2 media not yet admitted count, so CanAdmitL2 is false when all are
