@@ -95,9 +95,9 @@ namespace OblaRo.ViewModels.Printing
                 canvas.Style.Fill = Brushes.SolidWhite;
             }
 
-            // Pushes the last computed content size even when no refresh has run since the view
-            // appeared.
-            RefreshContent();
+            // Computes the page layout and content size now that the view is shown, since
+            // refreshes before the view appeared only stored the inch values.
+            RefreshPage(0);
         }
 
         protected void OnPreviewSizeChanged()
