@@ -40,7 +40,7 @@ public class NumericPromptDialogViewModel : PromptDialogViewModel, INumericPromp
 
       // Truncates toward zero before the range check. For example, 2.999 with 2 places becomes
       // 2.99, so 100.009 passes a maximum of 100.
-      decimalValue = (long)(decimalValue * factor) / factor;
+      decimalValue -= decimalValue % (1 / factor);
     }
 
     if (decimalValue > Maximum) {
@@ -158,7 +158,11 @@ public class TimecodePromptDialogViewModel : PromptDialogViewModel, ITimecodePro
 
     if (colonCount == 0 && double.TryParse(timecodeString, out var seconds)) {
       // Round-trips through the day-aware format so values of 24 hours or more still parse.
-      timecodeString = TimeSpan.FromSeconds(seconds).ToString(@"d\.hh\:mm\:ss\.fff");
+      try {
+        timecodeString = TimeSpan.FromSeconds(seconds).ToString(@"d\.hh\:mm\:ss\.fff");
+      } catch (OverflowException) {
+        return null;
+      }
     } else if (colonCount < 2) {
       // Reached with no colons only when the double parse failed, so text like "abc" becomes
       // "00:00:abc" and then fails TimeSpan parsing.

@@ -171,6 +171,22 @@ public class ViewModelTests
         Assert.Same(dialog.Lines[1], dialog.TranscriptTopLine);
     }
 
+    [Fact]
+    public void Prompts_flag_a_number_or_a_count_of_seconds_too_large_to_hold_instead_of_throwing()
+    {
+        var (context, _, _) = Context();
+        var number = new NumericPromptDialogViewModel(context) { AllowedDecimalPlaces = 2 };
+        var timecode = new TimecodePromptDialogViewModel(context);
+
+        number.Value = "1234567890123456789012345678.5";
+        timecode.Value = "99999999999999";
+
+        Assert.True(number.IsOutOfRangeAbove);
+        Assert.False(number.IsValid);
+        Assert.True(timecode.IsBadFormat);
+        Assert.False(timecode.IsValid);
+    }
+
     [Theory]
     [InlineData(250, 250)]
     [InlineData(0, 1)]
