@@ -42,17 +42,19 @@ namespace OblaRo.ViewModels
             {
                 foreach (var d in l1s.OfType<Deposition>())
                 {
+                    var segs = new System.Collections.Generic.List<RemappedMediaFileViewModel>();
                     foreach (var s in await d.GetChildren(repo, false))
                     {
                         var vm = new RemappedMediaFileViewModel(
                             s,
                             d,
-                            vms,
+                            segs,
                             s.Limit?.SegmentBarcodeId ?? 0,
                             this,
                             CaseContext,
                             ViewModelContext);
 
+                        segs.Add(vm);
                         vms.Add(vm);
                     }
                 }
