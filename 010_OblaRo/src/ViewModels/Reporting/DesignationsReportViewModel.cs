@@ -135,12 +135,18 @@ namespace OblaRo.ViewModels.Reporting
                 switch (InitialSettings)
                 {
                     case OblaRo.Settings.DesignationReportSettings _:
-                        DesignationReportSettings.CopyTo(newInitialSettings);
+                        if (IncludeDesignationReport)
+                            DesignationReportSettings.CopyTo(newInitialSettings);
+                        else
+                            newInitialSettings.FilenameFormat = SelectedFilenameFormat?.Value ?? IO.FilenameFormat.IdName;
                         break;
                     case OblaRo.Settings.TranscriptReportSettings _:
                         // Only the settings object matching the dialog's starting type is copied,
                         // even when both reports were included.
-                        TranscriptReportSettings.CopyTo(newInitialSettings);
+                        if (IncludeTranscriptReport)
+                            TranscriptReportSettings.CopyTo(newInitialSettings);
+                        else
+                            newInitialSettings.FilenameFormat = SelectedFilenameFormat?.Value ?? IO.FilenameFormat.IdName;
                         break;
                 }
             }
