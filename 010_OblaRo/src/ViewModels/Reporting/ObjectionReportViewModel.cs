@@ -237,6 +237,7 @@ namespace OblaRo.ViewModels.Reporting
 
 			var designatedDepoIds = new List<string>();
 			var unused = new List<ObjectionReportUnusedRemark>();
+			var designElems = new List<ObjectionReportDesignations>();
 
 			foreach (var scriptRecord in records)
 			{
@@ -245,8 +246,10 @@ namespace OblaRo.ViewModels.Reporting
 				// Depositions are collected per record and can repeat across records. They are
 				// deduplicated only when the warning message is built.
 				designatedDepoIds.AddRange(elems.SelectDistinctToArray(e => e.Deposition.Id));
+				designElems.AddRange(elems.OfType<ObjectionReportDesignations>());
+			}
 
-				foreach (var e in elems.OfType<ObjectionReportDesignations>())
+				foreach (var e in designElems)
 				{
 					var range = e.PageLineRange;
 					var objs  = e.Objections;
@@ -277,7 +280,6 @@ namespace OblaRo.ViewModels.Reporting
 						}
 					}
 				}
-			}
 
 			if (unused.Count > 0)
 			{
@@ -328,9 +330,9 @@ namespace OblaRo.ViewModels.Reporting
 					.ThenBy(u => u.LineNumber)
 					.ToReadOnly();
 
-				// This blocks on the dialog task until the user chooses. Anything other than Yes
+				// This waits for the dialog task until the user chooses. Anything other than Yes
 				// keeps this dialog open.
-				var rc = sr.ShowDialog().Result;
+				var rc = await sr.ShowDialog();
 
 				if (rc != DialogResult.Yes)
 					return false;
