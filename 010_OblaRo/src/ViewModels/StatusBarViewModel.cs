@@ -254,10 +254,10 @@ namespace OblaRo.ViewModels {
 							}
 				        } 
 						else {
-							// Rebuild only when the set may differ: a count mismatch, or a single
-							// item that was swapped for another; same-count, same-set lists skip
+							// Rebuild only when the set may differ: a count mismatch, or any work
+							// that has no view model yet; same-count, same-set lists skip
 							// to the reorder pass below.
-							if(newWorkWithResults.Count != WorkWithResults.Count || (WorkWithResults.Count == 1 && newWorkWithResults.Count == 1 && !ReferenceEquals(newWorkWithResults[0], WorkWithResults[0].Work))) {
+							if(newWorkWithResults.Count != WorkWithResults.Count || newWorkWithResults.Any(w => !WorkWithResults.Any(s => ReferenceEquals(s.Work, w)))) {
 								removal = WorkWithResults.Where(v => !newWorkWithResults.Contains(v.Work)).ToReadOnly();
 								var added = 0;
 								foreach(var work in newWorkWithResults) {
