@@ -71,6 +71,7 @@ public class TimelineViewModel
         if(_didPauseToScrub)
         {
             _didPauseToScrub = false;
+            Timeline.Play();
         }
 
         // A tiny relative seek nudges the timeline so it re-reports its position, which syncs the

@@ -187,6 +187,21 @@ public class ViewModelTests
         Assert.False(timecode.IsValid);
     }
 
+    [Fact]
+    public void Scrubbing_the_timeline_while_it_plays_pauses_it_and_plays_on_once_the_scrub_ends()
+    {
+        var (context, _, _) = Context();
+        var timeline = new Mock<OblaRo.Graphics.Animation.ITimeline> { DefaultValue = DefaultValue.Mock };
+        timeline.Setup(t => t.IsPlaying).Returns(true);
+        var model = new TimelineViewModel(Mock.Of<IMediaProvider>(), context) { Timeline = timeline.Object };
+
+        model.BeginScrub();
+        timeline.Verify(t => t.Pause(), Times.Once());
+        model.EndScrub();
+
+        timeline.Verify(t => t.Play(), Times.Once());
+    }
+
     [Theory]
     [InlineData(250, 250)]
     [InlineData(0, 1)]
