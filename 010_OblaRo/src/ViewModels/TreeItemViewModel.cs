@@ -146,14 +146,14 @@ public abstract class TreeItemViewModel<TSelf, TItem>
     /// <param name="item">The item that the child should bind to.</param>
     public virtual void InitializeChild(TSelf child, TItem item)
     {
-        // The child's item is set before anything else. The expansion below is applied to this
-        // node, not to the child.
+        // The child's item is set before anything else. The expansion below is applied to the
+        // child.
         child.Item = item;
 
         // This has to be done after the item is set, or else the descendants might get collapsed.
         if (AutoExpand)
         {
-            IsExpanded = true;
+            child.IsExpanded = true;
         }
     }
 
@@ -226,7 +226,7 @@ public abstract class TreeItemViewModel<TSelf, TItem>
                 if (target.CanAcceptDropInto(insertAtIndex, dragging))
                 {
                     // the parent of the dragged items is the candidate parent node
-                    var draggedParent = dragging[0]?.Parent;
+                    var draggedParent = dragging.FirstOrDefault()?.Parent;
                     // When the dragged items already live under a node whose model is equivalent
                     // to the target's, that existing node becomes the drop parent, and the move is
                     // a reorder rather than a transfer.
@@ -356,7 +356,7 @@ public abstract class TreeItemViewModel<TSelf, TItem>
             insertAtIndex = targetParent?.Children.IndexOf(this) ?? -1;
             // The walk-up fallback only applies to a node that is last both in its parent and in
             // the flattened expanded list. Anywhere else the drop is refused.
-            if ((insertAtIndex >= 0 && insertAtIndex < targetParent?.ChildCount) ||
+            if ((insertAtIndex >= 0 && insertAtIndex < targetParent?.ChildCount - 1) ||
                expandedItems.IndexOf(this) < expandedItems.Count - 1)
             {
                 return false;
@@ -523,6 +523,8 @@ public abstract class TreeItemViewModel<TSelf, TItem>
             return;
         }
 
+        var ownsLoad = false;
+
         try
         {
             // Checked again under the lock so that two concurrent calls cannot both start a load.
@@ -534,6 +536,7 @@ public abstract class TreeItemViewModel<TSelf, TItem>
                     return;
                 }
                 IsChildrenLoading = true;
+                ownsLoad = true;
             }
 
             if (Root is null)
@@ -560,7 +563,10 @@ public abstract class TreeItemViewModel<TSelf, TItem>
         }
         finally
         {
-            IsChildrenLoading = false;
+            if (ownsLoad)
+            {
+                IsChildrenLoading = false;
+            }
         }
     }
 
