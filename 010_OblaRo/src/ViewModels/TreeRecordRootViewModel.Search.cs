@@ -116,7 +116,7 @@ namespace OblaRo.ViewModels
 
                     var rangeOptions = new RecordSearchOptions(options)
                     {
-                        ResultRange = new(options.ResultRange.Begin, Math.Min(options.ResultRange.End + 1, int.MaxValue)),
+                        ResultRange = new(options.ResultRange.Begin, Math.Min(options.ResultRange.End, int.MaxValue - 1) + 1),
                     };
                     mediaMatches = (await repo.FindRecords(rangeOptions, status.CancellationToken)).ToReadOnly<IMediaRecord>();
                 }
@@ -166,7 +166,7 @@ namespace OblaRo.ViewModels
                 {
                     var notebookFilters = new RecordFilterList(RecordFilterCombineMethod.Or);
 
-                    if (options.Filters.Any(f => f.IsNotebookContainer == true))
+                    if (options.Filters?.Any(f => f.IsNotebookContainer == true) ?? false)
                     {
                         if (!string.IsNullOrWhiteSpace(options.Query))
                         {
@@ -185,7 +185,7 @@ namespace OblaRo.ViewModels
                         }
                     }
 
-                    if (options.Filters.Any(f => f.IsNotebookNativeFile == true))
+                    if (options.Filters?.Any(f => f.IsNotebookNativeFile == true) ?? false)
                     {
                         if (!string.IsNullOrWhiteSpace(options.Query))
                         {
@@ -255,7 +255,7 @@ namespace OblaRo.ViewModels
                     var batchRange = new RangeI(batchStart, batchStart + batchSize - 1);
                     batchStart += batchSize;
 
-                    var batchNotebookFilters = options.Filters.Where(o => o.IsNotebookMedia == true).ToList();
+                    var batchNotebookFilters = options.Filters?.Where(o => o.IsNotebookMedia == true).ToList() ?? new();
                     // A notebook media filter with no media type is widened to all media types.
                     if (batchNotebookFilters.Any(q => q.IsNotebookMedia == true && q.MediaType == null))
                     {
@@ -297,7 +297,8 @@ namespace OblaRo.ViewModels
                         hasMoreResults = true;
                     }
 
-                    matchCount += rsi.Count;
+                    // AddMatches reports the running total of marked matches, not just this batch.
+                    matchCount = Math.Max(matchCount, rsi.Count);
                 }
             }
             catch (OperationCanceledException)
