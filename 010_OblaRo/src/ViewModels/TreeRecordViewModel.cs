@@ -1042,8 +1042,8 @@ namespace OblaRo.ViewModels
                   toInsert.Add(limitClone);
                   if (attachmentAsLimited is Designation attachmentAsDesignation)
                   {
-                    if (attachmentAsDesignation.Attributes?.IsReadOnly == true)
-                        attachmentAsDesignation.Attributes.IsReadOnly = false;
+                    if (childAttachmentCandidate is Designation cloneAsDesignation && cloneAsDesignation.Attributes?.IsReadOnly == true)
+                        cloneAsDesignation.Attributes.IsReadOnly = false;
                     var highlighterValues = TranscriptToolkit.Highlighters;
                     // Attempt to find a highlighter for the limit, or use the first highlighter from the transcript toolkit
                     if (!highlighterValues.Any(h => h.Id == limitClone.HighlighterId))
@@ -1176,9 +1176,8 @@ namespace OblaRo.ViewModels
           if (newChildren.Count > 0) // Insert if not already added
           {
             toIndex = toIndex.Constrain(0, target.Children.Count);
-            // The whole batch is inserted when any child is new, keeping the copied items together
-            // at the drop index.
-            target.Children.InsertRange(toIndex, children.AsReadOnlyArray());
+            // Only the children not already present are inserted, together at the drop index.
+            target.Children.InsertRange(toIndex, newChildren.AsReadOnlyArray());
           }
         }
         // Display orders are reassigned after insertion so the saved order matches the in-memory
