@@ -26,7 +26,7 @@ public class ConversionCompleteEventArgs : EventArgs
     /// <summary>
     /// Gets a value indicating whether the encoding was cancelled.
     /// </summary>
-    public bool Cancelled { get; private set; }
+    public bool Cancelled { get; internal set; }
 
     /// <summary>
     /// Gets the total number of frames encoded.
