@@ -183,8 +183,8 @@ namespace OblaRo.Windows.Media
         }
 
         /// <summary>
-        /// Zero inputs throw, and one input is just copied. File.Copy throws if the output already
-        /// exists, whereas the FFmpeg path overwrites because of "-y".
+        /// Zero inputs throw, and one input is just copied. File.Copy overwrites an existing output,
+        /// as the FFmpeg path does because of "-y".
         /// </summary>
         public Task Concatenate(IReadOnlyArray<string> inputFilePaths, string outputFilePath, IExecutionStatus status)
         {
@@ -196,7 +196,7 @@ namespace OblaRo.Windows.Media
             }
             else if (inputFilePaths.Count == 1)
             {
-                File.Copy(inputFilePaths[0], outputFilePath);
+                File.Copy(inputFilePaths[0], outputFilePath, true);
                 return Task.CompletedTask;
             }
 

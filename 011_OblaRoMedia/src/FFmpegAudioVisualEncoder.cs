@@ -248,11 +248,11 @@ public sealed class FFmpegAudiovisualEncoder : ServiceBase, IFFmpegAudiovisualEn
         if (inputFilePaths.Count == 0)
             throw new ArgumentException("At least one input file must be specified for concatenation.", nameof(inputFilePaths));
 
-        // With one input, FFmpeg is not run; File.Copy throws if the output already exists, unlike
-        // the -y runs.
+        // With one input, FFmpeg is not run; File.Copy overwrites an existing output, like the -y
+        // runs.
         if (inputFilePaths.Count == 1)
         {
-            File.Copy(inputFilePaths[0], outputFilePath);
+            File.Copy(inputFilePaths[0], outputFilePath, true);
             return Task.CompletedTask;
         }
 

@@ -133,6 +133,20 @@ public class FFmpegTests : IDisposable
     }
 
     [Fact]
+    public async Task Joining_a_single_clip_replaces_the_output_of_an_earlier_export()
+    {
+        var clip = MakeClip();
+        var output = Path.Combine(_folder, "export.mp4");
+        File.WriteAllText(output, "earlier export");
+        var encoder = new FFmpegAudiovisualEncoder(_encoder, _app.Object.FileManager,
+            _media.Object, new Mock<ISystemInfo> { DefaultValue = DefaultValue.Mock }.Object, new(() => _app.Object));
+
+        await encoder.Concatenate(new[] { clip }, output, ExecutionStatus.None);
+
+        Assert.Equal(File.ReadAllBytes(clip), File.ReadAllBytes(output));
+    }
+
+    [Fact]
     public void FFprobe_refuses_a_missing_file()
         => Assert.Throws<FileNotFoundException>(() => _media.Object.AudiovisualProbe.GetMediaInfo(Path.Combine(_folder, "none.mp4")));
 }
