@@ -30,8 +30,9 @@ public class MacPrinter : ObservableObject, IMacPrinter
     private void RefreshInternal()
     {
         PrintQueue.Refresh();
-        // An empty or whitespace Status counts as ready; Status itself is not read from the queue
-        // here.
+        var queueStatus = PrintQueue.QueueStatus;
+        Status = queueStatus == PrintQueueStatus.None ? string.Empty : queueStatus.ToString();
+        // An empty or whitespace Status counts as ready; Status is read from the queue above.
         IsReady = string.IsNullOrWhiteSpace(Status);
         // The name is read again after the refresh so a renamed queue shows its new name.
         Name = PrintQueue.Name;
