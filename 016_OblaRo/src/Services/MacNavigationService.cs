@@ -321,7 +321,8 @@ public class MacNavigationService : NavigationService, IMacNavigationService
     /// false.
     /// </summary>
     protected override Task<bool> CheckApplicationFocused() =>
-        System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+        System.Windows.Application.Current is not { } app ? Task.FromResult(false) :
+        app.Dispatcher.InvokeAsync(() =>
             System.Windows.Application.Current?.Windows.OfType<Window>().Any(static (w) => w.IsActive) == true).Task;
 
     protected override bool OnFocusRequested(IViewModel viewModel)
