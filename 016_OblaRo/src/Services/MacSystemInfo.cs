@@ -57,8 +57,8 @@ public class MacSystemInfo : MacSystemInfoBase, IMacSystemInfo {
   public override void RefreshFontFamilies() {
     var familyNames = new List<string>();
 
-    foreach(var family in System.Windows.Media.Fonts.SystemFontFamilies) {
-      familyNames.Add(family.Source);
+    foreach(var family in FontManager.Current.SystemFonts) {
+      familyNames.Add(family.Name);
     }
 
     FontFamiliesInternal.SetItems(familyNames.AsReadOnlyArray());
