@@ -77,8 +77,8 @@ public class FFprobe : ServiceBase, IAudiovisualProbe
             var deserialized = JsonSerializer.Deserialize<FFprobeInfo>(json);
             process.WaitForExit();
 
-            // Exit codes 0 and 1 both count as success; any other code is an error.
-            if (process.ExitCode is not (0 or 1))
+            // Exit code 0 counts as success; any other code is an error.
+            if (process.ExitCode != 0)
             {
                 // If cancellation was requested, the caller gets OperationCanceledException
                 // instead of the exit-code error.

@@ -71,6 +71,16 @@ public class FFmpegTests : IDisposable
     }
 
     [Fact]
+    public void FFprobe_refuses_a_file_that_is_not_media()
+    {
+        var path = Path.Combine(_folder, "notes.mp4");
+        File.WriteAllText(path, "Deposition notes");
+
+        var x = Assert.Throws<Exception>(() => _media.Object.AudiovisualProbe.GetMediaInfo(path));
+        Assert.Contains("code 1", x.Message);
+    }
+
+    [Fact]
     public async Task The_encoder_cuts_a_range_of_a_clip_into_a_new_video()
     {
         var clip = MakeClip();

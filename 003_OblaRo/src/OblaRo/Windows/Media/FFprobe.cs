@@ -77,9 +77,9 @@ namespace OblaRo.Windows.Media {
         try {
           info = JsonSerializer.Deserialize<FFprobeInfo>(jsonString);
           process.WaitForExit();
-          // Exit codes 0 and 1 are both accepted. For any other code, a pending cancellation
-          // surfaces as OperationCanceledException rather than the generic failure.
-          if(process.ExitCode is not (0 or 1)) {
+          // Only exit code 0 is accepted. For any other code, a pending cancellation surfaces
+          // as OperationCanceledException rather than the generic failure.
+          if(process.ExitCode != 0) {
             token.ThrowIfCancellationRequested();
             throw new Exception($@"ffprobe failed with code {process.ExitCode}");
           }
