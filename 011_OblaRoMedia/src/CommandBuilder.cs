@@ -211,9 +211,12 @@ internal partial class CommandBuilder
 		Spatial.SizeI defaultResolution = param.GetDefaultResolution();
 		Spatial.ExtentI outputExtent = new Spatial.ExtentI(defaultResolution.Width, defaultResolution.Height);
 		int index = -1;
+		int inputIndex = -1;
 		foreach (AudiovisualLayer item in layers)
 		{
 			index++;
+			if (item.SourcePath != null)
+				inputIndex++;
 			if (item.States.Count == 0 || item.SourcePath == null)
 				continue;
 			IAudiovisualInfo layerSourceInfo = mediaContext.AudiovisualProbe.GetMediaInfo(item.SourcePath);
@@ -237,7 +240,7 @@ internal partial class CommandBuilder
 				// for the split below.
 				if (filterList.Count == 0)
 					filterList.Add("null");
-				commandSegments.Add($"[{index}:v] {filterList.Join(", ")} [v{index}]");
+				commandSegments.Add($"[{inputIndex}:v] {filterList.Join(", ")} [v{index}]");
 			}
 			if (item.HasAudio)
 			{
@@ -253,7 +256,7 @@ internal partial class CommandBuilder
 				if (filterList.Count > 0)
 				{
 					string mediaOutputLabel = $"[a{index}]";
-					commandSegments.Add($"[{index}:a] {filterList.Join(", ")} {mediaOutputLabel}");
+					commandSegments.Add($"[{inputIndex}:a] {filterList.Join(", ")} {mediaOutputLabel}");
 					if (audioOutput == null)
 						audioOutput = mediaOutputLabel;
 				}
@@ -320,12 +323,13 @@ internal partial class CommandBuilder
 		}
 
 		// Handle discrete base video layer (e.g. if it doesn't share an input)
+		int inputCount = layers.Count(l => l.SourcePath != null);
 		bool useDistinctBaseLayer = !layers.Contains(videoBaseLayer);
 		if (useDistinctBaseLayer)
 		{
 			// Blank clip for base (if not present)
 
-			string layerPath = $"[{layers.Count}:v]";
+			string layerPath = $"[{inputCount}:v]";
 			string filter = $"setpts=PTS-STARTPTS";
 			if (param.VideoFramesPerSecond != null)
 				filter += $",fps='fps={param.VideoFramesPerSecond}'";
@@ -336,7 +340,7 @@ internal partial class CommandBuilder
 		if (!layers.Contains(audioLayer))
 		{
 			// Silent audio for base
-			int index2 = layers.Count;
+			int index2 = inputCount;
 			if (useDistinctBaseLayer) // ensure we don't match the above input
 				++index2;
 			// Setting this replaces any [aN] label produced by the trim filters above.
