@@ -387,8 +387,8 @@ namespace OblaRo.IO
 
 			// This tries prefixes from longest to shortest, taken from the first path, and keeps
 			// the first one every path starts with at a folder boundary, compared with the path
-			// comparer.
-			var longest = Enumerable.Range(0, paths!.Min(s => s.Length) + 1).Reverse().Select(len => new 
+			// comparer. A single path gives its folder.
+			var longest = Enumerable.Range(0, paths!.Min(s => s.Length) + (paths.Count() > 1 ? 1 : 0)).Reverse().Select(len => new 
 			{
 				len,
 				possibleMatch = paths.First().Substring(0, len)

@@ -445,8 +445,9 @@ namespace OblaRo.Services
 
             // Tries prefix lengths from the shortest path's length down to 0 and keeps the longest
             // prefix shared by all paths, compared with the path comparer, that ends at a folder
-            // boundary. "C:\ab\x" and "C:\ac\y" give "C:", then a separator is appended.
-            string match = Enumerable.Range(0, paths.Min(s => s.Length) + 1)
+            // boundary. "C:\ab\x" and "C:\ac\y" give "C:", then a separator is appended. A single
+            // path gives its folder.
+            string match = Enumerable.Range(0, paths.Min(s => s.Length) + (paths.Count() > 1 ? 1 : 0))
                                 .Reverse()
                                 .Select(len => new
                                 {
@@ -556,7 +557,7 @@ namespace OblaRo.Services
             }
 
             // We need a valid root file to retrace our steps -- this ensures the root paths match
-            string separator = parentFolderPath.First().ToString();
+            string separator = IO.PathHelper.PathSeparator.ToString();
             string firstPart = Path.Combine(parentFolderPath, string.Join(separator, parts));
             // The candidate rebuilt under the parent must be an existing file and the same file as
             // the one found. Otherwise the roots are taken to differ.
@@ -1441,7 +1442,7 @@ namespace OblaRo.Services
             using WebResponse response = request.GetResponse();
 
             long contentLength = response.ContentLength;
-            int totalBytesRead = 0;
+            long totalBytesRead = 0;
             // The download buffer is 256 KiB (262,144 bytes).
             int blockSize = 1024 * 256;
             byte[] buffer = new byte[blockSize];
