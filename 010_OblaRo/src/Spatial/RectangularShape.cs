@@ -265,7 +265,7 @@ public abstract class RectangularShape : Shape, IBounded {
 				var c = points[2];
 				var width = b.X - a.X;
 				var height = c.Y - b.Y;
-				points.Add(new Point(c.X - width, c.Y - height));
+				points.Add(new Point(c.X - width, c.Y));
 				return;
 			} else if (EnsureOrder()) {
 				return;
