@@ -189,7 +189,7 @@ namespace OblaRo.Windows.Services
 							// 26.0, so the row is 24. With 30 lines: 21.666 rounds to 21.7, so the
 							// row is 19.7. The _C value is 11.5 at 25 lines and 6.5 at 30 lines.
 							this.m_rowHeight = 650f / fLinesPage;
-							this.m_rowHeight = (float)(float)System.Math.Round((Decimal)this.m_rowHeight, 1) - 2f;
+							this.m_rowHeight = (float)System.Math.Round((Decimal)this.m_rowHeight, 1) - 2f;
 							this.m_rowHeight_C = 11.5f - (fLinesPage - 25f);
 						}
 
