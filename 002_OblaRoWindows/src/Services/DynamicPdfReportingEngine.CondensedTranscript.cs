@@ -435,7 +435,7 @@ namespace OblaRo.Windows.Services
               coverSheetPageYPos = 70;
               // This result is overwritten below whenever a title exists, and a cover title is
               // always drawn at 30 points.
-              float fSize = getFontSize(coverTitle, m_UserFontName.Name, 30, 500);
+              float fSize = getFontSize(coverTitle, m_UserFontName.Name, COVER_TITLE_FONT_SIZE, 500);
 
               string headerName = String.Empty;
               if (PdfType == DynamicPdfReport.PDFType.TRANSCRIPT_CONDENSED)
@@ -455,7 +455,7 @@ namespace OblaRo.Windows.Services
               // it.
               if (coverTitle != null && coverTitle != String.Empty)
               {
-                fSize = 30;
+                fSize = COVER_TITLE_FONT_SIZE;
                 document.Pages[transcriptPageIndex].Elements.Add(
                   new Label(coverTitle, 0, 50, 500, 150, m_UserFontName, fSize, TextAlign.Center, RgbColor.Black));
               }

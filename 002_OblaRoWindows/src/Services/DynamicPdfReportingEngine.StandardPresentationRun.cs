@@ -221,7 +221,7 @@ namespace OblaRo.Windows.Services
 
                         // This size is recomputed before it is used in each branch, so the value
                         // calculated here is not the one that gets drawn.
-                        coverPager = getFontSize(coverTitle, m_UserFontName.Name, 30, 500);
+                        coverPager = getFontSize(coverTitle, m_UserFontName.Name, COVER_TITLE_FONT_SIZE, 500);
 
 
                         // Only the first presentation writes onto the cover page that already
@@ -233,7 +233,7 @@ namespace OblaRo.Windows.Services
                             coverSheetPageYPos = 70;
                             if (coverTitle != null && coverTitle != string.Empty)
                             {
-                                coverPager = 30;
+                                coverPager = COVER_TITLE_FONT_SIZE;
                                 document.Pages[coverSheetPageIndex].Elements.Add(new Label(coverTitle, 0, 50, 500, 150, m_UserFontName, coverPager, TextAlign.Center, RgbColor.Black));
 
                                 coverPager = getFontSize(presentationDeponent, m_UserFontName.Name, 25, 500);
@@ -341,7 +341,7 @@ namespace OblaRo.Windows.Services
                             coverSheetPageYPos = 70;
                             if (coverTitle != null && coverTitle != string.Empty)
                             {
-                                coverPager = getFontSize(coverTitle, m_UserFontName.Name, 30, 500);
+                                coverPager = getFontSize(coverTitle, m_UserFontName.Name, COVER_TITLE_FONT_SIZE, 500);
                                 // The title goes on page. Since page was just added, that is the
                                 // same page as document.Pages[coverSheetPageIndex], so the title
                                 // and deponent share this cover page.

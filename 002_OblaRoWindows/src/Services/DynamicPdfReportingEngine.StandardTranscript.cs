@@ -195,7 +195,7 @@ namespace OblaRo.Windows.Services
 
 						this.setFontsizeAndLineLength(this.PdfType);
 
-						float transcriptNameSize = getFontSize(this.coverTitle, this.m_UserFontName.Name, 30, 500);
+						float transcriptNameSize = getFontSize(this.coverTitle, this.m_UserFontName.Name, COVER_TITLE_FONT_SIZE, 500);
 
 						// While the document has at most two pages, the cover sheet is still being
 						// filled, so the transcript list and the cover labels are added to it.
@@ -208,7 +208,7 @@ namespace OblaRo.Windows.Services
 
 							if (this.coverTitle != null && this.coverTitle != string.Empty)
 							{
-								transcriptNameSize = 30;
+								transcriptNameSize = COVER_TITLE_FONT_SIZE;
 								// The cover title is always drawn at 30 points here. The size
 								// measured on the earlier line is discarded.
 								document.Pages[this.transcriptPageIndex].Elements.Add(new Label(this.coverTitle, 0, 50, 500, 150, this.m_UserFontName, transcriptNameSize, Align.Center, RgbColor.Black));
@@ -273,7 +273,7 @@ namespace OblaRo.Windows.Services
 
 								this.addTranscriptList(document);
 								float presentationSize = getFontSize(presentationMediaId, this.m_UserBFontName.Name, 9, 300);
-								transcriptNameSize = getFontSize(coverTitle, this.m_UserFontName.Name, 30, 500);
+								transcriptNameSize = getFontSize(coverTitle, this.m_UserFontName.Name, COVER_TITLE_FONT_SIZE, 500);
 
 								if (this.coverTitle != null && this.coverTitle != string.Empty)
 								{
