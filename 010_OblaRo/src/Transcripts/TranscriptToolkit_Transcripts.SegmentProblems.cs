@@ -154,7 +154,7 @@ public partial class TranscriptToolkit
             AddProblems(
                 TranscriptSyncProblem.SegmentOutOfRange,
                 problemText,
-                (IReadOnlyList<ITranscriptLineViewModel>)foundShortestRangeLines!,
+                foundShortestRangeLines!,
                 problems,
                 segmentIdsByPageLineRange);
 
