@@ -262,9 +262,8 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 
     public async Task<DepositionSegment?> FindSegment(PageLine pageLine, Deposition deposition, IRepositoryReadContext repo)
     {
-        var line = pageLine;
         var segments = await deposition!.GetChildren(repo, false);
-        return FindSegment(line, segments);
+        return FindSegment(pageLine, segments);
     }
 
     public DepositionSegment? FindSegment(PageLine pageLine, IReadOnlyList<DepositionSegment> segments)
