@@ -92,14 +92,14 @@ namespace OblaRo.Services
                 int shortestMultiRangeIdsSegmentId = 0;
                 foreach (var kv in multiRangePageLinesBySegmentId)
                 {
-                    foreach (var mirf in kv.Value)
+                    foreach (var multiRangeIdsRange in kv.Value)
                     {
-                        List<ITranscriptLineViewModel> multiRangeIdsLines = lines.FindRange(mirf);
+                        List<ITranscriptLineViewModel> multiRangeIdsLines = lines.FindRange(multiRangeIdsRange);
                         // The strict comparison keeps the first range found when several share the
                         // shortest length.
                         if (shortestMultiRangeIdsLines is null || multiRangeIdsLines.Count < shortestMultiRangeIdsLines.Count)
                         {
-                            shortestMultiRangeIdsRange = mirf;
+                            shortestMultiRangeIdsRange = multiRangeIdsRange;
                             shortestMultiRangeIdsLines = multiRangeIdsLines;
                             shortestMultiRangeIdsSegmentId = kv.Key;
                         }
