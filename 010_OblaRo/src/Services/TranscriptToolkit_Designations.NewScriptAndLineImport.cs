@@ -76,11 +76,11 @@ namespace OblaRo.Services
                 repository = await ctx.Repository.OpenReadWrite();
                 try
                 {
-                    var descrip = await AddNewDesignationScript(scenesToClone, list, repository, status);
+                    var newScript = await AddNewDesignationScript(scenesToClone, list, repository, status);
                     // Changes are committed only if every scene was added. On an exception the
                     // context is disposed without committing.
                     await repository.CommitChanges();
-                    return descrip;
+                    return newScript;
                 }
                 finally
                 {
@@ -133,9 +133,7 @@ namespace OblaRo.Services
                 foreach (int videoId in videoIds)
                 {
                     var linesByVideoId = lines.Where(l => l.VideoId == videoId).ToReadOnly();
-                    var first = await GetFirstSegment(deposition, linesByVideoId, repo);
-
-                    var firstSegment = first;
+                    var firstSegment = await GetFirstSegment(deposition, linesByVideoId, repo);
                     var limit = firstSegment?.Limit;
                     // A video group whose first segment has no limit produces no designation.
                     if (limit is null)
