@@ -479,8 +479,8 @@ namespace OblaRo.Services
             // other transcript needs both names.
             bool hasDeponentNames = isNonDepoTranscript == true && hasLastName || hasFirstName && hasLastName;
             bool hasFormat = linesPerPage.HasValue;
-            linesPerPage ??= 25;
-            var maxLineLength = 50;
+            linesPerPage ??= Constants.TranscriptLinesPerPageDefault;
+            var maxLineLength = Constants.TranscriptMaxLineLengthDefault;
 
             // Known names skip the dialog unless prompt is Always. The result is then flagged as
             // unchanged.

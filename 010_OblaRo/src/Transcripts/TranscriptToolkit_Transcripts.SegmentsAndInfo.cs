@@ -351,9 +351,9 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
         bool hasFormat = linesPerPage.HasValue;
         // hasFormat records whether the caller supplied the format before the default of 25 fills
         // it in. The dialog lets the user edit the format only when none was supplied.
-        linesPerPage ??= 25;
+        linesPerPage ??= Constants.TranscriptLinesPerPageDefault;
 
-        int maxLineLength = 50;
+        int maxLineLength = Constants.TranscriptMaxLineLengthDefault;
         if (!(prompt == ShowUserPrompt.Always) &&
             nameOrDateGiven) // first and last name are provided (for a regular transcript), or last name is provided (for non-deposition transcript)
         {
