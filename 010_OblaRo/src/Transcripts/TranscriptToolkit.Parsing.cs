@@ -170,8 +170,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 			firstInitial = firstInitial[..Math.Min(take, firstInitial.Length)] + afterEach;
 		}
 
-		string output = (firstInitial + lastInitial).ToUpper();
-		return output;
+		return (firstInitial + lastInitial).ToUpper();
 	}
 
 
@@ -189,8 +188,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 
 		// For a single-word name the initial is empty and the trim removes the leading space.
 		// "Smith" stays "Smith".
-		string output = (firstInitial + " " + first_last[1]).Trim(' ');
-		return output;
+		return (firstInitial + " " + first_last[1]).Trim(' ');
 	}
 
 	
