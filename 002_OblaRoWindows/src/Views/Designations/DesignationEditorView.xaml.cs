@@ -336,7 +336,7 @@ using OblaRo.Windows.Extensions;
                 var cell = (e.OriginalSource as FrameworkElement)?.FindVisualAncestor<DataGridCell>(_ => true);
                 if (cell != null)
                 {
-                    var vm = cell.DataContext as RalreRexViewModel;
+                    var vm = cell.DataContext as ILinkViewModel;
                     var column = cell.Column;
 
                     if (vm != null)
@@ -351,7 +351,7 @@ using OblaRo.Windows.Extensions;
 
         private void LinksGrid_AddingNewItem(object sender, DataGridRowEventArgs e)
         {
-            var itemVm = e.Row.DataContext as RalreRexViewModel;
+            var itemVm = e.Row.DataContext as ILinkViewModel;
             var vm = ViewModel;
 
             if (vm == null || itemVm == null)

@@ -63,7 +63,7 @@ public class SaveTunePositionAndSelectNextCommand : Command, ISaveTunePositionAn
         }
         else if (vm.TuningModel.IsTuningLinkStart)
         {
-            RalreRexViewModel? selectedLink = vm.SelectedLink;
+            ILinkViewModel? selectedLink = vm.SelectedLink;
 
             if (selectedLink != null)
             {

@@ -28,7 +28,7 @@ namespace OblaRo.ViewModels.Designations
         private readonly Func<ICaseContext, IEditTranscriptTextViewModel> _editTextFactory;
         private RecordOption<Highlighter>? _selectedHighlighter;
         private DesignationRecordSet _activeRecordSet;
-        private RalreRexViewModel? _selectedLink;
+        private ILinkViewModel? _selectedLink;
 
         private int _contentUpdateCount = 0;
         private bool _isScrollingTextEnabled = false;
@@ -137,13 +137,13 @@ namespace OblaRo.ViewModels.Designations
 
         public ObservableList<ITranscriptLineViewModel> DesignationLines { get; } = new();
 
-        public ObservableList<RalreRexViewModel> Links { get; } = new();
+        public ObservableList<ILinkViewModel> Links { get; } = new();
 
         /// <summary>
         /// Null is rejected while links exist, so a bound list cannot clear the selection. Choosing
         /// a different link outside a content update loads that link's record set.
         /// </summary>
-        public RalreRexViewModel? SelectedLink
+        public ILinkViewModel? SelectedLink
         {
             get => _selectedLink;
             set

@@ -44,9 +44,9 @@ public interface IDesignationEditorViewModel :
 
     void CancelEditingPageLine();
 
-    new RalreRexViewModel? SelectedLink { get; set; }
+    new ILinkViewModel? SelectedLink { get; set; }
 
-    ObservableList<RalreRexViewModel> Links { get; }
+    ObservableList<ILinkViewModel> Links { get; }
 
     ITuningViewModel TuningModel { get; }
 

@@ -14,8 +14,8 @@ using OblaRo.Transcripts;
 
 namespace OblaRo.ViewModels.Designations
 {
-    [ServiceRegistration( ServiceInstanceScope.InstancePerDependency, typeof( RalreRexViewModel ) )]
-    public class LinkViewModel : ItemViewModel<Link>, RalreRexViewModel
+    [ServiceRegistration( ServiceInstanceScope.InstancePerDependency, typeof( ILinkViewModel ) )]
+    public class LinkViewModel : ItemViewModel<Link>, ILinkViewModel
     {
         public LinkViewModel( IViewModelContext viewModelContext )
             : base( viewModelContext ){}

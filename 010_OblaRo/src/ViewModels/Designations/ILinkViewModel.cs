@@ -9,7 +9,7 @@ namespace OblaRo.ViewModels.Designations;
 /// <summary>
 /// Link item that supports an edit session with begin, cancel and commit.
 /// </summary>
-public interface RalreRexViewModel :
+public interface ILinkViewModel :
     IItemViewModel<Link>
 {
     /// <summary>
