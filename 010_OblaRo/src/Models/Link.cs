@@ -5,7 +5,7 @@ using OblaRo.Settings;
 
 namespace OblaRo.Models
 {
-	public class Link : L4Media<Link, LinkAttributes, Designation>, RalreRexRecord
+	public class Link : L4Media<Link, LinkAttributes, Designation>, ILinkRecord
 	{
 		private IMediaRecord _attachment;
 

@@ -24,7 +24,7 @@ public interface ITuningViewModel : IViewModel
 
     IClipRecord? Clip { get; set; }
 
-    RalreRexRecord? Link { get; set; }
+    ILinkRecord? Link { get; set; }
 
     /// <summary>
     /// Null means no clip is set; the Untuned flags mark times that have not been adjusted yet.

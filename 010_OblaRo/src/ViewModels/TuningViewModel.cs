@@ -16,7 +16,7 @@ namespace OblaRo.ViewModels
         : ViewModelBase, ITuningViewModel
     {
         private IClipRecord? _clip;
-        private RalreRexRecord? _link;
+        private ILinkRecord? _link;
         private TuningMode _mode;
         private bool _canTuneClip;
         private bool _canTuneLink;
@@ -108,7 +108,7 @@ namespace OblaRo.ViewModels
         /// Begins observing a link's state.
         /// </summary>
         /// <param name="link">The link instance to bind</param>
-        protected void BindLink(RalreRexRecord link)
+        protected void BindLink(ILinkRecord link)
         {
             if (link == null) { return; }
             link.Changed += Link_Changed;
@@ -120,7 +120,7 @@ namespace OblaRo.ViewModels
         /// Stops observing a link's state.
         /// </summary>
         /// <param name="link">The link instance to unbind</param>
-        protected void UnbindLink(RalreRexRecord link)
+        protected void UnbindLink(ILinkRecord link)
         {
             if (link == null) { return; }
             link.Changed -= Link_Changed;
@@ -349,7 +349,7 @@ namespace OblaRo.ViewModels
         /// <summary>
         /// Gets or sets the link record to tune.
         /// </summary>
-        public RalreRexRecord? Link
+        public ILinkRecord? Link
         {
             get
             {

@@ -6,7 +6,7 @@ namespace OblaRo.Models;
 /// a designated attachment. Although the attachment is typically a
 /// designation, it may be any type of media.
 /// </summary>
-public interface RalreRexRecord : IL4Media, IRecordWithAttachment, IMediaRecord<LinkAttributes>
+public interface ILinkRecord : IL4Media, IRecordWithAttachment, IMediaRecord<LinkAttributes>
 {
     /// <summary>
     /// Hides the base Attributes with the link-specific type.
