@@ -1115,7 +1115,7 @@ namespace OblaRo.ViewModels
                 return;
             }
 
-            var upen = ScaleFactor;
+            var newScale = ScaleFactor;
             if (IsScaleApplyToAll)
             {
                 foreach (var p in Placements.Where(i => i != preview))
@@ -1125,8 +1125,8 @@ namespace OblaRo.ViewModels
                         Vector scale = p.Settings.Scale;
                         // Each sticker is resized by the ratio of the new scale to its own old
                         // scale. For example, going from 0.5 to 1 doubles it.
-                        var sz = upen / scale.LargestDimension;
-                        p.Settings.Scale = new Vector(upen);
+                        var sz = newScale / scale.LargestDimension;
+                        p.Settings.Scale = new Vector(newScale);
                         SetStickerSize(p.Sticker, p.Sticker.Shape.Size, sz);
                     }
                 }

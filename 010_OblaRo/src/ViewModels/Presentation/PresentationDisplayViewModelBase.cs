@@ -174,10 +174,10 @@ namespace OblaRo.ViewModels.Presentation
                 name += $" {Resources.Presentation_OnAir}";
             if (Content.ActiveRecordSet.IsEmpty == false)
             {
-                var issue = FirstPaneMediaLabel;
+                var mediaLabel = FirstPaneMediaLabel;
                 if (HasSecondPaneMedia)
-                    issue += $" / {SecondPaneMediaLabel}";
-                name += $" - {issue}";
+                    mediaLabel += $" / {SecondPaneMediaLabel}";
+                name += $" - {mediaLabel}";
             }
             DisplayName = name;
         }
