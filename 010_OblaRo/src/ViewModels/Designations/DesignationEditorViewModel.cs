@@ -1525,8 +1525,7 @@ namespace OblaRo.ViewModels.Designations
             if (records.Count == 0)
                 return false;
 
-            var sions = ActiveRecordSet;
-            var des = sions.Designation;
+            var des = ActiveRecordSet.Designation;
             switch (records[0])
             {
                 case Designation when des != null:

@@ -46,10 +46,9 @@ namespace OblaRo.ViewModels.Diagnostics
 		{
 			var pixelBounds = NavigationService.Presentation.Displays.GetPixelBounds();
 			var layoutSize = new Spatial.Size(LayoutWidth, LayoutHeight);
-			var screenSize = layoutSize;
 			// A wider layout than the displays pads left and right; otherwise top and bottom are
 			// padded.
-			if ( screenSize.Aspect > pixelBounds.Aspect)
+			if ( layoutSize.Aspect > pixelBounds.Aspect)
 			{
 				var width = (LayoutWidth - LayoutHeight * pixelBounds.Aspect.Ratio) / 2;
 				LayoutPadding = new Spatial.Thickness(width, 0);

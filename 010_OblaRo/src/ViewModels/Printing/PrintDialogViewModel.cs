@@ -661,8 +661,7 @@ namespace OblaRo.ViewModels.Printing
 					return false;
 			}
 
-			var result = await base.ValidateYesResult();
-			return result;
+			return await base.ValidateYesResult();
 		}
 
 		protected override void OnViewAppeared()
