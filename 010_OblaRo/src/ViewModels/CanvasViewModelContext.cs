@@ -101,7 +101,7 @@ namespace OblaRo.ViewModels
             ShowContentOp = new WorkOperation($"Show drawing content ({this})", workList);
             // This is the default canvas before any view registers: 792 units high, with the width
             // taken from the default aspect.
-            Size = new Size(Constants.CanvasAspectDefault.Ratio * 792f, 792f);
+            Size = new Size(Constants.CanvasAspectDefault.Ratio * Constants.CanvasHeightDefault, Constants.CanvasHeightDefault);
         }
 
         public ICanvasRenderer CreateRenderer(ICanvasList owner)
@@ -237,7 +237,7 @@ namespace OblaRo.ViewModels
             {
                 // The canvas height stays at 792 units, and only the width follows the aspect,
                 // e.g. 16:9 gives about 1408x792.
-                Size = new Size(792f * Constants.CanvasAspectDefault.Ratio, 792f);
+                Size = new Size(Constants.CanvasHeightDefault * Constants.CanvasAspectDefault.Ratio, Constants.CanvasHeightDefault);
                 return;
             }
 
