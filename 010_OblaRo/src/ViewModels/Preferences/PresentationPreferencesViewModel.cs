@@ -492,17 +492,17 @@ public sealed class PresentationPreferencesViewModel : PreferencesPaneViewModelB
 
     public void HandleSplitScreenGapDefaultClick()
     {
-        SplitScreenGap = 5f;
+        SplitScreenGap = Constants.PresentationSplitScreenGapDefault;
     }
 
     public void HandleScrollingPageGapDefaultClick()
     {
-        ScrollingPageGap = 3f;
+        ScrollingPageGap = Constants.PresentationScrollingPageGapDefault;
     }
 
     public void HandlePresentationUndoHistoryDefaultClick()
     {
-        PresentationUndoHistory = 100;
+        PresentationUndoHistory = Constants.UndoLimitDefault;
     }
 
     public override async Task Reload(bool reloadCaseSettings)
@@ -794,12 +794,12 @@ public sealed class PresentationPreferencesViewModel : PreferencesPaneViewModelB
 
     public void HandleRenderQualityDefaultClick()
     {
-        RenderQuality = 1f;
+        RenderQuality = Constants.PresentationRenderQualityDefault;
     }
 
     public void HandlePresentationMaxVerticalResolutionDefaultClick()
     {
-        PresentationMaxVerticalResolution = 1440;
+        PresentationMaxVerticalResolution = Constants.CanvasMaxVerticalResolutionDefault;
     }
 
     public void HandleCaptureVerticalResolutionDefaultClick()
@@ -809,6 +809,6 @@ public sealed class PresentationPreferencesViewModel : PreferencesPaneViewModelB
 
     public void HandleMediaMaxPixelCountDefaultClick()
     {
-        MediaMaxPixelCount = 12000000;
+        MediaMaxPixelCount = Constants.MediaMaxPixelCountDefault;
     }
 }
