@@ -360,7 +360,7 @@ namespace OblaRo.ViewModels.Presentation
                 .WhereNotNull()
                 .ToReadOnly();
             var settings = Settings;
-            Tolerance tolerance = Tolerance.Percent(settings?.DisplayMatchThreshold ?? .9f);
+            Tolerance tolerance = Tolerance.Percent(settings?.DisplayMatchThreshold ?? Constants.DisplayMatchThresholdDefault);
             var others = settings?.RecentDisplays
                 .Where(d =>
                 {
@@ -695,7 +695,7 @@ namespace OblaRo.ViewModels.Presentation
                     var targets = Displays.ToArrayWhereOfType<IPresentationDisplayViewModel>().ToList();
                     var tmpDisplays = new List<IPresentationDisplayViewModelBase>();
                     var recents = Settings?.RecentDisplays.ToList() ?? new List<PresentationDisplayInfo>();
-                    float matchThreshold = Settings?.DisplayMatchThreshold ?? 0.9f;
+                    float matchThreshold = Settings?.DisplayMatchThreshold ?? Constants.DisplayMatchThresholdDefault;
                     bool _boundsTest(OblaRo.Devices.IDisplay x, OblaRo.Devices.IDisplay y)
                     {
                         return x.PixelBounds.GetPercentOverlap(y.PixelBounds) >= matchThreshold;
@@ -1444,7 +1444,7 @@ namespace OblaRo.ViewModels.Presentation
 
         private void OnUndoLimitChanged()
         {
-            int limit = Settings?.UndoLimit ?? 100;
+            int limit = Settings?.UndoLimit ?? Constants.UndoLimitDefault;
             UndoService.MaxItems = limit;
             Viewer.ViewerUndoService.MaxItems = limit;
         }
