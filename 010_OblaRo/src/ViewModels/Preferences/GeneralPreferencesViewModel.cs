@@ -138,7 +138,7 @@ namespace OblaRo.ViewModels.Preferences
         {
             // This uses a fixed 1 rather than the value from GetDefaults that
             // HandleUserInterfaceDefaultClick uses.
-            UIScale = 1f;
+            UIScale = Constants.UIScaleDefault;
         }
 
 
