@@ -46,7 +46,7 @@ namespace OblaRo.ViewModels.Designations
 			}
 			// A null item or null key takes int.MaxValue, so those rows sort after every keyed
 			// row.
-			return (caseRecord?.PrimaryKey ?? 2147483647).CompareTo(caseRecord1?.PrimaryKey ?? 2147483647);
+			return (caseRecord?.PrimaryKey ?? int.MaxValue).CompareTo(caseRecord1?.PrimaryKey ?? int.MaxValue);
 		}
 
 		private void UpdateDisplayName()
