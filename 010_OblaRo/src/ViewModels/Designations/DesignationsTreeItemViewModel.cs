@@ -34,19 +34,19 @@ namespace OblaRo.ViewModels.Designations
 		// Scenes sort by DisplayOrder first; ties and any other records fall back to PrimaryKey.
 		private int ChildComparison(ITreeRecordViewModel x, ITreeRecordViewModel y)
 		{
-			ICaseRecord caseRecord = x?.Item;
-			ICaseRecord caseRecord1 = y?.Item;
-			if (caseRecord is DesignationScene && caseRecord1 is DesignationScene)
+			ICaseRecord xRecord = x?.Item;
+			ICaseRecord yRecord = y?.Item;
+			if (xRecord is DesignationScene && yRecord is DesignationScene)
 			{
-				int num = ((DesignationScene)caseRecord).DisplayOrder.CompareTo(((DesignationScene)caseRecord1).DisplayOrder);
-				if (num != 0)
+				int order = ((DesignationScene)xRecord).DisplayOrder.CompareTo(((DesignationScene)yRecord).DisplayOrder);
+				if (order != 0)
 				{
-					return num;
+					return order;
 				}
 			}
 			// A null item or null key takes int.MaxValue, so those rows sort after every keyed
 			// row.
-			return (caseRecord?.PrimaryKey ?? int.MaxValue).CompareTo(caseRecord1?.PrimaryKey ?? int.MaxValue);
+			return (xRecord?.PrimaryKey ?? int.MaxValue).CompareTo(yRecord?.PrimaryKey ?? int.MaxValue);
 		}
 
 		private void UpdateDisplayName()
