@@ -127,14 +127,12 @@ namespace OblaRo.ViewModels.Designations
 				DesignationAttributes designationAttributes = designation.GetAttributes();
 				designationAttributes.EditedLines = ItemViewModelExtensions.ToItems<TranscriptLine>(lines);
 				designationAttributes.ScrollText = false;
-				Designation designation1 = designation;
-				designation1.Limit = designation1.CreateLimit();
+				designation.Limit = designation.CreateLimit();
 				// Lines must hold at least one item: the first and last entries give the page/line
 				// limit, and an empty list throws here.
 				designation.Limit.FirstPageLine = lines[0].Item.PageLine;
 				ILimit limit = designation.Limit;
-				IReadOnlyList<ITranscriptLineViewModel> transcriptLineViewModels = lines;
-				limit.LastPageLine = transcriptLineViewModels[transcriptLineViewModels.Count - 1].Item.PageLine;
+				limit.LastPageLine = lines[lines.Count - 1].Item.PageLine;
 				designation.Limit.SetBeginTime(TimeSpan.FromSeconds(startTime), null);
 				designation.Limit.SetEndTime(TimeSpan.FromSeconds(stopTime), null);
 				// Playback is paused before the media is swapped so the old timeline does not keep
@@ -157,19 +155,18 @@ namespace OblaRo.ViewModels.Designations
 		protected override void OnTimelinePositionChanged(TimeSpan position)
 		{
 			base.OnTimelinePositionChanged(position);
-			TimeSpan timeSpan = position;
 			TimeSpan? startTime = this.Segment?.Limit?.StartTime;
 			// The timeline position is relative to the segment, so the segment's start time is
 			// added to match the absolute times of the transcript lines; with no segment or limit
 			// the offset is zero.
-			position = timeSpan + (startTime.HasValue ? startTime.GetValueOrDefault() : TimeSpan.Zero);
-			double num = Math.Abs(position.TotalSeconds - this._scrollingTextRefreshLastPosition.TotalSeconds);
+			position = position + (startTime.HasValue ? startTime.GetValueOrDefault() : TimeSpan.Zero);
+			double secondsMoved = Math.Abs(position.TotalSeconds - this._scrollingTextRefreshLastPosition.TotalSeconds);
 			IReadOnlyArray<ITranscriptLineViewModel> lines = this.Lines ?? ReadOnlyArray<ITranscriptLineViewModel>.Empty;
 
 			// Throttle: the current line is only looked up after the position moves more than 0.1
 			// s in either direction since the last lookup, e.g. 12.00 then 12.05 is skipped and
 			// 12.15 is handled.
-			if (num > this._scrollingTextRefreshInterval.TotalSeconds)
+			if (secondsMoved > this._scrollingTextRefreshInterval.TotalSeconds)
 			{
 				this._scrollingTextRefreshLastPosition = position;
 				ITranscriptLineViewModel currentLine = this.CurrentLine;
