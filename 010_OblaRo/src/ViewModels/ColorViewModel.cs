@@ -109,10 +109,9 @@ namespace OblaRo.ViewModels
                                 // unchanged.
                                 if(!Color.TryParse(value, out var color)) return;
 
-                                Color temp = color;
                                 // Item is replaced only when the parsed value differs, so typing
                                 // the same hex raises no change.
-                                if(Item?.Value != temp) Item = temp.Box();
+                                if(Item?.Value != color) Item = color.Box();
                             }}
 
         public int? Red   {  get => Item?.Value.R;
