@@ -144,10 +144,10 @@ namespace OblaRo.ViewModels.Designations
 				await Task.Delay(TimeSpan.FromSeconds(1));
 				if (base.IsShown)
 				{
-					TimeSpan val = TimeSpan.FromSeconds(startTime);
+					TimeSpan startPosition = TimeSpan.FromSeconds(startTime);
 					// Playback runs from startTime to stopTime and also begins at startTime, both
 					// in seconds.
-					await base.Content.Timeline.Play(val, TimeSpan.FromSeconds(stopTime), null, new TimeSpan?(val), null);
+					await base.Content.Timeline.Play(startPosition, TimeSpan.FromSeconds(stopTime), null, new TimeSpan?(startPosition), null);
 				}
 			}
 		}
