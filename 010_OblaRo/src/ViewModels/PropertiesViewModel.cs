@@ -439,7 +439,7 @@ public class PropertiesViewModel : DockableViewModelBase, IPropertiesViewModel
                 {
                     // A null current item counts as a mismatch here, so the in-place pass below
                     // never reaches a null.
-                    var curVal = (PropertyValue)current.ElementAt(i);
+                    var curVal = current.ElementAt(i);
                     var val = values[i];
 
                     if (curVal is null ||
@@ -464,7 +464,7 @@ public class PropertiesViewModel : DockableViewModelBase, IPropertiesViewModel
                 {
                     for (int i = 0; i < current.Count; i++)
                     {
-                        var curVal = current.ElementAt(i) as PropertyValue;
+                        var curVal = current.ElementAt(i);
                         var val = values[i];
                         if (curVal is WriteablePropertyValue writeablePropertyValue &&
                             val is WriteablePropertyValue valWriteable)

@@ -315,7 +315,7 @@ namespace OblaRo.ViewModels
       if (isBaseAllowed == false) return false;
       var droppedAsItems = dropped.ToReadOnlyWhereOfType<ITreeRecordViewModel>();
       // A node cannot be dropped into itself.
-      var droppedMatchesTarget = droppedAsItems.Any(n => (n.Item as ICaseRecord)?.IsEquivalent(Item) == true);
+      var droppedMatchesTarget = droppedAsItems.Any(n => n.Item?.IsEquivalent(Item) == true);
       if (droppedMatchesTarget) return false;
       var parents = droppedAsItems.Select(a => a.Parent)
                                   .Distinct()

@@ -58,7 +58,7 @@ public class AddLinkViewModel : CaseScopedDialogViewModel, IAddLinkViewModel
             var readResult = await CaseContext.Repository.Read(r => r.FindByMediaId(mediaId));
             // Only the first media record matched by the ID is used; a lookup with no media record
             // shows a warning and keeps the dialog open.
-            var media = readResult.OfType<IMediaRecord>().FirstOrDefault() as IMediaRecord;
+            var media = readResult.OfType<IMediaRecord>().FirstOrDefault();
 
             if (media == null)
             {

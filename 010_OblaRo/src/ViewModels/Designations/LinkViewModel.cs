@@ -1,4 +1,3 @@
-using IFindMedia = OblaRo.Data.IMediaFinder;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -111,7 +110,7 @@ namespace OblaRo.ViewModels.Designations
                     using ( caseContext )
                     {
                         var result = await caseContext.Repository.Read(
-                            reader => ( (IFindMedia) reader ).FindByMediaId( mediaId.ToString(),
+                            reader => reader.FindByMediaId( mediaId.ToString(),
                                 new FindMediaOptions( RecordRange.First ) ) );
 
                         var match = result.FirstOrDefault();

@@ -156,7 +156,7 @@ namespace OblaRo.ViewModels.Designations
             if(sender is ExecutionStatus st)
             {
                 PrepareProgress = st.PercentComplete;
-                Status = $"Copying ({st.PercentComplete * (float)100:N0}%)";
+                Status = $"Copying ({st.PercentComplete * 100:N0}%)";
             }
         }
 

@@ -197,7 +197,7 @@ namespace OblaRo.ViewModels.Designations
 					SelectedDesignation = null;
 
 				if (value is not null)
-					SelectedDeposition = value.Parent as Deposition;
+					SelectedDeposition = value.Parent;
 
 				OnPropertyChanged(nameof(SelectedDepositionSegment));
 			}
@@ -220,7 +220,7 @@ namespace OblaRo.ViewModels.Designations
 					SelectedLink = null;
 
 				if (value is not null)
-					SelectedDepositionSegment = value.Parent as DepositionSegment;
+					SelectedDepositionSegment = value.Parent;
 
 				// The refresh runs in the background. New bindings are attached after it starts.
 				OnSelectedDesignationChanged().HandleFaulted(LogAspect.Tasks_BackgroundOperation);
@@ -241,7 +241,7 @@ namespace OblaRo.ViewModels.Designations
 					return;
 
 				if (value is not null)
-					SelectedDesignation = (Designation)value.Parent;
+					SelectedDesignation = value.Parent;
 
 				OnPropertyChanged(nameof(SelectedLink));
 			}
