@@ -8,7 +8,6 @@ using OblaRo.Threading;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using ICommands2 = OblaRo.Commands.ICommands;
 
 namespace OblaRo.Commands
 {
@@ -16,7 +15,7 @@ namespace OblaRo.Commands
   {
     #region Fields
 
-    private readonly Lazy<ICommands2> _commands;
+    private readonly Lazy<ICommands> _commands;
     private readonly Lazy<ICommandContext> _commandContext;
 
     private readonly Func<IHotkey> _hotkeyFactory;
@@ -143,7 +142,7 @@ namespace OblaRo.Commands
 
     #region Constructors
 
-    protected CommandManager(Lazy<ICommands2> commands, Func<IHotkey> hotkeyFactory, Func<string, IHotkey> stringHotkeyFactory, Lazy<ICommandContext> commandContext, Lazy<IOblaRoContext> oblaRoContext) : base(oblaRoContext)
+    protected CommandManager(Lazy<ICommands> commands, Func<IHotkey> hotkeyFactory, Func<string, IHotkey> stringHotkeyFactory, Lazy<ICommandContext> commandContext, Lazy<IOblaRoContext> oblaRoContext) : base(oblaRoContext)
     {
       _commandContext = commandContext;
 
