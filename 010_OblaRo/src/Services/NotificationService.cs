@@ -51,7 +51,7 @@ namespace OblaRo.Services
         {
             var notification = durationMilliseconds.HasValue
                 ? new NotificationMessage(message, durationMilliseconds.Value)
-                : new NotificationMessage(message, 2500);
+                : new NotificationMessage(message, NotificationMessage.DefaultNotificationDurationMilliseconds);
             SendMessage(notification);
             return notification;
         }
