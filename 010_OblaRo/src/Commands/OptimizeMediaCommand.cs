@@ -119,7 +119,7 @@ namespace OblaRo.Commands
                 // can still change them in the dialog.
                 FFmpegEncoderSettings.Mpeg4Video_H264.CopyTo(defaultParams, true);
                 defaultParams.SetDefaultAudioQuality(AudioCodec.Aac);
-                defaultParams.SetDefaultVideoQuality(VideoCodec.Avc, 1080, true);
+                defaultParams.SetDefaultVideoQuality(VideoCodec.Avc, AudiovisualEncodingParameters.VideoLines_1080p, true);
                 vm.OptimizerParameters = defaultParams;
             }
             else if (isAudio)
