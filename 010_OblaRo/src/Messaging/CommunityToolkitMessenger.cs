@@ -39,24 +39,22 @@ public class CommunityToolkitMessenger : ServiceBase, IMessenger
 	{
         // The send runs on the thread pool. For an AsyncMessage the task waits for every reply
         // added during Send, and any faulted reply faults it.
-        var retValue = TaskHelper.RunChecked(() =>
+        return TaskHelper.RunChecked(() =>
         {
             _messenger.Send(message);
             return message is AsyncMessage asyncMessage ? Task.WhenAll(asyncMessage.Responses) : Task.CompletedTask;
         });
-        return retValue;
     }
 
     public Task SendAsync<TMessage, TChannel>(TMessage message, TChannel channel)
 		where TMessage : class
 		where TChannel : IEquatable<TChannel>
 	{
-        var retValue = TaskHelper.RunChecked(() =>
+        return TaskHelper.RunChecked(() =>
         {
             _messenger.Send<TMessage, TChannel>(message, channel);
             return message is AsyncMessage asyncMessage ? Task.WhenAll(asyncMessage.Responses) : Task.CompletedTask;
         });
-        return retValue;
     }
 
 	public bool IsRegistered<TMessage>(object recipient)
