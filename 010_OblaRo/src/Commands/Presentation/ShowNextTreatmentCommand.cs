@@ -54,8 +54,7 @@ namespace OblaRo.Commands.Presentation
             IL3Media l3 = activeMediaRecord.FindL3Media();
             // A missing L3 or parent makes the lifted comparison false, so no siblings means the
             // command is unavailable.
-            var hasSibs = l3?.Parent?.ChildCount > 0;
-            return hasSibs;
+            return l3?.Parent?.ChildCount > 0;
         }
 
         protected override async Task<CommandResult> ExecuteOverride(IPresentationViewModel viewModel, ICaseContext caseContext, IExecutionStatus status)
