@@ -136,14 +136,13 @@ namespace OblaRo.Services
 
 		private static LogAspect GetRecordChangeLogAspect(RecordSourceOperation operation)
 		{
-			var aspect = operation switch
+			return operation switch
 			{
 				RecordSourceOperation.Insert => LogAspect.Record_Create,
 				RecordSourceOperation.Update => LogAspect.Record_Update,
 				RecordSourceOperation.Delete => LogAspect.Record_Delete,
 				_ => LogAspect.Other
 			};
-			return aspect;
 		}
 		#endregion
 
