@@ -95,7 +95,7 @@ public class RotatePagesCommand
         // The angle adds to the current rotation, e.g. 90 on a page at 90 gives 180; with no angle
         // the result is 0.
         var degreesClockwise = currentDegreesClockwise + param?.DegreesClockwise;
-        return Task.FromResult((float)(degreesClockwise ?? 0));
+        return Task.FromResult(degreesClockwise ?? 0);
     }
 
     private readonly Func<INumericPromptDialogViewModel> _numericPromptModelFactory;
