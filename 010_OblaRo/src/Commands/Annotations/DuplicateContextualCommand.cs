@@ -52,15 +52,15 @@ public class DuplicateContextualCommand : PresentationViewModelCommandBase, IDup
         }
         var added = new List<Annotation>();
         var changes = new List<CanvasChange>();
-        foreach( var clipboard in contextualAnnotations )
+        foreach( var annotation in contextualAnnotations )
         {
             // Annotations without a parent are skipped because the copy has nowhere to go.
-            var parent = clipboard?.Parent;
+            var parent = annotation?.Parent;
             if( parent is not null )
             {
                 var offset = new Vector( 20.0f, 20.0f );
                 // The copy gets a new id, but keeps its children and display name.
-                var clone = (Annotation)clipboard.Clone( assignNewId:true, doNotIncludeChildren:false, doNotIncludeMedia:false, deepCopy:true );
+                var clone = (Annotation)annotation.Clone( assignNewId:true, doNotIncludeChildren:false, doNotIncludeMedia:false, deepCopy:true );
                 // The offset is applied through a move interaction before the copy joins the
                 // parent. For example, a source at (100, 50) gives a copy at (120, 70).
                 var interaction = clone.BeginInteraction<MoveInteraction>( viewModel.CanvasContext );
