@@ -295,15 +295,15 @@ namespace OblaRo.Commands
       var name = GetType().FullName;
       Guard.IsNotNull(name, nameof(name));
 
-      var rootString = "Command";
-      var databaseString = ".Commands.";
-      var lastDot = name.IndexOf(databaseString, StringComparison.Ordinal);
-      var databaseIdx = lastDot >= 0 ? lastDot + databaseString.Length : 0;
-      name = name.Substring(databaseIdx);
+      var commandSuffix = "Command";
+      var commandsNamespace = ".Commands.";
+      var namespaceIndex = name.IndexOf(commandsNamespace, StringComparison.Ordinal);
+      var nameStart = namespaceIndex >= 0 ? namespaceIndex + commandsNamespace.Length : 0;
+      name = name.Substring(nameStart);
 
-      if (name.EndsWith(rootString))
+      if (name.EndsWith(commandSuffix))
       {
-        name = name.Substring(0, name.Length - rootString.Length);
+        name = name.Substring(0, name.Length - commandSuffix.Length);
       }
 
       CommandName = name;
