@@ -51,9 +51,9 @@ namespace OblaRo.Commands;
 		protected override bool CanExecuteOverride(ICreateDocumentCommandParameter? parameter, ICaseContext? caseContext) {
 			// True only when the parameter carries no record list, in which case GetRecords is
 			// told records may come from elsewhere.
-			var hasRegs = parameter?.Records is null;
+			var fallbackToMediaBarSelection = parameter?.Records is null;
 
-			var records = GetRecords(parameter, true, hasRegs);
+			var records = GetRecords(parameter, true, fallbackToMediaBarSelection);
 			if (records.Count == 0)
 				return false;
 
