@@ -75,8 +75,8 @@ public class CreateReportCommand : RecordCommandBase<ICreateReportCommandParamet
             }
 
             if (settings.ShowInViewer) {
-                foreach (var rk in results) {
-                    CommandContext.FileManager.OpenInDefaultApp(rk);
+                foreach (var resultPath in results) {
+                    CommandContext.FileManager.OpenInDefaultApp(resultPath);
                 }
             }
         } catch (OperationCanceledException) {
