@@ -75,7 +75,7 @@ public class ExportCommand : RecordCommandBase<IExportCommandParameter>, IExport
   protected override async Task<CommandResult> ExecuteOverride(IExportCommandParameter param, ICaseContext caseContext, IExecutionStatus status)
   {
     var records = GetCompatibleRecords(param);
-    var format = (ExportFormat?)param?.Format ?? ExportFormat.None;
+    var format = param?.Format ?? ExportFormat.None;
 
     string openFolderPath = string.Empty;
 
@@ -166,7 +166,7 @@ public class ExportCommand : RecordCommandBase<IExportCommandParameter>, IExport
   /// </summary>
   private IReadOnlyArray<ICaseRecord> GetCompatibleRecords(IExportCommandParameter param)
   {
-    var format = (ExportFormat?)param?.Format ?? ExportFormat.None;
+    var format = param?.Format ?? ExportFormat.None;
 
     if (format.IsExhibitList())
     {

@@ -65,7 +65,7 @@ public class ImportCommand : RecordCommandBase<IImportCommandParameter>, IImport
 
   protected override async Task<CommandResult> ExecuteOverride(IImportCommandParameter param, ICaseContext caseContext, IExecutionStatus status)
   {
-    var format = (ImportFormat?)param?.Format ?? ImportFormat.None;
+    var format = param?.Format ?? ImportFormat.None;
 
     // A missing parameter or the None format ends the command at once, with no dialog shown.
     if (format == ImportFormat.None)
