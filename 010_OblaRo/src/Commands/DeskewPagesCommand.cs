@@ -103,8 +103,8 @@ namespace OblaRo.Commands
             var threshold = 10f;
             // A correction larger than 10 degrees is treated as an unreliable measurement, and the
             // current rotation is returned unchanged.
-            var isAbove180 = Math.Abs(newRotation) > threshold;
-            if (isAbove180)
+            var isAboveThreshold = Math.Abs(newRotation) > threshold;
+            if (isAboveThreshold)
             {
                 return currentDegreesClockwise; //skip updating the rotation.
             }
