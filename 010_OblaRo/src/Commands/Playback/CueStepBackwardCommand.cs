@@ -82,10 +82,10 @@ namespace OblaRo.Commands.Playback
                     }
 
                     // Keep the previous video position, but adjust it by how much of the scene that should still be played
-                    var timeBack = newScriptPosition - script.CurrentSceneRange.Begin;
+                    var offsetIntoScene = newScriptPosition - script.CurrentSceneRange.Begin;
                     // Example: script position 12s, step 5s, new scene starting at 4s gives 3s
                     // into that scene, added to the new cue begin.
-                    newVideoPosition = videoTimeline.CueRange.Begin + timeBack;
+                    newVideoPosition = videoTimeline.CueRange.Begin + offsetIntoScene;
                 }
             }
 

@@ -78,10 +78,10 @@ namespace OblaRo.Commands.Playback
                     }
 
                     // Keep the previous video position, but adjust it by how much of the scene that should still be played
-                    var timeBack = newScriptPosition - script.CurrentSceneRange.Begin;
+                    var offsetIntoScene = newScriptPosition - script.CurrentSceneRange.Begin;
                     // Offset into the newly shown scene. Example: script at 20s plus a 5s step,
                     // with the scene starting at 22s, gives 3s past the new cue begin.
-                    newVideoPosition = videoTimeline.CueRange.Begin + timeBack;
+                    newVideoPosition = videoTimeline.CueRange.Begin + offsetIntoScene;
                 }
             }
 
