@@ -14,12 +14,12 @@ public static class PresentationCommandHelper
 {
 	public static MediaRecordSet GetActiveMediaRecord( IPresentationViewModel? viewModel )
 	{
-		// With exactly one described media record that record wins; otherwise the active media is
+		// With exactly one descendant media record that record wins; otherwise the active media is
 		// used.
-		var described = viewModel?.Content?.DescendantMediaRecords ?? ReadOnlyArray<MediaRecordSet>.Empty;
+		var descendantRecords = viewModel?.Content?.DescendantMediaRecords ?? ReadOnlyArray<MediaRecordSet>.Empty;
 
-		var record = described.Count == 1
-			? described[ 0 ]
+		var record = descendantRecords.Count == 1
+			? descendantRecords[ 0 ]
 			: viewModel?.Content?.ActivePane?.ActiveMedia?.RecordSet ?? MediaRecordSet.Empty;
 
 		var scene = ( viewModel?.Content?.ActiveCanvas as ScriptCanvas )?.CurrentScene?.Record as ISceneRecord;
