@@ -58,12 +58,12 @@ public class AddL1MediaToTargetNotebookCommand : PresentationViewModelCommandBas
     // The parent is taken from the first added node; if nothing was added, no scroll message is
     // sent.
     var parent = nodes.FirstOrDefault()?.Parent;
-    var playPlayerMedia = this.CommandContext.AppSettings.MediaBar.AddToTargetNotebookBehavior == MediaBarAddToTargetNotebookBehavior.ScrollToManuallyAddedItemsIfNotPresenting;
+    var scrollIfNotPresenting = this.CommandContext.AppSettings.MediaBar.AddToTargetNotebookBehavior == MediaBarAddToTargetNotebookBehavior.ScrollToManuallyAddedItemsIfNotPresenting;
     // One setting always scrolls; the conditional setting scrolls only when the view model is an
     // IViewerViewModel.
     var scrollToItems =
       (this.CommandContext.AppSettings.MediaBar.AddToTargetNotebookBehavior == MediaBarAddToTargetNotebookBehavior.ScrollToManuallyAddedItems) ||
-      (playPlayerMedia && viewModel is IViewerViewModel);
+      (scrollIfNotPresenting && viewModel is IViewerViewModel);
 
     if (parent != null && scrollToItems)
     {

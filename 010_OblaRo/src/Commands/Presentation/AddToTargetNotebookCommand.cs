@@ -39,12 +39,12 @@ public class AddToTargetNotebookCommand : PresentationViewModelCommandBase, IAdd
     // The parent is taken from the first added node; when no nodes come back, scrolling is
     // skipped.
     var parent = nodes.FirstOrDefault()?.Parent;
-    var playPlayerMedia = this.CommandContext.AppSettings.MediaBar.AddToTargetNotebookBehavior == MediaBarAddToTargetNotebookBehavior.ScrollToManuallyAddedItemsIfNotPresenting;
+    var scrollIfNotPresenting = this.CommandContext.AppSettings.MediaBar.AddToTargetNotebookBehavior == MediaBarAddToTargetNotebookBehavior.ScrollToManuallyAddedItemsIfNotPresenting;
     // The conditional setting scrolls only for an IViewerViewModel; the unconditional one scrolls
     // in every view.
     var scrollToItems =
       (this.CommandContext.AppSettings.MediaBar.AddToTargetNotebookBehavior == MediaBarAddToTargetNotebookBehavior.ScrollToManuallyAddedItems) ||
-      (playPlayerMedia && viewModel is IViewerViewModel);
+      (scrollIfNotPresenting && viewModel is IViewerViewModel);
 
     if (parent != null && scrollToItems)
     {
