@@ -186,12 +186,12 @@ public class PublishCommand : RecordCommandBase<IPublishCommandParameter>, IPubl
                     var fallThroughToPaneRendering = !publishSinglePaneAsFull && (hasMultiMedia || hasSingleMedia);
                     // Audiovisual content or a viewer script moves the original canvas to the
                     // display, so playback state carries over and the viewer keeps a copy.
-                    var clonScript = !publishSinglePaneAsFull && (hasAudiovisual || isPublishingFromScene);
+                    var cloneCanvas = !publishSinglePaneAsFull && (hasAudiovisual || isPublishingFromScene);
                     var isPublishingAv = false;
 
                     // Order matters here: the original is held, removed from the viewer,
                     // published, and only then is the clone shown in the viewer.
-                    if (clonScript)
+                    if (cloneCanvas)
                     {
                         var canvas = viewerContent.ActiveCanvas;
 
