@@ -64,11 +64,11 @@ namespace OblaRo.Commands.Presentation
             IChildRecord next = null;
             if (active is IL2Media activeL2 && activeL2.ChildCount > 0)
             {
-                // The lookup runs on a cloned L2 whose parent is set to a cloned page, instead of
+                // The lookup runs on a cloned L2 whose parent is set to a cloned L1, instead of
                 // on the records the view holds.
-                IL1Media page = (IL1Media)activeL2.Parent.Clone(true);
+                IL1Media l1 = (IL1Media)activeL2.Parent.Clone(true);
                 activeL2 = (IL2Media)activeL2.Clone(true);
-                activeL2.Parent = page;
+                activeL2.Parent = l1;
 
                 // With an L2 active, the first saved annotation under it is shown.
                 next = await caseContext.Repository.Read(r => activeL2.GetChildAt(0, r));
