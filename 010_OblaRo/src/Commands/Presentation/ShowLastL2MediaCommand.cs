@@ -36,10 +36,10 @@ public class ShowLastL2MediaCommand : PresentationViewModelCommandBase, IShowLas
 
         // Children are loaded only when the L1 media reports at least one child; with none the
         // command still returns Completed without showing anything.
-        if (referringRecord.FindL1Media() is IL1Media l1When && l1When.ChildCount > 0)
+        if (referringRecord.FindL1Media() is IL1Media l1 && l1.ChildCount > 0)
         {
-            await l1When.LoadChildren(caseContext.Repository);
-            if (l1When.Children.ReadOnly.LastOrDefault() is IMediaRecord mediaRecord)
+            await l1.LoadChildren(caseContext.Repository);
+            if (l1.Children.ReadOnly.LastOrDefault() is IMediaRecord mediaRecord)
             {
                 var change = await ShowMedia(mediaRecord, viewModel);
                 // viewModel cannot be null here because a null viewModel gives a null

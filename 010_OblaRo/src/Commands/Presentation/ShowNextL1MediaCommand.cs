@@ -25,14 +25,14 @@ public class ShowNextL1MediaCommand : PresentationViewModelCommandBase, IShowNex
     protected override async Task<CommandResult> ExecuteOverride(IPresentationViewModel? viewModel, ICaseContext caseContext, IExecutionStatus status)
     {
         var activeRecord = GetActiveMediaRecord(viewModel);
-        var l1When = activeRecord.MediaRecord?.FindL1Media();
-        if (l1When == null)
+        var activeL1 = activeRecord.MediaRecord?.FindL1Media();
+        if (activeL1 == null)
             return CommandResult.Cancelled;
 
         status.Message = "Finding next ID...";
         // All L1 media of the same media type, ordered by L1 barcode, form the cycle the command
         // steps through.
-        var range = new RecordRange { Filter = new MediaTypeInFilter(l1When.MediaType), Order = RecordOrder.ByL1Barcode(false), IsLongRunning = true };
+        var range = new RecordRange { Filter = new MediaTypeInFilter(activeL1.MediaType), Order = RecordOrder.ByL1Barcode(false), IsLongRunning = true };
         // The query reports progress over the first 90 percent of the status range.
         var queryStatus = status.ToRange(0.9f);
         var l1s = await caseContext.Repository.Read(r => r.Select<IL1Media>(range, queryStatus));
@@ -41,7 +41,7 @@ public class ShowNextL1MediaCommand : PresentationViewModelCommandBase, IShowNex
 
         // If the current L1 is not found its index is constrained to 0, so the step goes to the
         // second item rather than the first.
-        var nextIdx = (l1When == null ? 0 : l1s.IndexOfEquivalent(l1When)).Constrain(0, l1s.Count - 1) + 1;
+        var nextIdx = (activeL1 == null ? 0 : l1s.IndexOfEquivalent(activeL1)).Constrain(0, l1s.Count - 1) + 1;
         // Wraps to the first ID after the last; with 3 IDs and the current at index 2, the next
         // index 3 becomes 0.
         if (nextIdx >= l1s.Count)
