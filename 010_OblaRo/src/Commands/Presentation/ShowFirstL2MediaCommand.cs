@@ -33,12 +33,12 @@ namespace OblaRo.Commands.Presentation
 
 		protected override async Task<CommandResult> ExecuteOverride(IPresentationViewModel viewModel, ICaseContext caseContext, IExecutionStatus status)
 		{
-			IMediaRecord? data = viewModel?.Content.ActivePane?.ActiveMedia?.RecordSet.ReferringRecord;
-			if (data is null) {
+			IMediaRecord? media = viewModel?.Content.ActivePane?.ActiveMedia?.RecordSet.ReferringRecord;
+			if (media is null) {
 				return CommandResult.Cancelled;
 			}
 
-			var l1 = data.FindL1Media();
+			var l1 = media.FindL1Media();
 			// Index 0 of the level-one media is taken to be the first item; with no children
 			// nothing is shown, yet the result is still Completed.
 			if (l1?.ChildCount > 0) {
