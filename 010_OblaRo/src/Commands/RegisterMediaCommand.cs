@@ -147,13 +147,13 @@ namespace OblaRo.Commands
             // any earlier failure or cancellation returns before this point.
             if (transcriptPaths.Any())
             {
-                var param2 = new ImportCommandParameter
+                var importParam = new ImportCommandParameter
                 {
                     Format = ImportFormat.Transcripts,
                     Paths = transcriptPaths
                 };
 
-                await CommandContext.CommandManager.Commands.Import.Execute(param2);
+                await CommandContext.CommandManager.Commands.Import.Execute(importParam);
             }
 
             return CommandResult.Completed;
