@@ -365,13 +365,13 @@ public class RemapMediaFilesCommand : RecordCommandBase, IRemapMediaFilesCommand
     foreach (var sourceFile in sources) {
       index++;
       var copyDest = targets[index];
-      var copyName2 = this.CommandContext.FileManager.PreparePath(copyDest);
+      var targetPath = this.CommandContext.FileManager.PreparePath(copyDest);
       // RelativePath is cleared only for files actually copied, which points the record at the
       // case folder root. An existing target is kept and the record's path is left as it was.
-      if (!File.Exists(copyName2)) {
+      if (!File.Exists(targetPath)) {
         records[index].RelativePath = "";
-        status.Message = $"Copying '{Path.GetFileName(copyName2)}'";
-        File.Copy(sourceFile, copyName2);
+        status.Message = $"Copying '{Path.GetFileName(targetPath)}'";
+        File.Copy(sourceFile, targetPath);
         status.SetPercentComplete(index, sources.Count);
       }
     }
