@@ -25,7 +25,7 @@ public class ResetSettingsCommand : Command, IResetSettingsCommand
     protected override async Task<CommandResult> ExecuteOverride(
         IExecutionStatus status)
     {
-        var message = CommandContext.NavigationService.CreateMessageDialog(null);
+        var confirmDialog = CommandContext.NavigationService.CreateMessageDialog(null);
         var prompt  = "Are you sure you want to reset all settings?" + Str.Nl2 +
             "Once the settings have been reset they can't be restored.";
 
@@ -42,15 +42,15 @@ public class ResetSettingsCommand : Command, IResetSettingsCommand
             }
         }
 
-        message.Configure(
+        confirmDialog.Configure(
             prompt,
             "Reset Settings", 
             "Reset All Settings",
             "Cancel");
 
-        message.Icon = MessageBoxIcon.Question;
+        confirmDialog.Icon = MessageBoxIcon.Question;
 
-        var response = await message.ShowDialog();
+        var response = await confirmDialog.ShowDialog();
         // Anything other than Yes, including closing the dialog, cancels without touching
         // settings.
         if (response != DialogResult.Yes)
