@@ -282,12 +282,12 @@ public class BatesNumberingService : ServiceBase, IBatesNumberingService
         {
             var updates = new List<IL2Media>();
 
-            foreach (var assign in records)
+            foreach (var record in records)
             {
-                if (!string.IsNullOrEmpty(assign.BatesNumber))
+                if (!string.IsNullOrEmpty(record.BatesNumber))
                 {
-                    assign.BatesNumber = null;
-                    updates.Add(assign);
+                    record.BatesNumber = null;
+                    updates.Add(record);
                 }
             }
 
