@@ -310,9 +310,9 @@ namespace OblaRo.Services
                     foreach (IReadOnlyArray<MediaRecordSet> set in sets)
                     {
                         token.ThrowIfCancellationRequested();
-                        Task<ReferenceHoldingList<MediaDrawing>> authorizeTask =
+                        Task<ReferenceHoldingList<MediaDrawing>> drawingsTask =
                             GetMediaDrawingsInternal(set, doNotRemoveFromCache, canvasContext, token);
-                        taskList.Add(authorizeTask);
+                        taskList.Add(drawingsTask);
                     }
 
                     // Each task's list is cleared in the finally block, so after SetItems the
