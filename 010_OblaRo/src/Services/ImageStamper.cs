@@ -122,13 +122,13 @@ namespace OblaRo.Services
 
 							//...minus this page(!)
 							int pageIndex = page.GetPageNumberInFile() - 1;
-							var doc2 = MediaContext.MediaProvider.GetPdfDocument(file.Path, true);
-							int pageCount = doc2.GetPageCount(default);
+							var pdfDocument = MediaContext.MediaProvider.GetPdfDocument(file.Path, true);
+							int pageCount = pdfDocument.GetPageCount(default);
 
 							for (int i = 1; i <= pageCount; i++)
 							{
 								if (i != pageIndex + 1)
-									docPages.Add(doc2.GetPage(i, default));
+									docPages.Add(pdfDocument.GetPage(i, default));
 							}
 
 							//Create new single pdf of this page and insert it in its place
