@@ -101,10 +101,10 @@ namespace OblaRo.Services
 				int storedPageCount = document.Attributes?.FilePageCount ?? 0;
 				int actualPageCount = 0;
 
-				IPdfDocument pdfDocument = ((IDocumentProvider)this.MediaProvider).GetPdfDocument(absolutePath, false);
+				IPdfDocument pdfDocument = this.MediaProvider.GetPdfDocument(absolutePath, false);
 				// The reference is held only while counting pages, so the document can be released
 				// right after.
-				using (((IReferenceCounter)pdfDocument).HoldReference(token))
+				using (pdfDocument.HoldReference(token))
 				{
 					actualPageCount = pdfDocument.GetPageCount(token);
 				}
