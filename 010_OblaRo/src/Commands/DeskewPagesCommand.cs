@@ -50,7 +50,7 @@ namespace OblaRo.Commands
                         var pdf = MediaProvider.GetPdfDocument(filePath, false);
                         // The reference is taken before any page is touched, so the shared file
                         // stays open for the whole group.
-                        heldPdf = ((IReferenceCounter)pdf).HoldReference(status.CancellationToken);
+                        heldPdf = pdf.HoldReference(status.CancellationToken);
                     }
                 }
 
