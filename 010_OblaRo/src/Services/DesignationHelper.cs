@@ -109,8 +109,7 @@ namespace OblaRo.Services
 				p.Records = removedBehavior.Value.Associated;
 				p.DeleteFiles = true;
 				p.SuppressConfirmationPrompt = true;
-				var d = p;
-				await CommandManager.Commands.DeleteRecords.Execute(d);
+				await CommandManager.Commands.DeleteRecords.Execute(p);
 			}
 			else if (removedBehavior.Value.ReassignAssociatedToHighlighterId != null)
 			{
