@@ -308,9 +308,9 @@ public class Repository : CaseScopedService, IRepository
             // RecordKey.Empty is always added as the first entry, so deletes with no resolvable
             // parent (none, or one deleted with them) are still reported under it. Parent ids that
             // are not positive are never looked up.
-            var act = parent.Select(i => i.RecordKey).Prepend(RecordKey.Empty).ToReadOnly();
+            var parentKeys = parent.Select(i => i.RecordKey).Prepend(RecordKey.Empty).ToReadOnly();
             var byParent = new Dictionary<RecordKey, IReadOnlyArray<RecordKey>>();
-            foreach (var p in act)
+            foreach (var p in parentKeys)
             {
                 var keys = sc.Where(c => p.Equals(RecordKey.Empty)
                         ? !parent.Any(i => i.RecordKey.PrimaryKey == c.ParentId)
