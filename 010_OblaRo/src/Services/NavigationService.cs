@@ -131,10 +131,10 @@ public abstract class NavigationService: ServiceBase, INavigationService
     Workspace? ws = OblaRoContext.AppSettings.UserInterface.ActiveWorkspace;
     if(ws is not null)
     {
-      CommandResult task = await CommandManager.Commands.OpenWorkspace.Execute(ws);
+      CommandResult result = await CommandManager.Commands.OpenWorkspace.Execute(ws);
       // A workspace that did not finish opening is replaced by the default, and the setting is
       // updated so the next start does not retry the failing one.
-      if(!task.IsCompleted)
+      if(!result.IsCompleted)
       {
         // Rollback to default workspace.
         ws = new Workspace(Properties.Resources.Workspace_Filename_AnnotatePresent);
