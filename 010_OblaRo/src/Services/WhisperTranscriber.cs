@@ -221,10 +221,9 @@ namespace OblaRo.Services {
 				if (segment.Text.Length >= 2) {
 					var prefix = segment.Text[0..2];
 					if (delimiters.TryGetValue(prefix, out string? end)) {
-						var e = end!;
 						// A segment holding both its opening and closing text is not skipped here
 						// and falls through as ordinary text.
-						if (!segment.Text[prefix.Length..].Contains(e)) {
+						if (!segment.Text[prefix.Length..].Contains(end!)) {
 							endsWith = end;
 							continue;
 						}
