@@ -35,7 +35,7 @@ namespace OblaRo.Messaging
 
         public Task SendChangedAsync(IReadOnlyArray<IRecord> records) => TaskHelper.RunChecked(async () =>
         {
-            var regs = ReadOnlyArray<IChangeRegistration>.Empty;
+            var changingRegs = ReadOnlyArray<IChangeRegistration>.Empty;
             var changedRegs = ReadOnlyArray<IChangeRegistration>.Empty;
 
             var changingMessageType = typeof(RecordChangingDataMessage);
@@ -51,7 +51,7 @@ namespace OblaRo.Messaging
             using (TimedLocker.Lock(SyncLock, true, nameof(SendChangedAsync)))
             {
                 if (_registrationsByMessageType.ContainsKey(changingMessageType))
-                    regs = _registrationsByMessageType[changingMessageType]
+                    changingRegs = _registrationsByMessageType[changingMessageType]
                         .Where(r => recordsByKey.ContainsKey(r.Key))
                         .SelectMany(r => r.Value)
                         .ToReadOnly();
@@ -68,7 +68,7 @@ namespace OblaRo.Messaging
 
             // All changing notices are awaited before any changed notice is sent. Each changing
             // notice carries the record that matches its registration's key.
-            foreach (var registration in regs)
+            foreach (var registration in changingRegs)
             {
                 var changingData = new RecordChangingDataMessage(recordsByKey[registration.Key]);
                 await registration.Invoke(changingData, CancellationToken.None);
