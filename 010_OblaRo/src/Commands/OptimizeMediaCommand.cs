@@ -416,10 +416,9 @@ namespace OblaRo.Commands
             }
 
             //Segments, last as last option in case the user selects a single Document Page or similar shared file
-            var seg = GetRecords<IMediaRecord>(param)
+            return GetRecords<IMediaRecord>(param)
                 .Where(r => r is IClipRecord || r is ISegmentRecord).Select(r => r.FindL2Media()).WhereNotNull().Select(r => r as ISegmentRecord).WhereNotNull().DistinctByEquivalence()
                 .ToReadOnly();
-            return seg;
         }
     }
 }
