@@ -2056,8 +2056,7 @@ namespace OblaRo.Services
 			// The bottom part starts one line after range.End. "length" lines before that are
 			// dropped. For example, removing 10:5-10:8 from 10:1-10:20 leaves 10:1-10:4 and
 			// 10:9-10:20.
-			var result = await SplitDesignation(scene, designation, range.End, 1, length);
-			return result;
+			return await SplitDesignation(scene, designation, range.End, 1, length);
 		}
 	}
 }
