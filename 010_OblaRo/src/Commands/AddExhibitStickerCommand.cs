@@ -95,8 +95,8 @@ public class AddExhibitStickerCommand : RecordCommandBase<IRecordCommandParamete
 
         // Whatever both panes show is captured before the dialog, because stamping or removal can
         // change the media; both are shown again at the end.
-        var leftMedia = CommandContext.NavigationService.Presentation.ViewerContent.DescendantMediaDrawings.FirstOrDefault()?.RecordSet.ReferringRecord as IMediaRecord;
-        var rightMedia = CommandContext.NavigationService.Presentation.PresentationContent.DescendantMediaDrawings.FirstOrDefault()?.RecordSet.ReferringRecord as IMediaRecord;
+        var leftMedia = CommandContext.NavigationService.Presentation.ViewerContent.DescendantMediaDrawings.FirstOrDefault()?.RecordSet.ReferringRecord;
+        var rightMedia = CommandContext.NavigationService.Presentation.PresentationContent.DescendantMediaDrawings.FirstOrDefault()?.RecordSet.ReferringRecord;
 
         var result = await vm.ShowDialog();
         if (result == DialogResult.Cancel)
