@@ -60,7 +60,7 @@ public class MarkMediaAsAdmittedCommand : RecordCommandBase<IRecordCommandParame
             if (l1s.Count > 0)
             {
                 await repo.LoadChildren(l1s, status.CancellationToken);
-                IReadOnlyArray<IAdmittableRecord> children = ((IEnumerable)l1s.SelectMany(p => p.Children.ReadOnly)).ToReadOnly<IAdmittableRecord>();
+                IReadOnlyArray<IAdmittableRecord> children = l1s.SelectMany(p => p.Children.ReadOnly).ToReadOnly<IAdmittableRecord>();
                 recordsToAdmit.AddRange(children);
             }
         }
