@@ -29,7 +29,7 @@ namespace OblaRo.Commands.Playback
         /// </summary>
         protected override bool CanExecuteOverride(ICanvasViewModel viewModel)
         {
-            return ((ICommand<ICanvasViewModel>) CommandContext.CommandManager.Commands.Presentation.Pause).CanExecute(
+            return CommandContext.CommandManager.Commands.Presentation.Pause.CanExecute(
                 viewModel);            
         }
 
@@ -39,7 +39,7 @@ namespace OblaRo.Commands.Playback
         /// </summary>
         protected override Task<CommandResult> ExecuteOverride(ICanvasViewModel viewModel, IExecutionStatus status)
         {
-            return ((ICommand<ICanvasViewModel>) CommandContext.CommandManager.Commands.Presentation.Pause).Execute(
+            return CommandContext.CommandManager.Commands.Presentation.Pause.Execute(
                 viewModel);
         }
     }

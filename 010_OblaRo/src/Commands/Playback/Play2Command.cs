@@ -31,7 +31,7 @@ namespace OblaRo.Commands.Playback
         /// </summary>
         protected override bool CanExecuteOverride(ICanvasViewModel viewModel)
         {
-            return ((ICommand<ICanvasViewModel>) CommandContext.CommandManager.Commands.Presentation.Play).CanExecute(
+            return CommandContext.CommandManager.Commands.Presentation.Play.CanExecute(
                 viewModel);
         }
 
@@ -40,7 +40,7 @@ namespace OblaRo.Commands.Playback
         /// </summary>
         protected override Task<CommandResult> ExecuteOverride(ICanvasViewModel viewModel, IExecutionStatus status)
         {
-            return ((ICommand<ICanvasViewModel>) CommandContext.CommandManager.Commands.Presentation.Play).Execute(
+            return CommandContext.CommandManager.Commands.Presentation.Play.Execute(
                 viewModel);
         }
     }
