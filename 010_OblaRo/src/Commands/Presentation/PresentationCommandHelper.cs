@@ -66,7 +66,7 @@ public static class PresentationCommandHelper
 		var firstScene = scrollingTextDrawing.Ranges.FirstOrDefault()?.Scene;
 		var lastScene = scrollingTextDrawing.Ranges.LastOrDefault()?.Scene;
 
-		script = firstScene?.Parent as IScriptRecord;
+		script = firstScene?.Parent;
 
 		// The first and last ranges must belong to the same script, or no contiguous run can be
 		// built.
