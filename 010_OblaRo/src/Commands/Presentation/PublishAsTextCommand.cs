@@ -125,7 +125,7 @@ public class PublishAsTextCommand : RecordCommandBase<IPublishCommandParameter>,
             {
                 var children = await scripts[0].GetChildren(repo);
                 // Children that are not scene records are dropped by the typed conversion.
-                scenes = ((IReadOnlyArray)children).ToReadOnly<ISceneRecord>();
+                scenes = children.ToReadOnly<ISceneRecord>();
             }
             else
             {
