@@ -238,7 +238,7 @@ public class PublishCommand : RecordCommandBase<IPublishCommandParameter>, IPubl
 
                                 // Add the clone to the viewer
                                 await viewerContent.ShowCanvas(clone);
-                                ((IViewModel)prez.Viewer).UndoService.Clear();
+                                prez.Viewer.UndoService.Clear();
                             }
                             finally
                             {
@@ -392,7 +392,7 @@ public class PublishCommand : RecordCommandBase<IPublishCommandParameter>, IPubl
         await prez.StartPresenting(false);
 
         // Audiovisual detection looks through an attachment to its L1 media.
-        var isAudiovisual = (record.GetAttachmentOrSelf() as IMediaRecord)?.FindL1Media() is IAudiovisualRecord;
+        var isAudiovisual = record.GetAttachmentOrSelf()?.FindL1Media() is IAudiovisualRecord;
         await this.AutoPlay(isAudiovisual, presentationContent.ActiveCanvas);
 
         return CommandResult.Completed;
