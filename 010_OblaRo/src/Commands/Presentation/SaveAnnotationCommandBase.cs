@@ -308,7 +308,7 @@ public abstract class SaveAnnotationCommandBase : PresentationViewModelCommandBa
                     using (parentRecord.BeginNotifySuspensionScope(false))
                     {
                         parentRecord.Children.Add(annotation);
-                        await repo.Save((IRecord)annotation);
+                        await repo.Save(annotation);
                     }
                 }
                 else
@@ -342,7 +342,7 @@ public abstract class SaveAnnotationCommandBase : PresentationViewModelCommandBa
                     )
                     .ToReadOnly();
                 annotation.SharedAnnotations.SetItems(shared.ToReadOnly());
-                await repo.Save((IRecord)annotation);
+                await repo.Save(annotation);
                 var path = annotation.DataContext.GetAbsoluteFilePath(annotation as IRecordWithFile);
                 // Paths map one-to-one to annotations; a repeated path would throw on Add.
                 dtoByPath.Add(path, new TreatmentDto(annotation, drawings[drawingIndex++]));
