@@ -124,7 +124,7 @@ public class ShowRecordCommand : PresentationCommandBase, IShowRecordCommand
 
                 // True only when the attachment, or the record itself, resolves to level-one media
                 // that is audiovisual.
-                var publishedAv = (media.GetAttachmentOrSelf(true) as IMediaRecord)?.FindL1Media() is IAudiovisualRecord;
+                var publishedAv = media.GetAttachmentOrSelf(true)?.FindL1Media() is IAudiovisualRecord;
 
                 // Playback is started only while presenting; outside a presentation the media is
                 // shown without starting it.
