@@ -73,8 +73,8 @@ public class EditRecordsCommand : RecordCommandBase<IEditRecordsCommandParameter
 			// The bulk path re-reads the records with the first flag set, so the list edited here
 			// can differ from the one CanExecuteOverride checked.
 			records = GetRecords<ICaseRecord>(parameter, true, true);
-			var commandFieldWithValues = parameter?.Field.ToString() ?? EditRecordCommandField.Name.ToString();
-			var commandField = records[0].DataFields.Find(commandFieldWithValues);
+			var commandFieldString = parameter?.Field.ToString() ?? EditRecordCommandField.Name.ToString();
+			var commandField = records[0].DataFields.Find(commandFieldString);
 			if (commandField is IValueProvider<string> assignableField)
 			{
 				var shouldProceed = await EditRecords(records, assignableField, caseContext);
