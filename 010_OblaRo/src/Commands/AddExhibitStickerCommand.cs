@@ -102,12 +102,12 @@ public class AddExhibitStickerCommand : RecordCommandBase<IRecordCommandParamete
         if (result == DialogResult.Cancel)
             return CommandResult.Cancelled;
 
-        var image = CommandContext.AppSettings.ImageStamper;
+        var stamperSettings = CommandContext.AppSettings.ImageStamper;
         // No means remove the stickers; Yes, or any other non-cancel result, saves the settings
         // and stamps.
         if (result == DialogResult.No)
         {
-            await RemoveStickers(vm.Placements, image, status);
+            await RemoveStickers(vm.Placements, stamperSettings, status);
         }
         else
         {
@@ -117,7 +117,7 @@ public class AddExhibitStickerCommand : RecordCommandBase<IRecordCommandParamete
             // save overall case defaults
             await caseContext.Repository.Write(w => w.Save(caseContext.CaseProperties));
 
-            await AddStickers(vm.Placements, image, status);
+            await AddStickers(vm.Placements, stamperSettings, status);
         }
 
         if (leftMedia is not null)
