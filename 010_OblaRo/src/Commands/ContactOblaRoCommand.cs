@@ -23,11 +23,11 @@ namespace OblaRo.Commands;
 
 		/// <inheritdoc />
 		protected override async Task<CommandResult> ExecuteOverride(IExecutionStatus status) {
-			var o = CommandContext.CommandManager.Commands.ShowHelpTopic;
+			var showHelpTopicCommand = CommandContext.CommandManager.Commands.ShowHelpTopic;
 			// The help topic route is preferred; the browser fallback with the resource URL runs
 			// only when that topic cannot execute.
-			if (o.CanExecute(HelpTopic.ContactWeb))
-				return await o.Execute(HelpTopic.ContactWeb);
+			if (showHelpTopicCommand.CanExecute(HelpTopic.ContactWeb))
+				return await showHelpTopicCommand.Execute(HelpTopic.ContactWeb);
 
 			return await CommandContext.CommandManager.Commands.OpenInBrowser.Execute(Resources.About_ContactUrl);
 		}
