@@ -46,7 +46,7 @@ namespace OblaRo.Services
 		#region PDF Methods
 		public void WarmUp()
 		{
-			var x = this.PdfRasterizer;
+			_ = this.PdfRasterizer;
         }
 		public void CreatePdf(IEnumerable<string> inputImagePaths, string outputPdfPath, IExecutionStatus status)
 		{
