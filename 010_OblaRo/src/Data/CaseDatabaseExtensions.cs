@@ -149,8 +149,7 @@ namespace OblaRo.Data
                 var propsA = db.Select(t, sources.CaseProperties, RecordRange.First);
                 // Zero or several property records both count as a corrupt case.
                 if (propsA.Count != 1) throw new CaseDatabaseException(Resources.Case_OpenCase_ErrorCasePropertiesNotValid);
-                var props = (CaseProperties)propsA[0];
-                return props;
+                return (CaseProperties)propsA[0];
             }
         }
 

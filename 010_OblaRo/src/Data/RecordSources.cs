@@ -257,8 +257,7 @@ public class RecordSources : OblaRo.Services.ServiceBase, IRecordSources, IRecor
                 // A concrete media store's child is the store for the child media type of its own
                 // kind.
                 var childType = MediaRecord.GetMediaType(source.RecordType).GetChildMediaType();
-                var childSource = GetSource(childType) as IChildSource;
-                return childSource;
+                return GetSource(childType) as IChildSource;
             }
         }
         // Notebooks form a tree within one store, so the Notebook store is its own child store.

@@ -1396,8 +1396,7 @@ namespace OblaRo.Data
         {
             return this.Run(t =>
             {
-                var results = ((IDatabase)Database).SelectFieldByPrimaryKey<TValue>(this.Transaction, source, fieldName, range, t.CancellationToken);
-                return results;
+                return ((IDatabase)Database).SelectFieldByPrimaryKey<TValue>(this.Transaction, source, fieldName, range, t.CancellationToken);
 
             });
         }

@@ -53,14 +53,12 @@ namespace OblaRo.IO
         public TempFolder AddSubfolder()
         {
             // The subfolder gets a GUID name and is created inside this folder.
-            var folder = new TempFolder(EnsureSubfolder(Guid.NewGuid().ToString("N")), true, FileManager);
-            return folder;
+            return new TempFolder(EnsureSubfolder(Guid.NewGuid().ToString("N")), true, FileManager);
         }
 
         public TempFolder AddSubfolder(string name)
         {
-            var folder = new TempFolder(EnsureSubfolder(name), true, FileManager);
-            return folder;
+            return new TempFolder(EnsureSubfolder(name), true, FileManager);
         }
 
         /// <summary>
@@ -110,8 +108,7 @@ namespace OblaRo.IO
 
         private static string GeneratePath(string folderNamePrefix, IFileManager fileManager)
         {
-            var fullPath = System.IO.Path.Combine(fileManager.Paths.TempFolder, folderNamePrefix + Guid.NewGuid().ToString("N"));
-            return fullPath;
+            return System.IO.Path.Combine(fileManager.Paths.TempFolder, folderNamePrefix + Guid.NewGuid().ToString("N"));
         }
     }
 }

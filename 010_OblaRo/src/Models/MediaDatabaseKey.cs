@@ -64,8 +64,7 @@ public readonly struct MediaDatabaseKey : IComparable<MediaDatabaseKey>, IEquata
 	{
 		// Bitwise OR of the two hashes keeps equal keys hashing equally but spreads values poorly,
 		// since bits only accumulate.
-		int key = DatabaseId.GetHashCode() | MediaId.GetHashCode();
-		return key;
+		return DatabaseId.GetHashCode() | MediaId.GetHashCode();
 	}
 
 	public static bool operator ==(MediaDatabaseKey left, MediaDatabaseKey right)

@@ -36,8 +36,7 @@ namespace OblaRo.Transcripts.Gentle
             // Alignment gets 80% of the caller's progress and refinement the remaining 20%, so
             // both stages report into one bar.
             var aligned = await AlignInternal(source, transcriptTimeRange, log, status.ToRange(0.8f));
-            var refined = await Refine(aligned, source, log, status.ToRange(0.2f));
-            return refined;
+            return await Refine(aligned, source, log, status.ToRange(0.2f));
         }
 
         private async Task<Transcription> AlignInternal(TranscriptionSource source, TimeRange? transcriptTimeRange, ILineSink log, IExecutionStatus status)

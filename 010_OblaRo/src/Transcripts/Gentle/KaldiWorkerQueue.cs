@@ -133,8 +133,7 @@ public sealed class KaldiWorkerQueue : IDisposable, IKaldiWorkerQueue
             var w = new KaldiWorker(resources.NnetGpuPath, hclgPath, resources.WorkerPath, kaldiLogger);
             workers.Add(w);
         }
-        var queue = new KaldiWorkerQueue(workers, resources, hclgPath, kaldiLogger);
-        return queue;
+        return new KaldiWorkerQueue(workers, resources, hclgPath, kaldiLogger);
     }
 
 }
