@@ -245,14 +245,14 @@ namespace OblaRo.IO.Import
 									);
 
 									var avs = await roRepo.Select<IL1Media>(new RecordRange(filter, 1));
-									av = (object)avs.FirstOrDefault() as IAudiovisualRecord;
+									av = avs.FirstOrDefault() as IAudiovisualRecord;
 								}
 
 								if (av == null)
 								{
 									var l1Filter = new L1BarcodeFilter(l1Id);
 									var avs = await roRepo.Select<IL1Media>(new RecordRange(l1Filter, 1));
-									av = (object)avs.FirstOrDefault() as IAudiovisualRecord;
+									av = avs.FirstOrDefault() as IAudiovisualRecord;
 								}
 
 								if (av != null)

@@ -144,7 +144,7 @@ public sealed class KaldiWorker : IDisposable
         Cmd("push-chunk");
 
         // Write sample count
-        var bytes = (int)((long)buffer.Length / 2);
+        var bytes = buffer.Length / 2;
         Cmd(bytes.ToString(CultureInfo.InvariantCulture));
 
         // Write s16le payload 
