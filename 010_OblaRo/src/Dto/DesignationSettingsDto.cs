@@ -149,8 +149,8 @@ public class DesignationSettingsDto : DataTransferObject<DesignationSettings>
                 //Do Nothing
             }
         }
-        if (OverlapHighlighterId.TryGetValue(out var overlapHighlighterPriority))
-            destination.OverlapHighlighterId = overlapHighlighterPriority;
+        if (OverlapHighlighterId.TryGetValue(out var overlapHighlighterId))
+            destination.OverlapHighlighterId = overlapHighlighterId;
         if (RemoveOverlapsBackupBeforeSaving.TryGetValue(out var removeOverlapsBackupBeforeSaving))
             destination.RemoveOverlapsBackupBeforeSaving = removeOverlapsBackupBeforeSaving;
         if (RemoveOverlapsMethod.TryGetValue(out var removeOverlapsMethod))

@@ -139,7 +139,7 @@ namespace OblaRo.Dto
             if (IncludeAnnotationsInScenes.TryGetValue(out var includeAnnotationsInScenes)) destination.IncludeAnnotationsInScenes = includeAnnotationsInScenes;
             if (IncludeTranscriptsInScenes.TryGetValue(out var includeTranscriptsInScenes)) destination.IncludeTranscriptsInScenes = includeTranscriptsInScenes;
 
-            if (IncludeNestedAnnotationsInImageExport.TryGetValue(out var includeNestedJotsInImageExport)) destination.IncludeNestedAnnotationsInImageExport = includeNestedJotsInImageExport;
+            if (IncludeNestedAnnotationsInImageExport.TryGetValue(out var includeNestedAnnotationsInImageExport)) destination.IncludeNestedAnnotationsInImageExport = includeNestedAnnotationsInImageExport;
 
             if (FilenameFormat.TryGetValue(out var filenameFormat)) destination.FilenameFormat = filenameFormat;
             if (MediaSourceFilenameFormat.TryGetValue(out var mediaSourceFilenameFormat)) destination.MediaSourceFilenameFormat = mediaSourceFilenameFormat;
@@ -159,12 +159,12 @@ namespace OblaRo.Dto
             if (IncludeDocumentsInExhibitList.TryGetValue(out var includeDocumentsInExhibitList)) destination.IncludeDocumentsInExhibitList = includeDocumentsInExhibitList;
             if (IncludePageCountsInExhibitList.TryGetValue(out var includePageCountsInExhibitList)) destination.IncludePageCountsInExhibitList = includePageCountsInExhibitList;
             if (IncludePagesInExhibitList.TryGetValue(out var includePagesInExhibitList)) destination.IncludePagesInExhibitList = includePagesInExhibitList;
-            if (IncludeAnnotationsInExhibitList.TryGetValue(out var includeJotsInExhibitList)) destination.IncludeAnnotationsInExhibitList = includeJotsInExhibitList;
+            if (IncludeAnnotationsInExhibitList.TryGetValue(out var includeAnnotationsInExhibitList)) destination.IncludeAnnotationsInExhibitList = includeAnnotationsInExhibitList;
             if (IncludeBatesNumbersInExhibitList.TryGetValue(out var includeBatesNumbersInExhibitList)) destination.IncludeBatesNumbersInExhibitList = includeBatesNumbersInExhibitList;
             if (IncludeNamesInExhibitList.TryGetValue(out var includeNamesInExhibitList)) destination.IncludeNamesInExhibitList = includeNamesInExhibitList;
             if (IncludeMediaIdsInExhibitList.TryGetValue(out var includeMediaIDsInExhibitList)) destination.IncludeMediaIdsInExhibitList = includeMediaIDsInExhibitList;
             if (IncludeOnlyNotebookContentsInExhibitList.TryGetValue(out var includeOnlyNotebookContentsInExhibitList)) destination.IncludeOnlyNotebookContentsInExhibitList = includeOnlyNotebookContentsInExhibitList;
-            if (IncludeOnlyAdmittedMediaInExhibitList.TryGetValue(out var includePipsInExhibitList)) destination.IncludeOnlyAdmittedMediaInExhibitList = includePipsInExhibitList;
+            if (IncludeOnlyAdmittedMediaInExhibitList.TryGetValue(out var includeOnlyAdmittedMediaInExhibitList)) destination.IncludeOnlyAdmittedMediaInExhibitList = includeOnlyAdmittedMediaInExhibitList;
             if (IncludeAdmittedDateInExhibitList.TryGetValue(out var includeAdmittedDateInExhibitList)) destination.IncludeAdmittedDateInExhibitList = includeAdmittedDateInExhibitList;
 
             if (IncludeLineNumbersInTranscriptTextExport.TryGetValue(out var includeLineNumbersInTranscriptTextExport)) destination.IncludeLineNumbersInTranscriptTextExport = includeLineNumbersInTranscriptTextExport;

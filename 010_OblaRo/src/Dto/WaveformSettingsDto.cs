@@ -108,9 +108,8 @@ public class WaveformSettingsDto : DataTransferObject<WaveformSettings>
             destination.Background = bg;
         }
 
-        // The local name armt does not match the property; the value is AutoRangeMaxScale.
-        if (AutoRangeMaxScale.TryGetValue(out float armt)) {
-            destination.AutoRangeMaxScale = armt;
+        if (AutoRangeMaxScale.TryGetValue(out float arms)) {
+            destination.AutoRangeMaxScale = arms;
         }
 
         if (IsAutoRangingEnabled.TryGetValue(out bool iar)) {
