@@ -784,7 +784,7 @@ public class SqliteDatabase : SqlFileDatabase, ISqliteDatabase
         if (Globals.Platform.Runtime.IsWindows)
         {
             // 259 characters is the classic MAX_PATH of 260 minus the terminating null.
-            return Path?.Length > 259;
+            return Path?.Length > Constants.Windows.MaxPath;
         }
 
         return false;
