@@ -13,7 +13,7 @@ namespace  OblaRo.Models
 
         private bool _isEnabled = true;
         private string _appendValue = string.Empty;
-        private string _prepandValue = string.Empty;
+        private string _prependValue = string.Empty;
         private string _customText = string.Empty;
         /// <summary>
         /// Numbering starts as a text value, so leading zeros are kept as written.
@@ -222,10 +222,10 @@ namespace  OblaRo.Models
 
         public string PrependValue
         {
-            get => _prepandValue;
+            get => _prependValue;
             set
             {
-                if (Notifier.SetProperty(ref _prepandValue, value, out var oldValue))
+                if (Notifier.SetProperty(ref _prependValue, value, out var oldValue))
                 {
                     OnChanged();
                     OnPropertyChanged(nameof(PrependValue));

@@ -7,7 +7,7 @@ using OblaRo.Utils;
 /// <summary>Objections column in exported objection report.</summary>
 public class ObjectionsColumn : ObjectionsColumnBase {
     private DesignationPosition _position;
-    private bool _allowDuplicaetObjections;
+    private bool _allowDuplicateObjections;
     /// <summary>
     /// Minus one stands for no objected-to column chosen yet.
     /// </summary>
@@ -53,8 +53,8 @@ public class ObjectionsColumn : ObjectionsColumnBase {
     /// Otherwise, they will be exported once.
     /// </summary>
     public bool AllowDuplicateObjections {
-        get => _allowDuplicaetObjections;
-        set => Notifier.SetProperty(ref _allowDuplicaetObjections, value);
+        get => _allowDuplicateObjections;
+        set => Notifier.SetProperty(ref _allowDuplicateObjections, value);
     }
 
     /// <summary>Zero-based index of the column in the array representing the objected to designations.</summary>
