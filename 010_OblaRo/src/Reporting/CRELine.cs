@@ -132,11 +132,11 @@ namespace OblaRo.Reporting
 
                     // Each set flag becomes its own attribute named from 1, so flag index 0 writes
                     // h1="true" and index 7 writes h8="true".
-                    for (int iertr = 0; iertr < RELINE_MAX_HIGHLIGHTERS; ++iertr)
+                    for (int i = 0; i < RELINE_MAX_HIGHLIGHTERS; ++i)
                     {
-                        if (m_highlighterFlags[iertr])
+                        if (m_highlighterFlags[i])
                         {
-                            highlighterId = string.Format("h{0}", iertr + 1);
+                            highlighterId = string.Format("h{0}", i + 1);
                             AddAttribute(xmlElement, highlighterId, "true");
                         }
                     }

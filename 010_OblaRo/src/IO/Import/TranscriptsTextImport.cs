@@ -309,7 +309,7 @@ namespace OblaRo.IO.Import
                 LastPgLn = lastPageLine.PgLn,
                 TranscriptLines = Lines.ToArray() } };
 
-            var depions = new DepositionDto(IsNonDepoTranscript)
+            var depositions = new DepositionDto(IsNonDepoTranscript)
             {
                 Date = transcriptDateText,
                 Time = transcriptTime,
@@ -319,7 +319,7 @@ namespace OblaRo.IO.Import
                 Segments = segments
             }.AsReadOnlyArrayOf();
 
-            var mediaImport = new DepositionMediaImport(depions, this);
+            var mediaImport = new DepositionMediaImport(depositions, this);
             await mediaImport.Import(status); //Executes the ViewModel database insert
 
             var allDepoModels = mediaImport.ImportedMedia.ToReadOnlyWhereOfType<Deposition>();
