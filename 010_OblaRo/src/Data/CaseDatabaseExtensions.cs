@@ -358,8 +358,8 @@ namespace OblaRo.Data
             {
                 // Both media levels get the admitted date column, and their indexes are rebuilt
                 // afterwards.
-                var hopefuls = new IRecordSource[] { sources.GetSource<IL1Media>(), sources.GetSource<IL2Media>() };
-                foreach (var h in hopefuls)
+                var mediaSources = new IRecordSource[] { sources.GetSource<IL1Media>(), sources.GetSource<IL2Media>() };
+                foreach (var h in mediaSources)
                 {
                     if (!db.HasColumn(h, nameof(IL2Media.AdmittedOn), status.CancellationToken))
                         db.AddDateTimeColumn(h, nameof(IL2Media.AdmittedOn), status.CancellationToken);

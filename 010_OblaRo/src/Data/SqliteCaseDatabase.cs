@@ -59,7 +59,7 @@ namespace OblaRo.Data
         .Select((DatabaseId k, int i) => (Key: k, Index: i))
         .ToDictionary(i => i.Key, i => i.Index);
 
-      static string locationer(IRecordSource rs)
+      static string locationPrefix(IRecordSource rs)
         => rs.Location[0..2];
 
       var locationColumn = "__RSLoc";
@@ -85,7 +85,7 @@ namespace OblaRo.Data
       FillAncestorIds(qualifiedKeys);
 
       qualifiedKeys
-        .GroupBy(k => sources[locationer(DataContext.RecordSources.GetSource(k.RecordType))])
+        .GroupBy(k => sources[locationPrefix(DataContext.RecordSources.GetSource(k.RecordType))])
         .ToReadOnlyDictionary();
 
       var records = new List<IRecord>();
