@@ -258,16 +258,16 @@ namespace OblaRo.IO.Import
             var dwg = new MediaDrawing(new MediaRecordSet(tx, tx, parent));
             dto.CopyTo(dwg, false);
 
-            var androidInstanceAndTreatment = new List<IAnnotationRecord>();
+            var equivalentTreatments = new List<IAnnotationRecord>();
             foreach (var m in treatments)
             {
                 if (AreEquivalent(dto, dwg, m))
                 {
-                    androidInstanceAndTreatment.Add(m);
+                    equivalentTreatments.Add(m);
                 }
             }
 
-            if (androidInstanceAndTreatment.Count == 0)
+            if (equivalentTreatments.Count == 0)
             {
                 return new FindAnnotationRecordResult(null, isIdInUse);
             }
@@ -275,8 +275,8 @@ namespace OblaRo.IO.Import
             if (!(dto.SharedTreatmentMediaIds?.Any() ?? false))
             {
                 // There are no shared treatments so we can just look at the primary annotation id for the match
-                var rec1 = androidInstanceAndTreatment.FirstOrDefault(e => MediaId.TryParse(dto.MediaId, out var m) && m == e.MediaId)
-                    ?? androidInstanceAndTreatment.FirstOrDefault();
+                var rec1 = equivalentTreatments.FirstOrDefault(e => MediaId.TryParse(dto.MediaId, out var m) && m == e.MediaId)
+                    ?? equivalentTreatments.FirstOrDefault();
                 return new FindAnnotationRecordResult(rec1, isIdInUse);
             }
 
@@ -291,19 +291,19 @@ namespace OblaRo.IO.Import
             // Now when shared treatments are available, it's possible that there may be two identical records, where one has
             // primary annotations A and B, and the other has primary annotations A, B, and C. So we need to verify that the
             // shared annotations are also equivalent.
-            var additionalAndroidInstances = new List<IAnnotationRecord>();
-            var additionalAndroidDrawings = new List<MediaDrawing>();
+            var additionalInstances = new List<IAnnotationRecord>();
+            var additionalDrawings = new List<MediaDrawing>();
             for (int i = 0; i < sources.Count; i++)
             {
                 var sharedSource = sources[i];
-                var additionalAndroidInstance = (IAnnotationRecord)parent.CreateChild();
-                additionalAndroidInstance.Parent = parent;
-                sharedSource.CopyTo(additionalAndroidInstance);
-                additionalAndroidInstances.Add(additionalAndroidInstance);
-                var additionalInstanceMediaDrawing = new MediaDrawing(new MediaRecordSet(additionalAndroidInstance, additionalAndroidInstance, parent));
+                var additionalInstance = (IAnnotationRecord)parent.CreateChild();
+                additionalInstance.Parent = parent;
+                sharedSource.CopyTo(additionalInstance);
+                additionalInstances.Add(additionalInstance);
+                var additionalInstanceMediaDrawing = new MediaDrawing(new MediaRecordSet(additionalInstance, additionalInstance, parent));
                 sharedSource.CopyTo(additionalInstanceMediaDrawing, false);
 
-                additionalAndroidDrawings.Add(additionalInstanceMediaDrawing);
+                additionalDrawings.Add(additionalInstanceMediaDrawing);
             }
 
             var results = new List<IAnnotationRecord>();
@@ -313,11 +313,11 @@ namespace OblaRo.IO.Import
                 // The loop stops once i exceeds SharedAnnotations.Count, and the lookup uses i + 1
                 // because index 0 of SharedAnnotations is compared against this record's own data
                 // here; the shared sources start at index 1.
-                for (int i = 0; i < additionalAndroidInstances.Count && i <= m.SharedAnnotations.Count; i++)
+                for (int i = 0; i < additionalInstances.Count && i <= m.SharedAnnotations.Count; i++)
                 {
                     // We currently don't check whether the shared annotation IDs are the same across the records.
                     // It's sufficient to just verify that they are equivalent.
-                    if (!AreEquivalent(sources[i], additionalAndroidDrawings[i], m.SharedAnnotations[i + 1]))
+                    if (!AreEquivalent(sources[i], additionalDrawings[i], m.SharedAnnotations[i + 1]))
                     {
                         foundMatch = false;
                         break;
