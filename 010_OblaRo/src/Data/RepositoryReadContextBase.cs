@@ -975,12 +975,12 @@ namespace OblaRo.Data
 
             // Children whose required attachment could not be loaded are dropped from their
             // parent's list and detached, so they are not shown as orphaned entries.
-            foreach (var daughter in missingReferences)
+            foreach (var child in missingReferences)
             {
-                if (daughter.Parent != null && childrenByParent.TryGetValue(daughter.Parent, out var list))
+                if (child.Parent != null && childrenByParent.TryGetValue(child.Parent, out var list))
                 {
-                    list.Remove(daughter);
-                    daughter.Parent = null;
+                    list.Remove(child);
+                    child.Parent = null;
                 }
             }
 
@@ -1353,8 +1353,8 @@ namespace OblaRo.Data
 
             while (await enumerator.MoveNextAsync())
             {
-                var daughter = enumerator.Current;
-                var batch = daughter.AsReadOnlyArrayOf<IRecord>();
+                var item = enumerator.Current;
+                var batch = item.AsReadOnlyArrayOf<IRecord>();
 
                 if (!doNotSetParents && source is IChildSource childSource)
                 {
@@ -1383,7 +1383,7 @@ namespace OblaRo.Data
 
                 // Only records of the requested type are yielded; records of other types are
                 // silently skipped.
-                if (daughter is TRecord record)
+                if (item is TRecord record)
                 {
                     yield return record;
                 }
@@ -1635,13 +1635,13 @@ namespace OblaRo.Data
 
             // Both the children and the fetched notebooks are linked, so the ancestor chain is
             // connected end to end.
-            foreach (var daughter in children.Concat(queried))
+            foreach (var child in children.Concat(queried))
             {
-                if (daughter.Parent == null && daughter.ParentId > 0)
+                if (child.Parent == null && child.ParentId > 0)
                 {
-                    if (allPossible.TryGetValue(daughter.ParentId, out var parent))
+                    if (allPossible.TryGetValue(child.ParentId, out var parent))
                     {
-                        daughter.Parent = parent;
+                        child.Parent = parent;
                     }
                 }
             }
