@@ -490,7 +490,7 @@ namespace OblaRo.Data
 
                 var scenesFilter = new RecordFilterList(RecordFilterCombineMethod.Or);
                 var linkFilter = new RecordFilterList(RecordFilterCombineMethod.Or);
-                var noteboooksFilter = new RecordFilterList(RecordFilterCombineMethod.Or);
+                var notebooksFilter = new RecordFilterList(RecordFilterCombineMethod.Or);
 
                 if (includeDescendants)
                 {
@@ -503,7 +503,7 @@ namespace OblaRo.Data
                         linkFilter.Add(new MediaAttachmentDatabaseIdBeginsWithFilter(descendantId + "."));
 
                         // Notebooks also may include unselected descendants
-                        noteboooksFilter.Add(new NotebookAttachmentDatabaseIdBeginsWithFilter(descendantId + "."));
+                        notebooksFilter.Add(new NotebookAttachmentDatabaseIdBeginsWithFilter(descendantId + "."));
                     }
                 }
 
@@ -514,7 +514,7 @@ namespace OblaRo.Data
                 linkFilter.Add(new MediaAttachmentDatabaseIdInFilter(ids));
 
                 // Check if notebook directly has the notebook as an attachment
-                noteboooksFilter.Add(new NotebookAttachmentDatabaseIdInFilter(ids));
+                notebooksFilter.Add(new NotebookAttachmentDatabaseIdInFilter(ids));
 
                 // The attachment conditions are ORed together, then ANDed with the media type so
                 // that only scenes qualify.
@@ -537,7 +537,7 @@ namespace OblaRo.Data
                     new RecordRange(linkFilter), false, false, false);
 
                 var associatedNotebooks = await this.SelectInternal<Notebook>(this.Sources.Notebooks,
-                    new RecordRange(noteboooksFilter), false, false, false);
+                    new RecordRange(notebooksFilter), false, false, false);
 
                 // The scenes come back typed as level-2 media and are converted to scene records
                 // here.

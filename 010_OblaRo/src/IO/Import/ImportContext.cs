@@ -324,17 +324,17 @@ namespace OblaRo.IO.Import
             }
 
             var originalId = script.Id;
-            string firstAvaiableId;
+            string firstAvailableId;
             using (var repo = await Repository.OpenRead())
             {
                 // Looks up the first free ID starting from the incoming one. If that equals the
                 // incoming ID, nothing in the case holds it yet.
-                firstAvaiableId = await BarcodeHelper.GetFirstAvailableId(originalId, repo);
+                firstAvailableId = await BarcodeHelper.GetFirstAvailableId(originalId, repo);
             }
 
             // eg A1234-20260101-1 is an existing DS ID and there is an existing DS with ID A1234-20260101-2 
 
-            if (originalId == firstAvaiableId)
+            if (originalId == firstAvailableId)
             {
                 // Just import with the imported ID
                 return IdImportStatus.Import_UsingOriginalId_WithoutBackup;
@@ -344,7 +344,7 @@ namespace OblaRo.IO.Import
 
             dialog.Format = script is DesignationScript ? ImportFormat.DesignationScripts : ImportFormat.MediaScripts;
             dialog.OriginalListID = originalId;
-            dialog.NewListID = firstAvaiableId;
+            dialog.NewListID = firstAvailableId;
 
             var result = await dialog.ShowDialog();
 

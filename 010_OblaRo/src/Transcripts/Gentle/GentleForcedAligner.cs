@@ -59,7 +59,7 @@ namespace OblaRo.Transcripts.Gentle
 
             var fstFolderPath = temp.AddSubfolder("fst").Path;
 
-            var (metasentence, genHglcPath) = PrepareTranscript(source, fstFolderPath, gentleLog, res, prepStatus);
+            var (metasentence, genHclgPath) = PrepareTranscript(source, fstFolderPath, gentleLog, res, prepStatus);
 
             var audioPath = temp.GetFirstAvailableFilePath("audio.wav");
 
@@ -67,13 +67,13 @@ namespace OblaRo.Transcripts.Gentle
             // picks which audio is saved and aligned.
             var audioTimeRange = transcriptTimeRange ?? source.SyncTranscriptTimeRange;
 
-            var (words, duration) = await TranscribeAudio(source, audioTimeRange, genHglcPath, audioPath, gentleLog, kaldiLog, res, transcribeStatus);
+            var (words, duration) = await TranscribeAudio(source, audioTimeRange, genHclgPath, audioPath, gentleLog, kaldiLog, res, transcribeStatus);
 
             // Pass 1 matches recognized words against the transcript text; pass 2 re-runs
             // recognition on the audio and the language model built from the same transcript to
             // place words pass 1 left unaligned.
             var wordsAlignedPass1 = DiffAlign(words, metasentence, log, gentleLog, alignPass1Status);
-            var wordsAlignedPass2 = Realign(wordsAlignedPass1, metasentence, genHglcPath, audioPath, fstFolderPath, log, gentleLog, kaldiLog, res, alignPass2Status);
+            var wordsAlignedPass2 = Realign(wordsAlignedPass1, metasentence, genHclgPath, audioPath, fstFolderPath, log, gentleLog, kaldiLog, res, alignPass2Status);
             // Adjacency optimization needs the audio duration from transcription so word timings
             // can be bounded by the end of the audio.
             var wordsOptimized = OptimizeAdjacency(wordsAlignedPass2, duration, gentleLog, optimizeStatus);
@@ -84,7 +84,7 @@ namespace OblaRo.Transcripts.Gentle
             return transcription;
         }
 
-        private static (Metasentence metasentence, string genHglcPath) PrepareTranscript(
+        private static (Metasentence metasentence, string genHclgPath) PrepareTranscript(
             TranscriptionSource source,
             string tempFolderPath,
             ILineSink gentleLog,
@@ -113,17 +113,17 @@ namespace OblaRo.Transcripts.Gentle
 
             // The bigram model is written into the temp folder and its path is handed to every
             // Kaldi worker queue, so it must exist before transcription starts.
-            string genHglcPath = LanguageModel.MakeBigramLanguageModel(kaldiSequence, resources, tempFolderPath);
+            string genHclgPath = LanguageModel.MakeBigramLanguageModel(kaldiSequence, resources, tempFolderPath);
 
             status.PercentComplete = 1;
 
-            return (metasentence, genHglcPath);
+            return (metasentence, genHclgPath);
         }
 
         private async Task<(List<TranscribedWord> wordsAligned, double duration)> TranscribeAudio(
             TranscriptionSource source,
             TimeRange audioTimeRange,
-            string genHglcPath,
+            string genHclgPath,
             string audioPath,
             ILineSink gentleLog,
             ILineSink kaldiLog,
@@ -147,7 +147,7 @@ namespace OblaRo.Transcripts.Gentle
             if (gentleLog != null)
                 gentleLog.AppendLine("[aligner] transcribing audio");
 
-            using (var queue = KaldiWorkerQueue.Build(resources, genHglcPath, GetThreadCount(), kaldiLog))
+            using (var queue = KaldiWorkerQueue.Build(resources, genHclgPath, GetThreadCount(), kaldiLog))
             {
                 // The worker queue is disposed when this block exits, so transcription must finish
                 // inside it.
@@ -199,7 +199,7 @@ namespace OblaRo.Transcripts.Gentle
         private List<TranscribedWord> Realign(
             List<TranscribedWord> words,
             Metasentence metasentence,
-            string genHglcPath,
+            string genHclgPath,
             string audioPath,
             string tempFolderPath,
             ILineSink syncLog,
@@ -215,7 +215,7 @@ namespace OblaRo.Transcripts.Gentle
 
             // Realignment builds its own worker queue from the same language model; the queue from
             // transcription has already been disposed.
-            using (var queue = KaldiWorkerQueue.Build(resources, genHglcPath, GetThreadCount(), kaldiLog))
+            using (var queue = KaldiWorkerQueue.Build(resources, genHclgPath, GetThreadCount(), kaldiLog))
             {
                 var realigner = new MultipassRealigner(queue, resources, gentleLog, kaldiLog);
 
