@@ -234,8 +234,8 @@ namespace OblaRo.IO
                 {
                     // Enumeration is lazy, so access errors may surface while iterating. That is
                     // why the try block wraps the loop and not just this call.
-                    var subentires = Directory.EnumerateFileSystemEntries(path);
-                    foreach (var subentry in subentires)
+                    var subentries = Directory.EnumerateFileSystemEntries(path);
+                    foreach (var subentry in subentries)
                     {
                         // maxResults is not passed down, so nested folders always use the
                         // unlimited default. The break only stops the current level.
@@ -281,8 +281,8 @@ namespace OblaRo.IO
             {
                 try
                 {
-                    var subentires = Directory.EnumerateFileSystemEntries(path);
-                    foreach (var subentry in subentires)
+                    var subentries = Directory.EnumerateFileSystemEntries(path);
+                    foreach (var subentry in subentries)
                     {
                         if (HasValidTranscriptImportSource(subentry))
                         {
