@@ -21,7 +21,6 @@ public class DatabaseInfo : ObservableObject
         get => _health;
         set
         {
-            // The fourth argument and the explicit Health notification below are kept as written;
             // IsOk and HealthDescription are raised only when the stored value actually changed.
             if (Notifier.SetProperty(ref _health, value, out _, true))
             {
