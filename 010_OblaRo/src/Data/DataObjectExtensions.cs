@@ -118,13 +118,13 @@ public static class DataObjectExtensions
 			{
 				// Records need a data context in their constructor; without one set, creation
 				// fails instead of throwing.
-				var itemScope = DataContext;
-				if (itemScope == null)
+				var dataContext = DataContext;
+				if (dataContext == null)
 				{
 					value = null;
 					return false;
 				}
-				serializable = (ISerializable)Activator.CreateInstance(type, [itemScope])!;
+				serializable = (ISerializable)Activator.CreateInstance(type, [dataContext])!;
 			}
 			else
 			{
