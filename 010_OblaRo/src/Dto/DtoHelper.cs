@@ -744,9 +744,8 @@ public static class DtoHelper
                         .FirstOrDefault();
                     if (firstAuto is not null)
                     {
-                        var items = firstAuto;
                         ps.HardwareDecoderOptions = ps.HardwareDecoderOptions!
-                            .Except(new[] { items })
+                            .Except(new[] { firstAuto })
                             .ToArray();
                     }
                 }
