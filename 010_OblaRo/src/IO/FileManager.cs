@@ -71,8 +71,8 @@ namespace OblaRo.IO
 
 			try
 			{
-				var attrs = new FileInfo(filePath);
-				attrs.IsReadOnly = isReadOnly;
+				var fileInfo = new FileInfo(filePath);
+				fileInfo.IsReadOnly = isReadOnly;
 				return true;
 			}
 			catch

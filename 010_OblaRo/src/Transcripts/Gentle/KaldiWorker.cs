@@ -144,8 +144,8 @@ public sealed class KaldiWorker : IDisposable
         Cmd("push-chunk");
 
         // Write sample count
-        var bytes = buffer.Length / 2;
-        Cmd(bytes.ToString(CultureInfo.InvariantCulture));
+        var sampleCount = buffer.Length / 2;
+        Cmd(sampleCount.ToString(CultureInfo.InvariantCulture));
 
         // Write s16le payload 
         _proc.StandardInput.BaseStream.Write(buffer.ToArray(), 0, buffer.Length);
