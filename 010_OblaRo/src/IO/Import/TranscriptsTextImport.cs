@@ -120,7 +120,7 @@ namespace OblaRo.IO.Import
 
         #endregion
 
-        #region Task ImportLine(TranscriptTextLine line, IExecutionStatus statusd)
+        #region Task ImportLine(TranscriptTextLine line, IExecutionStatus status)
 
         protected override Task ImportLine(TranscriptTextLine line, IExecutionStatus status)
         {

@@ -347,11 +347,11 @@ namespace OblaRo.IO.Import
             {
                 var parent = existing.Parent as IMediaSourceRecord;
                 var existingDrawing = new MediaDrawing(new MediaRecordSet(existing, existing, parent));
-                TreatmentDto exisitingDto = null;
+                TreatmentDto existingDto = null;
                 if (existing.TryFindExistingMediaPath(out var path, existing.DataContext))
                 {
-                    exisitingDto = XmlUtil.Load<TreatmentDto>(path);
-                    exisitingDto.CopyTo(existingDrawing, false);
+                    existingDto = XmlUtil.Load<TreatmentDto>(path);
+                    existingDto.CopyTo(existingDrawing, false);
                 }
 
                 if (!imported.MediaType.TryGetValue(out MediaType type) || type != existing.MediaType)
@@ -401,7 +401,7 @@ namespace OblaRo.IO.Import
                         return false;
                     }
                 }
-                var currentLayout = exisitingDto?.ParentLayout?.Create();
+                var currentLayout = existingDto?.ParentLayout?.Create();
 
                 // Check that the layouts are equivalent
                 if (currentLayout is null && importedDrawing.ParentLayout is null)
@@ -414,7 +414,7 @@ namespace OblaRo.IO.Import
                 }
 
                 // Check that the content locked values are equivalent
-                if ((exisitingDto is not null && exisitingDto.IsPaneContentLocked.TryGetValue(out bool isContentLocked) && isContentLocked) != existingDrawing.IsParentContentLocked)
+                if ((existingDto is not null && existingDto.IsPaneContentLocked.TryGetValue(out bool isContentLocked) && isContentLocked) != existingDrawing.IsParentContentLocked)
                 {
                     return false;
                 }
