@@ -34,7 +34,7 @@ namespace OblaRo.Dto
         /// </summary>
         public override void CopyTo(ExhibitLabelField destination, bool deepCopy = false)
         {
-            void TryCopy(ValueDto<ExhibitLabelContent> value)
+            void TryCopyContent(ValueDto<ExhibitLabelContent> value)
             {
                 // The null-conditional call lets a property missing from the XML be skipped
                 // instead of throwing.
@@ -46,14 +46,14 @@ namespace OblaRo.Dto
                 if (value?.TryGetValue(out var result) == true) destination.ExhibitNumberContent = result;
             }
 
-            void TryCopy2(ValueDto<bool> value)
+            void TryCopyIsEnabled(ValueDto<bool> value)
             {
                 if (value?.TryGetValue(out var result) == true) destination.IsEnabled = result;
             }
 
-            TryCopy(Content);
+            TryCopyContent(Content);
             TryCopyExhibitNumberContent(ExhibitNumberContent);
-            TryCopy2(IsEnabled);
+            TryCopyIsEnabled(IsEnabled);
 
             // The style is copied into the destination's existing TextStyle object rather than
             // replacing it, so anything holding that instance sees the change.
