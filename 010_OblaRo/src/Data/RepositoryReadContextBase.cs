@@ -1439,11 +1439,11 @@ namespace OblaRo.Data
 
             // Each fetched record gets its own shared list: itself first, then the input records
             // whose ids appear among its shared ids.
-            foreach (var summary in updated)
+            foreach (var annotation in updated)
             {
-                var sharedL3Ids = summary.GetSharedL3Ids();
-                var all1 = records.Where(i => sharedL3Ids.Contains(i.AutoId));
-                summary.SharedAnnotations.SetItems(all1.Prepend(summary).ToReadOnly());
+                var sharedL3Ids = annotation.GetSharedL3Ids();
+                var shared = records.Where(i => sharedL3Ids.Contains(i.AutoId));
+                annotation.SharedAnnotations.SetItems(shared.Prepend(annotation).ToReadOnly());
             }
 
             all.AddRange(updated);
