@@ -77,7 +77,7 @@ namespace OblaRo.IO.Import
                 TimeSpan timeStamp = new TimeSpan(0);
 
                 bool foundLine = false;
-                bool foundText = false;
+                bool foundTimeStamp = false;
 
                 // Each cue is read as its sequence number, then a timing line containing ':' and
                 // ',', then text lines up to the first blank line after the number.
@@ -97,12 +97,12 @@ namespace OblaRo.IO.Import
                             foundLine = true;
                         }
                     }
-                    else if (!foundText)
+                    else if (!foundTimeStamp)
                     {
                         //next we find the time stamp 
                         if (s.Contains(':') && s.Contains(','))
                         {
-                            foundText = true;
+                            foundTimeStamp = true;
                             //FORMAT  00:00:40,832 --> 00:00:42,976
                             string? tStamp = s.Split(' ')[0];
 
