@@ -248,9 +248,9 @@ public class RecordSources : OblaRo.Services.ServiceBase, IRecordSources, IRecor
         {
             if (source.RecordType.IsInterface)
             {
-                if (typeof(IL1Media).IsAssignableFrom(source.RecordType)) return (IChildSource)L2Media;
-                if (typeof(IL2Media).IsAssignableFrom(source.RecordType)) return (IChildSource)L3Media;
-                if (typeof(IL3Media).IsAssignableFrom(source.RecordType)) return (IChildSource)L4Media;
+                if (typeof(IL1Media).IsAssignableFrom(source.RecordType)) return L2Media;
+                if (typeof(IL2Media).IsAssignableFrom(source.RecordType)) return L3Media;
+                if (typeof(IL3Media).IsAssignableFrom(source.RecordType)) return L4Media;
             }
             else
             {
@@ -274,7 +274,7 @@ public class RecordSources : OblaRo.Services.ServiceBase, IRecordSources, IRecor
         var childSource = parent switch
         {
             IParentMediaRecord mediaRecord => (IChildSource)this.GetSource(mediaRecord.MediaType.GetChildMediaType()),
-            Notebook => (IChildSource)this.Notebooks,
+            Notebook => this.Notebooks,
             _ => throw new ArgumentException(nameof(parent)),
         };
         return childSource;

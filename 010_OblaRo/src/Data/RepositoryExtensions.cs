@@ -155,7 +155,7 @@ public static class RepositoryExtensions
         foreach (var m in media)
         {
             // The clone keeps the source id. It is inserted as a new record in its own right.
-            var clone = (IMediaRecord)((IRecord)m).Clone(false, true);
+            var clone = (IMediaRecord)m.Clone(false, true);
 
             if (m is IChildRecord child && child.HasParent)
             {
@@ -190,7 +190,7 @@ public static class RepositoryExtensions
                 // clone is then updated after insert so that its child list is saved as well.
                 var cloneChildren = parent.Children.ReadOnly.SelectToReadOnly(l => l.Clone(false, true));
                 var cloneParent = (IParentRecord)clone;
-                ((IIndexedList)cloneParent.Children).SetItems(cloneChildren);
+                cloneParent.Children.SetItems(cloneChildren);
 
                 cloneParent.Children.ReassignDisplayOrder();
                 toInsert.AddRange(cloneChildren);

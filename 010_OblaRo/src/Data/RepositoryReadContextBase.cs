@@ -1147,7 +1147,7 @@ namespace OblaRo.Data
         {
             return this.Run(t => {
 
-                return ((IDatabase)Database).SelectCountByParentKey(this.Transaction, source, parentKeys, t.CancellationToken);
+                return Database.SelectCountByParentKey(this.Transaction, source, parentKeys, t.CancellationToken);
             });
         }
 
@@ -1155,7 +1155,7 @@ namespace OblaRo.Data
         {
             return this.Run(t => {
 
-                return ((IDatabase)Database).Count(this.Transaction, source, filter ?? source.GetDefaultFilter(), t.CancellationToken);
+                return Database.Count(this.Transaction, source, filter ?? source.GetDefaultFilter(), t.CancellationToken);
             });
         }
 
@@ -1221,7 +1221,7 @@ namespace OblaRo.Data
                     t = new ExecutionStatus(status, t.CancellationToken);
                 }
 
-                return ((IDatabase)Database).Select(this.Transaction, source, selectRange, t);
+                return Database.Select(this.Transaction, source, selectRange, t);
 
             }, status.CancellationToken);
 
@@ -1345,7 +1345,7 @@ namespace OblaRo.Data
                     t = new ExecutionStatus(status, t.CancellationToken);
                 }
 
-                return ((IDatabase)Database).SelectAsync(this.Transaction, source, selectRange, t);
+                return Database.SelectAsync(this.Transaction, source, selectRange, t);
 
             }, status.CancellationToken);
 
@@ -1396,7 +1396,7 @@ namespace OblaRo.Data
         {
             return this.Run(t =>
             {
-                return ((IDatabase)Database).SelectFieldByPrimaryKey<TValue>(this.Transaction, source, fieldName, range, t.CancellationToken);
+                return Database.SelectFieldByPrimaryKey<TValue>(this.Transaction, source, fieldName, range, t.CancellationToken);
 
             });
         }

@@ -356,7 +356,7 @@ namespace OblaRo.Data
 
       // Sources without a child source have nothing to count, so no rows are touched and an empty
       // list is returned.
-      var childSource = (DataContext.RecordSources as IRecordSourceProvider).GetChildSource(source);
+      var childSource = DataContext.RecordSources.GetChildSource(source);
 
       if (childSource == null || parentPrimaryKeys.Count == 0)
       {
