@@ -245,7 +245,7 @@ namespace OblaRo.Models
         protected virtual void BindParent(TParent parent)
         {
             if (parent == null) return;
-            ((IRecord)parent).Changed += HandleParentChanged;
+            parent.Changed += HandleParentChanged;
             if (parent is IChildRecord parentChild)
 				parentChild.AncestorsChanged += HandleParentAncestorsChanged;
         }
@@ -253,7 +253,7 @@ namespace OblaRo.Models
         protected virtual void UnbindParent(TParent parent)
         {
             if (parent == null) return;
-            ((IRecord)parent).Changed -= HandleParentChanged;
+            parent.Changed -= HandleParentChanged;
             if (parent is IChildRecord parentChild)
 				parentChild.AncestorsChanged -= HandleParentAncestorsChanged;
         }

@@ -24,7 +24,7 @@ public abstract class ChildMediaRecord<TSelf, TAttr, TParent, TChild> : CaseReco
 
 	IParentMediaRecord IChildMediaRecord.Parent
 	{
-		get => (IParentMediaRecord)Parent;
+		get => Parent;
 		set => Parent = (TParent)value;
 	}
 

@@ -22,7 +22,7 @@ public abstract class SceneAttributes<TSelf> : MediaAttributes<TSelf>, ISceneAtt
 
     #region ICanClone<ISceneAttributes>
 
-    ISceneAttributes ICanClone<ISceneAttributes>.Clone(bool deepCopy) => (ISceneAttributes)base.Clone(deepCopy);
+    ISceneAttributes ICanClone<ISceneAttributes>.Clone(bool deepCopy) => base.Clone(deepCopy);
     #endregion
 
     protected override void FillSerializableFields(IDataFields fields)

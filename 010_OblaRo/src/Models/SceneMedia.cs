@@ -57,8 +57,8 @@ public abstract class SceneBase<TSelf, TAttr, TParent> : L2Media<TSelf, TAttr, T
 
     #region IMediaRecordWithAttachment
 
-    ISceneAttributes IMediaRecord<ISceneAttributes>.GetAttributes() => (ISceneAttributes)GetAttributes();
-    ISceneAttributes IMediaRecord<ISceneAttributes>.Attributes { get => (ISceneAttributes)Attributes; }
+    ISceneAttributes IMediaRecord<ISceneAttributes>.GetAttributes() => GetAttributes();
+    ISceneAttributes IMediaRecord<ISceneAttributes>.Attributes { get => Attributes; }
 
     #endregion
 
@@ -116,7 +116,7 @@ public abstract class SceneBase<TSelf, TAttr, TParent> : L2Media<TSelf, TAttr, T
     public bool OwnsAttachment => OwnsAttachmentType(SourceType);
     public bool IsAttachmentRequired => true;
 
-    IScriptRecord ISceneRecord.Parent => (IScriptRecord)Parent;
+    IScriptRecord ISceneRecord.Parent => Parent;
 
     public IMediaRecord Attachment
     {
