@@ -324,8 +324,8 @@ namespace OblaRo.Reporting
 						!AddAttribute(xeNode,XML_ATTRIBUTE_DEPO_VIDEO_FILENAME,		Filename) ||
 						!AddAttribute(xeNode,XML_ATTRIBUTE_DEPO_VIDEO_START_TIME,	XmlConvert(StartTime)) ||
 						!AddAttribute(xeNode,XML_ATTRIBUTE_DEPO_VIDEO_STOP_TIME,	XmlConvert(StopTime)) ||
-						!AddAttribute(xeNode,XML_ATTRIBUTE_DEPO_VIDEO_FIRST_PGLN,	    (object)FirstPGLN) ||
-						!AddAttribute(xeNode,XML_ATTRIBUTE_DEPO_VIDEO_LAST_PGLN,	    (object)LastPGLN) ||
+						!AddAttribute(xeNode,XML_ATTRIBUTE_DEPO_VIDEO_FIRST_PGLN,	    FirstPGLN) ||
+						!AddAttribute(xeNode,XML_ATTRIBUTE_DEPO_VIDEO_LAST_PGLN,	    LastPGLN) ||
 						!AddAttribute(xeNode,XML_ATTRIBUTE_DEPO_VIDEO_START_TIME_TUNED,	XmlConvert(StartTuned)) ||
 						!AddAttribute(xeNode,XML_ATTRIBUTE_DEPO_VIDEO_STOP_TIME_TUNED,	XmlConvert(StopTuned)))
 					{

@@ -262,7 +262,7 @@ namespace OblaRo.Reporting
 			if (!bSuccess)
 				return null;
 
-			return node as XmlNode;
+			return node;
 		}
 
 		/// <summary>

@@ -390,7 +390,7 @@ namespace OblaRo.Reporting
         {
             // Children are fetched through the IL1Media view of the script, not through
             // LoadChildren as the other report types do.
-            var scenes = await ((IL1Media)script).GetChildren(repo);
+            var scenes = await script.GetChildren(repo);
 
             var filenameWithoutExtension = settings.FilenameFormat.GetFilenameWithoutExtension(script);
             var reportFilenameWithoutExtension = GetReportFilenameWithoutExtension(filenameWithoutExtension, settings);

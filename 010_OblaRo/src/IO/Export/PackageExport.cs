@@ -117,7 +117,7 @@ namespace OblaRo.IO.Export
 					.SelectMany(a => a.Attachment?.FindRelations<IMediaRecord>(
 					RelationScope.CurrentAndDescendants, d =>
 					{
-						var attachment = Record.GetAttachmentOrSelf(d, true) as IMediaRecord;
+						var attachment = Record.GetAttachmentOrSelf(d, true);
 						var media = attachment?.FindL1Media() as Document;
 						return media is Document;
 					})
@@ -139,7 +139,7 @@ namespace OblaRo.IO.Export
 					.SelectMany(a => a.Attachment?.FindRelations<IMediaRecord>(
 					RelationScope.CurrentAndDescendants, d =>
 					{
-						var attachment = Record.GetAttachmentOrSelf(d, true) as IMediaRecord;
+						var attachment = Record.GetAttachmentOrSelf(d, true);
 						var media = attachment?.FindL1Media();
 						return media is IScriptRecord;
 					})

@@ -269,7 +269,7 @@ namespace OblaRo.IO.Import
 					}
 				}
 				else
-				{ existingSceneToMatch = existingScenes.FirstOrDefault(i => ((IEquivalence)attachment).IsEquivalent(i.Attachment)); }
+				{ existingSceneToMatch = existingScenes.FirstOrDefault(i => attachment.IsEquivalent(i.Attachment)); }
 
 				if (existingSceneToMatch != null)
 				{
