@@ -146,9 +146,9 @@ namespace OblaRo.IO
                 if (file.IsInvalid)
                     Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
 
-                using (var platter = Kernel32.CreateFile(path2, FileAccess.Read, FileShare.ReadWrite))
+                using (var file2 = Kernel32.CreateFile(path2, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    if (platter.IsInvalid)
+                    if (file2.IsInvalid)
                         Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
 
                     // Try to retrieve the file info from the file descriptor
@@ -158,7 +158,7 @@ namespace OblaRo.IO
                     }
 
                     // Try to retrieve the file info from the file descriptor
-                    if (!Kernel32.GetFileInformationByHandle(platter, ref fileInfo2))
+                    if (!Kernel32.GetFileInformationByHandle(file2, ref fileInfo2))
                     {   // Uncommon
                         throw new IOException("GetFileInformationByHandle has failed on " + path2);
                     }
@@ -185,9 +185,9 @@ namespace OblaRo.IO
                 if (file.IsInvalid)
                     Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
 
-                using (var platter = Kernel32.CreateFile(path2, FileAccess.Read, FileShare.ReadWrite))
+                using (var file2 = Kernel32.CreateFile(path2, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    if (platter.IsInvalid)
+                    if (file2.IsInvalid)
                         Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
 
                     // Try to retrieve the file info from the file descriptor
@@ -197,7 +197,7 @@ namespace OblaRo.IO
                     }
 
                     // Try to retrieve the file info from the file descriptor
-                    if (!Kernel32.GetFileInformationByHandle(platter, ref fileInfo2))
+                    if (!Kernel32.GetFileInformationByHandle(file2, ref fileInfo2))
                     {   // Uncommon
                         throw new IOException("GetFileInformationByHandle has failed on " + path2);
                     }
