@@ -194,9 +194,9 @@ namespace OblaRo.Services
 
             // In the Transcript arrangement there is no per-block header row, and the designation
             // text is bold instead.
-            var isConfess = report.DesignationArrangement == DesignationArrangement.Transcript;
-            var writeHeader = !isConfess;
-            var bold = isConfess;
+            var isTranscript = report.DesignationArrangement == DesignationArrangement.Transcript;
+            var writeHeader = !isTranscript;
+            var bold = isTranscript;
 
             if ( writeHeader )
             {
