@@ -501,7 +501,7 @@ public class MediaTreeCommandJobTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// The items that the menu shows for its selection, named and joined.
+    /// The checked items that the menu shows for its selection, named and joined.
     /// </summary>
     private static string Shown(MediaTreeContextualMenuViewModel menu)
     {
