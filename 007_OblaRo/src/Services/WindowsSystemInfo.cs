@@ -570,13 +570,13 @@ namespace OblaRo.Services
 
             try
             {
-                var mscree = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.SystemDirectory, "Kernel32.dll"));
+                var kernelInfo = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.SystemDirectory, "Kernel32.dll"));
                 using (var x64view = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 {
                     using (var view = x64view.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion", false))
                     {
                         // major win10 version is the editionid
-                        if (mscree.ProductMajorPart == 10 && mscree.ProductBuildPart >= 22000)
+                        if (kernelInfo.ProductMajorPart == 10 && kernelInfo.ProductBuildPart >= 22000)
                         {
                             platformName = @"Windows 11";
 
@@ -613,7 +613,7 @@ namespace OblaRo.Services
                             .Replace("Professional", "Pro") ?? string.Empty;
 
                         // Include build number in name (because it provides important info)
-                        platformName += ", Build " + mscree.ProductBuildPart;
+                        platformName += ", Build " + kernelInfo.ProductBuildPart;
 
                         // determine if OS is 32/64 bit (append at end because apparently MSFT can't be bothered to store all this info anymore)
                         platformName += Environment.Is64BitOperatingSystem ? @" 64-bit" : @" 32-bit";
