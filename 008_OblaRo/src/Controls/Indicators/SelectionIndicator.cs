@@ -58,8 +58,8 @@ public class SelectionIndicator : ManipulationIndicator {
         // behind. A missing pen thickness defaults to 5.
         if (targetDrawing?.Pen?.Brush?.Opacity > 0.5) {
             var thickness = targetDrawing.Pen?.Thickness ?? 5;
-            var boldAllowerPen = new Pen(new SolidColorBrush(Color.FromArgb(0x66, 0, 0, 0)), thickness + 1);
-            baseParts = baseParts.Prepend(new IndicatorStroke(new GeometryDrawing(null, boldAllowerPen, targetDrawing.Geometry), hitCondition)).ToList();    
+            var haloPen = new Pen(new SolidColorBrush(Color.FromArgb(0x66, 0, 0, 0)), thickness + 1);
+            baseParts = baseParts.Prepend(new IndicatorStroke(new GeometryDrawing(null, haloPen, targetDrawing.Geometry), hitCondition)).ToList();    
         }
 
         return baseParts;
