@@ -265,8 +265,7 @@ public class CacheContext<TSource> where TSource : Visual, ICachingVisual
 
             renderBitmap.Render(dVisual);
             // Placed at viewBox, so the larger bitmap draws back at the source's own bounds.
-            var result = new ImageDrawing(renderBitmap, viewBox);
-            return result;
+            return new ImageDrawing(renderBitmap, viewBox);
         }
         catch (Exception ex)
         {

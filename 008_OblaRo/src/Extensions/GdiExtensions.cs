@@ -18,8 +18,7 @@ public static class GdiExtensions
 				return sb.ToGdiBrush();
 
 			case LinearGradientBrush lb when gradientBegin.HasValue && gradientEnd.HasValue:
-				var result = lb.ToGdiBrush(gradientBegin.Value, gradientEnd.Value);
-				return result;
+				return lb.ToGdiBrush(gradientBegin.Value, gradientEnd.Value);
 		}
 
 		return null;

@@ -55,8 +55,7 @@ namespace OblaRo.Threading
             thread.Start();
 
             // Blocks the caller until the new thread publishes its dispatcher.
-            var dispatcher = taskDispathcer.Task.Result;
-            return dispatcher;
+            return taskDispathcer.Task.Result;
         }
 
         private static void HandleDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)

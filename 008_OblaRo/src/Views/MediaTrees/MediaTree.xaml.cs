@@ -117,8 +117,7 @@ namespace OblaRo.Views.MediaTrees {
 
       var element = e.OriginalSource as FrameworkElement;
       var elementContent = e.OriginalSource as FrameworkContentElement;
-      var vm = (element?.DataContext ?? elementContent?.DataContext) as IViewModel;
-      return vm;
+      return (element?.DataContext ?? elementContent?.DataContext) as IViewModel;
     }
   }
 }
