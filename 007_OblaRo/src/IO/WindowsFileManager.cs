@@ -151,7 +151,7 @@ namespace OblaRo.IO
                 return path;
             }
 
-            var pathLenLimit = 259;
+            var pathLenLimit = Constants.Windows.MaxPath;
 
             // First fix separators
             path = path.Replace('/', '\\').Replace("\\.\\", "\\");

@@ -157,13 +157,13 @@ public class LavPlayerCore : MediaSeekingPlayer
 
         // Paths over 259 characters are swapped for their 8.3 short form when the call returns
         // one; on an exception or an empty result the long path is kept.
-        if (fileName.Length > 259)
+        if (fileName.Length > Constants.Windows.MaxPath)
         {
-            var sb = new StringBuilder(259);
+            var sb = new StringBuilder(Constants.Windows.MaxPath);
 
             try
             {
-                Kernel32.GetShortPathName(fileName, sb, 259);
+                Kernel32.GetShortPathName(fileName, sb, Constants.Windows.MaxPath);
                 if (sb.Length > 0)
                     fileName = sb.ToString();
             }
