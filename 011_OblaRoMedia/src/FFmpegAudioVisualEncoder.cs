@@ -441,9 +441,8 @@ public sealed class FFmpegAudiovisualEncoder : ServiceBase, IFFmpegAudiovisualEn
 
         if (newDec != devices.Decoder)
         {
-            var dec = newDec;
             // The decoder output format is reset to Copy whenever the decoder changes.
-            engineParameters.Devices = new FFmpegDevices(dec, FFmpegDecodeOutputFormat.Copy, devices.Encoder);
+            engineParameters.Devices = new FFmpegDevices(newDec, FFmpegDecodeOutputFormat.Copy, devices.Encoder);
             return true;
         }
 
@@ -462,8 +461,7 @@ public sealed class FFmpegAudiovisualEncoder : ServiceBase, IFFmpegAudiovisualEn
 
         if (newEnc != devices.Encoder)
         {
-            var enc = newEnc;
-            engineParameters.Devices = new FFmpegDevices(devices.Decoder, devices.DecoderOutputFormat, enc);
+            engineParameters.Devices = new FFmpegDevices(devices.Decoder, devices.DecoderOutputFormat, newEnc);
             return true;
         }
 
