@@ -181,7 +181,7 @@ public static class PresentationExtensions
 
     private static void DrawBoundedText ( this DrawingContext context, Rect bounds, List<FormattedText> texts )
     {
-        var texts2 = new List<FormattedText> ();
+        var textsToDraw = new List<FormattedText> ();
         var textWidth = 0.0;
         var textHeight = 0.0;
 
@@ -194,7 +194,7 @@ public static class PresentationExtensions
             if ( textHeight + text.Height > bounds.Height ) break;
             textHeight += text.Height;
             textWidth = Math.Max ( textWidth, text.Width );
-            texts2.Add ( text );
+            textsToDraw.Add ( text );
         }
 
         // The text block sits against the bottom-right corner, inset 2 units, and each line is
@@ -205,7 +205,7 @@ public static class PresentationExtensions
         var left = textBounds.Left;
         var top = textBounds.Top;
 
-        foreach ( var drawing in texts2 )
+        foreach ( var drawing in textsToDraw )
         {
             context.DrawText ( drawing, new Point ( left + textWidth - drawing.Width, top ) );
             top += drawing.Height;
