@@ -368,7 +368,7 @@ namespace OblaRo.Printing
             ImageDrawing drawing = null;
             // Audiovisual, deposition, clip and designation records, and a null record, get no
             // image; only their labels are drawn.
-            if (IsContentPrintable(state.record?.GetAttachmentOrSelf() as IMediaRecord))
+            if (IsContentPrintable(state.record?.GetAttachmentOrSelf()))
             {
                 // Showing and capturing the media run on the print context dispatcher, which owns
                 // the page model's canvas.
@@ -502,7 +502,7 @@ namespace OblaRo.Printing
             var uniqueIds = pages.SelectMany(p => p.Records?.Select(r => r.FindL1Media()) ?? Array.Empty<IL1Media>())
                                            .WhereNotNull()
                                            .DistinctByEquivalence()
-                                           .Select(m => (string)m.Id);
+                                           .Select(m => m.Id);
             var headerSegment = uniqueIds
                                        .OrderBy(m => m, IdComparer.Default)
                                        .ToReadOnly();

@@ -246,7 +246,7 @@ namespace OblaRo.Services
                 // dwMemoryLoad is a whole-number percentage from 0 to 100, and it is stored as a
                 // fraction. For example, 42 becomes 0.42.
                 usedPercent = (float)memStatus.dwMemoryLoad / 100.0f;
-                var freePhysicalBytes = (ulong)memStatus.ullAvailPhys;
+                var freePhysicalBytes = memStatus.ullAvailPhys;
                 freePhysical = new ByteSize(freePhysicalBytes);
                 freeVirtual = new ByteSize(memStatus.ullAvailVirtual);
                 // Used physical memory is estimated from the load fraction times installed memory.

@@ -59,7 +59,7 @@ namespace OblaRo.Converters
 
             // A notebook with a media attachment is labeled as that media record.
             var notebook = record as Notebook;
-            var attachedMediaRecord = notebook?.Attachment as IMediaRecord;
+            var attachedMediaRecord = notebook?.Attachment;
             if (attachedMediaRecord != null)
                record = attachedMediaRecord;
 

@@ -31,7 +31,7 @@ namespace OblaRo.Converters
             // Same notebook substitution as the inlines converter, so the caption and the label
             // describe the same record.
             var notebook = record as Notebook;
-            var attachedMediaRecord = notebook?.Attachment as IMediaRecord;
+            var attachedMediaRecord = notebook?.Attachment;
             if (attachedMediaRecord != null)
                record = attachedMediaRecord;
 

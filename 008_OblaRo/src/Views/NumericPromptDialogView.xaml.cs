@@ -37,7 +37,7 @@ namespace OblaRo.Views
       // SelectAll is still called on the dispatcher.
       await Task.Delay(100);
 
-      (this.ValueField as TextBox).SelectAll();
+      this.ValueField.SelectAll();
     }
   }
 
