@@ -31,7 +31,7 @@ namespace OblaRo.Spatial
             var list = new List<Point>();
             // segments sets the angular step. For example, 4 gives quarter turns and a four-point
             // outline.
-            var angleStep = (float)(2 * Math.PI) / segments;
+            var angleStep = Constants.Tau / segments;
 
             var xCenter = Center.X;
             var yCenter = Center.Y;
@@ -41,7 +41,7 @@ namespace OblaRo.Spatial
             var xradius = (Width + strokeThickness) / 2;
             var yradius = (Height + strokeThickness) / 2;
 
-            for (double i = 0; i < (float)(2 * Math.PI); i += angleStep)
+            for (double i = 0; i < Constants.Tau; i += angleStep)
             {
                 var x = xCenter + xradius * Math.Cos(i);
                 // Subtracting turns the angle counterclockwise on a y-down surface. It starts at

@@ -103,7 +103,7 @@ public abstract class RectangleBase<TSelf> : RectangularShape<TSelf>
 		var cornerSize = CornerRadius;
 
 		var points = new List<Point>();
-		var theta = (float)(2 * Math.PI) / (arcSegments * 4);
+		var theta = Constants.Tau / (arcSegments * 4);
 		// Radii are clamped to half the size, so opposite arcs can meet but never overlap; a 10x4
 		// rectangle with radius 3 uses 3 horizontally and 2 vertically.
 		var rTL = Math.Min(Width / 2, cornerSize.Width);
@@ -120,7 +120,7 @@ public abstract class RectangleBase<TSelf> : RectangularShape<TSelf>
 		float y = centerYR;
 		// One pass around the circle; points on the right half are shifted by the straight length
 		// and points on the lower half down by it, which joins the four arcs with straight edges.
-		for (double a = 0; a < (float)(2 * Math.PI); a += theta) {
+		for (double a = 0; a < Constants.Tau; a += theta) {
 			double cos = Math.Cos(a);
 			// Sine is negated because Y grows downward, so increasing angle walks the corners
 			// counter-clockwise on screen from the right.

@@ -8,7 +8,7 @@ namespace OblaRo.Graphics.Geometry;
 /// </summary>
 public sealed class Ellipse : Rectangular<Ellipse>
 {
-    private const float TwoPi = 6.2831855f;
+    private const float TwoPi = Constants.Tau;
 
     /// <summary>
     ///     Initializes a new instance of the <see cref="Ellipse" /> class.
