@@ -20,7 +20,7 @@ namespace OblaRo.Drawing
             Owner = owner;
             IsConstrainedToLayoutBounds = false;
             Style.Fill = new SolidColorBrush(Colors.Transparent);
-            ZIndex = 999999;
+            ZIndex = Constants.ZIndexMax;
         }
 
         protected override void OnShapeChanging()

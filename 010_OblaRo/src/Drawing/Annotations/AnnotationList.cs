@@ -35,7 +35,7 @@ public class AnnotationList : DrawingChildList
 
         // Places the item one above the current top, kept within 0..999999; with no arranged items
         // the maximum counts as 0, so the new item gets 1.
-        newIndex = maxIndex.ConstrainedAdd(1, 0, 999999);
+        newIndex = maxIndex.ConstrainedAdd(1, Constants.ZIndexMin, Constants.ZIndexMax);
 
         item.ZIndex = newIndex;
 
