@@ -110,7 +110,7 @@ public class MediaLabelSettingsBase<TSelf> : Settings<TSelf>, IMediaLabelSetting
         L2LabelFields = MediaLabelField.Barcode | MediaLabelField.Name | MediaLabelField.BatesNumber;
         L3LabelFields = MediaLabelField.Barcode | MediaLabelField.Name;
         L4LabelFields = MediaLabelField.Barcode | MediaLabelField.Name;
-        PageLineFontWeight = 700;
+        PageLineFontWeight = Constants.FontWeightBold;
     }
 
     public override void CopyTo(TSelf destination, bool deepCopy = false)
