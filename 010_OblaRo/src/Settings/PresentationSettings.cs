@@ -284,14 +284,14 @@ namespace OblaRo.Settings
             AutoPrefetchMedia = true;
             AutoAddPresentedMediaToTargetNotebook = false;
             RecentDisplays = ReadOnlyArray<PresentationDisplayInfo>.Empty;
-            DisplayMatchThreshold = 0.9f;
+            DisplayMatchThreshold = Constants.DisplayMatchThresholdDefault;
             ReduceBackgroundIndicatorIntensity = false;
             // UndoLimit, VertexEditingThreshold, the double-click erase options,
             // IsPaneContentLockedOnSave and CaptureVerticalResolution are base members given their
             // defaults for presentation here.
-            UndoLimit = 100;
+            UndoLimit = Constants.UndoLimitDefault;
             ConfirmWhenClosingPresentation = false;
-            VertexEditingThreshold = 25;
+            VertexEditingThreshold = Constants.VertexEditingThresholdDefault;
             UseDoubleClickToEraseAnnotations = true;
             IsToolRequiredToDoubleClickToErase = false;
             
@@ -304,7 +304,7 @@ namespace OblaRo.Settings
             PresentationBorderStyle.Stroke = new Stroke
             {
                 Brush = new SolidColorBrush(Constants.PresentationBorderColorDefault),
-                Thickness = 2,
+                Thickness = Constants.PresentationBorderThicknessDefault,
                 JointStyle = StrokeJointStyle.Angled
             };
 
