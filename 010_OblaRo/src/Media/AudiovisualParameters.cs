@@ -9,7 +9,7 @@ namespace OblaRo.Media
     /// </summary>
     public class AudiovisualParameters : MediaParameters, IAudiovisualParameters
     {
-        public AudiovisualParameters(IAudiovisualFile source) : base(source, 4096)
+        public AudiovisualParameters(IAudiovisualFile source) : base(source, Constants.MediaMaxVerticalResolutionDefault)
         {
         }
 

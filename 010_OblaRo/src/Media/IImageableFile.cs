@@ -16,7 +16,7 @@ public interface IImageableFile : IMediaFile<IImageMedia>
     /// <summary>
     /// Output height is capped at maxVerticalResolution, 4096 pixels by default.
     /// </summary>
-    Stream GetImage(IImageParameters parameters, int maxVerticalResolution = 4096, CancellationToken token = default);
+    Stream GetImage(IImageParameters parameters, int maxVerticalResolution = Constants.MediaMaxVerticalResolutionDefault, CancellationToken token = default);
     Size GetDimensions();
     /// <summary>
     /// Stamps are stored by name, so HasStamp and RemoveStamps select by that name.

@@ -22,7 +22,7 @@ namespace OblaRo.Media {
 
         // maxVerticalResolution and token are not used; the whole file is read into memory
         // unscaled. Stamps named by the parameters are left out (their pixels put back).
-        public Stream GetImage(IImageParameters parameters, int maxVerticalResolution = 4096, CancellationToken token = default) {
+        public Stream GetImage(IImageParameters parameters, int maxVerticalResolution = Constants.MediaMaxVerticalResolutionDefault, CancellationToken token = default) {
             var bytes = File.ReadAllBytes(Path ?? throw new Exception("No path specified."));
             if (parameters?.SuppressStampsWithName is string suppressed) {
                 var stamps = ImageStamps.Read(bytes);

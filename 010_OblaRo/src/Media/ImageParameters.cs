@@ -2,7 +2,7 @@ namespace OblaRo.Media
 {
     public class ImageParameters : MediaParameters, IImageParameters
     {
-        public ImageParameters(IImageableFile source, int desiredVerticalResolution = 4096)
+        public ImageParameters(IImageableFile source, int desiredVerticalResolution = Constants.MediaMaxVerticalResolutionDefault)
             : base(source, desiredVerticalResolution)
         {
         }
@@ -22,7 +22,7 @@ namespace OblaRo.Media
         /// The copy keeps Source but resets resolution to the 4096 default.
         /// </summary>
         public override MediaParameters CloneEmpty()
-            => new ImageParameters(Source, 4096);
+            => new ImageParameters(Source, Constants.MediaMaxVerticalResolutionDefault);
 
         /// <summary>
         /// The constructor only accepts an IImageableFile, so this cast holds.

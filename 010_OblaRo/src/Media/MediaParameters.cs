@@ -4,11 +4,11 @@ namespace OblaRo.Media
 {
     public abstract class MediaParameters : ConstructibleBase<MediaParameters>, IMediaParameters
     {
-        private int _maxVerticalResolution = 4096;
+        private int _maxVerticalResolution = Constants.MediaMaxVerticalResolutionDefault;
 
         public MediaParameters(
             IMediaFile source,
-            int desiredVerticalResolution = 4096)
+            int desiredVerticalResolution = Constants.MediaMaxVerticalResolutionDefault)
         {
             // Desired resolution must be at least 1, and source is required.
             Guard.IsBetween(1, int.MaxValue, desiredVerticalResolution, nameof(desiredVerticalResolution));

@@ -19,7 +19,7 @@ namespace OblaRo.Media {
         /// Rasterizes the whole file synchronously into memory; the caller owns the stream. A
         /// TIFF carries no stamps, so there are none to leave out.
         /// </summary>
-        public Stream GetImage(IImageParameters parameters, Int32 maxVerticalResolution = 4096, CancellationToken token = default) {
+        public Stream GetImage(IImageParameters parameters, Int32 maxVerticalResolution = Constants.MediaMaxVerticalResolutionDefault, CancellationToken token = default) {
             var timer = PerformanceTimer.StartNew();
             var stream = new MemoryStream();
             try {
