@@ -523,7 +523,7 @@ namespace OblaRo.Drawing
 
 				// The content is kept at least 1160 wide but never wider than the container. Any
 				// extra width becomes padding that centres the text.
-				var retentionWidth = Math.Min(containerWidth, Math.Max(maxLineWidth, 1160F)); // Desired width that can be resided, before clipping begins.
+				var retentionWidth = Math.Min(containerWidth, Math.Max(maxLineWidth, Constants.TranscriptLineWidthDefault)); // Desired width that can be resided, before clipping begins.
 
 				// For example, a container of 1600 with a retention width of 1200 gives padding of
 				// at least 200 per side. When the text fills the container, the padding is 0, even

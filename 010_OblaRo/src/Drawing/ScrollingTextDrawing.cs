@@ -339,7 +339,7 @@ namespace OblaRo.Drawing
 				// The text column is at least 1160 wide but never wider than the container; any
 				// extra width is split into a centring left pad, which never falls below the
 				// configured padding. When the column fills the container, the left pad is zero.
-				float clampedWidth = Math.Min(containerWidth, Math.Max(maxLineWidth, 1160f));
+				float clampedWidth = Math.Min(containerWidth, Math.Max(maxLineWidth, Constants.TranscriptLineWidthDefault));
 				padLeft = containerWidth > clampedWidth
 					? Math.Max(padLeft, (containerWidth - clampedWidth) / 2f)
 					: 0f;
