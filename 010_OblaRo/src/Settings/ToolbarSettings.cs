@@ -15,7 +15,7 @@ public class ToolbarSettings<T> : Settings<T>, IToolbarSettings where T : Toolba
     Position = Side.Top;
     IsFloating = false;
     IsVisible = true;
-    UIScale = 1.0f;
+    UIScale = Constants.UIScaleDefault;
   }
 
   public override void CopyTo(T destination, bool deepCopy = false)

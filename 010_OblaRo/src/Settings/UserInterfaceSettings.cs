@@ -50,7 +50,7 @@ public class UserInterfaceSettings : Settings<UserInterfaceSettings>
 
     // Zoom levels
     // ---------------------------------------------------------------
-    UIScale                         = 1.0f;
+    UIScale                         = Constants.UIScaleDefault;
     // Placed under zoom, but it is the hardware acceleration flag. Setting it raises
     // HardwareAccelerationChanged when the value actually changes.
     IsHardwareAccelerationDisabled  = false;
