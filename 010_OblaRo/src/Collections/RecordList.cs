@@ -65,22 +65,19 @@ namespace OblaRo.Collections
         public async Task<IReadOnlyArray<IMediaRecord>> FindByBatesNumber(string batesNumber,
                 IFindMediaOptions? options = null, CancellationToken token = default)
         {
-            var results = await Finder.FindByBatesNumber(batesNumber, options, token);
-            return results;
+            return await Finder.FindByBatesNumber(batesNumber, options, token);
         }
 
         public async Task<IReadOnlyArray<IMediaRecord>> FindByBatesNumber(IReadOnlyArray<string> batesNumbers,
                 IFindMediaOptions? options = null, CancellationToken token = default)
         {
-            var results = await Finder.FindByBatesNumber(batesNumbers, options, token);
-            return results;
+            return await Finder.FindByBatesNumber(batesNumbers, options, token);
         }
 
         public async Task<IReadOnlyArray<IMediaRecord>> FindByName(string name, IFindMediaOptions? options = null,
                 CancellationToken token = default)
         {
-            var results = await Finder.FindByName(name, options, token);
-            return results;
+            return await Finder.FindByName(name, options, token);
         }
         #endregion
 

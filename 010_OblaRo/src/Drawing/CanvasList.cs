@@ -414,8 +414,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 		var text = CreateScrollingText(ranges.AsReadOnlyArray(), settings, recordSet);
 		canvas.ActivePane.Children.SetItems(text);
 
-		var change = await ShowCanvas(canvas, transition);
-		return change;
+		return await ShowCanvas(canvas, transition);
 	}
 
 	/// <summary>
@@ -440,8 +439,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 		var text = CreateScrollingText(textRange.AsReadOnlyArrayOf<ScrollingTextRange>(), settings, null);
 		canvas.ActivePane.Children.SetItems(text);
 
-		var change = await ShowCanvas(canvas, transition);
-		return change;
+		return await ShowCanvas(canvas, transition);
 	}
 
 	/// <summary>
@@ -702,8 +700,7 @@ public class CanvasList : DrawingChildListBase<Canvas>, ICanvasList
 						recordIndex = await caseContext.Repository.Read(r => scene.GetChildIndex(r));
 					}
 
-					var change = await ShowScript(script, recordIndex, transition);
-					return change;
+					return await ShowScript(script, recordIndex, transition);
 				}
 			}
 

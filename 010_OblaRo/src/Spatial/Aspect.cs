@@ -88,8 +88,7 @@ namespace OblaRo.Spatial
             // Hashes only Ratio, matching Equals, which compares Ratio exactly. So 2:1 and 4:2
             // hash alike.
             if(IsEmpty) return 0.GetHashCode();
-            var hashCode = Ratio.GetHashCode() * 157609;
-            return hashCode;
+            return Ratio.GetHashCode() * 157609;
         }
 
         /// <summary>
