@@ -217,19 +217,19 @@ namespace OblaRo.Spatial
 		{
 			// func runs while SyncLock is held, so it should only compute a new matrix and should
 			// not raise events or wait on other threads.
-			Matrix? matrixx = default;
+			Matrix? newMatrix = default;
 			var updated = false;
 
 			using (var padlock = TimedLocker.Lock(SyncLock))
 			{
 				var current = _matrix;
-				matrixx = func(current);
+				newMatrix = func(current);
 				// A null result, or one equivalent within tolerance to the current matrix, leaves
 				// the state untouched. The inverse is not invalidated, Changed is not raised, and
 				// the method returns false. This keeps float noise from raising events.
-				if (matrixx is not null && !current.IsEquivalent(matrixx.Value))
+				if (newMatrix is not null && !current.IsEquivalent(newMatrix.Value))
 				{
-					_matrix = matrixx.Value;
+					_matrix = newMatrix.Value;
 					_isInverseValid = false;  // refresh Inverse logic
 					updated = true;
 				}
