@@ -43,13 +43,13 @@ namespace OblaRo.Extensions
 
       // A millisecond is 10,000 ticks, so the step is converted to ticks before any arithmetic; a
       // very large precision can overflow this product.
-      long rlong = 10000L * milliseconds;
+      long precisionTicks = 10000L * milliseconds;
       // Adding half the precision with the sign of the value rounds halves away from zero, so
       // negative spans round symmetrically with positive ones.
-      long l = ts.Ticks + (Math.Sign(ts.Ticks) * rlong / 2L);
+      long l = ts.Ticks + (Math.Sign(ts.Ticks) * precisionTicks / 2L);
       // Subtracting the remainder truncates toward zero; with the half-step added this rounds to
       // the nearest step. Example: 967 ms at 500 ms gives 1217 ms before truncation, then 1000 ms.
-      return TimeSpan.FromTicks(l - (l % rlong));
+      return TimeSpan.FromTicks(l - (l % precisionTicks));
     }
 
     /// <summary>
