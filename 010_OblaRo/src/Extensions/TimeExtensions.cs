@@ -43,7 +43,7 @@ namespace OblaRo.Extensions
 
       // A millisecond is 10,000 ticks, so the step is converted to ticks before any arithmetic; a
       // very large precision can overflow this product.
-      long precisionTicks = 10000L * milliseconds;
+      long precisionTicks = TimeSpan.TicksPerMillisecond * milliseconds;
       // Adding half the precision with the sign of the value rounds halves away from zero, so
       // negative spans round symmetrically with positive ones.
       long l = ts.Ticks + (Math.Sign(ts.Ticks) * precisionTicks / 2L);
