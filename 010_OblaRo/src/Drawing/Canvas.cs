@@ -75,8 +75,8 @@ public class Canvas : DrawingContainer, ICanvas
 				// A reference is added to each source media before cloning, so it cannot be
 				// unloaded while the copies are made. Every reference added is recorded so the
 				// finally block can remove it.
-				await ((IReferenceCounterAsync)media).AddReference(token);
-				mediaReferencesHeld.Add((IReferenceCounterAsync)media);
+				await media.AddReference(token);
+				mediaReferencesHeld.Add(media);
 			}
 
 			// Clone the canvas.
@@ -94,7 +94,7 @@ public class Canvas : DrawingContainer, ICanvas
 					var brush = originalClonedAv.GetFill();
 					if (brush is MediaBrush mediaBrush && mediaBrush.Media is IAudiovisualMedia brushMedia)
 					{
-						var clonedMedia = (IAudiovisualMedia)brushMedia.Clone(true);
+						var clonedMedia = brushMedia.Clone(true);
 						// The cloned media gets its own reference while it is bound. It is
 						// released in the finally block once the drawing has taken its own.
 						await clonedMedia.AddReference(token);

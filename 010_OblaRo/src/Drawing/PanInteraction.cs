@@ -160,7 +160,7 @@ namespace OblaRo.Drawing
 			var targetToParent = targetTransforms.ToParent.Inverse;
 			var parentLayout = parentTransforms.LayoutBounds.Transform(targetToParent);
 			// A zero layout size gives infinite scale factors here.
-			var normalizeBounds = (Vector)(1 / targetTransforms.LayoutSize.ToVector());
+			var normalizeBounds = 1 / targetTransforms.LayoutSize.ToVector();
 			fitRange = parentLayout.Scale(normalizeBounds);
 			return true;
 		}

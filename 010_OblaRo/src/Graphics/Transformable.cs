@@ -33,7 +33,7 @@ namespace OblaRo.Graphics
 
         /// <inheritdoc />
         ITransformable ICanTransform<ITransformable>.Transform(ITransform matrix)
-            => (ITransformable) Transform(matrix);
+            => Transform(matrix);
 
         /// <summary>
         /// Transforms properties of this object by a specified scale.

@@ -170,7 +170,7 @@ namespace OblaRo.Media
         /// </summary>
         IAudiovisualStreamInfo ICanClone<IAudiovisualStreamInfo>.Clone(bool deepCopy)
         {
-            return (IAudiovisualStreamInfo)Clone(deepCopy);
+            return Clone(deepCopy);
         }
 
         public int Index { get; set; }

@@ -139,11 +139,11 @@ public class CalloutAnnotationSettings : AnnotationSettings
         d.MaskColor = MaskColor;
         d.MaskOpacity = MaskOpacity;
         d.PopupCornerRadius = PopupCornerRadius;
-        d.PopupEffect = deepCopy ? (Effect?)PopupEffect?.Clone(true) : PopupEffect;
+        d.PopupEffect = deepCopy ? PopupEffect?.Clone(true) : PopupEffect;
         d.PopupMargin = PopupMargin;
         d.PopupStrokeColor = PopupStrokeColor;
         d.PopupStrokeThickness = PopupStrokeThickness;
-        d.SourceEffect = deepCopy ? (Effect?)SourceEffect?.Clone(true) : SourceEffect;
+        d.SourceEffect = deepCopy ? SourceEffect?.Clone(true) : SourceEffect;
         d.SyncAnnotations = SyncAnnotations;
     }
 
@@ -164,7 +164,7 @@ public class CalloutAnnotationSettings : AnnotationSettings
             : null;
 
         if (PopupEffect is not null && !callout.Effects.ReadOnly.Any(e => e.IsEquivalent(PopupEffect)))
-            callout.Effects.Add((Effect)PopupEffect.Clone(true));
+            callout.Effects.Add(PopupEffect.Clone(true));
     }
 
     public override bool IsEquivalent(object? other, Tolerance tolerance)

@@ -93,7 +93,7 @@ namespace OblaRo.Spatial
 		/// </summary>
 		public Matrix ToMatrix() => _matrix;
 
-		ITransformationMatrix ICanClone<ITransformationMatrix>.Clone(bool deepCopy) => (ITransformationMatrix)Clone(deepCopy);
+		ITransformationMatrix ICanClone<ITransformationMatrix>.Clone(bool deepCopy) => Clone(deepCopy);
 
 		/// <summary>
 		/// Gets the inverse of this matrix.
