@@ -178,7 +178,7 @@ public readonly struct Matrix : IMatrix, ITransform, IEquivalence
     {
         // 0.0174533 ≈ π/180. At 90° c≈0 and s≈1, so (1,0) maps to (0,1), which is clockwise on
         // y-down axes. The third column keeps center fixed.
-        var r = degreesClockwise * 0.0174533f;
+        var r = degreesClockwise * Constants.DegreesToRadians;
         var c = (float)Math.Cos(r);
         var s = (float)Math.Sin(r);
 
@@ -196,7 +196,7 @@ public readonly struct Matrix : IMatrix, ITransform, IEquivalence
 
     public static Vector GetTranslationForRotate(float degreesClockwise, Point center)
     {
-        var r = degreesClockwise * 0.0174533f;
+        var r = degreesClockwise * Constants.DegreesToRadians;
         var c = (float)Math.Cos(r);
         var s = (float)Math.Sin(r);
 

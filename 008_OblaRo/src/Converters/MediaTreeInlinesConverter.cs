@@ -89,7 +89,7 @@ namespace OblaRo.Converters
          // Without settings, the page-line and date runs use OpenType weight 700, which is bold.
          // FromOpenTypeWeight accepts only 1 to 999, so a setting outside that range throws and
          // ends in the catch in Convert.
-         int fontWeight = mediaLabelSettings?.PageLineFontWeight ?? 700;
+         int fontWeight = mediaLabelSettings?.PageLineFontWeight ?? Constants.FontWeightBold;
 
          switch (record)
          {

@@ -315,7 +315,7 @@ namespace OblaRo.ViewModels
 
         // 700 and 400 are the conventional bold and normal weights; unchecking Bold always resets
         // to 400, even if the field started at another weight.
-        var weight = (TextWeight)(value ? 700 : 400);
+        var weight = value ? TextWeight.Bold : TextWeight.Normal;
 
         Item.TextStyle.Format.Weight = weight;
 
