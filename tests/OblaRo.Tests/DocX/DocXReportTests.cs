@@ -11,7 +11,7 @@ using Xunit;
 namespace OblaRo.Tests.DocX;
 
 /// <summary>
-/// 004's Word report engine, as the report command calls it for an objection report.
+/// OblaRo_DocX's Word report engine, as the report command calls it for an objection report.
 /// </summary>
 public class DocXReportTests : IDisposable
 {

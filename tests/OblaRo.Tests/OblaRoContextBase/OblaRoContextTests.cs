@@ -11,7 +11,7 @@ using Xunit;
 namespace OblaRo.Tests.OblaRoContextBase;
 
 /// <summary>
-/// 015's app context, the base of the platform contexts: its start checks the program's
+/// OblaRo.Services's app context, the base of the platform contexts: its start checks the program's
 /// assemblies before anything loads.
 /// </summary>
 public class OblaRoContextTests

@@ -105,7 +105,7 @@ public class LicensingTests : IDisposable
 }
 
 /// <summary>
-/// The Windows program's edition as 007's <c>WindowsSkuInfo</c> (a net48 class the tests can't load)
+/// The Windows program's edition as GaldaVia's <c>WindowsSkuInfo</c> (a net48 class the tests can't load)
 /// lists it: the retail SKU with its online contact, help links and updates, and the licence
 /// providers the program holds.
 /// </summary>
