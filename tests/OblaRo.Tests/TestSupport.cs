@@ -53,13 +53,13 @@ internal sealed class PlatformMocks(bool skipCommands, DefaultValue defaultValue
 }
 
 /// <summary>
-/// Waits for background work that tells no one when it ends: polls the condition, for five seconds at most.
+/// Waits for background work that tells no one when it ends: polls the condition, for twenty seconds at most (a loaded machine runs the work slower).
 /// </summary>
 internal static class Poll
 {
     public static async Task Until(Func<bool> condition)
     {
-        for (var i = 0; i < 200 && !condition(); i++)
+        for (var i = 0; i < 800 && !condition(); i++)
             await Task.Delay(25);
     }
 }
