@@ -55,9 +55,9 @@ namespace OblaRo.Windows.Controls
             var targetRadius = this.ScaledEffect.BlurRadius;
 
             WindowsBlurEffect platformEffect = Target.Effect as WindowsBlurEffect;
-            // When the radius already matches, the existing effect is dropped and a new one is
+            // When the radius no longer matches, the existing effect is dropped and a new one is
             // built below.
-            bool isTargetEffectStale = OblaRo.Extensions.NumericExtensions.IsEquivalent(targetRadius, (float)(platformEffect?.Radius ?? 0d));
+            bool isTargetEffectStale = !OblaRo.Extensions.NumericExtensions.IsEquivalent(targetRadius, (float)(platformEffect?.Radius ?? 0d));
             if(isTargetEffectStale)
                 platformEffect = null;
 
