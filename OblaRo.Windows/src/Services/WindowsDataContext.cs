@@ -56,17 +56,17 @@ namespace OblaRo.Windows.Services
         {
             if (OblaRoContext.FileManager.IsMsJetPath(path))
             {
-                // Caller-supplied settings are used only for Access files.
+                // Access files are opened with the caller-supplied settings as given.
                 return _readOnlyMdbDbFactory(
                     path,
                     settings
                 );
             }
-            // Non-Jet paths ignore the settings argument and always use the application's
-            // configured database settings.
+            // Non-Jet paths use the caller's settings, or the application's configured database
+            // settings when none are given.
             return base.GetDatabase(
                 path,
-                OblaRoContext.AppSettings.DatabaseSettings
+                settings ?? OblaRoContext.AppSettings.DatabaseSettings
             );
         }
     }
