@@ -196,7 +196,7 @@ namespace OblaRo.Windows.Media {
           result.Format = AudiovisualFileFormat.Mp3;
           break;
         case "asf":
-          result.Format = AudiovisualFileFormat.Image_Gif;
+          result.Format = AudiovisualFileFormat.Wmv;
           break;
         case "gif":
           result.Format = AudiovisualFileFormat.Image_Gif;
