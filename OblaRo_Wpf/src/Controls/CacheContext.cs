@@ -95,18 +95,18 @@ public class CacheContext<TSource> where TSource : Visual, ICachingVisual
             IsCacheValid = false;
             CachedDrawing = null;
 
-            // Sources are invalidated, then captured, then rendered again. Render runs only after
-            // CachedDrawing has been rebuilt.
+            // Sources are invalidated, then rendered again, then captured. Capture needs a valid
+            // render, so CachedDrawing is rebuilt only after the sources have rendered.
             if (validate)
             {
                 var sources = ReadOnlySources;
                 foreach (var source in sources)
                     source.InvalidateRender();
 
-                TryGetCache(validate, out _);
-
                 foreach (var source in sources)
                     source.Render();
+
+                TryGetCache(validate, out _);
             }
         }
     }
