@@ -71,7 +71,7 @@ namespace OblaRo.Windows.Media
                     // Each render opens its own reader, so concurrent renders do not share a read
                     // position.
                     using var reader = new MediaFoundationSampleProvider(sourcePath);
-                    await RenderInternal(range, mediaOffset, targetSize, target, reader, token);
+                    await RenderInternal(sourcePath, range, mediaOffset, targetSize, target, reader, token);
                 }
                 catch (COMException)
                 {
@@ -91,7 +91,7 @@ namespace OblaRo.Windows.Media
             _sampleProvider = null;
         }
 
-        private async Task RenderInternal(TimeRange range, TimeSpan mediaOffset, SizeI targetSize, WriteableBitmap target, IWaveSampleProvider reader, CancellationToken token)
+        private async Task RenderInternal(string sourcePath, TimeRange range, TimeSpan mediaOffset, SizeI targetSize, WriteableBitmap target, IWaveSampleProvider reader, CancellationToken token)
         {
             // Nothing is drawn when the requested range lies wholly before zero, wholly after the
             // media end, or the media has no length.
@@ -134,7 +134,7 @@ namespace OblaRo.Windows.Media
             // each chunk, so the waveform appears progressively.
             var maxGetPeaksTime = TimeSpan.FromSeconds(30);
             var peaks = new List<PeakInfo>();
-            var cachedPeaks = GetCachedPeaks(actualRange, samplesPerPeak);
+            var cachedPeaks = GetCachedPeaks(sourcePath, mediaOffset, actualRange, samplesPerPeak);
             var peakRanges = new List<Tuple<TimeRange, IReadOnlyArray<PeakInfo>>>();
             // The range is split into the cached span plus the uncached gaps before and after it.
             // Gaps start or end one peakDuration away from the cached edges, so the boundary peak
@@ -242,7 +242,7 @@ namespace OblaRo.Windows.Media
                         // replaces the cache with a partial set.
                         if (!token.IsCancellationRequested)
                         {
-                            SavePeaksToCache(awaitablePeaks, samplesPerPeak);
+                            SavePeaksToCache(sourcePath, mediaOffset, awaitablePeaks, samplesPerPeak);
                         }
                     }
                     currentPosition += maxGetPeaks;
@@ -538,12 +538,13 @@ namespace OblaRo.Windows.Media
             return peaks.AsReadOnlyArray();
         }
 
-        private IReadOnlyArray<PeakInfo> GetCachedPeaks(TimeRange peakRange, int samplesPerPeak)
+        private IReadOnlyArray<PeakInfo> GetCachedPeaks(string sourcePath, TimeSpan mediaOffset, TimeRange peakRange, int samplesPerPeak)
         {
             var cache = CachedPeaks;
-            // The cache is usable only at the same samples-per-peak, since peaks at another
-            // density do not line up with the current pixel columns.
-            if (cache == null || cache.Peaks.Count == 0 || cache.SamplesPerPeak != samplesPerPeak)
+            // The cache is usable only for the same source and media offset, and at the same
+            // samples-per-peak, since peaks at another density do not line up with the current
+            // pixel columns.
+            if (cache == null || cache.Peaks.Count == 0 || cache.SourcePath != sourcePath || cache.MediaOffset != mediaOffset || cache.SamplesPerPeak != samplesPerPeak)
             {
                 return ReadOnlyArray<PeakInfo>.Empty;
             }
@@ -577,21 +578,25 @@ namespace OblaRo.Windows.Media
         {
         }
 
-        private void SavePeaksToCache(IReadOnlyArray<PeakInfo> peaks, int samplesPerPeak)
+        private void SavePeaksToCache(string sourcePath, TimeSpan mediaOffset, IReadOnlyArray<PeakInfo> peaks, int samplesPerPeak)
         {
-            CachedPeaks = new PeakCache(peaks, samplesPerPeak);
+            CachedPeaks = new PeakCache(sourcePath, mediaOffset, peaks, samplesPerPeak);
         }
 
         // Holds one time-ordered set of peaks. Range spans the first to last peak time, so Peaks
         // must not be empty when Range is read.
         private class PeakCache
         {
-            public PeakCache(IReadOnlyArray<PeakInfo> peaks, int samplesPerPeak)
+            public PeakCache(string sourcePath, TimeSpan mediaOffset, IReadOnlyArray<PeakInfo> peaks, int samplesPerPeak)
             {
+                SourcePath = sourcePath;
+                MediaOffset = mediaOffset;
                 Peaks = peaks;
                 SamplesPerPeak = samplesPerPeak;
             }
 
+            public string SourcePath { get; }
+            public TimeSpan MediaOffset { get; }
             public IReadOnlyArray<PeakInfo> Peaks { get; }
             public int SamplesPerPeak { get; }
             public TimeRange Range => new TimeRange(Peaks.First().Time, Peaks.Last().Time);
