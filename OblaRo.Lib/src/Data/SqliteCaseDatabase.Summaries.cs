@@ -171,6 +171,7 @@ WHERE limits.HighlighterId IN({String.Join(",", ids)})";
       try
       {
         List<DesignationSummary> results = new List<DesignationSummary>();
+        List<double> l3Ids = new List<double>();
 
         foreach(var ids in scriptOrSceneIds.Batch(MaxInArgumentCount))
         {
@@ -181,13 +182,7 @@ WHERE limits.HighlighterId IN({String.Join(",", ids)})";
             // parse. A missing third field then yields 0. For example, "5.7.9" gives L3Id 9, and
             // "5.7" gives 0.
             string query =
-              @$" SELECT
-   HighlighterId, count(1), sum(Stop - Start) Duration
- FROM
-   Limits
- WHERE
-   L3Id IN (
-     SELECT DISTINCT
+              @$" SELECT DISTINCT
        cast(substr(substr(substr(l2.s, instr(l2.s, '.') + 1),
                     instr(substr(l2.s, instr(l2.s, '.') + 1), '.') + 1), 0,
              instr(substr(substr(l2.s, instr(l2.s, '.') + 1),
@@ -203,17 +198,27 @@ WHERE limits.HighlighterId IN({String.Join(",", ids)})";
          AND ({thenConditional})
          AND SourceType = {(int)MediaType.Designation}
          AND SourceId is not null
-     ) l2
-   )
- GROUP BY
-   HighlighterId";
+     ) l2";
 
-            SelectValue(txn, query, TryGetDesignationSummary, results, token);
+            SelectValue(txn, query, TryGetNumber, l3Ids, token);
           }
         }
 
-        // Rows from separate batches are not merged per highlighter. Sorting only orders them, so
-        // the same HighlighterId can appear once per batch.
+        // The designations of all batches are summed in one query, so each highlighter gives one
+        // row, and a designation reached from several batches is counted once; no designations
+        // give the filter "0=1" and no rows.
+        string summaryQuery =
+          @$" SELECT
+   HighlighterId, count(1), sum(Stop - Start) Duration
+ FROM
+   Limits
+ WHERE
+   {Expr.FilterNumericEqualsAny("L3Id", l3Ids.Select(i => (int)i).ToList())}
+ GROUP BY
+   HighlighterId";
+
+        SelectValue(txn, summaryQuery, TryGetDesignationSummary, results, token);
+
         results.Sort();
 
         return results.AsReadOnlyArray();

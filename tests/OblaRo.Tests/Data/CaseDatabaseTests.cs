@@ -216,6 +216,36 @@ public class CaseDatabaseTests : IDisposable
         }
     }
 
+    /// <summary>
+    /// More scripts and scenes than one query takes sum each highlighter's designations once,
+    /// though a designation is reached from both parts.
+    /// </summary>
+    [Fact]
+    public void Designation_summaries_over_many_scripts_count_each_designation_once()
+    {
+        using (var cn = new System.Data.SQLite.SQLiteConnection($"Data Source={_path}"))
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = $@"
+WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 1001)
+INSERT INTO L1Media (AutoId, Name, MediaType) SELECT i, 'Script ' || i, {(int)MediaType.DesignationScript} FROM n;
+INSERT INTO L2Media (AutoId, L1Id, MediaType, SourceType, SourceId) VALUES
+  (1, 1, {(int)MediaType.DesignationScene}, {(int)MediaType.Designation}, '5.6.7'),
+  (2, 1, {(int)MediaType.DesignationScene}, {(int)MediaType.Designation}, '5.6.8');
+INSERT INTO Limits (L3Id, HighlighterId, Start, Stop) VALUES (7, 1, 0, 10), (8, 1, 20, 25);";
+            cmd.ExecuteNonQuery();
+        }
+
+        // The first script, the other scripts, and then the first script's second scene.
+        var ids = Enumerable.Range(1, 1000).Select(i => new DatabaseId(typeof(DesignationScript), i))
+            .Append(new DatabaseId(typeof(DesignationScript), 1, 2)).ToReadOnly();
+        using var read = _database.BeginTransaction(DatabaseAccess.ReadOnly);
+        var summary = Assert.Single(_database.SelectDesignationSummaries(read, ids));
+
+        Assert.Equal((1, 2, TimeSpan.FromSeconds(15)), (summary.HighlighterId, summary.DesignationCount, summary.Duration));
+    }
+
     public void Dispose()
     {
         SQLiteConnectionPool.Clear();
