@@ -74,15 +74,15 @@ public class MdbDatabase : FileDatabase, IMdbDatabase
   public override void Delete(ITransaction txn, IRecordSource source, IReadOnlyArray<int> primaryKeys, CancellationToken token) => throw new InvalidOperationException();
 
   /// <summary>
-  /// Counts by reading every row; the filter is ignored, so the result is the whole table's row
-  /// count.
+  /// Counts by reading every row; with a filter, only the rows whose record it matches are counted.
   /// </summary>
   public override int Count(ITransaction txn, IRecordSource source, IRecordFilter? filter, CancellationToken token)
   {
     using var rdr = this.OpenReader(source);
     var count = 0;
     while (rdr.Read())
-      count++;
+      if (filter == null || filter.IsMatch(source.CreateRecord(rdr)))
+        count++;
     return count;
   }
 

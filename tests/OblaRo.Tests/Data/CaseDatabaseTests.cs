@@ -217,6 +217,30 @@ public class CaseDatabaseTests : IDisposable
     }
 
     /// <summary>
+    /// An Access database counts only the rows that the filter passes.
+    /// </summary>
+    [Fact]
+    public void An_access_database_counts_the_filtered_rows()
+    {
+        var source = _context.RecordSources.Documents;
+        var table = new System.Data.DataTable();
+        foreach (var name in source.FieldInfo.AllFieldNames)
+            table.Columns.Add(name, typeof(object));
+        for (var key = 1; key <= 3; key++)
+            table.Rows.Add(source.FieldInfo.AllFieldNames.Select(n => n switch
+            {
+                "AutoId" => (double)key,
+                "MediaType" => (int)MediaType.Document,
+                _ => (object)DBNull.Value,
+            }).ToArray());
+
+        var database = new MdbDatabase(Path.Combine(_folder, "oc_dbase.mdb"), new DatabaseSettings(), () => TableReader.Create(table), _context);
+        using var read = database.BeginTransaction(DatabaseAccess.ReadOnly);
+
+        Assert.Equal(1, database.Count(read, source, new PrimaryKeyInFilter(2), default));
+    }
+
+    /// <summary>
     /// More scripts and scenes than one query takes sum each highlighter's designations once,
     /// though a designation is reached from both parts.
     /// </summary>
@@ -251,6 +275,24 @@ INSERT INTO Limits (L3Id, HighlighterId, Start, Stop) VALUES (7, 1, 0, 10), (8, 
         SQLiteConnectionPool.Clear();
         if (Directory.Exists(_folder))
             Directory.Delete(_folder, true);
+    }
+
+    /// <summary>
+    /// An Access table reader over rows held in memory.
+    /// </summary>
+    public class TableReader : System.Reflection.DispatchProxy
+    {
+        private System.Data.DataTableReader _rows = null!;
+
+        public static IMdbReader Create(System.Data.DataTable table)
+        {
+            var reader = System.Reflection.DispatchProxy.Create<IMdbReader, TableReader>();
+            ((TableReader)(object)reader)._rows = table.CreateDataReader();
+            return reader;
+        }
+
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args)
+            => method!.Name == nameof(IMdbReader.Open) ? null : method.Invoke(_rows, args);
     }
 
     private static class SQLiteConnectionPool
