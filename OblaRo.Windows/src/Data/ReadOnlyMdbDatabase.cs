@@ -73,7 +73,10 @@ public class ReadOnlyMdbDatabase : FileDatabase, IReadOnlyMdbDatabase
 
         while (reader.Read())
         {
-            count++;
+            if (filter == null || filter.IsMatch(source.CreateRecord(reader)))
+            {
+                count++;
+            }
         }
 
         return count;
