@@ -412,6 +412,13 @@ namespace OblaRo.Data
 							value = TimeSpan.FromSeconds(secs);
 							return true;
 						}
+						if (type == typeof(Angle) && this.TryGetDouble(out double degrees))
+						{
+							// Numbers convert to Angle as degrees, matching TryCreate, which
+							// stores Angle.Degrees.
+							value = new Angle((float)degrees);
+							return true;
+						}
 					}
 					break;
 				}
@@ -505,8 +512,8 @@ namespace OblaRo.Data
 
 			switch (source)
 			{
-				// Angles are stored as a number of degrees, and reading them back depends on the
-				// target type parsing or accepting that number.
+				// Angles are stored as a number of degrees, which TryCreateElementInstance turns
+				// back into an Angle.
 				case Angle angle: { value = new DataValue(angle.Degrees, DataValueType.Number); break; }
 				case DatabaseId databaseId: { value = new DataValue(databaseId.ToString(), DataValueType.String); break; }
 				case MediaId mediaId: { value = new DataValue(mediaId.ToString(), DataValueType.String); break; }

@@ -35,6 +35,19 @@ public class DataValueTests
     }
 
     /// <summary>
+    /// An angle stored as its degrees reads back as the same angle.
+    /// </summary>
+    [Fact]
+    public void A_stored_angle_reads_back()
+    {
+        var angle = new OblaRo.Spatial.Angle(30);
+        Assert.True(DataValue.TryCreate(angle, out var data));
+
+        Assert.True(data.TryCreateInstanceAs(typeof(OblaRo.Spatial.Angle), out var read));
+        Assert.Equal(angle, read);
+    }
+
+    /// <summary>
     /// Data objects whose numbers differ within the given tolerance are equivalent.
     /// </summary>
     [Fact]
