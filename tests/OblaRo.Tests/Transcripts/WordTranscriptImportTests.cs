@@ -21,7 +21,8 @@ namespace OblaRo.Tests.Transcripts;
 
 /// <summary>
 /// The Word transcript import through the Import command, the .docx read by the Word document the
-/// container makes for the media provider's factory; and how that document splits a body.
+/// container makes for the media provider's factory; and how that document splits a body. An XML
+/// export of transcripts imports through the same command.
 /// </summary>
 [Collection(nameof(MvxContainer))]
 public class WordTranscriptImportTests : IAsyncLifetime
@@ -78,6 +79,39 @@ public class WordTranscriptImportTests : IAsyncLifetime
         Assert.Equal(50, lines.Count);
         Assert.Equal((1, 1, "Q", "Page 1 line 1."), (lines[0].Page, lines[0].Line, lines[0].Prefix, lines[0].Text));
         Assert.Equal((2, 25, "Q", "Page 2 line 25."), (lines[^1].Page, lines[^1].Line, lines[^1].Prefix, lines[^1].Text));
+    }
+
+    [Fact]
+    public async Task An_xml_transcript_export_of_two_depositions_imports_both_with_their_own_lines()
+    {
+        var path = Path.Combine(_host.Folder, "export.xml");
+        File.WriteAllText(path, """
+            <?xml version="1.0" encoding="utf-8"?>
+            <oblaRo>
+              <deposition mediaId="Smith, John" depoFirstName="John" depoLastName="Smith" date="2020-01-02" linesPerPage="25">
+                <depoVideo ID="1" firstPGLN="100001" lastPGLN="100002">
+                  <depoLine page="1" line="1" prefix="Q" text="Smith's first line." />
+                  <depoLine page="1" line="2" prefix="A" text="Smith's second line." />
+                </depoVideo>
+              </deposition>
+              <deposition mediaId="Jones, Mary" depoFirstName="Mary" depoLastName="Jones" date="2020-01-03" linesPerPage="25">
+                <depoVideo ID="1" firstPGLN="100001" lastPGLN="100001">
+                  <depoLine page="1" line="1" prefix="Q" text="Jones's only line." />
+                </depoVideo>
+              </deposition>
+            </oblaRo>
+            """);
+
+        var result = await _host.Manager.Commands.Import.Execute(new ImportCommandParameter { Format = ImportFormat.TranscriptsAsXml, Paths = path.AsReadOnlyArrayOf(), Records = ReadOnlyArray<IRecord>.Empty });
+
+        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+        using var repo = await _case.Repository.OpenRead();
+        var depositions = (await repo.Select<Deposition>()).OrderBy(d => d.Id).ToList();
+        Assert.Equal(["Jones, Mary", "Smith, John"], depositions.Select(d => d.Id));
+        Assert.True(depositions[0].TryGetTranscriptLines(out var jones));
+        Assert.Equal(["Jones's only line."], jones.Select(l => l.Text));
+        Assert.True(depositions[1].TryGetTranscriptLines(out var smith));
+        Assert.Equal(["Smith's first line.", "Smith's second line."], smith.Select(l => l.Text));
     }
 
     [Fact]

@@ -40,13 +40,13 @@ namespace OblaRo.IO.Import
                     return;
                 }
 
-                // Only the first deposition in the export is imported. A missing or empty list
-                // imports nothing and leaves the notebook untouched.
-                var firstDeposition = dto.Depositions?.FirstOrDefault();
+                // Every deposition in the export is imported. A missing or empty list imports
+                // nothing and leaves the notebook untouched.
+                var depositions = dto.Depositions;
                 IReadOnlyArray<Deposition> imported = ReadOnlyArray<Deposition>.Empty;
-                if (firstDeposition != null)
+                if (depositions != null && depositions.Length > 0)
                 {
-                    var mediaImport = new DepositionMediaImport(firstDeposition.AsReadOnlyArrayOf(), this);
+                    var mediaImport = new DepositionMediaImport(depositions.AsReadOnlyArray(), this);
                     await mediaImport.Import(status);
 
                     imported = mediaImport.ImportedMedia.ToReadOnlyWhereOfType<Deposition>();
