@@ -40,6 +40,16 @@ namespace OblaRo.Reporting
 
             var scenes = script.Children.Cast<ISceneRecord>().Where(s => s.Attachment is Designation).ToReadOnly();
 
+            // Usage counts are cleared so that a rerun of the report starts with every objection
+            // unused.
+            foreach (var objectionsColumn in columns.OfType<ObjectionsColumnBase>())
+            {
+                foreach (var item in objectionsColumn.Content)
+                {
+                    item.UsageCount = 0;
+                }
+            }
+
             if (arrangement == DesignationArrangement.Transcript)
             {
                 return await CreateRootElementsWithTranscript(scenes, columns, highlighters, repo, transcriptToolkit);
@@ -51,16 +61,6 @@ namespace OblaRo.Reporting
             foreach (var column in designationColumns)
             {
                 countsByColumn.Add(column, 0);
-            }
-
-            // Usage counts are cleared so that a rerun of the report starts with every objection
-            // unused.
-            foreach (var objectionsColumn in columns.OfType<ObjectionsColumnBase>())
-            {
-                foreach (var item in objectionsColumn.Content)
-                {
-                    item.UsageCount = 0;
-                }
             }
 
             foreach (var scene in scenes)

@@ -22,7 +22,8 @@ namespace OblaRo.Tests.Reports;
 /// <summary>
 /// The designations report dialog's PDF output, as its report context makes it: the reports the
 /// factory builds from a designation list over an imported transcript, written by the PDF engine
-/// the container serves, read back from the file.
+/// the container serves, read back from the file; and the objection report's rows made over the
+/// same list.
 /// </summary>
 [Collection(nameof(MvxContainer))]
 public class PdfReportJobTests : IAsyncLifetime
@@ -143,5 +144,32 @@ public class PdfReportJobTests : IAsyncLifetime
         Assert.Contains("Standard Transcript Report", text);
         Assert.Contains("John Smith  -  Page 2", text);
         Assert.Contains("Q. Page 2 line 25.", text);
+    }
+
+    /// <summary>
+    /// An objection report in transcript arrangement made twice with the same columns, as the report
+    /// command makes it from its saved settings: an objection used once per report is attached to
+    /// its designation both times.
+    /// </summary>
+    [Fact]
+    public async Task A_transcript_arranged_objection_report_made_again_attaches_its_objection_again()
+    {
+        var script = await Designate();
+        var file = Path.Combine(_host.Folder, "objections.txt");
+        File.WriteAllText(file, "Smith, John\t1\t3\t1\t5\tHearsay.\tD\n");
+        var columns = ReadOnlyArray.AsReadOnlyArray<ObjectionReportColumn>(new DesignationsColumn { HighlighterIds = 1.AsReadOnlyArrayOf() },
+            new ObjectionsColumn { FilePath = file, ObjectingToColumnIndex = 0, AllowDuplicateObjections = false });
+        IReadOnlyArray<Highlighter> highlighters;
+        using (var read = await _case.Repository.OpenRead())
+            highlighters = (await read.Select<Highlighter>()).ToReadOnly();
+
+        for (var run = 0; run < 2; run++)
+        {
+            var elements = await ObjectionReportHelper.CreateRootElements(script, columns, DesignationArrangement.Transcript, highlighters,
+                _case.Repository, _host.Container.Resolve<ITranscriptToolkit>());
+
+            var designations = Assert.Single(elements.OfType<ObjectionReportDesignations>());
+            Assert.Equal("Hearsay.", Assert.Single(designations.Objections).Objection.Text);
+        }
     }
 }
