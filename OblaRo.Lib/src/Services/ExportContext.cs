@@ -100,13 +100,13 @@ public class ExportContext : CaseScopedContext, IExportContext
 		if (showApplyToAll && r.ConflictHandling != PathConflictHandling.Default)
 		{
 			_outputFilePathConflictHandling = r.ConflictHandling;
+		}
 
-			// Only remembered paths are added to the disallowed list. A path confirmed without
-			// "apply to all" is not recorded here.
-			if (!disallowedPaths.Contains(fullPath))
-			{
-				_confirmedOutputFilePaths.Add(fullPath);
-			}
+		// Every confirmed path is added to the disallowed list, so a later file in this run
+		// cannot be given the same path.
+		if (!disallowedPaths.Contains(fullPath))
+		{
+			_confirmedOutputFilePaths.Add(fullPath);
 		}
 
 		return fullPath;

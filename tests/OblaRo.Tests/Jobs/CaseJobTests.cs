@@ -3,6 +3,7 @@ using Moq;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Data;
+using OblaRo.IO;
 using OblaRo.IO.Export;
 using OblaRo.IO.Import;
 using OblaRo.Models;
@@ -158,6 +159,33 @@ public class CaseJobTests : IAsyncLifetime
         Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
         var file = Assert.Single(Directory.GetFiles(_case.CasePaths.ExportsFolder));
         Assert.Equal(["[ID=S1 Opening]", "EX-2", "EX-1"], File.ReadAllLines(file));
+    }
+
+    [Fact]
+    public async Task Two_media_scripts_of_one_name_export_as_text_to_two_files_when_named_by_name()
+    {
+        var documents = await AddDocuments();
+        var data = _host.Container.Resolve<IDataContext>();
+        var scripts = new[] { new MediaScript(data) { Id = "S1", Name = "Opening" }, new MediaScript(data) { Id = "S2", Name = "Opening" } };
+        using (var repo = await _case.Repository.OpenReadWrite())
+        {
+            await repo.Insert(scripts);
+            await repo.Insert(scripts.Select((s, i) => new MediaScene(data) { Parent = s, Attachment = documents[i], DisplayOrder = 0, BarcodeId = 1 }).ToArray<IRecord>());
+            await repo.UpdateChildCounts(scripts.Select(s => s.DatabaseId).ToReadOnly());
+            await repo.CommitChanges();
+        }
+        // Paths compare as on this file system.
+        Mock.Get(_host.Container.Resolve<IPaths>().Comparer).As<IEqualityComparer<string>>().Setup(c => c.Equals(It.IsAny<string>(), It.IsAny<string>()))
+            .Returns((string a, string b) => string.Equals(a, b, StringComparison.Ordinal));
+        _host.App.Object.AppSettings.Export.FilenameFormat = FilenameFormat.Name;
+        var dialog = _host.Answer(Mock.Of<IExportViewModel>());
+        Mock.Get(dialog).SetupAllProperties();
+        Mock.Get(dialog).Setup(d => d.ShowDialog()).ReturnsAsync(DialogResult.Yes);
+
+        var result = await ((ICommand<IExportCommandParameter>)_host.Manager.Commands.Export).Execute(new ExportCommandParameter { Format = ExportFormat.MediaScriptsAsText, Records = (await Read<MediaScript>()).AsReadOnlyArray<IRecord>() });
+
+        Assert.True(result.IsCompleted, result.Status + " " + result.HandledException);
+        Assert.Equal(["[ID=S1 Opening]", "[ID=S2 Opening]"], Directory.GetFiles(_case.CasePaths.ExportsFolder).Select(f => File.ReadLines(f).First()).Order());
     }
 
     [Fact]

@@ -77,17 +77,15 @@ namespace OblaRo.IO.Export
             var confirmation = await FileManager.ConfirmOutputFilePath(folderPath, filename, showApplyToAll, shouldConfirmOverwrite, previousConflictHandling, disallowedPaths);
             var outputFilePath = confirmation.Path;
 
-            // The chosen conflict handling and path are remembered only when the dialog offered
-            // "apply to all" and the user picked a handling. Later confirmations then reuse that
-            // choice and refuse the paths already confirmed.
+            // The chosen conflict handling is remembered only when the dialog offered "apply to
+            // all" and the user picked a handling. Later confirmations then reuse that choice.
             if (showApplyToAll && confirmation.ConflictHandling != PathConflictHandling.Unknown)
-            {
                 _outputFilePathConflictHandling = confirmation.ConflictHandling;
-                // Each confirmed path is added once, so later files in the same batch cannot be
-                // given a path an earlier file already took.
-                if (!disallowedPaths.Contains(outputFilePath))
-                    _confirmedOutputFilePaths.Add(outputFilePath);
-            }
+
+            // Each confirmed path is added once, so later files in the same batch cannot be
+            // given a path an earlier file already took.
+            if (!disallowedPaths.Contains(outputFilePath))
+                _confirmedOutputFilePaths.Add(outputFilePath);
 
             return outputFilePath;
         }
