@@ -6,8 +6,10 @@ using MvvmCross;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Commands.Presentation;
+using OblaRo.Data;
 using OblaRo.Devices;
 using OblaRo.Drawing;
+using OblaRo.Drawing.Animation;
 using OblaRo.Drawing.Annotations;
 using OblaRo.IO;
 using OblaRo.Media;
@@ -433,6 +435,32 @@ public class PresentationJobTests : IAsyncLifetime
         Assert.Equal("EX-2.1", ShownPage(_viewer));
         await _viewer.Undo();
         await PressFullWidth(_viewer);
+    }
+
+    /// <summary>
+    /// A media script of the two documents' first pages shown in the viewer by its ID, published
+    /// while publishing is locked to admitted media, the publish lock dialog cancelled.
+    /// </summary>
+    [Fact]
+    public async Task A_script_whose_publish_is_cancelled_at_the_publish_lock_stays_in_the_viewer()
+    {
+        var data = _host.Container.Resolve<IDataContext>();
+        var script = new MediaScript(data) { Id = "S1", Name = "Opening" };
+        using (var repo = await _case.Repository.OpenReadWrite())
+        {
+            await repo.Insert([script]);
+            await repo.Insert((await repo.Select<Page>()).Where(p => p.DisplayOrder == 1).Select((p, i) => new MediaScene(data) { Parent = script, Attachment = p, DisplayOrder = i, BarcodeId = i + 1 }).ToArray<IRecord>());
+            await repo.UpdateChildCounts(script.DatabaseId.AsReadOnlyArrayOf());
+            await repo.CommitChanges();
+        }
+        Assert.True((await ShowMedia("S1")).IsCompleted);
+        var shown = Assert.IsType<ScriptCanvas>(_viewer.Content.ActiveCanvas);
+        _host.App.Object.AppSettings.Presentation.IsPublishRestrictedToAdmittedOnly = true;
+        // Cancel closes the dialog with no choice made.
+        _host.Navigation.Setup(n => n.Show(It.IsAny<IDialogViewModel<PublishLockDialogResult>>())).ReturnsAsync(default(PublishLockDialogResult));
+
+        Assert.Equal(CommandResult.Cancelled, await Commands.Presentation.Publish.Execute(null));
+        Assert.Same(shown, _viewer.Content.ActiveCanvas);
     }
 
     [Fact]

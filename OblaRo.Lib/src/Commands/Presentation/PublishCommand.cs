@@ -213,6 +213,10 @@ public class PublishCommand : RecordCommandBase<IPublishCommandParameter>, IPubl
                                     presScript.AutoStartDesignations = false;
                                 }
 
+                                // A refusal here returns before the original is removed from
+                                // the viewer; the finally block only clears the clone list.
+                                if (!await prez.CanPublish(canvas)) return CommandResult.Cancelled;
+
                                 // remove the original from the viewer
                                 viewerContent.Remove(canvas);
 
@@ -223,10 +227,6 @@ public class PublishCommand : RecordCommandBase<IPublishCommandParameter>, IPubl
                                     viewerScript.AutoStartAudiovisuals = this.CommandContext.AppSettings.Audiovisuals.BeginPlaybackWhenPresenting;
                                     viewerScript.AutoStartDesignations = this.CommandContext.AppSettings.Designations.BeginPlaybackWhenPresenting;
                                 }
-
-                                // A refusal here returns after the original has been removed from
-                                // the viewer; the finally block only clears the clone list.
-                                if (!await prez.CanPublish(canvas)) return CommandResult.Cancelled;
 
 
                                 // Add the original to presentation
