@@ -38,8 +38,8 @@ public class ViewModelContext : ContextBase, IViewModelContext
     }
 
     /// <summary>
-    /// This constructor takes an explicit dispatcher. The overload below leaves Dispatcher unset,
-    /// so derived contexts built through it have a null Dispatcher.
+    /// This constructor takes an explicit dispatcher. The overload below takes none, so derived
+    /// contexts built through it dispatch on the main thread.
     /// </summary>
     protected ViewModelContext(Func<IViewModel, IContextualMenuViewModel>? contextualMenuModelFactory, Func<IDragDropListener> dropListenerFactory, Func<IUndoService> undoServiceFactory, IClipboardService clipboard, INavigationService navigationService, IDispatcher dispatcher, ICommandManager commandManager, IOblaRoContext oblaRoContext)
     : base(oblaRoContext)
@@ -62,6 +62,7 @@ public class ViewModelContext : ContextBase, IViewModelContext
         _undoServiceFactory = undoServiceFactory;
 
         CommandManager = commandManager;
+        Dispatcher = oblaRoContext.MainThreadDispatcher;
         Clipboard = clipboard;
         NavigationService = navigationService;
     }

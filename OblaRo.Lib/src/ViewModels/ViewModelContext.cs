@@ -90,14 +90,15 @@ public class ViewModelContext : ContextBase, IViewModelContext
             IOblaRoContext oblaRoContext
         ) : base(oblaRoContext)
     {
-        // This overload takes no dispatcher, so Dispatcher stays null for contexts built through
-        // it.
+        // This overload takes no dispatcher, so contexts built through it dispatch on the main
+        // thread.
         _contextualMenuModelFactory = contextualMenuModelFactory;
         _dropListenerFactory = dropListenerFactory;
         _undoServiceFactory = undoServiceFactory;
         _collectionFactory = collectionFactory;
 
         CommandManager = commandManager;
+        Dispatcher = oblaRoContext.MainThreadDispatcher;
         Clipboard = clipboard;
         NavigationService = navigationService;
     }
