@@ -688,7 +688,7 @@ namespace OblaRo.Drawing
 
 			if (other.Parent == Parent)
 			{
-				return other.ZIndex == ZIndex ? (other.Id < Id) : (other.ZIndex < ZIndex);
+				return other.ZIndex == ZIndex ? (Id < other.Id) : (ZIndex < other.ZIndex);
 			}
 
 			var selfAncestors = this.FindAncestors();

@@ -83,6 +83,19 @@ public class AnnotationOnCanvasTests
     }
 
     [Fact]
+    public void ASiblingWithALowerZIndexIsBehindTheOther()
+    {
+        var parent = new CanvasDrawing();
+        var back = new CanvasDrawing { ZIndex = 1 };
+        var front = new CanvasDrawing { ZIndex = 2 };
+        parent.Children.Add(back);
+        parent.Children.Add(front);
+
+        Assert.True(back.IsBehindOther(front));
+        Assert.False(front.IsBehindOther(back));
+    }
+
+    [Fact]
     public void AStampPlacedWithTheToolSettingsTakesTheChosenStampsShape()
     {
         var tools = new OblaRo.Settings.CanvasToolSettings();
