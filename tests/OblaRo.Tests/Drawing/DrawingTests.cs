@@ -265,6 +265,17 @@ public class TimelineSeekTests
         Assert.Equal(TimeSpan.FromSeconds(1), scene.Position);
         Assert.Equal(new TimeRange(TimeSpan.Zero, TimeSpan.FromSeconds(5)), scene.TotalRange);
     }
+
+    [Fact]
+    public void PausedStatesWhosePositionsDifferWithinTheToleranceAreEquivalent()
+    {
+        var at = TimeSpan.FromSeconds(5);
+        var near = at + TimeSpan.FromMilliseconds(5);
+
+        Assert.True(PlaybackState.Paused(at).IsEquivalent(PlaybackState.Paused(near), Tolerance.Offset(0.01f)));
+        Assert.True(OblaRo.Graphics.Animation.PlaybackState.Paused(at)
+            .IsEquivalent(OblaRo.Graphics.Animation.PlaybackState.Paused(near), Tolerance.Offset(0.01f)));
+    }
 }
 
 /// <summary>

@@ -43,7 +43,7 @@ public readonly struct PlaybackState : IPlaybackState
         // A position or cue range is compared only when both sides know it; if either is null it
         // never causes a mismatch.
         if (LastKnownPosition is not null && other.LastKnownPosition is not null &&
-            LastKnownPosition != other.LastKnownPosition)
+            !LastKnownPosition.Value.IsEquivalent(other.LastKnownPosition.Value, tolerance))
             return false;
 
         if (CueRange is not null && other.CueRange is not null && CueRange != other.CueRange)

@@ -55,7 +55,7 @@ public readonly struct PlaybackState : IPlaybackState
         if (!this.Speed.IsEquivalent(other.Speed, tolerance))
             return false;
 
-        if (this.LastKnownPosition.HasValue && other.LastKnownPosition.HasValue && this.LastKnownPosition != other.LastKnownPosition)
+        if (this.LastKnownPosition.HasValue && other.LastKnownPosition.HasValue && !this.LastKnownPosition.Value.IsEquivalent(other.LastKnownPosition.Value, tolerance))
             return false;
 
         if (this.CueRange.HasValue && other.CueRange.HasValue && this.CueRange != other.CueRange)
