@@ -5,6 +5,6 @@ namespace OblaRo.IO
         /// <summary>
         /// Gets the file extension for this format. This is a lowercase value, in the form '.extension'
         /// </summary>
-        public static string                                                            ToFileExtension(this FilenameFormat f)                                           => "." + f.ToString().ToLower();
+        public static string                                                            ToFileExtension(this FileType f)                                                 => "." + f.ToString().ToLower();
     }
 }

@@ -59,6 +59,12 @@ public class IoRulesTests
         Assert.Throws<ArgumentOutOfRangeException>(() => ((ClosedCaptionFormat)99).GetExtension());
     }
 
+    [Fact]
+    public void A_report_file_type_gives_its_own_extension()
+    {
+        Assert.Equal(".pdf", FileType.Pdf.ToFileExtension());
+    }
+
     [Theory]
     [InlineData(" Smith v. Jones: day 1? ", "Smith v. Jones_ day 1_")]
     [InlineData("A/B\\C|D", "A_B_C_D")]
