@@ -131,9 +131,7 @@ public abstract class Serializable<TSelf> : ISerializable, IEquivalence, ICanClo
 			return false;
 		}
 
-		// The tolerance argument is not passed on here; the comparison follows the provider's own
-		// rules.
-		return _fieldProvider.AreValuesEquivalent(this, otherTyped);
+		return _fieldProvider.AreValuesEquivalent(this, otherTyped, tolerance);
 	}
 
 	OblaRo.Data.DataObjectType ISerializable.Type => _fieldProvider.SerializingType;

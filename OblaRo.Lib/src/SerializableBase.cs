@@ -50,7 +50,7 @@ public abstract class SerializableBase<TSelf> : ConstructibleBase<TSelf>, ISeria
 	/// </summary>
 	public override bool IsEquivalent(object? other, Tolerance tolerance)
 	{
-		return other is TSelf otherTyped && _fieldProvider.AreValuesEquivalent(this, otherTyped);
+		return other is TSelf otherTyped && _fieldProvider.AreValuesEquivalent(this, otherTyped, tolerance);
 	}
 
 	/// <summary>

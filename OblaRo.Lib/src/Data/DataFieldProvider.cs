@@ -30,7 +30,7 @@ public class DataFieldProvider(Type type, DataObjectType serializingType, Action
 		}
 	}
 
-	public bool AreValuesEquivalent(ISerializable? x, ISerializable? y)
+	public bool AreValuesEquivalent(ISerializable? x, ISerializable? y, Tolerance tolerance)
 	{
 		// Two nulls count as not equivalent here, unlike reference equality.
 		if (x is null || y is null) { return false; }
@@ -41,7 +41,7 @@ public class DataFieldProvider(Type type, DataObjectType serializingType, Action
 		{
 			var xValue = f.GetValue(x);
 			var yValue = f.GetValue(y);
-			if (xValue.TryCheckEquivalence(yValue, out var areEquivalent))
+			if (xValue.TryCheckEquivalence(yValue, tolerance, out var areEquivalent))
 			{
 				if (!areEquivalent) { return false; }
 			}

@@ -11,9 +11,9 @@ public interface IDataFieldProvider
     void CopyValues(ISerializable source, ISerializable destination, bool deepCopy, bool doNotSetPrimaryKey = false);
 
     /// <summary>
-    /// Compares the two objects field by field.
+    /// Compares the two objects field by field, numbers within the given tolerance.
     /// </summary>
-    bool AreValuesEquivalent(ISerializable x, ISerializable y);
+    bool AreValuesEquivalent(ISerializable x, ISerializable y, Tolerance tolerance);
 
     IReadOnlyArray<DataField> Fields { get; }
 

@@ -1,5 +1,6 @@
 using OblaRo;
 using OblaRo.Extensions;
+using OblaRo.Graphics.Effects;
 using Xunit;
 
 namespace OblaRo.Tests.Foundation;
@@ -74,5 +75,15 @@ public class ToleranceTests
     {
         Assert.Equal(expected, value.Constrain(min, max));
         Assert.Equal(expected == value, value.IsBetween(min, max));
+    }
+
+    [Fact]
+    public void Serialized_values_match_within_the_tolerance_given()
+    {
+        var shadow = new DropShadowEffect();
+        var wider = shadow.Clone();
+        ((ISerializable)wider).DataFields.First(f => f.Name == nameof(DropShadowEffect.BlurRadius)).SetValue(wider, shadow.BlurRadius + 0.05f);
+
+        Assert.True(shadow.IsEquivalent(wider, Tolerance.Offset(0.1f)));
     }
 }
