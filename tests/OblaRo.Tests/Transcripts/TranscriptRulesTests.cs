@@ -63,4 +63,15 @@ public class TranscriptRulesTests
         Assert.All(arcs.Where(p => p[0] == "2"), p => Assert.Equal("0.69314718", p[4]));
         Assert.Contains(arcs, p => p[0] == "4" && p[2] == Metasentence.OovTerm);
     }
+
+    [Fact]
+    public void A_stopped_worker_is_not_running()
+    {
+        // A plain process stands in for the recognizer; it ends when its input closes.
+        var worker = new KaldiWorker("", "", "/bin/cat", null!);
+        worker.Stop();
+
+        Assert.False(worker.IsRunning);
+    }
+
 }

@@ -31,7 +31,7 @@ public sealed class KaldiWorker : IDisposable
     /// <summary>
     /// False as soon as Stop has begun, even while the process is still exiting.
     /// </summary>
-    public bool IsRunning => !_proc.HasExited && !_finished;
+    public bool IsRunning => !_finished && !_proc.HasExited;
 
     public bool HasError => _error != null;
 
