@@ -1,7 +1,9 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using OblaRo.Models;
 using OblaRo.Transcripts;
 using OblaRo.Transcripts.Gentle;
+using OblaRo.ViewModels.Designations;
 using Xunit;
 
 namespace OblaRo.Tests.Transcripts;
@@ -74,4 +76,15 @@ public class TranscriptRulesTests
         Assert.False(worker.IsRunning);
     }
 
+    [Fact]
+    public async Task A_complete_transcript_gives_no_words_past_its_last()
+    {
+        var segment = new DepositionSegment(null!);
+        segment.Limit = segment.CreateLimit();
+        segment.Limit.StopTime = TimeSpan.FromSeconds(2);
+        var transcription = new AutoSyncTranscription(segment);
+        transcription.AddRemark(new TranscribedRemark(new OblaRo.Models.TranscribedWord("Yes", new TimeRange(TimeSpan.Zero, TimeSpan.FromSeconds(2)))));
+
+        Assert.Empty(await transcription.GetWordsAsync(5, 3));
+    }
 }

@@ -91,10 +91,10 @@ public class AutoSyncTranscription
         break;
     }
 
-    // Clamps to what arrived: start 5, count 10 with 8 words gives 3 words.
+    // Clamps to what arrived: start 5, count 10 with 8 words gives 3 words, start 9 gives none.
     var remainingCount = Math.Max(0, Math.Min(count, words.Count - startIndex));
 
-    return words.GetRange(startIndex, remainingCount);
+    return words.GetRange(Math.Min(startIndex, words.Count), remainingCount);
   }
 
   public List<TranscribedRemark> GetRemarks()
