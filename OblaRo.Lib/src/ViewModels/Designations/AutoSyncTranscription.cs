@@ -36,8 +36,12 @@ public class AutoSyncTranscription
     {
       cancellationToken.ThrowIfCancellationRequested();
 
+      bool isComplete;
       using (TimedLocker.Lock(_remarksLock))
       {
+        // Read with the remarks: AddRemark stores a remark before it moves Current, so a
+        // transcript seen complete here already holds its last remark.
+        isComplete = IsComplete;
         remark = null;
         if (_remarks.Count > 0 && _remarks.Count > index + 1)
         {
@@ -49,7 +53,7 @@ public class AutoSyncTranscription
         yield return remark;
       else
       {
-        if (IsComplete)
+        if (isComplete)
           break;
 
         remark = null;
