@@ -221,12 +221,12 @@ public class WindowsFilesystemItem : FilesystemItem<WindowsFilesystemItem>, IWpf
 
 			do
 			{
+				// Each item is fetched one at a time; a failing fetch ends the load with its error,
+				// while a failing item is skipped by the empty catch and enumeration continues.
+				Marshal.ThrowExceptionForHR(objEnum.Next(1, ref itemPIDL, ref fetched));
+
 				try
 				{
-					// Each item is fetched one at a time; a failing item is skipped by the empty
-					// catch and enumeration continues.
-					Marshal.ThrowExceptionForHR(objEnum.Next(1, ref itemPIDL, ref fetched));
-
 					// S_FALSE indicates that we've hit the end of the list, even if our HR check above indicated success.
 					if (fetched != 1 || itemPIDL == IntPtr.Zero)
 						break;
