@@ -348,7 +348,13 @@ public class WindowsFilesystemItem : FilesystemItem<WindowsFilesystemItem>, IWpf
 			SortClass = 1100;
 		}
 
-		HasSubfolder = isRoot || (isFolder && Directory.EnumerateDirectories(pathStr).Any());
+		try
+		{
+			HasSubfolder = isRoot || (isFolder && Directory.EnumerateDirectories(pathStr).Any());
+		}
+		catch (UnauthorizedAccessException)
+		{
+		}
 
 		// File or directory-specific properties.
 		var fileInfoCache = isFile ? new FileInfo(pathStr) : null;
