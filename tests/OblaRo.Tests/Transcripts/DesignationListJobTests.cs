@@ -4,11 +4,13 @@ using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Data;
 using OblaRo.IO.Import;
+using OblaRo.Messaging;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Transcripts;
 using OblaRo.Tests.Jobs;
+using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
 using Xunit;
@@ -18,7 +20,8 @@ namespace OblaRo.Tests.Transcripts;
 /// <summary>
 /// The transcript and designation-list jobs, one each, through the commands, toolkit and view models
 /// the program registers, on a case the New Case command makes and a transcript imported from text:
-/// the text import, a list split, overlaps removed, a line's timecode set.
+/// the text import, a list split, overlaps removed, a line's timecode set, the transcript viewer
+/// following the selection.
 /// </summary>
 [Collection(nameof(MvxContainer))]
 public class DesignationListJobTests : IAsyncLifetime
@@ -171,5 +174,24 @@ public class DesignationListJobTests : IAsyncLifetime
         Assert.Equal(new TimeRange(TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10)), lines[2].SyncInfo.VideoTimeRange);
         Assert.Equal(new TimeRange(TimeSpan.FromSeconds(40), TimeSpan.FromSeconds(40)), lines[20].SyncInfo.VideoTimeRange);
         Assert.Equal(TimeSpan.FromSeconds(40), lines[30].SyncInfo.VideoTimeRange.Begin);
+    }
+
+    [Fact]
+    public async Task The_transcript_viewer_loads_a_selected_deposition_after_a_selection_made_with_no_case_open()
+    {
+        var viewer = (TranscriptViewerViewModel)_host.Container.Resolve<ITranscriptViewerViewModel>();
+        var deposition = await ImportTranscript();
+        _case.Dispose();
+        await _host.App.Object.Case.CloseCase();
+        // The media bar's selection empties as the case closes.
+        _host.App.Object.AppMessenger.Send(new RecordSelectionChangedMessage(ReadOnlyArray<IRecord>.Empty));
+        Assert.True(await _host.App.Object.Case.OpenCase(Path.Combine(_host.Folder, "smith"), new ExecutionStatus()));
+        Assert.True(_host.App.Object.Case.TryHold(out _case!));
+
+        _host.App.Object.AppMessenger.Send(new RecordSelectionChangedMessage(deposition.AsReadOnlyArrayOf<IRecord>()));
+
+        for (var i = 0; i < 250 && viewer.SelectedDeposition is null; i++)
+            await Task.Delay(20);
+        Assert.Equal(deposition.AutoId, viewer.SelectedDeposition?.AutoId);
     }
 }

@@ -1774,6 +1774,13 @@ namespace OblaRo.ViewModels.Designations
 
 		private async Task LoadSelectedRecord(ICaseRecord record = null)
 		{
+			if (!ViewModelContext.Case.TryHold(out var caseContext))
+				return;
+
+			using var _1 = caseContext;
+
+			using var repo = await caseContext.Repository.OpenRead();
+
 			using (TimedLocker.Lock(SyncLock))
 			{
 				// While this flag is set, RefreshHighlightedLines returns early. The setter
@@ -1784,13 +1791,6 @@ namespace OblaRo.ViewModels.Designations
 
 				_isUpdatingSelection = true;
 			}
-
-			if (!ViewModelContext.Case.TryHold(out var caseContext))
-				return;
-
-			using var _1 = caseContext;
-
-			using var repo = await caseContext.Repository.OpenRead();
 
 			try
 			{
