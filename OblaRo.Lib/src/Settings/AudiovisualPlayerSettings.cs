@@ -99,14 +99,15 @@ namespace OblaRo.Settings
 		}
 
 		/// <summary>
-		/// HardwareDecoder is not added here, so only the two renderers are serialized by these
-		/// fields.
+		/// The decoder and the two renderers are serialized by these fields; data without one of
+		/// them keeps the current value.
 		/// </summary>
 		protected override void FillSerializableFields(IDataFields fields)
 		{
 			base.FillSerializableFields(fields);
 			
 			fields.ForType<AudiovisualPlayerSettings>()
+				.Add(nameof(HardwareDecoder), r => r.HardwareDecoder, (r, v) => r.HardwareDecoder = v)
 				.Add(nameof(VideoRenderer), r => r.VideoRenderer, (r, v) => r.VideoRenderer = v)
 				.Add(nameof(AudioRenderer), r => r.AudioRenderer, (r, v) => r.AudioRenderer = v);
 		}

@@ -70,6 +70,20 @@ public class SettingsTests : IDisposable
     }
 
     /// <summary>
+    /// The player's chosen hardware decoder is written by the settings serializer and read back.
+    /// </summary>
+    [Fact]
+    public void A_player_keeps_its_hardware_decoder_through_the_settings_serializer()
+    {
+        var serializer = new SettingsSerializer();
+        var saved = new LavPlayerSettings { HardwareDecoder = "HWAccel_CUDA" };
+
+        var loaded = serializer.DeserializeObject<LavPlayerSettings>(serializer.Serialize(saved));
+
+        Assert.Equal("HWAccel_CUDA", loaded.HardwareDecoder);
+    }
+
+    /// <summary>
     /// A preferences file that is not XML leaves the settings as they were.
     /// </summary>
     [Fact]
