@@ -453,8 +453,8 @@ namespace OblaRo.Settings
         }
 
         /// <summary>
-        /// Not every property is copied. The transcript size list and the selected split name
-        /// options are left as they are in the destination.
+        /// Not every property is copied. The transcript size list is left as it is in the
+        /// destination, and the split name options are copied unselected.
         /// </summary>
         public override void CopyTo(DesignationSettings destination, bool deepCopy = false)
         {
@@ -492,9 +492,9 @@ namespace OblaRo.Settings
             DesignationEditorWaveformSettings.CopyTo(destination.DesignationEditorWaveformSettings, deepCopy);
             TranscriptSyncherWaveformSettings.CopyTo(destination.TranscriptSyncherWaveformSettings, deepCopy);
 
-            // This rebuilds the destination's own split name options from its existing names and
-            // values, passing false for each one. The source's options are not copied.
-            var options = destination.DesignationScriptSplitNameFormats.GetOptions().SelectToReadOnly(o => Option.Create(o.Name, o.Value, false));
+            // The destination gets new split name options with this instance's names and values,
+            // passing false for each one.
+            var options = DesignationScriptSplitNameFormats.GetOptions().SelectToReadOnly(o => Option.Create(o.Name, o.Value, false));
 
             destination.DesignationScriptSplitNameFormats.SetItems(options);
 

@@ -140,6 +140,21 @@ public class SettingsTests : IDisposable
     }
 
     /// <summary>
+    /// A copy of the designation settings offers the split name formats the original offers.
+    /// </summary>
+    [Fact]
+    public void A_copy_of_the_designation_settings_offers_the_originals_split_name_formats()
+    {
+        var designations = new DesignationSettings();
+        designations.SetDefaults();
+        designations.DesignationScriptSplitNameFormats.SetItems(ReadOnlyArray.AsReadOnlyArray(new[] { Option.Create("[LN] [BPG]:[BLN]") }));
+
+        var copy = designations.Clone();
+
+        Assert.Equal(["[LN] [BPG]:[BLN]"], copy.DesignationScriptSplitNameFormats.GetOptions().Select(o => o.Value));
+    }
+
+    /// <summary>
     /// A delimiter picked on a copy of the export settings is the copy's, not the original's.
     /// </summary>
     [Fact]
