@@ -171,7 +171,7 @@ public class ImageStamperSettings : Settings<ImageStamperSettings>
 
     /// <summary>
     /// Copies the three scalar settings, then replaces the destination's palette and templates with
-    /// this instance's current contents.
+    /// this instance's current contents; a deep copy gives the destination its own templates.
     /// </summary>
     public override void CopyTo(ImageStamperSettings destination, bool deepCopy = false)
     {
@@ -180,9 +180,17 @@ public class ImageStamperSettings : Settings<ImageStamperSettings>
         destination.RasterizeDpi = RasterizeDpi;
 
         // Both collections on the destination are get-only, so their contents are overwritten in
-        // place; the items are passed as they stand.
+        // place. The colours are passed as they stand, and so are the templates unless deepCopy
+        // asks for a full copy of each one, its position included.
         destination.Colors.SetItems(Colors.ReadOnly);
-        destination.ExhibitStickerTemplates.SetItems(ExhibitStickerTemplates.ReadOnly);
+        destination.ExhibitStickerTemplates.SetItems(!deepCopy ? ExhibitStickerTemplates.ReadOnly :
+            ExhibitStickerTemplates.ReadOnly.SelectToReadOnly(Option<ExhibitStickerSettings>? (o) =>
+            {
+                if (o is null) return null;
+                var template = new ExhibitStickerSettings();
+                o.Value.CopyTo(template, true, true);
+                return Option.Create(o.Name, template, o.IsSelected);
+            }));
     }
 
     // ReSharper disable InconsistentNaming

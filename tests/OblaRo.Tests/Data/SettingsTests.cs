@@ -155,6 +155,21 @@ public class SettingsTests : IDisposable
     }
 
     /// <summary>
+    /// A sticker template edited on a deep copy of the image stamper settings leaves the
+    /// original's template as it was.
+    /// </summary>
+    [Fact]
+    public void A_template_edited_on_a_deep_copy_of_the_image_stamper_settings_is_the_copys()
+    {
+        var stamper = new ImageStamperSettings();
+        var copy = stamper.Clone(true);
+
+        copy.ExhibitStickerTemplates[0]!.Value.Size = new OblaRo.Spatial.Size(60, 40);
+
+        Assert.Equal(new OblaRo.Spatial.Size(100, 80), stamper.ExhibitStickerTemplates[0]!.Value.Size);
+    }
+
+    /// <summary>
     /// A delimiter picked on a copy of the export settings is the copy's, not the original's.
     /// </summary>
     [Fact]
