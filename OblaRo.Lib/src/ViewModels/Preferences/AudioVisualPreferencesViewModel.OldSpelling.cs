@@ -258,9 +258,8 @@ namespace OblaRo.ViewModels.Preferences
             // whenever the system reports no outputs.
             var audioOutputs = SystemInfo.AudioOutputs.Select(o => Option.Create(o.DisplayName, o.Id)).Prepend(Option.Create("Default", (Action<string>)null, null)).ToReadOnly();
             AudioOutputs.SetItems(audioOutputs);
-            // The saved audio output is not restored; the first entry is always selected after a
-            // reload.
-            SelectedAudioOutput = audioOutputs.FirstOrDefault();
+            // The saved audio output is selected again; when it is not listed, the first entry is.
+            SelectedAudioOutput = audioOutputs.FirstOrDefault(o => o.Value == audioVisualSettings.PlayerSettings?.AudioRenderer) ?? audioOutputs.FirstOrDefault();
 
             // Options are deep clones, so edits in the pane do not touch the stored option
             // templates until SaveChanges assigns them.
@@ -354,8 +353,8 @@ namespace OblaRo.ViewModels.Preferences
             audioVisualSettings.CueStep = TimeSpan.FromSeconds(this.CueStep);
             audioVisualSettings.ResumePlaybackAfterCueStep = this.ResumePlaybackAfterCueStep;
 
-            // Decoder and renderer choices are written back only when extended playback is on;
-            // otherwise a new native player setting replaces the selection.
+            // Decoder, renderer and audio output choices are written back only when extended
+            // playback is on; otherwise a new native player setting replaces the selection.
             if (this.ExtendedPlaybackSupport)
             {
                 var playbackSettings = this.SelectedPlaybackEngine?.Value;
@@ -365,6 +364,7 @@ namespace OblaRo.ViewModels.Preferences
                     var activeHardwareDecoders = this.HardwareDecoders.Where(d => d.IsSelected).SelectToArray(d => d.Value).AsReadOnlyArray();
                     playbackSettings.HardwareDecoders = activeHardwareDecoders;
                     playbackSettings.VideoRenderer = this.SelectedVideoRenderer?.Value;
+                    playbackSettings.AudioRenderer = this.SelectedAudioOutput?.Value;
                 }
 
                 // Assigned even when nothing is selected, which leaves the player settings null.
