@@ -56,9 +56,9 @@ namespace OblaRo.Windows.Services
         {
             if (theme != null)
             {
-                // Loads the theme assembly from the Libraries folder relative to the working
-                // directory, so the pack URI below can resolve into it.
-                var assembly = Assembly.LoadFrom(Path.Combine("Libraries", "OblaRo.Windows.Themes.dll"));
+                // Loads the theme assembly from the Libraries folder of the install folder (the
+                // running assembly's folder), so the pack URI below can resolve into it.
+                var assembly = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Libraries", "OblaRo.Windows.Themes.dll"));
                 var uri      = "/OblaRo.Windows.Themes;component/" + theme + "/Theme.xaml";
                 var rd       = Application.LoadComponent(new Uri(uri, UriKind.Relative)) as ResourceDictionary;
                 return rd;

@@ -32,7 +32,9 @@ namespace OblaRo.Services
             if (theme is null)
                 return null;
 
-            Assembly.LoadFrom(Path.Combine("OblaRo_Wpf.dll"));
+            // Resolved against the install folder (the running assembly's folder), not the working
+            // directory.
+            Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "OblaRo_Wpf.dll"));
             return Application.LoadComponent(new Uri("/OblaRo_Wpf;component/Resources/Themes/" + theme + ".xaml", UriKind.Relative)) as ResourceDictionary;
         }
 
