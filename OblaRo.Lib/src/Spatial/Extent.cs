@@ -482,8 +482,8 @@ namespace OblaRo.Spatial
 			Guard.IsNotNullOrEmpty(bounds, nameof(bounds));
 
 			// Without aspect the result is bounds itself. With it, the size is scaled by the
-			// smaller of the two axis ratios and offset from this extent's own top-left by half
-			// the unused space. For example, 10 x 5 into 20 x 20 scales by 2 to 20 x 10, offset by
+			// smaller of the two axis ratios and offset from the bounds' top-left by half the
+			// unused space. For example, 10 x 5 into 20 x 20 scales by 2 to 20 x 10, offset by
 			// 0,5.
 			if (!maintainAspectRatio)
 			{
@@ -497,7 +497,7 @@ namespace OblaRo.Spatial
 			Vector newInset = new Vector((bounds.Width - (Width * ratio)) / 2f, (bounds.Height - (Height * ratio)) / 2f);
 
 			// Move and resize boundary.
-			return new Extent(X + newInset.X, Y + newInset.Y, Width * ratio, Height * ratio);
+			return new Extent(bounds.X + newInset.X, bounds.Y + newInset.Y, Width * ratio, Height * ratio);
 		}
 
 		/// <summary>

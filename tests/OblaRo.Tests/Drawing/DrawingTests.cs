@@ -278,6 +278,17 @@ public class TimelineSeekTests
     }
 }
 
+public class SpatialTests
+{
+    [Fact]
+    public void AnExtentFittedWithItsAspectIsCentredInBoundsAwayFromTheOrigin()
+    {
+        var fitted = new Extent(0, 0, 10, 5).FitWithinBounds(new Extent(100, 100, 20, 20), true);
+
+        Assert.Equal(new Extent(100, 105, 20, 10), fitted);
+    }
+}
+
 /// <summary>
 /// An object of any interface whose members answer with empty values: a size of 1920 by 1080 for
 /// the canvas, default values for other value types, and another such object for interfaces.
