@@ -251,11 +251,10 @@ namespace OblaRo.Spatial
 			// The result has unit length before the cast.
 			var x = Math.Cos(angleClockwiseFromEast.Radians);
 			var y = Math.Sin(angleClockwiseFromEast.Radians);
-			// Inverting negates both components, which points the vector the opposite way, the
-			// same as adding 180 degrees. For example, 0 degrees gives (-1, 0) instead of (1, 0).
+			// Inverting negates the y component, which turns the angle counter-clockwise from east.
+			// For example, 90 degrees gives (0, -1) instead of (0, 1), and 0 degrees stays (1, 0).
 			if (invertDirection)
 			{
-				x *= -1;
 				y *= -1;
 			}
 			return new((float)x, (float)y);

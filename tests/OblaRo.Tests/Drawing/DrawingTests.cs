@@ -287,6 +287,17 @@ public class SpatialTests
 
         Assert.Equal(new Extent(100, 105, 20, 10), fitted);
     }
+
+    [Fact]
+    public void AnInvertedAngleTurnsCounterClockwiseFromEast()
+    {
+        var east = Vector.FromAngle(new Angle(0), invertDirection: true);
+        var north = Vector.FromAngle(new Angle(90), invertDirection: true);
+
+        Assert.Equal((1f, 0f), (east.X, east.Y));
+        Assert.Equal(0f, north.X, 5);
+        Assert.Equal(-1f, north.Y, 5);
+    }
 }
 
 /// <summary>
