@@ -267,6 +267,20 @@ public class TimelineSeekTests
     }
 
     [Fact]
+    public async Task ContinuousSeekingWithTheDefaultIntervalKeepsMovingThePosition()
+    {
+        var timeline = new OblaRo.Graphics.Animation.Timeline(true, new TimeRange(TimeSpan.Zero, TimeSpan.FromSeconds(10)));
+
+        await timeline.ContinuouslySeek(4);
+        var deadline = DateTime.Now.AddSeconds(1);
+        while (timeline.Position < TimeSpan.FromSeconds(0.5) && DateTime.Now < deadline)
+            await Task.Delay(10);
+        await timeline.Pause();
+
+        Assert.True(timeline.Position >= TimeSpan.FromSeconds(0.5), $"Position {timeline.Position}");
+    }
+
+    [Fact]
     public void PausedStatesWhosePositionsDifferWithinTheToleranceAreEquivalent()
     {
         var at = TimeSpan.FromSeconds(5);

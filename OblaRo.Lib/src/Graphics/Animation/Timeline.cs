@@ -418,7 +418,7 @@ public class Timeline : ConstructibleObject<Timeline>, ITimeline
     private bool _canPause;
     private bool _canSeekForward;
     private bool _canSeekBackward;
-    private float _continuousSeekInterval;
+    private float _continuousSeekInterval = 1f / 60;
     private float _playbackRate = 1;
     private TimeRange _totalRange;
     private TimeSpan _position = default;
