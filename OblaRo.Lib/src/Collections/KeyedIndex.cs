@@ -8,7 +8,8 @@ namespace OblaRo.Collections
         public KeyedIndex( KeyGenerator<T, TKey> keyGenerator, IndexedList<T> list ) : base( list )
         {
             this.KeyGenerator = keyGenerator;
-            KeyMap = new SortedDictionary<TKey, List<KeyMapEntry>>();
+            // Keys that KeyEqualityComparer deems equal share one entry; others keep their order.
+            KeyMap = new SortedDictionary<TKey, List<KeyMapEntry>>( Comparer<TKey>.Create( ( x, y ) => KeyEqualityComparer.Equals( x, y ) ? 0 : x.CompareTo( y ) ) );
         }
 
         public virtual bool KeysMatch( T x, T y )
@@ -111,7 +112,7 @@ namespace OblaRo.Collections
 
             Guard.IsBetween( 0, allItems.Count, index, nameof( index ) );
 
-            SortedDictionary<TKey, List<KeyMapEntry>> map = new SortedDictionary<TKey, List<KeyMapEntry>>();
+            SortedDictionary<TKey, List<KeyMapEntry>> map = new SortedDictionary<TKey, List<KeyMapEntry>>( KeyMap.Comparer );
             List<T> newList = new List<T>( allItems );
             List<T> retList = new List<T>();
 

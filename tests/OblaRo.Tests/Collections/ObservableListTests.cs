@@ -86,6 +86,18 @@ public class ObservableListTests
     }
 
     [Fact]
+    public void A_keyed_list_with_a_case_blind_comparer_finds_and_refuses_a_key_in_other_case()
+    {
+        var list = new ObservableList<string>(l => new KeyedIndex<string, string>((string s, out string k) => (k = s) != null, l) { KeyEqualityComparer = StringComparer.OrdinalIgnoreCase });
+        list.Add("Apple");
+        list.AddRange(ReadOnlyArray.Create("apple", "Pear"));
+        var index = (KeyedIndex<string, string>)list.Index;
+
+        Assert.Equal(new[] { "Apple", "Pear" }, list.ReadOnly);
+        Assert.Equal(new[] { "Apple" }, index.FindByKey("APPLE"));
+    }
+
+    [Fact]
     public void Notifications_are_held_while_suspended_and_raised_once_per_property()
     {
         var list = new ObservableList<int>();
