@@ -53,9 +53,9 @@ namespace OblaRo.Reporting
         public void Copy(CRELine O)
         {
             DepoLine = O.DepoLine;
-            // Shares the flag array rather than copying it, so setting a highlighter on either
-            // line shows on both.
-            HighlighterFlags = O.HighlighterFlags;
+            // Copies the flag array, so setting a highlighter on either line leaves the other as
+            // it was.
+            HighlighterFlags = (bool[])O.HighlighterFlags.Clone();
         }
 
         /// <summary>

@@ -77,3 +77,19 @@ public class ReportJobTests : OpenCaseTests
             scenes.Select(s => string.Join("|", new[] { "barcode", "source", "designation", "highlighter" }.Select(a => (string?)s.Attribute(a)))));
     }
 }
+
+public class ReportLineTests
+{
+    [Fact]
+    public void A_highlighter_set_on_a_copied_line_leaves_the_original_unmarked()
+    {
+        var line = new CRELine(new COCXmlDepoLine { Page = 1, Line = 2, Prefix = "Q.", Text = "Where were you?" });
+        var copy = new CRELine(line);
+
+        copy.SetHighlighterFlag(1, true);
+
+        var doc = new System.Xml.XmlDocument();
+        Assert.False(((System.Xml.XmlElement)line.ToXmlNode(doc)).HasAttribute("h1"));
+        Assert.Equal("true", ((System.Xml.XmlElement)copy.ToXmlNode(doc)).GetAttribute("h1"));
+    }
+}
