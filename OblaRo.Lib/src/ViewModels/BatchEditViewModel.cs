@@ -242,7 +242,14 @@ public class BatchEditViewModel : CaseScopedDialogViewModel, IBatchEditViewModel
         // marks that there are more items.
         var exampleItems = items.Take(3).ToArray();
         string exampleText = string.Empty;
-        exampleText = string.Join(", ", exampleItems.Select(t => EditValue(Field?.GetValue(t)?.ToString(), ref updateNumber)).Where(t => !string.IsNullOrWhiteSpace(t)));
+        try
+        {
+            exampleText = string.Join(", ", exampleItems.Select(t => EditValue(Field?.GetValue(t)?.ToString(), ref updateNumber)).Where(t => !string.IsNullOrWhiteSpace(t)));
+        }
+        catch (ArgumentException)
+        {
+            // A find text that is not a valid pattern gives no example.
+        }
         if (Items?.Count > 3 && !string.IsNullOrWhiteSpace(exampleText))
         {
             exampleText += "...";

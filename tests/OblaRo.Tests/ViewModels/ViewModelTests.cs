@@ -171,6 +171,34 @@ public class ViewModelTests
         Assert.Same(dialog.Lines[1], dialog.TranscriptTopLine);
     }
 
+    /// <summary>
+    /// The Edit Names dialog the Edit command opens for several records, in Replace Text mode.
+    /// </summary>
+    private static (BatchEditViewModel Dialog, Document[] Records) BatchEditNames(params string[] names)
+    {
+        var (context, app, _) = Context();
+        app.Setup(a => a.MainThreadDispatcher).Returns(Mock.Of<IMainThreadDispatcher>(d => d.IsSynchronized));
+        var data = new Mock<OblaRo.Data.IDataContext> { DefaultValue = DefaultValue.Mock }.Object;
+        var records = names.Select(n => new Document(data) { Name = n }).ToArray();
+        var dialog = new BatchEditViewModel(Mock.Of<ICaseContext>(), context)
+            { Items = records.ToReadOnly<object>(), Field = (OblaRo.Data.IValueProvider<string>)OblaRo.Data.DataFieldsExtensions.Find(records[0].DataFields, "Name")! };
+        Show(dialog);
+        dialog.SelectedEditMode = dialog.EditModes.Single(m => m.Value == BatchEditMode.ReplaceText);
+        return (dialog, records);
+    }
+
+    [Fact]
+    public void Batch_edit_preview_of_a_find_text_that_is_no_pattern_shows_no_example_instead_of_throwing()
+    {
+        var (dialog, _) = BatchEditNames("Contract [draft]", "Letter [draft]");
+        dialog.ReplaceTextFind = "draft";
+        Assert.Equal("Contract [], Letter []", dialog.ExampleText);
+
+        dialog.ReplaceTextFind = "[draft";
+
+        Assert.Equal("", dialog.ExampleText);
+    }
+
     [Fact]
     public void Prompts_flag_a_number_or_a_count_of_seconds_too_large_to_hold_instead_of_throwing()
     {
