@@ -279,12 +279,13 @@ public class BatchEditViewModel : CaseScopedDialogViewModel, IBatchEditViewModel
                 if (!string.IsNullOrEmpty(ReplaceTextFind))
                 {
                     var regexOptions = IsReplaceCaseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase;
-                    // The first-instance path uses plain ordinal matching and ignores
+                    var comparison = IsReplaceCaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+                    // The first-instance path uses plain ordinal matching, ignoring case unless
                     // IsReplaceCaseSensitive; other cases use the find text as a regex pattern.
-                    if (OnlyReplaceFirstInstance && value.Contains(ReplaceTextFind) && ReplaceTextFind.Length > 0)
+                    if (OnlyReplaceFirstInstance && value.IndexOf(ReplaceTextFind, comparison) >= 0 && ReplaceTextFind.Length > 0)
                     {
                         var valueLength = value.Length;
-                        var index = value.IndexOf(ReplaceTextFind);
+                        var index = value.IndexOf(ReplaceTextFind, comparison);
                         var findLength = ReplaceTextFind.Length;
                         var prefixPart = value.Substring(0, index);
                         // Skip past the matched text, e.g. "abcabc" with find "b" gives prefix "a"

@@ -200,6 +200,19 @@ public class ViewModelTests
     }
 
     [Fact]
+    public async Task Batch_edit_replacing_only_the_first_instance_ignoring_case_replaces_only_the_first()
+    {
+        var (dialog, records) = BatchEditNames("Exhibit A, exhibit B");
+        dialog.OnlyReplaceFirstInstance = true;
+        dialog.ReplaceTextFind = "EXHIBIT";
+        dialog.ReplaceTextReplacement = "Ex.";
+
+        Assert.True(await dialog.TryClose(DialogResult.Yes));
+
+        Assert.Equal("Ex. A, exhibit B", records[0].Name);
+    }
+
+    [Fact]
     public void Prompts_flag_a_number_or_a_count_of_seconds_too_large_to_hold_instead_of_throwing()
     {
         var (context, _, _) = Context();
