@@ -17,6 +17,7 @@ using OblaRo.Tests.Jobs;
 using OblaRo.Threading;
 using OblaRo.Utils;
 using OblaRo.ViewModels;
+using OblaRo.ViewModels.Diagnostics;
 using OblaRo.ViewModels.Preferences;
 using Xunit;
 
@@ -215,6 +216,25 @@ public sealed class ShowDiagnosticsJobTests
         var panes = XElement.Load(path).Descendants("contentPane").Select(p => (string?)p.Attribute("serializationId"));
         Assert.Contains("Diagnostics.TasksViewModel", panes);
         Assert.Contains("Diagnostics.DisplaysViewModel", panes);
+    }
+
+    [Fact]
+    public async Task A_restore_asked_for_while_a_backup_is_being_made_leaves_the_backup_working()
+    {
+        await using var host = new CaseJobHost(typeof(INewCaseViewModel), typeof(ITextPromptDialogViewModel));
+        using var held = await host.NewCase("smith v jones");
+        var name = new TaskCompletionSource<DialogResult>();
+        var prompt = host.Answer(new Mock<ITextPromptDialogViewModel>().SetupAllProperties().Object);
+        Mock.Get(prompt).Setup(p => p.ShowDialog()).Returns(name.Task);
+        var backups = (DatabaseBackupViewModel)host.Container.Resolve<IDatabaseBackupViewModel>();
+
+        var creating = backups.CreateBackup();
+        await backups.RestoreSelectedBackup();
+
+        Assert.True(backups.IsWorking);
+        name.SetResult(DialogResult.Cancel);
+        await creating;
+        Assert.False(backups.IsWorking);
     }
 
     /// <summary>

@@ -102,17 +102,16 @@ namespace OblaRo.ViewModels.Diagnostics
             using (caseContext)
             {
                 bool refresh = false;
+                lock (SyncLock)
+                {
+                    // The IsWorking flag is shared with create and check, so only one of the
+                    // three runs at a time. A second request returns quietly instead of
+                    // waiting.
+                    if (IsWorking) return;
+                    IsWorking = true; // Mark "working" while the full task is processing
+                }
                 try
                 {
-                    lock (SyncLock)
-                    {
-                        // The IsWorking flag is shared with create and check, so only one of the
-                        // three runs at a time. A second request returns quietly instead of
-                        // waiting.
-                        if (IsWorking) return;
-                        IsWorking = true; // Mark "working" while the full task is processing
-                    }
-
                     // Don't restore while presenting because that may stop the presentation
                     if (NavigationService.Presentation.IsPresenting)
                     {
@@ -325,14 +324,13 @@ namespace OblaRo.ViewModels.Diagnostics
             }
             using (caseContext)
             {
+                lock (SyncLock)
+                {
+                    if (IsWorking) return;
+                    IsWorking = true; // Mark "working" while the full task is processing
+                }
                 try
                 {
-                    lock (SyncLock)
-                    {
-                        if (IsWorking) return;
-                        IsWorking = true; // Mark "working" while the full task is processing
-                    }
-    
                     ResetStatus();
                     Status = "Creating backup...";
     
@@ -453,14 +451,13 @@ namespace OblaRo.ViewModels.Diagnostics
         /// <returns>Task.</returns>
         public async Task CheckBackups()
         {
+            lock (SyncLock)
+            {
+                if (IsWorking) return;
+                IsWorking = true; // Mark "working" while the full task is processing
+            }
             try
             {
-                lock (SyncLock)
-                {
-                    if (IsWorking) return;
-                    IsWorking = true; // Mark "working" while the full task is processing
-                }
-
                 using (ExecutionToken token = CheckBackupsOp.CreateToken())
                 {
                     // The token is kept in a field so that OnViewDisappeared can cancel a running
