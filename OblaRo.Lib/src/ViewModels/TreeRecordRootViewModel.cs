@@ -45,6 +45,11 @@ public class TreeRecordRootViewModel : TreeRecordViewModel, ITreeRecordRootViewM
 	{
 		status.ThrowIfCancellationRequested();
 		status.Message = $"Loading {TreeContext.DisplayName}...";
+		// Captures the selected items before the children are cleared, then restores that
+		// selection once the new items are set.
+		var selected = Children
+			.SelectedDescendants
+			.SelectToReadOnlyWhereNotNull(d => d.Item);
 		Children.Clear();
 		RefreshSorter();
 		// Returns without loading if the case cannot be held; the hold is released in the finally
@@ -53,11 +58,6 @@ public class TreeRecordRootViewModel : TreeRecordViewModel, ITreeRecordRootViewM
 			return;
 		try
 		{
-			// Captures the selected items after the children were cleared, then restores that
-			// selection once the new items are set.
-			var selected = Children
-				.SelectedDescendants
-				.SelectToReadOnlyWhereNotNull(d => d.Item);
 			status.ThrowIfCancellationRequested();
 			// Reading and building children each take 45% of progress, then 95% marks selection
 			// restore and 100% completion.

@@ -76,4 +76,26 @@ public class MediaTreeJobTests : IAsyncLifetime
         await Poll.Until(() => contract.Children.Count == 2);
         Assert.Equal([1, 2], contract.Children.Select(n => ((Page)n.Item).BarcodeId));
     }
+
+    [Fact]
+    public async Task Reloading_the_documents_tree_keeps_the_selected_document_selected()
+    {
+        var data = _host.Container.Resolve<IDataContext>();
+        using (var repo = await _case.Repository.OpenReadWrite())
+        {
+            await repo.Insert(new[] { new Document(data) { Id = "EX-1", Name = "Contract" }, new Document(data) { Id = "EX-2", Name = "Letter" } });
+            await repo.CommitChanges();
+        }
+        var mediaBar = _host.Container.Resolve<IMediaBarViewModel>();
+        var tab = mediaBar.DocumentsTabModel;
+        Show(mediaBar);
+        Show(tab);
+        await Poll.Until(() => tab.TreeItems.Count == 2 && !tab.TreeRoot.IsChildrenLoading);
+        var letter = tab.TreeItems.Single(n => ((Document)n.Item).Id == "EX-2");
+        ((ITreeNodeList)tab.TreeItems).SetSelection(letter.AsReadOnlyArrayOf<ITreeNode>());
+
+        await tab.TreeRoot.Refresh();
+
+        Assert.Equal(["EX-2"], tab.TreeItems.SelectedDescendants.Select(n => ((Document)n.Item).Id));
+    }
 }
