@@ -1,13 +1,21 @@
+using Autofac;
+using Moq;
+using OblaRo.Collections;
 using OblaRo.Models;
 using OblaRo.Services;
+using OblaRo.Tests.Jobs;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.Designations;
 using Xunit;
 
 namespace OblaRo.Tests.Transcripts;
 
 /// <summary>
 /// Transcript jobs through the toolkit's own code: a transcript line's prefix read, a synced line
-/// placed in its segment's video by the segment's offset.
+/// placed in its segment's video by the segment's offset; the transcript editor's view model,
+/// made by the container as the program makes it, shifting pages and finding and replacing text.
 /// </summary>
+[Collection(nameof(MvxContainer))]
 public class TranscriptJobTests
 {
     [Theory]
@@ -46,5 +54,36 @@ public class TranscriptJobTests
         var line = new TranscriptLine { IsSynced = true, VideoStart = 2, VideoStop = 5 };
 
         Assert.Equal(inRange, line.IsInRange(TimeSpan.FromSeconds(seconds), segment));
+    }
+
+    /// <summary>
+    /// The transcript editor's view model from the host's container, holding the given texts as
+    /// lines of five-line pages from page 1 line 1; the shift prompt answers Yes to a shift of one.
+    /// </summary>
+    private static TranscriptViewModel Editor(CaseJobHost host, params string[] texts)
+    {
+        var prompt = host.Answer(new Mock<INumericPromptDialogViewModel>().SetupAllProperties().Object);
+        Mock.Get(prompt).Setup(p => p.ShowDialog()).ReturnsAsync(DialogResult.Yes);
+        var editor = (TranscriptViewModel)host.Container.Resolve<ITranscriptViewModel>();
+        var context = host.Container.Resolve<IViewModelContext>();
+        var deposition = new Deposition(null!);
+        editor.SetLines(texts.Select((text, i) => (ITranscriptLineViewModel)new TranscriptLineViewModel(deposition, context)
+        {
+            Item = new TranscriptLine { Page = i / 5 + 1, Line = i % 5 + 1, Index = i, Text = text },
+            LineIndex = i,
+        }).ToReadOnly());
+        return editor;
+    }
+
+    [Fact]
+    public async Task Shifting_the_page_numbers_of_a_one_page_transcript_forward_moves_it_to_page_two()
+    {
+        await using var host = new CaseJobHost(typeof(INumericPromptDialogViewModel));
+        var editor = Editor(host, "One.", "Two.", "Three.", "Four.", "Five.");
+
+        await editor.ShiftPageNumbersForward();
+
+        Assert.Equal(["2:01 One.", "2:02 Two.", "2:03 Three.", "2:04 Four.", "2:05 Five."],
+            editor.Lines.Select(l => $"{l.PageLine} {l.Item.Text}"));
     }
 }

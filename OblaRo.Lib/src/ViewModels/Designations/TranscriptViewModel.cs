@@ -548,13 +548,15 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
       previousPageLine = currentPageLine;
     }
 
+    // A transcript that never wraps to a new page is one page long, so its last line number is
+    // the page length.
     if (lineCountsByEnd.Count == 0)
     {
-      return 0;
+      return previousPageLine.Line;
     }
 
     // Picks the line number that most often closes a page. Ties go to whichever entry the
-    // aggregate keeps first, and a transcript that never wraps to a new page returns 0.
+    // aggregate keeps first.
     return lineCountsByEnd.Aggregate((x, y) => x.Value > y.Value ? x : y).Key;
   }
 
