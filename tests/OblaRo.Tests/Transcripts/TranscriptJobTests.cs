@@ -86,4 +86,18 @@ public class TranscriptJobTests
         Assert.Equal(["2:01 One.", "2:02 Two.", "2:03 Three.", "2:04 Four.", "2:05 Five."],
             editor.Lines.Select(l => $"{l.PageLine} {l.Item.Text}"));
     }
+
+    [Fact]
+    public async Task Replacing_a_match_over_two_lines_with_one_word_keeps_the_word_on_the_first_line()
+    {
+        await using var host = new CaseJobHost(typeof(INumericPromptDialogViewModel));
+        var editor = Editor(host, "Then I went to the", "store today.");
+        editor.SearchText = "the store";
+        editor.ReplaceText = "shop";
+        editor.FindAll();
+
+        editor.Replace();
+
+        Assert.Equal(["Then I went to shop", "today."], editor.Lines.Select(l => l.Item.Text));
+    }
 }

@@ -1087,7 +1087,8 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
         replaceSplit.Remove(replaceSplit.First());
       }
 
-      var last = replaceSplit.First();
+      // A one-word replacement has already gone to the first line, leaving no word to move.
+      var last = replaceSplit.FirstOrDefault();
 
       movedText = (movedText + " " + last);
 
