@@ -100,4 +100,17 @@ public class TranscriptJobTests
 
         Assert.Equal(["Then I went to shop", "today."], editor.Lines.Select(l => l.Item.Text));
     }
+
+    [Fact]
+    public async Task Replace_all_replaces_each_match_once_on_lines_holding_several()
+    {
+        await using var host = new CaseJobHost(typeof(INumericPromptDialogViewModel));
+        var editor = Editor(host, "The car and the truck and", "the bus and the train.");
+        editor.SearchText = "and the";
+        editor.ReplaceText = "or a";
+
+        editor.ReplaceAll();
+
+        Assert.Equal(["The car or a truck or", "a bus or a train."], editor.Lines.Select(l => l.Item.Text));
+    }
 }

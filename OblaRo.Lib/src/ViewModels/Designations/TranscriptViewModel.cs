@@ -915,7 +915,8 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
 
           setFirstActive = true;
         }
-        results.AddRange(line.MatchInfo.Matches);
+        // A match that runs over from the previous line is already listed there.
+        results.AddRange(line.MatchInfo.Matches.Where(m => m.Lines[0] == line));
       }
     }
 
@@ -1117,8 +1118,10 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
   {
     FindAll();
 
-    // Iterates over the read-only view while Replace removes each match from SearchResults.
-    foreach (var m in SearchResults.ReadOnly)
+    // Iterates over the read-only view while Replace removes each match from SearchResults. The
+    // last match is replaced first, so each replacement leaves the ranges of those still to come
+    // in place.
+    foreach (var m in SearchResults.ReadOnly.Reverse())
     {
       ActiveMatch = m;
 
