@@ -88,6 +88,21 @@ public class TranscriptJobTests
     }
 
     [Fact]
+    public async Task Find_previous_selects_the_match_before_the_active_one_on_its_line()
+    {
+        await using var host = new CaseJobHost(typeof(INumericPromptDialogViewModel));
+        var editor = Editor(host, "The car, the truck and the bus.", "And the train.");
+        editor.SearchText = "the";
+        editor.FindAll();
+        var matches = editor.Lines[0].MatchInfo.Matches;
+        editor.ActiveMatch = matches[1];
+
+        editor.FindPrevious();
+
+        Assert.Same(matches[0], editor.ActiveMatch);
+    }
+
+    [Fact]
     public async Task Replacing_a_match_over_two_lines_with_one_word_keeps_the_word_on_the_first_line()
     {
         await using var host = new CaseJobHost(typeof(INumericPromptDialogViewModel));

@@ -990,11 +990,11 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
 
         if (currentMatchIndex >= 0)
         {
-          // Within the starting line, the match after the active one comes next. That is the order
+          // Within the starting line, the match before the active one comes next. That is the order
           // of MatchInfo.Matches, not the text position.
-          if (currentMatchIndex < line.MatchInfo.Matches.Count - 1)
+          if (currentMatchIndex > 0)
           {
-            ActiveMatch = line.MatchInfo.Matches[currentMatchIndex + 1];
+            ActiveMatch = line.MatchInfo.Matches[currentMatchIndex - 1];
 
             return;
           }
