@@ -15,10 +15,11 @@ namespace OblaRo.Data;
 public abstract class SqlFileDatabase : FileDatabase
 {
     /// <summary>
-    /// Keys of records deleted through this instance, kept sorted so IsDeleted can binary-search
-    /// them. Read and written only under SyncLock.
+    /// Keys of records deleted through this instance, each with the transaction that deleted it.
+    /// A key hides its record only once that transaction has committed, so a delete rolled back,
+    /// as after a DELETE that threw, hides nothing. Read and written only under SyncLock.
     /// </summary>
-    private readonly List<RecordKey> _deleted = new();
+    private readonly Dictionary<RecordKey, Transaction> _deleted = new();
 
     protected SqlFileDatabase(string path, DatabaseSettings settings, IDataExpressionProvider expressions, IDataContext dataContext) : base(path, settings, expressions, dataContext)
     {
@@ -483,14 +484,13 @@ public abstract class SqlFileDatabase : FileDatabase
 
         Type recordType = source.RecordType;
         IReadOnlyArray<RecordKey> recordKeys = primaryKeys.SelectToReadOnly(k => RecordKey.Create(recordType, k));
-        // Keys are marked deleted before the SQL runs, so concurrent Select calls on this instance
-        // skip these records from this point on.
+        // Keys are marked deleted before the SQL runs, with their transaction. Select calls on this
+        // instance skip these records once that transaction has committed.
         using (TimedLocker.Lock(SyncLock))
         {
-            _deleted.AddRange(recordKeys);
-            // The sort must follow every AddRange. BinarySearch in IsDeleted gives wrong answers
-            // on an unsorted list.
-            _deleted.Sort();
+            // GetDb has refused any transaction that is not a Transaction.
+            foreach (RecordKey key in recordKeys)
+                _deleted[key] = (Transaction) transaction!;
         }
         
         using IDbCommand? typedCmd = txn.CreateCommand();
@@ -654,13 +654,14 @@ public abstract class SqlFileDatabase : FileDatabase
 
     protected bool IsDeleted(IRecord record)
     {
-        // only locking over the check of our simple array, no disk calls here
+        // only locking over the check of our simple dictionary, no disk calls here
         using (TimedLocker.Lock(SyncLock))
         {
-            // Records with an empty key are never reported as deleted.
+            // Records with an empty key are never reported as deleted, nor are records whose
+            // delete has not committed.
             RecordKey key = record.RecordKey;
             if (!key.IsEmpty)
-                return _deleted.BinarySearch(key) >= 0;
+                return _deleted.TryGetValue(key, out Transaction? txn) && txn.IsAnyCommitted;
         }
 
         return false;

@@ -87,6 +87,27 @@ public class CaseDatabaseTests : IDisposable
     }
 
     /// <summary>
+    /// A record whose delete was rolled back reads back in a later transaction.
+    /// </summary>
+    [Fact]
+    public void A_record_whose_delete_was_rolled_back_reads_back()
+    {
+        var contract = new Document(_context) { Id = "EX-1", Name = "Contract" };
+        using (var txn = _database.BeginTransaction(DatabaseAccess.ReadWrite))
+        {
+            _database.Insert(txn, _context.RecordSources.Documents, contract.AsReadOnlyArrayOf<IRecord>());
+            _database.CommitTransaction(txn);
+        }
+
+        using (var txn = _database.BeginTransaction(DatabaseAccess.ReadWrite))
+            _database.Delete(txn, _context.RecordSources.Documents, contract.AutoId.AsReadOnlyArrayOf());
+
+        using var read = _database.BeginTransaction(DatabaseAccess.ReadOnly);
+        var documents = _database.Select(read, _context.RecordSources.Documents, new RecordRange(new PrimaryKeyInFilter(contract.AutoId)));
+        Assert.Equal("Contract", Assert.IsType<Document>(Assert.Single(documents)).Name);
+    }
+
+    /// <summary>
     /// A filter picks the same records in memory as its SQL picks in the database.
     /// </summary>
     [Theory]
