@@ -102,4 +102,12 @@ public class MediaFileTests : IDisposable
         using (var restored = SKBitmap.Decode(path))
             Assert.Equal(original.Pixels, restored.Pixels);
     }
+
+    [Fact]
+    public void A_sticker_font_that_is_not_registered_falls_back_to_helvetica()
+    {
+        var font = new PdfResources().GetFont("Calibri", FontVariant.Regular);
+
+        Assert.Equal(BaseFont.HELVETICA, font.PostscriptFontName);
+    }
 }

@@ -510,7 +510,7 @@ namespace OblaRo.Media
             }
             // Unknown fonts fall back to Helvetica. The fallback is created on each call and is
             // not stored.
-            return BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.IDENTITY_H, false);
+            return BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, false);
         }
     }
 }
