@@ -7,6 +7,7 @@ using OblaRo.IO;
 using OblaRo.Media;
 using OblaRo.Services;
 using OblaRo.Settings;
+using OblaRo.Spatial;
 using OblaRo.Threading;
 using SkiaSharp;
 using Xunit;
@@ -66,6 +67,28 @@ public class MediaFileTests : IDisposable
 
         Assert.Equal(3, pdf.GetPageCount());
         Assert.Throws<ArgumentException>(() => pdf.GetPage(4));
+    }
+
+    [Fact]
+    public void A_rotated_pdf_page_keeps_its_unrotated_size_after_its_dimensions_are_read()
+    {
+        var path = Path.Combine(_folder, "landscape.pdf");
+        using (var stream = File.Create(path))
+        {
+            // A 100 by 200 page, shown turned a quarter (/Rotate 90).
+            var document = new Document(new iTextSharp.text.Rectangle(100, 200).Rotate());
+            PdfWriter.GetInstance(document, stream);
+            document.Open();
+            document.Add(new Paragraph("Landscape"));
+            document.Close();
+        }
+        var context = Context();
+        Mock.Get(context).Setup(m => m.GetMediaSizeInPoints(It.IsAny<Aspect>())).Returns((Aspect a) => new Size(792 * a.Ratio, 792));
+        var page = new TextSharpPdfPage(new TextSharpPdfDocument(path, context), 1, context);
+
+        page.GetDimensions();
+
+        Assert.Equal((100f, 200f), (page.Size.Width, page.Size.Height));
     }
 
     [Fact]

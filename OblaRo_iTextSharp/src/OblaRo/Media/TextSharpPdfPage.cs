@@ -437,9 +437,10 @@ namespace OblaRo.Media
             var size = MediaContext.GetMediaSizeInPoints(new Aspect(pageRect.Width, pageRect.Height));
             Guard.IsNotNullOrEmpty(size, "size");
 
-            // Only the first computed size is cached. Later calls still return the freshly
-            // computed value.
-            _size ??= size;
+            // Size's cache takes the unrotated page size that Size itself reads, not this rotated,
+            // media-sized value. Later calls still return the freshly computed value.
+            var pageSize = reader.GetPageSize(PageNumber);
+            _size ??= new Size(pageSize.Width, pageSize.Height);
 
             return size;
         }

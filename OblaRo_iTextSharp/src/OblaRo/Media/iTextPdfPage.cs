@@ -191,7 +191,8 @@ namespace OblaRo.Media
 			Guard.IsNotNullOrEmpty(result);
 			if(!_size.HasValue)
 			{
-				_size = result;
+				// The page size that Size reads, not the media-sized result.
+				_size = new Size(size.Width, size.Height);
 			}
 
 			return result;
