@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using Moq;
 using OblaRo.Models;
 using OblaRo.Transcripts;
 using OblaRo.Transcripts.Gentle;
@@ -74,6 +75,40 @@ public class TranscriptRulesTests
         worker.Stop();
 
         Assert.False(worker.IsRunning);
+    }
+
+    [Fact]
+    public void A_later_window_keeps_its_first_word_when_it_ends_past_the_overlap_margin()
+    {
+        // 30 s of 8 kHz audio gives a 20 s window at 0 s and a 12 s one at 18 s. A script stands in
+        // for the recognizer and tells the windows apart by their sample counts.
+        var dir = Directory.CreateTempSubdirectory("transcriber").FullName;
+        var wavPath = Path.Combine(dir, "audio.wav");
+        using (var writer = new BinaryWriter(File.Create(wavPath)))
+        {
+            writer.Write("RIFF"u8); writer.Write(36 + 480000); writer.Write("WAVEfmt "u8);
+            writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(8000); writer.Write(16000);
+            writer.Write((short)2); writer.Write((short)16); writer.Write("data"u8); writer.Write(480000);
+            writer.Write(new byte[480000]);
+        }
+        var script = Path.Combine(dir, "worker.sh");
+        File.WriteAllText(script, """
+            while read cmd; do
+              case "$cmd" in
+                push-chunk) read count; head -c $((count * 2)) > /dev/null; echo ok ;;
+                get-final) if [ "$count" -eq 160000 ]; then echo "word: one / start: 1.0 / dur: 0.5"
+                           else echo "word: three / start: 2.5 / dur: 0.5"; echo "word: four / start: 5.0 / dur: 0.5"; fi
+                           echo done ;;
+                stop) exit 0 ;;
+              esac
+            done
+            """);
+        using var queue = new KaldiWorkerQueue([new KaldiWorker(script, "", "/bin/sh", null!)], null!, null!);
+
+        var (words, _) = new MultithreadedTranscriber(queue).Transcribe(wavPath, Mock.Of<OblaRo.Threading.IExecutionStatus>());
+
+        // "three" is heard at 20.5 s, past the second window's 0.5 s margin at its start.
+        Assert.Equal(["one", "three", "four"], words.Select(w => w.TranscriptText));
     }
 
     [Fact]

@@ -149,13 +149,13 @@ public sealed class MultithreadedTranscriber
             if (c != 0)
             {
                 // Every window except the first drops leading words until one ends after
-                // chunkStart plus the margin. The first word is always removed, and at least one
-                // word is always left.
+                // chunkStart plus the margin; that word is kept. A word with no time range is
+                // also dropped, and at least one word is always left.
                 while (localWords.Count > 1)
                 {
-                    localWords.RemoveAt(0);
                     double? s = localWords[0].TranscriptTimeRange?.End.TotalSeconds;
                     if (s is not null && s.Value > chunkStart + boundaryMargin) break;
+                    localWords.RemoveAt(0);
                 }
             }
             if (c != (orderedChunks.Count - 1))
