@@ -171,6 +171,25 @@ public class ViewModelTests
         Assert.Same(dialog.Lines[1], dialog.TranscriptTopLine);
     }
 
+    [Theory]
+    [InlineData("The cat saw a cat.", "cat", "tiger", "The tiger saw a tiger.")]
+    [InlineData("I saw a big|dog and a big dog.", "big dog", "small kitten", "I saw a small|kitten and a small kitten.")]
+    public void Replace_all_with_a_longer_text_replaces_each_match_of_a_line_in_its_place(string text, string find, string replacement, string replaced)
+    {
+        var (context, _, _) = Context();
+        var dialog = new EditTranscriptTextViewModel(Mock.Of<ICaseContext>(), Mock.Of<ITranscriptToolkit>(), context, () => null!);
+        var deposition = new Deposition(new Mock<OblaRo.Data.IDataContext> { DefaultValue = DefaultValue.Mock }.Object);
+        // Lines are split at '|'; in the second case a match runs over from the first line onto the second.
+        dialog.Lines.SetItems(text.Split('|').Select((line, i) => (ITranscriptLineViewModel)new TranscriptLineViewModel(deposition, context)
+            { Item = new TranscriptLine { PageLine = new PageLine(1, i + 1), Text = line }, LineIndex = i }).ToReadOnly());
+        dialog.SearchText = find;
+        dialog.ReplaceText = replacement;
+
+        dialog.ReplaceAll();
+
+        Assert.Equal(replaced, string.Join("|", dialog.Lines.Select(l => l.Item.Text)));
+    }
+
     /// <summary>
     /// The Edit Names dialog the Edit command opens for several records, in Replace Text mode.
     /// </summary>

@@ -765,6 +765,24 @@ public class EditTranscriptTextViewModel :
 		lines.InsertRange(atIndex, newLines.AsReadOnlyArray());
 	}
 
+	/// <summary>
+	/// Moves the matches' spans on the line that begin after the index by the shift, so that they
+	/// still mark their text once the text before them has changed length.
+	/// </summary>
+	private static void ShiftMatchSpans(
+		IEnumerable<TranscriptSearchMatch> matches,
+		ITranscriptLineViewModel line,
+		int afterIndex,
+		int shift
+	) {
+		foreach (var match in matches) {
+			match.Spans = match.Spans.Select(s => s.Line == line && s.Range.Begin > afterIndex
+				? new TranscriptSearchMatchSpan(new RangeI(s.Range.Begin + shift, s.Range.End + shift), line)
+				: s
+			).ToReadOnly();
+		}
+	}
+
 	#endregion Private Static Methods
 
 	#region Public Methods
@@ -807,7 +825,7 @@ public class EditTranscriptTextViewModel :
 		}
 		TranscriptSearchMatch[]? updatedMatches = null;
 		// A match on one line has its text replaced in place, and other matches on that line are
-		// kept.
+		// kept, those after it moved by the change in length.
 		if (match.Spans.Count == 1) {
 			var firstSpan = match.Spans[0];
 			firstSpan.Line.Item.Text = firstSpan.Line.Item.Text?.Replace(
@@ -816,6 +834,8 @@ public class EditTranscriptTextViewModel :
 			);
 			updatedMatches = firstSpan.Line.MatchInfo.Matches
 				.Where(m => !m.Spans.Contains(firstSpan)).ToArray();
+			ShiftMatchSpans(updatedMatches, firstSpan.Line, firstSpan.Range.End,
+				replacement.Length - firstSpan.Range.Length);
 			firstSpan.Line.MatchInfo = new TranscriptSearchMatchInfo(
 				updatedMatches.ToReadOnly()
 			);
@@ -854,6 +874,9 @@ public class EditTranscriptTextViewModel :
 			firstSpan.Line.Item.Text = firstSpanText.Replace(firstSpanText, firstWordList).Trim();
 			secondSpan.Line.Item.Text =
 				secondSpanText.Replace(secondSpanText, secondHalfWordList + secondWordList).Trim();
+			// The second line's other matches after the span move with the text that followed it.
+			ShiftMatchSpans(secondSpanOtherMatches, secondSpan.Line, secondSpan.Range.End,
+				secondSpan.Line.Item.Text.Length - secondWordList.TrimEnd().Length - (secondSpan.Range.End + 1));
 			firstSpan.Line.MatchInfo = new TranscriptSearchMatchInfo(
 				firstSpanOtherMatches.ToReadOnly()
 			);
@@ -950,7 +973,8 @@ public class EditTranscriptTextViewModel :
 				ActiveMatch = line.MatchInfo.Matches.FirstOrDefault();
 				activeMatchIsSet = true;
 			}
-			resultList.AddRange(line.MatchInfo.Matches);
+			// A match that runs over from the previous line is already listed there.
+			resultList.AddRange(line.MatchInfo.Matches.Where(m => m.Lines[0] == line));
 		}
 		SearchResults.SetItems(resultList.AsReadOnlyArray());
 		RefreshSearchStatus(true);
