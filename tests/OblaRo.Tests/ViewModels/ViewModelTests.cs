@@ -190,6 +190,23 @@ public class ViewModelTests
         Assert.Equal(replaced, string.Join("|", dialog.Lines.Select(l => l.Item.Text)));
     }
 
+    [Fact]
+    public void Replacing_a_match_over_two_lines_with_one_word_keeps_the_word_on_the_first_line()
+    {
+        var (context, _, _) = Context();
+        var dialog = new EditTranscriptTextViewModel(Mock.Of<ICaseContext>(), Mock.Of<ITranscriptToolkit>(), context, () => null!);
+        var deposition = new Deposition(new Mock<OblaRo.Data.IDataContext> { DefaultValue = DefaultValue.Mock }.Object);
+        dialog.Lines.SetItems(new[] { "I saw a big", "dog and a cat." }.Select((text, i) => (ITranscriptLineViewModel)new TranscriptLineViewModel(deposition, context)
+            { Item = new TranscriptLine { PageLine = new PageLine(1, i + 1), Text = text }, LineIndex = i }).ToReadOnly());
+        dialog.SearchText = "big dog";
+        dialog.ReplaceText = "pup";
+        dialog.FindAll();
+
+        dialog.Replace();
+
+        Assert.Equal(["I saw a pup", "and a cat."], dialog.Lines.Select(l => l.Item.Text));
+    }
+
     /// <summary>
     /// The Edit Names dialog the Edit command opens for several records, in Replace Text mode.
     /// </summary>

@@ -849,9 +849,9 @@ public class EditTranscriptTextViewModel :
 			var firstSpanText = firstSpan.Line.Item.Text ?? string.Empty;
 			var secondSpanText = secondSpan.Line.Item.Text ?? string.Empty;
 			// A match that spans two lines is split at the spaces in the replacement; the first
-			// word always goes to the first line and the last word to the second line, and the
-			// words between go to the first line only while the first line's text before the match
-			// is shorter than the second line's text after it.
+			// word always goes to the first line and a last word after it to the second line, and
+			// the words between go to the first line only while the first line's text before the
+			// match is shorter than the second line's text after it.
 			var words = replacement.Split(' ').ToList();
 			var firstWordList = firstSpanText[..firstSpan.Range.Begin];
 			var secondWordList = secondSpanText[
@@ -870,7 +870,8 @@ public class EditTranscriptTextViewModel :
 				}
 				words.Remove(words.First());
 			}
-			secondHalfWordList = secondHalfWordList + " " + words.First();
+			// A one-word replacement has already gone to the first line, leaving no word to move.
+			secondHalfWordList = secondHalfWordList + " " + words.FirstOrDefault();
 			firstSpan.Line.Item.Text = firstSpanText.Replace(firstSpanText, firstWordList).Trim();
 			secondSpan.Line.Item.Text =
 				secondSpanText.Replace(secondSpanText, secondHalfWordList + secondWordList).Trim();
