@@ -261,6 +261,7 @@ public partial class LavAudiovisualPlayer :
                 //	Apply initial transform state
                 p.Balance = (double)Balance;
                 p.Volume = (double)Volume;
+                p.SpeedRatio = (double)PlaybackRate;
 
                 // A case-insensitive "evr" setting selects the enhanced renderer. Any
                 // other value, including a missing one, selects VMR9.
@@ -410,9 +411,21 @@ public partial class LavAudiovisualPlayer :
 
     protected override void OnPlaybackRateChanged()
     {
-        var rate = this.PlaybackRate;
+        var p = this.Player;
+        var d = p?.Dispatcher;
+        if (d is null) return;
 
-        this.Player.SpeedRatio = rate;
+        d.InvokeAsync(()=>
+        {
+            try
+            {
+                p.SpeedRatio = this.PlaybackRate;
+            }
+            catch (Exception e)
+            {
+                Log.Handle(e);
+            }
+        }).HandleFaulted(LogAspect.Timing);
     }
 
     void CheckRendererSize()
