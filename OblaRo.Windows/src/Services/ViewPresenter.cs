@@ -454,10 +454,10 @@ namespace OblaRo.Windows.Services
         /// <summary>
         /// Resolves the target pane list plus the slot for a position. A position not yet in the
         /// layout is created relative to the others: bottom first at index 0, then left after
-        /// bottom, right after left, top after right, and center after top. Each case asks for its
-        /// predecessor, so a first request for DockedCenter recurses through top, right and left
-        /// before inserting. The out values are a begin index and count inside the returned list,
-        /// and a count of zero means "insert at groupBeginIndex".
+        /// bottom, right after left, top after right, center after top, and a floating one last.
+        /// Each docked case asks for its predecessor, so a first request for DockedCenter recurses
+        /// through top, right and left before inserting. The out values are a begin index and
+        /// count inside the returned list, and a count of zero means "insert at groupBeginIndex".
         /// </summary>
         private IList GetPaneGroup(
             string positionName, IList panes, bool isNested, out int groupBeginIndex, out int groupPaneCount)
@@ -588,6 +588,24 @@ namespace OblaRo.Windows.Services
                         groupPaneCount = 0;
 
                         return newSplit.Panes;
+                    }
+
+                // create a floating container after all others (floating panes take no part in
+                // the docked order)
+                case nameof(DockPosition.FloatingOnly):
+                case nameof(DockPosition.DockableFloating):
+                    {
+                        var floating = CreateSplitPane(
+                            positionName == nameof(DockPosition.FloatingOnly)
+                                ? InitialPaneLocation.FloatingOnly
+                                : InitialPaneLocation.DockableFloating,
+                            Orientation.Horizontal, positionName, true);
+                        panes.Add(floating);
+
+                        groupBeginIndex = 0;
+                        groupPaneCount = 0;
+
+                        return floating.Panes;
                     }
             }
 

@@ -536,9 +536,10 @@ namespace OblaRo.Services
                 return panes;
             }
 
-            // Top-level order is Bottom, Left, Right, Top, Center. Each missing position is placed
-            // after the group before it, found by asking for that group in turn. For example, with
-            // [DockedBottom_1, DockedLeft_1] and no right group, Right is inserted at index 2.
+            // Top-level order is Bottom, Left, Right, Top, Center, then the floating groups. Each
+            // missing docked position is placed after the group before it, found by asking for
+            // that group in turn. For example, with [DockedBottom_1, DockedLeft_1] and no right
+            // group, Right is inserted at index 2.
             switch (positionName)
             {
                 case nameof(DockPosition.DockedBottom):
@@ -612,12 +613,20 @@ namespace OblaRo.Services
                     groupPaneCount = 0;
                     return splitPane.Panes;
 
+                // Floating groups take no part in the docked order, so they go after all others.
+                // AddContentPane then makes their split pane with its floating initial location.
+                case nameof(DockPosition.FloatingOnly):
+                case nameof(DockPosition.DockableFloating):
+                    groupBeginIndex = panes.Count;
+                    groupPaneCount = 0;
+                    return panes;
+
                 default:
                     break;
             }
 
             // Position names that have no case above and no existing group end here, for example
-            // FloatingOnly or DockableFloating.
+            // Unspecified.
             Guard.ThrowUnexpected();
             return null;
         }
