@@ -17,7 +17,7 @@ namespace OblaRo.Windows.Services
         /// </summary>
         public WindowsMainThreadDispatcher() : base(
             Application.Current.Dispatcher,
-            leaveOpen: false
+            dispatchSynchronouslyWhenSynchronized: false
         )
         {
         }
@@ -31,12 +31,12 @@ namespace OblaRo.Windows.Services
         IViewModelThreadDispatcher
     {
         /// <summary>
-        /// Runs view-model work on its own dispatcher thread; leaveOpen true keeps that dispatcher
-        /// running when this wrapper is released.
+        /// Runs view-model work on its own dispatcher thread; work asked for from that thread runs
+        /// at once instead of being queued.
         /// </summary>
         public WindowsViewModelThreadDispatcher() : base(
             StartDispatcher("OblaRo View-Model Thread"),
-            leaveOpen: true
+            dispatchSynchronouslyWhenSynchronized: true
         )
         {
         }
@@ -60,9 +60,9 @@ namespace OblaRo.Windows.Services
         }
 
         /// <summary>
-        /// leaveOpen false means this wrapper owns the source dispatcher's lifetime.
+        /// Work is always queued on the source dispatcher, even when asked for from its own thread.
         /// </summary>
-        protected PresentationDispatcher(System.Windows.Threading.Dispatcher source) : base(source, leaveOpen: false)
+        protected PresentationDispatcher(System.Windows.Threading.Dispatcher source) : base(source, dispatchSynchronouslyWhenSynchronized: false)
         {
         }
     }
