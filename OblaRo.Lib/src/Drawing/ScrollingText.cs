@@ -87,6 +87,8 @@ namespace OblaRo.Drawing
 			// Any change to Ranges clears the sync flag, so containers and keyframes are rebuilt
 			// on the next update.
 			Ranges.ItemsChanged += Ranges_ItemsChanged;
+			// A change to the text style clears the cached metrics, so they are measured again.
+			Settings.TextStyle.Changed += TextStyle_Changed;
 		}
 
 		#endregion
@@ -271,8 +273,8 @@ namespace OblaRo.Drawing
 
 			var textStyle = Settings.TextStyle;
 			// Each metric is cached after first use, and a zero or null value means it has not
-			// been measured yet. Nothing shown clears these caches, so later style changes keep
-			// the old values.
+			// been measured yet. TextStyle_Changed clears these caches, so a later style change is
+			// measured again.
 			var metrics = LineMetrics;
 			digitWidth = DigitWidth;
 			pgLnSeparatorWidth = PageLineSeparatorWidth;
@@ -1016,6 +1018,12 @@ namespace OblaRo.Drawing
 			_isRangesSynched = false;
 			// UpdateText removes the containers of ranges that are no longer present.
 			UpdateText();
+		}
+
+		private void TextStyle_Changed(object sender, EventArgs e)
+		{
+			LineMetrics = null;
+			DigitWidth = PageLineSeparatorWidth = MaxLineWidth = 0.0F;
 		}
 
 		#endregion
