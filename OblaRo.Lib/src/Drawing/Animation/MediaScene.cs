@@ -76,7 +76,7 @@ namespace OblaRo.Drawing.Animation
 
 			var range = this.Range;
 
-			var mediaEl = new MediaElement(range.Begin, container, true, this.Canvas.CanvasContext);
+			var mediaEl = new MediaElement(range.Begin, container, true, false, this.Canvas.CanvasContext);
 
 			// The reference is added before the element goes on the canvas; OnUnload removes it
 			// from the canvas first and then drops the reference.
