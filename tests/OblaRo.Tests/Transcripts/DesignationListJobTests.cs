@@ -194,4 +194,37 @@ public class DesignationListJobTests : IAsyncLifetime
             await Task.Delay(20);
         Assert.Equal(deposition.AutoId, viewer.SelectedDeposition?.AutoId);
     }
+
+    /// <summary>
+    /// Shows the transcript viewer, as its tab does, once the host's transcript is imported, and
+    /// waits for it to load the deposition's lines.
+    /// </summary>
+    private async Task<TranscriptViewerViewModel> ShowViewer()
+    {
+        var viewer = (TranscriptViewerViewModel)_host.Container.Resolve<ITranscriptViewerViewModel>();
+        viewer.ViewAttached(new object());
+        viewer.ViewAppearing();
+        viewer.ViewAppeared();
+        for (var i = 0; i < 250 && viewer.TranscriptLines.Count == 0; i++)
+            await Task.Delay(20);
+        Assert.Equal(50, viewer.TranscriptLines.Count);
+        return viewer;
+    }
+
+    [Fact]
+    public async Task The_transcript_viewer_finds_a_phrase_that_runs_onto_the_next_line()
+    {
+        await ImportTranscript();
+        var viewer = await ShowViewer();
+        var lines = viewer.TranscriptLines.ReadOnly;
+        // Line 1:03 carries on the answer of 1:02, as a synced continuation line with no prefix.
+        (lines[2].Item.Prefix, lines[2].Item.IsSynced) = ("", true);
+
+        viewer.SearchText = "line 2. Page";
+        viewer.FindAll();
+        viewer.FindNext();
+
+        Assert.Equal([lines[1]], viewer.SearchResults.ReadOnly);
+        Assert.Same(lines[1], viewer.TranscriptTopLine);
+    }
 }

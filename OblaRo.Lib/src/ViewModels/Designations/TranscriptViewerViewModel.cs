@@ -594,8 +594,11 @@ namespace OblaRo.ViewModels.Designations
 								&& (index + needle.Length) <= haystack.Length
 								&& haystack.Substring(index, needle.Length) == needle)
 							{
-								// The next line is consumed by this cross-line match, so the outer
-								// loop skips testing it on its own.
+								// The match is a result of this line, marked on its part of the
+								// line for Find Next and Find Previous. The next line is consumed by
+								// it, so the outer loop skips testing it on its own.
+								line.MatchInfo = new TranscriptSearchMatchInfo(new TranscriptSearchMatch(new RangeI(index, maxIgnoreIndex), line).AsReadOnlyArrayOf());
+								results.Add(line);
 								i++;
 								break;
 							}
