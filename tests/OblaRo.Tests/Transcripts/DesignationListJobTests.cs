@@ -227,4 +227,20 @@ public class DesignationListJobTests : IAsyncLifetime
         Assert.Equal([lines[1]], viewer.SearchResults.ReadOnly);
         Assert.Same(lines[1], viewer.TranscriptTopLine);
     }
+
+    [Fact]
+    public async Task Adding_a_selection_in_a_case_with_no_highlighters_adds_no_scene()
+    {
+        var script = await Designate(await ImportTranscript());
+        var toolkit = _host.Container.Resolve<ITranscriptToolkit>();
+        await toolkit.SaveHighlighters([], RemovedHighlighterBehavior.FromNoneAssociated(), _case);
+        for (var i = 0; i < 250 && toolkit.Highlighters.Count > 0; i++)
+            await Task.Delay(20);
+        var viewer = await ShowViewer();
+        viewer.SelectedScript = script;
+        viewer.SelectedTranscriptLines.SetItems(viewer.TranscriptLines.ReadOnly.Take(3).ToReadOnly());
+
+        Assert.Null(await viewer.AddSelection());
+        Assert.Empty(await Ranges(script));
+    }
 }

@@ -1053,10 +1053,10 @@ namespace OblaRo.ViewModels.Designations
 			_lastRecordKey = (scene?.Attachment as Designation)?.RecordKey ?? RecordKey.Empty;
 			SelectedScene = scene;
 
-			ViewModelContext.AppMessenger.Notify($"Saved '{scene.GetLabel()}'");
-
 			if (scene is not null)
 			{
+				ViewModelContext.AppMessenger.Notify($"Saved '{scene.GetLabel()}'");
+
 				// Wait at least a second before playing the media
 				await System.Threading.Tasks.Task.Delay(1000);
 
@@ -1551,7 +1551,7 @@ namespace OblaRo.ViewModels.Designations
 			IRepositoryReadWriteContext repo)
 		{
 			// If no highlighter is active, the first one is used. With no highlighters at all,
-			// nothing is inserted.
+			// or no scene made from the lines, nothing is inserted and the list is empty.
 			var highlighter = ActiveHighlighter?.Value ??
 				Highlighters.FirstOrDefault()?.Value;
 
@@ -1561,7 +1561,7 @@ namespace OblaRo.ViewModels.Designations
 			return await TranscriptToolkit.InsertDesignationScenes(
 				index, script, deposition,
 				highlighter,
-				transcriptLines.ToItems(), repo);
+				transcriptLines.ToItems(), repo) ?? new List<ISceneRecord>();
 		}
 
 		public bool TryGetSelection(out IReadOnlyArray<ITranscriptLineViewModel> lines, out Deposition deposition)
