@@ -243,4 +243,22 @@ public class DesignationListJobTests : IAsyncLifetime
         Assert.Null(await viewer.AddSelection());
         Assert.Empty(await Ranges(script));
     }
+
+    [Fact]
+    public async Task Previewing_a_selection_synced_to_a_segment_the_deposition_lacks_reports_its_media_missing()
+    {
+        await ImportTranscript();
+        var viewer = await ShowViewer();
+        var lines = viewer.TranscriptLines.ReadOnly;
+        // Line 1:03 was synced to a second segment, which the deposition no longer has.
+        lines[2].Item.VideoId = 2;
+        viewer.SelectedTranscriptLines.SetItems(lines.Take(3).ToReadOnly());
+        var missing = new Mock<IMessageBoxViewModel> { DefaultValue = DefaultValue.Mock }.SetupAllProperties();
+        missing.Setup(m => m.ShowDialog()).ReturnsAsync(DialogResult.No);
+        _host.Navigation.Setup(n => n.CreateMessageDialog(It.IsAny<IMessageBoxConfig>())).Returns(missing.Object);
+
+        await viewer.PreviewSelection();
+
+        Assert.Contains("Smith, John (Segment #2)", missing.Object.Message);
+    }
 }

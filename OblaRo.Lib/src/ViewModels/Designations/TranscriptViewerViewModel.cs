@@ -899,10 +899,11 @@ namespace OblaRo.ViewModels.Designations
 			{
 				var depoSegment = depoSegments.FirstOrDefault(c => c.Limit.SegmentBarcodeId == id);
 
-				// If a VideoId has no matching segment, FirstOrDefault returns null here.
-				if (!depoSegment.TryFindExistingMediaPath(out var existingPath))
+				// A VideoId with no matching segment has no media either, and is reported by its
+				// segment number.
+				if (depoSegment is null || !depoSegment.TryFindExistingMediaPath(out var existingPath))
 				{
-					(missingFileNames ??= new List<string>()).Add(depoSegment.Filename);
+					(missingFileNames ??= new List<string>()).Add(depoSegment?.Filename ?? $"{depoClone.Id} (Segment #{id})");
 				}
 			}
 
