@@ -261,4 +261,26 @@ public class DesignationListJobTests : IAsyncLifetime
 
         Assert.Contains("Smith, John (Segment #2)", missing.Object.Message);
     }
+
+    [Fact]
+    public async Task The_transcript_viewer_shows_its_deposition_again_once_saved_with_a_line_fewer()
+    {
+        await ImportTranscript();
+        var viewer = await ShowViewer();
+        var toolkit = _host.Container.Resolve<ITranscriptToolkit>();
+        // Another copy of the deposition, as the transcript editor holds it, saved without its last line.
+        var deposition = Assert.Single(await Read<Deposition>());
+        using (var repo = await _case.Repository.OpenRead())
+            await repo.LoadChildren([deposition]);
+        Assert.True(deposition.TryGetTranscriptLines(out var transcript));
+        deposition.Transcript!.Lines.SetItems(transcript.Take(49).ToReadOnly());
+        deposition.TryGetTranscriptLines(out transcript);
+
+        await toolkit.SaveTranscript(deposition, [], toolkit.CreateLineModels(transcript, deposition), _case.Repository);
+
+        for (var i = 0; i < 250 && viewer.TranscriptLines.Count == 50; i++)
+            await Task.Delay(20);
+        Assert.Equal(49, viewer.TranscriptLines.Count);
+        Assert.Equal(new PageLine(2, 24), viewer.TranscriptLines.ReadOnly[^1].Item.PageLine);
+    }
 }

@@ -2360,43 +2360,41 @@ namespace OblaRo.ViewModels.Designations
 							}
 						});
 
-						// A same-deposition reload whose shape changed does not reach the rebuild
-						// below. didReload is true, so the lines are also not cleared.
+						// Only a reload of the same shape ends here. Another deposition, or this
+						// one with another line count or page:line range, is rebuilt below.
 						return;
 					}
 				}
-				else
+
+				var lines = transcriptLines.Select((l, i) => TranscriptToolkit.CreateLineModel(l, depo, i)).ToReadOnly();
+
+				using (this.BeginNotifySuspensionScope(false))
+				using (this.TranscriptLines.BeginNotifySuspensionScope(false))
 				{
-					var lines = transcriptLines.Select((l, i) => TranscriptToolkit.CreateLineModel(l, depo, i)).ToReadOnly();
-
-					using (this.BeginNotifySuspensionScope(false))
-					using (this.TranscriptLines.BeginNotifySuspensionScope(false))
-					{
-						// topLineIndex is an index into the new list. It is 0 unless the top line
-						// is being kept.
-						this.TranscriptTopLine = lines[topLineIndex];
-						this.TranscriptLines.SetItems(lines);
-					}
-
-					if (selectedIndices.Length > 0)
-					{
-						var selectedLines = new List<ITranscriptLineViewModel>();
-
-						foreach (int index in selectedIndices)
-						{
-							// Saved selection indices past the end of the new transcript are
-							// dropped.
-							if (index >= lines.Count)
-								continue;
-
-							selectedLines.Add(lines[index]);
-						}
-
-						SelectedTranscriptLines.SetItems(selectedLines.AsReadOnlyArray());
-					}
-					else
-						SelectedTranscriptLines.Clear();
+					// topLineIndex is an index into the new list. It is 0 unless the top line
+					// is being kept; a kept top line past the new end becomes the last line.
+					this.TranscriptTopLine = lines[Math.Min(topLineIndex, lines.Count - 1)];
+					this.TranscriptLines.SetItems(lines);
 				}
+
+				if (selectedIndices.Length > 0)
+				{
+					var selectedLines = new List<ITranscriptLineViewModel>();
+
+					foreach (int index in selectedIndices)
+					{
+						// Saved selection indices past the end of the new transcript are
+						// dropped.
+						if (index >= lines.Count)
+							continue;
+
+						selectedLines.Add(lines[index]);
+					}
+
+					SelectedTranscriptLines.SetItems(selectedLines.AsReadOnlyArray());
+				}
+				else
+					SelectedTranscriptLines.Clear();
 			}
 			finally
 			{
