@@ -87,6 +87,8 @@ namespace OblaRo.Drawing
 			TextContainer.Layout.Changed += TextContainerLayout_Changed;
 			RenderStateChanged += ScrollingText_RenderStateChanged;
 			Ranges.ItemsChanged += Ranges_ItemsChanged;
+			// A change to the text style clears the cached metrics, so they are measured again.
+			Settings.TextStyle.Changed += TextStyle_Changed;
 		}
 
 		public override Extent GetForegroundBounds()
@@ -730,6 +732,12 @@ namespace OblaRo.Drawing
 			// update.
 			_isRangesSynched = false;
 			UpdateText();
+		}
+
+		private void TextStyle_Changed(object sender, EventArgs e)
+		{
+			LineMetrics = null;
+			DigitWidth = PageLineSeparatorWidth = MaxLineWidth = 0.0F;
 		}
 	}
 }

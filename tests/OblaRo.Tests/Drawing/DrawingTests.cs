@@ -235,6 +235,22 @@ public class ScrollingTextTests
         Assert.Equal(20f, text.GetLineMetrics(context.Object).NaturalLineHeight);
     }
 
+    [Fact]
+    public void ADesignationsScrollingTextMeasuredAgainAfterTheFontSizeChangesHasTheNewHeight()
+    {
+        var media = new Moq.Mock<IMediaProvider>();
+        media.Setup(m => m.GetTextMetrics(Moq.It.IsAny<string>(), Moq.It.IsAny<OblaRo.Graphics.Text.ITextFormat>()))
+            .Returns((string text, OblaRo.Graphics.Text.ITextFormat format) => new Metrics(text, format));
+        var context = new Moq.Mock<ICanvasContext> { DefaultValue = Moq.DefaultValue.Mock };
+        context.Setup(c => c.MediaProvider).Returns(media.Object);
+        var text = new ScrollingTextDrawing(context.Object);
+        Assert.Equal(40f, text.GetLineMetrics(context.Object).NaturalLineHeight);
+
+        text.Settings.TextStyle.Format!.FontSize = 20f;
+
+        Assert.Equal(20f, text.GetLineMetrics(context.Object).NaturalLineHeight);
+    }
+
     private sealed class Metrics : TextMetrics
     {
         public Metrics(string text, OblaRo.Graphics.Text.ITextFormat format) : base(text, format)
