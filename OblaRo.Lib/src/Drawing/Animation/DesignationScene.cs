@@ -138,9 +138,9 @@ namespace OblaRo.Drawing.Animation
             {
                 video.IsVisible = true;
 
-                // The boolean passed depends on scrolling text being hidden in settings or turned
-                // off for this designation.
-                var el = new MediaElement(Range.Begin, video, Settings.ScrollingTextSettings.IsVisible != true || Designation.Options?.ScrollText == false, CanvasContext);
+                // The text is hidden when scrolling text is hidden in settings or turned off for
+                // this designation; the video is always shown.
+                var el = new MediaElement(Range.Begin, video, Settings.ScrollingTextSettings.IsVisible != true || Designation.Options?.ScrollText == false, false, CanvasContext);
                 await el.AddReference();
                 VideoEl = el;
                 await Canvas.Elements.Add(Canvas.VideoElementContainer, el);
