@@ -155,6 +155,26 @@ namespace OblaRo.Models
 		
 		/*************************************************************************/
 		public IReadOnlyArray<ITranscriptLineViewModel> Lines { get; set; }
+
+		/*************************************************************************/
+		/// <summary>
+		/// Moves the matches' spans on the line that begin after the index by the shift, so that they
+		/// still mark their text once the text before them has changed length.
+		/// </summary>
+		public static void ShiftMatchSpans(
+				IEnumerable<TranscriptSearchMatch> matches,
+				ITranscriptLineViewModel line,
+				int afterIndex,
+				int shift)
+		{
+			foreach (var match in matches)
+			{
+				match.Spans = match.Spans.Select(s => s.Line == line && s.Range.Begin > afterIndex
+					? new TranscriptSearchMatchSpan(new RangeI(s.Range.Begin + shift, s.Range.End + shift), line)
+					: s
+				).ToReadOnly();
+			}
+		}
 	}
 
 	/*****************************************************************************/

@@ -128,4 +128,19 @@ public class TranscriptJobTests
 
         Assert.Equal(["The car or a truck or", "a bus or a train."], editor.Lines.Select(l => l.Item.Text));
     }
+
+    [Fact]
+    public async Task Replacing_the_matches_of_a_line_one_after_another_replaces_each_in_its_place()
+    {
+        await using var host = new CaseJobHost(typeof(INumericPromptDialogViewModel));
+        var editor = Editor(host, "The cat saw a cat.", "It ran.");
+        editor.SearchText = "cat";
+        editor.ReplaceText = "tiger";
+        editor.FindAll();
+
+        editor.ReplaceAndFindNext();
+        editor.ReplaceAndFindNext();
+
+        Assert.Equal(["The tiger saw a tiger.", "It ran."], editor.Lines.Select(l => l.Item.Text));
+    }
 }

@@ -765,24 +765,6 @@ public class EditTranscriptTextViewModel :
 		lines.InsertRange(atIndex, newLines.AsReadOnlyArray());
 	}
 
-	/// <summary>
-	/// Moves the matches' spans on the line that begin after the index by the shift, so that they
-	/// still mark their text once the text before them has changed length.
-	/// </summary>
-	private static void ShiftMatchSpans(
-		IEnumerable<TranscriptSearchMatch> matches,
-		ITranscriptLineViewModel line,
-		int afterIndex,
-		int shift
-	) {
-		foreach (var match in matches) {
-			match.Spans = match.Spans.Select(s => s.Line == line && s.Range.Begin > afterIndex
-				? new TranscriptSearchMatchSpan(new RangeI(s.Range.Begin + shift, s.Range.End + shift), line)
-				: s
-			).ToReadOnly();
-		}
-	}
-
 	#endregion Private Static Methods
 
 	#region Public Methods
@@ -834,7 +816,7 @@ public class EditTranscriptTextViewModel :
 			);
 			updatedMatches = firstSpan.Line.MatchInfo.Matches
 				.Where(m => !m.Spans.Contains(firstSpan)).ToArray();
-			ShiftMatchSpans(updatedMatches, firstSpan.Line, firstSpan.Range.End,
+			TranscriptSearchMatch.ShiftMatchSpans(updatedMatches, firstSpan.Line, firstSpan.Range.End,
 				replacement.Length - firstSpan.Range.Length);
 			firstSpan.Line.MatchInfo = new TranscriptSearchMatchInfo(
 				updatedMatches.ToReadOnly()
@@ -876,7 +858,7 @@ public class EditTranscriptTextViewModel :
 			secondSpan.Line.Item.Text =
 				secondSpanText.Replace(secondSpanText, secondHalfWordList + secondWordList).Trim();
 			// The second line's other matches after the span move with the text that followed it.
-			ShiftMatchSpans(secondSpanOtherMatches, secondSpan.Line, secondSpan.Range.End,
+			TranscriptSearchMatch.ShiftMatchSpans(secondSpanOtherMatches, secondSpan.Line, secondSpan.Range.End,
 				secondSpan.Line.Item.Text.Length - secondWordList.TrimEnd().Length - (secondSpan.Range.End + 1));
 			firstSpan.Line.MatchInfo = new TranscriptSearchMatchInfo(
 				firstSpanOtherMatches.ToReadOnly()

@@ -1040,6 +1040,9 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
       nonActiveMatches = firstSpan.Line.MatchInfo.Matches //
         .Where(m => !m.Spans.Contains(firstSpan)) //
         .ToArray();
+      // The other matches after it on the line move by the change in length.
+      TranscriptSearchMatch.ShiftMatchSpans(nonActiveMatches, firstSpan.Line, firstSpan.Range.End,
+        replaceWith.Length - firstSpan.Range.Length);
       firstSpan.Line.MatchInfo = new TranscriptSearchMatchInfo(nonActiveMatches.ToReadOnly());
     }
     else
@@ -1096,6 +1099,9 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
       // Both lines are trimmed, which also removes the leading space added to movedText.
       firstSpan.Line.Item.Text = firstText.Replace(firstText, firstLineText).Trim();
       secondSpan.Line.Item.Text = secondText.Replace(secondText, movedText + secondLineRemainder).Trim();
+      // The second line's other matches after the span move with the text that followed it.
+      TranscriptSearchMatch.ShiftMatchSpans(secondSpanNonActiveMatches, secondSpan.Line, secondSpan.Range.End,
+        secondSpan.Line.Item.Text.Length - secondLineRemainder.TrimEnd().Length - (secondSpan.Range.End + 1));
       firstSpan.Line.MatchInfo = new TranscriptSearchMatchInfo(nonActiveMatches.ToReadOnly());
       secondSpan.Line.MatchInfo =
         new TranscriptSearchMatchInfo(secondSpanNonActiveMatches.ToReadOnly());
@@ -1118,10 +1124,8 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
   {
     FindAll();
 
-    // Iterates over the read-only view while Replace removes each match from SearchResults. The
-    // last match is replaced first, so each replacement leaves the ranges of those still to come
-    // in place.
-    foreach (var m in SearchResults.ReadOnly.Reverse())
+    // Iterates over the read-only view while Replace removes each match from SearchResults.
+    foreach (var m in SearchResults.ReadOnly)
     {
       ActiveMatch = m;
 
