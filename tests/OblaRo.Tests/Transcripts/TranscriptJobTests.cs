@@ -88,6 +88,24 @@ public class TranscriptJobTests
     }
 
     [Fact]
+    public async Task Shifting_the_page_numbers_forward_by_one_moves_the_first_pages_last_lines_to_one_new_page_from_line_one()
+    {
+        await using var host = new CaseJobHost(typeof(INumericPromptDialogViewModel));
+        var editor = Editor(host, Enumerable.Range(1, 30).Select(i => $"Line {i}.").ToArray());
+        // A first page of 15 lines, three pages' worth, then three pages of five.
+        foreach (var (line, i) in editor.Lines.Select((l, i) => (l, i)))
+            line.SetPageLine(i < 15 ? new PageLine(1, i + 1) : new PageLine((i - 15) / 5 + 2, (i - 15) % 5 + 1));
+        var newPages = new Mock<IMessageBoxViewModel>();
+        newPages.Setup(m => m.ShowDialog()).ReturnsAsync(DialogResult.Yes);
+        host.Navigation.Setup(n => n.CreateMessageDialog(null)).Returns(newPages.Object);
+
+        await editor.ShiftPageNumbersForward();
+
+        Assert.Equal(["1:01", "1:02", "1:03", "1:04", "1:05", "1:06", "1:07", "1:08", "1:09", "1:10",
+            "2:01", "2:02", "2:03", "2:04", "2:05", "3:01"], editor.Lines.Take(16).Select(l => l.PageLine.ToString()));
+    }
+
+    [Fact]
     public async Task Find_previous_selects_the_match_before_the_active_one_on_its_line()
     {
         await using var host = new CaseJobHost(typeof(INumericPromptDialogViewModel));

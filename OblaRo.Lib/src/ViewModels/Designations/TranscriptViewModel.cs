@@ -287,7 +287,8 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
 
     if (extraPageCount > 0)
     {
-      // movePageCount is used only in the prompt text. The split below always uses extraPageCount.
+      // Only as many pages are split off as the shift needs; the rest of the extra lines stay on the
+      // first page.
       var movePageCount = Math.Min(extraPageCount, shiftPagesForwardBy);
       var prompt = await ShowMoveToNewPagesPrompt(firstPageExtraLineCount, movePageCount);
 
@@ -304,24 +305,29 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
 
         // Pages after the first are moved forward first, to leave page numbers free for the
         // split-off pages.
-        SimpleShiftPages(lines, secondPageFirstLineIndex, extraPageCount, lineCounts);
+        SimpleShiftPages(lines, secondPageFirstLineIndex, movePageCount, lineCounts);
 
         var firstPageLines = lines.TakeWhile(l => l.Item.Page == firstPageNumber).ToList();
 
-        for (var newPageOffset = 0; newPageOffset < extraPageCount; newPageOffset++)
+        for (var newPageOffset = 0; newPageOffset < movePageCount; newPageOffset++)
         {
           // Takes a page-sized block from the end of the first page. Later iterations take earlier
-          // blocks and give them larger page offsets.
+          // blocks and give them smaller page numbers, each numbered from line 1.
           var newPageFirstExtraLines = firstPageLines.Skip(Math.Max(0, firstPageLines.Count - linesPerPage)).ToList();
           var removeCount = newPageFirstExtraLines.Count;
 
           firstPageLines.RemoveRange(firstPageLines.Count - removeCount, removeCount);
 
-          SimpleShiftPages(newPageFirstExtraLines, 0, newPageOffset + 1, lineCounts);
+          var newPageLineNumber = 1;
+
+          foreach (var line in newPageFirstExtraLines)
+          {
+            line.SetPageLine(new PageLine(firstPageNumber + movePageCount - newPageOffset, newPageLineNumber++));
+          }
         }
 
         // The inserted pages already cover part of the requested shift.
-        shiftPagesForwardBy -= extraPageCount;
+        shiftPagesForwardBy -= movePageCount;
       }
     }
 
