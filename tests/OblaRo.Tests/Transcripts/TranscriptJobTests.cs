@@ -121,6 +121,19 @@ public class TranscriptJobTests
     }
 
     [Fact]
+    public async Task Find_previous_from_the_first_line_wraps_to_the_match_on_the_last_line()
+    {
+        await using var host = new CaseJobHost(typeof(INumericPromptDialogViewModel));
+        var editor = Editor(host, "The car.", "A bus.", "The truck.");
+        editor.SearchText = "the";
+        editor.FindAll();
+
+        editor.FindPrevious();
+
+        Assert.Same(editor.Lines[2].MatchInfo.Matches[0], editor.ActiveMatch);
+    }
+
+    [Fact]
     public async Task Replacing_a_match_over_two_lines_with_one_word_keeps_the_word_on_the_first_line()
     {
         await using var host = new CaseJobHost(typeof(INumericPromptDialogViewModel));

@@ -972,8 +972,8 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
         var lastIndex = lines.Count - 1;
         var lastLine = lines[lastIndex];
 
-        // Wraps to the last line. The loop's i-- then continues from the line before it.
-        i = lastLine.LineIndex;
+        // Wraps past the last line, so the loop's i-- continues from the last line itself.
+        i = lastLine.LineIndex + 1;
 
         continue;
       }
