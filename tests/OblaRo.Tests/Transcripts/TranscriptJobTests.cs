@@ -121,6 +121,20 @@ public class TranscriptJobTests
     }
 
     [Fact]
+    public async Task Find_previous_onto_an_earlier_line_selects_its_last_match()
+    {
+        await using var host = new CaseJobHost(typeof(INumericPromptDialogViewModel));
+        var editor = Editor(host, "The car and the truck.", "And the bus.");
+        editor.SearchText = "the";
+        editor.FindAll();
+        editor.FindNext();
+
+        editor.FindPrevious();
+
+        Assert.Same(editor.Lines[0].MatchInfo.Matches[1], editor.ActiveMatch);
+    }
+
+    [Fact]
     public async Task Find_previous_from_the_first_line_wraps_to_the_match_on_the_last_line()
     {
         await using var host = new CaseJobHost(typeof(INumericPromptDialogViewModel));

@@ -171,6 +171,23 @@ public class ViewModelTests
         Assert.Same(dialog.Lines[1], dialog.TranscriptTopLine);
     }
 
+    [Fact]
+    public void Find_previous_in_the_transcript_text_onto_an_earlier_line_selects_its_last_match()
+    {
+        var (context, _, _) = Context();
+        var dialog = new EditTranscriptTextViewModel(Mock.Of<ICaseContext>(), Mock.Of<ITranscriptToolkit>(), context, () => null!);
+        var deposition = new Deposition(new Mock<OblaRo.Data.IDataContext> { DefaultValue = DefaultValue.Mock }.Object);
+        dialog.Lines.SetItems(new[] { "The car and the truck.", "And the bus." }.Select((text, i) => (ITranscriptLineViewModel)new TranscriptLineViewModel(deposition, context)
+            { Item = new TranscriptLine { PageLine = new PageLine(1, i + 1), Text = text }, LineIndex = i }).ToReadOnly());
+        dialog.SearchText = "the";
+        dialog.FindAll();
+        dialog.FindNext();
+
+        dialog.FindPrevious();
+
+        Assert.Same(dialog.Lines[0].MatchInfo.Matches[1], dialog.ActiveMatch);
+    }
+
     [Theory]
     [InlineData("The cat saw a cat.", "cat", "tiger", "The tiger saw a tiger.")]
     [InlineData("I saw a big|dog and a big dog.", "big dog", "small kitten", "I saw a small|kitten and a small kitten.")]

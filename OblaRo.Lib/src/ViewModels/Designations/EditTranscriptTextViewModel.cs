@@ -1011,8 +1011,9 @@ public class EditTranscriptTextViewModel :
 					continue;
 				}
 			}
+			// Going backward, a line is entered at its last match, so its earlier ones come next.
 			if (line.MatchInfo.HasMatch) {
-				ActiveMatch = line.MatchInfo.Matches[0];
+				ActiveMatch = line.MatchInfo.Matches[^1];
 				TranscriptTopLine = line;
 				break;
 			}

@@ -1009,9 +1009,10 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
         }
       }
 
+      // Going backward, a line is entered at its last match, so its earlier ones come next.
       if (line.MatchInfo.HasMatch)
       {
-        ActiveMatch = line.MatchInfo.Matches[0];
+        ActiveMatch = line.MatchInfo.Matches[^1];
         TranscriptTopLine = line;
 
         return;
