@@ -222,33 +222,38 @@ public class ScrollingTextTests
     [Fact]
     public void ALineMeasuredAgainAfterTheFontSizeChangesHasTheNewHeight()
     {
-        var media = new Moq.Mock<IMediaProvider>();
-        media.Setup(m => m.GetTextMetrics(Moq.It.IsAny<string>(), Moq.It.IsAny<OblaRo.Graphics.Text.ITextFormat>()))
-            .Returns((string text, OblaRo.Graphics.Text.ITextFormat format) => new Metrics(text, format));
-        var context = new Moq.Mock<ICanvasContext> { DefaultValue = Moq.DefaultValue.Mock };
-        context.Setup(c => c.MediaProvider).Returns(media.Object);
-        var text = new ScrollingText(context.Object);
-        Assert.Equal(40f, text.GetLineMetrics(context.Object).NaturalLineHeight);
+        var context = MeasuringContext();
+        var text = new ScrollingText(context);
+        Assert.Equal(40f, text.GetLineMetrics(context).NaturalLineHeight);
 
         text.Settings.TextStyle.Format!.FontSize = 20f;
 
-        Assert.Equal(20f, text.GetLineMetrics(context.Object).NaturalLineHeight);
+        Assert.Equal(20f, text.GetLineMetrics(context).NaturalLineHeight);
     }
 
     [Fact]
     public void ADesignationsScrollingTextMeasuredAgainAfterTheFontSizeChangesHasTheNewHeight()
+    {
+        var context = MeasuringContext();
+        var text = new ScrollingTextDrawing(context);
+        Assert.Equal(40f, text.GetLineMetrics(context).NaturalLineHeight);
+
+        text.Settings.TextStyle.Format!.FontSize = 20f;
+
+        Assert.Equal(20f, text.GetLineMetrics(context).NaturalLineHeight);
+    }
+
+    /// <summary>
+    /// A canvas context whose media provider measures a line as high as its font size.
+    /// </summary>
+    private static ICanvasContext MeasuringContext()
     {
         var media = new Moq.Mock<IMediaProvider>();
         media.Setup(m => m.GetTextMetrics(Moq.It.IsAny<string>(), Moq.It.IsAny<OblaRo.Graphics.Text.ITextFormat>()))
             .Returns((string text, OblaRo.Graphics.Text.ITextFormat format) => new Metrics(text, format));
         var context = new Moq.Mock<ICanvasContext> { DefaultValue = Moq.DefaultValue.Mock };
         context.Setup(c => c.MediaProvider).Returns(media.Object);
-        var text = new ScrollingTextDrawing(context.Object);
-        Assert.Equal(40f, text.GetLineMetrics(context.Object).NaturalLineHeight);
-
-        text.Settings.TextStyle.Format!.FontSize = 20f;
-
-        Assert.Equal(20f, text.GetLineMetrics(context.Object).NaturalLineHeight);
+        return context.Object;
     }
 
     private sealed class Metrics : TextMetrics
