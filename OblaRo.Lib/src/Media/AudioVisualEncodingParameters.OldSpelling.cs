@@ -93,8 +93,8 @@ namespace OblaRo.Media
                 case AudioCodec.Mpeg1Layer2:
                 case AudioCodec.Mpeg1Layer3:
                 case AudioCodec.WindowsMediaAudio:
-                case AudioCodec.WindowsMediaAudio9:
-                case AudioCodec.WindowsMediaAudioLossless:
+                case AudioCodec.WindowsMediaAudio2:
+                case AudioCodec.WindowsMediaAudioPro:
                 case AudioCodec.Other:
                     this.AudioSamplesPerSecond = 48000;
                     this.AudioBitsPerSecond = 224000;
