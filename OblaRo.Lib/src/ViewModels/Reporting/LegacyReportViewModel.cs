@@ -23,10 +23,10 @@ namespace OblaRo.ViewModels.Reporting
         public Options<Settings.TranscriptReportType> TranscriptReportTypes { get; } = new Options<Settings.TranscriptReportType>();
 
         public LegacyReportViewModel(
-            IFileManager fileManager,
+            ICaseContext caseContext,
             ISystemInfo systemInfo,
             IViewModelContext viewModelContext)
-            : base(fileManager, viewModelContext)
+            : base(caseContext, viewModelContext)
         {
             _systemInfo = systemInfo;
             YesCaption = "Create Report";

@@ -15,11 +15,11 @@ namespace OblaRo.ViewModels.Reporting
         private bool _areTranscriptOptionsVisible;
 
         public ReportViewModel(
-            IFileManager fileManager,
+            ICaseContext caseContext,
             ISystemInfo systemInfo,
             IViewModelContext viewModelContext
         )
-            : base(fileManager, viewModelContext)
+            : base(caseContext, viewModelContext)
         {
             _systemInfo = systemInfo;
         }
