@@ -197,15 +197,23 @@ public class DesignationListJobTests : IAsyncLifetime
 
     /// <summary>
     /// Shows the transcript viewer, as its tab does, once the host's transcript is imported, and
-    /// waits for it to load the deposition's lines.
+    /// waits for it to load the deposition's lines and for the loads that showing starts to end:
+    /// neither the viewer nor a line has changed for half a second.
     /// </summary>
     private async Task<TranscriptViewerViewModel> ShowViewer()
     {
         var viewer = (TranscriptViewerViewModel)_host.Container.Resolve<ITranscriptViewerViewModel>();
+        var sinceChange = System.Diagnostics.Stopwatch.StartNew();
+        System.ComponentModel.PropertyChangedEventHandler changed = (_, _) => sinceChange.Restart();
+        viewer.PropertyChanged += changed;
         viewer.ViewAttached(new object());
         viewer.ViewAppearing();
         viewer.ViewAppeared();
         for (var i = 0; i < 250 && viewer.TranscriptLines.Count == 0; i++)
+            await Task.Delay(20);
+        foreach (var line in viewer.TranscriptLines.ReadOnly)
+            line.PropertyChanged += changed;
+        for (var i = 0; i < 500 && sinceChange.ElapsedMilliseconds < 500; i++)
             await Task.Delay(20);
         Assert.Equal(50, viewer.TranscriptLines.Count);
         return viewer;
