@@ -156,15 +156,25 @@ public class ViewModelTests
         Assert.Equal(";", next.CustomDelimiter);
     }
 
-    [Fact]
-    public void Find_previous_in_an_excerpt_of_a_transcript_wraps_to_the_match_above()
+    /// <summary>
+    /// The transcript text dialog holding the given texts as lines of the page from its first line on,
+    /// the first of them at the given index in the transcript.
+    /// </summary>
+    private static EditTranscriptTextViewModel TranscriptTextDialog(int page, int firstLineIndex, params string[] texts)
     {
         var (context, _, _) = Context();
         var dialog = new EditTranscriptTextViewModel(Mock.Of<ICaseContext>(), Mock.Of<ITranscriptToolkit>(), context, () => null!);
         var deposition = new Deposition(new Mock<OblaRo.Data.IDataContext> { DefaultValue = DefaultValue.Mock }.Object);
+        dialog.Lines.SetItems(texts.Select((text, i) => (ITranscriptLineViewModel)new TranscriptLineViewModel(deposition, context)
+            { Item = new TranscriptLine { PageLine = new PageLine(page, i + 1), Text = text }, LineIndex = firstLineIndex + i }).ToReadOnly());
+        return dialog;
+    }
+
+    [Fact]
+    public void Find_previous_in_an_excerpt_of_a_transcript_wraps_to_the_match_above()
+    {
         // Lines 4:01-4:03, the 101st to 103rd of the transcript; only the second holds the word.
-        dialog.Lines.SetItems(new[] { "Good morning.", "I object.", "Go on." }.Select((text, i) => (ITranscriptLineViewModel)new TranscriptLineViewModel(deposition, context)
-            { Item = new TranscriptLine { PageLine = new PageLine(4, i + 1), Text = text }, LineIndex = 100 + i }).ToReadOnly());
+        var dialog = TranscriptTextDialog(4, 100, "Good morning.", "I object.", "Go on.");
         dialog.SearchText = "object";
 
         Assert.True(Task.Run(dialog.FindPrevious).Wait(TimeSpan.FromSeconds(10)));
@@ -174,11 +184,7 @@ public class ViewModelTests
     [Fact]
     public void Find_previous_in_the_transcript_text_onto_an_earlier_line_selects_its_last_match()
     {
-        var (context, _, _) = Context();
-        var dialog = new EditTranscriptTextViewModel(Mock.Of<ICaseContext>(), Mock.Of<ITranscriptToolkit>(), context, () => null!);
-        var deposition = new Deposition(new Mock<OblaRo.Data.IDataContext> { DefaultValue = DefaultValue.Mock }.Object);
-        dialog.Lines.SetItems(new[] { "The car and the truck.", "And the bus." }.Select((text, i) => (ITranscriptLineViewModel)new TranscriptLineViewModel(deposition, context)
-            { Item = new TranscriptLine { PageLine = new PageLine(1, i + 1), Text = text }, LineIndex = i }).ToReadOnly());
+        var dialog = TranscriptTextDialog(1, 0, "The car and the truck.", "And the bus.");
         dialog.SearchText = "the";
         dialog.FindAll();
         dialog.FindNext();
@@ -193,12 +199,8 @@ public class ViewModelTests
     [InlineData("I saw a big|dog and a big dog.", "big dog", "small kitten", "I saw a small|kitten and a small kitten.")]
     public void Replace_all_with_a_longer_text_replaces_each_match_of_a_line_in_its_place(string text, string find, string replacement, string replaced)
     {
-        var (context, _, _) = Context();
-        var dialog = new EditTranscriptTextViewModel(Mock.Of<ICaseContext>(), Mock.Of<ITranscriptToolkit>(), context, () => null!);
-        var deposition = new Deposition(new Mock<OblaRo.Data.IDataContext> { DefaultValue = DefaultValue.Mock }.Object);
         // Lines are split at '|'; in the second case a match runs over from the first line onto the second.
-        dialog.Lines.SetItems(text.Split('|').Select((line, i) => (ITranscriptLineViewModel)new TranscriptLineViewModel(deposition, context)
-            { Item = new TranscriptLine { PageLine = new PageLine(1, i + 1), Text = line }, LineIndex = i }).ToReadOnly());
+        var dialog = TranscriptTextDialog(1, 0, text.Split('|'));
         dialog.SearchText = find;
         dialog.ReplaceText = replacement;
 
@@ -210,11 +212,7 @@ public class ViewModelTests
     [Fact]
     public void Replacing_a_match_over_two_lines_with_one_word_keeps_the_word_on_the_first_line()
     {
-        var (context, _, _) = Context();
-        var dialog = new EditTranscriptTextViewModel(Mock.Of<ICaseContext>(), Mock.Of<ITranscriptToolkit>(), context, () => null!);
-        var deposition = new Deposition(new Mock<OblaRo.Data.IDataContext> { DefaultValue = DefaultValue.Mock }.Object);
-        dialog.Lines.SetItems(new[] { "I saw a big", "dog and a cat." }.Select((text, i) => (ITranscriptLineViewModel)new TranscriptLineViewModel(deposition, context)
-            { Item = new TranscriptLine { PageLine = new PageLine(1, i + 1), Text = text }, LineIndex = i }).ToReadOnly());
+        var dialog = TranscriptTextDialog(1, 0, "I saw a big", "dog and a cat.");
         dialog.SearchText = "big dog";
         dialog.ReplaceText = "pup";
         dialog.FindAll();
